@@ -1,0 +1,9 @@
+namespace MelsaVel.Source.Chart
+{
+    public enum TPChartStyle
+    {
+        Bar,
+        Line,
+        Pie
+    }
+}

@@ -1,0 +1,14 @@
+namespace MelsaVel.Source.Drivers.InfluxDB;
+
+internal enum InfluxDBErrorKind
+{
+    InvalidEndpoint,
+    InvalidCACertificate,
+    TLSValidationFailed,
+    InvalidResponse,
+    Http,
+    InvalidJSON,
+    Network,
+    TLS,
+    Cancelled
+}

@@ -1,0 +1,9 @@
+namespace MelsaVel.Source.Drivers.InfluxDB;
+
+internal enum InfluxDBValueKind
+{
+    String,
+    Number,
+    Bool,
+    Nested
+}

@@ -1,0 +1,10 @@
+namespace MelsaVel.Source.Drivers.MySQL;
+
+internal enum MySQLTlsMode
+{
+    Preferred,
+    Disabled,
+    Required,
+    VerifyCA,
+    VerifyIdentity
+}

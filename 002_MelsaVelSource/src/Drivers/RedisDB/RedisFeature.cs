@@ -1,0 +1,6 @@
+namespace MelsaVel.Source.Drivers.RedisDB;
+
+internal enum RedisFeature
+{
+    SetKeepTtl
+}

@@ -1,0 +1,17 @@
+using System.Windows.Threading;
+using MelsaVel.Source.MarkdownEditor.Utils;
+
+namespace MelsaVel.Source.MarkdownEditor.Document
+{
+    /// <summary>
+    /// Other is 0, so an unset class is Other, not Whitespace.
+    /// </summary>
+    public enum CharacterClass
+    {
+        Other,
+        Whitespace,
+        IdentifierPart,
+        LineTerminator,
+        CombiningMark
+    }
+}

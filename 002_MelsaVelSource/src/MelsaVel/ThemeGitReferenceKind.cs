@@ -1,0 +1,9 @@
+namespace MelsaVel
+{
+    internal enum ThemeGitReferenceKind
+    {
+        DefaultBranch,
+        Branch,
+        Tag
+    }
+}

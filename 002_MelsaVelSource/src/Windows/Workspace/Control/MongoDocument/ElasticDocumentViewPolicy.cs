@@ -1,0 +1,31 @@
+using System; using System.Collections.Generic; using System.Linq; using System.Text.Encodings.Web; using System.Text.Json; using System.Text.Json.Nodes; using MelsaVel.Source.Drivers.ElasticSearch; using MelsaVel.Source.Drivers.Mongo; using MelsaVel.Source.Drivers.SQL.Base; using MelsaVel.Source.Drivers.SQL.Interfaces; using MelsaVel.Source.Service;
+namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
+  internal sealed class ElasticDocumentViewPolicy : DocumentViewPolicy {
+  internal override bool IsReadOnly(string field)=> false;
+  internal override bool SavesKeyChanges => false;
+  internal override bool TryCapture(RowInterface row, ColumnInterface[] columns, MongoProjectedValue[] values, out long revision, out MongoCellState identity){revision=0;identity=null;if(!(row is ESQueryResultRow)&&!row.WillInsert)return false;for(int i=0;i<columns.Length;i++)values[i]=new MongoProjectedValue(Read(row,columns[i]));return true;}
+  static MongoCellState Read(RowInterface row,ColumnInterface column)=> row is ESQueryResultRow r?Read(r,column):ReadNew(row,column);
+  static MongoCellState ReadNew(RowInterface row,ColumnInterface column) { string? constant=row.Constant(column.Index); if(constant!=null)return new MongoCellState(MongoValueKind.Constant,null,constant,MongoEditSource.LegacyTextEdit,true,false,false); string? raw=row.LastRaw(column.Index); if(raw==null)return new MongoCellState(MongoValueKind.Missing,null,null,MongoEditSource.LegacyTextEdit,true,false,false); if(TPJson.TryGetKind(raw,out var kind)&&kind!=TPJsonFieldType.String)return new MongoCellState((MongoValueKind)kind,kind==TPJsonFieldType.Object||kind==TPJsonFieldType.Array?TPJson.MinifyJsonString(raw)??raw:raw.Trim(),null,MongoEditSource.LegacyTextEdit,true,false,false); return new MongoCellState(MongoValueKind.String,raw,null,MongoEditSource.LegacyTextEdit,true,false,false); }
+  internal override bool IsCurrent(RowInterface row, long revision) => row is ESQueryResultRow || row.WillInsert;
+  internal static MongoCellState Read(ESQueryResultRow row,ColumnInterface column) => row.Constant(column.Index) is {} constant ? new MongoCellState(MongoValueKind.Constant,null,constant,MongoEditSource.LegacyTextEdit,true,false,false) : FromText(row,column,row.LastRaw(column.Index));
+  internal static MongoCellState FromText(ESQueryResultRow row,ColumnInterface column,string? text) {
+  if(text==null)return new MongoCellState(MongoValueKind.Null,null,null,MongoEditSource.LegacyTextEdit,true,false,false);
+  JsonNode? node;
+  try { node=ESDatabase.ConvertEditedValue(text,row.PeekOriginalValue(column.Name),column); } catch(FormatException) { return new MongoCellState(MongoValueKind.String,text,null,MongoEditSource.LegacyTextEdit,true,false,false); }
+    return node switch {
+    JsonObject t=>new MongoCellState(MongoValueKind.Object,t.ToJsonString(Compact),null,MongoEditSource.LegacyTextEdit,true,false,false),
+    JsonArray t=>new MongoCellState(MongoValueKind.Array,t.ToJsonString(Compact),null,MongoEditSource.LegacyTextEdit,true,false,false),
+    JsonValue v when v.TryGetValue<string>(out var s)=>new MongoCellState(MongoValueKind.String,s,null,MongoEditSource.LegacyTextEdit,true,false,false),
+    JsonValue v when v.TryGetValue<bool>(out var b)=>new MongoCellState(MongoValueKind.Bool,b?"true":"false",null,MongoEditSource.LegacyTextEdit,true,false,false),
+    {} t=>new MongoCellState(MongoValueKind.Number,t.ToJsonString(null),null,MongoEditSource.LegacyTextEdit,true,false,false),
+    null=>new MongoCellState(MongoValueKind.Null,null,null,MongoEditSource.LegacyTextEdit,true,false,false)
+    };
+  }
+  internal override bool CanApply(IReadOnlyList<MongoPreparedEdit> edits){ Dictionary<(RowInterface,int),MongoCellState> current=new(); foreach(var e in edits){ if(!e.Session.IsApplicable(e))return false; var projection=e.Session.Projection; foreach(var patch in e.Patches){ MongoProjectedRow projected=projection.Rows[patch.RowIndex]; ColumnInterface column=projection.Columns[patch.ColumnIndex]; MongoCellState now=Read(projected.Row,column),then=projected.Values[patch.ColumnIndex].State; if(now.Constant!=then.Constant||!SameValue(now,then))return false; var key=(projected.Row,column.Index); if(current.TryGetValue(key,out var existing)&&!SameValue(existing,patch.Value))return false; current[key]=patch.Value; } } return true; }
+  internal override bool ApplyPreparedBatch(DatabaseService database,IReadOnlyList<MongoPreparedEdit> edits){ if(!CanApply(edits))return false; var values=new Dictionary<(RowInterface,int),(SQLItem Item,ColumnInterface Column,MongoCellState Value)>(); foreach(var e in edits){ var projection=e.Session.Projection; foreach(var p in e.Patches){ ColumnInterface column=projection.Columns[p.ColumnIndex]; values[(projection.Rows[p.RowIndex].Row,column.Index)]=(projection.Item,column,p.Value); } } if(values.Count>0){ database.AddUndoStack(values.Select(v=>(v.Value.Item,RowType.Data,v.Key.Item1,v.Value.Column)).ToList(),ActionType.Modified); foreach(var v in values)Write(v.Key.Item1,v.Value.Column,v.Value.Value); foreach(var g in values.GroupBy(v=>v.Value.Item))g.Key.AddUpdateRows(g.Select(v=>v.Key.Item1).Distinct().ToList(),RowType.Data); } foreach(var e in edits)e.Session.Accept(e); return true; }
+  static void Write(RowInterface row,ColumnInterface column,MongoCellState value){ if(value.Kind==MongoValueKind.Constant)row.UpdateConstant(value.Constant!,column.Index); else if(value.Kind==MongoValueKind.Null||value.Kind==MongoValueKind.Missing)row.Update(null,column.Index); else if(value.Kind==MongoValueKind.String&&value.JsonEncodedString)row.Update(MongoTreeJson.DecodeString(value.Text??"\"\""),column.Index); else row.Update(value.Text??"",column.Index); }
+  static bool SameValue(MongoCellState a,MongoCellState b){ if(MongoEditSession.SameDisplayedValue(a,b))return true; return a.Kind==b.Kind && (a.Kind==MongoValueKind.Object||a.Kind==MongoValueKind.Array) && string.Equals(Normalize(a.Text),Normalize(b.Text),StringComparison.Ordinal); }
+  static string? Normalize(string? json){ if(json==null)return null; try { return JsonNode.Parse(json)?.ToJsonString(Compact); } catch(JsonException){ return json; } }
+  static readonly JsonSerializerOptions Compact=new JsonSerializerOptions { Encoder=JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+  }
+}

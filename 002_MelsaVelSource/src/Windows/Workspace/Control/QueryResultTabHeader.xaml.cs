@@ -1,0 +1,28 @@
+using System.Windows;
+using System.Windows.Controls;
+using MelsaVel.Source.Store;
+using MelsaVel.Source.Windows.Workspace.Control.Theme;
+
+namespace MelsaVel.Source.Windows.Workspace.Control
+{
+    /// <summary>
+    /// Interaction logic for QueryResultTabHeader.xaml
+    /// </summary>
+    public partial class QueryResultTabHeader : UserControl, ITabHeader
+    {
+        public QueryResultTabHeader()
+        {
+            InitializeComponent();
+        }
+
+        #region ITabHeader Members
+        /// <summary>
+        /// Returns whatever text the Title block currently shows, empty if none was set.
+        /// </summary>
+        public string TabName()
+        {
+            return this.Title.Text;
+        }
+        #endregion
+    }
+}
