@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MelsaVel.Source.MCP.Wire;
+using HttpMethod = System.Net.Http.HttpMethod;
 
 namespace MelsaVel.Source.MCP
 {

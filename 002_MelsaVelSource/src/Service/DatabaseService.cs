@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
 using Newtonsoft.Json;
-using Sentry;
 using MelsaVel;
 using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Drivers.SQL.Base;

@@ -7,7 +7,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Windows;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
 using System.Diagnostics.CodeAnalysis;
 
 namespace MelsaVel.Source.Drivers.MySQL8 {

@@ -1,5 +1,3 @@
-using MySqlConnector;
-using Npgsql;
 
 namespace MelsaVel.Source.Service.Sync;
 

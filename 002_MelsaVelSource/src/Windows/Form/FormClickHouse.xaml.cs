@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Win32;
-using Sentry;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;

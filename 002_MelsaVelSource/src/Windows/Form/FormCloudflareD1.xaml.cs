@@ -1,4 +1,3 @@
-using Crocodile.Source.Support;
 
 using System;
 using System.Diagnostics.CodeAnalysis;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using CefSharp;
 using SkiaSharp;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;

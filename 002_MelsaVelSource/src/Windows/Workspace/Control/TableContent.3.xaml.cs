@@ -22,7 +22,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using DataGridRow = System.Windows.Controls.DataGridRow;
 using TextBox = System.Windows.Controls.TextBox;
-using ZSharp.Common.Converts;
 using static SQLParserCS.SQLParserCSMethods;
 
 namespace MelsaVel.Source.Windows.Workspace.Control

@@ -1,9 +1,7 @@
 using CsvHelper;
 using CsvHelper.Configuration;
-using Microsoft.Maps.MapControl.WPF;
 using Newtonsoft.Json;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
 using System.Collections.Concurrent;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using ControlzEx.Theming;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;

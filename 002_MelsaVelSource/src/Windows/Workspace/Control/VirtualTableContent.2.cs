@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SkiaSharp.Views.WPF;
 using Snowflake.Data.Client;
 using System;
 using System.Collections;

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Foundation.Core.CrossPlatform;
-using Foundation.Core.Misc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MelsaVel.Source.Core;

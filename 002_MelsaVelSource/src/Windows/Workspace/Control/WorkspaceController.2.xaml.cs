@@ -1,4 +1,3 @@
-using ControlzEx.Standard;
 using Google.Cloud.BigQuery.V2;
 using GenerativeAI;
 using GenerativeAI.Types;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.ClearScript.Host;
-using Sentry.Internal.Extensions;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Enums;
 using MelsaVel.Source.Drivers.SQL.Interfaces;

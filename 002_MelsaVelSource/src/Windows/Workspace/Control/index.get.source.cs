@@ -1,4 +1,3 @@
-using Sentry;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
