@@ -79,7 +79,7 @@ namespace MelsaVel.Source.MCP.CLI
             for (int i = 0; i < SupportFolderNames.Length; i++)
             {
                 // For example, %LOCALAPPDATA%\com.evradex.MelsaVel\MCP\mcp-server.json.
-                serverInfoPaths[i] = localAppData + "\\" + SupportFolderNames[i] + "\\MCP\\mcp-server.json";
+                serverInfoPaths[i] = Path.Combine(localAppData, SupportFolderNames[i], "MCP", "mcp-server.json");
             }
         }
 
