@@ -1,0 +1,129 @@
+// Stands in for AvalonEdit's code completion (CompletionWindow, CompletionList, CompletionListBox,
+// ICompletionData; DoCompleteHandler is the app's modified copy's): a popup window listing items that
+// replace the range [StartOffset, EndOffset) of the text area's document when one is chosen.
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Editing;
+
+namespace ICSharpCode.AvalonEdit.CodeCompletion
+{
+    /// <summary>An item of the completion list.</summary>
+    public interface ICompletionData
+    {
+        ImageSource Image { get; }
+        string Text { get; }
+        object Content { get; }
+        object Description { get; }
+        double Priority { get; }
+        void Complete(TextArea textArea, ISegment completionSegment, EventArgs insertionRequestEventArgs);
+    }
+
+    /// <summary>The list box of a completion list.</summary>
+    public class CompletionListBox : ListBox
+    {
+        /// <summary>Selects the item at <paramref name="index"/> (clamped to the items) and scrolls it into view.</summary>
+        public void SelectIndex(int index)
+        {
+            if (index >= Items.Count) index = Items.Count - 1;
+            if (index < 0) index = 0;
+            SelectedIndex = Items.Count == 0 ? -1 : index;
+            if (SelectedItem != null) ScrollIntoView(SelectedItem);
+        }
+    }
+
+    /// <summary>The list part of the completion window.</summary>
+    public class CompletionList : Control
+    {
+        private readonly CompletionListBox listBox = new CompletionListBox();
+
+        public CompletionListBox ListBox { get { return listBox; } }
+
+        public ICompletionData SelectedItem { get { return listBox.SelectedItem as ICompletionData; } }
+    }
+
+    public class CompletionWindow : Window
+    {
+        private readonly TextArea textArea;
+        private readonly CompletionList completionList = new CompletionList();
+
+        public CompletionWindow(TextArea textArea)
+        {
+            this.textArea = textArea ?? throw new ArgumentNullException("textArea");
+            StartOffset = EndOffset = textArea.DefaultCaret().Offset;
+            ShowActivated = false;
+            ShowInTaskbar = false;
+            SizeToContent = SizeToContent.Height;
+            Content = completionList.ListBox;
+            completionList.ListBox.MouseDoubleClick += (sender, e) => RequestInsertion(e);
+            textArea.PreviewKeyDown += TextAreaPreviewKeyDown;
+            textArea.Document.Changed += DocumentChanged;
+        }
+
+        public TextArea TextArea { get { return textArea; } }
+
+        public CompletionList CompletionList { get { return completionList; } }
+
+        /// <summary>Start of the text the chosen item replaces.</summary>
+        public int StartOffset { get; set; }
+
+        /// <summary>End of the text the chosen item replaces.</summary>
+        public int EndOffset { get; set; }
+
+        /// <summary>Raised when a completion is asked for (Tab, Return, double click), with the input's event arguments.</summary>
+        public event EventHandler DoCompleteHandler;
+
+        private void TextAreaPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            switch (e.Key) {
+                case Key.Down:
+                    completionList.ListBox.SelectIndex(completionList.ListBox.SelectedIndex + 1);
+                    e.Handled = true;
+                    break;
+                case Key.Up:
+                    completionList.ListBox.SelectIndex(completionList.ListBox.SelectedIndex - 1);
+                    e.Handled = true;
+                    break;
+                case Key.Tab:
+                case Key.Return:
+                    RequestInsertion(e);
+                    e.Handled = true;
+                    break;
+                case Key.Escape:
+                    Close();
+                    e.Handled = true;
+                    break;
+            }
+        }
+
+        private void RequestInsertion(EventArgs e)
+        {
+            DoCompleteHandler?.Invoke(this, e);
+            ICompletionData item = completionList.SelectedItem;
+            if (item != null) {
+                int start = Math.Max(0, Math.Min(StartOffset, textArea.Document.TextLength));
+                int end = Math.Max(start, Math.Min(EndOffset, textArea.Document.TextLength));
+                item.Complete(textArea, new AnchorSegment(textArea.Document, start, end - start), e);
+            }
+            Close();
+        }
+
+        // Typing inside the range moves its end; a change before it moves both ends.
+        private void DocumentChanged(object sender, DocumentChangeEventArgs e)
+        {
+            StartOffset = TextSegment.MoveOffset(StartOffset, e.Offset, e.RemovalLength, e.InsertionLength, false);
+            EndOffset = TextSegment.MoveOffset(EndOffset, e.Offset, e.RemovalLength, e.InsertionLength, true);
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            textArea.PreviewKeyDown -= TextAreaPreviewKeyDown;
+            if (textArea.Document != null)
+                textArea.Document.Changed -= DocumentChanged;
+            base.OnClosed(e);
+        }
+    }
+}
