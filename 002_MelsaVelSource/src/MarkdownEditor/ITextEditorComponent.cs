@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using MelsaVel.Source.MarkdownEditor.Document;
+using ICSharpCode.AvalonEdit;
+using ICSharpCode.AvalonEdit.Document;
 
 namespace MelsaVel.Source.MarkdownEditor
 {

@@ -1,13 +1,13 @@
-// Stands in for AvalonEdit's DocumentChangeEventArgs: describes one change of a TextDocument.
+// Stands in for AvalonEdit's TextChangeEventArgs and DocumentChangeEventArgs: describe one change of a TextDocument.
 using System;
 
 namespace ICSharpCode.AvalonEdit.Document
 {
     /// <summary>One change: at <see cref="Offset"/>, <see cref="RemovalLength"/> characters replaced
     /// by <see cref="InsertionLength"/> new ones.</summary>
-    public class DocumentChangeEventArgs : EventArgs
+    public class TextChangeEventArgs : EventArgs
     {
-        public DocumentChangeEventArgs(int offset, ITextSource removedText, ITextSource insertedText)
+        public TextChangeEventArgs(int offset, ITextSource removedText, ITextSource insertedText)
         {
             if (offset < 0) throw new ArgumentOutOfRangeException("offset");
             Offset = offset;
@@ -25,6 +25,15 @@ namespace ICSharpCode.AvalonEdit.Document
         public int GetNewOffset(int offset)
         {
             return TextSegment.MoveOffset(offset, Offset, RemovalLength, InsertionLength, false);
+        }
+    }
+
+    /// <summary>A change of a <see cref="TextDocument"/>.</summary>
+    public class DocumentChangeEventArgs : TextChangeEventArgs
+    {
+        public DocumentChangeEventArgs(int offset, ITextSource removedText, ITextSource insertedText)
+            : base(offset, removedText, insertedText)
+        {
         }
     }
 }

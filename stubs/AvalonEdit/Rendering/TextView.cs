@@ -30,6 +30,9 @@ namespace ICSharpCode.AvalonEdit.Rendering
         private Vector scrollOffset;
         private (double Top, double Bottom)? layoutWindow;
         private bool deferredLayoutInProgress;
+        private readonly List<CollapsedLineSection> collapsedSections = new List<CollapsedLineSection>();
+        // layers in drawing order (back to front), each placed relative to a known layer
+        private readonly List<(UIElement Layer, KnownLayer Reference, LayerInsertionPosition Position)> layers = new List<(UIElement, KnownLayer, LayerInsertionPosition)>();
 
         public TextView()
         {
@@ -47,6 +50,9 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         /// <summary>Raised when the visual lines were rebuilt.</summary>
         public event EventHandler VisualLinesChanged;
+
+        /// <summary>Raised when the view scrolled.</summary>
+        public event EventHandler ScrollOffsetChanged;
 
         /// <summary>Raised when a deferred layout starts or ends.</summary>
         public event EventHandler DeferredLayoutChanged;
@@ -141,6 +147,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         private double HeightOf(DocumentLine line)
         {
+            foreach (CollapsedLineSection section in collapsedSections)
+                if (section.Hides(line)) return 0;
             if (lineHeightEstimate != null) {
                 double h = lineHeightEstimate(line);
                 if (h > 0 && !double.IsNaN(h) && !double.IsInfinity(h)) return h;
@@ -158,6 +166,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             scrollOffset = offset;
             InvalidateVisualLines();
             ((IScrollInfo)this).ScrollOwner?.InvalidateScrollInfo();
+            ScrollOffsetChanged?.Invoke(this, EventArgs.Empty);
         }
 
         // ---- IScrollInfo: the document is the extent, the view's size the viewport ----
@@ -227,7 +236,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             get {
                 TextDocument document = Document;
                 if (document == null) return 0;
-                if (lineHeightEstimate == null) return document.LineCount * LineHeight;
+                if (lineHeightEstimate == null && collapsedSections.Count == 0) return document.LineCount * LineHeight;
                 double sum = 0;
                 for (DocumentLine line = document.GetLineByNumber(1); line != null; line = line.NextLine)
                     sum += HeightOf(line);
@@ -239,7 +248,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
         {
             TextDocument document = Document;
             if (document == null) throw new InvalidOperationException("There is no document assigned to the TextView");
-            if (lineHeightEstimate == null) return (line - 1) * LineHeight;
+            if (lineHeightEstimate == null && collapsedSections.Count == 0) return (line - 1) * LineHeight;
             double top = 0;
             for (DocumentLine l = document.GetLineByNumber(1); l != null && l.LineNumber < line; l = l.NextLine)
                 top += HeightOf(l);
@@ -284,7 +293,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
                 double to = layoutWindow.HasValue ? layoutWindow.Value.Bottom : scrollOffset.Y + Math.Max(ActualHeight, LineHeight);
                 for (DocumentLine line = document.GetLineByNumber(1); line != null && top <= to; line = line.NextLine) {
                     double height = HeightOf(line);
-                    if (top + height >= from)
+                    if (height > 0 && top + height >= from)
                         lines.Add(new VisualLine(this, line, line, top, height));
                     top += height;
                 }
@@ -358,11 +367,71 @@ namespace ICSharpCode.AvalonEdit.Rendering
             InvalidateVisual();
         }
 
-        protected override void OnRender(DrawingContext drawingContext)
+        /// <summary>Hides the lines from <paramref name="start"/> to <paramref name="end"/> until the section is uncollapsed.</summary>
+        public CollapsedLineSection CollapseLines(DocumentLine start, DocumentLine end)
+        {
+            if (start == null) throw new ArgumentNullException("start");
+            if (end == null) throw new ArgumentNullException("end");
+            if (start.LineNumber > end.LineNumber) throw new ArgumentException("start must come before end");
+            var section = new CollapsedLineSection(this, start, end);
+            collapsedSections.Add(section);
+            InvalidateVisualLines();
+            return section;
+        }
+
+        internal void RemoveCollapsedSection(CollapsedLineSection section)
+        {
+            if (collapsedSections.Remove(section))
+                InvalidateVisualLines();
+        }
+
+        /// <summary>Draws the background renderers of one layer.</summary>
+        public void RenderBackground(DrawingContext drawingContext, KnownLayer layer)
         {
             EnsureVisualLines();
             foreach (IBackgroundRenderer renderer in backgroundRenderers)
-                renderer.Draw(this, drawingContext);
+                if (renderer.Layer == layer)
+                    renderer.Draw(this, drawingContext);
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            // the layers without an element of their own are drawn here, back to front
+            foreach (KnownLayer layer in new[] { KnownLayer.Background, KnownLayer.Selection, KnownLayer.Text, KnownLayer.Caret })
+                RenderBackground(drawingContext, layer);
+        }
+
+        // ---- layers ----
+
+        /// <summary>Adds an element that covers the view, below, in place of or above a known layer.</summary>
+        public void InsertLayer(UIElement layer, KnownLayer referencedLayer, LayerInsertionPosition position)
+        {
+            if (layer == null) throw new ArgumentNullException("layer");
+            int index = layers.FindLastIndex(l => l.Reference < referencedLayer || (l.Reference == referencedLayer && position >= l.Position)) + 1;
+            layers.Insert(index, (layer, referencedLayer, position));
+            AddVisualChild(layer);
+            InvalidateMeasure();
+        }
+
+        protected override int VisualChildrenCount { get { return layers.Count; } }
+
+        protected override Visual GetVisualChild(int index)
+        {
+            return layers[index].Layer;
+        }
+
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            foreach (var layer in layers)
+                layer.Layer.Measure(availableSize);
+            return new Size(0, 0);
+        }
+
+        protected override Size ArrangeOverride(Size finalSize)
+        {
+            foreach (var layer in layers)
+                layer.Layer.Arrange(new Rect(finalSize));
+            return finalSize;
         }
 
         // ---- services ----

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
+using System.Windows.Documents;
 using ICSharpCode.AvalonEdit.Document;
 
 namespace ICSharpCode.AvalonEdit.Rendering
@@ -38,6 +39,13 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         /// <summary>The formatted rows of the line; none without a rendering engine.</summary>
         public ReadOnlyCollection<TextLine> TextLines { get; }
+
+        /// <summary>Where a visual column of this line is drawn (document coordinates).</summary>
+        public Point GetVisualPosition(int visualColumn, VisualYPosition yPositionMode)
+        {
+            double y = GetTextLineVisualYPosition(null, yPositionMode);
+            return new Point(TextView.TextHorizontalInset + visualColumn * TextView.WideSpaceWidth, y);
+        }
 
         /// <summary>Vertical position (in document coordinates) of a row of this line.</summary>
         public double GetTextLineVisualYPosition(TextLine textLine, VisualYPosition yPositionMode)
@@ -71,6 +79,32 @@ namespace ICSharpCode.AvalonEdit.Rendering
         public int RelativeTextOffset { get; internal set; }
         public VisualLineElementTextRunProperties TextRunProperties { get; internal set; }
 
+        /// <summary>The text run that shows this element, starting at <paramref name="startVisualColumn"/>.</summary>
+        public abstract TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context);
+
+        /// <summary>
+        /// The next caret stop inside this element after (or before) <paramref name="visualColumn"/>, or -1;
+        /// by default only the element's two ends.
+        /// </summary>
+        public virtual int GetNextCaretPosition(int visualColumn, LogicalDirection direction, CaretPositioningMode mode)
+        {
+            int start = RelativeTextOffset, end = RelativeTextOffset + VisualLength;
+            if (direction == LogicalDirection.Backward) {
+                if (visualColumn > end) return end;
+                if (visualColumn > start) return start;
+            } else {
+                if (visualColumn < start) return start;
+                if (visualColumn < end) return end;
+            }
+            return -1;
+        }
+
+        /// <summary>Whether the element shows white space at <paramref name="visualColumn"/> (for word movement).</summary>
+        public virtual bool IsWhitespace(int visualColumn)
+        {
+            return false;
+        }
+
         protected internal virtual void OnQueryCursor(QueryCursorEventArgs e) { }
         protected internal virtual void OnMouseDown(MouseButtonEventArgs e) { }
     }
@@ -84,6 +118,11 @@ namespace ICSharpCode.AvalonEdit.Rendering
         }
 
         public string Text { get; }
+
+        public override TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context)
+        {
+            return new TextCharacters(Text, TextRunProperties);
+        }
     }
 
     /// <summary>The text run properties of one element, which colorizers change.</summary>
@@ -95,6 +134,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
         private Brush backgroundBrush;
         private System.Globalization.CultureInfo cultureInfo;
         private TextDecorationCollection textDecorations;
+        private double fontHintingEmSize;
+        private BaselineAlignment baselineAlignment;
 
         public VisualLineElementTextRunProperties(TextRunProperties textRunProperties)
         {
@@ -104,11 +145,14 @@ namespace ICSharpCode.AvalonEdit.Rendering
             backgroundBrush = textRunProperties.BackgroundBrush;
             cultureInfo = textRunProperties.CultureInfo;
             textDecorations = textRunProperties.TextDecorations;
+            fontHintingEmSize = textRunProperties.FontHintingEmSize;
+            baselineAlignment = textRunProperties.BaselineAlignment;
         }
 
         public override Typeface Typeface { get { return typeface; } }
         public override double FontRenderingEmSize { get { return fontRenderingEmSize; } }
-        public override double FontHintingEmSize { get { return fontRenderingEmSize; } }
+        public override double FontHintingEmSize { get { return fontHintingEmSize; } }
+        public override BaselineAlignment BaselineAlignment { get { return baselineAlignment; } }
         public override TextDecorationCollection TextDecorations { get { return textDecorations; } }
         public override Brush ForegroundBrush { get { return foregroundBrush; } }
         public override Brush BackgroundBrush { get { return backgroundBrush; } }
@@ -117,8 +161,9 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         public void SetTypeface(Typeface value) { typeface = value; }
         public void SetFontRenderingEmSize(double value) { fontRenderingEmSize = value; }
+        public void SetFontHintingEmSize(double value) { fontHintingEmSize = value; }
+        public void SetBaselineAlignment(BaselineAlignment value) { baselineAlignment = value; }
         public void SetForegroundBrush(Brush value) { foregroundBrush = value; }
-        public void SetBackgroundBrush(Brush value) { backgroundBrush = value; }
         public void SetTextDecorations(TextDecorationCollection value) { textDecorations = value; }
     }
 

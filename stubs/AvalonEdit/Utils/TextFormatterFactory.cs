@@ -25,6 +25,13 @@ namespace ICSharpCode.AvalonEdit.Utils
 
     public static class ExtensionMethods
     {
+        /// <summary>Whether two values are equal up to a small relative error (layout rounding).</summary>
+        public static bool IsClose(this double d1, double d2)
+        {
+            if (d1 == d2) return true;
+            return Math.Abs(d1 - d2) < 1e-9 * Math.Max(1, Math.Max(Math.Abs(d1), Math.Abs(d2)));
+        }
+
         /// <summary>The typeface of the element's inherited font settings.</summary>
         public static Typeface CreateTypeface(this FrameworkElement fe)
         {

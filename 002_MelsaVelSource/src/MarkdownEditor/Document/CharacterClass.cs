@@ -1,5 +1,5 @@
 using System.Windows.Threading;
-using MelsaVel.Source.MarkdownEditor.Utils;
+using ICSharpCode.AvalonEdit.Utils;
 
 namespace MelsaVel.Source.MarkdownEditor.Document
 {

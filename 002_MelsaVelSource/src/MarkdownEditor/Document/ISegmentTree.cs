@@ -1,4 +1,5 @@
 using System.Windows.Media.TextFormatting;
+using ICSharpCode.AvalonEdit.Document;
 
 namespace MelsaVel.Source.MarkdownEditor.Document
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ICSharpCode.AvalonEdit.Document;
 
 namespace MelsaVel.Source.MarkdownEditor.Document
 {

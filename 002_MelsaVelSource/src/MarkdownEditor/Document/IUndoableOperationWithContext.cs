@@ -1,3 +1,4 @@
+using ICSharpCode.AvalonEdit.Document;
 namespace MelsaVel.Source.MarkdownEditor.Document
 {
     /// <summary>

@@ -1,6 +1,6 @@
 using System.Windows;
 using MelsaVel.Source.MarkdownEditor.Document;
-using MelsaVel.Source.MarkdownEditor.Utils;
+using ICSharpCode.AvalonEdit.Utils;
 
 namespace MelsaVel.Source.MarkdownEditor.Editing
 {

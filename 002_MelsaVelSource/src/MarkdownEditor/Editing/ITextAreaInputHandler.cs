@@ -1,3 +1,4 @@
+using ICSharpCode.AvalonEdit.Editing;
 namespace MelsaVel.Source.MarkdownEditor.Editing
 {
     /// <summary>

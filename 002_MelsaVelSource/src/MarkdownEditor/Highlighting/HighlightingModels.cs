@@ -1,4 +1,4 @@
-using MelsaVel.Source.MarkdownEditor.Utils;
+using ICSharpCode.AvalonEdit.Utils;
 using System.Windows;
 using MelsaVel.Source.MarkdownEditor.Document;
 

@@ -1,4 +1,5 @@
 using MelsaVel.Source.MarkdownEditor.Document;
+using ICSharpCode.AvalonEdit.Document;
 
 namespace MelsaVel.Source.MarkdownEditor.Indentation
 {

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media.TextFormatting;
 using MelsaVel.Source.MarkdownEditor.Document;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.MarkdownEditor.Rendering
 {

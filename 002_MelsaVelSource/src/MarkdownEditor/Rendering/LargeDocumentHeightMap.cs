@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using MelsaVel.Source.MarkdownEditor.Document;
-using MelsaVel.Source.MarkdownEditor.Utils;
+using ICSharpCode.AvalonEdit.Utils;
+using ICSharpCode.AvalonEdit.Document;
 
 namespace MelsaVel.Source.MarkdownEditor.Rendering
 {

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Media;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.MarkdownEditor.Rendering
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.MarkdownEditor.Rendering
 {

@@ -4,7 +4,10 @@ using System.Windows;
 using System.Windows.Media;
 using MelsaVel.Source.MarkdownEditor.Document;
 using MelsaVel.Source.MarkdownEditor.Editing;
-using MelsaVel.Source.MarkdownEditor.Utils;
+using ICSharpCode.AvalonEdit.Utils;
+using ICSharpCode.AvalonEdit.Rendering;
+using ICSharpCode.AvalonEdit.Editing;
+using ISegment = ICSharpCode.AvalonEdit.Document.ISegment;
 
 namespace MelsaVel.Source.MarkdownEditor.Rendering;
 

@@ -17,6 +17,10 @@ using MelsaVel.Source.MarkdownEditor.Rendering;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Workspace;
+using ICSharpCode.AvalonEdit;
+using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Rendering;
+using ISegment = ICSharpCode.AvalonEdit.Document.ISegment;
 
 namespace MelsaVel.Source.Service.AIChat.Markdown {
     public sealed class MarkdownChatView: Grid {

@@ -8,6 +8,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using MelsaVel.Source.MarkdownEditor.Rendering;
 using MelsaVel.Source.Models.AI;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.Service.AIChat.Markdown;
 

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.Service.AIChat.Markdown;
 

@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
+using ICSharpCode.AvalonEdit.Rendering;
+using CaretPositioningMode = ICSharpCode.AvalonEdit.Document.CaretPositioningMode;
 
 namespace MelsaVel.Source.Service.AIChat.Markdown;
 

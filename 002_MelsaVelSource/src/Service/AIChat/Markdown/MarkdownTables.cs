@@ -5,6 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using MelsaVel.Source.MarkdownEditor.Document;
 using MelsaVel.Source.MarkdownEditor.Rendering;
+using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace MelsaVel.Source.Service.AIChat.Markdown
 {
