@@ -24,7 +24,7 @@ namespace ICSharpCode.AvalonEdit
             DependencyProperty.Register("SyntaxHighlighting", typeof(IHighlightingDefinition), typeof(TextEditor));
 
         public static readonly DependencyProperty IsReadOnlyProperty =
-            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false));
+            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false, OnIsReadOnlyChanged));
 
         public static readonly DependencyProperty IsModifiedProperty =
             DependencyProperty.Register("IsModified", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false));
@@ -115,6 +115,11 @@ namespace ICSharpCode.AvalonEdit
                 newDocument.TextChanged += editor.DocumentTextChanged;
             editor.textArea.Document = (TextDocument)e.NewValue;
             editor.DocumentChanged?.Invoke(editor, EventArgs.Empty);
+        }
+
+        private static void OnIsReadOnlyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((TextEditor)d).textArea.IsReadOnly = (bool)e.NewValue;
         }
 
         private static void OnOptionsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -20,12 +20,6 @@ namespace ICSharpCode.AvalonEdit.Document
         public ITextSource InsertedText { get; }
         public int RemovalLength { get { return RemovedText.TextLength; } }
         public int InsertionLength { get { return InsertedText.TextLength; } }
-
-        /// <summary>Where an offset of the old text stands after the change.</summary>
-        public int GetNewOffset(int offset)
-        {
-            return TextSegment.MoveOffset(offset, Offset, RemovalLength, InsertionLength, false);
-        }
     }
 
     /// <summary>A change of a <see cref="TextDocument"/>.</summary>

@@ -43,8 +43,6 @@ namespace ICSharpCode.AvalonEdit.Document
 
         public DocumentLine NextLine { get { return isDeleted ? null : document.LineAtIndex(index + 1); } }
 
-        public DocumentLine PreviousLine { get { return isDeleted ? null : document.LineAtIndex(index - 1); } }
-
         public override string ToString()
         {
             return isDeleted ? "[DocumentLine deleted]"

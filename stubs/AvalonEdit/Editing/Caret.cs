@@ -15,9 +15,6 @@ namespace ICSharpCode.AvalonEdit.Editing
             this.textArea = textArea;
         }
 
-        /// <summary>Raised when the caret moves.</summary>
-        public event EventHandler PositionChanged;
-
         /// <summary>Offset of the caret, clamped to the document.</summary>
         public int Offset {
             get { return offset; }
@@ -26,7 +23,6 @@ namespace ICSharpCode.AvalonEdit.Editing
                 int clamped = document == null ? 0 : Math.Max(0, Math.Min(document.TextLength, value));
                 if (clamped == offset) return;
                 offset = clamped;
-                PositionChanged?.Invoke(this, EventArgs.Empty);
                 textArea.OnCaretPositionChanged();
             }
         }

@@ -103,6 +103,9 @@ namespace ICSharpCode.AvalonEdit.Editing
         public Brush SelectionForeground { get; set; }
         public Pen SelectionBorder { get; set; }
 
+        /// <summary>Whether typing is refused (set by the editor's IsReadOnly).</summary>
+        internal bool IsReadOnly { get; set; }
+
         /// <summary>Whether copying a large document's text is guarded (so a huge clipboard copy is not made by accident).</summary>
         public bool EnableLargeDocumentClipboardSafety { get; set; }
 
@@ -168,7 +171,7 @@ namespace ICSharpCode.AvalonEdit.Editing
         {
             base.OnTextInput(e);
             TextDocument document = Document;
-            if (e.Handled || document == null || string.IsNullOrEmpty(e.Text) || e.Text == "\x1b" || e.Text == "\b") return;
+            if (e.Handled || IsReadOnly || document == null || string.IsNullOrEmpty(e.Text) || e.Text == "\x1b" || e.Text == "\b") return;
             ISegment range = selection.SurroundingSegment;
             int start = range != null ? range.Offset : caret.Offset;
             document.Replace(start, range != null ? range.Length : 0, e.Text);

@@ -12,12 +12,13 @@ namespace ICSharpCode.AvalonEdit.Rendering
         /// <summary>The line being built while the generator is asked.</summary>
         protected ITextRunConstructionContext CurrentContext { get; private set; }
 
-        public virtual void StartGeneration(ITextRunConstructionContext context)
+        /// <summary>Called by the text view before it asks the generator about a line.</summary>
+        internal void StartGeneration(ITextRunConstructionContext context)
         {
             CurrentContext = context ?? throw new ArgumentNullException("context");
         }
 
-        public virtual void FinishGeneration()
+        internal void FinishGeneration()
         {
             CurrentContext = null;
         }

@@ -16,8 +16,6 @@ namespace ICSharpCode.AvalonEdit.Rendering
     /// <summary>A document line as laid out by a <see cref="TextView"/>.</summary>
     public sealed class VisualLine
     {
-        private readonly List<VisualLineElement> elements = new List<VisualLineElement>();
-
         internal VisualLine(TextView textView, DocumentLine firstDocumentLine, DocumentLine lastDocumentLine, double visualTop, double height)
         {
             TextView = textView;
@@ -35,7 +33,6 @@ namespace ICSharpCode.AvalonEdit.Rendering
         public double Height { get; }
         public int StartOffset { get { return FirstDocumentLine.Offset; } }
         public int VisualLength { get { return LastDocumentLine.EndOffset - FirstDocumentLine.Offset; } }
-        public ReadOnlyCollection<VisualLineElement> Elements { get { return elements.AsReadOnly(); } }
 
         /// <summary>The formatted rows of the line; none without a rendering engine.</summary>
         public ReadOnlyCollection<TextLine> TextLines { get; }
