@@ -50,6 +50,35 @@ namespace ICSharpCode.AvalonEdit
             this.textArea = textArea ?? throw new ArgumentNullException("textArea");
             SetValue(OptionsProperty, new TextEditorOptions());
             SetCurrentValue(DocumentProperty, new TextDocument());
+            AddVisualChild(textArea);
+        }
+
+        protected override int VisualChildrenCount { get { return 1; } }
+
+        protected override Visual GetVisualChild(int index)
+        {
+            if (index != 0) throw new ArgumentOutOfRangeException("index");
+            return textArea;
+        }
+
+        protected override Size MeasureOverride(Size constraint)
+        {
+            textArea.Measure(constraint);
+            return textArea.DesiredSize;
+        }
+
+        protected override Size ArrangeOverride(Size arrangeBounds)
+        {
+            textArea.Arrange(new Rect(arrangeBounds));
+            return arrangeBounds;
+        }
+
+        /// <summary>Focus goes to the text area.</summary>
+        protected override void OnGotKeyboardFocus(System.Windows.Input.KeyboardFocusChangedEventArgs e)
+        {
+            base.OnGotKeyboardFocus(e);
+            if (e.NewFocus == this)
+                textArea.Focus();
         }
 
         public TextArea TextArea { get { return textArea; } }

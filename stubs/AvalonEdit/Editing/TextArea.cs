@@ -22,7 +22,7 @@ namespace ICSharpCode.AvalonEdit.Editing
 
         public static readonly DependencyProperty OptionsProperty =
             DependencyProperty.Register("Options", typeof(TextEditorOptions), typeof(TextArea),
-                new FrameworkPropertyMetadata(new TextEditorOptions()));
+                new FrameworkPropertyMetadata(null));
 
         private readonly TextView textView;
         private readonly Caret caret;
@@ -38,6 +38,40 @@ namespace ICSharpCode.AvalonEdit.Editing
             selection = new Selection(this, 0, 0);
             textView.AddService(typeof(TextArea), this);
             leftMargins.CollectionChanged += LeftMarginsChanged;
+            Options = new TextEditorOptions();
+            Focusable = true;
+            // the margins stand left of the text view, side by side
+            AddVisualChild(textView);
+        }
+
+        protected override int VisualChildrenCount { get { return leftMargins.Count + 1; } }
+
+        protected override Visual GetVisualChild(int index)
+        {
+            return index < leftMargins.Count ? (Visual)leftMargins[index] : textView;
+        }
+
+        protected override Size MeasureOverride(Size constraint)
+        {
+            double width = 0, height = 0;
+            foreach (UIElement margin in leftMargins) {
+                margin.Measure(new Size(double.PositiveInfinity, constraint.Height));
+                width += margin.DesiredSize.Width;
+                height = Math.Max(height, margin.DesiredSize.Height);
+            }
+            textView.Measure(new Size(Math.Max(0, constraint.Width - width), constraint.Height));
+            return new Size(width + textView.DesiredSize.Width, Math.Max(height, textView.DesiredSize.Height));
+        }
+
+        protected override Size ArrangeOverride(Size arrangeSize)
+        {
+            double x = 0;
+            foreach (UIElement margin in leftMargins) {
+                margin.Arrange(new Rect(x, 0, margin.DesiredSize.Width, arrangeSize.Height));
+                x += margin.DesiredSize.Width;
+            }
+            textView.Arrange(new Rect(x, 0, Math.Max(0, arrangeSize.Width - x), arrangeSize.Height));
+            return arrangeSize;
         }
 
         public TextDocument Document {
@@ -225,11 +259,16 @@ namespace ICSharpCode.AvalonEdit.Editing
         private void LeftMarginsChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             if (e.OldItems != null)
-                foreach (object margin in e.OldItems)
+                foreach (UIElement margin in e.OldItems) {
                     if (margin is ITextViewConnect connect) connect.RemoveFromTextView(textView);
+                    RemoveVisualChild(margin);
+                }
             if (e.NewItems != null)
-                foreach (object margin in e.NewItems)
+                foreach (UIElement margin in e.NewItems) {
+                    AddVisualChild(margin);
                     if (margin is ITextViewConnect connect) connect.AddToTextView(textView);
+                }
+            InvalidateMeasure();
         }
 
         public object GetService(Type serviceType)
