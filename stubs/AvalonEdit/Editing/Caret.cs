@@ -56,9 +56,8 @@ namespace ICSharpCode.AvalonEdit.Editing
 
         internal void OnDocumentChanged(DocumentChangeEventArgs e)
         {
-            int moved = TextSegment.MoveOffset(offset, e.Offset, e.RemovalLength, e.InsertionLength, true);
-            offset = -1;
-            Offset = moved;
+            // the caret moves with the text around it (it stays after text typed at it)
+            Offset = TextSegment.MoveOffset(offset, e.Offset, e.RemovalLength, e.InsertionLength, true);
         }
 
         internal void Reset()
