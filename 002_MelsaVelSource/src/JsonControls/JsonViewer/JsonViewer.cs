@@ -1,0 +1,73 @@
+// Stands in for the JsonControls.JsonViewer control (a JSON tree view), which no registry here
+// serves. Compiled into the app, because JsonEditor.xaml names it as a type of the app's own
+// assembly. A plain tree: Load shows a document, Children holds its root token, Refresh redraws the
+// tree after the tokens were changed in place, and SelectedItemChanged reports the selected token.
+using System;
+using System.Collections.Generic;
+using System.Windows.Controls;
+using Newtonsoft.Json.Linq;
+
+namespace JsonControls.JsonViewer
+{
+    public class JsonViewer : UserControl
+    {
+        private readonly TreeView tree = new TreeView();
+
+        /// <summary>The loaded root tokens (one after a Load).</summary>
+        public List<JToken> Children { get; } = new List<JToken>();
+
+        /// <summary>Raised with the token of the newly selected tree item.</summary>
+        public event EventHandler<JToken> SelectedItemChanged;
+
+        public JsonViewer()
+        {
+            Content = tree;
+            tree.SelectedItemChanged += (sender, e) =>
+            {
+                if (e.NewValue is TreeViewItem item && item.Tag is JToken token)
+                {
+                    SelectedItemChanged?.Invoke(this, token);
+                }
+            };
+        }
+
+        public void Load(string json)
+        {
+            Load(JToken.Parse(json));
+        }
+
+        public void Load(JToken token)
+        {
+            Children.Clear();
+            if (token != null) Children.Add(token);
+            Refresh();
+        }
+
+        public void Refresh()
+        {
+            tree.Items.Clear();
+            foreach (var token in Children) tree.Items.Add(BuildItem(null, token));
+        }
+
+        private static TreeViewItem BuildItem(string name, JToken token)
+        {
+            var item = new TreeViewItem { Tag = token, IsExpanded = true };
+            string prefix = name == null ? "" : name + ": ";
+            switch (token)
+            {
+                case JObject obj:
+                    item.Header = prefix + "{" + obj.Count + "}";
+                    foreach (var property in obj.Properties()) item.Items.Add(BuildItem(property.Name, property.Value));
+                    break;
+                case JArray array:
+                    item.Header = prefix + "[" + array.Count + "]";
+                    for (int i = 0; i < array.Count; i++) item.Items.Add(BuildItem(i.ToString(), array[i]));
+                    break;
+                default:
+                    item.Header = prefix + token.ToString(Newtonsoft.Json.Formatting.None);
+                    break;
+            }
+            return item;
+        }
+    }
+}
