@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using GenerativeAI.Extensions;
 using GenerativeAI.Models;
 
 namespace GenerativeAI.Types
@@ -108,14 +109,14 @@ namespace GenerativeAI.Types
             var json = new JsonObject { ["type"] = Type };
             if (Description != null) json["description"] = Description;
             if (Format != null) json["format"] = Format;
-            if (Enum != null) json["enum"] = new JsonArray(Enum.Select(value => (JsonNode)value).ToArray());
+            if (Enum != null) json["enum"] = Enum.ToJsonArray();
             if (Properties != null)
             {
                 var properties = new JsonObject();
                 foreach (var pair in Properties) properties[pair.Key] = pair.Value.ToJson();
                 json["properties"] = properties;
             }
-            if (Required != null) json["required"] = new JsonArray(Required.Select(value => (JsonNode)value).ToArray());
+            if (Required != null) json["required"] = Required.ToJsonArray();
             if (Items != null) json["items"] = Items.ToJson();
             return json;
         }
@@ -166,7 +167,7 @@ namespace GenerativeAI.Types
             // The API takes a list of allowed names only with mode ANY; otherwise the declared
             // tools are the choice.
             if (Mode == FunctionCallingMode.ANY && AllowedFunctionNames != null)
-                json["allowedFunctionNames"] = new JsonArray(AllowedFunctionNames.Select(name => (JsonNode)name).ToArray());
+                json["allowedFunctionNames"] = AllowedFunctionNames.ToJsonArray();
             return json;
         }
     }
