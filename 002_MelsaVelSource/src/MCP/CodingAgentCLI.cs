@@ -467,7 +467,7 @@ namespace MelsaVel.Source.MCP {
 					new[] { "Codex", "codex.exe" }
 				})
 					Add(Combine(new[] { root }.Concat(relative).ToArray()));
-			candidates.AddRange(MelsaVel.Source.Service.AIChat.Service.CodexCliService.StorePackageCandidates());
+			candidates.AddRange(global::MelsaVel.Source.Service.AIChat.Service.CodexCliService.StorePackageCandidates());
 		}
 
 		private static string? KnownFolder(IReadOnlyDictionary<string, string> environment, string name, Func<string?> fallback) {

@@ -321,7 +321,7 @@ namespace MelsaVel.Source.MCP
 
         private void SetupDatabase()
         {
-            var home = MelsaVel.Libraries.Constants.HomePath;
+            var home = global::MelsaVel.Libraries.Constants.HomePath;
             // With no home path there is no database. db stays zero and every later Prepare
             // returns zero.
             if (string.IsNullOrEmpty(home))

@@ -55,7 +55,7 @@ public sealed class MCPTokenStore : IMCPTokenStore
     private const string FileMutexName = "Local\\MelsaVel.MCPTokens";
     private const int FileMutexTimeoutMilliseconds = 5000;
 
-    private static string StorageFilePath => Path.Combine(MelsaVel.Libraries.Constants.HomePath, "MCP", StorageFileName);
+    private static string StorageFilePath => Path.Combine(global::MelsaVel.Libraries.Constants.HomePath, "MCP", StorageFileName);
 
     /// <summary>Posted after the token list changes so the management UI refreshes.</summary>
     public static event EventHandler? DidChange;

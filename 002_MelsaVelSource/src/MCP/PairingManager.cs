@@ -4,7 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using MelsaVel.Source.Service;
+using global::MelsaVel.Source.Service;
 
 public sealed class PairingRequest
 {

@@ -2,7 +2,7 @@ namespace MelsaVel.Source.MCP;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MelsaVel.Source.MCP.Wire;
+using global::MelsaVel.Source.MCP.Wire;
 
 public sealed class PingHandler : IMCPMethodHandler
 {

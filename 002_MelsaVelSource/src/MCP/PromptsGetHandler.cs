@@ -2,7 +2,7 @@ namespace MelsaVel.Source.MCP;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using MelsaVel.Source.MCP.Wire;
+using global::MelsaVel.Source.MCP.Wire;
 
 /// <summary>
 /// With no prompts defined, every prompts/get is answered with MethodNotFound, after the session

@@ -4,8 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
-using MelsaVel.Source.MCP.Wire;
-using MelsaVel.Source.Service;
+using global::MelsaVel.Source.MCP.Wire;
+using global::MelsaVel.Source.Service;
 
 /// <summary>
 /// Lists the two fixed resources first, then one history and one metrics-board entry per connection

@@ -200,7 +200,7 @@ namespace MelsaVel.Source.MCP
                 }
                 case ResourceRouteKind.MetricsBoardGuide:
                     return JsonValue.String(
-                        MelsaVel.Source.Windows.Metrics.Board.MetricsBoardSchema.AgentGuide());
+                        global::MelsaVel.Source.Windows.Metrics.Board.MetricsBoardSchema.AgentGuide());
                 // Metrics is the only kind left for default, so a new route kind added without its
                 // own case would be served as metrics.
                 default:
@@ -257,10 +257,10 @@ namespace MelsaVel.Source.MCP
                 switch (sub)
                 {
                     case "History":
-                        folder = MelsaVel.Source.Service.HistoryService.HistoryPath();
+                        folder = global::MelsaVel.Source.Service.HistoryService.HistoryPath();
                         break;
                     case "Favorite":
-                        folder = MelsaVel.Source.Service.HistoryService.FavoritePath();
+                        folder = global::MelsaVel.Source.Service.HistoryService.FavoritePath();
                         break;
                     default:
                         folder = null;
@@ -283,7 +283,7 @@ namespace MelsaVel.Source.MCP
         private static async Task<string> MetricsResourceRootAsync(string sub)
         {
             var root = await MCPMainThread.RunAsync(() =>
-                MelsaVel.Source.Service.SystemService.GetMetricsPath(sub)).ConfigureAwait(false);
+                global::MelsaVel.Source.Service.SystemService.GetMetricsPath(sub)).ConfigureAwait(false);
             if (string.IsNullOrEmpty(root))
                 throw MCPProtocolError.InternalError("Unable to resolve MelsaVel metrics path: " + sub);
             return root;

@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using MelsaVel.Source.MCP;
 
 namespace MelsaVel.Source.Windows.MCP;
+using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
 
 /// Logic used to add and remove MelsaVel from AI CLIs
 public sealed class MCPAgentSetup

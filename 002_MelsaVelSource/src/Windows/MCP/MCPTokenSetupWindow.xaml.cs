@@ -16,6 +16,7 @@ using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.Windows.MCP
 {
+    using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
     public partial class MCPTokenSetupWindow : Window
     {
         private static MCPTokenSetupWindow shared;

@@ -23,6 +23,7 @@ using MelsaVel.Source.Windows.Workspace.Control;
 using WpfWindow = System.Windows.Window;
 
 namespace MelsaVel.Source.Windows.MCP;
+using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
 
 public partial class MCPIntegrationsActivityWindow : WpfWindow {
     private static MCPIntegrationsActivityWindow? presentedController;

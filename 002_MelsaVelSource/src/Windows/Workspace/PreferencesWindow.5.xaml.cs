@@ -9,6 +9,7 @@ using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.MCP;
 
 namespace MelsaVel.Source.Windows.Workspace;
+using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
 
 public partial class PreferencesWindow : INotifyPropertyChanged
 {

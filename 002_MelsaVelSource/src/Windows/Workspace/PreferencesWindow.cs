@@ -34,6 +34,7 @@ using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace MelsaVel.Source.Windows.Workspace;
+using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
 
 public partial class PreferencesWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
 {
@@ -57,7 +58,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
         if (sender is TreeViewItem direct) tvItem = direct;
         else if (sender is System.Windows.Controls.Control ctrl)
         {
-            var found = MelsaVel.Source.Utils.ViewUtils.VisualDownwardSearch<TreeViewItem>(ctrl);
+            var found = global::MelsaVel.Source.Utils.ViewUtils.VisualDownwardSearch<TreeViewItem>(ctrl);
             if (found != null) tvItem = found;
         }
         // The delete menu is only offered for extra vendors, so built-in vendors cannot be removed
@@ -771,7 +772,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
     private void McpTokenGridPreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         // A tall table scrolls inside the grid. At its top or bottom edge, pass the wheel up to the Preferences page instead of stopping there.
-        var scroll = MelsaVel.Source.Utils.ViewUtils.VisualDownwardSearch<ScrollViewer>(McpTokenGrid);
+        var scroll = global::MelsaVel.Source.Utils.ViewUtils.VisualDownwardSearch<ScrollViewer>(McpTokenGrid);
         // Wheel up is kept while the grid can still scroll up, and wheel down while it can still
         // scroll down. Only at an edge does the wheel reach the page.
         if (scroll != null && (e.Delta > 0 ? scroll.VerticalOffset > 0 : scroll.VerticalOffset < scroll.ScrollableHeight))

@@ -23,6 +23,7 @@ using MelsaVel.Source.Updater;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
+using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
 
 public partial class WorkspaceController : UserControl
 {
