@@ -3,7 +3,7 @@ using System.Windows;
 using MelsaVel.Source.JSExport;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.AppDelegate;
+using static MelsaVel.Source.Windows.AppDelegate;
 using MelsaVel.Source.Windows.Foundation;
 using MelsaVel.Source.Windows.Workspace.Control;
 

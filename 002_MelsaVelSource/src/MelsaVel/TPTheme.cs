@@ -1,6 +1,6 @@
 using System.Windows.Media;
 using Color = System.Drawing.Color;
-using MelsaVel.Source.Windows.AppDelegate;
+using static MelsaVel.Source.Windows.AppDelegate;
 using System.Collections.Generic;
 
 namespace MelsaVel

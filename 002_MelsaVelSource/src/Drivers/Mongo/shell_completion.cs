@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.AppDelegate;
+using static MelsaVel.Source.Windows.AppDelegate;
 using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.Drivers.Mongo

@@ -13,7 +13,7 @@ using MelsaVel.Source.Layout;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Tabs;
 using MelsaVel.Source.Windows;
-using MelsaVel.Source.Windows.AppDelegate;
+using static MelsaVel.Source.Windows.AppDelegate;
 
 namespace MelsaVel.Source.Drivers.SQL.Base
 {
