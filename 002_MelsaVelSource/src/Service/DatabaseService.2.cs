@@ -15,7 +15,7 @@ using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Workspace.Control;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Service.Threading;
+using MelsaVel.Source.Threading;
 using System.Threading;
 
 namespace MelsaVel.Source.Service
