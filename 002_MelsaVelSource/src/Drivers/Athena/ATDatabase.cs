@@ -466,7 +466,7 @@ namespace MelsaVel.Source.Drivers.Athena
             return new List<string>();
         }
 
-        public (List<string> Sequences, List<string> DefineTypes)
+        public (List<string>, List<string>)
             TableSequenceAndDefineTypeStatements(SQLItem item,
                 QueryResultInterface res)
         {

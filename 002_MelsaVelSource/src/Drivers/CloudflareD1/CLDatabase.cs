@@ -266,7 +266,7 @@ namespace MelsaVel.Source.Drivers.CloudflareD1
             return new List<string>();
         }
 
-        public (List<string> seqs, List<string> types) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

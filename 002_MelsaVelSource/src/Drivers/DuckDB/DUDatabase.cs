@@ -467,7 +467,7 @@ namespace MelsaVel.Source.Drivers.DuckDB
             return new List<string>();
         }
 
-        public (List<string> sequences, List<string> definedTypes) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

@@ -242,7 +242,7 @@ namespace MelsaVel.Source.Drivers.DynamoDB
             return new List<string>();
         }
 
-        public (List<string> typeDefs, List<string> sequenceDefs) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

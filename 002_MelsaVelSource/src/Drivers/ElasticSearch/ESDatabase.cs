@@ -1196,7 +1196,7 @@ public sealed class ESDatabase : DatabaseInterface, TruncateUnsupportedInterface
     
     public List<string> TableCreationStatement(SQLItem item, QueryResultInterface res, bool dumpCompatible,
         bool includeSequencesAndDefineTypes = true) => [];
-    public (List<string> SequenceStatements, List<string> DefineStatements)
+    public (List<string>, List<string>)
         TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res) => ([], []);
     public string TableInfoQuery(SQLItem item) => "";
     public string DumpDatabaseHeader() => "";

@@ -820,7 +820,7 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         return new List<string>();
     }
 
-    public (List<string> sequences, List<string> types) TableSequenceAndDefineTypeStatements(SQLItem item,
+    public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item,
         QueryResultInterface res)
     {
         return (new List<string>(), new List<string>());

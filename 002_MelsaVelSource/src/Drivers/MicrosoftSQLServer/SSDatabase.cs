@@ -1129,7 +1129,7 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
             return new List<string>();
         }
 
-        public (List<string> SequenceNames, List<string> TypeNames) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

@@ -484,7 +484,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             return new List<string>();
         }
 
-        public (List<string> serialSequenceStatement, List<string> defineTypesStatement) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

@@ -481,7 +481,7 @@ namespace MelsaVel.Source.Drivers.SQLite
             return new List<string>();
         }
 
-        public (List<string> Sequences, List<string> DefineTypes) TableSequenceAndDefineTypeStatements(SQLItem item,
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item,
              QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());

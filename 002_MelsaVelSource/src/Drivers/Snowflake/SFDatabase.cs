@@ -848,7 +848,7 @@ namespace MelsaVel.Source.Drivers.Snowflake
         {
             return new List<string>();
         }
-        public (List<string> sequences, List<string> defineTypes) TableSequenceAndDefineTypeStatements(
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(
             SQLItem item,
             QueryResultInterface res
         )
