@@ -9,17 +9,6 @@ using MelsaVel.Source.Models;
 
 namespace MelsaVel.Source.Drivers.PostgreSQL;
 
-internal static class PGStringExtensions
-{
-    /// <summary>
-    /// Doubles embedded single quotes and wraps the value; null becomes an empty quoted literal, so
-    /// "O'Neil" becomes 'O''Neil'.
-    /// </summary>
-    public static string SingleQuote(this string value)
-    {
-        return "'" + (value ?? "").Replace("'", "''") + "'";
-    }
-}
 internal sealed class PGSafeResultHandle : SafeHandleZeroOrMinusOneIsInvalid
 {
     internal PGSafeResultHandle(nint result)
