@@ -1,11 +1,10 @@
 using System.Text.Json.Serialization;
-using MelsaVel.Source.Models.Storage;
 
 namespace MelsaVel.Source.Models.WorkspaceCache {
     /// <summary>
     /// Cache of open workspaces, kept only while it still points at at least one saved connection.
     /// </summary>
-    public class WorkspaceCache {
+    public partial class WorkspaceCache {
         [JsonPropertyName("createdAt")]
         public System.DateTime CreatedAt { get; set; }
 

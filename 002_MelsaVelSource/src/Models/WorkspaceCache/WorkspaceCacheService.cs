@@ -1,6 +1,5 @@
 using System.IO;
 using MelsaVel.Libraries;
-using MelsaVel.Source.Models.Storage;
 using MelsaVel.Source.Windows;
 
 namespace MelsaVel.Source.Models.WorkspaceCache

@@ -15,6 +15,7 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
+using WorkspaceCache = MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;

@@ -14,6 +14,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
+using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Popup;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
