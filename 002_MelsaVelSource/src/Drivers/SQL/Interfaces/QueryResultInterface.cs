@@ -7,6 +7,16 @@ namespace MelsaVel.Source.Drivers.SQL.Interfaces
 
     public interface QueryResultInterface
     {
+        const int StatusSuccess = QueryStatus.Success;
+        const int Success = QueryStatus.Success;
+        const int StatusError = QueryStatus.Error;
+
+        static class STATUS
+        {
+            public const int OK = QueryStatus.Success;
+            public const int ERROR = QueryStatus.Error;
+        }
+
         int Status { get; }
         String Message { get; }
         int RecordsAffected { get; }
