@@ -19,6 +19,7 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.MySQL;
+using MelsaVel.Source.Models;
 
 namespace MelsaVel.Source.Drivers.BigQuery
 {
