@@ -269,6 +269,12 @@ namespace MelsaVel.Source.Utils
             }
         }
 
+        /// <summary>The text with length characters from start put in place by the value.</summary>
+        public static string Replace(this string text, int start, int length, string value)
+        {
+            return text.Remove(start, length).Insert(start, value ?? "");
+        }
+
         #endregion
 
         #region Sizes and native text
