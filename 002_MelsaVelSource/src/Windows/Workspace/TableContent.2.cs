@@ -20,7 +20,6 @@ using MelsaVel.Source;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Base.MySQL;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Query;
 using MelsaVel.Source.Drivers.SQL.Utils;
 using MelsaVel.Source.Extensions;
 using MelsaVel.Source.Managers;

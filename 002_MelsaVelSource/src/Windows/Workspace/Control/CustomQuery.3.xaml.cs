@@ -17,7 +17,6 @@ using System.Text.Json;
 using MelsaVel.Source.Drivers.SQL.Enum;
 using MelsaVel.Source.Drivers.SQL.Exceptions;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Query;
 using MelsaVel.Source.Editor.Completion;
 using MelsaVel.Source.Editor.Commands;
 using MelsaVel.Source.Editor.Document;

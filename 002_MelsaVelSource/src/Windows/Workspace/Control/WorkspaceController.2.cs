@@ -23,7 +23,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.DataBase;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Drivers.SQL.Query;
 using MelsaVel.Source.Drivers.SQL.Repositories;
 using MelsaVel.Source.Drivers.SQL.SupportedClasses;
 using MelsaVel.Source.Extensions;
