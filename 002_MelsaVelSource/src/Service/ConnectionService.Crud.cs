@@ -362,8 +362,7 @@ namespace MelsaVel.Source.Service {
                     proposedGroups.Cast<object>().ToList(),
                     writeConnections,
                     writeGroups,
-                    ref connectionsChanged,
-                    publish: true);
+                    ref connectionsChanged);
             }
             // Listeners are notified outside the lock, so their handlers cannot deadlock on it.
             if (connectionsChanged) {
