@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using MelsaVel.Helpers;
-using MelsaVel.Source.Views;
 using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using MelsaVel.Source.Manager.SettingManager;
 using MelsaVel.Source.Models.Setting;
 using MelsaVel.Source.Windows;
 

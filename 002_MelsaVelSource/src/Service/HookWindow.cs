@@ -3,13 +3,9 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
-using MelsaVel.Source.Helpers;
-using MelsaVel.Source.Resource.Languages;
 using MelsaVel.Source.Service.ConnectionSources;
 using MelsaVel.Source.Windows;
-using MelsaVel.Source.Windows.Console;
 using MelsaVel.Source.MCP;
-using MelsaVel.Source.Windows.Messages;
 using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel.Source.Service;

@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Windows;
-using MelsaVel.Source.AppConstants;
-using MelsaVel.Source.Models.Element;
 using MelsaVel.Source.Models.Setting;
-using MelsaVel.Source.Resource.Languages;
 using MelsaVel.Source.Service.ConnectionSources;
 using MelsaVel.Source.Windows;
 

@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using MelsaVel.Source.Models.Setting;
-using MelsaVel.Source.Resource.Languages;
 
 namespace MelsaVel.Source.Service;
 

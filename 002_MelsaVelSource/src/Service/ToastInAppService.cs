@@ -1,5 +1,4 @@
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Domain.Entities;
 using System.Windows;
 using MelsaVel.Source.Windows.Workspace;
 using MelsaVel.Source.Windows.Workspace.Control;
