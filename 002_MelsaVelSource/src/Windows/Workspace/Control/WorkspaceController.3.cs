@@ -14,7 +14,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using GenerativeAI;
 using Newtonsoft.Json;
-using MelsaVel.AppDelegate;
+using static MelsaVel.Source.Windows.AppDelegate;
 using MelsaVel.Source.Drivers.MongoDB;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
