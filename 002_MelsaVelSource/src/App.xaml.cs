@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using System.Windows;
+using MelsaVel.Source.MCP;
+using MelsaVel.Source.Service;
+using MelsaVel.Source.Service.Schedules;
+using MelsaVel.Source.Windows;
+
+namespace MelsaVel
+{
+    /// <summary>
+    /// The application: its start runs the start-up work in order, then opens the start window.
+    /// </summary>
+    public partial class App : Application
+    {
+        public static LocalPasscodeService LocalPasscode { get; } = new LocalPasscodeService();
+
+        public static string ApplicationVersion => "27.4.1";
+
+        public static string BuildNumber => "418";
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            // A path or link given on the command line goes to a copy that already runs, and this
+            // one quits.
+            string argument = e.Args.FirstOrDefault();
+            if (argument != null && AppUtils.CheckAndSendPathToRunningApplication(argument))
+            {
+                Shutdown();
+                return;
+            }
+
+            LicenseAutoActivation.Prepare();
+            TalsaRix.LoadLocale();
+            TPApplicationTheme.ApplyResources();
+
+            // The launch goes on when activation has finished; a blocked licence shows its window
+            // first, and quitting from it ends the app.
+            LicenseAutoActivation.StartIfNeeded(() => Launch(argument));
+            if (!LicenseAutoActivation.BlockUntilActivated())
+            {
+                Shutdown();
+            }
+        }
+
+        private void Launch(string argument)
+        {
+            AppDelegate.RegisterUriScheme();
+            AppDelegate.SetupCheckForUpdate();
+            BackupScheduler.Shared.Start();
+
+            bool isIntegrationUrl = argument != null && MCPAppIntegration.ParseIntegrationUrl(argument) != null;
+            MCPAppIntegration.DeferLaunchStartUntilUrlHandled = argument != null && MCPAppIntegration.IsStartMcpUrl(argument);
+            MCPAppIntegration.StartMCPServerIfNeeded();
+
+            var mainWindow = new MainWindow();
+            MainWindow = mainWindow;
+            mainWindow.Show();
+            TalsaRix.ShowPendingLocaleError();
+            LocalPasscode.ApplicationLoaded();
+
+            if (isIntegrationUrl)
+            {
+                MCPAppIntegration.HandleIntegrationUrl(argument);
+            }
+            else if (argument != null)
+            {
+                SystemService.HandleOpenPath(argument, mainWindow);
+            }
+        }
+
+        protected override void OnActivated(EventArgs e)
+        {
+            base.OnActivated(e);
+            LocalPasscode.ActivateApplication();
+        }
+
+        protected override void OnDeactivated(EventArgs e)
+        {
+            base.OnDeactivated(e);
+            LocalPasscode.DeactiveApplication();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            MCPAppIntegration.StopOnShutdown();
+            base.OnExit(e);
+        }
+    }
+}
