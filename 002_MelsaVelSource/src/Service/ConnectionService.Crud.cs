@@ -10,13 +10,9 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Windows;
-using MelsaVel.Source.Common;
-using MelsaVel.Source.Model;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Models.ConnectionSources;
 using MelsaVel.Source.Service.ConnectionSources;
 using MelsaVel.Source.Windows;
-using MelsaVel.Source.Widget;
 
 namespace MelsaVel.Source.Service {
     partial class ConnectionService {

@@ -349,19 +349,21 @@ namespace MelsaVel.Source.Service
             });
         }
 
-        /// <summary>Forgets the lists of this run (used when the app is locked), so nothing of them stays in memory.</summary>
+        /// <summary>
+        /// Deletes every connection and group of the local list, and the credential file (kept
+        /// aside as a copy): resetting a forgotten passcode takes this.
+        /// </summary>
         public static void CleanupAllConnectionAndGroups()
         {
+            var notify = false;
             lock (ConnectionListLoadLock)
             {
-                connectionData = new List<object>();
-                groupData = new List<object>();
-                connections = new List<Connection>();
-                groups = new List<ConnectionGroup>();
-                localRoots = new List<object>();
-                localLoaded = false;
-                uiSnapshot = null;
+                ReloadConnectionListCacheLocked();
+                WriteLocalListsLocked(new List<object>(), new List<object>(), true, true, ref notify);
             }
+            RemoveCredential();
+            passcodeLoaded = false;
+            if (notify) NotifyConnectionsChanged();
         }
 
         #endregion

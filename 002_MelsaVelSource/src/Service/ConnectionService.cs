@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service.ConnectionSources;
-using static MelsaVel.Source.CommonLib;
 namespace MelsaVel.Source.Service
 {
     internal partial class ConnectionService
