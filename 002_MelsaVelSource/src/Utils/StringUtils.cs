@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Utils
         #region Quoting
 
         /// <summary>"value", with a double quote inside doubled.</summary>
-        public static string DoubleQuote(this string value)
+        public static string DoubleQuote(string value)
         {
             return "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
         }
@@ -29,31 +29,31 @@ namespace MelsaVel.Source.Utils
         /// Doubles embedded single quotes and wraps the value; null becomes an empty quoted literal, so
         /// "O'Neil" becomes 'O''Neil'.
         /// </summary>
-        public static string SingleQuote(this string value)
+        public static string SingleQuote(string value)
         {
             return "'" + (value ?? "").Replace("'", "''") + "'";
         }
 
         /// <summary>`value`, with a backtick inside doubled.</summary>
-        public static string Backtick(this string value)
+        public static string Backtick(string value)
         {
             return "`" + (value ?? "").Replace("`", "``") + "`";
         }
 
         /// <summary>[value], with a closing bracket inside doubled.</summary>
-        public static string Bracket(this string value)
+        public static string Bracket(string value)
         {
             return "[" + (value ?? "").Replace("]", "]]") + "]";
         }
 
         /// <summary>The value between two of the given quote, with that quote inside doubled.</summary>
-        public static string Bracket(this string value, string quote)
+        public static string Bracket(string value, string quote)
         {
             return quote + (value ?? "").Replace(quote, quote + quote) + quote;
         }
 
         /// <summary>The value as a JSON string literal.</summary>
-        public static string JsonDoubleQuote(this string value)
+        public static string JsonDoubleQuote(string value)
         {
             return JsonSerializer.Serialize(value ?? "", new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
@@ -63,7 +63,7 @@ namespace MelsaVel.Source.Utils
         #region URIs
 
         /// <summary>Percent-encodes every character that is not unreserved in a URI.</summary>
-        public static string EscapeUriString(this string value)
+        public static string EscapeUriString(string value)
         {
             return Uri.EscapeDataString(value ?? "");
         }
@@ -81,12 +81,12 @@ namespace MelsaVel.Source.Utils
 
         #region Cutting
 
-        public static string DropFirst(this string value, int count = 1)
+        public static string DropFirst(string value, int count = 1)
         {
             return value.Length <= count ? "" : value.Substring(count);
         }
 
-        public static string DropLast(this string value, int count = 1)
+        public static string DropLast(string value, int count = 1)
         {
             return value.Length <= count ? "" : value.Substring(0, value.Length - count);
         }
@@ -171,7 +171,7 @@ namespace MelsaVel.Source.Utils
         /// A list written as ['a','b'] (or with double quotes, or bare words) to its items; a
         /// doubled or backslash-escaped quote inside an item stands for the quote.
         /// </summary>
-        public static List<string> ToListOfString(this string value)
+        public static List<string> ToListOfString(string value)
         {
             var items = new List<string>();
             var text = (value ?? "").Trim();
@@ -228,7 +228,7 @@ namespace MelsaVel.Source.Utils
         #region Matching
 
         /// <summary>How well the text matches the abbreviation typed (0 is no match).</summary>
-        public static double Score(this string value, string keyword)
+        public static double Score(string value, string keyword)
         {
             return ScoreSharp.score(value, keyword);
         }
@@ -237,7 +237,7 @@ namespace MelsaVel.Source.Utils
         /// Whether the text fits the find operator: Contains, Not contains, Has prefix or Has
         /// suffix (anything else compares the whole text).
         /// </summary>
-        public static bool Match(this string text, string keyword, string op, bool matchCases)
+        public static bool Match(string text, string keyword, string op, bool matchCases)
         {
             var comparison = matchCases ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             switch (op)
@@ -255,7 +255,7 @@ namespace MelsaVel.Source.Utils
         /// Has prefix, the end for Has suffix, the whole text for an exact match. Text that does
         /// not match, or Not contains, comes back unchanged.
         /// </summary>
-        public static string Replace(this string text, string from, string to, string op, bool matchCases)
+        public static string Replace(string text, string from, string to, string op, bool matchCases)
         {
             if (!Match(text, from, op, matchCases)) return text;
             var comparison = matchCases ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
@@ -270,7 +270,7 @@ namespace MelsaVel.Source.Utils
         }
 
         /// <summary>The text with length characters from start put in place by the value.</summary>
-        public static string Replace(this string text, int start, int length, string value)
+        public static string Replace(string text, int start, int length, string value)
         {
             return text.Remove(start, length).Insert(start, value ?? "");
         }

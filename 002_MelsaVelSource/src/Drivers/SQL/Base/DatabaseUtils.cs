@@ -19,40 +19,40 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         #region Quoting
 
         /// <summary>"name" (ANSI identifier); a double quote inside is doubled.</summary>
-        public static string AddDoubleQuote(this string value)
+        public static string AddDoubleQuote(string value)
         {
             return "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>`name` (MySQL identifier); a backtick inside is doubled.</summary>
-        public static string AddBacktickQuote(this string value)
+        public static string AddBacktickQuote(string value)
         {
             return "`" + (value ?? "").Replace("`", "``") + "`";
         }
 
         /// <summary>'text' (string literal); a single quote inside is doubled.</summary>
-        public static string AddSingleQuote(this string value)
+        public static string AddSingleQuote(string value)
         {
             return "'" + (value ?? "").Replace("'", "''") + "'";
         }
 
         /// <summary>[name] (SQL Server identifier); a closing bracket inside is doubled.</summary>
-        public static string AddSquareBracketQuote(this string value)
+        public static string AddSquareBracketQuote(string value)
         {
             return "[" + (value ?? "").Replace("]", "]]") + "]";
         }
 
-        public static string AddDoubleQuoteColumns(this IEnumerable<string> columns)
+        public static string AddDoubleQuoteColumns(IEnumerable<string> columns)
         {
             return string.Join(",", columns.Select(AddDoubleQuote));
         }
 
-        public static string AddBacktickQuoteColumns(this IEnumerable<string> columns)
+        public static string AddBacktickQuoteColumns(IEnumerable<string> columns)
         {
             return string.Join(",", columns.Select(AddBacktickQuote));
         }
 
-        public static string AddSquareBracketQuoteColumns(this IEnumerable<string> columns)
+        public static string AddSquareBracketQuoteColumns(IEnumerable<string> columns)
         {
             return string.Join(",", columns.Select(AddSquareBracketQuote));
         }
@@ -61,7 +61,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// A value wrapped in the quote (a SQL string literal by default, or a field of a delimited
         /// text file), with the quote inside doubled. An empty quote leaves the value as it is.
         /// </summary>
-        public static string AddQuote(this string value, string quote = "'")
+        public static string AddQuote(string value, string quote = "'")
         {
             if (string.IsNullOrEmpty(quote)) return value;
             return quote + (value ?? "").Replace(quote, quote + quote) + quote;
@@ -71,7 +71,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// An identifier that PostgreSQL-like servers would fold or not parse bare is double
         /// quoted; a plain lower-case name or one already quoted stays as it is.
         /// </summary>
-        public static string AddDoubleQuoteIfNeeded(this string value)
+        public static string AddDoubleQuoteIfNeeded(string value)
         {
             if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\"")) return value;
             if (Regex.IsMatch(value, "^[a-z_][a-z0-9_$]*$")) return value;
@@ -88,7 +88,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// A command-line argument (a password after -p) in double quotes, with a double quote or
         /// a backslash before one escaped by a backslash.
         /// </summary>
-        public static string AddEscapeQuote(this string value)
+        public static string AddEscapeQuote(string value)
         {
             var builder = new StringBuilder("\"");
             int backslashes = 0;
@@ -118,7 +118,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// An identifier as written in SQL back to its name: the outer quotes ("", ``, [] or '')
         /// go and a doubled quote inside becomes one. An unquoted value stays as it is.
         /// </summary>
-        public static string RemoveQuoteAndEscape(this string value)
+        public static string RemoveQuoteAndEscape(string value)
         {
             if (value == null || value.Length < 2) return value;
             char first = value[0], last = value[value.Length - 1];
@@ -131,7 +131,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         }
 
         /// <summary>The outer quotes of a quoted word go; nothing inside changes.</summary>
-        public static string RemoveQuoteIfNeeded(this string value)
+        public static string RemoveQuoteIfNeeded(string value)
         {
             if (value == null || value.Length < 2) return value;
             char first = value[0], last = value[value.Length - 1];
@@ -143,7 +143,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         }
 
         /// <summary>Whether the text is a number as SQL writes it: 12, -3.5, .5, 1e10.</summary>
-        public static bool IsNumericLiteral(this string value)
+        public static bool IsNumericLiteral(string value)
         {
             return value != null && Regex.IsMatch(value.Trim(), @"^[+-]?(\d+(\.\d*)?|\.\d+)([eE][+-]?\d+)?$");
         }
