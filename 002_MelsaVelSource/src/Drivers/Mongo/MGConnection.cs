@@ -85,7 +85,7 @@ namespace MelsaVel.Source.Drivers.Mongo
         public QueryResultInterface Execute(QueryParams q)
         {
             AppDelegate.Logger(q.Raw);
-            if (q.Syntax == SQL.Enums.SyntaxType.JavaScript)
+            if (q.Syntax == QuerySyntax.MongoShell)
             {
                 // Script text goes to the script runtime instead of being parsed as a JSON
                 // command.
@@ -225,7 +225,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             AppDelegate.Logger(q.Raw);
             // Scripts stream through ExecuteMongoShell, which always sends a final callback with
             // true.
-            if (q.Syntax == SQL.Enums.SyntaxType.JavaScript)
+            if (q.Syntax == QuerySyntax.MongoShell)
             {
                 ExecuteMongoShell(q, cb);
                 return;

@@ -7,11 +7,7 @@ using System.Text.Json;
 using System.Windows;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Helpers;
-using MelsaVel.Source.Helpers.Extensions;
-using MelsaVel.Source.Layout;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Tabs;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.AppDelegate;
 

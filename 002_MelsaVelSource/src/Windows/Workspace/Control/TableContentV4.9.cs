@@ -7,7 +7,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Enums;
 using MelsaVel.Source.Drivers.SQL.HistoryManager;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Service;

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.ClearScript.Host;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Enums;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.JSExport;
