@@ -483,6 +483,14 @@ namespace MelsaVel.Source.Models
             }
         }
 
+        /// <summary>The theme changed: the colours drawn from it are read again by the bound screens.</summary>
+        public void ReloadTheme()
+        {
+            OnPropertyChanged(nameof(TagColor));
+            OnPropertyChanged(nameof(ConnectionTagBackground));
+            OnPropertyChanged(nameof(StatusBackground));
+        }
+
         /// <summary>The title bar colour: the status colour drawn faintly.</summary>
         public string StatusBackground
         {

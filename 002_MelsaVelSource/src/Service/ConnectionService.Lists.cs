@@ -198,10 +198,14 @@ namespace MelsaVel.Source.Service
             }
         }
 
-        /// <summary>Puts a load in place; answers whether the local lists changed.</summary>
+        /// <summary>
+        /// Puts a load in place; answers whether the local lists changed. A load that holds what
+        /// the lists hold already keeps the listed models (screens and workspaces hold them), unless
+        /// the records were replaced under them (a write installs new record objects).
+        /// </summary>
         private static bool UpdateConnectionListCacheLocked(LocalListLoad load)
         {
-            var changed = !localLoaded
+            var dataChanged = !localLoaded
                 || !ConnectionRecords.ValuesEqual(load.ConnectionData, connectionData)
                 || !ConnectionRecords.ValuesEqual(load.GroupData, groupData)
                 || load.ConnectionsFailed != connectionsLoadFailed
@@ -213,18 +217,54 @@ namespace MelsaVel.Source.Service
             groupFileKnown |= load.GroupFileKnown;
             connectionFileStamp = FileStamp.Read(ConnectionPath());
             groupFileStamp = FileStamp.Read(GroupPath());
-            connectionData = load.ConnectionData;
-            groupData = load.GroupData;
-            localRoots = load.Roots;
-            // The local models replace the local part of the lists; the other sources' models stay.
-            connections = load.Connections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
-            groups = load.Groups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
-            if (changed)
+            List<Connection> localConnections;
+            List<ConnectionGroup> localGroups;
+            if (dataChanged)
             {
-                listRevision++;
-                sourceChangedAt["local"] = listRevision;
+                connectionData = load.ConnectionData;
+                groupData = load.GroupData;
+                localConnections = load.Connections;
+                localGroups = load.Groups;
             }
-            return changed;
+            else if (LocalModelsStaleLocked())
+            {
+                localConnections = connectionData.OfType<Dictionary<string, object>>().Select(raw =>
+                {
+                    var connection = new Connection();
+                    connection.InitData(raw, "local");
+                    return connection;
+                }).ToList();
+                localGroups = groupData.OfType<Dictionary<string, object>>()
+                    .Where(raw => !string.IsNullOrWhiteSpace(GetConnectionListRawID(raw)))
+                    .Select(raw =>
+                    {
+                        var group = new ConnectionGroup();
+                        group.InitData(raw, "local");
+                        return group;
+                    }).ToList();
+            }
+            else
+            {
+                return false;
+            }
+            localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            // The local models replace the local part of the lists; the other sources' models stay.
+            connections = localConnections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
+            groups = localGroups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
+            listRevision++;
+            sourceChangedAt["local"] = listRevision;
+            return true;
+        }
+
+        /// <summary>Whether a local model's record is no longer one the local lists hold (or a record has no model).</summary>
+        private static bool LocalModelsStaleLocked()
+        {
+            var connectionRaws = new HashSet<object>(connectionData, ReferenceEqualityComparer.Instance);
+            var groupRaws = new HashSet<object>(groupData.Where(raw => !string.IsNullOrWhiteSpace(GetConnectionListRawID(raw))), ReferenceEqualityComparer.Instance);
+            var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local").ToList();
+            var localGroups = groups.Where(group => group != null && group.SourceID == "local").ToList();
+            return localConnections.Count != connectionRaws.Count || localConnections.Any(connection => !connectionRaws.Contains(connection.Raw))
+                || localGroups.Count != groupRaws.Count || localGroups.Any(group => !groupRaws.Contains(group.Raw));
         }
 
         /// <summary>Reads the local files again when they changed on disk (or were never read); answers whether the lists changed.</summary>
