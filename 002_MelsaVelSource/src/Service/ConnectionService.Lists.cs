@@ -321,11 +321,28 @@ namespace MelsaVel.Source.Service
             {
                 revisions[source.Id] = sourceChangedAt.TryGetValue(source.Id, out var at) ? at : 0;
             }
-            // The roots are built again from the models, so each snapshot has its own tree objects
-            // and a later load doesn't change what a screen holds.
+            // The local tree is built again only when the listed models changed since it was built
+            // (a connection or group added in place); building it refills the groups' members,
+            // which the screens bind.
             var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local").ToList();
             var localGroups = groups.Where(group => group != null && group.SourceID == "local").ToList();
-            var roots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            var inTree = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            void Flatten(IEnumerable<object> members)
+            {
+                foreach (var member in members)
+                {
+                    inTree.Add(member);
+                    if (member is ConnectionGroup group) Flatten(group.Members);
+                }
+            }
+            Flatten(localRoots);
+            if (inTree.Count != localConnections.Count + localGroups.Count
+                || localConnections.Any(connection => !inTree.Contains(connection))
+                || localGroups.Any(group => !inTree.Contains(group)))
+            {
+                localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            }
+            var roots = new List<object>(localRoots);
             if (sources.Count <= 1)
             {
                 return new ConnectionListSnapshot(listRevision, roots, sources, revisions);
