@@ -9,6 +9,7 @@ namespace MelsaVel.Source.Models.WorkspaceCache
     /// </summary>
     public class EditorTabCache : WorkspaceTabCache
     {
+        [JsonPropertyName("type")]
         public override string Type => "editor";
 
         [JsonPropertyName("data")]

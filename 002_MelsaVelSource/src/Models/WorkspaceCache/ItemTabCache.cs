@@ -5,6 +5,7 @@ namespace MelsaVel.Source.Models.WorkspaceCache
     /// <summary>A tab of one database item (a table, view, function, procedure or sequence), named by schema and name.</summary>
     public class ItemTabCache : WorkspaceTabCache
     {
+        [JsonPropertyName("type")]
         public override string Type => "item";
 
         [JsonPropertyName("itemType")]
