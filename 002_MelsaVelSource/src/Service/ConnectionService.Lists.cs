@@ -126,11 +126,6 @@ namespace MelsaVel.Source.Service
             NotifyConnectionsChanged();
         }
 
-        internal static void SSHPrivateKeyPassphraseEntered(Connection connection, string passphrase)
-        {
-            SSHPrivateKeyPassphraseChanged?.Invoke(connection, passphrase);
-        }
-
         #endregion
 
         #region Paths
