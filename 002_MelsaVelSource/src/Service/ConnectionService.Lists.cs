@@ -126,11 +126,6 @@ namespace MelsaVel.Source.Service
             NotifyConnectionsChanged();
         }
 
-        internal static void SSHPrivateKeyPassphraseEntered(Connection connection, string passphrase)
-        {
-            SSHPrivateKeyPassphraseChanged?.Invoke(connection, passphrase);
-        }
-
         #endregion
 
         #region Paths
@@ -198,10 +193,14 @@ namespace MelsaVel.Source.Service
             }
         }
 
-        /// <summary>Puts a load in place; answers whether the local lists changed.</summary>
+        /// <summary>
+        /// Puts a load in place; answers whether the local lists changed. A load that holds what
+        /// the lists hold already keeps the listed models (screens and workspaces hold them), unless
+        /// the records were replaced under them (a write installs new record objects).
+        /// </summary>
         private static bool UpdateConnectionListCacheLocked(LocalListLoad load)
         {
-            var changed = !localLoaded
+            var dataChanged = !localLoaded
                 || !ConnectionRecords.ValuesEqual(load.ConnectionData, connectionData)
                 || !ConnectionRecords.ValuesEqual(load.GroupData, groupData)
                 || load.ConnectionsFailed != connectionsLoadFailed
@@ -213,18 +212,54 @@ namespace MelsaVel.Source.Service
             groupFileKnown |= load.GroupFileKnown;
             connectionFileStamp = FileStamp.Read(ConnectionPath());
             groupFileStamp = FileStamp.Read(GroupPath());
-            connectionData = load.ConnectionData;
-            groupData = load.GroupData;
-            localRoots = load.Roots;
-            // The local models replace the local part of the lists; the other sources' models stay.
-            connections = load.Connections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
-            groups = load.Groups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
-            if (changed)
+            List<Connection> localConnections;
+            List<ConnectionGroup> localGroups;
+            if (dataChanged)
             {
-                listRevision++;
-                sourceChangedAt["local"] = listRevision;
+                connectionData = load.ConnectionData;
+                groupData = load.GroupData;
+                localConnections = load.Connections;
+                localGroups = load.Groups;
             }
-            return changed;
+            else if (LocalModelsStaleLocked())
+            {
+                localConnections = connectionData.OfType<Dictionary<string, object>>().Select(raw =>
+                {
+                    var connection = new Connection();
+                    connection.InitData(raw, "local");
+                    return connection;
+                }).ToList();
+                localGroups = groupData.OfType<Dictionary<string, object>>()
+                    .Where(raw => !string.IsNullOrWhiteSpace(GetConnectionListRawID(raw)))
+                    .Select(raw =>
+                    {
+                        var group = new ConnectionGroup();
+                        group.InitData(raw, "local");
+                        return group;
+                    }).ToList();
+            }
+            else
+            {
+                return false;
+            }
+            localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            // The local models replace the local part of the lists; the other sources' models stay.
+            connections = localConnections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
+            groups = localGroups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
+            listRevision++;
+            sourceChangedAt["local"] = listRevision;
+            return true;
+        }
+
+        /// <summary>Whether a local model's record is no longer one the local lists hold (or a record has no model).</summary>
+        private static bool LocalModelsStaleLocked()
+        {
+            var connectionRaws = new HashSet<object>(connectionData, ReferenceEqualityComparer.Instance);
+            var groupRaws = new HashSet<object>(groupData.Where(raw => !string.IsNullOrWhiteSpace(GetConnectionListRawID(raw))), ReferenceEqualityComparer.Instance);
+            var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local").ToList();
+            var localGroups = groups.Where(group => group != null && group.SourceID == "local").ToList();
+            return localConnections.Count != connectionRaws.Count || localConnections.Any(connection => !connectionRaws.Contains(connection.Raw))
+                || localGroups.Count != groupRaws.Count || localGroups.Any(group => !groupRaws.Contains(group.Raw));
         }
 
         /// <summary>Reads the local files again when they changed on disk (or were never read); answers whether the lists changed.</summary>
@@ -281,11 +316,28 @@ namespace MelsaVel.Source.Service
             {
                 revisions[source.Id] = sourceChangedAt.TryGetValue(source.Id, out var at) ? at : 0;
             }
-            // The roots are built again from the models, so each snapshot has its own tree objects
-            // and a later load doesn't change what a screen holds.
+            // The local tree is built again only when the listed models changed since it was built
+            // (a connection or group added in place); building it refills the groups' members,
+            // which the screens bind.
             var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local").ToList();
             var localGroups = groups.Where(group => group != null && group.SourceID == "local").ToList();
-            var roots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            var inTree = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            void Flatten(IEnumerable<object> members)
+            {
+                foreach (var member in members)
+                {
+                    inTree.Add(member);
+                    if (member is ConnectionGroup group) Flatten(group.Members);
+                }
+            }
+            Flatten(localRoots);
+            if (inTree.Count != localConnections.Count + localGroups.Count
+                || localConnections.Any(connection => !inTree.Contains(connection))
+                || localGroups.Any(group => !inTree.Contains(group)))
+            {
+                localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+            }
+            var roots = new List<object>(localRoots);
             if (sources.Count <= 1)
             {
                 return new ConnectionListSnapshot(listRevision, roots, sources, revisions);
@@ -349,19 +401,21 @@ namespace MelsaVel.Source.Service
             });
         }
 
-        /// <summary>Forgets the lists of this run (used when the app is locked), so nothing of them stays in memory.</summary>
+        /// <summary>
+        /// Deletes every connection and group of the local list, and the credential file (kept
+        /// aside as a copy): resetting a forgotten passcode takes this.
+        /// </summary>
         public static void CleanupAllConnectionAndGroups()
         {
+            var notify = false;
             lock (ConnectionListLoadLock)
             {
-                connectionData = new List<object>();
-                groupData = new List<object>();
-                connections = new List<Connection>();
-                groups = new List<ConnectionGroup>();
-                localRoots = new List<object>();
-                localLoaded = false;
-                uiSnapshot = null;
+                ReloadConnectionListCacheLocked();
+                WriteLocalListsLocked(new List<object>(), new List<object>(), true, true, ref notify);
             }
+            RemoveCredential();
+            passcodeLoaded = false;
+            if (notify) NotifyConnectionsChanged();
         }
 
         #endregion
