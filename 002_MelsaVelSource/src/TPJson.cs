@@ -4,6 +4,7 @@ using System.Numerics;
 using System.Text;
 using System.Text.Json;
 using System.Collections.Generic;
+using MelsaVel.Source.Drivers.SQL.Base;
 
 namespace MelsaVel.Source {
     sealed class TPJsonDocumentField {

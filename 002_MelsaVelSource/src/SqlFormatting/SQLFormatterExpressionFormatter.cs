@@ -779,7 +779,7 @@ internal sealed class SQLFormatterExpressionFormatter
 
     private static bool IsTabularToken(SQLFormatterTokenType type) => type switch
     {
-        SQLFormatterTokenType.Case or
+        SQLFormatterTokenType.CaseKeyword or
         SQLFormatterTokenType.End or
         SQLFormatterTokenType.When or
         SQLFormatterTokenType.Then or
