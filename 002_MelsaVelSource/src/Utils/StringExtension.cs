@@ -51,14 +51,6 @@ public static class StringExtension
         return false;
     }
 
-    /// <summary>
-    /// The text without its first character; empty text stays empty.
-    /// </summary>
-    public static string DropFirst(this string value)
-    {
-        return value.Length == 0 ? value : value.Substring(1);
-    }
-
     public static string RemoveNumberSignIfNeeded(this string value)
     {
         if (value.StartsWith("#"))

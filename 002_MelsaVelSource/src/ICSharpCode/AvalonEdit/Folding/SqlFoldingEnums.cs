@@ -32,7 +32,7 @@ namespace ICSharpCode.AvalonEdit.Folding {
     /// Where a fold marker's arrow points: Right when folded, Down when open.
     /// </summary>
     public enum FoldingMarkerDirection {
-        Right,
-        Down
+        Down,
+        Right
     }
 }
