@@ -4,7 +4,6 @@ using MelsaVel.Source.JSExport;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using static MelsaVel.Source.Windows.AppDelegate;
-using MelsaVel.Source.Windows.Foundation;
 using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.JSExport
