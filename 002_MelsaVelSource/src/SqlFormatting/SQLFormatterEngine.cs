@@ -1,6 +1,7 @@
 namespace MelsaVel.Source.SqlFormatting;
 
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 /// <summary>
@@ -18,8 +19,8 @@ internal sealed class SQLFormatterKeyword
 /// <summary>
 /// Gives the values put in place of the query's parameters (SQLFormatterOptions.Parameters).
 /// Named, quoted, numbered and custom parameters carry a key and take the named value of that
-/// key; a positional "?" takes the next positional value. With no value the parameter stays as
-/// written.
+/// key (a numbered key over positional values takes the value at that index); a positional "?"
+/// takes the next positional value. With no value the parameter stays as written.
 /// </summary>
 internal sealed class SQLFormatterParams
 {
@@ -46,8 +47,16 @@ internal sealed class SQLFormatterParams
 
         if (key != null)
         {
-            return values.NamedValues != null && values.NamedValues.TryGetValue(key, out string? named)
-                ? named
+            if (values.NamedValues != null)
+            {
+                return values.NamedValues.TryGetValue(key, out string? named) ? named : text;
+            }
+
+            // A numbered parameter such as "$1" over positional values takes the value at that
+            // index of the list.
+            return int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out int position)
+                   && values.PositionalValues != null && position < values.PositionalValues.Count
+                ? values.PositionalValues[position]
                 : text;
         }
 
@@ -63,7 +72,8 @@ internal sealed class SQLFormatterParams
 
 /// <summary>
 /// Lays out the parsed statements: each statement is formatted on its own, its semicolon placed
-/// by NewlineBeforeSemicolon, and the statements are joined with LinesBetweenQueries empty lines.
+/// by NewlineBeforeSemicolon, and the statements are joined with LinesBetweenQueries empty lines;
+/// trailing whitespace is cut (leading padding of a right-aligned first keyword stays).
 /// </summary>
 internal sealed class SQLFormatterEngine
 {
@@ -81,7 +91,7 @@ internal sealed class SQLFormatterEngine
     internal string Format(List<SQLFormatterStatement> statements)
     {
         string separator = new string('\n', options.LinesBetweenQueries + 1);
-        return string.Join(separator, statements.Select(FormatStatement)).Trim();
+        return string.Join(separator, statements.Select(FormatStatement)).TrimEnd();
     }
 
     private string FormatStatement(SQLFormatterStatement statement)

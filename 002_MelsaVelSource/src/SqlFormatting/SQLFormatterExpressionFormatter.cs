@@ -720,7 +720,7 @@ internal sealed class SQLFormatterExpressionFormatter
     private string ShowKeyword(SQLFormatterKeyword keyword)
     {
         var tabular = this.ShowNonTabularKeyword(keyword);
-        // Only the tabular tokens such as CASE, WHEN, AND and LIMIT are padded. Other keywords
+        // Only the tabular tokens such as SELECT, JOIN, AND and LIMIT are padded. Other keywords
         // keep their plain casing.
         return IsTabularToken(keyword.TokenType) ? this.ToTabularFormat(tabular) : tabular;
     }
@@ -779,10 +779,10 @@ internal sealed class SQLFormatterExpressionFormatter
 
     private static bool IsTabularToken(SQLFormatterTokenType type) => type switch
     {
-        SQLFormatterTokenType.CaseKeyword or
-        SQLFormatterTokenType.End or
-        SQLFormatterTokenType.When or
-        SQLFormatterTokenType.Then or
+        SQLFormatterTokenType.ReservedClause or
+        SQLFormatterTokenType.ReservedSelect or
+        SQLFormatterTokenType.ReservedSetOperation or
+        SQLFormatterTokenType.ReservedJoin or
         SQLFormatterTokenType.Limit or
         SQLFormatterTokenType.And or
         SQLFormatterTokenType.Or or
