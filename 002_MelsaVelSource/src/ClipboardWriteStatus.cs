@@ -1,10 +1,10 @@
 /// <summary>
-/// How a clipboard write ended: the data is on the clipboard (Confirmed), the clipboard holds a
-/// promise of it to be rendered later (DelayedRendering), or the write did not happen (Failed).
+/// How a clipboard write ended: the clipboard confirmed it, it holds the data for delayed rendering,
+/// or it failed.
 /// </summary>
 internal enum ClipboardWriteStatus
 {
+    Failed,
     Confirmed,
     DelayedRendering,
-    Failed
 }
