@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
-using static MelsaVel.Source.Windows.AppDelegate;
 
 namespace ICSharpCode.AvalonEdit.Folding
 {
@@ -101,7 +100,7 @@ namespace ICSharpCode.AvalonEdit.Folding
                 }
             }
 
-            IReadOnlyList<SqlFoldRange> ranges = provider.GetRanges(document.Text, TabSize(), SqlFoldingDialect.Generic);
+            IReadOnlyList<SqlFoldRange> ranges = provider.GetRanges(document.Text, editor.Options.IndentationSize, SqlFoldingDialect.Generic);
             IReadOnlyCollection<string> collapsed = SqlFoldingStateReconciler.MatchCollapsedRangeIds(snapshots, ranges);
             state.SynchronizeRanges(ranges);
             state.Reset();
@@ -310,19 +309,13 @@ namespace ICSharpCode.AvalonEdit.Folding
         /// </summary>
         private Brush BrushFor(SqlFoldingThemeRole role)
         {
-            Brush foreground = editor.Foreground ?? Brushes.Gray;
+            Brush foreground = editor.Foreground;
             if (role == SqlFoldingThemeRole.None) return Brushes.Transparent;
             if (role != SqlFoldingThemeRole.RowHover) return foreground;
             Brush hover = foreground.CloneCurrentValue();
             hover.Opacity = foreground.Opacity * 0.5;
             hover.Freeze();
             return hover;
-        }
-
-        /// <summary>The editor's indentation width from the settings, which the folds read indents by.</summary>
-        private static int TabSize()
-        {
-            return AppSetting.GetEditorIndentSize();
         }
     }
 }
