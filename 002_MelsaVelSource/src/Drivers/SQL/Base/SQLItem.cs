@@ -435,10 +435,13 @@ namespace MelsaVel.Source.Drivers.SQL.Base
 
         #region Row identity
 
-        /// <summary>The row's primary-key columns, or all its columns when the item has no key.</summary>
+        /// <summary>
+        /// The row's columns of the saved primary key, or all its columns when the item has no
+        /// key.
+        /// </summary>
         public List<ColumnInterface> GetPrimaryKeys(RowInterface row)
         {
-            return row.Primary(LastPrimary ?? new List<string>());
+            return row.Primary(Primary ?? new List<string>());
         }
 
         /// <summary>
