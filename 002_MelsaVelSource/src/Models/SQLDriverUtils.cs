@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace MelsaVel.Source.Models
 {
@@ -10,10 +12,29 @@ namespace MelsaVel.Source.Models
     /// </summary>
     public static partial class SQLDriverUtils
     {
-        /// <summary>The engine's logo, the application resource named after it ("PostgreSQLLogo", ...).</summary>
+        /// <summary>
+        /// The engine's logo: the application resource named after it ("PostgreSQLLogo", ...),
+        /// else the image Connection.LogoPath names (/Resources/Images/Drivers/PostgreSQL.png);
+        /// null when there is neither.
+        /// </summary>
         public static ImageSource Logo(SQLDriver driver)
         {
-            return Application.Current?.TryFindResource(driver + "Logo") as ImageSource;
+            if (Application.Current?.TryFindResource(driver + "Logo") is ImageSource resource)
+            {
+                return resource;
+            }
+            if (driver == SQLDriver.Unknown)
+            {
+                return null;
+            }
+            try
+            {
+                return new BitmapImage(new Uri("pack://application:,,,/Resources/Images/Drivers/" + driver + ".png", UriKind.Absolute));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         public static string DisplayName(SQLDriver driver)
