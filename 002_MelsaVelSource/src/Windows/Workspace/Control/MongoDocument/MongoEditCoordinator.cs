@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Service;
+using SQLBase = MelsaVel.Source.Drivers.SQL.Base;
+using SQLInterface = MelsaVel.Source.Drivers.SQL.Interfaces;
 
 namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
 
