@@ -6,7 +6,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.MySQL;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Structs;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;

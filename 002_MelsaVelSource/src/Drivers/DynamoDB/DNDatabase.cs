@@ -9,7 +9,6 @@ using MelsaVel.Source.Drivers.PG.Core;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Extensions;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Extension;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 
 namespace MelsaVel.Source.Drivers.ElasticSearch;

@@ -10,7 +10,6 @@ using Google.Api.Gax;
 using System.Numerics;
 using System.Text.Encodings.Web;
 using System.Web;
-using MelsaVel.Source.Drivers.SQL.Rows;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Service.Connect;
 using MelsaVel.Source.Drivers.SQL.Protocols;
@@ -19,7 +18,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Columns;
 using MelsaVel.Source.Service.Sync;
 
 namespace MelsaVel.Source.Drivers.PostgreSQL;

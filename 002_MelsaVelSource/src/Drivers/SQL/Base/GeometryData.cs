@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.UI;
 using MelsaVel.Source.Service;
 
 namespace MelsaVel.Source.Drivers.SQL.Base

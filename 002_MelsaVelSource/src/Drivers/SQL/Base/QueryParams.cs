@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Misc.Services;
 using MelsaVel.Source.Utils;
 
 namespace MelsaVel.Source.Drivers.SQL.Base;
