@@ -194,16 +194,16 @@ namespace MelsaVel.Source.Drivers.SQLite
 
 
                 ColumnInterface column = new ColumnData(
-                    columnName: name,
+                    name: name,
                     index: i,
-                    width: -1,
-                    height: -1,
-                    extras: 0,
-                    logicalType: DataTypeHelper.SLTypeStr(type),
-                    attributes: "",
-                    fullType: "",
-                    schemaName: schema,
-                    tableNAme: table_name
+                    charset: -1,
+                    typeID: -1,
+                    size: 0,
+                    type: DataTypeHelper.SLTypeStr(type),
+                    org_name: "",
+                    org_tableOid: "",
+                    org_schema: schema,
+                    org_table: table_name
                 );
                 columns.Add(column);
             }

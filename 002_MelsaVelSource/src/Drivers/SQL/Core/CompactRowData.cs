@@ -161,7 +161,7 @@ namespace MelsaVel.Source.Drivers.SQL.Core
         /// Import writes straight into the page and does not record an edit. Indexes without a page
         /// slot, extra fields included, are ignored.
         /// </summary>
-        internal void ImportField(int columnIndex, string value, bool isHex, byte[] binary)
+        internal void ImportField(int columnIndex, string value, bool isHex = false, byte[] binary = null)
         {
             if (Page.Schema.TryGetSlot(columnIndex, out int slot))
             {
