@@ -625,7 +625,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             {
                 // where is likewise the inner part of a filter document, and braces are added
                 // around it.
-                return new QueryParams(cmd, type: QueryType.Fetch, query: "{" + where + "}", item: item, syntax: QuerySyntax.Command);
+                return new QueryParams(cmd, type: QueryType.Fetch, where: "{" + where + "}", item: item, syntax: QuerySyntax.Command);
             }
         }
 

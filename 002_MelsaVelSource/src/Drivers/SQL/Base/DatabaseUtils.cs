@@ -180,6 +180,12 @@ namespace MelsaVel.Source.Drivers.SQL.Base
             return StringFromNativeUtf8((IntPtr)pointer, length);
         }
 
+        /// <summary>A NUL-terminated UTF-8 string in a fixed buffer declared with wider elements.</summary>
+        public static unsafe string StringFromNativeUtf8(uint* pointer)
+        {
+            return StringFromNativeUtf8((IntPtr)pointer);
+        }
+
         /// <summary>length bytes as upper-case hex digits, two a byte; null for a null pointer.</summary>
         public static string IntPtrToHexString(IntPtr pointer, int length)
         {
