@@ -13,7 +13,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
     public static class DataTypeHelper
     {
         /// <summary>The type as shown to the user: the DataType name without its engine prefix.</summary>
-        public static string GetName(ColumnInterface column)
+        public static string GetName(this ColumnInterface column)
         {
             var name = column.Type.ToString();
             int index = name.IndexOf('_');
