@@ -1,8 +1,4 @@
-using System.Windows;
-using System.Windows.Threading;
 using MelsaVel.Source.MCP.Wire;
-using System.Windows.Controls;
-using System.Windows.Forms;
 
 namespace MelsaVel.Source.MCP
 {

@@ -1,4 +1,3 @@
-using System.Windows.Threading;
 using MelsaVel.Source.MCP.Wire;
 
 namespace MelsaVel.Source.MCP

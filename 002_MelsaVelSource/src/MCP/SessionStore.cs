@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using System.Windows;
 using MelsaVel.Source.MCP.Wire;
-using System.Windows.Threading;
 
 namespace MelsaVel.Source.MCP
 {
