@@ -9,7 +9,7 @@ using System.Threading;
 #nullable enable
 
 using static MelsaVel.Source.MCP.CodingAgents;
-using static MelsaVel.Source.Service.TalsaRix;
+using static MelsaVel.TalsaRix;
 
 namespace MelsaVel.Source.MCP {
 	public static class CodingAgentCLI {
@@ -73,7 +73,7 @@ namespace MelsaVel.Source.MCP {
 		}
 
 		public static string? Executable(CodingAgent agent, IReadOnlyList<string> directories, string home) {
-			var executable = RawValue(agent);
+			var executable = agent.RawValue();
 			var extensions = ExecutableExtensions();
 			var candidates = new List<string>();
 			foreach (var directory in directories)
@@ -98,17 +98,17 @@ namespace MelsaVel.Source.MCP {
 				var destination = home ?? HomeDirectory();
 				var environment_to_use = environment ?? CurrentEnvironment();
 				// A settings file, when one exists, is edited directly and no CLI is launched.
-				var file = SettingsFile(agent, destination, environment_to_use);
+				var file = agent.SettingsFile(destination, environment_to_use);
 				if (file is not null)
 					return Change(file, serverName, configuration, done);
 				// Any existing entry is removed before adding, so a re-registration replaces the
 				// old configuration. If the removal fails, the add is not attempted.
-				if (Entry(agent, serverName, null, destination, environment_to_use) != CodingAgentEntry.Missing) {
-					var removed = Run(agent, RemovalArguments(agent, serverName), destination, environment_to_use, timeout, done, "could not remove the earlier MelsaVel");
+				if (agent.Entry(serverName, null, destination, environment_to_use) != CodingAgentEntry.Missing) {
+					var removed = Run(agent, agent.RemovalArguments(serverName), destination, environment_to_use, timeout, done, "could not remove the earlier MelsaVel");
 					if (!removed.Succeeded)
 						return removed;
 				}
-				return Run(agent, RegistrationArguments(configuration, agent, serverName), destination, environment_to_use, timeout, done, "could not add MelsaVel");
+				return Run(agent, configuration.RegistrationArguments(agent, serverName), destination, environment_to_use, timeout, done, "could not add MelsaVel");
 			} finally {
 				Monitor.Exit(Gate);
 			}
@@ -120,10 +120,10 @@ namespace MelsaVel.Source.MCP {
 			try {
 				var destination = home ?? HomeDirectory();
 				var environment_to_use = environment ?? CurrentEnvironment();
-				var file = SettingsFile(agent, destination, environment_to_use);
+				var file = agent.SettingsFile(destination, environment_to_use);
 				if (file is not null)
 					return Change(file, serverName, null, done);
-				return Run(agent, RemovalArguments(agent, serverName), destination, environment_to_use, timeout, done, "could not remove MelsaVel");
+				return Run(agent, agent.RemovalArguments(serverName), destination, environment_to_use, timeout, done, "could not remove MelsaVel");
 			} finally {
 				Monitor.Exit(Gate);
 			}
@@ -144,7 +144,7 @@ namespace MelsaVel.Source.MCP {
 			var directories = SearchPath(home, environment);
 			var executable = Executable(agent, directories, home);
 			if (executable is null)
-				return new Result(false, agent == CodingAgent.Claude ? Text("MCP_Claude_not_found", "Claude Code could not be found. Install it or the Claude app, then try again.") : Format("MCP_Agent_not_found", "{0} could not be found. Install it, then try again.", Title(agent)));
+				return new Result(false, agent == CodingAgent.Claude ? Text("MCP_Claude_not_found", "Claude Code could not be found. Install it or the Claude app, then try again.") : Format("MCP_Agent_not_found", "{0} could not be found. Install it, then try again.", agent.Title()));
 			var start = CreateStartInfo(executable, arguments, environment, out var commandEnvironment);
 			start.WorkingDirectory = home;
 			start.UseShellExecute = false;
@@ -167,9 +167,9 @@ namespace MelsaVel.Source.MCP {
 			using var process = new Process { StartInfo = start };
 			try {
 				if (!process.Start())
-					return new Result(false, Format("MCP_Agent_could_not_start", "Could not start {0}: {1}", Title(agent), "the process did not start."));
+					return new Result(false, Format("MCP_Agent_could_not_start", "Could not start {0}: {1}", agent.Title(), "the process did not start."));
 			} catch (Exception error) {
-				return new Result(false, Format("MCP_Agent_could_not_start", "Could not start {0}: {1}", Title(agent), error.Message));
+				return new Result(false, Format("MCP_Agent_could_not_start", "Could not start {0}: {1}", agent.Title(), error.Message));
 			}
 			try {
 				// Closing stdin makes any prompt read end-of-file instead of waiting until the
@@ -189,7 +189,7 @@ namespace MelsaVel.Source.MCP {
 					// Waits for the kill to land so that the ClosePipes call in finally runs
 					// against an exited process.
 					try { process.WaitForExit(KillWaitMilliseconds); } catch (Exception) { }
-					return new Result(false, Format("MCP_Agent_timeout", "{0} did not finish within {1} seconds. Try again after checking that it opens normally.", Title(agent), WholeSeconds(timeout)));
+					return new Result(false, Format("MCP_Agent_timeout", "{0} did not finish within {1} seconds. Try again after checking that it opens normally.", agent.Title(), WholeSeconds(timeout)));
 				}
 				var drain = Stopwatch.StartNew();
 				// All readers share one 1000 ms budget, so the total wait after exit stays at
@@ -202,7 +202,7 @@ namespace MelsaVel.Source.MCP {
 				if (code != 0) {
 					var detail = Detail(tail.Snapshot());
 					var exitCode = code.ToString(CultureInfo.InvariantCulture);
-					return new Result(false, detail.Length == 0 ? Title(agent) + " " + failed + " (exit " + exitCode + ")." : Title(agent) + " " + failed + ": " + Suffix(detail, DetailLimit));
+					return new Result(false, detail.Length == 0 ? agent.Title() + " " + failed + " (exit " + exitCode + ")." : agent.Title() + " " + failed + ": " + Suffix(detail, DetailLimit));
 				}
 				return new Result(true, done);
 			} finally {

@@ -142,7 +142,7 @@ namespace MelsaVel.Source.MCP
             var databaseService = await MCPMainThread.RunAsync(() => session.DatabaseSv).ConfigureAwait(false);
             return await ChatTableTools.RunAsync(tool, arguments, databaseService).ConfigureAwait(false);
         }
-        public async Task<QueryClassification> ClassifyQueryAsync(Guid connectionId, string query, string database)
+        public async Task<QueryClassification> ClassifyQueryAsync(Guid connectionId, string query, string database = null)
         {
             var session = await SessionAsync(connectionId, database).ConfigureAwait(false);
             return await session.ClassifyQueryAsync(query).ConfigureAwait(false);

@@ -1818,7 +1818,7 @@ namespace MelsaVel.Source.MCP
 					userSid,
 					FileSystemRights.FullControl,
 					AccessControlType.Allow));
-			File.SetAccessControl(path, security);
+			new FileInfo(path).SetAccessControl(security);
 		}
 
 		private static int ReadCurrentProcessId()

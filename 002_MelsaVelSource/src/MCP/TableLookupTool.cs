@@ -50,7 +50,7 @@ namespace MelsaVel.Source.MCP
     /// </summary>
     public abstract class TableLookupToolBase : IMCPToolImplementation
     {
-        private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.Resources]);
+        private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.ResourcesRead]);
         protected TableLookupToolBase(string name, string title)
         {
             this.Name = name;

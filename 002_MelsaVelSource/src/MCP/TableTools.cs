@@ -13,7 +13,7 @@ public sealed class ListConnectionsTool : IMCPToolImplementation
     /// <summary>
     /// Each tool needs only the Resources scope.
     /// </summary>
-    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.Resources]);
+    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.ResourcesRead]);
     private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("List Connections", readOnlyHint: true, destructiveHint: false, idempotentHint: true, openWorldHint: false);
     /// <summary>
     /// No arguments: an empty properties object and an empty required list.
@@ -21,7 +21,7 @@ public sealed class ListConnectionsTool : IMCPToolImplementation
     private static readonly JsonValue inputSchema = JsonValue.Object(
     [
         ("type", JsonValue.String("object")),
-        ("properties", JsonValue.Object([])),
+        ("properties", JsonValue.Object()),
         ("required", JsonValue.Array([]))
     ]);
 
@@ -45,12 +45,12 @@ public sealed class ListConnectionsTool : IMCPToolImplementation
 
 public sealed class ListOpenedConnectionsTool : IMCPToolImplementation
 {
-    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.Resources]);
+    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.ResourcesRead]);
     private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("List Open Connections", readOnlyHint: true, destructiveHint: false, idempotentHint: true, openWorldHint: false);
     private static readonly JsonValue inputSchema = JsonValue.Object(
     [
         ("type", JsonValue.String("object")),
-        ("properties", JsonValue.Object([])),
+        ("properties", JsonValue.Object()),
         ("required", JsonValue.Array([]))
     ]);
 
@@ -72,7 +72,7 @@ public sealed class ListOpenedConnectionsTool : IMCPToolImplementation
 
 public sealed class OpenConnectionTool : IMCPToolImplementation
 {
-    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.Resources]);
+    private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new ReadOnlyCollection<MCPScope>([MCPScope.ResourcesRead]);
     /// <summary>
     /// Marked open-world, unlike the list tools, because opening reaches an outside database
     /// server.

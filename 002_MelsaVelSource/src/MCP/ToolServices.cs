@@ -99,7 +99,7 @@ namespace MelsaVel.Source.MCP
         // Per-connection access is checked at call time (context.AuthorizeConnectionAccess).
         private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new System.Collections.ObjectModel.ReadOnlyCollection<MCPScope>(new[] { MCPScope.ToolsWrite });
 
-        private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("Execute Query or Script", ReadOnlyHint: false, DestructiveHint: true, IdempotentHint: false, OpenWorldHint: true);
+        private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("Execute Query or Script", readOnlyHint: false, destructiveHint: true, idempotentHint: false, openWorldHint: true);
 
         /// <summary>
         /// The required list and the property names must match the keys read in CallAsync.
@@ -180,7 +180,7 @@ namespace MelsaVel.Source.MCP
         /// </summary>
         private static readonly IReadOnlyCollection<MCPScope> requiredScopes = new System.Collections.ObjectModel.ReadOnlyCollection<MCPScope>(new[] { MCPScope.ToolsRead });
 
-        private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("Execute Read Query or Script", ReadOnlyHint: true, DestructiveHint: false, IdempotentHint: false, OpenWorldHint: true);
+        private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations("Execute Read Query or Script", readOnlyHint: true, destructiveHint: false, idempotentHint: false, openWorldHint: true);
 
         private static readonly JsonValue inputSchema = JsonValue.Object(
             ("type", JsonValue.String("object")),
@@ -349,7 +349,7 @@ namespace MelsaVel.Source.MCP
             InputSchema = MetricsBoardTool.Schema(name);
             // Board tools only reach this application's own boards, so OpenWorldHint is false.
             // Query tools set it true.
-            Annotations = new MCPToolAnnotations(title, ReadOnlyHint: readOnly, DestructiveHint: destructive, IdempotentHint: idempotent, OpenWorldHint: false);
+            Annotations = new MCPToolAnnotations(title, readOnlyHint: readOnly, destructiveHint: destructive, idempotentHint: idempotent, openWorldHint: false);
             // The scope depends only on readOnly. Every tool that isn't read-only, including
             // create, arrange and run, needs the write scope.
             RequiredScopes = readOnly ? readScopes : writeScopes;
@@ -461,7 +461,7 @@ namespace MelsaVel.Source.MCP
             Description = DiagramToolService.Description(name);
             InputSchema = DiagramTool.Schema(name);
             // Diagram tools are never marked destructive, not even diagram_apply.
-            Annotations = new MCPToolAnnotations(title, ReadOnlyHint: readOnly, DestructiveHint: false, IdempotentHint: idempotent, OpenWorldHint: false);
+            Annotations = new MCPToolAnnotations(title, readOnlyHint: readOnly, destructiveHint: false, idempotentHint: idempotent, openWorldHint: false);
             RequiredScopes = readOnly ? readScopes : writeScopes;
         }
         private static readonly IReadOnlyCollection<MCPScope> readScopes = new System.Collections.ObjectModel.ReadOnlyCollection<MCPScope>(new[] { MCPScope.ToolsRead });

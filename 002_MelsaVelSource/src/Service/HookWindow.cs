@@ -137,7 +137,7 @@ public static class HookWindow
             else if (!handled && MCPAppIntegration.ParseForwardedIntegrationUrl(message) is { } forwardedUrl)
             {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(
-                    new System.Action(() => MCPAppIntegration.HandleIntegrationUrl(forwardedUrl, forward: false)));
+                    new System.Action(() => MCPAppIntegration.HandleIntegrationUrl(forwardedUrl, allowForwarding: false)));
                 handled = true;
             }
             else if (!handled && MCPAppIntegration.ParseIntegrationUrl(message) is not null)

@@ -217,7 +217,7 @@ namespace MelsaVel.Source.Windows.MCP
                     true,
                     true,
                     connectionPermissions));
-                token = result.Token;
+                token = result.PlaintextToken;
             }
             catch (Exception ex)
             {
