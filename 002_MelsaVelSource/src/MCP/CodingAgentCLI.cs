@@ -540,7 +540,7 @@ namespace MelsaVel.Source.MCP {
 
 		private static string Text(string key, string english) {
 			try {
-				var localized = Localized(key);
+				var localized = key.Localized();
 				// A lookup that echoes the key, or returns an empty string, means there is no
 				// translation.
 				return string.IsNullOrEmpty(localized) || localized == key ? english : localized;
