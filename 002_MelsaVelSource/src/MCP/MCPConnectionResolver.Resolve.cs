@@ -50,7 +50,7 @@ namespace MelsaVel.Source.MCP
 		}
 
 		// Returns the saved connections and groups as one snapshot.
-		internal static (IReadOnlyList<Connection>, IReadOnlyList<ConnectionGroup>) SavedConnectionsAndGroups()
+		internal static (IReadOnlyList<Connection> Connections, IReadOnlyList<ConnectionGroup> Groups) SavedConnectionsAndGroups()
 		{
 			// Loaded before copying, so callers see the newest saved list rather than the cached
 			// one.

@@ -896,8 +896,8 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
                 ? string.Format(TalsaRix.Localized("MCP_Disconnect_client_message"), rows[0].ClientName)
                 : string.Format(TalsaRix.Localized("MCP_Disconnect_clients_message"), rows.Count.ToString(CultureInfo.InvariantCulture));
             var result = Alert.Show(message, title, new AlertOption(this) {
-                Cancelable = true,
-                ButtonOk = TalsaRix.Localized("MCP_Disconnect"),
+                ButtonType = MessageBoxButton.OKCancel,
+                OkTitle = TalsaRix.Localized("MCP_Disconnect"),
             });
             if (result != MessageBoxResult.OK) {
                 return;
@@ -972,7 +972,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
                     ? string.Format(TalsaRix.Localized("MCP_Clear_older_message"), days.ToString(CultureInfo.InvariantCulture))
                     : TalsaRix.Localized("MCP_Clear_all_message"),
                 TalsaRix.Localized("MCP_Clear_activity"),
-                new AlertOption(this) { Cancelable = true, ButtonOk = TalsaRix.Localized("MCP_Clear") }) != MessageBoxResult.OK) {
+                new AlertOption(this) { ButtonType = MessageBoxButton.OKCancel, OkTitle = TalsaRix.Localized("MCP_Clear") }) != MessageBoxResult.OK) {
             return;
         }
         // Pruning runs off the UI thread; the window refreshes through the audit log change event,
