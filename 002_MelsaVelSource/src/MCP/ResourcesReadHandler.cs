@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using MelsaVel.Source.MCP.Wire;
+using MelsaVel.Source.Service;
 
 namespace MelsaVel.Source.MCP
 {

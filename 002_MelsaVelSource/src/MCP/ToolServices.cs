@@ -265,7 +265,7 @@ namespace MelsaVel.Source.MCP
                     Connection connection = MCPConnectionResolver.ConnectionFor(connectionId);
                     // When the connection can't be found, nothing is classified here. The later
                     // Run call then throws "Connection not found".
-                    return connection == null ? new List<string>() : MetricsBoardToolService.RunQueries(values, connection);
+                    return connection == null ? new List<string>() : MetricsBoardToolService.RunQueries(values, connection, null);
                 }).ConfigureAwait(false);
                 foreach (string text in guarded)
                 {
@@ -285,7 +285,7 @@ namespace MelsaVel.Source.MCP
                     bool waiting = await MCPMainThread.RunAsync(() =>
                     {
                         Connection connection = MCPConnectionResolver.ConnectionFor(connectionId);
-                        return connection != null && MetricsBoardToolService.HasPendingRuns(values, connection);
+                        return connection != null && MetricsBoardToolService.HasPendingRuns(values, connection, null);
                     }).ConfigureAwait(false);
                     if (!waiting) break;
                     await Task.Delay(250).ConfigureAwait(false);
@@ -327,7 +327,7 @@ namespace MelsaVel.Source.MCP
                 {
                     Connection connection = MCPConnectionResolver.ConnectionFor(connectionId);
                     return connection == null ? new Dictionary<string, object> { ["error"] = "Connection not found: " + MCPUuid.Format(connectionId) }
-                        : MetricsBoardToolService.RunReport(values, started, connection);
+                        : MetricsBoardToolService.RunReport(values, started, connection, null);
                 }).ConfigureAwait(false);
             }
             MelsaVel.Info(name + " invoked for connection " + MCPUuid.Format(connectionId));

@@ -344,7 +344,7 @@ namespace MelsaVel.Source.Windows.MCP
 
         private void GroupExpansionChanged(MCPTokenConnectionGroupNode node, bool expanded)
         {
-            int value = expanded ? 1 : 0;
+            bool value = expanded;
             // The expansion is stored as 1 or 0 on both the tree's group object and the live group
             // found by key, so both copies agree.
             node.Group.IsExpanded = value;
