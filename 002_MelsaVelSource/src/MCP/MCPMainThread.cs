@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -7,61 +9,53 @@ namespace MelsaVel.Source.MCP
 {
     /// <summary>
     /// Runs MCP work on the app's UI thread, where windows, tabs and workspaces live. Without a
-    /// running application (during shutdown) the work runs on the calling thread.
+    /// running application (during shutdown, or in a process without WPF, as the server's tests
+    /// are) the work runs on the calling thread.
     /// </summary>
     public static class MCPMainThread
     {
-        private static Dispatcher AppDispatcher
+        public static bool IsMainThread
         {
             get
             {
                 try
                 {
-                    Dispatcher dispatcher = Application.Current?.Dispatcher;
-                    return dispatcher == null || dispatcher.HasShutdownStarted ? null : dispatcher;
+                    return Ui.HasAccess();
                 }
-                catch (Exception)
+                catch (Exception error) when (IsMissingWpf(error))
                 {
-                    return null;
+                    return false;
                 }
             }
         }
 
-        public static bool IsMainThread => AppDispatcher?.CheckAccess() ?? false;
-
         public static Task RunAsync(Action work)
         {
-            Dispatcher dispatcher = AppDispatcher;
-            if (dispatcher == null)
+            Task posted = Post(() => Ui.Post(work));
+            if (posted != null) return posted;
+            try
             {
-                try
-                {
-                    work();
-                    return Task.CompletedTask;
-                }
-                catch (Exception error)
-                {
-                    return Task.FromException(error);
-                }
+                work();
+                return Task.CompletedTask;
             }
-            return dispatcher.InvokeAsync(work).Task;
+            catch (Exception error)
+            {
+                return Task.FromException(error);
+            }
         }
 
         public static Task<T> RunAsync<T>(Func<T> work)
         {
-            Dispatcher dispatcher = AppDispatcher;
-            if (dispatcher == null)
+            Task<T> posted = Post(() => Ui.Post(work));
+            if (posted != null) return posted;
+            try
             {
-                try
-                {
-                    return Task.FromResult(work());
-                }
-                catch (Exception error)
-                {
-                    return Task.FromException<T>(error);
-                }
+                return Task.FromResult(work());
             }
-            return dispatcher.InvokeAsync(work).Task;
+            catch (Exception error)
+            {
+                return Task.FromException<T>(error);
+            }
         }
 
         /// <summary>
@@ -70,19 +64,79 @@ namespace MelsaVel.Source.MCP
         /// </summary>
         public static Task RunAsync(Func<Task> work)
         {
-            Dispatcher dispatcher = AppDispatcher;
-            if (dispatcher == null)
+            Task posted = Post(() => Ui.Post(work));
+            if (posted != null) return posted;
+            try
+            {
+                return work();
+            }
+            catch (Exception error)
+            {
+                return Task.FromException(error);
+            }
+        }
+
+        /// <summary>The UI thread's task for the work, or null when there is no UI thread.</summary>
+        private static TTask Post<TTask>(Func<TTask> post) where TTask : Task
+        {
+            try
+            {
+                return post();
+            }
+            catch (Exception error) when (IsMissingWpf(error))
+            {
+                return null;
+            }
+        }
+
+        private static bool IsMissingWpf(Exception error)
+        {
+            return error is FileNotFoundException || error is FileLoadException || error is TypeLoadException;
+        }
+
+        /// <summary>
+        /// Every use of WPF's types stays in here, so that where WPF is absent only these calls
+        /// fail, and the callers above can tell.
+        /// </summary>
+        private static class Ui
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private static Dispatcher Current()
             {
                 try
                 {
-                    return work();
+                    Dispatcher dispatcher = Application.Current?.Dispatcher;
+                    return dispatcher == null || dispatcher.HasShutdownStarted ? null : dispatcher;
                 }
-                catch (Exception error)
+                catch (InvalidOperationException)
                 {
-                    return Task.FromException(error);
+                    return null;
                 }
             }
-            return dispatcher.InvokeAsync(work).Task.Unwrap();
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static bool HasAccess()
+            {
+                return Current()?.CheckAccess() ?? false;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static Task Post(Action work)
+            {
+                return Current()?.InvokeAsync(work).Task;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static Task<T> Post<T>(Func<T> work)
+            {
+                return Current()?.InvokeAsync(work).Task;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static Task Post(Func<Task> work)
+            {
+                return Current()?.InvokeAsync(work).Task.Unwrap();
+            }
         }
     }
 }
