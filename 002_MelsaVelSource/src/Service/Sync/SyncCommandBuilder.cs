@@ -73,3 +73,13 @@ internal static partial class SyncCommandBuilder
         return builder.ToString();
     }
 }
+
+internal static partial class SyncCommandBuilder
+{
+    /// <summary>
+    /// True when names in this PostgreSQL encoding must be handed to the tools as the server's
+    /// own bytes: every server encoding except UTF8.
+    /// </summary>
+    public static bool NeedsServerCodes(string encoding) =>
+        !string.IsNullOrEmpty(encoding) && !string.Equals(encoding, "UTF8", StringComparison.OrdinalIgnoreCase);
+}
