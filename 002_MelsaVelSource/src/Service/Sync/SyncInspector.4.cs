@@ -71,7 +71,7 @@ namespace MelsaVel.Source.Service.Sync
                     if (server.Version >= new SyncVersion(9, 3))
                     {
                         Dictionary<string, List<string>> dropped = Dropped(catalog.Relations, schemas, types, functions);
-                        result.OtherObjects = OtherDumpedObjects(dropped).Item2;
+                        result.OtherObjects = OtherDumpedObjects(dropped, null).Item2;
                     }
                 }
                 else

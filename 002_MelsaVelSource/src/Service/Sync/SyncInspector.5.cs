@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelsaVel.Source.Core;
-using MelsaVel.Source.Drivers.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Library;
-using MelsaVel.Source.Types.Core.Types;
 
 namespace MelsaVel.Source.Service.Sync
 {

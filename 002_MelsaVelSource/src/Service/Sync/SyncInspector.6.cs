@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Locators;
 
 namespace MelsaVel.Source.Service.Sync {
 	internal sealed partial class SyncInspector {

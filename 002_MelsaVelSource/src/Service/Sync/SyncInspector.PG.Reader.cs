@@ -78,7 +78,7 @@ namespace MelsaVel.Source.Service.Sync
                     dropped = Dropped(restored, droppedSchemas, droppedTypes, droppedFunctions);
                     // Whole-database syncs also drop the target's schemas, types and functions
                     // that share names with source objects, plus any other dumped objects.
-                    dropped = OtherDumpedObjects(dropped, source.OtherObjects).objects;
+                    dropped = OtherDumpedObjects(dropped, source.OtherObjects).Dropped;
                 }
 
                 var relationOids = DroppedRelations(dropped);
@@ -92,7 +92,7 @@ namespace MelsaVel.Source.Service.Sync
                     target.PartitionedTables = new HashSet<SyncObjectName>(partitioned.Select(r => r.Name));
                     var oids = new HashSet<string>(partitioned.Select(r => r.Oid));
                     target.PartitionedIndexes = new HashSet<SyncObjectName>(
-                        PartitionedIndexes().Where(index => oids.Contains(index.oid)).Select(index => index.name));
+                        PartitionedIndexes().Where(index => oids.Contains(index.Table)).Select(index => index.Name));
                 }
                 // A resume reads no columns, indexes, policies or publications from the target, so
                 // nothing is reported as lost for those.
@@ -168,14 +168,14 @@ namespace MelsaVel.Source.Service.Sync
                 // losses or as stripped.
                 var ownership = OwnersAndGrants(restored, login,
                     new HashSet<string>(droppedSchemas.Select(schema => schema.Oid)));
-                target.Losses.AddRange(ownership.excluded);
-                target.ReapplyStatements = ownership.statements;
+                target.Losses.AddRange(ownership.Drops);
+                target.ReapplyStatements = ownership.Statements;
 
                 target.NotReapplied = NotReapplied(tables,
                 [
                     ("schema", droppedSchemas), ("type", droppedTypes), ("function", droppedFunctions)
                 ], login);
-                target.NotReapplied.AddRange(ownership.stripped);
+                target.NotReapplied.AddRange(ownership.Sets);
                 // A security-definer function owned by someone other than the sync role will come
                 // back owned by that role, which changes whose rights it runs with.
                 foreach (var function in droppedFunctions.Where(function => source.SecurityDefiners.Contains(function.Name) && function.Owner != login).OrderBy(function => function.Name))

@@ -208,6 +208,7 @@ namespace MelsaVel.Source.Service.Sync
                 // A fresh GUID per call keeps the lock name unique, so two inspections never share
                 // or release each other's probe lock.
                 string probeLock = "melsavel-sync-" + Guid.NewGuid().ToString("N");
+                Task EndReconnaissance() => source.WithSession(session => RunIgnoringErrors(session, "SELECT RELEASE_LOCK(" + session.Literal(probeLock) + ")"));
                 MySource mySource;
                 try
                 {
@@ -245,8 +246,8 @@ namespace MelsaVel.Source.Service.Sync
 
             // PostgreSQL reads both sides in order, source first, since the target read is given
             // the source facts.
-            var pgSource = await source.WithSession(session => new PGReader(session).ReadSource(scope, wait: true));
-            return await target.WithSession(session => new PGReader(session).ReadTarget(pgSource, wait: true));
+            var pgSource = await source.WithSession(session => new PGReader(session).ReadSource(scope, true));
+            return await target.WithSession(session => new PGReader(session).ReadTarget(pgSource));
         }
 
         /// <summary>Reads the source of a diff through its own connection, with nothing on the target.</summary>
@@ -282,7 +283,7 @@ namespace MelsaVel.Source.Service.Sync
             return connection.WithSession(session =>
             {
                 // A source read alone does not wait, unlike Inspect, which passes wait: true.
-                var source = new PGReader(session).ReadSource(scope, wait: false);
+                var source = new PGReader(session).ReadSource(scope, false);
                 return new SyncFacts(source.Server, unused(source.Server))
                 {
                     Children = source.Children,
@@ -489,7 +490,7 @@ namespace MelsaVel.Source.Service.Sync
             if (engine.IsMySQLFamily())
             {
                 var reader = new MyReader(session, database);
-                var (server, _) = reader.Server();
+                var (server, _, _) = reader.Server();
                 // For a new MySQL target, the facts describe a database still to be created on
                 // that server.
                 return isNew ? MyReader.NewDatabase(server) : server;
@@ -643,8 +644,6 @@ namespace MelsaVel.Source.Service.Sync
                 return string.Format(TalsaRix.Localized("Sync_n_h"), (int)(seconds / 3600));
             }
         }
-
-        private sealed partial record PGRelation(string Oid, SyncObjectName Name, string Namespace, string Kind, int Weight, string Owner);
 
         /// <summary>One pg_restore backend: its process ID, its xid, and the distinct events it waits on right now. Two are equal when all three match, the waits compared in order.</summary>
         public sealed record RestoreBackend(string Pid, string Xid, IReadOnlyList<string> Waits)

@@ -7,7 +7,7 @@ internal sealed record SyncStep(
 	SyncStepKind Kind,
 	SyncSide Side,
 	string Title,
-	SyncToolSpec Tool,
+	SyncToolSpec Tool = null,
 	SyncToolSpec? FallbackTool = null,
 	string? FallbackTitle = null);
 

@@ -274,8 +274,8 @@ namespace MelsaVel.Source.Service.Sync {
             Log?.Invoke(string.Format(TalsaRix.Localized("Sync_connecting_to"), SyncLabel.Database(name, model.Name)));
 
             var generation = targetConnectionsGeneration;
-            SyncConnector.ConnectAsync(model, name, unattended: IsUnattended,
-                shouldKeep: () => targetConnectionsGeneration == generation)
+            SyncConnector.ConnectAsync(model, name, isUnattended: IsUnattended,
+                isWanted: () => targetConnectionsGeneration == generation)
                 .Then((result, _) => {
                 var (connection, note) = result;
                 // A reply that arrives after CloseTargetConnections bumped the generation belongs
@@ -360,7 +360,7 @@ namespace MelsaVel.Source.Service.Sync {
             // A session that has been closed is replaced by a new one under the same key, rather
             // than handed out again.
             if (hostSessions.TryGetValue(key, out var session) && !session.IsClosed) return session;
-            var created = new SyncHostSession(model, unattended: IsUnattended);
+            var created = new SyncHostSession(model, isUnattended: IsUnattended);
             hostSessions[key] = created;
             return created;
         }

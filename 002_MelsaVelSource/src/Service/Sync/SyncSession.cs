@@ -97,6 +97,9 @@ internal sealed class SyncDatabase
 
     public DatabaseService Service { get; }
 
+    /// <summary>The connection profile the service was opened with.</summary>
+    public Models.Connection Connection => Service.connection;
+
     /// <summary>The database the connection was opened on.</summary>
     public string Database { get; }
 
