@@ -414,7 +414,7 @@ namespace MelsaVel.Source.Windows.Sync
                 {
                     database.Relations = new HashSet<SyncObjectName>(relations);
                     // Archive schemas are kept only for SQL-format dumps; other formats get null.
-                    database.ArchiveSchemas = facts.Format.Kind == SyncArchiveKind.SQL ? new HashSet<string>(facts.Schemas.Select(schema => schema.Name)) : null;
+                    database.ArchiveSchemas = facts.Format.Kind == SyncDumpFormat.FormatKind.SqlText ? new HashSet<string>(facts.Schemas.Select(schema => schema.Name)) : null;
                     database.State = SyncLoadState.Loaded;
                     database.Note = null;
                 }
@@ -422,7 +422,7 @@ namespace MelsaVel.Source.Windows.Sync
                 {
                     database.Relations = null;
                     database.State = SyncLoadState.Failed;
-                    database.Note = facts.Format.Kind == SyncArchiveKind.SQL ? TalsaRix.Localized("Sync_tables_read_when_planned") : TalsaRix.Localized("Sync_not_a_dump_sync_restores");
+                    database.Note = facts.Format.Kind == SyncDumpFormat.FormatKind.SqlText ? TalsaRix.Localized("Sync_tables_read_when_planned") : TalsaRix.Localized("Sync_not_a_dump_sync_restores");
                 }
 
                 // a ticked database tells the panel it has been read

@@ -57,9 +57,3 @@ internal enum LogCheckpointOutcome
     Failed,
     Cancelled,
 }
-
-/// <summary>The kind of a dump file shown in the source tree.</summary>
-internal enum SyncArchiveKind
-{
-    SQL,
-}
