@@ -219,7 +219,7 @@ namespace MelsaVel.Source.Service.Schedules {
         public bool IsBusy => Current != null || queued.Count > 0;
 
         /// False if a run of the schedule was already in progress or already waited.
-        public bool Enqueue(Guid scheduleID, BackupRunTrigger trigger, DateTime? scheduledFor) {
+        public bool Enqueue(Guid scheduleID, BackupRunTrigger trigger, DateTime? scheduledFor = null) {
             // A schedule that is already running or already queued is not added a second time, and
             // nothing is accepted once InterruptAll has started.
             if (isQuitting || IsRunning(scheduleID) || IsQueued(scheduleID)) { return false; }

@@ -104,7 +104,7 @@ namespace MelsaVel.Source.Service.Schedules
         /// available; otherwise the caller's reason.
         public static string MissingReason(BackupConnectionRef reference, string reason) =>
             ConnectionService.Source(reference.SourceID) != null
-                && ConnectionService.Status(reference.SourceID) != ConnectionStatus.Available
+                && ConnectionService.Status(reference.SourceID) != ConnectionSourceStatus.Available
                     ? "Schedule_location_isnt_available"
                     : reason;
 

@@ -288,7 +288,7 @@ namespace MelsaVel.Source.Service.Schedules
             // Released before the next Check, which may queue more work and take a new holder.
             ReleaseIfIdle();
             // A one-time schedule runs exactly once: it is turned off once its run finishes.
-            if (run.Trigger != BackupRunTrigger.Manual && schedule.Recurrence.Frequency == ScheduleFrequency.Once)
+            if (run.Trigger != BackupRunTrigger.Manual && schedule.Recurrence.Frequency == BackupFrequency.Once)
                 Store.Update(schedule.Id, s => s.IsEnabled = false);
 
             Notify(run, schedule);

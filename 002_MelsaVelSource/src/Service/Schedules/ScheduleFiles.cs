@@ -180,6 +180,8 @@ namespace MelsaVel.Source.Service.Schedules
 
         public List<SyncScheduleDumpFile> Files { get; set; }
 
+        public SyncScheduleFolder Clone() => new SyncScheduleFolder(Path, Files.ToList());
+
         public JObject ToJson() => new JObject
         {
             ["path"] = Path,
@@ -241,6 +243,8 @@ namespace MelsaVel.Source.Service.Schedules
         public List<SyncObjectName> Tables { get; }
 
         public List<SyncObjectName> Views { get; }
+
+        public SyncScheduleScope Clone() => new SyncScheduleScope(Tables.ToList(), Views.ToList());
 
         public JObject ToJson() => new JObject
         {

@@ -118,7 +118,7 @@ namespace MelsaVel.Source.Service.Schedules
 		{
 			// Only a changeable-command password is run; other modes and Entra ID sign-in finish
 			// at once with no problem and no process.
-			if (model.DatabasePasswordMode != PasswordMode.ChangeableCommand || BackupRunner.IsMSEntraIDAuthentication(model))
+			if (model.DatabasePasswordMode != 3 || BackupRunner.IsMSEntraIDAuthentication(model))
 			{
 				completion(null);
 				return null;
@@ -137,7 +137,7 @@ namespace MelsaVel.Source.Service.Schedules
 					// The command's output replaces the password and the mode becomes Storage, so
 					// the model is not run through the command again.
 					model.DatabasePassword = password;
-					model.DatabasePasswordMode = PasswordMode.Storage;
+					model.DatabasePasswordMode = 0;
 					completion(null);
 				});
 		}

@@ -206,7 +206,7 @@ namespace MelsaVel.Source.Windows.Schedules {
 		/// given key. Only realized containers can match, so rows inside collapsed groups are not
 		/// found.
 		/// </summary>
-		static TreeViewItem Row(DependencyObject parent, ConnectionSources.ConnectionItemKey key) {
+		static TreeViewItem Row(DependencyObject parent, Service.ConnectionSources.ConnectionItemKey key) {
 			for (int i = 0, count = VisualTreeHelper.GetChildrenCount(parent); i < count; i++) {
 				var child = VisualTreeHelper.GetChild(parent, i);
 				if (child is TreeViewItem item && item.DataContext is Connection connection &&

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MelsaVel.Source.Service.Sync;
 using MelsaVel.Source.Windows.Sync;
-using TalsaRix = MelsaVel.Source.Service.Localize.Localization;
 
 namespace MelsaVel.Source.Windows.Schedules
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MelsaVel.Source.Service.Appearances;
 using MelsaVel.Source.Service.Schedules;
 
 namespace MelsaVel.Source.Windows.Schedules

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service.Sync;
 using MelsaVel.Source.Windows.Sync;
-using TalsaRix = MelsaVel.Source.Service.Localize.Localization;
 
 namespace MelsaVel.Source.Windows.Schedules
 {

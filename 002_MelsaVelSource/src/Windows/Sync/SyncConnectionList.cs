@@ -199,7 +199,7 @@ internal sealed class SyncConnectionList
             }
             else
             {
-                result.AddRange(FilterItems(new ObservableRange<object>(root), keyword));
+                result.AddRange(FilterItems(new[] { root }, keyword));
             }
         }
 
