@@ -45,7 +45,7 @@ namespace MelsaVel.Source.Service.Schedules {
             FilePath = filePath;
             RunID = runID;
             try {
-                handle = new FileStream(filePath, FileMode.Create,
+                handle = new FileInfo(filePath).Create(FileMode.Create,
                     System.Security.AccessControl.FileSystemRights.ReadData
                     | System.Security.AccessControl.FileSystemRights.WriteData
                     | System.Security.AccessControl.FileSystemRights.AppendData
@@ -62,6 +62,7 @@ namespace MelsaVel.Source.Service.Schedules {
         /// both as-is and under URL encoding.
         /// A very short secret cannot be told apart from ordinary output and would replace
         /// perfectly innocent text.
+        public void AddSecrets(params string[] secrets) => AddSecrets((IEnumerable<string>)secrets);
         public void AddSecrets(IEnumerable<string> secrets) {
             // Null secrets and secrets shorter than ShortestSecret are dropped. Each kept secret
             // adds two entries, itself and its encoded form, and Distinct removes the duplicate

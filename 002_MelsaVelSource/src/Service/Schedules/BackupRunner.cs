@@ -154,7 +154,7 @@ namespace MelsaVel.Source.Service.Schedules
 			if (reference == null)
 				completion(Skip("Schedule_choose_connection_to_back_up"));
 			else if (store.Connection(reference) is not { } connection) {
-				if (ConnectionService.Source(reference.SourceID) != null && ConnectionService.Status(reference.SourceID) != SourceStatus.Available)
+				if (ConnectionService.Source(reference.SourceID) != null && ConnectionService.Status(reference.SourceID) != ConnectionSourceStatus.Available)
 					completion(Skip("Schedule_location_isnt_available"));
 				else
 					completion(Skip("Schedule_connection_missing_from"));

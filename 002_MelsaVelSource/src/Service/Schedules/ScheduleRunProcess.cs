@@ -181,11 +181,18 @@ internal interface IScheduledRun
 {
     BackupSchedule Schedule { get; }
 
+    BackupRun Run { get; }
+
+    BackupRunLog Log { get; }
+
     Action<BackupRun> OnFinish { get; set; }
 
     void Start();
 
     void Cancel();
+
+    /// <summary>Stops the run because the app is quitting; the completion runs once it has stopped.</summary>
+    void Interrupt(Action completion);
 }
 
 /// <summary>

@@ -199,9 +199,9 @@ namespace MelsaVel.Source.Service.Schedules
         /// </summary>
         private static SyncScheduleProblem Missing(BackupConnectionRef reference, string reason)
         {
-            Connection source = ConnectionService.Source(reference.SourceID);
+            var source = ConnectionService.Source(reference.SourceID);
             // A source that exists but is not open is reported as unavailable rather than missing.
-            if (source != null && ConnectionService.Status(reference.SourceID) != ConnectionService.ConnectionStatus.Opened)
+            if (source != null && ConnectionService.Status(reference.SourceID) != ConnectionSources.ConnectionSourceStatus.Available)
                 return new SyncScheduleProblem("Schedule_location_isnt_available");
 
             return new SyncScheduleProblem(reason);
@@ -415,10 +415,10 @@ namespace MelsaVel.Source.Service.Schedules
 
             // An empty database name connects to the server only, which is enough to list its
             // databases.
-            SyncMain.Then(SyncConnector.ConnectAsync(target, "", throwError: true, create: true), (result, failure) =>
+            SyncMain.Then(SyncConnector.ConnectAsync(target, "", true, true), (result, failure) =>
             {
                 SyncDatabase listing = result.Database;
-                string summary = result.Summary;
+                string summary = result.Message;
                 if (isClosed)
                 {
                     // A connection that arrives after Close is shut at once, because the list has
@@ -877,7 +877,7 @@ namespace MelsaVel.Source.Service.Schedules
                     targets.Add(new SyncPair(source, item.target, SyncScope.WholeDatabase));
                 }
 
-                PlanRequest(new SyncRequest(targets, isExplicit: isExplicit), completion);
+                PlanRequest(new SyncRequest(targets, IsExplicit: isExplicit), completion);
             });
         }
 
@@ -902,7 +902,7 @@ namespace MelsaVel.Source.Service.Schedules
         {
             if (index >= targets.Count)
             {
-                PlanRequest(new SyncRequest(pairs, isExplicit: isExplicit), completion);
+                PlanRequest(new SyncRequest(pairs, IsExplicit: isExplicit), completion);
                 return;
             }
 
@@ -916,10 +916,10 @@ namespace MelsaVel.Source.Service.Schedules
             (string database, SyncTargetChoice target) current = targets[index];
             Log?.Invoke(string.Format(TalsaRix.Localized("Sync_connecting_to"), SyncLabel.Database(current.database, Source.Name)));
 
-            SyncMain.Then(SyncConnector.ConnectAsync(Source, current.database, throwError: true, create: true), (result, failure) =>
+            SyncMain.Then(SyncConnector.ConnectAsync(Source, current.database, true, true), (result, failure) =>
             {
                 SyncDatabase connection = result.Database;
-                string summary = result.Summary;
+                string summary = result.Message;
                 if (isClosed)
                 {
                     connection?.ShutDown();

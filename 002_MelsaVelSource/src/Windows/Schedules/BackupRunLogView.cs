@@ -62,7 +62,7 @@ internal sealed class BackupRunLogView : Grid
     private List<BackupRun> runs = [];
     private bool isFilling;
     /// <summary>Replaced for each shown run, which passes its own closing reason as a known line.</summary>
-    private LogLineStyler styler = new(markdown: true);
+    private LogLineStyler styler = new(hasHeader: true);
 
     public BackupRunLogView()
     {
@@ -352,7 +352,7 @@ internal sealed class BackupRunLogView : Grid
         }
         // Replaced before the text is styled, so the previous run's closing line is not treated as
         // known in this one.
-        styler = new LogLineStyler(markdown: true, knownLines: knownLines); // a fresh run restates its own
+        styler = new LogLineStyler(hasHeader: true, reasons: knownLines); // a fresh run restates its own
 
         string text;
         // The running run's lines are taken from its in-memory log rather than the file, and later

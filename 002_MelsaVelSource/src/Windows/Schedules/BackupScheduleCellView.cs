@@ -346,10 +346,10 @@ namespace MelsaVel.Source.Windows.Schedules
             var has = state.Issue != null;
             stateButton.IsEnabled = has;
             stateButton.Cursor = has ? Cursors.Hand : Cursors.Arrow;
-            stateButton.ToolTip = state.Issue is { } issue ? issue.Message : null;
+            stateButton.ToolTip = state.Issue is { } issue ? issue.Body : null;
             // The accessible name falls back to an empty string rather than null when there is no
             // issue.
-            stateButton.SetValue(AutomationProperties.NameProperty, (state.Issue is { } mark ? mark.Title : null) ?? "");
+            stateButton.SetValue(AutomationProperties.NameProperty, (state.Issue is { } mark ? mark.Heading : null) ?? "");
 
             // No issue, no open popup.
             if (state.Issue == null && issuePopup != null) issuePopup.IsOpen = false;

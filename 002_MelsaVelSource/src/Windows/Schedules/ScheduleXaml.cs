@@ -39,5 +39,9 @@ internal interface IBackupScheduleHost
 
     void Approve(Guid id, Action<bool> completion = null);
 
+    System.Threading.Tasks.Task<bool?> ApprovalAsync(Service.Schedules.BackupSchedule schedule);
+
+    System.Threading.Tasks.Task<(string Title, System.Windows.Documents.FlowDocument Document)?> ApprovalDetailsAsync(Service.Schedules.BackupSchedule schedule);
+
     void TestScript(Service.Schedules.BackupScriptHook hook, Service.Schedules.BackupSchedule schedule, bool isAfter);
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using MelsaVel.Models.Common;
 using MelsaVel.Source.Service.Sync;
 
 namespace MelsaVel.Source.Windows.Sync
