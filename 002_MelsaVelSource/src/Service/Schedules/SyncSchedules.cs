@@ -266,6 +266,18 @@ namespace MelsaVel.Source.Service.Schedules
 		{
 		}
 
+		/// <summary>The shape of a planned pair, its source named as given: a dump file's pattern or the database.</summary>
+		public SyncPairShape(Sync.SyncPlannedPair planned, string source)
+		{
+			Source = source;
+			Target = planned.Pair.Target.Database;
+			IsNew = planned.Pair.Target.IsNew;
+			Replaced = planned.Plan.Replaced.Select(name => name.ToString()).ToList();
+			Created = planned.Plan.Created.Select(name => name.ToString()).ToList();
+			Losses = planned.Plan.Losses.ToList();
+			Warnings = planned.Plan.Warnings.Select(issue => issue.Message).ToList();
+		}
+
 		public SyncPairShape Clone() => new SyncPairShape { Source = Source, Target = Target, IsNew = IsNew, Replaced = Replaced.ToList(), Created = Created.ToList(), Losses = Losses.ToList(), Warnings = Warnings.ToList() };
 
 		public JObject ToJson() => new JObject
