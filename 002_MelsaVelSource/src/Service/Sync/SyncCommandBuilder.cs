@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
@@ -82,4 +83,61 @@ internal static partial class SyncCommandBuilder
     /// </summary>
     public static bool NeedsServerCodes(string encoding) =>
         !string.IsNullOrEmpty(encoding) && !string.Equals(encoding, "UTF8", StringComparison.OrdinalIgnoreCase);
+}
+
+internal static partial class SyncCommandBuilder
+{
+    /// <summary>
+    /// The text as a tool receives it. A tool on this PC reads its arguments in the code page, so
+    /// text the code page cannot hold cannot be passed; a tool on a host reads UTF-8.
+    /// </summary>
+    public static string ToolText(string text, SyncToolPlace place)
+    {
+        if (place == SyncToolPlace.PC && !IsCodePageText(text)) throw new SyncUnpassableTextException(text);
+        return text;
+    }
+
+    /// <summary>The bundled mysqldump of a tool version.</summary>
+    public static string MySQLDumpExecutable(string version) => "dump_" + version + ".exe";
+
+    /// <summary>
+    /// A postgresql:// connection URI. The database is spelled by its server bytes when they are
+    /// given (hex), else as UTF-8; parameter values are spelled in the code page the tool reads.
+    /// </summary>
+    public static string PostgreSQLURI(SyncEndpoint.Tcp endpoint, string database, string user, List<(string Name, string Value)> parameters, string databaseBytes)
+    {
+        var builder = new StringBuilder("postgresql://");
+        if (!string.IsNullOrEmpty(user)) builder.Append(PercentEncoded(user, Encoding.UTF8)).Append('@');
+        var host = endpoint.Host ?? "";
+        builder.Append(host.Contains(':') && !host.StartsWith("[", StringComparison.Ordinal) ? "[" + host + "]" : PercentEncoded(host, Encoding.UTF8));
+        if (!string.IsNullOrEmpty(endpoint.Port)) builder.Append(':').Append(endpoint.Port);
+        builder.Append('/');
+        if (!string.IsNullOrEmpty(databaseBytes))
+        {
+            for (var index = 0; index + 1 < databaseBytes.Length; index += 2)
+                builder.Append('%').Append(databaseBytes, index, 2);
+        }
+        else
+        {
+            builder.Append(PercentEncoded(database ?? "", Encoding.UTF8));
+        }
+        var separator = '?';
+        foreach (var (name, value) in parameters)
+        {
+            builder.Append(separator).Append(PercentEncoded(name, Encoding.UTF8)).Append('=').Append(PercentEncoded(value ?? "", IsCodePageText(value) ? CodePage : Encoding.UTF8));
+            separator = '&';
+        }
+        return builder.ToString();
+    }
+
+    /// <summary>
+    /// A TLS key or certificate whose path the tool cannot open, copied as a secret file into the
+    /// ASCII folder under <paramref name="name"/>; the path the tool gets instead.
+    /// </summary>
+    public static string ToolTLSFile(string path, string name, string folder, List<SyncSecretFile> secretFiles)
+    {
+        var copy = System.IO.Path.Combine(folder, name);
+        secretFiles.Add(new SyncSecretFile(copy, System.IO.File.ReadAllText(path)));
+        return copy;
+    }
 }
