@@ -92,7 +92,7 @@ namespace MelsaVel.Source.Drivers.Athena
             // Only Command and Fetch text can be paged; everything else, including structure and
             // creation requests, goes through the synchronous Execute and reaches the callback
             // once as the final result.
-            if (client == null || q.Type is not QueryType.Command and not QueryType.Fetch
+            if (client == null || q.Type is not QueryType.Data and not QueryType.Fetch
                 || string.IsNullOrWhiteSpace(q.Raw)
                 || ATDatabase.StructureTable(q.Raw) != null
                 || q.Raw.StartsWith("-- MelsaVel joins the lines of the statement\n", StringComparison.Ordinal))

@@ -2,14 +2,6 @@ using System;
 
 namespace MelsaVel.Source.Drivers.Athena
 {
-    enum AwsErrorKind
-    {
-        Signing,
-        Transport,
-        Service,
-        Cancelled,
-    }
-
     /// <summary>
     /// A problem raised while talking to an AWS service, from signing or the
     /// transport through to parsing the service's own error body.

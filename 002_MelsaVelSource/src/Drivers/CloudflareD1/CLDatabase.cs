@@ -9,9 +9,6 @@ using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.UIComponents.TextInput;
-using MelsaVel.Source.Drivers.Redshift;
-using MelsaVel.Source.Enemurations;
 using MelsaVel.Source.Utils;
 
 namespace MelsaVel.Source.Drivers.CloudflareD1

@@ -99,7 +99,7 @@ namespace MelsaVel.Source.Drivers.DynamoDB
 									listTablesRequest.ExclusiveStartTableName = lastTableName;
 								}
 
-								var response = Client.ListTables(listTablesRequest);
+								var response = Client.ListTablesAsync(listTablesRequest).GetAwaiter().GetResult();
 								if (response.HttpStatusCode != HttpStatusCode.OK)
 								{
 									result.Message = "Unknown error";
@@ -122,10 +122,10 @@ namespace MelsaVel.Source.Drivers.DynamoDB
 								result.Message = "Ok";
 								result.Status = StatusType.Valid.RawValue;
 								result.Columns = DNQueryResult.GetColumns(new List<string> { "name" }, q.GuessTableName());
-								var ddColumn = new Dictionary<int, ColumnInterface>();
+								var tableColumn = new Dictionary<int, ColumnInterface>();
 								foreach (var column in result.Columns)
 								{
-									ddColumn[column.Index] = column;
+									tableColumn[column.Index] = column;
 								}
 								var listQueryResult = new List<List<string>>(tableNames.Count);
 								foreach (var tableName in tableNames)
@@ -133,7 +133,7 @@ namespace MelsaVel.Source.Drivers.DynamoDB
 									listQueryResult.Add(new List<string> { tableName });
 								}
 								
-								result.Rows = DNQueryResult.GetRows(listQueryResult, ddColumn, q.UseCompactRows);
+								result.Rows = DNQueryResult.GetRows(listQueryResult, tableColumn, q.UseCompactRows);
 							}
 						}
 						catch (Exception exc)
@@ -150,7 +150,7 @@ namespace MelsaVel.Source.Drivers.DynamoDB
 						try
 						{
 							var scanRequest = BuildScanRequestFromDictionary(dict);
-							var response = Client.Scan(scanRequest);
+							var response = Client.ScanAsync(scanRequest).GetAwaiter().GetResult();
 							// Only the first page of the scan is returned; LastEvaluatedKey is not
 							// followed, so paging relies on ExclusiveStartKey in the request text.
 							var rows = DNQueryResult.GetRows(response.Items ?? new(), q);

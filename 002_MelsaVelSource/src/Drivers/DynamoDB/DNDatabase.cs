@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using MelsaVel.Source.Drivers.PG.Base;
-using MelsaVel.Source.Drivers.PG.Core;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
@@ -14,7 +12,6 @@ using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
-using Color = System.Windows.Media.Color;
 
 namespace MelsaVel.Source.Drivers.DynamoDB
 {

@@ -157,9 +157,9 @@ namespace MelsaVel.Source.Drivers.ElasticSearch
             }
             if (mappings == null)
             {
-                foreach (var indexInfo in response.Select(pair => pair.Value).OfType<JsonObject>())
+                foreach (var info in response.Select(pair => pair.Value).OfType<JsonObject>())
                 {
-                    mappings = indexInfo["mappings"]?["properties"] as JsonObject;
+                    mappings = info["mappings"]?["properties"] as JsonObject;
                     if (mappings != null)
                     {
                         break;
@@ -601,7 +601,7 @@ namespace MelsaVel.Source.Drivers.ElasticSearch
                 }
                 // Any failed page replaces the whole result, and the rows gathered so far are
                 // thrown away.
-                if (page.Status != MelsaVel.Core.APIs.ResponseStatus.Success)
+                if (page.Status != QueryStatus.Success)
                 {
                     failure = (ESQueryResult)page;
                 }
@@ -617,7 +617,7 @@ namespace MelsaVel.Source.Drivers.ElasticSearch
             }
             return new ESQueryResult
             {
-                Status = MelsaVel.Core.APIs.ResponseStatus.Success,
+                Status = QueryStatus.Success,
                 Message = "Ok",
                 Rows = allRows,
                 Columns = columns ?? new List<ColumnInterface>(),

@@ -180,7 +180,7 @@ namespace MelsaVel.Source.Drivers.ElasticSearch
                 catch (Exception error)
                 {
                     throw new ESHttpException(
-                        ESHttpErrorKind.Protocol,
+                        ESHttpErrorKind.InvalidJson,
                         "Elasticsearch returned invalid JSON",
                         inner: error);
                 }
@@ -194,28 +194,28 @@ namespace MelsaVel.Source.Drivers.ElasticSearch
             catch (OperationCanceledException error)
             {
                 throw new ESHttpException(
-                    ESHttpErrorKind.Connection,
+                    ESHttpErrorKind.Network,
                     "The Elasticsearch request timed out",
                     inner: error);
             }
             catch (AuthenticationException error)
             {
                 throw new ESHttpException(
-                    ESHttpErrorKind.TlsValidation,
+                    ESHttpErrorKind.TLSValidationFailed,
                     "Unable to verify the TLS certificate for " + _endpoint.Host,
                     inner: error);
             }
             catch (HttpRequestException error) when (LooksLikeTlsError(error))
             {
                 throw new ESHttpException(
-                    ESHttpErrorKind.TlsValidation,
+                    ESHttpErrorKind.TLSValidationFailed,
                     "Unable to verify the TLS certificate for " + _endpoint.Host,
                     inner: error);
             }
             catch (Exception error)
             {
                 throw new ESHttpException(
-                    ESHttpErrorKind.Connection,
+                    ESHttpErrorKind.Network,
                     error.Message,
                     inner: error);
             }

@@ -190,7 +190,7 @@ namespace MelsaVel.Source.Drivers.InfluxDB
 				{
 					row.TryGetValue("table_name", out var name);
 					row.TryGetValue("table_type", out var kind);
-					return new List<string?> { name?.Text, kind?.Text };
+					return new List<string?> { name.Text, kind.Text };
 				}).ToList());
 				result.Status = 0;
 				return result;

@@ -45,7 +45,7 @@ namespace MelsaVel.Source.Drivers.InfluxDB
             // Every column gets the VarChar type code; the server type string is kept only as the
             // display type.
             Columns = columns.Select((column, index) =>
-                    (ColumnInterface)new ColumnData(column.name, index, -1, (int)ColumnType.VarChar, 0,
+                    (ColumnInterface)new ColumnData(column.name, index, -1, 35, 0,
                         DataTypeHelper.IXTypeStr(column.type), "", "", item.Schema, item.Name))
                 .ToList();
             columnMap = Columns.ToDictionary(column => column.Index, column => column);

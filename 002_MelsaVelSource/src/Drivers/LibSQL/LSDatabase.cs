@@ -8,7 +8,6 @@ using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.QueryExecutor.Core;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 

@@ -12,11 +12,9 @@ using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Service.Items;
 using MelsaVel.Source.Service.Sync;
 using MelsaVel.Source.Utils;
 using static MelsaVel.Source.Drivers.SQL.Base.DatabaseUtils;
-using static MelsaVel.Source.Service.Items.TablePropertyService;
 using static MelsaVel.Source.Utils.StringExtension;
 using static MelsaVel.Source.Utils.StringUtils;
 
@@ -55,8 +53,8 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         public nint catalog;
         public nint def;
 
-        public uint length;
-        public uint max_length;
+        public CULong length;
+        public CULong max_length;
         public uint name_length;
         public uint org_name_length;
         public uint table_length;

@@ -151,7 +151,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 				// The native row and length arrays both hold one entry per column, so the buffers
 				// set up at construction are reused for every row.
 				System.Runtime.InteropServices.Marshal.Copy(ptr, CompactValues, 0, CompactValues.Length);
-				System.Runtime.InteropServices.Marshal.Copy(MADatabase.mysql_fetch_lengths(res), CompactLengths, 0, CompactLengths.Length);
+				MySQLNativeLengths.Copy(MADatabase.mysql_fetch_lengths(res), CompactLengths);
 				destination.Add(CompactMySqlRowWriter.AddRow(
 					CompactValues,
 					CompactLengths,
@@ -210,7 +210,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 				}
 				string OriginalName = DatabaseUtils.StringFromNativeUtf8(Field.org_name) ?? "";
 				var Encoding = (int)Field.charsetnr;
-				var Length = (int)Field.length;
+				var Length = (int)Field.length.Value;
 				var FieldType = (int)Field.type;
 
 				var Col = new ColumnData(Name, i, Encoding, FieldType, Length, DataTypeHelper.MATypeStr(Field.type), OriginalName, "", Database, Table);
@@ -238,7 +238,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 			while (row != IntPtr.Zero)
 			{
 				System.Runtime.InteropServices.Marshal.Copy(row, rowValues, 0, rowValues.Length);
-				System.Runtime.InteropServices.Marshal.Copy(MADatabase.mysql_fetch_lengths(res), lengths, 0, lengths.Length);
+				MySQLNativeLengths.Copy(MADatabase.mysql_fetch_lengths(res), lengths);
 				index += 1;
 				var rdata = new System.Collections.Generic.Dictionary<int, FieldDataInterface>();
 				foreach (var keyValue in columns)
@@ -322,7 +322,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 			while (row != IntPtr.Zero && index < size)
 			{
 				System.Runtime.InteropServices.Marshal.Copy(row, rowValues, 0, rowValues.Length);
-				System.Runtime.InteropServices.Marshal.Copy(MADatabase.mysql_fetch_lengths(res), lengths, 0, lengths.Length);
+				MySQLNativeLengths.Copy(MADatabase.mysql_fetch_lengths(res), lengths);
 				index += 1;
 				var rdata = new System.Collections.Generic.Dictionary<int, FieldDataInterface>();
 				foreach (var keyValue in columns)

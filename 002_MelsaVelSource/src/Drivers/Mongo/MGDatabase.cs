@@ -5,22 +5,16 @@ using System.Linq;
 using System.Data;
 using System.Numerics;
 using System.Web;
-using System.Windows.Shapes;
 
-using GlobalExtensionMethods;
 using Newtonsoft.Json;
 
 using System.Runtime.InteropServices;
 
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Models;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SwiftSQLConn;
-using MelsaVel.Source.Drivers.Redis;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Debug;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
 

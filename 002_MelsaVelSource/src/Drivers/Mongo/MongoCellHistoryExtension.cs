@@ -69,7 +69,7 @@ namespace MelsaVel.Source.Drivers.Mongo
         /// </summary>
         internal string Json => IsValid
             ? Kind == MongoValueKind.String
-                ? JsonEncodedString ? Text : SQL.Base.TPJson.Quote(Text ?? "")
+                ? JsonEncodedString ? Text : TPJson.Quote(Text ?? "")
                 : Kind == MongoValueKind.Missing || Kind == default(MongoValueKind) || Kind == MongoValueKind.Constant ? "null" : Text ?? "null"
             : Text ?? "null";
     }

@@ -374,7 +374,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             {
                 try
                 {
-                    return JsonSerializer.Serialize(value, value.GetType(), null);
+                    return JsonSerializer.Serialize(value, value.GetType(), (JsonSerializerOptions)null);
                 }
                 catch (NotSupportedException)
                 {

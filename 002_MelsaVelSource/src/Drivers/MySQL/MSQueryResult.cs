@@ -151,7 +151,7 @@ namespace MelsaVel.Source.Drivers.MySQL {
                 // Copies the row pointers and lengths into reused buffers, since the library's
                 // arrays are valid only until the next fetch.
                 Marshal.Copy(rowPt, CompactValues, 0, CompactValues.Length);
-                Marshal.Copy(lengthsPt, CompactLengths, 0, CompactLengths.Length);
+                MySQLNativeLengths.Copy(lengthsPt, CompactLengths);
 
                 RowInterface row = CompactMySqlRowWriter.AddRow(
                     CompactValues,
@@ -198,7 +198,7 @@ namespace MelsaVel.Source.Drivers.MySQL {
                 string name = DatabaseUtils.StringFromNativeUtf8(field.name) ?? "";
                 string orgName = DatabaseUtils.StringFromNativeUtf8(field.org_name) ?? "";
                 int charset = (int)field.charsetnr;
-                int length = (int)field.length;
+                int length = (int)field.length.Value;
                 int type = (int)field.type;
 
                 ColumnInterface column = new ColumnData(
@@ -236,7 +236,7 @@ namespace MelsaVel.Source.Drivers.MySQL {
             int count = 0;
             while (rowPt != IntPtr.Zero) {
                 Marshal.Copy(rowPt, values, 0, values.Length);
-                Marshal.Copy(MSDatabase.mysql_fetch_lengths(res), valueLengths, 0, valueLengths.Length);
+                MySQLNativeLengths.Copy(MSDatabase.mysql_fetch_lengths(res), valueLengths);
 
                 count++;
                 var fields = new Dictionary<int, FieldDataInterface>();
@@ -309,7 +309,7 @@ namespace MelsaVel.Source.Drivers.MySQL {
             int count = 0;
             while (rowPt != IntPtr.Zero && count < size) {
                 Marshal.Copy(rowPt, values, 0, values.Length);
-                Marshal.Copy(MSDatabase.mysql_fetch_lengths(res), valueLengths, 0, valueLengths.Length);
+                MySQLNativeLengths.Copy(MSDatabase.mysql_fetch_lengths(res), valueLengths);
 
                 count++;
                 var fields = new Dictionary<int, FieldDataInterface>();

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Windows;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Windows;
-using SkiaSharp;
 using System.Diagnostics.CodeAnalysis;
 
 namespace MelsaVel.Source.Drivers.MySQL8 {

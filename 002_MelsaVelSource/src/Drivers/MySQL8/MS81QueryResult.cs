@@ -167,7 +167,7 @@ internal class MS81QueryResult : QueryResultInterface, MultiResultSetQueryResult
             // The client library reuses its row and length arrays on every fetch, so both are
             // copied into the reused buffers before the writer reads them.
             Marshal.Copy(row, CompactValues, 0, CompactValues.Length);
-            Marshal.Copy(lengths, CompactLengths, 0, CompactLengths.Length);
+            MySQLNativeLengths.Copy(lengths, CompactLengths);
 
             var resultRow = CompactMySqlRowWriter.AddRow(
                 CompactValues,
@@ -216,7 +216,7 @@ internal class MS81QueryResult : QueryResultInterface, MultiResultSetQueryResult
             var columnName = DatabaseUtils.StringFromNativeUtf8(field.name) ?? "";
             var originalColumnName = DatabaseUtils.StringFromNativeUtf8(field.org_name) ?? "";
             var charset = (int)field.charsetnr;
-            var length = (int)field.length;
+            var length = (int)field.length.Value;
             var typeCode = (int)field.type;
 
             ColumnInterface column = new ColumnData(columnName, i, charset, typeCode, length,
@@ -245,7 +245,7 @@ internal class MS81QueryResult : QueryResultInterface, MultiResultSetQueryResult
         while (row != IntPtr.Zero)
         {
             Marshal.Copy(row, valueBuffer, 0, valueBuffer.Length);
-            Marshal.Copy(MS81Database.mysql_fetch_lengths(res), sizeBuffer, 0, sizeBuffer.Length);
+            MySQLNativeLengths.Copy(MS81Database.mysql_fetch_lengths(res), sizeBuffer);
 
             cnt++;
 
@@ -331,7 +331,7 @@ internal class MS81QueryResult : QueryResultInterface, MultiResultSetQueryResult
         while (row != IntPtr.Zero && cnt < size)
         {
             Marshal.Copy(row, valueBuffer, 0, valueBuffer.Length);
-            Marshal.Copy(MS81Database.mysql_fetch_lengths(res), sizeBuffer, 0, sizeBuffer.Length);
+            MySQLNativeLengths.Copy(MS81Database.mysql_fetch_lengths(res), sizeBuffer);
 
             cnt++;
 

@@ -88,8 +88,8 @@ namespace MelsaVel.Source.Drivers.MySQL8
             public IntPtr db;
             public IntPtr catalog;
             public IntPtr def;
-            public uint length;
-            public uint max_length;
+            public CULong length;
+            public CULong max_length;
             public uint name_length;
             public uint org_name_length;
             public uint table_length;

@@ -148,7 +148,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
                 // The native row and lengths arrays are copied into reused buffers, so AddRow must
                 // take what it needs before the next fetch overwrites them.
                 Marshal.Copy(rowValues, CompactValues, 0, CompactValues.Length);
-                Marshal.Copy(lengths, CompactLengths, 0, CompactLengths.Length);
+                MySQLNativeLengths.Copy(lengths, CompactLengths);
                 RowInterface row = CompactMySqlRowWriter.AddRow(
                     CompactValues,
                     CompactLengths,
@@ -194,7 +194,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
                 string name = DatabaseUtils.StringFromNativeUtf8(field.name) ?? "";
                 string orgName = DatabaseUtils.StringFromNativeUtf8(field.org_name) ?? "";
                 int charsetNr = (int)field.charsetnr;
-                int length = (int)field.length;
+                int length = (int)field.length.Value;
                 int type = (int)field.type;
 
                 ColumnInterface column = new ColumnData(
@@ -229,7 +229,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
             while (row != IntPtr.Zero)
             {
                 Marshal.Copy(row, columnValues, 0, columnValues.Length);
-                Marshal.Copy(MS8Database.mysql_fetch_lengths(res), lengths, 0, lengths.Length);
+                MySQLNativeLengths.Copy(MS8Database.mysql_fetch_lengths(res), lengths);
                 count++;
 
                 var fields = new Dictionary<int, FieldDataInterface>();
@@ -317,7 +317,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
             while (row != IntPtr.Zero && count < size)
             {
                 Marshal.Copy(row, columnValues, 0, columnValues.Length);
-                Marshal.Copy(MS8Database.mysql_fetch_lengths(res), lengths, 0, lengths.Length);
+                MySQLNativeLengths.Copy(MS8Database.mysql_fetch_lengths(res), lengths);
                 count++;
 
                 var fields = new Dictionary<int, FieldDataInterface>();

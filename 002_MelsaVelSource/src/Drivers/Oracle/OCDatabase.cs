@@ -24,7 +24,6 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 
 using MelsaVel.Source.Drivers.SQL.Protocols;
 
-using MelsaVel.Source.Extension;
 
 using MelsaVel.Source.Models;
 
@@ -102,7 +101,7 @@ namespace MelsaVel.Source.Drivers.Oracle
 
         static string DataSource(ConnectionParams p)
         {
-            var tls = p.TLSMode != TLSMode.None;
+            var tls = p.TLSMode != 0;
             // An empty port falls back to the default listener port 1521.
             var port = string.IsNullOrWhiteSpace(p.Port) ? "1521" : p.Port.Trim();
             // "SID" chooses SID=. Any other database type connects by SERVICE_NAME.

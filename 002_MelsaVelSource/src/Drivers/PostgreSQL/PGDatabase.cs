@@ -11,7 +11,6 @@ using System.Numerics;
 using System.Text.Encodings.Web;
 using System.Web;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Service.Connect;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Drivers.SQL.Base;

@@ -855,18 +855,18 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             {
                 // A constant, meaning an SQL expression chosen in the editor, is inserted as is
                 // and takes priority over any typed value.
-                var constant = row.Constant((uint)column.Index);
+                var constant = row.Constant(column.Index);
                 if (constant != null)
                 {
                     sets.Add(column.Name.AddDoubleQuote() + " = " + constant);
                 }
                 else
                 {
-                    var editedRaw = row.EditedRaw((uint)column.Index);
+                    var editedRaw = row.EditedRaw(column.Index);
                     if (editedRaw != null)
                     {
                         // Values edited as hex are written as an X'…' byte literal.
-                        if (row.LastIsHex((uint)column.Index))
+                        if (row.LastIsHex(column.Index))
                         {
                             sets.Add(column.Name.AddDoubleQuote() + " = " + "X'" + editedRaw + "'");
                         }
@@ -898,7 +898,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             // never matches.
             foreach (var column in primaries)
             {
-                var editedRaw = row.Raw((uint)column.Index);
+                var editedRaw = row.Raw(column.Index);
                 if (editedRaw == null)
                 {
                     wheres.Add(column.Name.AddDoubleQuote() + " IS NULL");
@@ -949,7 +949,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
                 List<string> where = new List<string>();
                 foreach (var column in primaryColumns)
                 {
-                    var raw = row.Raw((uint)column.Index);
+                    var raw = row.Raw(column.Index);
                     if (raw != null)
                     {
                         // Only finite numbers go in unquoted. NaN, Infinity and text that does not
@@ -1016,14 +1016,14 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             var values = new List<string>();
             foreach (var column in columns)
             {
-                var constant = row.Constant((uint)column.Index);
+                var constant = row.Constant(column.Index);
                 if (constant != null)
                 {
                     values.Add(constant);
                 }
                 else
                 {
-                    var raw = row.LastRaw((uint)column.Index);
+                    var raw = row.LastRaw(column.Index);
                     if (raw == null)
                     {
                         values.Add("NULL");
@@ -1040,7 +1040,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
                                 continue;
                             }
                         }
-                        if (row.LastIsHex((uint) column.Index))
+                        if (row.LastIsHex(column.Index))
                         {
                             values.Add("X'" + raw + "'");
                         }

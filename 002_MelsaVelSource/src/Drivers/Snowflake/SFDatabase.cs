@@ -10,7 +10,6 @@ using System.Linq;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using System.IO.Packaging;
-using System.Windows;
 using System.Text.Json;
 using System.Data.Common;
 
