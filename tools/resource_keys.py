@@ -4,6 +4,7 @@
 Run from the repo root:  python3 tools/resource_keys.py [--list]
 Used keys come from 002_MelsaVelSource/src (C# and XAML, XAML held in C# strings included):
   strings   "key".Localized(), TalsaRix.Localized("key"), SetLocalized{Text,Content,Header}("key"),
+            literals shaped like keys in a file that localizes keys held in variables,
             {l:Localized key}, TitleResourceKey = "key", and {DynamicResource key} /
             SetResourceReference(..., "key") on text properties;
   others    {StaticResource key}, {DynamicResource key}, FindResource/TryFindResource("key"),
@@ -133,6 +134,12 @@ def scan():
                 add_string(key)
         for m in re.finditer(r'TitleResourceKey\s*=\s*"(' + IDENT + r')"', text):
             add_string(m.group(1))
+        # A file that localizes keys held in variables (tables of keys, reasons passed on): its literals
+        # shaped like keys (Capitalized_words, not ALL_CAPS, not PART_ names) count as string keys.
+        if re.search(r'Localized\(\s*(?!")[A-Za-z]|SetLocalized\w+\(\s*(?!")[A-Za-z]|SetResourceReference\([^,]+(Content|Text|Header|ToolTip|Title|Placeholder)Property,\s*(?!")[a-z]', text):
+            for key in re.findall(r'"([A-Z][A-Za-z0-9]*(?:_[A-Za-z0-9]+)+)"', text):
+                if re.search(r'[a-z]', key) and not key.startswith("PART_") and not re.fullmatch(r'[A-Z]+_[a-z]_[a-z]+', key):
+                    add_string(key)
         # Format arity of a localized format string.
         for m in re.finditer(r'[Ff]ormat\s*\(', text):
             parts = split_args(balanced(text, m.end() - 1))
