@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.MCP.Wire;
@@ -142,7 +143,7 @@ namespace MelsaVel.Source.MCP
             var databaseService = await MCPMainThread.RunAsync(() => session.DatabaseSv).ConfigureAwait(false);
             return await ChatTableTools.RunAsync(tool, arguments, databaseService).ConfigureAwait(false);
         }
-        public async Task<QueryClassification> ClassifyQueryAsync(Guid connectionId, string query, string database)
+        public async Task<QueryClassification> ClassifyQueryAsync(Guid connectionId, string query, string database = null)
         {
             var session = await SessionAsync(connectionId, database).ConfigureAwait(false);
             return await session.ClassifyQueryAsync(query).ConfigureAwait(false);

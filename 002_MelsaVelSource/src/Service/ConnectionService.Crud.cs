@@ -10,13 +10,9 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Windows;
-using MelsaVel.Source.Common;
-using MelsaVel.Source.Model;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Models.ConnectionSources;
 using MelsaVel.Source.Service.ConnectionSources;
 using MelsaVel.Source.Windows;
-using MelsaVel.Source.Widget;
 
 namespace MelsaVel.Source.Service {
     partial class ConnectionService {
@@ -362,8 +358,7 @@ namespace MelsaVel.Source.Service {
                     proposedGroups.Cast<object>().ToList(),
                     writeConnections,
                     writeGroups,
-                    ref connectionsChanged,
-                    publish: true);
+                    ref connectionsChanged);
             }
             // Listeners are notified outside the lock, so their handlers cannot deadlock on it.
             if (connectionsChanged) {

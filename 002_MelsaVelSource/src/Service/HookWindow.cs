@@ -3,13 +3,9 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
-using MelsaVel.Source.Helpers;
-using MelsaVel.Source.Resource.Languages;
 using MelsaVel.Source.Service.ConnectionSources;
 using MelsaVel.Source.Windows;
-using MelsaVel.Source.Windows.Console;
 using MelsaVel.Source.MCP;
-using MelsaVel.Source.Windows.Messages;
 using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel.Source.Service;
@@ -137,7 +133,7 @@ public static class HookWindow
             else if (!handled && MCPAppIntegration.ParseForwardedIntegrationUrl(message) is { } forwardedUrl)
             {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(
-                    new System.Action(() => MCPAppIntegration.HandleIntegrationUrl(forwardedUrl, forward: false)));
+                    new System.Action(() => MCPAppIntegration.HandleIntegrationUrl(forwardedUrl, allowForwarding: false)));
                 handled = true;
             }
             else if (!handled && MCPAppIntegration.ParseIntegrationUrl(message) is not null)

@@ -6,7 +6,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.MySQL;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Structs;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
@@ -266,7 +265,7 @@ namespace MelsaVel.Source.Drivers.CloudflareD1
             return new List<string>();
         }
 
-        public (List<string> seqs, List<string> types) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

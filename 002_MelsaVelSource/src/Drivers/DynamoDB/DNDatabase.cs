@@ -9,7 +9,6 @@ using MelsaVel.Source.Drivers.PG.Core;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Extensions;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
@@ -242,7 +241,7 @@ namespace MelsaVel.Source.Drivers.DynamoDB
             return new List<string>();
         }
 
-        public (List<string> typeDefs, List<string> sequenceDefs) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(SQLItem item, QueryResultInterface res)
         {
             return (new List<string>(), new List<string>());
         }

@@ -10,7 +10,6 @@ using System.Linq;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using System.IO.Packaging;
-using MelsaVel.Source.Drivers.SQL.Base.RowCondition;
 using System.Windows;
 using System.Text.Json;
 using System.Data.Common;
@@ -848,7 +847,7 @@ namespace MelsaVel.Source.Drivers.Snowflake
         {
             return new List<string>();
         }
-        public (List<string> sequences, List<string> defineTypes) TableSequenceAndDefineTypeStatements(
+        public (List<string>, List<string>) TableSequenceAndDefineTypeStatements(
             SQLItem item,
             QueryResultInterface res
         )

@@ -16,6 +16,7 @@ using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.Windows.MCP
 {
+    using MelsaVel = global::MelsaVel.Source.MCP.MelsaVel;
     public partial class MCPTokenSetupWindow : Window
     {
         private static MCPTokenSetupWindow shared;
@@ -216,7 +217,7 @@ namespace MelsaVel.Source.Windows.MCP
                     true,
                     true,
                     connectionPermissions));
-                token = result.Token;
+                token = result.PlaintextToken;
             }
             catch (Exception ex)
             {
@@ -343,7 +344,7 @@ namespace MelsaVel.Source.Windows.MCP
 
         private void GroupExpansionChanged(MCPTokenConnectionGroupNode node, bool expanded)
         {
-            int value = expanded ? 1 : 0;
+            bool value = expanded;
             // The expansion is stored as 1 or 0 on both the tree's group object and the live group
             // found by key, so both copies agree.
             node.Group.IsExpanded = value;
