@@ -24,6 +24,8 @@ SRC = os.path.join(ROOT, "src")
 
 IDENT = r"[A-Za-z_][A-Za-z0-9_\-]*"
 RESOURCE_SUFFIX = re.compile(r"^[A-Za-z][A-Za-z0-9_]*(Brush|Icon|DrawingImage|Margin)$")
+# English the code itself gives beside a key, for helpers such as Text("key", "English") that fall back to it.
+ENGLISH = {}
 TEXT_PROPERTIES = ("Content", "Text", "Header", "ToolTip", "Title", "Placeholder", "Label", "Watermark")
 
 
@@ -86,7 +88,8 @@ def split_args(args):
 
 
 def literals(text):
-    return re.findall(r'(?<![\\$@])"(' + IDENT + r')"', text)
+    """The whole string literals of an expression, leaving out pieces joined to others with +."""
+    return re.findall(r'(?<![\\$@])(?<!\+\s)(?<!\+)"(' + IDENT + r')"(?!\s*\+)', text)
 
 
 def is_text_property(prop):
@@ -132,6 +135,9 @@ def scan():
         for m in re.finditer(r'SetLocalized(?:Text|Content|Header)\s*\(', text):
             for key in literals(split_args(balanced(text, m.end() - 1))[0]):
                 add_string(key)
+        for m in re.finditer(r'\b(?:Text|Format|Localize)\(\s*"(' + IDENT + r')",\s*"((?:[^"\\]|\\.)*)"', text):
+            add_string(m.group(1), len(set(re.findall(r'\{(\d+)\}', m.group(2)))))
+            ENGLISH[m.group(1)] = m.group(2)
         for m in re.finditer(r'TitleResourceKey\s*=\s*"(' + IDENT + r')"', text):
             add_string(m.group(1))
         # A file that localizes keys held in variables (tables of keys, reasons passed on): its literals
