@@ -14,7 +14,7 @@ using MelsaVel.Source.Resource.SQL;
 using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Model;
 using FendaTor;
-using DatabaseHelper = MelsaVel.Source.Helper.DatabaseHelper;
+using DatabaseHelper = MelsaVel.Source.Service.DatabaseHelper;
 using CompletionVersion = System.Int64;
 
 namespace MelsaVel.Source.Service

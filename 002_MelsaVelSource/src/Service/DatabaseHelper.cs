@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.MCP;
+
+namespace MelsaVel.Source.Service
+{
+    /// <summary>
+    /// Helpers shared by the drivers, the workspace and the exports: reshaping result rows,
+    /// splitting and cleaning query text, and reading definition rows.
+    /// </summary>
+    public static partial class DatabaseHelper
+    {
+        /// <summary>
+        /// Catalog queries return one row per column pair of a composite key. Rows that hold the
+        /// same values in <paramref name="mergeColumns"/> are merged into the first of them, and the
+        /// values of <paramref name="splitColumns"/> are joined with ',' in row order, so callers
+        /// split them back into column lists. The order of first appearance is kept.
+        /// </summary>
+        public static List<RowInterface> PreprocesRows(this List<RowInterface> rows, List<string> splitColumns, List<string> mergeColumns)
+        {
+            var result = new List<RowInterface>();
+            if (rows == null) return result;
+
+            var groups = new Dictionary<string, (RowInterface Row, List<List<string>> Values)>();
+            foreach (RowInterface row in rows)
+            {
+                if (row == null) continue;
+                string key = string.Join("\u001F", mergeColumns.Select(name => row.Raw(name) ?? "\u0000"));
+                if (!groups.TryGetValue(key, out var group))
+                {
+                    group = (row, splitColumns.Select(_ => new List<string>()).ToList());
+                    groups[key] = group;
+                    result.Add(row);
+                }
+                for (int i = 0; i < splitColumns.Count; i++)
+                {
+                    string value = row.Raw(splitColumns[i]);
+                    if (value != null) group.Values[i].Add(value);
+                }
+            }
+
+            foreach (var group in groups.Values)
+            {
+                for (int i = 0; i < splitColumns.Count; i++)
+                {
+                    if (group.Values[i].Count > 1)
+                    {
+                        group.Row.Set(string.Join(",", group.Values[i]), splitColumns[i]);
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The statements of the text as the workspace runs them, and whether every one of them
+        /// only reads. With <paramref name="safeMode"/>, text in DELIMITER blocks is kept together.
+        /// </summary>
+        public static (List<string>, bool) SplitQueries(DatabaseService databaseSv, string query, bool safeMode = false)
+        {
+            var (queries, _) = QueryClassifier.SplitQueries(databaseSv, query, safeMode);
+            bool readOnly = QueryClassifier.ClassifyTier(query, databaseSv).Tier == QueryTier.Safe;
+            return (queries, readOnly);
+        }
+
+        /// <summary>
+        /// The text without its comments: "-- ..." to the end of the line and "/* ... */" blocks.
+        /// Quoted strings and quoted names are copied as they stand; line breaks are kept.
+        /// </summary>
+        public static string RemoveComment(string query)
+        {
+            if (string.IsNullOrEmpty(query)) return query ?? "";
+
+            var sb = new StringBuilder(query.Length);
+            int i = 0;
+            while (i < query.Length)
+            {
+                char c = query[i];
+                if (c == '\'' || c == '"' || c == '`')
+                {
+                    int end = i + 1;
+                    while (end < query.Length)
+                    {
+                        if (query[end] == '\\' && c != '`' && end + 1 < query.Length)
+                        {
+                            end += 2;
+                            continue;
+                        }
+                        if (query[end] == c)
+                        {
+                            // A doubled quote stays inside the string.
+                            if (end + 1 < query.Length && query[end + 1] == c)
+                            {
+                                end += 2;
+                                continue;
+                            }
+                            break;
+                        }
+                        end++;
+                    }
+                    end = Math.Min(end, query.Length - 1);
+                    sb.Append(query, i, end - i + 1);
+                    i = end + 1;
+                }
+                else if (c == '-' && i + 1 < query.Length && query[i + 1] == '-')
+                {
+                    while (i < query.Length && query[i] != '\n' && query[i] != '\r') i++;
+                }
+                else if (c == '/' && i + 1 < query.Length && query[i + 1] == '*')
+                {
+                    int close = query.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    i = close < 0 ? query.Length : close + 2;
+                }
+                else
+                {
+                    sb.Append(c);
+                    i++;
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// The creation statement held by a definition row. SHOW CREATE results carry it in a
+        /// "Create ..." column beside the item's name; catalog queries name it create_statement;
+        /// drivers that return the definition alone give it as the only column.
+        /// </summary>
+        public static string GetItemDefinition(RowInterface row)
+        {
+            if (row == null) return null;
+            foreach (ColumnInterface column in row.AllColumns)
+            {
+                if (column.Name != null && column.Name.StartsWith("Create ", StringComparison.OrdinalIgnoreCase))
+                {
+                    return row.Raw(column.Index);
+                }
+            }
+            return row.Raw("create_statement") ?? row.Raw(0);
+        }
+    }
+}
