@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
+using MelsaVel.Source.Windows;
 using static MelsaVel.Source.Windows.AppDelegate;
 using MelsaVel.Source.Windows.Components;
 

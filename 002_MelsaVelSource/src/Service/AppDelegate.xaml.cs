@@ -14,12 +14,10 @@ using MelsaVel.Libraries;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Engines;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Workspace;
 using MelsaVel.Source.Windows.Workspace.Control;
-using MelsaVel.Source.Windows.Workspace.Modal;
 
 namespace MelsaVel.Source.Service
 {

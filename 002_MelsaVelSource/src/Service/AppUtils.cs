@@ -5,6 +5,7 @@ using System.Media;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
+using MelsaVel.Source.Windows;
 using static MelsaVel.Source.Windows.AppDelegate;
 using Window = System.Windows.Window;
 

@@ -103,7 +103,7 @@ namespace MelsaVel.Source.Service
 
             serialQueue.TaskCb += UpdateTask;
         }
-        public void UpdateTaskbar(double val)
+        public void UpdateTaskbar(double val = 0)
         {
             ExecutionOwner?.UpdateTaskbarProgress?.Invoke(val, null);
         }
@@ -121,7 +121,7 @@ namespace MelsaVel.Source.Service
             }
             return null;
         }
-        private void InitDatabase(Action onConnectionCompleted)
+        private void InitDatabase(Action onConnectionCompleted = null)
         {
             // Flags are cleared before a driver is chosen, so a reconnect starts from a fresh
             // state.

@@ -22,10 +22,7 @@ using GenerativeAI.Extensions;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Drivers;
 using MelsaVel.Source.Drivers.SQL.Core;
-using MelsaVel.Source.Drivers.SQL.Factory;
-using MelsaVel.Source.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.Setting;
 using MelsaVel.Source.Service.ConnectionSources;
@@ -35,7 +32,6 @@ using MelsaVel.Source.Windows.Layout;
 using MelsaVel.Source.Windows.Workspace;
 using MelsaVel.Source.Windows.Workspace.Control;
 using System.Diagnostics.CodeAnalysis;
-using MelsaVel.Source.Windows.Workspace.Control.QueryTable;
 
 namespace MelsaVel.Source.Service
 {

@@ -79,6 +79,42 @@ namespace MelsaVel.Source.Service
             this.EnableDisableUndoRedoFeature?.Invoke(null, null);
         }
 
+        private static Stack<IChangeObject> Retire(Stack<IChangeObject> stack, HashSet<RowInterface> rows)
+        {
+            // A stack enumerates from the top, so the kept entries are pushed back bottom first to
+            // keep their order.
+            var kept = new Stack<IChangeObject>();
+            foreach (IChangeObject change in stack.Reverse())
+            {
+                IChangeObject remaining = RetireChange(change, rows);
+                if (remaining != null)
+                {
+                    kept.Push(remaining);
+                }
+            }
+            return kept;
+        }
+
+        private static IChangeObject RetireChange(IChangeObject change, HashSet<RowInterface> rows)
+        {
+            switch (change)
+            {
+                case RowChangeObject row:
+                    return row.Row != null && rows.Contains(row.Row) ? null : change;
+                case MultiRowsChangeObject multi:
+                    var objects = multi.Objects?.Where(o => o.Row == null || !rows.Contains(o.Row)).ToList();
+                    if (objects == null || objects.Count == multi.Objects.Count) return change;
+                    return objects.Count == 0 ? null : new MultiRowsChangeObject(objects, multi.Action);
+                case GroupChangeObject group:
+                    var changes = group.Changes.Select(c => RetireChange(c, rows)).Where(c => c != null).ToList();
+                    return changes.Count == 0 ? null : new GroupChangeObject(changes);
+                case StructurePositionChangeObject position:
+                    return position.Rows != null && position.Rows.Any(state => state.Row != null && rows.Contains(state.Row)) ? null : change;
+                default:
+                    return change;
+            }
+        }
+
         public void Undo(int level)
         {
             for (int i = 1; i <= level; i++)

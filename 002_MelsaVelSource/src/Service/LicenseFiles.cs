@@ -219,10 +219,10 @@ namespace MelsaVel.Source.Service
         {
             try
             {
-                var security = File.GetAccessControl(path);
+                var security = new FileInfo(path).GetAccessControl();
                 var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 security.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.Modify, AccessControlType.Allow));
-                File.SetAccessControl(path, security);
+                new FileInfo(path).SetAccessControl(security);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException)
             {

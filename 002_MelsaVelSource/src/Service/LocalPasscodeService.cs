@@ -4,7 +4,6 @@ using System.Windows;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Layout;
-using MelsaVel.Source.Windows.Preferences.Models;
 using MelsaVel.Source.Windows.Workspace;
 using System.Timers;
 using System.Windows.Interop;

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Globalization;
 using System.Windows.Data;

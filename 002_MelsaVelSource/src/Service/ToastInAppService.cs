@@ -1,3 +1,4 @@
+using System.Linq;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using System.Windows;
 using MelsaVel.Source.Windows.Workspace;

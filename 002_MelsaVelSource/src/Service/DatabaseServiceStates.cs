@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using MelsaVel.Source.Drivers.SQL.Base;
+
+namespace MelsaVel.Source.Service
+{
+    /// <summary>
+    /// Where a tab's part (data, structure, definition, indexes, ...) stands in its loading. Tabs
+    /// start at NotLoaded, Unload or Idle before the first load, and move to Loading, then Loaded or
+    /// Ready; Reloading marks a refresh of a part that was already shown.
+    /// </summary>
+    public enum LoadingState
+    {
+        NotLoaded,
+        Unload,
+        Idle,
+        Loading,
+        Reloading,
+        Loaded,
+        Ready
+    }
+
+    /// <summary>
+    /// The cached statistic of an item tab. None is the state before any load; Disposed is final.
+    /// </summary>
+    public enum ItemStatisticCacheState
+    {
+        None,
+        Loading,
+        Loaded,
+        Failed,
+        Disposed
+    }
+
+    /// <summary>
+    /// Why the pending changes of a workspace were finalized.
+    /// </summary>
+    public enum DatabaseFinalizeReason
+    {
+        Commit,
+        Save,
+        Discard
+    }
+
+    /// <summary>
+    /// What a staged delete did: items never saved are removed outright, saved ones are marked for
+    /// deletion until the changes are committed.
+    /// </summary>
+    public sealed class DeleteSqlItemsResult
+    {
+        public List<SQLItem> RemovedPendingItems { get; } = new List<SQLItem>();
+        public List<SQLItem> MarkedDeleteItems { get; } = new List<SQLItem>();
+        public bool HasChanges => RemovedPendingItems.Count > 0 || MarkedDeleteItems.Count > 0;
+    }
+}
