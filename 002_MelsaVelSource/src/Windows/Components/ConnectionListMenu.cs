@@ -628,7 +628,7 @@ namespace MelsaVel.Source.Windows.Components
                     // The alert is skipped if the owner window has already closed.
                     if (owner.IsLoaded)
                     {
-                        Alert.Show("Something went wrong :/", "Export error", new AlertOption(owner, forceToCenter: true));
+                        Alert.Show("Something went wrong :/", "Export error", new AlertOption(owner));
                     }
                 }
             })
@@ -681,7 +681,7 @@ namespace MelsaVel.Source.Windows.Components
             // batch is cancelled rather than just that group.
             if (distinctItems.OfType<ConnectionGroup>().Any(group => string.IsNullOrWhiteSpace(group.ID)))
             {
-                Alert.Show(TalsaRix.Localized("Cannot_delete_group"), TalsaRix.Localized("Warning"), new AlertOption(owner, forceToCenter: true));
+                Alert.Show(TalsaRix.Localized("Cannot_delete_group"), TalsaRix.Localized("Warning"), new AlertOption(owner));
                 return;
             }
 
@@ -693,7 +693,7 @@ namespace MelsaVel.Source.Windows.Components
 
             if (distinctItems.Count > 1)
             {
-                if (Alert.Show(TalsaRix.Localized("Delete_all_selected_items_with_subitems") + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, forceToCenter: true, type: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+                if (Alert.Show(TalsaRix.Localized("Delete_all_selected_items_with_subitems") + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -717,7 +717,7 @@ namespace MelsaVel.Source.Windows.Components
                     deleteMessage = string.Format(TalsaRix.Localized("Sources_delete_one"), NameOf(distinctItems[0]));
                 }
                 if (deleteMessage.Length > 0 &&
-                    Alert.Show(deleteMessage + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, forceToCenter: true, type: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+                    Alert.Show(deleteMessage + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -750,14 +750,14 @@ namespace MelsaVel.Source.Windows.Components
                     // On a stale snapshot nothing was deleted, so the reload restores the current
                     // rows before the user is told to look again.
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Connection_list_changed_review_and_delete_again"), TalsaRix.Localized("Warning"), new AlertOption(owner, forceToCenter: true));
+                    Alert.Show(TalsaRix.Localized("Connection_list_changed_review_and_delete_again"), TalsaRix.Localized("Warning"), new AlertOption(owner));
                     return;
                 }
 
                 if (result == ConnectionListDeleteResult.PersistenceFailed)
                 {
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner, forceToCenter: true));
+                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner));
                     return;
                 }
             }
@@ -767,7 +767,7 @@ namespace MelsaVel.Source.Windows.Components
                 if (owner.IsLoaded)
                 {
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner, forceToCenter: true));
+                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner));
                 }
             }
             finally
@@ -878,7 +878,7 @@ namespace MelsaVel.Source.Windows.Components
                 return;
             }
 
-            if (Alert.Show(TalsaRix.Localized("Sources_remove_detail"), string.Format(TalsaRix.Localized("Sources_remove_title"), source.Name), new AlertOption(owner, forceToCenter: true, ok: TalsaRix.Localized("Remove"), cancel: TalsaRix.Localized("Cancel"), type: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+            if (Alert.Show(TalsaRix.Localized("Sources_remove_detail"), string.Format(TalsaRix.Localized("Sources_remove_title"), source.Name), new AlertOption(owner, okTitle: TalsaRix.Localized("Remove"), noTitle: TalsaRix.Localized("Cancel"), buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
             {
                 return;
             }

@@ -51,7 +51,8 @@ namespace MelsaVel.Source.Windows.Components
             if (string.IsNullOrEmpty(connection.ID) || sourceID == "local")
                 return await RefusalAsync(sourceID);
 
-            var state = await ConnectionService.CurrentStateAsync(sourceID);
+            // The second item of the state is whether the Source refuses the write (read-only or unwritable).
+            (ConnectionSourceStatus Status, bool Present) state = await ConnectionService.CurrentStateAsync(sourceID);
             // A reload of modified sources may change the state, so it is read again.
             if (state.Present && state.Status == ConnectionSourceStatus.Available
                 && await ConnectionService.ReloadModifiedSourcesAsync())
@@ -83,7 +84,7 @@ namespace MelsaVel.Source.Windows.Components
             var note = status == ConnectionSourceStatus.ReadOnly
                 ? string.Format(TalsaRix.Localized("Sources_read_only"), name)
                 : string.Format(TalsaRix.Localized("Sources_not_available"), name);
-            Alert.Show(message, note, new AlertOption(owner, noticeType: MessageBoxButton.OK, width: 500));
+            Alert.Show(message, note, new AlertOption(owner, buttonType: MessageBoxButton.OK, alertWidth: 500));
         }
     }
 }

@@ -59,8 +59,8 @@ namespace MelsaVel.Source.Windows.Components
                 : string.Format(TalsaRix.Localized("Sources_move_many"), items.Count, destinationName);
             // Only an explicit Yes proceeds; closing the alert counts as cancelling.
             if (Alert.Show(InformativeText(items, clashes, SourceName(originSourceID), destinationName), title,
-                    new AlertOption(owner, button1Title: TalsaRix.Localized("Sources_move"),
-                        button2Title: TalsaRix.Localized("Cancel"), noticeType: MessageBoxButton.YesNo, width: 500))
+                    new AlertOption(owner, okTitle: TalsaRix.Localized("Sources_move"),
+                        noTitle: TalsaRix.Localized("Cancel"), buttonType: MessageBoxButton.YesNo, alertWidth: 500))
                 != MessageBoxResult.Yes)
                 return null;
 

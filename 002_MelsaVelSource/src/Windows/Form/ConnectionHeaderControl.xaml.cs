@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.UI.Theme;
-using MelsaVel.Source.Windows.Data;
 using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel.Source.Windows.Form

@@ -10,11 +10,9 @@ using System.Windows.Media;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Workspace;
-using MelsaVel.Source.Windows.Common;
 using Snowflake.Data.Client;
 using Forms = System.Windows.Forms;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Db.Dump;
 
 namespace MelsaVel.Source.Windows.Form
 {

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using MelsaVel.Source.Controls;
-using MelsaVel.Source.Helpers;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;

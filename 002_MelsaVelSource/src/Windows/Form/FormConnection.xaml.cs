@@ -7,18 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using MelsaVel.Source.AIToolConfig;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.ConnectionSources;
-using MelsaVel.Source.Themes;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.SSHTunnel;
-using MelsaVel.Source.Views;
 using MelsaVel.Source.Windows.Components;
-using MelsaVel.Source.Windows.Form.Security;
 using MelsaVel.Source.Windows.Form.Tags;
-using MelsaVel.Source.Windows.Form.Theme;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 
@@ -125,7 +119,7 @@ namespace MelsaVel.Source.Windows.Form
         }
 
 
-        public void FireConnectionReload(bool close)
+        public void FireConnectionReload(bool close = false)
         {
             // The close flag is passed boxed as the sender, with null event args.
             ConnectionReload?.Invoke(close, null);
@@ -329,7 +323,7 @@ namespace MelsaVel.Source.Windows.Form
             {
                 var alertResult = Alert
                     .Show("You're using SSH Tunnel but the Host IP and SSH Server IP are the same, this could cause a connection issue. We recommend you to replace the Host IP with 127.0.0.1",
-                        title: "Warning", options: new AlertOption(owner: this, buttonMode: MessageBoxButton.YesNo, primaryButtonText: "Change to 127.0.0.1", secondaryButtonText: "Continue", defaultButtonMargin: new Thickness(0, 0, 155, 0)));
+                        title: "Warning", options: new AlertOption(owner: this, buttonType: MessageBoxButton.YesNo, okTitle: "Change to 127.0.0.1", noTitle: "Continue", noMargin: new Thickness(0, 0, 155, 0)));
 
                 // Only the primary button runs the callback. "Continue" leaves the host as
                 // entered.

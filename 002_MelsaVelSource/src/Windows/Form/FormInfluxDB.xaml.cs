@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using MelsaVel.Source.Drivers.InfluxDB;
-using MelsaVel.Source.Helper.Component;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Components;
@@ -98,7 +97,7 @@ namespace MelsaVel.Source.Windows.Form
             // DatabaseConnectHandler, which re-enables the Test button.
             await Task.Run(async () =>
             {
-                bool success = await database.Init(forceProceed: false);
+                bool success = await database.Init(false);
                 if (success) database.Shutdown();
             });
         }

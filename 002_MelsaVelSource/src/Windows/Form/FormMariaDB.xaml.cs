@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using static MelsaVel.Source.Utils.ScreenUtils;
-using static MelsaVel.Source.Utils.SSHTestUtils;
 using System.Runtime;
 
 namespace MelsaVel.Source.Windows.Form
@@ -109,7 +108,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Source.Utils.Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
                 }
             });
         }

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MelsaVel.Helpers;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Components;
-using MelsaVel.Source.Windows.Utils;
 using MelsaVel.Source.Windows.Workspace;
 using WindowsForms = System.Windows.Forms;
 

@@ -9,8 +9,6 @@ using System.Windows.Shapes;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Workspace;
-using MelsaVel.Source.Windows.StartupPopup;
-using MelsaVel.Source.Windows.MainTable;
 
 namespace MelsaVel.Source.Windows.Form
 {
@@ -80,7 +78,7 @@ namespace MelsaVel.Source.Windows.Form
         {
             this.TestButton.IsEnabled = false;
             this.BuildConnection();
-            DatabaseService database = FormConnection.TestService(conn);
+            DatabaseService database = TestService(conn);
             database.DatabaseConnect += DatabaseConnectHandler;
             await Task.Run(async () => {
                 if (await database.Init(false))
@@ -119,7 +117,7 @@ namespace MelsaVel.Source.Windows.Form
             w.Show();
             w.AddConnection(this.conn);
             this.Close();
-            this.FireConnectionReload(hasAlreadyConnected: true);
+            this.FireConnectionReload(true);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Workspace;
-using MelsaVel.Source.Windows.StartupPopup;
 using MelsaVel.Source.Utils;
 using WinForm = System.Windows.Forms;
 
@@ -85,7 +84,7 @@ namespace MelsaVel.Source.Windows.Form
         {
             this.TestButton.IsEnabled = false;
             this.BuildConnection();
-            DatabaseService database = FormConnection.TestService(conn);
+            DatabaseService database = TestService(conn);
             database.DatabaseConnect += DatabaseConnectHandler;
             await System.Threading.Tasks.Task.Run(async () => {
                 if (await database.Init(false))
@@ -123,7 +122,7 @@ namespace MelsaVel.Source.Windows.Form
             w.Show();
             w.AddConnection(this.conn);
             this.Close();
-            this.FireConnectionReload(hasAlreadyConnected: true);
+            this.FireConnectionReload(true);
         }
 
         private void SaveAndClose(object sender, RoutedEventArgs e)

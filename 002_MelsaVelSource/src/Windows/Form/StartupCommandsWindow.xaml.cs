@@ -43,6 +43,27 @@ namespace MelsaVel.Source.Windows.Form
             Keyboard.Focus(EditorController.QueryEditor);
         }
 
+        /// <summary>
+        /// Shows the popup beside a screen point: its left edge offset to the right of the point
+        /// and its middle level with it, or mirrored to the left when the right side has no room,
+        /// kept inside the work area.
+        /// </summary>
+        public void ShowHorAlignAt(Point point, double offset)
+        {
+            var area = SystemParameters.WorkArea;
+            double left = point.X + offset;
+            if (left + Width > area.Right)
+            {
+                left = point.X - offset - Width;
+            }
+
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Left = Math.Max(area.Left, left);
+            Top = Math.Max(area.Top, Math.Min(point.Y - Height / 2, area.Bottom - Height));
+            Show();
+            Activate();
+        }
+
         public void CloseIfNeeded()
         {
             // Stays open while any owned window is shown, so opening a child does not dismiss this

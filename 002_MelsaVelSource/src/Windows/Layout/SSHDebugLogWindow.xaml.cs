@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Main;
-using MelsaVel.Source.Windows.Page;
 using MelsaVel.Source.Windows.Workspace.Control;
 using Application = System.Windows.Application;
 
