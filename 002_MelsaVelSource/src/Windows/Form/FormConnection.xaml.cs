@@ -130,7 +130,12 @@ namespace MelsaVel.Source.Windows.Form
             SharedHeader.Connection = connection;
 
             SharedActions.Connection = connection;
-            SharedActions.RefusesSaving = () => ConnectionSourceGuard.RefusesSavingAsync(connection, this);
+            SharedActions.RefusesSaving = async () =>
+            {
+                if (await ConnectionSourceGuard.RefusesSavingAsync(connection, this)) return true;
+                JoinListIfNew(connection);
+                return false;
+            };
             SharedActions.SSH.UpdateAuthenticationState();
 
             _connectionTagComboBox = comboBox;
@@ -141,6 +146,20 @@ namespace MelsaVel.Source.Windows.Form
             Unloaded += WindowConnectionTagUnloaded;
             ConnectionService.SSHPrivateKeyPassphraseChanged += SSHPrivateKeyPassphraseChanged;
             LoadConnectionTags(false);
+        }
+
+        /// <summary>
+        /// A connection without an ID is new (from "New connection" or a pasted URL): before Save
+        /// or Connect it gets its ID and joins its Source's list, so the form's Save then writes
+        /// its settings there. An existing connection is left as it is.
+        /// </summary>
+        private static void JoinListIfNew(Connection connection)
+        {
+            if (!string.IsNullOrWhiteSpace(connection.ID)) return;
+            var record = connection.BuildRaw();
+            record["ID"] = Guid.NewGuid().ToString().ToUpperInvariant();
+            connection.InitData(record, connection.SourceID);
+            ConnectionService.CreateConnection(connection);
         }
 
         protected void ApplyConnectionTag(Connection connection)

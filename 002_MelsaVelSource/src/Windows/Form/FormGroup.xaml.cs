@@ -139,6 +139,14 @@ namespace MelsaVel.Source.Windows.Form
                     return;
                 }
                 BuildGroup();
+                // A group without an ID is new: it gets its ID and joins its Source's list.
+                if (string.IsNullOrWhiteSpace(Group.ID))
+                {
+                    var record = Group.BuildRaw();
+                    record["ID"] = Guid.NewGuid().ToString().ToUpperInvariant();
+                    Group.InitData(record, Group.SourceID);
+                    ConnectionService.CreateGroup(Group);
+                }
                 Group.Save();
                 SaveGroupIcon();
                 // The sender is passed as the boxed value false, not as this window, and listeners
