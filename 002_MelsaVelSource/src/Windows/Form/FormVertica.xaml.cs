@@ -34,8 +34,8 @@ namespace MelsaVel.Source.Windows.Form
             DatabaseUser.Text = connection.DatabaseUser;
             DatabasePassword.Password = connection.DatabasePassword;
             DatabaseName.Text = connection.Database;
-            // The index follows the SSLMode item order in the XAML, Disable through Verify Full as
-            // 0 to 4.
+            // The index follows the SSLMode item order in the XAML, the driver's codes: Prefer,
+            // Disable, Require, Allow, Verify CA, Verify Full as 0 to 5.
             SSLMode.SelectedIndex = conn.tLSMode;
             // The paths are restored only when exactly three entries exist, in key, cert, CA
             // order. An empty list left by ClearSSLCertifications leaves the buttons on their
