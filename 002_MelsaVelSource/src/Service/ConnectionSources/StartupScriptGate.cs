@@ -9,6 +9,7 @@ using System.Windows;
 using MelsaVel.Libraries;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Windows;
+using MelsaVel.Source.Windows.Layout;
 
 namespace MelsaVel.Source.Service.ConnectionSources
 {
@@ -63,11 +64,18 @@ namespace MelsaVel.Source.Service.ConnectionSources
         private static async Task<StartupScriptDecision> AskAsync(Connection connection, string fingerprint)
         {
             var script = string.Join("\n", new[] { connection.StartupCommands, connection.StartupBashScript }).Trim();
-            var answer = await Alert.ShowAsync(
-                string.Format(TalsaRix.Localized("The connection {0} runs this startup script when it connects:\n\n{1}\n\nRun it?"), connection.Name, script),
-                TalsaRix.Localized("Startup script"),
-                new AlertOption { ButtonType = MessageBoxButton.YesNo, AllowEscapeToDismiss = true });
-            var runs = answer == MessageBoxResult.Yes;
+            // The startup-script prompt shows the script apart from the question; Escape or
+            // "Don't run" answers no.
+            var runs = await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                var prompt = new StartupScriptPromptWindow(
+                    TalsaRix.Localized("Startup script"),
+                    string.Format(TalsaRix.Localized("The connection {0} runs this startup script when it connects. Run it?"), connection.Name),
+                    script);
+                if (AppDelegate.GetOwnerWindow() is { IsLoaded: true } owner) prompt.Owner = owner;
+                prompt.ShowDialog();
+                return prompt.Runs;
+            });
             if (runs)
             {
                 lock (Gate)
