@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using ConnectionRouter.Models;
-using ConnectionRouter.PathFinder;
 
 namespace RalraRa
 {

@@ -2207,7 +2207,7 @@ namespace MelsaVel.Source.Windows.Diagram {
                     // of returning it.
                     item.CachedStructureResult = null;
                     var result = DatabaseSv.FetchStructure(item);
-                    if (result != null && result.Status == StatusCode.Done) {
+                    if (result != null && result.Status == ErrorHandle.StatusCode.OK) {
                         // An empty reply for a table that had columns is ignored, so a failed
                         // fetch does not clear the card.
                         if (result.Rows.Count == 0 && previousColumnCount > 0) return;
@@ -2475,7 +2475,7 @@ namespace MelsaVel.Source.Windows.Diagram {
 
         private void ApplyRowSnapshot(RowChangeObject change, List<SQLItem> currentItems, ref bool rebuildRelations) {
             // Only column and index rows change what a card shows. Other row changes are ignored.
-            if (change.RowType != RowType.Column && change.RowType != RowType.Index) return;
+            if (change.RowType != RowType.Structure && change.RowType != RowType.Index) return;
             var canonical = FindCanonicalForItem(change.Item, currentItems);
             var model = FindModelForItem(change.Item);
             if (canonical == null) {
@@ -2940,7 +2940,7 @@ namespace MelsaVel.Source.Windows.Diagram {
             DatabaseHelper.FormatStructureResult(DatabaseSv, item, result);
             item.CachedStructureResult = result;
             item.CachedStructure = result.Rows;
-            item.IsColumnLoaded = result.Status == StatusCode.Done;
+            item.IsColumnLoaded = result.Status == ErrorHandle.StatusCode.OK;
         }
 
         /// <summary>

@@ -17,8 +17,8 @@ namespace MelsaVel.Source.Windows.Diagram
             bool isSelected,
             double columnVerticalOffset,
             double columnViewportHeight,
-            DiagramConnectionSide? hoverForeignKeyHandleSide,
-            DiagramConnectionSide? activeForeignKeyHandleSide)
+            DiagramConnectionSide? hoverForeignKeyHandleSide = null,
+            DiagramConnectionSide? activeForeignKeyHandleSide = null)
         {
             // Empty bounds draw nothing, including the border, badge and selection outline.
             if (bounds.Width <= 0 || bounds.Height <= 0)

@@ -134,7 +134,7 @@ namespace MelsaVel.Source.Windows.Diagram
         /// Free-end preview: with alternateEnd set, a second fainter path is drawn to that point as
         /// well.
         /// </summary>
-        public void ShowForeignKeyPreview(Point start, Point end, Point? alternateEnd)
+        public void ShowForeignKeyPreview(Point start, Point end, Point? alternateEnd = null)
         {
             _foreignKeyPreviewPrimaryPoints = BuildPreviewPoints(start, end);
             _foreignKeyPreviewSecondaryPoints = alternateEnd.HasValue

@@ -586,7 +586,7 @@ namespace MelsaVel.Source.Windows.Metrics {
         }
 
         public void TickTack() {
-            if (Setting.EventType != MetricsEventType.Time) {
+            if (Setting.EventType != MetricsEventType.Tick) {
                 return;
             }
             if (Setting.IsEditing) {
@@ -889,7 +889,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             // A card that has never run counts as pending only when its timer would fire it: it is
             // timer driven, it has a query, and neither the card nor the board is paused.
             return LoggedAt == null &&
-                   Setting.EventType == MetricsEventType.Time &&
+                   Setting.EventType == MetricsEventType.Tick &&
                    !Setting.StopRefresh &&
                    !boardPaused &&
                    HasQuery;

@@ -427,8 +427,8 @@ public static class MetricsBoardSchema
         new()
         {
             ["data_table"] = [Label("untitled table"), Query],
-            ["bar_chart"] = [Label("untitled bar chart")].Concat(AxisCharts()).ToArray(),
-            ["line_chart"] = [Label("untitled line chart")].Concat(AxisCharts()).ToArray(),
+            ["bar_chart"] = new[] { Label("untitled bar chart") }.Concat(AxisCharts()).ToArray(),
+            ["line_chart"] = new[] { Label("untitled line chart") }.Concat(AxisCharts()).ToArray(),
             ["pie_chart"] =
             [
                 Label("untitled pie chart"),
@@ -1010,9 +1010,9 @@ public static class MetricsBoardSchema
     /// <summary>
     /// This builds a new set on every read. Cache it in loops.
     /// </summary>
-    public static HashSet<string> KnownBoardKeys => new(Board.Select(field => field.Key));
+    public static HashSet<string> KnownBoardKeys => new(Board.Select(@field => @field.Key));
 
-    public static HashSet<string> KnownArrowKeys => new(Arrow.Select(field => field.Key));
+    public static HashSet<string> KnownArrowKeys => new(Arrow.Select(@field => @field.Key));
 
     /// <summary>The board read back as whole numbers: booleans, text and fractions are not counted.</summary>
     public static int? IntValue(object value)
@@ -1275,7 +1275,7 @@ public static class MetricsBoardSchema
             // h at most 4".
             string fixedHeight = info.MaxHeight > 0 ? $", h at most {info.MaxHeight}" : "";
 
-            lines.Add($"| `{type}` | {info.Summary} | {info.Size.width} x {info.Size.height} | {info.MinSize.width} x {info.MinSize.height}{fixedHeight} | {(info.StartsArrows ? "yes" : "no")} |");
+            lines.Add($"| `{type}` | {info.Summary} | {info.Size.Width} x {info.Size.Height} | {info.MinSize.Width} x {info.MinSize.Height}{fixedHeight} | {(info.StartsArrows ? "yes" : "no")} |");
         }
 
         return string.Join("\n", lines);
@@ -1371,7 +1371,7 @@ public static class MetricsBoardSchema
         };
     }
 
-    public static string Json(object value, bool indented = false)
+    public static string Json(this object value, bool indented = false)
     {
         return Newtonsoft.Json.JsonConvert.SerializeObject(value, indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
     }

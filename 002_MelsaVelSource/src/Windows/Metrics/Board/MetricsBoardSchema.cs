@@ -5,7 +5,9 @@ public enum MetricsFieldKind
 {
 	Required,
 	Optional,
-	Managed
+	Managed,
+	State,
+	Cached
 }
 
 /// One persisted JSON clause and its initial value.

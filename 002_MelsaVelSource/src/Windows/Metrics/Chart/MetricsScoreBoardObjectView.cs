@@ -95,7 +95,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 		        canvas?.Deselect(this);
             
 		        // MetricsEventType.Auto + RefreshRate > 0: will not execute again if query not changed
-		        if (Setting.EventType != MetricsEventType.Auto) { return; }
+		        if (Setting.EventType != MetricsEventType.Tick) { return; }
 		        // Same counter preset as on load before calling TickTack.
 		        Setting.TickTackCounter = Setting.RefreshRate;
 		        TickTack();
@@ -136,7 +136,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 		        {
 			        // For Event and None types no query is run here, and the popup opens with
 			        // whatever columns are already loaded.
-			        if (Setting.EventType == MetricsEventType.Auto)
+			        if (Setting.EventType == MetricsEventType.Tick)
 			        {
 				        // Set before the stop check, so the popup still opens after the next
 				        // refresh that completes, even when this one is suppressed.
@@ -165,7 +165,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 	        {
 		        if (Setting.Query != query || controller.ResColumns.Count == 0)
 		        {
-			        if (Setting.EventType == MetricsEventType.Auto)
+			        if (Setting.EventType == MetricsEventType.Tick)
 			        {
 				        WillShowXAxisPopup = true;	// Delay show XAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }

@@ -9,6 +9,7 @@ using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Metrics.Extension;
+using MelsaVel.Source.Windows.Metrics.Models;
 using RalraRa;
 
 namespace MelsaVel.Source.Windows.Metrics.Dropdown
@@ -56,7 +57,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                 var canvas = GetCanvas();
                 canvas?.Deselect(this);
                 
-                if (Setting.EventType != MetricsEventType.Interval)
+                if (Setting.EventType != MetricsEventType.Tick)
                 {
                     return;
                 }
@@ -89,7 +90,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             var showpop = true;
             if (hasQuery && querychanged)
             {
-                if (Setting.EventType == MetricsEventType.Interval)
+                if (Setting.EventType == MetricsEventType.Tick)
                 {
                     WillShowYAxisPopup = true;
                     if (Setting.StopRefresh || IsBoardStopRefresh)
@@ -121,7 +122,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             var showpop = true;
             if (hasQuery && querychanged)
             {
-                if (Setting.EventType == MetricsEventType.Interval)
+                if (Setting.EventType == MetricsEventType.Tick)
                 {
                     WillShowXAxisPopup = true;
                     if (Setting.StopRefresh || IsBoardStopRefresh)

@@ -961,7 +961,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter
 
             // OVERWRITE reuses the sanitized name as is. Otherwise BuildUniquePath picks a name
             // not already taken in the folder, with an empty reserved set.
-            if (config.DuplicateAction == MetricsExporterDuplicateAction.OVERWRITE)
+            if (config.DuplicateAction == MetricsExporterDuplicateAction.Replace)
             {
                 string sanitized = ExportFileNameService.SanitizeFileName(fileName);
                 return Path.Combine(folderPath, sanitized + "." + extension);

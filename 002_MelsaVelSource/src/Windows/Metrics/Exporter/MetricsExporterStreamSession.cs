@@ -354,7 +354,7 @@ internal sealed class MetricsExporterStreamSession : IDisposable
 		// An Override deletes the existing file. Any other action picks a new unique name in the
 		// same directory.
 		if (!File.Exists(FilePath)) return FilePath;
-		if (Config.DuplicateAction == MetricsExporterDuplicateAction.Override)
+		if (Config.DuplicateAction == MetricsExporterDuplicateAction.Replace)
 		{
 			File.Delete(FilePath);
 			return FilePath;
