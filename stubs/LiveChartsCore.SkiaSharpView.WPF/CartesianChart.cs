@@ -17,7 +17,8 @@ namespace LiveChartsCore.SkiaSharpView.WPF
         public enum ChartStyleOption
         {
             Line,
-            Bar
+            Bar,
+            Pie
         }
 
         public static readonly DependencyProperty SeriesProperty = DependencyProperty.Register(

@@ -962,14 +962,14 @@ namespace MelsaVel.Source.Windows.Metrics {
                 ? Board.MetricsBoardRunLog.Status.Error
                 : label == "Cancelled"
                     ? Board.MetricsBoardRunLog.Status.Cancelled
-                    : Board.MetricsBoardRunLog.Status.Success;
+                    : Board.MetricsBoardRunLog.Status.Ok;
             var noted = NotedResult;
             // Each noted result is used by one log entry only. After that it is cleared, so a
             // later status does not repeat it.
             NotedResult = null;
             var message = noted?.Message ?? "";
             // A failure with no message of its own falls back to the status label.
-            if (message.Length == 0 && status != Board.MetricsBoardRunLog.Status.Success) {
+            if (message.Length == 0 && status != Board.MetricsBoardRunLog.Status.Ok) {
                 message = label;
             }
             Log(status, message, noted?.Query ?? "", noted?.Rows, noted?.Columns ?? []);
@@ -982,7 +982,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             }
             var data = GetObjectData();
             var type = data.TryGetValue("type", out var typePlain) ? typePlain as string ?? "" : "";
-            if (status == Board.MetricsBoardRunLog.Status.Success) {
+            if (status == Board.MetricsBoardRunLog.Status.Ok) {
                 // columns the card draws from yet the result lacks draw nothing, which
                 // reads as a working card holding no data
                 var warning = ResultWarning(data, type, columns);

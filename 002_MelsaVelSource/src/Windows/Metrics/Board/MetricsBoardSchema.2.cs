@@ -430,7 +430,7 @@ public static class MetricsBoardSchema
             ["bar_chart"] = new[] { Label("untitled bar chart") }.Concat(AxisCharts()).ToArray(),
             ["line_chart"] = new[] { Label("untitled line chart") }.Concat(AxisCharts()).ToArray(),
             ["pie_chart"] =
-            [
+            new MetricsField[] {
                 Label("untitled pie chart"),
                 Query,
 
@@ -481,7 +481,7 @@ public static class MetricsBoardSchema
                     null,
                     "The theme colour slot of color."
                 )
-            ].Concat(ResultSet).ToArray(),
+            }.Concat(ResultSet).ToArray(),
             ["scoreboard"] =
             [
                 Label("untitled scoreboard"),

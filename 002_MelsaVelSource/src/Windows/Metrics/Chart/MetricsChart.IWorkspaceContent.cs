@@ -18,12 +18,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MelsaVel.Source.Chart;
-using MelsaVel.Source.Database;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Metrics.Models;
-using MelsaVel.Source.Windows.Workspace.Explorer;
 using RalraRa;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -35,6 +33,7 @@ using Slider = System.Windows.Controls.Slider;
 using Separator = System.Windows.Controls.Separator;
 using TextBox = System.Windows.Controls.TextBox;
 using RectangleGeometry = LiveChartsCore.SkiaSharpView.Drawing.Geometries.RectangleGeometry;
+using ChartStyle = LiveChartsCore.SkiaSharpView.WPF.CartesianChart.ChartStyleOption;
 
 namespace MelsaVel.Source.Windows.Metrics.Chart
 {

@@ -15,7 +15,6 @@ using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
 using FendaTor;
 using RalraRa;
-using MelsaVel.Source.Windows.Metrics.Drag;
 
 namespace MelsaVel.Source.Windows.Metrics.Chart;
 
@@ -382,7 +381,7 @@ public class MetricsChartObjectView : MetricsObjectView
                 $"The query of chart \"{label}\" changed, so it no longer reads Result {resultNumber} of the query it was made from. It now reads the first result set.\n\n" +
                 $"To chart Result {resultNumber} again, run the query in a SQL editor, select that result and add it to the Metrics Board.",
                 "Metrics",
-                new AlertOption { Owner = GetWindow(this) });
+                new AlertOption { Owner = Window.GetWindow(this) });
         }));
     }
 

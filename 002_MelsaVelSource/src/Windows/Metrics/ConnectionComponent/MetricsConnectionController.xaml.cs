@@ -16,10 +16,10 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.ConnectionSources;
-using MelsaVel.Source.Expert.Component.RawView;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Metrics.Models;
 using RalraRa;
+using Connection = MelsaVel.Source.Models.Connection;
 
 namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
 {

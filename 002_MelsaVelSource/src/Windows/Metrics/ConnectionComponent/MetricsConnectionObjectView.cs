@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Metrics.Chart;
-using MelsaVel.Source.Windows.Metrics.Drag;
 using MelsaVel.Source.Windows.Metrics.Models;
 using RalraRa;
 

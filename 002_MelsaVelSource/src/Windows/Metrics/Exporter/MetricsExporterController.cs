@@ -265,7 +265,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter {
             ShowNormal();
             // A resource reference keeps following the resource if it changes later. The other
             // states copy the brush once, at the moment they are shown.
-            PauseBtn.SetResourceReference(Control.ForegroundProperty, "MetricsDisableStatusColorBrush");
+            PauseBtn.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "MetricsDisableStatusColorBrush");
             StatusTbl.Text = string.IsNullOrWhiteSpace(message) ? "Error" : message;
             RowsTbl.Text = state;
         }

@@ -14,7 +14,6 @@ using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
 using MelsaVel.Source.Windows.Workspace;
 using RalraRa;
-using TPLocalized;
 using FendaTor;
 
 namespace MelsaVel.Source.Windows.Metrics.Exporter

@@ -471,7 +471,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         {
             ShowNormal();
             // A resource reference, not a fixed brush, so the color follows theme changes.
-            PauseBtn.SetResourceReference(Control.ForegroundProperty, "MetricsDisableStatusColorBrush");
+            PauseBtn.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "MetricsDisableStatusColorBrush");
             StatusTbl.Text = string.IsNullOrWhiteSpace(message) ? "Error" : message;
             RowsTbl.Text = state;
         }

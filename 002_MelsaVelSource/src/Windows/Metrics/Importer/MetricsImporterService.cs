@@ -13,7 +13,6 @@ using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Import;
 using MelsaVel.Source.Windows.Workspace;
 using FendaTor;
 
