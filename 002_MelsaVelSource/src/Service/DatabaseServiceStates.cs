@@ -51,4 +51,25 @@ namespace MelsaVel.Source.Service
         public List<SQLItem> MarkedDeleteItems { get; } = new List<SQLItem>();
         public bool HasChanges => RemovedPendingItems.Count > 0 || MarkedDeleteItems.Count > 0;
     }
+
+    /// <summary>
+    /// How a connection gets its database password (Connection.DatabasePasswordMode): 1 asks on
+    /// every connect, 2 connects with none, 3 takes the output of a shell command.
+    /// </summary>
+    public enum DatabaseConnectionType
+    {
+        ASK_INITIAL = 1,
+        NO_PASSWORD = 2,
+        CMD_COMMAND = 3
+    }
+
+    /// <summary>
+    /// How a connection gets its SSH server password (Connection.ServerPasswordMode): 1 asks on
+    /// every connect, 2 connects with none.
+    /// </summary>
+    public enum ServerConnectionType
+    {
+        ASK_INITIAL = 1,
+        NO_PASSWORD = 2
+    }
 }

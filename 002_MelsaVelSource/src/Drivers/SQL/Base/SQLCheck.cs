@@ -11,6 +11,12 @@ namespace MelsaVel.Source.Drivers.SQL.Base
 {
     sealed class RowCountExceededResult: QueryResultInterface
     {
+        public RowCountExceededResult(QueryParams query, int recordsAffected)
+        {
+            this.Query = query;
+            this.RecordsAffected = recordsAffected;
+        }
+
         public QueryParams Query { get; }
         public int Status => 1;
         public int RecordsAffected { get; }

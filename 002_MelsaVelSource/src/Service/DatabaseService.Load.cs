@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Service.ConnectionSources;
+using MelsaVel.Source.Windows;
+
+namespace MelsaVel.Source.Service
+{
+    /// <summary>
+    /// Loading what the session shows (databases, schemas, items, their metadata), the fetches of
+    /// one item's structure, definition, indexes and counts, and the connection's startup scripts.
+    /// Everything goes through the driver's live connection; with none, nothing is loaded and the
+    /// fetches return an empty result.
+    /// </summary>
+    public partial class DatabaseService
+    {
+        /// <summary>
+        /// Loads the databases, the schemas of the current database and the items of the current
+        /// schema. A current schema the database no longer has gives way to its first schema.
+        /// </summary>
+        public void ReloadData()
+        {
+            var database = AvailableDatabase();
+            if (database == null)
+            {
+                return;
+            }
+
+            LoadDatabases();
+            if (database.HasSchema)
+            {
+                Schemas = database.LoadSchemas(DatabaseName, connection.ShowSystemSchemas == 1) ?? new List<string>();
+                if (Schemas.Count > 0 && !Schemas.Contains(SchemaName))
+                {
+                    SchemaName = Schemas[0];
+                }
+            }
+            else
+            {
+                Schemas = new List<string>();
+            }
+            LoadItems(DatabaseName, SchemaName, connection.IsLazyLoadData());
+        }
+
+        /// <summary>The tables, functions and sequences of the schema become the session's lists.</summary>
+        public void LoadItems(string databaseName, string schemaName, bool lazyLoadItem)
+        {
+            var database = AvailableDatabase();
+            var conn = database?.AvailableConnection();
+            if (conn == null)
+            {
+                return;
+            }
+
+            var sections = database.LoadItems(conn, databaseName, schemaName, lazyLoadItem) ?? new List<SQLItemSection>();
+            Tables = Section(sections, "Tables");
+            Functions = Section(sections, "Functions");
+            Sequences = Section(sections, "Sequences");
+            OnItemsChanged();
+        }
+
+        private static List<SQLItem> Section(List<SQLItemSection> sections, string title)
+        {
+            return sections.FirstOrDefault(section => section.Title == title)?.Members ?? new List<SQLItem>();
+        }
+
+        /// <summary>The tables of another database or schema, leaving the session's lists as they are.</summary>
+        public List<SQLItem> LoadTables(string databaseName, string schemaName)
+        {
+            var database = AvailableDatabase();
+            var conn = database?.AvailableConnection();
+            if (conn == null)
+            {
+                return new List<SQLItem>();
+            }
+            return database.LoadTables(conn, databaseName, schemaName, connection.IsLazyLoadData()) ?? new List<SQLItem>();
+        }
+
+        /// <summary>Primary and unique keys, foreign keys and the other metadata the driver keeps on the item.</summary>
+        public void LoadTableMetaData(SQLItem item)
+        {
+            var database = AvailableDatabase();
+            if (item == null || database?.AvailableConnection() == null)
+            {
+                return;
+            }
+            database.LoadItemMetaData(item);
+        }
+
+        public QueryResultInterface FetchStructure(SQLItem item)
+        {
+            return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+        }
+
+        public QueryResultInterface FetchIndex(SQLItem item)
+        {
+            return ExecuteItemQuery(database => database.TableIndexQuery(item), item);
+        }
+
+        public QueryResultInterface FetchItemDefinition(SQLItem item)
+        {
+            return ExecuteItemQuery(database => database.TableCreationQuery(item), item);
+        }
+
+        public QueryResultInterface CountRows(SQLItem item, bool estimate, string condition = "", bool allowFiltering = false)
+        {
+            return ExecuteItemQuery(database => database.CountRowsQuery(item, estimate, condition, allowFiltering), null);
+        }
+
+        public QueryResultInterface TableOverview(string schema)
+        {
+            return ExecuteItemQuery(database => string.Join("\n", database.TableOverview(DatabaseName, schema) ?? new List<string>()), null);
+        }
+
+        public QueryResultInterface AllTableStatistics(string schema)
+        {
+            return ExecuteItemQuery(database => string.Join("\n", database.AllTableStatistics(DatabaseName, schema) ?? new List<string>()), null);
+        }
+
+        /// <summary>
+        /// Runs the query the driver writes for an item. A driver that has no such query (blank
+        /// text) gets an empty result without a round trip.
+        /// </summary>
+        private QueryResultInterface ExecuteItemQuery(Func<DatabaseInterface, string> query, SQLItem item)
+        {
+            var database = AvailableDatabase();
+            if (database?.AvailableConnection() == null)
+            {
+                return new EmptyQueryResult();
+            }
+            string text = query(database);
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return new EmptyQueryResult();
+            }
+            return ExecuteQuery(new QueryParams(text, QueryType.Data, "", item, QuerySyntax.Command));
+        }
+
+        /// <summary>
+        /// Runs the connection's startup SQL commands, one statement at a time, when the startup
+        /// script decision lets them run. A failing command is shown and the rest still run.
+        /// </summary>
+        private void LoadStartUpCommands()
+        {
+            if (string.IsNullOrWhiteSpace(connection.StartupCommands) || !StartupScriptGate.Runs(connection, StartupScriptDecision))
+            {
+                return;
+            }
+            foreach (string command in GetSplitingQueries(connection.StartupCommands))
+            {
+                if (string.IsNullOrWhiteSpace(command))
+                {
+                    continue;
+                }
+                QueryResultInterface result = ExecuteQuery(new QueryParams(command));
+                if (result.Status == 1)
+                {
+                    Alert.ShowInMain(result.Message, "Startup command error", new AlertOption { Owner = null });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the connection's startup shell script before it connects, when the startup script
+        /// decision lets it run. Its error output is shown; it does not stop the connection.
+        /// </summary>
+        private void LoadStartBashScript()
+        {
+            if (string.IsNullOrWhiteSpace(connection.StartupBashScript) || !StartupScriptGate.Runs(connection, StartupScriptDecision))
+            {
+                return;
+            }
+            string error;
+            try
+            {
+                error = RunCommand(connection.StartupBashScript.Trim()).Item2;
+            }
+            catch (Exception e)
+            {
+                error = e.Message;
+            }
+            if (!string.IsNullOrWhiteSpace(error))
+            {
+                Alert.ShowInMain(error, "Bash script error", new AlertOption { Owner = null });
+            }
+        }
+
+        /// <summary>
+        /// Runs a command line through cmd.exe and waits for it: its standard output and its
+        /// error output. Both streams are read at once so neither pipe can fill and block it.
+        /// </summary>
+        internal (string, string) RunCommand(string command)
+        {
+            using var process = new Process
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                    FileName = "cmd.exe",
+                    Arguments = $"/C {command}",
+                    RedirectStandardError = true,
+                    RedirectStandardOutput = true,
+                }
+            };
+            process.Start();
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            Task<string> error = process.StandardError.ReadToEndAsync();
+            process.WaitForExit();
+            return (output.Result ?? "", error.Result ?? "");
+        }
+    }
+}
