@@ -16,18 +16,14 @@ namespace MelsaVel.Source.Windows.Workspace.Control
     using System.Windows.Shapes;
     using System.Xml.Serialization;
     using MelsaVel.Source;
-    using MelsaVel.Source.Constant;
     using System.Windows.Media.TextFormatting;
     using Newtonsoft.Json;
     using System.Linq.Expressions;
     using System.Windows.Media.Effects;
-    using static MelsaVel.Source.Service.SQLService;
-    using MelsaVel.Source.Windows.Workspace.Control.QueryResultWindow;
     using MelsaVel.Source.Service;
     using System.Windows.Threading;
     using System.IO;
     using static MelsaVel.Source.Service.DatabaseService;
-    using MelsaVel.Source.Windows.Workspace.Control.FileWindow;
 
     /// <summary>
     /// Interaction logic for CustomQuery.xaml

@@ -470,7 +470,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         private static object AcquireBackgroundSnapshotLease()
         {
             object lease = new object();
-            LargeDocumentMemoryReclaimer.SetLargeDocumentActive(lease, true, automaticReclaimEnabled: false, footprint: 0L);
+            LargeDocumentMemoryReclaimer.SetLargeDocumentActive(lease, true, allowsLowMemoryDecommit: false, estimatedBytes: 0L);
             return lease;
         }
 

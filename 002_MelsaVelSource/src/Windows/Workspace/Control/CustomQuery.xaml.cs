@@ -19,29 +19,13 @@ using ICSharpCode.AvalonEdit.Editing;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.Extension;
-using MelsaVel.Source.Utils.Scheme;
 using MelsaVel.Source.Drivers.SQL.Base;
 using static MelsaVel.Source.Drivers.SQL.Base.Query;
-using static MelsaVel.Source.Windows.Workspace.Control.BackupListView;
-using static MelsaVel.Source.Windows.Workspace.Control.DBStructurePointerRightClick;
-using static MelsaVel.Source.Windows.Workspace.Control.ExportStructureView;
-using static MelsaVel.Source.Windows.Workspace.Control.QueryResultView;
-using static MelsaVel.Source.Windows.Workspace.Control.TableRightClickControl;
-using static MelsaVel.Source.Windows.Workspace.Filter.TableFilterCriteriaView;
-using static MelsaVel.Source.Drivers.SQL.Protocols.Packets.ClientPacket;
-using static MelsaVel.Source.Drivers.SQL.Protocols.Packets.ServerPacket;
 using System.ComponentModel;
-using static MelsaVel.Source.Windows.Workspace.Control.AlterTableViewV3;
-using static MelsaVel.Source.Windows.Workspace.Control.AddDatabase;
-using static MelsaVel.Source.Windows.Workspace.Control.UniRelationshipSettingView;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Utils.Helpers;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Workspace.Control;
 using SQLProtocol = MelsaVel.Source.Drivers.SQL;
-using BucketItem = MelsaVel.Source.Drivers.SQL.Base.BucketItem;
-using static MelsaVel.Source.Utils.LocalizationHelper;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -34,7 +34,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             return baseSize;
         }
 
-        public QueryResultTab(DatabaseService databaseSv, Drivers.SQL.Base.QueryExecutor executor) {
+        public QueryResultTab(DatabaseService databaseSv, QueryExecutor executor) {
             ResultController = new ResultController(databaseSv);
 
             // This applies the default implicit TabItem style by its type key.

@@ -1,5 +1,4 @@
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Service.Model;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

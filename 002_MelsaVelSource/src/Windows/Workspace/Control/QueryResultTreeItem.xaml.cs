@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MelsaVel.Source.Common.Data;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 

@@ -24,6 +24,7 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.Painting.Effects;
 using LiveChartsCore.SkiaSharpView.WPF;
 using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
+using RectangleGeometry = LiveChartsCore.SkiaSharpView.Drawing.Geometries.RectangleGeometry;
 using Microsoft.Win32;
 using SkiaSharp;
 using MelsaVel.Source.Chart;
@@ -1707,7 +1708,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                 DataLabelsSize = 10,
                                 MaxBarWidth = 30,
 
-                                LegendShapeSize = 10,
+                                MiniatureShapeSize = 10,
                             });
                         }
                         break;
@@ -1747,7 +1748,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                 DataLabelsPadding = new LiveChartsCore.Drawing.Padding(48),
                                 DataLabelsSize = 10,
                                 DataLabelsFormatter = (point) => valueStr + Environment.NewLine + label,
-                                LegendShapeSize = 10,
+                                MiniatureShapeSize = 10,
                             };
 
                             PieSeries.Add(defaultPieSeries);
@@ -1776,8 +1777,6 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     ShowSeparatorLines = YAxisShowSeparators,
                     MinLimit = MinYAxisValue,
                     MaxLimit = maximumLimit,
-                    PanZoomMinLimit = MinYAxisValue,
-                    PanZoomMaxLimit = maximumLimit,
                     MinStep = minimumStep,
                     ForceStepToMin = MinYAxisValue.HasValue && minimumStep > 0,
                     CrosshairPaint = new SolidColorPaint
@@ -2156,11 +2155,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 OnPropertyChanged(nameof(ChartBorder));
             }
         }
-        private void ChartUpdateFinished(IChartView<SkiaSharpDrawingContext> chart)
+        private void ChartUpdateFinished(IChartView chart)
         {
             float left = 0, right = 0, top = 0, bottom = 0;
 
-            if (chart.CoreChart is CartesianChart<SkiaSharpDrawingContext> c)
+            if (chart.CoreChart is CartesianChartEngine c)
             {
 
                 left = c.DrawMarginLocation.X;
@@ -2184,7 +2183,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 foreach (var item in points)
                 {
-                    CrosshairTbl.Text = $"value: {item.PrimaryValue}, label: {item.Context.Series.Name}";
+                    CrosshairTbl.Text = $"value: {item.Coordinate.PrimaryValue}, label: {item.Context.Series.Name}";
                 }
             }
 
@@ -2298,7 +2297,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // A null point or missing axes clear the readout and leave it empty.
                 if (value == null || XAxes.Count == 0 || YAxes.Count == 0) return;
 
-                if (Chart.CoreChart is not CartesianChart<SkiaSharpDrawingContext> cartesian) return;
+                if (Chart.CoreChart is not CartesianChartEngine cartesian) return;
 
 
                 var xScale = XAxes[0].GetNextScaler(cartesian);
@@ -2340,7 +2339,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             };
             Chart.MouseMove += (o, e) =>
             {
-                if (Chart.CoreChart is not CartesianChart<SkiaSharpDrawingContext> coreCartesianChart) return;
+                if (Chart.CoreChart is not CartesianChartEngine coreCartesianChart) return;
 
 
                 if (IsCrosshairTracking && e.LeftButton == MouseButtonState.Pressed && ChartClickedPoint != null)
@@ -2375,7 +2374,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         private LvcPoint? FindNearestLvcPointAt(Point c)
         {
-            if (Chart.CoreChart is not CartesianChart<SkiaSharpDrawingContext>)
+            if (Chart.CoreChart is not CartesianChartEngine)
             {
                 return null;
             }
@@ -2385,7 +2384,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return null;
             }
 
-            if (!(Chart.CoreChart is CartesianChart<SkiaSharpDrawingContext> cartesian))
+            if (!(Chart.CoreChart is CartesianChartEngine cartesian))
                 return null;
 
             if (XAxes.Count == 0 || YAxes.Count == 0)
