@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.MCP;
+using MelsaVel.Source.Models;
 
 namespace MelsaVel.Source.Service
 {
@@ -139,6 +141,40 @@ namespace MelsaVel.Source.Service
                 }
             }
             return row.Raw("create_statement") ?? row.Raw(0);
+        }
+    
+        /// <summary>
+        /// The statement with the connection's row limit added, when the driver takes one and the
+        /// statement is a plain SELECT that sets no limit of its own (no LIMIT, FETCH FIRST/NEXT,
+        /// TOP or ROWNUM), selects into nothing and locks nothing. Oracle gets FETCH FIRST n ROWS
+        /// ONLY, the others LIMIT n. A limit of 0 or less leaves every statement as it is.
+        /// </summary>
+        public static AutoLimitQuery GetQueryWithLimit(string query, int limit, DatabaseService databaseSv)
+        {
+            var result = new AutoLimitQuery(query);
+            var database = databaseSv?.database;
+            if (limit <= 0 || string.IsNullOrWhiteSpace(query) || database == null || !database.SupportLimitQueryRowsReturned)
+            {
+                return result;
+            }
+
+            string body = RemoveComment(query).Trim();
+            bool endsWithSemicolon = body.EndsWith(";", StringComparison.Ordinal);
+            body = body.TrimEnd(';', ' ', '\t', '\r', '\n');
+            // Quoted text is emptied before the keywords are looked for, so a word inside a
+            // string or a quoted name does not count.
+            string words = Regex.Replace(body, "'(?:[^']|'')*'|\"(?:[^\"]|\"\")*\"|`[^`]*`", "''");
+            if (!Regex.IsMatch(words, @"^\(*\s*SELECT\b", RegexOptions.IgnoreCase)
+                || Regex.IsMatch(words, @"\b(LIMIT|ROWNUM|TOP|INTO|FOR\s+UPDATE|FOR\s+SHARE)\b|\bFETCH\s+(FIRST|NEXT)\b", RegexOptions.IgnoreCase))
+            {
+                return result;
+            }
+
+            string clause = database.Driver() == SQLDriver.Oracle
+                ? " FETCH FIRST " + limit + " ROWS ONLY"
+                : " LIMIT " + limit;
+            result.FinalQuery = body + clause + (endsWithSemicolon ? ";" : "");
+            return result;
         }
     }
 }
