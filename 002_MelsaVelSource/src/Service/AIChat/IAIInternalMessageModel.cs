@@ -2,6 +2,16 @@ using System.Text.Json.Serialization;
 
 namespace MelsaVel.Source.Service.AIChat
 {
+    /// <summary>
+    /// A message as sent to an OpenAI-style API: each kind (plain, tool call, tool result)
+    /// writes its own JSON shape.
+    /// </summary>
+    public interface IAIInternalMessageModel
+    {
+        string Role { get; set; }
+        string? Content { get; set; }
+    }
+
     public class AIInternalMessageModel(string role, string content) : IAIInternalMessageModel
     {
         [JsonPropertyName("role")] public string Role { get; set; } = role;

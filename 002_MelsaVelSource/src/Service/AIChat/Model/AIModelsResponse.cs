@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MelsaVel.Source.Service.AIChat.Model;
 
 /// <summary>
