@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
-using MelsaVel.Helpers;
 using MelsaVel.Source.Models.AI;
 using MelsaVel.Source.Service.AIChat.Model;
 

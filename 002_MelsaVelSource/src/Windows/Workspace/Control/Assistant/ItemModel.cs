@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Messaging;
 using MelsaVel.Source.Drivers.SQL.Base;
 
 namespace MelsaVel.Source.Windows.Workspace.Control.Assistant
