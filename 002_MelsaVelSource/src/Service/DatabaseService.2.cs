@@ -667,7 +667,7 @@ namespace MelsaVel.Source.Service
             }
             SSH _ssh = ssh;
             Queue.Enqueue(() => {
-                _db?.Shutdown();
+                _db?.Close();
                 _ssh?.Shutdown();
             });
         }
