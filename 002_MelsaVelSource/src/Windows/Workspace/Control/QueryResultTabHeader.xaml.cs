@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MelsaVel.Source.Store;
-using MelsaVel.Source.Windows.Workspace.Control.Theme;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
