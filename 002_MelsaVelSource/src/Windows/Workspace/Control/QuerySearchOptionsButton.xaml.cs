@@ -21,7 +21,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var field = FindField();
             // The menu opens under the enclosing text box when there is one, so it lines up with
             // the field rather than the small button.
-            var menu = new ContextMenu { Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, PlacementTarget = field ?? OptionsButton };
+            var menu = new ContextMenu { Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, PlacementTarget = (UIElement)field ?? OptionsButton };
             if (IsRowSearch)
             {
                 var options = RowSearchSettings.Options;
