@@ -178,6 +178,9 @@ namespace ICSharpCode.AvalonEdit
             }
         }
 
+        /// <summary>The encoding the text was read with and is written back in.</summary>
+        public System.Text.Encoding Encoding { get; set; }
+
         public int LineCount { get { return Document == null ? 1 : Document.LineCount; } }
 
         public void AppendText(string textData)

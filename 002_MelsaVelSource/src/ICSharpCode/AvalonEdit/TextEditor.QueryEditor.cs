@@ -239,7 +239,7 @@ namespace ICSharpCode.AvalonEdit
         /// Formats the current statement (or the selection) with the SQL formatter of the driver's
         /// dialect and the indentation settings, keeping the blanks that lead it.
         /// </summary>
-        public void BeautifySQL(SQLDriver driver)
+        public void BeautifySQL(string driver)
         {
             TPEditorRange range = GetCurrentQueryRange();
             if (range == null || range.Length == 0) return;
@@ -248,9 +248,199 @@ namespace ICSharpCode.AvalonEdit
             if (query.Length == 0) return;
             string leading = text.Substring(0, text.Length - query.Length);
             string formatted = SQLFormatter.Format(query.TrimEnd(),
-                SQLFormatterLanguages.FromMelsaVelDriverIdentifier(driver.ToString()),
+                SQLFormatterLanguages.FromMelsaVelDriverIdentifier(driver),
                 AppDelegate.AppSetting.GetSQLFormatterOptions());
             Document.Replace(range.Start, range.Length, leading + formatted);
+        }
+
+        /// <summary>
+        /// The current statement without the blanks around it, or null when the caret stands in
+        /// nothing but blanks.
+        /// </summary>
+        public TPEditorRange GetCurrentQueryContentRange()
+        {
+            TPEditorRange range = GetCurrentQueryRange();
+            if (range == null) return null;
+            int start = range.Start;
+            int end = range.Start + range.Length;
+            while (start < end && char.IsWhiteSpace(Document.GetCharAt(start))) start++;
+            while (end > start && char.IsWhiteSpace(Document.GetCharAt(end - 1))) end--;
+            return start == end ? null : new TPEditorRange(start, end - start);
+        }
+
+        /// <summary>The editor settings a plugin reads (font and indentation).</summary>
+        public Dictionary<string, object> BuildConfigs()
+        {
+            return new Dictionary<string, object>
+            {
+                { "fontFamily", FontFamily?.Source ?? "" },
+                { "fontSize", FontSize },
+                { "tabSize", Options.IndentationSize },
+                { "insertSpaces", Options.ConvertTabsToSpaces },
+                { "wordWrap", WordWrap },
+                { "showLineNumbers", ShowLineNumbers },
+                { "readOnly", IsReadOnly }
+            };
+        }
+
+        public void MoveCursorToEndOfDocument()
+        {
+            if (Document == null) return;
+            CaretOffset = Document.TextLength;
+            TextArea.DefaultCaret().BringCaretToView();
+        }
+
+        private string IndentationText()
+        {
+            return Options.ConvertTabsToSpaces ? new string(' ', Options.IndentationSize) : "\t";
+        }
+
+        /// <summary>The lines the selection touches, or the caret line without a selection.</summary>
+        private (int First, int Last) SelectedLineNumbers()
+        {
+            int start = SelectionStart;
+            int end = SelectionStart + SelectionLength;
+            int first = Document.GetLineByOffset(start).LineNumber;
+            DocumentLine lastLine = Document.GetLineByOffset(end);
+            // A selection that ends at the start of a line does not take that line.
+            int last = SelectionLength > 0 && end == lastLine.Offset && lastLine.LineNumber > first ? lastLine.LineNumber - 1 : lastLine.LineNumber;
+            return (first, last);
+        }
+
+        private void ShiftLines(int first, int last, bool right)
+        {
+            string indentation = IndentationText();
+            BeginChange();
+            try
+            {
+                for (int number = first; number <= last; number++)
+                {
+                    DocumentLine line = Document.GetLineByNumber(number);
+                    if (right)
+                    {
+                        Document.Insert(line.Offset, indentation);
+                        continue;
+                    }
+                    // Outdent takes one tab, or up to one indentation's worth of spaces.
+                    int remove = 0;
+                    if (line.Length > 0 && Document.GetCharAt(line.Offset) == '\t')
+                        remove = 1;
+                    else
+                        while (remove < Options.IndentationSize && remove < line.Length && Document.GetCharAt(line.Offset + remove) == ' ')
+                            remove++;
+                    if (remove > 0)
+                        Document.Remove(line.Offset, remove);
+                }
+            }
+            finally
+            {
+                EndChange();
+            }
+        }
+
+        private void SelectLines(int first, int last)
+        {
+            DocumentLine firstLine = Document.GetLineByNumber(first);
+            DocumentLine lastLine = Document.GetLineByNumber(last);
+            Select(firstLine.Offset, lastLine.EndOffset - firstLine.Offset);
+        }
+
+        /// <summary>Indents every selected line by one indentation and keeps them selected.</summary>
+        public void ShiftRightSelected()
+        {
+            var (first, last) = SelectedLineNumbers();
+            ShiftLines(first, last, true);
+            SelectLines(first, last);
+        }
+
+        /// <summary>Outdents every selected line by one indentation and keeps them selected.</summary>
+        public void ShiftLeftSelected()
+        {
+            var (first, last) = SelectedLineNumbers();
+            ShiftLines(first, last, false);
+            SelectLines(first, last);
+        }
+
+        /// <summary>Indents the caret line; the caret keeps its place in the text.</summary>
+        public void ShiftRightLineAtCaretPosition()
+        {
+            int number = Document.GetLineByOffset(CaretOffset).LineNumber;
+            ShiftLines(number, number, true);
+        }
+
+        /// <summary>Outdents the caret line; the caret keeps its place in the text.</summary>
+        public void ShiftLeftLineAtCaretPosition()
+        {
+            int number = Document.GetLineByOffset(CaretOffset).LineNumber;
+            ShiftLines(number, number, false);
+        }
+
+        /// <summary>
+        /// Comments the selected lines (or the caret line) out with the line comment marker, or, when
+        /// every non-blank one already starts with it, takes the marker away.
+        /// </summary>
+        public void CommentSelected(string marker)
+        {
+            if (IsReadOnly || Document == null) return;
+            var (first, last) = SelectedLineNumbers();
+            bool allCommented = true;
+            bool anyText = false;
+            for (int number = first; number <= last; number++)
+            {
+                string text = Document.GetText(Document.GetLineByNumber(number)).TrimStart();
+                if (text.Length == 0) continue;
+                anyText = true;
+                if (!text.StartsWith(marker, StringComparison.Ordinal)) allCommented = false;
+            }
+            if (!anyText) return;
+
+            BeginChange();
+            try
+            {
+                for (int number = first; number <= last; number++)
+                {
+                    DocumentLine line = Document.GetLineByNumber(number);
+                    string text = Document.GetText(line);
+                    int indent = text.Length - text.TrimStart().Length;
+                    if (indent == text.Length) continue;
+                    if (allCommented)
+                    {
+                        int length = marker.Length;
+                        if (indent + length < text.Length && text[indent + length] == ' ') length++;
+                        Document.Remove(line.Offset + indent, length);
+                    }
+                    else
+                    {
+                        Document.Insert(line.Offset + indent, marker + " ");
+                    }
+                }
+            }
+            finally
+            {
+                EndChange();
+            }
+        }
+
+        /// <summary>
+        /// Puts a copy of the selected lines (or the caret line) under them and moves the selection
+        /// onto the copy. False when the editor cannot be changed.
+        /// </summary>
+        public bool CopyLinesDown()
+        {
+            if (IsReadOnly || Document == null) return false;
+            var (first, last) = SelectedLineNumbers();
+            DocumentLine firstLine = Document.GetLineByNumber(first);
+            DocumentLine lastLine = Document.GetLineByNumber(last);
+            string block = Document.GetText(firstLine.Offset, lastLine.EndOffset - firstLine.Offset);
+            int caretColumn = CaretOffset - Document.GetLineByOffset(CaretOffset).Offset;
+            bool hadSelection = SelectionLength > 0;
+            Document.Insert(lastLine.EndOffset, "\n" + block);
+            int copyStart = lastLine.EndOffset + 1;
+            if (hadSelection)
+                Select(copyStart, block.Length);
+            else
+                CaretOffset = Math.Min(copyStart + caretColumn, Document.GetLineByOffset(copyStart).EndOffset);
+            return true;
         }
 
         /// <summary>Draws the current statement's background and the matching brackets' boxes.</summary>

@@ -72,7 +72,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             List<UnconditionalWriteDetector.Finding> all = flagged.SelectMany(item => item.Findings).ToList();
             if (all.Count == 1) {
                 UnconditionalWriteDetector.Finding finding = all[0];
-                if (finding.Verb == UnconditionalWriteDetector.Kind.Update) {
+                if (finding.Verb == UnconditionalWriteDetector.Verb.Update) {
                     return TalsaRix.Localized(finding.IsLimited ? "NoWhere_update_limited" : "NoWhere_update_every_row");
                 }
                 return TalsaRix.Localized(finding.IsLimited ? "NoWhere_delete_limited" : "NoWhere_delete_every_row");

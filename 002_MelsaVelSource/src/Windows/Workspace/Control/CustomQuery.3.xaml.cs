@@ -108,7 +108,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (EditedQuery == null) EditedQueryContentReady = true;
             this.EditorController.SetText(text);
         }
-        void LoadDroppedFile(string path) => LoadContentFromPath(path, preserveEditedIdentity: true);
+        void LoadDroppedFile(string path) => LoadContentFromPath(path, replaceBufferOnly: true);
 
         void CompleteDroppedContent()
         {
@@ -138,7 +138,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // The workspace cache stays unready until the load completes, so a half-loaded
             // document is never cached.
             WorkspaceCacheContentReady = false;
-            LoadContentFromPath(path, preserveEditedIdentity: false);
+            LoadContentFromPath(path, replaceBufferOnly: false);
         }
 
         public EditorTabCache BuildWorkspaceEditorCache()

@@ -56,7 +56,7 @@ public partial class CustomQuery : UserControl
 		Connection connection = DatabaseSv.connection;
         // Read-only detection is only needed when advanced safe mode can skip confirmation for
         // read-only scripts, so Build is told whether to compute it.
-        bool computeReadOnly = connection.SafeMode != SafeMode.Disable && connection.AdvancedSafeMode == 1;
+        bool computeReadOnly = connection.SafeMode != 0 && connection.AdvancedSafeMode == 1;
 		// Bumping the generation first makes any earlier run's checks fail even before its token
 		// source is swapped out and cancelled.
 		long generation = Interlocked.Increment(ref LargeExecuteAllGeneration);
@@ -333,14 +333,14 @@ public partial class CustomQuery : UserControl
 		Window window = Window.GetWindow(this);
 		switch (connection.SafeMode)
 		{
-		case SafeMode.Disable:
+		case 0:
 			if (flagged.Count != 0)
 			{
 				return NoWhereWarning.Ask(flagged, input.Preview, "Run", connection, window);
 			}
 			return true;
-		case SafeMode.Alert:
-		case SafeMode.Advanced:
+		case 1:
+		case 2:
 		{
 			// Advanced read-only mode confirms silently only when every statement is a read and no
 			// write lacks a WHERE clause.
@@ -357,9 +357,9 @@ public partial class CustomQuery : UserControl
 			{
 				// Advanced mode also requires the database password typed into the confirmation
 				// window.
-				if (connection.SafeMode == SafeMode.Advanced && connection.DatabasePassword != safeModeConfirmWindow.DatabasePasswordBox.Password)
+				if (connection.SafeMode == 2 && connection.DatabasePassword != safeModeConfirmWindow.DatabasePasswordBox.Password)
 				{
-					if (connection.SafeMode == SafeMode.Advanced)
+					if (connection.SafeMode == 2)
 					{
 						Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"), new AlertOption(window));
 					}
@@ -429,7 +429,7 @@ public partial class CustomQuery : UserControl
 		{
 			resultOfCurrentTab = queryResultTab.ResultController.BuildOptions();
 		}
-		RemoveResultTabs(dispose: false);
+		RemoveResultTabs(false);
 		NumberOfExecutingQueries = autoLimitQueries.Count;
 		TrackQueryRun(autoLimitQueries.Count);
 		NumberOfExecutedQueries = 0;

@@ -745,7 +745,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             return SaveFile(Path.GetFullPath(fileDialog.FileName), true);
         }
 
-        public string GetQueryEditorString(bool selected)
+        public string GetQueryEditorString(bool selected = false)
         {
             if (selected)
             {

@@ -6,6 +6,7 @@ using System.Threading;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using FendaTor;
+using Range = FendaTor.Range;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -2532,7 +2532,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (options.ContainsKey("FirstSeriesColor") || options.ContainsKey("FirstSeriesColorIndex"))
             {
-                FirstSeriesColor = ChartColorSelection.Read(options, "FirstSeriesColor", "FirstSeriesColorIndex");
+                FirstSeriesColor = ChartColorSelection.Read(options, "FirstSeriesColor", "FirstSeriesColorIndex", 0);
             }
             else
             {
