@@ -8,13 +8,11 @@ using System.Text.Json;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Helper;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Resource.SQL;
 using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Model;
 using FendaTor;
-using DatabaseHelper = MelsaVel.Source.Helper.DatabaseHelper;
+using DatabaseHelper = MelsaVel.Source.Service.DatabaseHelper;
 using CompletionVersion = System.Int64;
 
 namespace MelsaVel.Source.Service
