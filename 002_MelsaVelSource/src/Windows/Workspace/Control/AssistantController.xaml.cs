@@ -19,9 +19,7 @@ using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Markdown;
 using MelsaVel.Source.Service.AIChat.Model;
 using MelsaVel.Source.Service.AIChat.Service;
-using MelsaVel.Source.Service.Preferences;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Preference;
 using MelsaVel.Source.Windows.Workspace.Control.Assistant;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
@@ -611,7 +609,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var parent = Window.GetWindow(this);
                 // Without a parent window the result is false and Validate is not called.
                 tcs.TrySetResult(parent != null && SafeMode.Validate(
-                    query, DatabaseSv, parent, preview: true));
+                    query, DatabaseSv, parent, isQuery: true));
             });
             return tcs.Task;
         }
@@ -678,7 +676,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             // Safe Mode is checked again here, so a query approved in the popover can still be
             // rejected.
-            if (!SafeMode.Validate(request.Query, DatabaseSv, parent, preview: true))
+            if (!SafeMode.Validate(request.Query, DatabaseSv, parent, isQuery: true))
             {
                 RejectPendingQueryApproval(TalsaRix.Localized("AI_Safe_Mode_rejected_query_execution"));
                 return;
