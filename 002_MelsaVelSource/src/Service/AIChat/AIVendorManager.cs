@@ -100,16 +100,20 @@ namespace MelsaVel.Source.Service.AIChat
         private AIVendorManager()
         {
             DefaultVendors = new List<AIVendorModel> { OpenaiVendor, DeepseekVendor, GoogleaiVendor, CopilotVendor, CodexCliVendor, ClaudeCliVendor };
-            foreach (var saved in Read(DefaultsPath))
+            foreach (var saved in ReadEntries(DefaultsPath))
             {
-                var vendor = DefaultVendors.FirstOrDefault(v => v.Id == saved.Id);
+                var id = Text(saved, "id");
+                var vendor = DefaultVendors.FirstOrDefault(v => v.Id == id);
                 if (vendor == null) continue;
-                vendor.Host = saved.Host ?? vendor.Host;
-                vendor.SubPath = saved.SubPath ?? vendor.SubPath;
-                vendor.InitModel = saved.InitModel ?? vendor.InitModel;
-                vendor.IsDefault = saved.IsDefault;
-                vendor.InternalToken = saved.InternalToken ?? "";
-                vendor.InternalTokenExpiresAt = saved.InternalTokenExpiresAt;
+                // Only the fields the file holds replace the built-in ones.
+                vendor.Host = Text(saved, "host") ?? vendor.Host;
+                vendor.SubPath = Text(saved, "subPath") ?? vendor.SubPath;
+                vendor.InitModel = Text(saved, "initModel") ?? vendor.InitModel;
+                vendor.InternalToken = Text(saved, "internalToken") ?? vendor.InternalToken;
+                if (saved.TryGetProperty("isDefault", out var isDefault) && (isDefault.ValueKind == JsonValueKind.True || isDefault.ValueKind == JsonValueKind.False))
+                    vendor.IsDefault = isDefault.GetBoolean();
+                if (saved.TryGetProperty("internalTokenExpiresAt", out var expires) && expires.ValueKind == JsonValueKind.Number)
+                    vendor.InternalTokenExpiresAt = expires.GetInt64();
             }
             ExtraVendors = Read(ExtrasPath).Where(v => !string.IsNullOrWhiteSpace(v.Id) && DefaultVendors.All(d => d.Id != v.Id)).ToList();
         }
@@ -177,6 +181,27 @@ namespace MelsaVel.Source.Service.AIChat
                 AppDelegate.Logger($"Error reading AI vendors {path}: {e.Message}");
                 return new List<AIVendorModel>();
             }
+        }
+
+        private static List<JsonElement> ReadEntries(string path)
+        {
+            try
+            {
+                if (!File.Exists(path)) return new List<JsonElement>();
+                using var document = JsonDocument.Parse(File.ReadAllText(path));
+                if (document.RootElement.ValueKind != JsonValueKind.Array) return new List<JsonElement>();
+                return document.RootElement.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).Select(e => e.Clone()).ToList();
+            }
+            catch (Exception e)
+            {
+                AppDelegate.Logger($"Error reading AI vendors {path}: {e.Message}");
+                return new List<JsonElement>();
+            }
+        }
+
+        private static string Text(JsonElement entry, string name)
+        {
+            return entry.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         }
 
         private static void Write(string path, List<AIVendorModel> vendors)
