@@ -14,25 +14,13 @@ using System.Windows.Threading;
 using MelsaVel.Source.Drivers.SQL.Base;
 using System.Text.Json.Nodes;
 using System.Text.Json;
-using MelsaVel.Source.Drivers.SQL.Enum;
-using MelsaVel.Source.Drivers.SQL.Exceptions;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Editor.Completion;
-using MelsaVel.Source.Editor.Commands;
-using MelsaVel.Source.Editor.Document;
-using MelsaVel.Source.Editor.Folding;
-using MelsaVel.Source.Editor.LargeQuery;
-using MelsaVel.Source.Editor.LargeResults;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.Setting;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Chart;
-using MelsaVel.Source.Windows.Common;
 using MelsaVel.Source.Windows.Layout;
-using MelsaVel.Source.Windows.QuerySyntax;
-using MelsaVel.Source.Windows.SQLHelper;
 using ICSharpCode.AvalonEdit.Editing;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -120,7 +108,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (EditedQuery == null) EditedQueryContentReady = true;
             this.EditorController.SetText(text);
         }
-        void LoadDroppedFile(string path) => LoadContentFromPath(path, preserveEditedIdentity: true);
+        void LoadDroppedFile(string path) => LoadContentFromPath(path, replaceBufferOnly: true);
 
         void CompleteDroppedContent()
         {
@@ -150,7 +138,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // The workspace cache stays unready until the load completes, so a half-loaded
             // document is never cached.
             WorkspaceCacheContentReady = false;
-            LoadContentFromPath(path, preserveEditedIdentity: false);
+            LoadContentFromPath(path, replaceBufferOnly: false);
         }
 
         public EditorTabCache BuildWorkspaceEditorCache()
