@@ -616,7 +616,7 @@ internal sealed class BackupDumpCommand
         return SyncCommandBuilder.PostgreSQLURI(endpoint as SyncEndpoint.Tcp ?? new SyncEndpoint.Tcp("", ""), database, credentials.User, parameters, databaseBytes);
     }
 
-    private static void PostgreSQLPassword(string password, string workFolder, Dictionary<string, string> environment, List<SyncSecretFile> secretFiles)
+    internal static void PostgreSQLPassword(string password, string workFolder, Dictionary<string, string> environment, List<SyncSecretFile> secretFiles)
     {
         if (string.IsNullOrEmpty(password))
         {
@@ -646,7 +646,7 @@ internal sealed class BackupDumpCommand
         secretFiles.Add(new SyncSecretFile(passwordFile, "*:*:*:*:" + escaped + "\n"));
     }
 
-    private static string MySQLOptionFile(string user, string password)
+    internal static string MySQLOptionFile(string user, string password)
     {
         var contents = "[client]\n";
         if (!string.IsNullOrEmpty(user))

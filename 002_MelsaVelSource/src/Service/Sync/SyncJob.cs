@@ -2250,8 +2250,7 @@ sealed class SyncJob
         SyncCredentials built = model == null ? null : SyncConnectionInfo.SyncCredentials(model);
         if (built == null)
         {
-            built = new SyncCredentials();
-            built.TlsMode = 1;
+            built = new SyncCredentials { TlsMode = 1 };
         }
 
         return built;
