@@ -185,7 +185,7 @@ internal abstract record BackupScheduleRowState
     public static readonly BackupScheduleRowState Running = new RunningState();
     public static readonly BackupScheduleRowState Queued = new QueuedState();
     public static BackupScheduleRowState Failed(string reason, Guid runID) => new FailedState(reason, runID);
-    public static BackupScheduleRowState Attention(string reason, Guid? runID) => new AttentionState(reason, runID);
+    public static BackupScheduleRowState Attention(string reason, Guid? runID = null) => new AttentionState(reason, runID);
 
     /// <summary>
     /// Only Failed and Attention carry an issue to show. The other states give null. A Failed issue

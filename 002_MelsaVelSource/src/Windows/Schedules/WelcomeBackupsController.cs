@@ -188,7 +188,7 @@ namespace MelsaVel.Source.Windows.Schedules
             new SyncAlertWindow(owner,
                                 TalsaRix.Localized("Schedule_some_couldnt_be_read"),
                                 names,
-                                new bg<string>(TalsaRix.Localized("Ok")),
+                                [TalsaRix.Localized("Ok")],
                                 null).Ask();
         }
 
@@ -482,7 +482,7 @@ namespace MelsaVel.Source.Windows.Schedules
             new SyncAlertWindow(Owner,
                                 TalsaRix.Localized("Sync_disabled_by_license_owner"),
                                 TalsaRix.Localized("Sync_contact_admin_to_unlock"),
-                                new bg<string>(TalsaRix.Localized("Ok"))).Ask();
+                                [TalsaRix.Localized("Ok")]).Ask();
         }
 
         private static string DisplayName(BackupSchedule schedule) =>
@@ -503,7 +503,7 @@ namespace MelsaVel.Source.Windows.Schedules
                                          model,
                                          owner);
             }
-            var confirm = new SafeModeConfirmWindow(model);
+            var confirm = new SafeModeConfirmWindow(model, "");
             confirm.Owner = owner;
             confirm.CaptionLabel.Text = warning;
             confirm.CaptionLabel.Visibility = Visibility.Visible;
@@ -530,7 +530,7 @@ namespace MelsaVel.Source.Windows.Schedules
             new SyncAlertWindow(Owner,
                                 string.Format(TalsaRix.Localized("Schedule_cant_run_yet"), name),
                                 detail,
-                                new bg<string>(TalsaRix.Localized("Ok"))).Ask();
+                                [TalsaRix.Localized("Ok")]).Ask();
             return true;
         }
 
@@ -553,7 +553,7 @@ namespace MelsaVel.Source.Windows.Schedules
                     new SyncAlertWindow(Owner,
                                         "MelsaVel",
                                         TalsaRix.Localized("Schedule_another_melsavel_runs"),
-                                        new bg<string>(TalsaRix.Localized("Ok"))).Ask();
+                                        [TalsaRix.Localized("Ok")]).Ask();
                 }
                 return;
             }
@@ -758,7 +758,7 @@ namespace MelsaVel.Source.Windows.Schedules
                 new SyncAlertWindow(window,
                                     TalsaRix.Localized("Schedule_sync_cant_run_yet"),
                                     string.Join("\n", problems.Select(problem => TalsaRix.Localized(problem))),
-                                    new bg<string>(TalsaRix.Localized("Ok"))).Ask();
+                                    [TalsaRix.Localized("Ok")]).Ask();
                 completion?.Invoke(false);
                 return;
             }
@@ -777,7 +777,7 @@ namespace MelsaVel.Source.Windows.Schedules
                     new SyncAlertWindow(window,
                                         TalsaRix.Localized("Schedule_sync_cant_run_yet"),
                                         prepared.Localized(),
-                                        new bg<string>(TalsaRix.Localized("Ok"))).Ask();
+                                        [TalsaRix.Localized("Ok")]).Ask();
                     completion?.Invoke(false);
                     return;
                 }
@@ -1051,7 +1051,7 @@ namespace MelsaVel.Source.Windows.Schedules
             var action = new SyncAlertWindow(window,
                                              TalsaRix.Localized("Schedule_run_now_to_test"),
                                              TalsaRix.Localized("Schedule_run_now_to_test_text"),
-                                             new bf<string>(new[] { TalsaRix.Localized("Schedule_run_now"), TalsaRix.Localized("Schedule_later") })).Ask();
+                                             [TalsaRix.Localized("Schedule_run_now"), TalsaRix.Localized("Schedule_later")]).Ask();
             if (action == 0) RunOrStop(id);
         }
 
@@ -1141,7 +1141,7 @@ namespace MelsaVel.Source.Windows.Schedules
             var action = new SyncAlertWindow(window,
                                              string.Format(TalsaRix.Localized("Schedule_delete_question"), DisplayName(schedule)),
                                              TalsaRix.Localized("Schedule_delete_text"),
-                                             new bf<string>(new[] { TalsaRix.Localized("Delete"), TalsaRix.Localized("Cancel") })).Ask();
+                                             [TalsaRix.Localized("Delete"), TalsaRix.Localized("Cancel")]).Ask();
             if (action != 0) return;
 
             // Any running or queued run is cancelled before the schedule is removed, so nothing

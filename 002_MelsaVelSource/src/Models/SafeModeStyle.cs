@@ -1,0 +1,11 @@
+namespace MelsaVel.Source.Models;
+
+/// <summary>
+/// The levels of a connection's SafeMode value: Off sends queries silently, a level in between
+/// asks for confirmation, and Protected2 also requires the database password.
+/// </summary>
+public enum SafeModeStyle
+{
+    Off = 0,
+    Protected2 = 2,
+}
