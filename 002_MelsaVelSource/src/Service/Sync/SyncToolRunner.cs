@@ -26,8 +26,53 @@ internal sealed class SyncToolRunner
         this.folder = folder;
     }
 
-    /// <summary>The folder of the dump_X.exe and restore_X.exe tools the app ships, beside the app.</summary>
-    public static string ToolsFolder => Path.Combine(AppContext.BaseDirectory, "Tools");
+    private static readonly Lazy<string> linkedTools = new Lazy<string>(LinkSystemTools);
+
+    /// <summary>
+    /// The folder of the dump_X.exe and restore_X.exe tools: on Windows the ones the app ships
+    /// beside it; elsewhere a folder of links to the system's client tools under the same names.
+    /// </summary>
+    public static string ToolsFolder => OperatingSystem.IsWindows() ? Path.Combine(AppContext.BaseDirectory, "Tools") : linkedTools.Value;
+
+    /// <summary>
+    /// Links each bundled tool name to the installed client of the same major version: Debian
+    /// keeps pg_dump and pg_restore of each PostgreSQL version in /usr/lib/postgresql/N/bin, and
+    /// mysqldump and mysql (or their MariaDB names) in /usr/bin.
+    /// </summary>
+    private static string LinkSystemTools()
+    {
+        var folder = Path.Combine(global::MelsaVel.Libraries.Constants.HomePath, "Tools");
+        try
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var version in new Drivers.PostgreSQL.PGDatabase().VersionsSupported().Values)
+            {
+                var major = version.Substring("pg_".Length).Split('.')[0];
+                var bin = Path.Combine("/usr/lib/postgresql", major, "bin");
+                Link(folder, "dump_" + version + ".exe", Path.Combine(bin, "pg_dump"));
+                Link(folder, "restore_" + version + ".exe", Path.Combine(bin, "pg_restore"));
+            }
+            var dump = new[] { "/usr/bin/mysqldump", "/usr/bin/mariadb-dump" }.FirstOrDefault(File.Exists);
+            var client = new[] { "/usr/bin/mysql", "/usr/bin/mariadb" }.FirstOrDefault(File.Exists);
+            foreach (var version in new Drivers.MySQL.MSDatabase().VersionsSupported().Values)
+            {
+                if (dump != null) Link(folder, "dump_" + version + ".exe", dump);
+                if (client != null) Link(folder, "restore_" + version + ".exe", client);
+            }
+        }
+        catch (Exception error)
+        {
+            global::MelsaVel.Source.Windows.AppDelegate.Logger("Sync tools: " + error.Message);
+        }
+        return folder;
+    }
+
+    private static void Link(string folder, string name, string target)
+    {
+        var path = Path.Combine(folder, name);
+        if (!File.Exists(target) || File.Exists(path)) return;
+        File.CreateSymbolicLink(path, target);
+    }
 
     /// <summary>PATH with the tools folder first, so an older tool finds the runtime libraries shipped beside it.</summary>
     public static string RuntimePath() => ToolsFolder + Path.PathSeparator + (Environment.GetEnvironmentVariable("PATH") ?? "");
