@@ -59,6 +59,9 @@ namespace LiveChartsCore.SkiaSharpView.WPF
 
         public ChartStyleOption ChartStyle { get; set; }
 
+        /// <summary>The paint of the legend's text, which the app sets to follow the theme.</summary>
+        public LiveChartsCore.Painting.Paint LegendTextPaint { get; set; }
+
         /// <summary>The drawing surface; null, since this stand-in draws nothing.</summary>
         public FrameworkElement Canvas { get; private set; }
 

@@ -24,6 +24,9 @@ namespace LiveChartsCore.SkiaSharpView.WPF
         /// <summary>Raised with the points under a click on the chart.</summary>
         public event Action<ChartPoint[]> OnChartPointClicked;
 
+        /// <summary>The paint of the legend's text, which the app sets to follow the theme.</summary>
+        public LiveChartsCore.Painting.Paint LegendTextPaint { get; set; }
+
         /// <summary>The drawing surface; null, since this stand-in draws nothing.</summary>
         public FrameworkElement Canvas { get; private set; }
 

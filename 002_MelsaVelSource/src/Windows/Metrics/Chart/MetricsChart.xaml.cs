@@ -619,7 +619,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                             DataLabelsPosition = DataLabelsPosition.End,
                             DataLabelsSize = 10,
                             MaxBarWidth = 30,
-                            LegendShapeSize = 10,
+                            MiniatureShapeSize = 10,
                         });
                         break;
                     case TPChartStyle.Pie:
@@ -667,7 +667,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                                 DataLabelsPadding = new LiveChartsCore.Drawing.Padding(48),
                                 DataLabelsSize = 10,
                                 DataLabelsFormatter = point => valueStr + Environment.NewLine + label,
-                                LegendShapeSize = 10
+                                MiniatureShapeSize = 10
                             });
                         }
                         break;
@@ -699,8 +699,6 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 ShowSeparatorLines = Setting.ShowYAxisGridLines,
                 MinLimit = Setting.MinYAxisValue,
                 MaxLimit = minLimit,
-                PanZoomMinLimit = Setting.MinYAxisValue,
-                PanZoomMaxLimit = minLimit,
                 MinStep = minStep,
                 ForceStepToMin = Setting.MinYAxisValue.HasValue && minStep > 0,
                 CrosshairPaint = new SolidColorPaint()
@@ -1475,14 +1473,14 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
         /// ChartBorder is the gap between the control edges and the plot area. Anything other than
         /// a cartesian chart gives zero.
         /// </summary>
-        private void ChartUpdateFinished(IChartView<SkiaSharpDrawingContext> chart)
+        private void ChartUpdateFinished(IChartView chart)
         {
             float left = 0;
             float right = 0;
             float top = 0;
             float bottom = 0;
 
-            if (chart.CoreChart is CartesianChart<SkiaSharpDrawingContext> cartesianChart)
+            if (chart.CoreChart is CartesianChartEngine cartesianChart)
             {
                 left = cartesianChart.DrawMarginLocation.X;
                 top = cartesianChart.DrawMarginLocation.Y;
@@ -1721,7 +1719,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 
             Chart.MouseMove += (o, e) =>
             {
-                var chart = Chart.CoreChart as CartesianChart<SkiaSharpDrawingContext>;
+                var chart = Chart.CoreChart as CartesianChartEngine;
                 if (chart is null)
                 {
                     return;
@@ -1765,7 +1763,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
         /// </summary>
         private LvcPoint? FindNearestLvcPointAt(Point c)
         {
-            var chart = Chart.CoreChart as CartesianChart<SkiaSharpDrawingContext>;
+            var chart = Chart.CoreChart as CartesianChartEngine;
             if (chart is null)
             {
                 return null;

@@ -259,24 +259,23 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         {
             var preview = new MetricsImporterPreviewData();
             using var reader = new StreamReader(filePath, encoding);
-            using var csv = new CsvReader(reader);
-            csv.Configuration.HasHeaderRecord = firstLineIsHeader;
-            csv.Configuration.Delimiter = delimiter;
-            csv.Configuration.Quote = quote;
+            using var csv = new CsvReader(reader, new CsvHelper.Configuration.CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+            HasHeaderRecord = firstLineIsHeader,
+            Delimiter = delimiter,
+            Quote = quote,
             // Malformed fields are ignored so the preview still loads files with stray quotes.
-            csv.Configuration.BadDataFound = _ => { };
-            csv.Configuration.ContainsQuotesInRecord = true;
+            BadDataFound = _ => { } });
 
             var columnsDic = new System.Collections.Generic.Dictionary<int, ColumnInterface>();
             if (csv.Read())
             {
                 // With a header, column names come from it. Blank names become "Column N" by
                 // position, so every column still has a name.
-                if (csv.Configuration.HasHeaderRecord && csv.ReadHeader() && csv.Context.HeaderRecord != null)
+                if (csv.Configuration.HasHeaderRecord && csv.ReadHeader() && csv.HeaderRecord != null)
                 {
-                    for (int index = 0; index < csv.Context.HeaderRecord.Length; index++)
+                    for (int index = 0; index < csv.HeaderRecord.Length; index++)
                     {
-                        var name = csv.Context.HeaderRecord[index].Trim().Trim(quote);
+                        var name = csv.HeaderRecord[index].Trim().Trim(quote);
                         if (string.IsNullOrWhiteSpace(name))
                         {
                             name = $"{TalsaRix.Localized("Column")} {index}";
@@ -284,20 +283,20 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
                         // All preview columns start as text, since no type is inferred at this
                         // stage.
-                        var column = new ColumnData(name, index, index: -1, length: 25, decimals: 0, type: DataType.PG_text);
+                        var column = new ColumnData(name, index, -1, 25, 0, DataType.PG_text);
                         preview.Columns.Add(column);
                         columnsDic[index] = column;
                     }
                 }
-                else if (csv.Context.Record != null)
+                else if (csv.Parser.Record != null)
                 {
-                    for (int index = 0; index < csv.Context.Record.Length; index++)
+                    for (int index = 0; index < csv.Parser.Record.Length; index++)
                     {
-                        var column = new ColumnData($"{TalsaRix.Localized("Column")} {index}", index, index: -1, length: 25, decimals: 0, type: DataType.PG_text);
+                        var column = new ColumnData($"{TalsaRix.Localized("Column")} {index}", index, -1, 25, 0, DataType.PG_text);
                         preview.Columns.Add(column);
                         columnsDic[index] = column;
                     }
-                    preview.Rows.Add(BuildCsvPreviewRow(csv.Context.Record, columnsDic, quote));
+                    preview.Rows.Add(BuildCsvPreviewRow(csv.Parser.Record, columnsDic, quote));
                 }
             }
 
@@ -305,12 +304,12 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             // width are dropped by BuildCsvPreviewRow.
             while (csv.Read())
             {
-                if (csv.Context.Record == null)
+                if (csv.Parser.Record == null)
                 {
                     continue;
                 }
 
-                preview.Rows.Add(BuildCsvPreviewRow(csv.Context.Record, columnsDic, quote));
+                preview.Rows.Add(BuildCsvPreviewRow(csv.Parser.Record, columnsDic, quote));
                 if (preview.Rows.Count >= PreviewLimit)
                 {
                     break;
@@ -329,7 +328,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             var columnsDic = new System.Collections.Generic.Dictionary<int, ColumnInterface>();
             for (int index = 0; index < parsed.Columns.Count; index++)
             {
-                var column = new ColumnData(parsed.Columns[index], index, index: -1, length: 25, decimals: 0, type: DataType.PG_text);
+                var column = new ColumnData(parsed.Columns[index], index, -1, 25, 0, DataType.PG_text);
                 columns.Add(column);
                 columnsDic[index] = column;
             }
@@ -392,12 +391,11 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             double chunkSize = 0;
 
             using var reader = new StreamReader(config.FilePath, config.Encoding);
-            using var csv = new CsvReader(reader);
-            csv.Configuration.HasHeaderRecord = config.CsvFirstLineIsHeader;
-            csv.Configuration.Delimiter = config.CsvDelimiter;
-            csv.Configuration.Quote = config.CsvQuote;
-            csv.Configuration.BadDataFound = _ => { };
-            csv.Configuration.ContainsQuotesInRecord = true;
+            using var csv = new CsvReader(reader, new CsvHelper.Configuration.CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+            HasHeaderRecord = config.CsvFirstLineIsHeader,
+            Delimiter = config.CsvDelimiter,
+            Quote = config.CsvQuote,
+            BadDataFound = _ => { } });
 
             // The header line is consumed here so it is never inserted as data.
             if (csv.Configuration.HasHeaderRecord && csv.Read())
@@ -410,16 +408,16 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 session.ThrowIfCancelled();
                 // The row size is measured in the file's own encoding and counts toward
                 // MaxChunkSize.
-                var size = config.Encoding.GetByteCount(csv.Context.RawRecord);
+                var size = config.Encoding.GetByteCount(csv.Parser.RawRecord);
                 var values = new System.Collections.Generic.List<string>();
                 // Values are taken in selected-column order, which must match
                 // importTarget.SelectedColumns position by position. Short records are padded with
                 // null.
                 foreach (var index in selectedSourceIndices)
                 {
-                    if (csv.Context.Record != null && index >= 0 && index < csv.Context.Record.Length)
+                    if (csv.Parser.Record != null && index >= 0 && index < csv.Parser.Record.Length)
                     {
-                        var value = csv.Context.Record[index];
+                        var value = csv.Parser.Record[index];
                         // A field reading "NULL" in any case becomes a database null. Other values
                         // lose surrounding quote characters.
                         values.Add(value.ToUpper() == "NULL" ? null : value.Trim(config.CsvQuote));
@@ -469,7 +467,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             // Source columns are rebuilt from the scanned names, with their position as the index,
             // to match how BuildRow keys values.
-            var sourceColumns = parsed.Columns.Select((name, index) => (ColumnInterface)new ColumnData(name, index, index: -1, length: 25, decimals: 0, type: DataType.PG_text)).ToList();
+            var sourceColumns = parsed.Columns.Select((name, index) => (ColumnInterface)new ColumnData(name, index, -1, 25, 0, DataType.PG_text)).ToList();
             var previewRows = parsed.PreviewRows.Select(row =>
             {
                 // The lookup is rebuilt for every preview row. It depends only on sourceColumns,
