@@ -1377,7 +1377,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
             {
                 case ConnectionStatus.Loading:
                     ConnectionMetaBorder.Background = ColorUtils.GetColor(SelectedConnection.StatusBackground);
-                    ConnectionMeta.Foreground = ColorUtils.GetColor(SelectedConnection.StatusForeground);
+                    ConnectionMeta.Foreground = ColorUtils.GetColor(SelectedConnection.StatusColor);
                     ConnectionMeta.Text = BuildConnectionStatusText(SelectedConnection, CurrentConnectionStatusText);
                     break;
                 case ConnectionStatus.Error:
@@ -1389,7 +1389,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
                     break;
                 default:
                     ConnectionMetaBorder.Background = ColorUtils.GetColor(SelectedConnection.StatusBackground);
-                    ConnectionMeta.Foreground = ColorUtils.GetColor(SelectedConnection.StatusForeground);
+                    ConnectionMeta.Foreground = ColorUtils.GetColor(SelectedConnection.StatusColor);
                     ConnectionMeta.Text = BuildConnectionMeta(SelectedConnection);
                     break;
             }
