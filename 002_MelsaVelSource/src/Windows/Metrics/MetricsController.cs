@@ -279,7 +279,8 @@ namespace MelsaVel.Source.Windows.Metrics
             }
 
             Board.ScheduleRoute();
-            // What was just read counts as saved, so opening a board never rewrites its file.
+            // What was just read counts as saved; the first save after the cards are laid out
+            // writes the board in the app's own form.
             SavedText = File.Exists(SelectedBoard.FilePath) ? File.ReadAllText(SelectedBoard.FilePath) : null;
         }
 
@@ -347,7 +348,7 @@ namespace MelsaVel.Source.Windows.Metrics
                 FileName = board.Name + ".metricsboard",
                 Filter = "Metrics board (*.metricsboard)|*.metricsboard"
             };
-            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+            if (dialog.ShowDialog() != true)
                 return;
             File.Copy(board.FilePath, dialog.FileName, true);
         }
@@ -358,7 +359,7 @@ namespace MelsaVel.Source.Windows.Metrics
         private void ImportBoard()
         {
             var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Metrics board (*.metricsboard)|*.metricsboard" };
-            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+            if (dialog.ShowDialog() != true)
                 return;
             var folder = SystemService.GetMetricsPath($"Metrics\\{DatabaseSv.connection.ID}");
             var name = Path.GetFileNameWithoutExtension(dialog.FileName);
@@ -626,6 +627,9 @@ namespace MelsaVel.Source.Windows.Metrics
         public void SaveData()
         {
             if (SelectedBoard == null || IsLoadingBoard || string.IsNullOrEmpty(SelectedBoard.FilePath))
+                return;
+            // A card not laid out yet has no size to save, so the board waits until all are.
+            if (Views().Any(view => !view.IsLoaded))
                 return;
             var settings = new Dictionary<string, object>
             {
