@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 
 namespace MelsaVel.Source.Windows.Workspace
@@ -8,8 +7,8 @@ namespace MelsaVel.Source.Windows.Workspace
     /// <summary>
     /// The file writes of an export, run one after another on a thread of their own so fetching
     /// the next rows need not wait for the disk. Capacity bounds the writes waiting: the producer
-    /// waits for room with WaitForCapacity. A write that throws cancels the rest, and Drain throws
-    /// its exception.
+    /// waits for room with WaitForCapacity. A write that throws cancels the rest, and its
+    /// exception is kept in Error.
     /// </summary>
     public sealed class ExportWriteQueue : IDisposable
     {
@@ -19,7 +18,8 @@ namespace MelsaVel.Source.Windows.Workspace
         private Thread Worker;
         private bool IsRunning;
         private bool IsDisposed;
-        private ExceptionDispatchInfo Failure;
+        /// <summary>What the first failed write threw; null while every write succeeded.</summary>
+        public Exception Error { get; private set; }
 
         public ExportWriteQueue(int capacity)
         {
@@ -43,7 +43,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 return;
             lock (Sync)
             {
-                if (IsDisposed || Failure != null)
+                if (IsDisposed || Error != null)
                     return;
                 Pending.Enqueue(write);
                 if (Worker == null)
@@ -60,7 +60,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             lock (Sync)
             {
-                while (!IsDisposed && Failure == null && Pending.Count + (IsRunning ? 1 : 0) >= Capacity)
+                while (!IsDisposed && Error == null && Pending.Count + (IsRunning ? 1 : 0) >= Capacity)
                 {
                     if (shouldStop?.Invoke() == true)
                         return;
@@ -70,21 +70,19 @@ namespace MelsaVel.Source.Windows.Workspace
         }
 
         /// <summary>
-        /// Waits until every write has run, unless shouldStop says to give up; throws what a
-        /// failed write threw.
+        /// Waits until every write has run, unless shouldStop says to give up or a write failed.
         /// </summary>
         public void Drain(Func<bool> shouldStop)
         {
             lock (Sync)
             {
-                while (Failure == null && (Pending.Count > 0 || IsRunning))
+                while (Error == null && (Pending.Count > 0 || IsRunning))
                 {
                     if (shouldStop?.Invoke() == true)
                         return;
                     Monitor.Wait(Sync, 25);
                 }
             }
-            Failure?.Throw();
         }
 
         /// <summary>Drops the writes not started yet; the running one finishes.</summary>
@@ -130,7 +128,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 {
                     lock (Sync)
                     {
-                        Failure ??= ExceptionDispatchInfo.Capture(ex);
+                        Error ??= ex;
                         Pending.Clear();
                     }
                 }
