@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.MCP;
 using MelsaVel.Source.Models;
@@ -175,6 +176,71 @@ namespace MelsaVel.Source.Service
                 : " LIMIT " + limit;
             result.FinalQuery = body + clause + (endsWithSemicolon ? ";" : "");
             return result;
+        }
+    
+        private static IEnumerable<SQLItem> SessionItems(DatabaseService databaseSv)
+        {
+            return databaseSv.Tables.Concat(databaseSv.Functions).Concat(databaseSv.Sequences).Where(item => item != null);
+        }
+
+        /// <summary>Whether the session holds a change not yet committed: a new, dropped or edited item.</summary>
+        public static bool IsModified(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return false;
+            return SessionItems(databaseSv).Any(item => item.WillInsert || item.WillDelete || item.IsModified());
+        }
+
+        /// <summary>
+        /// Drops every pending change of the session: items that were never saved leave their
+        /// lists, dropped items are kept, and edited items and their rows show their stored values
+        /// again. The undo history, which only held those changes, is emptied.
+        /// </summary>
+        public static void DiscardChanges(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return;
+            databaseSv.Tables.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Functions.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Sequences.RemoveAll(item => item != null && item.WillInsert);
+            foreach (SQLItem item in SessionItems(databaseSv).ToList())
+            {
+                item.WillDelete = false;
+                item.WillIgnoreForeignKey = false;
+                item.WillCascade = false;
+                item.WillRestartIdentity = false;
+                item.DiscardChanges();
+                item.ForeignKeys.RemoveAll(key => key.WillInsert);
+                foreach (var key in item.ForeignKeys)
+                {
+                    key.WillDelete = false;
+                    key.EditedForeignKey = null;
+                }
+            }
+            databaseSv.DiscardUndoRedoStacks();
+            databaseSv.NotifyItemModelChanged();
+        }
+    
+        /// <summary>
+        /// Whether the driver's row count can be read from the server's statistics instead of
+        /// counting: the PostgreSQL family (PostgreSQL, Greenplum, CockroachDB, Redshift), the
+        /// MySQL family, SQL Server, Oracle and ClickHouse.
+        /// </summary>
+        public static bool IsSupportEstimate(SQLDriver driver)
+        {
+            switch (driver)
+            {
+                case SQLDriver.PostgreSQL:
+                case SQLDriver.Greenplum:
+                case SQLDriver.Cockroach:
+                case SQLDriver.Redshift:
+                case SQLDriver.MySQL:
+                case SQLDriver.MariaDB:
+                case SQLDriver.MicrosoftSQLServer:
+                case SQLDriver.Oracle:
+                case SQLDriver.ClickHouse:
+                    return true;
+                default:
+                    return false;
+            }
         }
     }
 }
