@@ -242,5 +242,29 @@ namespace MelsaVel.Source.Service
                     return false;
             }
         }
+    
+        /// <summary>
+        /// The average size of a row's values as UTF-8 bytes (one more byte per value for its
+        /// separator), measured on up to <paramref name="sampleSize"/> rows spread over the list.
+        /// Exports use it to size their batches; an empty list gives 0.
+        /// </summary>
+        public static long EstimateBytesPerRow(List<RowInterface> rows, List<ColumnInterface> columns, int sampleSize = 20)
+        {
+            if (rows == null || rows.Count == 0 || columns == null || columns.Count == 0) return 0;
+            int samples = Math.Max(1, Math.Min(sampleSize, rows.Count));
+            double step = (double)rows.Count / samples;
+            long total = 0;
+            for (int i = 0; i < samples; i++)
+            {
+                RowInterface row = rows[(int)(i * step)];
+                if (row == null) continue;
+                foreach (ColumnInterface column in columns)
+                {
+                    string value = row.Raw(column.Index);
+                    total += (value == null ? 0 : Encoding.UTF8.GetByteCount(value)) + 1;
+                }
+            }
+            return total / samples;
+        }
     }
 }
