@@ -266,5 +266,167 @@ namespace MelsaVel.Source.Service
             }
             return total / samples;
         }
+    
+        /// <summary>A statement of a commit that writes rows: the item it writes to and its rows.</summary>
+        public sealed class PendingRowCommand
+        {
+            public PendingRowCommand(SQLItem item, List<RowInterface> rows)
+            {
+                Item = item;
+                Rows = rows;
+            }
+
+            public SQLItem Item { get; }
+            public List<RowInterface> Rows { get; }
+        }
+
+        public static List<string> GenerateSQL(DatabaseService databaseSv)
+        {
+            return GenerateSQL(databaseSv, out _, out _);
+        }
+
+        /// <summary>
+        /// The statements that commit the session's pending changes, in the order they run:
+        /// dropped items first, then new items (with their rows), then the edits of the other
+        /// items (truncate, rename, definition, structure, comment, foreign keys, triggers) and
+        /// their row changes. Row updates and deletes go one row a statement: those statements
+        /// are listed in <paramref name="singleRowQueries"/>, as each must touch one row, and
+        /// every row statement's index maps to its rows in <paramref name="rowCommands"/>.
+        /// </summary>
+        public static List<string> GenerateSQL(DatabaseService databaseSv, out HashSet<string> singleRowQueries, out Dictionary<int, PendingRowCommand> rowCommands)
+        {
+            var queries = new List<string>();
+            singleRowQueries = new HashSet<string>();
+            rowCommands = new Dictionary<int, PendingRowCommand>();
+            var database = databaseSv?.database;
+            if (database == null) return queries;
+
+            var items = SessionItems(databaseSv).ToList();
+            foreach (SQLItem item in items.Where(item => item.WillDelete && !item.WillInsert))
+            {
+                Add(queries, database.DeleteItemQuery(item, false));
+            }
+            foreach (SQLItem item in items.Where(item => item.WillInsert && !item.WillDelete))
+            {
+                Add(queries, database.InsertItemQuery(item));
+                AddRowQueries(database, item, queries, singleRowQueries, rowCommands);
+            }
+            foreach (SQLItem item in items.Where(item => !item.WillInsert && !item.WillDelete))
+            {
+                if (item.WillTruncate)
+                {
+                    Add(queries, database.TruncateItemQuery(item));
+                }
+                if (item.EditedName != null && item.EditedName != item.Name)
+                {
+                    Add(queries, database.RenameItemQuery(item));
+                }
+                if (item.EditedCreationStatement != null && item.EditedCreationStatement != item.CreationStatement)
+                {
+                    string type = (item.Type ?? "").ToLowerInvariant();
+                    if (type == "view" || type == "materializedview")
+                    {
+                        Add(queries, database.AlterTableUpdateViewQuery(item));
+                    }
+                    else if (type == "function" || type == "procedure")
+                    {
+                        Add(queries, database.AlterTableUpdateFunctionQuery(item));
+                    }
+                }
+                Add(queries, database.AlterItemQuery(item));
+                if (database.AllowCommentOnTable && item.EditedComment != null && item.EditedComment != (item.Comment ?? ""))
+                {
+                    Add(queries, database.AlterTableCommentOnTableQuery(item));
+                }
+                foreach (SQLForeignKey key in item.ForeignKeys)
+                {
+                    if (key.WillInsert)
+                    {
+                        Add(queries, database.AlterTableInsertConstraint(key));
+                    }
+                    else if (key.WillDelete)
+                    {
+                        Add(queries, database.AlterTableDeleteContraint(key));
+                    }
+                    else if (key.EditedForeignKey != null)
+                    {
+                        Add(queries, database.AlterTableDeleteContraint(key));
+                        Add(queries, database.AlterTableInsertConstraint(key.EditedForeignKey));
+                    }
+                }
+                foreach (RowInterface row in item.WillInsertTriggers)
+                {
+                    Add(queries, database.AlterTableInsertTrigger(item, row));
+                }
+                foreach (RowInterface row in item.WillUpdateTriggers)
+                {
+                    Add(queries, database.AlterTableUpdateTrigger(item, row));
+                }
+                AddRowQueries(database, item, queries, singleRowQueries, rowCommands);
+            }
+            return queries;
+        }
+
+        /// <summary>The statements of the session's pending row changes alone, as the commit writes them.</summary>
+        public static List<string> GetRowChangeQueries(DatabaseService databaseSv)
+        {
+            var queries = new List<string>();
+            var database = databaseSv?.database;
+            if (database == null) return queries;
+            foreach (SQLItem item in SessionItems(databaseSv).Where(item => !item.WillDelete).ToList())
+            {
+                AddRowQueries(database, item, queries, new HashSet<string>(), new Dictionary<int, PendingRowCommand>());
+            }
+            return queries;
+        }
+
+        /// <summary>The item and row a commit statement writes, or null when no pending row change gives that statement.</summary>
+        public static (SQLItem item, RowInterface row)? RowForStatement(string statement, DatabaseService databaseSv)
+        {
+            if (statement == null) return null;
+            var queries = GenerateSQL(databaseSv, out _, out var rowCommands);
+            foreach (var pair in rowCommands)
+            {
+                if (pair.Key < queries.Count && queries[pair.Key] == statement && pair.Value.Rows.Count > 0)
+                {
+                    return (pair.Value.Item, pair.Value.Rows[0]);
+                }
+            }
+            return null;
+        }
+
+        private static void Add(List<string> queries, IEnumerable<string> statements)
+        {
+            if (statements == null) return;
+            queries.AddRange(statements.Where(statement => !string.IsNullOrWhiteSpace(statement)));
+        }
+
+        private static void AddRowQueries(Drivers.SQL.Protocols.DatabaseInterface database, SQLItem item, List<string> queries,
+            HashSet<string> singleRowQueries, Dictionary<int, PendingRowCommand> rowCommands)
+        {
+            foreach (RowInterface row in item.WillUpdateRows.ToList())
+            {
+                List<string> statements = row.WillDelete
+                    ? database.DeleteRowQuery(item, new List<RowInterface> { row })
+                    : row.IsModified() ? database.UpdateRowQuery(item, row) : null;
+                AddRowStatements(statements, item, row, true, queries, singleRowQueries, rowCommands);
+            }
+            foreach (RowInterface row in item.WillInsertRows.ToList())
+            {
+                AddRowStatements(database.InsertRowQuery(item, row), item, row, false, queries, singleRowQueries, rowCommands);
+            }
+        }
+
+        private static void AddRowStatements(List<string> statements, SQLItem item, RowInterface row, bool singleRow, List<string> queries,
+            HashSet<string> singleRowQueries, Dictionary<int, PendingRowCommand> rowCommands)
+        {
+            if (statements == null) return;
+            foreach (string statement in statements.Where(statement => !string.IsNullOrWhiteSpace(statement)))
+            {
+                rowCommands[queries.Count] = new PendingRowCommand(item, new List<RowInterface> { row });
+                queries.Add(statement);
+                if (singleRow) singleRowQueries.Add(statement);
+            }
+        }
     }
 }
