@@ -108,6 +108,61 @@ namespace MelsaVel.Source.Service
             return ExecuteItemQuery(database => database.TableCreationQuery(item), item);
         }
 
+        /// <summary>A view's definition, read as any item's creation statement is.</summary>
+        public QueryResultInterface FetchViewDefinition(SQLItem item)
+        {
+            return FetchItemDefinition(item);
+        }
+
+        /// <summary>
+        /// The statements that create the item in an export, written to be replayed on a fresh
+        /// database: the creation statement first, then its constraints. The sequences and types
+        /// the item uses are included unless <paramref name="includeConstraints"/> is false, when
+        /// they were exported beforehand. A definition result fetched already (by
+        /// FetchItemSequencesAndDefineTypes) is reused.
+        /// </summary>
+        public List<string> FetchItemCreationStatementsForExporting(SQLItem item, bool includeConstraints = true, Dictionary<string, QueryResultInterface> initialResponseMap = null)
+        {
+            var database = AvailableDatabase();
+            if (item == null || database?.AvailableConnection() == null)
+            {
+                return new List<string>();
+            }
+            QueryResultInterface definition = null;
+            initialResponseMap?.TryGetValue(ExportKey(item), out definition);
+            definition ??= FetchItemDefinition(item);
+            return database.TableCreationStatement(item, definition, true, includeConstraints) ?? new List<string>();
+        }
+
+        /// <summary>
+        /// The sequences and defined types the items use, each once (sequences first), and the
+        /// definition result of every item by its export key, for the creation statements that
+        /// follow.
+        /// </summary>
+        public (List<string>, Dictionary<string, QueryResultInterface>) FetchItemSequencesAndDefineTypes(List<SQLItem> items)
+        {
+            var sequences = new List<string>();
+            var types = new List<string>();
+            var definitions = new Dictionary<string, QueryResultInterface>();
+            var database = AvailableDatabase();
+            if (database?.AvailableConnection() == null)
+            {
+                return (sequences, definitions);
+            }
+            foreach (SQLItem item in items ?? new List<SQLItem>())
+            {
+                if (item == null) continue;
+                QueryResultInterface definition = FetchItemDefinition(item);
+                definitions[ExportKey(item)] = definition;
+                var (itemSequences, itemTypes) = database.TableSequenceAndDefineTypeStatements(item, definition);
+                sequences.AddRange((itemSequences ?? new List<string>()).Where(statement => !sequences.Contains(statement)));
+                types.AddRange((itemTypes ?? new List<string>()).Where(statement => !types.Contains(statement)));
+            }
+            return (sequences.Concat(types).ToList(), definitions);
+        }
+
+        private static string ExportKey(SQLItem item) => (item.Schema ?? "") + "." + item.Name;
+
         public QueryResultInterface CountRows(SQLItem item, bool estimate, string condition = "", bool allowFiltering = false)
         {
             return ExecuteItemQuery(database => database.CountRowsQuery(item, estimate, condition, allowFiltering), null);
