@@ -93,6 +93,55 @@ namespace MelsaVel.Source.Service
             database.LoadItemMetaData(item);
         }
 
+        /// <summary>
+        /// Loads the metadata and the structure of several items in one round trip, when the
+        /// driver writes its metadata as statements and the connection runs several at once; the
+        /// structure result goes to <paramref name="applyStructure"/>. Returns the items left
+        /// unloaded (all of them when the batch cannot run or fails), which the caller loads one
+        /// by one.
+        /// </summary>
+        public List<SQLItem> LoadTablesMetaData(List<SQLItem> items, Action<SQLItem, QueryResultInterface> applyStructure)
+        {
+            var database = AvailableDatabase();
+            if (database is not ItemMetaDataBatchInterface batch || database.AvailableConnection() is not MultipleStatementsInterface connection)
+            {
+                return new List<SQLItem>(items);
+            }
+
+            var unloaded = new List<SQLItem>();
+            var batched = new List<SQLItem>();
+            var statements = new List<ItemMetaDataStatement>();
+            foreach (SQLItem item in items)
+            {
+                List<ItemMetaDataStatement> metadata = batch.ItemMetaDataStatements(item);
+                if (metadata == null)
+                {
+                    unloaded.Add(item);
+                    continue;
+                }
+                statements.AddRange(metadata);
+                string structure = database.TableStructureQuery(item);
+                if (!string.IsNullOrWhiteSpace(structure))
+                {
+                    statements.Add(new ItemMetaDataStatement(structure, result => applyStructure?.Invoke(item, result)));
+                }
+                batched.Add(item);
+            }
+
+            bool loaded = ItemMetaDataBatch.Run(connection, statements, out QueryParams query);
+            ExecutionOwner?.ExecuteCb?.Invoke(query, null);
+            if (!loaded)
+            {
+                unloaded.AddRange(batched);
+                return unloaded;
+            }
+            foreach (SQLItem item in batched)
+            {
+                item.MetaLoaded = true;
+            }
+            return unloaded;
+        }
+
         public QueryResultInterface FetchStructure(SQLItem item)
         {
             return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
