@@ -217,6 +217,17 @@ namespace MelsaVel.Source.Service
             return ExecuteItemQuery(database => database.CountRowsQuery(item, estimate, condition, allowFiltering), null);
         }
 
+        /// <summary>Counts the item's rows on the server and keeps the count on the item.</summary>
+        public void CountTable(SQLItem item)
+        {
+            QueryResultInterface result = CountRows(item, false);
+            if (result?.Rows != null && result.Rows.Count > 0
+                && long.TryParse(result.Rows[0].Raw(0), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long count))
+            {
+                item.EstimatedRowsCount = (int)Math.Min(count, int.MaxValue);
+            }
+        }
+
         public QueryResultInterface TableOverview(string schema)
         {
             return ExecuteItemQuery(database => string.Join("\n", database.TableOverview(DatabaseName, schema) ?? new List<string>()), null);
