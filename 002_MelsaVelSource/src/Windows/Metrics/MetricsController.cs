@@ -47,6 +47,9 @@ namespace MelsaVel.Source.Windows.Metrics
         private readonly ScrollViewer BoardScroller = new ScrollViewer();
         private readonly MetricsBoardRunLog RunLog = new MetricsBoardRunLog();
         private readonly DispatcherTimer Ticker = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        /// <summary>The in-app toasts of this tab (ToastInAppService raises them here).</summary>
+        public MelsaVel.Source.Windows.Workspace.Control.NotificationController NotificationContainer { get; } = new MelsaVel.Source.Windows.Workspace.Control.NotificationController { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+
         private readonly ToggleButton LockBtn = new ToggleButton { Content = "Lock", Margin = new Thickness(4, 0, 0, 0) };
         private readonly ToggleButton PauseBtn = new ToggleButton { Content = "Pause refresh", Margin = new Thickness(4, 0, 0, 0) };
         private readonly ToggleButton GridBtn = new ToggleButton { Content = "Grid", Margin = new Thickness(4, 0, 0, 0) };
@@ -217,6 +220,8 @@ namespace MelsaVel.Source.Windows.Metrics
             main.Children.Add(BoardScroller);
             Grid.SetColumn(main, 2);
             root.Children.Add(main);
+            Grid.SetColumnSpan(NotificationContainer, 3);
+            root.Children.Add(NotificationContainer);
 
             Content = root;
         }
