@@ -287,6 +287,18 @@ namespace MelsaVel.Source.Service
             }
         }
 
+        /// <summary>
+        /// Keeps the SSH key passphrase the user gave while connecting: on the connection, in the
+        /// credential file, and in any open form of it.
+        /// </summary>
+        public static void UpdateSSHPrivateKeyPassphrase(Connection connection, string passphrase)
+        {
+            if (connection == null) return;
+            connection.PrivateKeyPass = passphrase;
+            _ = FlushConnectionCredentialAsync(connection);
+            SSHPrivateKeyPassphraseChanged?.Invoke(connection, passphrase);
+        }
+
         /// <summary>Writes the connection's passwords, keys and safe modes to the credential file, off the calling thread.</summary>
         public static Task FlushConnectionCredentialAsync(Connection connection)
         {
