@@ -534,7 +534,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     index++;
                     QueryResultTreeItem item = new QueryResultTreeItem(this.DatabaseSv);
                     resultTree.ResultList.ResultSource.Add(item);
-                    item.EditorController.SetText(StringUtils.ReplaceLineBreak(DatabaseHelper.RemoveComment(newQuery.FinalQuery), " ").Trim());
+                    item.EditorController.SetText(StringExtension.ReplaceLineBreak(DatabaseHelper.RemoveComment(newQuery.FinalQuery), " ").Trim());
                     item.ResultController.QueryIndex = index;
                     item.ResultController.PinButton.Visibility = Visibility.Collapsed;
                     SetupResultController(item.ResultController, index, options, new List<AutoLimitQuery> { newQuery });
@@ -574,7 +574,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         private QueryResultTreeItem CreateResultTreeItem(int index, AutoLimitQuery query, Dictionary<string, object> options, ResultController existing = null, bool startStreaming = true) {
             QueryResultTreeItem treeItem = existing == null ? new QueryResultTreeItem(DatabaseSv) : new QueryResultTreeItem(existing);
             // Move Title to Query
-            treeItem.EditorController.SetText(StringUtils.ReplaceLineBreak(DatabaseHelper.RemoveComment(query.FinalQuery), " ").Trim());
+            treeItem.EditorController.SetText(StringExtension.ReplaceLineBreak(DatabaseHelper.RemoveComment(query.FinalQuery), " ").Trim());
             treeItem.ResultController.QueryIndex = index;
             treeItem.ResultController.PinButton.Visibility = Visibility.Collapsed;
             if (existing == null) {

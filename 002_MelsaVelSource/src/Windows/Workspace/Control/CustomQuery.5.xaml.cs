@@ -237,11 +237,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 TalsaRix.Localized("Error"),
                 new AlertOption(
                     owner: Window.GetWindow(this),
-                    buttons: MessageBoxButton.YesNoCancel,
-                    yesButtonText: TalsaRix.Localized("Ok"),
-                    noButtonText: TalsaRix.Localized("Close_file"),
-                    cancelButtonText: TalsaRix.Localized("Save_as_dots"),
-                    width: 500));
+                    buttonType: MessageBoxButton.YesNoCancel,
+                    okTitle: TalsaRix.Localized("Ok"),
+                    noTitle: TalsaRix.Localized("Close_file"),
+                    cancelTitle: TalsaRix.Localized("Save_as_dots"),
+                    alertWidth: 500));
             switch (result)
             {
                 case MessageBoxResult.Cancel:
@@ -794,9 +794,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 MessageBoxButton.YesNoCancel,
                 TalsaRix.Localized("Load_from_disk"),
                 150,
-                yesButtonText: TalsaRix.Localized("Ignore"),
-                noButtonText: TalsaRix.Localized("Override"),
-                width: 580));
+                okTitle: TalsaRix.Localized("Ignore"),
+                noTitle: TalsaRix.Localized("Override"),
+                alertWidth: 580));
             }
             finally
             {

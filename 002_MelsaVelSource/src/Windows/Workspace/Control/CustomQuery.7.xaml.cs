@@ -454,7 +454,7 @@ public partial class CustomQuery : UserControl
 				index++;
 				QueryResultTreeItem queryResultTreeItem = new QueryResultTreeItem(DatabaseSv!);
 				queryResultListTab.ResultList.ResultSource.Add(queryResultTreeItem);
-				queryResultTreeItem.EditorController.SetText(MelsaVel.Source.Utils.StringUtils.ReplaceLineBreak(DatabaseHelper.RemoveComment(autoLimitQuery.FinalQuery), " ").Trim());
+				queryResultTreeItem.EditorController.SetText(MelsaVel.Source.Utils.StringExtension.ReplaceLineBreak(DatabaseHelper.RemoveComment(autoLimitQuery.FinalQuery), " ").Trim());
 				queryResultTreeItem.ResultController.QueryIndex = index;
 				queryResultTreeItem.ResultController.PinButton.Visibility = Visibility.Collapsed;
 				SetupResultController(queryResultTreeItem.ResultController, index, resultOfCurrentTab, new List<AutoLimitQuery> { autoLimitQuery }, true);

@@ -525,7 +525,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         public void CloseFindAndReplaceIfNeeded()
         {
-            FindAndReplaceWindow.CloseInstance();
+            EditorController.HideFindAndReplace();
         }
 
         public void ShowFindDialog()

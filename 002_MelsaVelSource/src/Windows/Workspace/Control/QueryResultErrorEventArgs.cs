@@ -21,6 +21,12 @@ public sealed class QueryResultErrorEventArgs : EventArgs
     public AutoLimitQuery Query { get; }
     public bool CanRevealSource { get; }
 
+    /// <summary>
+    /// What shows the error in the editor: present when the driver reported where in the
+    /// statement the error stands and that place maps into the editor text.
+    /// </summary>
+    public QueryErrorPopup? Descriptor => GetDocumentOffset() is null ? null : QueryErrorPopup.Shared;
+
     public bool MatchesCurrentDocument(string currentDocument)
     {
         return MatchesCurrentDocument(new StringTextSource(currentDocument));
