@@ -348,7 +348,7 @@ namespace MelsaVel.Source.Service {
                 return;
             }
 
-            if (scope == MongoShellCompletion.Scope.Expression && word.Length == 0) {
+            if (scope == MongoShellCompletion.Scope.Root && word.Length == 0) {
                 CloseCompletionIfNeeded();
                 return;
             }
