@@ -459,7 +459,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (tabControl.SelectedItem is QueryResultTab resultTab)
             {
-                if (resultTab.ResultController.TableData.GetQueryTable().Table == item)
+                if (resultTab.ResultController.TableData.GetQueryTable(null).Table == item)
                 {
                     resultTab.ResultController.TableData.ReloadSelectedRows(column);
                 }
@@ -470,7 +470,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 foreach (var result in resultListTab.ResultList.ResultSource)
                 {
                     if (result is QueryResultTreeItem treeItem &&
-                        treeItem.ResultController.TableData.GetQueryTable().Table == item)
+                        treeItem.ResultController.TableData.GetQueryTable(null).Table == item)
                     {
                         treeItem.ResultController.TableData.ReloadSelectedRows(column);
                     }

@@ -40,7 +40,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             foreach (object item in tabControl.Items) {
                 QueryResultTab result = item as QueryResultTab;
                 if (result != null) {
-                    SQLItem sqlItem = result.ResultController.TableData.GetQueryTable().Table;
+                    SQLItem sqlItem = result.ResultController.TableData.GetQueryTable(null).Table;
                     // Pending inserted rows are cleared before applying, so they aren't applied as
                     // inserts along with the other changes.
                     if (sqlItem?.WillInsertRows != null) {
@@ -54,7 +54,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     foreach (object item2 in list.ResultList.ResultSource) {
                         QueryResultTreeItem treeItem = item2 as QueryResultTreeItem;
                         if (treeItem != null) {
-                            SQLItem sqlItem = treeItem.ResultController.TableData.GetQueryTable().Table;
+                            SQLItem sqlItem = treeItem.ResultController.TableData.GetQueryTable(null).Table;
                             if (sqlItem?.WillInsertRows != null) {
                                 sqlItem.WillInsertRows.Clear();
                             }
