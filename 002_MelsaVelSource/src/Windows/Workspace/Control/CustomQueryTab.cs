@@ -9,19 +9,13 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Newtonsoft.Json;
-using MelsaVel.Constants;
 using FendaTor;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Models.Pref;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Shared.Controls;
-using MelsaVel.Source.Windows.Shared.Interfaces;
-using MelsaVel.Source.Windows.Shared.Native;
-using MelsaVel.Source.Windows.Workspace.Control.AI;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -12,11 +12,6 @@ using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Exceptions;
-using MelsaVel.Source.Windows.Shared.Controls;
-using MelsaVel.Source.Windows.Shared.Context;
-using MelsaVel.Source.Windows.Shared.Interfaces;
-using MelsaVel.Source.Windows.Shared.Native;
 using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.Windows.Workspace.Control

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Layout;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;

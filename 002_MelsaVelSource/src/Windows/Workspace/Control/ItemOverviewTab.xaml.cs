@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Presenter;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
 

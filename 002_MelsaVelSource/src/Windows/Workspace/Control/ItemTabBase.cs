@@ -6,7 +6,6 @@ using SkiaSharp;
 using MelsaVel;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Util;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     public class ItemTabBase : TabItem {

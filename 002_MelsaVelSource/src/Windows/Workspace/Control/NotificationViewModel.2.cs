@@ -1,4 +1,3 @@
-using MelsaVel.Source.Windows.Presenter;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     public class NotificationViewModel : ViewModelBase {

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using MelsaVel.Source.Drawing;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Service;
 

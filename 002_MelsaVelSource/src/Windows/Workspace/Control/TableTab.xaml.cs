@@ -12,14 +12,10 @@ using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Drivers.SQL.Structs;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
-using MelsaVel.Source.Windows.Workspace.CustomView;
-using MelsaVel.Source.Windows.Workspace.Model;
-using MelsaVel.Source.Windows.Workspace.WorkspaceDropDownPopover;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -12,26 +12,17 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
-using MelsaVel.Drivers.Shared.Common;
 using MelsaVel.Source;
-using MelsaVel.Source.Common;
-using MelsaVel.Source.Drivers.Cache;
 using MelsaVel.Source.Drivers.ElasticSearch;
 using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.DataBase;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Drivers.SQL.Repositories;
-using MelsaVel.Source.Drivers.SQL.SupportedClasses;
-using MelsaVel.Source.Extensions;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Web;
 using MelsaVel.Source.Windows.Workspace.Control;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
-using MelsaVel.Windows.Shared;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     /// <summary>
@@ -417,7 +408,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         }
 
         private void OpenItemOverview(object sender, RoutedEventArgs e) {
-            if(sender is string value) WPSplitView.OpenItemOverview(value);
+            if(sender is string value) WPSplitView.OpenItemOverview(value, false, null);
         }
 
         private void ShowDiagram(object sender, RoutedEventArgs e) {

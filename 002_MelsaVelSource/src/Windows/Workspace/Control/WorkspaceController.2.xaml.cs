@@ -6,7 +6,6 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.UserManagement;
-using MelsaVel.Source.Windows.Workspace.Component;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,8 +27,6 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using LicenseFeature = MelsaVel.Source.Service.LicenseFeature;
 using LicensePolicy = MelsaVel.Source.Service.LicensePolicy;
-using MelsaVel.Source.Windows.Import;
-using MelsaVel.Source.Windows.Workspace.TheObject;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -15,17 +15,13 @@ using System.Windows.Media.Animation;
 using GenerativeAI;
 using Newtonsoft.Json;
 using static MelsaVel.Source.Windows.AppDelegate;
-using MelsaVel.Source.Drivers.MongoDB;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Helper.AI;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Ribbon.Utils;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Form;
-using MelsaVel.Source.Windows.Workspace.Control.FileBasedSources;
 using Task = System.Threading.Tasks.Task;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
@@ -806,7 +802,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         string text = this.ItemListControl.SelectedSchema();
         if (!string.IsNullOrWhiteSpace(text))
         {
-            this.WPSplitView.OpenItemOverview(text);
+            this.WPSplitView.OpenItemOverview(text, false, null);
         }
     }
 

@@ -18,8 +18,6 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.MCP;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Supports;
-using MelsaVel.Source.Updater;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;

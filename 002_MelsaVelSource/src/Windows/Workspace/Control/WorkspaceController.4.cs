@@ -11,15 +11,8 @@ using System.Windows.Threading;
 using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Extensions;
-using MelsaVel.Source.Extensions.WindowExtensions;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Shared;
-using MelsaVel.Source.Shared.Models;
-using MelsaVel.Source.Shared.Models.Exported;
-using MelsaVel.Source.Windows.Overlay;
-using MelsaVel.Source.Windows.Overlay.TableOverlay;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
@@ -58,13 +51,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                     // being dropped.
                                     if (query != null)
                                     {
-                                        WPSplitView.AddCustomQueryTab(query);
+                                        WPSplitView.AddCustomQueryTab(query, false);
                                         // This break leaves the switch, so the cached-data
                                         // fallback below never runs when the file loaded.
                                         break;
                                     }
                                 }
-                                WPSplitView.AddCustomQueryTab(editorTabCache);
+                                WPSplitView.AddCustomQueryTab(editorTabCache, false);
                             }
                             break;
 
@@ -80,7 +73,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                     // cached tab; it does not leave the pane loop.
                                     continue;
                                 }
-                                WPSplitView.OpenItemOverview(schema, allowReload: true, overviewTabCache);
+                                WPSplitView.OpenItemOverview(schema, force: true, overviewTabCache);
                             }
                             break;
 
@@ -110,11 +103,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                                 DatabaseSv.AddTable(newItem);
 
                                                 // Open the item
-                                                LoadItem(newItem, allowReload: true, itemTab);
+                                                LoadItem(newItem, newTab: true, itemTab);
                                             }
                                             continue;
                                         }
-                                        LoadItem(ititem, allowReload: true, itemTab);
+                                        LoadItem(ititem, newTab: true, itemTab);
                                         break;
                                     }
 
@@ -130,7 +123,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                                         {
                                             continue;
                                         }
-                                        LoadItem(ititem, allowReload: true, itemTab);
+                                        LoadItem(ititem, newTab: true, itemTab);
                                         break;
                                     }
                             }

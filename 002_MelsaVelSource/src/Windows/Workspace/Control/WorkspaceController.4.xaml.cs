@@ -16,7 +16,6 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Popup;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
 
 namespace MelsaVel.Source.Windows.Workspace.Control

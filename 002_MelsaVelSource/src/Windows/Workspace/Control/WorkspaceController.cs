@@ -18,10 +18,8 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Common;
 using MelsaVel.Source.Windows.Workspace;
 using MelsaVel.Source.Windows.Workspace.Control;
-using MelsaVel.Source.Windows.Workspace.Control.Service;
 using System.ComponentModel;
 
 namespace MelsaVel.Source.Windows.Workspace.Control

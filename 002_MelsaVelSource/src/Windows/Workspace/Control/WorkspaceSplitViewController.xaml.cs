@@ -6,14 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaVel.Source.Drivers.NoSQL.Base;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Workspace.ActionBar;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
