@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.MCP;
+using MelsaVel.Source.Models;
+
+namespace MelsaVel.Source.Service
+{
+    /// <summary>
+    /// Helpers shared by the drivers, the workspace and the exports: reshaping result rows,
+    /// splitting and cleaning query text, and reading definition rows.
+    /// </summary>
+    public static partial class DatabaseHelper
+    {
+        /// <summary>
+        /// Catalog queries return one row per column pair of a composite key. Rows that hold the
+        /// same values in <paramref name="mergeColumns"/> are merged into the first of them, and the
+        /// values of <paramref name="splitColumns"/> are joined with ',' in row order, so callers
+        /// split them back into column lists. The order of first appearance is kept.
+        /// </summary>
+        public static List<RowInterface> PreprocesRows(this List<RowInterface> rows, List<string> splitColumns, List<string> mergeColumns)
+        {
+            var result = new List<RowInterface>();
+            if (rows == null) return result;
+
+            var groups = new Dictionary<string, (RowInterface Row, List<List<string>> Values)>();
+            foreach (RowInterface row in rows)
+            {
+                if (row == null) continue;
+                string key = string.Join("\u001F", mergeColumns.Select(name => row.Raw(name) ?? "\u0000"));
+                if (!groups.TryGetValue(key, out var group))
+                {
+                    group = (row, splitColumns.Select(_ => new List<string>()).ToList());
+                    groups[key] = group;
+                    result.Add(row);
+                }
+                for (int i = 0; i < splitColumns.Count; i++)
+                {
+                    string value = row.Raw(splitColumns[i]);
+                    if (value != null) group.Values[i].Add(value);
+                }
+            }
+
+            foreach (var group in groups.Values)
+            {
+                for (int i = 0; i < splitColumns.Count; i++)
+                {
+                    if (group.Values[i].Count > 1)
+                    {
+                        group.Row.Set(string.Join(",", group.Values[i]), splitColumns[i]);
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The statements of the text as the workspace runs them, and whether every one of them
+        /// only reads. With <paramref name="safeMode"/>, text in DELIMITER blocks is kept together.
+        /// </summary>
+        public static (List<string>, bool) SplitQueries(DatabaseService databaseSv, string query, bool safeMode = false)
+        {
+            var (queries, _) = QueryClassifier.SplitQueries(databaseSv, query, safeMode);
+            bool readOnly = QueryClassifier.ClassifyTier(query, databaseSv).Tier == QueryTier.Safe;
+            return (queries, readOnly);
+        }
+
+        /// <summary>
+        /// The text without its comments: "-- ..." to the end of the line and "/* ... */" blocks.
+        /// Quoted strings and quoted names are copied as they stand; line breaks are kept.
+        /// </summary>
+        public static string RemoveComment(string query)
+        {
+            if (string.IsNullOrEmpty(query)) return query ?? "";
+
+            var sb = new StringBuilder(query.Length);
+            int i = 0;
+            while (i < query.Length)
+            {
+                char c = query[i];
+                if (c == '\'' || c == '"' || c == '`')
+                {
+                    int end = i + 1;
+                    while (end < query.Length)
+                    {
+                        if (query[end] == '\\' && c != '`' && end + 1 < query.Length)
+                        {
+                            end += 2;
+                            continue;
+                        }
+                        if (query[end] == c)
+                        {
+                            // A doubled quote stays inside the string.
+                            if (end + 1 < query.Length && query[end + 1] == c)
+                            {
+                                end += 2;
+                                continue;
+                            }
+                            break;
+                        }
+                        end++;
+                    }
+                    end = Math.Min(end, query.Length - 1);
+                    sb.Append(query, i, end - i + 1);
+                    i = end + 1;
+                }
+                else if (c == '-' && i + 1 < query.Length && query[i + 1] == '-')
+                {
+                    while (i < query.Length && query[i] != '\n' && query[i] != '\r') i++;
+                }
+                else if (c == '/' && i + 1 < query.Length && query[i + 1] == '*')
+                {
+                    int close = query.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    i = close < 0 ? query.Length : close + 2;
+                }
+                else
+                {
+                    sb.Append(c);
+                    i++;
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// The creation statement held by a definition row. SHOW CREATE results carry it in a
+        /// "Create ..." column beside the item's name; catalog queries name it create_statement;
+        /// drivers that return the definition alone give it as the only column.
+        /// </summary>
+        public static string GetItemDefinition(RowInterface row)
+        {
+            if (row == null) return null;
+            foreach (ColumnInterface column in row.AllColumns)
+            {
+                if (column.Name != null && column.Name.StartsWith("Create ", StringComparison.OrdinalIgnoreCase))
+                {
+                    return row.Raw(column.Index);
+                }
+            }
+            return row.Raw("create_statement") ?? row.Raw(0);
+        }
+    
+        /// <summary>
+        /// The statement with the connection's row limit added, when the driver takes one and the
+        /// statement is a plain SELECT that sets no limit of its own (no LIMIT, FETCH FIRST/NEXT,
+        /// TOP or ROWNUM), selects into nothing and locks nothing. Oracle gets FETCH FIRST n ROWS
+        /// ONLY, the others LIMIT n. A limit of 0 or less leaves every statement as it is.
+        /// </summary>
+        public static AutoLimitQuery GetQueryWithLimit(string query, int limit, DatabaseService databaseSv)
+        {
+            var result = new AutoLimitQuery(query);
+            var database = databaseSv?.database;
+            if (limit <= 0 || string.IsNullOrWhiteSpace(query) || database == null || !database.SupportLimitQueryRowsReturned)
+            {
+                return result;
+            }
+
+            string body = RemoveComment(query).Trim();
+            bool endsWithSemicolon = body.EndsWith(";", StringComparison.Ordinal);
+            body = body.TrimEnd(';', ' ', '\t', '\r', '\n');
+            // Quoted text is emptied before the keywords are looked for, so a word inside a
+            // string or a quoted name does not count.
+            string words = Regex.Replace(body, "'(?:[^']|'')*'|\"(?:[^\"]|\"\")*\"|`[^`]*`", "''");
+            if (!Regex.IsMatch(words, @"^\(*\s*SELECT\b", RegexOptions.IgnoreCase)
+                || Regex.IsMatch(words, @"\b(LIMIT|ROWNUM|TOP|INTO|FOR\s+UPDATE|FOR\s+SHARE)\b|\bFETCH\s+(FIRST|NEXT)\b", RegexOptions.IgnoreCase))
+            {
+                return result;
+            }
+
+            string clause = database.Driver() == SQLDriver.Oracle
+                ? " FETCH FIRST " + limit + " ROWS ONLY"
+                : " LIMIT " + limit;
+            result.FinalQuery = body + clause + (endsWithSemicolon ? ";" : "");
+            return result;
+        }
+    
+        private static IEnumerable<SQLItem> SessionItems(DatabaseService databaseSv)
+        {
+            return databaseSv.Tables.Concat(databaseSv.Functions).Concat(databaseSv.Sequences).Where(item => item != null);
+        }
+
+        /// <summary>Whether the session holds a change not yet committed: a new, dropped or edited item.</summary>
+        public static bool IsModified(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return false;
+            return SessionItems(databaseSv).Any(item => item.WillInsert || item.WillDelete || item.IsModified());
+        }
+
+        /// <summary>
+        /// Drops every pending change of the session: items that were never saved leave their
+        /// lists, dropped items are kept, and edited items and their rows show their stored values
+        /// again. The undo history, which only held those changes, is emptied.
+        /// </summary>
+        public static void DiscardChanges(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return;
+            databaseSv.Tables.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Functions.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Sequences.RemoveAll(item => item != null && item.WillInsert);
+            foreach (SQLItem item in SessionItems(databaseSv).ToList())
+            {
+                item.WillDelete = false;
+                item.WillIgnoreForeignKey = false;
+                item.WillCascade = false;
+                item.WillRestartIdentity = false;
+                item.DiscardChanges();
+                item.ForeignKeys.RemoveAll(key => key.WillInsert);
+                foreach (var key in item.ForeignKeys)
+                {
+                    key.WillDelete = false;
+                    key.EditedForeignKey = null;
+                }
+            }
+            databaseSv.DiscardUndoRedoStacks();
+            databaseSv.NotifyItemModelChanged();
+        }
+    
+        /// <summary>
+        /// Whether the driver's row count can be read from the server's statistics instead of
+        /// counting: the PostgreSQL family (PostgreSQL, Greenplum, CockroachDB, Redshift), the
+        /// MySQL family, SQL Server, Oracle and ClickHouse.
+        /// </summary>
+        public static bool IsSupportEstimate(SQLDriver driver)
+        {
+            switch (driver)
+            {
+                case SQLDriver.PostgreSQL:
+                case SQLDriver.Greenplum:
+                case SQLDriver.Cockroach:
+                case SQLDriver.Redshift:
+                case SQLDriver.MySQL:
+                case SQLDriver.MariaDB:
+                case SQLDriver.MicrosoftSQLServer:
+                case SQLDriver.Oracle:
+                case SQLDriver.ClickHouse:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    
+        /// <summary>
+        /// The average size of a row's values as UTF-8 bytes (one more byte per value for its
+        /// separator), measured on up to <paramref name="sampleSize"/> rows spread over the list.
+        /// Exports use it to size their batches; an empty list gives 0.
+        /// </summary>
+        public static long EstimateBytesPerRow(List<RowInterface> rows, List<ColumnInterface> columns, int sampleSize = 20)
+        {
+            if (rows == null || rows.Count == 0 || columns == null || columns.Count == 0) return 0;
+            int samples = Math.Max(1, Math.Min(sampleSize, rows.Count));
+            double step = (double)rows.Count / samples;
+            long total = 0;
+            for (int i = 0; i < samples; i++)
+            {
+                RowInterface row = rows[(int)(i * step)];
+                if (row == null) continue;
+                foreach (ColumnInterface column in columns)
+                {
+                    string value = row.Raw(column.Index);
+                    total += (value == null ? 0 : Encoding.UTF8.GetByteCount(value)) + 1;
+                }
+            }
+            return total / samples;
+        }
+    }
+}
