@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.MCP;
+using MelsaVel.Source.Models;
 
 namespace MelsaVel.Source.Service
 {
@@ -139,6 +142,129 @@ namespace MelsaVel.Source.Service
                 }
             }
             return row.Raw("create_statement") ?? row.Raw(0);
+        }
+    
+        /// <summary>
+        /// The statement with the connection's row limit added, when the driver takes one and the
+        /// statement is a plain SELECT that sets no limit of its own (no LIMIT, FETCH FIRST/NEXT,
+        /// TOP or ROWNUM), selects into nothing and locks nothing. Oracle gets FETCH FIRST n ROWS
+        /// ONLY, the others LIMIT n. A limit of 0 or less leaves every statement as it is.
+        /// </summary>
+        public static AutoLimitQuery GetQueryWithLimit(string query, int limit, DatabaseService databaseSv)
+        {
+            var result = new AutoLimitQuery(query);
+            var database = databaseSv?.database;
+            if (limit <= 0 || string.IsNullOrWhiteSpace(query) || database == null || !database.SupportLimitQueryRowsReturned)
+            {
+                return result;
+            }
+
+            string body = RemoveComment(query).Trim();
+            bool endsWithSemicolon = body.EndsWith(";", StringComparison.Ordinal);
+            body = body.TrimEnd(';', ' ', '\t', '\r', '\n');
+            // Quoted text is emptied before the keywords are looked for, so a word inside a
+            // string or a quoted name does not count.
+            string words = Regex.Replace(body, "'(?:[^']|'')*'|\"(?:[^\"]|\"\")*\"|`[^`]*`", "''");
+            if (!Regex.IsMatch(words, @"^\(*\s*SELECT\b", RegexOptions.IgnoreCase)
+                || Regex.IsMatch(words, @"\b(LIMIT|ROWNUM|TOP|INTO|FOR\s+UPDATE|FOR\s+SHARE)\b|\bFETCH\s+(FIRST|NEXT)\b", RegexOptions.IgnoreCase))
+            {
+                return result;
+            }
+
+            string clause = database.Driver() == SQLDriver.Oracle
+                ? " FETCH FIRST " + limit + " ROWS ONLY"
+                : " LIMIT " + limit;
+            result.FinalQuery = body + clause + (endsWithSemicolon ? ";" : "");
+            return result;
+        }
+    
+        private static IEnumerable<SQLItem> SessionItems(DatabaseService databaseSv)
+        {
+            return databaseSv.Tables.Concat(databaseSv.Functions).Concat(databaseSv.Sequences).Where(item => item != null);
+        }
+
+        /// <summary>Whether the session holds a change not yet committed: a new, dropped or edited item.</summary>
+        public static bool IsModified(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return false;
+            return SessionItems(databaseSv).Any(item => item.WillInsert || item.WillDelete || item.IsModified());
+        }
+
+        /// <summary>
+        /// Drops every pending change of the session: items that were never saved leave their
+        /// lists, dropped items are kept, and edited items and their rows show their stored values
+        /// again. The undo history, which only held those changes, is emptied.
+        /// </summary>
+        public static void DiscardChanges(DatabaseService databaseSv)
+        {
+            if (databaseSv == null) return;
+            databaseSv.Tables.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Functions.RemoveAll(item => item != null && item.WillInsert);
+            databaseSv.Sequences.RemoveAll(item => item != null && item.WillInsert);
+            foreach (SQLItem item in SessionItems(databaseSv).ToList())
+            {
+                item.WillDelete = false;
+                item.WillIgnoreForeignKey = false;
+                item.WillCascade = false;
+                item.WillRestartIdentity = false;
+                item.DiscardChanges();
+                item.ForeignKeys.RemoveAll(key => key.WillInsert);
+                foreach (var key in item.ForeignKeys)
+                {
+                    key.WillDelete = false;
+                    key.EditedForeignKey = null;
+                }
+            }
+            databaseSv.DiscardUndoRedoStacks();
+            databaseSv.NotifyItemModelChanged();
+        }
+    
+        /// <summary>
+        /// Whether the driver's row count can be read from the server's statistics instead of
+        /// counting: the PostgreSQL family (PostgreSQL, Greenplum, CockroachDB, Redshift), the
+        /// MySQL family, SQL Server, Oracle and ClickHouse.
+        /// </summary>
+        public static bool IsSupportEstimate(SQLDriver driver)
+        {
+            switch (driver)
+            {
+                case SQLDriver.PostgreSQL:
+                case SQLDriver.Greenplum:
+                case SQLDriver.Cockroach:
+                case SQLDriver.Redshift:
+                case SQLDriver.MySQL:
+                case SQLDriver.MariaDB:
+                case SQLDriver.MicrosoftSQLServer:
+                case SQLDriver.Oracle:
+                case SQLDriver.ClickHouse:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    
+        /// <summary>
+        /// The average size of a row's values as UTF-8 bytes (one more byte per value for its
+        /// separator), measured on up to <paramref name="sampleSize"/> rows spread over the list.
+        /// Exports use it to size their batches; an empty list gives 0.
+        /// </summary>
+        public static long EstimateBytesPerRow(List<RowInterface> rows, List<ColumnInterface> columns, int sampleSize = 20)
+        {
+            if (rows == null || rows.Count == 0 || columns == null || columns.Count == 0) return 0;
+            int samples = Math.Max(1, Math.Min(sampleSize, rows.Count));
+            double step = (double)rows.Count / samples;
+            long total = 0;
+            for (int i = 0; i < samples; i++)
+            {
+                RowInterface row = rows[(int)(i * step)];
+                if (row == null) continue;
+                foreach (ColumnInterface column in columns)
+                {
+                    string value = row.Raw(column.Index);
+                    total += (value == null ? 0 : Encoding.UTF8.GetByteCount(value)) + 1;
+                }
+            }
+            return total / samples;
         }
     }
 }
