@@ -93,6 +93,55 @@ namespace MelsaVel.Source.Service
             database.LoadItemMetaData(item);
         }
 
+        /// <summary>
+        /// Loads the metadata and the structure of several items in one round trip, when the
+        /// driver writes its metadata as statements and the connection runs several at once; the
+        /// structure result goes to <paramref name="applyStructure"/>. Returns the items left
+        /// unloaded (all of them when the batch cannot run or fails), which the caller loads one
+        /// by one.
+        /// </summary>
+        public List<SQLItem> LoadTablesMetaData(List<SQLItem> items, Action<SQLItem, QueryResultInterface> applyStructure)
+        {
+            var database = AvailableDatabase();
+            if (database is not ItemMetaDataBatchInterface batch || database.AvailableConnection() is not MultipleStatementsInterface connection)
+            {
+                return new List<SQLItem>(items);
+            }
+
+            var unloaded = new List<SQLItem>();
+            var batched = new List<SQLItem>();
+            var statements = new List<ItemMetaDataStatement>();
+            foreach (SQLItem item in items)
+            {
+                List<ItemMetaDataStatement> metadata = batch.ItemMetaDataStatements(item);
+                if (metadata == null)
+                {
+                    unloaded.Add(item);
+                    continue;
+                }
+                statements.AddRange(metadata);
+                string structure = database.TableStructureQuery(item);
+                if (!string.IsNullOrWhiteSpace(structure))
+                {
+                    statements.Add(new ItemMetaDataStatement(structure, result => applyStructure?.Invoke(item, result)));
+                }
+                batched.Add(item);
+            }
+
+            bool loaded = ItemMetaDataBatch.Run(connection, statements, out QueryParams query);
+            ExecutionOwner?.ExecuteCb?.Invoke(query, null);
+            if (!loaded)
+            {
+                unloaded.AddRange(batched);
+                return unloaded;
+            }
+            foreach (SQLItem item in batched)
+            {
+                item.MetaLoaded = true;
+            }
+            return unloaded;
+        }
+
         public QueryResultInterface FetchStructure(SQLItem item)
         {
             return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
@@ -108,9 +157,75 @@ namespace MelsaVel.Source.Service
             return ExecuteItemQuery(database => database.TableCreationQuery(item), item);
         }
 
+        /// <summary>A view's definition, read as any item's creation statement is.</summary>
+        public QueryResultInterface FetchViewDefinition(SQLItem item)
+        {
+            return FetchItemDefinition(item);
+        }
+
+        /// <summary>
+        /// The statements that create the item in an export, written to be replayed on a fresh
+        /// database: the creation statement first, then its constraints. The sequences and types
+        /// the item uses are included unless <paramref name="includeConstraints"/> is false, when
+        /// they were exported beforehand. A definition result fetched already (by
+        /// FetchItemSequencesAndDefineTypes) is reused.
+        /// </summary>
+        public List<string> FetchItemCreationStatementsForExporting(SQLItem item, bool includeConstraints = true, Dictionary<string, QueryResultInterface> initialResponseMap = null)
+        {
+            var database = AvailableDatabase();
+            if (item == null || database?.AvailableConnection() == null)
+            {
+                return new List<string>();
+            }
+            QueryResultInterface definition = null;
+            initialResponseMap?.TryGetValue(ExportKey(item), out definition);
+            definition ??= FetchItemDefinition(item);
+            return database.TableCreationStatement(item, definition, true, includeConstraints) ?? new List<string>();
+        }
+
+        /// <summary>
+        /// The sequences and defined types the items use, each once (sequences first), and the
+        /// definition result of every item by its export key, for the creation statements that
+        /// follow.
+        /// </summary>
+        public (List<string>, Dictionary<string, QueryResultInterface>) FetchItemSequencesAndDefineTypes(List<SQLItem> items)
+        {
+            var sequences = new List<string>();
+            var types = new List<string>();
+            var definitions = new Dictionary<string, QueryResultInterface>();
+            var database = AvailableDatabase();
+            if (database?.AvailableConnection() == null)
+            {
+                return (sequences, definitions);
+            }
+            foreach (SQLItem item in items ?? new List<SQLItem>())
+            {
+                if (item == null) continue;
+                QueryResultInterface definition = FetchItemDefinition(item);
+                definitions[ExportKey(item)] = definition;
+                var (itemSequences, itemTypes) = database.TableSequenceAndDefineTypeStatements(item, definition);
+                sequences.AddRange((itemSequences ?? new List<string>()).Where(statement => !sequences.Contains(statement)));
+                types.AddRange((itemTypes ?? new List<string>()).Where(statement => !types.Contains(statement)));
+            }
+            return (sequences.Concat(types).ToList(), definitions);
+        }
+
+        private static string ExportKey(SQLItem item) => (item.Schema ?? "") + "." + item.Name;
+
         public QueryResultInterface CountRows(SQLItem item, bool estimate, string condition = "", bool allowFiltering = false)
         {
             return ExecuteItemQuery(database => database.CountRowsQuery(item, estimate, condition, allowFiltering), null);
+        }
+
+        /// <summary>Counts the item's rows on the server and keeps the count on the item.</summary>
+        public void CountTable(SQLItem item)
+        {
+            QueryResultInterface result = CountRows(item, false);
+            if (result?.Rows != null && result.Rows.Count > 0
+                && long.TryParse(result.Rows[0].Raw(0), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long count))
+            {
+                item.EstimatedRowsCount = (int)Math.Min(count, int.MaxValue);
+            }
         }
 
         public QueryResultInterface TableOverview(string schema)
