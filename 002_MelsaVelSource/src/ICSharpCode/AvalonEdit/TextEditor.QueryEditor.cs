@@ -183,10 +183,33 @@ namespace ICSharpCode.AvalonEdit
                 name = Driver() is SQLDriver.PostgreSQL or SQLDriver.Greenplum or SQLDriver.Cockroach or SQLDriver.Redshift or SQLDriver.Vertica
                     ? "TP-PGSQL" : "TP-TSQL";
             }
-            SyntaxHighlighting = LoadDefinition(name) ?? HighlightingManager.Instance.GetDefinition(name);
+            IHighlightingDefinition definition = LoadDefinition(name);
+            if (definition != null)
+            {
+                // The rules' named colours take the theme's editor colours.
+                foreach (var role in ThemeColorRoles)
+                {
+                    HighlightingColor color = definition.GetNamedColor(role.Key);
+                    if (color != null)
+                        color.Foreground = AppDelegate.AppSetting.GetThemeColorFor(role.Value);
+                }
+            }
+            SyntaxHighlighting = definition ?? HighlightingManager.Instance.GetDefinition(name);
             ApplyEditorChromeTheme();
             TextArea.TextView.Redraw();
         }
+
+        /// <summary>The named colours of the editor's highlighting rules and the theme colours they take.</summary>
+        private static readonly Dictionary<string, ColorKeys> ThemeColorRoles = new Dictionary<string, ColorKeys>
+        {
+            ["Comment"] = ColorKeys.EditorCommentText,
+            ["Digits"] = ColorKeys.EditorNumberText,
+            ["SingleQuote"] = ColorKeys.EditorSingleQuotedText,
+            ["DoubleQuote"] = ColorKeys.EditorDoubleQuotedText,
+            ["BacktickQuote"] = ColorKeys.EditorBacktickQuotedText,
+            ["BracketQuote"] = ColorKeys.EditorBracketQuotedText,
+            ["Keywords"] = ColorKeys.EditorKeywordText
+        };
 
         private static IHighlightingDefinition LoadDefinition(string name)
         {
