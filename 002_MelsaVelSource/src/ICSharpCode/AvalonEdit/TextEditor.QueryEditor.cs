@@ -23,8 +23,25 @@ namespace ICSharpCode.AvalonEdit
     /// </summary>
     public partial class TextEditor
     {
-        /// <summary>The database service of the tab the editor works for.</summary>
-        public DatabaseService DatabaseSv { get; set; }
+        private DatabaseService databaseSv;
+
+        /// <summary>The SQL rules LoadSQLTheme last put on the editor.</summary>
+        private IHighlightingDefinition loadedSqlDefinition;
+
+        /// <summary>
+        /// The database service of the tab the editor works for. While the editor shows the SQL
+        /// rules, a new service brings the rules of its dialect.
+        /// </summary>
+        public DatabaseService DatabaseSv
+        {
+            get { return databaseSv; }
+            set
+            {
+                databaseSv = value;
+                if (value != null && loadedSqlDefinition != null && ReferenceEquals(SyntaxHighlighting, loadedSqlDefinition))
+                    LoadSQLTheme();
+            }
+        }
 
         /// <summary>Whether the statement under the caret gets the current-query background.</summary>
         public bool EnableHighlightCurrentQuery { get; set; } = true;
@@ -195,6 +212,7 @@ namespace ICSharpCode.AvalonEdit
                 }
             }
             SyntaxHighlighting = definition ?? HighlightingManager.Instance.GetDefinition(name);
+            loadedSqlDefinition = SyntaxHighlighting;
             ApplyEditorChromeTheme();
             TextArea.TextView.Redraw();
         }

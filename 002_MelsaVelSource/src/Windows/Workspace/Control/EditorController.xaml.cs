@@ -539,6 +539,8 @@ public partial class EditorController : UserControl
         QueryEditor.DocumentChanged += QueryEditorDocumentChanged;
         ObserveCurrentDocument();
         AutoCompletionSv.SetTextEditor(QueryEditor);
+        UpdateConfigs();
+        ReloadTheme();
     }
     
     public void ShowFindAndReplace()
