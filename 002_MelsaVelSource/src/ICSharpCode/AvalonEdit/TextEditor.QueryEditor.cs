@@ -257,11 +257,15 @@ namespace ICSharpCode.AvalonEdit
             TextArea.SelectionForeground = null;
         }
 
-        /// <summary>Applies the editor settings: indentation and the line numbers.</summary>
+        /// <summary>Applies the editor settings: indentation, invisible characters and the font.</summary>
         public void UpdateConfigs()
         {
-            Options.IndentationSize = AppDelegate.AppSetting.GetEditorIndentSize();
-            Options.ConvertTabsToSpaces = AppDelegate.AppSetting.IndentType == 1;
+            var setting = AppDelegate.AppSetting;
+            Options.IndentationSize = setting.GetEditorIndentSize();
+            Options.ConvertTabsToSpaces = setting.IndentType == 1;
+            Options.ShowSpaces = setting.ShowInvisibleCharacters;
+            Options.ShowTabs = setting.ShowInvisibleCharacters;
+            Options.ShowEndOfLine = setting.ShowInvisibleCharacters;
             UpdateFont();
         }
 
