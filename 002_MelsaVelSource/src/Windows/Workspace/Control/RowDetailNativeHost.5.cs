@@ -280,7 +280,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (!EditorDetachedFromViewport)
                 {
                     EditorDetachedFromViewport = true;
-                    StopEditorCaretBlink(restoreCaret: false);
+                    StopEditorCaretBlink(showCaret: false);
                 }
 
                 return;
@@ -560,7 +560,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return;
             }
 
-            EndEditorPointerSelection(cancelDrag: true);
+            EndEditorPointerSelection(releaseCapture: true);
             EditorClosing = true;
             int rowIndex = EditingRow;
             // Capture the raw document anchor before the editor is torn down.
@@ -607,7 +607,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // sees the editor as closed.
             EditorVisible = false;
             EditorDetachedFromViewport = false;
-            StopEditorCaretBlink(restoreCaret: false);
+            StopEditorCaretBlink(showCaret: false);
             EditorSessionId++;
             EditingRow = -1;
             EditorActionHovered = false;

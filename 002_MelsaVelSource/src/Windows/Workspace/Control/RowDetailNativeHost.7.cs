@@ -424,7 +424,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var start = FindPrettyEditorStartBeforeCaret(caretSource, minimumLinesBefore);
                     RebaseLargeEditorWindow(
                         caretSource,
-                        targetStart: start,
+                        preferredStart: start,
                         viewportCharacter: caretSource,
                         selectionStart: caretSource,
                         selectionEnd: caretSource);
@@ -436,7 +436,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var caretSource = MapPrettyLocalToSource(selectionEnd);
                     RebaseLargeEditorWindow(
                         caretSource,
-                        targetStart: caretSource,
+                        preferredStart: caretSource,
                         viewportCharacter: caretSource,
                         selectionStart: caretSource,
                         selectionEnd: caretSource);
@@ -452,7 +452,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var start = Math.Max(0, EditorLargeWindowStart - backwardStep);
                 RebaseLargeEditorWindow(
                     caretDocument,
-                    targetStart: start,
+                    preferredStart: start,
                     viewportCharacter: caretDocument,
                     selectionStart: caretDocument,
                     selectionEnd: caretDocument);
@@ -466,7 +466,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var caretDocument = EditorLargeWindowStart + selectionEnd;
                 RebaseLargeEditorWindow(
                     caretDocument,
-                    targetStart: Math.Max(0, caretDocument - 32768),
+                    preferredStart: Math.Max(0, caretDocument - 32768),
                     viewportCharacter: caretDocument,
                     selectionStart: caretDocument,
                     selectionEnd: caretDocument);
@@ -724,7 +724,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var centerCharacter = entry.SelectAll ? viewport : selectionEnd;
             RebaseLargeEditorWindow(
                 centerCharacter,
-                targetStart: windowStart,
+                preferredStart: windowStart,
                 viewportCharacter: viewport,
                 selectionStart: selectionStart,
                 selectionEnd: selectionEnd,

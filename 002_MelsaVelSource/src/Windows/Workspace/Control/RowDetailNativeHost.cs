@@ -9,8 +9,6 @@ using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MelsaVel.Source.Local.History.Json;
-using MelsaVel.Source.Windows.Utils;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     internal sealed partial class RowDetailNativeHost : HwndHost {

@@ -27,28 +27,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using MelsaVel;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Process;
-using MelsaVel.Source.CLI;
-using MelsaVel.Source.Common;
-using MelsaVel.Source.Logger;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Theme;
-using MelsaVel.Source.MCP.Server;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Drivers.Scripting;
-using MelsaVel.Source.Drivers.Scripting.Database;
-using MelsaVel.Source.Drivers.Scripting.JSEngine;
-using MelsaVel.Source.Drivers.Scripting.Wrappers;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Cells;
-using MelsaVel.Source.Drivers.SQL.CloudConnection;
-using MelsaVel.Source.Drivers.SQL.DBViewer;
-using MelsaVel.Source.Drivers.SQL.DBViewer.View;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Property;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

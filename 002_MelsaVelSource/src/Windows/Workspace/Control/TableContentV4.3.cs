@@ -13,25 +13,11 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MelsaVel.Source.Data.Databases;
 using MelsaVel.Source.Drivers.DynamoDB;
-using MelsaVel.Source.Drivers.DynamoDB.Models;
-using MelsaVel.Source.Drivers.DynamoDB.Resources;
-using MelsaVel.Source.Drivers.S3;
-using MelsaVel.Source.Drivers.S3.Resources;
-using MelsaVel.Source.Drivers.SQL.Analysis;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Models;
-using MelsaVel.Source.Drivers.SQL.Queries;
-using MelsaVel.Source.Drivers.SQL.Sources;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Update;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Settings;
-using MelsaVel.Source.Windows.ViewModels;
-using MelsaVel.Source.Windows.Widget;
-using MelsaVel.Source.Windows.Win32;
 using Color = System.Drawing.Color;
 
 namespace MelsaVel.Source.Windows.Workspace.Control

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using SkiaSharp;
-using MelsaVel.Source.Cef;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
@@ -14,17 +13,12 @@ using DataGridColumnHeader = System.Windows.Controls.Primitives.DataGridColumnHe
 using Thumb = System.Windows.Controls.Primitives.Thumb;
 using TextBox = System.Windows.Controls.TextBox;
 using Array = System.Array;
-using MelsaVel.Source.Windows.Workspace.Control.DataGridFilter;
-using MelsaVel.Source.Windows.Workspace.Window;
-using MelsaVel.Source.Windows.Workspace.Window.Overview;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Utils;
 using System.Text.RegularExpressions;
-using MelsaVel.Source.Drivers.SQL.Templates;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Workspace;
 using Point = System.Windows.Point;
-using MelsaVel.Source.Service.Common;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -13,9 +13,6 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Control;
-using MelsaVel.Source.Windows.Basic.Control;
-using MelsaVel.Source.Windows.Controls;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

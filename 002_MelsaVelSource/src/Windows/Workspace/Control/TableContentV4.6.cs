@@ -20,38 +20,15 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using MelsaVel.Source.Component;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Parser.SQL;
-using MelsaVel.Source.Script.Apis;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Service.Core;
-using MelsaVel.Source.Service.ModelData;
-using MelsaVel.Source.Service.Providers;
-using MelsaVel.Source.Service.Providers.CloudFront;
-using MelsaVel.Source.Service.Providers.CloudTrail;
-using MelsaVel.Source.Service.Security;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Preference;
-using MelsaVel.Source.Windows.Workspace.Access;
-using MelsaVel.Source.Windows.Workspace.Control.Component;
-using MelsaVel.Source.Windows.Workspace.Control.Dialog;
-using MelsaVel.Source.Windows.Workspace.Control.ContextMenu;
-using MelsaVel.Source.Windows.Workspace.Control.View;
-using MelsaVel.Source.Windows.Workspace.Control.Window;
-using MelsaVel.Source.Windows.Workspace.Welcome;
-using MelsaVel.Source.Seneca;
-using MelsaVel.Source.Service.RestClient;
 using System.Windows.Controls.Primitives;
-using MelsaVel.Source.Windows.Main;
 using System.Text.Json;
-using MelsaVel.Source.Service.MelsaVelCustomPackage;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
-using MelsaVel.Source.Windows.Main.port;
-using Windows.Globalization;
 using GenerativeAI.Models;
 using GenerativeAI;
 
@@ -137,7 +114,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         // before the reorder would throw here.
         ColumnLayout.Reset(ResColumns.Select(column => widths[column]).ToList());
         CachedColumnPosition.Clear();
-        NativeHost.DataChanged(invalidateLayout: false, invalidateGrid: true);
+        NativeHost.DataChanged(false, true);
         RaiseColumnDisplayIndexChanged();
     }
 
@@ -200,7 +177,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
             Selection.Select(num, 0, ResRows.Count, ResColumns.Count);
             SetSingleRectangularSelection(num, 0);
             NativeHost.EnsureCellVisible(num, 0);
-            NativeHost.DataChanged(invalidateLayout: false, invalidateGrid: true);
+            NativeHost.DataChanged(false, true);
             RowDataChanged?.Invoke(this, EventArgs.Empty);
             RowDidChange();
         }
@@ -469,7 +446,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         TableContentV4Cell CurrentCell = Selection.Current;
         if (!CurrentCell.IsValid || CurrentCell.Row >= ResRows.Count || CurrentCell.Column >= ResColumns.Count) return;
         if (RefusesReadOnlyEdit()) return;
-        if (IsEditingCell && !CommitEdit(showError: false))
+        if (IsEditingCell && !CommitEdit(false))
             return;
         RowInterface row = ResRows[CurrentCell.Row];
         ColumnInterface column = ResColumns[CurrentCell.Column];

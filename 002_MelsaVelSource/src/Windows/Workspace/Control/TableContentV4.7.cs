@@ -498,7 +498,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             if (RequestedSortColumn != null) {
                 if (!RequestedSortColumn.Compare(column))
                     return baseText;
-                if (RequestedSortDirection == HeaderSortDirection.Ascending)
+                if (RequestedSortDirection == HeaderSortDirection.Acending)
                     return column.Name + " ↑";
                 if (RequestedSortDirection == HeaderSortDirection.Descending)
                     return column.Name + " ↓";
@@ -522,7 +522,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             ColumnInterface column = ResColumns[columnIndex];
             HeaderSortDirection currentDirection = RequestedSortColumn != null && RequestedSortColumn.Compare(column) ?
                 RequestedSortDirection : CurrentSorts.Find(column)?.Direction ?? HeaderSortDirection.Unsorted;
-            RequestColumnSort(column, currentDirection.Next());
+            RequestColumnSort(column, currentDirection.Next(), false);
         }
     }
 }

@@ -11,32 +11,12 @@ using Newtonsoft.Json;
 
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Extension;
-using MelsaVel.Source.Windows.Support;
-using MelsaVel.Source.Windows.Logic.Control;
-using MelsaVel.Source.Windows.Workspace.Transfer;
-using MelsaVel.Source.Windows.Transfer.Alert;
-using MelsaVel.Source.Windows.Support.QueryGroup;
-using static MelsaVel.Source.Service.TranferReceiverService;
-using MelsaVel.Source.Service.DriverServices;
-using MelsaVel.Source.Windows.Transfer.Search;
-using MelsaVel.Source.Update.Tab;
 
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Services.CockroachDb;
-using MelsaVel.Source.Drivers.SQL.Services.BigQuery;
 
-using MelsaVel.Source.Drivers.SQL.Services.Oracle;
-using MelsaVel.Source.Drivers.SQL.Services.Snowflake;
-using MelsaVel.Source.Drivers.SQL.Services.MySQL;
 using System.Runtime.InteropServices.ComTypes;
-using MelsaVel.Source.Windows.Logic.Redux;
-using MelsaVel.Source.Windows.Support.Dialog;
-using MelsaVel.Source.Windows.Support.Preference;
-using MelsaVel.Source.Extension.Html;
-using MelsaVel.Source.Service.OpenAI;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     public sealed partial class TableContentV4 : Grid, PluginDelegate {

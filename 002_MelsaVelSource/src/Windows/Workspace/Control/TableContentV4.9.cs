@@ -7,10 +7,8 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.HistoryManager;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Workspace.Control.TableContentV4Theme;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
 

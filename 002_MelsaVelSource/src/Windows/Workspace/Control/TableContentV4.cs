@@ -124,7 +124,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         private int RectangularSelectionFixedRight = -1;
 
         public TableContentV4(DatabaseService databaseSv)
-            : this(databaseSv, TableContentV4RowNumbersMode.Never) {
+            : this(databaseSv, TableContentV4RowNumbersMode.None) {
         }
 
         public TableContentV4(DatabaseService databaseSv, TableContentV4RowNumbersMode rowNumbersMode) {
@@ -154,7 +154,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             if (EditorFocusRestorePending && IsEditingCell) {
                 long session = EditorFocusRestoreSession;
                 ClearPendingEditorFocusRestore();
-                if (EditSession == session && !CommitEdit(forwardTab: false)) {
+                if (EditSession == session && !CommitEdit(false)) {
                     Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() => {
                         NativeHost.FocusEditor();
                     }));
@@ -464,12 +464,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 // Finish callbacks that were deferred by FinishLoadingData run only after the
                 // drain, so they see every row that was queued before loading finished. They also
                 // run when the drain fails.
-                CompletePendingFinishCompletions(releaseCommittedLifetimes: false);
+                CompletePendingFinishCompletions();
             } catch (Exception error) {
                 foreach (PendingAppend item in drained) {
                     item.Completion.TrySetException(error);
                 }
-                CompletePendingFinishCompletions(releaseCommittedLifetimes: false);
+                CompletePendingFinishCompletions();
             }
         }
 
@@ -497,7 +497,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     .SequenceEqual(columns.Select(ColumnCacheKey)
                         .OrderBy(key => key, StringComparer.Ordinal));
             if (replacesResultSchema) {
-                NativeResetRectangularSelection(notifyExpandedSelection: false);
+                NativeResetRectangularSelection(false);
                 Selection.Clear();
                 ResetSortState();
                 // The current widths and positions are snapshotted before the new columns are
@@ -576,10 +576,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             ResetSortState();
             ResRows.Clear();
             ResRows.AddRange(rows);
-            NativeResetRectangularSelection(notifyExpandedSelection: false);
+            NativeResetRectangularSelection(false);
             Selection.Clear();
             Interlocked.Increment(ref DataGeneration);
-            NativeHost.DataChanged(invalidate: false, resetViewport: true);
+            NativeHost.DataChanged(resetScroll: true);
             if (restoredSelection) {
                 RestoreSelectedCell(restoredRow, restoredColumn);
             }
@@ -606,7 +606,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     }
                 }
             }
-            NativeHost.DataChanged(invalidate: false, resetViewport: true);
+            NativeHost.DataChanged(resetScroll: true);
             if (waitForDrain) {
                 ForcePendingAppendFlush();
                 return;

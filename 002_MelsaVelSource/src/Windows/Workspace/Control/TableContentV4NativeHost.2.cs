@@ -38,7 +38,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
 
         // The top bit of MapVirtualKey's result flags a dead key, so it is masked off; any
         // non-zero remainder means the key produces a character.
-        return (NativeMethods.MapVirtualKey(virtualKey, MapVkToChar) & 0x7FFFFFFF) != 0u;
+        return (NativeMethods.MapVirtualKey(virtualKey, MapVkToCharacter) & 0x7FFFFFFF) != 0u;
     }
 
     internal static bool IsBrowsingTextInputKey(Key key, ModifierKeys modifiers)
@@ -262,7 +262,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
 
     internal void SuspendPresentation()
     {
-        StopScrollBarRepeat(cancelPendingPush: true);
+        StopScrollBarRepeat(true);
         if (Handle == IntPtr.Zero)
             return;
 
@@ -307,14 +307,14 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
 
     internal void GridKeyboardFocusLost()
     {
-        StopScrollBarRepeat(cancelPendingPush: true);
+        StopScrollBarRepeat(true);
         // While the editor is open, focus has moved into it rather than away from the grid, so
         // drag state is kept.
         if (EditorVisible)
             return;
 
         StopRowSelectionAutoScroll();
-        Owner.NativeCancelRectangularPointer(restoreHoveredRow: true);
+        Owner.NativeCancelRectangularPointer(true);
 
         // A reorder drag must be cancelled explicitly before Drag is cleared, or the rows would
         // stay in their moved state.
@@ -470,8 +470,8 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
         if (offsetChanged)
         {
             RevealOverlayScrollBars(
-                verticalChanged: previousVerticalOffset != VerticalOffset,
-                horizontalChanged: previousHorizontalOffset != HorizontalOffset);
+                vertical: previousVerticalOffset != VerticalOffset,
+                horizontal: previousHorizontalOffset != HorizontalOffset);
         }
         InvalidateGrid();
     }
@@ -499,7 +499,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
 
     private bool TryHitCellAction(int x, int y, int row, int column)
     {
-        if (Owner.NativeCellAction(column) == TableContentCellAction.None
+        if (Owner.NativeCellAction(column) == TableContentV4CellAction.None
             || !TryCellBounds(row, column, out var bounds))
         {
             return false;
@@ -571,7 +571,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
             0,
             "EDIT",
             string.Empty,
-            WsChild | WsTabStop | EsLeft | EsAutoVScroll | EsAutoHScroll | EsMultiLine,
+            WsChild | WsTabStop | EsLeft | EsAutoVScroll | EsAutoHScroll | EsMultiline,
             0,
             0,
             1,

@@ -665,7 +665,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
     /// </summary>
     internal void CleanUp()
     {
-        StopScrollBarRepeat(restoreCapturedPressure: true);
+        StopScrollBarRepeat(true);
         ScrollBarRepeatTimer.Tick -= RepeatScrollBar;
         StopOverlayAnimation();
         OverlayIdleTimer.Stop();
@@ -677,7 +677,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
         RowSelectionAutoScrollTimer.Tick -= AutoScrollRowSelection;
         ClearStructureReorderTransition();
         StructureReorderTransitionTimer.Tick -= AdvanceStructureReorderTransition;
-        HideEditor(commit: false, notify: true);
+        HideEditor(false, true);
         if (EditorHandle != IntPtr.Zero)
         {
             if (PreviousEditorProc != IntPtr.Zero)

@@ -42,7 +42,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     Owner.NativeOpenOverviewItem(row, column);
                     return;
                 }
-                Owner.NativeBeginEdit(row, column, null, allowInlineBooleanToggle: false);
+                Owner.NativeBeginEdit(row, column, null, false);
             }
         }
 

@@ -46,8 +46,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
     /// Below 0.05 opacity a bar is treated as hidden for hit-testing, but an active drag keeps it
     /// interactive even while faded.
     /// </summary>
-    private bool VerticalOverlayInteractive => OverlayVerticalOpacity > 0.05 || Drag != ViewportDragMode.None;
-    private bool HorizontalOverlayInteractive => OverlayHorizontalOpacity > 0.05 || Drag != ViewportDragMode.None;
+    private bool VerticalOverlayInteractive => OverlayVerticalOpacity > 0.05 || Drag != DragMode.None;
+    private bool HorizontalOverlayInteractive => OverlayHorizontalOpacity > 0.05 || Drag != DragMode.None;
 
     private void DrawScrollBars(Graphics graphics, TableContentV4Palette palette)
     {
@@ -298,7 +298,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
     private void UpdateOverlayPointer(int x, int y)
     {
-      bool dragging = Drag != ViewportDragMode.None;
+      bool dragging = Drag != DragMode.None;
       bool forcedVisible = OverlayScrollBarsAlwaysVisible;
       // Hit-testing ignores faded-out bars unless they are forced visible or a drag is under way,
       // so the invisible strip does not swallow hover.
@@ -383,7 +383,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
     {
       // Hiding is postponed while the pointer is on a bar, a drag is active or a repeat scroll is
       // running; the timer keeps running, so the check repeats on the next tick.
-      if (OverlayPointerOverBar || Drag != ViewportDragMode.None || ActiveScrollBarRepeatAction != ScrollBarAction.None)
+      if (OverlayPointerOverBar || Drag != DragMode.None || ActiveScrollBarRepeatAction != ScrollBarRepeatAction.None)
       {
         return;
       }
@@ -634,7 +634,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
       // On timer fire, the tooltip is shown only if the pointer is still over the same header and
       // no drag, resize or pending header press is in progress; the cursor is re-hit-tested in
       // client coordinates.
-      if (column < 0 || column != HoveredHeaderColumn || column >= Owner.Columns.Count || Drag != ViewportDragMode.None || ResizingColumn >= 0 || PendingHeaderColumn >= 0 || Handle == IntPtr.Zero || !NativeMethods.GetCursorPos(out NativeMethods.Point point) || !NativeMethods.ScreenToClient(Handle, ref point) || !TryHitHeader(point.X, point.Y, out int hovered) || hovered != column)
+      if (column < 0 || column != HoveredHeaderColumn || column >= Owner.Columns.Count || Drag != DragMode.None || ResizingColumn >= 0 || PendingHeaderColumn >= 0 || Handle == IntPtr.Zero || !NativeMethods.GetCursorPos(out NativeMethods.Point point) || !NativeMethods.ScreenToClient(Handle, ref point) || !TryHitHeader(point.X, point.Y, out int hovered) || hovered != column)
       {
         return;
       }

@@ -100,6 +100,7 @@ internal sealed partial class TableContentV4NativeHost : HwndHost
   private const int DtVerticalCenter = 0x00000004;
   private const int DtSingleLine = 0x00000020;
   private const int DtNoPrefix = 0x00000800;
+  private const int EsLeft = 0x0000;
   private const int EsCenter = 0x0001;
   private const int EsRight = 0x0002;
   private const int DlGcWantArrows = 0x0001;

@@ -18,18 +18,11 @@ using System.Windows.Threading;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Helpers;
 using MelsaVel.Source.Windows.Workspace.Control;
 using Microsoft.Win32;
 using SkiaSharp;
-using MelsaVel.Source.Drivers.SQL.I18n;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Service.SmartQuery.Helpers;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.NetVips;
-using MelsaVel.Source.Windows.Workspace.Control.Renderer;
-using MelsaVel.Source.Windows.Workspace.Control.TableContentV4Native;
-using MelsaVel.Source.Windows.Workspace.Expose.Controller.Table;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
 
@@ -178,7 +171,7 @@ public sealed partial class TableContentV4
 
             AppendDrainScheduled = false;
         }
-        CompletePendingFinishCompletions(cancelled: true);
+        CompletePendingFinishCompletions();
     }
 
     /// <summary>
@@ -337,7 +330,7 @@ public sealed partial class TableContentV4
         Selection.Clear();
         // Selection is not preserved by the host here, because row indexes shift. The anchor
         // captured above is restored explicitly instead.
-        NativeHost.DataChanged(preserveSelection: false, preserveScroll: true);
+        NativeHost.DataChanged(false, true);
         if (hasSelectionAnchor)
         {
             RestoreSelectedCell(anchorRow, anchorColumn);
@@ -574,7 +567,7 @@ public sealed partial class TableContentV4
                 if (!TryCreatePastedCellTarget(
                     rowIndex,
                     target,
-                    operation: null,
+                    value: null,
                     out var cell,
                     out var error))
                 {
