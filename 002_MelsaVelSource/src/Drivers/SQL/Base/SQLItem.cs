@@ -679,7 +679,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         public ObservableCollection<object> Columns { get; } = new ObservableCollection<object>();
 
         /// <summary>Pinned items are kept in the connection's favorites as database.schema.name.</summary>
-        public bool IsPinned(string database, Dictionary<string, string> favorites)
+        public bool IsPinned(string database, Dictionary<string, object> favorites)
         {
             return favorites != null && favorites.ContainsKey(database + "." + Schema + "." + Name);
         }

@@ -19,7 +19,6 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 using Style = System.Windows.Style;
 using TextBox = System.Windows.Controls.TextBox;
-using Unit = MelsaVel.Source.Utils.Unit;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
 

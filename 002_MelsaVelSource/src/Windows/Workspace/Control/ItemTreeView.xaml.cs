@@ -55,6 +55,8 @@ public class ItemTreeView : MultiSelectTreeView
     public readonly ItemSection Functions = new(name: "Functions");
     public readonly ItemSection Sequences = new(name: "Sequences");
 
+    private static string Localized(string key) => TalsaRix.Localized(key);
+
     public ObservableCollection<SQLItem> ItemTreeSelectedItems { set; get; } = new();
     public object? ClickedItem { private set; get; }
 
