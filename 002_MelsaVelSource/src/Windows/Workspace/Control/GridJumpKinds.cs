@@ -1,16 +1,6 @@
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
     /// <summary>
-    /// Which grids the jump bar serves: none, a table's data page, or a query result.
-    /// </summary>
-    public enum GridJumpKind
-    {
-        None,
-        TableData,
-        Result
-    }
-
-    /// <summary>
     /// What an entry of the jump list stands for: a section header, a column, a row to go to, a
     /// row whose values match, or a note.
     /// </summary>
