@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using MelsaVel.Source.Event;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Components;
@@ -140,6 +139,14 @@ namespace MelsaVel.Source.Windows.Form
                     return;
                 }
                 BuildGroup();
+                // A group without an ID is new: it gets its ID and joins its Source's list.
+                if (string.IsNullOrWhiteSpace(Group.ID))
+                {
+                    var record = Group.BuildRaw();
+                    record["ID"] = Guid.NewGuid().ToString().ToUpperInvariant();
+                    Group.InitData(record, Group.SourceID);
+                    ConnectionService.CreateGroup(Group);
+                }
                 Group.Save();
                 SaveGroupIcon();
                 // The sender is passed as the boxed value false, not as this window, and listeners

@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using MelsaVel.Source.Chart;
-using MelsaVel.Source.UI;
-using MelsaVel.Source.UI.MetricView.Views;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
@@ -16,12 +14,7 @@ using MelsaVel.Source.Windows.Metrics.Models;
 using MelsaVel.Source.Windows.Metrics.Scoreboard;
 using RalraRa;
 using FendaTor;
-using MelsaVel.Source.Expansion;
-using MelsaVel.Source.Windows.Skeleton.Cells;
-using MelsaVel.Source.Windows.Skeleton.Models;
-using MelsaVel.Source.Windows.Skeleton.Settings;
 using ColumnInterface = MelsaVel.Source.Drivers.SQL.Interfaces.ColumnInterface;
-using DataColor = MelsaVel.Source.UI.DataColor;
 using Paragraph = System.Windows.Documents.Paragraph;
 using QueryResultInterface = MelsaVel.Source.Drivers.SQL.Interfaces.QueryResultInterface;
 using RowInterface = MelsaVel.Source.Drivers.SQL.Interfaces.RowInterface;
@@ -95,7 +88,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 		        canvas?.Deselect(this);
             
 		        // MetricsEventType.Auto + RefreshRate > 0: will not execute again if query not changed
-		        if (Setting.EventType != MetricsEventType.Auto) { return; }
+		        if (Setting.EventType != MetricsEventType.Tick) { return; }
 		        // Same counter preset as on load before calling TickTack.
 		        Setting.TickTackCounter = Setting.RefreshRate;
 		        TickTack();
@@ -136,7 +129,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 		        {
 			        // For Event and None types no query is run here, and the popup opens with
 			        // whatever columns are already loaded.
-			        if (Setting.EventType == MetricsEventType.Auto)
+			        if (Setting.EventType == MetricsEventType.Tick)
 			        {
 				        // Set before the stop check, so the popup still opens after the next
 				        // refresh that completes, even when this one is suppressed.
@@ -165,7 +158,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 	        {
 		        if (Setting.Query != query || controller.ResColumns.Count == 0)
 		        {
-			        if (Setting.EventType == MetricsEventType.Auto)
+			        if (Setting.EventType == MetricsEventType.Tick)
 			        {
 				        WillShowXAxisPopup = true;	// Delay show XAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }

@@ -108,7 +108,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (EditedQuery == null) EditedQueryContentReady = true;
             this.EditorController.SetText(text);
         }
-        void LoadDroppedFile(string path) => LoadContentFromPath(path, preserveEditedIdentity: true);
+        void LoadDroppedFile(string path) => LoadContentFromPath(path, replaceBufferOnly: true);
 
         void CompleteDroppedContent()
         {
@@ -138,7 +138,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // The workspace cache stays unready until the load completes, so a half-loaded
             // document is never cached.
             WorkspaceCacheContentReady = false;
-            LoadContentFromPath(path, preserveEditedIdentity: false);
+            LoadContentFromPath(path, replaceBufferOnly: false);
         }
 
         public EditorTabCache BuildWorkspaceEditorCache()
@@ -459,7 +459,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (tabControl.SelectedItem is QueryResultTab resultTab)
             {
-                if (resultTab.ResultController.TableData.GetQueryTable().Table == item)
+                if (resultTab.ResultController.TableData.GetQueryTable(null).Table == item)
                 {
                     resultTab.ResultController.TableData.ReloadSelectedRows(column);
                 }
@@ -470,7 +470,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 foreach (var result in resultListTab.ResultList.ResultSource)
                 {
                     if (result is QueryResultTreeItem treeItem &&
-                        treeItem.ResultController.TableData.GetQueryTable().Table == item)
+                        treeItem.ResultController.TableData.GetQueryTable(null).Table == item)
                     {
                         treeItem.ResultController.TableData.ReloadSelectedRows(column);
                     }
