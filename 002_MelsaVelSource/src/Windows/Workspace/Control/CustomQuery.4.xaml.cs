@@ -40,7 +40,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             foreach (object item in tabControl.Items) {
                 QueryResultTab result = item as QueryResultTab;
                 if (result != null) {
-                    SQLItem sqlItem = result.ResultController.TableData.GetQueryTable().Table;
+                    SQLItem sqlItem = result.ResultController.TableData.GetQueryTable(null).Table;
                     // Pending inserted rows are cleared before applying, so they aren't applied as
                     // inserts along with the other changes.
                     if (sqlItem?.WillInsertRows != null) {
@@ -54,7 +54,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     foreach (object item2 in list.ResultList.ResultSource) {
                         QueryResultTreeItem treeItem = item2 as QueryResultTreeItem;
                         if (treeItem != null) {
-                            SQLItem sqlItem = treeItem.ResultController.TableData.GetQueryTable().Table;
+                            SQLItem sqlItem = treeItem.ResultController.TableData.GetQueryTable(null).Table;
                             if (sqlItem?.WillInsertRows != null) {
                                 sqlItem.WillInsertRows.Clear();
                             }
@@ -534,7 +534,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     index++;
                     QueryResultTreeItem item = new QueryResultTreeItem(this.DatabaseSv);
                     resultTree.ResultList.ResultSource.Add(item);
-                    item.EditorController.SetText(StringUtils.ReplaceLineBreak(DatabaseHelper.RemoveComment(newQuery.FinalQuery), " ").Trim());
+                    item.EditorController.SetText(StringExtension.ReplaceLineBreak(DatabaseHelper.RemoveComment(newQuery.FinalQuery), " ").Trim());
                     item.ResultController.QueryIndex = index;
                     item.ResultController.PinButton.Visibility = Visibility.Collapsed;
                     SetupResultController(item.ResultController, index, options, new List<AutoLimitQuery> { newQuery });
@@ -574,7 +574,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         private QueryResultTreeItem CreateResultTreeItem(int index, AutoLimitQuery query, Dictionary<string, object> options, ResultController existing = null, bool startStreaming = true) {
             QueryResultTreeItem treeItem = existing == null ? new QueryResultTreeItem(DatabaseSv) : new QueryResultTreeItem(existing);
             // Move Title to Query
-            treeItem.EditorController.SetText(StringUtils.ReplaceLineBreak(DatabaseHelper.RemoveComment(query.FinalQuery), " ").Trim());
+            treeItem.EditorController.SetText(StringExtension.ReplaceLineBreak(DatabaseHelper.RemoveComment(query.FinalQuery), " ").Trim());
             treeItem.ResultController.QueryIndex = index;
             treeItem.ResultController.PinButton.Visibility = Visibility.Collapsed;
             if (existing == null) {

@@ -1,8 +1,8 @@
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
     /// <summary>
-    /// The sort state of a grid column header; a header click moves it on with
-    /// HeaderSortDirectionExtensions.Next.
+    /// The sort a grid's column header asks for; a click steps Unsorted, Descending, Acending
+    /// (HeaderSortDirectionExtensions.Next).
     /// </summary>
     public enum HeaderSortDirection
     {
