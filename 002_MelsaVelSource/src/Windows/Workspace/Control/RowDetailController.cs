@@ -2078,7 +2078,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             public string Json { get; set; } = string.Empty;
             public bool ContentChanged { get; set; }
-            public RowDetailV3DisplayPreview.Result Preview { get; set; } = null!;
+            public RowDetailV3DisplayPreview.Result Preview { get; set; }
             public RowDetailV3NativeDocument? Document { get; set; }
         }
 

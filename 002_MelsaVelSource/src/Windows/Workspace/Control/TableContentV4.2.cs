@@ -225,7 +225,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// With no query, every column maps to the bound table. A query with no columns gives a
         /// QueryTable with a null table.
         /// </summary>
-        public QueryTable GetQueryTable(ColumnInterface column)
+        public QueryTable GetQueryTable(ColumnInterface column = null)
         {
             if (string.IsNullOrWhiteSpace(Query)) return new QueryTable(Table, Type);
             if (column != null) return DatabaseSv.GetQueryTable(column);
@@ -370,7 +370,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         private void ReconcilePendingInsertRows(IChangeObject changeObject)
         {
             if (changeObject.Action != ActionType.Add && changeObject.Action != ActionType.Delete) return;
-            List<RowChangeObject> changedRows = changeObject is RowChangeObject row ? new List<RowChangeObject> { row } : (changeObject as MultiRowsChangeObject)?.Objects;
+            List<RowChangeObject> changedRows = changeObject is RowChangeObject row ? new List<RowChangeObject> { row } : (changeObject is MultiRowsChangeObject rows ? rows.Objects : null);
             if (changedRows == null) return;
             bool changed = false;
             foreach (var rowChange in changedRows)

@@ -146,19 +146,18 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         int num = -1;
         using (StringReader reader = new StringReader(value))
         {
-            using CsvReader csvReader = new CsvReader(reader);
-            csvReader.Configuration.HasHeaderRecord = false;
-            csvReader.Configuration.Delimiter = "\t";
-            csvReader.Configuration.Quote = '"';
+            using CsvReader csvReader = new CsvReader(reader, new CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+            HasHeaderRecord = false,
+            Delimiter = "\t",
+            Quote = '"',
             // Malformed quoting is ignored so that a paste keeps going instead of throwing on the
             // first bad field.
-            csvReader.Configuration.BadDataFound = delegate
+            BadDataFound = delegate
             {
-            };
-            csvReader.Configuration.ContainsQuotesInRecord = true;
+            } });
             while (csvReader.Read())
             {
-                List<string> list = csvReader.Context.Record.Select(DecodePastedTsvField).ToList();
+                List<string> list = csvReader.Parser.Record.Select(DecodePastedTsvField).ToList();
                 if (TryAddEmptyRow(list, includePrimary, out RowInterface newRow))
                 {
                     // Remember where the first added row landed so the selection and scroll start
@@ -233,7 +232,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
     private void CopyAsSql()
     {
         QueryTable value = GetQueryTable(null);
-        if (value.Type == QueryTableType.None)
+        if (value.Type == RowType.Unknown)
         {
             Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
         }
@@ -370,7 +369,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
 
         // In a table structure grid, the column_default cell keeps NOW() as plain text. It is the
         // default expression itself, not a value to run now.
-        if (target.Type == RowType.Table && target.Column.Name == "column_default" && (value == "NOW()" || value == "CURRENT_TIMESTAMP"))
+        if (target.Type == RowType.Structure && target.Column.Name == "column_default" && (value == "NOW()" || value == "CURRENT_TIMESTAMP"))
         {
             edit = new SelectedCellEditValue(isConstant: false, value);
             return true;
@@ -378,7 +377,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
 
         // These structure cells hold type and trigger keywords picked from lists, so they are
         // stored as plain data.
-        if ((target.Type == RowType.Table && target.Column.Name == "data_type") ||
+        if ((target.Type == RowType.Structure && target.Column.Name == "data_type") ||
             (target.Type == RowType.Trigger && (target.Column.Name == "event" || target.Column.Name == "timing")))
         {
             edit = new SelectedCellEditValue(isConstant: false, value);

@@ -63,7 +63,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             quickLook.ContentTab.SelectedItemClosed += delegate (object _, EventArgs _) {
                 RowDataChanged?.Invoke(this, EventArgs.Empty);
             };
-            quickLook.ContentTab.ContentRowsChanged += delegate (object _, SelectedRowsEventArgs _) {
+            quickLook.ContentTab.ContentRowsChanged += delegate {
                 RowDataChanged?.Invoke(this, EventArgs.Empty);
             };
             quickLook.ContentTab.ValidateActionControls += delegate(object sender, EventArgs args) {

@@ -468,7 +468,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 return;
             }
             if (!CanEditCell(ResRows[row], currentColumn)) return;
-            if (RefusesCheckEditing(ResRows[row])) return;
+            if (RefusesCheckEditing(new[] { ResRows[row] })) return;
             // Binary file cells open a preview instead of a text editor, except in the structure
             // and index views.
             if (IsBinaryFileColumn(currentColumn) && Type != RowType.Structure && Type != RowType.Index) {

@@ -259,13 +259,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             if (e.Handled || CurrentKeyboardOwnership != KeyboardOwnership.Browsing) {
                 return;
             }
-            if (e.IsTextInputRewrite()) {
+            if (KeyboardExtension.IsTextInputRewrite(e)) {
                 e.Handled = true;
                 return;
             }
-            Key key = e.EventKey();
+            Key key = e.Key == Key.System ? e.SystemKey : e.Key;
             e.Handled = RouteBrowsingKeyDown(key,
-                e.KeyboardDevice.Modifiers) != TableContentV4BrowsingKeyRoute.None;
+                e.KeyboardDevice.Modifiers) != BrowsingKeyRoute.Application;
         }
 
         /// <summary>

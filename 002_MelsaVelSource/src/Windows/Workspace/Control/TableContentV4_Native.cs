@@ -408,16 +408,16 @@ public sealed partial class TableContentV4
         var menu = new ContextMenu();
         menu.Items.Add(Item("Quick_look_editor",
             () => ShowBinaryQuickLook(rowIndex, columnIndex, BinaryQuickLookMode.Preview),
-            enable: hasValue));
+            enabled: hasValue));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item("Save_as_dots", () => SaveBinaryCellToFile(row, column), enable: hasValue));
-        menu.Items.Add(Item("Add_a_file_dots", () => LoadBinaryCellFromFile(row, column), enable: canEdit));
+        menu.Items.Add(Item("Save_as_dots", () => SaveBinaryCellToFile(row, column), enabled: hasValue));
+        menu.Items.Add(Item("Add_a_file_dots", () => LoadBinaryCellFromFile(row, column), enabled: canEdit));
         menu.Items.Add(Item("Edit_hex_dots",
             () => ShowBinaryQuickLook(rowIndex, columnIndex, BinaryQuickLookMode.Hex),
-            enable: hasValue || canEdit));
+            enabled: hasValue || canEdit));
         menu.Items.Add(new Separator());
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL"), enable: canEdit));
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enable: canEdit));
+        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL"), enabled: canEdit));
+        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enabled: canEdit));
 
         OpenContextMenuAt(
             PrepareContextMenu(menu),
@@ -472,8 +472,7 @@ public sealed partial class TableContentV4
         };
         window.CloseWhenActivated(parent);
         window.ShowAt(
-            PointToScreen(NativeHost.CellBottomLeftDip(rowIndex, columnIndex))
-                .GetActualFromPointInScreen());
+            ScreenUtils.GetActualFromPointInScreen(PointToScreen(NativeHost.CellBottomLeftDip(rowIndex, columnIndex))));
     }
 
     internal void SaveBinaryCellToFile(RowInterface row, ColumnInterface column)
