@@ -20,38 +20,15 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using MelsaVel.Source.Component;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Parser.SQL;
-using MelsaVel.Source.Script.Apis;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Service.Core;
-using MelsaVel.Source.Service.ModelData;
-using MelsaVel.Source.Service.Providers;
-using MelsaVel.Source.Service.Providers.CloudFront;
-using MelsaVel.Source.Service.Providers.CloudTrail;
-using MelsaVel.Source.Service.Security;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Preference;
-using MelsaVel.Source.Windows.Workspace.Access;
-using MelsaVel.Source.Windows.Workspace.Control.Component;
-using MelsaVel.Source.Windows.Workspace.Control.Dialog;
-using MelsaVel.Source.Windows.Workspace.Control.ContextMenu;
-using MelsaVel.Source.Windows.Workspace.Control.View;
-using MelsaVel.Source.Windows.Workspace.Control.Window;
-using MelsaVel.Source.Windows.Workspace.Welcome;
-using MelsaVel.Source.Seneca;
-using MelsaVel.Source.Service.RestClient;
 using System.Windows.Controls.Primitives;
-using MelsaVel.Source.Windows.Main;
 using System.Text.Json;
-using MelsaVel.Source.Service.MelsaVelCustomPackage;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
-using MelsaVel.Source.Windows.Main.port;
-using Windows.Globalization;
 using GenerativeAI.Models;
 using GenerativeAI;
 
@@ -137,7 +114,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         // before the reorder would throw here.
         ColumnLayout.Reset(ResColumns.Select(column => widths[column]).ToList());
         CachedColumnPosition.Clear();
-        NativeHost.DataChanged(invalidateLayout: false, invalidateGrid: true);
+        NativeHost.DataChanged(false, true);
         RaiseColumnDisplayIndexChanged();
     }
 
@@ -169,19 +146,18 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         int num = -1;
         using (StringReader reader = new StringReader(value))
         {
-            using CsvReader csvReader = new CsvReader(reader);
-            csvReader.Configuration.HasHeaderRecord = false;
-            csvReader.Configuration.Delimiter = "\t";
-            csvReader.Configuration.Quote = '"';
+            using CsvReader csvReader = new CsvReader(reader, new CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+            HasHeaderRecord = false,
+            Delimiter = "\t",
+            Quote = '"',
             // Malformed quoting is ignored so that a paste keeps going instead of throwing on the
             // first bad field.
-            csvReader.Configuration.BadDataFound = delegate
+            BadDataFound = delegate
             {
-            };
-            csvReader.Configuration.ContainsQuotesInRecord = true;
+            } });
             while (csvReader.Read())
             {
-                List<string> list = csvReader.Context.Record.Select(DecodePastedTsvField).ToList();
+                List<string> list = csvReader.Parser.Record.Select(DecodePastedTsvField).ToList();
                 if (TryAddEmptyRow(list, includePrimary, out RowInterface newRow))
                 {
                     // Remember where the first added row landed so the selection and scroll start
@@ -200,7 +176,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
             Selection.Select(num, 0, ResRows.Count, ResColumns.Count);
             SetSingleRectangularSelection(num, 0);
             NativeHost.EnsureCellVisible(num, 0);
-            NativeHost.DataChanged(invalidateLayout: false, invalidateGrid: true);
+            NativeHost.DataChanged(false, true);
             RowDataChanged?.Invoke(this, EventArgs.Empty);
             RowDidChange();
         }
@@ -256,7 +232,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
     private void CopyAsSql()
     {
         QueryTable value = GetQueryTable(null);
-        if (value.Type == QueryTableType.None)
+        if (value.Type == RowType.Unknown)
         {
             Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
         }
@@ -393,7 +369,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
 
         // In a table structure grid, the column_default cell keeps NOW() as plain text. It is the
         // default expression itself, not a value to run now.
-        if (target.Type == RowType.Table && target.Column.Name == "column_default" && (value == "NOW()" || value == "CURRENT_TIMESTAMP"))
+        if (target.Type == RowType.Structure && target.Column.Name == "column_default" && (value == "NOW()" || value == "CURRENT_TIMESTAMP"))
         {
             edit = new SelectedCellEditValue(isConstant: false, value);
             return true;
@@ -401,7 +377,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
 
         // These structure cells hold type and trigger keywords picked from lists, so they are
         // stored as plain data.
-        if ((target.Type == RowType.Table && target.Column.Name == "data_type") ||
+        if ((target.Type == RowType.Structure && target.Column.Name == "data_type") ||
             (target.Type == RowType.Trigger && (target.Column.Name == "event" || target.Column.Name == "timing")))
         {
             edit = new SelectedCellEditValue(isConstant: false, value);
@@ -469,7 +445,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         TableContentV4Cell CurrentCell = Selection.Current;
         if (!CurrentCell.IsValid || CurrentCell.Row >= ResRows.Count || CurrentCell.Column >= ResColumns.Count) return;
         if (RefusesReadOnlyEdit()) return;
-        if (IsEditingCell && !CommitEdit(showError: false))
+        if (IsEditingCell && !CommitEdit(false))
             return;
         RowInterface row = ResRows[CurrentCell.Row];
         ColumnInterface column = ResColumns[CurrentCell.Column];
