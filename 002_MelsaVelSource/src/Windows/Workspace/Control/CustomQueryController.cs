@@ -67,10 +67,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             return FocusedQuery != null && SplitView.Children.Contains(FocusedQuery) ? FocusedQuery : MainQuery;
         }
 
-        /// <summary>The editor of the current pane.</summary>
-        public EditorController CurrentQueryEditor()
+        /// <summary>
+        /// The current pane: the query editor a plugin's script works on (its currentSelectedString,
+        /// replaceStringInRange, ... are the pane's).
+        /// </summary>
+        public CustomQuery CurrentQueryEditor()
         {
-            return CurrentQuery().EditorController;
+            return CurrentQuery();
         }
 
         public Query EditedQuery()
