@@ -23,8 +23,25 @@ namespace ICSharpCode.AvalonEdit
     /// </summary>
     public partial class TextEditor
     {
-        /// <summary>The database service of the tab the editor works for.</summary>
-        public DatabaseService DatabaseSv { get; set; }
+        private DatabaseService databaseSv;
+
+        /// <summary>The SQL rules LoadSQLTheme last put on the editor.</summary>
+        private IHighlightingDefinition loadedSqlDefinition;
+
+        /// <summary>
+        /// The database service of the tab the editor works for. While the editor shows the SQL
+        /// rules, a new service brings the rules of its dialect.
+        /// </summary>
+        public DatabaseService DatabaseSv
+        {
+            get { return databaseSv; }
+            set
+            {
+                databaseSv = value;
+                if (value != null && loadedSqlDefinition != null && ReferenceEquals(SyntaxHighlighting, loadedSqlDefinition))
+                    LoadSQLTheme();
+            }
+        }
 
         /// <summary>Whether the statement under the caret gets the current-query background.</summary>
         public bool EnableHighlightCurrentQuery { get; set; } = true;
@@ -183,10 +200,34 @@ namespace ICSharpCode.AvalonEdit
                 name = Driver() is SQLDriver.PostgreSQL or SQLDriver.Greenplum or SQLDriver.Cockroach or SQLDriver.Redshift or SQLDriver.Vertica
                     ? "TP-PGSQL" : "TP-TSQL";
             }
-            SyntaxHighlighting = LoadDefinition(name) ?? HighlightingManager.Instance.GetDefinition(name);
+            IHighlightingDefinition definition = LoadDefinition(name);
+            if (definition != null)
+            {
+                // The rules' named colours take the theme's editor colours.
+                foreach (var role in ThemeColorRoles)
+                {
+                    HighlightingColor color = definition.GetNamedColor(role.Key);
+                    if (color != null)
+                        color.Foreground = AppDelegate.AppSetting.GetThemeColorFor(role.Value);
+                }
+            }
+            SyntaxHighlighting = definition ?? HighlightingManager.Instance.GetDefinition(name);
+            loadedSqlDefinition = SyntaxHighlighting;
             ApplyEditorChromeTheme();
             TextArea.TextView.Redraw();
         }
+
+        /// <summary>The named colours of the editor's highlighting rules and the theme colours they take.</summary>
+        private static readonly Dictionary<string, ColorKeys> ThemeColorRoles = new Dictionary<string, ColorKeys>
+        {
+            ["Comment"] = ColorKeys.EditorCommentText,
+            ["Digits"] = ColorKeys.EditorNumberText,
+            ["SingleQuote"] = ColorKeys.EditorSingleQuotedText,
+            ["DoubleQuote"] = ColorKeys.EditorDoubleQuotedText,
+            ["BacktickQuote"] = ColorKeys.EditorBacktickQuotedText,
+            ["BracketQuote"] = ColorKeys.EditorBracketQuotedText,
+            ["Keywords"] = ColorKeys.EditorKeywordText
+        };
 
         private static IHighlightingDefinition LoadDefinition(string name)
         {
@@ -216,11 +257,15 @@ namespace ICSharpCode.AvalonEdit
             TextArea.SelectionForeground = null;
         }
 
-        /// <summary>Applies the editor settings: indentation and the line numbers.</summary>
+        /// <summary>Applies the editor settings: indentation, invisible characters and the font.</summary>
         public void UpdateConfigs()
         {
-            Options.IndentationSize = AppDelegate.AppSetting.GetEditorIndentSize();
-            Options.ConvertTabsToSpaces = AppDelegate.AppSetting.IndentType == 1;
+            var setting = AppDelegate.AppSetting;
+            Options.IndentationSize = setting.GetEditorIndentSize();
+            Options.ConvertTabsToSpaces = setting.IndentType == 1;
+            Options.ShowSpaces = setting.ShowInvisibleCharacters;
+            Options.ShowTabs = setting.ShowInvisibleCharacters;
+            Options.ShowEndOfLine = setting.ShowInvisibleCharacters;
             UpdateFont();
         }
 
