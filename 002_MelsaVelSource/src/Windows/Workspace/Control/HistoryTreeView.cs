@@ -145,7 +145,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         }
 
         /// <summary>
-        /// Writes the query to a new file in today's folder and tells the workspace.
+        /// Writes the query to a new entry in today's folder and tells the workspace.
         /// </summary>
         public void SaveHistory(string queryText)
         {
@@ -156,8 +156,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 var dayFolder = Path.Combine(HistoryFolder, now.ToString("yyyy-MM-dd"));
                 Directory.CreateDirectory(dayFolder);
-                var filePath = Path.Combine(dayFolder, now.ToString("HH-mm-ss-fff") + ".sql");
-                File.WriteAllText(filePath, queryText);
+                // Entries are named by their Unix time in milliseconds (HistoryRetention ages them
+                // by it) and written through a .tmp file, so a half-written entry is never listed.
+                var filePath = Path.Combine(dayFolder, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".sql");
+                var tmpPath = filePath + ".tmp";
+                File.WriteAllText(tmpPath, queryText);
+                File.Move(tmpPath, filePath, true);
                 var query = Query.FromPath(filePath);
                 if (query == null)
                     return;
