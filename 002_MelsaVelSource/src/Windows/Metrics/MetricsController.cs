@@ -47,6 +47,9 @@ namespace MelsaVel.Source.Windows.Metrics
         private readonly ScrollViewer BoardScroller = new ScrollViewer();
         private readonly MetricsBoardRunLog RunLog = new MetricsBoardRunLog();
         private readonly DispatcherTimer Ticker = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        /// <summary>The in-app toasts of this tab (ToastInAppService raises them here).</summary>
+        public MelsaVel.Source.Windows.Workspace.Control.NotificationController NotificationContainer { get; } = new MelsaVel.Source.Windows.Workspace.Control.NotificationController { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+
         private readonly ToggleButton LockBtn = new ToggleButton { Content = "Lock", Margin = new Thickness(4, 0, 0, 0) };
         private readonly ToggleButton PauseBtn = new ToggleButton { Content = "Pause refresh", Margin = new Thickness(4, 0, 0, 0) };
         private readonly ToggleButton GridBtn = new ToggleButton { Content = "Grid", Margin = new Thickness(4, 0, 0, 0) };
@@ -217,6 +220,8 @@ namespace MelsaVel.Source.Windows.Metrics
             main.Children.Add(BoardScroller);
             Grid.SetColumn(main, 2);
             root.Children.Add(main);
+            Grid.SetColumnSpan(NotificationContainer, 3);
+            root.Children.Add(NotificationContainer);
 
             Content = root;
         }
@@ -279,7 +284,8 @@ namespace MelsaVel.Source.Windows.Metrics
             }
 
             Board.ScheduleRoute();
-            // What was just read counts as saved, so opening a board never rewrites its file.
+            // What was just read counts as saved; the first save after the cards are laid out
+            // writes the board in the app's own form.
             SavedText = File.Exists(SelectedBoard.FilePath) ? File.ReadAllText(SelectedBoard.FilePath) : null;
         }
 
@@ -347,7 +353,7 @@ namespace MelsaVel.Source.Windows.Metrics
                 FileName = board.Name + ".metricsboard",
                 Filter = "Metrics board (*.metricsboard)|*.metricsboard"
             };
-            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+            if (dialog.ShowDialog() != true)
                 return;
             File.Copy(board.FilePath, dialog.FileName, true);
         }
@@ -358,7 +364,7 @@ namespace MelsaVel.Source.Windows.Metrics
         private void ImportBoard()
         {
             var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Metrics board (*.metricsboard)|*.metricsboard" };
-            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+            if (dialog.ShowDialog() != true)
                 return;
             var folder = SystemService.GetMetricsPath($"Metrics\\{DatabaseSv.connection.ID}");
             var name = Path.GetFileNameWithoutExtension(dialog.FileName);
@@ -626,6 +632,9 @@ namespace MelsaVel.Source.Windows.Metrics
         public void SaveData()
         {
             if (SelectedBoard == null || IsLoadingBoard || string.IsNullOrEmpty(SelectedBoard.FilePath))
+                return;
+            // A card not laid out yet has no size to save, so the board waits until all are.
+            if (Views().Any(view => !view.IsLoaded))
                 return;
             var settings = new Dictionary<string, object>
             {
