@@ -538,7 +538,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         this.RowDetail.ReloadTheme();
         foreach(var tableTab in MongoTables())
         {
-            tableTab.MongoViews.ForEach(v => v.ReloadTheme());
+            tableTab.MongoViews.ToList().ForEach(v => v.ReloadTheme());
         }
         foreach (var tableTab in AllMongoTables())
         {
