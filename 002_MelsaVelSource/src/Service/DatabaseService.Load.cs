@@ -142,9 +142,18 @@ namespace MelsaVel.Source.Service
             return unloaded;
         }
 
+        /// <summary>
+        /// The item's columns. When the structure has a check column, the item's checks are
+        /// fetched with it, so the structure can show each column's check.
+        /// </summary>
         public QueryResultInterface FetchStructure(SQLItem item)
         {
-            return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            QueryResultInterface result = ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            if (result?.Columns != null && result.Columns.Any(column => column.Name == "check"))
+            {
+                FetchChecks(item);
+            }
+            return result;
         }
 
         public QueryResultInterface FetchIndex(SQLItem item)

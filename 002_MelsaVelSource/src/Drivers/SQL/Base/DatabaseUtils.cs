@@ -375,8 +375,10 @@ namespace MelsaVel.Source.Drivers.SQL.Base
             var parts = new List<string>();
             for (int i = 0; i < columns.Count; i++)
             {
-                var part = AddBacktickQuote(RemoveQuoteAndEscape(columns[i]));
-                var length = i < lengths.Count ? lengths[i] : "";
+                // The index tab shows a prefix index's column as name(length).
+                var prefixed = Regex.Match(columns[i], @"^(.*\S)\s*\((\d+)\)$");
+                var part = AddBacktickQuote(RemoveQuoteAndEscape(prefixed.Success ? prefixed.Groups[1].Value : columns[i]));
+                var length = prefixed.Success ? prefixed.Groups[2].Value : i < lengths.Count ? lengths[i] : "";
                 if (int.TryParse(length, NumberStyles.Integer, CultureInfo.InvariantCulture, out var prefix) && prefix > 0)
                 {
                     part += "(" + prefix.ToString(CultureInfo.InvariantCulture) + ")";

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Models;
+
+namespace MelsaVel.Source.Service
+{
+    /// <summary>
+    /// Rows written out as the copy menus and the export windows write them: CSV/TSV lines, JSON
+    /// objects, and INSERT statements in the driver's own quoting.
+    /// </summary>
+    public static partial class DatabaseHelper
+    {
+        /// <summary>
+        /// One row as a delimited line. Every value is put in <paramref name="quote"/> (doubled
+        /// inside; an empty quote writes it bare), a null is written as NULL or, with
+        /// <paramref name="nullToEmpty"/>, as nothing; numbers take <paramref name="decimalChar"/>
+        /// as their decimal mark, and <paramref name="lineBreakToSpace"/> turns line breaks into
+        /// spaces. The grid's copies and the result exports write the values as shown (edits
+        /// included, <paramref name="useLastValue"/>); the exports that read rows straight from the
+        /// server write the values as read. The defaults give the tab-separated, quoted lines the
+        /// row duplication parses back.
+        /// </summary>
+        public static string GetCSVLine(RowInterface row, List<ColumnInterface> columns, string quote = "\"", string delimiter = "\t",
+            string decimalChar = ".", bool nullToEmpty = false, bool lineBreakToSpace = false, bool useLastValue = true)
+        {
+            var values = new List<string>(columns.Count);
+            foreach (ColumnInterface column in columns)
+            {
+                string value = useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index);
+                if (value == null)
+                {
+                    values.Add(nullToEmpty ? "" : "NULL");
+                    continue;
+                }
+                if (lineBreakToSpace)
+                {
+                    value = value.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+                }
+                if (!string.IsNullOrEmpty(decimalChar) && decimalChar != "." && column.IsNumeric() && DatabaseUtils.IsNumericLiteral(value))
+                {
+                    value = value.Replace(".", decimalChar);
+                }
+                values.Add(DatabaseUtils.AddQuote(value, quote));
+            }
+            return string.Join(delimiter, values);
+        }
+
+        /// <summary>A row of a table export as a CSV line, with the values the server sent.</summary>
+        public static string GetCSVData(RowInterface row, List<ColumnInterface> columns, string quote, string delimiter, string decimalChar,
+            bool nullToEmpty, bool lineBreakToSpace)
+        {
+            return GetCSVLine(row, columns, quote, delimiter, decimalChar, nullToEmpty, lineBreakToSpace, false);
+        }
+
+        /// <summary>
+        /// One row as a JSON object on one line, keyed by column name: null stays null, numbers
+        /// and booleans are written as such, a JSON column's valid value is embedded as it is, and
+        /// everything else is a string. <paramref name="useLastValue"/> is as for GetCSVLine.
+        /// </summary>
+        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
+        {
+            var builder = new StringBuilder("{");
+            for (int i = 0; i < columns.Count; i++)
+            {
+                ColumnInterface column = columns[i];
+                if (i > 0) builder.Append(", ");
+                builder.Append(TPJson.Quote(column.Name ?? "")).Append(": ");
+                builder.Append(JSONValue(column, useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index)));
+            }
+            return builder.Append('}').ToString();
+        }
+
+        /// <summary>A row of the session's grid or export as a JSON object (see GetJSONString).</summary>
+        public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
+        {
+            return GetJSONString(row, columns, useLastValue);
+        }
+
+        private static string JSONValue(ColumnInterface column, string value)
+        {
+            if (value == null) return "null";
+            string trimmed = value.Trim();
+            if (column.IsBool())
+            {
+                switch (trimmed.ToLowerInvariant())
+                {
+                    case "1": case "t": case "true": return "true";
+                    case "0": case "f": case "false": return "false";
+                }
+            }
+            if (column.IsNumeric() && !column.IsMoney() && DatabaseUtils.IsNumericLiteral(trimmed))
+            {
+                string number = trimmed.TrimStart('+');
+                // JSON has no leading "." and no trailing "." on a number.
+                if (number.StartsWith(".")) number = "0" + number;
+                else if (number.StartsWith("-.")) number = "-0" + number.Substring(1);
+                if (number.EndsWith(".")) number = number.TrimEnd('.');
+                number = number.Replace(".e", "e").Replace(".E", "E");
+                return number;
+            }
+            if (column.IsJson() && TPJson.IsValidJson(value))
+            {
+                return TPJson.MinifyJsonString(value);
+            }
+            return TPJson.Quote(value);
+        }
+
+        /// <summary>
+        /// A value as an SQL literal of the driver: NULL, a number for a numeric column, or a
+        /// string in single quotes escaped by the driver. An empty value of a number or boolean
+        /// column is NULL, as the drivers' own inserts write it.
+        /// </summary>
+        private static string SQLLiteral(DatabaseInterface database, ColumnInterface column, string value)
+        {
+            if (value == null) return "NULL";
+            if ((column.IsBool() || column.IsNumeric()) && value == "") return "NULL";
+            if (column.IsNumeric() && DatabaseUtils.IsNumericLiteral(value)) return value.Trim();
+            return "'" + database.Escape(value) + "'";
+        }
+
+        /// <summary>
+        /// The rows' values as the driver's SQL literals, one list a row in the order of
+        /// <paramref name="columns"/>; a value set as a constant (NOW(), DEFAULT) is kept as it is.
+        /// </summary>
+        public static List<List<string>> ConvertRowsToValues(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            var database = databaseSv?.database ?? item?.Database;
+            var values = new List<List<string>>(rows.Count);
+            if (database == null) return values;
+            foreach (RowInterface row in rows)
+            {
+                var rowValues = new List<string>(columns.Count);
+                foreach (ColumnInterface column in columns)
+                {
+                    string constant = row.Constant(column.Index);
+                    rowValues.Add(constant ?? SQLLiteral(database, column, row.LastRaw(column.Index)));
+                }
+                values.Add(rowValues);
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// The INSERT statements of imported rows (raw values, in the order of
+        /// <paramref name="columns"/>), batched by the driver, with what to do on a duplicate key.
+        /// </summary>
+        public static List<string> GetSQLQuery(DatabaseService databaseSv, SQLItem item, List<List<string>> rows, List<ColumnInterface> columns, SQLOnDuplicate onDuplicate)
+        {
+            var database = databaseSv?.database ?? item?.Database;
+            if (database == null || rows.Count == 0) return new List<string>();
+            var values = rows.Select(row => columns.Select((column, i) => SQLLiteral(database, column, i < row.Count ? row[i] : null)).ToList()).ToList();
+            return database.InsertRowsQuery(item, values, columns, onDuplicate) ?? new List<string>();
+        }
+
+        /// <summary>The statements that create a new item (a table the import makes from its columns).</summary>
+        public static List<string> GenerateInsertItemQueries(SQLItem item)
+        {
+            return item?.Database?.InsertItemQuery(item) ?? new List<string>();
+        }
+
+        /// <summary>
+        /// The INSERT statements of the rows, one a line; generated columns of the table take no
+        /// value, so they are left out.
+        /// </summary>
+        public static string GetSQLLines(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            return string.Join(Environment.NewLine, InsertStatements(databaseSv, item, rows, columns));
+        }
+
+        /// <summary>The rows' INSERT statements written to an export's writer, one a line, with no line break after the last.</summary>
+        public static void WriteSQLLinesToWriter(TextWriter writer, DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            bool first = true;
+            foreach (string statement in InsertStatements(databaseSv, item, rows, columns))
+            {
+                if (!first) writer.Write(Environment.NewLine);
+                writer.Write(statement);
+                first = false;
+            }
+        }
+
+        private static List<string> InsertStatements(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            var database = databaseSv?.database ?? item?.Database;
+            if (database == null || rows == null || rows.Count == 0) return new List<string>();
+            var insertColumns = columns.Where(column => item == null || !item.CachedVirtualColumns.Contains(column.Name)).ToList();
+            var values = ConvertRowsToValues(databaseSv, item, rows, insertColumns);
+            return database.InsertRowsQuery(item, values, insertColumns, SQLOnDuplicate.ERROR) ?? new List<string>();
+        }
+    }
+}
