@@ -115,7 +115,7 @@ namespace MelsaVel.Source.Service
             }
         }
 
-        public void Undo(int level)
+        public void Undo(int level = 1)
         {
             for (int i = 1; i <= level; i++)
             {
@@ -181,7 +181,7 @@ namespace MelsaVel.Source.Service
             Refresh?.Invoke(undo);
         }
 
-        public void Redo(int level)
+        public void Redo(int level = 1)
         {
             for (int i = 1; i <= level; i++)
             {
