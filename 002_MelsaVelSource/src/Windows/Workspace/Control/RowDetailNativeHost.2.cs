@@ -249,7 +249,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var matches = editing || rowIndex < 0 || rowIndex >= Rows.Count
                 || !ReferenceEquals(text, Rows[rowIndex].DisplayContent)
                 ? null
-                : GetValueMatchSpans(rowIndex, text);
+                : GetValueMatchSpans(rowIndex, text, 0, null);
             // The match highlight is limited to one font line of height, at least 1 pixel.
             var matchBounds = new System.Drawing.Rectangle(
                 bounds.Left, bounds.Top, bounds.Width,
@@ -275,7 +275,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             // The order matters: match backgrounds go first, then the text over them, then the
             // current-match text on top with a transparent background.
             DrawText(graphics, text, bounds, color,
-                     DrawTextSingleLine | DrawTextNoPrefix | DrawTextEndEllipsis);
+                     DrawTextSingleLine | DrawTextNoPrefix | DrawTextEndEllipsis, NativeFont);
             if (matches != null) {
                 var overlayDc = graphics.GetHdc();
                 var overlayOldFont = NativeMethods.SelectObject(overlayDc, NativeFont);

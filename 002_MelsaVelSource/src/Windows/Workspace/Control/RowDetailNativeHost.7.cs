@@ -233,8 +233,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 insertEnd,
                 targetStart,
                 viewportCharacter: targetStart,
-                selectAll: false,
-                recordBaselineUndo: false);
+                selectAll: false);
         }
 
         /// <summary>
@@ -728,8 +727,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 viewportCharacter: viewport,
                 selectionStart: selectionStart,
                 selectionEnd: selectionEnd,
-                selectAll: entry.SelectAll,
-                recordBaselineUndo: true);
+                selectAll: entry.SelectAll);
         }
 
         private void DrawEditorPlaceholder(IntPtr hwnd)

@@ -26,6 +26,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             public const int DrawTextCalculateRectangle = 0x00000400;
             public const int DrawTextNoPrefix = 0x00000800;
             public const int DrawTextEndEllipsis = 0x00008000;
+            public const int SourceCopy = 0x00CC0020;
+            public const int VkShift = 0x10;
+            public const int VkControl = 0x11;
+            public const int VkMenu = 0x12;
+            public const int VkLWin = 0x5B;
+            public const int VkRWin = 0x5C;
 
             public delegate IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
 
@@ -139,6 +145,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
 
             [DllImport("user32.dll")]
+            public static extern short GetKeyState(int virtualKey);
+
+            [DllImport("user32.dll")]
             [return: MarshalAs(UnmanagedType.Bool)]
             public static extern bool GetCursorPos(out Point point);
 
@@ -220,6 +229,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             [DllImport("gdi32.dll")]
             public static extern IntPtr CreateSolidBrush(int color);
 
+
+            [DllImport("gdi32.dll")]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool BitBlt(IntPtr hdc, int x, int y, int width, int height, IntPtr source, int sourceX, int sourceY, int operation);
+
+            [DllImport("gdi32.dll")]
+            public static extern IntPtr CreateRectRgn(int left, int top, int right, int bottom);
 
             [DllImport("gdi32.dll")]
             public static extern IntPtr CreateRoundRectRgn(int left, int top, int right, int bottom, int widthEllipse, int heightEllipse);
