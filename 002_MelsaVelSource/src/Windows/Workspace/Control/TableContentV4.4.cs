@@ -186,7 +186,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             session.CaptureSelectionAnchor(CaptureLastSelectionAnchor());
         }
 
-        internal void RestoreSelectionAnchor(TableDataLoadSession session, bool final)
+        internal void RestoreSelectionAnchor(TableDataLoadSession session, bool final = false)
         {
             if (!session.TryGetSelectionAnchor(out var anchor))
                 return;

@@ -51,7 +51,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         this.DisconnectMongoNotifications();
         // Row detail edits are discarded as cancelled before its data is cleared further down, so
         // no pending edit is committed against a database that is going away.
-        this.RowDetail.PrepareForDatabaseDiscard(RowDetailEditOutcome.Cancelled);
+        this.RowDetail.PrepareForDatabaseDiscard(RowDetailEditOutcome.Canceled);
         this.ResetReconnectState();
         // Without this unhook the focus handler would keep recording elements after close, and the
         // weak reference it holds is dropped next.
