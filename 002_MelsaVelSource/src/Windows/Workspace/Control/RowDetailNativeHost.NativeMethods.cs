@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows.Interop;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
@@ -113,6 +114,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             public static extern IntPtr SendMessage(IntPtr hwnd, int msg, out int wParam, out int lParam);
 
 
+
+            [DllImport("user32.dll")]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool TranslateMessage(ref MSG message);
+
+            [DllImport("user32.dll")]
+            public static extern IntPtr DispatchMessage(ref MSG message);
 
             [DllImport("user32.dll", CharSet = CharSet.Unicode)]
             [return: MarshalAs(UnmanagedType.Bool)]
