@@ -30,6 +30,7 @@ namespace MelsaVel
         public bool IsSecure;
         public double AlertWidth;
         public bool FocusOkButton;
+        public int CloseDelayAfter;
 
         public AlertOption(
             Window owner = null,
@@ -46,7 +47,8 @@ namespace MelsaVel
             bool allowEscapeToDismiss = true,
             bool isSecure = false,
             double alertWidth = 500,
-            bool focusOkButton = false)
+            bool focusOkButton = false,
+            int closeDelayAfter = 0)
         {
             Owner = owner;
             MoreDetail = moreDetail;
@@ -63,6 +65,7 @@ namespace MelsaVel
             IsSecure = isSecure;
             AlertWidth = alertWidth;
             FocusOkButton = focusOkButton;
+            CloseDelayAfter = closeDelayAfter;
         }
     }
 
@@ -154,7 +157,7 @@ namespace MelsaVel
         /// called on the UI thread because it touches windows directly.
         /// </summary>
         public static MessageBoxResult Show(
-            string message, string title,
+            string message, string title = "",
             AlertOption? options = null)
         {
             Window window = null;
@@ -246,6 +249,16 @@ namespace MelsaVel
             {
                 owner?.Activate();
             };
+
+            // A positive CloseDelayAfter (milliseconds) closes the alert by itself once shown.
+            if (options?.CloseDelayAfter > 0)
+            {
+                overlay.Loaded += async (o, e) =>
+                {
+                    await Task.Delay(options.Value.CloseDelayAfter);
+                    overlay.Close();
+                };
+            }
 
             return overlay;
         }

@@ -7,5 +7,7 @@ namespace MelsaVel.Source.Models;
 public enum SafeModeStyle
 {
     Off = 0,
+    Warning = 1,
+    High = 2,
     Protected2 = 2,
 }

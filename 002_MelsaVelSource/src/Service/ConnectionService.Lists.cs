@@ -126,21 +126,6 @@ namespace MelsaVel.Source.Service
             NotifyConnectionsChanged();
         }
 
-        /// <summary>
-        /// The passphrase of the SSH key, entered when the tunnel asked for it, is kept on the
-        /// connection and on its listed copy, saved with the connection's credentials, and handed
-        /// to the forms that edit it.
-        /// </summary>
-        public static void UpdateSSHPrivateKeyPassphrase(Connection connection, string passphrase)
-        {
-            if (connection == null) return;
-            connection.PrivateKeyPass = passphrase ?? "";
-            var listed = FindConnection(connection.Key) ?? connection;
-            listed.PrivateKeyPass = passphrase ?? "";
-            _ = FlushConnectionCredentialAsync(listed);
-            SSHPrivateKeyPassphraseChanged?.Invoke(listed, passphrase);
-        }
-
         #endregion
 
         #region Paths

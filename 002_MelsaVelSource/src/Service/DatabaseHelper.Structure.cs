@@ -111,59 +111,6 @@ namespace MelsaVel.Source.Service
         }
 
         /// <summary>
-        /// The chart a query asks for in its leading comment, e.g.
-        /// "-- melsavel barchart x=month y=sales,profit": the style named by the hint (a bare
-        /// "chart" takes style=bar|line|pie, else a bar chart), the X column and the Y columns.
-        /// A hint that runs on into another word ("-- chartered") gives nothing.
-        /// </summary>
-        public static Dictionary<string, object> GetChartInfo(string query, string commentChartInfo)
-        {
-            var info = new Dictionary<string, object>();
-            string text = (query ?? "").TrimStart();
-            if (!text.StartsWith(commentChartInfo, StringComparison.OrdinalIgnoreCase)) return info;
-            string rest = text.Substring(commentChartInfo.Length);
-            if (rest.Length > 0 && !char.IsWhiteSpace(rest[0])) return info;
-            int lineEnd = rest.IndexOfAny(new[] { '\r', '\n' });
-            if (lineEnd >= 0) rest = rest.Substring(0, lineEnd);
-
-            string hint = commentChartInfo.ToLowerInvariant();
-            TPChartStyle? style = hint.EndsWith("barchart") ? TPChartStyle.Bar
-                : hint.EndsWith("linechart") ? TPChartStyle.Line
-                : hint.EndsWith("piechart") ? TPChartStyle.Pie
-                : (TPChartStyle?)null;
-
-            var parts = Regex.Split(rest, @"\b(x|y|style|type)\s*[:=]\s*", RegexOptions.IgnoreCase);
-            for (int i = 1; i + 1 < parts.Length; i += 2)
-            {
-                string key = parts[i].ToLowerInvariant();
-                var values = parts[i + 1].Split(',')
-                    .Select(value => value.Trim().Trim('"', '\'', '`', '[', ']'))
-                    .Where(value => value.Length > 0)
-                    .ToList();
-                if (values.Count == 0) continue;
-                if (key == "x")
-                {
-                    info["ChartXColumn"] = values[0];
-                }
-                else if (key == "y")
-                {
-                    info["ChartYColumns"] = values;
-                }
-                else if (style == null)
-                {
-                    switch (values[0].ToLowerInvariant())
-                    {
-                        case "bar": style = TPChartStyle.Bar; break;
-                        case "line": style = TPChartStyle.Line; break;
-                        case "pie": style = TPChartStyle.Pie; break;
-                    }
-                }
-            }
-            info["ChartStyle"] = style ?? TPChartStyle.Bar;
-            return info;
-        }
-
-        /// <summary>
         /// The WHERE condition (without WHERE) that finds <paramref name="keyword"/> by
         /// <paramref name="formula"/>, one of the driver's filter operators, in one column or, for
         /// "Any column", in any of <paramref name="columns"/>. Names are quoted and values escaped

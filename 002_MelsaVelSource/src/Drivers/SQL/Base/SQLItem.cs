@@ -476,7 +476,15 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// <summary>A row that no key singles out is addressed by the driver's row identifier.</summary>
         public bool UsesRowIdent(RowInterface row)
         {
-            return !GetRowIdentity(row).Item2;
+            return RowIdentRows.Contains(row) || !GetRowIdentity(row).Item2;
+        }
+
+        /// <summary>Rows the user chose to save again by the driver's row identifier.</summary>
+        private readonly HashSet<RowInterface> RowIdentRows = new HashSet<RowInterface>();
+
+        public void SetUsesRowIdent(RowInterface row)
+        {
+            RowIdentRows.Add(row);
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 // Overview columns are synthetic: tableId -1 and text type, since they describe
                 // table metadata rather than a real table.
-                ColumnInterface col = new ColumnData(name: names[i], order: i, tableId: -1, width: 25, size: 0, type: DataType.PG_text);
+                ColumnInterface col = new ColumnData(name: names[i], index: i, charset: -1, typeID: 25, size: 0, type: DataType.PG_text);
                 columns.Add(col);
                 colMaps.Add(i, col);
             }

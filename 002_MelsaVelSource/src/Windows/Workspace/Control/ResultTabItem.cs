@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Windows.Core.Common;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -14,9 +14,9 @@ public class ResultWrapPanel : ContentWrapPanel
 
     protected override double RowWidthSpacing => 0.5;
 
-    protected override (double blockLeftInset, double hPad, double blockWidth) HeaderChromeWidths() => (0, 0, 0);
+    protected override (double CloseButtonWidth, double NavigationButtonsWidth, double SplitViewButtonWidth) HeaderChromeWidths() => (0, 0, 0);
 
-    protected override (double leftInset, double rightInset) FirstRowDragInsets() => (0, 0);
+    protected override (double Left, double Right) FirstRowDragInsets() => (0, 0);
 
     protected override Action<TabItem, int> GetReorderAction()
     {

@@ -1686,7 +1686,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     {
                         TableData.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                         {
-                            var result = Alert.Show(res.Message, "ALLOW FILTERING", new AlertOption(buttons: MessageBoxButton.YesNo));
+                            var result = Alert.Show(res.Message, "ALLOW FILTERING", new AlertOption(buttonType: MessageBoxButton.YesNo));
                             if (result == MessageBoxResult.Yes)
                             {
                                 allowFiltering = true;
@@ -2467,7 +2467,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 var owner = Window.GetWindow(this);
 
-                var window = new ForeignKeyWindow(DatabaseSv, item, foreignKey)
+                var window = new ForeignKeyWindow(DatabaseSv, item, foreignKey, null)
                 {
                     Owner = owner,
                 };
@@ -2582,7 +2582,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 TableIndex.UndoRedoUI(changeObject);
             }
-            if (SQLCheck.Support(DatabaseSv.database) != SQLCheckSupport.None)
+            if (SQLCheck.Support(DatabaseSv.database) != SQLCheckSupport.Unsupported)
             {
                 TableCheck.UndoRedoUI(changeObject);
             }
@@ -2710,12 +2710,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         private bool HasChecks()
         {
-            return SQLCheck.Support(DatabaseSv.database) != SQLCheckSupport.None;
+            return SQLCheck.Support(DatabaseSv.database) != SQLCheckSupport.Unsupported;
         }
 
         internal static bool ShowsChecksInPlaceOfIndex(DatabaseInterface database)
         {
-            return database?.Driver() == SQLDriver.ClickHouse && SQLCheck.Support(database) != SQLCheckSupport.None;
+            return database?.Driver() == SQLDriver.ClickHouse && SQLCheck.Support(database) != SQLCheckSupport.Unsupported;
         }
 
         private bool CanUseCheckTab()

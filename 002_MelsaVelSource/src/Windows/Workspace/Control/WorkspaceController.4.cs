@@ -406,5 +406,35 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             return true;
         }
+
+        /// <summary>
+        /// Before a commit the row detail's pending edit and every document view's draft are
+        /// written into the rows, and the changes mirrored to the other tabs; false stops the
+        /// commit when one of them cannot be written.
+        /// </summary>
+        private async Task<bool> PrepareMongoCommitAsync()
+        {
+            if (!HasDocumentViews)
+            {
+                return true;
+            }
+            if (!await FinishMongoRowDetailAsync())
+            {
+                return false;
+            }
+            foreach (var table in MongoTables())
+            {
+                foreach (var view in table.MongoViews.ToArray())
+                {
+                    if (view.HasDraft &&
+                        !await view.FlushAsync(MongoFlushReason.SaveAll))
+                    {
+                        return false;
+                    }
+                }
+            }
+            SynchronizeMongoChanges();
+            return true;
+        }
     }
 }

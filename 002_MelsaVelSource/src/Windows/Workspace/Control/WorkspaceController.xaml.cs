@@ -510,12 +510,12 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         {
             switch (DatabaseSv.connection.SafeMode)
             {
-                case (int) SafeMode.Warning:
+                case (int) SafeModeStyle.Warning:
                     // AdvancedSafeMode is shifted by one to form the icon name, e.g. 0 gives
                     // "WarningMode_1".
                     this.SafeModeChanged?.Invoke(workspaceTab, $"WarningMode_{DatabaseSv.connection.AdvancedSafeMode + 1}");
                     break;
-                case (int) SafeMode.High:
+                case (int) SafeModeStyle.High:
                     this.SafeModeChanged?.Invoke(workspaceTab, $"SafeMode_{DatabaseSv.connection.AdvancedSafeMode + 1}");
                     break;
                 default:
