@@ -272,7 +272,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
     /// </summary>
     protected virtual Action<TabItem, int> GetReorderAction()
     {
-      return this.VisualUpwardSearch<ContentController>()?.ReorderContentTab;
+      return this.VisualUpwardSearch<ContentController>() is { } host ? host.ReorderContentTab : null;
     }
 
     #region Event Handlers

@@ -121,6 +121,59 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 query.DiscardQueryChangesForClose();
         }
 
+        /// <summary>
+        /// What the tab opens with: a saved query (Query), a restored editor tab (EditorTabCache:
+        /// its file, else its text), or SQL text; null leaves the editor empty.
+        /// </summary>
+        public void LoadData(object data)
+        {
+            switch (data)
+            {
+                case Query query:
+                    MainQuery.SetQuery(query);
+                    break;
+                case MelsaVel.Source.Models.WorkspaceCache.EditorTabCache cache:
+                    var saved = cache.IsFilePath() ? Query.FromPath(cache.Data) : null;
+                    if (saved != null)
+                        MainQuery.SetQuery(saved);
+                    else
+                        MainQuery.SetText(cache.Data);
+                    break;
+                case string text:
+                    MainQuery.SetText(text);
+                    break;
+            }
+        }
+
+        /// <summary>Appends the SQL to the current pane and runs what was added when asked.</summary>
+        public void InsertQuery(string text, bool execute)
+        {
+            if (string.IsNullOrEmpty(text))
+                return;
+            var query = CurrentQuery();
+            query.AppendText(text);
+            if (execute)
+                query.ExecuteStatement(text);
+        }
+
+        /// <summary>Every pane saves its edits if needed (asking first); false when one is cancelled.</summary>
+        public bool PrepareForClose()
+        {
+            bool ok = true;
+            foreach (var query in Queries())
+            {
+                if (!query.SaveQueryIfNeeded())
+                    ok = false;
+            }
+            return ok;
+        }
+
+        /// <summary>The tab as the workspace cache keeps it: the first pane's file or text.</summary>
+        public MelsaVel.Source.Models.WorkspaceCache.EditorTabCache BuildCache()
+        {
+            return MainQuery.BuildWorkspaceEditorCache();
+        }
+
         internal void CleanUpForRemoval()
         {
             foreach (var query in Queries().ToList())

@@ -917,7 +917,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var controller = v as ContentController;
                 if (controller != null)
                 {
-                    var contents = controller.ContentTab.Items.ToList();
+                    var contents = controller.ContentTab.Items.Cast<object>().ToList();
 
                     foreach (var v1 in contents)
                     {
