@@ -111,12 +111,12 @@ namespace MelsaVel.Source.Windows.Workspace
             // Shift is held.
             if (KeyboardExtension.IsShiftControlOn(e, Key.Z))
             {
-                DatabaseSv.Redo();
+                DatabaseSv.Redo(1);
                 TableCheck.ReloadData();
             }
             else if (KeyboardExtension.IsControlOn(e, Key.Z))
             {
-                DatabaseSv.Undo();
+                DatabaseSv.Undo(1);
                 TableCheck.ReloadData();
             }
             else if (KeyboardExtension.IsControlOn(e, Key.I))
@@ -187,7 +187,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // unsubscribes itself either way.
             CommitFinished = (sender, e) =>
             {
-                if (e.Reason != DatabaseChangesFinalizedEventReason.Save) return;
+                if (e.Reason != DatabaseFinalizeReason.Commit) return;
                 StopWaitingForCommit();
                 if (e.Success && !IsClosed) Close();
             };

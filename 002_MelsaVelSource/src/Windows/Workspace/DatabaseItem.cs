@@ -1,24 +1,15 @@
 using System.ComponentModel;
-using MelsaVel.Source.Windows.Tables;
-using MelsaVel.Source.Drivers.Postgres;
 using MelsaVel.Source.Drivers.Snowflake;
 using MelsaVel.Source.Drivers.DynamoDB;
 using MelsaVel.Source.Drivers.Oracle;
-using MelsaVel.Source.Windows.Utils;
-using MelsaVel.Source.Drivers.MSSQL;
 using MelsaVel.Source.Drivers.ClickHouse;
-using MelsaVel.Source.Drivers.Databricks;
 using MelsaVel.Source.Windows.Workspace;
-using MelsaVel.Source.Windows.Customization;
-using MelsaVel.Source.Drivers.MySQL.Base;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using MelsaVel.Source.Drivers.BigQuery;
-using MelsaVel.Source.Common.Connection;
 using MelsaVel.Source.Drivers.MariaDB;
 using MelsaVel.Source.Drivers.SQLite;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Windows.Utils.Platform.Windows;
 
 namespace MelsaVel.Source.Windows.Workspace
 {

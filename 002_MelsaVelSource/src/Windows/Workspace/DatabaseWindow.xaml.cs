@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Extensions;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Workspace.Components;

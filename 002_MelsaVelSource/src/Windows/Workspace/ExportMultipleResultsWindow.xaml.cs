@@ -288,7 +288,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
             // Export stops if the transfer cannot begin. The working database it returns is what
             // the JSON and SQL line writers use.
-            if (!await ProgressBar.BeginTransferAsync(this, SelectedTab == 2, FilePath, showProgressWhileWorking: SelectedTab != 2)) return;
+            if (!await ProgressBar.BeginTransferAsync(this, SelectedTab == 2, FilePath)) return;
             DatabaseSv = ProgressBar.WorkingDatabase;
 
             bool firstLineIsHeader = IncludeHeaderButton.IsChecked.GetValueOrDefault();

@@ -228,7 +228,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     new ResultData(1, Item, Rows, Columns)
                 }),
                 SaveSetting,
-                fallbackExtension: "");
+                detail: "");
         }
 
         private async void Export(object sender, RoutedEventArgs e)
@@ -280,7 +280,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             // Returns false when the transfer does not start. Nothing has been queued yet at that
             // point, and the prepared file stays as written.
-            if (!await ProgressBar.BeginTransferAsync(this, useSqlProgressMessages: SelectedTab == 2, FilePath))
+            if (!await ProgressBar.BeginTransferAsync(this, needsConnection: SelectedTab == 2, FilePath))
                 return;
             DatabaseSv = ProgressBar.WorkingDatabase;
             ProgressBar.FileName.Content = dlg.SafeFileName;

@@ -843,8 +843,8 @@ namespace MelsaVel.Source.Windows.Workspace
                 this.DatabaseSv,
                 FileNameControl.GetSafeFileName(),
                 (export) => export.ExportTables(tables, true),
-                onBeforeProgress: SaveSetting,
-                logQuery: string.Join(", ", items.Select((item) => item.Ref.Name))
+                saveSettings: SaveSetting,
+                detail: string.Join(", ", items.Select((item) => item.Ref.Name))
                 );
         }
 
@@ -943,12 +943,12 @@ namespace MelsaVel.Source.Windows.Workspace
         private async void ExportItems(List<ExportItem> items)
         {
             if (!await ProgressBar.BeginTransferAsync(
-                owner: this,
-                isExport: true,
-                destination: this.ExportType == ExportType.SQL ? FilePath : FolderPath,
-                showInSharedList: true,
-                queryPreview: string.Join(", ", items.Select((item) => item.Ref.Name)),
-                isExcel: this.ExportType != ExportType.SQL
+                configuration: this,
+                export: true,
+                outputPath: this.ExportType == ExportType.SQL ? FilePath : FolderPath,
+                needsConnection: true,
+                detail: string.Join(", ", items.Select((item) => item.Ref.Name)),
+                folderOutput: this.ExportType != ExportType.SQL
                 ))
             {
                 return;
@@ -1147,7 +1147,7 @@ namespace MelsaVel.Source.Windows.Workspace
             UpdateProgressBarFileName(item.Ref.Name);
             if (ExportType == ExportType.EXCEL)
             {
-                ProgressBar.UpdateStatus("Reading rows...", isComplete: false);
+                ProgressBar.UpdateStatus("Reading rows...", showElapsed: false);
             }
 
             // For the same reason each per-table file is removed first. If removal fails, the
@@ -1556,7 +1556,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             {
                                 ExcelWriter?.Complete((status) =>
                                 {
-                                    ProgressBar.UpdateStatus(status, isComplete: true);
+                                    ProgressBar.UpdateStatus(status, showElapsed: true);
                                 });
                             }
                         }

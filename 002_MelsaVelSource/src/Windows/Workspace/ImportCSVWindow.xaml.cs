@@ -7,7 +7,6 @@ using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Windows.Alert;
 using MelsaVel.Source.Windows.Workspace.Control;
 using System;
 using System.Collections.Generic;
@@ -98,7 +97,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
 
         TableData = new TableContentV4(databaseSv);
         InitializeComponent();
-        FileNameAndSizeLabel.Text = $"{FileName} - {SystemService.GetFormattedSizeString(FileSize)}";
+        FileNameAndSizeLabel.Text = $"{FileName} - {SystemService.GetFormattedSizeString((long)FileSize)}";
         TableContainer.Children.Add(TableData);
         InitialLizeProgressBar();
         BuildMatchingSource();
@@ -1072,7 +1071,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
 
     private string GetProgressTitle(double progress)
     {
-        return $"{SystemService.GetFormattedSizeString(progress)}/{SystemService.GetFormattedSizeString(FileSize)}";
+        return $"{SystemService.GetFormattedSizeString((long)progress)}/{SystemService.GetFormattedSizeString((long)FileSize)}";
     }
 
     private IList<T> FindChildren<T>(DependencyObject element) where T : FrameworkElement

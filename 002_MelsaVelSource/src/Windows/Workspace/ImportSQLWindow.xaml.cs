@@ -61,7 +61,7 @@ public partial class ImportSQLWindow
         InitializeComponent();
         InitialLizeProgressBar();
         // WPF labels treat a single underscore as an access-key marker. Doubling keeps it literal.
-        FileNameAndSizeLabel.Content = FileName.Replace("_", "__") + " - " + SystemService.GetFormattedSizeString(FileSize);
+        FileNameAndSizeLabel.Content = FileName.Replace("_", "__") + " - " + SystemService.GetFormattedSizeString((long)FileSize);
         EditorController.QueryEditor.IsReadOnly = true;
         EditorController.Container.BorderThickness = new Thickness(1);
         LoadEncodings();
@@ -183,7 +183,7 @@ public partial class ImportSQLWindow
 
     private string GetProgressTitle(double progress)
     {
-        return SystemService.GetFormattedSizeString(progress) + "/" + SystemService.GetFormattedSizeString(FileSize);
+        return SystemService.GetFormattedSizeString((long)progress) + "/" + SystemService.GetFormattedSizeString((long)FileSize);
     }
 
     private void ProgressBarCancelHandler(object sender, EventArgs e)

@@ -18,22 +18,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaVel.Source.Engines;
-using MelsaVel.Source.MySQL;
-using MelsaVel.Source.Postgres;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.AIChat;
-using MelsaVel.Source.Service.Database.Metadata;
-using MelsaVel.Source.Service.Google;
-using MelsaVel.Source.Service.Sqlite;
-using MelsaVel.Source.SqlServer;
-using MelsaVel.Source.MelsaVelEngines;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.Database.Base;
-using MelsaVel.Source.Utils.Google;
-using MelsaVel.Source.Utils.OpenAi;
-using MelsaVel.Source.Utils.OpenAi.Output;
-using MelsaVel.Source.Windows.Workspace.TabNode;
 
 namespace MelsaVel.Source.Windows.Workspace
 {

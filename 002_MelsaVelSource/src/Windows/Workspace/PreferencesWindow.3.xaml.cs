@@ -14,7 +14,6 @@ using MelsaVel.Source.Service.AIChat.Model;
 using MelsaVel.Source.Service.Github;
 using MelsaVel.Source.Service.Github.Models;
 using MelsaVel.Source.Service.AIChat.Service;
-using MelsaVel.Source.Storage;
 
 namespace MelsaVel.Source.Windows.Workspace
 {

@@ -11,12 +11,9 @@ using System.Windows.Input;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Drivers.SQL.Schema;
-using MelsaVel.Source.Drivers.SQL.Utils;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.Extensions;
 using MelsaVel.Source.Windows.Workspace.Control;
 
 namespace MelsaVel.Source.Windows.Workspace

@@ -191,7 +191,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     if (export)
                     {
                         Alert.ShowInMain(TalsaRix.Localized("Export_is_incomplete"), TalsaRix.Localized("Aborted"), new AlertOption(
-                            TransferOwner, width: 500));
+                            TransferOwner, alertWidth: 500));
                     }
                 })));
                 return;
@@ -204,7 +204,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             {
                 if (state == AppNotificationState.Failed)
                 {
-                    Alert.ShowInMain(message, TalsaRix.Localized("Error"), new AlertOption(TransferOwner, width: 500));
+                    Alert.ShowInMain(message, TalsaRix.Localized("Error"), new AlertOption(TransferOwner, alertWidth: 500));
                     return;
                 }
                 if (export)
@@ -218,7 +218,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                 else
                 {
                     Alert.ShowInMain(TalsaRix.Localized("Press_control_r_to_reload"), TalsaRix.Localized(ImportSuccessTitle),
-                        new AlertOption(TransferOwner, width: 500));
+                        new AlertOption(TransferOwner, alertWidth: 500));
                 }
             }));
         }
@@ -254,7 +254,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             CompletionErrors = null;
             if (summary == null)
                 return;
-            Alert.ShowInMain(summary, TalsaRix.Localized("Import_completed_with_errors"), new AlertOption(TransferOwner, width: 500));
+            Alert.ShowInMain(summary, TalsaRix.Localized("Import_completed_with_errors"), new AlertOption(TransferOwner, alertWidth: 500));
         }
 
         internal void FailTransfer(string message)
@@ -265,10 +265,10 @@ namespace MelsaVel.Source.Windows.Workspace {
             TransferConfiguration?.Close();
         }
 
-        internal void ReportError(string message, string title, AlertOption? options = null)
+        internal void ReportError(string message, string title = null, AlertOption? options = null)
         {
             if (Operation == null)
-                Alert.ShowInMain(message, title, options);
+                Alert.ShowInMain(message, title ?? TalsaRix.Localized("Error"), options);
             else System.Windows.Application.Current.Dispatcher.Invoke(() => FailTransfer(message));
         }
 

@@ -6,11 +6,9 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using MelsaVel.Source.Component.ExtMethod;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.JsonViewer;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Alert.Main;
 using MelsaVel.Source.Windows.Theme;
 using Window = System.Windows.Window;
 

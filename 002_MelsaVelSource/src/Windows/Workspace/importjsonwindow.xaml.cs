@@ -17,7 +17,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Model.Data;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
@@ -122,7 +121,7 @@ namespace MelsaVel.Source.Windows.Workspace
             TableData = new TableContentV4(databaseSv);
 
             InitializeComponent();
-            this.FileNameAndSizeLabel.Text = FileName + " - " + SystemService.GetFormattedSizeString(FileSize);
+            this.FileNameAndSizeLabel.Text = FileName + " - " + SystemService.GetFormattedSizeString((long)FileSize);
             this.TableContainer.Children.Add(this.TableData);
 
             this.InitialLizeProgressBar();
