@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Layout;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
@@ -20,7 +19,6 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 using Style = System.Windows.Style;
 using TextBox = System.Windows.Controls.TextBox;
-using Unit = MelsaVel.Source.Utils.Unit;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
 
