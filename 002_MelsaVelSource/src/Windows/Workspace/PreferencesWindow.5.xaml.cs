@@ -73,7 +73,7 @@ public partial class PreferencesWindow : INotifyPropertyChanged
             var confirm = Alert.Show(
                 McpFormat("MCP_Revoke_token_message", token.Name),
                 TalsaRix.Localized("MCP_Revoke_token_title"),
-                new AlertOption(this, null, MessageBoxButton.OKCancel, buttonOkText: TalsaRix.Localized("MCP_Revoke")));
+                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: TalsaRix.Localized("MCP_Revoke")));
             if (confirm != MessageBoxResult.OK)
             {
                 return;
@@ -102,7 +102,7 @@ public partial class PreferencesWindow : INotifyPropertyChanged
             var confirm = Alert.Show(
                 McpFormat("MCP_Delete_token_message", token.Name),
                 TalsaRix.Localized("MCP_Delete_token_title"),
-                new AlertOption(this, null, MessageBoxButton.OKCancel, buttonOkText: TalsaRix.Localized("Delete")));
+                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: TalsaRix.Localized("Delete")));
             if (confirm != MessageBoxResult.OK)
             {
                 return;

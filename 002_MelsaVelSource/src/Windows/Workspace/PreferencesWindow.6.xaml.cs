@@ -26,12 +26,8 @@ using WebPreferences = Microsoft.Web.WebView2.Core.CoreWebView2Settings;
 using WPFColor = System.Windows.Media.Color;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using TabControl = System.Windows.Controls.TabControl;
-using TryParseResult = MelsaVel.Source.TPUtility.StringParseResult;
 using Timers = System.Timers;
 using TreeView = System.Windows.Controls.TreeView;
-using UpdateInfo = MelsaVel.Source.Windows.Service.UpdateInfo;
-using UpdateMarker = MelsaVel.Source.Windows.Service.UpdateMarker;
-using UpdateMarkerKeys = MelsaVel.Source.Windows.Service.UpdateMarkerKeys;
 using Version = System.Version;
 using Window = System.Windows.Window;
 using System.Windows.Input;
@@ -48,7 +44,7 @@ namespace MelsaVel.Source.Windows.Workspace
     {
         public class ModelOption
         {
-            public ModelOption(string name, bool isEnabled)
+            public ModelOption(string name, bool isEnabled = true)
             {
                 Name = name;
                 IsEnabled = isEnabled;

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using MelsaVel.Source.Service;
+using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Service;
 using MelsaVel.Source.Service.Github.Models;
 using MelsaVel.Source.Windows.Register;
@@ -40,6 +41,12 @@ public partial class PreferencesWindow
     private bool IsApplyingMcpSettings;
     public bool IsMcpTabClosed { get; private set; }
 
+    // The AI services the vendor pages ask for models, status and sign-in; the window has no
+    // database of its own.
+    private readonly AIVendorService Service = new AIVendorService(null);
+    private readonly GoogleAIService Googleai = new GoogleAIService();
+    private readonly CodexCliService CodexService = new CodexCliService();
+    private readonly ClaudeCliService ClaudeService = new ClaudeCliService();
     private readonly List<string> AIModels = new List<string>();
     private readonly HashSet<string> Loadings = new HashSet<string>();
     private bool IsAIModelLoaded;
@@ -75,6 +82,10 @@ public partial class PreferencesWindow
         SetupLanguage();
         SetupAIAssistant();
         SetupEditorIndent();
+        LoadThemes();
+        LoadQueryEditorTab();
+        LoadTableDataTab();
+        LoadApplicationThemeTab();
         LoadKeymapTab();
         LoadAITab();
         LoadMCPTab();
@@ -92,6 +103,8 @@ public partial class PreferencesWindow
         Observer?.Close();
         CodexLoginObserver?.Dispose();
         CodexLoginObserver = null;
+        CodexService.Dispose();
+        ClaudeService.Dispose();
         // The single preferences window is gone: the next request opens a new one.
         if (AppDelegate.Preferences == this) AppDelegate.Preferences = null;
         base.OnClosed(e);

@@ -18,8 +18,6 @@ using System.Windows.Media.Animation;
 using MelsaVel.Source.MCP;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.AIChat;
-using static MelsaVel.Source.Core.Constants;
-using AppDatabase = MelsaVel.Source.Model.Database;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -478,7 +476,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
     private void SetMcpStatus(string text, string brushKey)
     {
         McpStatusTb.Text = text;
-        McpStatusTb.SetResourceReference(Control.ForegroundProperty, brushKey);
+        McpStatusTb.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, brushKey);
     }
 
     private void McpClientSelectionChanged(object sender, RoutedEventArgs e)
@@ -657,10 +655,10 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
     {
         Alert.Show(message,
                    TalsaRix.Localized("MCP_Could_not_export_certificate"),
-                   option: new AlertOption(
+                   options: new AlertOption(
                        this,
-                       buttons: MessageBoxButton.OK,
-                       messageMaxWidth: 500));
+                       buttonType: MessageBoxButton.OK,
+                       alertWidth: 500));
     }
 
     /// <summary>

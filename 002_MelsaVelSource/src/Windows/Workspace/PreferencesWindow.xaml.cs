@@ -390,7 +390,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
 
         ClearPendingKeymapDuplicate();
         // Rebinding is allowed only when the user confirmed replacing an existing conflict.
-        KeymapService.SetShortcut(actionId, gesture, allowRebinding: conflict != null);
+        KeymapService.SetShortcut(actionId, gesture, replaceConflicting: conflict != null);
         e.Handled = true;
         StopKeymapCapture(false);
     }
@@ -623,7 +623,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
                 preferenceWindow.OnPropertyChanged("IsLightTheme");
             }
 
-            if (window is EditorWindow editorWindow)
+            if (window is FavoriteEditorWindow editorWindow)
             {
                 editorWindow.EditorController.ReloadTheme();
             }
@@ -698,7 +698,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
                 mainWindow.UpdateConfigs();
             }
 
-            if (window is EditorWindow editorWindow)
+            if (window is FavoriteEditorWindow editorWindow)
             {
                 editorWindow.EditorController.UpdateConfigs();
             }
