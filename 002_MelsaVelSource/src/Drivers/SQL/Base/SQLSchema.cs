@@ -4,8 +4,8 @@ using System.Windows.Media;
 namespace MelsaVel.Source.Drivers.SQL.Base;
 
 /// <summary>
-/// A schema entry of a search list (the open-anything palette): its name, its icon and the
-/// score of the current search, kept on the wrapper rather than on the service's schema list.
+/// A schema entry shown in a search list (open anything), wrapping the schema's name with the
+/// search score it got.
 /// </summary>
 public class SQLSchema(string name)
 {
