@@ -12,13 +12,4 @@ namespace MelsaVel.Source.Windows.Workspace
         Map = 2,
         ForeignKey = 3
     }
-
-    /// <summary>
-    /// How a binary file cell opens: as a preview of its content, or in the hex editor.
-    /// </summary>
-    public enum BinaryQuickLookMode
-    {
-        Preview,
-        Hex
-    }
 }

@@ -18,18 +18,11 @@ using System.Windows.Threading;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Windows.Helpers;
 using MelsaVel.Source.Windows.Workspace.Control;
 using Microsoft.Win32;
 using SkiaSharp;
-using MelsaVel.Source.Drivers.SQL.I18n;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Service.SmartQuery.Helpers;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Utils.NetVips;
-using MelsaVel.Source.Windows.Workspace.Control.Renderer;
-using MelsaVel.Source.Windows.Workspace.Control.TableContentV4Native;
-using MelsaVel.Source.Windows.Workspace.Expose.Controller.Table;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
 
@@ -178,7 +171,7 @@ public sealed partial class TableContentV4
 
             AppendDrainScheduled = false;
         }
-        CompletePendingFinishCompletions(cancelled: true);
+        CompletePendingFinishCompletions();
     }
 
     /// <summary>
@@ -337,7 +330,7 @@ public sealed partial class TableContentV4
         Selection.Clear();
         // Selection is not preserved by the host here, because row indexes shift. The anchor
         // captured above is restored explicitly instead.
-        NativeHost.DataChanged(preserveSelection: false, preserveScroll: true);
+        NativeHost.DataChanged(false, true);
         if (hasSelectionAnchor)
         {
             RestoreSelectedCell(anchorRow, anchorColumn);
@@ -415,16 +408,16 @@ public sealed partial class TableContentV4
         var menu = new ContextMenu();
         menu.Items.Add(Item("Quick_look_editor",
             () => ShowBinaryQuickLook(rowIndex, columnIndex, BinaryQuickLookMode.Preview),
-            enable: hasValue));
+            enabled: hasValue));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item("Save_as_dots", () => SaveBinaryCellToFile(row, column), enable: hasValue));
-        menu.Items.Add(Item("Add_a_file_dots", () => LoadBinaryCellFromFile(row, column), enable: canEdit));
+        menu.Items.Add(Item("Save_as_dots", () => SaveBinaryCellToFile(row, column), enabled: hasValue));
+        menu.Items.Add(Item("Add_a_file_dots", () => LoadBinaryCellFromFile(row, column), enabled: canEdit));
         menu.Items.Add(Item("Edit_hex_dots",
             () => ShowBinaryQuickLook(rowIndex, columnIndex, BinaryQuickLookMode.Hex),
-            enable: hasValue || canEdit));
+            enabled: hasValue || canEdit));
         menu.Items.Add(new Separator());
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL"), enable: canEdit));
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enable: canEdit));
+        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL"), enabled: canEdit));
+        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enabled: canEdit));
 
         OpenContextMenuAt(
             PrepareContextMenu(menu),
@@ -479,8 +472,7 @@ public sealed partial class TableContentV4
         };
         window.CloseWhenActivated(parent);
         window.ShowAt(
-            PointToScreen(NativeHost.CellBottomLeftDip(rowIndex, columnIndex))
-                .GetActualFromPointInScreen());
+            ScreenUtils.GetActualFromPointInScreen(PointToScreen(NativeHost.CellBottomLeftDip(rowIndex, columnIndex))));
     }
 
     internal void SaveBinaryCellToFile(RowInterface row, ColumnInterface column)
@@ -574,7 +566,7 @@ public sealed partial class TableContentV4
                 if (!TryCreatePastedCellTarget(
                     rowIndex,
                     target,
-                    operation: null,
+                    value: null,
                     out var cell,
                     out var error))
                 {
