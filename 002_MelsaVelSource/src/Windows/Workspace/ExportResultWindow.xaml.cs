@@ -121,7 +121,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
             ExportFileNameContext fileNameContext = useTableNameDefault && item != null
                 ? ExportFileNameContext.ForTable(databaseSv, item.Name, item.Schema)
-                : ExportFileNameContext.ForResult(databaseSv, resultIndex);
+                : ExportFileNameContext.ForResult(databaseSv, resultIndex ?? 1);
             FileNameControl.ConfigureForExport(fileNameContext);
             ColumnTextBox.TextChanged += new TextChangedEventHandler(ColumnTextBoxChanged);
             LoadSetting();
