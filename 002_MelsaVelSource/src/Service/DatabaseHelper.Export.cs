@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Drivers.SQL.Protocols;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -116,6 +117,42 @@ namespace MelsaVel.Source.Service
                     writer.Write(text.EndsWith(";", StringComparison.Ordinal) ? text : text + ";");
                 }
             }
+        }
+
+        /// <summary>The row as one JSON object (see GetJSONLine).</summary>
+        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool indented = true)
+            => GetJSONLine(null, row, columns, indented);
+
+        /// <summary>The rows as insert statements of the database's dialect, one a line.</summary>
+        public static string GetSQLLines(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            using var writer = new StringWriter();
+            WriteSQLLinesToWriter(writer, databaseSv, item, rows, columns);
+            return writer.ToString();
+        }
+
+        /// <summary>
+        /// The rows' stored values in the columns' order (NULL as null), as the drivers' multi-row
+        /// insert takes them.
+        /// </summary>
+        public static List<List<string>> ConvertRowsToValues(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            return rows.Select(row => columns.Select(column => row.Raw(column.Index)).ToList()).ToList();
+        }
+
+        /// <summary>
+        /// The insert statements of imported values (one list a row, in the columns' order) into
+        /// `item`, in the database's dialect, with the chosen handling of duplicate keys.
+        /// </summary>
+        public static List<string> GetSQLQuery(DatabaseService databaseSv, SQLItem item, List<List<string>> rows, List<ColumnInterface> columns, SQLOnDuplicate onDuplicate)
+        {
+            return databaseSv.database.InsertRowsQuery(item, rows, columns, onDuplicate);
+        }
+
+        /// <summary>The statements that create the new item (a table an import creates).</summary>
+        public static List<string> GenerateInsertItemQueries(SQLItem item)
+        {
+            return item.Database.InsertItemQuery(item);
         }
     }
 }

@@ -849,5 +849,9 @@ namespace MelsaVel.Source.Service
             }
             return new MelsaVel.Source.Drivers.SQL.Base.QueryParams("", QueryType.Data, "", null, QuerySyntax.Command);
         }
+
+        /// <summary>The first `limit` rows of the item, every column, in the driver's order.</summary>
+        public MelsaVel.Source.Drivers.SQL.Base.QueryParams FetchRowQuery(MelsaVel.Source.Drivers.SQL.Base.SQLItem item, int limit)
+            => FetchRowQuery(item, null, 0, limit, "", "", false);
     }
 }

@@ -152,6 +152,21 @@ namespace MelsaVel.Source.Service
             return ExecuteItemQuery(database => database.TableIndexQuery(item), item);
         }
 
+        /// <summary>
+        /// The item's CHECK constraints as rows (check_name, column_name, definition); an empty
+        /// result when the driver keeps no checks or there is no connection.
+        /// </summary>
+        public QueryResultInterface FetchChecks(SQLItem item)
+        {
+            var database = AvailableDatabase();
+            var connection = database?.AvailableConnection();
+            if (connection == null || database is not CheckInterface checks)
+            {
+                return new EmptyQueryResult();
+            }
+            return SQLCheck.Rows(checks.TableChecks(connection, item));
+        }
+
         public QueryResultInterface FetchItemDefinition(SQLItem item)
         {
             return ExecuteItemQuery(database => database.TableCreationQuery(item), item);

@@ -511,7 +511,7 @@ public partial class ExportTableWindow : Window
 
         DatabaseSv.Queue.Enqueue(() =>
         {
-            var dropTableQueries = DatabaseSv.database.DeleteItemQuery(Item, inOneQuery: true);
+            var dropTableQueries = DatabaseSv.database.DeleteItemQuery(Item, ifExist: true);
             WriteQueue.Enqueue(() =>
             {
                 FileWrite?.Write(String.Join("\n", dropTableQueries));
@@ -587,7 +587,7 @@ public partial class ExportTableWindow : Window
             // Reset buffering and throttling state for new export
             ResetAdaptiveStateForExport();
 
-            var itemParams = DatabaseSv.FetchRowQuery(Item, fields, keepOriginalColumnOrder: false, orderByMode: AppDelegate.AppSetting.GetDefaultTableOrderByForExport());
+            var itemParams = DatabaseSv.FetchRowQuery(Item, fields, -1, -1, "", "", false, AppDelegate.AppSetting.GetDefaultTableOrderByForExport());
             // SQL export of anything but a table skips the row query: an empty final result still
             // runs the closing steps (post-data, footer, finish).
             if (Item.Type == "table" || SelectedTab != 2)

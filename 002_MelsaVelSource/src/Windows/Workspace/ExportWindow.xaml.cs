@@ -1044,13 +1044,13 @@ namespace MelsaVel.Source.Windows.Workspace
                 // A failure ends the export.
                 if (!SystemService.DelFile(FilePath))
                 {
-                    Alert.Show("Could not delete the current SQL file");
+                    Alert.Show("Could not delete the current SQL file", TalsaRix.Localized("Error"));
                     FinishExport();
                     return;
                 }
                 if (!await OpenFileStream(FilePath))
                 {
-                    Alert.Show("Could not write to file");
+                    Alert.Show("Could not write to file", TalsaRix.Localized("Error"));
                     FinishExport();
                     return;
                 }
@@ -1431,7 +1431,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     foreach (var row in rows)
                     {
                         if (ProgressBar.IsCancel) return;
-                        var str = DatabaseHelper.GetCSVData(row, columns, SwapChar, DelimiterChar, DecimalChar, IsConvertNullToEmpty, IsConvertLinebreakToSpace);
+                        var str = DatabaseHelper.GetCSVLine(row, columns, SwapChar, DelimiterChar, DecimalChar, IsConvertNullToEmpty, IsConvertLinebreakToSpace);
                         // The separator goes before every row except the first of a table, so the
                         // output has no leading or trailing separator. A CSV header already ends
                         // with NewLineChar, so the first data row needs none.

@@ -59,7 +59,7 @@ namespace MelsaVel.Source.Drivers.SQL.Protocols
         QueryParams SelectQuery(SQLItem item, List<string> columns, int offset, int limit, string orderBy, string where, bool allowFiltering, int defaultOrderBy);
         string TableStructureQuery(SQLItem item);
         string TableIndexQuery(SQLItem item);
-        string CountRowsQuery(SQLItem item, bool estimate, string condition, bool allowFiltering);
+        string CountRowsQuery(SQLItem item, bool estimate = false, string condition = "", bool allowFiltering = false);
         string TableCreationQuery(SQLItem item);
         /// <summary>
         /// Callers that omit the last argument get true compiled into their call site, so changing
