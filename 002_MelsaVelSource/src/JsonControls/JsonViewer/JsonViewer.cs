@@ -2,6 +2,8 @@
 // serves. Compiled into the app, because JsonEditor.xaml names it as a type of the app's own
 // assembly. A plain tree: Load shows a document, Children holds its root token, Refresh redraws the
 // tree after the tokens were changed in place, and SelectedItemChanged reports the selected token.
+// JsonViewerLoaded reports each load: the viewer as sender once the tree shows the document, or the
+// parse error's message as sender when the text is no JSON; Cleanup empties the viewer.
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
@@ -19,6 +21,12 @@ namespace JsonControls.JsonViewer
         /// <summary>Raised with the token of the newly selected tree item.</summary>
         public event EventHandler<JToken> SelectedItemChanged;
 
+        /// <summary>
+        /// Raised after each Load: with the viewer as sender when the document shows, with the
+        /// parse error's message (a string) as sender when the text is no JSON.
+        /// </summary>
+        public event EventHandler JsonViewerLoaded;
+
         public JsonViewer()
         {
             Content = tree;
@@ -33,7 +41,19 @@ namespace JsonControls.JsonViewer
 
         public void Load(string json)
         {
-            Load(JToken.Parse(json));
+            JToken token;
+            try
+            {
+                token = JToken.Parse(json);
+            }
+            catch (Newtonsoft.Json.JsonReaderException e)
+            {
+                Children.Clear();
+                tree.Items.Clear();
+                JsonViewerLoaded?.Invoke(e.Message, EventArgs.Empty);
+                return;
+            }
+            Load(token);
         }
 
         public void Load(JToken token)
@@ -41,6 +61,14 @@ namespace JsonControls.JsonViewer
             Children.Clear();
             if (token != null) Children.Add(token);
             Refresh();
+            JsonViewerLoaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Empties the viewer, as its window closes.</summary>
+        public void Cleanup()
+        {
+            Children.Clear();
+            tree.Items.Clear();
         }
 
         public void Refresh()

@@ -40,7 +40,7 @@ public partial class ForeignKeyWindow : Window
     /// </summary>
     private readonly Dictionary<string, List<SQLItem>> TablesByScope = new Dictionary<string, List<SQLItem>>(StringComparer.OrdinalIgnoreCase);
 
-    public ForeignKeyWindow(DatabaseService databaseSv, SQLItem table, SQLForeignKey fkey, string columnName)
+    public ForeignKeyWindow(DatabaseService databaseSv, SQLItem table, SQLForeignKey fkey, string columnName = null)
     {
         DatabaseSv = databaseSv;
         ForeignKey = fkey;
