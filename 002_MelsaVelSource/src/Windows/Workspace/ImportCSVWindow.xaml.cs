@@ -318,34 +318,33 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             }
             if (stream == null)
                 return;
-            using var csvReader = new CsvReader(stream);
-            csvReader.Configuration.HasHeaderRecord = isHeaderFirstLine;
-            csvReader.Configuration.Delimiter = delimiter;
-            csvReader.Configuration.Quote = quote;
-            csvReader.Configuration.BadDataFound = ctx => { };
-            csvReader.Configuration.ContainsQuotesInRecord = true;
+            using var csvReader = new CsvReader(stream, new CsvHelper.Configuration.CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+            HasHeaderRecord = isHeaderFirstLine,
+            Delimiter = delimiter,
+            Quote = quote,
+            BadDataFound = ctx => { } });
             if (csvReader.Read())
             {
                 // With a header, the first record becomes the column names and is not shown as
                 // data. Without a header, that same record sets the column count and is also added
                 // as the first preview row.
                 if (csvReader.Configuration.HasHeaderRecord && csvReader.ReadHeader() &&
-                    csvReader.Context.HeaderRecord != null)
+                    csvReader.HeaderRecord != null)
                 {
-                    for (var i = 0; i < csvReader.Context.HeaderRecord.Length; i++)
+                    for (var i = 0; i < csvReader.HeaderRecord.Length; i++)
                     {
-                        var column = new ColumnData(csvReader.Context.HeaderRecord[i].Trim().Trim(quote), i, -1, 25, ColumnFlags.TYPE_TEXT | ColumnFlags.UNSIGNED, DataType.PG_text, "", "", "", "");
+                        var column = new ColumnData(csvReader.HeaderRecord[i].Trim().Trim(quote), i, -1, 25, 0, DataType.PG_text, "", "", "", "");
                         columns.Add(column);
                         columnsDict.Add(i, column);
                     }
                 }
                 else
                 {
-                    if (csvReader.Context.Record != null)
+                    if (csvReader.Parser.Record != null)
                     {
-                        for (var i = 0; i < csvReader.Context.Record.Length; i++)
+                        for (var i = 0; i < csvReader.Parser.Record.Length; i++)
                         {
-                            var column = new ColumnData(TalsaRix.Localized("Column") + $" {i}", i, -1, 25, ColumnFlags.TYPE_TEXT | ColumnFlags.UNSIGNED, DataType.PG_text, "", "", "", "");
+                            var column = new ColumnData(TalsaRix.Localized("Column") + $" {i}", i, -1, 25, 0, DataType.PG_text, "", "", "", "");
                             columns.Add(column);
                             columnsDict.Add(i, column);
                         }
@@ -356,9 +355,9 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                         FieldDataInterface fieldData = new FieldData();
                         // Records shorter than the column count leave an empty FieldData for the
                         // missing cells. Extra cells beyond the first record's width are ignored.
-                        if (csvReader.Context.Record != null && keyVal.Key < csvReader.Context.Record.Length)
+                        if (csvReader.Parser.Record != null && keyVal.Key < csvReader.Parser.Record.Length)
                         {
-                            var value = csvReader.Context.Record[keyVal.Key];
+                            var value = csvReader.Parser.Record[keyVal.Key];
                             // Blank or whitespace cells are shown as the EMPTY constant. A literal
                             // NULL, in any case, leaves Data unset so the cell previews as null.
                             if (string.IsNullOrWhiteSpace(value))
@@ -378,9 +377,9 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                     foreach (var keyVal in columnsDict)
                     {
                         FieldDataInterface fieldData = new FieldData();
-                        if (csvReader.Context.Record != null && keyVal.Key < csvReader.Context.Record.Length)
+                        if (csvReader.Parser.Record != null && keyVal.Key < csvReader.Parser.Record.Length)
                         {
-                            var value = csvReader.Context.Record[keyVal.Key];
+                            var value = csvReader.Parser.Record[keyVal.Key];
                             if (string.IsNullOrWhiteSpace(value))
                                 fieldData.Constant = "EMPTY";
                             else if (value.ToUpper() != "NULL")
@@ -787,12 +786,11 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
         }
         if (stream == null)
             return;
-        using var csvReader = new CsvReader(stream);
-        csvReader.Configuration.HasHeaderRecord = IsHeaderFirstLine;
-        csvReader.Configuration.Delimiter = Delimiter;
-        csvReader.Configuration.Quote = Quote;
-        csvReader.Configuration.BadDataFound = ctx => { };
-        csvReader.Configuration.ContainsQuotesInRecord = true;
+        using var csvReader = new CsvReader(stream, new CsvHelper.Configuration.CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) {
+        HasHeaderRecord = IsHeaderFirstLine,
+        Delimiter = Delimiter,
+        Quote = Quote,
+        BadDataFound = ctx => { } });
         // This maps CSV field positions to the target columns chosen in the header combo boxes.
         // Index 0 means "Do not import" and index 1 is the separator, so table column k sits at
         // combo index k + 2.
@@ -816,7 +814,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
         // bar can reach the file size.
         if (csvReader.Configuration.HasHeaderRecord && csvReader.Read() && csvReader.ReadHeader())
         {
-            var byteCount = encoding.GetByteCount(csvReader.Context.RawRecord);
+            var byteCount = encoding.GetByteCount(csvReader.Parser.RawRecord);
             ProgressPoint += byteCount;
             ProgressBar.Dispatcher.Invoke(() =>
             {
@@ -830,13 +828,13 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 csvReader.Dispose();
                 return;
             }
-            var byteCount = encoding.GetByteCount(csvReader.Context.RawRecord);
+            var byteCount = encoding.GetByteCount(csvReader.Parser.RawRecord);
             var row = new List<string>();
             foreach (var recordIndex in matchedRecordIndices)
             {
-                if (csvReader.Context.Record != null && recordIndex >= 0 && recordIndex < csvReader.Context.Record.Length)
+                if (csvReader.Parser.Record != null && recordIndex >= 0 && recordIndex < csvReader.Parser.Record.Length)
                 {
-                    var record = csvReader.Context.Record[recordIndex];
+                    var record = csvReader.Parser.Record[recordIndex];
                     // A case-insensitive NULL text is sent as a null value. Other values have the
                     // quote character trimmed from both ends, and unlike the preview, empty
                     // strings are kept as they are.
@@ -1043,7 +1041,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             foreach (var query in queries)
             {
                 var res = DatabaseSv.database?.Driver() == SQLDriver.Oracle
-                    ? DatabaseSv.ProcessWithTransaction(new QueryParams(query, QueryType.Data, "", null, QuerySyntax.Command)).Item2
+                    ? DatabaseSv.ProcessWithTransaction(new[] { new QueryParams(query, QueryType.Data, "", null, QuerySyntax.Command) }).Item2
                     : DatabaseSv.ExecuteQuery(new QueryParams(query, QueryType.Data, "", null, QuerySyntax.Command));
                 // Any non-OK result stops the whole import, whatever the insert option was.
                 if (res != null && res.Status != QueryResultInterface.STATUS.OK)

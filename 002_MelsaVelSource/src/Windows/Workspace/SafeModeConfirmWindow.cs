@@ -13,7 +13,7 @@ namespace MelsaVel.Source.Windows.Workspace {
         private bool Result;
         private bool KeepsContentWithinWindow; // keep the content clear of the shrunk NC edges
 
-        public SafeModeConfirmWindow(Connection conn, string query) {
+        public SafeModeConfirmWindow(Connection conn, string query = "") {
             InitializeComponent();
             RenderLayout(query, conn);
         }
