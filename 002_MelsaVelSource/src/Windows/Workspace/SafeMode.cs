@@ -11,6 +11,11 @@ namespace MelsaVel.Source.Windows.Workspace {
     /// refused.
     /// </summary>
     public static class SafeMode {
+        /// The levels of a connection's SafeMode value above off (0): Warning asks to confirm a
+        /// query, High also asks for the database password.
+        public const int Warning = 1;
+        public const int High = 2;
+
         public static bool Validate(string query, DatabaseService databaseSv, Window owner,
             bool isQuery = true, IReadOnlyList<NoWhereWarning.Flagged> flagged = null,
             string noWhereActionKey = "Run") {
