@@ -65,26 +65,41 @@ namespace MelsaVel.Source.Service
         /// </summary>
         public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
         {
+            return JSONObject(row, columns, useLastValue, false);
+        }
+
+        /// <summary>
+        /// A row of the session's grid or export as a JSON object (see GetJSONString). The
+        /// document stores (MongoDB, Elasticsearch, DynamoDB) give their nested documents and
+        /// arrays as JSON text in any column, so there those are embedded as they are.
+        /// </summary>
+        public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
+        {
+            var driver = databaseSv?.database?.Driver() ?? SQLDriver.Unknown;
+            bool documents = driver == SQLDriver.MongoDB || driver == SQLDriver.ElasticSearch || driver == SQLDriver.DynamoDB;
+            return JSONObject(row, columns, useLastValue, documents);
+        }
+
+        private static string JSONObject(RowInterface row, List<ColumnInterface> columns, bool useLastValue, bool embedDocuments)
+        {
             var builder = new StringBuilder("{");
             for (int i = 0; i < columns.Count; i++)
             {
                 ColumnInterface column = columns[i];
                 if (i > 0) builder.Append(", ");
                 builder.Append(TPJson.Quote(column.Name ?? "")).Append(": ");
-                builder.Append(JSONValue(column, useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index)));
+                builder.Append(JSONValue(column, useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index), embedDocuments));
             }
             return builder.Append('}').ToString();
         }
 
-        /// <summary>A row of the session's grid or export as a JSON object (see GetJSONString).</summary>
-        public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
-        {
-            return GetJSONString(row, columns, useLastValue);
-        }
-
-        private static string JSONValue(ColumnInterface column, string value)
+        private static string JSONValue(ColumnInterface column, string value, bool embedDocuments)
         {
             if (value == null) return "null";
+            if (embedDocuments && TPJson.TryGetKind(value, out TPJsonFieldType kind) && (kind == TPJsonFieldType.Object || kind == TPJsonFieldType.Array))
+            {
+                return TPJson.MinifyJsonString(value);
+            }
             string trimmed = value.Trim();
             if (column.IsBool())
             {
