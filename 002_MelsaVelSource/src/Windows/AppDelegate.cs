@@ -328,6 +328,8 @@ namespace MelsaVel.Source.Windows
         };
 
         public static Setting AppSetting = SettingService.LoadSettings();
+        /// <summary>The palette of the theme in use, dark or light.</summary>
+        public static TPTheme AppTheme => TPTheme.IsDarkTheme() ? new TPThemeDark() : new TPThemeLight();
         public static LicenseService License = new LicenseService();
         public static int WorkspaceCount = 0;
         public static readonly List<Plugin> Plugins = new List<Plugin>();
