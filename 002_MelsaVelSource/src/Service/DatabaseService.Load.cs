@@ -151,7 +151,16 @@ namespace MelsaVel.Source.Service
             QueryResultInterface result = ExecuteItemQuery(database => database.TableStructureQuery(item), item);
             if (result?.Columns != null && result.Columns.Any(column => column.Name == "check"))
             {
-                FetchChecks(item);
+                // The structure stands without its checks: a failed check read only leaves the
+                // check column empty.
+                try
+                {
+                    FetchChecks(item);
+                }
+                catch (Exception e)
+                {
+                    AppDelegate.LogFile("Could not read the checks of " + item?.Name + ": " + e.Message);
+                }
             }
             return result;
         }
