@@ -172,7 +172,7 @@ namespace MelsaVel.Source.Service
         public static string GetFilterCondition(DatabaseInterface database, string keyword, string column, string formula, List<ColumnInterface> columns)
         {
             if (database == null) return "";
-            var names = column == "Any column" || column == TalsaRix.Localized("Any_column")
+            var names = column == "Any column"
                 ? (columns ?? new List<ColumnInterface>()).Select(c => c.Name).ToList()
                 : new List<string> { column };
             var conditions = names.Where(name => !string.IsNullOrEmpty(name))
