@@ -117,6 +117,8 @@ namespace MelsaVel.Source.Service
                 else if (number.StartsWith("-.")) number = "-0" + number.Substring(1);
                 if (number.EndsWith(".")) number = number.TrimEnd('.');
                 number = number.Replace(".e", "e").Replace(".E", "E");
+                // Nor leading zeros: "007" is 7.
+                number = System.Text.RegularExpressions.Regex.Replace(number, @"^(-?)0+(?=\d)", "$1");
                 return number;
             }
             if (column.IsJson() && TPJson.IsValidJson(value))
