@@ -118,7 +118,7 @@ namespace MelsaVel.Source.Service.Schedules
 		{
 			// Only a changeable-command password is run; other modes and Entra ID sign-in finish
 			// at once with no problem and no process.
-			if (model.DatabasePasswordMode != PasswordMode.ChangeableCommand || BackupRunner.IsMSEntraIDAuthentication(model))
+			if (model.DatabasePasswordMode != 3 || BackupRunner.IsMSEntraIDAuthentication(model))
 			{
 				completion(null);
 				return null;
@@ -137,7 +137,7 @@ namespace MelsaVel.Source.Service.Schedules
 					// The command's output replaces the password and the mode becomes Storage, so
 					// the model is not run through the command again.
 					model.DatabasePassword = password;
-					model.DatabasePasswordMode = PasswordMode.Storage;
+					model.DatabasePasswordMode = 0;
 					completion(null);
 				});
 		}
@@ -264,6 +264,18 @@ namespace MelsaVel.Source.Service.Schedules
 
 		private SyncPairShape()
 		{
+		}
+
+		/// <summary>The shape of a planned pair, its source named as given: a dump file's pattern or the database.</summary>
+		public SyncPairShape(Sync.SyncPlannedPair planned, string source)
+		{
+			Source = source;
+			Target = planned.Pair.Target.Database;
+			IsNew = planned.Pair.Target.IsNew;
+			Replaced = planned.Plan.Replaced.Select(name => name.ToString()).ToList();
+			Created = planned.Plan.Created.Select(name => name.ToString()).ToList();
+			Losses = planned.Plan.Losses.ToList();
+			Warnings = planned.Plan.Warnings.Select(issue => issue.Message).ToList();
 		}
 
 		public SyncPairShape Clone() => new SyncPairShape { Source = Source, Target = Target, IsNew = IsNew, Replaced = Replaced.ToList(), Created = Created.ToList(), Losses = Losses.ToList(), Warnings = Warnings.ToList() };
