@@ -51,4 +51,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         Faulted,
         Superseded
     }
+
+    /// <summary>
+    /// How the row detail shows and edits a field: as text, or as a true/false switch.
+    /// </summary>
+    internal enum DetailRowType
+    {
+        REGULAR,
+        BOOLEAN
+    }
 }
