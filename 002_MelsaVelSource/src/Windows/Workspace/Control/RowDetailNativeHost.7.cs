@@ -233,8 +233,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 insertEnd,
                 targetStart,
                 viewportCharacter: targetStart,
-                selectAll: false,
-                recordBaselineUndo: false);
+                selectAll: false);
         }
 
         /// <summary>
@@ -424,7 +423,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var start = FindPrettyEditorStartBeforeCaret(caretSource, minimumLinesBefore);
                     RebaseLargeEditorWindow(
                         caretSource,
-                        targetStart: start,
+                        preferredStart: start,
                         viewportCharacter: caretSource,
                         selectionStart: caretSource,
                         selectionEnd: caretSource);
@@ -436,7 +435,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var caretSource = MapPrettyLocalToSource(selectionEnd);
                     RebaseLargeEditorWindow(
                         caretSource,
-                        targetStart: caretSource,
+                        preferredStart: caretSource,
                         viewportCharacter: caretSource,
                         selectionStart: caretSource,
                         selectionEnd: caretSource);
@@ -452,7 +451,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var start = Math.Max(0, EditorLargeWindowStart - backwardStep);
                 RebaseLargeEditorWindow(
                     caretDocument,
-                    targetStart: start,
+                    preferredStart: start,
                     viewportCharacter: caretDocument,
                     selectionStart: caretDocument,
                     selectionEnd: caretDocument);
@@ -466,7 +465,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var caretDocument = EditorLargeWindowStart + selectionEnd;
                 RebaseLargeEditorWindow(
                     caretDocument,
-                    targetStart: Math.Max(0, caretDocument - 32768),
+                    preferredStart: Math.Max(0, caretDocument - 32768),
                     viewportCharacter: caretDocument,
                     selectionStart: caretDocument,
                     selectionEnd: caretDocument);
@@ -724,12 +723,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var centerCharacter = entry.SelectAll ? viewport : selectionEnd;
             RebaseLargeEditorWindow(
                 centerCharacter,
-                targetStart: windowStart,
+                preferredStart: windowStart,
                 viewportCharacter: viewport,
                 selectionStart: selectionStart,
                 selectionEnd: selectionEnd,
-                selectAll: entry.SelectAll,
-                recordBaselineUndo: true);
+                selectAll: entry.SelectAll);
         }
 
         private void DrawEditorPlaceholder(IntPtr hwnd)

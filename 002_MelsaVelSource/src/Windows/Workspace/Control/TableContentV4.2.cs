@@ -27,28 +27,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using MelsaVel;
 using MelsaVel.Source.Service;
-using MelsaVel.Source.Process;
-using MelsaVel.Source.CLI;
-using MelsaVel.Source.Common;
-using MelsaVel.Source.Logger;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Theme;
-using MelsaVel.Source.MCP.Server;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Utils;
-using MelsaVel.Source.Drivers.Scripting;
-using MelsaVel.Source.Drivers.Scripting.Database;
-using MelsaVel.Source.Drivers.Scripting.JSEngine;
-using MelsaVel.Source.Drivers.Scripting.Wrappers;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Cells;
-using MelsaVel.Source.Drivers.SQL.CloudConnection;
-using MelsaVel.Source.Drivers.SQL.DBViewer;
-using MelsaVel.Source.Drivers.SQL.DBViewer.View;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Drivers.SQL.Property;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
@@ -240,7 +225,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// With no query, every column maps to the bound table. A query with no columns gives a
         /// QueryTable with a null table.
         /// </summary>
-        public QueryTable GetQueryTable(ColumnInterface column)
+        public QueryTable GetQueryTable(ColumnInterface column = null)
         {
             if (string.IsNullOrWhiteSpace(Query)) return new QueryTable(Table, Type);
             if (column != null) return DatabaseSv.GetQueryTable(column);
@@ -385,7 +370,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         private void ReconcilePendingInsertRows(IChangeObject changeObject)
         {
             if (changeObject.Action != ActionType.Add && changeObject.Action != ActionType.Delete) return;
-            List<RowChangeObject> changedRows = changeObject is RowChangeObject row ? new List<RowChangeObject> { row } : (changeObject as MultiRowsChangeObject)?.Objects;
+            List<RowChangeObject> changedRows = changeObject is RowChangeObject row ? new List<RowChangeObject> { row } : (changeObject is MultiRowsChangeObject rows ? rows.Objects : null);
             if (changedRows == null) return;
             bool changed = false;
             foreach (var rowChange in changedRows)

@@ -15,17 +15,13 @@ using System.Windows.Media.Animation;
 using GenerativeAI;
 using Newtonsoft.Json;
 using static MelsaVel.Source.Windows.AppDelegate;
-using MelsaVel.Source.Drivers.MongoDB;
 using MelsaVel.Source.Drivers.SQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
-using MelsaVel.Source.Helper.AI;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Ribbon.Utils;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Form;
-using MelsaVel.Source.Windows.Workspace.Control.FileBasedSources;
 using Task = System.Threading.Tasks.Task;
 
 namespace MelsaVel.Source.Windows.Workspace.Control;
@@ -55,7 +51,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         this.DisconnectMongoNotifications();
         // Row detail edits are discarded as cancelled before its data is cleared further down, so
         // no pending edit is committed against a database that is going away.
-        this.RowDetail.PrepareForDatabaseDiscard(RowDetailEditOutcome.Cancelled);
+        this.RowDetail.PrepareForDatabaseDiscard(RowDetailEditOutcome.Canceled);
         this.ResetReconnectState();
         // Without this unhook the focus handler would keep recording elements after close, and the
         // weak reference it holds is dropped next.
@@ -806,7 +802,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         string text = this.ItemListControl.SelectedSchema();
         if (!string.IsNullOrWhiteSpace(text))
         {
-            this.WPSplitView.OpenItemOverview(text);
+            this.WPSplitView.OpenItemOverview(text, false, null);
         }
     }
 

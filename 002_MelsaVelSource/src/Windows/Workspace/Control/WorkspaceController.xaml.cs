@@ -8,22 +8,16 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Microsoft.ClearScript.Host;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.JSExport;
 using MelsaVel.Source.Models;
-using MelsaVel.Source.Models.Framework;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Layout;
-using MelsaVel.Source.Windows.Setting;
 using MelsaVel.Source.Windows.Workspace.Control.MongoDocument;
-using MelsaVel.Source.Windows.Workspace.Control.WorkspaceSplitView;
-using MelsaVel.Source.Windows.Workspace.Control.WorkspaceSplitView.Control;
-using MelsaVel.Source.Windows.Workspace.WorkspaceStructure;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
@@ -544,7 +538,7 @@ public partial class WorkspaceController : UserControl, INotifyPropertyChanged
         this.RowDetail.ReloadTheme();
         foreach(var tableTab in MongoTables())
         {
-            tableTab.MongoViews.ForEach(v => v.ReloadTheme());
+            tableTab.MongoViews.ToList().ForEach(v => v.ReloadTheme());
         }
         foreach (var tableTab in AllMongoTables())
         {
