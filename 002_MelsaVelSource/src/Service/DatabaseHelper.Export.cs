@@ -17,22 +17,23 @@ namespace MelsaVel.Source.Service
     public static partial class DatabaseHelper
     {
         /// <summary>
-        /// One row as a delimited line. Every value is put in <paramref name="quote"/> (doubled
-        /// inside; an empty quote writes it bare), a null is written as NULL or, with
-        /// <paramref name="nullToEmpty"/>, as nothing; numbers take <paramref name="decimalChar"/>
-        /// as their decimal mark, and <paramref name="lineBreakToSpace"/> turns line breaks into
-        /// spaces. The grid's copies and the result exports write the values as shown (edits
-        /// included, <paramref name="useLastValue"/>); the exports that read rows straight from the
-        /// server write the values as read. The defaults give the tab-separated, quoted lines the
-        /// row duplication parses back.
+        /// One row as a delimited line, with the values the grid shows (edits included). Every
+        /// value is put in <paramref name="quote"/> (doubled inside; an empty quote writes it
+        /// bare), a null is written as NULL or, with <paramref name="nullToEmpty"/>, as nothing;
+        /// numbers take <paramref name="decimalChar"/> as their decimal mark, and
+        /// <paramref name="lineBreakToSpace"/> turns line breaks into spaces. With
+        /// <paramref name="markVerbatim"/> (rows copied to be pasted back), a bare value that reads
+        /// NULL or starts with a quote gets a leading quote, which the paste strips and which
+        /// keeps it as text. The defaults give the tab-separated, quoted lines the row duplication
+        /// parses back.
         /// </summary>
         public static string GetCSVLine(RowInterface row, List<ColumnInterface> columns, string quote = "\"", string delimiter = "\t",
-            string decimalChar = ".", bool nullToEmpty = false, bool lineBreakToSpace = false, bool useLastValue = true)
+            string decimalChar = ".", bool nullToEmpty = false, bool lineBreakToSpace = false, bool markVerbatim = false)
         {
             var values = new List<string>(columns.Count);
             foreach (ColumnInterface column in columns)
             {
-                string value = useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index);
+                string value = row.LastRaw(column.Index);
                 if (value == null)
                 {
                     values.Add(nullToEmpty ? "" : "NULL");
@@ -46,26 +47,33 @@ namespace MelsaVel.Source.Service
                 {
                     value = value.Replace(".", decimalChar);
                 }
+                if (string.IsNullOrEmpty(quote) && markVerbatim
+                    && (value.Equals("NULL", StringComparison.OrdinalIgnoreCase) || value.StartsWith("\"", StringComparison.Ordinal)))
+                {
+                    value = "\"" + value;
+                }
                 values.Add(DatabaseUtils.AddQuote(value, quote));
             }
             return string.Join(delimiter, values);
         }
 
-        /// <summary>A row of a table export as a CSV line, with the values the server sent.</summary>
+        /// <summary>A row of a table export as a CSV line (see GetCSVLine).</summary>
         public static string GetCSVData(RowInterface row, List<ColumnInterface> columns, string quote, string delimiter, string decimalChar,
             bool nullToEmpty, bool lineBreakToSpace)
         {
-            return GetCSVLine(row, columns, quote, delimiter, decimalChar, nullToEmpty, lineBreakToSpace, false);
+            return GetCSVLine(row, columns, quote, delimiter, decimalChar, nullToEmpty, lineBreakToSpace);
         }
 
         /// <summary>
-        /// One row as a JSON object on one line, keyed by column name: null stays null, numbers
-        /// and booleans are written as such, a JSON column's valid value is embedded as it is, and
-        /// everything else is a string. <paramref name="useLastValue"/> is as for GetCSVLine.
+        /// One row as a JSON object keyed by column name: null stays null, numbers and booleans
+        /// are written as such, a JSON column's valid value is embedded as it is, and everything
+        /// else is a string. <paramref name="indented"/> puts each member on its own line (the
+        /// copies and the result exports); without it the object takes one line, as the large
+        /// streamed exports write it.
         /// </summary>
-        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
+        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool indented = true)
         {
-            return JSONObject(row, columns, useLastValue, false);
+            return JSONObject(row, columns, indented, false);
         }
 
         /// <summary>
@@ -73,24 +81,21 @@ namespace MelsaVel.Source.Service
         /// document stores (MongoDB, Elasticsearch, DynamoDB) give their nested documents and
         /// arrays as JSON text in any column, so there those are embedded as they are.
         /// </summary>
-        public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool useLastValue = true)
+        public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool indented = true)
         {
             var driver = databaseSv?.database?.Driver() ?? SQLDriver.Unknown;
             bool documents = driver == SQLDriver.MongoDB || driver == SQLDriver.ElasticSearch || driver == SQLDriver.DynamoDB;
-            return JSONObject(row, columns, useLastValue, documents);
+            return JSONObject(row, columns, indented, documents);
         }
 
-        private static string JSONObject(RowInterface row, List<ColumnInterface> columns, bool useLastValue, bool embedDocuments)
+        private static string JSONObject(RowInterface row, List<ColumnInterface> columns, bool indented, bool embedDocuments)
         {
-            var builder = new StringBuilder("{");
-            for (int i = 0; i < columns.Count; i++)
-            {
-                ColumnInterface column = columns[i];
-                if (i > 0) builder.Append(", ");
-                builder.Append(TPJson.Quote(column.Name ?? "")).Append(": ");
-                builder.Append(JSONValue(column, useLastValue ? row.LastRaw(column.Index) : row.Raw(column.Index), embedDocuments));
-            }
-            return builder.Append('}').ToString();
+            var members = columns.Select(column => TPJson.Quote(column.Name ?? "") + (indented ? ": " : ":")
+                + JSONValue(column, row.LastRaw(column.Index), embedDocuments)).ToList();
+            if (members.Count == 0) return "{}";
+            return indented
+                ? "{" + Environment.NewLine + "  " + string.Join("," + Environment.NewLine + "  ", members) + Environment.NewLine + "}"
+                : "{" + string.Join(",", members) + "}";
         }
 
         private static string JSONValue(ColumnInterface column, string value, bool embedDocuments)
