@@ -1,158 +1,219 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
+using MelsaVel.Source.Models;
 
 namespace MelsaVel.Source.Service
 {
     /// <summary>
-    /// Rows written out as text: CSV lines, JSON objects and SQL insert statements, for the
-    /// exports and for copying rows.
+    /// Rows written out as the copy menus and the export windows write them: CSV/TSV lines, JSON
+    /// objects, and INSERT statements in the driver's own quoting.
     /// </summary>
     public static partial class DatabaseHelper
     {
         /// <summary>
-        /// One CSV line of the row's values in the columns' order. A non-empty `quote` wraps each
-        /// value (quotes inside are doubled); numbers of numeric columns use `decimalSeparator`;
-        /// NULL is written as NULL, or as nothing with `nullToEmpty`; `lineBreakToSpace` turns
-        /// line breaks into spaces. With `markVerbatim` (copying rows for pasting back), a value
-        /// that reads NULL but is text gets a leading quote, so a paste keeps it as text.
+        /// One row as a delimited line, with the values the grid shows (edits included). Every
+        /// value is put in <paramref name="quote"/> (doubled inside; an empty quote writes it
+        /// bare), a null is written as NULL or, with <paramref name="nullToEmpty"/>, as nothing;
+        /// numbers take <paramref name="decimalChar"/> as their decimal mark, and
+        /// <paramref name="lineBreakToSpace"/> turns line breaks into spaces. With
+        /// <paramref name="markVerbatim"/> (rows copied to be pasted back), a bare value that reads
+        /// NULL or starts with a quote gets a leading quote, which the paste strips and which
+        /// keeps it as text. The defaults give the tab-separated, quoted lines the row duplication
+        /// parses back.
         /// </summary>
-        public static string GetCSVLine(RowInterface row, List<ColumnInterface> columns, string quote = "\"", string delimiter = ",",
-            string decimalSeparator = ".", bool nullToEmpty = false, bool lineBreakToSpace = false, bool markVerbatim = false)
+        public static string GetCSVLine(RowInterface row, List<ColumnInterface> columns, string quote = "\"", string delimiter = "\t",
+            string decimalChar = ".", bool nullToEmpty = false, bool lineBreakToSpace = false, bool markVerbatim = false)
         {
-            var fields = new List<string>(columns.Count);
-            foreach (var column in columns)
+            var values = new List<string>(columns.Count);
+            foreach (ColumnInterface column in columns)
             {
-                string value = row.Raw(column.Index);
+                string value = row.LastRaw(column.Index);
                 if (value == null)
                 {
-                    fields.Add(nullToEmpty ? "" : "NULL");
+                    values.Add(nullToEmpty ? "" : "NULL");
                     continue;
-                }
-                if (decimalSeparator != "." && column.IsNumeric())
-                {
-                    value = value.Replace(".", decimalSeparator);
                 }
                 if (lineBreakToSpace)
                 {
                     value = value.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
                 }
-                if (!string.IsNullOrEmpty(quote))
+                if (!string.IsNullOrEmpty(decimalChar) && decimalChar != "." && column.IsNumeric() && DatabaseUtils.IsNumericLiteral(value))
                 {
-                    value = quote + value.Replace(quote, quote + quote) + quote;
+                    value = value.Replace(".", decimalChar);
                 }
-                else if (markVerbatim && value.Equals("NULL", StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrEmpty(quote) && markVerbatim
+                    && (value.Equals("NULL", StringComparison.OrdinalIgnoreCase) || value.StartsWith("\"", StringComparison.Ordinal)))
                 {
                     value = "\"" + value;
                 }
-                fields.Add(value);
+                values.Add(DatabaseUtils.AddQuote(value, quote));
             }
-            return string.Join(delimiter, fields);
+            return string.Join(delimiter, values);
+        }
+
+        /// <summary>A row of a table export as a CSV line (see GetCSVLine).</summary>
+        public static string GetCSVData(RowInterface row, List<ColumnInterface> columns, string quote, string delimiter, string decimalChar,
+            bool nullToEmpty, bool lineBreakToSpace)
+        {
+            return GetCSVLine(row, columns, quote, delimiter, decimalChar, nullToEmpty, lineBreakToSpace);
         }
 
         /// <summary>
-        /// The row as one JSON object, keyed by column name: numbers and booleans of numeric and
-        /// boolean columns as JSON numbers and booleans, JSON columns as the documents they hold,
-        /// NULL as null, the rest as strings.
+        /// One row as a JSON object keyed by column name: null stays null, numbers and booleans
+        /// are written as such, a JSON column's valid value is embedded as it is, and everything
+        /// else is a string. <paramref name="indented"/> puts each member on its own line (the
+        /// copies and the result exports); without it the object takes one line, as the large
+        /// streamed exports write it.
+        /// </summary>
+        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool indented = true)
+        {
+            return JSONObject(row, columns, indented, false);
+        }
+
+        /// <summary>
+        /// A row of the session's grid or export as a JSON object (see GetJSONString). The
+        /// document stores (MongoDB, Elasticsearch, DynamoDB) give their nested documents and
+        /// arrays as JSON text in any column, so there those are embedded as they are.
         /// </summary>
         public static string GetJSONLine(DatabaseService databaseSv, RowInterface row, List<ColumnInterface> columns, bool indented = true)
         {
-            var json = new JObject();
-            foreach (var column in columns)
-            {
-                json[column.Name] = JsonValue(row.Raw(column.Index), column);
-            }
-            return json.ToString(indented ? Formatting.Indented : Formatting.None);
+            var driver = databaseSv?.database?.Driver() ?? SQLDriver.Unknown;
+            bool documents = driver == SQLDriver.MongoDB || driver == SQLDriver.ElasticSearch || driver == SQLDriver.DynamoDB;
+            return JSONObject(row, columns, indented, documents);
         }
 
-        private static JToken JsonValue(string value, ColumnInterface column)
+        private static string JSONObject(RowInterface row, List<ColumnInterface> columns, bool indented, bool embedDocuments)
         {
-            if (value == null) return JValue.CreateNull();
+            var members = columns.Select(column => TPJson.Quote(column.Name ?? "") + (indented ? ": " : ":")
+                + JSONValue(column, row.LastRaw(column.Index), embedDocuments)).ToList();
+            if (members.Count == 0) return "{}";
+            return indented
+                ? "{" + Environment.NewLine + "  " + string.Join("," + Environment.NewLine + "  ", members) + Environment.NewLine + "}"
+                : "{" + string.Join(",", members) + "}";
+        }
+
+        private static string JSONValue(ColumnInterface column, string value, bool embedDocuments)
+        {
+            if (value == null) return "null";
+            if (embedDocuments && TPJson.TryGetKind(value, out TPJsonFieldType kind) && (kind == TPJsonFieldType.Object || kind == TPJsonFieldType.Array))
+            {
+                return TPJson.MinifyJsonString(value);
+            }
+            string trimmed = value.Trim();
             if (column.IsBool())
             {
-                if (value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("t", StringComparison.OrdinalIgnoreCase)) return new JValue(true);
-                if (value == "0" || value.Equals("false", StringComparison.OrdinalIgnoreCase) || value.Equals("f", StringComparison.OrdinalIgnoreCase)) return new JValue(false);
-            }
-            if (column.IsNumeric())
-            {
-                if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var integer)) return new JValue(integer);
-                if (decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return new JValue(number);
-            }
-            if (column.IsJson())
-            {
-                try
+                switch (trimmed.ToLowerInvariant())
                 {
-                    return JToken.Parse(value);
-                }
-                catch (JsonReaderException)
-                {
-                    // Text that is not JSON stays a string.
+                    case "1": case "t": case "true": return "true";
+                    case "0": case "f": case "false": return "false";
                 }
             }
-            return new JValue(value);
+            if (column.IsNumeric() && !column.IsMoney() && DatabaseUtils.IsNumericLiteral(trimmed))
+            {
+                string number = trimmed.TrimStart('+');
+                // JSON has no leading "." and no trailing "." on a number.
+                if (number.StartsWith(".")) number = "0" + number;
+                else if (number.StartsWith("-.")) number = "-0" + number.Substring(1);
+                if (number.EndsWith(".")) number = number.TrimEnd('.');
+                number = number.Replace(".e", "e").Replace(".E", "E");
+                // Nor leading zeros: "007" is 7.
+                number = System.Text.RegularExpressions.Regex.Replace(number, @"^(-?)0+(?=\d)", "$1");
+                return number;
+            }
+            if (column.IsJson() && TPJson.IsValidJson(value))
+            {
+                return TPJson.MinifyJsonString(value);
+            }
+            return TPJson.Quote(value);
         }
 
         /// <summary>
-        /// The rows as insert statements of the database's dialect into `item`, one statement a
-        /// line, each ending with a semicolon; nothing follows the last line.
+        /// A value as an SQL literal of the driver: NULL, a number for a numeric column, or a
+        /// string in single quotes escaped by the driver. An empty value of a number or boolean
+        /// column is NULL, as the drivers' own inserts write it.
         /// </summary>
-        public static void WriteSQLLinesToWriter(TextWriter writer, DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        private static string SQLLiteral(DatabaseInterface database, ColumnInterface column, string value)
         {
-            bool first = true;
-            foreach (var row in rows)
-            {
-                foreach (var statement in databaseSv.database.InsertRowQuery(item, row, columns))
-                {
-                    if (!first) writer.WriteLine();
-                    first = false;
-                    var text = statement.TrimEnd();
-                    writer.Write(text.EndsWith(";", StringComparison.Ordinal) ? text : text + ";");
-                }
-            }
-        }
-
-        /// <summary>The row as one JSON object (see GetJSONLine).</summary>
-        public static string GetJSONString(RowInterface row, List<ColumnInterface> columns, bool indented = true)
-            => GetJSONLine(null, row, columns, indented);
-
-        /// <summary>The rows as insert statements of the database's dialect, one a line.</summary>
-        public static string GetSQLLines(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
-        {
-            using var writer = new StringWriter();
-            WriteSQLLinesToWriter(writer, databaseSv, item, rows, columns);
-            return writer.ToString();
+            if (value == null) return "NULL";
+            if ((column.IsBool() || column.IsNumeric()) && value == "") return "NULL";
+            if (column.IsNumeric() && DatabaseUtils.IsNumericLiteral(value)) return value.Trim();
+            return "'" + database.Escape(value) + "'";
         }
 
         /// <summary>
-        /// The rows' stored values in the columns' order (NULL as null), as the drivers' multi-row
-        /// insert takes them.
+        /// The rows' values as the driver's SQL literals, one list a row in the order of
+        /// <paramref name="columns"/>; a value set as a constant (NOW(), DEFAULT) is kept as it is.
         /// </summary>
         public static List<List<string>> ConvertRowsToValues(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
         {
-            return rows.Select(row => columns.Select(column => row.Raw(column.Index)).ToList()).ToList();
+            var database = databaseSv?.database ?? item?.Database;
+            var values = new List<List<string>>(rows.Count);
+            if (database == null) return values;
+            foreach (RowInterface row in rows)
+            {
+                var rowValues = new List<string>(columns.Count);
+                foreach (ColumnInterface column in columns)
+                {
+                    string constant = row.Constant(column.Index);
+                    rowValues.Add(constant ?? SQLLiteral(database, column, row.LastRaw(column.Index)));
+                }
+                values.Add(rowValues);
+            }
+            return values;
         }
 
         /// <summary>
-        /// The insert statements of imported values (one list a row, in the columns' order) into
-        /// `item`, in the database's dialect, with the chosen handling of duplicate keys.
+        /// The INSERT statements of imported rows (raw values, in the order of
+        /// <paramref name="columns"/>), batched by the driver, with what to do on a duplicate key.
         /// </summary>
         public static List<string> GetSQLQuery(DatabaseService databaseSv, SQLItem item, List<List<string>> rows, List<ColumnInterface> columns, SQLOnDuplicate onDuplicate)
         {
-            return databaseSv.database.InsertRowsQuery(item, rows, columns, onDuplicate);
+            var database = databaseSv?.database ?? item?.Database;
+            if (database == null || rows.Count == 0) return new List<string>();
+            var values = rows.Select(row => columns.Select((column, i) => SQLLiteral(database, column, i < row.Count ? row[i] : null)).ToList()).ToList();
+            return database.InsertRowsQuery(item, values, columns, onDuplicate) ?? new List<string>();
         }
 
-        /// <summary>The statements that create the new item (a table an import creates).</summary>
+        /// <summary>The statements that create a new item (a table the import makes from its columns).</summary>
         public static List<string> GenerateInsertItemQueries(SQLItem item)
         {
-            return item.Database.InsertItemQuery(item);
+            return item?.Database?.InsertItemQuery(item) ?? new List<string>();
+        }
+
+        /// <summary>
+        /// The INSERT statements of the rows, one a line; generated columns of the table take no
+        /// value, so they are left out.
+        /// </summary>
+        public static string GetSQLLines(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            return string.Join(Environment.NewLine, InsertStatements(databaseSv, item, rows, columns));
+        }
+
+        /// <summary>The rows' INSERT statements written to an export's writer, one a line, with no line break after the last.</summary>
+        public static void WriteSQLLinesToWriter(TextWriter writer, DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            bool first = true;
+            foreach (string statement in InsertStatements(databaseSv, item, rows, columns))
+            {
+                if (!first) writer.Write(Environment.NewLine);
+                writer.Write(statement);
+                first = false;
+            }
+        }
+
+        private static List<string> InsertStatements(DatabaseService databaseSv, SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns)
+        {
+            var database = databaseSv?.database ?? item?.Database;
+            if (database == null || rows == null || rows.Count == 0) return new List<string>();
+            var insertColumns = columns.Where(column => item == null || !item.CachedVirtualColumns.Contains(column.Name)).ToList();
+            var values = ConvertRowsToValues(databaseSv, item, rows, insertColumns);
+            return database.InsertRowsQuery(item, values, insertColumns, SQLOnDuplicate.ERROR) ?? new List<string>();
         }
     }
 }

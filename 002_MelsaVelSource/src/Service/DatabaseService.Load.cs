@@ -142,29 +142,32 @@ namespace MelsaVel.Source.Service
             return unloaded;
         }
 
+        /// <summary>
+        /// The item's columns. When the structure has a check column, the item's checks are
+        /// fetched with it, so the structure can show each column's check.
+        /// </summary>
         public QueryResultInterface FetchStructure(SQLItem item)
         {
-            return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            QueryResultInterface result = ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            if (result?.Columns != null && result.Columns.Any(column => column.Name == "check"))
+            {
+                // The structure stands without its checks: a failed check read only leaves the
+                // check column empty.
+                try
+                {
+                    FetchChecks(item);
+                }
+                catch (Exception e)
+                {
+                    AppDelegate.LogFile("Could not read the checks of " + item?.Name + ": " + e.Message);
+                }
+            }
+            return result;
         }
 
         public QueryResultInterface FetchIndex(SQLItem item)
         {
             return ExecuteItemQuery(database => database.TableIndexQuery(item), item);
-        }
-
-        /// <summary>
-        /// The item's CHECK constraints as rows (check_name, column_name, definition); an empty
-        /// result when the driver keeps no checks or there is no connection.
-        /// </summary>
-        public QueryResultInterface FetchChecks(SQLItem item)
-        {
-            var database = AvailableDatabase();
-            var connection = database?.AvailableConnection();
-            if (connection == null || database is not CheckInterface checks)
-            {
-                return new EmptyQueryResult();
-            }
-            return SQLCheck.Rows(checks.TableChecks(connection, item));
         }
 
         public QueryResultInterface FetchItemDefinition(SQLItem item)

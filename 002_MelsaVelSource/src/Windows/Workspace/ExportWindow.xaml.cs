@@ -1431,7 +1431,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     foreach (var row in rows)
                     {
                         if (ProgressBar.IsCancel) return;
-                        var str = DatabaseHelper.GetCSVLine(row, columns, SwapChar, DelimiterChar, DecimalChar, IsConvertNullToEmpty, IsConvertLinebreakToSpace);
+                        var str = DatabaseHelper.GetCSVData(row, columns, SwapChar, DelimiterChar, DecimalChar, IsConvertNullToEmpty, IsConvertLinebreakToSpace);
                         // The separator goes before every row except the first of a table, so the
                         // output has no leading or trailing separator. A CSV header already ends
                         // with NewLineChar, so the first data row needs none.

@@ -189,18 +189,5 @@ public partial class PreferencesWindow
         }
     }
 
-    /// <summary>
-    /// After row numbers were switched on or off for item views or query results: the grids of
-    /// every workspace window read the setting again.
-    /// </summary>
-    public static void NotifyRowNumbersChanged()
-    {
-        foreach (var window in Application.Current.Windows.OfType<WorkspaceWindow>().ToList())
-        {
-            window.OnPropertyChanged(nameof(WorkspaceWindow.TableAndViewHeadersVisibility));
-            window.OnPropertyChanged(nameof(WorkspaceWindow.QueryResultHeadersVisibility));
-        }
-    }
-
     #endregion
 }
