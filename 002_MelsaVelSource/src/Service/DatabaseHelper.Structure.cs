@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MelsaVel.Source.Chart;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
@@ -11,8 +10,8 @@ using MelsaVel.Source.Models;
 namespace MelsaVel.Source.Service
 {
     /// <summary>
-    /// Shaping the structure and index results for the editors, the chart hint of a query, and
-    /// the WHERE condition of a keyword search.
+    /// Shaping the structure and index results for the editors, and the WHERE condition of a
+    /// keyword search.
     /// </summary>
     public static partial class DatabaseHelper
     {
@@ -119,7 +118,7 @@ namespace MelsaVel.Source.Service
         public static string GetFilterCondition(DatabaseInterface database, string keyword, string column, string formula, List<ColumnInterface> columns)
         {
             if (database == null) return "";
-            var names = column == "Any column" || column == TalsaRix.Localized("Any_column")
+            var names = column == "Any column"
                 ? (columns ?? new List<ColumnInterface>()).Select(c => c.Name).ToList()
                 : new List<string> { column };
             var conditions = names.Where(name => !string.IsNullOrEmpty(name))

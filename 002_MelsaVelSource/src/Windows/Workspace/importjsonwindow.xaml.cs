@@ -17,7 +17,6 @@ using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
-using MelsaVel.Source.Model.Data;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
@@ -122,7 +121,7 @@ namespace MelsaVel.Source.Windows.Workspace
             TableData = new TableContentV4(databaseSv);
 
             InitializeComponent();
-            this.FileNameAndSizeLabel.Text = FileName + " - " + SystemService.GetFormattedSizeString(FileSize);
+            this.FileNameAndSizeLabel.Text = FileName + " - " + SystemService.GetFormattedSizeString((long)FileSize);
             this.TableContainer.Children.Add(this.TableData);
 
             this.InitialLizeProgressBar();
@@ -1029,7 +1028,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
                 // A failed create stops the whole import through IsCancel, which the queued
                 // follow-up job checks.
-                if (result != null && result.Status == QueryComplete.Failed)
+                if (result != null && result.Status == QueryResultInterface.STATUS.ERROR)
                 {
                     ProgressBar.IsCancel = true;
                     this.ProgressBar.ReportError(result.Message, TalsaRix.Localized("Error"), new AlertOption { DatabaseSv = this.DatabaseSv });
@@ -1055,7 +1054,7 @@ namespace MelsaVel.Source.Windows.Workspace
                                             // Any status other than Successful stops the import.
                                             // The IsCancel check keeps a second failing batch from
                                             // reporting a second error.
-                                            if (result != null && result.Status != QueryComplete.Successful)
+                                            if (result != null && result.Status != QueryResultInterface.STATUS.OK)
                                             {
                                                 if (ProgressBar.IsCancel) return;
                                                 ProgressBar.IsCancel = true;
