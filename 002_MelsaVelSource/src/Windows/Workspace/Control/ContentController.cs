@@ -195,10 +195,6 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 SelectedItemClosed?.Invoke(tab, EventArgs.Empty);
             }
             UpdateNavigationButtons();
-            if (ContentTab.Items.Count == 0 && !isTearingDown)
-            {
-                OnTabsEmpty?.Invoke(this);
-            }
         }
 
         private static void CleanUpTabItem(TabItem tab)
@@ -211,7 +207,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
         }
 
-        /// <summary>A query tab asks to save its edits first; other tabs close at once.</summary>
+        /// <summary>
+        /// A query tab asks to save its edits first; other tabs close at once. Closing the last
+        /// tab closes the pane.
+        /// </summary>
         private void CloseTabItem(TabItem tab)
         {
             if (!AllowTabClose || tab == null)
@@ -227,6 +226,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 queryTab.Controller.DiscardQueryChangesForClose();
             }
             RemoveTab(tab);
+            // Closing the last tab by hand closes the pane; tabs removed otherwise leave it.
+            if (ContentTab.Items.Count == 0 && !isTearingDown)
+            {
+                OnTabsEmpty?.Invoke(this);
+            }
         }
 
         private static bool SameItem(SQLItem a, SQLItem b)
