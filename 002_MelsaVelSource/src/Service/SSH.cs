@@ -1,22 +1,24 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using MelsaVel.Source.Windows;
+using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace MelsaVel.Source.Service;
 
 /// <summary>
-/// An SSH connection to a server, carried by the system's OpenSSH client (ssh, or ssh.exe on
-/// Windows): it signs in, forwards a local port to a host the server can reach, and runs commands
-/// on the server. Passwords and key passphrases reach the client through SSH_ASKPASS, and a key
-/// held in the connection is written to a private file for the client while the connection lasts.
+/// An SSH connection to a server, carried by SSH.NET: it signs in with a password or a private key
+/// (asking for the key's passphrase when it may), forwards a local port to a host the server can
+/// reach, and runs commands on the server.
 /// </summary>
 public class SSH
 {
@@ -47,13 +49,11 @@ public class SSH
         public bool MayAsk { get; }
     }
 
-    private const string SecretVariable = "MELSAVEL_SSH_SECRET";
     private readonly object stateLock = new object();
-    private readonly List<Process> processes = new List<Process>();
+    private readonly List<TcpClient> relays = new List<TcpClient>();
     private SSHParams parameters;
-    private string privateFolder;
-    private string keyFile;
-    private string askPass;
+    private SshClient client;
+    private ForwardedPortLocal forward;
     private TcpListener listener;
     private bool isShutdown;
     private bool isLost;
@@ -61,28 +61,22 @@ public class SSH
     /// <summary>Bytes read from and written to the forwarded connections, as they pass.</summary>
     public event Action<long, long> TrafficCb;
 
-    /// <summary>Signs in once to check the server, the user and the credentials; reports whether it worked and why not.</summary>
+    /// <summary>Signs in to the server with the password or the private key; reports whether it worked and why not.</summary>
     public void Connect(SSHParams sshParams, Action<bool, string> callback)
     {
         parameters = sshParams;
-        try
+        Task.Run(async () =>
         {
-            Prepare();
-        }
-        catch (Exception error)
-        {
-            callback(false, error.Message);
-            return;
-        }
-        Task.Run(() =>
-        {
-            var (status, errors) = RunOnce("exit 0");
-            if (status == 0)
+            string failure;
+            try
             {
-                callback(true, "");
-                return;
+                failure = await SignIn();
             }
-            callback(false, Failure(errors));
+            catch (Exception error)
+            {
+                failure = Failure(error);
+            }
+            callback(failure == null, failure ?? "");
         });
     }
 
@@ -92,20 +86,37 @@ public class SSH
     /// </summary>
     public void Tunneling(string localHost, string remoteHost, int remotePort, Action<int> onPort, Action onFail)
     {
+        int port;
         try
         {
+            SshClient current;
+            lock (stateLock) current = isShutdown ? null : client;
+            if (current == null || !IsConnected(current)) throw new InvalidOperationException(TalsaRix.Localized("Sync_host_ssh_session_closed"));
+            // SSH.NET forwards from a loopback port of its own; connections to the listener are
+            // carried to it byte by byte, so the traffic can be counted as it passes.
+            var forwarded = new ForwardedPortLocal(IPAddress.Loopback.ToString(), 0, remoteHost, (uint)remotePort);
+            forwarded.Exception += (sender, e) => AppDelegate.Logger("SSH tunnel: " + e.Exception.Message);
+            current.AddForwardedPort(forwarded);
+            forwarded.Start();
             var started = new TcpListener(IPAddress.Parse(localHost), 0);
             started.Start();
-            lock (stateLock) listener = started;
-            var port = ((IPEndPoint)started.LocalEndpoint).Port;
-            Task.Run(() => Accept(started, remoteHost, remotePort));
-            onPort(port);
+            lock (stateLock)
+            {
+                forward = forwarded;
+                listener = started;
+                if (isShutdown) throw new InvalidOperationException(TalsaRix.Localized("Sync_host_ssh_session_closed"));
+            }
+            var inner = (int)forwarded.BoundPort;
+            port = ((IPEndPoint)started.LocalEndpoint).Port;
+            Task.Run(() => Accept(started, inner));
         }
         catch (Exception error)
         {
             AppDelegate.Logger("SSH tunnel: " + error.Message);
             onFail?.Invoke();
+            return;
         }
+        onPort(port);
     }
 
     /// <summary>Called right before the driver connects through the tunnel; connections are accepted from the moment the tunnel listens.</summary>
@@ -113,10 +124,16 @@ public class SSH
     {
     }
 
-    /// <summary>Whether the connection still stands: not shut down, and no command found the server gone.</summary>
+    /// <summary>Whether the connection still stands: not shut down, still connected, and no command found the server gone.</summary>
     public bool IsActive()
     {
-        lock (stateLock) return !isShutdown && !isLost;
+        SshClient current;
+        lock (stateLock)
+        {
+            if (isShutdown || isLost) return false;
+            current = client;
+        }
+        return current != null && IsConnected(current);
     }
 
     /// <summary>Runs a command on the server, feeding its input and handing on its output, until it ends or is cancelled.</summary>
@@ -125,259 +142,375 @@ public class SSH
         Task.Run(() => completion(RunCommand(command)));
     }
 
-    /// <summary>Ends the tunnel and every running command, and removes the key file.</summary>
+    /// <summary>Ends the tunnel, every forwarded connection and running command, and the connection itself.</summary>
     public void Shutdown()
     {
-        List<Process> running;
+        SshClient closing;
+        ForwardedPortLocal forwarded;
+        TcpListener started;
+        List<TcpClient> open;
         lock (stateLock)
         {
             if (isShutdown) return;
             isShutdown = true;
-            running = processes.ToList();
-            processes.Clear();
-            try { listener?.Stop(); } catch (Exception) { }
+            closing = client;
+            forwarded = forward;
+            started = listener;
+            open = relays.ToList();
+            relays.Clear();
+            client = null;
+            forward = null;
             listener = null;
         }
-        foreach (var process in running) Kill(process);
-        if (privateFolder != null)
-        {
-            try { Directory.Delete(privateFolder, true); } catch (Exception) { }
-        }
+        try { started?.Stop(); } catch (Exception) { }
+        foreach (var relay in open) relay.Dispose();
+        try { forwarded?.Stop(); } catch (Exception) { }
+        try { closing?.Disconnect(); } catch (Exception) { }
+        try { closing?.Dispose(); } catch (Exception) { }
     }
 
-    private void Prepare()
+    private async Task<string> SignIn()
     {
-        privateFolder = Path.Combine(Path.GetTempPath(), "melsavel-ssh-" + Guid.NewGuid().ToString("N"));
-        Sync.SyncFiles.CreatePrivateFolder(privateFolder);
-        var windows = OperatingSystem.IsWindows();
-        askPass = Path.Combine(privateFolder, windows ? "askpass.cmd" : "askpass.sh");
-        File.WriteAllText(askPass, windows ? "@echo %" + SecretVariable + "%\r\n" : "#!/bin/sh\nprintf '%s\\n' \"$" + SecretVariable + "\"\n");
-        if (!windows) File.SetUnixFileMode(askPass, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // Like the ssh client, a blank user name signs in as the user running the app.
+        var user = parameters.User.Length > 0 ? parameters.User : Environment.UserName;
+        var methods = new List<AuthenticationMethod>();
         if (parameters.UsesPrivateKey)
         {
-            var key = parameters.PrivateKeyData;
-            // The connection holds either the key itself or the path of its file.
-            if (!key.Contains("PRIVATE KEY") && File.Exists(key.Trim()))
+            var key = await LoadKey();
+            methods.Add(new PrivateKeyAuthenticationMethod(user, key));
+        }
+        else
+        {
+            methods.Add(new PasswordAuthenticationMethod(user, parameters.Password));
+            var interactive = new KeyboardInteractiveAuthenticationMethod(user);
+            interactive.AuthenticationPrompt += (sender, e) =>
             {
-                key = File.ReadAllText(key.Trim());
-            }
-            keyFile = Path.Combine(privateFolder, "key");
-            File.WriteAllText(keyFile, key.Replace("\r\n", "\n").TrimEnd('\n') + "\n");
-            if (!windows) File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                foreach (var prompt in e.Prompts) prompt.Response = parameters.Password;
+            };
+            methods.Add(interactive);
         }
-    }
-
-    private ProcessStartInfo Client(IEnumerable<string> extra, string remoteCommand)
-    {
-        var info = new ProcessStartInfo(OperatingSystem.IsWindows() ? "ssh.exe" : "ssh")
+        var info = new ConnectionInfo(parameters.Host, int.Parse(parameters.Port), user, methods.ToArray())
         {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
+            Timeout = TimeSpan.FromSeconds(30),
         };
-        foreach (var option in new[]
-                 {
-                     "-o", "StrictHostKeyChecking=accept-new", "-o", "ConnectTimeout=30", "-o", "ServerAliveInterval=30",
-                     "-o", "NumberOfPasswordPrompts=1", "-o", "LogLevel=ERROR",
-                     "-o", parameters.UsesPrivateKey ? "PreferredAuthentications=publickey" : "PreferredAuthentications=password,keyboard-interactive",
-                 })
-            info.ArgumentList.Add(option);
-        if (keyFile != null)
+        var connecting = new SshClient(info)
         {
-            info.ArgumentList.Add("-o");
-            info.ArgumentList.Add("IdentitiesOnly=yes");
-            info.ArgumentList.Add("-i");
-            info.ArgumentList.Add(keyFile);
-        }
-        info.ArgumentList.Add("-p");
-        info.ArgumentList.Add(parameters.Port);
-        foreach (var argument in extra) info.ArgumentList.Add(argument);
-        info.ArgumentList.Add(parameters.User.Length > 0 ? parameters.User + "@" + parameters.Host : parameters.Host);
-        if (remoteCommand != null) info.ArgumentList.Add(remoteCommand);
-        info.EnvironmentVariables["SSH_ASKPASS"] = askPass;
-        info.EnvironmentVariables["SSH_ASKPASS_REQUIRE"] = "force";
-        info.EnvironmentVariables["DISPLAY"] = Environment.GetEnvironmentVariable("DISPLAY") ?? ":0";
-        info.EnvironmentVariables[SecretVariable] = parameters.UsesPrivateKey ? parameters.PrivateKeyPass : parameters.Password;
-        return info;
-    }
-
-    private Process Start(ProcessStartInfo info)
-    {
-        var process = Process.Start(info) ?? throw new InvalidOperationException(info.FileName);
+            KeepAliveInterval = TimeSpan.FromSeconds(30),
+        };
+        connecting.ErrorOccurred += (sender, e) =>
+        {
+            lock (stateLock) isLost = true;
+            AppDelegate.Logger("SSH: " + e.Exception.Message);
+        };
         lock (stateLock)
         {
             if (isShutdown)
             {
-                Kill(process);
-                throw new InvalidOperationException(TalsaRix.Localized("Sync_host_ssh_session_closed"));
+                connecting.Dispose();
+                return TalsaRix.Localized("Sync_host_ssh_session_closed");
             }
-            processes.Add(process);
+            client = connecting;
         }
-        return process;
+        connecting.Connect();
+        return null;
     }
 
-    private void Forget(Process process)
+    /// <summary>
+    /// Opens the connection's private key with its passphrase. When the key needs a passphrase
+    /// that is missing or wrong, and the caller allows it, asks for one until it opens the key or
+    /// the question is cancelled, and hands the passphrase that worked on.
+    /// </summary>
+    private async Task<PrivateKeyFile> LoadKey()
     {
-        lock (stateLock) processes.Remove(process);
-        process.Dispose();
+        var text = parameters.PrivateKeyData;
+        // The connection holds either the key itself or the path of its file.
+        if (!text.Contains("PRIVATE KEY") && File.Exists(text.Trim()))
+        {
+            text = File.ReadAllText(text.Trim());
+        }
+        var passphrase = parameters.PrivateKeyPass;
+        while (true)
+        {
+            Exception failure;
+            try
+            {
+                var key = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(text)), passphrase.Length > 0 ? passphrase : null);
+                if (passphrase != parameters.PrivateKeyPass) parameters.PassphraseUpdate?.Invoke(passphrase);
+                return key;
+            }
+            catch (Exception error)
+            {
+                failure = error;
+            }
+            if (!parameters.MayAsk || !IsPassphraseFailure(failure, text)) throw failure;
+            var asked = await AskPassphrase();
+            if (asked == null) throw failure;
+            passphrase = asked;
+        }
     }
 
-    private (int Status, string Errors) RunOnce(string remoteCommand)
+    /// <summary>Whether the key failed to open for want of the right passphrase: it is encrypted (it will not open without one).</summary>
+    private static bool IsPassphraseFailure(Exception error, string text)
+    {
+        if (error is SshPassPhraseNullOrEmptyException) return true;
+        try
+        {
+            new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(text))).Dispose();
+            return false;
+        }
+        catch (SshPassPhraseNullOrEmptyException)
+        {
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>The passphrase the user typed, or null when the question was cancelled or cannot be shown.</summary>
+    private static async Task<string> AskPassphrase()
     {
         try
         {
-            var process = Start(Client(Array.Empty<string>(), remoteCommand));
-            process.StandardInput.Close();
-            var errors = process.StandardError.ReadToEndAsync();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            var status = process.ExitCode;
-            var text = errors.Result;
-            Forget(process);
-            return (status, text);
+            return await Alert.RequestInput(TalsaRix.Localized("Enter_private_key_password"), TalsaRix.Localized("Private_key_password"),
+                new AlertOption { ButtonType = MessageBoxButton.OKCancel, AllowEscapeToDismiss = false, IsSecure = true });
         }
         catch (Exception error)
         {
-            return (255, error.Message);
+            AppDelegate.Logger("SSH: " + error.Message);
+            return null;
         }
     }
 
-    private static string Failure(string errors)
+    private static string Failure(Exception error)
     {
-        if (errors.Contains("Permission denied", StringComparison.OrdinalIgnoreCase)) return TalsaRix.Localized("Wrong_username_or_password");
-        var line = errors.Split('\n').Select(part => part.Trim()).FirstOrDefault(part => part.Length > 0);
-        return line ?? TalsaRix.Localized("Cant_connect_to_host");
+        if (error is SshAuthenticationException) return TalsaRix.Localized("Wrong_username_or_password");
+        return string.IsNullOrWhiteSpace(error.Message) ? TalsaRix.Localized("Cant_connect_to_host") : error.Message;
     }
 
-    private void Accept(TcpListener started, string remoteHost, int remotePort)
+    private static bool IsConnected(SshClient current)
+    {
+        try
+        {
+            return current.IsConnected;
+        }
+        catch (ObjectDisposedException)
+        {
+            return false;
+        }
+    }
+
+    private void Accept(TcpListener started, int inner)
     {
         while (true)
         {
-            TcpClient client;
+            TcpClient local;
             try
             {
-                client = started.AcceptTcpClient();
+                local = started.AcceptTcpClient();
             }
             catch (Exception)
             {
                 return;
             }
-            Task.Run(() => Forward(client, remoteHost, remotePort));
+            Task.Run(() => Relay(local, inner));
         }
     }
 
-    /// <summary>Carries one local connection through the server with the client's stdio forwarding (-W).</summary>
-    private void Forward(TcpClient client, string remoteHost, int remotePort)
+    /// <summary>Carries one local connection to SSH.NET's forwarded port and back, counting the bytes.</summary>
+    private void Relay(TcpClient local, int inner)
     {
-        Process process;
+        var tunnel = new TcpClient();
+        lock (stateLock)
+        {
+            if (isShutdown)
+            {
+                local.Dispose();
+                tunnel.Dispose();
+                return;
+            }
+            relays.Add(local);
+            relays.Add(tunnel);
+        }
         try
         {
-            process = Start(Client(new[] { "-W", remoteHost + ":" + remotePort }, null));
+            tunnel.Connect(IPAddress.Loopback, inner);
+            local.NoDelay = true;
+            tunnel.NoDelay = true;
+            var up = Task.Run(() => Pump(local, tunnel, false));
+            var down = Task.Run(() => Pump(tunnel, local, true));
+            Task.WaitAll(up, down);
         }
         catch (Exception error)
         {
             AppDelegate.Logger("SSH tunnel: " + error.Message);
-            client.Dispose();
-            return;
         }
-        using (client)
+        lock (stateLock)
         {
-            var network = client.GetStream();
-            var errors = process.StandardError.ReadToEndAsync();
-            var up = Task.Run(() => Pump(network, process.StandardInput.BaseStream, false));
-            var down = Task.Run(() => Pump(process.StandardOutput.BaseStream, network, true));
-            Task.WaitAny(up, down);
-            Kill(process);
-            try { Task.WaitAll(up, down); } catch (AggregateException) { }
-            if (errors.Result.Trim().Length > 0) AppDelegate.Logger("SSH tunnel: " + errors.Result.Trim());
+            relays.Remove(local);
+            relays.Remove(tunnel);
         }
-        Forget(process);
+        local.Dispose();
+        tunnel.Dispose();
     }
 
-    private void Pump(Stream from, Stream to, bool isIncoming)
+    private void Pump(TcpClient from, TcpClient to, bool isIncoming)
     {
         var buffer = new byte[64 * 1024];
         try
         {
+            var source = from.GetStream();
+            var target = to.GetStream();
             int read;
-            while ((read = from.Read(buffer, 0, buffer.Length)) > 0)
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
             {
-                to.Write(buffer, 0, read);
-                to.Flush();
+                target.Write(buffer, 0, read);
                 TrafficCb?.Invoke(isIncoming ? read : 0, isIncoming ? 0 : read);
             }
+            // One side finished sending: the other side sees the end and may still answer.
+            to.Client.Shutdown(SocketShutdown.Send);
         }
         catch (Exception)
         {
-        }
-        finally
-        {
-            try { to.Close(); } catch (Exception) { }
+            // A side that failed ends both directions.
+            from.Dispose();
+            to.Dispose();
         }
     }
 
     private SSHCommandResult RunCommand(SSHCommand command)
     {
-        Process process;
+        SshClient current;
+        lock (stateLock) current = isShutdown ? null : client;
+        if (current == null || !IsConnected(current))
+        {
+            if (current != null) lock (stateLock) isLost = true;
+            return new SSHCommandResult(null, null, TalsaRix.Localized("Sync_host_ssh_session_closed"), false, false, true);
+        }
+        SshCommand remote = null;
+        Task running;
         try
         {
-            process = Start(Client(Array.Empty<string>(), command.CommandLine));
+            remote = current.CreateCommand(command.CommandLine);
+            running = remote.ExecuteAsync();
         }
         catch (Exception failure)
         {
+            remote?.Dispose();
+            if (IsLost(current, failure)) return new SSHCommandResult(null, null, Failure(failure), false, false, true);
             return new SSHCommandResult(null, null, failure.Message, false, false, false);
         }
         command.Started?.Invoke();
-        var errorBytes = new MemoryStream();
         var input = Task.Run(() =>
         {
             try
             {
-                using var stream = process.StandardInput.BaseStream;
-                while (command.NextInput?.Invoke() is byte[] data)
+                using var stream = remote.CreateInputStream();
+                var written = false;
+                // Null ends the input; an empty block means there is nothing to send yet.
+                while (!running.IsCompleted && command.NextInput?.Invoke() is byte[] data)
                 {
-                    if (data.Length > 0)
+                    if (data.Length == 0)
                     {
-                        stream.Write(data, 0, data.Length);
-                        stream.Flush();
+                        Thread.Sleep(50);
+                        continue;
                     }
+                    stream.Write(data, 0, data.Length);
+                    stream.Flush();
+                    written = true;
                 }
+                if (!written && !running.IsCompleted) EndEmptyInput(stream);
             }
             catch (Exception)
             {
             }
         });
-        var output = Task.Run(() => Read(process.StandardOutput.BaseStream, command.Output));
-        var error = Task.Run(() => Read(process.StandardError.BaseStream, data =>
-        {
-            lock (errorBytes) errorBytes.Write(data, 0, data.Length);
-            command.Error?.Invoke(data);
-        }));
+        var output = Task.Run(() => Read(remote.OutputStream, command.Output));
+        var error = Task.Run(() => Read(remote.ExtendedOutputStream, command.Error));
         var cancelled = false;
-        while (!process.WaitForExit(200))
+        var gone = false;
+        while (!((IAsyncResult)running).AsyncWaitHandle.WaitOne(200))
         {
+            // SSH.NET leaves a command waiting when its connection ends under it.
+            if (!IsConnected(current))
+            {
+                gone = true;
+                break;
+            }
             if (command.IsCancelled?.Invoke() != true) continue;
             cancelled = true;
-            if (command.CancelCommand != null) RunOnce(command.CancelCommand);
-            Kill(process);
+            if (command.CancelCommand != null) RunOnce(current, command.CancelCommand);
+            try { remote.CancelAsync(); } catch (Exception) { }
             break;
         }
-        process.WaitForExit();
-        try { Task.WaitAll(new[] { output, error }, TimeSpan.FromSeconds(10)); } catch (AggregateException) { }
-        var status = process.ExitCode;
-        Forget(process);
-        if (cancelled) return new SSHCommandResult(null, null, null, true, true, false);
-        // The client exits with 255 when the connection itself failed or broke.
-        if (status == 255)
+        Exception ended = null;
+        int? status = null;
+        string signal = null;
+        if (gone)
         {
-            string text;
-            lock (errorBytes) text = Encoding.UTF8.GetString(errorBytes.ToArray());
-            lock (stateLock) isLost = true;
-            return new SSHCommandResult(null, null, Failure(text), true, false, true);
+            // Ends the command's output streams, so the readers stop.
+            remote.Dispose();
         }
-        return new SSHCommandResult(status, null, null, true, false, false);
+        else
+        {
+            try
+            {
+                running.GetAwaiter().GetResult();
+            }
+            catch (Exception failure)
+            {
+                ended = failure;
+            }
+            status = remote.ExitStatus;
+            signal = remote.ExitSignal;
+        }
+        try { Task.WaitAll(new[] { output, error, input }, TimeSpan.FromSeconds(10)); } catch (AggregateException) { }
+        remote.Dispose();
+        if (cancelled) return new SSHCommandResult(null, null, null, true, true, false);
+        // A command cut off with the connection ends without a status.
+        if ((ended != null || (status == null && signal == null)) && IsLost(current, ended))
+        {
+            return new SSHCommandResult(null, null, ended != null ? Failure(ended) : TalsaRix.Localized("Sync_host_ssh_session_closed"), true, false, true);
+        }
+        if (ended != null) return new SSHCommandResult(null, null, ended.Message, true, false, false);
+        return new SSHCommandResult(status, signal, null, true, false, false);
+    }
+
+    /// <summary>Whether the connection is gone (the failure says so, or the client is no longer connected); marks it lost.</summary>
+    private bool IsLost(SshClient current, Exception failure)
+    {
+        if (failure is SshConnectionException || failure is ObjectDisposedException || !IsConnected(current))
+        {
+            lock (stateLock) isLost = true;
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// SSH.NET tells the server the input ended only when something was written to it; for a
+    /// command given no input at all, the end is sent on the stream's channel here.
+    /// </summary>
+    private static void EndEmptyInput(Stream stream)
+    {
+        var channel = stream.GetType().GetField("_channel", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(stream);
+        var contract = channel?.GetType().GetInterfaces().FirstOrDefault(type => type.Name == "IChannel");
+        contract?.GetMethod("SendEof")?.Invoke(channel, null);
+    }
+
+    private static void RunOnce(SshClient current, string commandLine)
+    {
+        try
+        {
+            using var once = current.CreateCommand(commandLine);
+            once.CommandTimeout = TimeSpan.FromSeconds(30);
+            once.Execute();
+        }
+        catch (Exception error)
+        {
+            AppDelegate.Logger("SSH: " + error.Message);
+        }
     }
 
     private static void Read(Stream stream, Action<byte[]> handle)
@@ -392,17 +525,6 @@ public class SSH
                 Buffer.BlockCopy(buffer, 0, data, 0, read);
                 handle?.Invoke(data);
             }
-        }
-        catch (Exception)
-        {
-        }
-    }
-
-    private static void Kill(Process process)
-    {
-        try
-        {
-            if (!process.HasExited) process.Kill(true);
         }
         catch (Exception)
         {
