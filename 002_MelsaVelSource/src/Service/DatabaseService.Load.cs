@@ -142,9 +142,27 @@ namespace MelsaVel.Source.Service
             return unloaded;
         }
 
+        /// <summary>
+        /// The item's columns. When the structure has a check column, the item's checks are
+        /// fetched with it, so the structure can show each column's check.
+        /// </summary>
         public QueryResultInterface FetchStructure(SQLItem item)
         {
-            return ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            QueryResultInterface result = ExecuteItemQuery(database => database.TableStructureQuery(item), item);
+            if (result?.Columns != null && result.Columns.Any(column => column.Name == "check"))
+            {
+                // The structure stands without its checks: a failed check read only leaves the
+                // check column empty.
+                try
+                {
+                    FetchChecks(item);
+                }
+                catch (Exception e)
+                {
+                    AppDelegate.LogFile("Could not read the checks of " + item?.Name + ": " + e.Message);
+                }
+            }
+            return result;
         }
 
         public QueryResultInterface FetchIndex(SQLItem item)

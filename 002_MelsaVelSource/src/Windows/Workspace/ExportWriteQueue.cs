@@ -5,104 +5,86 @@ using System.Threading;
 namespace MelsaVel.Source.Windows.Workspace
 {
     /// <summary>
-    /// The file writes of an export, run one after another on a thread of their own so fetching
-    /// the next rows need not wait for the disk. Capacity bounds the writes waiting: the producer
-    /// waits for room with WaitForCapacity. A write that throws cancels the rest, and its
-    /// exception is kept in Error.
+    /// A bounded write queue of the exports: one background thread runs the queued writes in
+    /// order, apart from the thread that fetches rows. The producer blocks in WaitForCapacity while
+    /// `capacity` batches are pending, so fetched data never piles up in memory. The first failed
+    /// write is kept in Error and stops the queue.
     /// </summary>
     public sealed class ExportWriteQueue : IDisposable
     {
         private readonly int Capacity;
         private readonly Queue<Action> Pending = new Queue<Action>();
-        private readonly object Sync = new object();
-        private Thread Worker;
-        private bool IsRunning;
-        private bool IsDisposed;
-        /// <summary>What the first failed write threw; null while every write succeeded.</summary>
+        private readonly object Lock = new object();
+        private readonly Thread Worker;
+        private bool Running;
+        private bool Cancelled;
+        private bool Disposed;
+
         public Exception Error { get; private set; }
 
         public ExportWriteQueue(int capacity)
         {
             Capacity = Math.Max(1, capacity);
+            Worker = new Thread(Run) { IsBackground = true, Name = "ExportWriteQueue" };
+            Worker.Start();
         }
 
-        /// <summary>The writes waiting or running.</summary>
-        public int Count
+        public void Enqueue(Action action)
         {
-            get
+            lock (Lock)
             {
-                lock (Sync)
-                    return Pending.Count + (IsRunning ? 1 : 0);
+                if (Cancelled || Disposed || Error != null) return;
+                Pending.Enqueue(action);
+                Monitor.PulseAll(Lock);
             }
         }
 
-        /// <summary>Adds a write; nothing is added once the queue is disposed or a write failed.</summary>
-        public void Enqueue(Action write)
+        /// <summary>
+        /// Blocks until fewer than the capacity of batches are pending (the running one counts),
+        /// the queue is cancelled, or `isCancelled` says so. A failed write is rethrown here, so
+        /// the producer stops fetching.
+        /// </summary>
+        public void WaitForCapacity(Func<bool> isCancelled = null)
         {
-            if (write == null)
-                return;
-            lock (Sync)
+            lock (Lock)
             {
-                if (IsDisposed || Error != null)
-                    return;
-                Pending.Enqueue(write);
-                if (Worker == null)
+                while (Error == null && !Cancelled && !Disposed
+                    && Pending.Count + (Running ? 1 : 0) >= Capacity
+                    && !(isCancelled?.Invoke() ?? false))
                 {
-                    Worker = new Thread(Run) { IsBackground = true, Name = "Export writes" };
-                    Worker.Start();
+                    Monitor.Wait(Lock, 25);
                 }
-                Monitor.PulseAll(Sync);
+                if (Error != null) throw Error;
             }
         }
 
-        /// <summary>Waits while the queue is full, unless shouldStop says to give up.</summary>
-        public void WaitForCapacity(Func<bool> shouldStop = null)
+        /// <summary>
+        /// Blocks until every queued write has run, or the queue is cancelled or failed, or
+        /// `isCancelled` says so.
+        /// </summary>
+        public void Drain(Func<bool> isCancelled = null)
         {
-            lock (Sync)
+            lock (Lock)
             {
-                while (!IsDisposed && Error == null && Pending.Count + (IsRunning ? 1 : 0) >= Capacity)
+                while (Error == null && !Cancelled && !Disposed
+                    && (Pending.Count > 0 || Running)
+                    && !(isCancelled?.Invoke() ?? false))
                 {
-                    if (shouldStop?.Invoke() == true)
-                        return;
-                    Monitor.Wait(Sync, 25);
+                    Monitor.Wait(Lock, 25);
                 }
             }
         }
 
         /// <summary>
-        /// Waits until every write has run, unless shouldStop says to give up or a write failed.
+        /// Drops the writes not yet started; the running one finishes.
         /// </summary>
-        public void Drain(Func<bool> shouldStop)
-        {
-            lock (Sync)
-            {
-                while (Error == null && (Pending.Count > 0 || IsRunning))
-                {
-                    if (shouldStop?.Invoke() == true)
-                        return;
-                    Monitor.Wait(Sync, 25);
-                }
-            }
-        }
-
-        /// <summary>Drops the writes not started yet; the running one finishes.</summary>
         public void Cancel()
         {
-            lock (Sync)
+            lock (Lock)
             {
+                Cancelled = true;
                 Pending.Clear();
-                Monitor.PulseAll(Sync);
-            }
-        }
-
-        /// <summary>Drops what is left and lets the thread end after the running write.</summary>
-        public void Dispose()
-        {
-            lock (Sync)
-            {
-                IsDisposed = true;
-                Pending.Clear();
-                Monitor.PulseAll(Sync);
+                Monitor.PulseAll(Lock);
             }
         }
 
@@ -110,37 +92,52 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             while (true)
             {
-                Action write;
-                lock (Sync)
+                Action action;
+                lock (Lock)
                 {
-                    while (Pending.Count == 0 && !IsDisposed)
-                        Monitor.Wait(Sync);
-                    if (Pending.Count == 0)
-                        return;
-                    write = Pending.Dequeue();
-                    IsRunning = true;
+                    while (Pending.Count == 0 && !Disposed)
+                    {
+                        Monitor.Wait(Lock);
+                    }
+                    if (Pending.Count == 0) return;
+                    action = Pending.Dequeue();
+                    Running = true;
                 }
                 try
                 {
-                    write();
+                    action();
                 }
-                catch (Exception ex)
+                catch (Exception e)
                 {
-                    lock (Sync)
+                    lock (Lock)
                     {
-                        Error ??= ex;
+                        Error ??= e;
                         Pending.Clear();
                     }
                 }
                 finally
                 {
-                    lock (Sync)
+                    lock (Lock)
                     {
-                        IsRunning = false;
-                        Monitor.PulseAll(Sync);
+                        Running = false;
+                        Monitor.PulseAll(Lock);
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Stops the worker once the writes still queued have run (none, after Cancel).
+        /// </summary>
+        public void Dispose()
+        {
+            lock (Lock)
+            {
+                if (Disposed) return;
+                Disposed = true;
+                Monitor.PulseAll(Lock);
+            }
+            if (Thread.CurrentThread != Worker) Worker.Join();
         }
     }
 }
