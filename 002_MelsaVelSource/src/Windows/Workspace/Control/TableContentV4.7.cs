@@ -70,13 +70,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 ValidateActionControls?.Invoke(sender, args);
             };
             quickLook.ContentTab.BuildTitle += delegate(object sender, EventArgs args) {
-                if (SelectedItemChanged != null)
+                if (BuildTitle != null)
                 {
-                    SelectedItemChanged(sender, args);
+                    BuildTitle(sender, args);
                 }
             };
             quickLook.ContentTab.CustomQuerySave += delegate(object sender, EventArgs args) {
-                RequestCustomQuerySave(sender, args);
+                CustomQuerySave?.Invoke(sender, args);
             };
             quickLook.ContentTab.OpenRowDetailHandler += delegate(object sender, EventArgs args) {
                 if (OpenRowDetailHandler != null)
