@@ -530,6 +530,13 @@ public partial class EditorController : UserControl
         }
     }
 
+    /// <summary>Whether the editor refuses edits; the query editor holds the flag.</summary>
+    public bool IsReadOnly
+    {
+        get => QueryEditor.IsReadOnly;
+        set => QueryEditor.IsReadOnly = value;
+    }
+
     public EditorController()
     {
         InitializeComponent();
