@@ -259,8 +259,9 @@ namespace FendaTor
                 {
                     ReadNextChar();
                 }
-                var next = char.ToUpperInvariant(currentChar);
-                if (next != 'I' && next != 'W' && next != 'R' && next != 'L')
+                var next = ReadWord().ToUpperInvariant();
+                if (next.Length > 0) previousWord = next;
+                if (next != "IF" && next != "WHILE" && next != "REPEAT" && next != "LOOP")
                 {
                     skipSymbol--;
                 }
