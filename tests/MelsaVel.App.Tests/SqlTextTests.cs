@@ -12,21 +12,6 @@ using Xunit;
 
 namespace MelsaVel.App.Tests
 {
-    /// <summary>
-    /// Points the app's data folder (LocalApplicationData, i.e. $XDG_DATA_HOME on Linux) at a
-    /// temp folder before any app static reads it.
-    /// </summary>
-    internal static class SqlTextTestsHome
-    {
-        [ModuleInitializer]
-        internal static void Init()
-        {
-            string home = Path.Combine(Path.GetTempPath(), "melsavel-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        }
-    }
-
     /// <summary>The SQL text jobs: Beautify SQL, splitting a script for running, query parameters.</summary>
     public class SqlTextTests
     {
