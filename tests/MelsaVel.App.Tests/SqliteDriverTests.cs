@@ -21,13 +21,7 @@ namespace MelsaVel.App.Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            if (Environment.GetEnvironmentVariable("MELSAVEL_TEST_DATA") == null)
-            {
-                string data = Path.Combine(Path.GetTempPath(), "melsavel-app-tests-" + Environment.ProcessId);
-                Directory.CreateDirectory(data);
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-                Environment.SetEnvironmentVariable("MELSAVEL_TEST_DATA", data);
-            }
+            // The data folder is pointed at a temp folder by ConnectionStoreTestsHome.
             NativeLibrary.SetDllImportResolver(typeof(DatabaseService).Assembly, (name, assembly, path) =>
                 name == @"arm64\sqlite3.dll" ? NativeLibrary.Load("libsqlite3.so.0") : IntPtr.Zero);
         }
