@@ -200,8 +200,8 @@ namespace MelsaVel.Source.Windows
             public int HttpStatus;
         }
 
-        public static PreferencesWindow Preferences = null;
-        private static UpdateWindow HostUpdateWindow = null;
+        public static PreferencesWindow Preferences;
+        private static UpdateWindow HostUpdateWindow;
         private static SparkleUpdateInfo PendingUpdateInfo = null;
         private const string UriProtocol = "//";
         private static bool IsUserUpdateCheck = false;

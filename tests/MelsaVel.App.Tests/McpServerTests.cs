@@ -1,0 +1,155 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using MelsaVel.Source.MCP;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>
+    /// Points the app's data folder (Constants.HomePath, under LocalApplicationData, which is
+    /// $XDG_DATA_HOME on Linux) at a temp folder before any app static is touched. Shared by every
+    /// test of this project: an earlier initializer's temp folder is kept.
+    /// </summary>
+    static class McpServerTestsDataFolder
+    {
+        [ModuleInitializer]
+        internal static void PointAtTemp()
+        {
+            string current = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            if (current != null && current.StartsWith(Path.GetTempPath(), StringComparison.Ordinal)) return;
+            string dir = Path.Combine(Path.GetTempPath(), "melsavel-app-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        }
+    }
+
+    /// <summary>
+    /// The server as Preferences starts it: settings enabled and saved, then
+    /// MCPServerManager.StartAsync(requested port) (the launch start's LazyStartAsync first reports
+    /// an app event through SourceService, which needs WPF). The manager writes the discovery file
+    /// with the bridge token it generates; the tests talk HTTP to 127.0.0.1 with that token.
+    /// </summary>
+    public sealed class McpServerFixture : IAsyncLifetime
+    {
+        public int Port;
+        public string Token;
+        public readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+        public async Task InitializeAsync()
+        {
+            MCPSettings old = MCPSettingsStore.Current;
+            MCPSettingsStore.Current = new MCPSettings(true, MCPServerPortMode.Automatic, old.Port, false, old.EnableQueryApproval, true);
+            await MCPServerManager.Shared.StartAsync(MCPSettingsStore.Current.RequestedPort);
+            for (int i = 0; i < 100 && !MCPServerManager.Shared.IsRunning; i++) await Task.Delay(50);
+            Assert.True(MCPServerManager.Shared.IsRunning, "state: " + MCPServerManager.Shared.State.Kind);
+            string file = MCPServerManager.ServerInfoFilePath;
+            for (int i = 0; i < 100 && !File.Exists(file); i++) await Task.Delay(50);
+            using JsonDocument info = JsonDocument.Parse(File.ReadAllText(file));
+            Port = info.RootElement.GetProperty("port").GetInt32();
+            Token = info.RootElement.GetProperty("token").GetString();
+        }
+
+        public async Task DisposeAsync()
+        {
+            await MCPServerManager.Shared.StopAsync();
+            Http.Dispose();
+        }
+
+        public async Task<(HttpResponseMessage Response, JsonElement Body)> PostAsync(string json, string token, string session)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + Port + "/mcp")
+            {
+                Content = new StringContent(json, Encoding.UTF8, "application/json"),
+            };
+            request.Headers.Accept.ParseAdd("application/json, text/event-stream");
+            if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            if (session != null) request.Headers.Add("Mcp-Session-Id", session);
+            HttpResponseMessage response = await Http.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            JsonElement body = text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+            return (response, body);
+        }
+
+        public async Task<string> InitializeSessionAsync()
+        {
+            var (response, body) = await PostAsync(
+                "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-11-25\",\"capabilities\":{},\"clientInfo\":{\"name\":\"tests\",\"version\":\"1\"}}}",
+                Token, null);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body.ToString());
+            Assert.True(body.TryGetProperty("result", out _), body.ToString());
+            return response.Headers.GetValues("Mcp-Session-Id").Single();
+        }
+    }
+
+    public class McpServerTests : IClassFixture<McpServerFixture>
+    {
+        private readonly McpServerFixture server;
+
+        public McpServerTests(McpServerFixture server)
+        {
+            this.server = server;
+        }
+
+        /// <summary>
+        /// initialize opens a session; initialized is accepted with 202; tools/list names
+        /// list_connections. (A tools/call of list_connections cannot run here: the saved-connection
+        /// model, Connection/ConnectionGroup, carries WPF types, so loading it needs PresentationCore.)
+        /// </summary>
+        [Fact]
+        public async Task InitializeAndToolsListAnswerOverHttp()
+        {
+            string session = await server.InitializeSessionAsync();
+
+            var (initialized, _) = await server.PostAsync("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}", server.Token, session);
+            Assert.Equal(HttpStatusCode.Accepted, initialized.StatusCode);
+
+            var (_, list) = await server.PostAsync("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}", server.Token, session);
+            Assert.Equal(2, list.GetProperty("id").GetInt32());
+            Assert.Contains("list_connections",
+                list.GetProperty("result").GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+        }
+
+        /// <summary>No bearer or a wrong one is refused with 401 before anything is dispatched.</summary>
+        [Fact]
+        public async Task MissingOrWrongBearerIsRefusedWith401()
+        {
+            const string init = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}";
+            var (missing, _) = await server.PostAsync(init, null, null);
+            Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
+            Assert.NotEmpty(missing.Headers.WwwAuthenticate);
+            var (wrong, _) = await server.PostAsync(init, "TP_not-a-token-of-this-server", null);
+            Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        }
+
+        /// <summary>
+        /// A request outside initialize needs a session the server knows: an unknown one is 404, and
+        /// a session ended by DELETE is unknown afterwards.
+        /// </summary>
+        [Fact]
+        public async Task UnknownOrDeletedSessionIsNotFound()
+        {
+            const string ping = "{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"ping\"}";
+            var (unknown, body) = await server.PostAsync(ping, server.Token, Guid.NewGuid().ToString());
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            Assert.Equal(7, body.GetProperty("id").GetInt32());
+
+            string session = await server.InitializeSessionAsync();
+            var (alive, _) = await server.PostAsync(ping, server.Token, session);
+            Assert.Equal(HttpStatusCode.OK, alive.StatusCode);
+            var delete = new HttpRequestMessage(HttpMethod.Delete, "http://127.0.0.1:" + server.Port + "/mcp");
+            delete.Headers.Authorization = new AuthenticationHeaderValue("Bearer", server.Token);
+            delete.Headers.Add("Mcp-Session-Id", session);
+            Assert.Equal(HttpStatusCode.NoContent, (await server.Http.SendAsync(delete)).StatusCode);
+            var (gone, _) = await server.PostAsync(ping, server.Token, session);
+            Assert.Equal(HttpStatusCode.NotFound, gone.StatusCode);
+        }
+    }
+}
