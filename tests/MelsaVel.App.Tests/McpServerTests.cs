@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -150,6 +151,67 @@ namespace MelsaVel.App.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await server.Http.SendAsync(delete)).StatusCode);
             var (gone, _) = await server.PostAsync(ping, server.Token, session);
             Assert.Equal(HttpStatusCode.NotFound, gone.StatusCode);
+        }
+
+        /// <summary>
+        /// The bridge (melsavel-mcp.dll, built by tests/run.sh) finds this server through a
+        /// handshake file naming its port and token under a live process named MelsaVel, and
+        /// relays initialize and tools/list from its stdin to the server and the answers to stdout.
+        /// </summary>
+        [Fact]
+        public async Task BridgeRelaysTheExchangeFromStdio()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "001_MelsaVelSourceMCP"))) root = Path.GetDirectoryName(root);
+            string bridge = Path.Combine(root, "001_MelsaVelSourceMCP", "bin", "Debug", "net10.0", "melsavel-mcp.dll");
+            string home = Path.Combine(Path.GetTempPath(), "melsavel-app-tests", Guid.NewGuid().ToString("N"));
+            string mcpDir = Path.Combine(home, "data", "com.evradex.MelsaVel", "MCP");
+            Directory.CreateDirectory(mcpDir);
+            string fakeApp = Path.Combine(home, "MelsaVel");
+            File.Copy("/bin/sleep", fakeApp);
+            using Process app = Process.Start(new ProcessStartInfo(fakeApp, "60") { UseShellExecute = false });
+            try
+            {
+                File.WriteAllText(Path.Combine(mcpDir, "mcp-server.json"), "{\"port\":" + server.Port + ",\"token\":\"" + server.Token
+                    + "\",\"pid\":" + app.Id + ",\"protocolVersion\":\"2025-11-25\",\"tls\":false}");
+                var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                {
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                };
+                start.ArgumentList.Add(bridge);
+                start.Environment["HOME"] = home;
+                start.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+                start.Environment.Remove("MELSAVEL_MCP_ACCESS_TOKEN");
+                using Process process = Process.Start(start);
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
+                await process.StandardInput.WriteAsync(
+                    "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-11-25\",\"capabilities\":{},\"clientInfo\":{\"name\":\"tests\",\"version\":\"1\"}}}\n"
+                    + "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}\n"
+                    + "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}\n");
+                await process.StandardInput.FlushAsync();
+                Task<string> first = process.StandardOutput.ReadLineAsync();
+                Task<string> second = first.ContinueWith(_ => process.StandardOutput.ReadLine());
+                if (await Task.WhenAny(second, Task.Delay(TimeSpan.FromSeconds(20))) != second)
+                {
+                    process.Kill();
+                    Assert.Fail("no answer from the bridge: " + await stderr);
+                }
+                using JsonDocument initialize = JsonDocument.Parse(await first);
+                using JsonDocument tools = JsonDocument.Parse(await second);
+                Assert.True(initialize.RootElement.TryGetProperty("result", out _), initialize.RootElement.ToString());
+                Assert.Equal(2, tools.RootElement.GetProperty("id").GetInt32());
+                Assert.Contains("list_connections", tools.RootElement.GetProperty("result").GetProperty("tools")
+                    .EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+                process.StandardInput.Close();
+                if (!process.WaitForExit(10000)) process.Kill();
+            }
+            finally
+            {
+                app.Kill();
+            }
         }
     }
 }
