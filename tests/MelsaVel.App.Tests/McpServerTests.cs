@@ -15,24 +15,6 @@ using Xunit;
 namespace MelsaVel.App.Tests
 {
     /// <summary>
-    /// Points the app's data folder (Constants.HomePath, under LocalApplicationData, which is
-    /// $XDG_DATA_HOME on Linux) at a temp folder before any app static is touched. Shared by every
-    /// test of this project: an earlier initializer's temp folder is kept.
-    /// </summary>
-    static class McpServerTestsDataFolder
-    {
-        [ModuleInitializer]
-        internal static void PointAtTemp()
-        {
-            string current = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (current != null && current.StartsWith(Path.GetTempPath(), StringComparison.Ordinal)) return;
-            string dir = Path.Combine(Path.GetTempPath(), "melsavel-app-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
-        }
-    }
-
-    /// <summary>
     /// The server as Preferences starts it: settings enabled and saved, then
     /// MCPServerManager.StartAsync(requested port) (the launch start's LazyStartAsync first reports
     /// an app event through SourceService, which needs WPF). The manager writes the discovery file
