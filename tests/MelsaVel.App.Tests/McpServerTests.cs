@@ -100,6 +100,23 @@ namespace MelsaVel.App.Tests
                 list.GetProperty("result").GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()));
         }
 
+        /// <summary>resources/read of melsavel://docs/metrics-board serves the embedded guide, its tables filled.</summary>
+        [Fact]
+        public async Task MetricsBoardGuideResourceIsServed()
+        {
+            string session = await server.InitializeSessionAsync();
+            await server.PostAsync("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}", server.Token, session);
+            var (_, read) = await server.PostAsync(
+                "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"resources/read\",\"params\":{\"uri\":\"melsavel://docs/metrics-board\"}}",
+                server.Token, session);
+            Assert.True(read.TryGetProperty("result", out JsonElement result), read.ToString());
+            JsonElement content = result.GetProperty("contents")[0];
+            string text = content.GetProperty("text").GetString();
+            Assert.StartsWith("# MelsaVel metrics board guide", text);
+            Assert.Contains("| `bar_chart` |", text);
+            Assert.DoesNotContain("{{", text);
+        }
+
         /// <summary>No bearer or a wrong one is refused with 401 before anything is dispatched.</summary>
         [Fact]
         public async Task MissingOrWrongBearerIsRefusedWith401()
