@@ -220,8 +220,8 @@ namespace MelsaVel.App.Tests
             " SELECT id\n" +
             "   FROM sales.\"Order Lines\";\n" +
             "\n" +
-            "COPY public.customers (id, name) FROM stdin;\n" +
-            "1\tCREATE TABLE not_a_table (\n" +
+            "COPY public.customers (name, id) FROM stdin;\n" +
+            "CREATE TABLE not_a_table (\t1\n" +
             "\\.\n" +
             "\n" +
             "ALTER TABLE ONLY sales.\"Order Lines\"\n" +
