@@ -22,7 +22,7 @@ namespace MelsaVel.Source.Utils
         /// <summary>"value", with a double quote inside doubled.</summary>
         public static string DoubleQuote(string value)
         {
-            return "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
+            return MelsaVel.Source.Drivers.SQL.Base.DatabaseUtils.AddDoubleQuote(value);
         }
 
         /// <summary>
@@ -31,19 +31,19 @@ namespace MelsaVel.Source.Utils
         /// </summary>
         public static string SingleQuote(string value)
         {
-            return "'" + (value ?? "").Replace("'", "''") + "'";
+            return MelsaVel.Source.Drivers.SQL.Base.DatabaseUtils.AddSingleQuote(value);
         }
 
         /// <summary>`value`, with a backtick inside doubled.</summary>
         public static string Backtick(string value)
         {
-            return "`" + (value ?? "").Replace("`", "``") + "`";
+            return MelsaVel.Source.Drivers.SQL.Base.DatabaseUtils.AddBacktickQuote(value);
         }
 
         /// <summary>[value], with a closing bracket inside doubled.</summary>
         public static string Bracket(string value)
         {
-            return "[" + (value ?? "").Replace("]", "]]") + "]";
+            return MelsaVel.Source.Drivers.SQL.Base.DatabaseUtils.AddSquareBracketQuote(value);
         }
 
         /// <summary>The value between two of the given quote, with that quote inside doubled.</summary>
