@@ -22,8 +22,12 @@ namespace MelsaVel.App.Tests
         internal static void Init()
         {
             // The data folder is pointed at a temp folder by ConnectionStoreTestsHome.
-            NativeLibrary.SetDllImportResolver(typeof(DatabaseService).Assembly, (name, assembly, path) =>
-                name == @"arm64\sqlite3.dll" ? NativeLibrary.Load("libsqlite3.so.0") : IntPtr.Zero);
+            NativeLibrary.SetDllImportResolver(typeof(DatabaseService).Assembly, (name, assembly, path) => name switch
+            {
+                @"arm64\sqlite3.dll" => NativeLibrary.Load("libsqlite3.so.0"),
+                "kernel32.dll" => NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "kernel32_for_linux.so")),
+                _ => IntPtr.Zero,
+            });
         }
     }
 

@@ -9,8 +9,8 @@ namespace MelsaVel.Source.MCP
 {
     /// <summary>
     /// Runs MCP work on the app's UI thread, where windows, tabs and workspaces live. Without a
-    /// running application (during shutdown, or in a process without WPF, as the server's tests
-    /// are) the work runs on the calling thread.
+    /// running application (during shutdown, or in a process where WPF is missing or cannot start,
+    /// as the server's tests are) the work runs on the calling thread.
     /// </summary>
     public static class MCPMainThread
     {
@@ -91,7 +91,8 @@ namespace MelsaVel.Source.MCP
 
         private static bool IsMissingWpf(Exception error)
         {
-            return error is FileNotFoundException || error is FileLoadException || error is TypeLoadException;
+            return error is FileNotFoundException || error is FileLoadException || error is TypeLoadException
+                || error is TypeInitializationException;
         }
 
         /// <summary>

@@ -52,17 +52,11 @@ namespace MelsaVel.Source.Models
 
         public ObservableCollection<object> Members { get; } = new ObservableCollection<object>();
 
-        private Visibility groupVisibility = Visibility.Visible;
-        public Visibility GroupVisibility
-        {
-            get => groupVisibility;
-            set
-            {
-                if (groupVisibility == value) return;
-                groupVisibility = value;
-                OnPropertyChanged(nameof(GroupVisibility));
-            }
-        }
+        /// <summary>
+        /// Nothing hides a connection group (the list's search filters members), so it is always
+        /// shown, as the SQL item groups show theirs.
+        /// </summary>
+        public Visibility GroupVisibility => Visibility.Visible;
 
         private bool isSelected;
         public bool IsSelected
