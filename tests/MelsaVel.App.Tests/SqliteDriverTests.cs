@@ -14,7 +14,7 @@ namespace MelsaVel.App.Tests
 {
     /// <summary>
     /// Runs before any app static is touched: the app's data folder goes to a temp folder, and the
-    /// SQLite driver's Windows import name is mapped to Debian's libsqlite3.
+    /// drivers' Windows import names are mapped to Debian's libraries.
     /// </summary>
     internal static class SqliteDriverTestsSetup
     {
@@ -25,6 +25,8 @@ namespace MelsaVel.App.Tests
             NativeLibrary.SetDllImportResolver(typeof(DatabaseService).Assembly, (name, assembly, path) => name switch
             {
                 @"arm64\sqlite3.dll" => NativeLibrary.Load("libsqlite3.so.0"),
+                @"arm64\libpq.dll" => NativeLibrary.Load("libpq.so.5"),
+                @"arm64\libmariadb.dll" => NativeLibrary.Load("libmariadb.so.3"),
                 "kernel32.dll" => NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "kernel32_for_linux.so")),
                 _ => IntPtr.Zero,
             });

@@ -1,0 +1,45 @@
+#!/usr/bin/env bash
+# Sourced by tests/run.sh: installs the database servers the driver tests use when they are missing
+# (Debian's mariadb-server, postgresql, redis-server), starts each in a temp folder on 127.0.0.1 only,
+# with the user, password and database the tests sign in with, and stops them when the run ends.
+# The tests find them at these ports:
+#   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791
+#   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
+
+need=()
+command -v mariadbd >/dev/null || need+=(mariadb-server)
+ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || need+=(postgresql)
+command -v redis-server >/dev/null || need+=(redis-server)
+if [ ${#need[@]} -gt 0 ]; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get install -y -qq "${need[@]}" >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq "${need[@]}" >/dev/null; }
+fi
+
+servers=$(mktemp -d /tmp/melsavel-servers.XXXXXX)
+chmod 755 "$servers"
+stop_servers() {
+  [ -f "$servers/mariadb.pid" ] && kill "$(cat "$servers/mariadb.pid")" 2>/dev/null
+  [ -d "$servers/pg" ] && su postgres -s /bin/sh -c "$pgbin/pg_ctl -D '$servers/pg' -m fast stop" >/dev/null 2>&1
+  redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
+  sleep 1
+  rm -rf "$servers"
+}
+trap stop_servers EXIT
+
+# MariaDB
+mariadb-install-db --user=root --datadir="$servers/mariadb" --auth-root-authentication-method=socket >/dev/null 2>&1
+mariadbd --user=root --datadir="$servers/mariadb" --bind-address=127.0.0.1 --port=33061 \
+  --socket="$servers/mariadb.sock" --pid-file="$servers/mariadb.pid" --skip-log-bin >"$servers/mariadb.log" 2>&1 &
+for _ in $(seq 60); do [ -S "$servers/mariadb.sock" ] && break; sleep 0.5; done
+mariadb --socket="$servers/mariadb.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass';
+  CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1';"
+
+# PostgreSQL (it does not run as root)
+pgbin=$(dirname "$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1)")
+mkdir -m 700 "$servers/pg" && echo melsa-pass >"$servers/pgpass" && chown postgres "$servers/pg" "$servers/pgpass"
+su postgres -s /bin/sh -c "$pgbin/initdb -D '$servers/pg' -U melsa --pwfile='$servers/pgpass' --auth=scram-sha-256 >/dev/null \
+  && $pgbin/pg_ctl -D '$servers/pg' -l '$servers/pg/server.log' -w -o \"-c listen_addresses=127.0.0.1 -p 54321 -k '$servers/pg'\" start >/dev/null"
+PGPASSWORD=melsa-pass psql -h 127.0.0.1 -p 54321 -U melsa -d postgres -qc "CREATE DATABASE shop" >/dev/null
+
+# Redis
+redis-server --bind 127.0.0.1 --port 63791 --dir "$servers" --save "" --daemonize yes >/dev/null
