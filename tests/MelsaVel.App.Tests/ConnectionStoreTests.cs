@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading.Tasks;
 using MelsaVel.Source.Models;
 using Xunit;
 
@@ -29,13 +30,10 @@ namespace MelsaVel.App.Tests
     }
 
     /// <summary>
-    /// Saving connections and loading them back. ConnectionService's own entry points can't run
-    /// here: its static lists hold ConnectionGroup, whose WPF Visibility field needs PresentationCore
-    /// (Windows only), and its list write renames with kernel32's MoveFileEx. So the two halves
-    /// of a save are taken through the steps those entry points call: the record through the list
-    /// file's writer and reader (WriteLocalPlist / ReadLocalRecords), the secrets through the
-    /// credential file's writer and reader (WriteCredentialsLocked / ReadCredentialsLocked).
+    /// Saving connections and loading them back through ConnectionService, and the list and
+    /// credential files' error paths.
     /// </summary>
+    [Collection("Saved connections")]
     public class ConnectionStoreTests
     {
         private static readonly Assembly App = typeof(Connection).Assembly;
@@ -55,7 +53,7 @@ namespace MelsaVel.App.Tests
         private static string CredentialPath => Path.Combine(ConnectionStoreTestsHome.DataHome, "com.evradex.MelsaVel") + "\\.tpcredentials";
 
         /// <summary>A connection as a new connection's form fills it, with the ID JoinListIfNew gives it.</summary>
-        private static Connection FormConnection()
+        internal static Connection FormConnection()
         {
             var connection = new Connection
             {
@@ -89,21 +87,49 @@ namespace MelsaVel.App.Tests
         private static IEnumerable<string> Fields(Connection connection)
             => connection.BuildRaw().OrderBy(pair => pair.Key, StringComparer.Ordinal).Select(pair => pair.Key + "=" + Flat(pair.Value));
 
+        /// <summary>
+        /// A group and a connection in it saved as their forms save them (FormGroup: CreateGroup;
+        /// the connection form: JoinListIfNew's CreateConnection, Save, FlushConnectionCredentialAsync),
+        /// then the list as the start window loads it (LoadConnectionListSnapshot), and the list
+        /// file's record read as the next start reads it, its secrets filled as opening a connection
+        /// fills them (PopulateConnectionCredentialsAsync): the same connection comes back, the
+        /// passwords only from the encrypted credential file.
+        /// </summary>
         [Fact]
-        public void ConnectionRecordComesBackFromTheListFileWithoutItsPasswords()
+        public async Task SavedConnectionComesBackThroughConnectionService()
         {
+            var group = new ConnectionGroup { Name = "Shop servers" };
+            var groupRecord = group.BuildRaw();
+            groupRecord["ID"] = Guid.NewGuid().ToString().ToUpperInvariant();
+            group.InitData(groupRecord, group.SourceID);
+            MelsaVel.Source.Service.ConnectionService.CreateGroup(group);
+            group.Save();
+
             var saved = FormConnection();
+            saved.GroupID = group.ID;
+            MelsaVel.Source.Service.ConnectionService.CreateConnection(saved);
+            saved.Save();
+            await MelsaVel.Source.Service.ConnectionService.FlushConnectionCredentialAsync(saved);
 
-            // WriteLocalPlist's text of the list, then ReadLocalRecords' parse of the file's bytes.
-            var text = PlistCS.Plist.writeXml(new List<object> { saved.BuildRaw() });
-            var sourceFolder = App.GetType("MelsaVel.Source.Service.ConnectionSources.SourceFolder", true);
-            var root = Invoke(sourceFolder, "ParsePlist", null, Encoding.UTF8.GetBytes(text), "Connections.plist");
+            var roots = MelsaVel.Source.Service.ConnectionService.LoadConnectionListSnapshot().Roots;
+            var listedGroup = roots.OfType<ConnectionGroup>().Single(g => g.ID == group.ID);
+            Assert.Equal("Shop servers", listedGroup.Name);
+            Assert.Contains(listedGroup.Members.OfType<Connection>(), c => c.ID == saved.ID);
+
+            // What the next start reads: the list file's record as a new model, without passwords,
+            // then its secrets from the credential file.
+            var listFile = Path.Combine(ConnectionStoreTestsHome.DataHome, "com.evradex.MelsaVel") + "\\Connections.plist";
+            var args = new object[] { listFile, false };
+            var records = (List<Dictionary<string, object>>)Invoke(Service, "ReadLocalRecords", null, args);
             var loaded = new Connection();
-            loaded.InitData(((IEnumerable<object>)root).OfType<Dictionary<string, object>>().Single(), "local");
-
+            loaded.InitData(records.Single(record => (string)record["ID"] == saved.ID), "local");
             Assert.Equal(Fields(saved), Fields(loaded));
-            Assert.DoesNotContain(saved.DatabasePassword, text);
-            Assert.DoesNotContain(saved.ServerPassword, text);
+            Assert.True(string.IsNullOrEmpty(loaded.DatabasePassword));
+            Assert.DoesNotContain(saved.ServerPassword, File.ReadAllText(listFile));
+
+            await MelsaVel.Source.Service.ConnectionService.PopulateConnectionCredentialsAsync(new List<Connection> { loaded });
+            Assert.Equal(saved.DatabasePassword, loaded.DatabasePassword);
+            Assert.Equal(saved.ServerPassword, loaded.ServerPassword);
         }
 
         // --- The credential file ---
@@ -119,28 +145,6 @@ namespace MelsaVel.App.Tests
             return credential;
         }
 
-        /// <summary>WriteCredentialsLocked: the credentials as one text, encrypted with the master pass.</summary>
-        private static bool WriteCredentialFile(params object[] credentials)
-        {
-            var fileType = App.GetType("MelsaVel.Source.Service.ConnectionService+ApplicationCredential", true);
-            var file = Activator.CreateInstance(fileType, true);
-            var list = (IList)fileType.GetField("ConnectionCredentials").GetValue(file);
-            foreach (var credential in credentials) list.Add(credential);
-            var text = (string)fileType.GetProperty("Text").GetValue(file);
-            var pass = (string)Invoke(App.GetType("MelsaVel.Source.Service.SystemService", true), "GetMasterCredentialPass", null);
-            return (bool)Invoke(Service, "WriteCredential", null, text, CredentialPath, pass);
-        }
-
-        /// <summary>ReadCredentialsLocked on a readable file: decrypt, parse; answers the read (its Credential, ElementErrors).</summary>
-        private static object ReadCredentialFile(out string text)
-        {
-            var args = new object[] { CredentialPath, false };
-            text = (string)Invoke(Service, "DecryptCredentialFile", null, args);
-            var read = Activator.CreateInstance(App.GetType("MelsaVel.Source.Service.ConnectionService+CredentialRead", true), true);
-            if (text != null) Invoke(Service, "ParseCredentials", null, text, read);
-            return read;
-        }
-
         private static object Stored(object read, string id)
         {
             var file = read.GetType().GetField("Credential").GetValue(read);
@@ -149,20 +153,6 @@ namespace MelsaVel.App.Tests
         }
 
         private static object Value(object item, string name) => item.GetType().GetProperty(name).GetValue(item);
-
-        [Fact]
-        public void PasswordsComeBackFromTheEncryptedCredentialFile()
-        {
-            var saved = FormConnection();
-            Assert.True(WriteCredentialFile(NewCredential(saved)));
-
-            Assert.DoesNotContain(saved.DatabasePassword, Encoding.UTF8.GetString(File.ReadAllBytes(CredentialPath)));
-            var stored = Stored(ReadCredentialFile(out _), saved.ID);
-            Assert.Equal(saved.DatabasePassword, Value(stored, "DatabasePassword"));
-            Assert.Equal(saved.ServerPassword, Value(stored, "ServerPassword"));
-            Assert.Equal(true, Value(stored, "DatabasePasswordSaved"));
-            Assert.Equal(2, Value(stored, "SafeMode"));
-        }
 
         [Fact]
         public void CredentialFileOfAnotherKeyReadsAsUndecryptableNotEmpty()

@@ -72,6 +72,7 @@ namespace MelsaVel.App.Tests
         }
     }
 
+    [Collection("Saved connections")]
     public class McpServerTests : IClassFixture<McpServerFixture>
     {
         private readonly McpServerFixture server;
@@ -83,11 +84,11 @@ namespace MelsaVel.App.Tests
 
         /// <summary>
         /// initialize opens a session; initialized is accepted with 202; tools/list names
-        /// list_connections. (A tools/call of list_connections cannot run here: the saved-connection
-        /// model, Connection/ConnectionGroup, carries WPF types, so loading it needs PresentationCore.)
+        /// list_connections; a tools/call of list_connections lists a connection saved as its form
+        /// saves it, without its password.
         /// </summary>
         [Fact]
-        public async Task InitializeAndToolsListAnswerOverHttp()
+        public async Task InitializeToolsListAndListConnectionsAnswerOverHttp()
         {
             string session = await server.InitializeSessionAsync();
 
@@ -98,6 +99,19 @@ namespace MelsaVel.App.Tests
             Assert.Equal(2, list.GetProperty("id").GetInt32());
             Assert.Contains("list_connections",
                 list.GetProperty("result").GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+
+            var saved = ConnectionStoreTests.FormConnection();
+            MelsaVel.Source.Service.ConnectionService.CreateConnection(saved);
+            await MelsaVel.Source.Service.ConnectionService.FlushConnectionCredentialAsync(saved);
+            var (_, call) = await server.PostAsync(
+                "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"list_connections\",\"arguments\":{}}}",
+                server.Token, session);
+            Assert.True(call.TryGetProperty("result", out JsonElement result), call.ToString());
+            Assert.False(result.TryGetProperty("isError", out JsonElement isError) && isError.GetBoolean(), result.ToString());
+            string listed = result.GetProperty("structuredContent").ToString();
+            Assert.Contains(saved.ID, listed, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("\"PostgreSQL\"", listed);
+            Assert.DoesNotContain(saved.DatabasePassword, listed);
         }
 
         /// <summary>resources/read of melsavel://docs/metrics-board serves the embedded guide, its tables filled.</summary>
@@ -155,7 +169,8 @@ namespace MelsaVel.App.Tests
         /// <summary>
         /// The bridge (melsavel-mcp.dll, built by tests/run.sh) finds this server through a
         /// handshake file naming its port and token under a live process named MelsaVel, and
-        /// relays initialize and tools/list from its stdin to the server and the answers to stdout.
+        /// relays initialize, tools/list and a tools/call of list_connections from its stdin to the
+        /// server and the answers to stdout.
         /// </summary>
         [Fact]
         public async Task BridgeRelaysTheExchangeFromStdio()
@@ -168,6 +183,8 @@ namespace MelsaVel.App.Tests
             Directory.CreateDirectory(mcpDir);
             string fakeApp = Path.Combine(home, "MelsaVel");
             File.Copy("/bin/sleep", fakeApp);
+            var saved = ConnectionStoreTests.FormConnection();
+            MelsaVel.Source.Service.ConnectionService.CreateConnection(saved);
             using Process app = Process.Start(new ProcessStartInfo(fakeApp, "60") { UseShellExecute = false });
             try
             {
@@ -189,11 +206,13 @@ namespace MelsaVel.App.Tests
                 await process.StandardInput.WriteAsync(
                     "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-11-25\",\"capabilities\":{},\"clientInfo\":{\"name\":\"tests\",\"version\":\"1\"}}}\n"
                     + "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}\n"
-                    + "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}\n");
+                    + "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}\n"
+                    + "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"list_connections\",\"arguments\":{}}}\n");
                 await process.StandardInput.FlushAsync();
                 Task<string> first = process.StandardOutput.ReadLineAsync();
                 Task<string> second = first.ContinueWith(_ => process.StandardOutput.ReadLine());
-                if (await Task.WhenAny(second, Task.Delay(TimeSpan.FromSeconds(20))) != second)
+                Task<string> third = second.ContinueWith(_ => process.StandardOutput.ReadLine());
+                if (await Task.WhenAny(third, Task.Delay(TimeSpan.FromSeconds(20))) != third)
                 {
                     process.Kill();
                     Assert.Fail("no answer from the bridge: " + await stderr);
@@ -204,6 +223,9 @@ namespace MelsaVel.App.Tests
                 Assert.Equal(2, tools.RootElement.GetProperty("id").GetInt32());
                 Assert.Contains("list_connections", tools.RootElement.GetProperty("result").GetProperty("tools")
                     .EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+                using JsonDocument call = JsonDocument.Parse(await third);
+                Assert.Equal(3, call.RootElement.GetProperty("id").GetInt32());
+                Assert.Contains(saved.ID, call.RootElement.GetProperty("result").GetProperty("structuredContent").ToString(), StringComparison.OrdinalIgnoreCase);
                 process.StandardInput.Close();
                 if (!process.WaitForExit(10000)) process.Kill();
             }
