@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelsaVel.Source.Drivers.PostgreSQL;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Models;
+using MelsaVel.Source.Service;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>
+    /// The PostgreSQL driver against the test server (127.0.0.1:54321, tests/servers.sh), through
+    /// the session the way DatabaseService.Connect's direct branch sets it up: the driver
+    /// InitDatabase picks for SQLDriver.PostgreSQL (new PGDatabase), Connect with the
+    /// ConnectionParams built from the connection, then the service's own ExecuteQuery,
+    /// ProcessWithTransaction and ReloadData. Connect itself is not run: it asks for secrets and
+    /// starts script gates through WPF windows, and on failure shows a WPF alert.
+    /// </summary>
+    public class PostgresDriverTests : IDisposable
+    {
+        private readonly string schema = "s2pg_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly DatabaseService service = new DatabaseService(new Connection { DriverName = "PostgreSQL", LazyLoadSchemaItems = 1 });
+        private readonly PGDatabase database = new PGDatabase();
+        private bool opened;
+
+        private static ConnectionParams Params(string password) =>
+            new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", password, "shop", "", "", "", "", 0, null, "", "", 0);
+
+        /// <summary>Connects, hands the driver to the session, and makes this test's schema and table.</summary>
+        private void Open()
+        {
+            Assert.True(database.Connect(Params("melsa-pass")), database.LastError());
+            opened = true;
+            service.database = database;
+            service.DatabaseName = "shop";
+            service.SchemaName = schema;
+            Run("CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".people (id integer PRIMARY KEY, name text, price numeric(8,2), seen timestamp);");
+        }
+
+        /// <summary>
+        /// A query the way the result view runs it: streamed, compact rows. Each batch keeps the rows
+        /// it carried (the driver hands the same result again with a new row list).
+        /// </summary>
+        private List<(bool finished, QueryResultInterface result, List<RowInterface> rows)> Stream(string sql)
+        {
+            var batches = new List<(bool, QueryResultInterface, List<RowInterface>)>();
+            service.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command) { UseCompactRows = true },
+                (finished, result) => batches.Add((finished, result, result.Rows)));
+            return batches;
+        }
+
+        private QueryResultInterface Run(string sql)
+        {
+            var result = service.ExecuteQuery(new QueryParams(sql));
+            Assert.True(result.Status == 0, result.Message);
+            return result;
+        }
+
+        public void Dispose()
+        {
+            if (opened)
+            {
+                database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
+            }
+            database.Close();
+            service.Shutdown();
+        }
+
+        [Fact]
+        public void CreateInsertSelectReturnsColumnsAndRows()
+        {
+            Open();
+            var insert = Stream("INSERT INTO " + schema + ".people VALUES (1, 'Zoë Ünal 東京', 12.5, '2026-03-04 05:06:07'), (2, NULL, NULL, NULL);").Last().result;
+            Assert.Equal(0, insert.Status);
+            Assert.Equal(2, insert.RecordsAffected);
+
+            var batches = Stream("SELECT id, name, price, seen FROM " + schema + ".people ORDER BY id;");
+
+            var result = batches.Single().result;
+            Assert.True(batches.Single().finished);
+            Assert.Equal(0, result.Status);
+            Assert.Equal(new[] { "id", "name", "price", "seen" }, result.Columns.Select(c => c.Name));
+            Assert.Equal(new[] { DataType.PG_int4, DataType.PG_text, DataType.PG_numeric, DataType.PG_timestamp }, result.Columns.Select(c => c.Type));
+            Assert.Equal(new[] { "1", "Zoë Ünal 東京", "12.50", "2026-03-04 05:06:07" }, new[] { "id", "name", "price", "seen" }.Select(c => result.Rows[0].Raw(c)));
+            Assert.Equal(new[] { "2", null, null, null }, new[] { "id", "name", "price", "seen" }.Select(c => result.Rows[1].Raw(c)));
+            Assert.Equal(2, result.Rows.Count);
+        }
+
+        [Fact]
+        public void WrongPasswordFailsWithTheServersMessage()
+        {
+            // '@', ':' and '/' in the password must not break the connection URI: the server itself refuses.
+            Assert.False(database.Connect(Params("not@the:pass/word")));
+            Assert.Contains("password authentication failed for user \"melsa\"", database.LastError());
+        }
+
+        [Fact]
+        public void FailingStatementIsReportedAndTheConnectionGoesOn()
+        {
+            Open();
+            var unknown = Stream("SELECT nosuch FROM " + schema + ".people;").Single().result;
+            Assert.Equal(1, unknown.Status);
+            Assert.Contains("column \"nosuch\" does not exist", unknown.Message);
+            Assert.Equal(8, ((PositionedQueryResultInterface)unknown).ErrorPosition);
+
+            // The statement fails after rows were streamed: the last batch carries the error.
+            var late = Stream("SELECT 10 / (3 - x) AS q FROM generate_series(1, 5) x;");
+            Assert.Equal(new[] { "5", "10" }, late.SelectMany(b => b.rows).Select(r => r.Raw("q")));
+            Assert.Equal(1, late.Last().result.Status);
+            Assert.Contains("division by zero", late.Last().result.Message);
+
+            Assert.Equal("1", Run("SELECT 1 AS one;").Rows.Single().Raw("one"));
+        }
+
+        [Fact]
+        public void FailedTransactionRollsBackAndLeavesTheConnectionUsable()
+        {
+            Open();
+            Run("INSERT INTO " + schema + ".people (id, name) VALUES (1, 'Ann');");
+
+            var (ok, error) = service.ProcessWithTransaction(new[]
+            {
+                new QueryParams("INSERT INTO " + schema + ".people (id, name) VALUES (2, 'Bo');"),
+                new QueryParams("INSERT INTO " + schema + ".people (id, name) VALUES (1, 'Dup');"),
+            });
+
+            Assert.False(ok);
+            Assert.Contains("duplicate key value violates unique constraint", error.Message);
+            // Not "current transaction is aborted": the ROLLBACK ran, and took the first insert with it.
+            Assert.Equal(new[] { "Ann" }, Run("SELECT name FROM " + schema + ".people ORDER BY id;").Rows.Select(r => r.Raw("name")));
+        }
+
+        [Fact]
+        public void SidebarListsTheSchemaAndItsTablesViewsAndMaterializedViews()
+        {
+            Open();
+            Run("CREATE VIEW " + schema + ".people_v AS SELECT id FROM " + schema + ".people; CREATE MATERIALIZED VIEW " + schema + ".people_mv AS SELECT id FROM " + schema + ".people;");
+
+            service.ReloadData();
+
+            Assert.Contains(service.Databases, d => d.Name == "shop");
+            Assert.Contains(schema, service.Schemas);
+            Assert.DoesNotContain("pg_catalog", service.Schemas);
+            Assert.DoesNotContain("information_schema", service.Schemas);
+            Assert.Equal(schema, service.SchemaName);
+            Assert.Equal(new[] { ("people", "table"), ("people_mv", "materializedview"), ("people_v", "view") },
+                service.Tables.Select(t => (t.Name, t.Type)).OrderBy(t => t.Name));
+            // Tables and views are keyed by their oid.
+            var oid = Run("SELECT '" + schema + ".people'::regclass::oid AS oid;").Rows.Single().Raw("oid");
+            Assert.Equal(oid, service.Tables.Single(t => t.Name == "people").Oid);
+        }
+
+        [Fact]
+        public void RowByRowStreamingDeliversEveryRowOfALargeResult()
+        {
+            Open();
+            // libpq 15 has no chunked mode: the driver falls back to single-row mode.
+            var batches = Stream("SELECT x AS v FROM generate_series(1, 5000) x;");
+
+            Assert.Equal(new[] { (false, 4096), (true, 904) }, batches.Select(b => (b.finished, b.rows.Count)));
+            Assert.Equal(Enumerable.Range(1, 5000).Select(i => i.ToString()), batches.SelectMany(b => b.rows).Select(r => r.Raw("v")));
+            Assert.Equal(0, batches.Last().result.Status);
+            Assert.Equal(5000, batches.Last().result.RecordsAffected);
+        }
+    }
+}
