@@ -243,6 +243,7 @@ namespace MelsaVel.Source.Service
                 && long.TryParse(result.Rows[0].Raw(0), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long count))
             {
                 item.EstimatedRowsCount = (int)Math.Min(count, int.MaxValue);
+                item.TotalSize = count;
             }
         }
 
