@@ -26,9 +26,9 @@ namespace MelsaVel.App.Tests
     /// so the tests take the same steps below it: the gate it reads, the vendor saved the way the
     /// preferences save it, the key from the credential file, and the vendor service it calls.
     /// The API key lives in the one credential file that ConnectionStoreTests writes directly, so
-    /// this class runs in that class's collection (xunit's name for it), never beside it.
+    /// this class runs in that class's collection, never beside it.
     /// </summary>
-    [Collection("Test collection for MelsaVel.App.Tests.ConnectionStoreTests")]
+    [Collection("Saved connections")]
     public class AIChatTests : IDisposable
     {
         static AIChatTests()
