@@ -9,8 +9,8 @@ using System.Threading.Tasks;
 namespace MelsaVel.Source.Service.AIChat
 {
     /// <summary>
-    /// One event of a streamed reply: "data" with the JSON of a server-sent "data:" line, "error"
-    /// with the reason the request failed, or "done" once the stream has ended.
+    /// One event of a streamed reply: "data" with the JSON of a server-sent "data:" line, or "error"
+    /// with the reason the request failed.
     /// </summary>
     public class StreamEvent
     {
@@ -95,7 +95,6 @@ namespace MelsaVel.Source.Service.AIChat
                             onEvent(new StreamEvent { Type = "data", Data = data });
                         }
                     }
-                    onEvent(new StreamEvent { Type = "done" });
                 }
                 catch (Exception ex)
                 {
