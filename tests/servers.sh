@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Sourced by tests/run.sh: installs the database servers the driver tests use when they are missing
-# (Debian's mariadb-server, postgresql, redis-server), starts each in a temp folder on 127.0.0.1 only,
-# with the user, password and database the tests sign in with, and stops them when the run ends.
+# (Debian's mariadb-server, postgresql, redis-server; pip's moto), starts each in a temp folder on 127.0.0.1
+# only, with the user, password and database the tests sign in with, and stops them when the run ends.
 # The tests find them at these ports:
-#   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791
+#   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791,
+#   moto (local DynamoDB, any region/key/secret) 127.0.0.1:50051
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
 
 need=()
@@ -21,6 +22,7 @@ stop_servers() {
   [ -f "$servers/mariadb.pid" ] && kill "$(cat "$servers/mariadb.pid")" 2>/dev/null
   [ -d "$servers/pg" ] && su postgres -s /bin/sh -c "$pgbin/pg_ctl -D '$servers/pg' -m fast stop" >/dev/null 2>&1
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
+  [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   sleep 1
   rm -rf "$servers"
 }
@@ -43,3 +45,9 @@ PGPASSWORD=melsa-pass psql -h 127.0.0.1 -p 54321 -U melsa -d postgres -qc "CREAT
 
 # Redis
 redis-server --bind 127.0.0.1 --port 63791 --dir "$servers" --save "" --daemonize yes >/dev/null
+
+# moto's local DynamoDB (pip's moto, the way this machine has it)
+command -v moto_server >/dev/null || pip install -q "moto[server]" >/dev/null
+moto_server -H 127.0.0.1 -p 50051 >"$servers/moto.log" 2>&1 &
+echo $! >"$servers/moto.pid"
+for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/50051) 2>/dev/null && break; sleep 0.5; done

@@ -118,6 +118,10 @@ namespace MelsaVel.Source.Service
         public static string GetFilterCondition(DatabaseInterface database, string keyword, string column, string formula, List<ColumnInterface> columns)
         {
             if (database == null) return "";
+            // DynamoDB filters are Scan request JSON, written by its driver.
+            if (database is MelsaVel.Source.Drivers.DynamoDB.DNDatabase)
+                return column == "Any column" ? MelsaVel.Source.Drivers.DynamoDB.DNDatabase.AnyColumnFilterCondition(columns ?? new List<ColumnInterface>(), formula ?? "=", keyword ?? "")
+                    : MelsaVel.Source.Drivers.DynamoDB.DNDatabase.FilterCondition(column, columns?.FirstOrDefault(c => c.Name == column), formula ?? "=", keyword ?? "");
             var names = column == "Any column"
                 ? (columns ?? new List<ColumnInterface>()).Select(c => c.Name).ToList()
                 : new List<string> { column };
