@@ -118,7 +118,9 @@ namespace MelsaVel.Source.Service
         public static string GetFilterCondition(DatabaseInterface database, string keyword, string column, string formula, List<ColumnInterface> columns)
         {
             if (database == null) return "";
-            // DynamoDB filters are Scan request JSON, written by its driver.
+            // Elasticsearch filters are query DSL and DynamoDB filters Scan request JSON, written by their drivers.
+            if (database is MelsaVel.Source.Drivers.ElasticSearch.ESDatabase)
+                return MelsaVel.Source.Drivers.ElasticSearch.ESDatabase.GetFilterCondition(keyword, column, formula, columns) ?? "";
             if (database is MelsaVel.Source.Drivers.DynamoDB.DNDatabase)
                 return column == "Any column" ? MelsaVel.Source.Drivers.DynamoDB.DNDatabase.AnyColumnFilterCondition(columns ?? new List<ColumnInterface>(), formula ?? "=", keyword ?? "")
                     : MelsaVel.Source.Drivers.DynamoDB.DNDatabase.FilterCondition(column, columns?.FirstOrDefault(c => c.Name == column), formula ?? "=", keyword ?? "");

@@ -453,6 +453,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 return conditions.FirstOrDefault() ?? "";
             }
+            if (DatabaseSv.database is MelsaVel.Source.Drivers.ElasticSearch.ESDatabase)
+            {
+                return MelsaVel.Source.Drivers.ElasticSearch.ESDatabase.CombineFilterConditions(conditions, op);
+            }
             return string.Join($" {op} ", conditions.Select(condition => $"({condition})"));
         }
 
