@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
 # Sourced by tests/run.sh: installs the database servers the driver tests use when they are missing
-# (Debian's mariadb-server, postgresql, redis-server), starts each in a temp folder on 127.0.0.1 only,
+# (Debian's mariadb-server, postgresql, redis-server, openssh-server), starts each in a temp folder on 127.0.0.1 only,
 # with the user, password and database the tests sign in with, and stops them when the run ends.
 # The tests find them at these ports:
 #   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
+#   OpenSSH 127.0.0.1:2222: root signs in with the keys made in the folder MELSAVEL_SSH_DIR
+#   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
@@ -21,6 +23,7 @@ stop_servers() {
   [ -f "$servers/mariadb.pid" ] && kill "$(cat "$servers/mariadb.pid")" 2>/dev/null
   [ -d "$servers/pg" ] && su postgres -s /bin/sh -c "$pgbin/pg_ctl -D '$servers/pg' -m fast stop" >/dev/null 2>&1
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
+  [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
   sleep 1
   rm -rf "$servers"
 }
@@ -43,3 +46,31 @@ PGPASSWORD=melsa-pass psql -h 127.0.0.1 -p 54321 -U melsa -d postgres -qc "CREAT
 
 # Redis
 redis-server --bind 127.0.0.1 --port 63791 --dir "$servers" --save "" --daemonize yes >/dev/null
+
+# OpenSSH (the SSH tunnel tests): sshd on 127.0.0.1:2222 with its own host key and config in the
+# temp folder; root signs in with a key listed in the temp folder's authorized_keys (no password
+# sign-in). Keys made here, each a pair in $servers/ssh: client_key (no passphrase),
+# client_key_enc (passphrase melsa-key-pass) are authorized; other_key is not. The tests find the
+# folder through MELSAVEL_SSH_DIR.
+command -v /usr/sbin/sshd >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -qq openssh-server >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq openssh-server >/dev/null; }; }
+mkdir -p /run/sshd "$servers/ssh" && chmod 700 "$servers/ssh"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/host_key"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/client_key"
+ssh-keygen -q -t ed25519 -N melsa-key-pass -f "$servers/ssh/client_key_enc"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/other_key"
+cat "$servers/ssh/client_key.pub" "$servers/ssh/client_key_enc.pub" >"$servers/ssh/authorized_keys"
+cat >"$servers/ssh/sshd_config" <<CONF
+ListenAddress 127.0.0.1:2222
+HostKey $servers/ssh/host_key
+PidFile $servers/ssh/sshd.pid
+AuthorizedKeysFile $servers/ssh/authorized_keys
+StrictModes no
+PermitRootLogin prohibit-password
+PubkeyAuthentication yes
+PasswordAuthentication no
+KbdInteractiveAuthentication no
+UsePAM no
+AllowTcpForwarding local
+CONF
+/usr/sbin/sshd -f "$servers/ssh/sshd_config" -E "$servers/ssh/sshd.log"
+export MELSAVEL_SSH_DIR="$servers/ssh"
