@@ -1,11 +1,14 @@
 #!/usr/bin/env bash
 # Sourced by tests/run.sh: installs the database servers the driver tests use when they are missing
-# (Debian's mariadb-server, postgresql, redis-server; pip's moto), starts each in a temp folder on 127.0.0.1
-# only, with the user, password and database the tests sign in with, and stops them when the run ends.
+# (Debian's mariadb-server, postgresql, redis-server, openssh-server; pip's moto), starts each in a temp
+# folder on 127.0.0.1 only, with the user, password and database the tests sign in with, and stops them
+# when the run ends.
 # The tests find them at these ports:
 #   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791,
 #   moto (local DynamoDB, any region/key/secret) 127.0.0.1:50051
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
+#   OpenSSH 127.0.0.1:2222: root signs in with the keys made in the folder MELSAVEL_SSH_DIR
+#   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
@@ -23,6 +26,7 @@ stop_servers() {
   [ -d "$servers/pg" ] && su postgres -s /bin/sh -c "$pgbin/pg_ctl -D '$servers/pg' -m fast stop" >/dev/null 2>&1
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
+  [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
   sleep 1
   rm -rf "$servers"
 }
@@ -51,3 +55,31 @@ command -v moto_server >/dev/null || pip install -q "moto[server]" >/dev/null
 moto_server -H 127.0.0.1 -p 50051 >"$servers/moto.log" 2>&1 &
 echo $! >"$servers/moto.pid"
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/50051) 2>/dev/null && break; sleep 0.5; done
+
+# OpenSSH (the SSH tunnel tests): sshd on 127.0.0.1:2222 with its own host key and config in the
+# temp folder; root signs in with a key listed in the temp folder's authorized_keys (no password
+# sign-in). Keys made here, each a pair in $servers/ssh: client_key (no passphrase),
+# client_key_enc (passphrase melsa-key-pass) are authorized; other_key is not. The tests find the
+# folder through MELSAVEL_SSH_DIR.
+command -v /usr/sbin/sshd >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -qq openssh-server >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq openssh-server >/dev/null; }; }
+mkdir -p /run/sshd "$servers/ssh" && chmod 700 "$servers/ssh"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/host_key"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/client_key"
+ssh-keygen -q -t ed25519 -N melsa-key-pass -f "$servers/ssh/client_key_enc"
+ssh-keygen -q -t ed25519 -N "" -f "$servers/ssh/other_key"
+cat "$servers/ssh/client_key.pub" "$servers/ssh/client_key_enc.pub" >"$servers/ssh/authorized_keys"
+cat >"$servers/ssh/sshd_config" <<CONF
+ListenAddress 127.0.0.1:2222
+HostKey $servers/ssh/host_key
+PidFile $servers/ssh/sshd.pid
+AuthorizedKeysFile $servers/ssh/authorized_keys
+StrictModes no
+PermitRootLogin prohibit-password
+PubkeyAuthentication yes
+PasswordAuthentication no
+KbdInteractiveAuthentication no
+UsePAM no
+AllowTcpForwarding local
+CONF
+/usr/sbin/sshd -f "$servers/ssh/sshd_config" -E "$servers/ssh/sshd.log"
+export MELSAVEL_SSH_DIR="$servers/ssh"
