@@ -76,7 +76,7 @@ namespace MelsaVel.Source.Service
         }
 
         public static IEnumerable<QuerySearchItem> History(Connection connection)
-            => HistoryEntries(HistoryService.HistoryPath() + "\\" + connection.ID);
+            => HistoryEntries(Path.Combine(HistoryService.HistoryPath(), connection.ID));
 
         /// <summary>
         /// Lazy sequence: each day folder is read only when enumeration reaches it.
