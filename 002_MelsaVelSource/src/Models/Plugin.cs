@@ -35,7 +35,8 @@ namespace MelsaVel.Source.Models
 
         public void Load(JObject json)
         {
-            if (json == null) return;
+            // No JSON (an empty or malformed manifest) is an error: PluginService skips that plugin.
+            if (json == null) throw new System.FormatException("The plugin manifest is no JSON.");
             Identifier = Text(json, "identifier");
             Name = Text(json, "name");
             Version = Text(json, "version");
