@@ -48,6 +48,7 @@ namespace MelsaVel
         {
             AppDelegate.RegisterUriScheme();
             AppDelegate.SetupCheckForUpdate();
+            AppDelegate.ReloadPlugins();
             BackupScheduler.Shared.Start();
 
             bool isIntegrationUrl = argument != null && MCPAppIntegration.ParseIntegrationUrl(argument) != null;
