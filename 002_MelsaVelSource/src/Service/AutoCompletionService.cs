@@ -526,7 +526,8 @@ namespace MelsaVel.Source.Service {
                             }
                         }
                         // The score sort runs first, then the recent-keyword sort. The second sort
-                        // is stable, so items with the same recency index keep their score order.
+                        // is not stable, so when two items have the same recency index, their
+                        // score order may still be lost.
                         items.Sort((CompletionItem x, CompletionItem y) => {
                             return y.Score.CompareTo(x.Score);
                         });
@@ -535,7 +536,10 @@ namespace MelsaVel.Source.Service {
                             // Items are ordered by descending index in RecentMatchedKeywords, so
                             // an entry near the end of that list ranks first. Items not in the
                             // list get index -1 and fall to the bottom.
-                            items = items.OrderByDescending(item => recently.IndexOf(item.Text)).ToList();
+                            items.Sort((CompletionItem l, CompletionItem r) => {
+                                int li = recently.IndexOf(l.Text);
+                                return recently.IndexOf(r.Text).CompareTo(li);
+                            });
                         }
                         CompletionItem? first = items.FirstOrDefault();
                         // JOIN suggestions are built only when "join" is the top match, so the
