@@ -72,8 +72,18 @@ namespace MelsaVel.App.Tests
         }
     }
 
+    /// <summary>
+    /// One server for the whole collection: MCPServerManager takes its host lock (a Mutex, owned
+    /// by a thread) on one thread and, without the app's UI thread, releases it on another, so a
+    /// second start in this process would find the lock held.
+    /// </summary>
+    [CollectionDefinition("Saved connections")]
+    public class SavedConnectionsCollection : ICollectionFixture<McpServerFixture>
+    {
+    }
+
     [Collection("Saved connections")]
-    public class McpServerTests : IClassFixture<McpServerFixture>
+    public class McpServerTests
     {
         private readonly McpServerFixture server;
 

@@ -32,6 +32,13 @@ namespace MelsaVel.Source.MCP
             "OPTIMIZE", "ATTACH", "DETACH", "KILL", "SHUTDOWN", "BACKUP", "RESTORE", "DBCC"
         };
 
+        /// <summary>Drivers whose strings and quoted names read a backslash as itself.</summary>
+        private static readonly HashSet<SQLDriver> StandardStrings = new HashSet<SQLDriver>
+        {
+            SQLDriver.PostgreSQL, SQLDriver.Greenplum, SQLDriver.Cockroach, SQLDriver.MicrosoftSQLServer, SQLDriver.Oracle,
+            SQLDriver.SQLite, SQLDriver.DuckDB
+        };
+
         /// <summary>SQLite pragmas that take an argument in parentheses and only report.</summary>
         private static readonly HashSet<string> ReportingPragmas = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -281,7 +288,8 @@ namespace MelsaVel.Source.MCP
                 }
                 else if (c == '\'' || c == '"' || c == '`')
                 {
-                    i = SkipQuoted(text, i, c);
+                    // Standard SQL strings take no backslash escapes; PostgreSQL's E'...' does.
+                    i = SkipQuoted(text, i, c, !StandardStrings.Contains(driver) || (i > 0 && (text[i - 1] == 'E' || text[i - 1] == 'e')));
                 }
                 else if (c == '[' && driver == SQLDriver.MicrosoftSQLServer)
                 {
@@ -306,12 +314,12 @@ namespace MelsaVel.Source.MCP
             return words;
         }
 
-        private static int SkipQuoted(string text, int start, char quote)
+        private static int SkipQuoted(string text, int start, char quote, bool backslashEscapes)
         {
             int i = start + 1;
             while (i < text.Length)
             {
-                if (text[i] == '\\' && quote != '`')
+                if (text[i] == '\\' && quote != '`' && backslashEscapes)
                 {
                     i += 2;
                     continue;
