@@ -134,7 +134,7 @@ namespace MelsaVel.App.Tests
 
             const string query = "SELECT name FROM mcp_people WHERE id = 2; SELECT count(*) AS n FROM mcp_people;";
             Assert.Equal(QueryTier.Safe, QueryClassifier.ClassifyTier(query, service).Tier);
-            var (statements, single) = QueryClassifier.SplitQueries(service, query, found.AdvancedSafeMode == 1);
+            var (statements, single) = QueryClassifier.SplitQueries(service, query, service.connection.AdvancedSafeMode == 1);
             Assert.False(single);
             var results = statements.Select(s => service.ExecuteQuery(new QueryParams(s, QueryType.Data, "", null, QuerySyntax.Command))).ToList();
             Assert.All(results, r => Assert.True(r.Status == 0, r.Message));
