@@ -28,6 +28,7 @@ namespace MelsaVel.App.Tests
     /// (GetCompletionItemsAsync without a name before the dot, GetCompletionTablesAndColumnsAsync
     /// with one), by reflection since both are private.
     /// </summary>
+    [Collection("App settings")]
     public class AutoCompletionTests : IDisposable
     {
         private static readonly Type RequestType = typeof(AutoCompletionService).GetNestedType("CompletionRequest", BindingFlags.NonPublic);

@@ -17,6 +17,7 @@ namespace MelsaVel.App.Tests
     /// The query history (what the workspace records after a run, the history tab's day list, the
     /// history search), the retention question's judging of old days, and the editors' recent SQL.
     /// </summary>
+    [Collection("App settings")]
     public class HistoryTests : IDisposable
     {
         private readonly List<string> folders = new List<string>();

@@ -10,13 +10,21 @@ using Xunit;
 
 namespace MelsaVel.App.Tests
 {
+    /// <summary>AppDelegate.AppSetting is one static the whole app reads: its changers run alone.</summary>
+    [CollectionDefinition("App settings", DisableParallelization = true)]
+    public class AppSettingsCollection
+    {
+    }
+
     /// <summary>
     /// Preferences and shortcuts as the app keeps them: AppDelegate.AppSetting changed and saved
     /// the way PreferencesWindow does it, then SettingService.LoadSettings as the app's start runs
     /// it; KeymapService's rebinding, conflicts and stored gesture form. AppDelegate.AppSetting is
     /// a static that other classes read: each test works on a copy set in its place, and the
-    /// original object and its file come back after.
+    /// original object and its file come back after; the classes that change the settings run in
+    /// the "App settings" collection, alone.
     /// </summary>
+    [Collection("App settings")]
     public class SettingsTests : IDisposable
     {
         private static string JsonPath => SettingConstants.JsonSettingPath;
