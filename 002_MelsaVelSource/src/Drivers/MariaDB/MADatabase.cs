@@ -2275,7 +2275,10 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         }
 
         var def = row.EditedRaw("column_default");
-        if (def != null && !string.IsNullOrEmpty(def))
+        // An expression default (a constant) is written as it is, as in InsertItemQuery.
+        if (row.Constant("column_default") is { } constDefault && constDefault != "DEFAULT")
+            query += " DEFAULT " + constDefault;
+        else if (def != null && !string.IsNullOrEmpty(def))
         {
             // Bit defaults, and temporal defaults that do not start with a digit (such as
             // CURRENT_TIMESTAMP), are written unquoted. Every other default is single-quoted.
@@ -2776,6 +2779,8 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
                     }
                 }
             }
+            // A default loaded from information_schema is already SQL (NULL, 'text', current_timestamp()).
+            if (!row.IsModified("column_default")) isSingleQuote = false;
         }
 
         // A null def stays null through quoting only if AddSingleQuote returns null for null

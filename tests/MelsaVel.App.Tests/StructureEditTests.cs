@@ -1,0 +1,407 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelsaVel.Source.Drivers.MariaDB;
+using MelsaVel.Source.Drivers.PostgreSQL;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Models;
+using MelsaVel.Source.Service;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>
+    /// Editing a table's structure and creating tables and databases, below the WPF screens, in
+    /// the order the screens run it: the structure tab loads the columns with
+    /// DatabaseService.FetchStructure, FormatStructureResult and GetStructureColumns (the index
+    /// tab with FetchIndex); the grid adds a column with SQLItem.AddEmptyRow and edits a cell
+    /// with Update, then AddUpdateRow; the default window's string tab is Update, its expression
+    /// tab UpdateConstant; ForeignKeyWindow adds a SQLForeignKey marked WillInsert; the sidebar's
+    /// new table is CreateTableStructure and AddTable, its delete sets WillDelete with the
+    /// DeleteItemValidationWindow choices. The commit (WorkspaceController.CommitChangesCore and
+    /// CommitQueries) shows DatabaseHelper.GenerateSQL, runs it with ProcessWithTransaction and
+    /// then reloads. The grid, windows and alerts themselves are WPF and are not reached.
+    /// </summary>
+    internal static class StructureEdit
+    {
+        /// <summary>A structure or index row as the grid adds it, with the cells the user typed.</summary>
+        internal static RowInterface AddRow(SQLItem item, RowType type, List<ColumnInterface> columns, params (string column, string value)[] cells)
+        {
+            var row = item.AddEmptyRow(type, columns, new List<string>(), false);
+            foreach (var (column, value) in cells) Edit(item, type, row, column, value);
+            return row;
+        }
+
+        /// <summary>A cell edit as the grid commits it.</summary>
+        internal static void Edit(SQLItem item, RowType type, RowInterface row, string column, string value)
+        {
+            row.Update(value, row.AllColumns.Single(c => c.Name == column).Index);
+            item.AddUpdateRow(type, row);
+        }
+
+        /// <summary>The default window's expression tab.</summary>
+        internal static void Expression(SQLItem item, RowInterface row, string expression)
+        {
+            row.UpdateConstant(expression, row.AllColumns.Single(c => c.Name == "column_default").Index);
+            item.AddUpdateRow(RowType.Structure, row);
+        }
+
+        /// <summary>The structure tab's load of the columns.</summary>
+        internal static (QueryResultInterface result, List<ColumnInterface> columns) Structure(DatabaseService service, SQLItem item)
+        {
+            var result = service.FetchStructure(item);
+            Assert.True(result.Status == 0, result.Message);
+            DatabaseHelper.FormatStructureResult(service, item, result);
+            return (result, DatabaseHelper.GetStructureColumns(result.Columns, item));
+        }
+
+        internal static RowInterface Column(QueryResultInterface structure, string name) =>
+            structure.Rows.Single(r => r.Raw("column_name") == name);
+
+        /// <summary>A foreign key as ForeignKeyWindow commits a new one.</summary>
+        internal static SQLForeignKey AddForeignKey(SQLItem child, SQLItem parent, string childColumn, string parentColumn, string onDelete)
+        {
+            var key = new SQLForeignKey("", "", "", new List<string>(), "", "", new List<string>(), "", "") { WillInsert = true };
+            key.ChildName = child.Name;
+            key.ChildSchema = child.Schema;
+            key.ParentName = parent.Name;
+            key.ParentSchema = parent.Schema;
+            key.ParentNames = new List<string>();
+            key.ParentColumns = new List<string> { parentColumn };
+            key.ChildColumns = new List<string> { childColumn };
+            key.OnUpdate = "NO ACTION";
+            key.OnDelete = onDelete;
+            child.ForeignKeys.Add(key);
+            return key;
+        }
+
+        /// <summary>
+        /// The statements the commit shows, then their run as CommitQueries does it; on success
+        /// the pending changes are dropped and the session reloads.
+        /// </summary>
+        internal static (List<string> sql, bool ok, QueryResultInterface error) Commit(DatabaseService service)
+        {
+            var sql = DatabaseHelper.GenerateSQL(service, out var singleRow, out _);
+            var (ok, error) = service.ProcessWithTransaction(sql.Select(q => new QueryParams(q, QueryType.Data) { ExpectedMaxRows = singleRow.Contains(q) ? 1 : null }));
+            if (ok)
+            {
+                DatabaseHelper.DiscardChanges(service);
+                service.ReloadData();
+            }
+            return (sql, ok, error);
+        }
+    }
+
+    public class PostgresStructureEditTests : IDisposable
+    {
+        private readonly string schema = "s2st_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly List<string> databases = new List<string>();
+        private readonly DatabaseService service = new DatabaseService(new Connection { DriverName = "PostgreSQL", LazyLoadSchemaItems = 1 });
+        private readonly PGDatabase database = new PGDatabase();
+
+        public PostgresStructureEditTests()
+        {
+            var p = new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0);
+            Assert.True(database.Connect(p), database.LastError());
+            service.database = database;
+            service.DatabaseName = "shop";
+            service.SchemaName = schema;
+            Run("CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".teams (id integer PRIMARY KEY, name text); " +
+                "CREATE TABLE " + schema + ".people (id integer PRIMARY KEY, name text, age integer, team_id integer);");
+            service.ReloadData();
+        }
+
+        private void Run(string sql)
+        {
+            var result = service.ExecuteQuery(new QueryParams(sql));
+            Assert.True(result.Status == 0, result.Message);
+        }
+
+        private SQLItem Table(string name) => service.Tables.Single(t => t.Name == name);
+
+        public void Dispose()
+        {
+            var c = database.AvailableConnection();
+            c?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
+            foreach (var name in databases) c?.Execute(new QueryParams("DROP DATABASE IF EXISTS \"" + name + "\";"));
+            database.Close();
+            service.Shutdown();
+        }
+
+        [Fact]
+        public void StructureCommitRenamesRetypesAddsADefaultedColumnAnIndexAndAForeignKey()
+        {
+            var people = Table("people");
+            var (structure, columns) = StructureEdit.Structure(service, people);
+            StructureEdit.Edit(people, RowType.Structure, StructureEdit.Column(structure, "name"), "column_name", "full_name");
+            StructureEdit.Edit(people, RowType.Structure, StructureEdit.Column(structure, "age"), "data_type", "bigint");
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "status"), ("data_type", "text"), ("column_default", "new"));
+            var index = service.FetchIndex(people);
+            StructureEdit.AddRow(people, RowType.Index, index.Columns, ("column_name", "status"));
+            StructureEdit.AddForeignKey(people, Table("teams"), "team_id", "id", "CASCADE");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            var t = "\"" + schema + "\".\"people\"";
+            Assert.Equal(new[]
+            {
+                "ALTER TABLE " + t + " RENAME COLUMN \"name\" TO \"full_name\";",
+                "ALTER TABLE " + t + " ALTER COLUMN \"age\" SET DATA TYPE bigint;",
+                "ALTER TABLE " + t + "\nADD COLUMN \"status\" text DEFAULT 'new';",
+                "CREATE INDEX \"people_status_idx\" ON " + t + " USING BTREE (\"status\");",
+                "ALTER TABLE " + t + " ADD FOREIGN KEY (\"team_id\") REFERENCES \"" + schema + "\".\"teams\" (\"id\") ON DELETE CASCADE;",
+            }, sql);
+
+            // Read back as the structure and index tabs load them after the reload.
+            people = Table("people");
+            var (after, _) = StructureEdit.Structure(service, people);
+            Assert.Equal(new[] { "id", "full_name", "age", "team_id", "status" }, after.Rows.Select(r => r.Raw("column_name")));
+            Assert.Equal("bigint", StructureEdit.Column(after, "age").Raw("format_type"));
+            Assert.Equal("'new'::text", StructureEdit.Column(after, "status").Raw("column_default"));
+            Assert.Equal(schema + ".teams (id)", StructureEdit.Column(after, "team_id").Raw("foreign_key"));
+            var indexes = service.FetchIndex(people);
+            Assert.Contains(indexes.Rows, r => r.Raw("index_name") == "people_status_idx" && r.Raw("column_name") == "status");
+            var key = Assert.Single(people.ForeignKeys);
+            Assert.Equal((schema, "teams", "id", "team_id", "CASCADE"), (key.ParentSchema, key.ParentName, key.ParentColumns.Single(), key.ChildColumns.Single(), key.OnDelete));
+        }
+
+        [Fact]
+        public void NewTableIsCreatedUnderItsQuotedNameAndDroppedWithCascade()
+        {
+            // The sidebar's new table, renamed to a name with capitals and a space, with a column
+            // named by a reserved word.
+            var item = new SQLItem("", schema, "untitled_table_" + (service.Tables.Count + 1), "table", database) { WillInsert = true };
+            item.CreateTableStructure();
+            service.AddTable(item);
+            item.UpdateName("Order Items");
+            StructureEdit.AddRow(item, RowType.Structure, item.WillInsertColumns.Single().AllColumns, ("column_name", "user"), ("data_type", "text"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE TABLE \"" + schema + "\".\"Order Items\" (\"id\" text,\"user\" text, PRIMARY KEY (\"id\"));" }, sql);
+            var created = Table("Order Items");
+            Assert.Equal(new[] { "id", "user" }, StructureEdit.Structure(service, created).result.Rows.Select(r => r.Raw("column_name")));
+            Assert.Equal(new List<string> { "id" }, created.Primary);
+
+            // Deleted from the sidebar with "cascade" ticked: the view on it goes too.
+            Run("CREATE VIEW " + schema + ".items_v AS SELECT * FROM " + schema + ".\"Order Items\";");
+            service.ReloadData();
+            var doomed = Table("Order Items");
+            doomed.WillDelete = true;
+            doomed.WillCascade = true;
+
+            (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "DROP TABLE \"" + schema + "\".\"Order Items\" CASCADE;" }, sql);
+            Assert.DoesNotContain(service.Tables, t => t.Name == "Order Items" || t.Name == "items_v");
+        }
+
+        [Fact]
+        public void DatabaseIsCreatedUnderItsQuotedNameADuplicateIsReportedAndItDrops()
+        {
+            var name = "S2St " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            databases.Add(name);
+
+            var created = service.CreateDatabase(name, "Default", "Default");
+            Assert.True(created.IsOk, created.Message);
+            service.LoadDatabases();
+            Assert.Contains(service.Databases, d => d.Name == name);
+
+            var again = service.CreateDatabase(name, "Default", "Default");
+            Assert.False(again.IsOk);
+            Assert.Contains("database \"" + name + "\" already exists", again.Message);
+
+            var dropped = service.DropDatabase(name);
+            Assert.True(dropped.IsOk, dropped.Message);
+            service.LoadDatabases();
+            Assert.DoesNotContain(service.Databases, d => d.Name == name);
+        }
+
+        [Fact]
+        public void DefaultIsWrittenAsAnExpressionOrAsALiteralByItsTabAndType()
+        {
+            var people = Table("people");
+            var (_, columns) = StructureEdit.Structure(service, people);
+            // Expression tab: written as it is.
+            var created = StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "created"), ("data_type", "timestamp"));
+            StructureEdit.Expression(people, created, "now()");
+            // String tab: a number stays bare for a numeric type, a date starting with a digit and
+            // any text are quoted (the quote inside doubled).
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "qty"), ("data_type", "integer"), ("column_default", "5"));
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "due"), ("data_type", "date"), ("column_default", "2026-01-31"));
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "note"), ("data_type", "text"), ("column_default", "it's"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[]
+            {
+                "ALTER TABLE \"" + schema + "\".\"people\"\nADD COLUMN \"created\" timestamp DEFAULT now(),\nADD COLUMN \"qty\" integer DEFAULT 5," +
+                "\nADD COLUMN \"due\" date DEFAULT '2026-01-31',\nADD COLUMN \"note\" text DEFAULT 'it''s';",
+            }, sql);
+            var after = StructureEdit.Structure(service, Table("people")).result;
+            Assert.Equal(new[] { "now()", "5", "'2026-01-31'::date", "'it''s'::text" },
+                new[] { "created", "qty", "due", "note" }.Select(c => StructureEdit.Column(after, c).Raw("column_default")));
+        }
+
+        [Fact]
+        public void FailingForeignKeyIsReportedAndTheColumnAddedBeforeItIsRolledBack()
+        {
+            var people = Table("people");
+            var (_, columns) = StructureEdit.Structure(service, people);
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "owner"), ("data_type", "text"));
+            // teams.name has no unique constraint: the key cannot be made.
+            StructureEdit.AddForeignKey(people, Table("teams"), "owner", "name", "NO ACTION");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.False(ok);
+            Assert.Equal(2, sql.Count);
+            Assert.StartsWith("ALTER TABLE \"" + schema + "\".\"people\"\nADD COLUMN \"owner\" text", sql[0]);
+            Assert.Contains("there is no unique constraint matching given keys for referenced table \"teams\"", error.Message);
+            service.ReloadData();
+            Assert.DoesNotContain("owner", StructureEdit.Structure(service, Table("people")).result.Rows.Select(r => r.Raw("column_name")));
+        }
+    }
+
+    public class MariaDbStructureEditTests : IDisposable
+    {
+        private readonly string prefix = "s2st_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly DatabaseService service = new DatabaseService(new Connection { DriverName = "MariaDB" });
+        private readonly MADatabase database = new MADatabase();
+
+        public MariaDbStructureEditTests()
+        {
+            var p = new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, new List<string>(), "", "", 0);
+            Assert.True(database.Connect(p), database.LastError());
+            service.database = database;
+            service.DatabaseName = "shop";
+            Run("CREATE TABLE " + prefix + "_teams (id INT PRIMARY KEY);");
+            Run("CREATE TABLE " + prefix + "_people (id INT PRIMARY KEY, name VARCHAR(50), age INT, team_id INT);");
+            service.ReloadData();
+        }
+
+        private void Run(string sql)
+        {
+            var result = database.AvailableConnection().Execute(new QueryParams(sql));
+            Assert.True(result.Status == 0, result.Message);
+        }
+
+        private SQLItem Table(string name) => service.Tables.Single(t => t.Name == prefix + name);
+
+        public void Dispose()
+        {
+            var c = database.AvailableConnection();
+            c?.Execute(new QueryParams("SET FOREIGN_KEY_CHECKS=0;"));
+            c?.Execute(new QueryParams("DROP TABLE IF EXISTS `" + prefix + "_people`, `" + prefix + "_teams`, `" + prefix + "_Log`;"));
+            c?.Execute(new QueryParams("SET FOREIGN_KEY_CHECKS=1;"));
+            c?.Execute(new QueryParams("DROP DATABASE IF EXISTS `" + prefix + "_db`;"));
+        }
+
+        [Fact]
+        public void StructureCommitIsOneAlterTableWhoseChangeClausesKeepTheLoadedDefault()
+        {
+            var people = Table("_people");
+            var (structure, columns) = StructureEdit.Structure(service, people);
+            var name = StructureEdit.Column(structure, "name");
+            StructureEdit.Edit(people, RowType.Structure, name, "column_name", "full name");
+            StructureEdit.Edit(people, RowType.Structure, StructureEdit.Column(structure, "age"), "data_type", "bigint");
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "order"), ("data_type", "varchar(20)"), ("column_default", "new"));
+            StructureEdit.AddRow(people, RowType.Index, service.FetchIndex(people).Columns, ("index_name", "idx_order"), ("column_name", "order"));
+            StructureEdit.AddForeignKey(people, Table("_teams"), "team_id", "id", "SET NULL");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            var t = "`shop`.`" + prefix + "_people`";
+            Assert.Equal(new[]
+            {
+                "ALTER TABLE " + t + "\nCHANGE `name` `full name` varchar(50) CHARACTER SET " + name.Raw("character_set") + " COLLATE " + name.Raw("collation") +
+                " NULL DEFAULT NULL COMMENT '',\nCHANGE `age` `age` bigint NULL DEFAULT NULL COMMENT '',\nADD COLUMN `order` varchar(20) DEFAULT 'new' COMMENT ''," +
+                "\nADD INDEX `idx_order` (`order`);",
+                "ALTER TABLE " + t + " ADD FOREIGN KEY (`team_id`) REFERENCES `shop`.`" + prefix + "_teams` (`id`) ON DELETE SET NULL;",
+            }, sql);
+
+            people = Table("_people");
+            var after = StructureEdit.Structure(service, people).result;
+            Assert.Equal(new[] { "id", "full name", "age", "team_id", "order" }, after.Rows.Select(r => r.Raw("column_name")));
+            // The renamed column keeps its NULL default (not the text 'NULL').
+            Assert.Equal(new[] { "NULL", "bigint(20)", "'new'" },
+                new[] { StructureEdit.Column(after, "full name").Raw("column_default"), StructureEdit.Column(after, "age").Raw("data_type"), StructureEdit.Column(after, "order").Raw("column_default") });
+            Assert.Contains(service.FetchIndex(people).Rows, r => r.Raw("index_name") == "idx_order" && r.Raw("column_name") == "order");
+            var key = Assert.Single(people.ForeignKeys);
+            Assert.Equal((prefix + "_teams", "id", "team_id", "SET NULL"), (key.ParentName, key.ParentColumns.Single(), key.ChildColumns.Single(), key.OnDelete));
+        }
+
+        [Fact]
+        public void AddedColumnsDefaultIsWrittenAsAnExpressionOrAsALiteralByItsTab()
+        {
+            var people = Table("_people");
+            var (_, columns) = StructureEdit.Structure(service, people);
+            var uid = StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "uid"), ("data_type", "varchar(36)"));
+            StructureEdit.Expression(people, uid, "uuid()");
+            StructureEdit.AddRow(people, RowType.Structure, columns, ("column_name", "note"), ("data_type", "varchar(20)"), ("column_default", "it's"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "ALTER TABLE `shop`.`" + prefix + "_people`\nADD COLUMN `uid` varchar(36) DEFAULT uuid() COMMENT '',\nADD COLUMN `note` varchar(20) DEFAULT 'it''s' COMMENT '';" }, sql);
+            var after = StructureEdit.Structure(service, Table("_people")).result;
+            Assert.Equal(new[] { "uuid()", "'it''s'" }, new[] { "uid", "note" }.Select(c => StructureEdit.Column(after, c).Raw("column_default")));
+        }
+
+        [Fact]
+        public void NewTableIsCreatedAndAReferencedTableDropsWithForeignKeyChecksOff()
+        {
+            var item = new SQLItem("", "shop", "untitled_table_" + (service.Tables.Count + 1), "table", database) { WillInsert = true };
+            item.CreateTableStructure();
+            service.AddTable(item);
+            item.UpdateName(prefix + "_Log");
+            var id = item.WillInsertColumns.Single();
+            StructureEdit.Edit(item, RowType.Structure, id, "data_type", "INT");
+            StructureEdit.AddRow(item, RowType.Structure, id.AllColumns, ("column_name", "note"), ("data_type", "TEXT"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE TABLE `shop`.`" + prefix + "_Log` (`id` INT,`note` TEXT, PRIMARY KEY (`id`));" }, sql);
+            Assert.Equal(new[] { "id", "note" }, StructureEdit.Structure(service, Table("_Log")).result.Rows.Select(r => r.Raw("column_name")));
+
+            // teams is referenced by people: deleted with "ignore foreign key checks" ticked.
+            Run("ALTER TABLE " + prefix + "_people ADD FOREIGN KEY (team_id) REFERENCES " + prefix + "_teams (id);");
+            service.ReloadData();
+            var teams = Table("_teams");
+            teams.WillDelete = true;
+            teams.WillIgnoreForeignKey = true;
+
+            (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "SET FOREIGN_KEY_CHECKS=0;", "DROP TABLE `shop`.`" + prefix + "_teams`;", "SET FOREIGN_KEY_CHECKS=1;" }, sql);
+            Assert.DoesNotContain(service.Tables, t => t.Name == prefix + "_teams");
+        }
+
+        [Fact]
+        public void DatabaseIsCreatedWithTheChosenCharacterSetAndCollationAndDrops()
+        {
+            var name = prefix + "_db";
+
+            var created = service.CreateDatabase(name, "utf8mb4", "utf8mb4_bin");
+
+            Assert.True(created.IsOk, created.Message);
+            var schemata = database.AvailableConnection().Execute(new QueryParams(
+                "SELECT default_character_set_name AS cs, default_collation_name AS co FROM information_schema.schemata WHERE schema_name='" + name + "';"));
+            Assert.Equal(("utf8mb4", "utf8mb4_bin"), (schemata.Rows.Single().Raw("cs"), schemata.Rows.Single().Raw("co")));
+            var dropped = service.DropDatabase(name);
+            Assert.True(dropped.IsOk, dropped.Message);
+            service.LoadDatabases();
+            Assert.DoesNotContain(service.Databases, d => d.Name == name);
+        }
+    }
+}
