@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelsaVel.Source.Drivers.PostgreSQL;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Models;
+using MelsaVel.Source.Service;
+using MelsaVel.Source.Windows.Workspace;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>
+    /// Editing a table's data and committing it, against the test PostgreSQL server. The grid
+    /// (TableContentV4, WPF) is not created: each test makes the calls it makes on the service and
+    /// the item — ApplyEditedValue (undo entry, row.Update, item.AddUpdateRow), TryAddEmptyRow
+    /// (item.AddEmptyRow), MarkRowsDeleted (WillDelete, AddUpdateRow) — on rows fetched the way
+    /// TableTab fetches them (FetchRowQuery, compact rows), after TableTab's LoadTableMetaData.
+    /// The commit is WorkspaceController.CommitChangesCore/CommitQueries below their WPF calls:
+    /// DatabaseHelper.GenerateSQL (the text the review shows), NoWhereWarning.Check on the row
+    /// statements, ProcessWithTransaction with one expected row for single-row statements.
+    /// </summary>
+    public class RowEditTests : IDisposable
+    {
+        private readonly string schema = "s2row_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly DatabaseService service = new DatabaseService(new Connection { DriverName = "PostgreSQL", LazyLoadSchemaItems = 1, SafeMode = 1 });
+        private readonly PGDatabase database = new PGDatabase();
+        private bool opened;
+
+        private void Open(string tables)
+        {
+            Assert.True(database.Connect(new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0)), database.LastError());
+            opened = true;
+            service.database = database;
+            service.DatabaseName = "shop";
+            service.SchemaName = schema;
+            Run("CREATE SCHEMA " + schema + "; " + tables);
+            service.ReloadData();
+        }
+
+        private QueryResultInterface Run(string sql)
+        {
+            var result = service.ExecuteQuery(new QueryParams(sql));
+            Assert.True(result.Status == 0, result.Message);
+            return result;
+        }
+
+        /// <summary>The table tab opening an item: its metadata, then its rows as compact rows.</summary>
+        private (SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns) OpenTable(string name)
+        {
+            var item = service.Tables.Single(t => t.Name == name);
+            item.MetaLoaded = true;
+            service.LoadTableMetaData(item);
+            var query = service.FetchRowQuery(item, null, 0, 1000, "", "", false, 0);
+            query.UseCompactRows = true;
+            var rows = new List<RowInterface>();
+            List<ColumnInterface> columns = null;
+            service.ExecuteQuery(query, (finished, res) => { Assert.Equal(0, res.Status); rows.AddRange(res.Rows); columns = res.Columns; });
+            return (item, rows, columns);
+        }
+
+        /// <summary>TableContentV4.ApplyEditedValue for a data cell.</summary>
+        private void Edit(SQLItem item, RowInterface row, ColumnInterface column, string newValue)
+        {
+            service.AddUndoStack(item, RowType.Data, row, column, ActionType.Modified);
+            if (column.IsString()) row.Update(newValue, column.Index);
+            else if (string.IsNullOrEmpty(newValue) || string.Equals(newValue, "NULL", StringComparison.OrdinalIgnoreCase)) row.Update(null, column.Index);
+            else if (column.IsMoment() && (string.Equals(newValue, "CURRENT_TIMESTAMP", StringComparison.OrdinalIgnoreCase) || string.Equals(newValue, "NOW()", StringComparison.OrdinalIgnoreCase))) row.UpdateConstant(newValue, column.Index);
+            else row.Update(newValue, column.Index);
+            item.AddUpdateRow(RowType.Data, row);
+        }
+
+        /// <summary>TableContentV4.TryAddEmptyRow as AddEmptyRow calls it.</summary>
+        private RowInterface AddRow(SQLItem item, List<ColumnInterface> columns, int index)
+        {
+            var row = item.AddEmptyRow(RowType.Data, columns, new List<string>(), false);
+            service.AddUndoStack(item, RowType.Data, new List<RowInterface> { row }, null, new List<int> { index }, ActionType.Add);
+            return row;
+        }
+
+        /// <summary>TableContentV4.MarkRowsDeleted for a stored row.</summary>
+        private void Delete(SQLItem item, RowInterface row, int index)
+        {
+            service.AddUndoStack(item, RowType.Data, new List<RowInterface> { row }, null, new List<int> { index }, ActionType.Delete);
+            row.WillDelete = true;
+            item.AddUpdateRow(RowType.Data, row);
+        }
+
+        /// <summary>WorkspaceController.CommitChangesCore and CommitQueries below their windows.</summary>
+        private (List<string> queries, List<NoWhereWarning.Flagged> flagged, bool ok, QueryResultInterface error) Commit()
+        {
+            DatabaseChangeFinalizeScope.Capture(service);
+            var queries = DatabaseHelper.GenerateSQL(service, out var singleRowQueries, out _);
+            var flagged = NoWhereWarning.Check(service, () => DatabaseHelper.GetRowChangeQueries(service));
+            var (ok, error) = service.ProcessWithTransaction(queries.Select(query => new QueryParams(query, QueryType.Data)
+            {
+                ExpectedMaxRows = singleRowQueries.Contains(query) ? 1 : null
+            }));
+            if (ok) DatabaseHelper.DiscardChanges(service);
+            return (queries, flagged, ok, error);
+        }
+
+        private List<string> Read(string sql) =>
+            Run(sql).Rows.Select(r => string.Join("|", r.AllColumns.Select(c => r.Raw(c.Index) ?? "∅"))).ToList();
+
+        public void Dispose()
+        {
+            if (opened)
+            {
+                database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
+            }
+            database.Close();
+            service.Shutdown();
+        }
+
+        [Fact]
+        public void EditInsertAndDeleteInTheGridCommitAsOneTransaction()
+        {
+            Open("CREATE TABLE " + schema + ".items (id integer PRIMARY KEY, name text, price numeric(8,2), note text);" +
+                 "INSERT INTO " + schema + ".items VALUES (1, 'Ann', 1.50, 'x'), (2, 'Bo', 2.00, 'y'), (3, 'Cy', 3.00, 'z');");
+            var (item, rows, columns) = OpenTable("items");
+            Assert.Equal(new[] { "id" }, item.Primary);
+            var col = columns.ToDictionary(c => c.Name);
+
+            Edit(item, rows[0], col["name"], "O'Brien \"Zoë\" 東京");
+            Edit(item, rows[0], col["note"], "NULL");
+            var added = AddRow(item, columns, rows.Count);
+            Edit(item, added, col["id"], "4");
+            Edit(item, added, col["name"], "it's");
+            Edit(item, added, col["price"], "12.5");
+            Delete(item, rows[1], 1);
+
+            var (queries, flagged, ok, error) = Commit();
+
+            Assert.Equal(new[]
+            {
+                "UPDATE \"" + schema + "\".\"items\" SET \"name\" = 'O''Brien \"Zoë\" 東京', \"note\" = 'NULL' WHERE \"id\" = 1;",
+                "DELETE FROM \"" + schema + "\".\"items\" WHERE (\"id\" = 2);",
+                "INSERT INTO \"" + schema + "\".\"items\" (\"id\", \"name\", \"price\") VALUES\n(4, 'it''s', 12.5);",
+            }, queries);
+            Assert.Empty(flagged);
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "1|O'Brien \"Zoë\" 東京|1.50|NULL", "3|Cy|3.00|z", "4|it's|12.50|∅" },
+                Read("SELECT id, name, price, note FROM " + schema + ".items ORDER BY id;"));
+            Assert.False(DatabaseHelper.IsModified(service));
+        }
+    }
+}
