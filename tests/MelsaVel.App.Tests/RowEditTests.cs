@@ -146,5 +146,130 @@ namespace MelsaVel.App.Tests
                 Read("SELECT id, name, price, note FROM " + schema + ".items ORDER BY id;"));
             Assert.False(DatabaseHelper.IsModified(service));
         }
+
+        [Fact]
+        public void TableWithoutKeyFindsTheRowByAllItsOriginalValuesAndTouchesOneDuplicate()
+        {
+            Open("CREATE TABLE " + schema + ".tags (label text, n integer, at date);" +
+                 "INSERT INTO " + schema + ".tags VALUES ('a', 1, NULL), ('a', 1, NULL), ('b', 2, '2026-01-02');");
+            var (item, rows, columns) = OpenTable("tags");
+            Assert.Empty(item.Primary);
+            var col = columns.ToDictionary(c => c.Name);
+
+            Edit(item, rows[0], col["label"], "c");
+            Delete(item, rows[1], 1);
+            var (queries, _, ok, error) = Commit();
+
+            // Every original value, NULL as IS NULL, inside the ctid lookup that pins one row.
+            var table = "\"" + schema + "\".\"tags\"";
+            var where = "\"label\" = 'a' AND \"n\" = 1 AND \"at\" IS NULL";
+            Assert.Equal(new[]
+            {
+                "UPDATE " + table + " SET \"label\" = 'c' WHERE (tableoid, ctid) = (SELECT tableoid, ctid FROM " + table + " WHERE " + where + " LIMIT 1);",
+                "DELETE FROM " + table + " WHERE (tableoid, ctid) = (SELECT tableoid, ctid FROM " + table + " WHERE (" + where + ") LIMIT 1);",
+            }, queries);
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "b|2|2026-01-02", "c|1|∅" }, Read("SELECT label, n, at FROM " + schema + ".tags ORDER BY label;"));
+        }
+
+        [Fact]
+        public void AUniqueKeyMatchingTwoRowsRollsTheCommitBackAndSavesAgainByRowIdentity()
+        {
+            // Without a primary key a unique index identifies rows, but it lets several NULLs in.
+            Open("CREATE TABLE " + schema + ".codes (code text UNIQUE, name text);" +
+                 "INSERT INTO " + schema + ".codes VALUES ('k', 'y'), (NULL, 'x'), (NULL, 'x');");
+            var (item, rows, columns) = OpenTable("codes");
+            var col = columns.ToDictionary(c => c.Name);
+            var nullRow = rows.First(r => r.Raw("code") == null);
+
+            Edit(item, rows.Single(r => r.Raw("code") == "k"), col["name"], "z");
+            Edit(item, nullRow, col["name"], "w");
+            var (queries, _, ok, error) = Commit();
+
+            Assert.Equal("UPDATE \"" + schema + "\".\"codes\" SET \"name\" = 'w' WHERE \"code\" IS NULL;", queries[1]);
+            Assert.False(ok);
+            var exceeded = Assert.IsType<RowCountExceededResult>(error);
+            Assert.Equal(2, exceeded.RecordsAffected);
+            Assert.Equal(queries[1], exceeded.Query.Raw);
+            // The first statement went back with the one that touched two rows.
+            Assert.Equal(new[] { "k|y", "∅|x", "∅|x" }, Read("SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
+
+            // WorkspaceController.ShowRowCountExceeded's "save again with row identity".
+            var located = DatabaseHelper.RowForStatement(exceeded.Query.Raw, service);
+            Assert.Same(nullRow, located.Value.row);
+            Assert.True(database.SupportsRowIdent(located.Value.item));
+            located.Value.item.SetUsesRowIdent(located.Value.row);
+            (_, _, ok, error) = Commit();
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "k|z", "∅|w", "∅|x" }, Read("SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST, name;"));
+
+            // A delete the same way: refused at two rows, then one row by its row identity.
+            var other = rows.Last(r => r.Raw("code") == null);
+            Delete(item, other, 2);
+            (queries, _, ok, error) = Commit();
+            Assert.Equal(new[] { "DELETE FROM \"" + schema + "\".\"codes\" WHERE (\"code\" IS NULL);" }, queries);
+            Assert.IsType<RowCountExceededResult>(error);
+            item.SetUsesRowIdent(DatabaseHelper.RowForStatement(queries[0], service).Value.row);
+            (_, _, ok, error) = Commit();
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "k", "∅" }, Read("SELECT code FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
+        }
+
+        [Fact]
+        public void TextTypedIntoTypedColumnsIsWrittenAsTheGridAndDriverConvertIt()
+        {
+            Open("CREATE TABLE " + schema + ".vals (id integer PRIMARY KEY, qty integer, price numeric(8,2), ok boolean, born date, seen timestamp, note text);" +
+                 "INSERT INTO " + schema + ".vals VALUES (1, 5, 1.00, false, '2000-01-01', '2000-01-01 00:00:00', 'n');");
+            var (item, rows, columns) = OpenTable("vals");
+            var col = columns.ToDictionary(c => c.Name);
+            var row = rows.Single();
+
+            Edit(item, row, col["qty"], "null");         // NULL in any case, in a typed column: SQL NULL
+            Edit(item, row, col["price"], " 12.345 ");   // a numeric literal goes in unquoted
+            Edit(item, row, col["ok"], "yes");           // the server reads the quoted text
+            Edit(item, row, col["born"], "2026-02-03");
+            Edit(item, row, col["seen"], "now()");       // a moment column keeps NOW() as an expression
+            Edit(item, row, col["note"], "");            // a text column keeps the empty text
+            var (queries, _, ok, error) = Commit();
+
+            Assert.Equal(new[]
+            {
+                "UPDATE \"" + schema + "\".\"vals\" SET \"qty\" = NULL, \"price\" =  12.345 , \"ok\" = 'yes', \"born\" = '2026-02-03', \"seen\" = now(), \"note\" = '' WHERE \"id\" = 1;",
+            }, queries);
+            Assert.True(ok, error?.Message);
+            var back = Run("SELECT qty, price, ok, born, now() - seen < interval '1 minute' AS fresh, note FROM " + schema + ".vals;").Rows.Single();
+            Assert.Equal(new[] { null, "12.35", "t", "2026-02-03", "t", "" }, new[] { "qty", "price", "ok", "born", "fresh", "note" }.Select(c => back.Raw(c)));
+        }
+
+        [Fact]
+        public void TheCommitsNoWhereCheckFlagsUpdatesAndDeletesThatReachEveryRow()
+        {
+            var pg = new DatabaseService(new Connection { DriverName = "PostgreSQL", SafeMode = 1 }) { database = new PGDatabase() };
+            var statements = new List<string>
+            {
+                "UPDATE t SET a = (SELECT b FROM u WHERE u.id = 1);",   // a WHERE in a subquery limits nothing
+                "DELETE FROM t WHERE id IN (SELECT id FROM u);",
+                "SELECT * FROM t FOR UPDATE;",
+                "DELETE FROM t;",
+            };
+
+            var flagged = NoWhereWarning.Check(pg, () => statements);
+
+            Assert.Equal(new[] { statements[0], statements[3] }, flagged.Select(f => f.Statement));
+            var update = flagged[0].Findings.Single();
+            Assert.Equal((UnconditionalWriteDetector.Verb.Update, 0, statements[0].Length - 1), (update.Verb, update.Start, update.Length));
+            Assert.Equal(UnconditionalWriteDetector.Verb.Delete, flagged[1].Findings.Single().Verb);
+
+            // MySQL's DELETE ... LIMIT is still unconditional, but bounded.
+            var limited = NoWhereWarning.Check(new[] { "DELETE FROM t ORDER BY id LIMIT 10" }, SQLDriver.MariaDB).Single().Findings.Single();
+            Assert.True(limited.IsLimited);
+
+            // Outside safe modes 0-2 the statements are not even built.
+            var off = new DatabaseService(new Connection { DriverName = "PostgreSQL", SafeMode = 3 }) { database = new PGDatabase() };
+            Assert.Empty(NoWhereWarning.Check(off, () => throw new InvalidOperationException("built")));
+            pg.Shutdown();
+            off.Shutdown();
+        }
     }
 }
