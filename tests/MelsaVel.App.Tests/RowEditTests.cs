@@ -13,9 +13,10 @@ using Xunit;
 namespace MelsaVel.App.Tests
 {
     /// <summary>
-    /// Editing a table's data and committing it, against the test PostgreSQL server. The grid
-    /// (TableContentV4, WPF) is not created: each test makes the calls it makes on the service and
-    /// the item — ApplyEditedValue (undo entry, row.Update, item.AddUpdateRow), TryAddEmptyRow
+    /// Editing a table's data and committing it, against the test PostgreSQL server (and MariaDB,
+    /// whose driver builds its statements apart). The grid (TableContentV4, WPF) cannot be
+    /// created: each test makes the calls it makes on the service and the item — ApplyEditedValue
+    /// (undo entry, its text-to-NULL/constant lines copied in Edit, row.Update, item.AddUpdateRow), TryAddEmptyRow
     /// (item.AddEmptyRow), MarkRowsDeleted (WillDelete, AddUpdateRow) — on rows fetched the way
     /// TableTab fetches them (FetchRowQuery, compact rows), after TableTab's LoadTableMetaData.
     /// The commit is WorkspaceController.CommitChangesCore/CommitQueries below their WPF calls:
@@ -48,7 +49,7 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>The table tab opening an item: its metadata, then its rows as compact rows.</summary>
-        private (SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns) OpenTable(string name)
+        private static (SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns) OpenTable(DatabaseService service, string name)
         {
             var item = service.Tables.Single(t => t.Name == name);
             item.MetaLoaded = true;
@@ -62,7 +63,7 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>TableContentV4.ApplyEditedValue for a data cell.</summary>
-        private void Edit(SQLItem item, RowInterface row, ColumnInterface column, string newValue)
+        private static void Edit(DatabaseService service, SQLItem item, RowInterface row, ColumnInterface column, string newValue)
         {
             service.AddUndoStack(item, RowType.Data, row, column, ActionType.Modified);
             if (column.IsString()) row.Update(newValue, column.Index);
@@ -73,7 +74,7 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>TableContentV4.TryAddEmptyRow as AddEmptyRow calls it.</summary>
-        private RowInterface AddRow(SQLItem item, List<ColumnInterface> columns, int index)
+        private static RowInterface AddRow(DatabaseService service, SQLItem item, List<ColumnInterface> columns, int index)
         {
             var row = item.AddEmptyRow(RowType.Data, columns, new List<string>(), false);
             service.AddUndoStack(item, RowType.Data, new List<RowInterface> { row }, null, new List<int> { index }, ActionType.Add);
@@ -81,7 +82,7 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>TableContentV4.MarkRowsDeleted for a stored row.</summary>
-        private void Delete(SQLItem item, RowInterface row, int index)
+        private static void Delete(DatabaseService service, SQLItem item, RowInterface row, int index)
         {
             service.AddUndoStack(item, RowType.Data, new List<RowInterface> { row }, null, new List<int> { index }, ActionType.Delete);
             row.WillDelete = true;
@@ -89,7 +90,7 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>WorkspaceController.CommitChangesCore and CommitQueries below their windows.</summary>
-        private (List<string> queries, List<NoWhereWarning.Flagged> flagged, bool ok, QueryResultInterface error) Commit()
+        private static (List<string> queries, List<NoWhereWarning.Flagged> flagged, bool ok, QueryResultInterface error) Commit(DatabaseService service)
         {
             DatabaseChangeFinalizeScope.Capture(service);
             var queries = DatabaseHelper.GenerateSQL(service, out var singleRowQueries, out _);
@@ -102,8 +103,8 @@ namespace MelsaVel.App.Tests
             return (queries, flagged, ok, error);
         }
 
-        private List<string> Read(string sql) =>
-            Run(sql).Rows.Select(r => string.Join("|", r.AllColumns.Select(c => r.Raw(c.Index) ?? "∅"))).ToList();
+        private static List<string> Read(DatabaseService service, string sql) =>
+            service.ExecuteQuery(new QueryParams(sql)).Rows.Select(r => string.Join("|", r.AllColumns.Select(c => r.Raw(c.Index) ?? "∅"))).ToList();
 
         public void Dispose()
         {
@@ -120,19 +121,19 @@ namespace MelsaVel.App.Tests
         {
             Open("CREATE TABLE " + schema + ".items (id integer PRIMARY KEY, name text, price numeric(8,2), note text);" +
                  "INSERT INTO " + schema + ".items VALUES (1, 'Ann', 1.50, 'x'), (2, 'Bo', 2.00, 'y'), (3, 'Cy', 3.00, 'z');");
-            var (item, rows, columns) = OpenTable("items");
+            var (item, rows, columns) = OpenTable(service, "items");
             Assert.Equal(new[] { "id" }, item.Primary);
             var col = columns.ToDictionary(c => c.Name);
 
-            Edit(item, rows[0], col["name"], "O'Brien \"Zoë\" 東京");
-            Edit(item, rows[0], col["note"], "NULL");
-            var added = AddRow(item, columns, rows.Count);
-            Edit(item, added, col["id"], "4");
-            Edit(item, added, col["name"], "it's");
-            Edit(item, added, col["price"], "12.5");
-            Delete(item, rows[1], 1);
+            Edit(service, item, rows[0], col["name"], "O'Brien \"Zoë\" 東京");
+            Edit(service, item, rows[0], col["note"], "NULL");
+            var added = AddRow(service, item, columns, rows.Count);
+            Edit(service, item, added, col["id"], "4");
+            Edit(service, item, added, col["name"], "it's");
+            Edit(service, item, added, col["price"], "12.5");
+            Delete(service, item, rows[1], 1);
 
-            var (queries, flagged, ok, error) = Commit();
+            var (queries, flagged, ok, error) = Commit(service);
 
             Assert.Equal(new[]
             {
@@ -143,7 +144,7 @@ namespace MelsaVel.App.Tests
             Assert.Empty(flagged);
             Assert.True(ok, error?.Message);
             Assert.Equal(new[] { "1|O'Brien \"Zoë\" 東京|1.50|NULL", "3|Cy|3.00|z", "4|it's|12.50|∅" },
-                Read("SELECT id, name, price, note FROM " + schema + ".items ORDER BY id;"));
+                Read(service, "SELECT id, name, price, note FROM " + schema + ".items ORDER BY id;"));
             Assert.False(DatabaseHelper.IsModified(service));
         }
 
@@ -152,13 +153,13 @@ namespace MelsaVel.App.Tests
         {
             Open("CREATE TABLE " + schema + ".tags (label text, n integer, at date);" +
                  "INSERT INTO " + schema + ".tags VALUES ('a', 1, NULL), ('a', 1, NULL), ('b', 2, '2026-01-02');");
-            var (item, rows, columns) = OpenTable("tags");
+            var (item, rows, columns) = OpenTable(service, "tags");
             Assert.Empty(item.Primary);
             var col = columns.ToDictionary(c => c.Name);
 
-            Edit(item, rows[0], col["label"], "c");
-            Delete(item, rows[1], 1);
-            var (queries, _, ok, error) = Commit();
+            Edit(service, item, rows[0], col["label"], "c");
+            Delete(service, item, rows[1], 1);
+            var (queries, _, ok, error) = Commit(service);
 
             // Every original value, NULL as IS NULL, inside the ctid lookup that pins one row.
             var table = "\"" + schema + "\".\"tags\"";
@@ -169,7 +170,7 @@ namespace MelsaVel.App.Tests
                 "DELETE FROM " + table + " WHERE (tableoid, ctid) = (SELECT tableoid, ctid FROM " + table + " WHERE (" + where + ") LIMIT 1);",
             }, queries);
             Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "b|2|2026-01-02", "c|1|∅" }, Read("SELECT label, n, at FROM " + schema + ".tags ORDER BY label;"));
+            Assert.Equal(new[] { "b|2|2026-01-02", "c|1|∅" }, Read(service, "SELECT label, n, at FROM " + schema + ".tags ORDER BY label;"));
         }
 
         [Fact]
@@ -178,13 +179,13 @@ namespace MelsaVel.App.Tests
             // Without a primary key a unique index identifies rows, but it lets several NULLs in.
             Open("CREATE TABLE " + schema + ".codes (code text UNIQUE, name text);" +
                  "INSERT INTO " + schema + ".codes VALUES ('k', 'y'), (NULL, 'x'), (NULL, 'x');");
-            var (item, rows, columns) = OpenTable("codes");
+            var (item, rows, columns) = OpenTable(service, "codes");
             var col = columns.ToDictionary(c => c.Name);
             var nullRow = rows.First(r => r.Raw("code") == null);
 
-            Edit(item, rows.Single(r => r.Raw("code") == "k"), col["name"], "z");
-            Edit(item, nullRow, col["name"], "w");
-            var (queries, _, ok, error) = Commit();
+            Edit(service, item, rows.Single(r => r.Raw("code") == "k"), col["name"], "z");
+            Edit(service, item, nullRow, col["name"], "w");
+            var (queries, _, ok, error) = Commit(service);
 
             Assert.Equal("UPDATE \"" + schema + "\".\"codes\" SET \"name\" = 'w' WHERE \"code\" IS NULL;", queries[1]);
             Assert.False(ok);
@@ -192,28 +193,28 @@ namespace MelsaVel.App.Tests
             Assert.Equal(2, exceeded.RecordsAffected);
             Assert.Equal(queries[1], exceeded.Query.Raw);
             // The first statement went back with the one that touched two rows.
-            Assert.Equal(new[] { "k|y", "∅|x", "∅|x" }, Read("SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
+            Assert.Equal(new[] { "k|y", "∅|x", "∅|x" }, Read(service, "SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
 
             // WorkspaceController.ShowRowCountExceeded's "save again with row identity".
             var located = DatabaseHelper.RowForStatement(exceeded.Query.Raw, service);
             Assert.Same(nullRow, located.Value.row);
             Assert.True(database.SupportsRowIdent(located.Value.item));
             located.Value.item.SetUsesRowIdent(located.Value.row);
-            (_, _, ok, error) = Commit();
+            (_, _, ok, error) = Commit(service);
 
             Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "k|z", "∅|w", "∅|x" }, Read("SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST, name;"));
+            Assert.Equal(new[] { "k|z", "∅|w", "∅|x" }, Read(service, "SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST, name;"));
 
             // A delete the same way: refused at two rows, then one row by its row identity.
             var other = rows.Last(r => r.Raw("code") == null);
-            Delete(item, other, 2);
-            (queries, _, ok, error) = Commit();
+            Delete(service, item, other, 2);
+            (queries, _, ok, error) = Commit(service);
             Assert.Equal(new[] { "DELETE FROM \"" + schema + "\".\"codes\" WHERE (\"code\" IS NULL);" }, queries);
             Assert.IsType<RowCountExceededResult>(error);
             item.SetUsesRowIdent(DatabaseHelper.RowForStatement(queries[0], service).Value.row);
-            (_, _, ok, error) = Commit();
+            (_, _, ok, error) = Commit(service);
             Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "k", "∅" }, Read("SELECT code FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
+            Assert.Equal(new[] { "k", "∅" }, Read(service, "SELECT code FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
         }
 
         [Fact]
@@ -221,17 +222,17 @@ namespace MelsaVel.App.Tests
         {
             Open("CREATE TABLE " + schema + ".vals (id integer PRIMARY KEY, qty integer, price numeric(8,2), ok boolean, born date, seen timestamp, note text);" +
                  "INSERT INTO " + schema + ".vals VALUES (1, 5, 1.00, false, '2000-01-01', '2000-01-01 00:00:00', 'n');");
-            var (item, rows, columns) = OpenTable("vals");
+            var (item, rows, columns) = OpenTable(service, "vals");
             var col = columns.ToDictionary(c => c.Name);
             var row = rows.Single();
 
-            Edit(item, row, col["qty"], "null");         // NULL in any case, in a typed column: SQL NULL
-            Edit(item, row, col["price"], " 12.345 ");   // a numeric literal goes in unquoted
-            Edit(item, row, col["ok"], "yes");           // the server reads the quoted text
-            Edit(item, row, col["born"], "2026-02-03");
-            Edit(item, row, col["seen"], "now()");       // a moment column keeps NOW() as an expression
-            Edit(item, row, col["note"], "");            // a text column keeps the empty text
-            var (queries, _, ok, error) = Commit();
+            Edit(service, item, row, col["qty"], "null");         // NULL in any case, in a typed column: SQL NULL
+            Edit(service, item, row, col["price"], " 12.345 ");   // a numeric literal goes in unquoted
+            Edit(service, item, row, col["ok"], "yes");           // the server reads the quoted text
+            Edit(service, item, row, col["born"], "2026-02-03");
+            Edit(service, item, row, col["seen"], "now()");       // a moment column keeps NOW() as an expression
+            Edit(service, item, row, col["note"], "");            // a text column keeps the empty text
+            var (queries, _, ok, error) = Commit(service);
 
             Assert.Equal(new[]
             {
@@ -270,6 +271,75 @@ namespace MelsaVel.App.Tests
             Assert.Empty(NoWhereWarning.Check(off, () => throw new InvalidOperationException("built")));
             pg.Shutdown();
             off.Shutdown();
+        }
+
+        [Fact]
+        public void MariaDbWritesItsOwnQuotingAndStopsAKeylessEditAtOneRow()
+        {
+            var table = "s2row_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var maria = new MelsaVel.Source.Drivers.MariaDB.MADatabase();
+            var ma = new DatabaseService(new Connection { DriverName = "MariaDB" });
+            try
+            {
+                Assert.True(maria.Connect(new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, new List<string>(), "", "", 0)), maria.LastError());
+                ma.database = maria;
+                ma.DatabaseName = "shop";
+                var create = ma.ExecuteQuery(new QueryParams("CREATE TABLE " + table + " (id INT PRIMARY KEY, name VARCHAR(50), n INT);" +
+                    "CREATE TABLE " + table + "_nk (label VARCHAR(10), n INT);" +
+                    "INSERT INTO " + table + " VALUES (1, 'Ann', 1), (2, 'Bo', 2);" +
+                    "INSERT INTO " + table + "_nk VALUES ('a', 1), ('a', 1);"));
+                Assert.True(create.Status == 0, create.Message);
+                ma.ReloadData();
+                var (item, rows, columns) = OpenTable(ma, table);
+                var (keyless, keylessRows, keylessColumns) = OpenTable(ma, table + "_nk");
+
+                Edit(ma, item, rows[0], columns[1], "O'Brien \\ Zoë");
+                Edit(ma, item, rows[0], columns[2], "");
+                // A row pasted as TSV (CreateRowsFromTsv): its key comes with it.
+                var added = item.AddEmptyRow(RowType.Data, columns, new List<string> { "3", "it's" }, true);
+                Delete(ma, item, rows[1], 1);
+                Edit(ma, keyless, keylessRows[0], keylessColumns[0], "b");
+                var (queries, _, ok, error) = Commit(ma);
+
+                Assert.Equal(new[]
+                {
+                    "UPDATE `shop`.`" + table + "` SET `name` = 'O\\'Brien \\\\ Zoë', `n` = NULL WHERE `id` = 1;",
+                    "DELETE FROM `shop`.`" + table + "` WHERE (`id` = 2);",
+                    "INSERT INTO `" + table + "` (`id`, `name`) VALUES\n(3, 'it\\'s');",
+                    "UPDATE `shop`.`" + table + "_nk` SET `label` = 'b' WHERE `label` = 'a' AND `n` = 1 LIMIT 1;",
+                }, queries);
+                Assert.True(ok, error?.Message);
+                Assert.Equal(new[] { "1|O'Brien \\ Zoë|∅", "3|it's|∅" }, Read(ma, "SELECT id, name, n FROM " + table + " ORDER BY id;"));
+                Assert.Equal(new[] { "a|1", "b|1" }, Read(ma, "SELECT label, n FROM " + table + "_nk ORDER BY label;"));
+            }
+            finally
+            {
+                maria.AvailableConnection()?.Execute(new QueryParams("DROP TABLE IF EXISTS " + table + ", " + table + "_nk;"));
+                ma.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void AReloadWithAnEditPendingFindsTheReloadedRowsThatCarryIt()
+        {
+            Open("CREATE TABLE " + schema + ".items (id integer PRIMARY KEY, name text);" +
+                 "INSERT INTO " + schema + ".items VALUES (1, 'Ann'), (2, 'Bo'), (3, 'Cy');");
+            var (item, rows, columns) = OpenTable(service, "items");
+            Edit(service, item, rows[1], columns[1], "Bea");
+            Delete(service, item, rows[2], 2);
+
+            // TableTab.AppendData on a reload: the fresh rows go through its RowUpdateService first.
+            var fresh = OpenTable(service, "items").rows;
+            var rowUpdate = new RowUpdateService { DatabaseSv = service };
+            var plan = rowUpdate.PrepareRestorePlan(fresh);
+
+            Assert.Equal(new[] { fresh[1], fresh[2] }, plan.Actions.Select(a => a.Row));
+            Assert.All(plan.Actions, a => Assert.Same(item, a.Item));
+            // A plan made before the cache was cleared (the tab rebound) is dropped whole.
+            rowUpdate.ClearCache();
+            var applied = rowUpdate.ApplyRestorePlan(plan);
+            Assert.True(applied.SkippedByVersion);
+            Assert.Equal(0, applied.AppliedActions);
         }
     }
 }
