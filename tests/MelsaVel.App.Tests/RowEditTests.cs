@@ -174,7 +174,7 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
-        public void AUniqueKeyMatchingTwoRowsRollsTheCommitBackAndSavesAgainByRowIdentity()
+        public void AUniqueKeyMatchingTwoRowsRollsTheWholeCommitBack()
         {
             // Without a primary key a unique index identifies rows, but it lets several NULLs in.
             Open("CREATE TABLE " + schema + ".codes (code text UNIQUE, name text);" +
@@ -194,27 +194,6 @@ namespace MelsaVel.App.Tests
             Assert.Equal(queries[1], exceeded.Query.Raw);
             // The first statement went back with the one that touched two rows.
             Assert.Equal(new[] { "k|y", "∅|x", "∅|x" }, Read(service, "SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
-
-            // WorkspaceController.ShowRowCountExceeded's "save again with row identity".
-            var located = DatabaseHelper.RowForStatement(exceeded.Query.Raw, service);
-            Assert.Same(nullRow, located.Value.row);
-            Assert.True(database.SupportsRowIdent(located.Value.item));
-            located.Value.item.SetUsesRowIdent(located.Value.row);
-            (_, _, ok, error) = Commit(service);
-
-            Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "k|z", "∅|w", "∅|x" }, Read(service, "SELECT code, name FROM " + schema + ".codes ORDER BY code NULLS LAST, name;"));
-
-            // A delete the same way: refused at two rows, then one row by its row identity.
-            var other = rows.Last(r => r.Raw("code") == null);
-            Delete(service, item, other, 2);
-            (queries, _, ok, error) = Commit(service);
-            Assert.Equal(new[] { "DELETE FROM \"" + schema + "\".\"codes\" WHERE (\"code\" IS NULL);" }, queries);
-            Assert.IsType<RowCountExceededResult>(error);
-            item.SetUsesRowIdent(DatabaseHelper.RowForStatement(queries[0], service).Value.row);
-            (_, _, ok, error) = Commit(service);
-            Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "k", "∅" }, Read(service, "SELECT code FROM " + schema + ".codes ORDER BY code NULLS LAST;"));
         }
 
         [Fact]

@@ -1590,7 +1590,7 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
         
         // Row identity is only used when the row is known to be unique. When duplicates exist, the
         // plain condition is used and touches all matching rows.
-        if (item.UsesRowIdent(row) && SupportsRowIdent(item)) {
+        if (!hasDup && item.UsesRowIdent(row) && SupportsRowIdent(item)) {
             sql = sql + RowIdentCondition(item, string.Join(" AND ", items)) + ";";
         } else {
             sql = sql + string.Join(" AND ", items) + ";";
@@ -1712,7 +1712,7 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
             var condition = "(" + string.Join(" AND ", _keyVals) + ")";
             // Rows flagged as duplicates are collected and deleted together in one statement with
             // OR. The other rows each get their own DELETE.
-            if (hasDup && !item.UsesRowIdent(row)) {
+            if (hasDup) {
                 conditions.Add(condition);
             } else if (item.UsesRowIdent(row) && SupportsRowIdent(item)) {
                 query.Add("DELETE FROM " + table + " WHERE " + RowIdentCondition(item, condition) + ";");
