@@ -38,7 +38,7 @@ mariadbd --user=root --datadir="$servers/mariadb" --bind-address=127.0.0.1 --por
   --socket="$servers/mariadb.sock" --pid-file="$servers/mariadb.pid" --skip-log-bin >"$servers/mariadb.log" 2>&1 &
 for _ in $(seq 60); do [ -S "$servers/mariadb.sock" ] && break; sleep 0.5; done
 mariadb --socket="$servers/mariadb.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass';
-  CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1';"
+  CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
 
 # PostgreSQL (it does not run as root)
 pgbin=$(dirname "$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1)")

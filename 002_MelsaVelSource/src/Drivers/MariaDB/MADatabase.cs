@@ -1710,17 +1710,17 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         if (user.WillDelete)
         {
             return [
-                $"DROP USER '{user.Name.Value}'@'{user.Host.Value}';"
+                $"DROP USER '{Escape(user.Name.Value)}'@'{Escape(user.Host.Value)}';"
             ];
         }
 
         if (user.WillCreate)
         {
             if (user.Password.EditedValue.Length == 0)
-                results.Add($"CREATE USER '{user.Name.EditedValue}'@'{user.Host.EditedValue}';");
+                results.Add($"CREATE USER '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}';");
             else
                 results.Add(
-                    $"CREATE USER '{user.Name.EditedValue}'@'{user.Host.EditedValue}' IDENTIFIED BY '{Escape(user.Password.EditedValue)}';");
+                    $"CREATE USER '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}' IDENTIFIED BY '{Escape(user.Password.EditedValue)}';");
         }
 
         // A rename uses the old name and host; every statement after it targets the edited name,
@@ -1728,7 +1728,7 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         if (user.Name.EditedValue != user.Name.Value || user.Host.EditedValue != user.Host.Value)
             if (!user.WillCreate)
                 results.Add(
-                    $"RENAME USER '{user.Name.Value}'@'{user.Host.Value}' TO '{user.Name.EditedValue}'@'{user.Host.EditedValue}';");
+                    $"RENAME USER '{Escape(user.Name.Value)}'@'{Escape(user.Host.Value)}' TO '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}';");
 
         if (user.ResourceMaxUpdates.IsModified() || user.ResourceMaxConnections.IsModified() ||
             user.ResourceMaxQuestions.IsModified())
@@ -1737,26 +1737,26 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
             var connections = user.ResourceMaxConnections.EditedValue;
             var questions = user.ResourceMaxQuestions.EditedValue;
             results.Add(
-                $"UPDATE mysql.user SET max_questions = {questions}, max_updates = {updates}, max_connections = {connections} WHERE User = '{user.Name.EditedValue}' AND Host = '{user.Host.EditedValue}';");
+                $"UPDATE mysql.user SET max_questions = {questions}, max_updates = {updates}, max_connections = {connections} WHERE User = '{Escape(user.Name.EditedValue)}' AND Host = '{Escape(user.Host.EditedValue)}';");
         }
 
         if (grants.Count > 0)
             results.Add(
-                $"GRANT {string.Join(", ", grants)} ON *.* TO '{user.Name.EditedValue}'@'{user.Host.EditedValue}';");
+                $"GRANT {string.Join(", ", grants)} ON *.* TO '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}';");
 
         if (revokes.Count > 0)
             results.Add(
-                $"REVOKE {string.Join(", ", revokes)} ON *.* FROM '{user.Name.EditedValue}'@'{user.Host.EditedValue}';");
+                $"REVOKE {string.Join(", ", revokes)} ON *.* FROM '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}';");
         if (!user.WillCreate && user.Password.EditedValue.Length > 0)
         {
             // An empty or pre-8 version uses the PASSWORD() function; newer servers take the plain
             // string.
             if (string.IsNullOrEmpty(Version) || StringExtension.IsOlderThan8(Version))
                 results.Add(
-                    $"SET PASSWORD FOR '{user.Name.EditedValue}'@'{user.Host.EditedValue}' = PASSWORD('{Escape(user.Password.EditedValue)}');");
+                    $"SET PASSWORD FOR '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}' = PASSWORD('{Escape(user.Password.EditedValue)}');");
             else
                 results.Add(
-                    $"SET PASSWORD FOR '{user.Name.EditedValue}'@'{user.Host.EditedValue}' = '{Escape(user.Password.EditedValue)}';");
+                    $"SET PASSWORD FOR '{Escape(user.Name.EditedValue)}'@'{Escape(user.Host.EditedValue)}' = '{Escape(user.Password.EditedValue)}';");
         }
 
         // Privileges for each database are diffed in both directions: new entries are granted and
@@ -1770,8 +1770,8 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
             if (grants2.Count() > 0)
             {
                 results.Add("GRANT " + string.Join(", ", grants2).ToUpper() +
-                            " ON " + AddBacktickQuote(key) + ".* TO '" + user.Name.EditedValue +
-                            "'@'" + user.Host.EditedValue + "';");
+                            " ON " + AddBacktickQuote(key) + ".* TO '" + Escape(user.Name.EditedValue) +
+                            "'@'" + Escape(user.Host.EditedValue) + "';");
             }
 
             if (revokes2.Count() > 0)
@@ -1781,9 +1781,9 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
                             " ON " +
                             AddBacktickQuote(key) +
                             ".* FROM '" +
-                            user.Name.EditedValue +
+                            Escape(user.Name.EditedValue) +
                             "'@'" +
-                            user.Host.EditedValue +
+                            Escape(user.Host.EditedValue) +
                             "';"
                 );
             }

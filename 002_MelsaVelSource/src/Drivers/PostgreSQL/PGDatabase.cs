@@ -1675,7 +1675,7 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
             }
             
             if (user.Password.IsModified()) {
-                queries.Add("ALTER USER " + user.Name.EditedValue.DoubleQuote() + " PASSWORD " + user.Password.EditedValue.SingleQuote());
+                queries.Add("ALTER USER " + user.Name.EditedValue.DoubleQuote() + " PASSWORD " + user.Password.EditedValue.SingleQuote() + ";");
             }
         }
         return queries;
