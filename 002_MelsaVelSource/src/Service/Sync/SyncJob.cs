@@ -2568,7 +2568,9 @@ sealed class SyncJob
         try
         {
             SyncFiles.TryDelete(file.Path);
-            using (FileStream stream = new FileStream(file.Path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            // Elsewhere than Windows the file is made readable by its owner alone, or libpq ignores a pgpass file.
+            using (FileStream stream = OperatingSystem.IsWindows() ? new FileStream(file.Path, FileMode.CreateNew, FileAccess.Write, FileShare.None)
+                : new FileStream(file.Path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
             {
                 byte[] bytes = new UTF8Encoding(false).GetBytes(file.Contents);
                 stream.Write(bytes, 0, bytes.Length);

@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using MelsaVel.Source.Models;
+using MelsaVel.Source.Service.Schedules;
+using MelsaVel.Source.Service.Sync;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>This file's own PostgreSQL databases on the server of tests/servers.sh, dropped when its tests are done.</summary>
+    public sealed class SyncRunDatabases : IDisposable
+    {
+        public const string Source = "melsa_syncrun_src";
+        public const string Target = "melsa_syncrun_dst";
+        public const string Existing = "melsa_syncrun_existing";
+        public const string Chosen = "melsa_syncrun_chosen";
+        public const string Failing = "melsa_syncrun_failing";
+        private static readonly string[] All = { Source, Target, Existing, Chosen, Failing };
+
+        public SyncRunDatabases()
+        {
+            foreach (var name in All)
+            {
+                BackupRunDatabases.Psql("postgres", "DROP DATABASE IF EXISTS " + name + " WITH (FORCE)");
+                BackupRunDatabases.Psql("postgres", "CREATE DATABASE " + name);
+            }
+            BackupRunDatabases.Psql(Source, "CREATE TABLE accounts (id serial PRIMARY KEY, owner text);" +
+                                           "CREATE TABLE items (id int PRIMARY KEY, account int REFERENCES accounts, name text);" +
+                                           "CREATE VIEW named_items AS SELECT id, name FROM items WHERE name IS NOT NULL;" +
+                                           "INSERT INTO accounts (owner) VALUES ('Ann'), ('Zoë');" +
+                                           "INSERT INTO items VALUES (1, 1, 'it''s'), (2, 2, NULL), (3, 2, 'tab\there');");
+        }
+
+        public void Dispose()
+        {
+            foreach (var name in All) BackupRunDatabases.Psql("postgres", "DROP DATABASE IF EXISTS " + name + " WITH (FORCE)");
+        }
+    }
+
+    /// <summary>
+    /// A PostgreSQL database synced into another on this machine, below the sync window.
+    /// The window's run (SyncWindow.Plan and Run: SyncRunner.Plan, then SyncRunner.Run, which
+    /// starts SyncJob.Run) hands the end of every step to the UI thread through SyncMain
+    /// (Then/Async/After), which needs WPF's Application and Dispatcher (user32) and throws here;
+    /// so neither SyncRunner nor SyncJob can take a pair to its end, and SyncJob's own step
+    /// sequencing (EndStep, Finish, the restore settling after a cancel) cannot run. These tests
+    /// take the same path one level down: the connections as SyncRunner makes them
+    /// (SyncConnector.ConnectAsync), the inspection and plan as SyncRunner.PlanPair and MakePlan
+    /// make them (SyncInspector.Inspect, SyncPlanner.Plan), then each planned step as
+    /// SyncJob.RunStep runs it on this PC: the step's tool spec made into a command line by
+    /// SyncCommandBuilder, its secret files written by SyncJob.WriteSecretFile, the tool run by
+    /// SyncToolRunner from SyncToolRunner.ToolsFolder, the restore list edited by SyncRestoreList.Edit.
+    /// The plan picks the bundled 16.1 tools for a PostgreSQL 15 server; Debian 12 has only the 15
+    /// tools, so the plan here carries the "tools missing" blocker and the steps run with the
+    /// installed tools, their objects named as the planner names them for a tool of that major
+    /// (SyncPlanner.PostgreSQLObjects).
+    /// </summary>
+    public class SyncRunTests : IClassFixture<SyncRunDatabases>
+    {
+        private static Connection Model(string password = "melsa-pass") => new Connection
+        {
+            Name = "sync run tests",
+            DriverName = "PostgreSQL",
+            DatabaseHost = "127.0.0.1",
+            DatabasePort = "54321",
+            DatabaseUser = "melsa",
+            DatabasePassword = password,
+        };
+
+        private sealed class Side : IDisposable
+        {
+            public readonly string Database;
+            public readonly Connection Model;
+            public readonly SyncDatabase Connection;
+
+            public Side(string database)
+            {
+                Database = database;
+                Model = Model();
+                // SyncRunner.ConnectTargetDatabase's call; the window's ConnectSource opens the source the same way.
+                var (connection, message) = SyncConnector.ConnectAsync(Model, database, isUnattended: true).Result;
+                Connection = connection;
+                Assert.True(connection != null, message);
+            }
+
+            public void Dispose() => Connection.ShutDown();
+        }
+
+        private sealed class Planned
+        {
+            public SyncPlan Plan;
+            public SyncFacts Facts;
+            public SyncScope Scope;
+            public Side Source;
+            public Side Target;
+
+            public IEnumerable<string> Blockers => Plan.Blockers.Select(issue => issue.Message);
+            public SyncToolSpec DumpSpec => Plan.Steps.Single(step => step.Kind == SyncStepKind.Dump).Tool;
+        }
+
+        /// <summary>SyncRunner.MakePlan for a PostgreSQL pair on this PC: no SSH, so no host probe, and no target backup (MySQL family only).</summary>
+        private static Planned Plan(Side source, Side target, SyncScope scope, SyncDumpOptions options = null)
+        {
+            var facts = new SyncInspector(source.Connection, SyncEngine.PostgreSQL, source.Database, target.Connection, SyncEngine.PostgreSQL, target.Database).Inspect(scope).Result;
+            var input = new SyncPlanInput(facts)
+            {
+                SourceDatabase = source.Database, TargetDatabase = target.Database,
+                SourceName = source.Database, TargetName = target.Database,
+                Scope = scope, BundledTools = SyncJob.BundledTools(),
+                BackUpTargetFirst = false, FreeBytes = SyncJob.FreeBytes(null),
+            };
+            if (options != null) input.DumpOptions = options;
+            return new Planned { Plan = SyncPlanner.Plan(input), Facts = facts, Scope = scope, Source = source, Target = target };
+        }
+
+        /// <summary>The PostgreSQL tool installed here (Debian 12: pg_15.1).</summary>
+        private static string InstalledTool => SyncJob.BundledTools().Where(tool => tool.StartsWith("pg_", StringComparison.Ordinal)).OrderBy(tool => tool).Last();
+
+        /// <summary>The step's spec with the installed tool in place of the bundled one the plan named.</summary>
+        private static SyncToolSpec Installed(SyncToolSpec spec, Planned planned)
+        {
+            if (SyncJob.BundledTools().Contains(spec.Tool)) return spec;
+            var major = int.Parse(InstalledTool.Substring(3).Split('.')[0]);
+            return spec with { Tool = InstalledTool, Objects = spec.Objects.Count == 0 ? spec.Objects : SyncPlanner.PostgreSQLObjects(planned.Scope, planned.Facts, major) };
+        }
+
+        /// <summary>What the steps logged, which steps ran, and the failure the run stopped on (null when every step ended well).</summary>
+        private sealed class Run
+        {
+            public readonly ConcurrentQueue<string> Lines = new();
+            public readonly List<SyncStepKind> Ran = new();
+            public readonly string ApplicationName = "MelsaVel Sync " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            public string Failure;
+            public string Text => string.Join("\n", Lines);
+        }
+
+        /// <summary>One tool as SyncJob.RunInvocation runs it: secret files written, the tool run, the secret files removed; the failure text or null.</summary>
+        private static string RunTool(SyncToolInvocation invocation, string name, Run run, Action<SyncToolRunner> whileRunning)
+        {
+            foreach (var file in invocation.SecretFiles) Assert.True(SyncJob.WriteSecretFile(file), file.Path);
+            try
+            {
+                var runner = new SyncToolRunner(invocation, SyncToolRunner.ToolsFolder);
+                var (didStart, exit) = runner.Run(line =>
+                {
+                    if (!string.IsNullOrWhiteSpace(line)) run.Lines.Enqueue(line);
+                });
+                Assert.True(didStart, run.Text);
+                whileRunning?.Invoke(runner);
+                Assert.True(exit.Wait(TimeSpan.FromSeconds(30)), name + " is still running:\n" + run.Text);
+                return exit.Result switch { 0 => null, int code => name + " exited with status " + code, null => name + " was stopped" };
+            }
+            finally
+            {
+                foreach (var file in invocation.SecretFiles) File.Delete(file.Path);
+            }
+        }
+
+        /// <summary>
+        /// The plan's steps in order as SyncJob.RunStep runs them for a PostgreSQL pair on this PC
+        /// (Dump, MakeRestoreList, Restore), the credentials read from the models as SyncJob.Start
+        /// reads them, stopping at the first failing step as SyncJob.EndStep does.
+        /// </summary>
+        private static Run RunSteps(Planned planned, Connection source = null, Action<SyncToolRunner, Run> whileRestoring = null)
+        {
+            Assert.Empty(planned.Blockers.Where(message => message != "Sync_pg_tools_missing"));
+            source ??= planned.Source.Model;
+            var target = planned.Target.Model;
+            var run = new Run();
+            var folder = Path.Combine(Path.GetTempPath(), "melsavel-sync-" + Guid.NewGuid().ToString().ToUpperInvariant());
+            SyncFiles.CreatePrivateFolder(folder);
+            string input = null;
+            string listFile = null;
+            try
+            {
+                foreach (var step in planned.Plan.Steps)
+                {
+                    run.Ran.Add(step.Kind);
+                    var tool = Installed(step.Tool, planned);
+                    switch (step.Kind)
+                    {
+                        case SyncStepKind.Dump:
+                            input = Path.Combine(folder, "source.dump");
+                            run.Failure = RunTool(SyncCommandBuilder.Dump(tool, source.SyncDirectEndpoint(), source.SyncCredentials(), input, folder, run.ApplicationName, SyncToolPlace.PC, null), "pg_dump", run, null);
+                            break;
+                        case SyncStepKind.MakeRestoreList:
+                            var list = Path.Combine(folder, "restore.list");
+                            run.Failure = RunTool(SyncCommandBuilder.RestoreList(tool, input, list, folder), "pg_restore", run, null);
+                            if (run.Failure != null) break;
+                            var edited = SyncRestoreList.Edit(File.ReadAllText(list).Replace("\r\n", "\n"), planned.Facts.PartitionedTables, planned.Facts.PartitionedIndexes);
+                            listFile = Path.Combine(folder, "restore-edited.list");
+                            File.WriteAllText(listFile, edited, new UTF8Encoding(false));
+                            break;
+                        case SyncStepKind.Restore:
+                            run.Failure = RunTool(SyncCommandBuilder.Restore(tool, target.SyncDirectEndpoint(), target.SyncCredentials(), input, listFile, folder, run.ApplicationName, SyncToolPlace.PC, null), "pg_restore", run,
+                                whileRestoring == null ? null : runner => whileRestoring(runner, run));
+                            break;
+                        default:
+                            // ReapplyGrants (SyncInspector.Run) touches Application.Current and cannot run here.
+                            throw new InvalidOperationException("a step these tests do not run: " + step.Kind);
+                    }
+                    if (run.Failure != null) break;
+                }
+            }
+            finally
+            {
+                ScheduleRunFiles.TryDeleteFolder(folder);
+            }
+            return run;
+        }
+
+        private static string Query(string database, string sql) => BackupRunDatabases.Psql(database, sql);
+
+        private static string Items(string database) =>
+            Query(database, "SELECT i.id, a.owner, coalesce(i.name, '<null>') FROM items i JOIN accounts a ON a.id = i.account ORDER BY i.id");
+
+        private const string SourceItems = "1|Ann|it's\n2|Zoë|<null>\n3|Zoë|tab\there";
+
+        [Fact]
+        public void WholeDatabaseIsCopiedWithItsTablesRowsViewsAndSequences()
+        {
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Target);
+            var planned = Plan(source, target, SyncScope.WholeDatabase);
+            Assert.Equal(new[] { SyncStepKind.Dump, SyncStepKind.MakeRestoreList, SyncStepKind.Restore }, planned.Plan.Steps.Select(step => step.Kind));
+            // The bundled tool the plan names is not installed here, and that alone blocks it.
+            Assert.Equal(new[] { "Sync_pg_tools_missing" }, planned.Blockers);
+
+            var run = RunSteps(planned);
+
+            Assert.True(run.Failure == null, run.Failure + "\n" + run.Text);
+            Assert.Equal(SourceItems, Items(SyncRunDatabases.Target));
+            Assert.Equal("1\n3", Query(SyncRunDatabases.Target, "SELECT id FROM named_items ORDER BY id"));
+            Assert.Equal("3", Query(SyncRunDatabases.Target, "SELECT nextval('accounts_id_seq')"));
+        }
+
+        /// <summary>
+        /// A whole-database sync into a database that already has tables: one the source also has
+        /// is replaced (its own rows and the column the source lacks go, which the plan lists as
+        /// a target-only loss so the window asks first); one the source lacks is kept; a target
+        /// view on a replaced table blocks the plan, since the restore would have to drop it.
+        /// </summary>
+        [Fact]
+        public void WholeDatabaseReplacesTheSourcesTablesKeepsOthersAndIsBlockedByTargetDependents()
+        {
+            Query(SyncRunDatabases.Existing, "DROP VIEW IF EXISTS old_names; DROP TABLE IF EXISTS items, accounts, keep_me;" +
+                                              "CREATE TABLE items (id int PRIMARY KEY, account int, name text, legacy text);" +
+                                              "INSERT INTO items VALUES (9, 1, 'old', 'x');" +
+                                              "CREATE TABLE keep_me (id int); INSERT INTO keep_me VALUES (7);" +
+                                              "CREATE VIEW old_names AS SELECT name FROM items;");
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Existing);
+
+            var blocked = Plan(source, target, SyncScope.WholeDatabase);
+            Assert.Contains(blocked.Blockers, message => message.StartsWith("Sync_dependent_line", StringComparison.Ordinal));
+            Assert.Contains(blocked.Facts.Dependents, dependent => dependent.Object.ToString().Contains("old_names") && !dependent.ExistsInSource);
+
+            Query(SyncRunDatabases.Existing, "DROP VIEW old_names");
+            var planned = Plan(source, target, SyncScope.WholeDatabase);
+            Assert.Equal(new[] { "public.items" }, planned.Facts.ReplacedTables.Select(name => name.ToString()));
+            // One line for items (its column legacy; the texts are resource keys here), none for keep_me, which is not restored.
+            Assert.Equal(new[] { "Sync_x_only_in_target" }, planned.Plan.TargetOnly);
+            // A whole database lists no replaced or created chips.
+            Assert.Empty(planned.Plan.Replaced);
+            Assert.Empty(planned.Plan.Created);
+
+            var run = RunSteps(planned);
+
+            Assert.True(run.Failure == null, run.Failure + "\n" + run.Text);
+            Assert.Equal(SourceItems, Items(SyncRunDatabases.Existing));
+            Assert.Equal("", Query(SyncRunDatabases.Existing, "SELECT column_name FROM information_schema.columns WHERE table_name = 'items' AND column_name = 'legacy'"));
+            Assert.Equal("7", Query(SyncRunDatabases.Existing, "SELECT id FROM keep_me"));
+        }
+    }
+}
