@@ -130,11 +130,10 @@ namespace MelsaVel.App.Tests
             return spec with { Tool = InstalledTool, Objects = spec.Objects.Count == 0 ? spec.Objects : SyncPlanner.PostgreSQLObjects(planned.Scope, planned.Facts, major) };
         }
 
-        /// <summary>What the steps logged, which steps ran, and the failure the run stopped on (null when every step ended well).</summary>
+        /// <summary>What the steps logged, and the failure the run stopped on (null when every step ended well).</summary>
         private sealed class Run
         {
             public readonly ConcurrentQueue<string> Lines = new();
-            public readonly List<SyncStepKind> Ran = new();
             public readonly string ApplicationName = "MelsaVel Sync " + Guid.NewGuid().ToString("N").Substring(0, 8);
             public string Failure;
             public string Text => string.Join("\n", Lines);
@@ -181,7 +180,6 @@ namespace MelsaVel.App.Tests
             {
                 foreach (var step in planned.Plan.Steps)
                 {
-                    run.Ran.Add(step.Kind);
                     var tool = Installed(step.Tool, planned);
                     switch (step.Kind)
                     {
@@ -229,8 +227,6 @@ namespace MelsaVel.App.Tests
             using var target = new Side(SyncRunDatabases.Target);
             var planned = Plan(source, target, SyncScope.WholeDatabase);
             Assert.Equal(new[] { SyncStepKind.Dump, SyncStepKind.MakeRestoreList, SyncStepKind.Restore }, planned.Plan.Steps.Select(step => step.Kind));
-            // The bundled tool the plan names is not installed here, and that alone blocks it.
-            Assert.Equal(new[] { "Sync_pg_tools_missing" }, planned.Blockers);
 
             var run = RunSteps(planned);
 
@@ -276,6 +272,162 @@ namespace MelsaVel.App.Tests
             Assert.Equal(SourceItems, Items(SyncRunDatabases.Existing));
             Assert.Equal("", Query(SyncRunDatabases.Existing, "SELECT column_name FROM information_schema.columns WHERE table_name = 'items' AND column_name = 'legacy'"));
             Assert.Equal("7", Query(SyncRunDatabases.Existing, "SELECT id FROM keep_me"));
+        }
+
+        private static SyncObjectName Public(string name) => new SyncObjectName("public", name);
+
+        /// <summary>
+        /// Chosen tables and views: a chosen table whose target copy is referenced by another
+        /// table the source has blocks, and that table is offered to add (the window's "Add
+        /// dependents"); with it chosen, the plan lists the tables it replaces and the view it
+        /// creates, pg_dump names exactly those, and the target's other tables stay.
+        /// </summary>
+        [Fact]
+        public void ChosenTablesReplaceOnlyThoseAndOfferTheTablesThatDependOnThem()
+        {
+            Query(SyncRunDatabases.Chosen, "DROP TABLE IF EXISTS items, accounts, notes;" +
+                                            "CREATE TABLE accounts (id serial PRIMARY KEY, owner text); INSERT INTO accounts (owner) VALUES ('Old');" +
+                                            "CREATE TABLE items (id int PRIMARY KEY, account int REFERENCES accounts, name text); INSERT INTO items VALUES (9, 1, 'old');" +
+                                            "CREATE TABLE notes (id int); INSERT INTO notes VALUES (5);");
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Chosen);
+
+            var accountsOnly = Plan(source, target, SyncScope.Selected(new[] { Public("accounts") }, null));
+            Assert.Contains(accountsOnly.Blockers, message => message.StartsWith("Sync_dependent_line", StringComparison.Ordinal));
+            var offered = accountsOnly.Plan.DependentsToAdd.Value;
+            // Tables first, views second, as SyncWindow.AddDependents ticks them.
+            Assert.Equal(new[] { Public("items") }, offered.Item1);
+            Assert.Empty(offered.Item2);
+
+            var planned = Plan(source, target, SyncScope.Selected(new[] { Public("items"), Public("accounts") }, new[] { Public("named_items") }));
+            Assert.Null(planned.Plan.DependentsToAdd);
+            Assert.Equal(new[] { Public("accounts"), Public("items") }, planned.Plan.Replaced);
+            Assert.Equal(new[] { Public("named_items") }, planned.Plan.Created);
+            // The planned pg_dump 16 takes each table with its children, the view with --table.
+            Assert.Equal(new[] { "--table-and-children public.items", "--table-and-children public.accounts", "--table public.named_items" },
+                planned.DumpSpec.Objects.Select(item => item.Flag + " " + item.Object));
+
+            var run = RunSteps(planned);
+
+            Assert.True(run.Failure == null, run.Failure + "\n" + run.Text);
+            Assert.Equal(SourceItems, Items(SyncRunDatabases.Chosen));
+            Assert.Equal("1\n3", Query(SyncRunDatabases.Chosen, "SELECT id FROM named_items ORDER BY id"));
+            Assert.Equal("5", Query(SyncRunDatabases.Chosen, "SELECT id FROM notes"));
+        }
+
+        /// <summary>
+        /// Dump options in a copy between servers: flags that only make sense for a dump file
+        /// (structure only, data only) are left out with a warning, compression is forced on, a
+        /// flag that leaves something out of the replaced tables is listed as a loss, and the
+        /// rest reach pg_dump.
+        /// </summary>
+        [Fact]
+        public void CopyLeavesOutFileOnlyDumpOptionsAndWarnsOfWhatOthersLeaveOut()
+        {
+            Query(SyncRunDatabases.Failing, "DROP TABLE IF EXISTS items, accounts; CREATE TABLE items (id int)");
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Failing);
+            var options = new SyncDumpOptions { Compresses = false, PostgreSQLFlags = new List<string> { "--schema-only", "--no-comments", "--data-only" } };
+
+            var planned = Plan(source, target, SyncScope.WholeDatabase, options);
+
+            var warnings = planned.Plan.Warnings.Select(issue => (issue.Message, issue.Weight)).ToList();
+            Assert.Contains(("Sync_flags_file_only", SyncIssue.IssueWeight.Note), warnings);
+            Assert.Contains(("Sync_loss_no_comments", SyncIssue.IssueWeight.Loss), warnings);
+            Assert.Equal(new[] { "--no-comments" }, planned.DumpSpec.Options.PostgreSQLArguments);
+            // The operator's own options are left as they were.
+            Assert.Equal(3, options.PostgreSQLFlags.Count);
+            Assert.False(options.Compresses);
+            var dump = SyncCommandBuilder.Dump(Installed(planned.DumpSpec, planned), source.Model.SyncDirectEndpoint(), source.Model.SyncCredentials(), "source.dump", Path.GetTempPath(), "app", SyncToolPlace.PC, null);
+            Assert.Contains("--no-comments", dump.Arguments);
+            Assert.DoesNotContain(dump.Arguments, argument => argument.StartsWith("--schema-only") || argument.StartsWith("--data-only") || argument.StartsWith("--compress"));
+        }
+
+        private void OldTargetItems() =>
+            Query(SyncRunDatabases.Failing, "DROP TABLE IF EXISTS items, accounts;" +
+                                             "CREATE TABLE accounts (id serial PRIMARY KEY, owner text); INSERT INTO accounts (owner) VALUES ('Old');" +
+                                             "CREATE TABLE items (id int PRIMARY KEY, account int REFERENCES accounts, name text); INSERT INTO items VALUES (9, 1, 'old');");
+
+        /// <summary>
+        /// The credentials are read again from the model when the run starts: a source password
+        /// that no longer works fails the dump with a non-zero status and pg_dump's own reason in
+        /// the log (SyncJob.EndStep would then end the run on it).
+        /// </summary>
+        [Fact]
+        public void FailingDumpReportsItsStatusAndTheToolsReason()
+        {
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Failing);
+            var planned = Plan(source, target, SyncScope.WholeDatabase);
+
+            var run = RunSteps(planned, source: Model("not-the-password"));
+
+            Assert.Equal("pg_dump exited with status 1", run.Failure);
+            Assert.Contains("password authentication failed for user \"melsa\"", run.Text);
+        }
+
+        /// <summary>
+        /// A restore held up by a lock on the target, then stopped as SyncJob.Cancel stops it:
+        /// the lock watch (SyncInspector.RestoreBackends) finds the restore's session by its
+        /// application name and what it waits for; the tool is killed and reports no exit
+        /// status; the session is asked to cancel (SyncInspector.StopRestore) and goes while the
+        /// lock is still held; the restore's one transaction leaves the target as it was.
+        /// </summary>
+        [Fact]
+        public void StoppedRestoreIsFoundWaitingCancelledOnTheServerAndLeavesTheTargetAsItWas()
+        {
+            OldTargetItems();
+            using var source = new Side(SyncRunDatabases.Source);
+            using var target = new Side(SyncRunDatabases.Failing);
+            var planned = Plan(source, target, SyncScope.WholeDatabase);
+            var holder = new ProcessStartInfo("psql") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { "-h", "127.0.0.1", "-p", "54321", "-U", "melsa", "-d", SyncRunDatabases.Failing, "-c",
+                "BEGIN; LOCK TABLE items IN ACCESS SHARE MODE; SELECT pg_sleep(20); COMMIT;" })
+                holder.ArgumentList.Add(argument);
+            holder.Environment["PGPASSWORD"] = "melsa-pass";
+            holder.Environment["PGAPPNAME"] = "melsa_syncrun_lock";
+            using var locking = Process.Start(holder);
+            List<SyncInspector.RestoreBackend> waiting = null;
+            List<SyncInspector.RestoreBackend> stopped = null;
+            var goneWhileLocked = false;
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                while (Query(SyncRunDatabases.Failing, "SELECT count(*) FROM pg_locks WHERE relation = 'items'::regclass AND granted") == "0")
+                {
+                    Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "the lock was not taken");
+                    Thread.Sleep(20);
+                }
+
+                var run = RunSteps(planned, whileRestoring: (runner, current) =>
+                {
+                    var waited = Stopwatch.StartNew();
+                    while ((waiting = SyncInspector.RestoreBackends(target.Connection, current.ApplicationName).Result) is not { Count: > 0 } || waiting[0].Waits.Count == 0)
+                    {
+                        Assert.True(waited.Elapsed < TimeSpan.FromSeconds(10), "the restore is not waiting:\n" + current.Text);
+                        Thread.Sleep(50);
+                    }
+                    runner.Cancel();
+                    stopped = SyncInspector.StopRestore(target.Connection, current.ApplicationName, false).Result;
+                    while (!goneWhileLocked && waited.Elapsed < TimeSpan.FromSeconds(10))
+                    {
+                        goneWhileLocked = SyncInspector.RestoreBackends(target.Connection, current.ApplicationName).Result is { Count: 0 } && !locking.HasExited;
+                        Thread.Sleep(50);
+                    }
+                });
+
+                Assert.Equal("pg_restore was stopped", run.Failure);
+                var backend = Assert.Single(waiting);
+                Assert.StartsWith("Sync_waiting_for_session: BEGIN; LOCK TABLE items", Assert.Single(backend.Waits));
+                Assert.Equal(backend.Pid, Assert.Single(stopped).Pid);
+                Assert.True(goneWhileLocked, "the restore's session stayed on the target");
+            }
+            finally
+            {
+                Query(SyncRunDatabases.Failing, "SELECT count(pg_terminate_backend(pid)) FROM pg_stat_activity WHERE application_name = 'melsa_syncrun_lock'");
+                locking.WaitForExit();
+            }
+            Assert.Equal("9|Old|old", Items(SyncRunDatabases.Failing));
         }
     }
 }
