@@ -22,6 +22,8 @@ namespace MelsaVel.App.Tests
         public const string Chosen = "melsa_syncrun_chosen";
         public const string Failing = "melsa_syncrun_failing";
         private static readonly string[] All = { Source, Target, Existing, Chosen, Failing };
+        public const string MariaSource = "melsa_syncrun_msrc";
+        public const string MariaTarget = "melsa_syncrun_mdst";
 
         public SyncRunDatabases()
         {
@@ -35,11 +37,29 @@ namespace MelsaVel.App.Tests
                                            "CREATE VIEW named_items AS SELECT id, name FROM items WHERE name IS NOT NULL;" +
                                            "INSERT INTO accounts (owner) VALUES ('Ann'), ('Zoë');" +
                                            "INSERT INTO items VALUES (1, 1, 'it''s'), (2, 2, NULL), (3, 2, 'tab\there');");
+            Mysql("DROP DATABASE IF EXISTS " + MariaSource + "; DROP DATABASE IF EXISTS " + MariaTarget + ";" +
+                  "CREATE DATABASE " + MariaSource + "; CREATE DATABASE " + MariaTarget + ";" +
+                  "CREATE TABLE " + MariaSource + ".accounts (id int PRIMARY KEY, owner text); CREATE TABLE " + MariaSource + ".items (id int PRIMARY KEY, name text);" +
+                  "CREATE TABLE " + MariaTarget + ".items (id int PRIMARY KEY, name text); CREATE TABLE " + MariaTarget + ".notes (id int);");
+        }
+
+        /// <summary>Runs SQL with the MariaDB client on the server of tests/servers.sh.</summary>
+        public static void Mysql(string sql)
+        {
+            var info = new ProcessStartInfo("mysql") { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var argument in new[] { "-h", "127.0.0.1", "-P", "33061", "-u", "melsa", "-e", sql }) info.ArgumentList.Add(argument);
+            info.Environment["MYSQL_PWD"] = "melsa-pass";
+            using var process = Process.Start(info);
+            var error = process.StandardError.ReadToEndAsync();
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, sql + ": " + error.Result);
         }
 
         public void Dispose()
         {
             foreach (var name in All) BackupRunDatabases.Psql("postgres", "DROP DATABASE IF EXISTS " + name + " WITH (FORCE)");
+            Mysql("DROP DATABASE IF EXISTS " + MariaSource + "; DROP DATABASE IF EXISTS " + MariaTarget);
         }
     }
 
@@ -56,6 +76,9 @@ namespace MelsaVel.App.Tests
     /// SyncJob.RunStep runs it on this PC: the step's tool spec made into a command line by
     /// SyncCommandBuilder, its secret files written by SyncJob.WriteSecretFile, the tool run by
     /// SyncToolRunner from SyncToolRunner.ToolsFolder, the restore list edited by SyncRestoreList.Edit.
+    /// Not reached: the window's own rules (SyncWindow.Issues, which decides whether a plan runs
+    /// without asking: loading any Window subclass fails here), the ReapplyGrants step
+    /// (SyncInspector.Run touches Application.Current), and running MySQL/MariaDB tools.
     /// The plan picks the bundled 16.1 tools for a PostgreSQL 15 server; Debian 12 has only the 15
     /// tools, so the plan here carries the "tools missing" blocker and the steps run with the
     /// installed tools, their objects named as the planner names them for a tool of that major
@@ -63,12 +86,12 @@ namespace MelsaVel.App.Tests
     /// </summary>
     public class SyncRunTests : IClassFixture<SyncRunDatabases>
     {
-        private static Connection Model(string password = "melsa-pass") => new Connection
+        private static Connection Model(string password = "melsa-pass", string driver = "PostgreSQL") => new Connection
         {
             Name = "sync run tests",
-            DriverName = "PostgreSQL",
+            DriverName = driver,
             DatabaseHost = "127.0.0.1",
-            DatabasePort = "54321",
+            DatabasePort = driver == "PostgreSQL" ? "54321" : "33061",
             DatabaseUser = "melsa",
             DatabasePassword = password,
         };
@@ -79,10 +102,10 @@ namespace MelsaVel.App.Tests
             public readonly Connection Model;
             public readonly SyncDatabase Connection;
 
-            public Side(string database)
+            public Side(string database, string driver = "PostgreSQL")
             {
                 Database = database;
-                Model = Model();
+                Model = Model(driver: driver);
                 // SyncRunner.ConnectTargetDatabase's call; the window's ConnectSource opens the source the same way.
                 var (connection, message) = SyncConnector.ConnectAsync(Model, database, isUnattended: true).Result;
                 Connection = connection;
@@ -104,16 +127,17 @@ namespace MelsaVel.App.Tests
             public SyncToolSpec DumpSpec => Plan.Steps.Single(step => step.Kind == SyncStepKind.Dump).Tool;
         }
 
-        /// <summary>SyncRunner.MakePlan for a PostgreSQL pair on this PC: no SSH, so no host probe, and no target backup (MySQL family only).</summary>
-        private static Planned Plan(Side source, Side target, SyncScope scope, SyncDumpOptions options = null)
+        /// <summary>SyncRunner.MakePlan for a pair of existing databases on this PC: no SSH, so no host probe.</summary>
+        private static Planned Plan(Side source, Side target, SyncScope scope, SyncDumpOptions options = null, SyncEngine engine = SyncEngine.PostgreSQL)
         {
-            var facts = new SyncInspector(source.Connection, SyncEngine.PostgreSQL, source.Database, target.Connection, SyncEngine.PostgreSQL, target.Database).Inspect(scope).Result;
+            var facts = new SyncInspector(source.Connection, engine, source.Database, target.Connection, engine, target.Database).Inspect(scope).Result;
             var input = new SyncPlanInput(facts)
             {
                 SourceDatabase = source.Database, TargetDatabase = target.Database,
                 SourceName = source.Database, TargetName = target.Database,
                 Scope = scope, BundledTools = SyncJob.BundledTools(),
-                BackUpTargetFirst = false, FreeBytes = SyncJob.FreeBytes(null),
+                // MakePlan backs up an existing MySQL-family target when the window's box is ticked (its default).
+                BackUpTargetFirst = engine.IsMySQLFamily(), FreeBytes = SyncJob.FreeBytes(null),
             };
             if (options != null) input.DumpOptions = options;
             return new Planned { Plan = SyncPlanner.Plan(input), Facts = facts, Scope = scope, Source = source, Target = target };
@@ -428,6 +452,34 @@ namespace MelsaVel.App.Tests
                 locking.WaitForExit();
             }
             Assert.Equal("9|Old|old", Items(SyncRunDatabases.Failing));
+        }
+
+        /// <summary>
+        /// A MariaDB pair (inspected through MariaDB's catalog; its tools cannot run here, since
+        /// Debian's MariaDB clients refuse --ssl-mode): the existing target is backed up before
+        /// anything reaches it, the whole database or, for chosen tables, only those the target
+        /// already has; the bundled MySQL 8.0 dump turns column statistics off for a MariaDB
+        /// server; the dump is checked before the restore, which has no transaction to fall back on.
+        /// </summary>
+        [Fact]
+        public void MariaDBCopyBacksUpTheTargetFirstAndChecksTheDumpBeforeRestoring()
+        {
+            using var source = new Side(SyncRunDatabases.MariaSource, "MariaDB");
+            using var target = new Side(SyncRunDatabases.MariaTarget, "MariaDB");
+
+            var whole = Plan(source, target, SyncScope.WholeDatabase, engine: SyncEngine.MariaDB);
+
+            Assert.Equal(new[] { SyncStepKind.BackUpTarget, SyncStepKind.Dump, SyncStepKind.CheckDump, SyncStepKind.Restore }, whole.Plan.Steps.Select(step => step.Kind));
+            var backup = whole.Plan.Steps[0].Tool;
+            Assert.Equal((SyncRunDatabases.MariaTarget, 0, true), (backup.Database, backup.Objects.Count, backup.ColumnStatisticsOff));
+            Assert.True(whole.DumpSpec.ColumnStatisticsOff);
+            Assert.False(whole.DumpSpec.SetGTIDPurgedOff);
+            Assert.Contains("Sync_warn_mysql_no_transaction", whole.Plan.Warnings.Select(issue => issue.Message));
+
+            var chosen = Plan(source, target, SyncScope.Selected(new[] { new SyncObjectName("", "accounts"), new SyncObjectName("", "items") }, null), engine: SyncEngine.MariaDB);
+
+            Assert.Equal(new[] { "items" }, chosen.Plan.Steps[0].Tool.Objects.Select(item => item.Object.Name));
+            Assert.Equal(new[] { "accounts", "items" }, chosen.DumpSpec.Objects.Select(item => item.Object.Name));
         }
     }
 }
