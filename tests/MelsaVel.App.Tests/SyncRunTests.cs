@@ -106,7 +106,8 @@ namespace MelsaVel.App.Tests
             {
                 Database = database;
                 Model = Model(driver: driver);
-                // SyncRunner.ConnectTargetDatabase's call; the window's ConnectSource opens the source the same way.
+                // SyncRunner.ConnectTargetDatabase's call (the source side is opened through the source tree in the
+                // window), unattended so that nothing can ask for a secret through a window.
                 var (connection, message) = SyncConnector.ConnectAsync(Model, database, isUnattended: true).Result;
                 Connection = connection;
                 Assert.True(connection != null, message);
@@ -296,6 +297,16 @@ namespace MelsaVel.App.Tests
             Assert.Equal(SourceItems, Items(SyncRunDatabases.Existing));
             Assert.Equal("", Query(SyncRunDatabases.Existing, "SELECT column_name FROM information_schema.columns WHERE table_name = 'items' AND column_name = 'legacy'"));
             Assert.Equal("7", Query(SyncRunDatabases.Existing, "SELECT id FROM keep_me"));
+        }
+
+        /// <summary>The same database on both sides, reached through two connections, is known by the server's identity and blocked.</summary>
+        [Fact]
+        public void SyncIntoTheSameDatabaseIsBlocked()
+        {
+            using var source = new Side(SyncRunDatabases.Source);
+            using var same = new Side(SyncRunDatabases.Source);
+
+            Assert.Contains("Sync_same_database", Plan(source, same, SyncScope.WholeDatabase).Blockers);
         }
 
         private static SyncObjectName Public(string name) => new SyncObjectName("public", name);
