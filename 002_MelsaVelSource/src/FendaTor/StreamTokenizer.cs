@@ -78,6 +78,11 @@ namespace FendaTor
             {
                 return null;
             }
+            // Once the input is used up and its last text handed out, there is nothing more.
+            if (End && queryBuffer.Length == 0)
+            {
+                return null;
+            }
             do
             {
                 var token = ReadToken();

@@ -19,7 +19,8 @@ namespace MelsaVel.Source.Service
         /// <summary>
         /// One row as a delimited line, with the values the grid shows (edits included). Every
         /// value is put in <paramref name="quote"/> (doubled inside; an empty quote writes it
-        /// bare), a null is written as NULL or, with <paramref name="nullToEmpty"/>, as nothing;
+        /// bare unless it holds the delimiter, a double quote or a line break: then it goes in
+        /// double quotes), a null is written as NULL or, with <paramref name="nullToEmpty"/>, as nothing;
         /// numbers take <paramref name="decimalChar"/> as their decimal mark, and
         /// <paramref name="lineBreakToSpace"/> turns line breaks into spaces. With
         /// <paramref name="markVerbatim"/> (rows copied to be pasted back), a bare value that reads
@@ -52,7 +53,10 @@ namespace MelsaVel.Source.Service
                 {
                     value = "\"" + value;
                 }
-                values.Add(DatabaseUtils.AddQuote(value, quote));
+                // No quote is the export's "quote if needed": a value that would break the line
+                // (the delimiter, a double quote, a line break) is still put in double quotes.
+                bool needsQuote = string.IsNullOrEmpty(quote) && (value.Contains(delimiter) || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0);
+                values.Add(DatabaseUtils.AddQuote(value, needsQuote ? "\"" : quote));
             }
             return string.Join(delimiter, values);
         }
