@@ -19,6 +19,7 @@ using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQLite;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
+using MelsaVel.Source.Service.Schedules;
 using MelsaVel.Source.Windows.Workspace;
 using Xunit;
 
@@ -170,7 +171,7 @@ namespace MelsaVel.App.Tests
         /// <summary>
         /// ImportSQLWindow.StartImporting: the file through SqlImportReader and the tokenizer;
         /// statements are joined by "\n" into chunks of 500 (one on SQLite) under 1 MB, each run
-        /// as a command. Returns each chunk's result.
+        /// as a command; a failed chunk stops the import. Returns each chunk's result.
         /// </summary>
         private static List<QueryResultInterface> ImportSql(DatabaseService sv, string path)
         {
@@ -192,10 +193,11 @@ namespace MelsaVel.App.Tests
                 if (query == "" || query == ";") continue;
                 int length = Encoding.UTF8.GetByteCount(token.Value);
                 if (!(chunkSize + length < 1000000 && chunk.Count < batchSize)) Flush();
+                if (results.Count > 0 && results.Last().Status != 0) break;
                 chunk.Add(token.Value);
                 chunkSize += length;
             }
-            if (chunkSize > 0) Flush();
+            if (chunkSize > 0 && (results.Count == 0 || results.Last().Status == 0)) Flush();
             tokenizer.Close();
             return results;
         }
@@ -384,6 +386,171 @@ namespace MelsaVel.App.Tests
             Assert.Equal(new[] { "Zoë \"Z\" 東京", null }, table.Select(r => r.Raw(1)));
             Assert.Equal(new[] { "12.5", null }, table.Select(r => r.Raw(2)));
             Assert.Equal(new[] { "{\"a\":[1,2]}", null }, table.Select(r => r.Raw(3)));
+        }
+
+        [Fact]
+        public void CsvOptionsSetQuoteDelimiterLineBreakDecimalMarkAndNull()
+        {
+            // A saved single quote (doubled inside values), ";" and "\r\n", "," as the decimal
+            // mark of number columns only, NULL written as NULL, line breaks turned into spaces.
+            string path = ExportCsv(Table(), savedQuote: "'", delimiter: ";", newLine: "\r\n", decimalChar: ",", nullToEmpty: false, lineBreakToSpace: true);
+
+            Assert.Equal("'id';'name';'price';'note'\r\n"
+                + "'1';'Zoë \"Z\" Ünal, 東京';'12,5';'line 1 line 2'\r\n"
+                + "'2';NULL;NULL;'a,b'\r\n"
+                + "'3';'it''s';'0,25';''", File.ReadAllText(path, Encoding.UTF8));
+        }
+
+        [Fact]
+        public void SqlImportSplitsStatementsOnlyWhereTheyEndAndStopsAtTheFirstFailure()
+        {
+            // A gzip file (what the gzip SQL export writes) is told by its bytes, not its name.
+            string path = PathOf("dump.sql");
+            using (var gzip = new GZipStream(File.Create(path), CompressionLevel.Optimal))
+            using (var text = new StreamWriter(gzip, new UTF8Encoding(false)))
+            {
+                text.Write("-- a comment; with a semicolon\n"
+                    + "INSERT INTO s2x_items VALUES (10, 'semi;colon', 1.5, '/* kept */');\n"
+                    + "/* a block; comment */\n"
+                    + "CREATE TRIGGER s2x_seen AFTER INSERT ON s2x_items BEGIN UPDATE s2x_items SET note = 'seen' WHERE id = NEW.id AND NEW.id = 11; END;\n"
+                    + "INSERT INTO s2x_items VALUES (11, 'eleven', NULL, NULL);\n"
+                    + "INSERT INTO s2x_items VALUES (11, 'again', NULL, NULL);\n"
+                    + "INSERT INTO s2x_items VALUES (12, 'after', NULL, NULL)");
+            }
+            using (var reader = new SqlImportReader(path, Encoding.UTF8, CancellationToken.None)) Assert.True(reader.IsGzip);
+
+            var results = ImportSql(service, path);
+
+            Assert.Equal(new[] { 0, 0, 0, 1 }, results.Select(r => r.Status));
+            Assert.Contains("UNIQUE constraint failed", results.Last().Message);
+            var rows = Run(service, "SELECT id, name, note FROM s2x_items WHERE id >= 10 ORDER BY id;").Rows;
+            Assert.Equal(new[] { "10|semi;colon|/* kept */", "11|eleven|seen" }, rows.Select(r => r.Raw(0) + "|" + r.Raw(1) + "|" + r.Raw(2)));
+        }
+
+        [Fact]
+        public void CsvRowsTheTableRefusesStopTheImportWithTheDatabasesMessage()
+        {
+            // A text in an integer column goes as a quoted string; the strict table refuses the
+            // batch, and the failure is what the window reports, not a silently dropped row.
+            Run(service, "CREATE TABLE s2x_strict (id INTEGER PRIMARY KEY, qty INTEGER NOT NULL) STRICT;");
+            string path = PathOf("strict.csv");
+            File.WriteAllText(path, "id,qty\n1,5\n2,many\n3,7\n");
+
+            var results = ImportCsv(Table("s2x_strict"), path);
+
+            var failed = Assert.Single(results);
+            Assert.Equal(1, failed.Status);
+            Assert.Contains("cannot store TEXT value in INTEGER column", failed.Message);
+            Assert.Equal("0", Run(service, "SELECT count(*) FROM s2x_strict;").Rows.Single().Raw(0));
+        }
+
+        [Fact]
+        public void JsonThatIsNotAListOfObjectsIsRefusedWithWhereItBroke()
+        {
+            string bad = PathOf("bad.json");
+            File.WriteAllText(bad, "[{\"id\": 1}, {\"id\": 2, \"name\": }]");
+            var broken = Assert.Throws<JsonImportException>(() => JsonImportHelper.ScanPreview(bad, Encoding.UTF8, 100, CancellationToken.None));
+            Assert.Equal(2, broken.RowNumber);
+            Assert.Equal("name", broken.ColumnName);
+            Assert.Equal(bad, broken.FilePath);
+            Assert.NotNull(broken.BytePositionInLine);
+
+            string scalars = PathOf("scalars.json");
+            File.WriteAllText(scalars, "[{\"id\": 1}, 2]");
+            var shape = Assert.Throws<JsonImportException>(() => JsonImportHelper.EnumerateImportRows(scalars, Encoding.UTF8, new[] { 0 }, new[] { "id" }, CancellationToken.None).ToList());
+            Assert.Equal("Json_root_must_be_object_or_array_of_objects", shape.OriginalMessage);
+            Assert.Equal(2, shape.RowNumber);
+
+            // A single object is one row.
+            string one = PathOf("one.json");
+            File.WriteAllText(one, "{\"id\": 7, \"ok\": false}");
+            var scan = JsonImportHelper.ScanPreview(one, Encoding.UTF8, 100, CancellationToken.None);
+            Assert.Equal(1, scan.RowCount);
+            Assert.Equal(new[] { "7", "false" }, scan.PreviewRows.Single().Values);
+        }
+
+        [Fact]
+        public void WriteQueueStopsAtTheFirstFailedWriteAndDropsWritesOnCancel()
+        {
+            var written = new List<int>();
+            var failure = new IOException("disk full");
+            using (var queue = new ExportWriteQueue(6))
+            {
+                queue.Enqueue(() => written.Add(1));
+                queue.Enqueue(() => throw failure);
+                queue.Enqueue(() => written.Add(3));
+                queue.Drain();
+                Assert.Same(failure, queue.Error);
+                // The producer learns of it when it next waits for room, and stops fetching.
+                Assert.Same(failure, Assert.Throws<IOException>(() => queue.WaitForCapacity()));
+                queue.Enqueue(() => written.Add(4));
+            }
+            Assert.Equal(new[] { 1 }, written);
+
+            using var started = new ManualResetEventSlim();
+            using var release = new ManualResetEventSlim();
+            var cancelled = new List<int>();
+            using (var queue = new ExportWriteQueue(1))
+            {
+                queue.Enqueue(() => { started.Set(); release.Wait(); cancelled.Add(1); });
+                Assert.True(started.Wait(5000));
+                queue.Enqueue(() => cancelled.Add(2));
+                queue.Cancel();
+                release.Set();
+            }
+            Assert.Equal(new[] { 1 }, cancelled);
+        }
+
+        [Fact]
+        public void ExcelResultExportWritesInlineTextAndAnAbortedWorkbookIsRemoved()
+        {
+            // ExportResultWindow's writer keeps text inline; a text in a number column stays text
+            // and characters XML cannot carry are dropped.
+            Run(service, "INSERT INTO s2x_items VALUES (4, 'bell' || char(7) || 'end', 'n/a', NULL);");
+            var result = Run(service, "SELECT name, price FROM s2x_items WHERE id = 4;");
+            string path = PathOf("result.xlsx");
+            using (var writer = new ExcelExportWriter(path, result.Columns, forceSharedStrings: false))
+            {
+                writer.Start();
+                writer.WriteRows(result.Rows);
+                writer.Complete();
+            }
+            using (var zip = ZipFile.OpenRead(path))
+            {
+                Assert.Null(zip.GetEntry("xl/sharedStrings.xml"));
+                XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+                var cells = XDocument.Load(zip.GetEntry("xl/worksheets/sheet1.xml").Open()).Descendants(ns + "c").Where(c => ((string)c.Attribute("r")).EndsWith("2")).ToList();
+                Assert.All(cells, c => Assert.Equal("inlineStr", (string)c.Attribute("t")));
+                Assert.Equal(new[] { "bellend", "n/a" }, cells.Select(c => c.Value));
+            }
+
+            string aborted = PathOf("aborted.xlsx");
+            using (var writer = new ExcelExportWriter(aborted, result.Columns, true))
+            {
+                writer.Start();
+                writer.WriteRows(result.Rows);
+                writer.Abort();
+            }
+            Assert.False(File.Exists(aborted));
+        }
+
+        [Fact]
+        public void FileNamePatternsNameTheExportAndTheNameIsMadeSafeAndUnique()
+        {
+            var context = ExportFileNameContext.ForTable(service, "s2x:items?", "main");
+            context.Connection = new Connection { Name = "Local" };
+            context.DatabaseName = "shop";
+            // The patterns the name control seeds and the backup schedules store.
+            Assert.Equal("s2x:items?-main", ExportFileNameService.Resolve(new[] { "table name", "-", "schema name" }, context));
+            Assert.StartsWith("Local_shop_" + DateTime.Now.Year + "-", ExportFileNameService.Resolve(BackupSchedule.DefaultNamePattern, context));
+            Assert.Equal("s2x:items?", ExportFileNameService.Resolve(new string[0], context));
+
+            var used = new HashSet<string>();
+            string first = ExportFileNameService.BuildUniquePath(dir, "s2x:items?. ", "csv", used);
+            Assert.Equal(PathOf("s2x_items_.csv"), first);
+            Assert.Equal(PathOf("s2x_items_ (1).csv"), ExportFileNameService.BuildUniquePath(dir, "s2x:items?", "csv", used));
+            File.WriteAllText(PathOf("s2x_items_ (2).csv"), "");
+            Assert.Equal(PathOf("s2x_items_ (3).csv"), ExportFileNameService.BuildUniquePath(dir, "s2x:items?", "csv", used));
         }
     }
 }

@@ -191,7 +191,8 @@ namespace FendaTor
                             // block. Without this, the ';' would be consumed without a token.
                             if(currentChar == ';' && skipSymbol == 0 && !isFunction)
                             {
-                                var Token = new Token(TokenType.Symbol, currentChar.ToString(), currentPostion);
+                                var Token = new Token(TokenType.Symbol, queryBuffer.ToString(), currentPostion);
+                                queryBuffer.Clear();
                                 ReadNextChar();
                                 return Token;
                             } else

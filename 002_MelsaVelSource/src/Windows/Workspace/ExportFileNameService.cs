@@ -15,7 +15,7 @@ namespace MelsaVel.Source.Windows.Workspace
     {
         public static readonly List<string> AvailablePatterns = new List<string>
         {
-            "connection", "database", "schema", "table", "year", "month", "day", "hour", "minute", "second"
+            "connection name", "database name", "schema name", "table name", "year", "month", "day", "hour", "minute", "second"
         };
 
         // The characters Windows refuses in a file name.
@@ -34,10 +34,10 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 switch (pattern)
                 {
-                    case "connection": name.Append(context.Connection?.Name ?? ""); break;
-                    case "database": name.Append(context.DatabaseName ?? ""); break;
-                    case "schema": name.Append(context.SchemaName ?? ""); break;
-                    case "table": name.Append(string.IsNullOrEmpty(context.TableName) ? context.TableNameFallback ?? "" : context.TableName); break;
+                    case "connection name": name.Append(context.Connection?.Name ?? ""); break;
+                    case "database name": name.Append(context.DatabaseName ?? ""); break;
+                    case "schema name": name.Append(context.SchemaName ?? ""); break;
+                    case "table name": name.Append(string.IsNullOrEmpty(context.TableName) ? context.TableNameFallback ?? "" : context.TableName); break;
                     case "year": name.Append(now.ToString("yyyy")); break;
                     case "month": name.Append(now.ToString("MM")); break;
                     case "day": name.Append(now.ToString("dd")); break;
