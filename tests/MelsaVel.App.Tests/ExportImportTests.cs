@@ -119,10 +119,10 @@ namespace MelsaVel.App.Tests
             return path;
         }
 
-        private static List<string[]> ReadCsv(string path, string delimiter = ",")
+        private static List<string[]> ReadCsv(string path)
         {
             using var reader = new StreamReader(path, Encoding.UTF8);
-            using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HasHeaderRecord = false, Delimiter = delimiter });
+            using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HasHeaderRecord = false });
             var records = new List<string[]>();
             while (csv.Read()) records.Add(csv.Parser.Record);
             return records;
@@ -358,6 +358,31 @@ namespace MelsaVel.App.Tests
             Assert.Equal(new[] { "Zoë Ünal, 東京", null, "it's" }, rows.Select(r => r.Raw(1)));
             Assert.Equal(new[] { "real", "null", "real" }, rows.Select(r => r.Raw(4)));
             Assert.Equal(new[] { "line 1\nline 2", "plain", "" }, rows.Select(r => r.Raw(3)));
+        }
+
+        [Fact]
+        public void CsvImportCanMakeTheTableItFills()
+        {
+            // ImportCsvWindow with "create new table": CreateTable gives the new item one
+            // structure row per imported CSV column (its header name, the type chosen above it),
+            // runs GenerateInsertItemQueries, then the rows go in as into any table.
+            string path = PathOf("s2x_made.csv");
+            File.WriteAllText(path, "code,qty\nA-1,5\nB-2,\n");
+            var item = new SQLItem("", "main", Path.GetFileNameWithoutExtension(path), "table", database) { WillInsert = true };
+            foreach (var (name, type) in new[] { ("code", "TEXT"), ("qty", "INTEGER") })
+            {
+                var row = item.AddEmptyRow(RowType.Structure, new List<ColumnInterface>(), new List<string>(), false);
+                row.Add("column_name", 0, 25, DataType.PG_text);
+                row.Add("data_type", 1, 25, DataType.PG_text);
+                row.Update(name, 0);
+                row.Update(type, 1);
+            }
+            Run(service, string.Join("", DatabaseHelper.GenerateInsertItemQueries(item)));
+
+            Assert.All(ImportCsv(item, path), r => Assert.True(r.Status == 0, r.Message));
+
+            var rows = Run(service, "SELECT code, qty, typeof(qty) FROM s2x_made ORDER BY code;").Rows;
+            Assert.Equal(new[] { "A-1|5|integer", "B-2||null" }, rows.Select(r => r.Raw(0) + "|" + r.Raw(1) + "|" + r.Raw(2)));
         }
 
         [Fact]
