@@ -78,6 +78,11 @@ namespace FendaTor
             {
                 return null;
             }
+            // Once the input is used up and its last text handed out, there is nothing more.
+            if (End && queryBuffer.Length == 0)
+            {
+                return null;
+            }
             do
             {
                 var token = ReadToken();
@@ -186,7 +191,8 @@ namespace FendaTor
                             // block. Without this, the ';' would be consumed without a token.
                             if(currentChar == ';' && skipSymbol == 0 && !isFunction)
                             {
-                                var Token = new Token(TokenType.Symbol, currentChar.ToString(), currentPostion);
+                                var Token = new Token(TokenType.Symbol, queryBuffer.ToString(), currentPostion);
+                                queryBuffer.Clear();
                                 ReadNextChar();
                                 return Token;
                             } else
