@@ -21,9 +21,11 @@ namespace MelsaVel.App.Tests
     /// </summary>
     public sealed class BackupRunDatabases : IDisposable
     {
-        public const string Source = "melsa_backup_src";
-        public const string Target = "melsa_backup_dst";
-        public const string Partial = "melsa_backup_part";
+        // Named for this run, so two test runs on one server don't drop each other's databases.
+        private static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
+        public static readonly string Source = "melsa_backup_src_" + Run;
+        public static readonly string Target = "melsa_backup_dst_" + Run;
+        public static readonly string Partial = "melsa_backup_part_" + Run;
 
         public BackupRunDatabases()
         {
@@ -233,7 +235,7 @@ namespace MelsaVel.App.Tests
                 var pid = ToolsRunningIn(work).Single();
                 var commandLine = File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0');
                 Assert.Contains("--no-password", commandLine);
-                Assert.Contains(commandLine, argument => argument.StartsWith("postgresql://melsa@127.0.0.1:54321/melsa_backup_src", StringComparison.Ordinal));
+                Assert.Contains(commandLine, argument => argument.StartsWith("postgresql://melsa@127.0.0.1:54321/" + BackupRunDatabases.Source, StringComparison.Ordinal));
                 Assert.DoesNotContain(commandLine, argument => argument.Contains("melsa-pass"));
                 var environment = File.ReadAllText("/proc/" + pid + "/environ").Split('\0');
                 Assert.Contains("PGPASSFILE=pgpass", environment);
