@@ -130,7 +130,9 @@ namespace MelsaVel.App.Tests
             {
                 var folder = WorkFolders.First();
                 var clock = Stopwatch.StartNew();
-                while (ToolsRunningIn(folder).Count > 0)
+                // The tool starts a moment after the call, and always writes (progress or its error)
+                // after the window's own two lines (database name, "dumping").
+                while (ToolsRunningIn(folder).Count > 0 || Console.Count <= 2)
                 {
                     Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the dump tool is still running:\n" + Text);
                     Thread.Sleep(50);
