@@ -204,7 +204,8 @@ namespace MelsaVel.Source.Service
 		{
 			EndTimer();
 			int passcodeDelay = ConnectionService.PasscodeDelay;
-			AutoLockedTimer = new Timer(passcodeDelay);
+			// A delay of 0 (locks at once, as ActivateApplication reads it) is no interval a Timer takes
+			AutoLockedTimer = new Timer(Math.Max(passcodeDelay, 1));
 			AutoLockedTimer.Elapsed += AutoLockApplication;
 			AutoLockedTimer.AutoReset = false;
 			AutoLockedTimer.Enabled = true;
