@@ -160,9 +160,11 @@ namespace MelsaVel.App.Tests
             var items = Load();
             var orders = Item(items, "orders");
             // The commit renames the tables in the connection's order, each followed by its own
-            // new keys: customers' rename runs before orders' keys, lines' after them.
-            Assert.True(service.Tables.IndexOf(Item(items, "customers")) < service.Tables.IndexOf(orders), "customers listed before orders");
-            Assert.True(service.Tables.IndexOf(Item(items, "lines")) > service.Tables.IndexOf(orders), "lines listed after orders");
+            // new keys: a table listed before orders is renamed before orders' keys run, one listed
+            // after it is renamed after them. (The server's listing order decides which is which.)
+            string Named(string table, string renamed) =>
+                service.Tables.IndexOf(Item(items, table)) < service.Tables.IndexOf(orders) ? renamed : table;
+            var (payer, lastLine) = (Named("customers", "clients"), Named("lines", "items"));
             Item(items, "customers").UpdateName("clients");
             Item(items, "lines").UpdateName("items");
 
@@ -171,8 +173,8 @@ namespace MelsaVel.App.Tests
 
             var t = "\"" + schema + "\".";
             var sql = Review();
-            Assert.Contains("ALTER TABLE " + t + "\"orders\" ADD FOREIGN KEY (\"payer\") REFERENCES " + t + "\"clients\" (\"id\");", sql);
-            Assert.Contains("ALTER TABLE " + t + "\"orders\" ADD FOREIGN KEY (\"last_line\") REFERENCES " + t + "\"lines\" (\"id\");", sql);
+            Assert.Contains("ALTER TABLE " + t + "\"orders\" ADD FOREIGN KEY (\"payer\") REFERENCES " + t + "\"" + payer + "\" (\"id\");", sql);
+            Assert.Contains("ALTER TABLE " + t + "\"orders\" ADD FOREIGN KEY (\"last_line\") REFERENCES " + t + "\"" + lastLine + "\" (\"id\");", sql);
             var (_, ok, error) = StructureEdit.Commit(service);
             Assert.True(ok, error?.Message);
 
