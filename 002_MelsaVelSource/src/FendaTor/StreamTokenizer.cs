@@ -440,8 +440,9 @@ namespace FendaTor
         {
             int num = this.reader.Read();
             this.currentChar = (0 < num) ? (char) num : '\0';
-            // Appends every character read; the '\0' that marks the end of input is no text.
-            if (0 < num) this.queryBuffer.Append(this.currentChar);
+            // Appends every character, including the '\0' stored at end of input, so statement
+            // text can end with a NUL.
+            this.queryBuffer.Append(this.currentChar);
             this.currentPostion++;
         }
     }
