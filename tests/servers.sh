@@ -9,6 +9,8 @@
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
 #   OpenSSH 127.0.0.1:2222: root signs in with the keys made in the folder MELSAVEL_SSH_DIR
 #   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
+#   ClickHouse (Debian's clickhouse-server 18.16) HTTP 127.0.0.1:8124, native TCP 127.0.0.1:9001
+#   (not 8123/9000; no interserver port): user default without password, user melsa with melsa-pass
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
@@ -27,6 +29,7 @@ stop_servers() {
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
+  [ -f "$servers/clickhouse/server.pid" ] && kill "$(cat "$servers/clickhouse/server.pid")" 2>/dev/null
   sleep 1
   rm -rf "$servers"
 }
@@ -83,3 +86,37 @@ AllowTcpForwarding local
 CONF
 /usr/sbin/sshd -f "$servers/ssh/sshd_config" -E "$servers/ssh/sshd.log"
 export MELSAVEL_SSH_DIR="$servers/ssh"
+
+# ClickHouse (Debian's clickhouse-server 18.16): a minimal config in the temp folder, listening on
+# 127.0.0.1 only, HTTP 8124 and native TCP 9001; no interserver port is configured, so none opens.
+command -v /usr/sbin/clickhouse-server >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -qq clickhouse-server >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq clickhouse-server >/dev/null; }; }
+mkdir -p "$servers/clickhouse"
+cat >"$servers/clickhouse/config.xml" <<CONF
+<?xml version="1.0"?>
+<yandex>
+    <logger><level>warning</level><log>$servers/clickhouse/server.log</log><errorlog>$servers/clickhouse/server.err.log</errorlog></logger>
+    <listen_host>127.0.0.1</listen_host>
+    <http_port>8124</http_port>
+    <tcp_port>9001</tcp_port>
+    <path>$servers/clickhouse/data/</path>
+    <tmp_path>$servers/clickhouse/tmp/</tmp_path>
+    <users_config>users.xml</users_config>
+    <default_profile>default</default_profile>
+    <default_database>default</default_database>
+    <mark_cache_size>5368709120</mark_cache_size>
+</yandex>
+CONF
+cat >"$servers/clickhouse/users.xml" <<CONF
+<?xml version="1.0"?>
+<yandex>
+    <profiles><default/></profiles>
+    <quotas><default/></quotas>
+    <users>
+        <default><password></password><networks><ip>127.0.0.1</ip></networks><profile>default</profile><quota>default</quota></default>
+        <melsa><password>melsa-pass</password><networks><ip>127.0.0.1</ip></networks><profile>default</profile><quota>default</quota></melsa>
+    </users>
+</yandex>
+CONF
+/usr/sbin/clickhouse-server --config-file="$servers/clickhouse/config.xml" >"$servers/clickhouse/stdout.log" 2>&1 &
+echo $! >"$servers/clickhouse/server.pid"
+for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/8124) 2>/dev/null && break; sleep 0.5; done
