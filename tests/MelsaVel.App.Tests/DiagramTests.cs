@@ -34,11 +34,7 @@ namespace MelsaVel.App.Tests
 
         public DiagramTests()
         {
-            var p = new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0);
-            Assert.True(database.Connect(p), database.LastError());
-            service.database = database;
-            service.DatabaseName = "shop";
-            service.SchemaName = schema;
+            TestSessions.Connect(service, database, TestSessions.PostgresParams(), schema);
             var s = schema + ".";
             var result = service.ExecuteQuery(new QueryParams("CREATE SCHEMA " + schema + ";" +
                 "CREATE TABLE " + s + "customers (id integer PRIMARY KEY, name text);" +
@@ -51,9 +47,7 @@ namespace MelsaVel.App.Tests
 
         public void Dispose()
         {
-            database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
-            database.Close();
-            service.Shutdown();
+            TestSessions.DropSchemaAndClose(service, database, schema);
         }
 
         /// <summary>

@@ -238,10 +238,7 @@ namespace MelsaVel.App.Tests
             string schema = "s2x_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             var pg = new PGDatabase();
             var pgSv = new DatabaseService(new Connection { DriverName = "PostgreSQL", LazyLoadSchemaItems = 1 });
-            Assert.True(pg.Connect(new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0)), pg.LastError());
-            pgSv.database = pg;
-            pgSv.DatabaseName = "shop";
-            pgSv.SchemaName = schema;
+            TestSessions.Connect(pgSv, pg, TestSessions.PostgresParams(), schema);
             try
             {
                 Run(pgSv, $"CREATE SCHEMA {schema}; CREATE TABLE {schema}.items (id integer PRIMARY KEY, name text, price numeric(8,2), seen timestamp, ok boolean);");
@@ -261,9 +258,7 @@ namespace MelsaVel.App.Tests
             }
             finally
             {
-                pg.AvailableConnection()?.Execute(new QueryParams($"DROP SCHEMA IF EXISTS {schema} CASCADE;"));
-                pg.Close();
-                pgSv.Shutdown();
+                TestSessions.DropSchemaAndClose(pgSv, pg, schema);
             }
         }
 

@@ -27,16 +27,11 @@ namespace MelsaVel.App.Tests
             _ => new MelsaVel.Source.Drivers.MySQL.MSDatabase(),
         };
 
-        // tLSMode 0 (preferred), as a new connection has it; the test server has no TLS.
-        private static ConnectionParams Params(string pass = "melsa-pass") =>
-            new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false,
-                "melsa", pass, "shop", "", "", "", "", 0, new List<string>(), "", "", 0);
-
         private (DatabaseInterface, ConnectionInterface) Open(string driver)
         {
             var database = Create(driver);
             opened.Add(database);
-            Assert.True(database.Connect(Params()), database.LastError());
+            Assert.True(database.Connect(TestSessions.MariaDbParams()), database.LastError());
             return (database, database.AvailableConnection());
         }
 
@@ -103,7 +98,7 @@ namespace MelsaVel.App.Tests
             var database = Create(driver);
             opened.Add(database);
 
-            Assert.False(database.Connect(Params("not-the-pass")));
+            Assert.False(database.Connect(TestSessions.MariaDbParams(pass: "not-the-pass")));
             Assert.Contains("Access denied for user 'melsa'@", database.LastError());
         }
 

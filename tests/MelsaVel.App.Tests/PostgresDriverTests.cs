@@ -26,17 +26,11 @@ namespace MelsaVel.App.Tests
         private readonly PGDatabase database = new PGDatabase();
         private bool opened;
 
-        private static ConnectionParams Params(string password) =>
-            new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", password, "shop", "", "", "", "", 0, null, "", "", 0);
-
         /// <summary>Connects, hands the driver to the session, and makes this test's schema and table.</summary>
         private void Open()
         {
-            Assert.True(database.Connect(Params("melsa-pass")), database.LastError());
+            TestSessions.Connect(service, database, TestSessions.PostgresParams(), schema);
             opened = true;
-            service.database = database;
-            service.DatabaseName = "shop";
-            service.SchemaName = schema;
             Run("CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".people (id integer PRIMARY KEY, name text, price numeric(8,2), seen timestamp);");
         }
 
@@ -61,12 +55,7 @@ namespace MelsaVel.App.Tests
 
         public void Dispose()
         {
-            if (opened)
-            {
-                database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
-            }
-            database.Close();
-            service.Shutdown();
+            TestSessions.DropSchemaAndClose(service, database, opened ? schema : null);
         }
 
         [Fact]
@@ -93,7 +82,7 @@ namespace MelsaVel.App.Tests
         public void WrongPasswordFailsWithTheServersMessage()
         {
             // '@', ':' and '/' in the password must not break the connection URI: the server itself refuses.
-            Assert.False(database.Connect(Params("not@the:pass/word")));
+            Assert.False(database.Connect(TestSessions.PostgresParams(pass: "not@the:pass/word")));
             Assert.Contains("password authentication failed for user \"melsa\"", database.LastError());
         }
 

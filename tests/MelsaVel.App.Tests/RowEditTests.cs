@@ -32,11 +32,8 @@ namespace MelsaVel.App.Tests
 
         private void Open(string tables)
         {
-            Assert.True(database.Connect(new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0)), database.LastError());
+            TestSessions.Connect(service, database, TestSessions.PostgresParams(), schema);
             opened = true;
-            service.database = database;
-            service.DatabaseName = "shop";
-            service.SchemaName = schema;
             Run("CREATE SCHEMA " + schema + "; " + tables);
             service.ReloadData();
         }
@@ -108,12 +105,7 @@ namespace MelsaVel.App.Tests
 
         public void Dispose()
         {
-            if (opened)
-            {
-                database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
-            }
-            database.Close();
-            service.Shutdown();
+            TestSessions.DropSchemaAndClose(service, database, opened ? schema : null);
         }
 
         [Fact]
@@ -260,9 +252,7 @@ namespace MelsaVel.App.Tests
             var ma = new DatabaseService(new Connection { DriverName = "MariaDB" });
             try
             {
-                Assert.True(maria.Connect(new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, new List<string>(), "", "", 0)), maria.LastError());
-                ma.database = maria;
-                ma.DatabaseName = "shop";
+                TestSessions.Connect(ma, maria, TestSessions.MariaDbParams());
                 var create = ma.ExecuteQuery(new QueryParams("CREATE TABLE " + table + " (id INT PRIMARY KEY, name VARCHAR(50), n INT);" +
                     "CREATE TABLE " + table + "_nk (label VARCHAR(10), n INT);" +
                     "INSERT INTO " + table + " VALUES (1, 'Ann', 1), (2, 'Bo', 2);" +

@@ -104,11 +104,7 @@ namespace MelsaVel.App.Tests
 
         public PostgresStructureEditTests()
         {
-            var p = new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, null, "", "", 0);
-            Assert.True(database.Connect(p), database.LastError());
-            service.database = database;
-            service.DatabaseName = "shop";
-            service.SchemaName = schema;
+            TestSessions.Connect(service, database, TestSessions.PostgresParams(), schema);
             Run("CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".teams (id integer PRIMARY KEY, name text); " +
                 "CREATE TABLE " + schema + ".people (id integer PRIMARY KEY, name text, age integer, team_id integer);");
             service.ReloadData();
@@ -278,10 +274,7 @@ namespace MelsaVel.App.Tests
 
         public MariaDbStructureEditTests()
         {
-            var p = new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false, "melsa", "melsa-pass", "shop", "", "", "", "", 0, new List<string>(), "", "", 0);
-            Assert.True(database.Connect(p), database.LastError());
-            service.database = database;
-            service.DatabaseName = "shop";
+            TestSessions.Connect(service, database, TestSessions.MariaDbParams());
             Run("CREATE TABLE " + prefix + "_teams (id INT PRIMARY KEY);");
             Run("CREATE TABLE " + prefix + "_people (id INT PRIMARY KEY, name VARCHAR(50), age INT, team_id INT);");
             service.ReloadData();

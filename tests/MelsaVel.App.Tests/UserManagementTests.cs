@@ -30,10 +30,6 @@ namespace MelsaVel.App.Tests
         private readonly List<DatabaseService> services = new List<DatabaseService>();
         private readonly List<string> accounts = new List<string>();
 
-        private static ConnectionParams Params(string user, string pass, string db) =>
-            new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false,
-                user, pass, db, "", "", "", "", 0, new List<string>(), "", "", 0);
-
         private static DatabaseInterface Driver(string driver) => driver == "MySQL"
             ? new MelsaVel.Source.Drivers.MySQL.MSDatabase()
             : new MelsaVel.Source.Drivers.MariaDB.MADatabase();
@@ -42,7 +38,7 @@ namespace MelsaVel.App.Tests
         private DatabaseService Open(string driver = "MariaDB")
         {
             var database = Driver(driver);
-            Assert.True(database.Connect(Params("melsa", "melsa-pass", "shop")), database.LastError());
+            Assert.True(database.Connect(TestSessions.MariaDbParams("melsa", "melsa-pass", "shop")), database.LastError());
             var service = new DatabaseService(new Connection { DriverName = driver, Database = "shop" }) { database = database, IsDisconnected = false };
             services.Add(service);
             if (services.Count == 1)
@@ -115,7 +111,7 @@ namespace MelsaVel.App.Tests
         private (bool ok, DatabaseInterface db) SignIn(string user, string pass)
         {
             var database = Driver("MariaDB");
-            bool ok = database.Connect(Params(user, pass, Db));
+            bool ok = database.Connect(TestSessions.MariaDbParams(user, pass, Db));
             return (ok, database);
         }
 
@@ -301,14 +297,9 @@ namespace MelsaVel.App.Tests
         private readonly List<string> roles = new List<string>();
         private string CreatedDb => "s2usr_pgdb_" + tag;
 
-        private static ConnectionParams Params(string user, string pass) =>
-            new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, user, pass, "shop", "", "", "", "", 0, null, "", "", 0);
-
         public PostgresUserManagementTests()
         {
-            Assert.True(database.Connect(Params("melsa", "melsa-pass")), database.LastError());
-            service.database = database;
-            service.DatabaseName = "shop";
+            TestSessions.Connect(service, database, TestSessions.PostgresParams());
         }
 
         private SQLUser NewRole(string name, string password)
@@ -337,7 +328,7 @@ namespace MelsaVel.App.Tests
         private (bool ok, PGDatabase db) SignIn(string user, string pass)
         {
             var db = new PGDatabase();
-            bool ok = db.Connect(Params(user, pass));
+            bool ok = db.Connect(TestSessions.PostgresParams(user, pass));
             if (ok) signedIn.Add(db);
             return (ok, db);
         }

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using MelsaVel.Source.Drivers.PostgreSQL;
+using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Service;
+using Xunit;
+
+namespace MelsaVel.App.Tests
+{
+    /// <summary>
+    /// The sessions several test files open on the servers of tests/servers.sh: the ConnectionParams
+    /// the service builds for the PostgreSQL (127.0.0.1:54321) and MariaDB (127.0.0.1:33061) test
+    /// servers, the driver handed to a DatabaseService on database shop, and a PostgreSQL test's
+    /// own schema dropped at the end.
+    /// </summary>
+    internal static class TestSessions
+    {
+        internal static ConnectionParams PostgresParams(string user = "melsa", string pass = "melsa-pass") =>
+            new ConnectionParams("127.0.0.1", "54321", 0, 0, null, "", false, user, pass, "shop", "", "", "", "", 0, null, "", "", 0);
+
+        // tLSMode 0 (preferred), as a new connection has it; the test server has no TLS.
+        internal static ConnectionParams MariaDbParams(string user = "melsa", string pass = "melsa-pass", string db = "shop") =>
+            new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false,
+                user, pass, db, "", "", "", "", 0, new List<string>(), "", "", 0);
+
+        /// <summary>Connects the driver and hands it to the session on database shop (and the schema, when one is given).</summary>
+        internal static void Connect(DatabaseService service, DatabaseInterface database, ConnectionParams p, string schema = null)
+        {
+            Assert.True(database.Connect(p), database.LastError());
+            service.database = database;
+            service.DatabaseName = "shop";
+            if (schema != null) service.SchemaName = schema;
+        }
+
+        /// <summary>Drops the test's schema (when one is given), closes the driver and shuts the session down.</summary>
+        internal static void DropSchemaAndClose(DatabaseService service, PGDatabase database, string schema)
+        {
+            if (schema != null)
+            {
+                database.AvailableConnection()?.Execute(new QueryParams("DROP SCHEMA IF EXISTS " + schema + " CASCADE;"));
+            }
+            database.Close();
+            service.Shutdown();
+        }
+    }
+}
