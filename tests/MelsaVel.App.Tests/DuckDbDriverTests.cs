@@ -83,12 +83,7 @@ namespace MelsaVel.App.Tests
             return batches;
         }
 
-        private QueryResultInterface Run(string sql)
-        {
-            var result = service.ExecuteQuery(new QueryParams(sql));
-            Assert.True(result.Status == 0, result.Message);
-            return result;
-        }
+        private QueryResultInterface Run(string sql) => TestSessions.Run(service, sql);
 
         public void Dispose()
         {

@@ -57,17 +57,12 @@ namespace MelsaVel.App.Tests
 
         private static void Open(DatabaseService sv, SLDatabase db, string file)
         {
-            var p = new ConnectionParams(file, "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0);
+            var p = TestSessions.SqliteParams(file);
             Assert.True(db.Connect(p), db.LastError());
             sv.database = db;
         }
 
-        private static QueryResultInterface Run(DatabaseService sv, string sql)
-        {
-            var result = sv.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command));
-            Assert.True(result.Status == 0, result.Message);
-            return result;
-        }
+        private static QueryResultInterface Run(DatabaseService sv, string sql) => TestSessions.Run(sv, sql);
 
         private SQLItem Table(string name = "s2x_items") => new SQLItem("", "main", name, "table", database);
 

@@ -52,7 +52,7 @@ namespace MelsaVel.App.Tests
         private async Task<Guid> SaveSqliteConnectionAsync()
         {
             var driver = new SLDatabase();
-            Assert.True(driver.Connect(new ConnectionParams(file, "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0)), driver.LastError());
+            Assert.True(driver.Connect(TestSessions.SqliteParams(file)), driver.LastError());
             var c = driver.AvailableConnection();
             Assert.Equal(0, c.Execute(new QueryParams("CREATE TABLE mcp_people (id INTEGER PRIMARY KEY, name TEXT NOT NULL);")).Status);
             Assert.Equal(0, c.Execute(new QueryParams("INSERT INTO mcp_people (id, name) VALUES (1, 'Ann'), (2, 'Zoë');")).Status);

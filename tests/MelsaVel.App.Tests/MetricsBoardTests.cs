@@ -40,7 +40,7 @@ namespace MelsaVel.App.Tests
         public MetricsBoardTests()
         {
             Directory.CreateDirectory(dir);
-            var p = new ConnectionParams(Path.Combine(dir, "shop.db"), "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0);
+            var p = TestSessions.SqliteParams(Path.Combine(dir, "shop.db"));
             Assert.True(database.Connect(p), database.LastError());
             service.database = database;
             Run("CREATE TABLE mb_sales (month TEXT, region TEXT, total REAL);");

@@ -122,7 +122,7 @@ namespace MelsaVel.App.Tests
             var database = new SLDatabase();
             try
             {
-                Assert.True(database.Connect(new ConnectionParams(file, "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0)), database.LastError());
+                Assert.True(database.Connect(TestSessions.SqliteParams(file)), database.LastError());
                 var result = database.AvailableConnection().Execute(new QueryParams("SELECT 1 AS id, 'Ann Lee' AS name;"));
                 var context = new GridContext { Row = result.Rows.Single(), Column = result.Columns.Single(c => c.Name == "name") };
 

@@ -38,12 +38,7 @@ namespace MelsaVel.App.Tests
             service.ReloadData();
         }
 
-        private QueryResultInterface Run(string sql)
-        {
-            var result = service.ExecuteQuery(new QueryParams(sql));
-            Assert.True(result.Status == 0, result.Message);
-            return result;
-        }
+        private QueryResultInterface Run(string sql) => TestSessions.Run(service, sql);
 
         /// <summary>The table tab opening an item: its metadata, then its rows as compact rows.</summary>
         private static (SQLItem item, List<RowInterface> rows, List<ColumnInterface> columns) OpenTable(DatabaseService service, string name)

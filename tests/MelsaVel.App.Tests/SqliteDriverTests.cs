@@ -46,7 +46,7 @@ namespace MelsaVel.App.Tests
 
         private ConnectionInterface Open()
         {
-            var p = new ConnectionParams(file, "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0);
+            var p = TestSessions.SqliteParams(file);
             Assert.True(database.Connect(p), database.LastError());
             return database.AvailableConnection();
         }

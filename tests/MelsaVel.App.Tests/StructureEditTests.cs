@@ -110,11 +110,7 @@ namespace MelsaVel.App.Tests
             service.ReloadData();
         }
 
-        private void Run(string sql)
-        {
-            var result = service.ExecuteQuery(new QueryParams(sql));
-            Assert.True(result.Status == 0, result.Message);
-        }
+        private void Run(string sql) => TestSessions.Run(service, sql);
 
         private SQLItem Table(string name) => service.Tables.Single(t => t.Name == name);
 

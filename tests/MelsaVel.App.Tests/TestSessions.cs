@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Service;
 using Xunit;
@@ -23,6 +24,18 @@ namespace MelsaVel.App.Tests
         internal static ConnectionParams MariaDbParams(string user = "melsa", string pass = "melsa-pass", string db = "shop") =>
             new ConnectionParams("127.0.0.1", "33061", 0, 0, new List<object>(), "", false,
                 user, pass, db, "", "", "", "", 0, new List<string>(), "", "", 0);
+
+        /// <summary>A SQLite database file as the service opens it (the file is the host).</summary>
+        internal static ConnectionParams SqliteParams(string file) =>
+            new ConnectionParams(file, "0", 0, 0, null, "", false, "", "", "", "", "", "", "", 0, null, "", "", 0);
+
+        /// <summary>Runs a statement through the session (Data, Command syntax) and asserts it succeeded.</summary>
+        internal static QueryResultInterface Run(DatabaseService service, string sql)
+        {
+            var result = service.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command));
+            Assert.True(result.Status == 0, result.Message);
+            return result;
+        }
 
         /// <summary>Connects the driver and hands it to the session on database shop (and the schema, when one is given).</summary>
         internal static void Connect(DatabaseService service, DatabaseInterface database, ConnectionParams p, string schema = null)

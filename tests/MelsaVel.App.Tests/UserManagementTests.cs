@@ -48,12 +48,7 @@ namespace MelsaVel.App.Tests
             return service;
         }
 
-        private static QueryResultInterface Run(DatabaseService service, string sql)
-        {
-            var result = service.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command));
-            Assert.True(result.Status == 0, result.Message);
-            return result;
-        }
+        private static QueryResultInterface Run(DatabaseService service, string sql) => TestSessions.Run(service, sql);
 
         /// <summary>CreateNewUser, then the name, host and password boxes and the limit boxes copied in by GetQueries.</summary>
         private SQLUser NewUser(string name, string host, string password)
