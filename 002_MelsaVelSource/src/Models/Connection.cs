@@ -286,9 +286,7 @@ namespace MelsaVel.Source.Models
             lock (ConnectionService.ConnectionListLoadLock)
             {
                 var canonical = ConnectionService.FindConnection(Key) ?? this;
-                var changed = values
-                    .Where(pair => !canonical.Raw.TryGetValue(pair.Key, out var current) || !ConnectionRecords.ValuesEqual(current, pair.Value))
-                    .ToDictionary(pair => pair.Key, pair => pair.Value);
+                var changed = ConnectionRecords.Changes(canonical.Raw, values);
                 if (changed.Count == 0) return;
                 ConnectionService.CommitConnectionChangesLocked(canonical, changed, this);
                 if (!ReferenceEquals(canonical, this)) canonical.InitData(canonical.Raw, canonical.SourceID);
@@ -296,16 +294,7 @@ namespace MelsaVel.Source.Models
         }
 
         /// <summary>The values of the given keys as the properties have them now, for the keys the record holds.</summary>
-        public Dictionary<string, object> SavedValues(IEnumerable<string> keys)
-        {
-            var raw = BuildRaw();
-            var values = new Dictionary<string, object>(StringComparer.Ordinal);
-            foreach (var key in keys)
-            {
-                if (raw.TryGetValue(key, out var value)) values[key] = value;
-            }
-            return values;
-        }
+        public Dictionary<string, object> SavedValues(IEnumerable<string> keys) => ConnectionRecords.Pick(BuildRaw(), keys);
 
         /// <summary>A new connection with the same settings and secrets under a new ID, not yet in any list.</summary>
         public Connection Clone()

@@ -126,25 +126,14 @@ namespace MelsaVel.Source.Models
             lock (ConnectionService.ConnectionListLoadLock)
             {
                 var canonical = ConnectionService.FindGroup(Key) ?? this;
-                var changed = values
-                    .Where(pair => !canonical.Raw.TryGetValue(pair.Key, out var current) || !ConnectionRecords.ValuesEqual(current, pair.Value))
-                    .ToDictionary(pair => pair.Key, pair => pair.Value);
+                var changed = ConnectionRecords.Changes(canonical.Raw, values);
                 if (changed.Count == 0) return;
                 ConnectionService.CommitGroupChangesLocked(canonical, changed);
                 if (!ReferenceEquals(canonical, this)) canonical.InitData(canonical.Raw, canonical.SourceID);
             }
         }
 
-        public Dictionary<string, object> SavedValues(IEnumerable<string> keys)
-        {
-            var raw = BuildRaw();
-            var values = new Dictionary<string, object>(StringComparer.Ordinal);
-            foreach (var key in keys)
-            {
-                if (raw.TryGetValue(key, out var value)) values[key] = value;
-            }
-            return values;
-        }
+        public Dictionary<string, object> SavedValues(IEnumerable<string> keys) => ConnectionRecords.Pick(BuildRaw(), keys);
 
         private string String(string key) => Raw.TryGetValue(key, out var value) && value != null ? value.ToString() : "";
 

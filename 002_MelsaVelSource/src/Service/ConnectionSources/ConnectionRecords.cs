@@ -51,6 +51,25 @@ namespace MelsaVel.Source.Service.ConnectionSources
             return record.TryGetValue("ID", out value) && value is string id && id.Length > 0 ? id : null;
         }
 
+        /// <summary>The entries of values that the record lacks or holds with another value.</summary>
+        public static Dictionary<string, object> Changes(Dictionary<string, object> record, Dictionary<string, object> values)
+        {
+            return values
+                .Where(pair => !record.TryGetValue(pair.Key, out var current) || !ValuesEqual(current, pair.Value))
+                .ToDictionary(pair => pair.Key, pair => pair.Value);
+        }
+
+        /// <summary>The values of the given keys, for the keys the record holds.</summary>
+        public static Dictionary<string, object> Pick(Dictionary<string, object> record, IEnumerable<string> keys)
+        {
+            var values = new Dictionary<string, object>(StringComparer.Ordinal);
+            foreach (var key in keys)
+            {
+                if (record.TryGetValue(key, out var value)) values[key] = value;
+            }
+            return values;
+        }
+
         /// <summary>
         /// Two values are equal when they hold the same number, the same text, the same bytes, the same timestamp
         /// down to the tick or recursively end up equal. Exact numeric kinds are compared as decimals, other
