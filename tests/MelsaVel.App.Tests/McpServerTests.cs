@@ -177,17 +177,20 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>
-        /// The bridge (melsavel-mcp.dll, built by tests/run.sh) finds this server through a
-        /// handshake file naming its port and token under a live process named MelsaVel, and
-        /// relays initialize, tools/list and a tools/call of list_connections from its stdin to the
-        /// server and the answers to stdout.
+        /// The bridge the app's build puts beside it (MCPServerManager.BridgeExecutablePath, which
+        /// "Add to …" hands the coding agents: melsavel-mcp.exe on Windows; a Linux build makes the
+        /// apphost without ".exe", so that name is looked for here, and its dll is run) finds this
+        /// server through a handshake file naming its port and token under a live process named
+        /// MelsaVel, and relays initialize, tools/list and a tools/call of list_connections from its
+        /// stdin to the server and the answers to stdout.
         /// </summary>
         [Fact]
         public async Task BridgeRelaysTheExchangeFromStdio()
         {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "001_MelsaVelSourceMCP"))) root = Path.GetDirectoryName(root);
-            string bridge = Path.Combine(root, "001_MelsaVelSourceMCP", "bin", "Debug", "net10.0", "melsavel-mcp.dll");
+            string apphost = MCPServerManager.BridgeExecutablePath;
+            if (!OperatingSystem.IsWindows()) apphost = Path.ChangeExtension(apphost, null);
+            Assert.True(File.Exists(apphost), apphost);
+            string bridge = Path.ChangeExtension(apphost, ".dll");
             string home = Path.Combine(Path.GetTempPath(), "melsavel-app-tests", Guid.NewGuid().ToString("N"));
             string mcpDir = Path.Combine(home, "data", "com.evradex.MelsaVel", "MCP");
             Directory.CreateDirectory(mcpDir);

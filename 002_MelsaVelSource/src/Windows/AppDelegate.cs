@@ -446,7 +446,7 @@ namespace MelsaVel.Source.Windows
             {
                 using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey($"SOFTWARE\\Classes\\{subKey}"))
                 {
-                    string applicationLocation = typeof(App).Assembly.Location;
+                    string applicationLocation = Environment.ProcessPath;
 
                     key.SetValue("", "URL:" + UriProtocol);
                     key.SetValue("URL Protocol", "");
@@ -877,7 +877,7 @@ namespace MelsaVel.Source.Windows
             {
                 // On .NET Framework this goes through the shell, so the link opens in its default
                 // handler.
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch (Exception error)
             {
