@@ -1,11 +1,11 @@
 // Stands in for CredentialManagement's Credential (a wrapper of the Windows Credential Manager),
-// which no registry here serves. A plain replacement: Save keeps the credential in this process's
-// store, keyed by target and type, and Load returns what Save kept. A Load that finds nothing sets
-// the last Win32 error to ERROR_NOT_FOUND, as the Credential Manager does, because callers read it
-// through Marshal.GetLastWin32Error.
+// which no registry here serves. Save and Load write and read a generic credential in the Windows
+// Credential Manager through advapi32 (CredWriteW, CredReadW, CredFree), the password kept as its
+// UTF-16 blob, so what one start saves the next one loads. A call that fails leaves the Win32 error
+// it got as the last error, as callers read it through Marshal.GetLastWin32Error.
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 namespace CredentialManagement
 {
@@ -21,9 +21,6 @@ namespace CredentialManagement
 
     public class Credential
     {
-        private static readonly Dictionary<(CredentialType, string), (string Username, string Password, PersistanceType Persistance)> Store
-            = new Dictionary<(CredentialType, string), (string, string, PersistanceType)>();
-
         public string Target { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
@@ -32,34 +29,77 @@ namespace CredentialManagement
 
         public bool Save()
         {
-            if (string.IsNullOrEmpty(Target))
+            byte[] blob = System.Text.Encoding.Unicode.GetBytes(Password ?? "");
+            IntPtr target = Marshal.StringToCoTaskMemUni(Target);
+            IntPtr username = Marshal.StringToCoTaskMemUni(Username);
+            IntPtr secret = Marshal.AllocCoTaskMem(Math.Max(blob.Length, 1));
+            try
             {
-                Marshal.SetLastPInvokeError((int)NativeMethods.CREDErrorCodes.ERROR_INVALID_PARAMETER);
-                return false;
+                Marshal.Copy(blob, 0, secret, blob.Length);
+                var credential = new NativeCredential
+                {
+                    Type = (uint)Type,
+                    TargetName = target,
+                    CredentialBlobSize = (uint)blob.Length,
+                    CredentialBlob = secret,
+                    Persist = (uint)PersistanceType,
+                    UserName = username
+                };
+                return CredWrite(ref credential, 0);
             }
-            lock (Store)
+            finally
             {
-                Store[(Type, Target)] = (Username, Password, PersistanceType);
+                Marshal.FreeCoTaskMem(target);
+                Marshal.FreeCoTaskMem(username);
+                Marshal.FreeCoTaskMem(secret);
             }
-            Marshal.SetLastPInvokeError((int)NativeMethods.CREDErrorCodes.NO_ERROR);
-            return true;
         }
 
         public bool Load()
         {
-            lock (Store)
+            if (!CredRead(Target, (uint)Type, 0, out IntPtr found))
             {
-                if (Target != null && Store.TryGetValue((Type, Target), out var stored))
-                {
-                    Username = stored.Username;
-                    Password = stored.Password;
-                    PersistanceType = stored.Persistance;
-                    Marshal.SetLastPInvokeError((int)NativeMethods.CREDErrorCodes.NO_ERROR);
-                    return true;
-                }
+                return false;
             }
-            Marshal.SetLastPInvokeError((int)NativeMethods.CREDErrorCodes.ERROR_NOT_FOUND);
-            return false;
+            try
+            {
+                var credential = Marshal.PtrToStructure<NativeCredential>(found);
+                Username = Marshal.PtrToStringUni(credential.UserName);
+                Password = credential.CredentialBlobSize == 0 ? "" : Marshal.PtrToStringUni(credential.CredentialBlob, (int)credential.CredentialBlobSize / 2);
+                PersistanceType = (PersistanceType)credential.Persist;
+                return true;
+            }
+            finally
+            {
+                CredFree(found);
+            }
         }
+
+        /// <summary>advapi32's CREDENTIALW.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NativeCredential
+        {
+            public uint Flags;
+            public uint Type;
+            public IntPtr TargetName;
+            public IntPtr Comment;
+            public FILETIME LastWritten;
+            public uint CredentialBlobSize;
+            public IntPtr CredentialBlob;
+            public uint Persist;
+            public uint AttributeCount;
+            public IntPtr Attributes;
+            public IntPtr TargetAlias;
+            public IntPtr UserName;
+        }
+
+        [DllImport("advapi32.dll", EntryPoint = "CredWriteW", SetLastError = true)]
+        private static extern bool CredWrite(ref NativeCredential credential, uint flags);
+
+        [DllImport("advapi32.dll", EntryPoint = "CredReadW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool CredRead(string target, uint type, uint flags, out IntPtr credential);
+
+        [DllImport("advapi32.dll")]
+        private static extern void CredFree(IntPtr buffer);
     }
 }

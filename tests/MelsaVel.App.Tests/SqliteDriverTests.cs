@@ -13,8 +13,9 @@ using Xunit;
 namespace MelsaVel.App.Tests
 {
     /// <summary>
-    /// Runs before any app static is touched: the app's data folder goes to a temp folder, and the
-    /// drivers' Windows import names are mapped to Debian's libraries.
+    /// Runs before any app static is touched: the app's data folder goes to a temp folder, the
+    /// drivers' Windows import names are mapped to Debian's libraries, and the Windows system calls
+    /// the app and the credential stand-in make to the test shims.
     /// </summary>
     internal static class SqliteDriverTestsSetup
     {
@@ -30,6 +31,8 @@ namespace MelsaVel.App.Tests
                 "kernel32.dll" => NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "kernel32_for_linux.so")),
                 _ => IntPtr.Zero,
             });
+            NativeLibrary.SetDllImportResolver(typeof(CredentialManagement.Credential).Assembly, (name, assembly, path) =>
+                name == "advapi32.dll" ? NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "advapi32_for_linux.so")) : IntPtr.Zero);
         }
     }
 
