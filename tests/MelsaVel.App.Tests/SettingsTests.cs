@@ -6,6 +6,7 @@ using System.Windows.Input;
 using MelsaVel.Source.Models.Setting;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows;
+using MelsaVel.Source.Windows.Workspace;
 using Xunit;
 
 namespace MelsaVel.App.Tests
@@ -195,6 +196,28 @@ namespace MelsaVel.App.Tests
             KeymapService.SetShortcut("tableGrid.jumpInGrid", ctrlP, replaceConflicting: true);
             Assert.True(KeymapService.GetGesture("workspace.openAnything").Equals(ctrlP));
             Assert.False(KeymapService.HasOverride("workspace.openAnything"));
+        }
+
+        [Fact]
+        public void WorkspaceGestureResolvesToItsActionAsTheWindowAsks()
+        {
+            // As WorkspaceWindow's key handling asks KeymapService for the pressed gesture.
+            var ctrlS = new KeymapGesture(Key.S, ModifierKeys.Control);
+            var ctrlPlus = new KeymapGesture(Key.OemPlus, ModifierKeys.Control);
+            var f9 = new KeymapGesture(Key.F9, ModifierKeys.None);
+            Assert.Equal("workspace.commit", WorkspaceKeymap.ActionFor(ctrlS));
+            Assert.Equal("workspace.openPreferences", WorkspaceKeymap.ActionFor(new KeymapGesture(Key.OemComma, ModifierKeys.Control)));
+            Assert.Equal("sqlEditor.increaseFontSize", WorkspaceKeymap.ActionFor(ctrlPlus));
+            // The SQL editor's own shortcut is left to the editor.
+            Assert.Null(WorkspaceKeymap.ActionFor(new KeymapGesture(Key.Return, ModifierKeys.Control)));
+
+            // Rebound in Preferences: the new gesture runs the action, the old one nothing.
+            KeymapService.SetShortcut("sqlEditor.increaseFontSize", f9, replaceConflicting: false);
+            Assert.Equal("sqlEditor.increaseFontSize", WorkspaceKeymap.ActionFor(f9));
+            Assert.Null(WorkspaceKeymap.ActionFor(ctrlPlus));
+            // A cleared shortcut in the settings file leaves the gesture unbound.
+            AppDelegate.AppSetting.KeymapOverrides["workspace.commit"] = new KeymapShortcutSetting { IsCleared = true };
+            Assert.Null(WorkspaceKeymap.ActionFor(ctrlS));
         }
 
         [Fact]

@@ -99,10 +99,20 @@ namespace MelsaVel.Source.Windows
 
         private void OpenConnection(Connection connection)
         {
+            if (!WorkspaceWindow.CanOpenAnotherWorkspace()) return;
             var workspace = new WorkspaceWindow();
             workspace.Show();
             workspace.AddConnection(connection);
             Close();
+        }
+
+        /// <summary>The keymap's Global actions answer here too: Preferences.</summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (e.Handled || !KeymapService.Matches("workspace.openPreferences", e)) return;
+            AppDelegate.ShowPreferences();
+            e.Handled = true;
         }
 
         private void NewConnectionClicked(object sender, RoutedEventArgs e)

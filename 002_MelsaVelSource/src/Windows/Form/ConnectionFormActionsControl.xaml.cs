@@ -432,6 +432,8 @@ namespace MelsaVel.Source.Windows.Form
 
         private async void ConnectButtonClicked(object sender, RoutedEventArgs e)
         {
+            // Connect opens a workspace window: the free plan's limit is kept first.
+            if (!Workspace.WorkspaceWindow.CanOpenAnotherWorkspace()) return;
             if (await RefusesSavingNowAsync() || !IsLoaded)
             {
                 return;

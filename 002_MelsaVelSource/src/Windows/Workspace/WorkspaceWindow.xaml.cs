@@ -85,6 +85,7 @@ namespace MelsaVel.Source.Windows.Workspace
             workspace.TaskUpdated += WorkspaceTaskUpdated;
             workspace.TrafficUpdated += WorkspaceTrafficUpdated;
             workspace.OnOpenMetrics += databaseSv => OpenMetrics(databaseSv, null);
+            JoinMenu(workspace);
         }
 
         private void AddTab(TabItemBase tab)
@@ -170,7 +171,10 @@ namespace MelsaVel.Source.Windows.Workspace
         private void WorkspaceWindowKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Escape)
+            {
+                HandleWorkspaceKey(e);
                 return;
+            }
             switch (WorkspaceTab.SelectedItem)
             {
                 case WorkspaceTabItem item: item.HandleEsc(); break;
@@ -418,6 +422,15 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             switch (definition.Id)
             {
+                case "sync":
+                    Sync.SyncWindow.Open();
+                    break;
+                case "backup":
+                    new DatabaseBackup.DatabaseBackupWindow(workspace.Conn, workspace.DatabaseSv.Databases.Select(database => database.Name), workspace.DatabaseSv.DatabaseName) { Owner = this }.Show();
+                    break;
+                case "open-connection":
+                    OpenConnectionDialog();
+                    break;
                 case "diagram":
                     ShowDiagramBoardFor(workspace.DatabaseSv);
                     break;
