@@ -10,6 +10,7 @@ using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
+using MelsaVel.Source.Utils;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {
@@ -257,6 +258,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 case "materializedview":
                     var viewTab = new ViewTab(item, DatabaseSv, isRestoredFromCache);
                     viewTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
+                    WireRowDetail(viewTab.TableData, viewTab.ViewStructure);
                     tab = viewTab;
                     break;
                 case "function":
@@ -274,6 +276,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 default:
                     var tableTab = new TableTab(item, DatabaseSv, isRestoredFromCache);
                     tableTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
+                    WireRowDetail(tableTab.TableData, tableTab.TableStructure, tableTab.TableIndex, tableTab.TableCheck);
                     tab = tableTab;
                     break;
             }
@@ -285,6 +288,15 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 itemTab.RowChanged += (rows, columns, type, rowItem) => ContentRowsChanged?.Invoke(rows, columns, type, rowItem);
             }
             return tab;
+        }
+
+        /// <summary>A grid's "Manual input…" opens the workspace's row detail.</summary>
+        private void WireRowDetail(params TableContentV4[] grids)
+        {
+            foreach (var grid in grids)
+            {
+                grid.OpenRowDetailHandler += (o, e) => OpenRowDetailHandler?.Invoke(o, e);
+            }
         }
 
         private static void SetTabItem(TabItem tab, SQLItem item)
@@ -360,6 +372,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (FindItemTab(item) is ItemTab tab)
             {
                 tab.ChangeTab(1);
+                LoadTabIfNeeded(tab);
             }
         }
 
@@ -410,6 +423,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var overview = new ItemOverviewTab(DatabaseSv, schema);
             overview.Closed += sender => CloseTabItem(overview);
             overview.RowChanged += (rows, columns, type, rowItem) => ContentRowsChanged?.Invoke(rows, columns, type, rowItem);
+            overview.Controller.ItemTable.OverviewOpenItemEvent += (o, e) => OverviewOpenItemEvent?.Invoke(o, e);
+            WireRowDetail(overview.Controller.ItemTable);
             AddTab(overview);
             overview.LoadItemAsync(true);
             OnOpenItemOverview?.Invoke();
@@ -443,9 +458,32 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             foreach (var query in controller.SplitView.Children.OfType<CustomQuery>())
             {
-                query.OpenForeignKeyEvent = OpenForeignKeyEventHandler;
-                query.SelectedItemClosed += (o, e) => SelectedItemClosed?.Invoke(o, e);
+                WireQuery(controller, query);
             }
+        }
+
+        /// <summary>
+        /// A query pane's events go where a table tab's go. Its result grids take the pane's
+        /// handlers when they are made, so a pane is wired before it runs; a pane split off below
+        /// it (added last) is wired at once.
+        /// </summary>
+        private void WireQuery(CustomQueryController controller, CustomQuery query)
+        {
+            query.OpenForeignKeyEvent = OpenForeignKeyEventHandler;
+            query.SelectedItemClosed += (o, e) => SelectedItemClosed?.Invoke(o, e);
+            query.RowChanged += (rows, columns, type, rowItem) => ContentRowsChanged?.Invoke(rows, columns, type, rowItem);
+            query.ContentRowsChanged += (rows, columns, type, rowItem) => ContentRowsChanged?.Invoke(rows, columns, type, rowItem);
+            query.OpenRowDetailHandler += (o, e) => OpenRowDetailHandler?.Invoke(o, e);
+            query.ValidateActionControls += (o, e) => ValidateActionControls?.Invoke(o, e);
+            query.BuildTitle += (o, e) => BuildTitle?.Invoke(o, e);
+            query.TitleUpdatedEvent += (o, e) => BuildTitle?.Invoke(o, e);
+            query.CustomQuerySave += (o, e) => CustomQuerySave?.Invoke(o, e);
+            // A run hands on its statements' text: the workspace writes it to the history.
+            query.CustomQueryEvent += (o, e) => CustomQuerySave?.Invoke(o, e);
+            // Cancel of a running query: the workspace's process list, where it is stopped.
+            query.CancelQueriesHandler += (o, e) => this.VisualUpwardSearch<WorkspaceController>()?.OpenProcessingList(o, e);
+            query.OpenQueryInNewTabEvent += (o, e) => InsertQuery(o, false);
+            query.AddSplittedViewEvent += (o, e) => WireQuery(controller, controller.SplitView.Children.OfType<CustomQuery>().Last());
         }
 
         /// <summary>
@@ -716,6 +754,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (ContentTab.SelectedItem is ItemTab tab)
             {
                 tab.ChangeTab(0);
+                LoadTabIfNeeded(tab);
                 return true;
             }
             return false;
@@ -726,6 +765,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (ContentTab.SelectedItem is ItemTab tab)
             {
                 tab.ChangeTab(1);
+                LoadTabIfNeeded(tab);
                 return true;
             }
             return false;

@@ -99,6 +99,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             ShowDataTabButton = FooterButton(TalsaRix.Localized("Data"));
             ShowStructureButton = FooterButton(TalsaRix.Localized("Structure"));
             ShowExtraButton = FooterButton(TalsaRix.Localized("Index"));
+            // ItemTab.ChangeTab reads the page from the button's tag.
+            ShowDataTabButton.Tag = "0";
+            ShowStructureButton.Tag = "1";
+            ShowExtraButton.Tag = "2";
             AddRowButton = FooterButton(TalsaRix.Localized("Add_row"));
             AddRowButtonSmall = FooterButton("+");
             var deleteButton = FooterButton("−");
