@@ -165,6 +165,8 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             OnPropertyChanged(nameof(TaskProgress));
             OnPropertyChanged(nameof(NetworkTraffic));
+            // A diagram shown again applies the schema changes made while it was hidden.
+            (WorkspaceTab.SelectedItem as DiagramTabItem)?.Diagram.Activate();
         }
 
         private void WorkspaceWindowKeyDown(object sender, KeyEventArgs e)
@@ -201,15 +203,26 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private void RemoveTab(TabItemBase tab)
         {
+            // A metrics tab works on its workspace's very service: a service is shut down with
+            // the last workspace or metrics tab that uses it.
+            var service = OwnedService(tab);
+            bool shared = service != null && WorkspaceTab.Items.OfType<TabItemBase>().Any(other => other != tab && OwnedService(other) == service);
             switch (tab)
             {
-                case WorkspaceTabItem item: item.CloseContent(); item.Shutdown(); break;
+                case WorkspaceTabItem item: item.CloseContent(); if (!shared) item.Shutdown(); break;
                 case DiagramTabItem item: item.CloseContent(); item.Shutdown(); break;
-                case MetricsTabItem item: item.CloseContent(); item.Shutdown(); break;
+                case MetricsTabItem item: item.CloseContent(); if (!shared) item.Shutdown(); break;
             }
             WorkspaceTab.Items.Remove(tab);
             UpdateTabsVisibility();
         }
+
+        private static DatabaseService OwnedService(TabItemBase tab) => tab switch
+        {
+            WorkspaceTabItem item => item.Workspace?.DatabaseSv,
+            MetricsTabItem item => item.Metrics.DatabaseSv,
+            _ => null
+        };
 
         /// <summary>
         /// True when nothing is pending or the user chose to discard.
@@ -346,6 +359,9 @@ namespace MelsaVel.Source.Windows.Workspace
             var existing = WorkspaceTab.Items.OfType<DiagramTabItem>().FirstOrDefault(item => item.Diagram.DatabaseSv == databaseSv);
             if (existing != null)
             {
+                // Selecting it activates it (WorkspaceTabSelectionChanged); a selected one is activated here.
+                if (WorkspaceTab.SelectedItem == existing)
+                    existing.Diagram.Activate();
                 WorkspaceTab.SelectedItem = existing;
                 return;
             }
