@@ -284,26 +284,37 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
-        public void AReloadWithAnEditPendingFindsTheReloadedRowsThatCarryIt()
+        public void AReloadWithAnEditPendingPutsTheEditsOnTheReloadedRows()
         {
             Open("CREATE TABLE " + schema + ".items (id integer PRIMARY KEY, name text);" +
                  "INSERT INTO " + schema + ".items VALUES (1, 'Ann'), (2, 'Bo'), (3, 'Cy');");
             var (item, rows, columns) = OpenTable(service, "items");
             Edit(service, item, rows[1], columns[1], "Bea");
             Delete(service, item, rows[2], 2);
+            // The grid lets its page go before the reload (CleanUpRows).
+            item.DetachCompactPendingRows();
 
             // TableTab.AppendData on a reload: the fresh rows go through its RowUpdateService first.
             var fresh = OpenTable(service, "items").rows;
             var rowUpdate = new RowUpdateService { DatabaseSv = service };
-            var plan = rowUpdate.PrepareRestorePlan(fresh);
-
-            Assert.Equal(new[] { fresh[1], fresh[2] }, plan.Actions.Select(a => a.Row));
-            Assert.All(plan.Actions, a => Assert.Same(item, a.Item));
+            var stale = rowUpdate.PrepareRestorePlan(fresh);
             // A plan made before the cache was cleared (the tab rebound) is dropped whole.
             rowUpdate.ClearCache();
-            var applied = rowUpdate.ApplyRestorePlan(plan);
-            Assert.True(applied.SkippedByVersion);
-            Assert.Equal(0, applied.AppliedActions);
+            Assert.True(rowUpdate.ApplyRestorePlan(stale).SkippedByVersion);
+            var plan = rowUpdate.PrepareRestorePlan(fresh);
+            Assert.Equal(new[] { fresh[1], fresh[2] }, plan.Actions.Select(a => a.Row));
+            Assert.Equal(2, rowUpdate.ApplyRestorePlan(plan).AppliedActions);
+
+            Assert.Equal(new[] { fresh[1], fresh[2] }, item.WillUpdateRows);
+            Assert.Equal("Bea", fresh[1].EditedRaw(columns[1].Index));
+            Assert.True(fresh[2].WillDelete);
+            // The undo history, which knows the old rows, reaches the reloaded one.
+            service.Undo();
+            Assert.False(fresh[2].WillDelete);
+            Assert.Equal(new[] { fresh[1] }, item.WillUpdateRows);
+            var (queries, _, ok, error) = Commit(service);
+            Assert.Equal(new[] { "UPDATE \"" + schema + "\".\"items\" SET \"name\" = 'Bea' WHERE \"id\" = 2;" }, queries);
+            Assert.True(ok, error?.Message);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using MelsaVel.Source.Drivers.Mongo;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
@@ -340,7 +341,9 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// <summary>
         /// Keeps the update queue in step with the row: a row that is to be deleted, is edited or
         /// (a column) is to be moved is queued once; a row with nothing pending leaves the queue.
-        /// A row waiting to be inserted stays in the insert queue.
+        /// A row waiting to be inserted stays in the insert queue. A reloaded data row of a record
+        /// whose edits are queued (RowUpdateService's restore plan) takes the queued row's edits
+        /// and its place in the queue; the undo history finds it for the queued row.
         /// </summary>
         public void AddUpdateRow(RowType type, RowInterface row)
         {
@@ -355,11 +358,33 @@ namespace MelsaVel.Source.Drivers.SQL.Base
             {
                 if (!list.Contains(row)) list.Add(row);
             }
+            else if (type == RowType.Data && !list.Contains(row) && QueuedRowOf(list, row) is { } queued)
+            {
+                MongoDocumentShape.Merge(this, row, queued);
+                list[list.IndexOf(queued)] = row;
+                foreach (var key in detachedRows.Where(pair => ReferenceEquals(pair.Value, queued)).Select(pair => pair.Key).ToList())
+                {
+                    detachedRows[key] = row;
+                }
+                detachedRows[queued] = row;
+            }
             else
             {
                 list.Remove(row);
                 detachedRows.Remove(row);
             }
+        }
+
+        /// <summary>The queued row of the same record: the same document id, else the same layout and key values.</summary>
+        private RowInterface QueuedRowOf(List<RowInterface> list, RowInterface row)
+        {
+            var id = MongoDocumentShape.IdentityKey(row);
+            if (id != null)
+            {
+                return list.FirstOrDefault(queued => MongoDocumentShape.IdentityKey(queued) == id);
+            }
+            var keys = GetPrimaryKeys(row).Select(column => column.Index).Distinct().ToList();
+            return keys.Count == 0 ? null : list.FirstOrDefault(queued => SameRowLayout(queued, row) && MongoDocumentShape.SameIdentity(queued, row, keys));
         }
 
         public void AddUpdateRows(List<RowInterface> rows, RowType type)
