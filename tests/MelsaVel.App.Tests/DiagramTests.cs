@@ -238,6 +238,30 @@ namespace MelsaVel.App.Tests
             Assert.Contains("lines.line_sku -> " + schema + ".skus.id NO ACTION", Relations(loaded));
         }
 
+        /// <summary>
+        /// A column added in a table's structure tab while the diagram is hidden: the service hands
+        /// the diagram the change (PendingChangeAdded, kept until Activate), and Activate's model
+        /// step (ApplyRowSnapshot: structure rows only, the item found again among the service's
+        /// tables, the card's lines from ColumnsFor) shows the new column after the saved ones.
+        /// </summary>
+        [Fact]
+        public void AColumnAddedWhileTheDiagramIsHiddenIsOnItsCardWhenShown()
+        {
+            var items = Load();
+            var queued = new List<IChangeObject>();
+            service.PendingChangeAdded += queued.Add;
+            var customers = Item(items, "customers");
+            var row = customers.AddEmptyRow(RowType.Structure, customers.CachedStructureResult.Columns, new List<string>(), false);
+            service.AddUndoStack(customers, RowType.Structure, new List<RowInterface> { row }, null, new List<int> { 2 }, ActionType.Add);
+            StructureEdit.Edit(customers, RowType.Structure, row, "column_name", "email");
+            StructureEdit.Edit(customers, RowType.Structure, row, "data_type", "text");
+
+            var change = Assert.Single(Assert.IsType<MultiRowsChangeObject>(Assert.Single(queued)).Objects);
+            Assert.Equal(RowType.Structure, change.RowType);
+            Assert.Same(customers, service.Tables.Single(table => table.Compare(change.Item)));
+            Assert.Equal(new[] { "id int4", "name text", "email text" }, Card(customers));
+        }
+
         [Fact]
         public void HistoryKeepsOnlyMovesThatHavePositionsBeforeAndAfter()
         {

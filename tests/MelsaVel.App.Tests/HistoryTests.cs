@@ -38,18 +38,16 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>
-        /// An entry as the workspace's history tree writes it after a run (HistoryTreeView.SaveHistory:
-        /// HistoryPath\connection ID\local day\Unix milliseconds.sql, through a .tmp file). The tree
-        /// itself is a WPF TreeView, whose type cannot even initialize here.
+        /// A run as the workspace records it: the query tab hands the run's text on (CustomQuerySave)
+        /// and the history tree writes it through HistoryService.SaveHistory (the tree itself is a
+        /// WPF TreeView, whose type cannot even initialize here).
         /// </summary>
         private static string Record(Connection connection, string text)
         {
-            var day = Directory.CreateDirectory(Path.Combine(HistoryService.HistoryPath(), connection.ID, DateTime.Now.ToString("yyyy-MM-dd"))).FullName;
-            var path = Path.Combine(day, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".sql");
-            File.WriteAllText(path + ".tmp", text);
-            File.Move(path + ".tmp", path, true);
+            var query = HistoryService.SaveHistory(connection, text);
+            Assert.True(query.IsHistory);
             Thread.Sleep(2);
-            return path;
+            return query.FilePath;
         }
 
         private static QuerySearchPattern Pattern(string text, bool matchCase = false, bool wholeWord = false, bool regex = false)

@@ -88,6 +88,36 @@ namespace MelsaVel.Source.Service
             }
         }
 
+        /// <summary>
+        /// Writes a run query to a new entry in today's folder of the connection's history; null
+        /// when nothing was written.
+        /// </summary>
+        public static Query SaveHistory(Connection connection, string queryText)
+        {
+            if (string.IsNullOrWhiteSpace(queryText) || connection == null)
+                return null;
+            try
+            {
+                var dayFolder = Path.Combine(HistoryPath(), connection.ID ?? "", DateTime.Now.ToString("yyyy-MM-dd"));
+                Directory.CreateDirectory(dayFolder);
+                // Entries are named by their Unix time in milliseconds (HistoryRetention ages them
+                // by it) and written through a .tmp file, so a half-written entry is never listed.
+                var filePath = Path.Combine(dayFolder, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".sql");
+                var tmpPath = filePath + ".tmp";
+                File.WriteAllText(tmpPath, queryText);
+                File.Move(tmpPath, filePath, true);
+                var query = Query.FromPath(filePath);
+                if (query != null)
+                    query.IsHistory = true;
+                return query;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+            {
+                AppDelegate.Logger("Save history error: " + ex.Message);
+                return null;
+            }
+        }
+
         /// <summary>The file that keeps the last SQL of an editor of a connection's database.</summary>
         public static string GetLastSQLPath(Connection connection, string database, int editorIndex)
         {

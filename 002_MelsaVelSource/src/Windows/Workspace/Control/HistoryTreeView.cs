@@ -149,29 +149,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         public void SaveHistory(string queryText)
         {
-            if (string.IsNullOrWhiteSpace(queryText) || DatabaseSv?.connection == null)
-                return;
-            var now = DateTime.Now;
-            try
-            {
-                var dayFolder = Path.Combine(HistoryFolder, now.ToString("yyyy-MM-dd"));
-                Directory.CreateDirectory(dayFolder);
-                // Entries are named by their Unix time in milliseconds (HistoryRetention ages them
-                // by it) and written through a .tmp file, so a half-written entry is never listed.
-                var filePath = Path.Combine(dayFolder, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ".sql");
-                var tmpPath = filePath + ".tmp";
-                File.WriteAllText(tmpPath, queryText);
-                File.Move(tmpPath, filePath, true);
-                var query = Query.FromPath(filePath);
-                if (query == null)
-                    return;
-                query.IsHistory = true;
+            var query = HistoryService.SaveHistory(DatabaseSv?.connection, queryText);
+            if (query != null)
                 HistorySavedHandler?.Invoke(query, EventArgs.Empty);
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
-            {
-                AppDelegate.Logger("Save history error: " + ex.Message);
-            }
         }
 
         private void HistoryMouseDoubleClick(object sender, MouseButtonEventArgs e)
