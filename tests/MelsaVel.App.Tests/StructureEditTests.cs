@@ -21,7 +21,10 @@ namespace MelsaVel.App.Tests
     /// with Update, then AddUpdateRow; the default window's string tab is Update, its expression
     /// tab UpdateConstant; ForeignKeyWindow adds a SQLForeignKey marked WillInsert; the sidebar's
     /// new table is CreateTableStructure and AddTable, its delete sets WillDelete with the
-    /// DeleteItemValidationWindow choices. The commit (WorkspaceController.CommitChangesCore and
+    /// DeleteItemValidationWindow choices; CheckWindow and TriggerWindow add and delete rows of
+    /// their grids (the trigger list run as TriggerWindow runs it), the clone window calls
+    /// MakeClone, ViewTab's SQL tab reads FetchViewDefinition and FunctionTab's load
+    /// FetchItemDefinition, and their editors UpdateCreationStatement. The commit (WorkspaceController.CommitChangesCore and
     /// CommitQueries) shows DatabaseHelper.GenerateSQL, runs it with ProcessWithTransaction and
     /// then reloads. The grid, windows and alerts themselves are WPF and are not reached.
     /// </summary>
@@ -76,6 +79,29 @@ namespace MelsaVel.App.Tests
             key.OnDelete = onDelete;
             child.ForeignKeys.Add(key);
             return key;
+        }
+
+        /// <summary>A row deleted in the grid: marked and queued as an update of the item.</summary>
+        internal static void Delete(SQLItem item, RowType type, RowInterface row)
+        {
+            row.WillDelete = true;
+            item.AddUpdateRow(type, row);
+        }
+
+        /// <summary>The table's triggers as TriggerWindow lists them: the driver's queries as one command, rows gathered per chunk.</summary>
+        internal static (List<ColumnInterface> columns, List<RowInterface> rows) Triggers(DatabaseService service, SQLItem item)
+        {
+            var rows = new List<RowInterface>();
+            List<ColumnInterface> columns = null;
+            var query = new QueryParams(string.Join("\n", service.database.TableTriggerQuery(item)), QueryType.Data, "", null, QuerySyntax.Command) { UseCompactRows = true };
+            service.ExecuteQuery(query, (finished, res) =>
+            {
+                if (res == null) return;
+                Assert.True(res.Status == 0, res.Message);
+                rows.AddRange(res.Rows);
+                if (res.Columns?.Count > 0) columns = res.Columns;
+            });
+            return (columns, rows);
         }
 
         /// <summary>
@@ -170,14 +196,18 @@ namespace MelsaVel.App.Tests
             item.CreateTableStructure();
             service.AddTable(item);
             item.UpdateName("Order Items");
-            StructureEdit.AddRow(item, RowType.Structure, item.WillInsertColumns.Single().AllColumns, ("column_name", "user"), ("data_type", "text"));
+            var columns = item.WillInsertColumns.Single().AllColumns;
+            StructureEdit.AddRow(item, RowType.Structure, columns, ("column_name", "user"), ("data_type", "text"));
+            StructureEdit.AddRow(item, RowType.Structure, columns, ("column_name", "state"), ("data_type", "text"), ("is_nullable", "NO"), ("column_default", "open"));
 
             var (sql, ok, error) = StructureEdit.Commit(service);
 
             Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "CREATE TABLE \"" + schema + "\".\"Order Items\" (\"id\" text,\"user\" text, PRIMARY KEY (\"id\"));" }, sql);
+            Assert.Equal(new[] { "CREATE TABLE \"" + schema + "\".\"Order Items\" (\"id\" text,\"user\" text,\"state\" text NOT NULL DEFAULT 'open', PRIMARY KEY (\"id\"));" }, sql);
             var created = Table("Order Items");
-            Assert.Equal(new[] { "id", "user" }, StructureEdit.Structure(service, created).result.Rows.Select(r => r.Raw("column_name")));
+            var structure = StructureEdit.Structure(service, created).result;
+            Assert.Equal(new[] { "id", "user", "state" }, structure.Rows.Select(r => r.Raw("column_name")));
+            Assert.Equal(("NO", "'open'::text"), (StructureEdit.Column(structure, "state").Raw("is_nullable"), StructureEdit.Column(structure, "state").Raw("column_default")));
             Assert.Equal(new List<string> { "id" }, created.Primary);
 
             // Deleted from the sidebar with "cascade" ticked: the view on it goes too.
@@ -192,6 +222,122 @@ namespace MelsaVel.App.Tests
             Assert.True(ok, error?.Message);
             Assert.Equal(new[] { "DROP TABLE \"" + schema + "\".\"Order Items\" CASCADE;" }, sql);
             Assert.DoesNotContain(service.Tables, t => t.Name == "Order Items" || t.Name == "items_v");
+        }
+
+        [Fact]
+        public void CheckIsAddedChangedAndDroppedAsTheCheckWindowStagesIt()
+        {
+            var people = Table("people");
+            var t = "\"" + schema + "\".\"people\"";
+            StructureEdit.AddRow(people, RowType.Check, service.FetchChecks(people).Columns, ("check_name", "age_positive"), ("definition", "age > 0"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "ALTER TABLE " + t + " ADD CONSTRAINT \"age_positive\" CHECK (age > 0);" }, sql);
+            var check = Assert.Single(service.FetchChecks(Table("people")).Rows);
+            Assert.Equal(("age_positive", "age", "age > 0"), (check.Raw("check_name"), check.Raw("column_name"), check.Raw("definition")));
+
+            // Changed: dropped under its stored name, added as edited.
+            people = Table("people");
+            check = service.FetchChecks(people).Rows.Single();
+            StructureEdit.Edit(people, RowType.Check, check, "check_name", "adult");
+            StructureEdit.Edit(people, RowType.Check, check, "definition", "age >= 18");
+            (sql, ok, error) = StructureEdit.Commit(service);
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "ALTER TABLE " + t + " DROP CONSTRAINT \"age_positive\";", "ALTER TABLE " + t + " ADD CONSTRAINT \"adult\" CHECK (age >= 18);" }, sql);
+
+            people = Table("people");
+            StructureEdit.Delete(people, RowType.Check, service.FetchChecks(people).Rows.Single());
+            (sql, ok, error) = StructureEdit.Commit(service);
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "ALTER TABLE " + t + " DROP CONSTRAINT \"adult\";" }, sql);
+            Assert.Empty(service.FetchChecks(Table("people")).Rows);
+        }
+
+        [Fact]
+        public void TriggerIsCreatedAndListedAsTheTriggerWindowListsIt()
+        {
+            Run("CREATE FUNCTION " + schema + ".upper_name() RETURNS trigger LANGUAGE plpgsql AS $$BEGIN NEW.name := upper(NEW.name); RETURN NEW; END$$;");
+            var people = Table("people");
+            var (columns, rows) = StructureEdit.Triggers(service, people);
+            Assert.Empty(rows);
+            StructureEdit.AddRow(people, RowType.Trigger, columns, ("name", "people_upper"), ("event", "INSERT"), ("timing", "BEFORE"), ("statement", "EXECUTE FUNCTION " + schema + ".upper_name()"));
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE TRIGGER \"people_upper\" BEFORE INSERT ON \"" + schema + "\".\"people\" FOR EACH ROW EXECUTE FUNCTION " + schema + ".upper_name();" }, sql);
+            var trigger = Assert.Single(StructureEdit.Triggers(service, Table("people")).rows);
+            Assert.Equal(("people_upper", "INSERT", "BEFORE"), (trigger.Raw("name"), trigger.Raw("event"), trigger.Raw("timing")));
+            Run("INSERT INTO " + schema + ".people (id, name) VALUES (1, 'ann');");
+            Assert.Equal("ANN", TestSessions.Run(service, "SELECT name FROM " + schema + ".people;").Rows.Single().Raw("name"));
+        }
+
+        [Fact]
+        public void TableIsClonedWithItsDataUnderTheNameTheCloneWindowGives()
+        {
+            Run("INSERT INTO " + schema + ".people (id, name) VALUES (1, 'ann'), (2, 'bob');");
+            var people = Table("people");
+            people.MakeClone(true, true, "people_copy");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE TABLE \"" + schema + "\".\"people_copy\" AS TABLE \"" + schema + "\".\"people\";" }, sql);
+            Assert.Contains(service.Tables, t => t.Name == "people_copy");
+            Assert.Equal(new[] { "ann", "bob" }, TestSessions.Run(service, "SELECT name FROM " + schema + ".people_copy ORDER BY id;").Rows.Select(r => r.Raw("name")));
+            Assert.Empty(DatabaseHelper.GenerateSQL(service));
+        }
+
+        [Fact]
+        public void RenameRunsAfterTheColumnCommentAndKeyChangesOfTheSameCommit()
+        {
+            var people = Table("people");
+            var (structure, _) = StructureEdit.Structure(service, people);
+            StructureEdit.Edit(people, RowType.Structure, StructureEdit.Column(structure, "age"), "data_type", "bigint");
+            people.UpdateComment("who works here");
+            StructureEdit.AddForeignKey(people, Table("teams"), "team_id", "id", "CASCADE");
+            people.UpdateName("staff");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            var t = "\"" + schema + "\".\"people\"";
+            Assert.Equal(new[]
+            {
+                "ALTER TABLE " + t + " ALTER COLUMN \"age\" SET DATA TYPE bigint;",
+                "COMMENT ON TABLE " + t + " IS 'who works here';",
+                "ALTER TABLE " + t + " ADD FOREIGN KEY (\"team_id\") REFERENCES \"" + schema + "\".\"teams\" (\"id\") ON DELETE CASCADE;",
+                "ALTER TABLE " + t + " RENAME TO \"staff\";",
+            }, sql);
+            Assert.DoesNotContain(service.Tables, item => item.Name == "people");
+            var staff = Table("staff");
+            Assert.Equal("bigint", StructureEdit.Column(StructureEdit.Structure(service, staff).result, "age").Raw("format_type"));
+            Assert.Equal("teams", Assert.Single(staff.ForeignKeys).ParentName);
+        }
+
+        [Fact]
+        public void FunctionDefinitionLoadsAsTheFunctionTabLoadsItAndItsEditIsSaved()
+        {
+            Run("CREATE FUNCTION " + schema + ".add_one(x integer) RETURNS integer LANGUAGE sql AS 'SELECT x + 1';");
+            service.ReloadData();
+            var function = service.Functions.Single(f => f.Name == "add_one");
+
+            // FunctionTab.LoadDataAsync: the definition's first row, as the editor shows it.
+            var definition = service.FetchItemDefinition(function);
+            Assert.True(definition.Status == 0, definition.Message);
+            function.CreationStatement = DatabaseHelper.GetItemDefinition(definition.Rows[0]);
+            Assert.StartsWith("CREATE OR REPLACE FUNCTION " + schema + ".add_one(x integer)", function.CreationStatement);
+            Assert.Contains("SELECT x + 1", function.CreationStatement);
+
+            // The editor's text change, then the commit.
+            function.UpdateCreationStatement(function.CreationStatement.Replace("x + 1", "x + 2"));
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Single(sql);
+            Assert.Equal("5", TestSessions.Run(service, "SELECT " + schema + ".add_one(3) AS v;").Rows.Single().Raw("v"));
         }
 
         [Fact]
@@ -288,7 +434,8 @@ namespace MelsaVel.App.Tests
         {
             var c = database.AvailableConnection();
             c?.Execute(new QueryParams("SET FOREIGN_KEY_CHECKS=0;"));
-            c?.Execute(new QueryParams("DROP TABLE IF EXISTS `" + prefix + "_people`, `" + prefix + "_teams`, `" + prefix + "_Log`;"));
+            c?.Execute(new QueryParams("DROP VIEW IF EXISTS `" + prefix + "_adults`;"));
+            c?.Execute(new QueryParams("DROP TABLE IF EXISTS `" + prefix + "_people`, `" + prefix + "_teams`, `" + prefix + "_Log`, `" + prefix + "_staff`, `" + prefix + "_people_copy`;"));
             c?.Execute(new QueryParams("SET FOREIGN_KEY_CHECKS=1;"));
             c?.Execute(new QueryParams("DROP DATABASE IF EXISTS `" + prefix + "_db`;"));
         }
@@ -355,12 +502,15 @@ namespace MelsaVel.App.Tests
             var id = item.WillInsertColumns.Single();
             StructureEdit.Edit(item, RowType.Structure, id, "data_type", "INT");
             StructureEdit.AddRow(item, RowType.Structure, id.AllColumns, ("column_name", "note"), ("data_type", "TEXT"));
+            StructureEdit.AddRow(item, RowType.Structure, id.AllColumns, ("column_name", "level"), ("data_type", "VARCHAR(10)"), ("is_nullable", "NO"), ("column_default", "info"));
 
             var (sql, ok, error) = StructureEdit.Commit(service);
 
             Assert.True(ok, error?.Message);
-            Assert.Equal(new[] { "CREATE TABLE `shop`.`" + prefix + "_Log` (`id` INT,`note` TEXT, PRIMARY KEY (`id`));" }, sql);
-            Assert.Equal(new[] { "id", "note" }, StructureEdit.Structure(service, Table("_Log")).result.Rows.Select(r => r.Raw("column_name")));
+            Assert.Equal(new[] { "CREATE TABLE `shop`.`" + prefix + "_Log` (`id` INT,`note` TEXT,`level` VARCHAR(10) NOT NULL DEFAULT 'info', PRIMARY KEY (`id`));" }, sql);
+            var structure = StructureEdit.Structure(service, Table("_Log")).result;
+            Assert.Equal(new[] { "id", "note", "level" }, structure.Rows.Select(r => r.Raw("column_name")));
+            Assert.Equal(("NO", "'info'"), (StructureEdit.Column(structure, "level").Raw("is_nullable"), StructureEdit.Column(structure, "level").Raw("column_default")));
 
             // teams is referenced by people: deleted with "ignore foreign key checks" ticked.
             Run("ALTER TABLE " + prefix + "_people ADD FOREIGN KEY (team_id) REFERENCES " + prefix + "_teams (id);");
@@ -374,6 +524,69 @@ namespace MelsaVel.App.Tests
             Assert.True(ok, error?.Message);
             Assert.Equal(new[] { "SET FOREIGN_KEY_CHECKS=0;", "DROP TABLE `shop`.`" + prefix + "_teams`;", "SET FOREIGN_KEY_CHECKS=1;" }, sql);
             Assert.DoesNotContain(service.Tables, t => t.Name == prefix + "_teams");
+        }
+
+        [Fact]
+        public void RenameRunsAfterTheColumnChangeAndTheCheckOfTheSameCommit()
+        {
+            var people = Table("_people");
+            var (structure, _) = StructureEdit.Structure(service, people);
+            StructureEdit.Edit(people, RowType.Structure, StructureEdit.Column(structure, "age"), "data_type", "bigint");
+            StructureEdit.AddRow(people, RowType.Check, service.FetchChecks(people).Columns, ("check_name", "age_positive"), ("definition", "age > 0"));
+            people.UpdateName(prefix + "_staff");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            var t = "`shop`.`" + prefix + "_people`";
+            Assert.Equal(new[]
+            {
+                "ALTER TABLE " + t + "\nCHANGE `age` `age` bigint NULL DEFAULT NULL COMMENT '';",
+                "ALTER TABLE " + t + " ADD CONSTRAINT `age_positive` CHECK (age > 0);",
+                "RENAME TABLE " + t + " TO `" + prefix + "_staff`;",
+            }, sql);
+            var staff = Table("_staff");
+            Assert.Equal("bigint(20)", StructureEdit.Column(StructureEdit.Structure(service, staff).result, "age").Raw("data_type"));
+            var check = Assert.Single(service.FetchChecks(staff).Rows);
+            Assert.Equal(("age_positive", "`age` > 0"), (check.Raw("check_name"), check.Raw("definition")));
+        }
+
+        [Fact]
+        public void TableIsClonedWithoutItsDataKeepingItsKey()
+        {
+            Run("INSERT INTO " + prefix + "_people (id, name) VALUES (1, 'ann');");
+            Table("_people").MakeClone(true, false, prefix + "_people_copy");
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE TABLE `shop`.`" + prefix + "_people_copy` LIKE `shop`.`" + prefix + "_people`;" }, sql);
+            Assert.Contains(service.FetchIndex(Table("_people_copy")).Rows, r => r.Raw("index_name") == "PRIMARY" && r.Raw("column_name") == "id");
+            Assert.Equal("0", TestSessions.Run(service, "SELECT COUNT(*) AS n FROM " + prefix + "_people_copy;").Rows.Single().Raw("n"));
+        }
+
+        [Fact]
+        public void ViewIsEditedFromItsBodyAndReadBack()
+        {
+            Run("INSERT INTO " + prefix + "_people (id, name, age) VALUES (1, 'ann', 30), (2, 'bob', 12);");
+            Run("CREATE VIEW " + prefix + "_adults AS SELECT id, name FROM " + prefix + "_people WHERE age >= 18;");
+            service.ReloadData();
+            var view = Table("_adults");
+
+            // ViewTab's SQL tab: the body alone, which the save puts after AS.
+            var definition = service.FetchViewDefinition(view);
+            Assert.True(definition.Status == 0, definition.Message);
+            view.CreationStatement = DatabaseHelper.GetItemDefinition(definition.Rows[0]);
+            Assert.StartsWith("select ", view.CreationStatement);
+            var edited = view.CreationStatement.Replace(">= 18", "< 18");
+            view.UpdateCreationStatement(edited);
+
+            var (sql, ok, error) = StructureEdit.Commit(service);
+
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "CREATE OR REPLACE VIEW `shop`.`" + prefix + "_adults` AS " + edited }, sql);
+            Assert.Contains("< 18", DatabaseHelper.GetItemDefinition(service.FetchViewDefinition(Table("_adults")).Rows[0]));
+            Assert.Equal("bob", TestSessions.Run(service, "SELECT name FROM " + prefix + "_adults;").Rows.Single().Raw("name"));
         }
 
         [Fact]

@@ -288,8 +288,10 @@ namespace MelsaVel.Source.Service
         /// <summary>
         /// The statements that commit the session's pending changes, in the order they run:
         /// dropped items first, then new items (with their rows), then the edits of the other
-        /// items (truncate, rename, definition, structure, comment, foreign keys, triggers) and
-        /// their row changes. Row updates and deletes go one row a statement: those statements
+        /// items (truncate, definition, structure, comment, foreign keys, triggers, checks), their
+        /// row changes, the clone and last the rename: the drivers name the item by its stored
+        /// name in all but the rename, so they run while it still has that name. Row updates and
+        /// deletes go one row a statement: those statements
         /// are listed in <paramref name="singleRowQueries"/>, as each must touch one row, and
         /// every row statement's index maps to its rows in <paramref name="rowCommands"/>.
         /// </summary>
@@ -316,10 +318,6 @@ namespace MelsaVel.Source.Service
                 if (item.WillTruncate)
                 {
                     Add(queries, database.TruncateItemQuery(item));
-                }
-                if (item.EditedName != null && item.EditedName != item.Name)
-                {
-                    Add(queries, database.RenameItemQuery(item));
                 }
                 if (item.EditedCreationStatement != null && item.EditedCreationStatement != item.CreationStatement)
                 {
@@ -362,7 +360,28 @@ namespace MelsaVel.Source.Service
                 {
                     Add(queries, database.AlterTableUpdateTrigger(item, row));
                 }
+                if (database is CheckInterface checks)
+                {
+                    // A changed check is dropped under its stored name and added as edited.
+                    foreach (RowInterface row in item.WillUpdateChecks)
+                    {
+                        Add(queries, new[] { checks.AlterTableDeleteCheckQuery(item, row) });
+                        if (!row.WillDelete) Add(queries, new[] { checks.AlterTableInsertCheckQuery(item, row) });
+                    }
+                    foreach (RowInterface row in item.WillInsertChecks)
+                    {
+                        Add(queries, new[] { checks.AlterTableInsertCheckQuery(item, row) });
+                    }
+                }
                 AddRowQueries(database, item, queries, singleRowQueries, rowCommands);
+                if (item.WillClone)
+                {
+                    Add(queries, database.CloneItemQuery(item));
+                }
+                if (item.EditedName != null && item.EditedName != item.Name)
+                {
+                    Add(queries, database.RenameItemQuery(item));
+                }
             }
             return queries;
         }

@@ -48,7 +48,10 @@ namespace MelsaVel.Source.Service
             LoadItems(DatabaseName, SchemaName, connection.IsLazyLoadData());
         }
 
-        /// <summary>The tables, functions and sequences of the schema become the session's lists.</summary>
+        /// <summary>
+        /// The tables, functions and sequences of the schema become the session's lists; the
+        /// driver lists the function and sequence sections the connection shows.
+        /// </summary>
         public void LoadItems(string databaseName, string schemaName, bool lazyLoadItem)
         {
             var database = AvailableDatabase();
@@ -58,6 +61,8 @@ namespace MelsaVel.Source.Service
                 return;
             }
 
+            database.EnableFunctionSection = HasFunctionSection();
+            database.EnableSequenceSection = HasSequenceSection();
             var sections = database.LoadItems(conn, databaseName, schemaName, lazyLoadItem) ?? new List<SQLItemSection>();
             Tables = Section(sections, "Tables");
             Functions = Section(sections, "Functions");
@@ -175,9 +180,17 @@ namespace MelsaVel.Source.Service
             return ExecuteItemQuery(database => database.TableCreationQuery(item), item);
         }
 
-        /// <summary>A view's definition, read as any item's creation statement is.</summary>
+        /// <summary>
+        /// A view's definition: the body alone (create_statement) by the driver's own query where
+        /// it has one, as its view update puts it after AS; otherwise read as any item's creation
+        /// statement is.
+        /// </summary>
         public QueryResultInterface FetchViewDefinition(SQLItem item)
         {
+            if (AvailableDatabase() is ViewDefinitionInterface views)
+            {
+                return ExecuteItemQuery(database => views.ViewDefinitionQuery(item), item);
+            }
             return FetchItemDefinition(item);
         }
 

@@ -4,19 +4,21 @@ using MelsaVel.Source.Drivers.SQL.Base;
 namespace MelsaVel.Source.Service
 {
     /// <summary>
-    /// Where a tab's part (data, structure, definition, indexes, ...) stands in its loading. Tabs
-    /// start at NotLoaded, Unload or Idle before the first load, and move to Loading, then Loaded or
-    /// Ready; Reloading marks a refresh of a part that was already shown.
+    /// Where a tab's part (data, structure, definition, indexes, triggers, ...) stands in its
+    /// loading. NotLoaded, Unload, Idle and Ready are the names the tabs and windows give the one
+    /// state before the first load, the value a field starts with, from which only a first load
+    /// starts; it moves to Loading, then Loaded, and Reloading marks a refresh of a part that was
+    /// already shown.
     /// </summary>
     public enum LoadingState
     {
-        NotLoaded,
-        Unload,
-        Idle,
+        NotLoaded = 0,
+        Unload = NotLoaded,
+        Idle = NotLoaded,
+        Ready = NotLoaded,
         Loading,
         Reloading,
-        Loaded,
-        Ready
+        Loaded
     }
 
     /// <summary>

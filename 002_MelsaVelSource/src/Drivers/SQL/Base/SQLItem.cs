@@ -116,6 +116,8 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         public bool WillCloneWithData { get; set; }
         public string WillCloneWithName { get; set; }
         private bool willClone;
+        /// <summary>Whether a clone of the item (MakeClone) waits to be made.</summary>
+        public bool WillClone => willClone;
 
         public string EditedName { get; set; }
         public string LastName => EditedName ?? Name;
@@ -518,13 +520,18 @@ namespace MelsaVel.Source.Drivers.SQL.Base
 
         /// <summary>
         /// A new table starts with one column, "id", of the driver's default type, as its primary
-        /// key.
+        /// key. Its row carries the structure columns the drivers' create statements read (and
+        /// the check, where the driver has checks), so the rows added after it carry them too.
         /// </summary>
         public void CreateTableStructure()
         {
             var row = AddEmptyRow(RowType.Structure, new List<ColumnInterface>(), new List<string>(), false);
-            row.Add("column_name", 0, 25, DataType.PG_text);
-            row.Add("data_type", 1, 25, DataType.PG_text);
+            var names = new List<string> { "column_name", "data_type", "is_nullable", "column_default" };
+            if (SQLCheck.Support(Database) != SQLCheckSupport.Unsupported) names.Add("check");
+            for (int i = 0; i < names.Count; i++)
+            {
+                row.Add(names[i], i, 25, DataType.PG_text);
+            }
             row.Update("id", 0);
             row.Update(Database?.DefaultDataType() ?? "", 1);
             UpdatePrimary(new List<string> { "id" });

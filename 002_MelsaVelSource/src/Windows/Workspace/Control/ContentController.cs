@@ -257,6 +257,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 case "materializedview":
                     var viewTab = new ViewTab(item, DatabaseSv, isRestoredFromCache);
                     viewTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
+                    viewTab.CreationStatementChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
                     tab = viewTab;
                     break;
                 case "function":
@@ -274,6 +275,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 default:
                     var tableTab = new TableTab(item, DatabaseSv, isRestoredFromCache);
                     tableTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
+                    tableTab.PrimaryChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
+                    tableTab.TriggerChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
+                    tableTab.ChecksChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
                     tab = tableTab;
                     break;
             }

@@ -136,6 +136,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 // create a new one.
                 string columnName = row.LastRaw("column_name");
                 if (columnName != null) {
+                    JoinForeignKeyWindow(Table);
                     var fkMenu = new System.Windows.Controls.ContextMenu();
                     foreach (SQLForeignKey key in Table.ForeignKeys.FindAll(foreignKey => foreignKey.Compare(columnName))) {
                         SQLForeignKey displayedKey = key.EditedForeignKey ?? key;
@@ -173,6 +174,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             menu.Items.Add(new System.Windows.Controls.Separator());
             AddStandardSetValueItems(menu, column);
             OpenContextMenuAt(PrepareContextMenu(menu), NativeHost.CellBottomLeftDip(rowIndex, columnIndex));
+        }
+
+        /// <summary>
+        /// The structure grid's key menu opens ForeignKeyWindow through ShowForeignKeyEvent: a key
+        /// of the table by the key, a new key by the name of the row's column.
+        /// </summary>
+        private void JoinForeignKeyWindow(SQLItem table) {
+            table.AddForeignKeys = (keyRow, _) => ShowForeignKeyEvent?.Invoke(keyRow.LastRaw("column_name"), table);
+            foreach (SQLForeignKey key in table.ForeignKeys)
+                key.ShowForeignKeyTables = (_, _, _) => ShowForeignKeyEvent?.Invoke(key, table);
         }
 
         private void OpenDropdownCellAction(int columnIndex) {
