@@ -259,6 +259,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var viewTab = new ViewTab(item, DatabaseSv, isRestoredFromCache);
                     viewTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
                     WireRowDetail(viewTab.TableData, viewTab.ViewStructure);
+                    viewTab.CreationStatementChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
                     tab = viewTab;
                     break;
                 case "function":
@@ -277,6 +278,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var tableTab = new TableTab(item, DatabaseSv, isRestoredFromCache);
                     tableTab.TableData.OpenForeignKeyEvent += OpenForeignKeyEventHandler;
                     WireRowDetail(tableTab.TableData, tableTab.TableStructure, tableTab.TableIndex, tableTab.TableCheck);
+                    tableTab.PrimaryChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
+                    tableTab.TriggerChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
+                    tableTab.ChecksChanged += (o, e) => ValidateActionControls?.Invoke(o, e);
                     tab = tableTab;
                     break;
             }
