@@ -5,6 +5,7 @@
 // takes it, and its reader's Close gives it back.
 using System;
 using System.Data;
+using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -44,7 +45,8 @@ namespace ClickHouse.Ado
             };
             if (!string.IsNullOrEmpty(settings.Database)) builder.Database = settings.Database;
 
-            var handler = new HttpClientHandler();
+            // ClickHouse.Client asks for compressed answers; its own client would inflate them.
+            var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
             if (tls && !string.IsNullOrEmpty(settings.RootCertificate))
             {
                 var root = X509CertificateLoader.LoadCertificateFromFile(settings.RootCertificate);

@@ -353,6 +353,8 @@ namespace MelsaVel.Source.Models
         /// <summary>The database port, or the driver's usual one when none (or no number) is set.</summary>
         public int GetDatabasePort()
         {
+            var endpoint = GetUrlEndpoint();
+            if (endpoint != null) return endpoint.Port;
             if (int.TryParse((DatabasePort ?? "").Trim(), out var port) && port > 0) return port;
             switch (Driver())
             {
@@ -395,7 +397,7 @@ namespace MelsaVel.Source.Models
         /// <summary>The database host as the SSH server reaches it; a blank host is the server itself.</summary>
         public string GetDatabaseTunnelHost()
         {
-            var host = GetTrimmedDatabaseHost();
+            var host = GetUrlEndpoint()?.Host ?? GetTrimmedDatabaseHost();
             return host.Length == 0 ? "127.0.0.1" : host;
         }
 
@@ -411,6 +413,13 @@ namespace MelsaVel.Source.Models
         }
 
         public bool IsLazyLoadData() => LazyLoadSchemaItems == 1;
+
+        /// <summary>The server of the drivers whose form keeps a URL in the host field (Elasticsearch, InfluxDB), else null.</summary>
+        private Uri GetUrlEndpoint()
+        {
+            var driver = Driver();
+            return driver == SQLDriver.ElasticSearch ? GetElasticSearchEndpoint() : driver == SQLDriver.InfluxDB ? GetInfluxDBEndpoint() : null;
+        }
 
         public Uri GetElasticSearchEndpoint()
         {
@@ -440,7 +449,7 @@ namespace MelsaVel.Source.Models
             get
             {
                 var driver = Driver();
-                if (driver == SQLDriver.SQLite || driver == SQLDriver.DuckDB) return DatabasePath ?? "";
+                if (driver == SQLDriver.SQLite || driver == SQLDriver.DuckDB) return GetTrimmedDatabaseHost();
                 var host = GetTrimmedDatabaseHost();
                 var detail = host.Length > 0 && !string.IsNullOrWhiteSpace(DatabasePort) && host.IndexOf("://", StringComparison.Ordinal) < 0
                     ? host + ":" + DatabasePort.Trim()

@@ -49,7 +49,7 @@ namespace MelsaVel.Source.Drivers.ClickHouse
                 Port = port > 0 ? port : 9000,
                 User = csUser,
                 Password = p.Pass,
-                Database = p.DatabaseEncoding,
+                Database = p.Db,
                 TlsMode = p.TLSMode,
                 RootCertificate = p.TLSPaths?.Count > 0 ? p.TLSPaths[0]?.ToString() : null,
             };

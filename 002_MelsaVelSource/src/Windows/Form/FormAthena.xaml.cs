@@ -130,7 +130,7 @@ public partial class FormAthena : FormConnection
 
         await Task.Run(async () =>
         {
-            if (await database.Init())
+            if (await database.Init(false))
             {
                 database.Shutdown();
             }

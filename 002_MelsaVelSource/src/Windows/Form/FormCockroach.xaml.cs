@@ -99,7 +99,7 @@ namespace MelsaVel.Source.Windows.Form {
             database.DatabaseConnect += DatabaseConnectHandler;
 
             await System.Threading.Tasks.Task.Run(async () => {
-                if (await database.Init()) {
+                if (await database.Init(false)) {
                     database.Shutdown();
                 }
             });

@@ -91,7 +91,7 @@ namespace MelsaVel.Source.Windows.Form
             // Init runs off the UI thread. The result comes back through DatabaseConnectHandler,
             // which re-enables the button, so the button is not re-enabled here.
             await Task.Run(async () => {
-                var ok = await database.Init();
+                var ok = await database.Init(false);
                 if (ok)
                 {
 				    // The test connection is shut down only after a successful Init.

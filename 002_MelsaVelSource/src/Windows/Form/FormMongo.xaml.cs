@@ -73,7 +73,7 @@ namespace MelsaVel.Source.Windows.Form
             database.DatabaseConnect += DatabaseConnectHandler;
             await Task.Run(async () =>
             {
-                if (await database.Init()) database.Shutdown();
+                if (await database.Init(false)) database.Shutdown();
                 
             });
         }

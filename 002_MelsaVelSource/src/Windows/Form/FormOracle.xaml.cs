@@ -89,7 +89,7 @@ namespace MelsaVel.Source.Windows.Form
 
             await Task.Run(async () =>
             {
-                var res = await _database.Init();
+                var res = await _database.Init(false);
                 if (res)
                 {
                     _database.Shutdown();

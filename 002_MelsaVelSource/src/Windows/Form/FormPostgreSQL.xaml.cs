@@ -97,8 +97,8 @@ namespace MelsaVel.Source.Windows.Form
             // SSLMode's SelectionChanged can fire during InitializeComponent before SSLNegotiation
             // exists, so the null check avoids a crash on load.
             if (SSLNegotiation == null) return;
-            // Under Require (index 1) the negotiation is forced to Postgres (index 0) and locked;
-            // BuildConnection stores 0 for this mode too.
+            // Under Disable (index 1 in the driver's order of modes) the negotiation is forced to
+            // Postgres (index 0) and locked; BuildConnection stores 0 for this mode too.
             bool needTLS = SSLMode.SelectedIndex == 1;
             SSLNegotiation.IsEnabled = !needTLS;
             if (needTLS && SSLNegotiation.SelectedIndex != 0)
@@ -124,7 +124,7 @@ namespace MelsaVel.Source.Windows.Form
             {
                 // Shutdown is called only after a successful Init; the result shown to the user
                 // comes from the DatabaseConnect event.
-                if (await database.Init()) database.Shutdown();
+                if (await database.Init(false)) database.Shutdown();
                 
             });
         }
@@ -179,7 +179,7 @@ namespace MelsaVel.Source.Windows.Form
             conn.DatabaseUser = DatabaseUser.Text;
             conn.DatabasePassword = DatabasePassword.Password;
             conn.tLSMode = SSLMode.SelectedIndex;
-            // Require (index 1) always stores negotiation 0, whatever the disabled combo shows.
+            // Disable (index 1) always stores negotiation 0, whatever the disabled combo shows.
             conn.tLSNegotiation = SSLMode.SelectedIndex == 1 ? 0 : SSLNegotiation.SelectedIndex;
             conn.IsOverSSH = OverSSH.IsChecked == true ? 1 : 0;
             conn.ServerHost = ServerAddress.Text;

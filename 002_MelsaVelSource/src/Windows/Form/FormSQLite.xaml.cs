@@ -66,7 +66,7 @@ namespace MelsaVel.Source.Windows.Form
             {
                 // Shutdown only follows a successful Init; a failed test has nothing open to
                 // close.
-                if (await database.Init())
+                if (await database.Init(false))
                 {
                     database.Shutdown();
                 }

@@ -97,7 +97,7 @@ namespace MelsaVel.Source.Windows.Form
             // it only proves the settings work.
             await Task.Run(async () =>
             {
-                var res = await _database.Init();
+                var res = await _database.Init(false);
                 if (res)
                 {
                     _database.Shutdown();

@@ -99,7 +99,7 @@ namespace MelsaVel.Source.Windows.Form
             {
                 // The test connection is shut down only when Init reports success. The button is
                 // re-enabled by DatabaseConnectHandler, not here.
-                if (await database.Init()) database.Shutdown();
+                if (await database.Init(false)) database.Shutdown();
             });
         }
 
