@@ -1,10 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using MelsaVel.Source.MCP;
+using MelsaVel.Source.Models.WorkspaceCache;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.Schedules;
 using MelsaVel.Source.Windows;
+using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel
 {
@@ -59,6 +62,7 @@ namespace MelsaVel
             MainWindow = mainWindow;
             mainWindow.Show();
             TalsaRix.ShowPendingLocaleError();
+            RestoreWorkspaces();
             LocalPasscode.ApplicationLoaded();
 
             if (isIntegrationUrl)
@@ -68,6 +72,28 @@ namespace MelsaVel
             else if (argument != null)
             {
                 SystemService.HandleOpenPath(argument, mainWindow);
+            }
+        }
+
+        /// <summary>
+        /// Reopens, in one window, the workspaces kept when a workspace window last closed. The
+        /// cache is read once: it is cleared whether or not it still points at a saved connection.
+        /// </summary>
+        private static void RestoreWorkspaces()
+        {
+            if (!WorkspaceCacheService.IsCacheAvailable()) return;
+            var cache = WorkspaceCacheService.Load();
+            WorkspaceCacheService.ClearCache();
+            ConnectionService.LoadConnectionListSnapshot();
+            var connections = ConnectionService.connections;
+            if (cache == null || !cache.IsValid(connections)) return;
+            var window = new WorkspaceWindow();
+            window.Show();
+            var promptGate = new SemaphoreSlim(1);
+            foreach (var workspace in cache.Workspaces)
+            {
+                var connection = workspace.FindConnection(connections);
+                if (connection != null) window.AddConnection(connection, workspace.Database, workspace, promptGate);
             }
         }
 

@@ -55,6 +55,8 @@ namespace MelsaVel.Source.Models.WorkspaceCache
             try
             {
                 var jsonString = JsonSerializer.Serialize(data, JsonOptions);
+                // The Cache folder may not exist yet on a fresh install.
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                 File.WriteAllText(tempPath, jsonString);
 
                 // Replace old file

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -73,11 +74,12 @@ namespace MelsaVel.Source.Windows.Workspace
 
         /// <summary>
         /// Opens the connection in a new tab, on the given database, restoring the cached tab state
-        /// when one is given.
+        /// when one is given. Tabs given a prompt gate (restored at the start) load one prompt at a
+        /// time, once the window holds them.
         /// </summary>
-        public void AddConnection(Connection connection, string databaseName = null, WorkspaceCache.WorkspaceItemCache cache = null)
+        public void AddConnection(Connection connection, string databaseName = null, WorkspaceCache.WorkspaceItemCache cache = null, SemaphoreSlim promptGate = null)
         {
-            var tab = new WorkspaceTabItem(connection, databaseName, cache);
+            var tab = promptGate == null ? new WorkspaceTabItem(connection, databaseName, cache) : WorkspaceTabItem.CreatePreloaded(connection, databaseName, cache);
             AddTab(tab);
             var workspace = tab.Workspace;
             workspace.WorkspaceTabClosed += (sender, e) => CloseWorkspaceOf(workspace);
@@ -86,6 +88,7 @@ namespace MelsaVel.Source.Windows.Workspace
             workspace.TrafficUpdated += WorkspaceTrafficUpdated;
             workspace.OnOpenMetrics += databaseSv => OpenMetrics(databaseSv, null);
             JoinMenu(workspace);
+            tab.StartPreloadedLoading(promptGate);
         }
 
         private void AddTab(TabItemBase tab)
@@ -258,6 +261,11 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private void WorkspaceWindowClosed(object sender, EventArgs e)
         {
+            // The window's workspaces (not a tab closed alone) are kept for the next start.
+            var metrics = WorkspaceTab.Items.OfType<MetricsTabItem>().ToList();
+            var workspaces = WorkspaceTabs.Select(item => item.BuildCache(metrics)).Where(cache => cache != null).ToList();
+            if (workspaces.Count > 0)
+                WorkspaceCacheService.Save(new WorkspaceCache { CreatedAt = DateTime.Now, Workspaces = workspaces });
             foreach (var tab in WorkspaceTab.Items.OfType<TabItemBase>().ToList())
             {
                 RemoveTab(tab);
