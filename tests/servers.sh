@@ -11,11 +11,20 @@
 #   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
 #   ClickHouse (Debian's clickhouse-server 18.16) HTTP 127.0.0.1:8124, native TCP 127.0.0.1:9001
 #   (not 8123/9000; no interserver port): user default without password, user melsa with melsa-pass
+# and the stand-ins of stubs/ (Python; Debian's libmongoc/libbson for the Mongo driver, python3-bson
+# for the MongoDB stand-in, installed when missing):
+#   MongoDB stand-in 127.0.0.1:27018 (no sign-in), BigQuery stand-in 127.0.0.1:19050 (REST v2 under
+#   /bigquery/v2/, its token endpoint /token takes any service account key), and a front for the
+#   HTTP ClickHouse driver 127.0.0.1:8125 that hands its queries to the ClickHouse above
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || need+=(postgresql)
 command -v redis-server >/dev/null || need+=(redis-server)
+for lib in libmongoc-1.0.so.0:libmongoc-1.0-0 libbson-1.0.so.0:libbson-1.0-0; do
+  ldconfig -p | grep -q "${lib%%:*}" || need+=("${lib#*:}")
+done
+/usr/bin/python3 -c "import bson" 2>/dev/null || need+=(python3-bson)
 if [ ${#need[@]} -gt 0 ]; then
   export DEBIAN_FRONTEND=noninteractive
   apt-get install -y -qq "${need[@]}" >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq "${need[@]}" >/dev/null; }
@@ -30,6 +39,7 @@ stop_servers() {
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
   [ -f "$servers/clickhouse/server.pid" ] && kill "$(cat "$servers/clickhouse/server.pid")" 2>/dev/null
+  for stub in mongo bigquery clickhouse-front; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
   sleep 1
   rm -rf "$servers"
 }
@@ -120,3 +130,15 @@ CONF
 /usr/sbin/clickhouse-server --config-file="$servers/clickhouse/config.xml" >"$servers/clickhouse/stdout.log" 2>&1 &
 echo $! >"$servers/clickhouse/server.pid"
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/8124) 2>/dev/null && break; sleep 0.5; done
+
+# The stand-ins of stubs/, run by Debian's python3 (it has python3-bson).
+stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs" && pwd)"
+/usr/bin/python3 "$stubs/MongoServer/server.py" 27018 >"$servers/mongo.log" 2>&1 &
+echo $! >"$servers/mongo.pid"
+/usr/bin/python3 "$stubs/BigQueryServer/server.py" 19050 >"$servers/bigquery.log" 2>&1 &
+echo $! >"$servers/bigquery.pid"
+/usr/bin/python3 "$stubs/ClickHouseHttpFront/front.py" 8125 http://127.0.0.1:8124/ >"$servers/clickhouse-front.log" 2>&1 &
+echo $! >"$servers/clickhouse-front.pid"
+for port in 27018 19050 8125; do
+  for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.25; done
+done

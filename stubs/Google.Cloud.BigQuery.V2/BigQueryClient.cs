@@ -163,7 +163,9 @@ namespace Google.Cloud.BigQuery.V2
                 {
                     string text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     if (!response.IsSuccessStatusCode) throw Error(response, text);
-                    return JObject.Parse(text);
+                    // Date parsing off: DATETIME cells and date-like strings stay the text BigQuery sent.
+                    using (var reader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(text)) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })
+                        return JObject.Load(reader);
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace MelsaVel.App.Tests
     /// there with "Unknown format RowBinaryWithNamesAndTypes"; the rows written are read back through
     /// ClickHouse's own HTTP interface instead. The HTTP driver (DriverVersion 1, HTTPCHDatabase) asks
     /// for JSONCompact by the X-ClickHouse-Format header, which 18.16 ignores (it answers
-    /// TabSeparated), so its Connect fails and it is not tested here.
+    /// TabSeparated); it is tested through a front that sets the format (ClickHouseHttpDriverTests).
     /// </summary>
     public class ClickHouseDriverTests : IDisposable
     {

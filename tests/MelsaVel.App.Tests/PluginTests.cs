@@ -22,7 +22,7 @@ namespace MelsaVel.App.Tests
         public V8FactAttribute()
         {
             if (RuntimeInformation.ProcessArchitecture != Architecture.X64)
-                Skip = "ClearScript's V8 native library is served for x64 only; this machine is " + RuntimeInformation.ProcessArchitecture + ", so plugin scripts cannot run here.";
+                Skip = "ClearScript's V8 native library is served for x64 only; this machine is " + RuntimeInformation.ProcessArchitecture + ", so its scripts (plugins, the MongoDB shell) cannot run here.";
         }
     }
 

@@ -27,6 +27,8 @@ namespace MelsaVel.App.Tests
                 @"arm64\sqlite3.dll" => NativeLibrary.Load("libsqlite3.so.0"),
                 @"arm64\libpq.dll" => NativeLibrary.Load("libpq.so.5"),
                 @"arm64\libmariadb.dll" => NativeLibrary.Load("libmariadb.so.3"),
+                @"arm64\mongoc-1.0.dll" => NativeLibrary.Load("libmongoc-1.0.so.0"),
+                @"arm64\bson-1.0.dll" => NativeLibrary.Load("libbson-1.0.so.0"),
                 "kernel32.dll" => NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "kernel32_for_linux.so")),
                 _ => IntPtr.Zero,
             });

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Reflection;
 using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using Xunit;
 
@@ -44,6 +46,23 @@ namespace MelsaVel.App.Tests
             service.database = database;
             service.DatabaseName = "shop";
             if (schema != null) service.SchemaName = schema;
+        }
+
+        /// <summary>
+        /// The driver DatabaseService.InitDatabase picks for the session's connection (filled as its
+        /// form fills it), connected with the ConnectionParams that Connect's direct branch builds
+        /// from that connection. Connect itself is not run: it asks for secrets through WPF.
+        /// </summary>
+        internal static bool ConnectAsFilled(DatabaseService service)
+        {
+            typeof(DatabaseService).GetMethod("InitDatabase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null });
+            Connection c = service.connection;
+            if (service.DatabaseName == "") service.DatabaseName = c.Database;
+            var p = new ConnectionParams(c.GetTrimmedDatabaseHost(), c.GetDatabasePort().ToString(), c.tLSMode,
+                c.tLSNegotiation, c.TlsKeyPaths, c.TlsKeyPassword, c.IsOverSSH == 1, c.GetTrimmedDatabaseUser(), c.DatabasePassword ?? "",
+                service.DatabaseName, c.DatabaseUserRole, c.Authenticator, c.DatabaseWarehouse, c.DatabaseEncoding, c.DriverVersion,
+                c.GetOtherOptions(), c.DatabaseType, c.ServerNameIndication, c.UseSock) { DatabasePath = c.DatabasePath };
+            return service.database.Connect(p);
         }
 
         /// <summary>Drops the test's schema (when one is given), closes the driver and shuts the session down.</summary>

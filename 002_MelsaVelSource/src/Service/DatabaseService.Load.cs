@@ -33,17 +33,12 @@ namespace MelsaVel.Source.Service
             }
 
             LoadDatabases();
-            if (database.HasSchema)
+            // A driver without schemas gives the one its items carry (its database, or a fixed
+            // name), which the sidebar's hidden schema list selects and its items are filtered by.
+            Schemas = database.LoadSchemas(DatabaseName, connection.ShowSystemSchemas == 1) ?? new List<string>();
+            if (Schemas.Count > 0 && !Schemas.Contains(SchemaName))
             {
-                Schemas = database.LoadSchemas(DatabaseName, connection.ShowSystemSchemas == 1) ?? new List<string>();
-                if (Schemas.Count > 0 && !Schemas.Contains(SchemaName))
-                {
-                    SchemaName = Schemas[0];
-                }
-            }
-            else
-            {
-                Schemas = new List<string>();
+                SchemaName = Schemas[0];
             }
             LoadItems(DatabaseName, SchemaName, connection.IsLazyLoadData());
         }

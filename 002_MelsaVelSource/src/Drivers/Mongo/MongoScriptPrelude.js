@@ -5,8 +5,18 @@
 // DB, DBCollection and Cursor methods are written one per line as Type.prototype.name = so that
 // shell_completion can list them.
 
+// The host reads documents, filters, pipelines and options as Extended JSON text (RawJson);
+// the other fields (op, db, collection, handle, ...) as plain values.
+var __tp_texts = ["command", "document", "documents", "filter", "index", "keys", "operations", "options",
+    "pipeline", "projection", "update"];
+
 function __tp_call(request) {
-    var reply = JSON.parse(__tp_exec(JSON.stringify(__tp_ejson(request))));
+    var sent = __tp_ejson(request);
+    __tp_texts.concat(request.op === "cursorConfigure" ? ["value"] : []).forEach(function (key) {
+        if (sent[key] !== null && sent[key] !== undefined)
+            sent[key] = JSON.stringify(sent[key]);
+    });
+    var reply = JSON.parse(__tp_exec(JSON.stringify(sent)));
     if (!reply.ok) {
         var error = new Error(reply.e.m);
         error.code = reply.e.c;
