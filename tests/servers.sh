@@ -21,10 +21,7 @@ need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || need+=(postgresql)
 command -v redis-server >/dev/null || need+=(redis-server)
-for lib in libmongoc-1.0.so.0:libmongoc-1.0-0 libbson-1.0.so.0:libbson-1.0-0; do
-  ldconfig -p | grep -q "${lib%%:*}" || need+=("${lib#*:}")
-done
-/usr/bin/python3 -c "import bson" 2>/dev/null || need+=(python3-bson)
+for pkg in libmongoc-1.0-0 libbson-1.0-0 python3-bson; do dpkg -s "$pkg" >/dev/null 2>&1 || need+=("$pkg"); done
 if [ ${#need[@]} -gt 0 ]; then
   export DEBIAN_FRONTEND=noninteractive
   apt-get install -y -qq "${need[@]}" >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq "${need[@]}" >/dev/null; }
