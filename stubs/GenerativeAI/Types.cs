@@ -192,7 +192,8 @@ namespace GenerativeAI.Types
         internal GenerateContentResponse(JsonNode json)
         {
             Parts = new List<JsonNode>();
-            var parts = json?["candidates"]?[0]?["content"]?["parts"] as JsonArray;
+            // A blocked prompt or a usage-only chunk has no candidates.
+            var parts = json?["candidates"] is JsonArray { Count: > 0 } candidates ? candidates[0]?["content"]?["parts"] as JsonArray : null;
             if (parts != null) foreach (var part in parts) Parts.Add(part.DeepClone());
         }
 

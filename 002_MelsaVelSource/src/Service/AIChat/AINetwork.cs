@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace MelsaVel.Source.Service.AIChat
@@ -55,9 +56,13 @@ namespace MelsaVel.Source.Service.AIChat
         /// <summary>
         /// Posts the JSON payload and reads the server-sent events of the reply on a background
         /// task, calling onEvent for each "data:" line ("[DONE]" ends the stream). A failed
-        /// request or a broken stream gives one "error" event.
+        /// request or a broken stream gives one "error" event. The end of the stream ([DONE] or
+        /// the end of input) is handed on as a last chunk whose finish_reason is "stop", unless a
+        /// chunk already ended the reply with "stop" or "tool_calls", so a reply cut by "length"
+        /// or "content_filter", or closed without a finish, ends as a stopped one. Cancelling
+        /// ends the request and reports nothing.
         /// </summary>
-        public static Task StreamAsync(string url, string payload, Dictionary<string, string> headers, Action<StreamEvent> onEvent)
+        public static Task StreamAsync(string url, string payload, Dictionary<string, string> headers, Action<StreamEvent> onEvent, CancellationToken cancel = default)
         {
             return Task.Run(async () =>
             {
@@ -69,7 +74,7 @@ namespace MelsaVel.Source.Service.AIChat
                     };
                     AddHeaders(request, headers);
                     request.Headers.Accept.ParseAdd("text/event-stream");
-                    using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                    using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
                     if (!response.IsSuccessStatusCode)
                     {
                         var body = await response.Content.ReadAsStringAsync();
@@ -78,8 +83,9 @@ namespace MelsaVel.Source.Service.AIChat
                     }
                     using var stream = await response.Content.ReadAsStreamAsync();
                     using var reader = new StreamReader(stream, Encoding.UTF8);
+                    var ended = false;
                     string? line;
-                    while ((line = await reader.ReadLineAsync()) != null)
+                    while ((line = await reader.ReadLineAsync(cancel)) != null)
                     {
                         if (!line.StartsWith("data:", StringComparison.Ordinal))
                         {
@@ -92,15 +98,44 @@ namespace MelsaVel.Source.Service.AIChat
                         }
                         if (data.Length > 0)
                         {
+                            ended |= EndsReply(data);
                             onEvent(new StreamEvent { Type = "data", Data = data });
                         }
                     }
+                    if (!ended)
+                    {
+                        onEvent(new StreamEvent { Type = "data", Data = "{\"choices\":[{\"index\":0,\"delta\":{},\"finish_reason\":\"stop\"}]}" });
+                    }
+                }
+                catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+                {
+                    // Stopped or finished: the service has told the chat already.
                 }
                 catch (Exception ex)
                 {
                     onEvent(new StreamEvent { Type = "error", Error = ex.Message });
                 }
             });
+        }
+
+        /// <summary>Whether the chunk's first choice finishes with "stop" or "tool_calls".</summary>
+        private static bool EndsReply(string data)
+        {
+            try
+            {
+                using var doc = JsonDocument.Parse(data);
+                return doc.RootElement.ValueKind == JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("choices", out var choices)
+                    && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0
+                    && choices[0].ValueKind == JsonValueKind.Object
+                    && choices[0].TryGetProperty("finish_reason", out var reason)
+                    && reason.ValueKind == JsonValueKind.String
+                    && reason.GetString() is "stop" or "tool_calls";
+            }
+            catch (JsonException)
+            {
+                return false;
+            }
         }
 
         private static void AddHeaders(HttpRequestMessage request, Dictionary<string, string> headers)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -8,6 +9,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using MelsaVel.Source.Models.AI;
@@ -27,6 +29,8 @@ namespace MelsaVel.Source.Service.AIChat
         /// removing an id is how a stream is stopped or finished.
         /// </summary>
         private readonly HashSet<string> _activeStreams;
+        /// <summary>Ends the HTTP requests of a live stream once it finishes, fails or is stopped.</summary>
+        private readonly ConcurrentDictionary<string, CancellationTokenSource> _streamRequests = new();
         public IChatToolHost? ToolHost { get; set; }
 
         /// <summary>
@@ -85,6 +89,7 @@ namespace MelsaVel.Source.Service.AIChat
         public void EmbedAndStreamAsync(string streamId, string apiKey, AIVendorModel vendor, string model, EmbedData data)
         {
             this._activeStreams.Add(streamId);
+            _streamRequests[streamId] = new CancellationTokenSource();
             Notify(streamId, false, TalsaRix.Localized("AI_Thinking_dots"));
             var messages = PrepareMessagesWithEmbeddings(data);
 
@@ -179,7 +184,8 @@ namespace MelsaVel.Source.Service.AIChat
 
             // The callback runs once per stream event. The captured lists build up across all
             // events of this request.
-            AINetwork.StreamAsync(url, payload, headers, ev => { HandleStreamEvent(streamId, buffer, ev, vendor, apiKey, messages, chunks, model, funcCallCounter); });
+            AINetwork.StreamAsync(url, payload, headers, ev => { HandleStreamEvent(streamId, buffer, ev, vendor, apiKey, messages, chunks, model, funcCallCounter); },
+                _streamRequests.TryGetValue(streamId, out var request) ? request.Token : CancellationToken.None);
         }
 
         private void HandleStreamEvent(
@@ -761,6 +767,7 @@ namespace MelsaVel.Source.Service.AIChat
 
         private void Notify(string streamId, bool finish, string content, bool error = false)
         {
+            if (finish && _streamRequests.TryRemove(streamId, out var request)) request.Cancel();
             OnDataStreaming?.Invoke(streamId, finish, content, error);
         }
 

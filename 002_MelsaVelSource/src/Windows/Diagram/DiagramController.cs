@@ -3265,6 +3265,9 @@ namespace MelsaVel.Source.Windows.Diagram {
             }
         }
 
+        /// <summary>The assistant of the pane, null until the pane is first shown; Preferences' vendor changes reach it.</summary>
+        public AssistantController Assistant => _assistant;
+
         private void EnsureAssistant() {
             if (_assistant != null) return;
             _assistant = new AssistantController(DatabaseSv, AssistantHistoryScope) { ToolHost = this };

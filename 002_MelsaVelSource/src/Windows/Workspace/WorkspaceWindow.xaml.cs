@@ -482,6 +482,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 item.Workspace.UpdateAssistantTab();
             }
+            foreach (var item in WorkspaceTab.Items.OfType<DiagramTabItem>()) item.Diagram.UpdateAssistantPane();
         }
 
         public void RefreshProgressBarStyle()
