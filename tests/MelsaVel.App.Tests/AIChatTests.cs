@@ -9,11 +9,13 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using MelsaVel.Source.Drivers.SQLite;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.AI;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Model;
+using MelsaVel.Source.Service.AIChat.Service;
 using Xunit;
 
 namespace MelsaVel.App.Tests
@@ -202,6 +204,154 @@ namespace MelsaVel.App.Tests
             Assert.Equal("Postgres", status.GetProperty("driver").GetString());
         }
 
+        /// <summary>
+        /// A reply the vendor ends without a "stop" chunk finishes the message as a stopped one does
+        /// (the chat unlocks on that finish update): cut by "length", ended by [DONE] alone, or by
+        /// the server closing the stream. The chat's Stop ends the request: the vendor sees the
+        /// connection close.
+        /// </summary>
+        [Fact]
+        public async Task RepliesEndedWithoutAStopChunkFinishAndStopEndsTheRequest()
+        {
+            var vendor = AddVendor("sk-melsa-ends");
+            endpoint.Reply(_ => VendorEndpoint.Stream(Chunk("Cut "), Chunk("short", "length")));
+            endpoint.Reply(_ => VendorEndpoint.Stream(Chunk("No finish reason.")));
+            endpoint.Reply(_ => VendorEndpoint.Closed(Chunk("Closed "), Chunk("early.")));
+            endpoint.Reply(_ => VendorEndpoint.Held(Chunk("Thinking")));
+            var (service, updates) = Chat();
+
+            foreach (var (id, answer) in new[] { ("length", "Cut short"), ("done", "No finish reason."), ("closed", "Closed early.") })
+            {
+                service.EmbedAndStreamAsync(id, "sk-melsa-ends", vendor, vendor.InitModel, new EmbedData { Question = "Tables?" });
+                Assert.Equal((answer, false), await updates.Finished(id));
+                Assert.Single(updates.Of(id), u => u.Finish);
+            }
+
+            service.EmbedAndStreamAsync("stopped", "sk-melsa-ends", vendor, vendor.InitModel, new EmbedData { Question = "Tables?" });
+            Assert.True(SpinWait.SpinUntil(() => updates.Of("stopped").Any(u => u.Content == "Thinking"), TimeSpan.FromSeconds(15)));
+            service.StopStreaming("stopped");
+            Assert.True((await updates.Finished("stopped")).Error);
+            var hungUp = endpoint.HungUp.Task;
+            Assert.True(await Task.WhenAny(hungUp, Task.Delay(TimeSpan.FromSeconds(15))) == hungUp, "the stopped request stayed open");
+        }
+
+        /// <summary>
+        /// The Google vendor as the chat calls it: GoogleAIService over the GenerativeAI stand-in,
+        /// which GENERATIVEAI_ENDPOINT points here. The model asks for connection_status, the
+        /// stand-in runs it through the service's tool and sends the result back, and the answer
+        /// that follows streams back joined; a last chunk without candidates (usage only) adds
+        /// nothing.
+        /// </summary>
+        [Fact]
+        public async Task GoogleVendorRunsTheFunctionCallAndStreamsTheAnswer()
+        {
+            static string Part(string part) => "{\"candidates\":[{\"content\":{\"role\":\"model\",\"parts\":[" + part + "]}}]}";
+            endpoint.Reply(_ => VendorEndpoint.Closed(Part("{\"functionCall\":{\"name\":\"connection_status\",\"args\":{}}}")));
+            endpoint.Reply(_ => VendorEndpoint.Closed(Part("{\"text\":\"You are on \"}"), Part("{\"text\":\"ai_chat_shop.\"}"),
+                "{\"candidates\":[],\"usageMetadata\":{\"totalTokenCount\":42}}"));
+            var service = new GoogleAIService(new DatabaseService(new Connection { DriverName = "PostgreSQL", Database = "ai_chat_shop" }));
+            var updates = new ChatUpdates();
+            service.OnDataStreaming += updates.Add;
+            var history = new List<AIMessageModel>
+            {
+                new AIMessageModel { Type = "message", Role = "user", Content = "Hi" },
+                new AIMessageModel { Type = "message", Role = "assistant", Content = "Hello!" },
+            };
+
+            Environment.SetEnvironmentVariable("GENERATIVEAI_ENDPOINT", "http://127.0.0.1:" + endpoint.Port + "/v1beta");
+            try
+            {
+                service.EmbedAndStreamAsync("gemini-reply", "AIza-melsa-test", AIVendorManager.GoogleaiVendor, "gemini-test",
+                    new EmbedData { Prompt = "Be brief.", Question = "Which database am I on?", Histories = history });
+                Assert.Equal(("You are on ai_chat_shop.", false), await updates.Finished("gemini-reply"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GENERATIVEAI_ENDPOINT", null);
+            }
+
+            Assert.Equal(2, endpoint.Requests.Count);
+            Assert.All(endpoint.Requests, r => Assert.Equal(("POST /v1beta/models/gemini-test:streamGenerateContent?alt=sse", "AIza-melsa-test"),
+                (r.Method + " " + r.Path, r.Headers["x-goog-api-key"])));
+            var first = JsonDocument.Parse(endpoint.Requests[0].Body).RootElement;
+            Assert.Equal("Be brief.", first.GetProperty("systemInstruction").GetProperty("parts")[0].GetProperty("text").GetString());
+            Assert.Equal(new[] { "read_query", "execute_query", "connection_status" },
+                first.GetProperty("tools")[0].GetProperty("functionDeclarations").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
+            // The follow-up: the history, the question, the model's call, then the tool's result.
+            var contents = JsonDocument.Parse(endpoint.Requests[1].Body).RootElement.GetProperty("contents").EnumerateArray().ToList();
+            Assert.Equal(new[] { "user", "model", "user", "model", "user" }, contents.Select(c => c.GetProperty("role").GetString()));
+            Assert.Equal("connection_status", contents[3].GetProperty("parts")[0].GetProperty("functionCall").GetProperty("name").GetString());
+            var result = contents[4].GetProperty("parts")[0].GetProperty("functionResponse");
+            Assert.Equal("connection_status", result.GetProperty("name").GetString());
+            Assert.Equal("ai_chat_shop", result.GetProperty("response").GetProperty("currentDatabase").GetString());
+        }
+
+        /// <summary>
+        /// The assistant's read_query tool on a SQLite connection, as RunChatToolAsync runs it for
+        /// the Claude vendor's tool calls: a script with a write is refused by the read-only check
+        /// and changes nothing; a read gives its columns and rows.
+        /// </summary>
+        [Fact]
+        public async Task ReadQueryToolRefusesAWriteAndGivesTheRowsOfARead()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "melsavel-ai-" + Guid.NewGuid().ToString("N") + ".db");
+            var database = new SLDatabase();
+            var db = new DatabaseService(new Connection { DriverName = "SQLite" });
+            try
+            {
+                TestSessions.Connect(db, database, TestSessions.SqliteParams(file));
+                TestSessions.Run(db, "CREATE TABLE people (id INTEGER PRIMARY KEY, name TEXT)");
+                TestSessions.Run(db, "INSERT INTO people (id, name) VALUES (1, 'Ann'), (2, 'Zoë')");
+                var service = new AIVendorService(db);
+
+                var refused = JsonDocument.Parse(await service.RunChatToolAsync("reply-sql", "read_query", "{\"query\":\"SELECT 1; DELETE FROM people\"}")).RootElement;
+                Assert.Equal((false, "read_query only accepts read-only SQL statements."),
+                    (refused.GetProperty("ok").GetBoolean(), refused.GetProperty("error").GetString()));
+
+                var read = JsonDocument.Parse(await service.RunChatToolAsync("reply-sql", "read_query", "{\"query\":\"SELECT id, name FROM people ORDER BY id\"}")).RootElement;
+                Assert.True(read.GetProperty("ok").GetBoolean(), read.ToString());
+                var rows = Assert.Single(read.GetProperty("results").EnumerateArray().ToList());
+                Assert.Equal(new[] { "id", "name" }, rows.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+                Assert.Equal(new[] { "1 Ann", "2 Zoë" },
+                    rows.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("id").GetString() + " " + r.GetProperty("name").GetString()));
+            }
+            finally
+            {
+                database.Close();
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>
+        /// Preferences save a key typed in the AI tab for the selected vendor (VendorApiKeyPb's
+        /// LostFocus: ConnectionService.SaveApiKey) and read it back when that vendor is selected
+        /// again (LoadVendorApiKeyAsync): each vendor gets its own key, and deleting a custom
+        /// vendor (its key saved as null) leaves the others' keys.
+        /// </summary>
+        [Fact]
+        public async Task KeySavedForTheSelectedVendorIsReadBackForThatVendorOnly()
+        {
+            var openai = AIVendorManager.OpenaiVendor;
+            var google = AIVendorManager.GoogleaiVendor;
+            try
+            {
+                ConnectionService.SaveApiKey(openai, "sk-openai-key");
+                ConnectionService.SaveApiKey(google, "AIza-google-key");
+                var custom = AddVendor("sk-custom-key");
+                Assert.Equal(new[] { "sk-openai-key", "AIza-google-key", "sk-custom-key" },
+                    await Task.WhenAll(ConnectionService.GetApiKey(openai), ConnectionService.GetApiKey(google), ConnectionService.GetApiKey(custom)));
+
+                ConnectionService.SaveApiKey(custom, null);
+                Assert.Equal(new[] { "sk-openai-key", "AIza-google-key", "" },
+                    await Task.WhenAll(ConnectionService.GetApiKey(openai), ConnectionService.GetApiKey(google), ConnectionService.GetApiKey(custom)));
+            }
+            finally
+            {
+                ConnectionService.SaveApiKey(openai, null);
+                ConnectionService.SaveApiKey(google, null);
+            }
+        }
+
         /// <summary>What the vendor service reports to the chat (OnDataStreaming), in order.</summary>
         private sealed class ChatUpdates
         {
@@ -257,8 +407,19 @@ namespace MelsaVel.App.Tests
 
             public void Reply(Func<Request, (int, string, object)> reply) => replies.Enqueue(r => reply(r));
 
+            /// <summary>Set once the client hangs up on a reply held open.</summary>
+            public readonly TaskCompletionSource HungUp = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            private sealed record Sse(string[] Chunks, bool Done, bool Hold = false);
+
             /// <summary>An SSE reply: each chunk as a "data:" event, then [DONE].</summary>
-            public static (int, string, object) Stream(params string[] chunks) => (200, "text/event-stream", chunks);
+            public static (int, string, object) Stream(params string[] chunks) => (200, "text/event-stream", new Sse(chunks, true));
+
+            /// <summary>The chunks, then the connection closed without [DONE].</summary>
+            public static (int, string, object) Closed(params string[] chunks) => (200, "text/event-stream", new Sse(chunks, false));
+
+            /// <summary>The chunks, then the connection held open until the client hangs up.</summary>
+            public static (int, string, object) Held(params string[] chunks) => (200, "text/event-stream", new Sse(chunks, false, true));
 
             private async Task Serve()
             {
@@ -280,15 +441,20 @@ namespace MelsaVel.App.Tests
                     lock (requests) requests.Add(request);
                     var (status, contentType, body) = replies.TryDequeue(out var reply) ? reply(request) : (500, "application/json", "{\"error\":\"no reply scripted\"}");
                     var head = $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 401 ? "Unauthorized" : "Error")}\r\nContent-Type: {contentType}\r\nConnection: close\r\n";
-                    if (body is string[] chunks)
+                    if (body is Sse sse)
                     {
                         await Write(stream, head + "\r\n");
-                        foreach (var chunk in chunks)
+                        foreach (var chunk in sse.Chunks)
                         {
                             await Write(stream, "data: " + chunk + "\n\n");
                             await Task.Delay(5);
                         }
-                        await Write(stream, "data: [DONE]\n\n");
+                        if (sse.Done) await Write(stream, "data: [DONE]\n\n");
+                        if (sse.Hold)
+                        {
+                            try { while (await stream.ReadAsync(new byte[1]) > 0) { } } catch (IOException) { }
+                            HungUp.TrySetResult();
+                        }
                     }
                     else
                     {
