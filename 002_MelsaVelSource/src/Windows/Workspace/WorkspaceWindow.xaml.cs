@@ -519,6 +519,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 item.Workspace.UpdateAssistantTab();
             }
+            foreach (var item in WorkspaceTab.Items.OfType<DiagramTabItem>()) item.Diagram.UpdateAssistantPane();
         }
 
         public void RefreshProgressBarStyle()
