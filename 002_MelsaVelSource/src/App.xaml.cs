@@ -31,6 +31,11 @@ namespace MelsaVel
                 return;
             }
 
+            // Until the start window shows, the app stays up through the licence windows that open
+            // and close before it (the takeover alert, the blocking activation window): with
+            // OnLastWindowClose their closing would end it. Quitting from them shuts down
+            // explicitly.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             LicenseAutoActivation.Prepare();
             TalsaRix.LoadLocale();
             TPApplicationTheme.ApplyResources();
@@ -58,6 +63,7 @@ namespace MelsaVel
             var mainWindow = new MainWindow();
             MainWindow = mainWindow;
             mainWindow.Show();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             TalsaRix.ShowPendingLocaleError();
             LocalPasscode.ApplicationLoaded();
 

@@ -132,6 +132,55 @@ namespace MelsaVel.App.Tests
             Assert.Equal(saved.ServerPassword, loaded.ServerPassword);
         }
 
+        /// <summary>
+        /// The start window's list after a local create and a sort, without a reload: it reads
+        /// GetConnectionListSnapshotForUi when ConnectionsChanged tells it. A connection created as
+        /// the form creates it (JoinListIfNew's CreateConnection) is in it at once, the notice
+        /// follows, and a sort by name (the menu's SortConnections) orders the listed connections.
+        /// </summary>
+        [Fact]
+        public async Task CreatedConnectionIsInTheStartWindowsListWithoutAReload()
+        {
+            MelsaVel.Source.Service.ConnectionService.LoadConnectionListSnapshot();
+            var told = new TaskCompletionSource();
+            EventHandler reload = (sender, e) => told.TrySetResult();
+            MelsaVel.Source.Service.ConnectionService.ConnectionsChanged += reload;
+            try
+            {
+                var second = FormConnection();
+                MelsaVel.Source.Service.ConnectionService.CreateConnection(second);
+                Assert.Contains(Shown(), listed => ReferenceEquals(listed, second));
+                Assert.Same(told.Task, await Task.WhenAny(told.Task, Task.Delay(5000)));
+
+                // Named on the form after it joined the list, then saved (the form's Save).
+                second.Name = "zz-sorted second";
+                second.Save();
+                var first = FormConnection();
+                MelsaVel.Source.Service.ConnectionService.CreateConnection(first);
+                first.Name = "zz-sorted first";
+                first.Save();
+                MelsaVel.Source.Service.ConnectionService.SortConnections("name");
+                var names = Shown().Select(listed => listed.Name).ToList();
+                Assert.True(names.IndexOf("zz-sorted first") < names.IndexOf("zz-sorted second"));
+            }
+            finally
+            {
+                MelsaVel.Source.Service.ConnectionService.ConnectionsChanged -= reload;
+            }
+        }
+
+        /// <summary>The connections of the start window's list as last built, in its order.</summary>
+        private static List<Connection> Shown()
+        {
+            IEnumerable<object> Flatten(IEnumerable<object> items) => items.SelectMany(item => item switch
+            {
+                ConnectionSourceSection section => Flatten(section.Members),
+                ConnectionGroup group => Flatten(group.Members),
+                _ => new[] { item },
+            });
+            return Flatten(MelsaVel.Source.Service.ConnectionService.GetConnectionListSnapshotForUi().Roots).OfType<Connection>().ToList();
+        }
+
         // --- The credential file ---
 
         private static object NewCredential(Connection connection)

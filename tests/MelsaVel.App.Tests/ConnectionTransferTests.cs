@@ -199,5 +199,31 @@ namespace MelsaVel.App.Tests
             Assert.Equal(SQLDriver.SQLite, fileBack.Driver());
             Assert.Equal(file.DatabasePath, fileBack.DatabasePath);
         }
+
+        /// <summary>
+        /// A database link given at start or handed over by another copy of the app
+        /// (SystemService.HandleOpenPath): a postgres:// link is the connection the form is shown
+        /// with, a new one (no ID, local) that the form's save lists; a link over SSH
+        /// (mysql+ssh://, as RegisterUriScheme registers it) names its driver; a file path is no
+        /// link, and goes on to the file handling.
+        /// </summary>
+        [Fact]
+        public void DatabaseLinkIsTheConnectionItsFormShows()
+        {
+            var link = ConnectionService.BuildConnectionModel("postgres://melsa:p%40ss%2Fw@db.example:54321/shop?name=Shop%20db");
+            Assert.Equal(SQLDriver.PostgreSQL, link.Driver());
+            Assert.Equal(("db.example", "54321", "melsa", "p@ss/w", "shop", "Shop db"),
+                (link.DatabaseHost, link.DatabasePort, link.DatabaseUser, link.DatabasePassword, link.Database, link.Name));
+            Assert.Equal(("", "local", ""), (link.ID, link.SourceID, link.GroupID ?? ""));
+
+            var overSsh = ConnectionService.BuildConnectionModel("mysql+ssh://root@127.0.0.1:3306/shop?usessh=1&sshHost=bastion&sshUser=tunnel");
+            Assert.Equal(SQLDriver.MySQL, overSsh.Driver());
+            Assert.Equal((1, "bastion", "tunnel"), (overSsh.IsOverSSH, overSsh.ServerHost, overSsh.ServerUser));
+
+            foreach (var path in new[] { "/data/shop.sqlite", @"C:\data\shop.sqlite" })
+            {
+                Assert.Equal(SQLDriver.Unknown, ConnectionService.BuildConnectionModel(path)?.Driver() ?? SQLDriver.Unknown);
+            }
+        }
     }
 }

@@ -13,11 +13,14 @@ namespace MelsaVel.App.Tests
 {
     /// <summary>
     /// The app's passcode lock: LocalPasscodeService as App.LocalPasscode runs it (a new instance
-    /// stands for a new start), the passcode in the encrypted credential file. The preferences'
-    /// Security tab of this build holds no passcode controls, so the passcode is set through the
-    /// service's own TurnOn/Change calls that such a screen makes. Locking and unlocking the windows
-    /// (LockAllWindows, UnlockAllWindows) walk WPF's Application windows and can't run here: the
-    /// tests stop at the step below them, the check that decides (IsPasscodeEnabled, Validate).
+    /// stands for a new start), the passcode in the encrypted credential file. The passcode is set
+    /// through the calls the preferences' Security tab makes (its box: TurnOnLocalPasscode after
+    /// PasscodeSetupWindow, TurnOffLocalPasscode after PasscodeConfirmationWindow; its delay list:
+    /// ChangePasscodeDelay; Change Passcode: ChangeLocalPasscode). Locking and unlocking the windows
+    /// (LockAllWindows, UnlockAllWindows) walk WPF's Application windows, and no WPF Application can
+    /// be made here: the tests stop at the step below them, the check that decides
+    /// (IsPasscodeEnabled, which has ApplicationLoaded lock, and Validate, which has the overlay
+    /// unlock).
     /// The credential file is the one ConnectionStoreTests writes, so this class runs in its
     /// collection, and each test puts the passcode back as it found it.
     /// </summary>

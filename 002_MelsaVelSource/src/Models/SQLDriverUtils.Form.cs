@@ -4,6 +4,12 @@ namespace MelsaVel.Source.Models
 {
     public static partial class SQLDriverUtils
     {
+        /// <summary>
+        /// Whether Form gives the driver a form, so a new connection of it can be made: every
+        /// driver but SQL Server, for which the app has no form.
+        /// </summary>
+        public static bool HasForm(SQLDriver driver) => driver != SQLDriver.Unknown && driver != SQLDriver.MicrosoftSQLServer;
+
         /// <summary>The form that edits the connection, by its driver; null for a driver that has no form.</summary>
         public static FormConnection Form(Connection connection)
         {

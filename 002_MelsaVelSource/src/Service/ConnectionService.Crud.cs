@@ -243,6 +243,7 @@ namespace MelsaVel.Source.Service {
         public static bool FlushConnectionGroup() {
             var saved = WriteLocalPlist(GetPersistableConnectionGroupData(groupData), GroupPath());
             ScheduleChangedSourceWrites();
+            PublishLocalChange();
             return saved;
         }
 

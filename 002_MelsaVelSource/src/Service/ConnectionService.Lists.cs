@@ -105,6 +105,32 @@ namespace MelsaVel.Source.Service
             });
         }
 
+        /// <summary>
+        /// The local lists were changed in place and written (a create, a duplicate, a sort, a
+        /// save): the listed local models follow their records (order, and records gone), the tree
+        /// the screens read (GetConnectionListSnapshotForUi) is built again at once, and the
+        /// notice is sent once the lock is free.
+        /// </summary>
+        internal static void PublishLocalChange()
+        {
+            lock (ConnectionListLoadLock)
+            {
+                var order = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
+                for (var index = 0; index < connectionData.Count; index++) order.TryAdd(connectionData[index], index);
+                var listedGroups = new HashSet<object>(groupData, ReferenceEqualityComparer.Instance);
+                var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local" && order.ContainsKey(connection.Raw))
+                    .OrderBy(connection => order[connection.Raw]).ToList();
+                var localGroups = groups.Where(group => group != null && group.SourceID == "local" && listedGroups.Contains(group.Raw)).ToList();
+                connections = localConnections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
+                groups = localGroups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
+                localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+                listRevision++;
+                sourceChangedAt["local"] = listRevision;
+                uiSnapshot = BuildSnapshotLocked();
+            }
+            QueueConnectionsChanged();
+        }
+
         /// <summary>Notes, under the list lock, that a source's items changed; PublishSourceChanges then sends the notices.</summary>
         internal static void PublishedChangeLocked()
         {

@@ -421,6 +421,8 @@ namespace MelsaVel.Source.Service
                 case "cockroachdb":
                     return SQLDriver.Cockroach.ToString();
                 default:
+                    // The schemes registered for links over SSH (postgres+ssh, ...) name the driver before "+ssh".
+                    if (scheme?.EndsWith("+ssh", StringComparison.OrdinalIgnoreCase) == true) return DriverNameOf(scheme.Substring(0, scheme.Length - 4));
                     var known = Enum.GetNames(typeof(SQLDriver)).FirstOrDefault(name => string.Equals(name, scheme, StringComparison.OrdinalIgnoreCase));
                     return known ?? scheme ?? "";
             }

@@ -79,6 +79,7 @@ namespace MelsaVel.Source.Service
             // external sources are scheduled under the load lock after every flush.
             var result = FlushConnectionsPreservingStatusColors(statusColorSource, false);
             ScheduleChangedSourceWrites();
+            PublishLocalChange();
             return result;
         }
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Windows.Components;
@@ -27,6 +28,7 @@ namespace MelsaVel.Source.Windows
         private readonly List<object> rootItems = new();
         private long connectionListRevision = -1;
         private object contextTarget;
+        private ContextMenu contextMenu;
         private string addingToSourceID;
 
         public MainWindow()
@@ -44,6 +46,14 @@ namespace MelsaVel.Source.Windows
             backups.SelectedConnection = () => selection.FocusedItem as Connection;
             BackupsListHost.Content = backups.ListView;
             BackupsDetailHost.Content = backups.DetailHost;
+            // The add button, the badge on the Backups tab and the search box the controller
+            // tells its host about.
+            backups.AddEnabledChanged += enabled => AddBackupButton.IsEnabled = enabled;
+            backups.BadgeChanged += shows => Dispatcher.BeginInvoke(new Action(() => BackupsBadge.Visibility = shows ? Visibility.Visible : Visibility.Collapsed));
+            backups.SearchTextReset += text => BackupsSearchBox.Text = text;
+            AddBackupButton.IsEnabled = backups.CanAddSchedule;
+            BackupsBadge.Visibility = backups.ShowsBadge ? Visibility.Visible : Visibility.Collapsed;
+            BackupsSearchPlaceholder.Text = WelcomeBackupsController.SearchPlaceholder;
 
             ConnectionService.ConnectionsChanged += OnConnectionsChanged;
             Closed += (sender, e) =>
@@ -91,8 +101,16 @@ namespace MelsaVel.Source.Windows
             }
             contextTarget = (source as TreeViewItem)?.Header;
             var menu = new ContextMenu();
+            contextMenu = menu;
             connectionListMenu.AddItemActions(menu, contextTarget);
-            menu.Closed += (o, args) => contextTarget = null;
+            // A menu item's click runs after its menu has closed (at Render priority): the target
+            // is cleared after it, and not when another menu has opened meanwhile.
+            menu.Closed += (o, args) => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!ReferenceEquals(contextMenu, menu)) return;
+                contextMenu = null;
+                contextTarget = null;
+            }), DispatcherPriority.Background);
             menu.IsOpen = true;
             e.Handled = true;
         }
@@ -117,7 +135,7 @@ namespace MelsaVel.Source.Windows
         public void CreateConnectionIn(string groupID, string sourceID)
         {
             var menu = new ContextMenu { PlacementTarget = NewConnectionButton };
-            foreach (SQLDriver driver in Enum.GetValues(typeof(SQLDriver)).Cast<SQLDriver>().Where(d => d != SQLDriver.Unknown))
+            foreach (SQLDriver driver in Enum.GetValues(typeof(SQLDriver)).Cast<SQLDriver>().Distinct().Where(SQLDriverUtils.HasForm))
             {
                 var item = new MenuItem { Header = SQLDriverUtils.DisplayName(driver) };
                 item.Click += (o, e) =>
@@ -150,6 +168,17 @@ namespace MelsaVel.Source.Windows
             }
         }
 
+        private void AddBackupClicked(object sender, RoutedEventArgs e)
+        {
+            backups.NewSchedule();
+        }
+
+        private void BackupsSearchChanged(object sender, TextChangedEventArgs e)
+        {
+            BackupsSearchPlaceholder.Visibility = BackupsSearchBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            backups?.Filter(BackupsSearchBox.Text);
+        }
+
         private void ModeChanged(object sender, RoutedEventArgs e)
         {
             if (BackupsPane == null) return;
@@ -172,9 +201,24 @@ namespace MelsaVel.Source.Windows
             main.backups.Show(scheduleId, runId);
         }
 
+        /// <summary>
+        /// Shows the form of a connection read from a database link (given at start or handed
+        /// over by another copy of the app) in the start window, opening one if none is open.
+        /// </summary>
+        public static void ShowFormOfLink(Connection connection)
+        {
+            MainWindow main = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault() ?? new MainWindow();
+            main.Show();
+            main.Activate();
+            main.connectionListMenu.ShowFormOf(connection);
+        }
+
         object IConnectionListMenuHost.ActionTarget => contextTarget ?? selection.FocusedItem;
 
-        IReadOnlyList<object> IConnectionListMenuHost.ActionItems => selection.GetSelectedItemsInVisualOrder();
+        /// <summary>The right-clicked row's items (the selection when that row is selected), else the selection.</summary>
+        IReadOnlyList<object> IConnectionListMenuHost.ActionItems => contextTarget != null
+            ? selection.GetContextActionItems(contextTarget)
+            : selection.GetSelectedItemsInVisualOrder();
 
         long IConnectionListMenuHost.ActionRevision => connectionListRevision;
 

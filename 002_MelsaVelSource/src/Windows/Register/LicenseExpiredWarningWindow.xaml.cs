@@ -62,7 +62,9 @@ namespace MelsaVel.Source.Windows.Register
 
         private void DontShowChanged(object sender, RoutedEventArgs e)
         {
-            AppDelegate.AppSetting.SetDisableExpiredLicenseWarning(DontShowCheckbox.IsChecked.GetValueOrDefault());
+            // The box reads "Warn me when my license has expired", as it is loaded: a ticked box is
+            // the warning on.
+            AppDelegate.AppSetting.SetDisableExpiredLicenseWarning(!DontShowCheckbox.IsChecked.GetValueOrDefault());
         }
     }
 }
