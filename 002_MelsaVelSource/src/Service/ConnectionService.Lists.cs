@@ -118,12 +118,14 @@ namespace MelsaVel.Source.Service
                 var order = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
                 for (var index = 0; index < connectionData.Count; index++) order.TryAdd(connectionData[index], index);
                 var listedGroups = new HashSet<object>(groupData, ReferenceEqualityComparer.Instance);
-                var localConnections = connections.Where(connection => connection != null && connection.SourceID == "local" && order.ContainsKey(connection.Raw))
-                    .OrderBy(connection => order[connection.Raw]).ToList();
+                var listed = connections.Where(connection => connection != null && connection.SourceID == "local").ToList();
+                var localConnections = listed.Where(connection => order.ContainsKey(connection.Raw)).OrderBy(connection => order[connection.Raw]).ToList();
                 var localGroups = groups.Where(group => group != null && group.SourceID == "local" && listedGroups.Contains(group.Raw)).ToList();
                 connections = localConnections.Concat(connections.Where(connection => connection != null && connection.SourceID != "local")).ToList();
                 groups = localGroups.Concat(groups.Where(group => group != null && group.SourceID != "local")).ToList();
-                localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
+                // BuildSnapshotLocked builds the tree again when its members changed; a new order
+                // (a sort) of the same members is built here.
+                if (!localConnections.SequenceEqual(listed)) localRoots = ConnectionSourceStore.BuildRoots(localGroups, localConnections);
                 listRevision++;
                 sourceChangedAt["local"] = listRevision;
                 uiSnapshot = BuildSnapshotLocked();
