@@ -34,6 +34,11 @@ namespace MelsaVel
                 return;
             }
 
+            // Until the start window shows, the app stays up through the licence windows that open
+            // and close before it (the takeover alert, the blocking activation window): with
+            // OnLastWindowClose their closing would end it. Quitting from them shuts down
+            // explicitly.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             LicenseAutoActivation.Prepare();
             TalsaRix.LoadLocale();
             TPApplicationTheme.ApplyResources();
@@ -61,6 +66,7 @@ namespace MelsaVel
             var mainWindow = new MainWindow();
             MainWindow = mainWindow;
             mainWindow.Show();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             TalsaRix.ShowPendingLocaleError();
             RestoreWorkspaces();
             LocalPasscode.ApplicationLoaded();
