@@ -1,6 +1,8 @@
-// Stands in for AvalonEdit's TextEditor: a WPF control around a TextArea. No rendering engine: it holds
-// the document, options and view settings, works the selection and caret through the text area and
-// raises TextChanged/DocumentChanged where the document changes.
+// Stands in for AvalonEdit's TextEditor: a WPF control around a TextArea, which it shows in a scroll
+// viewer inside its border and padding, over its background. It holds the document, options and view
+// settings (word wrap, scroll bars, the highlighting definition, whose colours a line transformer gives
+// the text), works the selection and caret through the text area and raises TextChanged/DocumentChanged
+// where the document changes. ShowLineNumbers is kept but shows no line number margin.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,7 +23,8 @@ namespace ICSharpCode.AvalonEdit
             TextArea.OptionsProperty.AddOwner(typeof(TextEditor), new FrameworkPropertyMetadata(OnOptionsChanged));
 
         public static readonly DependencyProperty SyntaxHighlightingProperty =
-            DependencyProperty.Register("SyntaxHighlighting", typeof(IHighlightingDefinition), typeof(TextEditor));
+            DependencyProperty.Register("SyntaxHighlighting", typeof(IHighlightingDefinition), typeof(TextEditor),
+                new FrameworkPropertyMetadata(null, OnSyntaxHighlightingChanged));
 
         public static readonly DependencyProperty IsReadOnlyProperty =
             DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false, OnIsReadOnlyChanged));
@@ -33,24 +36,34 @@ namespace ICSharpCode.AvalonEdit
             DependencyProperty.Register("ShowLineNumbers", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false));
 
         public static readonly DependencyProperty WordWrapProperty =
-            DependencyProperty.Register("WordWrap", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false));
+            DependencyProperty.Register("WordWrap", typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false, OnScrollingChanged));
 
         public static readonly DependencyProperty HorizontalScrollBarVisibilityProperty =
-            ScrollViewer.HorizontalScrollBarVisibilityProperty.AddOwner(typeof(TextEditor), new FrameworkPropertyMetadata(ScrollBarVisibility.Visible));
+            ScrollViewer.HorizontalScrollBarVisibilityProperty.AddOwner(typeof(TextEditor), new FrameworkPropertyMetadata(ScrollBarVisibility.Visible, OnScrollingChanged));
 
         public static readonly DependencyProperty VerticalScrollBarVisibilityProperty =
-            ScrollViewer.VerticalScrollBarVisibilityProperty.AddOwner(typeof(TextEditor), new FrameworkPropertyMetadata(ScrollBarVisibility.Visible));
+            ScrollViewer.VerticalScrollBarVisibilityProperty.AddOwner(typeof(TextEditor), new FrameworkPropertyMetadata(ScrollBarVisibility.Visible, OnScrollingChanged));
 
         private readonly TextArea textArea;
+        private readonly ScrollViewer scrollViewer;
+        private HighlightingColorizer colorizer;
 
         public TextEditor() : this(new TextArea()) { }
 
         protected TextEditor(TextArea textArea)
         {
             this.textArea = textArea ?? throw new ArgumentNullException("textArea");
+            // the text area scrolls itself (IScrollInfo); the scroll viewer gives it the scroll bars and the wheel
+            scrollViewer = new ScrollViewer {
+                Content = textArea,
+                CanContentScroll = true,
+                Focusable = false,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Visible,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Visible
+            };
             SetValue(OptionsProperty, new TextEditorOptions());
             SetCurrentValue(DocumentProperty, new TextDocument());
-            AddVisualChild(textArea);
+            AddVisualChild(scrollViewer);
         }
 
         protected override int VisualChildrenCount { get { return 1; } }
@@ -58,19 +71,76 @@ namespace ICSharpCode.AvalonEdit
         protected override Visual GetVisualChild(int index)
         {
             if (index != 0) throw new ArgumentOutOfRangeException("index");
-            return textArea;
+            return scrollViewer;
+        }
+
+        private Thickness Chrome {
+            get {
+                Thickness b = BorderThickness, p = Padding;
+                return new Thickness(b.Left + p.Left, b.Top + p.Top, b.Right + p.Right, b.Bottom + p.Bottom);
+            }
         }
 
         protected override Size MeasureOverride(Size constraint)
         {
-            textArea.Measure(constraint);
-            return textArea.DesiredSize;
+            Thickness c = Chrome;
+            scrollViewer.Measure(new Size(Math.Max(0, constraint.Width - c.Left - c.Right), Math.Max(0, constraint.Height - c.Top - c.Bottom)));
+            return new Size(scrollViewer.DesiredSize.Width + c.Left + c.Right, scrollViewer.DesiredSize.Height + c.Top + c.Bottom);
         }
 
         protected override Size ArrangeOverride(Size arrangeBounds)
         {
-            textArea.Arrange(new Rect(arrangeBounds));
+            Thickness c = Chrome;
+            scrollViewer.Arrange(new Rect(c.Left, c.Top, Math.Max(0, arrangeBounds.Width - c.Left - c.Right), Math.Max(0, arrangeBounds.Height - c.Top - c.Bottom)));
             return arrangeBounds;
+        }
+
+        /// <summary>The editor's background and border (it has no template of its own).</summary>
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            var bounds = new Rect(RenderSize);
+            drawingContext.DrawRectangle(Background, null, bounds);
+            Thickness b = BorderThickness;
+            if (BorderBrush != null && (b.Left > 0 || b.Top > 0 || b.Right > 0 || b.Bottom > 0)) {
+                drawingContext.DrawRectangle(BorderBrush, null, new Rect(0, 0, bounds.Width, Math.Min(b.Top, bounds.Height)));
+                drawingContext.DrawRectangle(BorderBrush, null, new Rect(0, Math.Max(0, bounds.Height - b.Bottom), bounds.Width, Math.Min(b.Bottom, bounds.Height)));
+                drawingContext.DrawRectangle(BorderBrush, null, new Rect(0, 0, Math.Min(b.Left, bounds.Width), bounds.Height));
+                drawingContext.DrawRectangle(BorderBrush, null, new Rect(Math.Max(0, bounds.Width - b.Right), 0, Math.Min(b.Right, bounds.Width), bounds.Height));
+            }
+        }
+
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == BackgroundProperty || e.Property == BorderBrushProperty)
+                InvalidateVisual();
+            else if (e.Property == BorderThicknessProperty || e.Property == PaddingProperty)
+                InvalidateMeasure();
+        }
+
+        /// <summary>Wrapping takes the horizontal scroll bar away; the scroll bars follow the editor's settings.</summary>
+        private static void OnScrollingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var editor = (TextEditor)d;
+            editor.textArea.TextView.WordWrap = editor.WordWrap;
+            editor.scrollViewer.HorizontalScrollBarVisibility = editor.WordWrap ? ScrollBarVisibility.Disabled : editor.HorizontalScrollBarVisibility;
+            editor.scrollViewer.VerticalScrollBarVisibility = editor.VerticalScrollBarVisibility;
+        }
+
+        /// <summary>The definition's colours go to the text through a line transformer, first among the view's transformers.</summary>
+        private static void OnSyntaxHighlightingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var editor = (TextEditor)d;
+            var transformers = editor.textArea.TextView.LineTransformers;
+            if (editor.colorizer != null) {
+                transformers.Remove(editor.colorizer);
+                editor.colorizer.Dispose();
+                editor.colorizer = null;
+            }
+            if (e.NewValue is IHighlightingDefinition definition) {
+                editor.colorizer = new HighlightingColorizer(definition);
+                transformers.Insert(0, editor.colorizer);
+            }
         }
 
         /// <summary>Focus goes to the text area.</summary>
@@ -310,11 +380,12 @@ namespace ICSharpCode.AvalonEdit
             if (Document == null) return;
             line = Math.Max(1, Math.Min(Document.LineCount, line));
             double top = textArea.TextView.GetVisualTopByDocumentLine(line);
-            double height = textArea.TextView.LineHeight;
+            double height = textArea.TextView.RowHeight;
             if (top < VerticalOffset || top + height > VerticalOffset + ViewportHeight)
                 ScrollToVerticalOffset(top - (ViewportHeight - height) / 2);
             if (column > 0) {
-                double x = textArea.TextView.TextHorizontalInset + (column - 1) * textArea.TextView.WideSpaceWidth;
+                DocumentLine documentLine = Document.GetLineByNumber(line);
+                double x = textArea.TextView.GetVisualPosition(documentLine.Offset + Math.Min(column - 1, documentLine.Length), Rendering.VisualYPosition.LineTop).X;
                 if (x < HorizontalOffset || x > HorizontalOffset + textArea.TextView.ActualWidth)
                     textArea.TextView.SetScrollOffset(new Vector(Math.Max(0, x - textArea.TextView.ActualWidth / 2), VerticalOffset));
             }

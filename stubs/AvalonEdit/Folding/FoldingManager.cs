@@ -1,5 +1,6 @@
 // Stands in for AvalonEdit's folding model (FoldingManager, FoldingSection, NewFolding): fold sections of a
-// document whose offsets follow its edits and that can be folded; no rendering.
+// document whose offsets follow its edits and that can be folded. The text views that show a manager
+// (through a FoldingElementGenerator) and their folding margins draw it again when a section changes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,12 +129,12 @@ namespace ICSharpCode.AvalonEdit.Folding
             OnFoldingChanged();
         }
 
-        /// <summary>Set when a folding was added, removed, folded or unfolded; views read and clear it when they redraw.</summary>
-        internal bool IsDirty { get; set; }
+        /// <summary>Raised when a folding was added, removed, folded or unfolded, for the views that show the manager.</summary>
+        internal event EventHandler FoldingsChanged;
 
         internal void OnFoldingChanged()
         {
-            IsDirty = true;
+            FoldingsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void DocumentChanged(object sender, DocumentChangeEventArgs e)

@@ -1,9 +1,14 @@
-// Stands in for AvalonEdit's DocumentHighlighter, HighlightedLine and HighlightedSection: applies a
-// definition's rule sets to the lines of a document, carrying open multi-line spans from line to line.
+// Stands in for AvalonEdit's DocumentHighlighter, HighlightedLine, HighlightedSection and HighlightingColorizer:
+// applies a definition's rule sets to the lines of a document, carrying open multi-line spans from line to
+// line; the colorizer gives the text view's lines the sections' colours, weights and styles.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace ICSharpCode.AvalonEdit.Highlighting
 {
@@ -131,6 +136,52 @@ namespace ICSharpCode.AvalonEdit.Highlighting
         {
             if (result == null || color == null || end <= start) return;
             result.Sections.Add(new HighlightedSection { Offset = line.Offset + start, Length = end - start, Color = color });
+        }
+    }
+
+    /// <summary>Colours a text view's lines with a highlighting definition (one highlighter for the document shown).</summary>
+    internal sealed class HighlightingColorizer : DocumentColorizingTransformer, IDisposable
+    {
+        private readonly IHighlightingDefinition definition;
+        private DocumentHighlighter highlighter;
+        private TextDocument highlightedDocument;
+
+        internal HighlightingColorizer(IHighlightingDefinition definition)
+        {
+            this.definition = definition;
+        }
+
+        protected override void ColorizeLine(DocumentLine line)
+        {
+            TextDocument document = CurrentContext.Document;
+            if (document != highlightedDocument) {
+                Dispose();
+                highlighter = new DocumentHighlighter(document, definition);
+                highlightedDocument = document;
+            }
+            // a span's section encloses the sections inside it: the enclosing ones go first, so the inner colours win
+            foreach (HighlightedSection section in highlighter.HighlightLine(line.LineNumber).Sections.OrderByDescending(s => s.Length)) {
+                int start = Math.Max(line.Offset, section.Offset), end = Math.Min(line.EndOffset, section.Offset + section.Length);
+                HighlightingColor color = section.Color;
+                if (end > start)
+                    ChangeLinePart(start, end, element => Apply(element.TextRunProperties, color));
+            }
+        }
+
+        private static void Apply(VisualLineElementTextRunProperties properties, HighlightingColor color)
+        {
+            if (color.Foreground != null) properties.SetForegroundBrush(color.Foreground);
+            if (color.FontWeight != null || color.FontStyle != null) {
+                Typeface typeface = properties.Typeface;
+                properties.SetTypeface(new Typeface(typeface.FontFamily, color.FontStyle ?? typeface.Style, color.FontWeight ?? typeface.Weight, typeface.Stretch));
+            }
+        }
+
+        public void Dispose()
+        {
+            highlighter?.Dispose();
+            highlighter = null;
+            highlightedDocument = null;
         }
     }
 }

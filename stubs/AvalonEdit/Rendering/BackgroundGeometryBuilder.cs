@@ -1,9 +1,10 @@
 // Stands in for AvalonEdit's BackgroundGeometryBuilder: turns document ranges into rectangles of the
-// text view's layout (one rectangle per line of the range) and those into a geometry.
+// text view's layout (one rectangle per row of the range that is in view) and those into a geometry.
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.TextFormatting;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Utils;
 
@@ -55,28 +56,41 @@ namespace ICSharpCode.AvalonEdit.Rendering
             return group;
         }
 
-        /// <summary>One rectangle per line of <paramref name="segment"/>, in view coordinates (scroll applied).</summary>
+        /// <summary>
+        /// One rectangle per row of <paramref name="segment"/> that is in view, in view coordinates (scroll
+        /// applied), from the rows' own layout.
+        /// </summary>
         public static IEnumerable<HighlightRectangle> GetHighlightRectangles(TextView textView, ISegment segment, bool extendToFullWidthAtLineEnd)
         {
             TextDocument document = textView.Document;
             if (document == null || segment == null) yield break;
             int start = Math.Max(0, segment.Offset), end = Math.Min(document.TextLength, segment.EndOffset);
             if (end < start) yield break;
-            DocumentLine first = document.GetLineByOffset(start);
-            DocumentLine last = document.GetLineByOffset(end);
-            double width = textView.WideSpaceWidth;
-            for (DocumentLine line = first; line != null; line = line.NextLine) {
-                int from = Math.Max(start, line.Offset) - line.Offset;
-                int to = Math.Min(end, line.EndOffset) - line.Offset;
-                double top = textView.GetVisualTopByDocumentLine(line.LineNumber) - textView.VerticalOffset;
-                double left = textView.TextHorizontalInset + from * width - textView.HorizontalOffset;
-                double right = textView.TextHorizontalInset + to * width - textView.HorizontalOffset;
+            textView.EnsureVisualLines();
+            foreach (VisualLine line in textView.VisualLines) {
+                int lineStart = line.StartOffset, lineEnd = line.LastDocumentLine.EndOffset;
+                if (lineEnd < start || lineStart > end) continue;
+                int from = line.GetVisualColumn(Math.Max(start, lineStart) - lineStart);
+                int to = line.GetVisualColumn(Math.Min(end, lineEnd) - lineStart);
                 // a range that goes on past the line's end also covers its line break
-                if (line != last)
-                    right = extendToFullWidthAtLineEnd ? Math.Max(right + width, textView.ActualWidth) : right + width;
-                yield return new HighlightRectangle(new Rect(left, top, Math.Max(0, right - left), textView.LineHeight),
-                    line != first, line != last);
-                if (line == last) break;
+                bool goesOn = end > lineEnd;
+                int rowStart = 0;
+                foreach (TextLine row in line.TextLines) {
+                    int rowEnd = rowStart + row.Length;
+                    bool lastRow = row == line.TextLines[line.TextLines.Count - 1];
+                    int a = Math.Max(from, rowStart), b = Math.Min(to, rowEnd);
+                    if (a < b || lastRow && goesOn && from <= rowEnd) {
+                        double left = row.GetDistanceFromCharacterHit(new CharacterHit(a, 0));
+                        double right = b > a ? row.GetDistanceFromCharacterHit(new CharacterHit(b, 0)) : left;
+                        if (!lastRow && to >= rowEnd) right = Math.Max(right, row.WidthIncludingTrailingWhitespace);
+                        if (lastRow && goesOn)
+                            right = extendToFullWidthAtLineEnd ? Math.Max(right + textView.WideSpaceWidth, textView.ActualWidth + textView.HorizontalOffset) : right + textView.WideSpaceWidth;
+                        double top = line.GetTextLineVisualYPosition(row, VisualYPosition.LineTop) - textView.VerticalOffset;
+                        double x = textView.TextHorizontalInset - textView.HorizontalOffset;
+                        yield return new HighlightRectangle(new Rect(x + left, top, right - left, row.Height), start < lineStart || a > from, goesOn || !lastRow && to > rowEnd);
+                    }
+                    rowStart = rowEnd;
+                }
             }
         }
     }

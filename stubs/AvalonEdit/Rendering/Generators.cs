@@ -23,6 +23,9 @@ namespace ICSharpCode.AvalonEdit.Rendering
             CurrentContext = null;
         }
 
+        /// <summary>The text view the generator is registered with (set by the view), which a generator redraws when its own state changes.</summary>
+        internal TextView Owner { get; set; }
+
         /// <summary>First offset at or after <paramref name="startOffset"/> where the generator wants to
         /// make an element, or -1.</summary>
         public abstract int GetFirstInterestedOffset(int startOffset);
@@ -51,17 +54,30 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         protected abstract void Colorize(ITextRunConstructionContext context);
 
-        /// <summary>Applies <paramref name="action"/> to the elements between two visual columns of the line.</summary>
+        /// <summary>
+        /// Applies <paramref name="action"/> to the elements between two visual columns of the line; text
+        /// is cut at the two columns first, so only the range takes the change.
+        /// </summary>
         protected void ChangeVisualElements(int visualStartColumn, int visualEndColumn, Action<VisualLineElement> action)
         {
             if (action == null) throw new ArgumentNullException("action");
             if (currentElements == null) return;
-            int column = 0;
-            foreach (VisualLineElement element in currentElements) {
-                int start = column;
-                column += element.VisualLength;
-                if (column > visualStartColumn && start < visualEndColumn && element.TextRunProperties != null)
+            SplitAt(visualStartColumn);
+            SplitAt(visualEndColumn);
+            foreach (VisualLineElement element in currentElements)
+                if (element.VisualColumn < visualEndColumn && element.VisualColumn + element.VisualLength > visualStartColumn && element.TextRunProperties != null)
                     action(element);
+        }
+
+        private void SplitAt(int visualColumn)
+        {
+            for (int i = 0; i < currentElements.Count; i++) {
+                VisualLineElement element = currentElements[i];
+                if (element.VisualColumn < visualColumn && visualColumn < element.VisualColumn + element.VisualLength) {
+                    if (element is VisualLineText text)
+                        currentElements.Insert(i + 1, text.SplitAt(visualColumn));
+                    return;
+                }
             }
         }
     }
@@ -69,12 +85,9 @@ namespace ICSharpCode.AvalonEdit.Rendering
     /// <summary>Colours a line through <see cref="ColorizeLine"/>, in document offsets.</summary>
     public abstract class DocumentColorizingTransformer : ColorizingTransformer
     {
-        private int firstLineStart;
-
         protected override void Colorize(ITextRunConstructionContext context)
         {
             VisualLine line = context.VisualLine;
-            firstLineStart = line.FirstDocumentLine.Offset;
             for (DocumentLine documentLine = line.FirstDocumentLine; documentLine != null; documentLine = documentLine.NextLine) {
                 ColorizeLine(documentLine);
                 if (documentLine == line.LastDocumentLine) break;
@@ -87,7 +100,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
         protected void ChangeLinePart(int startOffset, int endOffset, Action<VisualLineElement> action)
         {
             if (startOffset > endOffset) throw new ArgumentOutOfRangeException("startOffset");
-            ChangeVisualElements(startOffset - firstLineStart, endOffset - firstLineStart, action);
+            VisualLine line = CurrentContext.VisualLine;
+            ChangeVisualElements(line.GetVisualColumn(startOffset - line.StartOffset), line.GetVisualColumn(endOffset - line.StartOffset), action);
         }
     }
 }

@@ -1,9 +1,11 @@
-// Stands in for AvalonEdit's VisualLine, VisualLineElement, FormattedTextElement,
-// VisualLineElementTextRunProperties and ITextRunConstructionContext. There is no rendering engine:
-// a visual line is one document line at a vertical position of the text view's simple layout.
+// Stands in for AvalonEdit's VisualLine, VisualLineElement, VisualLineText, FormattedTextElement,
+// VisualLineElementTextRunProperties and ITextRunConstructionContext. A visual line is a document line
+// (and the lines that an element such as a folded section runs over), cut into elements by the text
+// view's generators, coloured by its transformers and laid out by WPF's TextFormatter into text lines.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -16,47 +18,192 @@ namespace ICSharpCode.AvalonEdit.Rendering
     /// <summary>A document line as laid out by a <see cref="TextView"/>.</summary>
     public sealed class VisualLine
     {
-        internal VisualLine(TextView textView, DocumentLine firstDocumentLine, DocumentLine lastDocumentLine, double visualTop, double height)
+        private readonly List<VisualLineElement> elements = new List<VisualLineElement>();
+
+        internal VisualLine(TextView textView, DocumentLine firstDocumentLine, double visualTop)
         {
             TextView = textView;
             FirstDocumentLine = firstDocumentLine;
-            LastDocumentLine = lastDocumentLine;
+            LastDocumentLine = firstDocumentLine;
             VisualTop = visualTop;
-            Height = height;
+            Elements = elements.AsReadOnly();
             TextLines = new ReadOnlyCollection<TextLine>(new List<TextLine>());
         }
 
         public TextView TextView { get; }
         public DocumentLine FirstDocumentLine { get; }
-        public DocumentLine LastDocumentLine { get; }
+        public DocumentLine LastDocumentLine { get; private set; }
         public double VisualTop { get; }
-        public double Height { get; }
+        public double Height { get; private set; }
         public int StartOffset { get { return FirstDocumentLine.Offset; } }
-        public int VisualLength { get { return LastDocumentLine.EndOffset - FirstDocumentLine.Offset; } }
 
-        /// <summary>The formatted rows of the line; none without a rendering engine.</summary>
-        public ReadOnlyCollection<TextLine> TextLines { get; }
+        /// <summary>Number of visual columns: each text character is one, each other element its own length.</summary>
+        public int VisualLength { get; private set; }
+
+        public ReadOnlyCollection<VisualLineElement> Elements { get; }
+
+        /// <summary>The formatted rows of the line (more than one when it wraps).</summary>
+        public ReadOnlyCollection<TextLine> TextLines { get; private set; }
+
+        /// <summary>
+        /// Cuts the line into elements: plain text, and what the generators make where they are
+        /// interested. An element that covers text past the line's end takes the following lines
+        /// into this visual line.
+        /// </summary>
+        internal List<VisualLineElement> ConstructElements(IList<VisualLineElementGenerator> generators, TextRunProperties runProperties)
+        {
+            TextDocument document = TextView.Document;
+            int lineStart = FirstDocumentLine.Offset, position = lineStart, askFrom = lineStart;
+            while (true) {
+                int interest = -1;
+                foreach (VisualLineElementGenerator generator in generators) {
+                    int offset = generator.GetFirstInterestedOffset(askFrom);
+                    if (offset >= askFrom && offset <= LastDocumentLine.EndOffset && (interest < 0 || offset < interest))
+                        interest = offset;
+                }
+                int textEnd = interest < 0 ? LastDocumentLine.EndOffset : interest;
+                if (textEnd > position) {
+                    elements.Add(new VisualLineText(textEnd - position) { RelativeTextOffset = position - lineStart });
+                    position = textEnd;
+                }
+                if (interest < 0) break;
+                VisualLineElement element = null;
+                foreach (VisualLineElementGenerator generator in generators) {
+                    element = generator.ConstructElement(interest);
+                    if (element != null) break;
+                }
+                if (element == null) {
+                    if (interest >= LastDocumentLine.EndOffset) break;
+                    askFrom = interest + 1;
+                    continue;
+                }
+                element.RelativeTextOffset = position - lineStart;
+                elements.Add(element);
+                position = Math.Min(document.TextLength, position + element.DocumentLength);
+                if (position > LastDocumentLine.EndOffset)
+                    LastDocumentLine = document.GetLineByOffset(position);
+                askFrom = element.DocumentLength == 0 ? position + 1 : position;
+            }
+            int column = 0;
+            foreach (VisualLineElement element in elements) {
+                element.VisualColumn = column;
+                column += element.VisualLength;
+                element.TextRunProperties = new VisualLineElementTextRunProperties(runProperties);
+            }
+            VisualLength = column;
+            return elements;
+        }
+
+        internal void SetTextLines(List<TextLine> textLines)
+        {
+            TextLines = textLines.AsReadOnly();
+            double height = 0;
+            foreach (TextLine line in textLines) height += line.Height;
+            Height = height;
+        }
+
+        internal void Dispose()
+        {
+            foreach (TextLine line in TextLines) line.Dispose();
+        }
+
+        /// <summary>The visual column of a text offset relative to the line's start.</summary>
+        public int GetVisualColumn(int relativeTextOffset)
+        {
+            foreach (VisualLineElement element in elements)
+                if (relativeTextOffset < element.RelativeTextOffset + element.DocumentLength)
+                    return element.GetVisualColumn(Math.Max(relativeTextOffset, element.RelativeTextOffset));
+            return VisualLength;
+        }
+
+        /// <summary>The text offset (relative to the line's start) of a visual column.</summary>
+        public int GetRelativeOffset(int visualColumn)
+        {
+            foreach (VisualLineElement element in elements)
+                if (visualColumn < element.VisualColumn + element.VisualLength)
+                    return element.GetRelativeOffset(Math.Max(visualColumn, element.VisualColumn));
+            return LastDocumentLine.EndOffset - StartOffset;
+        }
+
+        /// <summary>The row that shows a visual column.</summary>
+        public TextLine GetTextLine(int visualColumn)
+        {
+            int start = 0;
+            foreach (TextLine line in TextLines) {
+                if (visualColumn < start + line.Length) return line;
+                start += line.Length;
+            }
+            return TextLines.Count == 0 ? null : TextLines[TextLines.Count - 1];
+        }
+
+        private double TopOf(TextLine textLine)
+        {
+            double top = VisualTop;
+            foreach (TextLine line in TextLines) {
+                if (line == textLine) break;
+                top += line.Height;
+            }
+            return top;
+        }
 
         /// <summary>Where a visual column of this line is drawn (document coordinates).</summary>
         public Point GetVisualPosition(int visualColumn, VisualYPosition yPositionMode)
         {
-            double y = GetTextLineVisualYPosition(null, yPositionMode);
-            return new Point(TextView.TextHorizontalInset + visualColumn * TextView.WideSpaceWidth, y);
+            TextLine line = GetTextLine(visualColumn);
+            double x = line == null ? 0 : line.GetDistanceFromCharacterHit(new CharacterHit(visualColumn, 0));
+            return new Point(TextView.TextHorizontalInset + x, GetTextLineVisualYPosition(line, yPositionMode));
         }
 
         /// <summary>Vertical position (in document coordinates) of a row of this line.</summary>
         public double GetTextLineVisualYPosition(TextLine textLine, VisualYPosition yPositionMode)
         {
+            double top = TopOf(textLine);
+            double height = textLine == null ? Height : textLine.Height;
             switch (yPositionMode) {
                 case VisualYPosition.LineTop:
                 case VisualYPosition.TextTop:
-                    return VisualTop;
+                    return top;
                 case VisualYPosition.LineBottom:
                 case VisualYPosition.TextBottom:
-                    return VisualTop + Height;
+                    return top + height;
+                case VisualYPosition.Baseline:
+                    return top + (textLine == null ? height : textLine.Baseline);
                 default:
-                    return VisualTop + Height / 2;
+                    return top + height / 2;
             }
+        }
+
+        /// <summary>The row at a document y coordinate (the last row below the line).</summary>
+        private TextLine TextLineAt(double visualY, out double top)
+        {
+            top = VisualTop;
+            for (int i = 0; i < TextLines.Count; i++) {
+                if (visualY < top + TextLines[i].Height || i == TextLines.Count - 1) return TextLines[i];
+                top += TextLines[i].Height;
+            }
+            return null;
+        }
+
+        /// <summary>The visual column nearest to a point in document coordinates.</summary>
+        public int GetVisualColumn(Point point)
+        {
+            TextLine line = TextLineAt(point.Y, out double top);
+            if (line == null) return 0;
+            CharacterHit hit = line.GetCharacterHitFromDistance(point.X - TextView.TextHorizontalInset);
+            return Math.Max(0, Math.Min(VisualLength, hit.FirstCharacterIndex + hit.TrailingLength));
+        }
+
+        /// <summary>The element drawn under a point in document coordinates, or null.</summary>
+        internal VisualLineElement GetElementAt(Point point)
+        {
+            TextLine line = TextLineAt(point.Y, out double top);
+            double x = point.X - TextView.TextHorizontalInset;
+            if (line == null || x < 0 || x > line.WidthIncludingTrailingWhitespace) return null;
+            int column = line.GetCharacterHitFromDistance(x).FirstCharacterIndex;
+            foreach (VisualLineElement element in elements)
+                if (column >= element.VisualColumn && column < element.VisualColumn + element.VisualLength)
+                    return element;
+            return null;
         }
     }
 
@@ -71,13 +218,26 @@ namespace ICSharpCode.AvalonEdit.Rendering
             DocumentLength = documentLength;
         }
 
-        public int VisualLength { get; }
-        public int DocumentLength { get; }
+        public int VisualLength { get; internal set; }
+        public int DocumentLength { get; internal set; }
+        public int VisualColumn { get; internal set; }
         public int RelativeTextOffset { get; internal set; }
         public VisualLineElementTextRunProperties TextRunProperties { get; internal set; }
 
         /// <summary>The text run that shows this element, starting at <paramref name="startVisualColumn"/>.</summary>
         public abstract TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context);
+
+        /// <summary>The visual column of a relative text offset inside the element (its start, or its end past it).</summary>
+        public virtual int GetVisualColumn(int relativeTextOffset)
+        {
+            return relativeTextOffset >= RelativeTextOffset + DocumentLength ? VisualColumn + VisualLength : VisualColumn;
+        }
+
+        /// <summary>The relative text offset of a visual column inside the element.</summary>
+        public virtual int GetRelativeOffset(int visualColumn)
+        {
+            return visualColumn >= VisualColumn + VisualLength ? RelativeTextOffset + DocumentLength : RelativeTextOffset;
+        }
 
         /// <summary>
         /// The next caret stop inside this element after (or before) <paramref name="visualColumn"/>, or -1;
@@ -85,7 +245,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
         /// </summary>
         public virtual int GetNextCaretPosition(int visualColumn, LogicalDirection direction, CaretPositioningMode mode)
         {
-            int start = RelativeTextOffset, end = RelativeTextOffset + VisualLength;
+            int start = VisualColumn, end = VisualColumn + VisualLength;
             if (direction == LogicalDirection.Backward) {
                 if (visualColumn > end) return end;
                 if (visualColumn > start) return start;
@@ -106,7 +266,43 @@ namespace ICSharpCode.AvalonEdit.Rendering
         protected internal virtual void OnMouseDown(MouseButtonEventArgs e) { }
     }
 
-    /// <summary>An element that shows a fixed text in place of <c>documentLength</c> characters.</summary>
+    /// <summary>A run of the document's text, one visual column a character; colorizers may split it.</summary>
+    internal sealed class VisualLineText : VisualLineElement
+    {
+        internal VisualLineText(int length) : base(length, length) { }
+
+        public override TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context)
+        {
+            int skip = startVisualColumn - VisualColumn;
+            string text = context.Document.GetText(context.VisualLine.StartOffset + RelativeTextOffset + skip, DocumentLength - skip);
+            return new TextCharacters(text, TextRunProperties);
+        }
+
+        public override int GetVisualColumn(int relativeTextOffset)
+        {
+            return VisualColumn + relativeTextOffset - RelativeTextOffset;
+        }
+
+        public override int GetRelativeOffset(int visualColumn)
+        {
+            return RelativeTextOffset + visualColumn - VisualColumn;
+        }
+
+        /// <summary>Cuts the text at a visual column inside it; the part after the cut is returned.</summary>
+        internal VisualLineText SplitAt(int visualColumn)
+        {
+            int head = visualColumn - VisualColumn;
+            var tail = new VisualLineText(VisualLength - head) {
+                VisualColumn = visualColumn,
+                RelativeTextOffset = RelativeTextOffset + head,
+                TextRunProperties = new VisualLineElementTextRunProperties(TextRunProperties)
+            };
+            VisualLength = DocumentLength = head;
+            return tail;
+        }
+    }
+
+    /// <summary>An element that shows a fixed text, in a thin box, in place of <c>documentLength</c> characters.</summary>
     public class FormattedTextElement : VisualLineElement
     {
         public FormattedTextElement(string text, int documentLength) : base(1, documentLength)
@@ -116,9 +312,52 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         public string Text { get; }
 
+        /// <summary>The colour of the text and box when not the run's own.</summary>
+        internal Brush Foreground { get; set; }
+
         public override TextRun CreateTextRun(int startVisualColumn, ITextRunConstructionContext context)
         {
-            return new TextCharacters(Text, TextRunProperties);
+            return new FormattedTextRun(this, context.TextView);
+        }
+
+        private sealed class FormattedTextRun : TextEmbeddedObject
+        {
+            private readonly FormattedTextElement element;
+            private readonly FormattedText text;
+
+            internal FormattedTextRun(FormattedTextElement element, TextView view)
+            {
+                this.element = element;
+                TextRunProperties p = element.TextRunProperties;
+                text = new FormattedText(element.Text, p.CultureInfo ?? CultureInfo.CurrentCulture, view.FlowDirection, p.Typeface,
+                    p.FontRenderingEmSize, element.Foreground ?? p.ForegroundBrush, p.PixelsPerDip);
+            }
+
+            public override LineBreakCondition BreakBefore { get { return LineBreakCondition.BreakPossible; } }
+            public override LineBreakCondition BreakAfter { get { return LineBreakCondition.BreakPossible; } }
+            public override bool HasFixedSize { get { return true; } }
+            public override CharacterBufferReference CharacterBufferReference { get { return new CharacterBufferReference(); } }
+            public override int Length { get { return 1; } }
+            public override TextRunProperties Properties { get { return element.TextRunProperties; } }
+
+            public override TextEmbeddedObjectMetrics Format(double remainingParagraphWidth)
+            {
+                return new TextEmbeddedObjectMetrics(text.WidthIncludingTrailingWhitespace + 4, text.Height, text.Baseline);
+            }
+
+            public override Rect ComputeBoundingBox(bool rightToLeft, bool sideways)
+            {
+                return new Rect(0, -text.Baseline, text.WidthIncludingTrailingWhitespace + 4, text.Height);
+            }
+
+            /// <summary>Draws the text at the baseline <paramref name="origin"/>, inside a box.</summary>
+            public override void Draw(DrawingContext drawingContext, Point origin, bool rightToLeft, bool sideways)
+            {
+                var box = new Rect(origin.X + 0.5, origin.Y - text.Baseline + 0.5, text.WidthIncludingTrailingWhitespace + 3, text.Height - 1);
+                Brush brush = element.Foreground ?? element.TextRunProperties.ForegroundBrush;
+                drawingContext.DrawRectangle(null, new Pen(brush, 0.6), box);
+                drawingContext.DrawText(text, new Point(origin.X + 2, origin.Y - text.Baseline));
+            }
         }
     }
 
@@ -144,6 +383,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             textDecorations = textRunProperties.TextDecorations;
             fontHintingEmSize = textRunProperties.FontHintingEmSize;
             baselineAlignment = textRunProperties.BaselineAlignment;
+            PixelsPerDip = textRunProperties.PixelsPerDip;
         }
 
         public override Typeface Typeface { get { return typeface; } }
