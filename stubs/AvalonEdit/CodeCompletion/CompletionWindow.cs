@@ -1,6 +1,6 @@
 // Stands in for AvalonEdit's code completion (CompletionWindow, CompletionList, CompletionListBox,
-// ICompletionData; DoCompleteHandler is the app's modified copy's): a popup window listing items that
-// replace the range [StartOffset, EndOffset) of the text area's document when one is chosen.
+// ICompletionData; DoCompleteHandler is the app's modified copy's): a popup window, opened below the caret,
+// listing items that replace the range [StartOffset, EndOffset) of the text area's document when one is chosen.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
+using ICSharpCode.AvalonEdit.Rendering;
 
 namespace ICSharpCode.AvalonEdit.CodeCompletion
 {
@@ -61,6 +62,20 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             completionList.ListBox.MouseDoubleClick += (sender, e) => RequestInsertion(e);
             textArea.PreviewKeyDown += TextAreaPreviewKeyDown;
             textArea.Document.Changed += DocumentChanged;
+            PlaceBelowCaret();
+        }
+
+        /// <summary>Puts the window's top left corner at the bottom of the caret, in screen units.</summary>
+        private void PlaceBelowCaret()
+        {
+            TextView view = textArea.TextView;
+            PresentationSource source = PresentationSource.FromVisual(view);
+            if (source == null || source.CompositionTarget == null) return;
+            Point caret = view.GetVisualPosition(textArea.DefaultCaret().Offset, VisualYPosition.LineBottom) - view.ScrollOffset;
+            Point screen = source.CompositionTarget.TransformFromDevice.Transform(view.PointToScreen(caret));
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Left = screen.X;
+            Top = screen.Y;
         }
 
         public TextArea TextArea { get { return textArea; } }

@@ -19,12 +19,6 @@ namespace ICSharpCode.AvalonEdit.Rendering
         public DocumentLine End { get; }
         public bool IsCollapsed { get; private set; } = true;
 
-        internal bool Hides(DocumentLine line)
-        {
-            if (!IsCollapsed || Start.IsDeleted || End.IsDeleted || line.IsDeleted) return false;
-            return line.LineNumber >= Start.LineNumber && line.LineNumber <= End.LineNumber;
-        }
-
         /// <summary>Shows the lines again.</summary>
         public void Uncollapse()
         {

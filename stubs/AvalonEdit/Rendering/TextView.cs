@@ -56,6 +56,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
         private double wideSpaceWidth, defaultLineHeight;
         private Size layoutSize = new Size(double.NaN, double.NaN);
         private bool wordWrap;
+        // characters of the longest line; -1 until counted again after a change
+        private int longestLine = -1;
 
         public TextView()
         {
@@ -92,6 +94,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             if (e.NewValue is TextDocument newDocument)
                 newDocument.Changed += view.DocumentContentChanged;
             view.lineHeightEstimate = null;
+            view.longestLine = -1;
             view.measuredHeights.Clear();
             view.InvalidateVisualLines();
             view.DocumentChanged?.Invoke(view, EventArgs.Empty);
@@ -99,6 +102,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         private void DocumentContentChanged(object sender, DocumentChangeEventArgs e)
         {
+            longestLine = -1;
             if (measuredHeights.Count > 0)
                 foreach (DocumentLine line in measuredHeights.Keys.Where(l => l.IsDeleted).ToList())
                     measuredHeights.Remove(line);
@@ -335,10 +339,10 @@ namespace ICSharpCode.AvalonEdit.Rendering
         {
             TextDocument document = Document;
             if (document == null) return 0;
-            int longest = 0;
-            for (DocumentLine line = document.GetLineByNumber(1); line != null; line = line.NextLine)
-                longest = Math.Max(longest, line.Length);
-            double width = longest * WideSpaceWidth;
+            if (longestLine < 0)
+                for (DocumentLine line = document.GetLineByNumber(1); line != null; line = line.NextLine)
+                    longestLine = Math.Max(longestLine, line.Length);
+            double width = longestLine * WideSpaceWidth;
             if (VisualLinesValid)
                 foreach (VisualLine line in visualLines)
                     foreach (TextLine row in line.TextLines)
@@ -391,6 +395,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
         /// <summary>Scrolls so that a rectangle in document coordinates is in view.</summary>
         internal void MakeVisible(Rect rectangle)
         {
+            // not laid out yet: there is no viewport to bring anything into
+            if (ActualHeight <= 0) return;
             double x = scrollOffset.X, y = scrollOffset.Y;
             if (rectangle.Top < y) y = rectangle.Top;
             else if (rectangle.Bottom > y + ActualHeight) y = Math.Min(rectangle.Top, rectangle.Bottom - ActualHeight);
