@@ -41,7 +41,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             return new Rect(0, -size.Height, size.Width, size.Height);
         }
 
-        /// <summary>Nothing to draw: the element draws itself where the text view places it.</summary>
+        /// <summary>Nothing to draw: the element would draw itself where the text view places it, and this text view places none (the run keeps the element's measured size, if any).</summary>
         public override void Draw(DrawingContext drawingContext, Point origin, bool rightToLeft, bool sideways)
         {
         }

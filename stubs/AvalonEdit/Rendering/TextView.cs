@@ -574,13 +574,25 @@ namespace ICSharpCode.AvalonEdit.Rendering
         }
 
         /// <summary>The visual line that shows a document line: one in view, or one laid out for the asking.</summary>
-        private VisualLine GetOrBuildVisualLine(DocumentLine line)
+        private VisualLine GetOrBuildVisualLine(DocumentLine line, out bool built)
         {
             EnsureVisualLines();
             VisualLine shown = GetVisualLine(line.LineNumber);
+            built = shown == null;
             if (shown != null) return shown;
             DocumentLine start = VisualStart(line);
             return BuildVisualLine(start, GetVisualTopByDocumentLine(start.LineNumber));
+        }
+
+        /// <summary>Works something out on the visual line of a document line; a line laid out only for this is let go after.</summary>
+        private T OnVisualLine<T>(DocumentLine line, Func<VisualLine, T> work)
+        {
+            VisualLine visual = GetOrBuildVisualLine(line, out bool built);
+            try {
+                return work(visual);
+            } finally {
+                if (built) visual.Dispose();
+            }
         }
 
         public VisualLine GetVisualLineFromVisualTop(double visualTop)
@@ -590,7 +602,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
                 if (visualTop >= line.VisualTop && visualTop < line.VisualTop + line.Height)
                     return line;
             if (Document == null || visualTop < 0 || visualTop >= DocumentHeight) return null;
-            return GetOrBuildVisualLine(GetDocumentLineByVisualTop(visualTop));
+            return GetOrBuildVisualLine(GetDocumentLineByVisualTop(visualTop), out bool built);
         }
 
         /// <summary>The text position at a point in document coordinates, or null outside the text.</summary>
@@ -606,18 +618,21 @@ namespace ICSharpCode.AvalonEdit.Rendering
         internal int GetOffset(Point visualPosition)
         {
             TextDocument document = Document;
-            double height = DocumentHeight;
-            double y = Math.Max(0, Math.Min(height - 0.5, visualPosition.Y));
-            VisualLine line = GetVisualLineFromVisualTop(y) ?? GetOrBuildVisualLine(document.GetLineByNumber(document.LineCount));
-            int column = line.GetVisualColumn(new Point(visualPosition.X, Math.Max(line.VisualTop, Math.Min(y, line.VisualTop + line.Height - 0.5))));
-            return line.StartOffset + line.GetRelativeOffset(column);
+            double y = Math.Max(0, Math.Min(DocumentHeight - 0.5, visualPosition.Y));
+            return OnVisualLine(GetDocumentLineByVisualTop(y), line => {
+                int column = line.GetVisualColumn(new Point(visualPosition.X, Math.Max(line.VisualTop, Math.Min(y, line.VisualTop + line.Height - 0.5))));
+                return line.StartOffset + line.GetRelativeOffset(column);
+            });
         }
 
-        /// <summary>The element drawn at a point in document coordinates, or null.</summary>
+        /// <summary>The element drawn at a point in document coordinates (in view), or null.</summary>
         internal VisualLineElement GetElementAt(Point visualPosition)
         {
-            VisualLine line = GetVisualLineFromVisualTop(visualPosition.Y);
-            return line?.GetElementAt(visualPosition);
+            EnsureVisualLines();
+            foreach (VisualLine line in visualLines)
+                if (visualPosition.Y >= line.VisualTop && visualPosition.Y < line.VisualTop + line.Height)
+                    return line.GetElementAt(visualPosition);
+            return null;
         }
 
         /// <summary>Where a text position is drawn, in document coordinates.</summary>
@@ -630,8 +645,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         internal Point GetVisualPosition(int offset, VisualYPosition yPositionMode)
         {
-            VisualLine line = GetOrBuildVisualLine(Document.GetLineByOffset(offset));
-            return line.GetVisualPosition(line.GetVisualColumn(offset - line.StartOffset), yPositionMode);
+            return OnVisualLine(Document.GetLineByOffset(offset),
+                line => line.GetVisualPosition(line.GetVisualColumn(offset - line.StartOffset), yPositionMode));
         }
 
         // ---- redraw ----
@@ -703,7 +718,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
                 }
             }
             RenderBackground(drawingContext, KnownLayer.Text);
-            if (area != null && area.IsKeyboardFocusWithin && area.DefaultCaret().IsVisible && Document != null) {
+            if (area != null && area.IsKeyboardFocusWithin && area.DefaultCaret().IsVisible && Document != null
+                && GetVisualLine(area.DefaultCaret().Line) != null) {
                 Point top = GetVisualPosition(area.DefaultCaret().Offset, VisualYPosition.LineTop);
                 Point bottom = GetVisualPosition(area.DefaultCaret().Offset, VisualYPosition.LineBottom);
                 Brush brush = area.DefaultCaret().CaretBrush ?? (Brush)GetValue(TextElement.ForegroundProperty);
