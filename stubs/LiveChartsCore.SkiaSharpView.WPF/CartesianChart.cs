@@ -1,25 +1,23 @@
 // Stands in for LiveChartsCore.SkiaSharpView.WPF's CartesianChart control, which no registry here
-// serves. A plain WPF control that hands the drawing to the served LiveChartsCore.SkiaSharpView: an
-// in-memory SKCartesianChart lays out and paints the series, axes and legend the app sets to a SkiaSharp
-// image at the control's size, and the control shows that image (its Canvas is the control itself, its
-// CoreChart that chart's core). It draws again when what the app sets, the series collection or its size
-// changes, and raises UpdateFinished after each draw. The crosshair is drawn as two lines through the
-// clicked point. Left out: animations, tooltips, zooming and panning.
+// serves. A plain WPF control that hands the drawing to the served LiveChartsCore.SkiaSharpView
+// (ChartImage.cs): an in-memory SKCartesianChart lays out and paints the series, axes and legend the app
+// sets to a SkiaSharp image at the control's size, and the control shows that image (its Canvas is the
+// control itself, its CoreChart that chart's core). It draws again when what the app sets, the series
+// collection or its size changes, and raises UpdateFinished after each draw. The crosshair is drawn as
+// two lines through the clicked point. Left out: animations, tooltips, zooming and panning.
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using DrawingContext = System.Windows.Media.DrawingContext;
 using LiveChartsCore;
 using LiveChartsCore.Drawing;
 using LiveChartsCore.Kernel.Events;
 using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.SkiaSharpView.SKCharts;
+using DrawingContext = System.Windows.Media.DrawingContext;
 
 namespace LiveChartsCore.SkiaSharpView.WPF
 {
-    public class CartesianChart : Control
+    public class CartesianChart : ChartImage
     {
         public enum ChartStyleOption
         {
@@ -37,15 +35,17 @@ namespace LiveChartsCore.SkiaSharpView.WPF
         public static readonly DependencyProperty YAxesProperty = DependencyProperty.Register(
             nameof(YAxes), typeof(IEnumerable<ICartesianAxis>), typeof(CartesianChart), new PropertyMetadata(null, OnChartChanged));
 
-        private readonly SKCartesianChart chart = new SKCartesianChart();
+        private readonly SKCartesianChart chart;
         private bool drawing;
         private LvcPoint? chartClickedPoint;
-        private LiveChartsCore.Painting.Paint legendTextPaint;
 
-        public CartesianChart()
+        public CartesianChart() : this(new SKCartesianChart())
         {
-            Canvas = this;
-            CoreChart = chart.CoreChart;
+        }
+
+        private CartesianChart(SKCartesianChart chart) : base(chart)
+        {
+            this.chart = chart;
             chart.UpdateFinished += view =>
             {
                 if (drawing)
@@ -92,51 +92,10 @@ namespace LiveChartsCore.SkiaSharpView.WPF
 
         public ChartStyleOption ChartStyle { get; set; }
 
-        /// <summary>The paint of the legend's text, which the app sets to follow the theme.</summary>
-        public LiveChartsCore.Painting.Paint LegendTextPaint
-        {
-            get => legendTextPaint;
-            set
-            {
-                legendTextPaint = value;
-                InvalidateVisual();
-            }
-        }
-
-        /// <summary>The drawing surface: the control itself, whose pixels are the chart's.</summary>
-        public FrameworkElement Canvas { get; private set; }
-
-        /// <summary>The core chart that measures the drawn image.</summary>
-        public Chart CoreChart { get; private set; }
-
         /// <summary>Drops what the last data left on the chart: the crosshair point.</summary>
         public void Cleanup()
         {
             ChartClickedPoint = null;
-        }
-
-        private static void OnChartChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            ((CartesianChart)d).InvalidateVisual();
-        }
-
-        private static void OnSeriesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var control = (CartesianChart)d;
-            if (e.OldValue is INotifyCollectionChanged old)
-            {
-                old.CollectionChanged -= control.OnSeriesCollectionChanged;
-            }
-            if (e.NewValue is INotifyCollectionChanged added)
-            {
-                added.CollectionChanged += control.OnSeriesCollectionChanged;
-            }
-            control.InvalidateVisual();
-        }
-
-        private void OnSeriesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            InvalidateVisual();
         }
 
         protected override void OnRender(DrawingContext drawingContext)
@@ -151,11 +110,11 @@ namespace LiveChartsCore.SkiaSharpView.WPF
             {
                 chart.YAxes = YAxes;
             }
-            chart.LegendTextPaint = legendTextPaint;
+            chart.LegendTextPaint = LegendTextPaint;
             drawing = true;
             try
             {
-                if (!ChartImage.Draw(chart, this, drawingContext))
+                if (!Draw(drawingContext))
                 {
                     return;
                 }
