@@ -11,6 +11,9 @@
 #   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
 #   ClickHouse (Debian's clickhouse-server 18.16) HTTP 127.0.0.1:8124, native TCP 127.0.0.1:9001
 #   (not 8123/9000; no interserver port): user default without password, user melsa with melsa-pass
+#   Stand-ins (stubs/, Python 3): InfluxDB 3 127.0.0.1:18181 (token melsa-token), libSQL/Hrana over HTTP
+#   127.0.0.1:18080 (token melsa-token, one SQLite file), Elasticsearch 127.0.0.1:19200 (user melsa,
+#   password melsa-pass)
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
@@ -30,6 +33,7 @@ stop_servers() {
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
   [ -f "$servers/clickhouse/server.pid" ] && kill "$(cat "$servers/clickhouse/server.pid")" 2>/dev/null
+  for stub in influxdb3 libsql elasticsearch; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
   sleep 1
   rm -rf "$servers"
 }
@@ -120,3 +124,10 @@ CONF
 /usr/sbin/clickhouse-server --config-file="$servers/clickhouse/config.xml" >"$servers/clickhouse/stdout.log" 2>&1 &
 echo $! >"$servers/clickhouse/server.pid"
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/8124) 2>/dev/null && break; sleep 0.5; done
+
+# The stand-ins of stubs/ for servers no registry here serves (each file's top says what it stands in for).
+stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs" && pwd)"
+python3 "$stubs/InfluxDB3Server/server.py" 18181 melsa-token >"$servers/influxdb3.log" 2>&1 & echo $! >"$servers/influxdb3.pid"
+python3 "$stubs/LibSQLServer/server.py" 18080 "$servers/libsql.db" melsa-token >"$servers/libsql.log" 2>&1 & echo $! >"$servers/libsql.pid"
+python3 "$stubs/ElasticsearchServer/server.py" 19200 melsa melsa-pass >"$servers/elasticsearch.log" 2>&1 & echo $! >"$servers/elasticsearch.pid"
+for port in 18181 18080 19200; do for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done; done

@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Drivers.SQL.Protocols;
+using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using Xunit;
 
@@ -44,6 +47,23 @@ namespace MelsaVel.App.Tests
             service.database = database;
             service.DatabaseName = "shop";
             if (schema != null) service.SchemaName = schema;
+        }
+
+        /// <summary>
+        /// A connection form's Test connection: the session for the connection as the form's
+        /// BuildConnection filled it, Init(false) (the form's passwords as typed) on the session's queue,
+        /// which picks the driver (InitDatabase), connects it and loads the sidebar (ReloadData).
+        /// </summary>
+        internal static async Task<DatabaseService> FormConnect(Connection connection)
+        {
+            var service = new DatabaseService(connection);
+            var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            service.DatabaseConnect += ok => connected.TrySetResult(ok);
+            var init = service.Queue.Enqueue(async () => { await service.Init(false); });
+            // A failed connect goes on to the error alert (WPF): the driver's message is asserted first.
+            Assert.True(await connected.Task.WaitAsync(TimeSpan.FromSeconds(20)), service.database?.LastError());
+            await init.WaitAsync(TimeSpan.FromSeconds(20));
+            return service;
         }
 
         /// <summary>Drops the test's schema (when one is given), closes the driver and shuts the session down.</summary>
