@@ -59,7 +59,7 @@ internal class LSQueryResult : QueryResultInterface
 
             // A column with no declared type is mapped as the type name "null".
             var dataType = DataTypeHelper.SLTypeStr(col.Decltype ?? "null");
-            var column = new ColumnData(col.Name, i, -1, -1, -1, dataType, "", guessTable.Schema, guessTable.Name, "");
+            var column = new ColumnData(col.Name, i, -1, -1, -1, dataType, "", "", guessTable.Schema, guessTable.Name);
             columns.Add(column);
         }
 
