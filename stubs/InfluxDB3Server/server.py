@@ -116,6 +116,7 @@ def query(name, sql):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
+    disable_nagle_algorithm = True  # a reply's headers and body go out without waiting for an ACK
 
     def reply(self, status, value=None):
         data = b"" if value is None else json.dumps(value, ensure_ascii=False).encode()

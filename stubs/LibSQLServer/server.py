@@ -72,6 +72,7 @@ def error(db):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
+    disable_nagle_algorithm = True  # a reply's headers and body go out without waiting for an ACK
 
     def reply(self, status, body, kind="application/json"):
         data = body.encode()
