@@ -82,7 +82,7 @@ def lookup(source, path):
 
 
 def values(doc, field):
-    value = lookup(doc["_source"], field)
+    value = doc[field] if field in ("_id", "_index", "_routing") else lookup(doc["_source"], field)
     return [v for v in (value if isinstance(value, list) else [value]) if v is not None]
 
 
