@@ -23,9 +23,9 @@ namespace MelsaVel.App.Tests
         private DatabaseService service;
 
         /// <summary>FormLibSQL.BuildConnection.</summary>
-        private static Connection Form(string token) => new Connection
+        private static Connection Form() => new Connection
         {
-            Name = "libSQL stand-in", DriverName = "LibSQL", DatabaseHost = "http://127.0.0.1:18080", DatabasePassword = token, Database = "LibSQL",
+            Name = "libSQL stand-in", DriverName = "LibSQL", DatabaseHost = "http://127.0.0.1:18080", DatabasePassword = "melsa-token", Database = "LibSQL",
         };
 
         private QueryResultInterface Run(string sql) => service.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command));
@@ -42,7 +42,7 @@ namespace MelsaVel.App.Tests
         [Fact]
         public async Task ConnectListsTablesAndReadsTypedRowsInTheTableTabAndEditor()
         {
-            service = await TestSessions.FormConnect(Form("melsa-token"));
+            service = await TestSessions.FormConnect(Form());
             Assert.StartsWith("LibSQL 3.", service.database.ServerInfo());
 
             Assert.Equal(0, Run("CREATE TABLE " + table + " (id INTEGER PRIMARY KEY, name TEXT, price REAL, photo BLOB)").Status);
