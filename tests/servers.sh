@@ -15,7 +15,9 @@
 # for the MongoDB stand-in, installed when missing):
 #   MongoDB stand-in 127.0.0.1:27018 (no sign-in), BigQuery stand-in 127.0.0.1:19050 (REST v2 under
 #   /bigquery/v2/, its token endpoint /token takes any service account key), and a front for the
-#   HTTP ClickHouse driver 127.0.0.1:8125 that hands its queries to the ClickHouse above
+#   HTTP ClickHouse driver 127.0.0.1:8125 that hands its queries to the ClickHouse above;
+#   InfluxDB 3 127.0.0.1:18181 (token melsa-token), libSQL/Hrana over HTTP 127.0.0.1:18080 (token
+#   melsa-token, one SQLite file), Elasticsearch 127.0.0.1:19200 (user melsa, password melsa-pass)
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
@@ -36,7 +38,7 @@ stop_servers() {
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
   [ -f "$servers/clickhouse/server.pid" ] && kill "$(cat "$servers/clickhouse/server.pid")" 2>/dev/null
-  for stub in mongo bigquery clickhouse-front; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
+  for stub in mongo bigquery clickhouse-front influxdb3 libsql elasticsearch; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
   sleep 1
   rm -rf "$servers"
 }
@@ -128,14 +130,15 @@ CONF
 echo $! >"$servers/clickhouse/server.pid"
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/8124) 2>/dev/null && break; sleep 0.5; done
 
-# The stand-ins of stubs/, run by Debian's python3 (it has python3-bson).
+# The stand-ins of stubs/ for servers no registry here serves (each file's top says what it stands
+# in for), run by Debian's python3 (it has python3-bson).
 stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs" && pwd)"
-/usr/bin/python3 "$stubs/MongoServer/server.py" 27018 >"$servers/mongo.log" 2>&1 &
-echo $! >"$servers/mongo.pid"
-/usr/bin/python3 "$stubs/BigQueryServer/server.py" 19050 >"$servers/bigquery.log" 2>&1 &
-echo $! >"$servers/bigquery.pid"
-/usr/bin/python3 "$stubs/ClickHouseHttpFront/front.py" 8125 http://127.0.0.1:8124/ >"$servers/clickhouse-front.log" 2>&1 &
-echo $! >"$servers/clickhouse-front.pid"
-for port in 27018 19050 8125; do
+/usr/bin/python3 "$stubs/MongoServer/server.py" 27018 >"$servers/mongo.log" 2>&1 & echo $! >"$servers/mongo.pid"
+/usr/bin/python3 "$stubs/BigQueryServer/server.py" 19050 >"$servers/bigquery.log" 2>&1 & echo $! >"$servers/bigquery.pid"
+/usr/bin/python3 "$stubs/ClickHouseHttpFront/front.py" 8125 http://127.0.0.1:8124/ >"$servers/clickhouse-front.log" 2>&1 & echo $! >"$servers/clickhouse-front.pid"
+/usr/bin/python3 "$stubs/InfluxDB3Server/server.py" 18181 melsa-token >"$servers/influxdb3.log" 2>&1 & echo $! >"$servers/influxdb3.pid"
+/usr/bin/python3 "$stubs/LibSQLServer/server.py" 18080 "$servers/libsql.db" melsa-token >"$servers/libsql.log" 2>&1 & echo $! >"$servers/libsql.pid"
+/usr/bin/python3 "$stubs/ElasticsearchServer/server.py" 19200 melsa melsa-pass >"$servers/elasticsearch.log" 2>&1 & echo $! >"$servers/elasticsearch.pid"
+for port in 27018 19050 8125 18181 18080 19200; do
   for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.25; done
 done
