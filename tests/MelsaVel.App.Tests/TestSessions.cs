@@ -65,6 +65,9 @@ namespace MelsaVel.App.Tests
                 service.DatabaseName, c.DatabaseUserRole, c.Authenticator, c.DatabaseWarehouse, c.DatabaseEncoding, c.DriverVersion,
                 c.GetOtherOptions(), c.DatabaseType, c.ServerNameIndication, c.UseSock) { DatabasePath = c.DatabasePath };
             return service.database.Connect(p);
+        }
+
+        /// <summary>
         /// A connection form's Test connection: the session for the connection as the form's
         /// BuildConnection filled it, Init(false) (the form's passwords as typed) on the session's queue,
         /// which picks the driver (InitDatabase), connects it and loads the sidebar (ReloadData).
