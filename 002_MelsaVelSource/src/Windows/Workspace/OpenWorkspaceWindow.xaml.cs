@@ -172,14 +172,8 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             // When the dialog refuses to open, it returns without setting SelectedConnection, so
             // the dialog stays open.
-            if (!AppDelegate.License.IsLicensed() && AppDelegate.WorkspaceCount > 1)
+            if (!WorkspaceWindow.CanOpenAnotherWorkspace())
             {
-                if (Alert.Show(TalsaRix.Localized("Free_trial_warning"), TalsaRix.Localized("Error"),
-                        new AlertOption(null, null, MessageBoxButton.YesNo)) == MessageBoxResult.Yes)
-                {
-                    AppDelegate.OpenURL("https://shop.example/pricing");
-                    AppDelegate.LogEvent("Open Purchase", "interaction", "info");
-                }
                 return;
             }
 
