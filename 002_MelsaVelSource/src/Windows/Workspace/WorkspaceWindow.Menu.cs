@@ -33,8 +33,16 @@ namespace MelsaVel.Source.Windows.Workspace
             return false;
         }
 
-        /// <summary>The selected workspace, else any, for the items that act on the app.</summary>
-        private WorkspaceController AnyWorkspace => CurrentWorkspace ?? WorkspaceTabs.FirstOrDefault()?.Workspace;
+        /// <summary>
+        /// The workspace whose staged changes the selected tab shows: the selected workspace, or the
+        /// one whose service the selected diagram or metrics tab works on.
+        /// </summary>
+        private WorkspaceController StagingWorkspace => CurrentWorkspace ?? WorkspaceTabs.FirstOrDefault(item => item.Workspace.DatabaseSv == (WorkspaceTab.SelectedItem switch
+        {
+            DiagramTabItem tab => tab.Diagram.DatabaseSv,
+            MetricsTabItem tab => tab.Metrics.DatabaseSv,
+            _ => null
+        }))?.Workspace;
 
         #region Keys
         /// <summary>
@@ -50,20 +58,22 @@ namespace MelsaVel.Source.Windows.Workspace
                 return;
             }
             var workspace = CurrentWorkspace;
-            if (workspace == null)
+            // A selected diagram undoes and redoes through its board.
+            var diagram = (WorkspaceTab.SelectedItem as DiagramTabItem)?.Diagram;
+            if (workspace == null && diagram == null)
                 return;
-            if (workspace.HandleContentTabSwitching(e))
+            if (workspace?.HandleContentTabSwitching(e) == true)
             {
                 e.Handled = true;
             }
             else if (KeyboardExtension.IsShiftControlOn(e, Key.Z) || KeyboardExtension.IsControlOn(e, Key.Y))
             {
-                workspace.DatabaseSv.Redo(1);
+                if (diagram != null) diagram.Redo(); else workspace.DatabaseSv.Redo(1);
                 e.Handled = true;
             }
             else if (KeyboardExtension.IsControlOn(e, Key.Z))
             {
-                workspace.DatabaseSv.Undo(1);
+                if (diagram != null) diagram.Undo(); else workspace.DatabaseSv.Undo(1);
                 e.Handled = true;
             }
         }
@@ -73,10 +83,10 @@ namespace MelsaVel.Source.Windows.Workspace
             switch (action)
             {
                 case "workspace.openPreferences":
-                    if (AnyWorkspace is { } any) any.OpenPreferences(this, null); else AppDelegate.ShowPreferences();
+                    WorkspaceController.OpenPreferences(this, null);
                     return true;
                 case "workspace.newWorkspace":
-                    AnyWorkspace?.OpenNewWorkspace(this, null);
+                    WorkspaceController.OpenNewWorkspace(this, null);
                     return true;
                 case "workspace.openConnection":
                     OpenConnectionDialog();
@@ -91,7 +101,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             var workspace = CurrentWorkspace;
             if (workspace == null)
-                return false;
+                return RunBoardAction(action);
             switch (action)
             {
                 case "workspace.openAnything": workspace.OpenAnythingSearch(this, null); break;
@@ -132,6 +142,27 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             return true;
         }
+
+        /// <summary>
+        /// A diagram or metrics tab: insert and duplicate go to the diagram's editor; commit,
+        /// preview and discard to the workspace whose service holds the board's staged changes.
+        /// </summary>
+        private bool RunBoardAction(string action)
+        {
+            var diagram = (WorkspaceTab.SelectedItem as DiagramTabItem)?.Diagram;
+            var staging = StagingWorkspace;
+            switch (action)
+            {
+                case "workspace.insert": return diagram?.HandleInsertRowShortcut() == true;
+                case "workspace.duplicate": return diagram?.HandleDuplicateRowShortcut() == true;
+                case "workspace.commit": staging?.CommitData(); break;
+                case "workspace.previewChanges": staging?.PreviewSQLChanges(this, null); break;
+                case "workspace.discardDelete":
+                case "workspace.discardBackspace": staging?.DiscardChanges(this, null); break;
+                default: return false;
+            }
+            return staging != null;
+        }
         #endregion
 
         /// <summary>
@@ -164,7 +195,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             workspace.ActionControlsValidated += (modified, e) =>
             {
-                if (workspace == CurrentWorkspace)
+                if (workspace == StagingWorkspace)
                     ShowPendingChanges(modified is true);
             };
             workspace.PaneStateUpdated += WorkspacePaneStateUpdated;
@@ -216,7 +247,8 @@ namespace MelsaVel.Source.Windows.Workspace
             var workspace = CurrentWorkspace;
             if (workspace == null)
             {
-                ShowPendingChanges(false);
+                // A diagram or metrics tab shows the pending changes of its workspace's service.
+                if (StagingWorkspace is { } staging) staging.ValidateActionControls(); else ShowPendingChanges(false);
                 EncodingMenuItem.Items.Clear();
                 return;
             }
@@ -229,12 +261,12 @@ namespace MelsaVel.Source.Windows.Workspace
 
         #region Menu items
         private void OpenSQLMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.OpenSQLFile(sender, e);
-        private void WorkspaceMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.OpenNewWorkspace(sender, e);
+        private void WorkspaceMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.OpenNewWorkspace(sender, e);
         private void OpenDatabaseMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.OpenDatabaseList(sender, e);
         private void ImportJsonMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.ImportJSON(sender, e);
-        private void CommitGridMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.CommitData();
-        private void PreviewSQLMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.PreviewSQLChanges(sender, e);
-        private void DiscardMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.DiscardChanges(sender, e);
+        private void CommitGridMenuItemClick(object sender, RoutedEventArgs e) => StagingWorkspace?.CommitData();
+        private void PreviewSQLMenuItemClick(object sender, RoutedEventArgs e) => StagingWorkspace?.PreviewSQLChanges(sender, e);
+        private void DiscardMenuItemClick(object sender, RoutedEventArgs e) => StagingWorkspace?.DiscardChanges(sender, e);
         private void ReloadMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.ReloadData(sender, e);
         private void ItemPaneMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.ToggleItemsPane(sender, e);
         private void ResultsPaneMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.ToggleResultsPane();
@@ -243,12 +275,12 @@ namespace MelsaVel.Source.Windows.Workspace
         private void UserManagementMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.OpenUserManagement(sender, e);
         private void DisconnectedMenuItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.DisconnectConnection(sender, e);
         private void SafeModeItemClick(object sender, RoutedEventArgs e) => CurrentWorkspace?.SafeModeMenuItemClicked(sender, e);
-        private void PreferenceMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.OpenPreferences(sender, e);
-        private void RegisterMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.RegisterLicense(sender, e);
-        private void UpdateCheckMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.CheckForUpdates(sender, e);
-        private void SupportMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.GotoSupportPage(sender, e);
-        private void ChangelogMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.GotoChangelog(sender, e);
-        private void AboutMenuItemClick(object sender, RoutedEventArgs e) => AnyWorkspace?.OpenAboutWindow(sender, e);
+        private void PreferenceMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.OpenPreferences(sender, e);
+        private void RegisterMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.RegisterLicense(sender, e);
+        private void UpdateCheckMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.CheckForUpdates(sender, e);
+        private void SupportMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.GotoSupportPage(sender, e);
+        private void ChangelogMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.GotoChangelog(sender, e);
+        private void AboutMenuItemClick(object sender, RoutedEventArgs e) => WorkspaceController.OpenAboutWindow(sender, e);
         #endregion
     }
 }

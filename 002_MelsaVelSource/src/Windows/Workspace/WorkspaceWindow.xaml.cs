@@ -477,7 +477,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     MCP.MCPIntegrationsActivityWindow.Present();
                     break;
                 case "settings":
-                    workspace.OpenPreferences(this, null);
+                    WorkspaceController.OpenPreferences(this, null);
                     break;
             }
         }

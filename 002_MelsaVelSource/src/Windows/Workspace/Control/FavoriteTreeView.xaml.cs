@@ -692,7 +692,8 @@ public class FavoriteTreeView : TreeView
             {
                 if (Directory.Exists(favoriteSection.Path))
                 {
-                    Process.Start(favoriteSection.Path);
+                    // A folder opens through the shell, as AppDelegate.OpenURL opens a link.
+                    Process.Start(new ProcessStartInfo(favoriteSection.Path) { UseShellExecute = true });
                 }
                 else
                 {

@@ -166,10 +166,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var menu = new System.Windows.Controls.ContextMenu();
             foreach (SQLForeignKey key in foreignKeys) {
                 SQLForeignKey displayedKey = key.EditedForeignKey ?? key;
-                menu.Items.Add(ItemWithHeader(DatabaseSv.database?.HasSchema ?? false ? displayedKey.GetFullTitle() : displayedKey.GetShortTitle(), () => {
-                    if (key.ShowForeignKeyTables != null)
-                        key.ShowForeignKeyTables(row, false, null);
-                }));
+                // The chosen key goes to the referenced row, as a single key does.
+                menu.Items.Add(ItemWithHeader(DatabaseSv.database?.HasSchema ?? false ? displayedKey.GetFullTitle() : displayedKey.GetShortTitle(), () => OpenForeignKeyEvent?.Invoke(key, row)));
             }
             menu.Items.Add(new System.Windows.Controls.Separator());
             AddStandardSetValueItems(menu, column);

@@ -393,7 +393,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void OpenNewWorkspace(object sender, RoutedEventArgs e)
+        public static void OpenNewWorkspace(object sender, RoutedEventArgs e)
         {
             NewConnectionFlow.PresentMainWindowForNewConnection("", "local");
         }
@@ -893,7 +893,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void OpenAboutWindow(object sender, RoutedEventArgs e)
+        public static void OpenAboutWindow(object sender, RoutedEventArgs e)
         {
             AppDelegate.ShowPreferences(PreferencesWindow.PreferencesTab.About);
         }
@@ -904,7 +904,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void OpenPreferences(object sender, RoutedEventArgs e)
+        public static void OpenPreferences(object sender, RoutedEventArgs e)
         {
             var pref = AppDelegate.Preferences;
             if (pref != null)
@@ -925,7 +925,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void RegisterLicense(object sender, RoutedEventArgs e)
+        public static void RegisterLicense(object sender, RoutedEventArgs e)
         {
             AppDelegate.ShowPreferences(PreferencesWindow.PreferencesTab.License);
         }
@@ -936,7 +936,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void CheckForUpdates(object sender, RoutedEventArgs e)
+        public static void CheckForUpdates(object sender, RoutedEventArgs e)
         {
             AppDelegate.CheckForUpdate();
         }
@@ -947,7 +947,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void GotoSupportPage(object sender, RoutedEventArgs e)
+        public static void GotoSupportPage(object sender, RoutedEventArgs e)
         {
             AppDelegate.OpenURL("https://support.example/issues");
         }
@@ -958,7 +958,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void GotoChangelog(object sender, RoutedEventArgs e)
+        public static void GotoChangelog(object sender, RoutedEventArgs e)
         {
             AppDelegate.OpenURL("https://updates.example/win/changelog");
         }
