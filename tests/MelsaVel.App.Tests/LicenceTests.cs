@@ -16,7 +16,7 @@ namespace MelsaVel.App.Tests
     /// unlicensed; licence, policy and key files on disk are read as the code says and prove
     /// nothing by themselves. Nothing here makes a check pass: no key, no signature the server
     /// gave, no confirmation. The "server" is a loopback port that takes the request and hangs up
-    /// without answering. Runs alone: it changes MELSAVEL_SOURCE_URL and the app's licence state.
+    /// without answering. Runs alone: it changes SourceService's address and the app's licence state.
     /// </summary>
     [Collection("App settings")]
     public class LicenceTests : IDisposable
@@ -27,19 +27,19 @@ namespace MelsaVel.App.Tests
         private static readonly string KeyFile = InHome(LicenseFiles.KeyFileName);
 
         private readonly TcpListener noServer = new TcpListener(IPAddress.Loopback, 0);
+        private readonly string vendorServer = SourceService.ServerURL;
 
         public LicenceTests()
         {
             Directory.CreateDirectory(LicenseFiles.Folder(LicenseLocation.User));
             noServer.Start();
-            // Without a trailing slash: the app adds it.
-            Environment.SetEnvironmentVariable("MELSAVEL_SOURCE_URL", "http://127.0.0.1:" + ((IPEndPoint)noServer.LocalEndpoint).Port + "/melsa-api");
+            SourceService.ServerURL = "http://127.0.0.1:" + ((IPEndPoint)noServer.LocalEndpoint).Port + "/melsa-api/";
         }
 
         public void Dispose()
         {
             noServer.Stop();
-            Environment.SetEnvironmentVariable("MELSAVEL_SOURCE_URL", null);
+            SourceService.ServerURL = vendorServer;
             foreach (var path in new[] { LicenceFile, PolicyFile, KeyFile }) File.Delete(path);
             AppDelegate.License.LoadSaved();
         }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using MelsaVel.Source.Windows;
 using MelsaVel.Source.Windows.Layout;
 using MelsaVel.Source.Windows.Workspace;
@@ -11,7 +14,8 @@ namespace MelsaVel.Source.Service
     /// <summary>
     /// Keeps keyboard focus on the passcode box of each opted-in window while the app is locked.
     /// The template's LocalPasscodeContainer element is cached in an attached property on its
-    /// window.
+    /// window, and found again when the window takes a new template (a theme switch merges a new
+    /// copy of LocalPasscodeWindowTemplate).
     /// </summary>
     public static class LocalPasscodeHook
     {
@@ -21,6 +25,8 @@ namespace MelsaVel.Source.Service
         /// </summary>
         private static readonly HashSet<int> Controls = new HashSet<int>();
         public static readonly DependencyProperty LocalPasscodeContainerProperty = DependencyProperty.RegisterAttached("LocalPasscode", typeof(LocalPasscodeController), typeof(LocalPasscodeHook), new UIPropertyMetadata(null, LocalPasscodeContainerChanged));
+
+        private static readonly DependencyPropertyDescriptor TemplateDescriptor = DependencyPropertyDescriptor.FromProperty(Control.TemplateProperty, typeof(Window));
 
         public static readonly DependencyProperty LocalPasscodeEndabledProperty = DependencyProperty.RegisterAttached("LocalPasscodeEndabled", typeof(bool), typeof(LocalPasscodeHook), new UIPropertyMetadata(false, LocalPasscodeEndabledChanged));
 
@@ -58,6 +64,7 @@ namespace MelsaVel.Source.Service
                 w.Unloaded += WindowUnloaded;
                 w.Activated += WindowActivated;
                 w.GotFocus += WindowGotFocus;
+                TemplateDescriptor.AddValueChanged(w, WindowTemplateChanged);
             }
         }
 
@@ -74,6 +81,7 @@ namespace MelsaVel.Source.Service
                 window.Unloaded -= WindowUnloaded;
                 window.Activated -= WindowActivated;
                 window.GotFocus -= WindowGotFocus;
+                TemplateDescriptor.RemoveValueChanged(window, WindowTemplateChanged);
             }
         }
 
@@ -106,6 +114,16 @@ namespace MelsaVel.Source.Service
                     Keyboard.Focus(controller.PasscodeTb);
                 }
             }
+        }
+
+        /// <summary>
+        /// A loaded window's new template holds a new overlay: once it is built, it is cached (and
+        /// shown while locked) as on Loaded, so the lock reaches the overlay the window shows.
+        /// </summary>
+        private static void WindowTemplateChanged(object sender, EventArgs e)
+        {
+            if (sender is Window window && window.IsLoaded)
+                window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => { window.ApplyTemplate(); WindowLoaded(window, null); }));
         }
 
         private static void WindowLoaded(object sender, RoutedEventArgs e)

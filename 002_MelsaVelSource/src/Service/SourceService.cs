@@ -16,8 +16,7 @@ namespace MelsaVel.Source.Service
 {
     /// <summary>
     /// The client of the vendor's server: licence activation, check and release, usage events, and
-    /// the list of plugins. The server's address comes from the environment setting
-    /// MELSAVEL_SOURCE_URL (so a run can point it at this machine), else the vendor's.
+    /// the list of plugins, at the vendor's address.
     /// Every answer reaches its callback on the UI thread.
     /// </summary>
     public static class SourceService
@@ -29,15 +28,8 @@ namespace MelsaVel.Source.Service
         /// <summary>True while the user activates a key by hand (the register window).</summary>
         public static bool IsActivatingByHand { get; private set; }
 
-        private static string ServerURL
-        {
-            get
-            {
-                string url = Environment.GetEnvironmentVariable("MELSAVEL_SOURCE_URL");
-                if (string.IsNullOrWhiteSpace(url)) url = DefaultServerURL;
-                return url.EndsWith("/") ? url : url + "/";
-            }
-        }
+        /// <summary>The server's address, ending in "/"; only LicenceTests sets another (a port that never answers).</summary>
+        internal static string ServerURL { get; set; } = DefaultServerURL;
 
         /// <summary>
         /// Activates a key typed by the user, for this user. The handler gets a message to show and

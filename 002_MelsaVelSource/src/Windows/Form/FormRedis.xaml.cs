@@ -34,7 +34,7 @@ namespace MelsaVel.Source.Windows.Form
             this.DatabasePort.Text = connection.DatabasePort;
             this.DatabaseUser.Text = connection.DatabaseUser;
             this.DatabasePassword.Password = connection.DatabasePassword;
-            // A DriverVersion of 1 selects the second item ("Cluster"). Every other value falls
+            // A DriverVersion of 1 selects the second item ("Sentinel"). Every other value falls
             // back to the first ("Standalone"). BuildConnection stores the selected index back, so
             // only 0 or 1 is written.
             this.ConnectionMode.SelectedIndex = connection.DriverVersion == 1 ? 1 : 0;
