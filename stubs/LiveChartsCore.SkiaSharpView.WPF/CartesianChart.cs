@@ -4,12 +4,14 @@
 // sets to a SkiaSharp image at the control's size, and the control shows that image (its Canvas is the
 // control itself, its CoreChart that chart's core). It draws again when what the app sets, the series
 // collection or its size changes, and raises UpdateFinished after each draw. The crosshair is drawn as
-// two lines through the clicked point. Left out: animations, tooltips, zooming and panning.
+// two lines through the clicked point, which the app gives in data coordinates (placed through the
+// chart's first X and Y axes). Left out: animations, tooltips, zooming and panning.
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using LiveChartsCore;
 using LiveChartsCore.Drawing;
+using LiveChartsCore.Kernel;
 using LiveChartsCore.Kernel.Events;
 using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.SkiaSharpView.SKCharts;
@@ -79,7 +81,7 @@ namespace LiveChartsCore.SkiaSharpView.WPF
         /// <summary>Whether a click on the plot marks a point for the crosshair.</summary>
         public bool EnableCrosshairOnMouseClicked { get; set; }
 
-        /// <summary>The point the crosshair is drawn at, or null for none.</summary>
+        /// <summary>The point the crosshair is drawn at (data coordinates: row index, value), or null for none.</summary>
         public LvcPoint? ChartClickedPoint
         {
             get => chartClickedPoint;
@@ -123,13 +125,16 @@ namespace LiveChartsCore.SkiaSharpView.WPF
             {
                 drawing = false;
             }
-            if (chartClickedPoint is LvcPoint point && chart.CoreChart is CartesianChartEngine core)
+            if (chartClickedPoint is LvcPoint point && chart.CoreChart is CartesianChartEngine core
+                && core.XAxes.Length > 0 && core.YAxes.Length > 0)
             {
                 var pen = new Pen(Foreground ?? Brushes.Gray, 1);
                 LvcPoint location = core.DrawMarginLocation;
                 LvcSize size = core.DrawMarginSize;
-                drawingContext.DrawLine(pen, new Point(point.X, location.Y), new Point(point.X, location.Y + size.Height));
-                drawingContext.DrawLine(pen, new Point(location.X, point.Y), new Point(location.X + size.Width, point.Y));
+                double x = core.XAxes[0].GetNextScaler(core).ToPixels(point.X);
+                double y = core.YAxes[0].GetNextScaler(core).ToPixels(point.Y);
+                drawingContext.DrawLine(pen, new Point(x, location.Y), new Point(x, location.Y + size.Height));
+                drawingContext.DrawLine(pen, new Point(location.X, y), new Point(location.X + size.Width, y));
             }
         }
     }

@@ -55,6 +55,17 @@ namespace MelsaVel.App.Tests
             Assert.Equal("  a", input.Copy());
             input.MouseDown(3, false, 2);
             Assert.Equal((2, 3), (input.Anchor, input.Caret));
+
+            // the caret keys an open completion window watches (it closes once the caret leaves the word it
+            // completes, here 7..9): Left stays in the word, Home leaves it, End goes to the line's end
+            document.Text = "SELECT na\nFROM t";
+            input = new TextAreaInput(document, 9, 9);
+            input.KeyDown(Key.Left, ModifierKeys.None);
+            Assert.Equal(8, input.Caret);
+            input.KeyDown(Key.Home, ModifierKeys.None);
+            Assert.Equal(0, input.Caret);
+            input.KeyDown(Key.End, ModifierKeys.None);
+            Assert.Equal(9, input.Caret);
         }
     }
 }

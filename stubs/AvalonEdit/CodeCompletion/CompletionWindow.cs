@@ -1,11 +1,14 @@
 // Stands in for AvalonEdit's code completion (CompletionWindow, CompletionList, CompletionListBox,
 // ICompletionData; DoCompleteHandler is the app's modified copy's): a popup window, opened below the caret,
 // listing items that replace the range [StartOffset, EndOffset) of the text area's document when one is chosen.
+// It closes by itself when the caret leaves that range or the keyboard focus leaves the editor for another place.
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
@@ -26,6 +29,23 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
     /// <summary>The list box of a completion list.</summary>
     public class CompletionListBox : ListBox
     {
+        /// <summary>A row shows the item's Text, and its Content (the app's note: data type, schema, ...) dimmed at the right.</summary>
+        public CompletionListBox()
+        {
+            var note = new FrameworkElementFactory(typeof(ContentPresenter));
+            note.SetValue(DockPanel.DockProperty, Dock.Right);
+            note.SetValue(FrameworkElement.MarginProperty, new Thickness(12, 0, 0, 0));
+            note.SetValue(UIElement.OpacityProperty, 0.6);
+            note.SetBinding(ContentPresenter.ContentProperty, new Binding("Content"));
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+            text.SetBinding(TextBlock.TextProperty, new Binding("Text"));
+            var row = new FrameworkElementFactory(typeof(DockPanel));
+            row.AppendChild(note);
+            row.AppendChild(text);
+            ItemTemplate = new DataTemplate { VisualTree = row };
+        }
+
         /// <summary>Selects the item at <paramref name="index"/> (clamped to the items) and scrolls it into view.</summary>
         public void SelectIndex(int index)
         {
@@ -50,6 +70,7 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
     {
         private readonly TextArea textArea;
         private readonly CompletionList completionList = new CompletionList();
+        private bool closed;
 
         public CompletionWindow(TextArea textArea)
         {
@@ -61,7 +82,10 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             Content = completionList.ListBox;
             completionList.ListBox.MouseDoubleClick += (sender, e) => RequestInsertion(e);
             textArea.PreviewKeyDown += TextAreaPreviewKeyDown;
-            textArea.Document.Changed += DocumentChanged;
+            textArea.Document.Changing += DocumentChanging;
+            textArea.TACaretPositionChanged += CaretMoved;
+            textArea.LostKeyboardFocus += FocusMoved;
+            Deactivated += FocusMoved;
             PlaceBelowCaret();
         }
 
@@ -123,21 +147,41 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
                 int end = Math.Max(start, Math.Min(EndOffset, textArea.Document.TextLength));
                 item.Complete(textArea, new AnchorSegment(textArea.Document, start, end - start), e);
             }
-            Close();
+            if (!closed) Close();
         }
 
-        // Typing inside the range moves its end; a change before it moves both ends.
-        private void DocumentChanged(object sender, DocumentChangeEventArgs e)
+        // Typing inside the range moves its end; a change before it moves both ends. This runs before the
+        // change moves the caret, so a caret that types on stays in the range.
+        private void DocumentChanging(object sender, DocumentChangeEventArgs e)
         {
             StartOffset = TextSegment.MoveOffset(StartOffset, e.Offset, e.RemovalLength, e.InsertionLength, false);
             EndOffset = TextSegment.MoveOffset(EndOffset, e.Offset, e.RemovalLength, e.InsertionLength, true);
         }
 
+        // A caret key or a click that takes the caret out of the range ends the completion.
+        private void CaretMoved()
+        {
+            int caret = textArea.DefaultCaret().Offset;
+            if (!closed && (caret < StartOffset || caret > EndOffset)) Close();
+        }
+
+        // The focus leaving the editor for anything but this window ends the completion. It is looked at once the
+        // focus has settled: a click on the list first takes it out of the editor, then into this window.
+        private void FocusMoved(object sender, EventArgs e)
+        {
+            Dispatcher.BeginInvoke(new Action(() => {
+                if (!closed && !textArea.IsKeyboardFocusWithin && !IsKeyboardFocusWithin && !IsActive) Close();
+            }), DispatcherPriority.Background);
+        }
+
         protected override void OnClosed(EventArgs e)
         {
+            closed = true;
             textArea.PreviewKeyDown -= TextAreaPreviewKeyDown;
+            textArea.TACaretPositionChanged -= CaretMoved;
+            textArea.LostKeyboardFocus -= FocusMoved;
             if (textArea.Document != null)
-                textArea.Document.Changed -= DocumentChanged;
+                textArea.Document.Changing -= DocumentChanging;
             base.OnClosed(e);
         }
     }
