@@ -4,7 +4,8 @@
 # folder on 127.0.0.1 only, with the user, password and database the tests sign in with, and stops them
 # when the run ends.
 # The tests find them at these ports:
-#   MariaDB 127.0.0.1:33061, PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791,
+#   MariaDB 127.0.0.1:33061 (without TLS) and 127.0.0.1:33062 (TLS, a certificate signed by itself),
+#   PostgreSQL 127.0.0.1:54321, Redis 127.0.0.1:63791,
 #   moto (local DynamoDB, any region/key/secret) 127.0.0.1:50051
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
 #   OpenSSH 127.0.0.1:2222: root signs in with the keys made in the folder MELSAVEL_SSH_DIR
@@ -21,6 +22,7 @@
 
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
+command -v openssl >/dev/null || need+=(openssl)
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || need+=(postgresql)
 command -v redis-server >/dev/null || need+=(redis-server)
 for pkg in libmongoc-1.0-0 libbson-1.0-0 python3-bson; do dpkg -s "$pkg" >/dev/null 2>&1 || need+=("$pkg"); done
@@ -33,6 +35,7 @@ servers=$(mktemp -d /tmp/melsavel-servers.XXXXXX)
 chmod 755 "$servers"
 stop_servers() {
   [ -f "$servers/mariadb.pid" ] && kill "$(cat "$servers/mariadb.pid")" 2>/dev/null
+  [ -f "$servers/mariadb-tls.pid" ] && kill "$(cat "$servers/mariadb-tls.pid")" 2>/dev/null
   [ -d "$servers/pg" ] && su postgres -s /bin/sh -c "$pgbin/pg_ctl -D '$servers/pg' -m fast stop" >/dev/null 2>&1
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
@@ -47,10 +50,18 @@ trap stop_servers EXIT
 # MariaDB
 mariadb-install-db --user=root --datadir="$servers/mariadb" --auth-root-authentication-method=socket >/dev/null 2>&1
 mariadbd --user=root --datadir="$servers/mariadb" --bind-address=127.0.0.1 --port=33061 \
-  --socket="$servers/mariadb.sock" --pid-file="$servers/mariadb.pid" --skip-log-bin >"$servers/mariadb.log" 2>&1 &
+  --socket="$servers/mariadb.sock" --pid-file="$servers/mariadb.pid" --skip-log-bin --skip-ssl >"$servers/mariadb.log" 2>&1 &
 for _ in $(seq 60); do [ -S "$servers/mariadb.sock" ] && break; sleep 0.5; done
 mariadb --socket="$servers/mariadb.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass';
   CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
+# The same with TLS on (the SSL mode tests), its certificate made here and signed by itself
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=melsa-test -keyout "$servers/mariadb-tls.key" -out "$servers/mariadb-tls.crt" 2>/dev/null
+mariadb-install-db --user=root --datadir="$servers/mariadb-tls" --auth-root-authentication-method=socket >/dev/null 2>&1
+mariadbd --user=root --datadir="$servers/mariadb-tls" --bind-address=127.0.0.1 --port=33062 --ssl-cert="$servers/mariadb-tls.crt" --ssl-key="$servers/mariadb-tls.key" \
+  --socket="$servers/mariadb-tls.sock" --pid-file="$servers/mariadb-tls.pid" --skip-log-bin >"$servers/mariadb-tls.log" 2>&1 &
+for _ in $(seq 60); do [ -S "$servers/mariadb-tls.sock" ] && break; sleep 0.5; done
+mariadb --socket="$servers/mariadb-tls.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass'; CREATE DATABASE shop;
+  GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
 
 # PostgreSQL (it does not run as root)
 pgbin=$(dirname "$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1)")

@@ -102,6 +102,36 @@ namespace MelsaVel.App.Tests
             Assert.Contains("Access denied for user 'melsa'@", database.LastError());
         }
 
+        /// <summary>
+        /// The SSL mode as the form saves it (0 PREFERRED, 1 DISABLED, 2 REQUIRED, ...). Against the
+        /// server with TLS (33062, its certificate signed by itself): PREFERRED and REQUIRED connect
+        /// over TLS without checking the certificate, DISABLED in plain text (ServerInfo names the TLS
+        /// version only when it is on). Against the server without TLS (33061): PREFERRED and DISABLED
+        /// connect, REQUIRED is refused.
+        /// </summary>
+        [Theory]
+        [InlineData("MariaDB")]
+        [InlineData("MySQL")]
+        public void SslModeIsTheOneThePickedItemNames(string driver)
+        {
+            foreach (var (port, mode, tls) in new[] { ("33062", 0, true), ("33062", 1, false), ("33062", 2, true),
+                ("33061", 0, false), ("33061", 1, false), ("33061", 2, false) })
+            {
+                var database = Create(driver);
+                opened.Add(database);
+                var ok = database.Connect(new ConnectionParams("127.0.0.1", port, mode, 0, new List<object>(), "", false,
+                    "melsa", "melsa-pass", "shop", "", "", "", "", 0, new List<string>(), "", "", 0));
+                if (port == "33061" && mode == 2)
+                {
+                    Assert.False(ok);
+                    Assert.Contains("SSL is required", database.LastError());
+                    continue;
+                }
+                Assert.True(ok, port + " mode " + mode + ": " + database.LastError());
+                Assert.Equal((port, mode, tls), (port, mode, database.ServerInfo().Contains(" : TLS")));
+            }
+        }
+
         [Theory]
         [InlineData("MariaDB")]
         [InlineData("MySQL")]

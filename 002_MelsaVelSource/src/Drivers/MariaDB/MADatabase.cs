@@ -271,18 +271,12 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         }
 
         // Possible TLS values: 0=PREFERRED, 1=DISABLED, 2=REQUIRED, 3=VERIFY_CA, 4=VERIFY_IDENTITY.
+        // Any mode but DISABLED uses TLS; only VERIFY_IDENTITY has the server certificate checked.
         var mode = 1;
-        switch (p.TLSMode)
-        {
-            case 1:
-                mysql_options(mysql, mysql_option.MYSQL_OPT_SSL_ENFORCE, ref mode);
-                break;
-            case 2:
-                mysql_options(mysql, mysql_option.MYSQL_OPT_SSL_VERIFY_SERVER_CERT, ref mode);
-                break;
-            default:
-                break;
-        }
+        if (p.TLSMode != 1)
+            mysql_options(mysql, mysql_option.MYSQL_OPT_SSL_ENFORCE, ref mode);
+        if (p.TLSMode == 4)
+            mysql_options(mysql, mysql_option.MYSQL_OPT_SSL_VERIFY_SERVER_CERT, ref mode);
 
         string? openPath = null;
         // TLSPaths is read by position: index 0 is the key, 1 the certificate and 2 the CA. A
@@ -324,6 +318,14 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         // The temporary folder used for the TLS files is removed once the connect call has
         // returned, so the library must have read the files by then.
         SyncFiles.RemoveNativeOpenFolder(openPath);
+        // The library falls back to plain text when the server has no TLS: the modes from REQUIRED
+        // on are refused then.
+        if (ok && p.TLSMode >= 2 && mysql_get_ssl_cipher(mysql) == IntPtr.Zero)
+        {
+            mysql_close(mysql);
+            _LocalError = "TLS/SSL error: SSL is required, but the server does not support it";
+            return false;
+        }
         // The connection object is created even when connect fails, so LastError then reads the
         // native error and not _LocalError.
         _connection = new MAConnection { Pt = mysql, IsBusy = false };
