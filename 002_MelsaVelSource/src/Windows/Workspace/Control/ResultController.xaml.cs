@@ -2300,11 +2300,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (Chart.CoreChart is not CartesianChartEngine cartesian) return;
 
 
-                var xScale = XAxes[0].GetNextScaler(cartesian);
-                var yScale = YAxes[0].GetNextScaler(cartesian);
-
-                var xValue = xScale.ToChartValues(value.Value.X);
-                var yValue = yScale.ToChartValues(value.Value.Y);
+                // The point is already in data coordinates (FindNearestLvcPointAt).
+                var xValue = value.Value.X;
+                var yValue = value.Value.Y;
 
                 var xValueStr = xValue.ToString("0.0");
                 var yValueStr = yValue.ToString("0.0");
