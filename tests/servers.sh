@@ -9,13 +9,14 @@
 #   user melsa, password melsa-pass, database shop (MariaDB and PostgreSQL)
 #   OpenSSH 127.0.0.1:2222: root signs in with the keys made in the folder MELSAVEL_SSH_DIR
 #   (client_key, client_key_enc with passphrase melsa-key-pass; other_key is refused)
-#   ClickHouse (Debian's clickhouse-server 18.16) HTTP 127.0.0.1:8124, native TCP 127.0.0.1:9001
-#   (not 8123/9000; no interserver port): user default without password, user melsa with melsa-pass
 # and the stand-ins of stubs/ (Python; Debian's libmongoc/libbson for the Mongo driver, python3-bson
-# for the MongoDB stand-in, installed when missing):
+# for the MongoDB stand-in, installed when missing; Node for ClickHouse, npm's chdb installed when
+# missing into a cache kept between runs, so a run without network finds it once a run with it
+# installed it):
+#   ClickHouse's HTTP interface 127.0.0.1:8124 (not 8123) over one chdb session with its data in the
+#   temp folder, for both ClickHouse drivers: user default without password, user melsa with melsa-pass
 #   MongoDB stand-in 127.0.0.1:27018 (no sign-in), BigQuery stand-in 127.0.0.1:19050 (REST v2 under
-#   /bigquery/v2/, its token endpoint /token takes any service account key), and a front for the
-#   HTTP ClickHouse driver 127.0.0.1:8125 that hands its queries to the ClickHouse above;
+#   /bigquery/v2/, its token endpoint /token takes any service account key);
 #   InfluxDB 3 127.0.0.1:18181 (token melsa-token), libSQL/Hrana over HTTP 127.0.0.1:18080 (token
 #   melsa-token, one SQLite file), Elasticsearch 127.0.0.1:19200 (user melsa, password melsa-pass)
 
@@ -37,8 +38,7 @@ stop_servers() {
   redis-cli -h 127.0.0.1 -p 63791 shutdown nosave >/dev/null 2>&1
   [ -f "$servers/moto.pid" ] && kill "$(cat "$servers/moto.pid")" 2>/dev/null
   [ -f "$servers/ssh/sshd.pid" ] && kill "$(cat "$servers/ssh/sshd.pid")" 2>/dev/null
-  [ -f "$servers/clickhouse/server.pid" ] && kill "$(cat "$servers/clickhouse/server.pid")" 2>/dev/null
-  for stub in mongo bigquery clickhouse-front influxdb3 libsql elasticsearch; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
+  for stub in mongo bigquery clickhouse influxdb3 libsql elasticsearch; do [ -f "$servers/$stub.pid" ] && kill "$(cat "$servers/$stub.pid")" 2>/dev/null; done
   sleep 1
   rm -rf "$servers"
 }
@@ -96,49 +96,18 @@ CONF
 /usr/sbin/sshd -f "$servers/ssh/sshd_config" -E "$servers/ssh/sshd.log"
 export MELSAVEL_SSH_DIR="$servers/ssh"
 
-# ClickHouse (Debian's clickhouse-server 18.16): a minimal config in the temp folder, listening on
-# 127.0.0.1 only, HTTP 8124 and native TCP 9001; no interserver port is configured, so none opens.
-command -v /usr/sbin/clickhouse-server >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -qq clickhouse-server >/dev/null 2>&1 || { apt-get update -qq >/dev/null && apt-get install -y -qq clickhouse-server >/dev/null; }; }
-mkdir -p "$servers/clickhouse"
-cat >"$servers/clickhouse/config.xml" <<CONF
-<?xml version="1.0"?>
-<yandex>
-    <logger><level>warning</level><log>$servers/clickhouse/server.log</log><errorlog>$servers/clickhouse/server.err.log</errorlog></logger>
-    <listen_host>127.0.0.1</listen_host>
-    <http_port>8124</http_port>
-    <tcp_port>9001</tcp_port>
-    <path>$servers/clickhouse/data/</path>
-    <tmp_path>$servers/clickhouse/tmp/</tmp_path>
-    <users_config>users.xml</users_config>
-    <default_profile>default</default_profile>
-    <default_database>default</default_database>
-    <mark_cache_size>5368709120</mark_cache_size>
-</yandex>
-CONF
-cat >"$servers/clickhouse/users.xml" <<CONF
-<?xml version="1.0"?>
-<yandex>
-    <profiles><default/></profiles>
-    <quotas><default/></quotas>
-    <users>
-        <default><password></password><networks><ip>127.0.0.1</ip></networks><profile>default</profile><quota>default</quota></default>
-        <melsa><password>melsa-pass</password><networks><ip>127.0.0.1</ip></networks><profile>default</profile><quota>default</quota></melsa>
-    </users>
-</yandex>
-CONF
-/usr/sbin/clickhouse-server --config-file="$servers/clickhouse/config.xml" >"$servers/clickhouse/stdout.log" 2>&1 &
-echo $! >"$servers/clickhouse/server.pid"
-for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/8124) 2>/dev/null && break; sleep 0.5; done
-
 # The stand-ins of stubs/ for servers no registry here serves (each file's top says what it stands
-# in for), run by Debian's python3 (it has python3-bson).
+# in for), run by Debian's python3 (it has python3-bson), and ClickHouse's by Node over npm's chdb.
 stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs" && pwd)"
+chdb="${XDG_CACHE_HOME:-$HOME/.cache}/melsavel/chdb-3.4.0"
+[ -d "$chdb/node_modules/chdb" ] || npm install --loglevel=error --prefix "$chdb" --no-save --no-package-lock chdb@3.4.0 >/dev/null
+mkdir "$servers/clickhouse"
+NODE_PATH="$chdb/node_modules" node "$stubs/ClickHouseServer/server.js" 8124 "$servers/clickhouse" >"$servers/clickhouse.log" 2>&1 & echo $! >"$servers/clickhouse.pid"
 /usr/bin/python3 "$stubs/MongoServer/server.py" 27018 >"$servers/mongo.log" 2>&1 & echo $! >"$servers/mongo.pid"
 /usr/bin/python3 "$stubs/BigQueryServer/server.py" 19050 >"$servers/bigquery.log" 2>&1 & echo $! >"$servers/bigquery.pid"
-/usr/bin/python3 "$stubs/ClickHouseHttpFront/front.py" 8125 http://127.0.0.1:8124/ >"$servers/clickhouse-front.log" 2>&1 & echo $! >"$servers/clickhouse-front.pid"
 /usr/bin/python3 "$stubs/InfluxDB3Server/server.py" 18181 melsa-token >"$servers/influxdb3.log" 2>&1 & echo $! >"$servers/influxdb3.pid"
 /usr/bin/python3 "$stubs/LibSQLServer/server.py" 18080 "$servers/libsql.db" melsa-token >"$servers/libsql.log" 2>&1 & echo $! >"$servers/libsql.pid"
 /usr/bin/python3 "$stubs/ElasticsearchServer/server.py" 19200 melsa melsa-pass >"$servers/elasticsearch.log" 2>&1 & echo $! >"$servers/elasticsearch.pid"
-for port in 27018 19050 8125 18181 18080 19200; do
+for port in 27018 19050 8124 18181 18080 19200; do
   for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.25; done
 done

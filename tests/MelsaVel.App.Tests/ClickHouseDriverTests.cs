@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using MelsaVel.Source.Drivers.ClickHouse;
 using MelsaVel.Source.Drivers.SQL.Base;
@@ -14,22 +13,15 @@ using Xunit;
 namespace MelsaVel.App.Tests
 {
     /// <summary>
-    /// The ClickHouse driver against Debian's clickhouse-server 18.16 (HTTP 127.0.0.1:8124,
-    /// tests/servers.sh), through the session the way DatabaseService.Connect's direct branch sets
-    /// it up: the driver InitDatabase picks for SQLDriver.ClickHouse with DriverVersion 0 (new
-    /// CHDatabase, over the ClickHouse.Ado stand-in), Connect with the ConnectionParams built from the
-    /// connection, then the service's own ExecuteQuery, streamed as the query editor runs it.
-    /// What 18.16 cannot reach: CHDatabase reads rows through ClickHouse.Client, which asks for the
-    /// RowBinaryWithNamesAndTypes format that 18.16 does not have, so every row-returning statement
-    /// (a SELECT, the server version, the sidebar's SHOW DATABASES and system.tables listings) fails
-    /// there with "Unknown format RowBinaryWithNamesAndTypes"; the rows written are read back through
-    /// ClickHouse's own HTTP interface instead. The HTTP driver (DriverVersion 1, HTTPCHDatabase) asks
-    /// for JSONCompact by the X-ClickHouse-Format header, which 18.16 ignores (it answers
-    /// TabSeparated); it is tested through a front that sets the format (ClickHouseHttpDriverTests).
+    /// The ClickHouse driver against the ClickHouse stand-in (HTTP 127.0.0.1:8124, stubs/ClickHouseServer
+    /// over npm's chdb, started by tests/servers.sh), through the session the way DatabaseService.Connect's
+    /// direct branch sets it up: the driver InitDatabase picks for SQLDriver.ClickHouse with DriverVersion 0
+    /// (new CHDatabase, over the ClickHouse.Ado stand-in and ClickHouse.Client), Connect with the
+    /// ConnectionParams built from the connection, then the service's own ExecuteQuery, streamed as the
+    /// query editor runs it, and ReloadData as the workspace loads the sidebar of the database it opens.
     /// </summary>
     public class ClickHouseDriverTests : IDisposable
     {
-        private const string HttpUrl = "http://127.0.0.1:8124/";
         private readonly string db = "s2ch_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         private readonly DatabaseService service = new DatabaseService(new Connection { DriverName = "ClickHouse", DriverVersion = 0 });
         private readonly CHDatabase database = new CHDatabase();
@@ -43,7 +35,7 @@ namespace MelsaVel.App.Tests
         {
             Assert.True(database.Connect(Params("melsa-pass")), database.LastError());
             service.database = database;
-            // Connect already read the version (a failure on 18.16): the connection must be free again.
+            // Connect already read the version: the connection must be free again.
             var created = Bounded(() => database.CreateDatabase(db, "", ""));
             Assert.True(created.IsCompleted, "CREATE DATABASE never finished");
             Assert.True(created.Result.IsOk, created.Result.Message);
@@ -52,16 +44,17 @@ namespace MelsaVel.App.Tests
 
         /// <summary>
         /// A statement the way the query editor runs it: streamed, compact rows, until the finished
-        /// call. A connection whose lock a failure kept would never finish: the wait is bounded.
+        /// call, each call's rows taken as it comes (the driver hands the next rows in the same
+        /// result). A connection whose lock a failure kept would never finish: the wait is bounded.
         /// </summary>
-        private List<(bool finished, QueryResultInterface result)> Stream(string sql)
+        private List<(bool finished, QueryResultInterface result, List<RowInterface> rows)> Stream(string sql)
         {
-            var batches = new List<(bool, QueryResultInterface)>();
+            var batches = new List<(bool, QueryResultInterface, List<RowInterface>)>();
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             service.ExecuteQuery(new QueryParams(sql, QueryType.Data, "", null, QuerySyntax.Command) { UseCompactRows = true },
                 (finished, result) =>
                 {
-                    lock (batches) batches.Add((finished, result));
+                    lock (batches) batches.Add((finished, result, result.Rows.ToList()));
                     if (finished) done.TrySetResult(true);
                 });
             Assert.True(done.Task.Wait(TimeSpan.FromSeconds(10)), "the statement never finished: " + sql);
@@ -84,17 +77,6 @@ namespace MelsaVel.App.Tests
             return run;
         }
 
-        /// <summary>Reads through ClickHouse's own HTTP interface (TabSeparated), past the driver.</summary>
-        private static string ServerSide(string sql)
-        {
-            using var http = new HttpClient();
-            using var request = new HttpRequestMessage(HttpMethod.Post, HttpUrl) { Content = new StringContent(sql) };
-            request.Headers.Add("X-ClickHouse-User", "melsa");
-            request.Headers.Add("X-ClickHouse-Key", "melsa-pass");
-            using var response = http.Send(request);
-            return response.Content.ReadAsStringAsync().Result;
-        }
-
         public void Dispose()
         {
             if (opened)
@@ -107,7 +89,7 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
-        public void CreateAndInsertRunThroughTheEditorsStreamAndReachTheServer()
+        public void CreateInsertAndSelectRunThroughTheEditorsStream()
         {
             Open();
             var create = Stream("CREATE TABLE " + db + ".people (id UInt32, name Nullable(String), price Nullable(Decimal(8, 2)), seen Nullable(Date)) ENGINE = MergeTree ORDER BY id;");
@@ -120,15 +102,33 @@ namespace MelsaVel.App.Tests
             Assert.Equal(0, done.result.Status);
             Assert.Equal("Ok", done.result.Message);
 
-            Assert.Equal("1\tZoë Ünal 東京\t12.50\t2026-03-04\n2\t\\N\t\\N\t\\N\n",
-                ServerSide("SELECT id, name, price, seen FROM " + db + ".people ORDER BY id"));
+            var select = Stream("SELECT id, name, price, seen FROM " + db + ".people ORDER BY id;");
+            Assert.True(select.Last().finished);
+            Assert.All(select, batch => Assert.Equal(0, batch.result.Status));
+            var result = select.Last().result;
+            Assert.Equal(new[] { "id", "name", "price", "seen" }, result.Columns.Select(c => c.Name));
+            var rows = select.SelectMany(batch => batch.rows).Select(r => (r.Raw("id"), r.Raw("name"), r.Raw("price"), r.Raw("seen")));
+            Assert.Equal(new[] { ("1", "Zoë Ünal 東京", "12.50", "2026-03-04"), ("2", null, null, null) }, rows);
+        }
+
+        /// <summary>The sidebar, as the workspace opens a database: its tables through the driver's table list.</summary>
+        [Fact]
+        public void SidebarListsTheOpenedDatabasesTables()
+        {
+            Open();
+            Assert.Equal(0, Run("CREATE TABLE " + db + ".orders (id UInt32) ENGINE = MergeTree ORDER BY id;").Status);
+            Assert.Equal(0, Run("CREATE VIEW " + db + ".big_orders AS SELECT id FROM " + db + ".orders WHERE id > 10;").Status);
+            service.DatabaseName = db;
+            service.ReloadData();
+            Assert.Contains(db, service.Databases.Select(d => d.Name));
+            Assert.Equal(new[] { ("big_orders", "view"), ("orders", "table") }, service.Tables.Select(t => (t.Name, t.Type)));
         }
 
         [Fact]
         public void WrongPasswordFailsWithTheServersMessage()
         {
             Assert.False(database.Connect(Params("not-the-pass")));
-            Assert.Contains("Wrong password for user melsa", database.LastError());
+            Assert.Contains("melsa: Authentication failed: password is incorrect", database.LastError());
         }
 
         [Fact]
@@ -139,17 +139,17 @@ namespace MelsaVel.App.Tests
             var streamed = Stream("SELEC 1;").Single();
             Assert.True(streamed.finished);
             Assert.Equal(1, streamed.result.Status);
-            Assert.Contains("Syntax error: failed at position 1", streamed.result.Message);
+            Assert.StartsWith("Code: 62. DB::Exception: Syntax error: failed at position 1 (SELEC)", streamed.result.Message);
 
             // Through the plain call the screens use.
             var plain = Run("INSERT INTO " + db + ".nosuch VALUES (1);");
             Assert.Equal(1, plain.Status);
-            Assert.Contains("Table " + db + ".nosuch doesn't exist", plain.Message);
+            Assert.StartsWith("Code: 60. DB::Exception: Table " + db + ".nosuch does not exist. (UNKNOWN_TABLE)", plain.Message);
 
             // Each failure gave the connection's lock back: the next statements run.
             Assert.Equal(0, Run("CREATE TABLE " + db + ".after (id UInt8) ENGINE = Memory;").Status);
             Assert.Equal(0, Stream("INSERT INTO " + db + ".after VALUES (7);").Single().result.Status);
-            Assert.Equal("7\n", ServerSide("SELECT id FROM " + db + ".after"));
+            Assert.Equal("7", Stream("SELECT id FROM " + db + ".after;").SelectMany(batch => batch.rows).Single().Raw("id"));
         }
     }
 }
