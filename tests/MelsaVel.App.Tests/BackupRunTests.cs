@@ -220,7 +220,7 @@ namespace MelsaVel.App.Tests
             var folder = NewFolder();
             var lockInfo = new ProcessStartInfo("psql") { UseShellExecute = false, RedirectStandardOutput = true };
             foreach (var argument in new[] { "-h", "127.0.0.1", "-p", "54321", "-U", "melsa", "-d", BackupRunDatabases.Source, "-c",
-                "BEGIN; LOCK TABLE items IN ACCESS EXCLUSIVE MODE; SELECT pg_sleep(2); COMMIT;" })
+                "BEGIN; LOCK TABLE items IN ACCESS EXCLUSIVE MODE; SELECT pg_sleep(6); COMMIT;" })
                 lockInfo.ArgumentList.Add(argument);
             lockInfo.Environment["PGPASSWORD"] = "melsa-pass";
             using var holder = Process.Start(lockInfo);
@@ -234,7 +234,11 @@ namespace MelsaVel.App.Tests
             try
             {
                 var work = dump.WorkFolders.Single();
-                var pid = ToolsRunningIn(work).Single();
+                // The tool starts a moment after the call (longer on a busy machine) and waits for the lock.
+                List<int> tools;
+                for (clock.Restart(); (tools = ToolsRunningIn(work)).Count == 0; Thread.Sleep(20))
+                    Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), "the dump tool did not start");
+                var pid = tools.Single();
                 var commandLine = File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0');
                 Assert.Contains("--no-password", commandLine);
                 Assert.Contains(commandLine, argument => argument.StartsWith("postgresql://melsa@127.0.0.1:54321/" + BackupRunDatabases.Source, StringComparison.Ordinal));
