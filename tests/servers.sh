@@ -47,21 +47,20 @@ stop_servers() {
 }
 trap stop_servers EXIT
 
-# MariaDB
-mariadb-install-db --user=root --datadir="$servers/mariadb" --auth-root-authentication-method=socket >/dev/null 2>&1
-mariadbd --user=root --datadir="$servers/mariadb" --bind-address=127.0.0.1 --port=33061 \
-  --socket="$servers/mariadb.sock" --pid-file="$servers/mariadb.pid" --skip-log-bin --skip-ssl >"$servers/mariadb.log" 2>&1 &
-for _ in $(seq 60); do [ -S "$servers/mariadb.sock" ] && break; sleep 0.5; done
-mariadb --socket="$servers/mariadb.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass';
-  CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
+# MariaDB: start_mariadb NAME PORT [server options] runs one in $servers/NAME, root signing in by socket
+start_mariadb() {
+  local name=$1 port=$2; shift 2
+  mariadb-install-db --user=root --datadir="$servers/$name" --auth-root-authentication-method=socket >/dev/null 2>&1
+  mariadbd --user=root --datadir="$servers/$name" --bind-address=127.0.0.1 --port="$port" \
+    --socket="$servers/$name.sock" --pid-file="$servers/$name.pid" --skip-log-bin "$@" >"$servers/$name.log" 2>&1 &
+  for _ in $(seq 60); do [ -S "$servers/$name.sock" ] && break; sleep 0.5; done
+  mariadb --socket="$servers/$name.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass';
+    CREATE DATABASE shop; GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
+}
+start_mariadb mariadb 33061 --skip-ssl
 # The same with TLS on (the SSL mode tests), its certificate made here and signed by itself
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=melsa-test -keyout "$servers/mariadb-tls.key" -out "$servers/mariadb-tls.crt" 2>/dev/null
-mariadb-install-db --user=root --datadir="$servers/mariadb-tls" --auth-root-authentication-method=socket >/dev/null 2>&1
-mariadbd --user=root --datadir="$servers/mariadb-tls" --bind-address=127.0.0.1 --port=33062 --ssl-cert="$servers/mariadb-tls.crt" --ssl-key="$servers/mariadb-tls.key" \
-  --socket="$servers/mariadb-tls.sock" --pid-file="$servers/mariadb-tls.pid" --skip-log-bin >"$servers/mariadb-tls.log" 2>&1 &
-for _ in $(seq 60); do [ -S "$servers/mariadb-tls.sock" ] && break; sleep 0.5; done
-mariadb --socket="$servers/mariadb-tls.sock" -uroot -e "CREATE USER 'melsa'@'127.0.0.1' IDENTIFIED BY 'melsa-pass'; CREATE DATABASE shop;
-  GRANT ALL ON *.* TO 'melsa'@'127.0.0.1' WITH GRANT OPTION;"
+start_mariadb mariadb-tls 33062 --ssl-cert="$servers/mariadb-tls.crt" --ssl-key="$servers/mariadb-tls.key"
 
 # PostgreSQL (it does not run as root)
 pgbin=$(dirname "$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1)")
