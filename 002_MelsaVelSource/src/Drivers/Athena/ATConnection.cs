@@ -89,13 +89,14 @@ namespace MelsaVel.Source.Drivers.Athena
         public void Execute(QueryParams q, ResultDelegate cb)
         {
             var client = Client;
-            // Only Command and Fetch text can be paged; everything else, including structure and
-            // creation requests, goes through the synchronous Execute and reaches the callback
+            // Only Command and Fetch text can be paged; everything else, including structure,
+            // creation and overview requests, goes through the synchronous Execute and reaches the callback
             // once as the final result.
             if (client == null || q.Type is not QueryType.Data and not QueryType.Fetch
                 || string.IsNullOrWhiteSpace(q.Raw)
                 || ATDatabase.StructureTable(q.Raw) != null
-                || q.Raw.StartsWith("-- MelsaVel joins the lines of the statement\n", StringComparison.Ordinal))
+                || q.Raw.StartsWith("-- MelsaVel joins the lines of the statement\n", StringComparison.Ordinal)
+                || q.Raw.StartsWith("-- MelsaVel reads the overview from the Athena catalog\n", StringComparison.Ordinal))
             {
                 cb(true, Execute(q));
                 return;
