@@ -351,11 +351,11 @@ namespace MelsaVel.Source.Drivers.BigQuery
 
                     func_section.Members = func_section.Members.OrderBy(o => o.Name).ToList();
                 }
-
-                // Tables are loaded through the conn argument, while functions use the free
-                // connection found above.
-                tables_section.Members = LoadTables(conn, databaseName, schemaName, lazyLoadItem);
             }
+
+            // Tables are loaded through the conn argument, while functions use the free
+            // connection found above.
+            tables_section.Members = LoadTables(conn, databaseName, schemaName, lazyLoadItem);
 
 
             List<SQLItemSection> sections = new List<SQLItemSection>()
@@ -555,14 +555,14 @@ namespace MelsaVel.Source.Drivers.BigQuery
                 conditionsForAll += " ORDER BY " + orderBy;
             }
 
-            // A negative limit or offset leaves out that clause. For example, offset 100 with
-            // limit 50 gives "LIMIT 50 OFFSET 100", and limit -1 with offset 0 gives "OFFSET 0"
-            // alone.
+            // A negative limit or offset leaves out that clause, and OFFSET is only added together
+            // with LIMIT. For example, offset 100 with limit 50 gives "LIMIT 50 OFFSET 100", and
+            // limit -1 with offset 0 gives neither clause.
             if (limit >= 0)
             {
                 conditionsForAll += string.Format(" LIMIT {0}", limit);
             }
-            if (offset >= 0)
+            if (limit >= 0 && offset >= 0)
             {
                 conditionsForAll += string.Format(" OFFSET {0}", offset);
             }
