@@ -441,9 +441,10 @@ namespace MelsaVel.Source.Drivers.Cassandra
             // e.g. one byte 0xFE gives 0xFF - 0xFE + 1 = 2, shown as -2.
             if ((*arr & 0x80) != 0)
             {
-                // Each '\xFF' char becomes one 0xFF byte in the ANSI copy, so the subtrahend has
+                // The buffer is filled with exactly size 0xFF bytes, so the subtrahend has
                 // exactly size bytes; this buffer must be freed after use.
-                IntPtr data = Marshal.StringToHGlobalAnsi(new string('\xFF', (int)size));
+                IntPtr data = Marshal.AllocHGlobal((int)size);
+                for (int k = 0; k < (int)size; k++) Marshal.WriteByte(data, k, 0xFF);
                 IntPtr sub = CSDatabase.BN_bin2bn((char*)data, size, IntPtr.Zero);
                 psu = CSDatabase.BN_bin2bn(arr, size, IntPtr.Zero);
                 char one = (char)1;
@@ -493,7 +494,7 @@ namespace MelsaVel.Source.Drivers.Cassandra
                 // i is where the point falls counting from the left, e.g. digits "12345" with
                 // scale 2 gives i = 3, so "123.45".
                 var i = data.Length - value.scale;
-                if (i <= 0)
+                if (i <= 0 || (i == 1 && data[0] == '-'))
                 {
                     // When the point would lie more than 20 places left of the digits, scientific
                     // form is used instead of padding; e.g. "5" with scale 30 gives i = -29 and
