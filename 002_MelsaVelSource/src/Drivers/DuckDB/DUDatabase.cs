@@ -403,9 +403,9 @@ namespace MelsaVel.Source.Drivers.DuckDB
                     + ";";
             }
 
-            // is_nullable is always NULL here, so TableCreationStatement never emits NOT NULL for
-            // rebuilt tables.
-            return "SELECT column_name, column_type as data_type, null as is_nullable, key, \"default\", \"extra\", column_name as \"Create Table\" FROM (DESCRIBE "
+            // is_nullable comes from DESCRIBE's "null" column (YES/NO), so TableCreationStatement
+            // emits NOT NULL for columns that carry it.
+            return "SELECT column_name, column_type as data_type, \"null\" as is_nullable, key, \"default\", \"extra\", column_name as \"Create Table\" FROM (DESCRIBE "
                 + QualifiedName(item, item.Name) + ");";
         }
 
@@ -1321,7 +1321,7 @@ namespace MelsaVel.Source.Drivers.DuckDB
         {
             // The foreign-key query is built from the bare table name, so keys are looked up
             // without a schema or catalog prefix.
-            return "SELECT id as constraint_name,\"table\" AS parent_name,\"to\" AS parent_column,\"from\" AS child_column,on_update,on_delete FROM pragma_foreign_key_list(" + StringUtils.DoubleQuote(item.Name) + ");";
+            return "SELECT cast(constraint_index AS VARCHAR) AS constraint_name, referenced_table AS parent_name, unnest(referenced_column_names) AS parent_column, unnest(constraint_column_names) AS child_column, '' AS on_update, '' AS on_delete FROM duckdb_constraints() WHERE constraint_type = 'FOREIGN KEY' AND table_name = " + DatabaseUtils.AddSingleQuote(item.Name) + ";";
         }
 
         public void LoadTableForeignKey(SQLItem item)
