@@ -223,7 +223,7 @@ internal class DUQueryResult : QueryResultInterface {
                 ));
             case "timetz":
                 var timeTz = reader.GetFieldValue<DuckDBTimeTz>(ordinal);
-                return new CellValue(timeTz.Offset.ToString(CultureInfo.InvariantCulture));
+                return new CellValue(FormatTimeTz(timeTz));
             case "struct":
                 return new CellValue(FormatJsonValue(
                     reader.GetValue(ordinal)
@@ -299,6 +299,14 @@ internal class DUQueryResult : QueryResultInterface {
         // One tick is 100 ns, so dividing by 10 gives microseconds, e.g. 15,000,000 ticks become
         // "1500000".
         return (time.Ticks / 10L).ToString(CultureInfo.InvariantCulture);
+    }
+
+    private static string FormatTimeTz(DuckDBTimeTz timeTz) {
+        // Time of day with microseconds, followed by the zone offset as +hh:mm or -hh:mm.
+        var offset = TimeSpan.FromSeconds(Math.Abs((long)timeTz.Offset));
+        return new TimeSpan(timeTz.Time.Ticks).ToString(@"hh\:mm\:ss\.ffffff", CultureInfo.InvariantCulture) +
+               (timeTz.Offset < 0 ? "-" : "+") +
+               offset.ToString(@"hh\:mm", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
