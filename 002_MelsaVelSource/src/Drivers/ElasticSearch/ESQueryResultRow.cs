@@ -26,8 +26,8 @@ public sealed class ESQueryResultRow: RowInterface {
 	/// A pin taken over by Merge wins over the loaded value. Because the pin is stored as a pair, a
 	/// merged null still overrides a loaded number instead of falling back to it.
 	/// </summary>
-	internal long? SequenceNumber => pendingConcurrency?.seq ?? loadedSequenceNumber;
-	internal long? PrimaryTerm => pendingConcurrency?.term ?? loadedPrimaryTerm;
+	internal long? SequenceNumber => pendingConcurrency.HasValue ? pendingConcurrency.Value.seq : loadedSequenceNumber;
+	internal long? PrimaryTerm => pendingConcurrency.HasValue ? pendingConcurrency.Value.term : loadedPrimaryTerm;
 	internal string InsertDocumentID { get; }
 	internal IReadOnlyDictionary<string, JsonNode?> OriginalValues => _originalValues;
 	/// <summary>
