@@ -401,12 +401,12 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
                 AddError(batchMessages, error);
                 result.Message = error.Message;
                 result.Status = 1;
-                result.Rows.Clear();
+                result.Rows = new List<RowInterface>();
                 callback(false, result);
                 return false;
             }
 
-            result.Rows.Clear();
+            result.Rows = new List<RowInterface>();
             return true;
         }
         
