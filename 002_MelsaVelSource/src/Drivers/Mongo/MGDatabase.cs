@@ -372,10 +372,13 @@ namespace MelsaVel.Source.Drivers.Mongo
                 return urlString.Replace($":{originalPort}", ":" + port);
             }
 
-            // With no port and no database, the tunnel port is simply appended after the host.
+            // With no port and no database, the tunnel port is inserted right after the host,
+            // ahead of any trailing slash or options.
             if (db == "")
             {
-                return urlString + ":" + port;
+                var schemeEnd = urlString.IndexOf("://", StringComparison.Ordinal);
+                var hostEnd = urlString.IndexOfAny(new[] { '/', '?' }, schemeEnd < 0 ? 0 : schemeEnd + 3);
+                return hostEnd < 0 ? urlString + ":" + port : urlString.Insert(hostEnd, ":" + port);
             }
             // With no port but a database, the port goes just before "/db". Each occurrence of "/"
             // + db in the string is affected.
