@@ -335,8 +335,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                 if (compactBuilder != null)
                 {
                     var compactRow = compactBuilder.CreateRow();
-                    // The database-list column is created with index 1, so the compact row uses
-                    // that index, while the plain row path stores the value under key 0.
+                    // The database-list column is created with index 0, so the compact row uses
+                    // that index, as the plain row path does when it stores the value under key 0.
                     compactRow.ImportField(res.Columns[0].Index, item);
                     rows.Add(compactRow);
                     continue;
@@ -365,7 +365,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             }
             else if (q.Type == QueryType.Database)
             {
-                ColumnData a = new ColumnData("name", 1, 0, -1, -1, DataType.MG_string, "", "", "", "");
+                ColumnData a = new ColumnData("name", 0, 0, -1, -1, DataType.MG_string, "", "", "", "");
                 return new List<ColumnInterface>() { a };
             }
             return new List<ColumnInterface>();
