@@ -139,7 +139,7 @@ namespace MelsaVel.Source.Drivers.MySQL
                 string orgDb = RowData.StringFromNativeUtf8(field.db);
                 int size = (int)field.length;
 
-                if (orgTables.Count == 0 || orgTables[0] != orgTable && orgDbs[0] != orgDb)
+                if (orgTables.Count == 0 || orgTables[0] != orgTable || orgDbs[0] != orgDb)
                 {
                     orgTables.Add(orgTable);
                     orgDbs.Add(orgDb);
