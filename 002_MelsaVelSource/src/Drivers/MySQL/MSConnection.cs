@@ -62,12 +62,12 @@ namespace MelsaVel.Source.Drivers.MySQL
                 // two UTF-8 bytes.
                 int len = System.Text.Encoding.UTF8.GetByteCount(q.Raw);
                 var bytes = System.Text.Encoding.UTF8.GetBytes(q.Raw);
-                MSDatabase.mysql_real_query(Pt, bytes, (uint)len);
                 if (Pt == IntPtr.Zero) return new MSQueryResult
                 {
                     Status = 1,
                     Message = "Error"
                 };
+                MSDatabase.mysql_real_query(Pt, bytes, (uint)len);
 
                 return new MSQueryResult(Pt);
             }
@@ -161,8 +161,8 @@ namespace MelsaVel.Source.Drivers.MySQL
             }
             catch
             {
-                // If escaping throws, the input is returned unescaped.
-                return value;
+                // If escaping throws, the exception is passed on to the caller.
+                throw;
             }
         }
 
