@@ -61,13 +61,13 @@ namespace MelsaVel.Source.Drivers.MySQL8 {
             try {
                 int qlen = Encoding.UTF8.GetByteCount(q.Raw);
                 byte[] queryBytes = Encoding.UTF8.GetBytes(q.Raw);
-                MS81Database.mysql_real_query(Pt, queryBytes, (uint)qlen);
                 if (Pt == IntPtr.Zero) {
                     return new MS81QueryResult() {
                         Status = 1,
                         Message = "Error"
                     };
                 } else {
+                    MS81Database.mysql_real_query(Pt, queryBytes, (uint)qlen);
                     return new MS81QueryResult(Pt);
                 }
             } catch (Exception e) {
@@ -155,6 +155,11 @@ namespace MelsaVel.Source.Drivers.MySQL8 {
 
                 // The return value is the escaped byte count, used as the length to decode.
                 int res = MS81Database.mysql_real_escape_string(Pt, qoutput, qinput, (uint)qlen);
+                // The library refuses with -1 when the server runs with NO_BACKSLASH_ESCAPES;
+                // there a backslash is plain text and a quote is escaped by doubling it.
+                if (res < 0) {
+                    return value.Replace("'", "''");
+                }
 
                 return Encoding.UTF8.GetString(qoutput, 0, res);
             } catch {
