@@ -314,6 +314,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
                 SyncFiles.RemoveNativeOpenFolder(nativeSecurityLocation);
                 // The connection object is created even when connecting fails, so LastError then
                 // reports the native error text rather than _LocalError.
+                Close();
                 _connection = new MS81Connection()
                 {
                     Pt = mysql,
@@ -419,6 +420,12 @@ namespace MelsaVel.Source.Drivers.MySQL8
 
         public void Close()
         {
+            if (_connection is MS81Connection conn && conn.Pt != IntPtr.Zero)
+            {
+                mysql_close(conn.Pt);
+                conn.Pt = IntPtr.Zero;
+            }
+            _connection = null!;
         }
 
         public bool Ping()
