@@ -324,7 +324,7 @@ internal class MS81QueryResult : QueryResultInterface, MultiResultSetQueryResult
             return rows;
         }
 
-        var row = MS81Database.mysql_fetch_row(res);
+        var row = size > 0 ? MS81Database.mysql_fetch_row(res) : IntPtr.Zero;
         var valueBuffer = new nint[columns.Count];
         var sizeBuffer = new int[columns.Count];
         var cnt = 0;
