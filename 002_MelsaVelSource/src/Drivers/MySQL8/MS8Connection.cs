@@ -69,6 +69,10 @@ internal class MS8Connection : ConnectionInterface, MultipleStatementsInterface
             // count. For example, "é" is 1 character but 2 bytes.
             var byteCount = Encoding.UTF8.GetByteCount(q.Raw);
             var bytes = Encoding.UTF8.GetBytes(q.Raw);
+            if (Pt == IntPtr.Zero)
+            {
+                return new MS8QueryResult { Status = 1, Message = "Error" };
+            }
             MS8Database.mysql_real_query(Pt, bytes, (uint)byteCount);
             return Pt == IntPtr.Zero ? new MS8QueryResult { Status = 1, Message = "Error" } : new MS8QueryResult(Pt);
         }
@@ -144,12 +148,16 @@ internal class MS8Connection : ConnectionInterface, MultipleStatementsInterface
             // output buffer is 2n+1. The returned length excludes that terminator.
             var buf = new byte[byteCount * 2 + 1];
             var len = MS8Database.mysql_real_escape_string(Pt, buf, bytes, (uint)byteCount);
+            // The library refuses with -1 when the server runs with NO_BACKSLASH_ESCAPES; there a
+            // backslash is plain text and a quote is escaped by doubling it.
+            if (len < 0)
+                return value.Replace("'", "''");
             return Encoding.UTF8.GetString(buf, 0, len);
         }
         catch
         {
-            // If escaping fails, the input comes back unescaped.
-            return value;
+            // If escaping fails, the error is passed on to the caller.
+            throw;
         }
     }
 
