@@ -828,7 +828,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
             // command-line tools, using the same path positions as Connect.
             var sslMode = "--ssl-mode=" + MySQLTls.CommandLineMode(p.TLSMode) + " ";
             var args = "";
-            if (p.TLSMode != (int)MySQLTlsMode.Disabled)
+            if (p.TLSMode != (int)MySQLTlsMode.Disabled && p.TLSPaths != null)
             {
                 for (int x = 0; x < p.TLSPaths.Count; x++)
                 {
@@ -2586,11 +2586,11 @@ namespace MelsaVel.Source.Drivers.MySQL8
                     List<string> parentSchemaList = new List<string>();
                     // A schema-qualified reference looks like `db`.`tbl`. Splitting on "`.`" gives
                     // [schema, table], and the schema becomes the parent schema. In that case the
-                    // table field keeps its raw, still-quoted text.
+                    // table field keeps only the table part.
                     if (mixParentTable.Contains("`.`"))
                     {
                         parentSchemaList = mixParentTable.Split(new string[] { @"`.`" }, StringSplitOptions.None).ToList();
-                        mixParentTable = parts.Count() > 2 ? parts[2].Trim() : "";
+                        mixParentTable = parentSchemaList.Last();
                     }
 
                     var childColumns = parts.Count() > 3 ? parts[3].Split(',').ToList() : new List<string>();
