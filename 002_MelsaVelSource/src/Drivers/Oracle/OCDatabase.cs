@@ -634,6 +634,10 @@ namespace MelsaVel.Source.Drivers.Oracle
         {
             var query = "SELECT c.constraint_name AS \"check_name\",c.search_condition_vc AS \"definition\",cc.column_name AS \"column_name\" FROM all_constraints c LEFT JOIN all_cons_columns cc ON cc.owner=c.owner AND cc.constraint_name=c.constraint_name AND cc.table_name=c.table_name WHERE c.owner=" + Quote(item.Schema) + " AND c.table_name=" + Quote(item.Name) + " AND c.constraint_type='C' ORDER BY c.constraint_name,cc.column_name";
             var result = connection.Execute(new QueryParams(query));
+            // SEARCH_CONDITION_VC exists only since 12.1. When the query fails, older servers are
+            // read through the SEARCH_CONDITION column instead.
+            if (result.Status != 0)
+                result = connection.Execute(new QueryParams(query.Replace("c.search_condition_vc", "c.search_condition")));
             var order = new List<string>();
             var defined = new Dictionary<string, string>();
             var columns = new Dictionary<string, List<string>>();
