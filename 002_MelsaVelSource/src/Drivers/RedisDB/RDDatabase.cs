@@ -990,6 +990,8 @@ namespace MelsaVel.Source.Drivers.RedisDB
                 string original = row.Raw("value") ?? "[]";
                 List<string> oldV = ArrayTransform(original);
                 List<string> newV = ArrayTransform(value);
+                if (newV.Count == 0 && new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray()) != "[]")
+                    return queries;
                 // The set diff compares elements as quoted strings. Removals come before
                 // additions.
                 var newItems = newV.FindAll(e => !oldV.Contains(e));
@@ -1016,6 +1018,8 @@ namespace MelsaVel.Source.Drivers.RedisDB
                 string original = row.Raw("value") ?? "[]";
                 List<Dictionary<string, string>> oldV = ZArrayTransform(original);
                 List<Dictionary<string, string>> newV = ZArrayTransform(value);
+                if (newV.Count == 0 && new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray()) != "[]")
+                    return queries;
                 // Compare value and score, not only value so the score can also be updated
                 List<Dictionary<string, string>> newItems = new List<Dictionary<string, string>>();
                 foreach (var nv in newV)
@@ -1179,6 +1183,8 @@ namespace MelsaVel.Source.Drivers.RedisDB
                 var original = row.Raw("value") ?? "{}";
                 var oldV = JsonTransform(original);
                 var newV = JsonTransform(value);
+                if (newV.Count == 0 && new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray()) != "{}")
+                    return queries;
                 var newItems = new Dictionary<string, object>();
                 foreach (var nv in newV)
                 {
