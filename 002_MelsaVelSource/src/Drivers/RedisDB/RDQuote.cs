@@ -16,7 +16,10 @@ namespace MelsaVel.Source.Drivers.RedisDB
         public static string DoubleQuote(string value)
         {
             // Only double quotes are escaped. A backslash already in the value is copied
-            // unchanged.
+            // unchanged; one at the end would escape the closing quote, so such a value is
+            // single-quoted instead.
+            if (value.EndsWith('\\') && !value.Contains("\\\""))
+                return "'" + value.Replace("'", "''") + "'";
             return "\"" + value.Replace("\"", "\\\"") + "\"";
         }
 
