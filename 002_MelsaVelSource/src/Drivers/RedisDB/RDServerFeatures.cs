@@ -179,6 +179,7 @@ namespace MelsaVel.Source.Drivers.RedisDB
                                 index += 1;
                                 break;
                             }
+                            queryString.Append(normalizedText[index]);
                             index += 1;
                         }
                         break;
