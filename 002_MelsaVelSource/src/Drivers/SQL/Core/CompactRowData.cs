@@ -482,6 +482,8 @@ namespace MelsaVel.Source.Drivers.SQL.Core
 
         public void UpdateHex(string hex, int index)
         {
+            EnsureSparseField(index);
+
             if (TryExtraField(index, out FieldData field))
             {
                 field.EditedData = hex;
