@@ -352,6 +352,7 @@ namespace MelsaVel.Source.Drivers.SQL.Core {
         }
 
         public void UpdateHex(string hex, int index) {
+            EnsureSparseField(index);
             FieldDataInterface field;
             if (!Fields.TryGetValue(index, out field)) {
                 return;
