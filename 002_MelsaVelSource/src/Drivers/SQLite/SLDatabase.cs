@@ -621,6 +621,10 @@ namespace MelsaVel.Source.Drivers.SQLite
             }
             if (offset >= 0)
             {
+                if (limit < 0)
+                {
+                    query += " LIMIT -1";
+                }
                 query += $" OFFSET {offset}";
             }
 
