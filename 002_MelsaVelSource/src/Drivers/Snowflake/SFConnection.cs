@@ -77,7 +77,7 @@ namespace MelsaVel.Source.Drivers.Snowflake
 
         public string Escape(string value)
         {
-            return value;
+            return value?.Replace("\\", "\\\\").Replace("'", "''");
         }
         
         /// <summary>
