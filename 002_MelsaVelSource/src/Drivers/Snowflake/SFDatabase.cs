@@ -36,7 +36,7 @@ namespace MelsaVel.Source.Drivers.Snowflake
             // "acme.eu-west-1" the account is "acme", and because a dot is present the full host
             // is sent as HOST.
             string[] hostParts = p.Host.Split('.');
-            string connectionString = $"ACCOUNT={hostParts[0]};USER={p.User};PASSWORD={p.Pass};MINPOOLSIZE=0";
+            string connectionString = $"ACCOUNT={hostParts[0]};{ConnPair("USER", p.User)};{ConnPair("PASSWORD", p.Pass)};MINPOOLSIZE=0";
 
             if (hostParts.Length > 1)
             {
@@ -48,17 +48,17 @@ namespace MelsaVel.Source.Drivers.Snowflake
 
             if (!string.IsNullOrWhiteSpace(p.DbUserRole))
             {
-                connectionString += $";ROLE={p.DbUserRole}";
+                connectionString += $";{ConnPair("ROLE", p.DbUserRole)}";
             }
 
             if (!string.IsNullOrWhiteSpace(p.Warehouse))
             {
-                connectionString += $";WAREHOUSE={p.Warehouse}";
+                connectionString += $";{ConnPair("WAREHOUSE", p.Warehouse)}";
             }
 
             if (!string.IsNullOrWhiteSpace(p.Authenticator))
             {
-                connectionString += $";AUTHENTICATOR={p.Authenticator}";
+                connectionString += $";{ConnPair("AUTHENTICATOR", p.Authenticator)}";
             }
             
             var sqlConn = new global::Snowflake.Data.Client.SnowflakeDbConnection();
@@ -90,6 +90,12 @@ namespace MelsaVel.Source.Drivers.Snowflake
             return state;
         }
 
+        private static string ConnPair(string key, string value)
+        {
+            var sb = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value);
+            return sb.ToString();
+        }
         /// <summary>
         /// Walks the exception chain and returns the deepest non-blank message, since that is
         /// usually the most specific cause. It falls back to the top message and then to a fixed
@@ -829,13 +835,13 @@ namespace MelsaVel.Source.Drivers.Snowflake
             );
         }
         /// <summary>
-        /// GET_DDL takes the item type and the name as string literals, so both are escaped with
-        /// Escape rather than double-quoted.
+        /// GET_DDL takes the item type and the name as string literals, so the double-quoted name
+        /// is escaped with Escape.
         /// </summary>
         public string TableCreationQuery(SQLItem item)
         {
             return
-            "SELECT GET_DDL('" + item.Type + "', '" + Escape(item.Schema) + '.' + Escape(item.Name) + "');";
+            "SELECT GET_DDL('" + item.Type + "', '" + Escape(NameForQuery(item)) + "');";
         }
         public List<string> TableCreationStatement(
             SQLItem item,
