@@ -347,7 +347,9 @@ public static class SQLTokenLexer
   private static bool IsOperator(string text, int index)
   {
     return index < text.Length
-           && (text[index] == '+' || text[index] == '-' || text[index] == '*' || text[index] == '/');
+           && (text[index] == '+' || text[index] == '-' || text[index] == '*' || text[index] == '/')
+           && !(index + 1 < text.Length
+                && ((text[index] == '-' && text[index + 1] == '-') || (text[index] == '/' && text[index + 1] == '*')));
   }
 
   private static int SnippetStartLength(string text, int index)
