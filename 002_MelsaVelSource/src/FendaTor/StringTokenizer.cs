@@ -193,7 +193,7 @@ namespace FendaTor
                 if (prevChar && currentChar == '/')
                 {
                     ReadNextChar();
-                    break;
+                    return;
                 }
                 prevChar = currentChar == '*';
             }
