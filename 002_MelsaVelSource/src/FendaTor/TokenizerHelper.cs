@@ -35,6 +35,11 @@ namespace FendaTor
 				lastIndex = t.Position + 1;
 			}
 
+			if (lastIndex < OriginalSQL.Length && !string.IsNullOrWhiteSpace(OriginalSQL.Substring(lastIndex)))
+			{
+				queries.Add(OriginalSQL.Substring(lastIndex));
+			}
+
 			return queries;
 		}
 
