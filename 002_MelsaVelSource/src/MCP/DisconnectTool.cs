@@ -15,7 +15,7 @@ namespace MelsaVel.Source.MCP
 
         private static readonly MCPToolAnnotations annotations = new MCPToolAnnotations(
             title: "Disconnect",
-            readOnlyHint: true,
+            readOnlyHint: false,
             destructiveHint: false,
             idempotentHint: true,
             openWorldHint: true);
