@@ -51,10 +51,11 @@ namespace MelsaVel.Source.MCP {
 			// The first 16 hex characters of the token's SHA-256, so logs and rate-limit keys
 			// never hold the token itself.
 			string fingerprint = Fingerprint( bearerToken );
-			// The address-and-token key is checked before validation, so a locked client
-			// is refused without the store validating its token again.
+			// The address key and the address-and-token key are checked before validation, so a
+			// locked client is refused without the store validating its token again.
+			MCPRateLimitKey addressKey = new MCPRateLimitKey( clientAddress, null );
 			MCPRateLimitKey principalKey = new MCPRateLimitKey( clientAddress, fingerprint );
-			int? rateLimited = RateLimitedRetryAfter( principalKey );
+			int? rateLimited = RateLimitedRetryAfter( addressKey ) ?? RateLimitedRetryAfter( principalKey );
 			if ( rateLimited.HasValue ) {
 				MelsaVel.Info( "Auth rate limited fingerprint=" + fingerprint );
 				return MCPAuthDecision.Deny( MCPAuthDenialReason.RateLimited( rateLimited.Value ) );
