@@ -425,7 +425,7 @@ namespace MelsaVel.Source.MCP
 					{
 						// An open tab's live connection is preferred over the saved one and is
 						// returned as is, not cloned.
-						return tab.Tab.Workspace.DatabaseSv.connection ?? tab.Connection;
+						return tab.Tab.Workspace?.DatabaseSv?.connection ?? tab.Connection;
 					}
 				}
 				return null;
