@@ -45,9 +45,10 @@ internal sealed class MCPSseWriter
             return Task.CompletedTask;
         }
 
-        // Text is not escaped, so a newline inside it would end the comment early and start a new
-        // event line.
-        return context.WriteRawAsync(WireText.Utf8.GetBytes(": " + text + "\n\n"));
+        // Each line break inside the text starts another comment line, so the text cannot start a
+        // new event line.
+        string commentBody = (text ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\n: ");
+        return context.WriteRawAsync(WireText.Utf8.GetBytes(": " + commentBody + "\n\n"));
     }
 
     /// <summary>Stops the keep-alive task and closes the connection.</summary>
