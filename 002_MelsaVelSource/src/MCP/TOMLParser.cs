@@ -442,11 +442,11 @@ namespace MelsaVel.Source.MCP
                 index++;
             }
 
-            // A newline right after the opening triple quote is dropped. Only '\n' is dropped
-            // here, so a leading "\r\n" keeps its '\r'.
-            if (multiline && Peek(0) == '\n')
+            // A newline right after the opening triple quote is dropped, whether it is written
+            // as '\n' or as "\r\n".
+            if (multiline && (Peek(0) == '\n' || Peek(0) == '\r' && Peek(1) == '\n'))
             {
-                index++;
+                index += Peek(0) == '\r' ? 2 : 1;
             }
 
             StringBuilder builder = new();
