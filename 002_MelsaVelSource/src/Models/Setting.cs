@@ -346,6 +346,16 @@ namespace MelsaVel.Source.Models
             return "Contains";
         }
 
+        private static List<object> ListFrom(Dictionary<string, object> dict, string key)
+        {
+            object value;
+            if (dict != null && dict.TryGetValue(key, out value) && value is List<object>)
+            {
+                return (List<object>)value;
+            }
+            return new List<object>();
+        }
+
         public void Load()
         {
             try
@@ -920,6 +930,7 @@ namespace MelsaVel.Source.Models
             catch (Exception ex)
             {
                 AppDelegate.Logger("Parse setting error: " + ex.Message + "\n");
+                Dictionary<string, object> loaded = Raw;
                 Raw = new Dictionary<string, object>()
                 {
                     { "RecentMatchedKeywords", RecentMatchedKeywords },
@@ -928,12 +939,15 @@ namespace MelsaVel.Source.Models
                     { "RecentOpenedFavoriteGroups", RecentOpenedFavoriteGroups },
                     { "Variables", Variables } 
                 };
-                RecentMatchedKeywords = new List<object>();
-                Favorites = new List<object>();
-                BackupFileNamePatterns = new List<object>();
-                RecentOpenedFavoriteGroups = new List<object>();
-                Variables = new List<object>();
-                Themes = new Dictionary<string, object>();
+                RecentMatchedKeywords = ListFrom(loaded, "RecentMatchedKeywords");
+                Favorites = ListFrom(loaded, "Favorites");
+                BackupFileNamePatterns = ListFrom(loaded, "BackupFileNamePatterns");
+                RecentOpenedFavoriteGroups = ListFrom(loaded, "RecentOpenedFavoriteGroups");
+                Variables = ListFrom(loaded, "Variables");
+                object loadedThemes = null;
+                Themes = loaded != null && loaded.TryGetValue("Themes", out loadedThemes) && loadedThemes is Dictionary<string, object>
+                    ? (Dictionary<string, object>)loadedThemes
+                    : new Dictionary<string, object>();
 
                 LeftSidebarWidth = RightSidebarWidth = 200;
             }
