@@ -49,8 +49,8 @@ namespace MelsaVel.Source.Models.Setting
         // Load settings, migrating from plist and falling back to defaults
         public static Setting LoadSettings()
         {
-            // Any failure, including in migration, lands in the catch below, which overwrites the
-            // settings file with defaults.
+            // Any failure, including in migration, lands in the catch below, which falls back to
+            // defaults and writes them only when no settings file exists.
             try
             {
                 string plistFilePath = SettingConstants.PlistSettingPath;
@@ -88,7 +88,10 @@ namespace MelsaVel.Source.Models.Setting
                 // InitializeTracking or later edits do to it also affect every other fallback that
                 // returns it.
                 var settings = DefaultSettings;
-                settings.Save();
+                if (!File.Exists(SettingConstants.JsonSettingPath))
+                {
+                    settings.Save();
+                }
 
                 return settings.InitializeTracking();
             }
