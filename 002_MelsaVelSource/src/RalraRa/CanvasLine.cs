@@ -193,14 +193,15 @@ namespace RalraRa
             WUnit = width / unit;
             HUnit = height / unit;
            
-            // Sink is built from the adjusted pixel values, not from the unit counts.
+            // Source and Sink are built from the unit counts, so both ends sit on the grid.
+            Source = new Point(XUnit * PixelUnit, YUnit * PixelUnit);
             if (Orientation == LineOrientation.Horizontal)
             {
-                Sink = new Point(x + width, y);
+                Sink = new Point(Source.X + WUnit * PixelUnit, Source.Y);
             }
             else
             {
-                Sink = new Point(x, y + height);
+                Sink = new Point(Source.X, Source.Y + HUnit * PixelUnit);
             }
         }
 
