@@ -650,7 +650,10 @@ namespace RalraRa
         {
             Relationship = relationship;
             PathGeometry = BuildPathGeometry();
-            ShowAdorner();
+            if (IsSelected)
+            {
+                ShowAdorner();
+            }
         }
     }
 }
