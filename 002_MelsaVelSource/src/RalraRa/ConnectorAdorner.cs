@@ -353,6 +353,8 @@ namespace RalraRa {
                 return;
             }
 
+            this.HitConnector = null;
+
             // This walks up the visual tree until it finds a Connector or a FlowCanvasItem. A
             // Connector found on the way only sets HitConnector provisionally: if its parent item
             // has sink connectors, the nearest sink replaces it.
