@@ -120,10 +120,10 @@ public class ResizeThumb : Thumb
                     // Width is derived so the right edge stays where it was. A result under
                     // MinSize.Width anchors the right edge at minimum width instead.
                     var l = designer.AutoSnapHorizontal(left2 + deltaHorizontal);
-                    var w = item.ActualWidth - l + left2;
+                    var w = Math.Min(item.MaxSize.Width, item.ActualWidth - l + left2);
                     if (w >= item.MinSize.Width)
                     {
-                        Canvas.SetLeft(item, l);
+                        Canvas.SetLeft(item, right2 - w);
                         item.Width = w;
                     }
                     else
