@@ -246,13 +246,17 @@ namespace RalraRa
 
         /// <summary>
         /// Returns true only when the first content node is an element. The whole string is read,
-        /// so malformed XML throws XmlException to the caller instead of returning false.
+        /// so malformed XML returns false.
         /// </summary>
         private static bool IsXamlMarkup(string xaml) {
-            using (var reader = XmlReader.Create(new System.IO.StringReader(xaml))) {
-                bool hasRoot = reader.MoveToContent() == XmlNodeType.Element;
-                while (reader.Read()) { }
-                return hasRoot;
+            try {
+                using (var reader = XmlReader.Create(new System.IO.StringReader(xaml))) {
+                    bool hasRoot = reader.MoveToContent() == XmlNodeType.Element;
+                    while (reader.Read()) { }
+                    return hasRoot;
+                }
+            } catch (XmlException) {
+                return false;
             }
         }
 
