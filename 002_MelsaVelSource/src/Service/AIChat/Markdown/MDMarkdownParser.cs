@@ -1766,6 +1766,10 @@ public sealed class MDMarkdownParser
 
         var openEnd = LineEnd(index);
         var language = Slice(openStart, openEnd);
+        if (marker == '`' && language.IndexOf('`') >= 0)
+        {
+            return null;
+        }
         var languageEffective = language.Trim();
         var lineStart = openEnd;
         var fence = new string(marker, markerCount);
