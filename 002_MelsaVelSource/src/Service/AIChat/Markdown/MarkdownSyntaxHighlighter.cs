@@ -189,8 +189,8 @@ namespace MelsaVel.Source.Service.AIChat.Markdown
                 case LanguageFamily.Shell:
                 case LanguageFamily.Yaml:
                     comments = new[] { "#.*$" };
-                    // Every pattern is matched separately, so a triple-quoted block and the quotes
-                    // inside it both become ranges. ProtectedRanges merges them.
+                    // All patterns are matched in one left-to-right scan, so the quotes inside a
+                    // triple-quoted block are taken as part of that block.
                     strings = new[] { "\"\"\"[\\s\\S]*?\"\"\"", "'''[\\s\\S]*?'''", "\"(?:\\\\.|[^\"\\\\])*\"", "'(?:\\\\.|[^'\\\\])*'" };
                     break;
                 case LanguageFamily.Markup:
@@ -210,10 +210,15 @@ namespace MelsaVel.Source.Service.AIChat.Markdown
                     break;
             }
 
-            foreach (string pattern in strings)
-                protectedRanges.AddRange(Apply(pattern, Palette.String, result, code, options: RegexOptions.Multiline));
-            foreach (string pattern in comments)
-                protectedRanges.AddRange(Apply(pattern, Palette.Comment, result, code, options: RegexOptions.Multiline));
+            string combined = string.Join("|", comments.Select(p => "(?<c>" + p + ")")
+                .Concat(strings.Select(p => "(?<s>" + p + ")")));
+            foreach (Match match in new Regex(combined, RegexOptions.Multiline | RegexOptions.CultureInvariant).Matches(code))
+            {
+                var range = new SyntaxHighlightRange(match.Index, match.Length,
+                    match.Groups["c"].Success ? Palette.Comment : Palette.String);
+                result.Add(range);
+                protectedRanges.Add(range);
+            }
             return protectedRanges;
         }
 
