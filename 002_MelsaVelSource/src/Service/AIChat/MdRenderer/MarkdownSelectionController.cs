@@ -397,7 +397,7 @@ namespace MelsaVel.Source.Service.AIChat.MdRenderer
                         string text = next.Segment.Map.DisplayText;
                         // The word jump continues only while the caret sits inside a word, so each
                         // step moves at least one character.
-                        if (next.Offset == 0 || next.Offset >= text.Length || !IsWord(text[next.Offset])) break;
+                        if (next.Offset == 0 || next.Offset >= text.Length || !IsWord(text[direction < 0 ? next.Offset - 1 : next.Offset])) break;
                         var candidate = Adjacent(next, direction);
                         if (candidate.CompareTo(next) == 0) break;
                         next = candidate;
