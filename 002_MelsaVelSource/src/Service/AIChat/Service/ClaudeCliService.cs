@@ -241,7 +241,7 @@ namespace MelsaVel.Source.Service.AIChat.Service {
             start.StandardErrorEncoding = Utf8NoBom;
             // The executable's own directory comes first on PATH, so scripts that launch it, such
             // as node shims, resolve their sibling runtime before other installs.
-            start.EnvironmentVariables["PATH"] = string.Join(";", new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
+            start.EnvironmentVariables["PATH"] = string.Join(Path.PathSeparator.ToString(), new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
             // Overrides from CreateStartInfo are applied after PATH, so an override can replace
             // it.
             if (overrides != null) {
@@ -320,7 +320,7 @@ namespace MelsaVel.Source.Service.AIChat.Service {
             start.RedirectStandardError = true;
             start.StandardOutputEncoding = Utf8NoBom;
             start.StandardErrorEncoding = Utf8NoBom;
-            start.EnvironmentVariables["PATH"] = string.Join(";", new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
+            start.EnvironmentVariables["PATH"] = string.Join(Path.PathSeparator.ToString(), new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
             if (overrides != null) {
                 foreach (var pair in overrides) {
                     start.EnvironmentVariables[pair.Key] = pair.Value;
