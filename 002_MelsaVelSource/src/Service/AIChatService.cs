@@ -208,10 +208,10 @@ namespace MelsaVel.Source.Service
             }
         }
 
-        public static AIConversationModel? LoadConversationById(Connection connection, string folderName, string conversationId)
+        public static AIConversationModel? LoadConversationById(Connection connection, string folderName, string conversationId, string scope = "")
         {
             EnsureConnAIChatDirs(connection.ID!);
-            var filePath = Path.Combine(Path.Combine(GetConnAIChatPath(connection.ID!), folderName),
+            var filePath = Path.Combine(Path.Combine(GetScopedAIChatPath(connection.ID!, scope), folderName),
                 $"{conversationId}.json");
 
             // A missing file returns null rather than throwing.
@@ -232,10 +232,10 @@ namespace MelsaVel.Source.Service
             }
         }
 
-        public static void DeleteConversation(Connection connection, string folderName, string conversationId)
+        public static void DeleteConversation(Connection connection, string folderName, string conversationId, string scope = "")
         {
             EnsureConnAIChatDirs(connection.ID!);
-            var filePath = Path.Combine(Path.Combine(GetConnAIChatPath(connection.ID!), folderName),
+            var filePath = Path.Combine(Path.Combine(GetScopedAIChatPath(connection.ID!, scope), folderName),
                 $"{conversationId}.json");
 
             try
