@@ -941,7 +941,7 @@ namespace MelsaVel.Source.Service
                 {
                     return escape == '\'';
                 }
-                else if (val.FirstOrDefault() == '[' && val.LastOrDefault() == '[')
+                else if (val.FirstOrDefault() == '[' && val.LastOrDefault() == ']')
                 {
                     return escape == '[';
                 }
