@@ -18,6 +18,7 @@ namespace MelsaVel.Source.Service
         private static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
         private readonly Regex expression;
         private readonly StringComparison comparison;
+        private readonly bool literalReplacement;
         // Everything ending a line, including the \r of a \r\n: the .NET pattern
         // \r?$ is also matched between the \r and \n of a boundary, so it finds a
         // single empty match and the two characters could be replaced apart.
@@ -32,6 +33,7 @@ namespace MelsaVel.Source.Service
         {
             Text = text;
             this.expression = expression;
+            literalReplacement = !options.Regex;
             comparison = options.MatchCase
                 ? StringComparison.Ordinal
                 : StringComparison.OrdinalIgnoreCase;
@@ -236,7 +238,7 @@ namespace MelsaVel.Source.Service
                     // Zero-length matches are left unchanged.
                     if (match.Length == 0) return match.Value;
                     replaced = true;
-                    return match.Result(replacement);
+                    return literalReplacement ? replacement : match.Result(replacement);
                 });
                 return replaced ? result : null;
             }
