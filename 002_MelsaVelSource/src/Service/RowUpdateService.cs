@@ -284,12 +284,13 @@ namespace MelsaVel.Source.Service
     {
       foreach (var pastRow in rows)
       {
+        var addedItems = new HashSet<SQLItem>();
         foreach (var column in pastRow.AllColumns)
         {
           var queryItem = ResolveItemForColumn(column);
           // Rows are re-added only when the item already holds pending row updates. A row is added
-          // once for each of its columns that resolves to such an item.
-          if (queryItem != null && queryItem.WillUpdateRows.Count > 0)
+          // at most once to each such item.
+          if (queryItem != null && queryItem.WillUpdateRows.Count > 0 && addedItems.Add(queryItem))
           {
             queryItem.AddUpdateRow(RowType.Data, pastRow);
           }
