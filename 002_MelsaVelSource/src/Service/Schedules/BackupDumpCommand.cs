@@ -466,6 +466,7 @@ internal sealed class BackupDumpCommand
             gzipOutput?.Dispose();
             consoleHandler(ex.Message);
             CleanUp();
+            CloseTunnel();
             completeHandler(false);
             return;
         }
