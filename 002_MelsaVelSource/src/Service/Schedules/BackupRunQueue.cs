@@ -175,7 +175,8 @@ namespace MelsaVel.Source.Service.Schedules {
                 // A surrogate pair is handled as one unit, so its four UTF-8 bytes are escaped
                 // together.
                 var length = char.IsSurrogatePair(text, i) ? 2 : 1;
-                if (char.IsLetterOrDigit(text, i)) { sb.Append(text, i, length); }
+                var c = text[i];
+                if (length == 1 && ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '-' || c == '.' || c == '_' || c == '~')) { sb.Append(c); }
                 else { foreach (byte b in Encoding.UTF8.GetBytes(text.Substring(i, length))) { sb.Append('%').Append(b.ToString("X2", CultureInfo.InvariantCulture)); } }
                 i += length - 1;
             }
