@@ -236,6 +236,7 @@ internal static class SyncConnectionInfo
                 RedirectStandardOutput = true
             };
             process.Start();
+            process.BeginErrorReadLine();
             // Standard output is read to the end before WaitForExit, so a full pipe cannot block
             // the child while this waits on it. Any failure gives an empty password.
             var output = process.StandardOutput.ReadToEnd().Trim();
