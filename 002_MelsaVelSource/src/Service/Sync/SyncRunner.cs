@@ -203,12 +203,13 @@ namespace MelsaVel.Source.Service.Sync {
                 if (pair.Source.File is { } path) {
                     var reader = new SyncDumpFileReader();
                     fileReader = reader;
-                    reader.Read(path, describesColumns: true).Then((file, _) => {
+                    reader.Read(path, describesColumns: true).Then((file, readFailure) => {
                         // A cancelled read, or one from an older plan, produces no completion at
                         // all; only a newer plan or CancelPlan can lead here, and each of those
                         // has already moved on.
-                        if (generation != planGeneration || file == null) return;
+                        if (generation != planGeneration) return;
                         fileReader = null;
+                        if (file == null) { fail(readFailure?.Message ?? ""); return; }
                         SyncInspector.InspectRestore(file, connection, targetEngine, pair.Target.Database, pair.Target.IsNew)
                             .Then((facts, failure) => {
                                 if (generation != planGeneration) return;
