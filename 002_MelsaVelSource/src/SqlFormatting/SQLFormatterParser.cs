@@ -165,6 +165,8 @@ namespace MelsaVel.Source.SqlFormatting
             {
                 Advance();
                 children.Add(new SQLFormatterNode(SQLFormatterNodeKind.AllColumnsAsterisk));
+                while (!IsFreeFormBoundary(closingText))
+                    children.Add(ParseFreeFormSQL());
             }
             else if (!IsFreeFormBoundary(closingText))
             {
