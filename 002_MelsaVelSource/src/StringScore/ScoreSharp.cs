@@ -91,7 +91,7 @@ namespace StringScore
                 score += charScore;
             }
 
-            scoreResult = score / abbrvLength;
+            scoreResult = abbrvLength > 0 ? score / abbrvLength : 0;
 
             // Combines the per-character average with its length-weighted form. For "Hello" and
             // "he": (0.75 * 2/5 + 0.75) / 2 = 0.525, then 0.675 after the bonus.
