@@ -39,9 +39,9 @@ public static class StringExtension
             {
                 version = version.Substring(0, 3).Replace(".","");
                 var number = int.Parse(version);
-                // A value of 8 or more is true. Any two-digit prefix of 10 or more passes, so
-                // "5.7.4" (57) also passes.
-                if (number >= 8)
+                // A value of 80 or more is true, meaning 8.0 and above in this encoding, so
+                // "5.7.4" (57) does not pass.
+                if (number >= 80)
                 {
                         return true;
                 }
