@@ -268,8 +268,12 @@ namespace MelsaVel.Source.Windows
         {
             DispatchToApp(() =>
             {
+                var isUserCheck = IsUserUpdateCheck;
                 IsUserUpdateCheck = false;
-                Alert.Show("MelsaVel is currently the newest version available.", "Software Update");
+                if (isUserCheck)
+                {
+                    Alert.Show("MelsaVel is currently the newest version available.", "Software Update");
+                }
             });
         };
 
