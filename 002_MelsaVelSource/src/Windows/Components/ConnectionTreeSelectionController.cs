@@ -357,7 +357,7 @@ namespace MelsaVel.Source.Windows.Components
             if (clickedContainer is null)
             {
                 pendingDoubleClickKey = null;
-                ClearSelection();
+                if (!IsScrollBarSource(source)) ClearSelection();
                 return;
             }
 
@@ -793,6 +793,15 @@ namespace MelsaVel.Source.Windows.Components
             // for them, and a click on header text still resolves to its row.
             if (current is Visual || current is System.Windows.Media.Media3D.Visual3D) return VisualTreeHelper.GetParent(current);
             return LogicalTreeHelper.GetParent(current);
+        }
+
+        private static bool IsScrollBarSource(DependencyObject source)
+        {
+            for (var element = source; element != null; element = GetVisualOrLogicalParent(element))
+            {
+                if (element is ScrollBar) return true;
+            }
+            return false;
         }
 
         private static bool IsExpanderSource(DependencyObject source, TreeViewItem container)
