@@ -677,8 +677,8 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
             if (currentItem == null) return items[0];
             var index = items.IndexOf(currentItem);
             // Up stops at the first item. A current item missing from the list gives index -1,
-            // which reads items[-2] and throws.
-            if (index == 0)
+            // so Up moves to the first item.
+            if (index <= 0)
             {
                 return items[0];
             }
