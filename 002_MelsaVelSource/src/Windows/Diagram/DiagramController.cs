@@ -2696,7 +2696,7 @@ namespace MelsaVel.Source.Windows.Diagram {
                 return true;
             }
 
-            return item.ForeignKeys.Any(key => key.WillInsert || key.WillDelete || key.EditedForeignKey != null);
+            return item.ForeignKeys?.Any(key => key.WillInsert || key.WillDelete || key.EditedForeignKey != null) == true;
         }
 
         /// <summary>
@@ -2705,7 +2705,7 @@ namespace MelsaVel.Source.Windows.Diagram {
         /// </summary>
         private bool DirtyItemMayAffectRelations(SQLItem item, DiagramObjectModel model) {
             if (item.WillInsert || item.WillDelete) return true;
-            if (item.ForeignKeys.Any(key => key.WillInsert || key.WillDelete || key.EditedForeignKey != null)) {
+            if (item.ForeignKeys?.Any(key => key.WillInsert || key.WillDelete || key.EditedForeignKey != null) == true) {
                 return true;
             }
 
