@@ -53,9 +53,10 @@ namespace MelsaVel.Source.Windows.Diagram
         public double ColumnVerticalOffset => _columnVerticalOffset;
 
         /// <summary>
-        /// This falls back to the set Height before the first layout, when ActualHeight is still 0.
+        /// This uses the set Height, which is current even before layout runs, and falls back to
+        /// ActualHeight only when no Height is set.
         /// </summary>
-        public double ColumnViewportHeight => Math.Max(0, (ActualHeight > 0 ? ActualHeight : Height) - HeaderHeight);
+        public double ColumnViewportHeight => Math.Max(0, (!double.IsNaN(Height) ? Height : ActualHeight) - HeaderHeight);
 
         public void SetSelected(bool selected)
         {
