@@ -81,6 +81,7 @@ namespace MelsaVel.Source.Windows.Form
             }
             catch (Exception e)
             {
+                TestButton.IsEnabled = true;
                 AppDelegate.Logger(e.ToString());
             }
         }
