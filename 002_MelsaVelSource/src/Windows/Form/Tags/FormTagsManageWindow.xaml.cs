@@ -282,8 +282,10 @@ namespace MelsaVel.Source.Windows.Form.Tags
                     AppDelegate.AppSetting.Tags!.Add(item, "");
                 }
             }
+            AppDelegate.AppSetting.Save();
             LoadTags();
             NotifyTagColorsChanged();
+            TagsChanged?.Invoke(this, null!);
         }
     }
 
