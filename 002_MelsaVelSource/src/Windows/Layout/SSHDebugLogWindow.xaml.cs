@@ -119,7 +119,8 @@ public partial class SSHDebugLogWindow : Window, System.ComponentModel.INotifyPr
                 {
                     this.Dispatcher.Invoke(() =>
                     {
-                        this.EditorController.QueryEditor.AppendText(string.Join("\n", logs));
+                        var separator = this.EditorController.QueryEditor.Document.TextLength > 0 ? "\n" : string.Empty;
+                        this.EditorController.QueryEditor.AppendText(separator + string.Join("\n", logs));
 
                         this.EditorController.QueryEditor.ScrollToLine(this.EditorController.QueryEditor.LineCount - 1);
                         Logs.Clear();
