@@ -611,8 +611,9 @@ namespace MelsaVel.Source.Windows.MCP
         {
             TokenTextBox.Text = tokenText;
             CreateButton.Visibility = Visibility.Hidden;
-            // The text box keeps the token after the copy, and the hidden Create button stops a
-            // second token from being made from the same form.
+            CreateButton.IsEnabled = false;
+            // The text box keeps the token after the copy, and the hidden, disabled Create button
+            // stops a second token from being made from the same form.
             SystemService.TrySaveToClipboard(tokenText);
         }
 
