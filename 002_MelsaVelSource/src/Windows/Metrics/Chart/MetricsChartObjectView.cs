@@ -153,6 +153,11 @@ public class MetricsChartObjectView : MetricsObjectView
             {
                 return;
             }
+
+            if (Setting.IsRefreshing)
+            {
+                return;
+            }
             
             UpdateStatus(TalsaRix.Localized("Loading_dots"));
             BeforeRefresh();
@@ -178,6 +183,11 @@ public class MetricsChartObjectView : MetricsObjectView
         {
             WillShowXAxisPopup = true;
             if (Setting.StopRefresh || IsBoardStopRefresh)
+            {
+                return;
+            }
+
+            if (Setting.IsRefreshing)
             {
                 return;
             }
