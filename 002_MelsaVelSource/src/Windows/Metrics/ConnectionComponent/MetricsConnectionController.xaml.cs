@@ -709,15 +709,18 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
                 {
                     ConnectedServerInfo = connectedServerInfo;
                     SetConnectionStatus(ConnectionStatus.Connected);
+                    ProviderDatabaseSv = databaseSv;
                 }
                 else
                 {
+                    ShutdownDatabaseServiceQuietly(databaseSv);
                     ConnectedServerInfo = "";
                     SetConnectionStatus(ConnectionStatus.Error, BuildConnectionErrorMessage(connection, databaseName, errorMessage));
                 }
 
                 RefreshDisplay();
                 SyncRawData();
+                ProviderDatabaseServiceChanged?.Invoke(this, EventArgs.Empty);
                 return;
             }
 
@@ -734,6 +737,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
             catch (Exception ex)
             {
                 ShutdownDatabaseServiceQuietly(databaseSv);
+                LoadedDatabaseConnectionID = "";
                 ConnectedServerInfo = "";
                 SetConnectionStatus(ConnectionStatus.Error, BuildConnectionErrorMessage(connection, SelectedDatabaseName, ex.Message));
                 RefreshDisplay();
