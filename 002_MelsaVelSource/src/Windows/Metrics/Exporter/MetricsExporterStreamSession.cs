@@ -148,6 +148,7 @@ internal sealed class MetricsExporterStreamSession : IDisposable
 		WriteQueue.Enqueue(CompleteCore);
 		WriteQueue.Drain(() => Cancelled);
 		WriteQueue.Dispose();
+		if (WriteQueue.Error != null) throw WriteQueue.Error;
 	}
 
 	/// <summary>
@@ -342,6 +343,14 @@ internal sealed class MetricsExporterStreamSession : IDisposable
 		}
 		// Writers must be closed before the move so buffered and compressed bytes reach the file
 		// and the handle is released.
+		Writer?.Dispose();
+		Writer = null;
+		GZipStream?.Dispose();
+		GZipStream = null;
+		FileStream?.Dispose();
+		FileStream = null;
+		ExcelWriter?.Dispose();
+		ExcelWriter = null;
 		DisposeWriters();
 		string finalPath = ResolveFinalPathForMove();
 		File.Move(TempFilePath, finalPath);
