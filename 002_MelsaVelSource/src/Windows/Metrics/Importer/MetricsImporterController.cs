@@ -61,6 +61,8 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         private int CsvPreviewVersion;
         private int JsonPreviewVersion;
         private int SqlPreviewVersion;
+        private int CsvColumnsVersion;
+        private int JsonColumnsVersion;
         private string CsvPreviewKey = "";
         private string JsonPreviewKey = "";
         private string SqlPreviewKey = "";
@@ -149,10 +151,12 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             SqlEditorController.QueryEditor.DatabaseSv = databaseSv;
             if (!HasActiveDatabaseService)
             {
-                // Bumping both counters makes any column load still in flight fail its version
+                // Bumping the counters makes any column load still in flight fail its version
                 // check, so it cannot refill the headers after the service was cleared.
                 CsvPreviewVersion++;
                 JsonPreviewVersion++;
+                CsvColumnsVersion++;
+                JsonColumnsVersion++;
                 CsvSchemaCbb.ItemsSource = Array.Empty<string>();
                 JsonSchemaCbb.ItemsSource = Array.Empty<string>();
                 CsvTableCbb.ItemsSource = Array.Empty<ComboBoxSQLItem>();
@@ -655,10 +659,9 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 if (isCsv) RenderCsvHeader(); else RenderJsonHeader();
                 return;
             }
-            // This counter is shared with EnsureCsvPreview and EnsureJsonPreview. Whichever load
-            // bumped it last is the only one whose result is applied, so a file preview and a
-            // table column load started for the same format also supersede each other.
-            int version = isCsv ? ++CsvPreviewVersion : ++JsonPreviewVersion;
+            // Table column loads have their own counter, so a file preview does not discard them.
+            // Only the column load that bumped it last has its result applied.
+            int version = isCsv ? ++CsvColumnsVersion : ++JsonColumnsVersion;
             DatabaseService databaseSv = DatabaseSv;
             List<ColumnInterface> columns = new List<ColumnInterface>();
             try
@@ -685,13 +688,13 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 if (!HasActiveDatabaseService || !ReferenceEquals(DatabaseSv, databaseSv)) return;
                 if (isCsv)
                 {
-                    if (version != CsvPreviewVersion) return;
+                    if (version != CsvColumnsVersion) return;
                     CsvTableColumns = columns;
                     RenderCsvHeader();
                 }
                 else
                 {
-                    if (version != JsonPreviewVersion) return;
+                    if (version != JsonColumnsVersion) return;
                     JsonTableColumns = columns;
                     RenderJsonHeader();
                 }
@@ -738,8 +741,8 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 }
                 RunOnUi(() =>
                 {
-                    // A newer preview request or a column load has bumped the counter since this
-                    // one started, so this result is stale and is ignored.
+                    // A newer preview request has bumped the counter since this one started, so
+                    // this result is stale and is ignored.
                     if (version != CsvPreviewVersion) return;
                     if (!string.IsNullOrWhiteSpace(errorMessage)) { ClearCsvPreview(errorMessage); return; }
                     if (preview == null || preview.Columns.Count == 0) { ClearCsvPreview(); return; }
