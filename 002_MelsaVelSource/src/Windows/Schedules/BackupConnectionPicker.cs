@@ -107,7 +107,7 @@ namespace MelsaVel.Source.Windows.Schedules {
 				if (args.Key == Key.Escape) {
 					args.Handled = true;
 					Close();
-				} else if (args.Key == Key.Return) {
+				} else if (args.Key == Key.Return && !(args.OriginalSource is BackupFolderChoiceRow)) {
 					var connection = pending;
 					if (connection != null) {
 						args.Handled = true;
