@@ -242,6 +242,7 @@ internal sealed class BackupFormCard : Border
         System.ComponentModel.DependencyPropertyDescriptor.FromProperty(VisibilityProperty, typeof(UIElement));
     private readonly StackPanel stack = new();
     private readonly List<(Border Slot, FrameworkElement Row, bool JoinsRowAbove)> rows = [];
+    private readonly EventHandler visibilityChanged;
 
     public BackupFormCard()
     {
@@ -252,6 +253,21 @@ internal sealed class BackupFormCard : Border
         SetResourceReference(BackgroundProperty, "WindowBackgroundSecondaryBrush");
         SetResourceReference(BorderBrushProperty, "ControlBorderColorBrush");
         Child = stack;
+        visibilityChanged = (_, _) => Update();
+        Loaded += (_, _) =>
+        {
+            foreach (var (_, row, _) in rows)
+            {
+                VisibilityDescriptor.RemoveValueChanged(row, visibilityChanged);
+                VisibilityDescriptor.AddValueChanged(row, visibilityChanged);
+            }
+            Update();
+        };
+        Unloaded += (_, _) =>
+        {
+            foreach (var (_, row, _) in rows)
+                VisibilityDescriptor.RemoveValueChanged(row, visibilityChanged);
+        };
     }
 
     public void Add(FrameworkElement row, bool joinsRowAbove)
@@ -260,9 +276,9 @@ internal sealed class BackupFormCard : Border
         slot.SetResourceReference(BorderBrushProperty, "AppSeparatorBrush");
         rows.Add((slot, row, joinsRowAbove));
         stack.Children.Add(slot);
-        // The handler is never removed, so the descriptor keeps each row's card alive as long as
-        // the row lives.
-        VisibilityDescriptor.AddValueChanged(row, (_, _) => Update());
+        // The handler is attached only while the card is loaded and removed when it unloads, so
+        // the descriptor does not keep closed cards alive.
+        if (IsLoaded) VisibilityDescriptor.AddValueChanged(row, visibilityChanged);
         Update();
     }
 
