@@ -212,12 +212,16 @@ namespace MelsaVel.Source.Windows.Schedules
         /// <summary>Shows one schedule, and one of its runs when one is given.</summary>
         public void Show(Guid scheduleID, Guid? runID)
         {
+            // The pending text edit is saved before the selection changes.
+            Detail.Form.SaveText();
             var schedule = store.Schedule(scheduleID);
             if (schedule == null) return;
             // Clear whatever stale search was still in the box before everything
             // else, so the schedule about to be selected is in the list.
             ClearSearch(schedule);
             SelectedID = scheduleID;
+            AppDelegate.AppSetting.WelcomeSelectedBackupSchedule = scheduleID.ToString();
+            AppDelegate.AppSetting.Save();
             ListView.Select(scheduleID);
             Detail.Show(store.Schedule(scheduleID), runID);
         }
