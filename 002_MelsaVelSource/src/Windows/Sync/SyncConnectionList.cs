@@ -160,7 +160,7 @@ internal sealed class SyncConnectionList
     }
 
     /// <summary>
-    /// Walks groups recursively; sections and placeholders are not descended into here.
+    /// Walks sections and groups recursively; placeholders are not descended into here.
     /// </summary>
     private static IEnumerable<Models.Connection> AllConnections(IEnumerable<object> items)
     {
@@ -173,6 +173,10 @@ internal sealed class SyncConnectionList
             else if (item is Models.ConnectionGroup group)
             {
                 foreach (var member in AllConnections(group.Members)) yield return member;
+            }
+            else if (item is Models.ConnectionSourceSection section)
+            {
+                foreach (var member in AllConnections(section.Members)) yield return member;
             }
         }
     }
