@@ -69,10 +69,8 @@ internal sealed class SyncConnectionRow : UserControl
         DockPanel.SetDock(tag, Dock.Right);
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         name.FontSize = 12;
-        var titleStack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        titleStack.Children.Add(name);
-        titleStack.Children.Add(tag);
-        headerDock.Children.Add(titleStack);
+        headerDock.Children.Add(tag);
+        headerDock.Children.Add(name);
         detail.FontSize = 11;
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
         detail.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
