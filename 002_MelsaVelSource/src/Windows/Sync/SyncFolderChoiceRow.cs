@@ -59,7 +59,18 @@ internal sealed class SyncFolderChoiceRow : UserControl {
         // A resource reference keeps the hover color in step with a theme change while the pointer
         // is over the row.
         MouseEnter += (sender, args) => highlight.SetResourceReference(Border.BackgroundProperty, "ControlBorderColorBrush");
-        MouseLeave += (sender, args) => highlight.Background = Brushes.Transparent;
+        MouseLeave += (sender, args) => {
+            if (!IsKeyboardFocused) {
+                highlight.Background = Brushes.Transparent;
+            }
+        };
+        // Keyboard focus shows the same highlight, since no focus rectangle is drawn.
+        GotKeyboardFocus += (sender, args) => highlight.SetResourceReference(Border.BackgroundProperty, "ControlBorderColorBrush");
+        LostKeyboardFocus += (sender, args) => {
+            if (!IsMouseOver) {
+                highlight.Background = Brushes.Transparent;
+            }
+        };
         MouseLeftButtonUp += (sender, args) => Pressed?.Invoke();
         KeyDown += (sender, args) => {
             if (args.Key is Key.Space or Key.Return) {
