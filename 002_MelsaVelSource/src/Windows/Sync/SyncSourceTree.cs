@@ -405,8 +405,17 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 // A result is ignored when the panel was reset since the read started or a newer
                 // reader replaced this one, so a stale read never overwrites fresher facts.
-                if (facts == null || generation != Generation || !fileReaders.TryGetValue(database.Name, out var current) || !ReferenceEquals(current, reader)) return;
+                if (generation != Generation || !fileReaders.TryGetValue(database.Name, out var current) || !ReferenceEquals(current, reader)) return;
                 fileReaders.Remove(database.Name);
+
+                // a read that brought back nothing leaves the file failed, so it can be read again
+                if (facts == null)
+                {
+                    database.Relations = null;
+                    database.State = SyncLoadState.Failed;
+                    if (choices.ContainsKey(database.Name)) Loaded?.Invoke();
+                    return;
+                }
 
                 // a dump that lists its relations is loaded; one that does not gets a note instead
                 if (facts.Relations is List<SyncObjectName> relations)
