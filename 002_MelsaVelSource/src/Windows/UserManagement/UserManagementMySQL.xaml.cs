@@ -31,7 +31,8 @@ namespace MelsaVel.Source.Windows.UserManagement
         private Models.SQLUser CurrentUser { get; set; }
 
         /// <summary>
-        /// Every account read from mysql.user, in the order of the query, which sorts by user.
+        /// Every account read from mysql.user, in the order of the query, which sorts by user, plus
+        /// users created from a group's context menu.
         /// FilterUsers rebuilds UserGroups from this list, so a user missing from it never appears
         /// in the tree after a search.
         /// </summary>
@@ -250,12 +251,10 @@ namespace MelsaVel.Source.Windows.UserManagement
                     CurrentUser.Name.EditedValue = UserUsername.Text;
                     CurrentUser.Host.EditedValue = UserDomain.Text;
                     CurrentUser.Password.EditedValue = UserPassword.Password;
-                    // int.Parse throws on empty or non-numeric text. A blank or edited limit box
-                    // therefore raises an exception inside the callback when the user changes
-                    // selection.
-                    CurrentUser.ResourceMaxUpdates.EditedValue = int.Parse(ResourceMaxUpdates.Text);
-                    CurrentUser.ResourceMaxConnections.EditedValue = int.Parse(ResourceMaxConnections.Text);
-                    CurrentUser.ResourceMaxQuestions.EditedValue = int.Parse(ResourceMaxQuestions.Text);
+                    // A limit box with empty or non-numeric text keeps the previous edited value.
+                    CurrentUser.ResourceMaxUpdates.EditedValue = int.TryParse(ResourceMaxUpdates.Text, out int maxUpdates) ? maxUpdates : CurrentUser.ResourceMaxUpdates.EditedValue;
+                    CurrentUser.ResourceMaxConnections.EditedValue = int.TryParse(ResourceMaxConnections.Text, out int maxConnections) ? maxConnections : CurrentUser.ResourceMaxConnections.EditedValue;
+                    CurrentUser.ResourceMaxQuestions.EditedValue = int.TryParse(ResourceMaxQuestions.Text, out int maxQuestions) ? maxQuestions : CurrentUser.ResourceMaxQuestions.EditedValue;
                 }
 
                 // Display data from new item
@@ -341,9 +340,9 @@ namespace MelsaVel.Source.Windows.UserManagement
 
 
             // Display resource limits
-            ResourceMaxUpdates.Text = $"{CurrentUser.ResourceMaxUpdates.Value}";
-            ResourceMaxConnections.Text = $"{CurrentUser.ResourceMaxConnections.Value}";
-            ResourceMaxQuestions.Text = $"{CurrentUser.ResourceMaxQuestions.Value}";
+            ResourceMaxUpdates.Text = $"{CurrentUser.ResourceMaxUpdates.EditedValue}";
+            ResourceMaxConnections.Text = $"{CurrentUser.ResourceMaxConnections.EditedValue}";
+            ResourceMaxQuestions.Text = $"{CurrentUser.ResourceMaxQuestions.EditedValue}";
 
 
             ShouldSyncStates = true;
@@ -388,11 +387,11 @@ namespace MelsaVel.Source.Windows.UserManagement
             CurrentUser.GlobalPrivilegesAdminEvent.EditedValue = GlobalPrivilegesAdminEvent.IsChecked ?? false;
             CurrentUser.GlobalPrivilegesAdminCreateTablespace.EditedValue = GlobalPrivilegesAdminCreateTablespace.IsChecked ?? false;
 
-            // These run on every checkbox toggle, so a non-numeric limit box makes any privilege
-            // click throw.
-            CurrentUser.ResourceMaxUpdates.EditedValue = int.Parse(ResourceMaxUpdates.Text);
-            CurrentUser.ResourceMaxConnections.EditedValue = int.Parse(ResourceMaxConnections.Text);
-            CurrentUser.ResourceMaxQuestions.EditedValue = int.Parse(ResourceMaxQuestions.Text);
+            // These run on every checkbox toggle. A non-numeric limit box keeps the previous
+            // edited value.
+            CurrentUser.ResourceMaxUpdates.EditedValue = int.TryParse(ResourceMaxUpdates.Text, out int maxUpdates) ? maxUpdates : CurrentUser.ResourceMaxUpdates.EditedValue;
+            CurrentUser.ResourceMaxConnections.EditedValue = int.TryParse(ResourceMaxConnections.Text, out int maxConnections) ? maxConnections : CurrentUser.ResourceMaxConnections.EditedValue;
+            CurrentUser.ResourceMaxQuestions.EditedValue = int.TryParse(ResourceMaxQuestions.Text, out int maxQuestions) ? maxQuestions : CurrentUser.ResourceMaxQuestions.EditedValue;
         }
 
         /// <summary>
@@ -452,9 +451,9 @@ namespace MelsaVel.Source.Windows.UserManagement
         }
 
         /// <summary>
-        /// Builds the SQL for every loaded user in the visible groups. The current user's text
+        /// Builds the SQL for every loaded user in Users and NewUserGroup. The current user's text
         /// fields are copied in first so unsaved edits are included. Users hidden by the search
-        /// filter are not in UserGroups, so no queries are built for them.
+        /// filter are included as well.
         /// </summary>
         private List<string> GetQueries()
         {
@@ -465,23 +464,20 @@ namespace MelsaVel.Source.Windows.UserManagement
                 CurrentUser.Name.EditedValue = UserUsername.Text;
                 CurrentUser.Host.EditedValue = UserDomain.Text;
                 CurrentUser.Password.EditedValue = UserPassword.Password;
-                CurrentUser.ResourceMaxUpdates.EditedValue = int.Parse(ResourceMaxUpdates.Text);
-                CurrentUser.ResourceMaxConnections.EditedValue = int.Parse(ResourceMaxConnections.Text);
-                CurrentUser.ResourceMaxQuestions.EditedValue = int.Parse(ResourceMaxQuestions.Text);
+                CurrentUser.ResourceMaxUpdates.EditedValue = int.TryParse(ResourceMaxUpdates.Text, out int maxUpdates) ? maxUpdates : CurrentUser.ResourceMaxUpdates.EditedValue;
+                CurrentUser.ResourceMaxConnections.EditedValue = int.TryParse(ResourceMaxConnections.Text, out int maxConnections) ? maxConnections : CurrentUser.ResourceMaxConnections.EditedValue;
+                CurrentUser.ResourceMaxQuestions.EditedValue = int.TryParse(ResourceMaxQuestions.Text, out int maxQuestions) ? maxQuestions : CurrentUser.ResourceMaxQuestions.EditedValue;
             }
 
             List<string> queries = [];
-            foreach (var group in UserGroups)
+            foreach (var user in Users.Concat(NewUserGroup.Users))
             {
-                foreach (var user in group.Users) 
-                {
                     // Users that were never selected or created here have no full data. Generating
                     // statements for them could overwrite server state with defaults, so they are
                     // skipped.
                     if (!user.IsLoaded) continue;
                     var userEditQueries = DatabaseSv.database.UpdateUserQuery(user);
                     queries.AddRange(userEditQueries);
-                }
             }
             // FLUSH PRIVILEGES is added only when at least one statement was built. With no
             // changes the list stays empty and Apply does nothing.
@@ -515,11 +511,15 @@ namespace MelsaVel.Source.Windows.UserManagement
 
         private void ApplyChanges(List<string> queries)
         {
-            // Not awaited. The window closes from the queued job whatever the query result was,
-            // and that result is not checked here.
+            // Not awaited. The window closes from the queued job only when the query succeeds.
             DatabaseSv.Queue.Enqueue(() =>
             {
                 var queryResult = DatabaseSv.ExecuteQuery(new Drivers.SQL.Base.QueryParams(String.Join("\n", queries), Drivers.SQL.Base.QueryType.Data, "", null, Drivers.SQL.Base.QuerySyntax.Command));
+                if (queryResult.Status == Drivers.SQL.Base.QueryResultStatus.Error)
+                {
+                    Alert.ShowInMain(queryResult.Message, TalsaRix.Localized("Error"));
+                    return;
+                }
                 // The queued job does not run on the UI thread, so closing the window must go
                 // through the Dispatcher.
                 Dispatcher.Invoke(() =>
@@ -852,6 +852,11 @@ namespace MelsaVel.Source.Windows.UserManagement
                     user.Host.Value = "localhost";
 
                     group.Users.Add(user);
+                    // FilterUsers rebuilds the groups from Users, so the user is kept there too.
+                    if (group != NewUserGroup)
+                    {
+                        Users.Add(user);
+                    }
 
                     if (UserGroupListTree.ItemContainerGenerator.ContainerFromItem(group) is TreeViewItem containerItem)
                     {
@@ -932,6 +937,15 @@ namespace MelsaVel.Source.Windows.UserManagement
             if (user.WillCreate)
             {
                 int removedIndex = NewUserGroup.Users.IndexOf(user);
+                if (removedIndex < 0)
+                {
+                    Users.Remove(user);
+                    foreach (var group in UserGroups)
+                    {
+                        group.Users.Remove(user);
+                    }
+                    return;
+                }
 
                 NewUserGroup.Users.Remove(user);
 
