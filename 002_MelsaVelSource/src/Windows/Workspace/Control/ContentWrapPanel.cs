@@ -151,9 +151,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
           var width = (item.Item1 + evenTabWidth > 0 ? item.Item1 + evenTabWidth : 1) + leftMargin + rightMargin;
           item.Item2.Margin = new Thickness(leftMargin, 0, rightMargin, 0);
           item.Item2.Measure(new Size(width, availableSize.Height));
-          size = item.Item2.DesiredSize;
+          var desiredSize = item.Item2.DesiredSize;
 
-          maxHeight = Math.Max(size.Height, maxHeight);
+          maxHeight = Math.Max(desiredSize.Height, maxHeight);
         }
       }
 
