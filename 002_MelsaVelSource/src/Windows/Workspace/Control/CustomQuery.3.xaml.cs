@@ -346,12 +346,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 CommitQueryResultEdit(removedItem);
             }
 
-            // Selection changes that bubble up from the tab control itself or from a result table
-            // are ignored here; only other sources refresh the row and focus state.
-            if (e.OriginalSource != tabControl && e.OriginalSource is not TableContentV4)
+            // Selection changes that bubble up from a result table are ignored here; the tab
+            // control itself and other sources refresh the row state, and only other sources
+            // the focus state.
+            if (e.OriginalSource is not TableContentV4)
             {
                 RowDidChange();
-                CustomQueryIsFocusedEvent?.Invoke(this, null);
+                if (e.OriginalSource != tabControl)
+                {
+                    CustomQueryIsFocusedEvent?.Invoke(this, null);
+                }
             }
         }
 
