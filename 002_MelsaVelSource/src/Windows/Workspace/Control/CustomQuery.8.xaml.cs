@@ -335,7 +335,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 this.driverFinished = true;
                 // Completion tasks are added only on the driver thread. RetireAsync starts after
                 // the final add, so the list no longer changes while WhenAll reads it.
-                completions.Add(this.CompleteResultAsync(this.stream.Completion, result));
+                completions.Add(this.CompleteResultAsync(this.stream.Completion, this.lastResult));
                 _ = this.RetireAsync();
             }
 
