@@ -35,8 +35,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         public CustomQueryController Controller { get; }
 
         /// <summary>
-        /// Negative sizes are clamped to zero before measuring. The returned width is always the
-        /// available width, so the tab fills the space it is given.
+        /// Negative sizes are clamped to zero before measuring. When the available width is finite,
+        /// the returned width is the available width, so the tab fills the space it is given.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -47,7 +47,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 safeSize.Height = 0;
 
             var measured = base.MeasureOverride(safeSize);
-            measured.Width = safeSize.Width;
+            if (!double.IsInfinity(safeSize.Width))
+                measured.Width = safeSize.Width;
             return new Size(Math.Max(measured.Width, 0), Math.Max(measured.Height, 0));
         }
         public string ID = Guid.NewGuid().ToString().ToUpper();
