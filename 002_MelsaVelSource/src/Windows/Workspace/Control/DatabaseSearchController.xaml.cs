@@ -143,6 +143,16 @@ public partial class DatabaseSearchController : UserControl, INotifyPropertyChan
         return $"{resultText} in {itemText}";
     }
 
+    private void ResetSearchButton()
+    {
+        this.Dispatcher.Invoke(() =>
+        {
+            SearchBtn.Content = "Start Search";
+            SearchBtn.IsEnabled = true;
+            IsSearching = false;
+        });
+    }
+
     /// <summary>
     /// Rebuilds the operator list, turning null entries into separators. Does nothing when there is
     /// no service or database.
@@ -188,7 +198,7 @@ public partial class DatabaseSearchController : UserControl, INotifyPropertyChan
         {
             if (Formulas.Count > 0)
             {
-                Formula = Formulas[0].ToString();
+                Formula = Formulas[Formulas.IndexOf(Formula)].ToString();
                 OnPropertyChanged("Formula");
             }
             else
@@ -268,6 +278,11 @@ public partial class DatabaseSearchController : UserControl, INotifyPropertyChan
         // Tokens are read once here, so editing them during a scan does not change its scope.
         SearchScopes = this.ItemsTokenField.GetTokens();
         Sections.Clear();
+        if (DatabaseSv == null)
+        {
+            ResetSearchButton();
+            return;
+        }
         // The scan runs on the service queue, off the UI thread. Every UI update inside it goes
         // through the Dispatcher.
         DatabaseSv?.Queue.Enqueue(() =>
@@ -275,16 +290,19 @@ public partial class DatabaseSearchController : UserControl, INotifyPropertyChan
             var adapter = DatabaseSv;
             if (adapter == null)
             {
+                ResetSearchButton();
                 return;
             }
             var database = adapter.database;
             if (database == null)
             {
+                ResetSearchButton();
                 return;
             }
             var conn = database.AvailableConnection();
             if (conn == null)
             {
+                ResetSearchButton();
                 return;
             }
             conn.IsBusy = true;
