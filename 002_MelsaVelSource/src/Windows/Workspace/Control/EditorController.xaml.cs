@@ -1475,9 +1475,16 @@ public partial class EditorController : UserControl
 
         if (RegularExpression)
         {
-            // In regex mode the text is used as a pattern as typed, so an invalid pattern throws
-            // from the Regex constructor.
-            return new Regex(textToFind, regExOptions);
+            // In regex mode the text is used as a pattern as typed; an invalid pattern gives a
+            // regex that never matches.
+            try
+            {
+                return new Regex(textToFind, regExOptions);
+            }
+            catch (ArgumentException)
+            {
+                return new Regex("(?!)", regExOptions);
+            }
         }
         else
         {
