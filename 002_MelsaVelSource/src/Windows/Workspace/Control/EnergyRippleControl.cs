@@ -332,8 +332,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             double rawDt = now - lastFrameTime;
             lastFrameTime = now;
             if (rawDt < 0.0d) { frameAccumulator = 0.0d; return; }
-            // The accumulator is capped at 0.1 s so a stall cannot produce a large jump.
-            frameAccumulator = Math.Min(frameAccumulator + rawDt, 0.1d);
+            // The accumulator is capped at 0.1 s or one frame interval, whichever is longer, so a
+            // stall cannot produce a large jump.
+            frameAccumulator = Math.Min(frameAccumulator + rawDt, Math.Max(0.1d, frameInterval));
             if (frameAccumulator < frameInterval) return;
 
             double dt = frameAccumulator;
