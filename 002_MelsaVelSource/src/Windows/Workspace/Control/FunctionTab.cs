@@ -37,7 +37,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 safeSize.Height = 0;
 
             var measured = base.MeasureOverride(safeSize);
-            measured.Width = safeSize.Width;
+            measured.Width = double.IsInfinity(safeSize.Width) ? measured.Width : safeSize.Width;
             return new Size(Math.Max(measured.Width, 0), Math.Max(measured.Height, 0));
         }
         
@@ -156,11 +156,19 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
 
             QueryResultInterface ResDefine = null;
-            await DatabaseSv.Queue.Enqueue(() =>
+            try
             {
-                // Fetch latest item definition
-                ResDefine = DatabaseSv.FetchItemDefinition(Item);
-            });
+                await DatabaseSv.Queue.Enqueue(() =>
+                {
+                    // Fetch latest item definition
+                    ResDefine = DatabaseSv.FetchItemDefinition(Item);
+                });
+            }
+            catch (Exception)
+            {
+                // A failed fetch is treated like an empty result, so the editor and state recover.
+                ResDefine = null;
+            }
 
             // When no definition row comes back, the editor text stays as it was, but the state
             // still becomes Loaded.
