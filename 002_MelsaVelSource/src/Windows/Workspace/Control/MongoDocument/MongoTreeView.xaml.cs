@@ -105,12 +105,18 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
       // With nothing to keep, the first document is selected, so the view never starts without a
       // selection while it has rows.
       if (this.selectedKey == null && next.Rows.Length > 0) this.selectedKey = "d0";
+      string keptKey = this.selectedKey;
       Rebuild();
       Status.Visibility = Visibility.Collapsed;
       IsEnabled = true;
       // A new projection makes the old filter keys refer to old rows, so the search is run again
       // against it.
-      if (this.filter != null) RunSearch();
+      // The selection kept above is restored first, so the old filter cannot move it to an
+      // ancestor before the search runs again.
+      if (this.filter != null) {
+        this.selectedKey = keptKey;
+        RunSearch();
+      }
       if (target >= 0) {
         MongoTreeRow revealed = Nodes.SelectedItem as MongoTreeRow;
         if (revealed != null) Nodes.ScrollIntoView(revealed);
