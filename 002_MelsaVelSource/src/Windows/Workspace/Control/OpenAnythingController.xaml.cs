@@ -189,7 +189,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return items[0];
             }
 
-            if(i > items.Count)
+            if(i < 0)
             {
                 return items[items.Count - 1];
             }
