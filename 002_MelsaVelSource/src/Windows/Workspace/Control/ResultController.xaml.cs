@@ -1120,6 +1120,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // Bumping the generation makes every callback still in flight treat its session as
             // stale and stop.
             Interlocked.Increment(ref QuerySessionGeneration);
+            DetachSqlServerResultStream();
             ClearRunningSource();
             StopTimerIfExist();
             Dt.Tick -= DispatcherTimerTick;
