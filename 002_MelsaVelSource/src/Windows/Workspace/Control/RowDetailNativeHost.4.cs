@@ -351,9 +351,9 @@ internal sealed partial class RowDetailNativeHost : HwndHost {
         EditorPointerDragArmed = true;
         EditorPointerDragOriginX = x;
         EditorPointerDragOriginY = y;
-        // The drag starts from the lower selection end, in editor-local offsets as EM_GETSEL
-        // returns them.
-        EditorPointerDragAnchor = Math.Min(selectionStart, selectionEnd);
+        // The drag starts from the lower selection end, converted from the editor-local offsets
+        // EM_GETSEL returns to document offsets.
+        EditorPointerDragAnchor = Math.Min(selectionStart, selectionEnd) + (EditorLargeMode && !EditorPrettyProjection ? EditorLargeWindowStart : 0);
         EditorPointerSelectionRow = rowIndex;
         if (NativeHandle != IntPtr.Zero) NativeMethods.SetCapture(NativeHandle);
     }
