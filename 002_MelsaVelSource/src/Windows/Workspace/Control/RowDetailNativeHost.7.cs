@@ -161,15 +161,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             EditorLargeMode = true;
             EditorLargeBuffer = new RowDetailV3LargeTextBuffer(currentText);
-            // The baseline version is the buffer's clean state; undo and redo compare against it
-            // to recompute the dirty flag.
-            EditorLargeBaselineVersion = EditorLargeBuffer.Version;
             // The value can already differ from the stored original before promotion, so the dirty
             // flag is derived from an ordinal comparison rather than reset.
             EditorLargeDirty = !string.Equals(
                 currentText,
                 EditorOriginalText,
                 StringComparison.Ordinal);
+            // The baseline version is the buffer's clean state; undo and redo compare against it
+            // to recompute the dirty flag. A promoted value that already differs from the original
+            // has no clean version in this buffer, so no version can match it.
+            EditorLargeBaselineVersion = EditorLargeDirty ? int.MinValue : EditorLargeBuffer.Version;
             EditorLargeWindowDirty = false;
             EditorLargeSelectAll = false;
             EditorPrettyProjection = EditingRow >= 0
