@@ -33,7 +33,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     Math.Max(16L, value.Length + builderCapacity));
                 System.Text.StringBuilder output = new System.Text.StringBuilder(capacity);
                 using (CancellableStringReader stringReader = new CancellableStringReader(value, cancellationToken))
-                using (JsonTextReader reader = new JsonTextReader(stringReader))
+                using (JsonTextReader reader = new JsonTextReader(stringReader) { DateParseHandling = DateParseHandling.None })
                 using (StringWriter stringWriter = new StringWriter(output, CultureInfo.InvariantCulture))
                 using (JsonTextWriter writer = new JsonTextWriter(stringWriter)
                 {
@@ -52,6 +52,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                         writer.WriteToken(reader, writeChildren: false);
                     }
                     cancellationToken.ThrowIfCancellationRequested();
+                    // Input that ends inside an open container is malformed.
+                    if (writer.WriteState == WriteState.Object || writer.WriteState == WriteState.Array
+                        || writer.WriteState == WriteState.Constructor || writer.WriteState == WriteState.Property)
+                    {
+                        return null;
+                    }
                     writer.Flush();
                     return output.ToString();
                 }
