@@ -386,6 +386,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // do not go through the pending-change queue.
                 if (Type == RowType.Overview)
                 {
+                    if (e.EditAction == DataGridEditAction.Cancel)
+                    {
+                        return;
+                    }
+
                     if (column.Name == "comment")
                     {
                         var predicate = new Predicate<SQLItem>(o => o.Name == row.Raw("name"));
