@@ -611,7 +611,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                                 // Select a row
                                 SelectedItem = Items[toIndex];
                                 // Move to cell
-                                CurrentCell = new DataGridCellInfo(Items[toIndex], Columns[cell.Column.DisplayIndex]);
+                                CurrentCell = new DataGridCellInfo(Items[toIndex], cell.Column);
                                 // Edit
                                 BeginEdit();
                                 e.Handled = true;
