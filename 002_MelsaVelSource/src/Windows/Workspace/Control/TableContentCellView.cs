@@ -186,6 +186,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 UpdateRowNotificationSource(null);
             };
+            Loaded += (_, _) =>
+            {
+                UpdateRowNotificationSource(DataContext as System.ComponentModel.INotifyPropertyChanged);
+                InvalidateVisual();
+            };
 
             IsHitTestVisible = true;
             // Display mode snaps glyphs to the pixel grid.
