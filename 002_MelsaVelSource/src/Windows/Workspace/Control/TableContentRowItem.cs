@@ -334,7 +334,7 @@ internal sealed class TableContentRowItem : INotifyPropertyChanged {
 
     private void SetInitialCellColorInAllocatedSlot(int columnIndex, string value) {
         TableContentCellColor knownColor = GetKnownCellColor(value);
-        if (knownColor == TableContentCellColor.None) {
+        if (knownColor == TableContentCellColor.None && value != null) {
             if (CustomColors == null) {
                 CustomColors = new Dictionary<int, string>();
             }
