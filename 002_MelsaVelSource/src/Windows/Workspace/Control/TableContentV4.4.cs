@@ -566,7 +566,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 var replaced = false;
                 for (var rowIndex = 0; rowIndex < ResRows.Count; rowIndex++)
-                    replaced = ReplaceAt(rowIndex, fromWord, toWord, column, op, matchCases) || replaced;
+                    replaced = ReplaceAt(rowIndex, fromWord, toWord, column, op, matchCases, true) || replaced;
                 if (!replaced) SystemService.PlayErrorSound();
                 NativeHost.InvalidateGrid();
                 if (replaced) RowDidChange();
@@ -580,7 +580,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var currentRowIndex = start;
             do
             {
-                if (ReplaceAt(currentRowIndex, fromWord, toWord, column, op, matchCases))
+                if (ReplaceAt(currentRowIndex, fromWord, toWord, column, op, matchCases, false))
                 {
                     SelectAndReveal(currentRowIndex, Selection.Current.IsValid ? Selection.Current.Column : 0, false);
                     return;
@@ -591,9 +591,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             SystemService.PlayErrorSound();
         }
 
-        private bool ReplaceAt(int rowIndex, string fromWord, string toWord, string columnName, string operation, bool matchCases)
+        private bool ReplaceAt(int rowIndex, string fromWord, string toWord, string columnName, string operation, bool matchCases, bool allColumns)
         {
             var row = ResRows[rowIndex];
+            var replacedAny = false;
             // The localized "Any_column" label means every column. Any other value selects columns
             // by exact name.
             foreach (var column in columnName == TalsaRix.Localized("Any_column") ? ResColumns.AsEnumerable() : ResColumns.Where(column => column.Name == columnName))
@@ -609,10 +610,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (ApplyEditedValue(row, column, replaced))
                 {
                     RowDataChanged?.Invoke(this, EventArgs.Empty);
-                    return true;
+                    if (!allColumns) return true;
+                    replacedAny = true;
                 }
             }
-            return false;
+            return replacedAny;
         }
 
         private bool TryAddEmptyRow(List<string> values, bool includePrimary, out RowInterface row)
