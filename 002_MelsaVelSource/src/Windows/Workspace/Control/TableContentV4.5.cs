@@ -266,7 +266,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             object sender,
             MouseButtonEventArgs e)
         {
-            if (ActiveContextMenu == null)
+            if (ActiveContextMenu == null ||
+                IsMouseInputInsideActiveContextMenu(e))
                 return;
             e.Handled = true;
             CloseActiveContextMenu(true);
