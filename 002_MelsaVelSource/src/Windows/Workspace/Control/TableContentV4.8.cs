@@ -386,6 +386,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         /// </summary>
         void AppendRowsToCurrentView(IReadOnlyList<RowInterface> rows) {
             if (rows.Count == 0) return;
+            // A running sort works on an older copy of the rows, so its result is dropped.
+            CancelPendingSort();
             if (CurrentSorts.Count == 0) {
                 ResRows.AddRange(rows);
                 CollapseMultipleSelectionToLast();
