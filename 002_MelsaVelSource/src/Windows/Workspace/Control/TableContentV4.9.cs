@@ -562,7 +562,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
             default: return false;
         }
 
-        SelectAndReveal(row, column, (modifiers & ModifierKeys.Shift) != 0);
+        SelectAndReveal(row, column, (modifiers & ModifierKeys.Shift) != 0 && key != Key.Tab);
         return true;
     }
 
