@@ -1282,7 +1282,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // Empty editor-created runs must not shadow legitimate user text before commit.
                 var inline = paragraph.Inlines.FirstOrDefault(item => item is Run run &&
                     !string.IsNullOrWhiteSpace(run.Text) &&
-                    run.Text.Trim().EndsWith(inputText)) as Run;
+                    run.Text.Contains(inputText)) as Run;
 
                 if (inline == null)
                 {
