@@ -67,6 +67,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
       // Keeps the line inside the element, e.g. X 250 with width 100 on a 300-wide element draws
       // 50.
       rectW = System.Math.Min(rectW, w - rectX);
+      if (rectW <= 0)
+        return;
       double half = Thickness / 2;
       // The rectangle is centred on Y, so a 2.0 thickness spans Y-1 to Y+1.
       drawingContext.DrawRectangle(brush, null, new Rect(rectX, _lineY - half, rectW, Thickness));
