@@ -393,6 +393,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // was never modified, so opening and leaving an empty cell records no change.
                 if (newText == row.LastRaw(currentColumn.Index) || (string.IsNullOrEmpty(newText) && !IsModified)) return;
 
+                if (e.EditAction == DataGridEditAction.Cancel) return;
+
                 // Overview comments are sent to the matching table by name and return early
                 // without going through the table update path.
                 if (Type == RowType.Overview)
