@@ -746,9 +746,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 var sortedColumns = Columns.OfType<TBTextColumn>().ToList();
 
-                // Columns without a grid column compare as greater and so drift toward the end.
-                // That comparison is not symmetric, so the order among those columns is not
-                // defined.
+                // Columns without a grid column compare as greater and so move to the end.
+                // The order among those columns is not defined.
                 resCol.Sort((l, r) =>
                 {
                     var o1 = sortedColumns.Find((o) => o.Column == l);
@@ -757,7 +756,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     {
                         return o1.DisplayIndex.CompareTo(o2.DisplayIndex);
                     }
-                    return 1;
+                    if (o1 is null && o2 is null)
+                    {
+                        return 0;
+                    }
+                    return o1 is null ? 1 : -1;
                 });
             }
 
