@@ -157,6 +157,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 				{
 					AppDelegate.Logger($"JS run script error: {ex.Message}");
 				}
+				finally
+				{
+					engine.Dispose();
+				}
 			}
 		}
 
