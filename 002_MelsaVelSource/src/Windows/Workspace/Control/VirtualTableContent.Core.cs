@@ -470,7 +470,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                             {
                                 targetRow = currentRow + 1;
                             }
-                            int currentColumn = cell.Column.DisplayIndex;
+                            int currentColumn = this.Columns.IndexOf(cell.Column);
                             if (targetRow < 0 || targetRow >= this.Items.Count || currentColumn < 0 || currentColumn >= this.Columns.Count)
                                 return;
                             // Focus goes back to the grid before CommitEdit so the editing control
