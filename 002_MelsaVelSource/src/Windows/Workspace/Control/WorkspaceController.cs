@@ -35,7 +35,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// </summary>
         public object selectedItems()
         {
-            var engine = new V8ScriptEngine();
+            var engine = ScriptEngine.Current;
             var items = ItemListControl.ItemListTree.ItemTreeSelectedItems;
             return ((ScriptObject)engine.Script.Array).Invoke(true, items.ToArray());
         }
@@ -47,7 +47,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         public object items()
         {
-            var engine = new V8ScriptEngine();
+            var engine = ScriptEngine.Current;
             var items = DatabaseSv.Tables;
             return ((ScriptObject)engine.Script.Array).Invoke(true, items.ToArray());
         }
@@ -236,7 +236,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 DatabaseSv.DatabaseName = database.Name;
                 this.UpdateTitle(TalsaRix.Localized("Reload_workspace_dots"));
-                await DatabaseSv.Queue.Enqueue(new Action(async () =>
+                await DatabaseSv.Queue.Enqueue(new Func<Task>(async () =>
                 {
                     // Some drivers only need the data reloaded. The drivers in the second group
                     // are shut down and connected again to switch databases. Other drivers do
