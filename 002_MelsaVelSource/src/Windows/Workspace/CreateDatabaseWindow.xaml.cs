@@ -149,6 +149,10 @@ namespace MelsaVel.Source.Windows.Workspace {
                 var rows = queryResult.Rows;
 
                 Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => {
+                    if ((string)EncodingComboBox.SelectedValue != selectedEncoding) {
+                        return;
+                    }
+                    CollationComboBox.Items.Clear();
                     Collations.Clear();
                     Collations.AddRange(rows.Select(row => {
                         var charset = row.Raw("CHARACTER_SET_NAME") ?? "";
