@@ -182,6 +182,10 @@ namespace MelsaVel.Source.Windows.Workspace
             if (DatabaseSv == null || DatabaseSv.connection == null) return;
             if (PromptReconnectIfDisconnected()) return;
             var selectedItem = DatabaseListTree.SelectedItem;
+            if (selectedItem == null || clickedItem != selectedItem)
+            {
+                selectedItem = clickedItem;
+            }
             if (selectedItem is SQLDatabase database)
             {
                 // Only the SQLite branch refuses to drop the database that is currently open.
@@ -367,7 +371,11 @@ namespace MelsaVel.Source.Windows.Workspace
                 // message. The stream is closed at once, which leaves an empty file.
                 using (new System.IO.FileStream(path, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write)) { }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                return;
+            }
             // Updates the in-memory list instead of rereading the folder.
             sqliteFiles.Add(new SQLDatabase(fileName));
             FilterDatabases();
