@@ -392,6 +392,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             {
                                 Application.Current.Dispatcher.Invoke(() => ProgressBar.ReportError(validationMessage, "Error"));
                                 ProgressBar.IsCancel = true;
+                                FinishExcelExport();
                                 return;
                             }
                             break;
@@ -421,6 +422,8 @@ namespace MelsaVel.Source.Windows.Workspace
                         {
                             AppDelegate.Logger($"Export excel file error: {ex.Message}");
                             Application.Current.Dispatcher.Invoke(() => ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error")));
+                            ProgressBar.IsCancel = true;
+                            FinishExcelExport();
                             return;
                         }
                     }
@@ -439,7 +442,13 @@ namespace MelsaVel.Source.Windows.Workspace
                         catch (Exception ex)
                         {
                             AppDelegate.Logger($"Export write file error: {ex.Message}");
-                            ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                            ProgressBar.IsCancel = true;
+                            Application.Current.Dispatcher.Invoke(() =>
+                            {
+                                ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                                ProgressBar.Close();
+                                Close();
+                            });
                             return;
                         }
                     }
