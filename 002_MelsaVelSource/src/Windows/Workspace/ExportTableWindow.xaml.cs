@@ -341,6 +341,8 @@ public partial class ExportTableWindow : Window
         // Columns are resolved before any Prepare call because the CSV header and Excel validation
         // read Cols.
         Cols = await GetColumns();
+        if (Cols.Count == 0 && ColumnTextBox.GetTokensIncludingText().Count > 0)
+            return;
 
         switch (SelectedTab)
         {
@@ -489,6 +491,8 @@ public partial class ExportTableWindow : Window
             };
 
             if (IsClosed)
+                return;
+            if (table.Columns.Count == 0 && ColumnTextBox.GetTokensIncludingText().Count > 0)
                 return;
 
             SqlGzipExport.Run(
