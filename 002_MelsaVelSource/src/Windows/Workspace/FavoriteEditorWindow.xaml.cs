@@ -135,10 +135,8 @@ public partial class FavoriteEditorWindow : Window
                 return false;
             }
 
-            // On rename the old files are deleted before the new ones are written, so a failed
-            // write after this point leaves neither copy on disk.
-            SystemService.DelFile(FavoriteQuery.FilePath);
-            SystemService.DelFile(FavoriteQuery.FilePath + ".tag");
+            // On rename the old files are deleted only after the new ones are written, so a failed
+            // write leaves the old copy on disk.
         }
 
         var text = EditorController.QueryEditor.Text;
@@ -174,6 +172,8 @@ public partial class FavoriteEditorWindow : Window
 
             if (isNameChanged)
             {
+                SystemService.DelFile(oldPath);
+                SystemService.DelFile(oldPath + ".tag");
                 HistoryService.NotifyFavoriteQueryRenamed(oldPath, FavoriteQuery);
             }
         }
@@ -272,7 +272,7 @@ public partial class FavoriteEditorWindow : Window
         if (!File.Exists(path))
             return;
 
-        // On a read failure the error is shown and the editor is cleared to empty text.
+        // On a read failure the error is shown and the editor is left untouched.
         string content = "";
         try
         {
@@ -281,6 +281,7 @@ public partial class FavoriteEditorWindow : Window
         catch (Exception e)
         {
             Alert.Show(e.Message, "Error");
+            return;
         }
         // Keeps the caret where it was when it still fits, e.g. index 40 survives a 100-character
         // reload, otherwise moves it to the end.
