@@ -271,7 +271,7 @@ public partial class ForeignKeyWindow : Window
         ColumnTokenField.CommitInProgressToken();
         RefColumnTokenField.CommitInProgressToken();
         UpdateEditedForeignKey(item);
-        if (ForeignKey is not null)
+        if (ForeignKey is not null && item == Table)
         {
             // An edit that ends up equal to the stored key clears the pending edit rather than
             // keeping a no-op change.
@@ -286,8 +286,8 @@ public partial class ForeignKeyWindow : Window
         }
         else
         {
-            // Only brand-new keys are added to the chosen table's list; existing keys keep their
-            // pending edit on themselves.
+            // Brand-new keys and keys moved to another child table are added to the chosen table's
+            // list; existing keys that stay on their table keep their pending edit on themselves.
             EditedForeignKey.WillInsert = true;
             item.ForeignKeys.Add(EditedForeignKey);
         }
