@@ -88,7 +88,7 @@ public partial class ImportSQLWindow
             new("isoLatin1",         Encoding.GetEncoding("iso-8859-1")),
             new("isoLatin2",         Encoding.GetEncoding("iso-8859-2")),
             new("japaneseEUC",       Encoding.GetEncoding("EUC-JP")),
-            new("macOSRoman",        Encoding.GetEncoding("x-mac-romanian")),
+            new("macOSRoman",        Encoding.GetEncoding("macintosh")),
             new("shiftJIS",          Encoding.GetEncoding("shift-JIS")),
             new("unicode",           Encoding.Unicode),
             new("utf16",             Encoding.GetEncoding("utf-16")),
