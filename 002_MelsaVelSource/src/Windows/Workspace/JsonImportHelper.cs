@@ -127,7 +127,7 @@ public static class JsonImportHelper
                 {
                     throw processor.EnrichException(jsonImportEx);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     throw processor.CreateException(ex.Message, ex);
                 }
@@ -904,7 +904,7 @@ public static class JsonImportHelper
                 jsonImportEx.FilePath ??= FilePath;
                 throw Processor.EnrichException(jsonImportEx);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 exception = Processor.CreateException(ex.Message, ex);
                 exception.FilePath ??= FilePath;
