@@ -219,7 +219,7 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 			{
 				using HttpResponseMessage httpResponseMessage = await httpClient.GetAsync(plugin.Source);
 				using Stream stream = await httpResponseMessage.Content.ReadAsStreamAsync();
-				using FileStream destination = File.OpenWrite(pluginZipPath);
+				using FileStream destination = File.Create(pluginZipPath);
 				stream.CopyTo(destination);
 			}
 			SystemService.DelDir(pluginFolder);
