@@ -403,7 +403,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 var source = buildModels.Select(m => new ModelOption(m)).ToList();
                 // Keep the InitModel as an option even when it is not in the fetched list
                 if (!string.IsNullOrWhiteSpace(vendor.InitModel) && !buildModels.Contains(vendor.InitModel))
-                    source.Add(new ModelOption(vendor.InitModel, isEnabled: true));
+                    source.Insert(0, new ModelOption(vendor.InitModel, isEnabled: true));
                 SetDefaultModelsSource(source);
                 if (!string.IsNullOrWhiteSpace(vendor.InitModel))
                 {
