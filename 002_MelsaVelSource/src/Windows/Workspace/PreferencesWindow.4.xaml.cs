@@ -181,7 +181,16 @@ namespace MelsaVel.Source.Windows.Workspace
             if (this.GithubDeviceCode == null)
                 return;
 
-            IGithubAccessTokenResponse response = await GithubApi.AccessTokenAsync(GithubDeviceCode.device_code);
+            IGithubAccessTokenResponse response;
+            try
+            {
+                response = await GithubApi.AccessTokenAsync(GithubDeviceCode.device_code);
+            }
+            catch (Exception)
+            {
+                StartObserveLoginStatus();
+                return;
+            }
 
             if (response.type == "success")
             {
