@@ -130,7 +130,7 @@ namespace MelsaVel.Source.Windows.Workspace {
 
                 if (connection.SafeMode == 2) {
                     Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
-                        new AlertOption(w));
+                        new AlertOption(owner));
                 }
             }
 
