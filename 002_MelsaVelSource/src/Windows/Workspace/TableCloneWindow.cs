@@ -40,6 +40,11 @@ namespace MelsaVel.Source.Windows.Workspace {
                 IsOk = true;
                 Close();
             }
+            catch (Exception ex) {
+                // Keep the window open so the user can correct the input or cancel.
+                if (IsVisible)
+                    Alert.Show(ex.Message, TalsaRix.Localized("Error"), new AlertOption(owner: this));
+            }
             finally {
                 // Re-enabled only if still open, e.g. when the check threw or the window stayed
                 // up.
