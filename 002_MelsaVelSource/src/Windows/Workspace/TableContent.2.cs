@@ -376,9 +376,8 @@ public partial class TableContent : DataGrid, PluginDelegate
             }
 
             sqlRowsWillRemove.Add(sqlRow);
-            // The index recorded here is the position within SelectedItems, not the row position
-            // in Source.
-            indexesWillRemove.Add(i);
+            // The index recorded here is the row position in Source.
+            indexesWillRemove.Add(Source.Rows.IndexOf(dataRow));
         }
 
         // The undo entry is pushed before the pending-insert rows are removed, so it still holds
