@@ -268,6 +268,11 @@ namespace MelsaVel.Source.Windows.Workspace
                     return;
                 }
 
+                if (e.EditAction == DataGridEditAction.Cancel)
+                {
+                    return;
+                }
+
                 if (Type == RowType.Overview)
                 {
                     if (col.Name == "comment")
