@@ -129,9 +129,11 @@ namespace MelsaVel.Source.Windows.Workspace
                     var sortedColumns = Columns.OfType<TBTextColumn>().ToDictionary(o => o.Column, o => o.DisplayIndex);
                     handlers.Sort((l, r) =>
                     {
-                        if (!(sortedColumns.TryGetValue(l, out int indexL) && sortedColumns.TryGetValue(r, out int indexR)))
+                        bool hasL = sortedColumns.TryGetValue(l, out int indexL);
+                        bool hasR = sortedColumns.TryGetValue(r, out int indexR);
+                        if (!hasL || !hasR)
                         {
-                            return 1;
+                            return hasR.CompareTo(hasL);
                         }
                         return indexL.CompareTo(indexR);
                     });
