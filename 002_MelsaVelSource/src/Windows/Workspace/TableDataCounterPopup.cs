@@ -16,6 +16,7 @@ namespace MelsaVel.Source.Windows.Workspace {
         private readonly SQLItem Item;
         private readonly string FilterCondition;
         private bool IsEstimated = false;
+        private bool IsClosing = false;
         private Window _ParentWindow;
 
         public TableDataCounterPopup(DatabaseService databaseSv, SQLItem item, string filterCondition) {
@@ -146,8 +147,10 @@ namespace MelsaVel.Source.Windows.Workspace {
             // parent's Children list.
             if (Children.Count == 0) {
                 ParentWindow = null;
-                if (IsVisible)
+                if (IsVisible && !IsClosing) {
+                    IsClosing = true;
                     Close();
+                }
             }
         }
 
