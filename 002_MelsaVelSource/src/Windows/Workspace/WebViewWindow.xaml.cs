@@ -318,10 +318,10 @@ namespace MelsaVel.Source.Windows.Workspace {
                 if (cb is ScriptObject callback) {
                     try {
                         // ExecuteScriptAsync returns the result as JSON. A returned string arrives
-                        // quoted, so the quotes are removed and escaped quotes restored before
+                        // quoted, so it is decoded as a JSON string before
                         // trying to parse it as an object.
                         if (result != null && !string.IsNullOrEmpty(result) && result.StartsWith("\"") && result.EndsWith("\"")) {
-                            result = result.Substring(1, result.Length - 2).Replace("\\\"", "\"");
+                            result = JsonSerializer.Deserialize<string>(result);
                         }
                         // The literal "null" parses to a null dictionary, and the callback then
                         // gets null. Text that is not a JSON object falls to the catch and is
