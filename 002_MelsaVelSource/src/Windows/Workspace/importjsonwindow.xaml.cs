@@ -258,7 +258,7 @@ namespace MelsaVel.Source.Windows.Workspace
                                     new TextEncoding("isoLatin1", Encoding.GetEncoding("iso-8859-1")),
                                     new TextEncoding("isoLatin2", Encoding.GetEncoding("iso-8859-2")),
                                     new TextEncoding("japaneseEUC", Encoding.GetEncoding("EUC-JP")),
-                                    new TextEncoding("macOSRoman", Encoding.GetEncoding("x-mac-romanian")),
+                                    new TextEncoding("macOSRoman", Encoding.GetEncoding("macintosh")),
                                     new TextEncoding("shiftJIS", Encoding.GetEncoding("shift-JIS")),
                                     new TextEncoding("unicode", Encoding.Unicode),
                                     new TextEncoding("utf16", Encoding.GetEncoding("utf-16")),
