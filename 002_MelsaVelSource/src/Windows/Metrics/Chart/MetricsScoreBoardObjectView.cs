@@ -135,6 +135,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 				        // refresh that completes, even when this one is suppressed.
 				        WillShowYAxisPopup = true;	// Delay show YAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }
+				        if (Setting.IsRefreshing) { return; }
 				        UpdateStatus(TalsaRix.Localized("Loading_dots"));
 				        BeforeRefresh();
 				        Setting.IsRefreshing = true;
@@ -162,6 +163,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 			        {
 				        WillShowXAxisPopup = true;	// Delay show XAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }
+				        if (Setting.IsRefreshing) { return; }
 				        UpdateStatus(TalsaRix.Localized("Loading_dots"));
 				        BeforeRefresh();
 				        Setting.IsRefreshing = true;

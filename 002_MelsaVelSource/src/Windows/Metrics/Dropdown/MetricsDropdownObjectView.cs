@@ -97,6 +97,10 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                     {
                         return;
                     }
+                    if (Setting.IsRefreshing)
+                    {
+                        return;
+                    }
                     UpdateStatus(TalsaRix.Localized("Loading_dots"));
                     BeforeRefresh();
                     Setting.IsRefreshing = true;
@@ -126,6 +130,10 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                 {
                     WillShowXAxisPopup = true;
                     if (Setting.StopRefresh || IsBoardStopRefresh)
+                    {
+                        return;
+                    }
+                    if (Setting.IsRefreshing)
                     {
                         return;
                     }
