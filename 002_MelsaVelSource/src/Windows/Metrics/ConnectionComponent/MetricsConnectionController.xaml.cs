@@ -672,6 +672,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
                     catch (Exception ex)
                     {
                         ShutdownDatabaseServiceQuietly(databaseSv);
+                        LoadedDatabaseConnectionID = "";
                         ConnectedServerInfo = "";
                         SetConnectionStatus(ConnectionStatus.Error, BuildConnectionErrorMessage(connection, singleDatabaseName, ex.Message));
                         RefreshDisplay();
