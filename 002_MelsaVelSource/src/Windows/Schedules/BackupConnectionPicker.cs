@@ -372,7 +372,14 @@ namespace MelsaVel.Source.Windows.Schedules {
 			AutomationProperties.SetName(this, title);
 			MouseEnter += (sender, args) =>
 				highlight.SetResourceReference(Border.BackgroundProperty, "ControlBorderColorBrush");
-			MouseLeave += (sender, args) => highlight.Background = Brushes.Transparent;
+			MouseLeave += (sender, args) => {
+				if (!IsKeyboardFocused) { highlight.Background = Brushes.Transparent; }
+			};
+			GotKeyboardFocus += (sender, args) =>
+				highlight.SetResourceReference(Border.BackgroundProperty, "ControlBorderColorBrush");
+			LostKeyboardFocus += (sender, args) => {
+				if (!IsMouseOver) { highlight.Background = Brushes.Transparent; }
+			};
 			// Pressed fires on mouse-button release anywhere over the row, without a matching
 			// press check.
 			MouseLeftButtonUp += (sender, args) => Pressed?.Invoke();
