@@ -98,8 +98,8 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 popup.PreviewKeyDown += (sender, args) =>
                 {
-                    // Return in a search field is left to that field.
-                    if (args.Key == Key.Escape || args.Key == Key.Return && args.OriginalSource is not TextBox)
+                    // Return in a search field or on the folder row is left to that field or row.
+                    if (args.Key == Key.Escape || args.Key == Key.Return && args.OriginalSource is not (TextBox or SyncFolderChoiceRow))
                     {
                         popup.IsOpen = false;
                         args.Handled = true;
