@@ -563,8 +563,9 @@ namespace MelsaVel.Source.Service
             using (process)
             {
                 process.Start();
+                process.BeginErrorReadLine();
                 // Standard output is read to the end before WaitForExit, so a full output pipe
-                // cannot block the child process. Standard error is redirected but never read.
+                // cannot block the child process. Standard error is drained in the background.
                 var rawPassword = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 // Surrounding whitespace, including the trailing newline, is removed from the
