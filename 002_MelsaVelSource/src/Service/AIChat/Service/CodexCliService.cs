@@ -508,7 +508,7 @@ namespace MelsaVel.Source.Service.AIChat.Service
             start.RedirectStandardError = true;
             start.StandardOutputEncoding = Utf8NoBom;
             start.StandardErrorEncoding = Utf8NoBom;
-            start.EnvironmentVariables["PATH"] = string.Join(";", new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
+            start.EnvironmentVariables["PATH"] = string.Join(Path.PathSeparator.ToString(), new[] { Path.GetDirectoryName(executable) ?? "" }.Concat(searchPath));
             if (overrides != null)
             {
                 foreach (var pair in overrides)
