@@ -14,6 +14,7 @@ using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.AI;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Service.AIChat;
+using MelsaVel.Source.Service.AIChat.Markdown;
 using MelsaVel.Source.Service.AIChat.Model;
 using MelsaVel.Source.Service.AIChat.Service;
 using Xunit;
@@ -350,6 +351,40 @@ namespace MelsaVel.App.Tests
                 ConnectionService.SaveApiKey(openai, null);
                 ConnectionService.SaveApiKey(google, null);
             }
+        }
+
+        /// <summary>
+        /// The chat renders a reply through MDMarkdownParser.ParseAll: a line that starts with
+        /// inline code in three backticks closed on the same line is no code fence, so the text
+        /// after it stays prose.
+        /// </summary>
+        [Fact]
+        public void InlineCodeInThreeBackticksClosedOnItsLineOpensNoCodeBlock()
+        {
+            var tokens = MDMarkdownParser.ParseAll("```SELECT 1``` counts the rows.\n\nThen **bold** text.");
+
+            Assert.DoesNotContain(tokens, token => token.Kind == MDTokenKind.CodeBlock);
+            Assert.Contains(tokens, token => token.Kind == MDTokenKind.Bold);
+        }
+
+        /// <summary>
+        /// A code block of the reply is colored by MarkdownSyntaxHighlighter: an apostrophe in a
+        /// comment starts no string, and "//" inside a string starts no comment.
+        /// </summary>
+        [Fact]
+        public void ApostropheInACommentAndSlashesInAStringKeepTheirColors()
+        {
+            const string code = "// it's done\nvar s = 'x', u = \"http://h\";";
+
+            var ranges = new MarkdownSyntaxHighlighter().Highlight(code, "js")
+                .Where(range => range.ColorKey is "codeComment" or "codeString").OrderBy(range => range.Location);
+
+            Assert.Equal(new[]
+            {
+                new SyntaxHighlightRange(0, 12, "codeComment"),
+                new SyntaxHighlightRange(code.IndexOf("'x'"), 3, "codeString"),
+                new SyntaxHighlightRange(code.IndexOf("\"http"), 10, "codeString"),
+            }, ranges);
         }
 
         /// <summary>What the vendor service reports to the chat (OnDataStreaming), in order.</summary>
