@@ -119,6 +119,16 @@ namespace MelsaVel.App.Tests
         }
 
         /// <summary>
+        /// Replace with Whole word but no Regex puts the replacement in as typed: a dollar sign in
+        /// it is no group reference.
+        /// </summary>
+        [Fact]
+        public void WholeWordReplaceInsertsDollarSignsAsTyped()
+        {
+            Assert.Equal("SELECT $0$$x FROM t", Pattern("id", wholeWord: true).Replace("SELECT id FROM t", "$0$$x"));
+        }
+
+        /// <summary>
         /// Whether the retention question finds history older than three years
         /// (ShouldAskAsync, the same day judging the retention setting's truncation uses): a day
         /// counts only when its newest entry is old; shell files are skipped; an unknown file or a
