@@ -90,5 +90,19 @@ namespace MelsaVel.App.Tests
             Assert.Equal(1, missing.Status);
             Assert.Equal("no such table: shop.nosuch", missing.Message);
         }
+
+        [Fact]
+        public void TableReadWithoutARowLimitReadsEveryRow()
+        {
+            TestSessions.Run(Open(""), "CREATE SCHEMA shop;");
+            var service = Open("shop");
+            TestSessions.Run(service, "CREATE TABLE shop.people (id INT64);");
+            TestSessions.Run(service, "INSERT INTO shop.people VALUES (1), (2);");
+            service.ReloadData();
+
+            // The table tab without a row limit asks from offset 0 with limit -1.
+            var query = service.FetchRowQuery(service.Tables.Single(), null, 0, -1, "id", "", false);
+            Assert.Equal(new[] { "1", "2" }, TestSessions.Run(service, query.Raw).Rows.Select(r => r.Raw("id")));
+        }
     }
 }

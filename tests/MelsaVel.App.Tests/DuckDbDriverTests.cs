@@ -171,6 +171,31 @@ namespace MelsaVel.App.Tests
         }
 
         [DuckDbFact]
+        public void OpenedTableKeepsItsNotNullColumnsAndForeignKeys()
+        {
+            var database = Open();
+            Run("CREATE TABLE owners (id INTEGER PRIMARY KEY); CREATE TABLE pets (id INTEGER PRIMARY KEY, name VARCHAR NOT NULL, owner INTEGER REFERENCES owners(id));");
+            service.ReloadData();
+            var pets = service.Tables.Single(t => t.Name == "pets");
+            service.LoadTableMetaData(pets);
+
+            var key = Assert.Single(pets.ForeignKeys);
+            Assert.Equal(("owners", "id", "owner"), (key.ParentName, string.Join(",", key.ParentColumns), string.Join(",", key.ChildColumns)));
+
+            var creation = database.TableCreationStatement(pets, service.FetchItemDefinition(pets), false);
+            Assert.Contains("\"name\" VARCHAR NOT NULL", Assert.Single(creation));
+            Assert.Contains("\"owner\" INTEGER,", creation[0]);
+        }
+
+        [DuckDbFact]
+        public void TimeWithZoneShowsTheTimeOfDayAndTheOffset()
+        {
+            Open();
+            var rows = Run("SELECT t FROM (VALUES (1, TIMETZ '12:34:56.789+02:00'), (2, TIMETZ '01:02:03-05:30')) v(k, t) ORDER BY k;").Rows;
+            Assert.Equal(new[] { "12:34:56.789000+02:00", "01:02:03.000000-05:30" }, rows.Select(r => r.Raw("t")));
+        }
+
+        [DuckDbFact]
         public void ReadOnlyFileIsReadButRefusesWrites()
         {
             var writer = Open();

@@ -83,6 +83,22 @@ namespace MelsaVel.App.Tests
             Assert.Contains("E11000 duplicate key error collection: " + db + ".people", again.Message);
         }
 
+        [Fact]
+        public void DatabaseListShowsEachNameUnderItsColumn()
+        {
+            Open();
+            Assert.Equal(0, Run("{\"insert\": \"people\", \"documents\": [{\"_id\": 1}]}", QuerySyntax.Command).Status);
+            var listed = service.database.AvailableConnection().Execute(new QueryParams("", QueryType.Database, syntax: QuerySyntax.Command));
+            Assert.Contains(db, listed.Rows.Select(r => r.Raw(listed.Columns.Single().Name)));
+        }
+
+        [Fact]
+        public void TunnelAddressPutsThePortRightAfterTheHost()
+        {
+            Assert.Equal("mongodb://melsa:pw@127.0.0.1:4100/?authSource=admin", MGDatabase.TunnelURL("mongodb://melsa:pw@db.example/?authSource=admin", "4100"));
+            Assert.Equal("mongodb://127.0.0.1:4100/", MGDatabase.TunnelURL("mongodb://db.example/", "4100"));
+        }
+
         [V8Fact]
         public void TheShellInsertsOneDocumentAndFindsIt()
         {
