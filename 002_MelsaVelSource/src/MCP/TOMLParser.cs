@@ -571,9 +571,9 @@ namespace MelsaVel.Source.MCP
                 index++;
             }
 
-            if (multiline && Peek(0) == '\n')
+            if (multiline && (Peek(0) == '\n' || Peek(0) == '\r' && Peek(1) == '\n'))
             {
-                index++;
+                index += Peek(0) == '\r' ? 2 : 1;
             }
 
             int start = index;
