@@ -46,7 +46,7 @@ namespace MelsaVel.Source.MCP
                             continue;
                         // Every open tab is emitted separately, so a connection with several tabs
                         // appears once per tab. Grouping only orders them by connection.
-                        items.Add(ConnectionJson(connection, connectionId, session.DatabaseSv.database?.Version ?? string.Empty, JsonValue.String(session.DatabaseSv.DatabaseName ?? string.Empty), principal));
+                        items.Add(ConnectionJson(connection, connectionId, session.DatabaseSv?.database?.Version ?? string.Empty, JsonValue.String(session.DatabaseSv?.DatabaseName ?? string.Empty), principal));
                     }
                 }
                 return items;
@@ -394,7 +394,7 @@ namespace MelsaVel.Source.MCP
             public Connection Connection { get; }
             public Guid ConnectionId { get; }
             public WorkspaceController Workspace => Tab.Workspace;
-            public DatabaseService DatabaseSv => Tab.Workspace.DatabaseSv;
+            public DatabaseService DatabaseSv => Tab.Workspace?.DatabaseSv;
             public static List<ConnectionSession> ActiveWorkspaces()
             {
                 return MCPConnectionResolver.OpenWorkspaceTabs()
