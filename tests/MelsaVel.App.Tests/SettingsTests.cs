@@ -126,9 +126,10 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
-        public void DamagedSettingsFileGivesTheDefaultsAndIsWrittenOver()
+        public void DamagedSettingsFileGivesTheDefaultsAndIsKept()
         {
-            File.WriteAllText(JsonPath, "{ \"tabWidthSpaces\": 2, \"themeName\": ");
+            const string damaged = "{ \"tabWidthSpaces\": 2, \"themeName\": ";
+            File.WriteAllText(JsonPath, damaged);
 
             var loaded = LoadAsAtStart();
 
@@ -136,10 +137,8 @@ namespace MelsaVel.App.Tests
             Assert.Equal(200, loaded.LeftSidebarWidth);
             Assert.Equal(SettingConstants.DefaultTags, loaded.Tags.Keys);
             Assert.Equal(4, loaded.GetEditorIndentSize());
-            // The bad file is replaced by the defaults; no copy of it is kept.
-            var onDisk = JsonSerializer.Deserialize<Setting>(File.ReadAllText(JsonPath), SettingConstants.JsonOptions);
-            Assert.Equal(0, onDisk.TabWidthSpaces);
-            Assert.Equal(200, onDisk.LeftSidebarWidth);
+            // The bad file is left as it is, so what the user stored can still be mended by hand.
+            Assert.Equal(damaged, File.ReadAllText(JsonPath));
             Assert.False(File.Exists(JsonPath + ".bak"));
         }
 
