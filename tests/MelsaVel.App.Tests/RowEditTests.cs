@@ -240,6 +240,13 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void ACommentRightAfterANumberIsNoWhereClause()
+        {
+            var flagged = NoWhereWarning.Check(new[] { "UPDATE t SET a = 1-- where to narrow it later" }, SQLDriver.PostgreSQL);
+            Assert.Equal(UnconditionalWriteDetector.Verb.Update, flagged.Single().Findings.Single().Verb);
+        }
+
+        [Fact]
         public void MariaDbWritesItsOwnQuotingAndStopsAKeylessEditAtOneRow()
         {
             var table = "s2row_" + Guid.NewGuid().ToString("N").Substring(0, 12);

@@ -53,6 +53,22 @@ namespace MelsaVel.App.Tests
                 SQLFormatter.Format("select 'a\\' from b", SQLFormatterLanguages.FromMelsaVelDriverIdentifier("postgresql"), options));
         }
 
+        [Fact]
+        public void BeautifyReadsColumnsListedAfterTheAsterisk()
+        {
+            string formatted = SQLFormatter.Format("select *, a from t",
+                SQLFormatterLanguages.FromMelsaVelDriverIdentifier("MySQL"), new SQLFormatterOptions());
+            Assert.Equal("select\n  *,\n  a\nfrom\n  t", formatted);
+        }
+
+        // ---- Compacting a query onto one line, as CustomQuery.UglifyQuery calls it ----
+
+        [Fact]
+        public void CompactingAQueryKeepsTheTextAfterABlockComment()
+        {
+            Assert.Equal("select /* all */a, b from t", new Tokenizer("select /* all */a,\n  b from t").UglifyQuery());
+        }
+
         // ---- Splitting a script for running (DatabaseHelper.SplitQueries -> QueryTokenizer) ----
 
         [Fact]
