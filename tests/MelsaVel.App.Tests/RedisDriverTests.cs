@@ -190,5 +190,32 @@ namespace MelsaVel.App.Tests
             Assert.False(wrongUser.Connect(Params(Port, "s2redis-nobody", "wrong")));
             Assert.Equal("Redis: Wrong user name/password", wrongUser.LastError());
         }
+
+        [Fact]
+        public void QuotedArgumentsWithBackslashesReachTheServerAsTyped()
+        {
+            foreach (var value in new[] { @"C:\Program Files\app", @"C:\my dir\", "say \"hi\" now", @"it's a\" })
+                Assert.Equal(new[] { "SADD", "s2redis:k", value }, RDWordTokenizer.SplitStringIntoQueries("SADD s2redis:k " + RDQuote.AddQuoteIfNeeded(value)));
+        }
+
+        [Fact]
+        public void ASnippetKeepsItsBodyInTheWord()
+        {
+            Assert.Equal(new[] { "GET", "${1:key}" }, RDWordTokenizer.SplitStringIntoQueries("GET ${1:key}"));
+        }
+
+        [Fact]
+        public void AnEditedSetValueThatIsNoJsonRemovesNoMember()
+        {
+            var columns = new[] { "key", "value", "type", "ttl" }.Select((name, i) => (ColumnInterface)new ColumnData(name, i, -1, -1, 0, DataType.RD_raw))
+                .ToDictionary(column => column.Index);
+            var data = new[] { "s2redis:set", "[\"a\",\"b\"]", "SET", "-1" };
+            var row = new RowData(columns.Keys.ToDictionary(i => i, i => (FieldDataInterface)new FieldData { Data = data[i] }), columns);
+            row.Update("value", "[\"a\", \"b\"");
+
+            var queries = new RDDatabase().UpdateRowQuery(new SQLItem("9", "Keyspace", "db9", "table", null), row);
+
+            Assert.DoesNotContain(queries, query => query.StartsWith("SREM"));
+        }
     }
 }
