@@ -67,13 +67,13 @@ namespace MelsaVel.Source.Drivers.MariaDB
                 // 1 char but 2 bytes.
                 int size = Encoding.UTF8.GetByteCount(q.Raw);
                 var queryBytes = Encoding.UTF8.GetBytes(q.Raw);
-                MADatabase.mysql_real_query(Pt, queryBytes, (uint)size);
                 // Only a null handle is turned into an error result here; otherwise the result is
                 // built from the connection state.
                 if (Pt == IntPtr.Zero)
                 {
                     return new MySQL.MSQueryResult { Status = QueryResultInterface.StatusError, Message = "Error"};
                 }
+                MADatabase.mysql_real_query(Pt, queryBytes, (uint)size);
 
                 return new MAQueryResult(Pt);
             }
