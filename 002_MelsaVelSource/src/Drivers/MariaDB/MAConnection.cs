@@ -150,7 +150,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
                 return Encoding.UTF8.GetString(buffer, 0, escapedLength);
             } catch
             {
-                return value;
+                throw;
             }
         }
 
