@@ -328,6 +328,7 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         }
         // The connection object is created even when connect fails, so LastError then reads the
         // native error and not _LocalError.
+        Close();
         _connection = new MAConnection { Pt = mysql, IsBusy = false };
         if (ok)
         {
@@ -407,6 +408,12 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
 
     public void Close()
     {
+        if (_connection is MAConnection conn && conn.Pt != IntPtr.Zero)
+        {
+            mysql_close(conn.Pt);
+            conn.Pt = IntPtr.Zero;
+        }
+        _connection = null;
     }
 
     public bool Ping()

@@ -356,6 +356,7 @@ namespace MelsaVel.Source.Drivers.MySQL
 
                 // The connection object is created even when the connect failed. LastError then
                 // reads the error from the handle rather than _LocalError.
+                Close();
                 this._connection = new MSConnection() {Pt = mysql, IsBusy = false};
 
                 // The encoding, version and TLS information are loaded only on success, because
@@ -447,7 +448,12 @@ namespace MelsaVel.Source.Drivers.MySQL
 
         public void Close()
         {
-
+            if (_connection is MSConnection conn && conn.Pt != IntPtr.Zero)
+            {
+                mysql_close(conn.Pt);
+                conn.Pt = IntPtr.Zero;
+            }
+            _connection = null;
         }
 
         public bool  Ping()

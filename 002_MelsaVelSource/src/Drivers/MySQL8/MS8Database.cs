@@ -302,6 +302,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
 
                 // The connection wrapper is created even when connecting failed. LastError then
                 // reads the native error for that handle instead of _LocalError.
+                Close();
                 _connection = new MS8Connection()
                 {
                     Pt = mysql,
@@ -408,7 +409,15 @@ namespace MelsaVel.Source.Drivers.MySQL8
             return list.Find((string o) => File.Exists(o)) ?? "tcp://127.0.0.1:3306";
         }
 
-        public void Close() { }
+        public void Close()
+        {
+            if (_connection is MS8Connection conn && conn.Pt != IntPtr.Zero)
+            {
+                mysql_close(conn.Pt);
+                conn.Pt = IntPtr.Zero;
+            }
+            _connection = null;
+        }
 
 
         public bool Ping()
