@@ -315,7 +315,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 				return Rows;
 			}
 
-			var row = MADatabase.mysql_fetch_row(res);
+			var row = size > 0 ? MADatabase.mysql_fetch_row(res) : IntPtr.Zero;
 			var rowValues = new IntPtr[columns.Count];
 			var lengths = new Int32[columns.Count];
 			var index = 0;

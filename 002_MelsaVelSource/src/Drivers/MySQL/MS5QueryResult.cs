@@ -254,7 +254,7 @@ namespace MelsaVel.Source.Drivers.MySQL
             {
                 return rows;
             }
-            IntPtr row = MS5Database.mysql_fetch_row(res);
+            IntPtr row = size > 0 ? MS5Database.mysql_fetch_row(res) : IntPtr.Zero;
             IntPtr[] cells = new IntPtr[columns.Count];
             int[] cellSizes = new int[columns.Count];
             int count = 0;

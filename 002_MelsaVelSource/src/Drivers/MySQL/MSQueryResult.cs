@@ -302,7 +302,7 @@ namespace MelsaVel.Source.Drivers.MySQL {
                 return rows;
             }
 
-            IntPtr rowPt = MSDatabase.mysql_fetch_row(res);
+            IntPtr rowPt = size > 0 ? MSDatabase.mysql_fetch_row(res) : IntPtr.Zero;
             nint[] values = new nint[columns.Count];
             int[] valueLengths = new int[columns.Count];
 

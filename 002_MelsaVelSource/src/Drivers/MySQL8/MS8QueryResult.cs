@@ -307,7 +307,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
             if (res == IntPtr.Zero)
                 return rows;
 
-            IntPtr row = MS8Database.mysql_fetch_row(res);
+            IntPtr row = size > 0 ? MS8Database.mysql_fetch_row(res) : IntPtr.Zero;
 
             var columnValues = new IntPtr[columns.Count];
             var lengths = new int[columns.Count];
