@@ -2644,11 +2644,11 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
                 var parentTable = props.Count() > 2 ? props[2].RemoveQuoteAndEscape() : "";
                 var parentNames = new List<string>();
                 // A parent reference that includes a schema is split into schema and table.
-                // parentTable then goes back to the raw trimmed text, quotes included.
+                // parentTable then keeps only the table part.
                 if (parentTable.Contains("`.`"))
                 {
                     parentNames = parentTable.Split(["`.`"], StringSplitOptions.None).ToList();
-                    parentTable = props.Count() > 2 ? props[2].Trim() : "";
+                    parentTable = parentNames.Last();
                 }
 
                 var parentColumns = props.Count() > 3 ? props[3].Split(',').ToList() : [];

@@ -2654,11 +2654,11 @@ namespace MelsaVel.Source.Drivers.MySQL
                     // For a schema-qualified reference, parentNames takes the schema and table
                     // parts, and the first part becomes the parent schema. Otherwise the parent
                     // schema falls back to the item's own schema. In the qualified case tableName
-                    // keeps the raw, still-quoted field.
+                    // keeps only the table part.
                     if (tableName.Contains("`.`"))
                     {
                         parentNames = tableName.Split(new string[] { "`.`" }, StringSplitOptions.None).ToList();
-                        tableName = names.Count() > 2 ? names[2].Trim() : "";
+                        tableName = parentNames.Last();
                     }
 
                     // childColumns comes from field 3 and parentColumns from field 1. The

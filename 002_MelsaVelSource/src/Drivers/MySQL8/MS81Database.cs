@@ -2452,11 +2452,11 @@ namespace MelsaVel.Source.Drivers.MySQL8
                     var parentName = s.Count() > 2 ? DatabaseUtils.RemoveQuoteAndEscape(s[2]) : "";
                     var parentNames = new List<string>();
                     // A schema-qualified parent such as `db`.`p` is split into its schema and
-                    // table names. parentName then keeps the raw quoted text from s[2].
+                    // table names. parentName then keeps only the table name.
                     if (parentName.Contains("`.`"))
                     {
                         parentNames = parentName.Split(new[] { "`.`" }, StringSplitOptions.None).ToList();
-                        parentName = s.Count() > 2 ? s[2].Trim() : "";
+                        parentName = parentNames.Last();
                     }
 
                     // s[3] is the column list inside REFERENCES (...), and s[1] is the column list
