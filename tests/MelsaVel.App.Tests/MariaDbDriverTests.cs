@@ -175,5 +175,31 @@ namespace MelsaVel.App.Tests
                 tables.Where(t => t.Name.StartsWith(table)).Select(t => (t.Name, t.Type)));
             Assert.All(tables, t => Assert.Equal("shop", t.Schema));
         }
+
+        [Theory]
+        [InlineData("MariaDB")]
+        [InlineData("MySQL")]
+        public void AForeignKeyToAnotherDatabaseNamesItsParentTableAlone(string driver)
+        {
+            var (database, c) = Open(driver);
+            var other = table + "_db";
+            try
+            {
+                c.Execute(new QueryParams("CREATE DATABASE " + other + ";"));
+                c.Execute(new QueryParams("CREATE TABLE " + other + ".parent (id INT PRIMARY KEY);"));
+                Assert.Equal(0, c.Execute(new QueryParams("CREATE TABLE " + table + " (id INT, pid INT, CONSTRAINT " + table + "_fk FOREIGN KEY (pid) REFERENCES " + other + ".parent (id));")).Status);
+                var item = new SQLItem("", "shop", table, "table", database);
+
+                database.LoadTableForeignKey(item);
+
+                var key = item.ForeignKeys.Single();
+                Assert.Equal((other, "parent"), (key.ParentSchema, key.ParentName));
+            }
+            finally
+            {
+                c.Execute(new QueryParams("DROP TABLE IF EXISTS " + table + ";"));
+                c.Execute(new QueryParams("DROP DATABASE IF EXISTS " + other + ";"));
+            }
+        }
     }
 }
