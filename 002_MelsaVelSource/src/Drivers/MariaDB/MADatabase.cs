@@ -884,7 +884,7 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
         };
 
         var result2 = "";
-        if (p.TLSMode != 1)
+        if (p.TLSMode != 1 && p.TLSPaths is not null)
         {
             var items = p.TLSPaths;
             for (var index = 0; index < items.Count; index++)

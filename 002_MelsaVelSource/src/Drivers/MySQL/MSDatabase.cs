@@ -907,8 +907,8 @@ namespace MelsaVel.Source.Drivers.MySQL
         {
             string command = "--ssl-mode=" + MySQLTls.CommandLineMode(p.TLSMode) + " ";
             string requiredPath = "";
-            // With TLSMode 1 no file flags are added. Otherwise TLSPaths must not be null here.
-            if (p.TLSMode != 1)
+            // With TLSMode 1 or no TLSPaths no file flags are added.
+            if (p.TLSMode != 1 && p.TLSPaths != null)
             {
                 for (int i = 0; i < p.TLSPaths.Count; i++)
                 {

@@ -806,7 +806,7 @@ namespace MelsaVel.Source.Drivers.MySQL8
         {
             var sslCommand = "--ssl-mode=" + MySQLTls.CommandLineMode(p.TLSMode) + " ";
             var sslCertificateCommand = "";
-            if (p.TLSMode != (int) MySQLTlsMode.Disabled)
+            if (p.TLSMode != (int) MySQLTlsMode.Disabled && p.TLSPaths != null)
             {
                 // Uses the same position rule as Connect: 0 key, 1 certificate, 2 CA. Files that
                 // do not exist are skipped.
