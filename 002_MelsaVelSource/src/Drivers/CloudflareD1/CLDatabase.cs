@@ -387,6 +387,10 @@ namespace MelsaVel.Source.Drivers.CloudflareD1
             }
             if (offset >= 0)
             {
+                if (limit < 0)
+                {
+                    query += " LIMIT -1";
+                }
                 query +=  string.Format(" OFFSET {0}", offset);
             }
             query = $"{query};";

@@ -536,6 +536,10 @@ namespace MelsaVel.Source.Drivers.LibSQL
 
             if (offset >= 0)
             {
+                if (limit < 0)
+                {
+                    query += " LIMIT -1";
+                }
                 query += string.Format(" OFFSET {0}", offset);
             }
 
