@@ -1201,8 +1201,8 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
             query += " ORDER BY " + orderBy;
         }
 
-        // A negative limit or offset leaves that clause out. An OFFSET with no LIMIT is still
-        // emitted when limit is negative and offset is not.
+        // A negative limit or offset leaves that clause out, but an OFFSET needs a LIMIT before
+        // it, so then the largest one the server accepts is given.
         if (limit >= 0)
         {
             query += String.Format(" LIMIT {0}", limit);
@@ -1210,6 +1210,10 @@ internal class MADatabase : DatabaseInterface, CheckInterface, ItemMetaDataBatch
 
         if (offset >= 0)
         {
+            if (limit < 0)
+            {
+                query += " LIMIT 18446744073709551615";
+            }
             query += String.Format(" OFFSET {0}", offset);
         }
 

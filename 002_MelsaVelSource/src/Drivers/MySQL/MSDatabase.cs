@@ -1147,6 +1147,11 @@ namespace MelsaVel.Source.Drivers.MySQL
 
             if (offset >= 0)
             {
+                // MySQL takes OFFSET only after a LIMIT; this one is the largest it accepts.
+                if (limit < 0)
+                {
+                    sql += " LIMIT 18446744073709551615";
+                }
                 sql += string.Format(" OFFSET {0}", offset);
             }
 

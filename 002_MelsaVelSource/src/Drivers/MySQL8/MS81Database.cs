@@ -1059,7 +1059,12 @@ namespace MelsaVel.Source.Drivers.MySQL8
             if (limit >= 0)
                 query += string.Format(" LIMIT {0}", limit);
             if (offset >= 0)
+            {
+                // MySQL takes OFFSET only after a LIMIT; this one is the largest it accepts.
+                if (limit < 0)
+                    query += " LIMIT 18446744073709551615";
                 query += string.Format(" OFFSET {0}", offset);
+            }
             query += ";";
             return new QueryParams(query);
         }
