@@ -179,6 +179,21 @@ namespace MelsaVel.App.Tests
         [Theory]
         [InlineData("MariaDB")]
         [InlineData("MySQL")]
+        public void ARowPageWithAnOffsetAndNoLimitReadsTheRest(string driver)
+        {
+            var (database, c) = Open(driver);
+            c.Execute(new QueryParams("CREATE TABLE " + table + " (id INT PRIMARY KEY);"));
+            c.Execute(new QueryParams("INSERT INTO " + table + " VALUES (1), (2), (3);"));
+
+            var result = c.Execute(database.SelectQuery(new SQLItem("", "shop", table, "table", database), null, 1, -1, "id", "", false, 0));
+
+            Assert.Equal(0, result.Status);
+            Assert.Equal(new[] { "2", "3" }, result.Rows.Select(r => r.Raw("id")));
+        }
+
+        [Theory]
+        [InlineData("MariaDB")]
+        [InlineData("MySQL")]
         public void AForeignKeyToAnotherDatabaseNamesItsParentTableAlone(string driver)
         {
             var (database, c) = Open(driver);

@@ -120,5 +120,18 @@ namespace MelsaVel.App.Tests
 
             Assert.Equal(new[] { (false, 0, (string)null), (false, 4096, "1"), (false, 904, "4097"), (true, 0, (string)null) }, batches);
         }
+
+        [Fact]
+        public void ARowPageWithAnOffsetAndNoLimitReadsTheRest()
+        {
+            var c = Open();
+            c.Execute(new QueryParams("CREATE TABLE t (id INTEGER PRIMARY KEY);"));
+            c.Execute(new QueryParams("INSERT INTO t VALUES (1), (2), (3);"));
+
+            var result = c.Execute(database.SelectQuery(new SQLItem("", "main", "t", "table", database), null, 1, -1, "id", "", false, 0));
+
+            Assert.Equal(0, result.Status);
+            Assert.Equal(new[] { "2", "3" }, result.Rows.Select(r => r.Raw("id")));
+        }
     }
 }
