@@ -39,7 +39,7 @@ namespace MelsaVel.App.Tests
         {
             var c = opened.FirstOrDefault()?.AvailableConnection();
             c?.Execute(new QueryParams("DROP VIEW IF EXISTS " + table + "_v; DROP TABLE IF EXISTS " + table + ";"));
-            // Close() of both drivers does nothing; the sessions end with the test process.
+            foreach (var database in opened) database.Close();
         }
 
         [Theory]
