@@ -200,6 +200,10 @@ namespace MelsaVel.Source.Windows.Workspace
                 {
                     AppDelegate.Logger("JS run script error: " + ex.Message);
                 }
+                finally
+                {
+                    engine.Dispose();
+                }
             }
         }
 
