@@ -79,7 +79,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             Add("isoLatin1", () => Encoding.GetEncoding("iso-8859-1"), ref result);
             Add("isoLatin2", () => Encoding.GetEncoding("iso-8859-2"), ref result);
             Add("japaneseEUC", () => Encoding.GetEncoding("EUC-JP"), ref result);
-            Add("macOSRoman", () => Encoding.GetEncoding("x-mac-romanian"), ref result);
+            Add("macOSRoman", () => Encoding.GetEncoding("macintosh"), ref result);
             Add("shiftJIS", () => Encoding.GetEncoding("shift-JIS"), ref result);
             Add("unicode", () => Encoding.Unicode, ref result);
             Add("utf16", () => Encoding.GetEncoding("utf-16"), ref result);
