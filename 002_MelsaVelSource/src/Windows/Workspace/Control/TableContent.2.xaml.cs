@@ -325,9 +325,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     ReloadDataRow(customDataRow);
                 }
                 rows.Add(row);
-                // The recorded index is the position in the selection, not the row's position in
-                // Source.
-                indices.Add(i);
+                // The recorded index is the row's position in Source.
+                indices.Add(Source.Rows.IndexOf(customDataRow));
             }
             // The undo entry is pushed before the unsaved rows are removed, so it still holds
             // them.

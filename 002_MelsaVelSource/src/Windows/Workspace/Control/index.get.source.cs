@@ -409,7 +409,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                         ReloadDataRow(rowItem);
                     }
                     rows.Add(row);
-                    rowIndexes.Add(i);
+                    rowIndexes.Add(SourceRows.IndexOf(rowItem));
                 }
             }
             // The undo entry is recorded before pending inserts leave SourceRows, so it still
