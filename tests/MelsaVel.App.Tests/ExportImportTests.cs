@@ -485,6 +485,25 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void JsonScanCancelledWhileParsingEndsAsACancellation()
+        {
+            string path = PathOf("cancelled.json");
+            File.WriteAllText(path, "[{\"id\": 1}, {\"id\": 2}]");
+            using var cancel = new CancellationTokenSource();
+            // Cancelled once the file has been read, so the parse of the read block meets it.
+            var progress = new CancelWhenRead(cancel);
+            Assert.Throws<OperationCanceledException>(() => JsonImportHelper.ScanPreview(path, Encoding.UTF8, 100, cancel.Token, progress));
+        }
+
+        private sealed class CancelWhenRead(CancellationTokenSource cancel) : IProgress<double>
+        {
+            public void Report(double value)
+            {
+                if (value >= 1.0) cancel.Cancel();
+            }
+        }
+
+        [Fact]
         public void WriteQueueStopsAtTheFirstFailedWriteAndDropsWritesOnCancel()
         {
             var written = new List<int>();
