@@ -226,6 +226,14 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void ImporterReadsAMacRomanFileAsMacRoman()
+        {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            var macRoman = MetricsImporterService.BuildEncodings().Single(e => e.DisplayName == "macOSRoman").Encoding;
+            Assert.Equal("Æø", macRoman.GetString(new byte[] { 0xAE, 0xBF }));
+        }
+
+        [Fact]
         public void ChartHintOfAQueryNamesItsStyleAndAxes()
         {
             var bar = DatabaseHelper.GetChartInfo("  -- melsavel barchart x: `month` y: total, \"orders\"\nSELECT 1", "-- melsavel barchart");
