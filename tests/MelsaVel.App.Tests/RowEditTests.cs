@@ -323,5 +323,14 @@ namespace MelsaVel.App.Tests
             Assert.Equal(new[] { "UPDATE \"" + schema + "\".\"items\" SET \"name\" = 'Bea' WHERE \"id\" = 2;" }, queries);
             Assert.True(ok, error?.Message);
         }
+
+        [Fact]
+        public void TheRowDetailJsonViewKeepsDateStringsAndRefusesCutOffJson()
+        {
+            var none = System.Threading.CancellationToken.None;
+            Assert.Equal("{\"day\":\"2024-01-02T10:20:30.500\"}",
+                MelsaVel.Source.Windows.Workspace.Control.RowDetailV3JsonTransform.Transform("{ \"day\": \"2024-01-02T10:20:30.500\" }", false, none));
+            Assert.Null(MelsaVel.Source.Windows.Workspace.Control.RowDetailV3JsonTransform.Transform("{\"a\": [1, 2", true, none));
+        }
     }
 }
