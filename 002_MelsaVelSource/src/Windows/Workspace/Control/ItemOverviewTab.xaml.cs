@@ -22,7 +22,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         private int RemovalCleanupState;
 
         /// <summary>
-        /// Clamps negative available sizes to zero and always reports the full available width, so
+        /// Clamps negative available sizes to zero and reports the full available width when it is finite, so
         /// the tab takes its whole slot whatever its content measures.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
@@ -37,7 +37,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             }
 
             Size measured = base.MeasureOverride(availableSizeCopy);
-            measured.Width = availableSizeCopy.Width;
+            if (!double.IsInfinity(availableSizeCopy.Width))
+                measured.Width = availableSizeCopy.Width;
             return new Size(
                 Math.Max(measured.Width, 0),
                 Math.Max(measured.Height, 0));

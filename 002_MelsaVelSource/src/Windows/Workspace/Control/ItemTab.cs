@@ -70,7 +70,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             var baseSize = base.MeasureOverride(originalAvailableSize);
 
-            baseSize.Width = originalAvailableSize.Width;
+            if (!double.IsInfinity(originalAvailableSize.Width))
+                baseSize.Width = originalAvailableSize.Width;
 
             return new Size(
                 Math.Max(baseSize.Width, 0),

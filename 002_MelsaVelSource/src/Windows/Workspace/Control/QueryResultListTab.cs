@@ -3,7 +3,7 @@ using System.Windows;
 namespace MelsaVel.Source.Windows.Workspace.Control {
     internal class QueryResultListTab : ResultTabItem {
         /// <summary>
-        /// Negative sizes are clamped to zero before measuring, and the result always reports the
+        /// Negative sizes are clamped to zero before measuring, and the result reports the finite
         /// full available width, so the tab stretches horizontally whatever its content asks for.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize) {
@@ -15,7 +15,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 availableSize2.Height = 0;
 
             var outSize = base.MeasureOverride(availableSize2);
-            outSize.Width = availableSize2.Width;
+            if (!double.IsInfinity(availableSize2.Width))
+                outSize.Width = availableSize2.Width;
 
             return outSize;
         }

@@ -29,7 +29,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             var baseSize = base.MeasureOverride(originalAvailableSize);
 
-            baseSize.Width = originalAvailableSize.Width;
+            if (!double.IsInfinity(originalAvailableSize.Width))
+                baseSize.Width = originalAvailableSize.Width;
 
             return baseSize;
         }
