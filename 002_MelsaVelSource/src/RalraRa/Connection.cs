@@ -195,7 +195,7 @@ namespace RalraRa
                         {
                             fixedRelationships.Add(Relationship);
                         }
-                    var paths = BranoRex.FindPaths(canvas2, Source.ParentDesignerItem, Sink.GetPosition(), Sink.ParentDesignerItem, fixedRelationships);
+                    var paths = OrthogonalPathRouter.FindPaths(canvas2, Source.ParentDesignerItem, Sink.GetPosition(), Sink.ParentDesignerItem, fixedRelationships);
                     if (paths.Count > 0)
                     {
                         Relationship = paths[0];
@@ -208,7 +208,7 @@ namespace RalraRa
 
                     // This runs whether or not FindPaths returned a path. A non-null result
                     // replaces the relationship and geometry set just above.
-                    var newPath = BranoRex.UpdatePaths(canvas2, Source.ParentDesignerItem, Sink.ParentDesignerItem, Relationship);
+                    var newPath = OrthogonalPathRouter.UpdatePaths(canvas2, Source.ParentDesignerItem, Sink.ParentDesignerItem, Relationship);
                     if (newPath != null)
                     {
                         Relationship = newPath;

@@ -174,7 +174,7 @@ namespace RalraRa {
 
             // preview: while hovering another designer item with a valid target
             // connector the Connection rounded route is drawn instead of the
-            // metrics-based BranoRex preview. Falls back to the metrics
+            // metrics-based OrthogonalPathRouter preview. Falls back to the metrics
             // path when no usable preview route is available.
             if (flowCanvas.RelationshipPreview != null) {
                 var srcDesigner = sourceConnector.ParentDesignerItem;
@@ -208,7 +208,7 @@ namespace RalraRa {
 
             // An empty HitConnector passes a null target, and the route then ends at the cursor
             // point.
-            var paths = BranoRex.FindPaths(flowCanvas, this.sourceConnector.ParentDesignerItem, point, this.HitConnector?.ParentDesignerItem, new List<CanvasRelationship>());
+            var paths = OrthogonalPathRouter.FindPaths(flowCanvas, this.sourceConnector.ParentDesignerItem, point, this.HitConnector?.ParentDesignerItem, new List<CanvasRelationship>());
             if (paths == null || paths.Count == 0) {
                 this.pathGeometry = newPathGeometry;
                 this.placeholderGeometry = newPlaceholderGeometry;
@@ -240,7 +240,7 @@ namespace RalraRa {
         }
 
         static List<Point> ToPointList(CanvasRelationship rel) {
-            // Accepts CanvasRelationship (output from BranoRex)
+            // Accepts CanvasRelationship (output from OrthogonalPathRouter)
             var list = new List<Point>();
             if (rel?.Lines == null || rel.Lines.Count == 0) {
                 return list;

@@ -8,7 +8,7 @@ namespace RalraRa;
 /// <summary>
 /// Provides functionality for finding and drawing orthogonal paths between flow canvas items with automatic routing and obstacle avoidance.
 /// </summary>
-public static class BranoRex
+public static class OrthogonalPathRouter
 {
     /// <summary>
     /// Updates the path between two flow canvas items, finding the optimal route that avoids obstacles.
