@@ -3,7 +3,7 @@
 
 Run from the repo root:  python3 tools/resource_keys.py [--list]
 Used keys come from 002_MelsaVelSource/src (C# and XAML, XAML held in C# strings included):
-  strings   "key".Localized(), TalsaRix.Localized("key"), SetLocalized{Text,Content,Header}("key"),
+  strings   "key".Localized(), Localizer.Localized("key"), SetLocalized{Text,Content,Header}("key"),
             literals shaped like keys in a file that localizes keys held in variables,
             {l:Localized key}, TitleResourceKey = "key", and {DynamicResource key} /
             SetResourceReference(..., "key") on text properties;
@@ -127,7 +127,7 @@ def scan():
         # String lookups.
         for m in re.finditer(r'"(' + IDENT + r')"\s*\.\s*Localized\(\)', text):
             add_string(m.group(1))
-        for m in re.finditer(r'(?<![A-Za-z0-9_])(?:TalsaRix\s*\.\s*)?Localized\s*\(', text):
+        for m in re.finditer(r'(?<![A-Za-z0-9_])(?:Localizer\s*\.\s*)?Localized\s*\(', text):
             args = balanced(text, m.end() - 1)
             first = split_args(args)[0]
             for key in literals(first):
@@ -151,7 +151,7 @@ def scan():
             parts = split_args(balanced(text, m.end() - 1))
             for index, part in enumerate(parts):
                 found = re.search(r'"(' + IDENT + r')"\s*\.\s*Localized\(\)|Localized\(\s*"(' + IDENT + r')"\s*\)', part)
-                if found and re.fullmatch(r'\s*(TalsaRix\s*\.\s*Localized\(\s*"[^"]*"\s*\)|"[^"]*"\s*\.\s*Localized\(\))\s*', part):
+                if found and re.fullmatch(r'\s*(Localizer\s*\.\s*Localized\(\s*"[^"]*"\s*\)|"[^"]*"\s*\.\s*Localized\(\))\s*', part):
                     key = found.group(1) or found.group(2)
                     rest = parts[index + 1:]
                     arity = len(rest)

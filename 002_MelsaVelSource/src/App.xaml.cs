@@ -40,7 +40,7 @@ namespace MelsaVel
             // explicitly.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             LicenseAutoActivation.Prepare();
-            TalsaRix.LoadLocale();
+            Localizer.LoadLocale();
             TPApplicationTheme.ApplyResources();
 
             // The launch goes on when activation has finished; a blocked licence shows its window
@@ -67,7 +67,7 @@ namespace MelsaVel
             MainWindow = mainWindow;
             mainWindow.Show();
             ShutdownMode = ShutdownMode.OnLastWindowClose;
-            TalsaRix.ShowPendingLocaleError();
+            Localizer.ShowPendingLocaleError();
             RestoreWorkspaces();
             LocalPasscode.ApplicationLoaded();
 

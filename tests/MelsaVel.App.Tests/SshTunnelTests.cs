@@ -106,7 +106,7 @@ namespace MelsaVel.App.Tests
             Assert.True(service.IsDisconnected);
 
             // The message the connection error alert shows, for a refused key and a refused password.
-            var refused = TalsaRix.Localized("Wrong_username_or_password");
+            var refused = Localizer.Localized("Wrong_username_or_password");
             ssh = new SSH();
             Assert.Equal(refused, SignIn(ssh, new SSH.SSHParams("127.0.0.1", "2222", 1, Key("other_key"), "", "root", "", null)));
             var byPassword = new SSH();

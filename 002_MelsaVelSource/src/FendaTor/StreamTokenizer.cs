@@ -42,7 +42,7 @@ namespace FendaTor
             } catch(Exception e)
             {
                 AppDelegate.Logger($"Init StreamTokenizer error: {e.Message}");
-                Alert.ShowInMain(e.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(e.Message, Localizer.Localized("Error"));
                 // Rethrowing this way resets the stack trace. The caller still gets the error
                 // after it has been logged and shown.
                 throw e;

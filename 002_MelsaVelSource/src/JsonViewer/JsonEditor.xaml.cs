@@ -314,7 +314,7 @@ namespace MelsaVel.Source.JsonViewer
             try
             {
                 // With no owning window, the alert is shown without an owner option.
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_format"), TalsaRix.Localized("Error"), messageOwner == null ? (AlertOption?)null : new AlertOption(messageOwner));
+                Alert.ShowInMain(Localizer.Localized("Invalid_format"), Localizer.Localized("Error"), messageOwner == null ? (AlertOption?)null : new AlertOption(messageOwner));
             }
             finally
             {

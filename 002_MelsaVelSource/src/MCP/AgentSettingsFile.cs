@@ -513,7 +513,7 @@ namespace MelsaVel.Source.MCP
             {
                 // Any exception from the lookup is treated like a missing translation, so the user
                 // still gets the English message.
-                found = TalsaRix.Localized(key);
+                found = Localizer.Localized(key);
             }
             catch (Exception)
             {

@@ -9,7 +9,7 @@ using System.Threading;
 #nullable enable
 
 using static MelsaVel.Source.MCP.CodingAgents;
-using static MelsaVel.TalsaRix;
+using static MelsaVel.Localizer;
 
 namespace MelsaVel.Source.MCP {
 	public static class CodingAgentCLI {

@@ -157,7 +157,7 @@ namespace MelsaVel.Source.MCP
         private static bool RefuseIfLockedByLicense()
         {
             if (!LicensePolicy.IsDisabled(LicenseFeature.Mcp)) return false;
-            ShowAlert(TalsaRix.Localized("MDM_MCP_locked_alert"));
+            ShowAlert(Localizer.Localized("MDM_MCP_locked_alert"));
             return true;
         }
 
@@ -181,7 +181,7 @@ namespace MelsaVel.Source.MCP
             PairingRequest request = MCPPairingRequest(url);
             if (request == null)
             {
-                ShowAlert(TalsaRix.Localized("MCP_Invalid_pairing_url"));
+                ShowAlert(Localizer.Localized("MCP_Invalid_pairing_url"));
                 return;
             }
             StartPairingAsync(request);

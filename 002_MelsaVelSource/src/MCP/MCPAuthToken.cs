@@ -46,9 +46,9 @@ namespace MelsaVel.Source.MCP
         {
             switch (p)
             {
-                case TokenPermissions.ReadOnly: return TalsaRix.Localized("MCP_Permission_read_only");
-                case TokenPermissions.ReadWrite: return TalsaRix.Localized("MCP_Permission_read_write");
-                case TokenPermissions.FullAccess: return TalsaRix.Localized("MCP_Permission_full_access");
+                case TokenPermissions.ReadOnly: return Localizer.Localized("MCP_Permission_read_only");
+                case TokenPermissions.ReadWrite: return Localizer.Localized("MCP_Permission_read_write");
+                case TokenPermissions.FullAccess: return Localizer.Localized("MCP_Permission_full_access");
                 default: throw new ArgumentOutOfRangeException(nameof(p), p, null);
             }
         }

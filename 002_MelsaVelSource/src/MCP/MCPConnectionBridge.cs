@@ -440,7 +440,7 @@ namespace MelsaVel.Source.MCP
                     if (!AppDelegate.License.IsLicensed() && AppDelegate.WorkspaceCount > 1)
                     {
                         var option = new AlertOption(null, null, MessageBoxButton.YesNo, null, 0d, null, 0d, null, 0d, null, null, true, false, 500d, false);
-                        if (Alert.Show(TalsaRix.Localized("Free_trial_warning"), TalsaRix.Localized("Error"), option) == MessageBoxResult.Yes)
+                        if (Alert.Show(Localizer.Localized("Free_trial_warning"), Localizer.Localized("Error"), option) == MessageBoxResult.Yes)
                         {
                             AppDelegate.OpenURL("https://store.example/pricing");
                             AppDelegate.LogEvent("Open Purchase", "interaction", "info");

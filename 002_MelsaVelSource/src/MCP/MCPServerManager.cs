@@ -481,7 +481,7 @@ namespace MelsaVel.Source.MCP
 			if (!TryAcquireHostMutex())
 			{
 				lastStartBlockedByOtherHost = true;
-				State = MCPServerState.Failed(TalsaRix.Localized("MCP_Status_other_process"));
+				State = MCPServerState.Failed(Localizer.Localized("MCP_Status_other_process"));
 				return;
 			}
 
@@ -1218,7 +1218,7 @@ namespace MelsaVel.Source.MCP
 				MCPClientInfo clientInfo = snapshot.ClientInfo;
 				result.Add(new SessionSnapshot(
 					snapshot.Id.RawValue,
-					clientInfo?.Name ?? TalsaRix.Localized("MCP_Unknown_client"),
+					clientInfo?.Name ?? Localizer.Localized("MCP_Unknown_client"),
 					clientInfo?.Version,
 					snapshot.CreatedAt,
 					snapshot.LastActivityAt,

@@ -108,12 +108,12 @@ namespace MelsaVel.Source.Models
             switch (status)
             {
                 case ConnectionSourceStatus.Unavailable:
-                    return TalsaRix.Localized("Sources_placeholder_unavailable");
+                    return Localizer.Localized("Sources_placeholder_unavailable");
                 case ConnectionSourceStatus.Unreadable:
-                    return TalsaRix.Localized("Sources_placeholder_unreadable");
+                    return Localizer.Localized("Sources_placeholder_unreadable");
                 case ConnectionSourceStatus.Empty:
                 default:
-                    return TalsaRix.Localized("Sources_placeholder_empty");
+                    return Localizer.Localized("Sources_placeholder_empty");
             }
         }
     }

@@ -563,10 +563,10 @@ namespace MelsaVel.Source.Service
                 Window current = null;
                 owner?.TryGetTarget(out current);
                 Alert.ShowInMain(
-                    ex.Message + "\n\n" + TalsaRix.Localized(export
+                    ex.Message + "\n\n" + Localizer.Localized(export
                         ? "Wait_for_export_before_using_workspace"
                         : "Wait_for_import_before_using_workspace"),
-                    TalsaRix.Localized(export
+                    Localizer.Localized(export
                         ? "Could_not_export_in_background"
                         : "Could_not_import_in_background"),
                     new AlertOption(current, null, MessageBoxButton.OK));
@@ -752,8 +752,8 @@ namespace MelsaVel.Source.Service
             {
                 return true;
             }
-            return Alert.Show(TalsaRix.Localized("Running_transfer_uses_connection"), TalsaRix.Localized("Transfer_is_running"),
-                new AlertOption(owner, null, MessageBoxButton.OKCancel, TalsaRix.Localized("Cancel"), 0, TalsaRix.Localized("Stop_and_close"))) == MessageBoxResult.OK;
+            return Alert.Show(Localizer.Localized("Running_transfer_uses_connection"), Localizer.Localized("Transfer_is_running"),
+                new AlertOption(owner, null, MessageBoxButton.OKCancel, Localizer.Localized("Cancel"), 0, Localizer.Localized("Stop_and_close"))) == MessageBoxResult.OK;
         }
 
         internal static void StopOwned(DatabaseService source)
@@ -781,8 +781,8 @@ namespace MelsaVel.Source.Service
             {
                 return true;
             }
-            return Alert.Show(TalsaRix.Localized("Running_transfers_will_stop_on_quit"), TalsaRix.Localized("Transfer_is_running"),
-                new AlertOption(owner, null, MessageBoxButton.OKCancel, TalsaRix.Localized("Cancel"), 0, TalsaRix.Localized("Stop_and_quit"))) == MessageBoxResult.OK;
+            return Alert.Show(Localizer.Localized("Running_transfers_will_stop_on_quit"), Localizer.Localized("Transfer_is_running"),
+                new AlertOption(owner, null, MessageBoxButton.OKCancel, Localizer.Localized("Cancel"), 0, Localizer.Localized("Stop_and_quit"))) == MessageBoxResult.OK;
         }
 
         private static readonly List<TransferOperation> active = [];

@@ -184,14 +184,14 @@ namespace MelsaVel.Source.Service
             }
             
             var path = getFilePath();
-            var res  = Alert.Show(TalsaRix.Localized("Export_completed_successfully"), TalsaRix.Localized("Success"), new AlertOption()
+            var res  = Alert.Show(Localizer.Localized("Export_completed_successfully"), Localizer.Localized("Success"), new AlertOption()
             {
                 Owner = owner, 
                 ButtonType = MessageBoxButton.YesNoCancel,
-                OkTitle = TalsaRix.Localized("Close"),
-                NoTitle = TalsaRix.Localized("Dont_show_this_again"),
+                OkTitle = Localizer.Localized("Close"),
+                NoTitle = Localizer.Localized("Dont_show_this_again"),
                 NoWidth = 160,
-                CancelTitle = TalsaRix.Localized("Open_containing_folder_dots"),
+                CancelTitle = Localizer.Localized("Open_containing_folder_dots"),
                 CancelWidth = 160,
                 AlertWidth = 660,
             });

@@ -270,7 +270,7 @@ namespace MelsaVel.Source.Service
                 // The alert is queued with BeginInvoke, so the caller doesn't wait on the UI. When
                 // there is no Application, as during shutdown, the alert is skipped.
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                    Alert.ShowInMain(message, TalsaRix.Localized("Error"))));
+                    Alert.ShowInMain(message, Localizer.Localized("Error"))));
             }
         }
 
@@ -286,7 +286,7 @@ namespace MelsaVel.Source.Service
                 AppDelegate.Logger($"Delete file error: {ex.Message}");
                 var message = ex.Message;
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                    Alert.ShowInMain(message, TalsaRix.Localized("Error"))));
+                    Alert.ShowInMain(message, Localizer.Localized("Error"))));
             }
         }
 

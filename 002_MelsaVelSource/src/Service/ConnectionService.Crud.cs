@@ -473,7 +473,7 @@ namespace MelsaVel.Source.Service {
                         AppDelegate.LogFile("Failed to write " + path + ": " + ex.Message);
                     } else {
                         AppDelegate.Logger("Write file content error: " + ex.Message);
-                        Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
                     }
                     return false;
                 } finally {

@@ -132,8 +132,8 @@ namespace MelsaVel.Source.Service
                 if (text == null)
                 {
                     var password = await Alert.RequestInput(
-                        TalsaRix.Localized("Please enter the password of the file"),
-                        TalsaRix.Localized("Import"),
+                        Localizer.Localized("Please enter the password of the file"),
+                        Localizer.Localized("Import"),
                         new AlertOption { ButtonType = System.Windows.MessageBoxButton.OKCancel, IsSecure = true });
                     if (password == null) return;
                     byte[] plain = null;
@@ -141,7 +141,7 @@ namespace MelsaVel.Source.Service
                     text = plain == null ? null : JsonText(plain);
                     if (text == null)
                     {
-                        Alert.ShowInMain(TalsaRix.Localized("The password is wrong or the file is damaged"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("The password is wrong or the file is damaged"), Localizer.Localized("Error"));
                         return;
                     }
                 }
@@ -151,7 +151,7 @@ namespace MelsaVel.Source.Service
             catch (Exception ex)
             {
                 AppDelegate.Logger("Import connections failed: " + ex.Message);
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
             }
         }
 

@@ -43,13 +43,13 @@ namespace MelsaVel.Source.Service
         /// </summary>
         public void RestoreDatabase(string database, string version, string filePath, List<string> options, DatabaseService sv)
         {
-            Send(false, string.Format(TalsaRix.Localized("Restore_database_name"), database));
+            Send(false, string.Format(Localizer.Localized("Restore_database_name"), database));
             var model = sv.connection;
             var postgres = version?.StartsWith("pg_", StringComparison.Ordinal) == true;
             var name = postgres ? "pg_restore" : "mysql";
             if (string.IsNullOrEmpty(version))
             {
-                Send(true, TalsaRix.Localized("Sync_plan_has_no_tool"));
+                Send(true, Localizer.Localized("Sync_plan_has_no_tool"));
                 return;
             }
             // One private folder with an ASCII path holds the password files, the TLS copies and
@@ -57,7 +57,7 @@ namespace MelsaVel.Source.Service
             var folder = SyncFiles.MakeASCIIFolder("melsavel-restore-");
             if (folder == null)
             {
-                Send(true, string.Format(TalsaRix.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
+                Send(true, string.Format(Localizer.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
                 return;
             }
             string failure;
@@ -68,7 +68,7 @@ namespace MelsaVel.Source.Service
             catch (Exception ex)
             {
                 // Stopping while the file is unpacked ends Decompress with an exception.
-                failure = Killed() ? string.Format(TalsaRix.Localized("Sync_was_stopped"), name) : ex.Message;
+                failure = Killed() ? string.Format(Localizer.Localized("Sync_was_stopped"), name) : ex.Message;
             }
             finally
             {
@@ -83,12 +83,12 @@ namespace MelsaVel.Source.Service
             }
             if (failure == null)
             {
-                Send(true, TalsaRix.Localized("Restore_database_completed"));
+                Send(true, Localizer.Localized("Restore_database_completed"));
             }
             else
             {
                 Send(false, failure);
-                Send(true, TalsaRix.Localized("Restore_database_failed"));
+                Send(true, Localizer.Localized("Restore_database_failed"));
             }
         }
 
@@ -108,16 +108,16 @@ namespace MelsaVel.Source.Service
         private string Restore(Connection model, DatabaseInterface driver, string database, string version, bool postgres, string name, string filePath, List<string> options, string folder)
         {
             var input = Input(filePath, folder, postgres);
-            if (Killed()) return string.Format(TalsaRix.Localized("Sync_was_stopped"), name);
+            if (Killed()) return string.Format(Localizer.Localized("Sync_was_stopped"), name);
 
             SyncEndpoint endpoint;
             if (model.IsOverSSH == 1)
             {
-                Send(false, TalsaRix.Localized("Creating_tunnel_dots"));
+                Send(false, Localizer.Localized("Creating_tunnel_dots"));
                 var opening = new SyncTunnel(model, false);
                 lock (gate)
                 {
-                    if (isKilled) return string.Format(TalsaRix.Localized("Sync_was_stopped"), name);
+                    if (isKilled) return string.Format(Localizer.Localized("Sync_was_stopped"), name);
                     tunnel = opening;
                 }
                 try
@@ -126,8 +126,8 @@ namespace MelsaVel.Source.Service
                 }
                 catch (Exception ex)
                 {
-                    if (Killed()) return string.Format(TalsaRix.Localized("Sync_was_stopped"), name);
-                    Send(false, TalsaRix.Localized("Create_tunneling_failed"));
+                    if (Killed()) return string.Format(Localizer.Localized("Sync_was_stopped"), name);
+                    Send(false, Localizer.Localized("Create_tunneling_failed"));
                     return ex.Message;
                 }
             }
@@ -145,7 +145,7 @@ namespace MelsaVel.Source.Service
             }
             catch (SyncUnpassableTextException)
             {
-                return string.Format(TalsaRix.Localized("Sync_name_cannot_pass"), database, name);
+                return string.Format(Localizer.Localized("Sync_name_cannot_pass"), database, name);
             }
             invocation = invocation with { Arguments = WithOptions(invocation.Arguments, options, postgres) };
 
@@ -157,14 +157,14 @@ namespace MelsaVel.Source.Service
                 }
                 catch (Exception)
                 {
-                    return string.Format(TalsaRix.Localized("Sync_couldnt_write"), Path.GetFileName(file.Path));
+                    return string.Format(Localizer.Localized("Sync_couldnt_write"), Path.GetFileName(file.Path));
                 }
             }
 
             var running = new SyncToolRunner(invocation, SyncToolRunner.ToolsFolder);
             lock (gate)
             {
-                if (isKilled) return string.Format(TalsaRix.Localized("Sync_was_stopped"), name);
+                if (isKilled) return string.Format(Localizer.Localized("Sync_was_stopped"), name);
                 runner = running;
             }
             string lastLine = null;
@@ -176,11 +176,11 @@ namespace MelsaVel.Source.Service
             });
             var status = exit.GetAwaiter().GetResult();
             // A tool that could not be started has printed why as its only line.
-            if (!didStart) return string.Format(TalsaRix.Localized("Sync_couldnt_start"), invocation.Executable, lastLine ?? "");
+            if (!didStart) return string.Format(Localizer.Localized("Sync_couldnt_start"), invocation.Executable, lastLine ?? "");
             if (status == 0) return null;
             return status is int code
-                ? string.Format(TalsaRix.Localized("Sync_exited_with_status"), name, code)
-                : string.Format(TalsaRix.Localized("Sync_was_stopped"), name);
+                ? string.Format(Localizer.Localized("Sync_exited_with_status"), name, code)
+                : string.Format(Localizer.Localized("Sync_was_stopped"), name);
         }
 
         /// <summary>

@@ -241,8 +241,8 @@ namespace MelsaVel.Source.Service
                     onConnectionCompleted?.Invoke();
                     DatabaseConnect?.Invoke(false);
                     Alert.ShowInMain(
-                        string.Format(TalsaRix.Localized("The_driver_name_is_not_supported"), connection.Driver()),
-                        TalsaRix.Localized("Coming_soon"));
+                        string.Format(Localizer.Localized("The_driver_name_is_not_supported"), connection.Driver()),
+                        Localizer.Localized("Coming_soon"));
                     return;
             }
         }
@@ -298,12 +298,12 @@ namespace MelsaVel.Source.Service
                     Owner = window,
                     DatabaseSv = this,
                     ButtonType = System.Windows.MessageBoxButton.YesNoCancel,
-                    OkTitle = TalsaRix.Localized("Ok"),
+                    OkTitle = Localizer.Localized("Ok"),
                     OkWidth = 80,
-                    NoTitle = TalsaRix.Localized("Connection_error_try_again"),
+                    NoTitle = Localizer.Localized("Connection_error_try_again"),
                     NoWidth = 100,
                     NoButtonMargin = new System.Windows.Thickness(0, 0, 115, 0),
-                    CancelTitle = TalsaRix.Localized("Connection_error_edit_connection"),
+                    CancelTitle = Localizer.Localized("Connection_error_edit_connection"),
                     CancelWidth = 120,
                     AlertWidth = 520
                 });
@@ -406,7 +406,7 @@ namespace MelsaVel.Source.Service
             LoadStartBashScript();
             if (connection.IsOverSSH == 1)
             {
-                StatusCb?.Invoke(TalsaRix.Localized("Connecting_to_the_server_dots"));
+                StatusCb?.Invoke(Localizer.Localized("Connecting_to_the_server_dots"));
                 ssh = new SSH();
                 SSH.SSHParams par = new SSH.SSHParams(connection.GetTrimmedServerHost(), connection.GetTrimmedServerPort(), connection.IsUserPrivateKey, connection.PrivateKeyData,
                     connection.PrivateKeyPass, connection.GetTrimmedServerUser(),
@@ -431,7 +431,7 @@ namespace MelsaVel.Source.Service
             }
             else
             {
-                StatusCb?.Invoke(TalsaRix.Localized("Connecting_to_the_database_dots"));
+                StatusCb?.Invoke(Localizer.Localized("Connecting_to_the_database_dots"));
 
                 p = new ConnectionParams(connection.GetTrimmedDatabaseHost(), connection.GetDatabasePort().ToString(), connection.tLSMode,
                     connection.tLSNegotiation, connection.TlsKeyPaths, connection.TlsKeyPassword,
@@ -447,7 +447,7 @@ namespace MelsaVel.Source.Service
                 // The driver's database name is adopted before DatabaseConnect fires, so listeners
                 // see the final name.
                 AdoptDriverDatabase(dbResult);
-                StatusCb?.Invoke(TalsaRix.Localized("Collecting_database_information_dots"));
+                StatusCb?.Invoke(Localizer.Localized("Collecting_database_information_dots"));
                 DatabaseConnect?.Invoke(dbResult);
                 if (dbResult)
                 {
@@ -461,7 +461,7 @@ namespace MelsaVel.Source.Service
                 {
                     IsDisconnected = true;
                     onConnectionCompleted?.Invoke();
-                    ShowConnectionErrorAlert(database.LastError(), TalsaRix.Localized("Driver_error"));
+                    ShowConnectionErrorAlert(database.LastError(), Localizer.Localized("Driver_error"));
                 }
             }
             // Returns true once an attempt has started, even when it failed or is still running
@@ -575,12 +575,12 @@ namespace MelsaVel.Source.Service
                 IsDisconnected = true;
                 onConnectionCompleted?.Invoke();
                 DatabaseConnect?.Invoke(false);
-                ShowConnectionErrorAlert(message, TalsaRix.Localized("Ssh_error"));
+                ShowConnectionErrorAlert(message, Localizer.Localized("Ssh_error"));
             }
         }
         private void TunnelingCallback(int port, string databasePassword, Action onConnectionCompleted)
         {
-            StatusCb?.Invoke(TalsaRix.Localized("Connecting_to_the_database_dots"));
+            StatusCb?.Invoke(Localizer.Localized("Connecting_to_the_database_dots"));
             if (connection != null)
             {
                 // The database is reached through the local tunnel port, not the configured
@@ -598,7 +598,7 @@ namespace MelsaVel.Source.Service
                 // a failed connect.
                 bool dbResult = database?.Connect(p) ?? false;
                 AdoptDriverDatabase(dbResult);
-                StatusCb?.Invoke(TalsaRix.Localized("Collecting_database_information_dots"));
+                StatusCb?.Invoke(Localizer.Localized("Collecting_database_information_dots"));
                 DatabaseConnect?.Invoke(dbResult);
                 if (dbResult)
                 {
@@ -611,14 +611,14 @@ namespace MelsaVel.Source.Service
                 {
                     IsDisconnected = true;
                     onConnectionCompleted?.Invoke();
-                    ShowConnectionErrorAlert(database?.LastError(), TalsaRix.Localized("Driver_error"));
+                    ShowConnectionErrorAlert(database?.LastError(), Localizer.Localized("Driver_error"));
                 }
             }
             else
             {
                 IsDisconnected = true;
                 onConnectionCompleted?.Invoke();
-                ShowConnectionErrorAlert(database?.LastError(), TalsaRix.Localized("Driver_error"));
+                ShowConnectionErrorAlert(database?.LastError(), Localizer.Localized("Driver_error"));
             }
         }
 

@@ -135,11 +135,11 @@ namespace MelsaVel.Source.Service
                     Volatile.Write(ref promptPending, 0);
                     return;
                 }
-                var alert = new AlertWindow(TalsaRix.Localized("Query_response_timeout_message"), TalsaRix.Localized("Warning"), new AlertOption
+                var alert = new AlertWindow(Localizer.Localized("Query_response_timeout_message"), Localizer.Localized("Warning"), new AlertOption
                 {
                     ButtonType = MessageBoxButton.YesNo,
-                    OkTitle = TalsaRix.Localized("Wait"),
-                    NoTitle = TalsaRix.Localized("Reconnect"),
+                    OkTitle = Localizer.Localized("Wait"),
+                    NoTitle = Localizer.Localized("Reconnect"),
                     AllowEscapeToDismiss = true,
                     DatabaseSv = service,
                     AlertWidth = 520,
@@ -268,7 +268,7 @@ namespace MelsaVel.Source.Service
                         // with a message instead of waiting.
                         if (isUnattended)
                         {
-                            return new SyncConnectResult(null, TalsaRix.Localized("Schedule_asks_ssh_password_every_time"), false);
+                            return new SyncConnectResult(null, Localizer.Localized("Schedule_asks_ssh_password_every_time"), false);
                         }
                         if (asks)
                         {
@@ -293,7 +293,7 @@ namespace MelsaVel.Source.Service
                     case (int)DatabaseConnectionType.ASK_INITIAL:
                         if (isUnattended)
                         {
-                            return new SyncConnectResult(null, TalsaRix.Localized("Schedule_asks_password_every_time"), false);
+                            return new SyncConnectResult(null, Localizer.Localized("Schedule_asks_password_every_time"), false);
                         }
                         if (asks)
                         {
@@ -384,11 +384,11 @@ namespace MelsaVel.Source.Service
                             {
                                 if (!ok)
                                 {
-                                    var authenticationFailure = message == TalsaRix.Localized("Wrong_username_or_password");
+                                    var authenticationFailure = message == Localizer.Localized("Wrong_username_or_password");
                                     // The result carries whether the failure was a wrong username
                                     // or password, so the caller can tell an authentication
                                     // failure from other failures.
-                                    tunnelReady.TrySetResult((0, string.IsNullOrWhiteSpace(message) ? TalsaRix.Localized("Cant_connect_to_host") : message, authenticationFailure));
+                                    tunnelReady.TrySetResult((0, string.IsNullOrWhiteSpace(message) ? Localizer.Localized("Cant_connect_to_host") : message, authenticationFailure));
                                     return;
                                 }
                                 // The tunnel listens on the local loopback address and forwards to
@@ -396,7 +396,7 @@ namespace MelsaVel.Source.Service
                                 tunnel.Tunneling(
                                     "127.0.0.1", settings.GetDatabaseTunnelHost(), settings.GetDatabasePort(),
                                     port => tunnelReady.TrySetResult((port, "", false)),
-                                    () => tunnelReady.TrySetResult((0, TalsaRix.Localized("Create_tunneling_failed"), false))
+                                    () => tunnelReady.TrySetResult((0, Localizer.Localized("Create_tunneling_failed"), false))
                                 );
                             });
                         }
@@ -410,7 +410,7 @@ namespace MelsaVel.Source.Service
                     if (mayAsk == false && await Task.WhenAny(tunnelReady.Task, Task.Delay(SyncConnectTimeout)) != tunnelReady.Task)
                     {
                         worker.ShutDownSync();
-                        return new SyncConnectResult(null, TalsaRix.Localized("Sync_server_too_long"), false);
+                        return new SyncConnectResult(null, Localizer.Localized("Sync_server_too_long"), false);
                     }
                     // A port of 0 means the tunnel failed, and tunnelFailure then holds the
                     // reason.
@@ -454,13 +454,13 @@ namespace MelsaVel.Source.Service
                     worker.ssh?.AllowConnection();
                     if (worker.database == null)
                     {
-                        failure = TalsaRix.Localized("Sync_cant_create_connection");
+                        failure = Localizer.Localized("Sync_cant_create_connection");
                         return;
                     }
                     if (worker.database.Connect(parameters) == false)
                     {
                         var error = worker.database.LastError();
-                        failure = string.IsNullOrWhiteSpace(error) ? TalsaRix.Localized("Sync_cant_create_connection") : error.Trim();
+                        failure = string.IsNullOrWhiteSpace(error) ? Localizer.Localized("Sync_cant_create_connection") : error.Trim();
                         return;
                     }
                     if (choosesAfterConnecting)
@@ -468,7 +468,7 @@ namespace MelsaVel.Source.Service
                         var response = worker.database.UseDatabase(databaseName);
                         if (response.IsOk == false)
                         {
-                            failure = string.IsNullOrWhiteSpace(response.Message) ? TalsaRix.Localized("Sync_cant_create_connection") : response.Message.Trim();
+                            failure = string.IsNullOrWhiteSpace(response.Message) ? Localizer.Localized("Sync_cant_create_connection") : response.Message.Trim();
                             return;
                         }
                     }
@@ -518,7 +518,7 @@ namespace MelsaVel.Source.Service
                         _ = task.Exception;
                         worker.ShutDownSync();
                     }, TaskScheduler.Default);
-                    return new SyncConnectResult(null, TalsaRix.Localized("Sync_server_too_long"), false);
+                    return new SyncConnectResult(null, Localizer.Localized("Sync_server_too_long"), false);
                 }
                 await connecting;
                 if (failure != null)

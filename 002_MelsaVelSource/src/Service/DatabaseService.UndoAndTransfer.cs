@@ -262,7 +262,7 @@ namespace MelsaVel.Source.Service
             {
                 if (isShutdown || isDisconnected || other.isShutdown || other.isDisconnected)
                 {
-                    throw new InvalidOperationException(TalsaRix.Localized("The_workspace_is_disconnected"));
+                    throw new InvalidOperationException(Localizer.Localized("The_workspace_is_disconnected"));
                 }
 
                 // The outgoing driver is recorded before the swap so it can still be found after
@@ -422,7 +422,7 @@ namespace MelsaVel.Source.Service
             // needs one. Missing parameters always throw.
             if (!transferStopped && (isShutdown || isDisconnected) || p == null)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("The_workspace_is_disconnected"));
+                throw new InvalidOperationException(Localizer.Localized("The_workspace_is_disconnected"));
             }
             // The settings are cloned unless Raw is empty. SourceID is copied back explicitly so
             // the clone keeps the same source identity.
@@ -464,7 +464,7 @@ namespace MelsaVel.Source.Service
                             {
                                 if (!ok) { ready.TrySetException(new InvalidOperationException(message)); return; }
                                 tunnel.Tunneling("127.0.0.1", settings.GetTrimmedDatabaseHost(), settings.GetDatabasePort(),
-                                    (port) => ready.TrySetResult(port), () => ready.TrySetException(new InvalidOperationException(TalsaRix.Localized("Cant_connect_to_host"))));
+                                    (port) => ready.TrySetResult(port), () => ready.TrySetException(new InvalidOperationException(Localizer.Localized("Cant_connect_to_host"))));
                             });
                         }
                         catch (Exception ex)
@@ -475,7 +475,7 @@ namespace MelsaVel.Source.Service
                     // If the deadline wins, the tunnel is shut down in the catch block below.
                     if (await Task.WhenAny(ready.Task, deadline) != ready.Task)
                     {
-                        throw new TimeoutException(TalsaRix.Localized("Background_connection_timeout"));
+                        throw new TimeoutException(Localizer.Localized("Background_connection_timeout"));
                     }
                     int port = await ready.Task;
                     worker.p = new ConnectionParams("127.0.0.1", port.ToString(), parameters.TLSMode, parameters.TLSNegotiation,
@@ -514,7 +514,7 @@ namespace MelsaVel.Source.Service
                     // The connect task that outlived the deadline has its exception observed, so a
                     // later failure is not left unobserved.
                     _ = connecting.ContinueWith(task => _ = task.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                    throw new TimeoutException(TalsaRix.Localized("Background_connection_timeout"));
+                    throw new TimeoutException(Localizer.Localized("Background_connection_timeout"));
                 }
                 await connecting;
                 return worker;

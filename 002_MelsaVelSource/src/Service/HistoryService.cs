@@ -59,7 +59,7 @@ namespace MelsaVel.Source.Service
         public static string GetFavoriteFolderDisplayName(string folderPath)
         {
             if (string.IsNullOrEmpty(folderPath) || IsSamePath(folderPath, FavoritePath()))
-                return TalsaRix.Localized("Ungrouped");
+                return Localizer.Localized("Ungrouped");
             return Path.GetFileName(folderPath.TrimEnd('\\', '/'));
         }
 
@@ -191,7 +191,7 @@ namespace MelsaVel.Source.Service
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 AppDelegate.Logger("Add favorite group error: " + ex.Message);
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
                 return false;
             }
         }

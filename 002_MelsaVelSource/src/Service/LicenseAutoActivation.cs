@@ -204,22 +204,22 @@ namespace MelsaVel.Source.Service {
             // which case nothing is left to lay out.
             if( !IsActivating && blockFailure == null ) { ActivateBlocked( managed ); if( blockWindow == null ) return; }
 
-            var retrying = TalsaRix.Localized( "MDM_Requirement" );
+            var retrying = Localizer.Localized( "MDM_Requirement" );
             var buttons = new List<LicenseActivationButton>();
             var failure = blockFailure;
             if( failure != null ) {
-                buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "MDM_Try_Again" ), () => { blockFailure = null; RefreshBlock(); }, false ) );
+                buttons.Add( new LicenseActivationButton( Localizer.Localized( "MDM_Try_Again" ), () => { blockFailure = null; RefreshBlock(); }, false ) );
                 if( failure.Result.Kind is LicenseActivationKind.OutOfSeats or LicenseActivationKind.Expired ) {
-                    if( failure.Result.ContactEmail.Length > 0 ) buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "MDM_Email_License_Owner" ), () => EmailLicenseOwner( failure.Result.ContactEmail, failure ), false ) );
+                    if( failure.Result.ContactEmail.Length > 0 ) buttons.Add( new LicenseActivationButton( Localizer.Localized( "MDM_Email_License_Owner" ), () => EmailLicenseOwner( failure.Result.ContactEmail, failure ), false ) );
                 }
-                if( failure.Result.Kind == LicenseActivationKind.Expired ) buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "Pref_Download_Old_Build" ), () => DownloadBuild( managed.Key ), false ) );
-                else if( failure.Result.Kind == LicenseActivationKind.BuildRemoved ) buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "MDM_Download_MelsaVel" ), () => DownloadBuild( managed.Key ), false ) );
-                buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "MDM_Quit" ), Quit, false ) );
-                window.SetContent( string.Format( TalsaRix.Localized( "MDM_Activate_license_key" ), Masked( managed.Key ) ), Reason( failure.Result ) + "\n\n" + retrying + " " + TalsaRix.Localized( "MDM_Tries_again" ), false, buttons, false );
+                if( failure.Result.Kind == LicenseActivationKind.Expired ) buttons.Add( new LicenseActivationButton( Localizer.Localized( "Pref_Download_Old_Build" ), () => DownloadBuild( managed.Key ), false ) );
+                else if( failure.Result.Kind == LicenseActivationKind.BuildRemoved ) buttons.Add( new LicenseActivationButton( Localizer.Localized( "MDM_Download_MelsaVel" ), () => DownloadBuild( managed.Key ), false ) );
+                buttons.Add( new LicenseActivationButton( Localizer.Localized( "MDM_Quit" ), Quit, false ) );
+                window.SetContent( string.Format( Localizer.Localized( "MDM_Activate_license_key" ), Masked( managed.Key ) ), Reason( failure.Result ) + "\n\n" + retrying + " " + Localizer.Localized( "MDM_Tries_again" ), false, buttons, false );
             }
             else {
-                buttons.Add( new LicenseActivationButton( TalsaRix.Localized( "MDM_Quit" ), Quit, false ) );
-                window.SetContent( string.Format( TalsaRix.Localized( "MDM_Activating_license_key" ), Masked( managed.Key ) ), retrying, true, buttons, false );
+                buttons.Add( new LicenseActivationButton( Localizer.Localized( "MDM_Quit" ), Quit, false ) );
+                window.SetContent( string.Format( Localizer.Localized( "MDM_Activating_license_key" ), Masked( managed.Key ) ), retrying, true, buttons, false );
             }
         }
 
@@ -271,7 +271,7 @@ namespace MelsaVel.Source.Service {
             var existing = AppDelegate.License.Current?.ActivatedKey;
             if( string.IsNullOrEmpty( existing ) ) return;
             if( IsSameKey( existing, key ) ) return;
-            Alert.Show( string.Format( TalsaRix.Localized( "MDM_Takeover_message" ), Masked( key ) ), TalsaRix.Localized( "MDM_Managed_title" ) );
+            Alert.Show( string.Format( Localizer.Localized( "MDM_Takeover_message" ), Masked( key ) ), Localizer.Localized( "MDM_Managed_title" ) );
         }
 
         static void TakeOver() {
@@ -294,7 +294,7 @@ namespace MelsaVel.Source.Service {
         public static void ShowRefusal() {
             var managed = ManagedKey;
             if( managed == null ) return;
-            Alert.Show( string.Format( TalsaRix.Localized( "MDM_Refusal_message" ), Masked( managed.Key ) ), TalsaRix.Localized( "MDM_Managed_title" ) );
+            Alert.Show( string.Format( Localizer.Localized( "MDM_Refusal_message" ), Masked( managed.Key ) ), Localizer.Localized( "MDM_Managed_title" ) );
         }
 
         public static void ActivateByHand() => ActivateByHand( null );
@@ -454,7 +454,7 @@ namespace MelsaVel.Source.Service {
             ReleaseUserLicense( userLicense );
             if( userLicense.ActivatedKey.Length > 0 && !IsSameKey( userLicense.ActivatedKey, managed.Key ) && !didTakeOver ) {
                 didTakeOver = true;
-                WhenUnlocked( () => Alert.Show( string.Format( TalsaRix.Localized( "MDM_Takeover_message" ), Masked( managed.Key ) ), TalsaRix.Localized( "MDM_Managed_title" ) ) );
+                WhenUnlocked( () => Alert.Show( string.Format( Localizer.Localized( "MDM_Takeover_message" ), Masked( managed.Key ) ), Localizer.Localized( "MDM_Managed_title" ) ) );
             }
         }
 
@@ -622,23 +622,23 @@ namespace MelsaVel.Source.Service {
             var licensed = AppDelegate.License.IsLicensed();
             var required = ManagedKey?.IsRequired == true;
             var reason = Reason( failure.Result );
-            if (required) reason += "\n\n" + TalsaRix.Localized("MDM_Cant_open_until_activated");
-            else if (licensed) reason += "\n\n" + TalsaRix.Localized("MDM_Keeps_current_license");
+            if (required) reason += "\n\n" + Localizer.Localized("MDM_Cant_open_until_activated");
+            else if (licensed) reason += "\n\n" + Localizer.Localized("MDM_Keeps_current_license");
 
             var buttons = new List<LicenseActivationButton>();
             switch (failure.Result.Kind) {
             case LicenseActivationKind.Network:
             case LicenseActivationKind.Failed:
-                buttons.Add(new LicenseActivationButton(TalsaRix.Localized("MDM_Try_Again"), TryAgain, true));
+                buttons.Add(new LicenseActivationButton(Localizer.Localized("MDM_Try_Again"), TryAgain, true));
                 break;
             case LicenseActivationKind.OutOfSeats:
             case LicenseActivationKind.Expired:
-                if (failure.Result.ContactEmail.Length > 0) buttons.Add(new LicenseActivationButton(TalsaRix.Localized("MDM_Email_License_Owner"), () => EmailLicenseOwner(failure.Result.ContactEmail, failure), true));
+                if (failure.Result.ContactEmail.Length > 0) buttons.Add(new LicenseActivationButton(Localizer.Localized("MDM_Email_License_Owner"), () => EmailLicenseOwner(failure.Result.ContactEmail, failure), true));
                 break;
             }
-            if (failure.Result.Kind == LicenseActivationKind.Expired) buttons.Add(new LicenseActivationButton(TalsaRix.Localized("Pref_Download_Old_Build"), () => DownloadBuild(failure.Key), true));
-            if (licensed == false && required == false) buttons.Add(new LicenseActivationButton(TalsaRix.Localized("MDM_Try_Another_Key"), () => AppDelegate.ShowPreferences(PreferencesWindow.PreferencesTab.License), true));
-            buttons.Add(new LicenseActivationButton((licensed || required) ? TalsaRix.Localized("Ok") : TalsaRix.Localized("MDM_Use_Free_Version"), () => { }, true));
+            if (failure.Result.Kind == LicenseActivationKind.Expired) buttons.Add(new LicenseActivationButton(Localizer.Localized("Pref_Download_Old_Build"), () => DownloadBuild(failure.Key), true));
+            if (licensed == false && required == false) buttons.Add(new LicenseActivationButton(Localizer.Localized("MDM_Try_Another_Key"), () => AppDelegate.ShowPreferences(PreferencesWindow.PreferencesTab.License), true));
+            buttons.Add(new LicenseActivationButton((licensed || required) ? Localizer.Localized("Ok") : Localizer.Localized("MDM_Use_Free_Version"), () => { }, true));
 
             var window = new LicenseActivationWindow();
             var owner = AppDelegate.GetOwnerWindow();
@@ -647,18 +647,18 @@ namespace MelsaVel.Source.Service {
                 window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             }
             window.ShowInTaskbar = false;
-            window.SetContent(string.Format(TalsaRix.Localized("MDM_Activate_license_key"), Masked(failure.Key)), reason, false, buttons, true);
+            window.SetContent(string.Format(Localizer.Localized("MDM_Activate_license_key"), Masked(failure.Key)), reason, false, buttons, true);
             window.ShowDialog();
         }
 
         static string Reason(LicenseActivationResult result) => result.Kind switch {
-            LicenseActivationKind.Network => TalsaRix.Localized("MDM_Reason_network"),
-            LicenseActivationKind.OutOfSeats => TalsaRix.Localized("MDM_Reason_out_of_seats"),
-            LicenseActivationKind.Expired => TalsaRix.Localized("MDM_Reason_expired"),
-            LicenseActivationKind.InvalidKey => TalsaRix.Localized("MDM_Reason_invalid_key"),
-            LicenseActivationKind.BuildRemoved => TalsaRix.Localized("MDM_Reason_build_removed"),
-            LicenseActivationKind.CannotSave => string.Format(TalsaRix.Localized("MDM_Reason_cannot_save"), LicenseFiles.SharedFolder),
-            _ => TalsaRix.Localized("MDM_Reason_failed"),
+            LicenseActivationKind.Network => Localizer.Localized("MDM_Reason_network"),
+            LicenseActivationKind.OutOfSeats => Localizer.Localized("MDM_Reason_out_of_seats"),
+            LicenseActivationKind.Expired => Localizer.Localized("MDM_Reason_expired"),
+            LicenseActivationKind.InvalidKey => Localizer.Localized("MDM_Reason_invalid_key"),
+            LicenseActivationKind.BuildRemoved => Localizer.Localized("MDM_Reason_build_removed"),
+            LicenseActivationKind.CannotSave => string.Format(Localizer.Localized("MDM_Reason_cannot_save"), LicenseFiles.SharedFolder),
+            _ => Localizer.Localized("MDM_Reason_failed"),
         };
 
         static string ReasonInEnglish(LicenseActivationResult result) => result.Kind switch {

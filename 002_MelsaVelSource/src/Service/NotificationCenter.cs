@@ -324,13 +324,13 @@ public sealed class NotificationCenter : INotifyPropertyChanged
             }
             else
             {
-                var message = TalsaRix.Localized("New_MelsaVel_update_available");
+                var message = Localizer.Localized("New_MelsaVel_update_available");
                 if (update == null)
                 {
                     update = new AppNotification(message, false) { IsUpdate = true };
                     Items.Insert(0, update);
                 }
-                update.Update(message, title, TalsaRix.Localized("View_update"), open);
+                update.Update(message, title, Localizer.Localized("View_update"), open);
             }
             RefreshBadge();
         });

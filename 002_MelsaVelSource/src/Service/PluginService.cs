@@ -152,7 +152,7 @@ namespace MelsaVel.Source.Service
 						SystemService.DelDir(text);
 						SystemService.DirectoryCopy(path, text, copySubDirs: true, new string[4] { "node_modules", ".cache", ".git", "__pycache__" });
 						AppDelegate.ReloadPlugins();
-						ToastInAppService.Shared.ShowToast(TalsaRix.Localized("Plugin_Installation"), string.Format(TalsaRix.Localized("Plugin_name_has_been_installed"), pluginInfo.Name), NotificationState.Ok, null);
+						ToastInAppService.Shared.ShowToast(Localizer.Localized("Plugin_Installation"), string.Format(Localizer.Localized("Plugin_name_has_been_installed"), pluginInfo.Name), NotificationState.Ok, null);
 					}
 					return true;
 				}

@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Service
             {
                 // Groups that are not editable are shown under the localized "Ungrouped" label
                 // instead of their own name.
-                var groupName = group.IsEditable ? group.Name : TalsaRix.Localized("Ungrouped");
+                var groupName = group.IsEditable ? group.Name : Localizer.Localized("Ungrouped");
                 AddFavorites(items, group, groupName, group, "");
             }
             return items;

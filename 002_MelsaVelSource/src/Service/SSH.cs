@@ -91,7 +91,7 @@ public class SSH
         {
             SshClient current;
             lock (stateLock) current = isShutdown ? null : client;
-            if (current == null || !IsConnected(current)) throw new InvalidOperationException(TalsaRix.Localized("Sync_host_ssh_session_closed"));
+            if (current == null || !IsConnected(current)) throw new InvalidOperationException(Localizer.Localized("Sync_host_ssh_session_closed"));
             // SSH.NET forwards from a loopback port of its own; connections to the listener are
             // carried to it byte by byte, so the traffic can be counted as it passes.
             var forwarded = new ForwardedPortLocal(IPAddress.Loopback.ToString(), 0, remoteHost, (uint)remotePort);
@@ -104,7 +104,7 @@ public class SSH
             {
                 forward = forwarded;
                 listener = started;
-                if (isShutdown) throw new InvalidOperationException(TalsaRix.Localized("Sync_host_ssh_session_closed"));
+                if (isShutdown) throw new InvalidOperationException(Localizer.Localized("Sync_host_ssh_session_closed"));
             }
             var inner = (int)forwarded.BoundPort;
             port = ((IPEndPoint)started.LocalEndpoint).Port;
@@ -207,7 +207,7 @@ public class SSH
             if (isShutdown)
             {
                 connecting.Dispose();
-                return TalsaRix.Localized("Sync_host_ssh_session_closed");
+                return Localizer.Localized("Sync_host_ssh_session_closed");
             }
             client = connecting;
         }
@@ -273,7 +273,7 @@ public class SSH
     {
         try
         {
-            return await Alert.RequestInput(TalsaRix.Localized("Enter_private_key_password"), TalsaRix.Localized("Private_key_password"),
+            return await Alert.RequestInput(Localizer.Localized("Enter_private_key_password"), Localizer.Localized("Private_key_password"),
                 new AlertOption { ButtonType = MessageBoxButton.OKCancel, AllowEscapeToDismiss = false, IsSecure = true });
         }
         catch (Exception error)
@@ -285,8 +285,8 @@ public class SSH
 
     private static string Failure(Exception error)
     {
-        if (error is SshAuthenticationException) return TalsaRix.Localized("Wrong_username_or_password");
-        return string.IsNullOrWhiteSpace(error.Message) ? TalsaRix.Localized("Cant_connect_to_host") : error.Message;
+        if (error is SshAuthenticationException) return Localizer.Localized("Wrong_username_or_password");
+        return string.IsNullOrWhiteSpace(error.Message) ? Localizer.Localized("Cant_connect_to_host") : error.Message;
     }
 
     private static bool IsConnected(SshClient current)
@@ -386,7 +386,7 @@ public class SSH
         if (current == null || !IsConnected(current))
         {
             if (current != null) lock (stateLock) isLost = true;
-            return new SSHCommandResult(null, null, TalsaRix.Localized("Sync_host_ssh_session_closed"), false, false, true);
+            return new SSHCommandResult(null, null, Localizer.Localized("Sync_host_ssh_session_closed"), false, false, true);
         }
         SshCommand remote = null;
         Task running;
@@ -471,7 +471,7 @@ public class SSH
         // A command cut off with the connection ends without a status.
         if ((ended != null || (status == null && signal == null)) && IsLost(current, ended))
         {
-            return new SSHCommandResult(null, null, ended != null ? Failure(ended) : TalsaRix.Localized("Sync_host_ssh_session_closed"), true, false, true);
+            return new SSHCommandResult(null, null, ended != null ? Failure(ended) : Localizer.Localized("Sync_host_ssh_session_closed"), true, false, true);
         }
         if (ended != null) return new SSHCommandResult(null, null, ended.Message, true, false, false);
         return new SSHCommandResult(status, signal, null, true, false, false);

@@ -43,7 +43,7 @@ namespace MelsaVel.Source.Service
                 IsActivatingByHand = false;
                 int code = result.Kind == LicenseActivationKind.Success ? 0 : result.Kind == LicenseActivationKind.Expired ? 2 : 1;
                 string message = result.Kind == LicenseActivationKind.Success ? "" : Reason(result.Kind);
-                if (code == 1) Alert.Show(message, TalsaRix.Localized("Error"));
+                if (code == 1) Alert.Show(message, Localizer.Localized("Error"));
                 handler?.Invoke(message, code);
             });
         }
@@ -247,13 +247,13 @@ namespace MelsaVel.Source.Service
 
         private static string Reason(LicenseActivationKind kind) => kind switch
         {
-            LicenseActivationKind.Network => TalsaRix.Localized("MDM_Reason_network"),
-            LicenseActivationKind.OutOfSeats => TalsaRix.Localized("MDM_Reason_out_of_seats"),
-            LicenseActivationKind.Expired => TalsaRix.Localized("MDM_Reason_expired"),
-            LicenseActivationKind.InvalidKey => TalsaRix.Localized("MDM_Reason_invalid_key"),
-            LicenseActivationKind.BuildRemoved => TalsaRix.Localized("MDM_Reason_build_removed"),
-            LicenseActivationKind.CannotSave => string.Format(TalsaRix.Localized("MDM_Reason_cannot_save"), LicenseFiles.SharedFolder),
-            _ => TalsaRix.Localized("MDM_Reason_failed"),
+            LicenseActivationKind.Network => Localizer.Localized("MDM_Reason_network"),
+            LicenseActivationKind.OutOfSeats => Localizer.Localized("MDM_Reason_out_of_seats"),
+            LicenseActivationKind.Expired => Localizer.Localized("MDM_Reason_expired"),
+            LicenseActivationKind.InvalidKey => Localizer.Localized("MDM_Reason_invalid_key"),
+            LicenseActivationKind.BuildRemoved => Localizer.Localized("MDM_Reason_build_removed"),
+            LicenseActivationKind.CannotSave => string.Format(Localizer.Localized("MDM_Reason_cannot_save"), LicenseFiles.SharedFolder),
+            _ => Localizer.Localized("MDM_Reason_failed"),
         };
 
         private static string Text(JsonObject answer, string name)

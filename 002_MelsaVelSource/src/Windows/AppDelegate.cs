@@ -488,7 +488,7 @@ namespace MelsaVel.Source.Windows
 
         public static void ShowGuideConvertSSH()
         {
-            MessageBoxResult result = Alert.Show(TalsaRix.Localized("MelsaVel_doesnt_support_ssh_key_which_was_generated_by_putty"), TalsaRix.Localized("Error"), new AlertOption(null, null, MessageBoxButton.YesNo));
+            MessageBoxResult result = Alert.Show(Localizer.Localized("MelsaVel_doesnt_support_ssh_key_which_was_generated_by_putty"), Localizer.Localized("Error"), new AlertOption(null, null, MessageBoxButton.YesNo));
             if (result == MessageBoxResult.Yes)
             {
                 AppDelegate.OpenURL("https://dbclient.example/blog/2018/09/how-to-convert-putty-key-to-open-ssh-format.html");

@@ -38,7 +38,7 @@ namespace MelsaVel.Source.Drivers.BigQuery
             // rather than an exception.
             if (Pt == null)
             {
-                return new BQQueryResult(null, TalsaRix.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots"), q);
+                return new BQQueryResult(null, Localizer.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots"), q);
             }
             try
             {

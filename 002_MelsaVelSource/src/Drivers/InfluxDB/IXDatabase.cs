@@ -177,9 +177,9 @@ namespace MelsaVel.Source.Drivers.InfluxDB
         }
 
         public SQLResponse CreateDatabase(string database, string encoding, string collation) =>
-            new SQLResponse(false, TalsaRix.Localized("This_feature_is_not_available_for_this_driver"));
+            new SQLResponse(false, Localizer.Localized("This_feature_is_not_available_for_this_driver"));
         public SQLResponse DropDatabase(string database) =>
-            new SQLResponse(false, TalsaRix.Localized("This_feature_is_not_available_for_this_driver"));
+            new SQLResponse(false, Localizer.Localized("This_feature_is_not_available_for_this_driver"));
         public SQLResponse CreateSchema(string schema) => new SQLResponse(true, "");
 
         public List<SQLItem> LoadTables(ConnectionInterface conn, string databaseName,

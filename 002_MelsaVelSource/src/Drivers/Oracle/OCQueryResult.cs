@@ -219,7 +219,7 @@ namespace MelsaVel.Source.Drivers.Oracle
             }
         }
 
-        private static string DecodeError => TalsaRix.Localized("Oracle_Decode_error");
+        private static string DecodeError => Localizer.Localized("Oracle_Decode_error");
 
         private static string VectorString(Array vector)
         {

@@ -81,7 +81,7 @@ namespace MelsaVel.Source.Service.AIChat
         {
             // Sends the cancel notice before removing the id. Later events for this stream are
             // then ignored by HandleStreamEvent and ExecuteToolCallAsync.
-            Notify(streamId, true, TalsaRix.Localized("AI_Cancelled"), true);
+            Notify(streamId, true, Localizer.Localized("AI_Cancelled"), true);
             _activeStreams.Remove(streamId);
         }
 
@@ -90,7 +90,7 @@ namespace MelsaVel.Source.Service.AIChat
         {
             this._activeStreams.Add(streamId);
             _streamRequests[streamId] = new CancellationTokenSource();
-            Notify(streamId, false, TalsaRix.Localized("AI_Thinking_dots"));
+            Notify(streamId, false, Localizer.Localized("AI_Thinking_dots"));
             var messages = PrepareMessagesWithEmbeddings(data);
 
             // PrepareMessagesWithEmbeddings never returns null as written, so this branch does not
@@ -268,7 +268,7 @@ namespace MelsaVel.Source.Service.AIChat
 
                     break;
                 case "error":
-                    Notify(streamId, true, ev.Error ?? TalsaRix.Localized("Unknown_error"), true);
+                    Notify(streamId, true, ev.Error ?? Localizer.Localized("Unknown_error"), true);
                     _activeStreams.Remove(streamId);
                     break;
             }
@@ -289,7 +289,7 @@ namespace MelsaVel.Source.Service.AIChat
             // rounds run before this stops the chat.
             if (funcCallCounter > AIVendorConstant.FUNCTION_CALL_LIMIT)
             {
-                Notify(streamId, true, TalsaRix.Localized("AI_Too_many_function_calls"), true);
+                Notify(streamId, true, Localizer.Localized("AI_Too_many_function_calls"), true);
                 _activeStreams.Remove(streamId);
                 return;
             }
@@ -301,7 +301,7 @@ namespace MelsaVel.Source.Service.AIChat
 
             if (firstTool == null)
             {
-                Notify(streamId, true, TalsaRix.Localized("AI_Could_not_find_tool_name"), true);
+                Notify(streamId, true, Localizer.Localized("AI_Could_not_find_tool_name"), true);
                 _activeStreams.Remove(streamId);
                 return;
             }
@@ -316,12 +316,12 @@ namespace MelsaVel.Source.Service.AIChat
             // Block data-dependent tools while disconnected.
             if (!isHostTool && DatabaseSv.IsDisconnected && toolName != AIVendorConstant.CONNECTION_STATUS_TOOL)
             {
-                Notify(streamId, true, TalsaRix.Localized("AI_Connection_is_disconnected"), true);
+                Notify(streamId, true, Localizer.Localized("AI_Connection_is_disconnected"), true);
                 _activeStreams.Remove(streamId);
                 return;
             }
 
-            Notify(streamId, false, string.Format(TalsaRix.Localized("AI_Calling_tool_format"), toolName));
+            Notify(streamId, false, string.Format(Localizer.Localized("AI_Calling_tool_format"), toolName));
 
             try
             {
@@ -341,7 +341,7 @@ namespace MelsaVel.Source.Service.AIChat
                         output = DatabaseSv.AIConnectionStatus();
                         break;
                     default:
-                        Notify(streamId, true, string.Format(TalsaRix.Localized("AI_Unsupported_tool_format"), toolName), true);
+                        Notify(streamId, true, string.Format(Localizer.Localized("AI_Unsupported_tool_format"), toolName), true);
                         _activeStreams.Remove(streamId);
                         return;
                 }
@@ -393,10 +393,10 @@ namespace MelsaVel.Source.Service.AIChat
             var isHostTool = ChatToolHostRunner.HasTool(ToolHost, toolName);
             if (!isHostTool && DatabaseSv.IsDisconnected && toolName != AIVendorConstant.CONNECTION_STATUS_TOOL)
             {
-                return SerializeToolError(toolName, TalsaRix.Localized("AI_Connection_is_disconnected"));
+                return SerializeToolError(toolName, Localizer.Localized("AI_Connection_is_disconnected"));
             }
 
-            Notify(streamId, false, string.Format(TalsaRix.Localized("AI_Calling_tool_format"), toolName));
+            Notify(streamId, false, string.Format(Localizer.Localized("AI_Calling_tool_format"), toolName));
 
             try
             {
@@ -410,7 +410,7 @@ namespace MelsaVel.Source.Service.AIChat
                     AIVendorConstant.READ_QUERY_TOOL => await ExecuteReadQueryToolAsync(streamId, args),
                     AIVendorConstant.EXECUTE_QUERY_TOOL => await ExecuteQueryToolAsync(streamId, args),
                     AIVendorConstant.CONNECTION_STATUS_TOOL => DatabaseSv.AIConnectionStatus(),
-                    _ => SerializeToolError(toolName, string.Format(TalsaRix.Localized("AI_Unsupported_tool_format"), toolName))
+                    _ => SerializeToolError(toolName, string.Format(Localizer.Localized("AI_Unsupported_tool_format"), toolName))
                 };
             }
             catch (Exception ex)
@@ -551,7 +551,7 @@ namespace MelsaVel.Source.Service.AIChat
                 }, AIVendorConstant.JsonOptions);
             }
 
-            Notify(streamId, false, TalsaRix.Localized("AI_Running_read_query_dots"));
+            Notify(streamId, false, Localizer.Localized("AI_Running_read_query_dots"));
             var output = "";
             // The query runs through DatabaseSv.Queue, and output is set inside the queued
             // delegate before it is returned.
@@ -591,7 +591,7 @@ namespace MelsaVel.Source.Service.AIChat
                     }, AIVendorConstant.JsonOptions);
                 }
 
-                Notify(streamId, false, TalsaRix.Localized("AI_Running_read_query_dots"));
+                Notify(streamId, false, Localizer.Localized("AI_Running_read_query_dots"));
                 var readOutput = "";
                 await DatabaseSv.Queue.Enqueue(() =>
                     readOutput = DatabaseSv.ExecuteAIQuery(input.Sql!, AIVendorConstant.EXECUTE_QUERY_DEFAULT_MAX_ROWS, input.TimeoutSeconds)
@@ -600,7 +600,7 @@ namespace MelsaVel.Source.Service.AIChat
                 return readOutput;
             }
 
-            Notify(streamId, false, TalsaRix.Localized("AI_Approval_required_to_execute_query"));
+            Notify(streamId, false, Localizer.Localized("AI_Approval_required_to_execute_query"));
             var approvalRequest = new AIQueryApprovalRequest
             {
                 StreamId = streamId,

@@ -69,7 +69,7 @@ public static class ChatToolHostRunner
             // A pending query means the first call ran nothing and is waiting for the user.
             if (outcome.ApprovalQuery is { } pending)
             {
-                notify(TalsaRix.Localized("AI_Approval_required_to_execute_query"));
+                notify(Localizer.Localized("AI_Approval_required_to_execute_query"));
                 var request = new AIQueryApprovalRequest
                 {
                     StreamId = streamId,

@@ -22,6 +22,6 @@ namespace MelsaVel.Source.Service.ConnectionSources
 
         public bool IsLocal => Id == "local";
 
-        public string DisplayName => IsLocal ? TalsaRix.Localized(Name) : Name;
+        public string DisplayName => IsLocal ? Localizer.Localized(Name) : Name;
     }
 }

@@ -33,11 +33,11 @@ namespace MelsaVel.Source.Service.ConnectionSources
                 switch (Status)
                 {
                     case ConnectionSourceStatus.Unavailable:
-                        return TalsaRix.Localized("Sources_placeholder_unavailable");
+                        return Localizer.Localized("Sources_placeholder_unavailable");
                     case ConnectionSourceStatus.Unreadable:
-                        return TalsaRix.Localized("Sources_placeholder_unreadable");
+                        return Localizer.Localized("Sources_placeholder_unreadable");
                 }
-                if (IsReadOnly && IsLoaded) return string.Format(TalsaRix.Localized("Sources_read_only"), DisplayName);
+                if (IsReadOnly && IsLoaded) return string.Format(Localizer.Localized("Sources_read_only"), DisplayName);
                 return "";
             }
         }

@@ -69,8 +69,8 @@ namespace MelsaVel.Source.Service.ConnectionSources
             var runs = await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var prompt = new StartupScriptPromptWindow(
-                    TalsaRix.Localized("Startup script"),
-                    string.Format(TalsaRix.Localized("The connection {0} runs this startup script when it connects. Run it?"), connection.Name),
+                    Localizer.Localized("Startup script"),
+                    string.Format(Localizer.Localized("The connection {0} runs this startup script when it connects. Run it?"), connection.Name),
                     script);
                 if (AppDelegate.GetOwnerWindow() is { IsLoaded: true } owner) prompt.Owner = owner;
                 prompt.ShowDialog();

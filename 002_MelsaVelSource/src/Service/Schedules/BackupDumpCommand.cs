@@ -227,7 +227,7 @@ internal sealed class BackupDumpCommand
 
     public void DumpDatabase(Connection model, string database, string version, bool gzip, string filePath, IReadOnlyList<string> options, DatabaseInterface driver, string serverVersion, Action<string> consoleHandler, Action<bool> completeHandler, string databaseBytes = "")
     {
-        consoleHandler(string.Format(TalsaRix.Localized("Backup_database_name"), database));
+        consoleHandler(string.Format(Localizer.Localized("Backup_database_name"), database));
         ExitStatus = null;
         OpenTunnel(model, consoleHandler, completeHandler, endpoint => Dump(model, database, endpoint, version, gzip, filePath, options, driver, serverVersion, consoleHandler, completeHandler, databaseBytes));
     }
@@ -241,7 +241,7 @@ internal sealed class BackupDumpCommand
             start(SyncConnectionInfo.SyncDirectEndpoint(model));
             return;
         }
-        consoleHandler(TalsaRix.Localized("Creating_tunnel_dots"));
+        consoleHandler(Localizer.Localized("Creating_tunnel_dots"));
         var opening = tunnel = new SyncTunnel(model, true);
         SyncMain.Then(opening.OpenAsync(), (SyncEndpoint endpoint, SyncError error) =>
         {
@@ -261,7 +261,7 @@ internal sealed class BackupDumpCommand
                 {
                     tunnel = null;
                 }
-                consoleHandler(TalsaRix.Localized("Create_tunneling_failed"));
+                consoleHandler(Localizer.Localized("Create_tunneling_failed"));
                 if (!string.IsNullOrWhiteSpace(error?.Message))
                 {
                     consoleHandler(error.Message);
@@ -275,7 +275,7 @@ internal sealed class BackupDumpCommand
 
     private void Dump(Connection model, string database, SyncEndpoint endpoint, string version, bool gzip, string filePath, IReadOnlyList<string> options, DatabaseInterface driver, string serverVersion, Action<string> consoleHandler, Action<bool> completeHandler, string databaseBytes)
     {
-        consoleHandler(TalsaRix.Localized("Dumping_dots"));
+        consoleHandler(Localizer.Localized("Dumping_dots"));
         var credentials = SyncConnectionInfo.SyncCredentials(model);
         // Each option string is split into shell words, so one entry such as "--a --b" becomes two
         // separate arguments.
@@ -298,7 +298,7 @@ internal sealed class BackupDumpCommand
         if (NeedsColumnStatisticsOff(version, serverName, inputOptions))
         {
             inputOptions.Add("--column-statistics=0");
-            consoleHandler(string.Format(TalsaRix.Localized("Schedule_added_option_for_server"), "--column-statistics=0", serverName));
+            consoleHandler(string.Format(Localizer.Localized("Schedule_added_option_for_server"), "--column-statistics=0", serverName));
         }
         // Verbose output goes to stderr, which is streamed to the console as progress.
         if (!inputOptions.Contains("--verbose") && !inputOptions.Contains("-v"))
@@ -326,7 +326,7 @@ internal sealed class BackupDumpCommand
             {
                 if (EnsureASCIIFolder() is not { } tlsFolder)
                 {
-                    consoleHandler(string.Format(TalsaRix.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
+                    consoleHandler(string.Format(Localizer.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
                     CloseTunnel();
                     completeHandler(false);
                     return;
@@ -354,14 +354,14 @@ internal sealed class BackupDumpCommand
             }
             catch (SyncUnpassableTextException)
             {
-                consoleHandler(string.Format(TalsaRix.Localized("Sync_name_cannot_pass"), database, "mysqldump"));
+                consoleHandler(string.Format(Localizer.Localized("Sync_name_cannot_pass"), database, "mysqldump"));
                 CloseTunnel();
                 completeHandler(false);
                 return;
             }
             if (EnsureASCIIFolder() is not { } folder)
             {
-                consoleHandler(string.Format(TalsaRix.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
+                consoleHandler(string.Format(Localizer.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent));
                 CloseTunnel();
                 completeHandler(false);
                 return;
@@ -569,7 +569,7 @@ internal sealed class BackupDumpCommand
         catch (Exception ex)
         {
             gzipOutput?.Dispose();
-            consoleHandler(string.Format(TalsaRix.Localized("Sync_couldnt_start"), executable, ex.Message));
+            consoleHandler(string.Format(Localizer.Localized("Sync_couldnt_start"), executable, ex.Message));
             CleanUp();
             CloseTunnel();
             // 127 marks that the tool could not be started.

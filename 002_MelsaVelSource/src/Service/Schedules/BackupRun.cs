@@ -12,7 +12,7 @@ namespace MelsaVel.Source.Service.Schedules
         // The reason key translated with its arguments filled in; a translation whose placeholders do not fit is shown bare.
         public static string Localized(string reason, IReadOnlyList<string> arguments)
         {
-            var text = TalsaRix.Localized(reason);
+            var text = Localizer.Localized(reason);
             // Reason arguments fill positional placeholders such as {0}; a translation with more
             // placeholders than arguments throws FormatException, and the untranslated text is
             // then returned as is.
@@ -27,12 +27,12 @@ namespace MelsaVel.Source.Service.Schedules
         {
             switch (status)
             {
-                case BackupRunStatus.Running: return TalsaRix.Localized("Schedule_running");
-                case BackupRunStatus.Succeeded: return TalsaRix.Localized("Schedule_status_succeeded");
-                case BackupRunStatus.Failed: return TalsaRix.Localized("Schedule_status_failed");
-                case BackupRunStatus.Cancelled: return TalsaRix.Localized("Sync_cancelled");
-                case BackupRunStatus.Skipped: return TalsaRix.Localized("Schedule_status_skipped");
-                default: return TalsaRix.Localized("Schedule_status_interrupted");
+                case BackupRunStatus.Running: return Localizer.Localized("Schedule_running");
+                case BackupRunStatus.Succeeded: return Localizer.Localized("Schedule_status_succeeded");
+                case BackupRunStatus.Failed: return Localizer.Localized("Schedule_status_failed");
+                case BackupRunStatus.Cancelled: return Localizer.Localized("Sync_cancelled");
+                case BackupRunStatus.Skipped: return Localizer.Localized("Schedule_status_skipped");
+                default: return Localizer.Localized("Schedule_status_interrupted");
             }
         }
 
@@ -139,9 +139,9 @@ namespace MelsaVel.Source.Service.Schedules
             {
                 // An empty destination list still takes this branch and renders with no names.
                 if (Status == BackupRunStatus.Succeeded && Synced is List<string> synced)
-                    return string.Format(TalsaRix.Localized("Schedule_synced_list"), string.Join(", ", synced));
+                    return string.Format(Localizer.Localized("Schedule_synced_list"), string.Join(", ", synced));
                 if (Status == BackupRunStatus.Succeeded)
-                    return string.Format(TalsaRix.Localized("Schedule_files_size"),
+                    return string.Format(Localizer.Localized("Schedule_files_size"),
                         Files.Count.ToString(CultureInfo.CurrentCulture), BackupRunner.Size(TotalSize));
                 // A run without a reason shows its status title, so an interrupted run with no
                 // reason still reads as interrupted.

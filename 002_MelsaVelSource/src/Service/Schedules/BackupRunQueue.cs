@@ -94,7 +94,7 @@ namespace MelsaVel.Source.Service.Schedules {
 
         public void Close() {
             // The localized note is read on the calling thread, before the wait.
-            var note = TalsaRix.Localized("Schedule_lines_left_out");
+            var note = Localizer.Localized("Schedule_lines_left_out");
             Wait(() => {
                 if (leftOut > 0) { WriteToFile(string.Format(note, leftOut)); }
                 foreach (var line in tail) { WriteToFile(line); }

@@ -89,7 +89,7 @@ namespace MelsaVel.Source.Service.Schedules
 		{
 			if (isFinished) return;
 			isCancelled = true;
-			Log.Write(TalsaRix.Localized("Sync_cancelled"));
+			Log.Write(Localizer.Localized("Sync_cancelled"));
 			StopProcesses();
 			Finish();
 		}
@@ -102,7 +102,7 @@ namespace MelsaVel.Source.Service.Schedules
 			// nothing still running.
 			if (isFinished) { completion(); return; }
 			isCancelled = true;
-			Log.Write(TalsaRix.Localized("Schedule_quit_while_backup_ran"));
+			Log.Write(Localizer.Localized("Schedule_quit_while_backup_ran"));
 			hook?.Cancel();
 			passwordTask?.Stop();
 			Run.Reason = "Schedule_quit_while_backup_ran";
@@ -123,25 +123,25 @@ namespace MelsaVel.Source.Service.Schedules
 			string Date(DateTime date) => date.ToString("G", System.Globalization.CultureInfo.CurrentCulture);
 			var lines = new List<string> {
 				"MelsaVel 27.4.1 (418)",
-				string.Format(TalsaRix.Localized("Schedule_log_schedule"), Schedule.Name),
-				string.Format(TalsaRix.Localized("Schedule_log_started"), Date(Run.StartedAt))
+				string.Format(Localizer.Localized("Schedule_log_schedule"), Schedule.Name),
+				string.Format(Localizer.Localized("Schedule_log_started"), Date(Run.StartedAt))
 			};
 			switch (Run.Trigger) {
 				case BackupRunTrigger.Scheduled:
-					lines.Add(string.Format(TalsaRix.Localized("Schedule_log_scheduled_for"), Date(Run.ScheduledFor ?? Run.StartedAt)));
+					lines.Add(string.Format(Localizer.Localized("Schedule_log_scheduled_for"), Date(Run.ScheduledFor ?? Run.StartedAt)));
 					break;
 				case BackupRunTrigger.CatchUp:
-					lines.Add(string.Format(TalsaRix.Localized("Schedule_log_catching_up_backup"), Date(Run.ScheduledFor ?? Run.StartedAt)));
+					lines.Add(string.Format(Localizer.Localized("Schedule_log_catching_up_backup"), Date(Run.ScheduledFor ?? Run.StartedAt)));
 					break;
 				case BackupRunTrigger.Manual:
-					lines.Add(TalsaRix.Localized("Schedule_log_run_by_hand"));
+					lines.Add(Localizer.Localized("Schedule_log_run_by_hand"));
 					break;
 			}
-			lines.Add(string.Format(TalsaRix.Localized("Schedule_log_connection"), Schedule.Connection?.NameSnapshot ?? "-"));
-			lines.Add(string.Format(TalsaRix.Localized("Schedule_log_databases"), string.Join(", ", Schedule.Databases)));
-			lines.Add(string.Format(TalsaRix.Localized("Schedule_log_folder"), Schedule.FolderPath));
+			lines.Add(string.Format(Localizer.Localized("Schedule_log_connection"), Schedule.Connection?.NameSnapshot ?? "-"));
+			lines.Add(string.Format(Localizer.Localized("Schedule_log_databases"), string.Join(", ", Schedule.Databases)));
+			lines.Add(string.Format(Localizer.Localized("Schedule_log_folder"), Schedule.FolderPath));
 			if (Schedule.Options.Count > 0)
-				lines.Add(string.Format(TalsaRix.Localized("Schedule_log_options"), string.Join(" ", Schedule.Options)));
+				lines.Add(string.Format(Localizer.Localized("Schedule_log_options"), string.Join(" ", Schedule.Options)));
 			Log.WriteHeader(lines);
 		}
 
@@ -178,7 +178,7 @@ namespace MelsaVel.Source.Service.Schedules
 			// In password mode 3 the password comes from a command, so it is added as a secret
 			// only after that command runs, in ResolvePassword.
 			Log.AddSecrets(copy.DatabasePasswordMode == 3 ? "" : copy.DatabasePassword, copy.ServerPassword, copy.PrivateKeyPass, copy.TlsKeyPassword);
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_connection_driver"), copy.Name, BackupScheduleStore.DriverName(copy)));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_connection_driver"), copy.Name, BackupScheduleStore.DriverName(copy)));
 
 			if (UnattendedProblem(copy) is string us) return Skip(us);
 			if (store.NeedsApproval(Schedule, copy)) return Skip("Schedule_safe_mode_turn_on_again");
@@ -201,7 +201,7 @@ namespace MelsaVel.Source.Service.Schedules
 			} else
 				title = AutomaticTool(tools.Keys.ToList(), Schedule, copy, database);
 			toolVersion = tools.TryGetValue(title, out var version) ? version : "";
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_tool"), title));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_tool"), title));
 
 			if (BackupSchedule.UnsupportedOption(Schedule.Options, isPostgreSQL) is { } option)
 				return Skip("Schedule_option_cant_be_used", option);
@@ -269,7 +269,7 @@ namespace MelsaVel.Source.Service.Schedules
 		void RunBeforeScript()
 		{
 			if (Schedule.Before.IsEmpty) { CheckDestination(); return; }
-			Log.Write(TalsaRix.Localized("Schedule_log_running_before_script"));
+			Log.Write(Localizer.Localized("Schedule_log_running_before_script"));
 			RunScript(Schedule.Before, Environment(), result => {
 				// A failed before script skips the dump, but the after script still runs so it can
 				// react to the failure.
@@ -294,7 +294,7 @@ namespace MelsaVel.Source.Service.Schedules
 			runner.Run(script.Script, environment, script.Timeout, line => log.Write(line), result => {
 				hook = null;
 				if (isFinished) return;
-				Log.Write(string.Format(TalsaRix.Localized("Schedule_script_ended_with"), result.Status.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+				Log.Write(string.Format(Localizer.Localized("Schedule_script_ended_with"), result.Status.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 				completion(result);
 			});
 		}
@@ -380,7 +380,7 @@ namespace MelsaVel.Source.Service.Schedules
 				RunAfterScript();
 				return;
 			}
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_running_startup_script"), model.Name));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_running_startup_script"), model.Name));
 			passwordTask = SyncUnattended.RunStartupScript(model, problem => {
 				passwordTask = null;
 				if (isFinished) return;
@@ -392,7 +392,7 @@ namespace MelsaVel.Source.Service.Schedules
 		{
 			var model = this.model;
 			if (model == null || model.DatabasePasswordMode != 3 || IsMSEntraIDAuthentication(model)) { Dump(0); return; }
-			Log.Write(TalsaRix.Localized("Schedule_log_running_password_command"));
+			Log.Write(Localizer.Localized("Schedule_log_running_password_command"));
 			passwordTask = SyncUnattended.ResolvePassword(model, problem => {
 				passwordTask = null;
 				if (isFinished) return;
@@ -420,7 +420,7 @@ namespace MelsaVel.Source.Service.Schedules
 			var partialPath = Path.Combine(folder, fileName) + ".partial-" + ShortRunID;
 			Run.TempPaths.Add(partialPath);
 			store.Record(Run);
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_backing_up"), name, fileName));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_backing_up"), name, fileName));
 			var started = DateTime.Now;
 			command.CreatesPrivateFiles = true;
 			Action<string> write = line => Log.Write(line);
@@ -497,7 +497,7 @@ namespace MelsaVel.Source.Service.Schedules
 			try { size = new FileInfo(path).Length; } catch { }
 			Run.Files.Add(new BackupRun.File(database, path, size));
 			store.Record(Run);
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_saved"), Path.GetFileName(path), Size(size), ScriptHookRunner.Duration(Math.Max(1, (DateTime.Now - started).TotalSeconds))));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_saved"), Path.GetFileName(path), Size(size), ScriptHookRunner.Duration(Math.Max(1, (DateTime.Now - started).TotalSeconds))));
 		}
 
 		/// <summary>Checks on a background thread that the file looks like a complete backup of its kind.</summary>
@@ -615,7 +615,7 @@ namespace MelsaVel.Source.Service.Schedules
 			var environment = Environment();
 			environment["TP_STATUS"] = ok ? "succeeded" : "failed";
 			environment["TP_BACKUP_FILES"] = string.Join("\n", Run.Files.Select(file => file.Path));
-			Log.Write(TalsaRix.Localized("Schedule_log_running_after_script"));
+			Log.Write(Localizer.Localized("Schedule_log_running_after_script"));
 			RunScript(after, environment, result => {
 				if (!result.Succeeded) {
 					if (result.TimedOut)
@@ -643,9 +643,9 @@ namespace MelsaVel.Source.Service.Schedules
 					try {
 						File.Delete(file.Path);
 						files.RemoveAll(item => item.Path == file.Path);
-						Log.Write(string.Format(TalsaRix.Localized("Schedule_log_removed_old_backup"), file.Path));
+						Log.Write(string.Format(Localizer.Localized("Schedule_log_removed_old_backup"), file.Path));
 					} catch (Exception error) {
-						Log.Write(string.Format(TalsaRix.Localized("Schedule_log_old_backup_couldnt_be_removed"), file.Path, error.Message));
+						Log.Write(string.Format(Localizer.Localized("Schedule_log_old_backup_couldnt_be_removed"), file.Path, error.Message));
 					}
 				}
 			}
@@ -699,7 +699,7 @@ namespace MelsaVel.Source.Service.Schedules
 			var ended = DateTime.Now;
 			Run.EndedAt = ended;
 			var duration = ScriptHookRunner.Duration(Math.Max(1, (ended - Run.StartedAt).TotalSeconds));
-			Log.Write(string.Format(TalsaRix.Localized("Schedule_log_status_after"), BackupRun.StatusTitle(Run.Status), duration));
+			Log.Write(string.Format(Localizer.Localized("Schedule_log_status_after"), BackupRun.StatusTitle(Run.Status), duration));
 			Log.Close();
 			store.Record(Run);
 			OnFinish?.Invoke(Run);

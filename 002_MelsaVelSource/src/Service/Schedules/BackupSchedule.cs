@@ -467,7 +467,7 @@ namespace MelsaVel.Source.Service.Schedules
                 else if (FolderPath.Length > 0)
                     destination = LastPathComponent(FolderPath);
 
-                return string.Format(TalsaRix.Localized("Schedule_route"), source, destination);
+                return string.Format(Localizer.Localized("Schedule_route"), source, destination);
             }
         }
 

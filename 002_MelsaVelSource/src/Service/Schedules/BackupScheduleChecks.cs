@@ -133,12 +133,12 @@ namespace MelsaVel.Source.Service.Schedules
                     if (tools.Count > 0 && schedule.ToolTitle is { } toolTitle
                         && !tools.ContainsKey(toolTitle))
                         problems.Add(string.Format(
-                            TalsaRix.Localized("Schedule_tool_isnt_in_version"), toolTitle));
+                            Localizer.Localized("Schedule_tool_isnt_in_version"), toolTitle));
                     bool isPostgres =
                         tools.Values.Any(tool => tool.StartsWith("pg_", StringComparison.Ordinal));
                     if (BackupSchedule.UnsupportedOption(schedule.Options, isPostgres) is { } unsupported)
                         problems.Add(string.Format(
-                            TalsaRix.Localized("Schedule_option_cant_be_used"), unsupported));
+                            Localizer.Localized("Schedule_option_cant_be_used"), unsupported));
                 }
                 else
                     problems.Add(MissingReason(reference, "Schedule_connection_missing_from"));
@@ -186,7 +186,7 @@ namespace MelsaVel.Source.Service.Schedules
                 return;
             }
             Alert.ShowInMain(
-                string.Format(TalsaRix.Localized("Schedule_folder_isnt_there"), path), "MelsaVel");
+                string.Format(Localizer.Localized("Schedule_folder_isnt_there"), path), "MelsaVel");
         }
 
 
@@ -271,10 +271,10 @@ namespace MelsaVel.Source.Service.Schedules
                         problems.Add("Schedule_dump_file_name_has_no_database");
                     else if (SyncHiddenDatabases.Names.Contains(database.ToLowerInvariant()))
                         problems.Add(string.Format(
-                            TalsaRix.Localized("Schedule_source_into_system_database"), database));
+                            Localizer.Localized("Schedule_source_into_system_database"), database));
                     else if (!seen.Add(database.ToLowerInvariant()))
                         problems.Add(string.Format(
-                            TalsaRix.Localized("Schedule_two_sources_into_database"), database));
+                            Localizer.Localized("Schedule_two_sources_into_database"), database));
             }
             return problems;
         }

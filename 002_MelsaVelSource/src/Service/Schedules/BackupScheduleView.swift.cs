@@ -34,28 +34,28 @@ internal static class BackupScheduleText
             case BackupFrequency.Once:
                 return recurrence.OnceDay is { } day && Date(day) is { } date
                     ? ShortDay(date) + " · " + time
-                    : string.Format(TalsaRix.Localized("Schedule_summary_once"), time);
+                    : string.Format(Localizer.Localized("Schedule_summary_once"), time);
             case BackupFrequency.Hourly:
-                return string.Format(TalsaRix.Localized("Schedule_summary_hourly"),
+                return string.Format(Localizer.Localized("Schedule_summary_hourly"),
                     recurrence.Minute.ToString(@"00", CultureInfo.InvariantCulture));
             case BackupFrequency.Daily:
-                return string.Format(TalsaRix.Localized("Schedule_summary_daily"), time);
+                return string.Format(Localizer.Localized("Schedule_summary_daily"), time);
             case BackupFrequency.Weekly:
                 var chosen = new HashSet<int>(recurrence.Weekdays);
                 // Duplicates collapse in the set, so only seven distinct weekdays count as every
                 // day.
-                if (chosen.Count == 7) return string.Format(TalsaRix.Localized("Schedule_summary_every_day"), time);
+                if (chosen.Count == 7) return string.Format(Localizer.Localized("Schedule_summary_every_day"), time);
                 var symbols = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames;
                 var label = string.Join(", ",
                     WeekdayOrder().Where(chosen.Contains).Select(weekday => symbols[weekday - 1]));
                 return label + " · " + time;
             case BackupFrequency.Manual:
-                return TalsaRix.Localized("Schedule_form_manually");
+                return Localizer.Localized("Schedule_form_manually");
             // Every frequency not matched above, Monthly included, lands here. The format takes
             // time first and day second, while When passes the day first.
             default:
                 return string.Format(
-                    TalsaRix.Localized("Schedule_summary_monthly"),
+                    Localizer.Localized("Schedule_summary_monthly"),
                     time,
                     recurrence.DayOfMonth.ToString(CultureInfo.CurrentCulture));
         }
@@ -68,25 +68,25 @@ internal static class BackupScheduleText
         {
             case BackupFrequency.Once:
                 if (recurrence.OnceDay is not { } day || Date(day) is not { } date)
-                    return string.Format(TalsaRix.Localized("Schedule_when_at"), time);
-                return string.Format(TalsaRix.Localized("Schedule_when_on_day_at"), ShortDay(date), time);
+                    return string.Format(Localizer.Localized("Schedule_when_at"), time);
+                return string.Format(Localizer.Localized("Schedule_when_on_day_at"), ShortDay(date), time);
             case BackupFrequency.Hourly:
-                return string.Format(TalsaRix.Localized("Schedule_when_every_hour"),
+                return string.Format(Localizer.Localized("Schedule_when_every_hour"),
                     recurrence.Minute.ToString(@"00", CultureInfo.InvariantCulture));
             case BackupFrequency.Daily:
-                return string.Format(TalsaRix.Localized("Schedule_when_every_day"), time);
+                return string.Format(Localizer.Localized("Schedule_when_every_day"), time);
             case BackupFrequency.Weekly:
                 var chosen = new HashSet<int>(recurrence.Weekdays);
-                if (chosen.Count == 7) return string.Format(TalsaRix.Localized("Schedule_when_every_day"), time);
+                if (chosen.Count == 7) return string.Format(Localizer.Localized("Schedule_when_every_day"), time);
                 var symbols = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames;
                 var label = string.Join(", ",
                     WeekdayOrder().Where(chosen.Contains).Select(weekday => symbols[weekday - 1]));
-                return string.Format(TalsaRix.Localized("Schedule_when_every_days"), label, time);
+                return string.Format(Localizer.Localized("Schedule_when_every_days"), label, time);
             case BackupFrequency.Manual:
-                return TalsaRix.Localized("Schedule_form_manually");
+                return Localizer.Localized("Schedule_form_manually");
             default:
                 return string.Format(
-                    TalsaRix.Localized("Schedule_when_monthly"),
+                    Localizer.Localized("Schedule_when_monthly"),
                     recurrence.DayOfMonth.ToString(CultureInfo.CurrentCulture),
                     time);
         }
@@ -130,8 +130,8 @@ internal static class BackupScheduleText
 
     public static string NextRun(DateTime? date)
     {
-        if (date is not { } value) return TalsaRix.Localized("Schedule_no_next_run");
-        return string.Format(TalsaRix.Localized("Schedule_next_run"), Relative(value));
+        if (date is not { } value) return Localizer.Localized("Schedule_no_next_run");
+        return string.Format(Localizer.Localized("Schedule_next_run"), Relative(value));
     }
 
     /// <summary>Each part comes from the system. Only the joining words are ours.</summary>
@@ -141,9 +141,9 @@ internal static class BackupScheduleText
         // unspecified values are used as they stand.
         var local = date.Kind == DateTimeKind.Utc ? date.ToLocalTime() : date;
         var today = DateTime.Today;
-        var day = local.Date == today ? TalsaRix.Localized("Schedule_today")
-            : local.Date == today.AddDays(-1) ? TalsaRix.Localized("Schedule_yesterday")
-            : local.Date == today.AddDays(1) ? TalsaRix.Localized("Schedule_tomorrow")
+        var day = local.Date == today ? Localizer.Localized("Schedule_today")
+            : local.Date == today.AddDays(-1) ? Localizer.Localized("Schedule_yesterday")
+            : local.Date == today.AddDays(1) ? Localizer.Localized("Schedule_tomorrow")
             : MediumDate(local);
         return day + " " + local.ToString(TimeFormat, TimeLocale);
     }
@@ -193,8 +193,8 @@ internal abstract record BackupScheduleRowState
     /// </summary>
     public (string Heading, string Body, Guid? RunID)? Issue => this switch
     {
-        FailedState failed => (TalsaRix.Localized("Schedule_last_run_failed"), failed.Reason, failed.RunID),
-        AttentionState attention => (TalsaRix.Localized("Schedule_needs_attention"), attention.Reason, attention.RunID),
+        FailedState failed => (Localizer.Localized("Schedule_last_run_failed"), failed.Reason, failed.RunID),
+        AttentionState attention => (Localizer.Localized("Schedule_needs_attention"), attention.Reason, attention.RunID),
         _ => null,
     };
 

@@ -337,17 +337,17 @@ namespace MelsaVel.Source.Service.Schedules
 
             string body;
             // While the passcode lock is on, the balloon shows no schedule name or detail.
-            if (App.LocalPasscode.IsLocked) body = TalsaRix.Localized("Schedule_open_melsavel_to_see_more");
-            else if (success && schedule.IsSync) body = string.Format(TalsaRix.Localized("Schedule_label_colon"), schedule.Name, schedule.RouteText);
-            else if (success) body = string.Format(TalsaRix.Localized("Schedule_label_colon"),
+            if (App.LocalPasscode.IsLocked) body = Localizer.Localized("Schedule_open_melsavel_to_see_more");
+            else if (success && schedule.IsSync) body = string.Format(Localizer.Localized("Schedule_label_colon"), schedule.Name, schedule.RouteText);
+            else if (success) body = string.Format(Localizer.Localized("Schedule_label_colon"),
                                                    schedule.Name,
-                                                   string.Format(TalsaRix.Localized("Schedule_files_size"),
+                                                   string.Format(Localizer.Localized("Schedule_files_size"),
                                                                  run.Files.Count.ToString(CultureInfo.CurrentCulture),
                                                                  BackupRunner.Size(run.TotalSize)));
-            else body = string.Format(TalsaRix.Localized("Schedule_label_colon"), schedule.Name, run.LocalizedReason ?? BackupRun.StatusTitle(run.Status));
+            else body = string.Format(Localizer.Localized("Schedule_label_colon"), schedule.Name, run.LocalizedReason ?? BackupRun.StatusTitle(run.Status));
 
             // The schedule and the run ride along for the balloon's click.
-            ScheduleNotifications.PushBackupNotification(TalsaRix.Localized(title), body, schedule.Id, run.Id);
+            ScheduleNotifications.PushBackupNotification(Localizer.Localized(title), body, schedule.Id, run.Id);
         }
 
         /// <summary>Whether one of the app's windows is active.</summary>

@@ -215,9 +215,9 @@ internal sealed class ScriptHookRunner
     /// <summary>A duration as the schedules show it: seconds under two minutes, minutes under two hours, then hours.</summary>
     public static string Duration(double seconds)
     {
-        if (seconds < 120) return string.Format(TalsaRix.Localized("Sync_n_s"), (int)seconds);
-        if (seconds < 7200) return string.Format(TalsaRix.Localized("Sync_n_min"), (int)(seconds / 60));
-        return string.Format(TalsaRix.Localized("Sync_n_h"), (int)(seconds / 3600));
+        if (seconds < 120) return string.Format(Localizer.Localized("Sync_n_s"), (int)seconds);
+        if (seconds < 7200) return string.Format(Localizer.Localized("Sync_n_min"), (int)(seconds / 60));
+        return string.Format(Localizer.Localized("Sync_n_h"), (int)(seconds / 3600));
     }
 
     public void Run(string script, Dictionary<string, string> environment, double timeout, Action<string> line, Action<Result> completion)

@@ -81,7 +81,7 @@ namespace MelsaVel.Source.Service.Schedules
                     fromOptical = !string.IsNullOrEmpty(root) && new DriveInfo(root).DriveType == DriveType.CDRom;
                 }
                 catch (System.Exception) { }
-                return fromTemp || fromOptical ? TalsaRix.Localized("Schedule_runs_from_temporary_location") : null;
+                return fromTemp || fromOptical ? Localizer.Localized("Schedule_runs_from_temporary_location") : null;
             }
         }
 

@@ -164,7 +164,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
             var expected = approved.FirstOrDefault(item => item.Source == shape.Source);
             if (expected is null)
             {
-                changes.Add(string.Format(TalsaRix.Localized("Schedule_log_not_in_plan_approved"), shape.Source, shape.Target));
+                changes.Add(string.Format(Localizer.Localized("Schedule_log_not_in_plan_approved"), shape.Source, shape.Target));
                 continue;
             }
 
@@ -175,7 +175,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
                 : expected.Target == shape.Target;
             if (!targetMatches)
             {
-                changes.Add(string.Format(TalsaRix.Localized("Schedule_log_goes_into_approved"), shape.Source, shape.Target, expected.Target));
+                changes.Add(string.Format(Localizer.Localized("Schedule_log_goes_into_approved"), shape.Source, shape.Target, expected.Target));
                 continue;
             }
 
@@ -184,7 +184,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
             var made = this.Schedule.MadeDatabases.Contains(this.session.MadeKey(shape.Target));
             foreach (var detail in shape.Changes(expected, made))
             {
-                changes.Add(string.Format(TalsaRix.Localized("Schedule_log_pair_change"), shape.Source, shape.Target, detail));
+                changes.Add(string.Format(Localizer.Localized("Schedule_log_pair_change"), shape.Source, shape.Target, detail));
             }
             
             // Approved may return a shape that differs from expected without counting as a change.
@@ -243,7 +243,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
                 answer(false);
                 return;
             }
-            this.Log.Write(string.Format(TalsaRix.Localized("Schedule_log_backup_goes_back"), backup));
+            this.Log.Write(string.Format(Localizer.Localized("Schedule_log_backup_goes_back"), backup));
             answer(true);
         };
         runner.MadeBackup = (pair, path) => this.AddBackup(path, pair);
@@ -361,7 +361,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
         // A repeated interrupt only adds its waiter. The stop is already under way.
         if (this.isInterrupted) return;
         this.isInterrupted = true;
-        this.Log.Write(TalsaRix.Localized("Schedule_quit_while_sync_ran"));
+        this.Log.Write(Localizer.Localized("Schedule_quit_while_sync_ran"));
         this.Run.Reason = "Schedule_quit_while_sync_ran";
         this.Run.ReasonArguments = [];
         // A running job is stopped through Stop. Idle work is cancelled instead, and both end in
@@ -393,22 +393,22 @@ internal sealed class SyncScheduleRunner : IScheduledRun
         var fields = new List<string>
         {
             "MelsaVel 27.4.1 (418)",
-            string.Format(TalsaRix.Localized("Schedule_log_schedule"), Schedule.Name),
-            string.Format(TalsaRix.Localized("Schedule_log_started"), Date(Run.StartedAt)),
+            string.Format(Localizer.Localized("Schedule_log_schedule"), Schedule.Name),
+            string.Format(Localizer.Localized("Schedule_log_started"), Date(Run.StartedAt)),
         };
         switch (Run.Trigger)
         {
             case BackupRunTrigger.Scheduled:
-                fields.Add(string.Format(TalsaRix.Localized("Schedule_log_scheduled_for"), Date(Run.ScheduledFor ?? Run.StartedAt)));
+                fields.Add(string.Format(Localizer.Localized("Schedule_log_scheduled_for"), Date(Run.ScheduledFor ?? Run.StartedAt)));
                 break;
             case BackupRunTrigger.CatchUp:
-                fields.Add(string.Format(TalsaRix.Localized("Schedule_log_catching_up_sync"), Date(Run.ScheduledFor ?? Run.StartedAt)));
+                fields.Add(string.Format(Localizer.Localized("Schedule_log_catching_up_sync"), Date(Run.ScheduledFor ?? Run.StartedAt)));
                 break;
             case BackupRunTrigger.Manual:
-                fields.Add(TalsaRix.Localized("Schedule_log_run_by_hand"));
+                fields.Add(Localizer.Localized("Schedule_log_run_by_hand"));
                 break;
         }
-        fields.Add(string.Format(TalsaRix.Localized("Schedule_log_sync"), Schedule.RouteText));
+        fields.Add(string.Format(Localizer.Localized("Schedule_log_sync"), Schedule.RouteText));
         this.Log.WriteHeader(fields);
     }
     
@@ -449,11 +449,11 @@ internal sealed class SyncScheduleRunner : IScheduledRun
                     // again on a later run.
                     File.Delete(file.Path);
                     files.RemoveAll(item => item.Path == file.Path);
-                    this.Log.Write(string.Format(TalsaRix.Localized("Schedule_log_removed_old_backup"), file.Path));
+                    this.Log.Write(string.Format(Localizer.Localized("Schedule_log_removed_old_backup"), file.Path));
                 }
                 catch (Exception ex)
                 {
-                    this.Log.Write(string.Format(TalsaRix.Localized("Schedule_log_old_backup_couldnt_be_removed"), file.Path, ex.Message));
+                    this.Log.Write(string.Format(Localizer.Localized("Schedule_log_old_backup_couldnt_be_removed"), file.Path, ex.Message));
                 }
             }
 
@@ -479,7 +479,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
             schedule.ApprovedFingerprint = this.store.SyncFingerprint(schedule, source, target, shapes);
             signed = true;
         });
-        if (signed) this.Log.Write(TalsaRix.Localized("Schedule_log_approved_plan_has_target"));
+        if (signed) this.Log.Write(Localizer.Localized("Schedule_log_approved_plan_has_target"));
     }
 
     private void Skip(SyncScheduleProblem problem) => this.Fail(BackupRunPhase.Preflight, problem.Reason, problem.Arguments.ToList());
@@ -550,7 +550,7 @@ internal sealed class SyncScheduleRunner : IScheduledRun
         // The duration is held at a minimum of 1 second, so a run that ends at once never shows as
         // zero.
         var duration = ScriptHookRunner.Duration(Math.Max(1, (end - this.Run.StartedAt).TotalSeconds));
-        this.Log.Write(string.Format(TalsaRix.Localized("Schedule_log_status_after"), BackupRun.StatusTitle(this.Run.Status), duration));
+        this.Log.Write(string.Format(Localizer.Localized("Schedule_log_status_after"), BackupRun.StatusTitle(this.Run.Status), duration));
         this.Log.Close();
         if (exists) this.store.Record(this.Run);
 

@@ -265,7 +265,7 @@ namespace MelsaVel.Source.Service.Schedules
             }
 
             Log?.Invoke(string.Format(
-                TalsaRix.Localized("Schedule_log_running_startup_script"), model.Name));
+                Localizer.Localized("Schedule_log_running_startup_script"), model.Name));
 
             // The running task is held so that Close can stop it. It is cleared once it finishes.
             passwordTask = SyncUnattended.RunStartupScript(model, problem =>
@@ -385,7 +385,7 @@ namespace MelsaVel.Source.Service.Schedules
                 return;
             }
 
-            Log?.Invoke(string.Format(TalsaRix.Localized("Schedule_log_running_password_command_of"), model.Name));
+            Log?.Invoke(string.Format(Localizer.Localized("Schedule_log_running_password_command_of"), model.Name));
 
             // Kept for the same reason as the startup script, so Close can stop a password command
             // that is still running.
@@ -411,7 +411,7 @@ namespace MelsaVel.Source.Service.Schedules
         /// </summary>
         private void ListTarget(Connection target, Action<SyncScheduleProblem> completion)
         {
-            Log?.Invoke(string.Format(TalsaRix.Localized("Schedule_log_listing_databases_of"), target.Name));
+            Log?.Invoke(string.Format(Localizer.Localized("Schedule_log_listing_databases_of"), target.Name));
 
             // An empty database name connects to the server only, which is enough to list its
             // databases.
@@ -538,7 +538,7 @@ namespace MelsaVel.Source.Service.Schedules
                 }
                 else
                 {
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Schedule_log_left_out_no_database"), database, Target.Name, inTarget));
+                    Log?.Invoke(string.Format(Localizer.Localized("Schedule_log_left_out_no_database"), database, Target.Name, inTarget));
                     continue;
                 }
 
@@ -640,7 +640,7 @@ namespace MelsaVel.Source.Service.Schedules
                     // by which time it will be complete.
                     if ((now - modified).TotalSeconds < SettleTime)
                     {
-                        lines.Add(string.Format(TalsaRix.Localized("Schedule_log_left_out_changed_recently"), file.Name));
+                        lines.Add(string.Format(Localizer.Localized("Schedule_log_left_out_changed_recently"), file.Name));
 
                         // Only a file newer than the one last restored is
                         // waited for.
@@ -674,7 +674,7 @@ namespace MelsaVel.Source.Service.Schedules
                         // A pattern with no matching file at all counts as something missing, not
                         // as nothing new.
                         hasNothingNew = false;
-                        lines.Add(string.Format(TalsaRix.Localized("Schedule_log_no_file_is_one_of"), folder.Path, dumpFile.Pattern));
+                        lines.Add(string.Format(Localizer.Localized("Schedule_log_no_file_is_one_of"), folder.Path, dumpFile.Pattern));
                         continue;
                     }
 
@@ -698,7 +698,7 @@ namespace MelsaVel.Source.Service.Schedules
                 if (!TakesFilesRestoredBefore && Schedule.RestoredFiles.TryGetValue(dumpFile.Pattern, out SyncRestoredFile previous)
                     && (taken.Equals(previous) || !ScheduleTime.IsBefore(previous.Modified, taken.Modified)))
                 {
-                    lines.Add(string.Format(TalsaRix.Localized("Schedule_log_nothing_new_for"),
+                    lines.Add(string.Format(Localizer.Localized("Schedule_log_nothing_new_for"),
                         dumpFile.Pattern, pick.Name, previous.Name));
                     continue;
                 }
@@ -741,7 +741,7 @@ namespace MelsaVel.Source.Service.Schedules
                     // A file whose database is not on the target, and may not be created, is
                     // logged and left out. It does not fail the run.
                     hasNothingNew = false;
-                    lines.Add(string.Format(TalsaRix.Localized("Schedule_log_left_out_no_database"), pick.Name, Target.Name, database));
+                    lines.Add(string.Format(Localizer.Localized("Schedule_log_left_out_no_database"), pick.Name, Target.Name, database));
                     continue;
                 }
 
@@ -753,7 +753,7 @@ namespace MelsaVel.Source.Service.Schedules
             if (settleUntil != null && !TakesFilesRestoredBefore && !hasWaitedToSettle)
             {
                 hasWaitedToSettle = true;
-                Log?.Invoke(string.Format(TalsaRix.Localized("Schedule_log_waiting_for"), string.Join(", ", settling)));
+                Log?.Invoke(string.Format(Localizer.Localized("Schedule_log_waiting_for"), string.Join(", ", settling)));
 
                 // The folder is read again once the newest file has settled,
                 // plus a second, but never later than the settle time.
@@ -786,7 +786,7 @@ namespace MelsaVel.Source.Service.Schedules
 
             foreach ((SyncFolderFile file, string pattern, SyncRestoredFile taken, SyncTargetChoice target) in chosen)
             {
-                Log?.Invoke(string.Format(TalsaRix.Localized("Schedule_log_copying_newest_of"), file.Name, pattern));
+                Log?.Invoke(string.Format(Localizer.Localized("Schedule_log_copying_newest_of"), file.Name, pattern));
             }
 
             // The chosen files are copied into a private folder of their own,
@@ -914,7 +914,7 @@ namespace MelsaVel.Source.Service.Schedules
             SyncEngine engine = sourceEngine.Value;
 
             (string database, SyncTargetChoice target) current = targets[index];
-            Log?.Invoke(string.Format(TalsaRix.Localized("Sync_connecting_to"), SyncLabel.Database(current.database, Source.Name)));
+            Log?.Invoke(string.Format(Localizer.Localized("Sync_connecting_to"), SyncLabel.Database(current.database, Source.Name)));
 
             SyncMain.Then(SyncConnector.ConnectAsync(Source, current.database, true, true), (result, failure) =>
             {

@@ -333,8 +333,8 @@ namespace MelsaVel.Source.Service.Schedules
 			{
 				// When the approved shape is new, the target's losses are listed only if the sync
 				// was made here; otherwise a single change names the target.
-				return madeHere ? Losses.Select(loss => string.Format(TalsaRix.Localized("Schedule_target_loses"), loss)).ToList()
-					: new List<string> { string.Format(TalsaRix.Localized("Schedule_on_target_not_made_here"), Target) };
+				return madeHere ? Losses.Select(loss => string.Format(Localizer.Localized("Schedule_target_loses"), loss)).ToList()
+					: new List<string> { string.Format(Localizer.Localized("Schedule_on_target_not_made_here"), Target) };
 			}
 
 			List<string> changes = new List<string>();
@@ -344,17 +344,17 @@ namespace MelsaVel.Source.Service.Schedules
 			// approved, so "public.users" is covered by an approval of "public users".
 			foreach (string table in Replaced.Where(name => !allowed.Contains(name) && !printedAllowed.Contains(Printed(name))))
 			{
-				changes.Add(string.Format(TalsaRix.Localized("Schedule_replaces_unapproved"), table));
+				changes.Add(string.Format(Localizer.Localized("Schedule_replaces_unapproved"), table));
 			}
 
 			foreach (string loss in Losses.Where(loss => !approved.Losses.Contains(loss)))
 			{
-				changes.Add(string.Format(TalsaRix.Localized("Schedule_target_loses"), loss));
+				changes.Add(string.Format(Localizer.Localized("Schedule_target_loses"), loss));
 			}
 
 			foreach (string warning in Warnings.Where(warning => !approved.Warnings.Contains(warning)))
 			{
-				changes.Add(string.Format(TalsaRix.Localized("Schedule_new_warning"), warning));
+				changes.Add(string.Format(Localizer.Localized("Schedule_new_warning"), warning));
 			}
 
 			return changes;

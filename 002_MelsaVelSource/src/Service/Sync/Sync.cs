@@ -49,7 +49,7 @@ internal sealed class SyncHostDownloadStream
             {
                 // Output before the marker is bounded by MaxNoise, so a stream that never sends
                 // the marker fails instead of growing the buffer without end.
-                if (pending.Length > MaxNoise) Failure = TalsaRix.Localized("Sync_host_too_much_before_file");
+                if (pending.Length > MaxNoise) Failure = Localizer.Localized("Sync_host_too_much_before_file");
                 return [];
             }
 
@@ -64,13 +64,13 @@ internal sealed class SyncHostDownloadStream
         {
             // A size line is only digits and whitespace, so 64 bytes without a newline cannot be
             // one.
-            if (pending.Length > 64) Failure = TalsaRix.Localized("Sync_host_no_file_size");
+            if (pending.Length > 64) Failure = Localizer.Localized("Sync_host_no_file_size");
             return [];
         }
 
         if (SyncSwiftText.ParseInt64(SyncSwiftText.TrimWhitespaces(SyncHostScripts.Text(pending, 0, newLine))) is not { } size)
         {
-            Failure = TalsaRix.Localized("Sync_host_no_file_size");
+            Failure = Localizer.Localized("Sync_host_no_file_size");
             return [];
         }
 
@@ -434,13 +434,13 @@ internal static class SyncDumpFile
     public static SyncDumpFormat Format(byte[] head, string name)
     {
         var bytes = head;
-        if (bytes.Length == 0) return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_is_empty"), (object)name));
+        if (bytes.Length == 0) return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_is_empty"), (object)name));
         if (StartsWith(bytes, Encoding.ASCII.GetBytes("PGDMP")))
         {
             // In a pg_dump header byte 10 is the format; 5 marks a directory-format table of
             // contents, which cannot be read as a single file.
             if (bytes.Length > 10 && bytes[10] == 5)
-                return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_directory_format"), (object)name));
+                return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_directory_format"), (object)name));
             return SyncDumpFormat.PostgreSQLArchive;
         }
 
@@ -452,7 +452,7 @@ internal static class SyncDumpFile
             var toc = bytes.Take(100).TakeWhile(value => value != 0).ToArray();
             if (toc.AsSpan().SequenceEqual("toc.dat"u8))
                 return SyncDumpFormat.PostgreSQLArchive;
-            return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_other_tar"), (object)name));
+            return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_other_tar"), (object)name));
         }
 
         (byte[] Signature, string Format)[] compressed =
@@ -465,11 +465,11 @@ internal static class SyncDumpFile
         ];
         foreach (var item in compressed)
             if (StartsWith(bytes, item.Signature))
-                return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_compressed_with"), (object)name, (object)item.Format));
+                return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_compressed_with"), (object)name, (object)item.Format));
 
         // A NUL byte in the head means binary data that none of the signatures above recognised.
         if (Array.IndexOf(bytes, (byte)0) >= 0)
-            return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_not_a_dump"), (object)name));
+            return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_not_a_dump"), (object)name));
         var lines = SyncSwiftText.Decode(bytes, 0, bytes.Length)
             .Split(['\n', '\r', '\u000B', '\u000C', '\u0085', '\u2028', '\u2029'], StringSplitOptions.RemoveEmptyEntries)
             .Take(200).ToList();
@@ -494,7 +494,7 @@ internal static class SyncDumpFile
                 "COMMENT", "WITH", "VALUES", "SAVEPOINT", "ROLLBACK", "PREPARE", "EXECUTE", "DEALLOCATE", "FLUSH", "SOURCE"
             ];
             if (sql.Contains(keyword)) return SyncDumpFormat.SqlText;
-            return SyncDumpFormat.Unknown(string.Format(TalsaRix.Localized("Sync_file_not_sql"), (object)name, (object)SyncSwiftText.Prefix(line, 40)));
+            return SyncDumpFormat.Unknown(string.Format(Localizer.Localized("Sync_file_not_sql"), (object)name, (object)SyncSwiftText.Prefix(line, 40)));
         }
 
         // A head made only of comments or blank lines is accepted as SQL text.

@@ -47,7 +47,7 @@ namespace MelsaVel.Source.Service.Sync
     {
         public static string Bytes(long count)
         {
-            if (count == 0) return TalsaRix.Localized("Sync_zero_KB");
+            if (count == 0) return Localizer.Localized("Sync_zero_KB");
 
             bool negative = count < 0;
             // Converting to double before Math.Abs avoids the overflow Math.Abs throws for
@@ -58,8 +58,8 @@ namespace MelsaVel.Source.Service.Sync
             if (value < 1000)
             {
                 text = value == 1
-                    ? TalsaRix.Localized("Sync_one_byte")
-                    : string.Format(TalsaRix.Localized("Sync_n_bytes"), (long)value);
+                    ? Localizer.Localized("Sync_one_byte")
+                    : string.Format(Localizer.Localized("Sync_n_bytes"), (long)value);
             }
             else
             {

@@ -12,7 +12,7 @@ internal sealed class SyncDumpFlag
 {
     private readonly string              summaryKey;
     public           string              Flag           { get; }
-    public           string              Summary        => TalsaRix.Localized(summaryKey);
+    public           string              Summary        => Localizer.Localized(summaryKey);
     public           bool                IsCommon       { get; }
     public           bool                Restores       { get; }
     /// <summary>

@@ -229,7 +229,7 @@ internal static class SyncFiles
         var buffer = new byte[1024 * 1024];
         while (true)
         {
-            if (stop?.IsSet == true) return TalsaRix.Localized("Sync_cancelled");
+            if (stop?.IsSet == true) return Localizer.Localized("Sync_cancelled");
             var read = input.Read(buffer, 0, buffer.Length);
             if (read <= 0) return null;
             output.Write(buffer, 0, read);

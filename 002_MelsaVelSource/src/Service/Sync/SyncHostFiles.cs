@@ -36,14 +36,14 @@ namespace MelsaVel.Source.Service.Sync
                 // reported as unreadable rather than thrown.
                 try { bytes = File.ReadAllBytes(path); } catch { }
                 if (bytes is null || bytes.Length > MaxTlsFileSize)
-                    return SyncResult<(List<SyncHostFile>, List<string>)>.Failure(new SyncError(string.Format(TalsaRix.Localized("Sync_host_tls_file_cant_be_read"), name)));
+                    return SyncResult<(List<SyncHostFile>, List<string>)>.Failure(new SyncError(string.Format(Localizer.Localized("Sync_host_tls_file_cant_be_read"), name)));
                 string text = null;
                 try { text = StrictUtf8.GetString(bytes); }
                 catch (DecoderFallbackException) { }
                 // Strict decoding rejects invalid UTF-8, but a NUL byte is valid UTF-8, so it is
                 // checked separately to refuse binary files.
                 if (text is null || text.Contains("\0"))
-                    return SyncResult<(List<SyncHostFile>, List<string>)>.Failure(new SyncError(string.Format(TalsaRix.Localized("Sync_host_tls_file_not_text"), name)));
+                    return SyncResult<(List<SyncHostFile>, List<string>)>.Failure(new SyncError(string.Format(Localizer.Localized("Sync_host_tls_file_not_text"), name)));
                 files.Add(new SyncHostFile(TlsNames[i], text));
                 // The file is always stored under its standard name, so the remote path ignores
                 // the local file name; with "/" as placeholder this gives "//tls-key.pem".
@@ -55,13 +55,13 @@ namespace MelsaVel.Source.Service.Sync
         public static string ConnectionIssue(SyncCredentials credentials, string host, SyncEngine engine)
         {
             if (credentials.Password.IndexOfAny(new[] { '\n', '\r' }) >= 0)
-                return string.Format(TalsaRix.Localized("Sync_host_password_has_line_break"), host);
+                return string.Format(Localizer.Localized("Sync_host_password_has_line_break"), host);
             if (engine == SyncEngine.MariaDB && credentials.TlsMode == 3)
-                return string.Format(TalsaRix.Localized("Sync_host_mariadb_cant_verify_ca"), host);
+                return string.Format(Localizer.Localized("Sync_host_mariadb_cant_verify_ca"), host);
             // The placeholder only shapes the paths; this call is made just to validate the files.
             var tls = TlsFiles(credentials, "/");
             if (!tls.IsSuccess)
-                return string.Format(TalsaRix.Localized("Sync_host_cant_use_for_connection"), host, tls.Error.Message);
+                return string.Format(Localizer.Localized("Sync_host_cant_use_for_connection"), host, tls.Error.Message);
             return null;
         }
     }

@@ -312,7 +312,7 @@ namespace MelsaVel.Source.Service.Sync
         public static SyncHostProbe ParseProbe(byte[] output, string marker)
         {
             var body = AfterMarker(output, marker);
-            if (body == null) throw new SyncError(TalsaRix.Localized("Sync_host_probe_no_output"));
+            if (body == null) throw new SyncError(Localizer.Localized("Sync_host_probe_no_output"));
             var text = Text(body);
             var system = "";
             (string path, long? free)? folder = null;
@@ -334,12 +334,12 @@ namespace MelsaVel.Source.Service.Sync
                         var path = parts[1];
                         if (parts[2] != "ok")
                         {
-                            skipped.Add(string.Format(TalsaRix.Localized("Sync_host_path_reason"), path, parts[3]));
+                            skipped.Add(string.Format(Localizer.Localized("Sync_host_path_reason"), path, parts[3]));
                             break;
                         }
                         if (!IsPlainPath(path))
                         {
-                            skipped.Add(string.Format(TalsaRix.Localized("Sync_host_folder_characters"), path));
+                            skipped.Add(string.Format(Localizer.Localized("Sync_host_folder_characters"), path));
                             break;
                         }
                         folder = (path, FreeBytes(parts[3]));
@@ -350,12 +350,12 @@ namespace MelsaVel.Source.Service.Sync
                         var location = parts[2];
                         if (parts[3] != "ok")
                         {
-                            rejected.Add(string.Format(TalsaRix.Localized("Sync_host_path_reason"), location, parts[4]));
+                            rejected.Add(string.Format(Localizer.Localized("Sync_host_path_reason"), location, parts[4]));
                             break;
                         }
                         var tool = Tool(name, location, parts[4]);
                         if (tool != null) tools.Add(tool);
-                        else rejected.Add(string.Format(TalsaRix.Localized("Sync_host_unknown_version"), location, parts[4]));
+                        else rejected.Add(string.Format(Localizer.Localized("Sync_host_unknown_version"), location, parts[4]));
                         break;
 
                     // The level word, then the applet name when the binary is
@@ -366,7 +366,7 @@ namespace MelsaVel.Source.Service.Sync
                         // Only pigz and gzip with absolute paths are accepted, and only the first
                         // line per name. A later line for a name already found is dropped.
                         if (!CompressorNames.Contains(name2) || !location2.StartsWith("/", StringComparison.Ordinal) || compressors.Any(compressor => compressor.Name == name2)) break;
-                        if (parts[3] != "ok") { rejected.Add(string.Format(TalsaRix.Localized("Sync_host_path_reason"), location2, parts[4])); break; }
+                        if (parts[3] != "ok") { rejected.Add(string.Format(Localizer.Localized("Sync_host_path_reason"), location2, parts[4])); break; }
                         var bits = parts[4].Split(new[] { '\t' });
                         (string level, string applet) = (bits[0], bits.Length > 1 && bits[1].Length > 0 ? bits[1] : null);
                         // Only the level words the probe itself prints are accepted. An applet
@@ -379,13 +379,13 @@ namespace MelsaVel.Source.Service.Sync
             var upper = system.ToUpperInvariant();
             // A Windows-like system is refused even when a temp folder was found.
             if (upper.StartsWith("CYGWIN", StringComparison.Ordinal) || upper.StartsWith("MINGW", StringComparison.Ordinal) || upper.StartsWith("MSYS", StringComparison.Ordinal) || upper.IndexOf("WINDOWS", StringComparison.Ordinal) >= 0)
-                throw new SyncError(TalsaRix.Localized("Sync_host_runs_windows"));
+                throw new SyncError(Localizer.Localized("Sync_host_runs_windows"));
             if (folder == null)
             {
                 // The reasons for skipping folders appear only in this error. Skipped in the
                 // result holds the rejected tools and compressors.
                 var detail = skipped.Count == 0 ? "" : " (" + string.Join("; ", skipped) + ")";
-                throw new SyncError(TalsaRix.Localized("Sync_host_no_private_temp") + detail);
+                throw new SyncError(Localizer.Localized("Sync_host_no_private_temp") + detail);
             }
             return new SyncHostProbe { System = system, TempFolder = folder.Value.path, FreeBytes = folder.Value.free, Tools = tools, Skipped = rejected, Compressors = compressors };
         }

@@ -73,7 +73,7 @@ namespace MelsaVel.Source.Service.Sync
         {
             if (IsClosed)
             {
-                SyncMain.Async(() => completion(new SyncError(TalsaRix.Localized("Sync_cancelled"))));
+                SyncMain.Async(() => completion(new SyncError(Localizer.Localized("Sync_cancelled"))));
                 return;
             }
             SSH current = ssh;
@@ -103,7 +103,7 @@ namespace MelsaVel.Source.Service.Sync
             {
                 return;
             }
-            log(string.Format(TalsaRix.Localized("Sync_host_signing_in_to_run_commands"), LoginName));
+            log(string.Format(Localizer.Localized("Sync_host_signing_in_to_run_commands"), LoginName));
             SyncSSHLogin attempt = new SyncSSHLogin(connection, isUnattended);
             login = attempt;
             SyncMain.Then(attempt.SignInAsync(), (SSH session, SyncError error) =>
@@ -124,14 +124,14 @@ namespace MelsaVel.Source.Service.Sync
                     // only after that cleanup.
                     if (folders.Count > 0 && Probe != null)
                     {
-                        log(string.Format(TalsaRix.Localized("Sync_host_removing_earlier_run"), HostName));
+                        log(string.Format(Localizer.Localized("Sync_host_removing_earlier_run"), HostName));
                         CleanUp(folders.ToList(), () => FinishOpen(null));
                         return;
                     }
                     FinishOpen(null);
                     return;
                 }
-                SyncError signInError = error ?? new SyncError(TalsaRix.Localized("Sync_cancelled"));
+                SyncError signInError = error ?? new SyncError(Localizer.Localized("Sync_cancelled"));
                 login = null;
                 signInFailure = signInError;
                 FinishOpen(signInError);
@@ -162,7 +162,7 @@ namespace MelsaVel.Source.Service.Sync
             }
             login = null;
             attempt.Cancel();
-            FinishOpen(new SyncError(TalsaRix.Localized("Sync_cancelled")));
+            FinishOpen(new SyncError(Localizer.Localized("Sync_cancelled")));
         }
 
         public void FindTools(Action<string> log, Action<SyncResult<SyncHostProbe>> completion)
@@ -182,7 +182,7 @@ namespace MelsaVel.Source.Service.Sync
             {
                 return;
             }
-            log(string.Format(TalsaRix.Localized("Sync_host_looking_for_tools"), HostName));
+            log(string.Format(Localizer.Localized("Sync_host_looking_for_tools"), HostName));
             string marker = SyncHostScripts.MakeMarker();
             var collector = new SyncHostCollector(Encoding.UTF8.GetBytes(SyncHostScripts.Probe(marker, null, null)), marker);
             SyncHostCommand timeout = new SyncHostCommand();
@@ -204,13 +204,13 @@ namespace MelsaVel.Source.Service.Sync
                 if (result.WasCancelled && !collector.HasMarker)
                 {
                     found = SyncResult<SyncHostProbe>.Failure(new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_host_cant_run_commands_no_answer"), HostName, 15)));
+                        string.Format(Localizer.Localized("Sync_host_cant_run_commands_no_answer"), HostName, 15)));
                 }
                 else if (!result.IsSuccess)
                 {
                     string reason = Reason(result, collector.ErrorOutput);
                     found = SyncResult<SyncHostProbe>.Failure(new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_host_cant_run_commands"), HostName, reason)));
+                        string.Format(Localizer.Localized("Sync_host_cant_run_commands"), HostName, reason)));
                 }
                 else
                 {
@@ -221,7 +221,7 @@ namespace MelsaVel.Source.Service.Sync
                     catch (SyncError error)
                     {
                         found = SyncResult<SyncHostProbe>.Failure(new SyncError(
-                            string.Format(TalsaRix.Localized("Sync_host_cant_run_tools"), HostName, error.Message)));
+                            string.Format(Localizer.Localized("Sync_host_cant_run_tools"), HostName, error.Message)));
                     }
                 }
                 if (found.IsSuccess)
@@ -231,7 +231,7 @@ namespace MelsaVel.Source.Service.Sync
                     {
                         foreach (string label in probe.Skipped)
                         {
-                            log(string.Format(TalsaRix.Localized("Sync_host_not_using"), label));
+                            log(string.Format(Localizer.Localized("Sync_host_not_using"), label));
                         }
                         List<string> labels = probe.Tools.Select(tool => tool.Label).ToList();
                         SyncHostCompressor compressor = probe.Compressor;
@@ -241,7 +241,7 @@ namespace MelsaVel.Source.Service.Sync
                         }
                         if (labels.Count > 0)
                         {
-                            log(string.Format(TalsaRix.Localized("Sync_host_found_on"), HostName, string.Join(", ", labels)));
+                            log(string.Format(Localizer.Localized("Sync_host_found_on"), HostName, string.Join(", ", labels)));
                         }
                     }
                 }
@@ -262,7 +262,7 @@ namespace MelsaVel.Source.Service.Sync
             // session lost, so callers see one uniform failure path.
             if (current == null)
             {
-                SSHCommandResult closed = new SSHCommandResult(null, null, TalsaRix.Localized("Sync_host_ssh_session_closed"), false, false, true);
+                SSHCommandResult closed = new SSHCommandResult(null, null, Localizer.Localized("Sync_host_ssh_session_closed"), false, false, true);
                 SyncMain.Async(() => completion(closed));
                 return;
             }
@@ -303,7 +303,7 @@ namespace MelsaVel.Source.Service.Sync
                 if (output == null)
                 {
                     completion(SyncResult<byte[]>.Failure(new SyncError(
-                        TalsaRix.Localized("Sync_host_shell_printed_nothing"))));
+                        Localizer.Localized("Sync_host_shell_printed_nothing"))));
                     return;
                 }
                 completion(SyncResult<byte[]>.Success(output));
@@ -317,7 +317,7 @@ namespace MelsaVel.Source.Service.Sync
             if (probe == null)
             {
                 completion(SyncResult<(string folder, long? available)>.Failure(new SyncError(
-                    string.Format(TalsaRix.Localized("Sync_host_wasnt_probed"), HostName))));
+                    string.Format(Localizer.Localized("Sync_host_wasnt_probed"), HostName))));
                 return;
             }
             string marker = SyncHostScripts.MakeMarker();
@@ -336,13 +336,13 @@ namespace MelsaVel.Source.Service.Sync
                 {
                     string reason = Reason(result, Array.Empty<byte>());
                     completion(SyncResult<(string folder, long? available)>.Failure(new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_host_couldnt_make_private_folder_reason"), probe.TempFolder, HostName, reason))));
+                        string.Format(Localizer.Localized("Sync_host_couldnt_make_private_folder_reason"), probe.TempFolder, HostName, reason))));
                     return;
                 }
                 if (!reply.HasValue)
                 {
                     completion(SyncResult<(string folder, long? available)>.Failure(new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_host_couldnt_make_private_folder"), probe.TempFolder, HostName))));
+                        string.Format(Localizer.Localized("Sync_host_couldnt_make_private_folder"), probe.TempFolder, HostName))));
                     return;
                 }
                 completion(SyncResult<(string folder, long? available)>.Success(reply.Value));
@@ -382,27 +382,27 @@ namespace MelsaVel.Source.Service.Sync
             }
             if (result.WasCancelled)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_tool_was_stopped"), name);
+                return string.Format(Localizer.Localized("Sync_host_tool_was_stopped"), name);
             }
             if (result.IsSessionLost && result.HasStarted)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_connection_lost_while_tool_ran"), host, name);
+                return string.Format(Localizer.Localized("Sync_host_connection_lost_while_tool_ran"), host, name);
             }
             string failure = result.ErrorMessage;
             if (failure != null)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_couldnt_run_tool"), name, host, failure);
+                return string.Format(Localizer.Localized("Sync_host_couldnt_run_tool"), name, host, failure);
             }
             string signal = result.ExitSignal;
             if (signal != null)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_tool_stopped_by_signal"), name, signal);
+                return string.Format(Localizer.Localized("Sync_host_tool_stopped_by_signal"), name, signal);
             }
             if (result.ExitStatus is int status)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_tool_exited_with_status"), name, status);
+                return string.Format(Localizer.Localized("Sync_host_tool_exited_with_status"), name, status);
             }
-            return string.Format(TalsaRix.Localized("Sync_host_tool_was_stopped"), name);
+            return string.Format(Localizer.Localized("Sync_host_tool_was_stopped"), name);
         }
 
         public void Download(string remotePath, string file, SyncHostCompressor compressor, SyncHostCommand command,
@@ -418,7 +418,7 @@ namespace MelsaVel.Source.Service.Sync
             catch
             {
                 completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(
-                    string.Format(TalsaRix.Localized("Sync_host_couldnt_write"), Path.GetFileName(file)))));
+                    string.Format(Localizer.Localized("Sync_host_couldnt_write"), Path.GetFileName(file)))));
                 return;
             }
             string marker = SyncHostScripts.MakeMarker();
@@ -472,7 +472,7 @@ namespace MelsaVel.Source.Service.Sync
                 // if the command succeeded.
                 if (!sink.IsComplete)
                 {
-                    completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(TalsaRix.Localized("Sync_host_gzip_cut_off"))));
+                    completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(Localizer.Localized("Sync_host_gzip_cut_off"))));
                     return;
                 }
                 long written = sink.Written;
@@ -482,7 +482,7 @@ namespace MelsaVel.Source.Service.Sync
                 {
                     string size = SyncFormat.Bytes(sink.ExpectedSize ?? 0);
                     completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_host_download_ended_after"), SyncFormat.Bytes(written), size))));
+                        string.Format(Localizer.Localized("Sync_host_download_ended_after"), SyncFormat.Bytes(written), size))));
                     return;
                 }
                 completion(SyncResult<SyncHostTransfer>.Success(new SyncHostTransfer(written, sink.WireBytes)));
@@ -502,7 +502,7 @@ namespace MelsaVel.Source.Service.Sync
             catch
             {
                 completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(
-                    string.Format(TalsaRix.Localized("Sync_host_couldnt_read"), Path.GetFileName(file)))));
+                    string.Format(Localizer.Localized("Sync_host_couldnt_read"), Path.GetFileName(file)))));
                 return;
             }
             SyncHostUploadSource source = new SyncHostUploadSource(handle, size,
@@ -555,13 +555,13 @@ namespace MelsaVel.Source.Service.Sync
                     if (!long.TryParse(reply.Trim(' ', '\t'), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long got))
                     {
                         completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(
-                            string.Format(TalsaRix.Localized("Sync_host_couldnt_check_copy"), HostName))));
+                            string.Format(Localizer.Localized("Sync_host_couldnt_check_copy"), HostName))));
                         return;
                     }
                     if (got != size)
                     {
                         completion(SyncResult<SyncHostTransfer>.Failure(new SyncError(
-                            string.Format(TalsaRix.Localized("Sync_host_received_of"), HostName, SyncFormat.Bytes(got), SyncFormat.Bytes(size)))));
+                            string.Format(Localizer.Localized("Sync_host_received_of"), HostName, SyncFormat.Bytes(got), SyncFormat.Bytes(size)))));
                         return;
                     }
                     completion(SyncResult<SyncHostTransfer>.Success(new SyncHostTransfer(size, source.WireBytes)));
@@ -635,7 +635,7 @@ namespace MelsaVel.Source.Service.Sync
             login?.Cancel();
             List<Action<SyncError>> waiters = openWaiters;
             openWaiters = new List<Action<SyncError>>();
-            waiters.ForEach(waiter => waiter(new SyncError(TalsaRix.Localized("Sync_cancelled"))));
+            waiters.ForEach(waiter => waiter(new SyncError(Localizer.Localized("Sync_cancelled"))));
             SSH current = ssh;
             if (current == null)
             {
@@ -699,19 +699,19 @@ namespace MelsaVel.Source.Service.Sync
             // POSIX shell.
             if (line != null && line.Contains("is not recognized as"))
             {
-                return TalsaRix.Localized("Sync_host_reason_runs_windows");
+                return Localizer.Localized("Sync_host_reason_runs_windows");
             }
             if (result.WasCancelled)
             {
-                return TalsaRix.Localized("Sync_host_reason_cancelled");
+                return Localizer.Localized("Sync_host_reason_cancelled");
             }
             string signal = result.ExitSignal;
             if (signal != null)
             {
-                return string.Format(TalsaRix.Localized("Sync_host_reason_stopped_by_signal"), signal);
+                return string.Format(Localizer.Localized("Sync_host_reason_stopped_by_signal"), signal);
             }
             // A missing exit status is shown as -1.
-            string reason = string.Format(TalsaRix.Localized("Sync_host_reason_exit_status"), ((long)(result.ExitStatus ?? -1)));
+            string reason = string.Format(Localizer.Localized("Sync_host_reason_exit_status"), ((long)(result.ExitStatus ?? -1)));
             // The stderr line is shortened to 200 text elements, so combined characters and
             // surrogate pairs are never split.
             return line == null ? reason : Prefix(line, 200) + ", " + reason;
@@ -1002,7 +1002,7 @@ namespace MelsaVel.Source.Service.Sync
                 }
                 catch (Exception error)
                 {
-                    writeFailure = string.Format(TalsaRix.Localized("Sync_host_couldnt_write_download"), error.Message);
+                    writeFailure = string.Format(Localizer.Localized("Sync_host_couldnt_write_download"), error.Message);
                     return false;
                 }
                 bytes += count;
@@ -1071,7 +1071,7 @@ namespace MelsaVel.Source.Service.Sync
                         }
                         catch (Exception error)
                         {
-                            readFailure = string.Format(TalsaRix.Localized("Sync_host_couldnt_read_dump"), error.Message);
+                            readFailure = string.Format(Localizer.Localized("Sync_host_couldnt_read_dump"), error.Message);
                             return null;
                         }
                         // An empty block marks end of file; with a deflater it is still passed in

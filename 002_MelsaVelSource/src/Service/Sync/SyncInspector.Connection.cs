@@ -72,7 +72,7 @@ internal sealed partial class SyncInspector
             var sameDatabase = ForeignKeys().Where(key => key.ReferencedSchema == database).ToList();
             var (others, foreignError) = ForeignKeysFromOtherDatabases(serverFacts);
             if (foreignError != null)
-                facts.Cautions.Add(string.Format(TalsaRix.Localized("Sync_other_db_foreign_keys_unchecked"), foreignError));
+                facts.Cautions.Add(string.Format(Localizer.Localized("Sync_other_db_foreign_keys_unchecked"), foreignError));
             foreach (var key in sameDatabase.Concat(others))
             {
                 // The referenced table is always taken as local, since only keys into this
@@ -97,7 +97,7 @@ internal sealed partial class SyncInspector
                 if (here.KeySignature == there.KeySignature) continue;
 
                 var reason = string.Format(
-                    TalsaRix.Localized("Sync_references_target_source"),
+                    Localizer.Localized("Sync_references_target_source"),
                     child.Name + "." + key.Column, referenced.Name + "." + key.ReferencedColumn, here.Text, there.Text);
                 facts.ColumnTypeMismatches.Add(reason);
             }
@@ -118,7 +118,7 @@ internal sealed partial class SyncInspector
                 if (here.KeySignature == there.KeySignature) continue;
 
                 var reason = string.Format(
-                    TalsaRix.Localized("Sync_references_source_target"),
+                    Localizer.Localized("Sync_references_source_target"),
                     child.Name + "." + key.Column, referenced.Name + "." + key.ReferencedColumn, here.Text, there.Text);
                 facts.ColumnTypeMismatches.Add(reason);
             }
@@ -131,7 +131,7 @@ internal sealed partial class SyncInspector
                 if (fromFile) continue;
                 if (replacedViews.Contains(table))
                 {
-                    var reason = string.Format(TalsaRix.Localized("Sync_table_replaced_by_view"), table);
+                    var reason = string.Format(Localizer.Localized("Sync_table_replaced_by_view"), table);
                     facts.Losses.Add(reason);
                     facts.TargetOnly.Add(reason);
                     continue;
@@ -212,9 +212,9 @@ internal sealed partial class SyncInspector
                     // An empty source database name means the source is a file, which gets its own
                     // wording.
                     if (sameDatabase && source.Database.Length == 0)
-                        return string.Format(TalsaRix.Localized("Sync_fk_unchecked_file"), child, parent, target);
-                    if (sameDatabase) return string.Format(TalsaRix.Localized("Sync_fk_unchecked_local"), child, parent, target);
-                    return string.Format(TalsaRix.Localized("Sync_fk_unchecked_other"), child, parent, target);
+                        return string.Format(Localizer.Localized("Sync_fk_unchecked_file"), child, parent, target);
+                    if (sameDatabase) return string.Format(Localizer.Localized("Sync_fk_unchecked_local"), child, parent, target);
+                    return string.Format(Localizer.Localized("Sync_fk_unchecked_other"), child, parent, target);
                 })
                 .ToList();
         }

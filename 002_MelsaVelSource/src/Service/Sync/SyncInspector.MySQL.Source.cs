@@ -97,7 +97,7 @@ namespace MelsaVel.Source.Service.Sync {
 				var encoded = FilenameEncoded(database);
 				if (encoded == null) {
 					return (new List<MyForeignKey>(), string.Format(
-						TalsaRix.Localized("Sync_innodb_name_unmatched"), database
+						Localizer.Localized("Sync_innodb_name_unmatched"), database
 					));
 				}
 				// Both the encoded and raw forms are tried, since they differ only when the name
@@ -228,12 +228,12 @@ namespace MelsaVel.Source.Service.Sync {
 					// read.
 					foreach (SyncObjectName name in scope.Tables) {
 						var local = new SyncObjectName("", name.Name);
-						if (Find(source.Tables, local)?.IsTable != true) throw new SyncError(string.Format(TalsaRix.Localized("Sync_source_no_table"), name.ToString()));
+						if (Find(source.Tables, local)?.IsTable != true) throw new SyncError(string.Format(Localizer.Localized("Sync_source_no_table"), name.ToString()));
 						source.DumpedTables.Add(local);
 					}
 					foreach (SyncObjectName name in scope.Views) {
 						var local = new SyncObjectName("", name.Name);
-						if (Find(source.Tables, local)?.IsView != true) throw new SyncError(string.Format(TalsaRix.Localized("Sync_source_no_view"), name.ToString()));
+						if (Find(source.Tables, local)?.IsView != true) throw new SyncError(string.Format(Localizer.Localized("Sync_source_no_view"), name.ToString()));
 						source.DumpedViews.Add(local);
 					}
 				}

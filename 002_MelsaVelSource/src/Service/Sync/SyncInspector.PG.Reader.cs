@@ -118,23 +118,23 @@ namespace MelsaVel.Source.Service.Sync
                     };
                     var missing = new List<string>();
                     missing.AddRange(lost(currentParts.Policies, source.Parts.Policies)
-                        .Select(name => string.Format(TalsaRix.Localized("Sync_policy_x"), name)));
+                        .Select(name => string.Format(Localizer.Localized("Sync_policy_x"), name)));
                     if (currentParts.RowSecurity.Contains(table.Oid) && !source.Parts.RowSecurity.Contains(sourceOid))
                     {
-                        missing.Add(TalsaRix.Localized("Sync_row_level_security"));
+                        missing.Add(Localizer.Localized("Sync_row_level_security"));
                     }
                     if (currentParts.ForcedRowSecurity.Contains(table.Oid) && !source.Parts.ForcedRowSecurity.Contains(sourceOid))
                     {
-                        missing.Add(TalsaRix.Localized("Sync_forced_row_level_security"));
+                        missing.Add(Localizer.Localized("Sync_forced_row_level_security"));
                     }
                     missing.AddRange(lost(currentParts.Statistics, source.Parts.Statistics)
-                        .Select(name => string.Format(TalsaRix.Localized("Sync_statistics_x"), name)));
+                        .Select(name => string.Format(Localizer.Localized("Sync_statistics_x"), name)));
                     // A publication counts as lost unless this is a whole-database sync and the
                     // source publishes the same table in a publication of the same name.
                     var publications = (Find(currentPublications, table.Oid) ?? []).Where(publication =>
                         !source.Scope.IsWholeDatabase || !source.PublicationTables.Contains(PGSource.PublicationKey(publication, table.Name)));
                     missing.AddRange(Sorted(publications)
-                        .Select(name => string.Format(TalsaRix.Localized("Sync_publication_x"), name)));
+                        .Select(name => string.Format(Localizer.Localized("Sync_publication_x"), name)));
                     // A partitioned table's existing partitions that are not in the dump disappear
                     // with it, along with their rows. Up to 5 names are listed.
                     if (table.Kind == "p")
@@ -147,7 +147,7 @@ namespace MelsaVel.Source.Service.Sync
                             .ToList();
                         if (newPartitions.Count > 0)
                         {
-                            missing.Add(string.Format(TalsaRix.Localized("Sync_partitions_and_rows"), Lines.Names(newPartitions.Select(name => name.ToString()).ToList(), 5)));
+                            missing.Add(string.Format(Localizer.Localized("Sync_partitions_and_rows"), Lines.Names(newPartitions.Select(name => name.ToString()).ToList(), 5)));
                         }
                     }
                     // A line is added only when the table loses something. Any line returned goes
@@ -180,7 +180,7 @@ namespace MelsaVel.Source.Service.Sync
                 // back owned by that role, which changes whose rights it runs with.
                 foreach (var function in droppedFunctions.Where(function => source.SecurityDefiners.Contains(function.Name) && function.Owner != login).OrderBy(function => function.Name))
                 {
-                    target.OwnerChanges.Add(string.Format(TalsaRix.Localized("Sync_security_definer_owner"), function.Name.ToString(), function.Owner, login, login));
+                    target.OwnerChanges.Add(string.Format(Localizer.Localized("Sync_security_definer_owner"), function.Name.ToString(), function.Owner, login, login));
                 }
                 return target;
             }

@@ -84,7 +84,7 @@ namespace MelsaVel.Source.Service.Sync
                         {
                             // A named table that is missing or is not a table stops the whole read
                             // rather than being skipped.
-                            throw new SyncError(string.Format(TalsaRix.Localized("Sync_source_no_table"), table.ToString()));
+                            throw new SyncError(string.Format(Localizer.Localized("Sync_source_no_table"), table.ToString()));
                         }
                         requestedOids.Add(tableRelation.Oid);
                     }
@@ -144,7 +144,7 @@ namespace MelsaVel.Source.Service.Sync
                         // fails here.
                         if (viewRelation == null || !viewRelation.IsView)
                         {
-                            throw new SyncError(string.Format(TalsaRix.Localized("Sync_source_no_view"), view.ToString()));
+                            throw new SyncError(string.Format(Localizer.Localized("Sync_source_no_view"), view.ToString()));
                         }
                         views.Add(viewRelation);
                     }

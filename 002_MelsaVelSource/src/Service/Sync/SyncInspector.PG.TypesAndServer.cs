@@ -221,7 +221,7 @@ namespace MelsaVel.Source.Service.Sync {
                     "SELECT current_setting('server_version_num') AS num, current_setting('server_version') AS version,\r\n  version() AS banner, (extract(epoch FROM pg_postmaster_start_time()) * 1000000)::bigint::text AS started,\r\n  (SELECT d.oid::text FROM pg_database d WHERE d.datname = current_database()) AS oid,\r\n  current_database() AS name, session_user::text AS login,\r\n  (SELECT string_agg(s.name || '=' || s.setting, ',') FROM pg_settings s\r\n    WHERE s.name IN ('max_locks_per_transaction', 'max_connections', 'max_prepared_transactions',\r\n      'autovacuum_max_workers', 'autovacuum_worker_slots', 'max_worker_processes', 'max_wal_senders')) AS locks";
                 var row = session.Rows(sql).FirstOrDefault();
                 if (row == null) {
-                    throw new SyncError(TalsaRix.Localized("Sync_server_no_version"));
+                    throw new SyncError(Localizer.Localized("Sync_server_no_version"));
                 }
 
                 var banner = SyncSession.Value(row, "banner");
@@ -231,7 +231,7 @@ namespace MelsaVel.Source.Service.Sync {
                 if (!banner.StartsWith("PostgreSQL", StringComparison.Ordinal) ||
                     unsupported.Any(relative => banner.Contains(relative))) {
                     throw new SyncError(
-                        string.Format(TalsaRix.Localized("Sync_server_not_supported"), banner));
+                        string.Format(Localizer.Localized("Sync_server_not_supported"), banner));
                 }
 
                 SyncVersion version;

@@ -265,10 +265,10 @@ WHERE l.relation = ANY(
             return session.Rows(query).OrderBy(row => SyncSession.Integer(row, "pid"))
                 .Select(row =>
                 {
-                    string age = string.Format(TalsaRix.Localized("Sync_open_for"), Lines.Duration(SyncSession.Integer(row, "seconds")));
+                    string age = string.Format(Localizer.Localized("Sync_open_for"), Lines.Duration(SyncSession.Integer(row, "seconds")));
                     string who = Lines.Session(SyncSession.Value(row, "usename"),
                         SyncSession.Value(row, "host"), SyncSession.Value(row, "state"), age);
-                    return string.Format(TalsaRix.Localized("Sync_session_line"),
+                    return string.Format(Localizer.Localized("Sync_session_line"),
                         SyncSession.Value(row, "pid"), who, Lines.OneLine(SyncSession.Value(row, "query")));
                 })
                 .ToList();
@@ -392,8 +392,8 @@ WHERE d.defaclrole = (SELECT r.oid FROM pg_roles r WHERE r.rolname = session_use
                         string option = grant.Grantable ? " WITH GRANT OPTION" : "";
                         statements.Add("GRANT " + string.Join(", ", grant.Privileges) + " ON " + kind + " " + name +
                             " TO " + grantee + option + ";");
-                        string line = string.Format(TalsaRix.Localized("Sync_privileges_to"), string.Join(", ", grant.Privileges), grant.Grantee.Length == 0 ? "PUBLIC" : grant.Grantee);
-                        privileges.Add(grant.Grantable ? line + " " + TalsaRix.Localized("Sync_with_grant_option") : line);
+                        string line = string.Format(Localizer.Localized("Sync_privileges_to"), string.Join(", ", grant.Privileges), grant.Grantee.Length == 0 ? "PUBLIC" : grant.Grantee);
+                        privileges.Add(grant.Grantable ? line + " " + Localizer.Localized("Sync_with_grant_option") : line);
                     }
                 }
                 string privilegeSummary = string.Join("; ", privileges);
@@ -402,22 +402,22 @@ WHERE d.defaclrole = (SELECT r.oid FROM pg_roles r WHERE r.rolname = session_use
                 // default-privilege note is then added as its own sentence or after a semicolon.
                 if (intended != login && privileges.Count > 0)
                 {
-                    setText = string.Format(TalsaRix.Localized("Sync_owner_grants"), intended, privilegeSummary);
+                    setText = string.Format(Localizer.Localized("Sync_owner_grants"), intended, privilegeSummary);
                 }
                 else if (intended != login)
                 {
-                    setText = string.Format(TalsaRix.Localized("Sync_owner_x"), intended);
+                    setText = string.Format(Localizer.Localized("Sync_owner_x"), intended);
                 }
                 else if (privileges.Count > 0)
                 {
-                    setText = string.Format(TalsaRix.Localized("Sync_grants_x"), privilegeSummary);
+                    setText = string.Format(Localizer.Localized("Sync_grants_x"), privilegeSummary);
                 }
                 if (defaulted.Count > 0)
                 {
                     string listed = string.Join(", ", defaulted.Select(grantee => grantee.Length == 0 ? "PUBLIC" : grantee));
                     setText = setText.Length == 0
-                        ? string.Format(TalsaRix.Localized("Sync_default_privileges_taken_back"), login, listed)
-                        : setText + "; " + string.Format(TalsaRix.Localized("Sync_default_privileges_taken_back_lower"), login, listed);
+                        ? string.Format(Localizer.Localized("Sync_default_privileges_taken_back"), login, listed)
+                        : setText + "; " + string.Format(Localizer.Localized("Sync_default_privileges_taken_back_lower"), login, listed);
                 }
                 if (setText.Length > 0)
                 {
@@ -427,7 +427,7 @@ WHERE d.defaclrole = (SELECT r.oid FROM pg_roles r WHERE r.rolname = session_use
             }
             List<string> setLines = Sorted(sets.Keys).Select(set => set + ": " + Lines.Names(Find(sets, set) ?? new(), 5)).ToList();
             List<string> droppedDefaults = Sorted(removedDefaults)
-                .Select(schema => string.Format(TalsaRix.Localized("Sync_default_privileges_dropped_schema"), login, schema))
+                .Select(schema => string.Format(Localizer.Localized("Sync_default_privileges_dropped_schema"), login, schema))
                 .ToList();
             return (statements, setLines, droppedDefaults);
         }
@@ -454,7 +454,7 @@ WHERE a.attrelid = ANY(
                 {
                     if (names.TryGetValue(table.Oid, out List<string>? list))
                     {
-                        notes.Add(string.Format(TalsaRix.Localized("Sync_column_grants_on"), table.Name.ToString(), string.Join(", ", Sorted(list))));
+                        notes.Add(string.Format(Localizer.Localized("Sync_column_grants_on"), table.Name.ToString(), string.Join(", ", Sorted(list))));
                     }
                 }
             }
@@ -462,7 +462,7 @@ WHERE a.attrelid = ANY(
             {
                 foreach (PGObject item in items.Where(item => item.HasGrants).OrderBy(item => item.Name))
                 {
-                    notes.Add(string.Format(TalsaRix.Localized("Sync_grants_on"), label, item.Name.ToString()));
+                    notes.Add(string.Format(Localizer.Localized("Sync_grants_on"), label, item.Name.ToString()));
                 }
             }
             foreach ((string label, List<PGObject> items) in objects)
@@ -470,7 +470,7 @@ WHERE a.attrelid = ANY(
                 // An empty owner is not reported.
                 foreach (PGObject item in items.Where(item => item.Owner.Length > 0 && item.Owner != login).OrderBy(item => item.Name))
                 {
-                    notes.Add(string.Format(TalsaRix.Localized("Sync_owner_of"), item.Owner, label, item.Name.ToString()));
+                    notes.Add(string.Format(Localizer.Localized("Sync_owner_of"), item.Owner, label, item.Name.ToString()));
                 }
             }
             return notes;

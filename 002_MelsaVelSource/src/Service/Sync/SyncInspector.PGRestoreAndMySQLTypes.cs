@@ -48,11 +48,11 @@ namespace MelsaVel.Source.Service.Sync
                     // pg_blocking_pids reports a prepared transaction as pid 0, so there is no
                     // session row to describe.
                     if (blocker == "0") {
-                        Insert(waits, pid, TalsaRix.Localized("Sync_waiting_prepared_transaction"));
+                        Insert(waits, pid, Localizer.Localized("Sync_waiting_prepared_transaction"));
                     } else {
                         var blocking = SyncInspector.Lines.Session(SyncSession.Value(row, "usename"), SyncSession.Value(row, "host"), SyncSession.Value(row, "state"), null);
                         var query = SyncInspector.Lines.OneLine(SyncSession.Value(row, "query"));
-                        var c = string.Format(TalsaRix.Localized("Sync_waiting_for_session"), blocker, blocking);
+                        var c = string.Format(Localizer.Localized("Sync_waiting_for_session"), blocker, blocking);
                         // The set drops duplicate wait texts, for example two blockers with the
                         // same description.
                         Insert(waits, pid, query.Length == 0 ? c : c + ": " + query);
@@ -214,10 +214,10 @@ namespace MelsaVel.Source.Service.Sync
             public (SyncServerFacts facts, string login, bool replicated) Server() {
                 var sql = "SELECT VERSION() AS version, CURRENT_USER() AS login, @@hostname AS hostname, @@port AS port, @@datadir AS datadir";
                 var row = session.Rows(sql).FirstOrDefault();
-                if (row == null) throw new SyncError(TalsaRix.Localized("Sync_server_no_version"));
+                if (row == null) throw new SyncError(Localizer.Localized("Sync_server_no_version"));
                 // A server that has the memsql_version variable is rejected before any version
                 // parsing.
-                if (session.Rows("SHOW VARIABLES LIKE 'memsql_version'").Count > 0) throw new SyncError(string.Format(TalsaRix.Localized("Sync_server_not_supported"), "SingleStore"));
+                if (session.Rows("SHOW VARIABLES LIKE 'memsql_version'").Count > 0) throw new SyncError(string.Format(Localizer.Localized("Sync_server_not_supported"), "SingleStore"));
                 var version = SyncSession.Value(row, "version");
                 var versionNumbers = SyncInspector.VersionNumbers(version);
                 // Missing version parts become 0. For example, "8.0.36" gives 8.0, and text with

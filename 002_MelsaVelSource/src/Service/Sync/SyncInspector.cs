@@ -587,16 +587,16 @@ namespace MelsaVel.Source.Service.Sync
                 {
                     return string.Join(", ", names);
                 }
-                string more = string.Format(TalsaRix.Localized("Sync_and_n_more"), names.Count - limit);
+                string more = string.Format(Localizer.Localized("Sync_and_n_more"), names.Count - limit);
                 return string.Join(", ", names.Take(limit)) + " " + more;
             }
 
             public static string? TargetOnlyLine(SyncObjectName table, IEnumerable<string> columns, IEnumerable<string> indexes, IEnumerable<string> triggers, IEnumerable<string>? others = null)
             {
                 var parts = new List<string>();
-                parts.AddRange(Sorted(columns).Select(name => string.Format(TalsaRix.Localized("Sync_column_x"), name)));
-                parts.AddRange(Sorted(indexes).Select(name => string.Format(TalsaRix.Localized("Sync_index_x"), name)));
-                parts.AddRange(Sorted(triggers).Select(name => string.Format(TalsaRix.Localized("Sync_trigger_x"), name)));
+                parts.AddRange(Sorted(columns).Select(name => string.Format(Localizer.Localized("Sync_column_x"), name)));
+                parts.AddRange(Sorted(indexes).Select(name => string.Format(Localizer.Localized("Sync_index_x"), name)));
+                parts.AddRange(Sorted(triggers).Select(name => string.Format(Localizer.Localized("Sync_trigger_x"), name)));
                 if (others != null)
                 {
                     parts.AddRange(others);
@@ -607,7 +607,7 @@ namespace MelsaVel.Source.Service.Sync
                 {
                     return null;
                 }
-                return string.Format(TalsaRix.Localized("Sync_x_only_in_target"), table.ToString(), string.Join(", ", parts));
+                return string.Format(Localizer.Localized("Sync_x_only_in_target"), table.ToString(), string.Join(", ", parts));
             }
 
             public static string Session(string user, string host, string state, string? extra = null)
@@ -635,13 +635,13 @@ namespace MelsaVel.Source.Service.Sync
                 // rounded down: 119 gives seconds, 7199 gives 119 minutes, 7200 gives 2 hours.
                 if (seconds < 120)
                 {
-                    return string.Format(TalsaRix.Localized("Sync_n_s"), (int)seconds);
+                    return string.Format(Localizer.Localized("Sync_n_s"), (int)seconds);
                 }
                 if (seconds < 7200)
                 {
-                    return string.Format(TalsaRix.Localized("Sync_n_min"), (int)(seconds / 60));
+                    return string.Format(Localizer.Localized("Sync_n_min"), (int)(seconds / 60));
                 }
-                return string.Format(TalsaRix.Localized("Sync_n_h"), (int)(seconds / 3600));
+                return string.Format(Localizer.Localized("Sync_n_h"), (int)(seconds / 3600));
             }
         }
 

@@ -192,7 +192,7 @@ sealed class SyncJob
             if (!hasLoggedUnstoppable)
             {
                 hasLoggedUnstoppable = true;
-                Emit(TalsaRix.Localized("Sync_restore_finished_grants_unstoppable"));
+                Emit(Localizer.Localized("Sync_restore_finished_grants_unstoppable"));
             }
 
             NotifyCancelWaiters();
@@ -206,7 +206,7 @@ sealed class SyncJob
         }
 
         isCancelled = true;
-        Emit(TalsaRix.Localized("Sync_cancelling"));
+        Emit(Localizer.Localized("Sync_cancelling"));
 
         SyncStep step = stepIndex < steps.Count ? steps[stepIndex] : null;
         bool isRestore = step?.Kind == SyncStepKind.Restore && step?.Tool?.Engine == SyncEngine.PostgreSQL;
@@ -258,16 +258,16 @@ sealed class SyncJob
 
         if (backup == null || tool == null)
         {
-            SyncMain.Async(() => completion(SyncJobResult.Failed(TalsaRix.Localized("Sync_no_backup_of_target"))));
+            SyncMain.Async(() => completion(SyncJobResult.Failed(Localizer.Localized("Sync_no_backup_of_target"))));
             return;
         }
 
-        string narration = string.Format(TalsaRix.Localized("Sync_restore_backup_into"), Path.GetFileName(backup), tool.Database);
+        string narration = string.Format(Localizer.Localized("Sync_restore_backup_into"), Path.GetFileName(backup), tool.Database);
 
         if (tool.Host != null && hostSessions.TryGetValue(SyncSide.Target, out SyncHostSession session))
         {
-            SyncStep upload = new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_transfer_to"), session.HostName), tool);
-            string hostNarration = string.Format(TalsaRix.Localized("Sync_restore_backup_into_on_host"), Path.GetFileName(backup), tool.Database, session.HostName);
+            SyncStep upload = new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_transfer_to"), session.HostName), tool);
+            string hostNarration = string.Format(Localizer.Localized("Sync_restore_backup_into_on_host"), Path.GetFileName(backup), tool.Database, session.HostName);
             SyncStep inner = new SyncStep(SyncStepKind.Restore, SyncSide.Target, hostNarration, tool, restore.FallbackTool, narration);
             steps = new List<SyncStep> { upload, inner };
         }
@@ -306,7 +306,7 @@ sealed class SyncJob
         string folder = MakeWorkFolder();
         if (folder == null)
         {
-            Finish(SyncJobResult.Failed(string.Format(TalsaRix.Localized("Sync_couldnt_make_private_folder"), Path.GetTempPath())));
+            Finish(SyncJobResult.Failed(string.Format(Localizer.Localized("Sync_couldnt_make_private_folder"), Path.GetTempPath())));
             return;
         }
 
@@ -338,7 +338,7 @@ sealed class SyncJob
                 if (!MakeASCIIFolder(folder))
                 {
                     Finish(SyncJobResult.Failed(
-                        string.Format(TalsaRix.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent)));
+                        string.Format(Localizer.Localized("Sync_couldnt_make_private_folder"), SyncFiles.ASCIIFolderParent)));
                     return;
                 }
 
@@ -378,7 +378,7 @@ sealed class SyncJob
             string name = SyncCommandBuilder.UnpassableName(tool);
             if (name != null)
             {
-                return string.Format(TalsaRix.Localized("Sync_name_cannot_pass"), name, ToolName(step.Kind, tool.Engine));
+                return string.Format(Localizer.Localized("Sync_name_cannot_pass"), name, ToolName(step.Kind, tool.Engine));
             }
         }
 
@@ -454,7 +454,7 @@ sealed class SyncJob
 
             if (error != null)
             {
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_sign_in_to"), session.LoginName, error.Message));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_sign_in_to"), session.LoginName, error.Message));
             }
             else
             {
@@ -536,7 +536,7 @@ sealed class SyncJob
             if (isCancelled)
             {
                 isCancelled = false;
-                Emit(TalsaRix.Localized("Sync_restore_finished_before_cancel"));
+                Emit(Localizer.Localized("Sync_restore_finished_before_cancel"));
             }
         }
 
@@ -544,12 +544,12 @@ sealed class SyncJob
         {
             if (step.Kind == SyncStepKind.ReapplyGrants)
             {
-                Emit(failure ?? TalsaRix.Localized("Sync_owners_grants_put_back"));
+                Emit(failure ?? Localizer.Localized("Sync_owners_grants_put_back"));
             }
 
             if (mayBePartlyReplaced)
             {
-                Emit(TalsaRix.Localized("Sync_target_may_be_partly_replaced"));
+                Emit(Localizer.Localized("Sync_target_may_be_partly_replaced"));
             }
 
             if (isPostgreSQLRestore)
@@ -566,10 +566,10 @@ sealed class SyncJob
 
         if (failure != null)
         {
-            Emit(string.Format(TalsaRix.Localized("Sync_failed_after"), took));
+            Emit(string.Format(Localizer.Localized("Sync_failed_after"), took));
             if (mayBePartlyReplaced)
             {
-                Emit(TalsaRix.Localized("Sync_target_may_be_partly_replaced"));
+                Emit(Localizer.Localized("Sync_target_may_be_partly_replaced"));
             }
 
             if (isPostgreSQLRestore)
@@ -584,7 +584,7 @@ sealed class SyncJob
             return;
         }
 
-        Emit(string.Format(TalsaRix.Localized("Sync_done_in"), took));
+        Emit(string.Format(Localizer.Localized("Sync_done_in"), took));
         RunStep(stepIndex + 1);
     }
 
@@ -600,7 +600,7 @@ sealed class SyncJob
             if (left.Count > 0)
             {
                 string sessions = string.Join(", ", left.Select(backend => backend.Pid));
-                Emit(string.Format(TalsaRix.Localized("Sync_restore_session_still_on_target"), sessions));
+                Emit(string.Format(Localizer.Localized("Sync_restore_session_still_on_target"), sessions));
 
                 foreach (string wait in left.SelectMany(backend => backend.Waits))
                 {
@@ -611,17 +611,17 @@ sealed class SyncJob
             {
                 restoreCommitted = true;
                 isCancelled = false;
-                Emit(TalsaRix.Localized("Sync_restore_had_committed"));
+                Emit(Localizer.Localized("Sync_restore_had_committed"));
                 RunStep(stepIndex + 1);
                 return;
             }
             else if (committed == false)
             {
-                Emit(TalsaRix.Localized("Sync_restore_rolled_back"));
+                Emit(Localizer.Localized("Sync_restore_rolled_back"));
             }
             else
             {
-                Emit(TalsaRix.Localized("Sync_restore_rolled_back_unless_committed"));
+                Emit(Localizer.Localized("Sync_restore_rolled_back_unless_committed"));
             }
 
             Finish(failure != null ? SyncJobResult.Failed(failure) : SyncJobResult.Cancelled);
@@ -723,7 +723,7 @@ sealed class SyncJob
         string dump = dumpFile;
         if (dump != null && FileSize(dump) is long size)
         {
-            Emit(string.Format(TalsaRix.Localized("Sync_moved_in"), SyncFormat.Bytes(size), took));
+            Emit(string.Format(Localizer.Localized("Sync_moved_in"), SyncFormat.Bytes(size), took));
         }
     }
 
@@ -733,7 +733,7 @@ sealed class SyncJob
         string folderForTool = workFolder;
         if (tool == null || folderForTool == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -745,7 +745,7 @@ sealed class SyncJob
         }
         catch
         {
-            completion(string.Format(TalsaRix.Localized("Sync_couldnt_make_folder"), BackupFolderName));
+            completion(string.Format(Localizer.Localized("Sync_couldnt_make_folder"), BackupFolderName));
             return;
         }
 
@@ -792,7 +792,7 @@ sealed class SyncJob
             {
                 if (failure == null && !IsCompleteMySQLDump(written))
                 {
-                    failure = TalsaRix.Localized("Sync_backup_of_target_incomplete");
+                    failure = Localizer.Localized("Sync_backup_of_target_incomplete");
                 }
 
                 if (failure != null || isCancelled)
@@ -809,12 +809,12 @@ sealed class SyncJob
                     {
                         SyncFiles.TryDelete(file);
                         EndPendingBackup(file);
-                        completion(placeFailure ?? TalsaRix.Localized("Sync_cancelled"));
+                        completion(placeFailure ?? Localizer.Localized("Sync_cancelled"));
                         return;
                     }
 
                     EndPendingBackup(file, true);
-                    Emit(string.Format(TalsaRix.Localized("Sync_backed_up_target_to"), file));
+                    Emit(string.Format(Localizer.Localized("Sync_backed_up_target_to"), file));
                     completion(null);
                 });
             });
@@ -836,7 +836,7 @@ sealed class SyncJob
             SyncMain.Async(() =>
             {
                 copyStop = null;
-                completion(reason == null ? null : string.Format(TalsaRix.Localized("Sync_couldnt_save"), destination, reason));
+                completion(reason == null ? null : string.Format(Localizer.Localized("Sync_couldnt_save"), destination, reason));
                 NotifyCancelWaiters();
             });
         });
@@ -871,7 +871,7 @@ sealed class SyncJob
         string folder = workFolder;
         if (tool == null || folder == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -903,7 +903,7 @@ sealed class SyncJob
             {
                 if (failure == null && FileSize(file) is long size)
                 {
-                    Emit(string.Format(TalsaRix.Localized("Sync_dump_size"), SyncFormat.Bytes(size)));
+                    Emit(string.Format(Localizer.Localized("Sync_dump_size"), SyncFormat.Bytes(size)));
                 }
 
                 completion(failure);
@@ -915,12 +915,12 @@ sealed class SyncJob
         string file = dumpFile;
         if (file == null)
         {
-            return TalsaRix.Localized("Sync_no_dump_to_check");
+            return Localizer.Localized("Sync_no_dump_to_check");
         }
 
         if (!IsCompleteMySQLDump(file))
         {
-            return TalsaRix.Localized("Sync_dump_incomplete");
+            return Localizer.Localized("Sync_dump_incomplete");
         }
 
         return null;
@@ -933,7 +933,7 @@ sealed class SyncJob
         string input = restoreInput;
         if (tool == null || folder == null || input == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -969,7 +969,7 @@ sealed class SyncJob
             }
             catch
             {
-                completion(TalsaRix.Localized("Sync_couldnt_read_restore_list"));
+                completion(Localizer.Localized("Sync_couldnt_read_restore_list"));
                 return;
             }
 
@@ -994,7 +994,7 @@ sealed class SyncJob
             }
             catch (Exception exception)
             {
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_write_restore_list"), exception.Message));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_write_restore_list"), exception.Message));
                 return;
             }
 
@@ -1010,7 +1010,7 @@ sealed class SyncJob
         string input = restoreInput;
         if (tool == null || folder == null || input == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -1039,7 +1039,7 @@ sealed class SyncJob
 
             if (!NeutralizeMariaDBSandboxLine(input))
             {
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
                 return;
             }
         }
@@ -1082,7 +1082,7 @@ sealed class SyncJob
         string folder = workFolder;
         if (file == null || folder == null)
         {
-            completion(TalsaRix.Localized("Sync_no_file_to_decompress"));
+            completion(Localizer.Localized("Sync_no_file_to_decompress"));
             return;
         }
 
@@ -1099,8 +1099,8 @@ sealed class SyncJob
             catch (Exception exception)
             {
                 failure = stop.IsSet
-                    ? TalsaRix.Localized("Sync_cancelled")
-                    : string.Format(TalsaRix.Localized("Sync_couldnt_decompress"), Path.GetFileName(file), exception.Message);
+                    ? Localizer.Localized("Sync_cancelled")
+                    : string.Format(Localizer.Localized("Sync_couldnt_decompress"), Path.GetFileName(file), exception.Message);
             }
 
             SyncMain.Async(() =>
@@ -1111,7 +1111,7 @@ sealed class SyncJob
                     restoreInput = output;
                     if (FileSize(output) is long size)
                     {
-                        Emit(string.Format(TalsaRix.Localized("Sync_decompressed_size"), SyncFormat.Bytes(size)));
+                        Emit(string.Format(Localizer.Localized("Sync_decompressed_size"), SyncFormat.Bytes(size)));
                     }
                 }
 
@@ -1127,7 +1127,7 @@ sealed class SyncJob
         string written = pendingSave;
         if (targetPath == null || written == null)
         {
-            completion(TalsaRix.Localized("Sync_no_dump_to_save"));
+            completion(Localizer.Localized("Sync_no_dump_to_save"));
             return;
         }
 
@@ -1151,7 +1151,7 @@ sealed class SyncJob
                 if (reason != null)
                 {
                     SyncFiles.TryDelete(copy);
-                    failure = string.Format(TalsaRix.Localized("Sync_couldnt_save"), targetPath, reason);
+                    failure = string.Format(Localizer.Localized("Sync_couldnt_save"), targetPath, reason);
                 }
                 else
                 {
@@ -1174,7 +1174,7 @@ sealed class SyncJob
                         SyncFiles.TryDelete(staged);
                     }
 
-                    completion(TalsaRix.Localized("Sync_cancelled"));
+                    completion(Localizer.Localized("Sync_cancelled"));
                     NotifyCancelWaiters();
                     return;
                 }
@@ -1194,7 +1194,7 @@ sealed class SyncJob
                         SyncFiles.TryDelete(staged);
                     }
 
-                    completion(string.Format(TalsaRix.Localized("Sync_couldnt_save"), targetPath, error ?? ""));
+                    completion(string.Format(Localizer.Localized("Sync_couldnt_save"), targetPath, error ?? ""));
                     NotifyCancelWaiters();
                     return;
                 }
@@ -1206,7 +1206,7 @@ sealed class SyncJob
 
                 pendingSave = null;
                 dumpFile = saved;
-                Emit(string.Format(TalsaRix.Localized("Sync_saved"), saved));
+                Emit(string.Format(Localizer.Localized("Sync_saved"), saved));
                 completion(null);
                 NotifyCancelWaiters();
             });
@@ -1225,7 +1225,7 @@ sealed class SyncJob
                 {
                     if (stop.IsSet)
                     {
-                        return TalsaRix.Localized("Sync_cancelled");
+                        return Localizer.Localized("Sync_cancelled");
                     }
 
                     int read = input.Read(buffer, 0, buffer.Length);
@@ -1315,17 +1315,17 @@ sealed class SyncJob
         List<string> parts = new List<string>();
         if (hours > 0)
         {
-            parts.Add(hours == 1 ? TalsaRix.Localized("Sync_one_hour") : string.Format(TalsaRix.Localized("Sync_n_hours"), hours));
+            parts.Add(hours == 1 ? Localizer.Localized("Sync_one_hour") : string.Format(Localizer.Localized("Sync_n_hours"), hours));
         }
 
         if (minutes > 0)
         {
-            parts.Add(minutes == 1 ? TalsaRix.Localized("Sync_one_minute") : string.Format(TalsaRix.Localized("Sync_n_minutes"), minutes));
+            parts.Add(minutes == 1 ? Localizer.Localized("Sync_one_minute") : string.Format(Localizer.Localized("Sync_n_minutes"), minutes));
         }
 
         if (seconds > 0)
         {
-            parts.Add(seconds == 1 ? TalsaRix.Localized("Sync_one_second") : string.Format(TalsaRix.Localized("Sync_n_seconds"), seconds));
+            parts.Add(seconds == 1 ? Localizer.Localized("Sync_one_second") : string.Format(Localizer.Localized("Sync_n_seconds"), seconds));
         }
 
         return string.Join(", ", parts);
@@ -1417,7 +1417,7 @@ sealed class SyncJob
         string folder = workFolder;
         if (folder == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -1427,11 +1427,11 @@ sealed class SyncJob
             Path.GetFullPath(SyncFiles.ResolvingLinks(copy)),
             StringComparison.OrdinalIgnoreCase))
         {
-            completion(string.Format(TalsaRix.Localized("Sync_couldnt_copy_into_private_folder"), Path.GetFileName(path)));
+            completion(string.Format(Localizer.Localized("Sync_couldnt_copy_into_private_folder"), Path.GetFileName(path)));
             return;
         }
 
-        Emit(string.Format(TalsaRix.Localized("Sync_copying_into_private_folder"), Path.GetFileName(path)));
+        Emit(string.Format(Localizer.Localized("Sync_copying_into_private_folder"), Path.GetFileName(path)));
         Task.Run(() =>
         {
             string failure = null;
@@ -1442,14 +1442,14 @@ sealed class SyncJob
             }
             catch (Exception exception)
             {
-                failure = string.Format(TalsaRix.Localized("Sync_couldnt_copy"), Path.GetFileName(path), exception.Message);
+                failure = string.Format(Localizer.Localized("Sync_couldnt_copy"), Path.GetFileName(path), exception.Message);
             }
 
             SyncMain.Async(() =>
             {
                 if (isCancelled)
                 {
-                    completion(TalsaRix.Localized("Sync_cancelled"));
+                    completion(Localizer.Localized("Sync_cancelled"));
                     return;
                 }
 
@@ -1506,7 +1506,7 @@ sealed class SyncJob
             }
             else
             {
-                completion(string.Format(TalsaRix.Localized("Sync_restore_finished_grants_failed"), error.Message));
+                completion(string.Format(Localizer.Localized("Sync_restore_finished_grants_failed"), error.Message));
             }
 
             NotifyCancelWaiters();
@@ -1517,7 +1517,7 @@ sealed class SyncJob
     {
         if (!hostSessions.TryGetValue(step.Side, out SyncHostSession session))
         {
-            completion(TalsaRix.Localized("Sync_no_ssh_session_for_step"));
+            completion(Localizer.Localized("Sync_no_ssh_session_for_step"));
             return;
         }
 
@@ -1559,7 +1559,7 @@ sealed class SyncJob
             || waiting.Value.side != step.Side
             || !hostSessions.TryGetValue(step.Side, out SyncHostSession session))
         {
-            completion(TalsaRix.Localized("Sync_nothing_to_download"));
+            completion(Localizer.Localized("Sync_nothing_to_download"));
             return;
         }
 
@@ -1575,7 +1575,7 @@ sealed class SyncJob
             compressor,
             command,
             _ => { },
-            (done, size) => Progress?.Invoke(string.Format(TalsaRix.Localized("Sync_bytes_of"), SyncFormat.Bytes(done), SyncFormat.Bytes(size))),
+            (done, size) => Progress?.Invoke(string.Format(Localizer.Localized("Sync_bytes_of"), SyncFormat.Bytes(done), SyncFormat.Bytes(size))),
             result =>
             {
                 if (hostCommand == command)
@@ -1588,7 +1588,7 @@ sealed class SyncJob
                     string failure = null;
                     if (!result.IsSuccess)
                     {
-                        failure = string.Format(TalsaRix.Localized("Sync_couldnt_download_from"), host, result.Error.Message);
+                        failure = string.Format(Localizer.Localized("Sync_couldnt_download_from"), host, result.Error.Message);
                     }
                     else
                     {
@@ -1597,14 +1597,14 @@ sealed class SyncJob
 
                     if (isCancelled && failure == null)
                     {
-                        failure = TalsaRix.Localized("Sync_cancelled");
+                        failure = Localizer.Localized("Sync_cancelled");
                     }
 
                     if (!pending.isBackup)
                     {
                         if (failure == null && FileSize(pending.target) is long bytes)
                         {
-                            Emit(string.Format(TalsaRix.Localized("Sync_dump_size"), SyncFormat.Bytes(bytes)));
+                            Emit(string.Format(Localizer.Localized("Sync_dump_size"), SyncFormat.Bytes(bytes)));
                         }
 
                         completion(failure);
@@ -1613,7 +1613,7 @@ sealed class SyncJob
 
                     if (failure == null && !IsCompleteMySQLDump(pending.target))
                     {
-                        failure = TalsaRix.Localized("Sync_backup_of_target_incomplete");
+                        failure = Localizer.Localized("Sync_backup_of_target_incomplete");
                     }
 
                     if (failure != null)
@@ -1625,7 +1625,7 @@ sealed class SyncJob
                     }
 
                     EndPendingBackup(pending.target, true);
-                    Emit(string.Format(TalsaRix.Localized("Sync_backed_up_target_to"), pending.target));
+                    Emit(string.Format(Localizer.Localized("Sync_backed_up_target_to"), pending.target));
                     completion(null);
                 });
                 NotifyCancelWaiters();
@@ -1640,7 +1640,7 @@ sealed class SyncJob
         string input = restoreInput;
         if (tool == null || hostTool == null || !hostSessions.TryGetValue(step.Side, out session) || input == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_tool"));
+            completion(Localizer.Localized("Sync_plan_has_no_tool"));
             return;
         }
 
@@ -1665,14 +1665,14 @@ sealed class SyncJob
 
             if (!NeutralizeMariaDBSandboxLine(input))
             {
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
                 return;
             }
         }
 
         if (!(FileSize(input) is long size))
         {
-            completion(string.Format(TalsaRix.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
+            completion(string.Format(Localizer.Localized("Sync_couldnt_read"), Path.GetFileName(input)));
             return;
         }
 
@@ -1687,7 +1687,7 @@ sealed class SyncJob
             }
             catch
             {
-                completion(TalsaRix.Localized("Sync_couldnt_read_restore_list"));
+                completion(Localizer.Localized("Sync_couldnt_read_restore_list"));
                 return;
             }
 
@@ -1736,7 +1736,7 @@ sealed class SyncJob
                 folder,
                 compressor != null,
                 command,
-                (done, total) => Progress?.Invoke(string.Format(TalsaRix.Localized("Sync_bytes_of"), SyncFormat.Bytes(done), SyncFormat.Bytes(total))),
+                (done, total) => Progress?.Invoke(string.Format(Localizer.Localized("Sync_bytes_of"), SyncFormat.Bytes(done), SyncFormat.Bytes(total))),
                 uploaded =>
                 {
                     if (hostCommand == command)
@@ -1747,11 +1747,11 @@ sealed class SyncJob
                     string failure = null;
                     if (!uploaded.IsSuccess)
                     {
-                        failure = string.Format(TalsaRix.Localized("Sync_couldnt_upload_to"), session.HostName, uploaded.Error.Message);
+                        failure = string.Format(Localizer.Localized("Sync_couldnt_upload_to"), session.HostName, uploaded.Error.Message);
                     }
                     else if (isCancelled)
                     {
-                        failure = TalsaRix.Localized("Sync_cancelled");
+                        failure = Localizer.Localized("Sync_cancelled");
                     }
                     else
                     {
@@ -1790,7 +1790,7 @@ sealed class SyncJob
         }
 
         Emit(string.Format(
-            TalsaRix.Localized("Sync_host_transferred_as"),
+            Localizer.Localized("Sync_host_transferred_as"),
             SyncFormat.Bytes(transfer.Bytes),
             SyncFormat.Bytes(transfer.WireBytes),
             compressor.Name));
@@ -1812,7 +1812,7 @@ sealed class SyncJob
         }
 
         string reason = string.Format(
-            TalsaRix.Localized("Sync_not_enough_space_on_host"),
+            Localizer.Localized("Sync_not_enough_space_on_host"),
             session.Probe?.TempFolder ?? "",
             session.HostName,
             SyncFormat.Bytes(needed),
@@ -1827,7 +1827,7 @@ sealed class SyncJob
         if (!hostSessions.TryGetValue(step.Side, out SyncHostSession session)
             || !hostFolders.TryGetValue(step.Side, out string folder))
         {
-            completion(TalsaRix.Localized("Sync_dump_wasnt_uploaded"));
+            completion(Localizer.Localized("Sync_dump_wasnt_uploaded"));
             return;
         }
 
@@ -1850,7 +1850,7 @@ sealed class SyncJob
     {
         if (isCancelled)
         {
-            completion(SyncResult<(string, long?)>.Failure(new SyncError(TalsaRix.Localized("Sync_cancelled"))));
+            completion(SyncResult<(string, long?)>.Failure(new SyncError(Localizer.Localized("Sync_cancelled"))));
             return;
         }
 
@@ -1867,7 +1867,7 @@ sealed class SyncJob
             {
                 if (retriesLostSession && !session.IsOpen && !isCancelled)
                 {
-                    Emit(string.Format(TalsaRix.Localized("Sync_connection_lost_signing_in_again"), session.HostName));
+                    Emit(string.Format(Localizer.Localized("Sync_connection_lost_signing_in_again"), session.HostName));
                     OpenHostSessions(new List<SyncHostSession> { session }, failure =>
                     {
                         if (failure != null)
@@ -1890,7 +1890,7 @@ sealed class SyncJob
                 if (isCancelled)
                 {
                     CleanUpHost(side, true, () =>
-                        completion(SyncResult<(string, long?)>.Failure(new SyncError(TalsaRix.Localized("Sync_cancelled")))));
+                        completion(SyncResult<(string, long?)>.Failure(new SyncError(Localizer.Localized("Sync_cancelled")))));
                 }
                 else
                 {
@@ -1906,7 +1906,7 @@ sealed class SyncJob
     {
         if (isCancelled)
         {
-            completion(TalsaRix.Localized("Sync_cancelled"));
+            completion(Localizer.Localized("Sync_cancelled"));
             return;
         }
 
@@ -1964,7 +1964,7 @@ sealed class SyncJob
         Connection model = Model(side);
         if (model == null)
         {
-            return SyncResult<(List<SyncHostFile>, string)>.Failure(new SyncError(TalsaRix.Localized("Sync_plan_has_no_connection")));
+            return SyncResult<(List<SyncHostFile>, string)>.Failure(new SyncError(Localizer.Localized("Sync_plan_has_no_connection")));
         }
 
         SyncCredentials stepCredentials = Credentials(side);
@@ -2006,7 +2006,7 @@ sealed class SyncJob
         if (invocation.Environment.ContainsKey("PGPASSWORD"))
         {
             return SyncResult<(List<SyncHostFile>, string)>.Failure(
-                new SyncError(string.Format(TalsaRix.Localized("Sync_password_has_line_break"), SyncHostKey.ServerAddress(model))));
+                new SyncError(string.Format(Localizer.Localized("Sync_password_has_line_break"), SyncHostKey.ServerAddress(model))));
         }
 
         files.AddRange(invocation.SecretFiles.Select(file => new SyncHostFile(PosixFileName(file.Path), file.Contents)));
@@ -2061,7 +2061,7 @@ sealed class SyncJob
 
             if (error != null)
             {
-                Emit(string.Format(TalsaRix.Localized("Sync_couldnt_sign_in_again"), session.LoginName, error.Message, folder));
+                Emit(string.Format(Localizer.Localized("Sync_couldnt_sign_in_again"), session.LoginName, error.Message, folder));
             }
 
             session.CleanUp(new List<string> { folder }, CleanedUp);
@@ -2073,7 +2073,7 @@ sealed class SyncJob
         Connection model = Model(side);
         if (model == null)
         {
-            completion(TalsaRix.Localized("Sync_plan_has_no_connection"));
+            completion(Localizer.Localized("Sync_plan_has_no_connection"));
             return;
         }
 
@@ -2090,7 +2090,7 @@ sealed class SyncJob
             return;
         }
 
-        Emit(string.Format(TalsaRix.Localized("Sync_opening_ssh_tunnel"), SyncHostKey.ServerAddress(model)));
+        Emit(string.Format(Localizer.Localized("Sync_opening_ssh_tunnel"), SyncHostKey.ServerAddress(model)));
         SyncTunnel opening = new SyncTunnel(model, isUnattended);
         tunnel = opening;
 
@@ -2108,14 +2108,14 @@ sealed class SyncJob
             if (error != null || endpoint == null)
             {
                 CloseTunnel();
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_open_tunnel_reason"), error?.Message ?? ""));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_open_tunnel_reason"), error?.Message ?? ""));
                 return;
             }
 
             if (isCancelled)
             {
                 CloseTunnel();
-                completion(TalsaRix.Localized("Sync_cancelled"));
+                completion(Localizer.Localized("Sync_cancelled"));
                 return;
             }
 
@@ -2144,7 +2144,7 @@ sealed class SyncJob
         }
         catch (SyncUnpassableTextException exception)
         {
-            failure = string.Format(TalsaRix.Localized("Sync_name_cannot_pass"), exception.Name, name);
+            failure = string.Format(Localizer.Localized("Sync_name_cannot_pass"), exception.Name, name);
             return null;
         }
     }
@@ -2153,7 +2153,7 @@ sealed class SyncJob
     {
         if (isCancelled)
         {
-            completion(TalsaRix.Localized("Sync_cancelled"));
+            completion(Localizer.Localized("Sync_cancelled"));
             return;
         }
 
@@ -2162,7 +2162,7 @@ sealed class SyncJob
             if (!WriteSecretFile(file))
             {
                 RemoveSecretFiles(invocation.SecretFiles);
-                completion(string.Format(TalsaRix.Localized("Sync_couldnt_write"), Path.GetFileName(file.Path)));
+                completion(string.Format(Localizer.Localized("Sync_couldnt_write"), Path.GetFileName(file.Path)));
                 return;
             }
         }
@@ -2197,11 +2197,11 @@ sealed class SyncJob
             }
             else if (status is int code)
             {
-                completion(string.Format(TalsaRix.Localized("Sync_exited_with_status"), name, code));
+                completion(string.Format(Localizer.Localized("Sync_exited_with_status"), name, code));
             }
             else
             {
-                completion(string.Format(TalsaRix.Localized("Sync_was_stopped"), name));
+                completion(string.Format(Localizer.Localized("Sync_was_stopped"), name));
             }
 
             NotifyCancelWaiters();
@@ -2340,12 +2340,12 @@ sealed class SyncJob
                 {
                     string sessions = string.Join(", ", backends.Select(backend => backend.Pid));
                     string key = terminate ? "Sync_asked_target_end_session" : "Sync_asked_target_cancel_session";
-                    Emit(string.Format(TalsaRix.Localized(key), sessions));
+                    Emit(string.Format(Localizer.Localized(key), sessions));
                 }
             }
             else
             {
-                Emit(TalsaRix.Localized("Sync_couldnt_ask_target_stop_session"));
+                Emit(Localizer.Localized("Sync_couldnt_ask_target_stop_session"));
             }
 
             then?.Invoke();
@@ -2393,7 +2393,7 @@ sealed class SyncJob
             if (backends == null)
             {
                 settleCompletion = null;
-                Emit(TalsaRix.Localized("Sync_couldnt_ask_target_session_ended"));
+                Emit(Localizer.Localized("Sync_couldnt_ask_target_session_ended"));
                 completion(null, new List<SyncInspector.RestoreBackend>());
                 return;
             }
@@ -2474,7 +2474,7 @@ sealed class SyncJob
                 if (!hasLoggedCancelHint && !isCancelled)
                 {
                     hasLoggedCancelHint = true;
-                    Emit(TalsaRix.Localized("Sync_cancel_stops_restore"));
+                    Emit(Localizer.Localized("Sync_cancel_stops_restore"));
                 }
             }
         }

@@ -33,11 +33,11 @@ internal static class SyncPlanner
         // An empty identity on both sides would compare equal, so identity is compared only when
         // the source has one.
         if (!string.IsNullOrEmpty(facts.Source.Identity) && facts.Source.Identity == facts.Target.Identity)
-            plan.Blockers.Add(new SyncIssue(TalsaRix.Localized("Sync_same_database")));
+            plan.Blockers.Add(new SyncIssue(Localizer.Localized("Sync_same_database")));
 
         if (facts.Source.Engine != facts.Target.Engine)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_engines_differ"), facts.Source.Engine.RawValue(), facts.Target.Engine.RawValue());
+            var message = string.Format(Localizer.Localized("Sync_engines_differ"), facts.Source.Engine.RawValue(), facts.Target.Engine.RawValue());
             plan.Blockers.Add(new SyncIssue(message));
             // With engines that differ, no step is planned: the plan holds only this blocker and
             // the two side lines, and the summary lists just those.
@@ -72,7 +72,7 @@ internal static class SyncPlanner
         // display only; the comparison uses the raw value.
         if (facts.SourceSizeBytes > input.FreeBytes)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_dump_space_local"), SyncFormat.Bytes(facts.SourceSizeBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
+            var message = string.Format(Localizer.Localized("Sync_dump_space_local"), SyncFormat.Bytes(facts.SourceSizeBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -179,13 +179,13 @@ internal static class SyncPlanner
         // than stopping at the first.
         if (source < OldestPostgreSQLSource)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_source_too_old"), source.ToString());
+            var message = string.Format(Localizer.Localized("Sync_pg_source_too_old"), source.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         if (target < OldestPostgreSQLTarget)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_target_too_old"), target.ToString());
+            var message = string.Format(Localizer.Localized("Sync_pg_target_too_old"), target.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -193,13 +193,13 @@ internal static class SyncPlanner
         // blocks.
         if (PostgreSQLRelease(target) < PostgreSQLRelease(source))
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_target_older"), target.ToString(), source.ToString());
+            var message = string.Format(Localizer.Localized("Sync_pg_target_older"), target.ToString(), source.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         if (source.Major > NewestPostgreSQLTools)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_source_too_new"), source.ToString(), NewestPostgreSQLTools);
+            var message = string.Format(Localizer.Localized("Sync_pg_source_too_new"), source.ToString(), NewestPostgreSQLTools);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -218,18 +218,18 @@ internal static class SyncPlanner
                 {
                     if (targetVersion != sourceVersion)
                     {
-                        var message = string.Format(TalsaRix.Localized("Sync_extension_version_differs"), name, sourceVersion, targetVersion);
+                        var message = string.Format(Localizer.Localized("Sync_extension_version_differs"), name, sourceVersion, targetVersion);
                         plan.Warnings.Add(new SyncIssue(message));
                     }
                 }
                 else if (facts.TargetIsNew)
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_extension_missing_new_target"), name, input.TargetDatabase, PostgreSQLIdentifier(name), input.SourceDatabase, input.TargetDatabase);
+                    var message = string.Format(Localizer.Localized("Sync_extension_missing_new_target"), name, input.TargetDatabase, PostgreSQLIdentifier(name), input.SourceDatabase, input.TargetDatabase);
                     plan.Blockers.Add(new SyncIssue(message));
                 }
                 else
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_extension_missing_target"), name, PostgreSQLIdentifier(name));
+                    var message = string.Format(Localizer.Localized("Sync_extension_missing_target"), name, PostgreSQLIdentifier(name));
                     plan.Blockers.Add(new SyncIssue(message));
                 }
             }
@@ -237,14 +237,14 @@ internal static class SyncPlanner
 
         if (facts.NewTargetMissing.Count > 0)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_new_target_missing"), NameList(facts.NewTargetMissing), input.TargetDatabase, input.SourceDatabase, input.TargetDatabase);
+            var message = string.Format(Localizer.Localized("Sync_new_target_missing"), NameList(facts.NewTargetMissing), input.TargetDatabase, input.SourceDatabase, input.TargetDatabase);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         // A target role without CREATEDB blocks the restore.
         if (facts.TargetRoleWithoutCreateDB is { } lacking)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_role_without_createdb"), lacking, input.TargetDatabase, input.TargetDatabase, input.SourceDatabase, input.TargetDatabase);
+            var message = string.Format(Localizer.Localized("Sync_role_without_createdb"), lacking, input.TargetDatabase, input.TargetDatabase, input.SourceDatabase, input.TargetDatabase);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -257,7 +257,7 @@ internal static class SyncPlanner
             var relations = facts.SourceRelationCount + facts.TargetRelationCount;
             if (relations > slots)
             {
-                var message = string.Format(TalsaRix.Localized("Sync_restore_lock_slots"), relations, slots);
+                var message = string.Format(Localizer.Localized("Sync_restore_lock_slots"), relations, slots);
                 plan.Blockers.Add(new SyncIssue(message));
             }
         }
@@ -271,7 +271,7 @@ internal static class SyncPlanner
         // its steps so the rest can be shown.
         if (!input.BundledTools.Contains(toolName))
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_tools_missing"), ToolVersion(toolName));
+            var message = string.Format(Localizer.Localized("Sync_pg_tools_missing"), ToolVersion(toolName));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -315,26 +315,26 @@ internal static class SyncPlanner
         // The host title is used only when both a host tool was picked and the host has a name;
         // otherwise the bundled wording shows.
         var dumpTitle = serverDumpTool is { } dumpHost && input.SourceHost?.Host is { } dumpHostName
-            ? string.Format(TalsaRix.Localized("Sync_step_dump_on_host"), input.SourceDatabase, dumpHost.Label, dumpHostName)
-            : string.Format(TalsaRix.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel("pg_dump", toolName), Place(input.SourceOverSSH));
+            ? string.Format(Localizer.Localized("Sync_step_dump_on_host"), input.SourceDatabase, dumpHost.Label, dumpHostName)
+            : string.Format(Localizer.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel("pg_dump", toolName), Place(input.SourceOverSSH));
         plan.Steps.Add(new SyncStep(SyncStepKind.Dump, SyncSide.Source, dumpTitle, dumpSpec));
         // Only a dump on the source host creates a file there that must be brought to the local
         // machine before the list step.
         if (hostTools.Dump is not null && input.SourceHost?.Host is { } sourceHostName)
-            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(TalsaRix.Localized("Sync_step_transfer_from"), sourceHostName)));
+            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(Localizer.Localized("Sync_step_transfer_from"), sourceHostName)));
 
-        var listTitle = string.Format(TalsaRix.Localized("Sync_step_list_dump"), ToolLabel("pg_restore", toolName), Place(false));
+        var listTitle = string.Format(Localizer.Localized("Sync_step_list_dump"), ToolLabel("pg_restore", toolName), Place(false));
         // The restore list is always made by the bundled pg_restore on the local machine
         // (Place(false)), even when the restore itself runs on a host.
         plan.Steps.Add(new SyncStep(SyncStepKind.MakeRestoreList, SyncSide.Target, listTitle, restoreSpec));
 
-        var restoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore"), input.TargetDatabase, ToolLabel("pg_restore", toolName), Place(input.TargetOverSSH));
+        var restoreTitle = string.Format(Localizer.Localized("Sync_step_restore"), input.TargetDatabase, ToolLabel("pg_restore", toolName), Place(input.TargetOverSSH));
         if (hostTools.Restore is { } restoreHost && input.TargetHost?.Host is { } targetHostName)
         {
             // A host restore needs the dump uploaded first. The upload carries the host spec so
             // the transfer knows the target tool and options.
-            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_transfer_to"), targetHostName), hostRestoreSpec));
-            var hostRestoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore_on_host"), input.TargetDatabase, restoreHost.Label, targetHostName);
+            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_transfer_to"), targetHostName), hostRestoreSpec));
+            var hostRestoreTitle = string.Format(Localizer.Localized("Sync_step_restore_on_host"), input.TargetDatabase, restoreHost.Label, targetHostName);
             // The restore step also carries the bundled spec and title, so the bundled tool can
             // take over from the host restore.
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, hostRestoreTitle, hostRestoreSpec, restoreSpec, restoreTitle));
@@ -346,7 +346,7 @@ internal static class SyncPlanner
 
         if (facts.ReapplyStatements.Count > 0)
         {
-            var reapplyTitle = string.Format(TalsaRix.Localized("Sync_step_reapply_grants"), input.TargetDatabase);
+            var reapplyTitle = string.Format(Localizer.Localized("Sync_step_reapply_grants"), input.TargetDatabase);
             plan.Steps.Add(new SyncStep(SyncStepKind.ReapplyGrants, SyncSide.Target, reapplyTitle));
         }
     }
@@ -359,15 +359,15 @@ internal static class SyncPlanner
     {
         var warnings = new List<SyncIssue>
         {
-            new(TalsaRix.Localized("Sync_warn_restore_locks")),
+            new(Localizer.Localized("Sync_warn_restore_locks")),
         };
         foreach (var transaction in facts.OpenTransactions)
             warnings.Add(new SyncIssue(transaction, SyncIssue.IssueWeight.Conflict));
 
         if (facts.ReapplyStatements.Count > 0)
-            warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_grants_put_back")));
+            warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_grants_put_back")));
         foreach (var statement in facts.NotReapplied)
-            warnings.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_warn_not_put_back"), statement), SyncIssue.IssueWeight.Loss));
+            warnings.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_warn_not_put_back"), statement), SyncIssue.IssueWeight.Loss));
 
         if (dumps)
         {
@@ -389,12 +389,12 @@ internal static class SyncPlanner
         var lines = new List<string>();
         var changes = spec.Options.Changes(spec.Engine, spec.IncludeRoutines);
         if (changes.Count > 0)
-            lines.Add(string.Format(TalsaRix.Localized("Sync_dump_options_line"), string.Join(" ", changes)));
+            lines.Add(string.Format(Localizer.Localized("Sync_dump_options_line"), string.Join(" ", changes)));
 
         var transfers = plan.Steps.Any(step => step.Kind is SyncStepKind.Download or SyncStepKind.Upload);
         // The compression line shows only when some step moves a file to or from a host.
         if (transfers && spec.Options.CompressesTransfersFor(spec.Engine))
-            lines.Add(TalsaRix.Localized("Sync_compression_transfer_line"));
+            lines.Add(Localizer.Localized("Sync_compression_transfer_line"));
         return lines;
     }
 
@@ -444,13 +444,13 @@ internal static class SyncPlanner
         options.SetFlags(used.Concat(others.Where(flag => !reserved.Contains(flag))).ToList(), engine);
 
         if (reserved.Count > 0)
-            plan.Warnings.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_flags_reserved"), string.Join(" ", reserved))));
+            plan.Warnings.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_flags_reserved"), string.Join(" ", reserved))));
         if (fileOnly.Count > 0)
-            plan.Warnings.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_flags_file_only"), string.Join(" ", fileOnly))));
+            plan.Warnings.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_flags_file_only"), string.Join(" ", fileOnly))));
         if (toolMajor is { } major2 && tooNew.Count > 0)
-            plan.Warnings.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_flags_too_new"), major2, string.Join(" ", tooNew))));
+            plan.Warnings.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_flags_too_new"), major2, string.Join(" ", tooNew))));
         if (targetMajor is { } target && tooNewForTarget.Count > 0)
-            plan.Warnings.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_flags_target_too_old"), target, string.Join(" ", tooNewForTarget))));
+            plan.Warnings.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_flags_target_too_old"), target, string.Join(" ", tooNewForTarget))));
         // Replaced tables only exist when copying, so a dump to a file gets no loss lines.
         if (!toFile && engine == SyncEngine.PostgreSQL && input.Facts.ReplacedTables.Count > 0)
         {
@@ -475,7 +475,7 @@ internal static class SyncPlanner
     {
         var issues = new List<SyncIssue>();
         if (facts.NewTargetEncoding is { } created)
-            issues.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_new_target_encoding"), target, created)));
+            issues.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_new_target_encoding"), target, created)));
 
         var source = facts.SourceEncoding;
         var receiving = facts.TargetEncoding;
@@ -483,7 +483,7 @@ internal static class SyncPlanner
             return issues;
 
         // The receiving encoding is passed twice because the message names it in two places.
-        var message = string.Format(TalsaRix.Localized("Sync_encodings_differ"), source, receiving, receiving);
+        var message = string.Format(Localizer.Localized("Sync_encodings_differ"), source, receiving, receiving);
         issues.Add(new SyncIssue(message, SyncIssue.IssueWeight.Caution));
         return issues;
     }
@@ -494,15 +494,15 @@ internal static class SyncPlanner
         switch (flag)
         {
             case "--no-comments":
-                return TalsaRix.Localized("Sync_loss_no_comments");
+                return Localizer.Localized("Sync_loss_no_comments");
             case "--no-policies":
-                return TalsaRix.Localized("Sync_loss_no_policies");
+                return Localizer.Localized("Sync_loss_no_policies");
             case "--no-publications" when wholeDatabase:
-                return TalsaRix.Localized("Sync_loss_no_publications");
+                return Localizer.Localized("Sync_loss_no_publications");
             case "--no-security-labels":
-                return TalsaRix.Localized("Sync_loss_no_security_labels");
+                return Localizer.Localized("Sync_loss_no_security_labels");
             case "--no-unlogged-table-data":
-                return TalsaRix.Localized("Sync_loss_no_unlogged_table_data");
+                return Localizer.Localized("Sync_loss_no_unlogged_table_data");
             default:
                 return null;
         }
@@ -510,12 +510,12 @@ internal static class SyncPlanner
 
     private static string MySQLLockingWarning(SyncDumpOptions options) => options.Locking switch
     {
-        SyncDumpOptions.LockingMode.Tables => TalsaRix.Localized("Sync_warn_lock_tables"),
-        SyncDumpOptions.LockingMode.AllTables => TalsaRix.Localized("Sync_warn_lock_all_tables"),
+        SyncDumpOptions.LockingMode.Tables => Localizer.Localized("Sync_warn_lock_tables"),
+        SyncDumpOptions.LockingMode.AllTables => Localizer.Localized("Sync_warn_lock_all_tables"),
         _ => null,
     };
 
-    private static string DumpLockWarning => TalsaRix.Localized("Sync_warn_pg_dump_locks");
+    private static string DumpLockWarning => Localizer.Localized("Sync_warn_pg_dump_locks");
 
     /// <summary>An identifier as psql reads it back unchanged: lower-case words by the bare rule SQL command words use, every other name double-quoted with inner quotes doubled.</summary>
     private static string PostgreSQLIdentifier(string name)
@@ -549,7 +549,7 @@ internal static class SyncPlanner
         // patch release behind.
         if (facts.Target.Version < facts.Source.Version)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_mysql_target_older"), facts.Target.Engine.RawValue(), facts.Target.Version.ToString(), facts.Source.Version.ToString());
+            var message = string.Format(Localizer.Localized("Sync_mysql_target_older"), facts.Target.Engine.RawValue(), facts.Target.Version.ToString(), facts.Source.Version.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -624,13 +624,13 @@ internal static class SyncPlanner
                 };
                 AddHostNote(targetHostDump.Reason, "mysqldump", targetDumpTool, plan);
                 var backupTitle = targetHostDump.Tool is { } targetDump && input.TargetHost?.Host is { } backupHostName
-                    ? string.Format(TalsaRix.Localized("Sync_step_backup_on_host"), input.TargetDatabase, targetDump.Label, backupHostName)
-                    : string.Format(TalsaRix.Localized("Sync_step_backup"), input.TargetDatabase, ToolLabel("mysqldump", targetDumpTool), Place(input.TargetOverSSH));
+                    ? string.Format(Localizer.Localized("Sync_step_backup_on_host"), input.TargetDatabase, targetDump.Label, backupHostName)
+                    : string.Format(Localizer.Localized("Sync_step_backup"), input.TargetDatabase, ToolLabel("mysqldump", targetDumpTool), Place(input.TargetOverSSH));
                 // The backup step comes before the source dump, so the target is saved before
                 // anything reaches it.
                 plan.Steps.Add(new SyncStep(SyncStepKind.BackUpTarget, SyncSide.Target, backupTitle, backupSpec));
                 if (targetHostDump.Tool is not null && input.TargetHost?.Host is { } targetHost)
-                    plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_download_backup"), targetHost)));
+                    plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_download_backup"), targetHost)));
             }
         }
 
@@ -657,12 +657,12 @@ internal static class SyncPlanner
         AddHostNote(clientReason, "mysql", tool, plan);
 
         var dumpTitle = hostDump.Tool is { } host && input.SourceHost?.Host is { } hostName
-            ? string.Format(TalsaRix.Localized("Sync_step_dump_on_host"), input.SourceDatabase, host.Label, hostName)
-            : string.Format(TalsaRix.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel("mysqldump", dumpTool), Place(input.SourceOverSSH));
+            ? string.Format(Localizer.Localized("Sync_step_dump_on_host"), input.SourceDatabase, host.Label, hostName)
+            : string.Format(Localizer.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel("mysqldump", dumpTool), Place(input.SourceOverSSH));
         plan.Steps.Add(new SyncStep(SyncStepKind.Dump, SyncSide.Source, dumpTitle, spec));
         if (hostDump.Tool is not null && input.SourceHost?.Host is { } sourceHost)
-            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(TalsaRix.Localized("Sync_step_transfer_from"), sourceHost)));
-        var checkTitle = string.Format(TalsaRix.Localized("Sync_step_check_dump"), input.SourceDatabase, Place(false));
+            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(Localizer.Localized("Sync_step_transfer_from"), sourceHost)));
+        var checkTitle = string.Format(Localizer.Localized("Sync_step_check_dump"), input.SourceDatabase, Place(false));
         // The dump is checked locally after any download and before the restore.
         plan.Steps.Add(new SyncStep(SyncStepKind.CheckDump, SyncSide.Source, checkTitle));
 
@@ -676,7 +676,7 @@ internal static class SyncPlanner
             SetGTIDPurgedOff = false,
             ColumnStatisticsOff = false,
         };
-        var restoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore"), input.TargetDatabase, ToolLabel("mysql", tool), Place(input.TargetOverSSH));
+        var restoreTitle = string.Format(Localizer.Localized("Sync_step_restore"), input.TargetDatabase, ToolLabel("mysql", tool), Place(input.TargetOverSSH));
         // The source host note is added only when a host dump will produce a file to transfer.
         if (hostDump.Tool is not null)
             AddCompressionNote(input, input.SourceHost, plan);
@@ -687,8 +687,8 @@ internal static class SyncPlanner
             // restore spec keeps default options.
             uploadedClientSpec.Options.CompressesTransfers = input.DumpOptions.CompressesTransfers;
             AddCompressionNote(input, input.TargetHost, plan);
-            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_transfer_to"), targetHostName), uploadedClientSpec));
-            var hostRestoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore_on_host"), input.TargetDatabase, restoreHost.Label, targetHostName);
+            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_transfer_to"), targetHostName), uploadedClientSpec));
+            var hostRestoreTitle = string.Format(Localizer.Localized("Sync_step_restore_on_host"), input.TargetDatabase, restoreHost.Label, targetHostName);
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, hostRestoreTitle, uploadedClientSpec, reducedSpec, restoreTitle));
         }
         else
@@ -696,22 +696,22 @@ internal static class SyncPlanner
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, restoreTitle, reducedSpec));
         }
 
-        plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_mysql_no_transaction")));
+        plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_mysql_no_transaction")));
         var dumped = input.DumpOptions;
         // Routine definers matter only when routines and triggers go into the dump; table definers
         // always do.
         if (facts.SourceHasDefiners || (dumped.IncludesRoutinesAndTriggers && facts.SourceRoutinesHaveDefiners))
-            plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_source_definers")));
+            plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_source_definers")));
         if (dumped.IncludesEvents && wholeDatabase)
         {
-            plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_event_privilege")));
+            plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_event_privilege")));
             if (facts.SourceEventsHaveDefiners)
-                plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_event_definers")));
+                plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_event_definers")));
         }
 
         // Without routines and triggers in the dump, replaced tables that have triggers lose them.
         if (!dumped.IncludesRoutinesAndTriggers && facts.ReplacedTablesHaveTriggers)
-            plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_triggers_dropped"), SyncIssue.IssueWeight.Loss));
+            plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_triggers_dropped"), SyncIssue.IssueWeight.Loss));
     }
 
     private static (bool NoGtidPurged, bool NoColumnStatistics, bool SetNames) MySQLDumpFlags(SyncServerFacts server, SyncHostTool tool)
@@ -741,7 +741,7 @@ internal static class SyncPlanner
         {
             if (!input.BundledTools.Contains(tool))
             {
-                var message = string.Format(TalsaRix.Localized(key), ToolVersion(tool));
+                var message = string.Format(Localizer.Localized(key), ToolVersion(tool));
                 plan.Blockers.Add(new SyncIssue(message));
             }
         }
@@ -792,15 +792,15 @@ internal static class SyncPlanner
                 // reason. The file and non-file messages differ only in whether they name the
                 // source or the target release.
                 if (all.Count == 0)
-                    dumpReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_dump"), sourceInfo.Host);
+                    dumpReason = string.Format(Localizer.Localized("Sync_host_no_pg_dump"), sourceInfo.Host);
                 else if (newEnough.Count > 0 && releases.Count == 0)
-                    dumpReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_dump_10"), sourceInfo.Host);
+                    dumpReason = string.Format(Localizer.Localized("Sync_host_no_pg_dump_10"), sourceInfo.Host);
                 else if (fitting.Count == 0 && narrow && releases.Count > 0 && releases.All(tool => tool.Version.Major > 16) && toFile)
-                    dumpReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_dump_16_file"), sourceInfo.Host, sourceRelease);
+                    dumpReason = string.Format(Localizer.Localized("Sync_host_no_pg_dump_16_file"), sourceInfo.Host, sourceRelease);
                 else if (fitting.Count == 0 && narrow && releases.Count > 0 && releases.All(tool => tool.Version.Major > 16))
-                    dumpReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_dump_16"), sourceInfo.Host, targetRelease);
+                    dumpReason = string.Format(Localizer.Localized("Sync_host_no_pg_dump_16"), sourceInfo.Host, targetRelease);
                 else if (fitting.Count == 0)
-                    dumpReason = string.Format(TalsaRix.Localized("Sync_host_no_fitting_pg_dump"), sourceInfo.Host, sourceRelease);
+                    dumpReason = string.Format(Localizer.Localized("Sync_host_no_fitting_pg_dump"), sourceInfo.Host, sourceRelease);
                 else if (SpaceReason(probe, sourceInfo.Host, sourceSize) is { } reason)
                     dumpReason = reason;
                 else
@@ -824,11 +824,11 @@ internal static class SyncPlanner
                 var newEnough = all.Where(tool => PostgreSQLRelease(tool.Version) >= new SyncVersion(9, 4)).ToList();
                 var fitting = newEnough.Where(tool => !narrow || tool.Version.Major <= 16).ToList();
                 if (all.Count == 0)
-                    restoreReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_restore"), targetInfo.Host);
+                    restoreReason = string.Format(Localizer.Localized("Sync_host_no_pg_restore"), targetInfo.Host);
                 else if (newEnough.Count == 0)
-                    restoreReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_restore_94"), targetInfo.Host);
+                    restoreReason = string.Format(Localizer.Localized("Sync_host_no_pg_restore_94"), targetInfo.Host);
                 else if (fitting.Count == 0)
-                    restoreReason = string.Format(TalsaRix.Localized("Sync_host_no_pg_restore_16"), targetInfo.Host, targetRelease);
+                    restoreReason = string.Format(Localizer.Localized("Sync_host_no_pg_restore_16"), targetInfo.Host, targetRelease);
                 else
                     restores = fitting;
             }
@@ -843,9 +843,9 @@ internal static class SyncPlanner
             // The "older" wording is chosen when some host restore ranks high enough on archive
             // and was therefore refused only by the narrow-target major rule.
             if (narrow && restores.Any(tool => PostgreSQLArchive(tool.Version.Major) >= PostgreSQLArchive(dumpMajor)))
-                return string.Format(TalsaRix.Localized("Sync_host_pg_restore_older"), targetHost?.Host ?? "", dump, targetRelease);
+                return string.Format(Localizer.Localized("Sync_host_pg_restore_older"), targetHost?.Host ?? "", dump, targetRelease);
 
-            return string.Format(TalsaRix.Localized("Sync_host_pg_restore_unreadable"), targetHost?.Host ?? "", dump);
+            return string.Format(Localizer.Localized("Sync_host_pg_restore_unreadable"), targetHost?.Host ?? "", dump);
         }
 
         // Preference order: a host dump and a host restore that reads it, then a host dump the
@@ -902,7 +902,7 @@ internal static class SyncPlanner
         var binary = role == SyncHostToolRole.MySQLDump ? server.Engine == SyncEngine.MariaDB ? "mariadb-dump" : "mysqldump" : server.Engine == SyncEngine.MariaDB ? "mariadb" : "mysql";
         var all = HostTools(probe, role, server.Engine);
         if (all.Count == 0)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_tool"), engine, binary, info.Host));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_tool"), engine, binary, info.Host));
 
         // A host tool must be at least the server's version, compared in full.
         var fitting = all.Where(tool => tool.Version >= server.Version).ToList();
@@ -912,13 +912,13 @@ internal static class SyncPlanner
             fitting = fitting.Where(tool => tool.Vendor != SyncEngine.MySQL || tool.Version.Major < 8 || IsRelease(tool, [8, 2])).ToList();
 
         if (fitting.Count == 0)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_fitting_tool"), engine, binary, info.Host, engine, server.Version.ToString()));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_fitting_tool"), engine, binary, info.Host, engine, server.Version.ToString()));
 
         // Among the fitting tools, MariaDB tools always qualify and MySQL tools need 5.7.11 or
         // later. Tools are newest first, so the newest qualifying one wins.
         var held = fitting.FirstOrDefault(tool => tool.Vendor == SyncEngine.MariaDB || IsRelease(tool, [5, 7, 11]));
         if (held is null)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_tool_5711"), engine, binary, info.Host));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_tool_5711"), engine, binary, info.Host));
 
         // Space is checked last, so a missing or too old tool is reported before lack of room.
         if (neededBytes is { } needed && SpaceReason(probe, info.Host, needed) is { } reason)
@@ -986,16 +986,16 @@ internal static class SyncPlanner
     {
         // Unknown free space passes; only a known shortfall gives a reason.
         if (probe.FreeBytes is { } free && free < needed)
-            return string.Format(TalsaRix.Localized("Sync_host_no_space"), probe.TempFolder, host, SyncFormat.Bytes(needed), SyncFormat.Bytes(Math.Max(free, 0)));
+            return string.Format(Localizer.Localized("Sync_host_no_space"), probe.TempFolder, host, SyncFormat.Bytes(needed), SyncFormat.Bytes(Math.Max(free, 0)));
 
         return null;
     }
 
     /// <summary>A host tool's fallback sentence for the plan screen: the reason, and the bundled tool that runs instead.</summary>
-    public static string FallbackSentence(string reason, string binary, string tool) => string.Format(TalsaRix.Localized("Sync_host_fallback"), reason, ToolLabel(binary, tool));
+    public static string FallbackSentence(string reason, string binary, string tool) => string.Format(Localizer.Localized("Sync_host_fallback"), reason, ToolLabel(binary, tool));
 
     /// <summary>The sentence for a host that has no compressor for transfers.</summary>
-    public static string NoCompressorSentence(string host) => string.Format(TalsaRix.Localized("Sync_host_no_gzip"), host);
+    public static string NoCompressorSentence(string host) => string.Format(Localizer.Localized("Sync_host_no_gzip"), host);
 
     /// <summary>Notes once that a probed host has no compressor for transfers the options want compressed.</summary>
     private static void AddCompressionNote(SyncPlanInput input, SyncHostInfo host, SyncPlan plan)
@@ -1026,7 +1026,7 @@ internal static class SyncPlanner
     }
 
     /// <summary>The message for a file that holds plain SQL.</summary>
-    public static string PlainSQLMessage(string name) => string.Format(TalsaRix.Localized("Sync_file_plain_sql"), name);
+    public static string PlainSQLMessage(string name) => string.Format(Localizer.Localized("Sync_file_plain_sql"), name);
 
     /// <summary>The plan for loading a dump the operator has on disk: what the file holds against the target, the steps its kind calls for, and the source side's lines speaking of the file instead of the database.</summary>
     private static SyncPlan PlanRestoreFile(SyncPlanInput input, SyncDumpFileFacts file)
@@ -1048,14 +1048,14 @@ internal static class SyncPlanner
                     plan.Blockers.Add(new SyncIssue(PlainSQLMessage(file.Name)));
                 else
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_file_pg_text_wrong_target"), file.Name, engine.RawValue());
+                    var message = string.Format(Localizer.Localized("Sync_file_pg_text_wrong_target"), file.Name, engine.RawValue());
                     plan.Blockers.Add(new SyncIssue(message));
                 }
                 break;
             case SyncDumpFormat.FormatKind.PostgreSQLArchive:
                 if (engine != SyncEngine.PostgreSQL)
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_file_pg_archive_wrong_target"), file.Name, engine.RawValue());
+                    var message = string.Format(Localizer.Localized("Sync_file_pg_archive_wrong_target"), file.Name, engine.RawValue());
                     plan.Blockers.Add(new SyncIssue(message));
                 }
                 else
@@ -1072,7 +1072,7 @@ internal static class SyncPlanner
                 {
                     if (file.Engine is { } other && other.IsMySQLFamily())
                     {
-                        var message = string.Format(TalsaRix.Localized("Sync_file_mysql_wrong_target"), file.Name, other.RawValue(), engine.RawValue());
+                        var message = string.Format(Localizer.Localized("Sync_file_mysql_wrong_target"), file.Name, other.RawValue(), engine.RawValue());
                         plan.Blockers.Add(new SyncIssue(message));
                     }
                     else
@@ -1110,7 +1110,7 @@ internal static class SyncPlanner
         // local space.
         if (file.IsGzip && file.DecompressedBytes > input.FreeBytes)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_decompress_space_local"), file.Name, SyncFormat.Bytes(file.DecompressedBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
+            var message = string.Format(Localizer.Localized("Sync_decompress_space_local"), file.Name, SyncFormat.Bytes(file.DecompressedBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1139,7 +1139,7 @@ internal static class SyncPlanner
         // A file restore cannot compare dumped columns with the target, so any replaced table
         // warns.
         if (plan.Replaced.Count > 0)
-            plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_file_not_compared"), SyncIssue.IssueWeight.Caution));
+            plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_file_not_compared"), SyncIssue.IssueWeight.Caution));
         plan.Sides = FileSideLines(input, file);
         // File restores take no dump option lines, as no dump runs.
         plan.Summary = plan.Sides.Concat(plan.HostNotes).Concat(plan.Steps.Select(step => step.Title)).ToList();
@@ -1152,7 +1152,7 @@ internal static class SyncPlanner
         if (!file.IsGzip)
             return;
 
-        var title = string.Format(TalsaRix.Localized("Sync_step_decompress"), file.Name, Place(false));
+        var title = string.Format(Localizer.Localized("Sync_step_decompress"), file.Name, Place(false));
         // Decompression is added before the list and restore steps, so they read the unpacked
         // file.
         plan.Steps.Add(new SyncStep(SyncStepKind.Decompress, SyncSide.Source, title));
@@ -1164,14 +1164,14 @@ internal static class SyncPlanner
         var target = facts.Target.Version;
         if (target < OldestPostgreSQLTarget)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_target_too_old"), target.ToString());
+            var message = string.Format(Localizer.Localized("Sync_pg_target_too_old"), target.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         // A file without a recorded server version skips this check.
         if (file.ServerVersion is { } source && PostgreSQLRelease(target) < PostgreSQLRelease(source))
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_target_older_file"), target.ToString(), source.ToString(), file.Name);
+            var message = string.Format(Localizer.Localized("Sync_pg_target_older_file"), target.ToString(), source.ToString(), file.Name);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1183,21 +1183,21 @@ internal static class SyncPlanner
         // only feeds the host tool search.
         var archive = file.ArchiveVersion.GetValueOrDefault();
         if (file.ArchiveVersion is null)
-            plan.Blockers.Add(new SyncIssue(string.Format(TalsaRix.Localized("Sync_file_no_archive_version"), file.Name)));
+            plan.Blockers.Add(new SyncIssue(string.Format(Localizer.Localized("Sync_file_no_archive_version"), file.Name)));
         else if (archive > toolArchive && target.Major <= 16)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_file_archive_needs_16"), file.Name, archive, target.ToString());
+            var message = string.Format(Localizer.Localized("Sync_file_archive_needs_16"), file.Name, archive, target.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
         else if (archive > toolArchive)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_file_archive_too_new"), file.Name, archive, ToolVersion(toolName));
+            var message = string.Format(Localizer.Localized("Sync_file_archive_too_new"), file.Name, archive, ToolVersion(toolName));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         if (!input.BundledTools.Contains(toolName))
         {
-            var message = string.Format(TalsaRix.Localized("Sync_pg_restore_missing"), ToolVersion(toolName));
+            var message = string.Format(Localizer.Localized("Sync_pg_restore_missing"), ToolVersion(toolName));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1210,12 +1210,12 @@ internal static class SyncPlanner
 
             if (facts.TargetIsNew)
             {
-                var message = string.Format(TalsaRix.Localized("Sync_file_extension_missing_new_target"), file.Name, extension, input.TargetDatabase, PostgreSQLIdentifier(extension), file.Name, input.TargetDatabase);
+                var message = string.Format(Localizer.Localized("Sync_file_extension_missing_new_target"), file.Name, extension, input.TargetDatabase, PostgreSQLIdentifier(extension), file.Name, input.TargetDatabase);
                 plan.Blockers.Add(new SyncIssue(message));
             }
             else
             {
-                var message = string.Format(TalsaRix.Localized("Sync_file_extension_missing_target"), file.Name, extension, PostgreSQLIdentifier(extension));
+                var message = string.Format(Localizer.Localized("Sync_file_extension_missing_target"), file.Name, extension, PostgreSQLIdentifier(extension));
                 plan.Blockers.Add(new SyncIssue(message));
             }
         }
@@ -1223,7 +1223,7 @@ internal static class SyncPlanner
         // A target role without CREATEDB blocks the restore.
         if (facts.TargetRoleWithoutCreateDB is { } lacking)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_role_without_createdb"), lacking, input.TargetDatabase, input.TargetDatabase, file.Name, input.TargetDatabase);
+            var message = string.Format(Localizer.Localized("Sync_role_without_createdb"), lacking, input.TargetDatabase, input.TargetDatabase, file.Name, input.TargetDatabase);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1235,7 +1235,7 @@ internal static class SyncPlanner
             var relations = facts.SourceRelationCount + facts.TargetRelationCount;
             if (relations > slots)
             {
-                var message = string.Format(TalsaRix.Localized("Sync_restore_lock_slots"), relations, slots);
+                var message = string.Format(Localizer.Localized("Sync_restore_lock_slots"), relations, slots);
                 plan.Blockers.Add(new SyncIssue(message));
             }
         }
@@ -1259,14 +1259,14 @@ internal static class SyncPlanner
         var tocHostSpec = tocSpec with { Host = fileHostTool, Options = tocSpec.Options.Clone() };
         AddHostNote(fileReason, "pg_restore", toolName, plan);
         AddDecompress(file, plan);
-        var listTitle = string.Format(TalsaRix.Localized("Sync_step_list_dump"), ToolLabel("pg_restore", toolName), Place(false));
+        var listTitle = string.Format(Localizer.Localized("Sync_step_list_dump"), ToolLabel("pg_restore", toolName), Place(false));
         // The restore list is made by the bundled pg_restore whether or not a host restores.
         plan.Steps.Add(new SyncStep(SyncStepKind.MakeRestoreList, SyncSide.Target, listTitle, tocSpec));
-        var restoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore_file"), file.Name, input.TargetDatabase, ToolLabel("pg_restore", toolName), Place(input.TargetOverSSH));
+        var restoreTitle = string.Format(Localizer.Localized("Sync_step_restore_file"), file.Name, input.TargetDatabase, ToolLabel("pg_restore", toolName), Place(input.TargetOverSSH));
         if (fileHostTool is not null && input.TargetHost?.Host is { } targetHost)
         {
-            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_upload_file"), file.Name, targetHost), tocHostSpec));
-            var hostTitle = string.Format(TalsaRix.Localized("Sync_step_restore_file_on_host"), file.Name, input.TargetDatabase, fileHostTool.Label, targetHost);
+            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_upload_file"), file.Name, targetHost), tocHostSpec));
+            var hostTitle = string.Format(Localizer.Localized("Sync_step_restore_file_on_host"), file.Name, input.TargetDatabase, fileHostTool.Label, targetHost);
             // The host restore carries the bundled spec and title so the bundled tool can take
             // over.
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, hostTitle, tocHostSpec, tocSpec, restoreTitle));
@@ -1276,7 +1276,7 @@ internal static class SyncPlanner
 
         if (facts.ReapplyStatements.Count > 0)
         {
-            var reapplyTitle = string.Format(TalsaRix.Localized("Sync_step_reapply_grants"), input.TargetDatabase);
+            var reapplyTitle = string.Format(Localizer.Localized("Sync_step_reapply_grants"), input.TargetDatabase);
             plan.Steps.Add(new SyncStep(SyncStepKind.ReapplyGrants, SyncSide.Target, reapplyTitle));
         }
     }
@@ -1299,13 +1299,13 @@ internal static class SyncPlanner
         var newEnough = all.Where(tool => PostgreSQLRelease(tool.Version) >= new SyncVersion(9, 4)).ToList();
         var fitting = newEnough.Where(tool => !narrow || tool.Version.Major <= 16).ToList();
         if (all.Count == 0)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_pg_restore"), info.Host));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_pg_restore"), info.Host));
 
         if (newEnough.Count == 0)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_pg_restore_94"), info.Host));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_pg_restore_94"), info.Host));
 
         if (fitting.Count == 0)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_no_pg_restore_16"), info.Host, targetRelease));
+            return (null, string.Format(Localizer.Localized("Sync_host_no_pg_restore_16"), info.Host, targetRelease));
 
         var tool = fitting.Where(candidate =>
         {
@@ -1320,7 +1320,7 @@ internal static class SyncPlanner
             return true;
         }).FirstOrDefault();
         if (tool is null)
-            return (null, string.Format(TalsaRix.Localized("Sync_host_pg_restore_archive"), info.Host, archive));
+            return (null, string.Format(Localizer.Localized("Sync_host_pg_restore_archive"), info.Host, archive));
 
         return (tool, null);
     }
@@ -1332,7 +1332,7 @@ internal static class SyncPlanner
         // target.
         if (file.OtherDatabases.Count > 0)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_file_other_databases"), file.Name, NameList(file.OtherDatabases), input.TargetDatabase);
+            var message = string.Format(Localizer.Localized("Sync_file_other_databases"), file.Name, NameList(file.OtherDatabases), input.TargetDatabase);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1340,18 +1340,18 @@ internal static class SyncPlanner
         // are not compared.
         if (file.Engine is { } engine && engine != facts.Target.Engine)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_file_other_vendor"), file.Name, engine.RawValue(), facts.Target.Engine.RawValue());
+            var message = string.Format(Localizer.Localized("Sync_file_other_vendor"), file.Name, engine.RawValue(), facts.Target.Engine.RawValue());
             plan.Warnings.Add(new SyncIssue(message));
         }
         else if (file.ServerVersion is { } server && facts.Target.Version < server)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_mysql_target_older_file"), facts.Target.Engine.RawValue(), facts.Target.Version.ToString(), server.ToString(), file.Name);
+            var message = string.Format(Localizer.Localized("Sync_mysql_target_older_file"), facts.Target.Engine.RawValue(), facts.Target.Version.ToString(), server.ToString(), file.Name);
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         if (!file.IsComplete)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_file_incomplete"), file.Name);
+            var message = string.Format(Localizer.Localized("Sync_file_incomplete"), file.Name);
             // An unattended run cannot ask about a truncated file, so it blocks; with the operator
             // present it is only a caution.
             if (input.IsUnattended)
@@ -1391,11 +1391,11 @@ internal static class SyncPlanner
             };
             AddHostNote(targetHostDump.Reason, "mysqldump", dumpTool, plan);
             var backupTitle = targetHostDump.Tool is { } targetDump && input.TargetHost?.Host is { } backupHostName
-                ? string.Format(TalsaRix.Localized("Sync_step_backup_on_host"), input.TargetDatabase, targetDump.Label, backupHostName)
-                : string.Format(TalsaRix.Localized("Sync_step_backup"), input.TargetDatabase, ToolLabel("mysqldump", dumpTool), Place(input.TargetOverSSH));
+                ? string.Format(Localizer.Localized("Sync_step_backup_on_host"), input.TargetDatabase, targetDump.Label, backupHostName)
+                : string.Format(Localizer.Localized("Sync_step_backup"), input.TargetDatabase, ToolLabel("mysqldump", dumpTool), Place(input.TargetOverSSH));
             plan.Steps.Add(new SyncStep(SyncStepKind.BackUpTarget, SyncSide.Target, backupTitle, backupSpec));
             if (targetHostDump.Tool is not null && input.TargetHost?.Host is { } targetHost)
-                plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_download_backup"), targetHost)));
+                plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_download_backup"), targetHost)));
         }
 
         // A sandbox line is copied out locally unless the host client is a MariaDB tool that reads
@@ -1405,7 +1405,7 @@ internal static class SyncPlanner
         // unpacked locally, and so is a file that already lies on the work volume.
         if (file.StartsWithSandboxLine && !file.IsGzip && !input.SourceFileOnWorkVolume && copiesFile && file.Size > input.FreeBytes)
         {
-            var size = string.Format(TalsaRix.Localized("Sync_file_sandbox_copy_space"), file.Name, SyncFormat.Bytes(file.Size), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
+            var size = string.Format(Localizer.Localized("Sync_file_sandbox_copy_space"), file.Name, SyncFormat.Bytes(file.Size), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
             plan.Blockers.Add(new SyncIssue(size));
         }
 
@@ -1421,12 +1421,12 @@ internal static class SyncPlanner
             SetGTIDPurgedOff = false,
             ColumnStatisticsOff = false,
         };
-        var restoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore_file"), file.Name, input.TargetDatabase, ToolLabel("mysql", tool), Place(input.TargetOverSSH));
+        var restoreTitle = string.Format(Localizer.Localized("Sync_step_restore_file"), file.Name, input.TargetDatabase, ToolLabel("mysql", tool), Place(input.TargetOverSSH));
         if (clientHost is { } restoreHost && input.TargetHost?.Host is { } targetHostName)
         {
             var uploadSpec = restoreSpec with { Host = clientHost, Options = restoreSpec.Options.Clone() };
-            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(TalsaRix.Localized("Sync_step_upload_file"), file.Name, targetHostName), uploadSpec));
-            var hostRestoreTitle = string.Format(TalsaRix.Localized("Sync_step_restore_file_on_host"), file.Name, input.TargetDatabase, restoreHost.Label, targetHostName);
+            plan.Steps.Add(new SyncStep(SyncStepKind.Upload, SyncSide.Target, string.Format(Localizer.Localized("Sync_step_upload_file"), file.Name, targetHostName), uploadSpec));
+            var hostRestoreTitle = string.Format(Localizer.Localized("Sync_step_restore_file_on_host"), file.Name, input.TargetDatabase, restoreHost.Label, targetHostName);
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, hostRestoreTitle, uploadSpec, restoreSpec, restoreTitle));
         }
         else
@@ -1434,11 +1434,11 @@ internal static class SyncPlanner
             plan.Steps.Add(new SyncStep(SyncStepKind.Restore, SyncSide.Target, restoreTitle, restoreSpec));
         }
 
-        plan.Warnings.Add(new SyncIssue(TalsaRix.Localized("Sync_warn_mysql_no_transaction")));
+        plan.Warnings.Add(new SyncIssue(Localizer.Localized("Sync_warn_mysql_no_transaction")));
         // Definers from the source facts are worded as the file's definers here.
         if (facts.SourceHasDefiners)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_warn_file_definers"), file.Name);
+            var message = string.Format(Localizer.Localized("Sync_warn_file_definers"), file.Name);
             plan.Warnings.Add(new SyncIssue(message));
         }
     }
@@ -1453,13 +1453,13 @@ internal static class SyncPlanner
             case SyncEngine.PostgreSQL:
                 if (sourceVersion < OldestPostgreSQLSource)
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_pg_source_too_old"), sourceVersion.ToString());
+                    var message = string.Format(Localizer.Localized("Sync_pg_source_too_old"), sourceVersion.ToString());
                     plan.Blockers.Add(new SyncIssue(message));
                 }
 
                 if (sourceVersion.Major > NewestPostgreSQLTools)
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_pg_source_too_new"), sourceVersion.ToString(), NewestPostgreSQLTools);
+                    var message = string.Format(Localizer.Localized("Sync_pg_source_too_new"), sourceVersion.ToString(), NewestPostgreSQLTools);
                     plan.Blockers.Add(new SyncIssue(message));
                 }
 
@@ -1468,7 +1468,7 @@ internal static class SyncPlanner
                 var toolName = sourceVersion.Major <= 16 ? "pg_16.1" : "pg_18.1";
                 if (!input.BundledTools.Contains(toolName))
                 {
-                    var message = string.Format(TalsaRix.Localized("Sync_pg_dump_missing"), ToolVersion(toolName));
+                    var message = string.Format(Localizer.Localized("Sync_pg_dump_missing"), ToolVersion(toolName));
                     plan.Blockers.Add(new SyncIssue(message));
                 }
 
@@ -1533,26 +1533,26 @@ internal static class SyncPlanner
                 if (mysqlHostTool.Tool is not null)
                     AddCompressionNote(input, input.SourceHost, plan);
                 AddDumpSteps(input, mysqlDumpSpec, "mysqldump", plan);
-                var checkTitle = string.Format(TalsaRix.Localized("Sync_step_check_dump"), input.SourceDatabase, Place(false));
+                var checkTitle = string.Format(Localizer.Localized("Sync_step_check_dump"), input.SourceDatabase, Place(false));
                 // The MySQL dump is checked after any download, before it is saved.
                 plan.Steps.Add(new SyncStep(SyncStepKind.CheckDump, SyncSide.Source, checkTitle));
                 break;
         }
 
         var path = DisplayPath(target.FilePath);
-        var saveTitle = string.Format(TalsaRix.Localized("Sync_step_save_file"), path);
+        var saveTitle = string.Format(Localizer.Localized("Sync_step_save_file"), path);
         // Saving is always the last step, after the dump and any download.
         plan.Steps.Add(new SyncStep(SyncStepKind.SaveFile, SyncSide.Target, saveTitle));
         if (!target.IsWritable)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_folder_not_writable"), DisplayPath(target.Folder));
+            var message = string.Format(Localizer.Localized("Sync_folder_not_writable"), DisplayPath(target.Folder));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
         // The chosen folder must hold the whole dump.
         if (facts.SourceSizeBytes > target.FreeBytes)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_dump_space_folder"), SyncFormat.Bytes(facts.SourceSizeBytes), DisplayPath(target.Folder), SyncFormat.Bytes(Math.Max(target.FreeBytes, 0)));
+            var message = string.Format(Localizer.Localized("Sync_dump_space_folder"), SyncFormat.Bytes(facts.SourceSizeBytes), DisplayPath(target.Folder), SyncFormat.Bytes(Math.Max(target.FreeBytes, 0)));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1560,12 +1560,12 @@ internal static class SyncPlanner
         // need room; on it one check is enough.
         if (!target.OnWorkVolume && facts.SourceSizeBytes > input.FreeBytes)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_dump_space_local"), SyncFormat.Bytes(facts.SourceSizeBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
+            var message = string.Format(Localizer.Localized("Sync_dump_space_local"), SyncFormat.Bytes(facts.SourceSizeBytes), SyncFormat.Bytes(Math.Max(input.FreeBytes, 0)));
             plan.Blockers.Add(new SyncIssue(message));
         }
 
-        var targetSide = string.Format(TalsaRix.Localized("Sync_line_target_new_file"), path);
-        var sourceSide = string.Format(TalsaRix.Localized("Sync_line_source"), input.SourceName, input.SourceDatabase, facts.Source.VersionText);
+        var targetSide = string.Format(Localizer.Localized("Sync_line_target_new_file"), path);
+        var sourceSide = string.Format(Localizer.Localized("Sync_line_source"), input.SourceName, input.SourceDatabase, facts.Source.VersionText);
         plan.Sides = [sourceSide, targetSide];
         plan.Summary = plan.Sides.Concat(plan.HostNotes).Concat(plan.Steps.Select(step => step.Title)).Concat(DumpOptionLines(plan)).ToList();
         return plan;
@@ -1578,13 +1578,13 @@ internal static class SyncPlanner
         // download follows.
         if (spec.Host is { } host && input.SourceHost?.Host is { } hostName)
         {
-            var title = string.Format(TalsaRix.Localized("Sync_step_dump_on_host"), input.SourceDatabase, host.Label, hostName);
+            var title = string.Format(Localizer.Localized("Sync_step_dump_on_host"), input.SourceDatabase, host.Label, hostName);
             plan.Steps.Add(new SyncStep(SyncStepKind.Dump, SyncSide.Source, title, spec));
-            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(TalsaRix.Localized("Sync_step_transfer_from"), hostName)));
+            plan.Steps.Add(new SyncStep(SyncStepKind.Download, SyncSide.Source, string.Format(Localizer.Localized("Sync_step_transfer_from"), hostName)));
         }
         else
         {
-            var title = string.Format(TalsaRix.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel(binary, spec.Tool), Place(input.SourceOverSSH));
+            var title = string.Format(Localizer.Localized("Sync_step_dump"), input.SourceDatabase, ToolLabel(binary, spec.Tool), Place(input.SourceOverSSH));
             plan.Steps.Add(new SyncStep(SyncStepKind.Dump, SyncSide.Source, title, spec));
         }
     }
@@ -1598,19 +1598,19 @@ internal static class SyncPlanner
         var kind = file.Format.Kind switch
         {
             SyncDumpFormat.FormatKind.PostgreSQLArchive => file.ServerVersionText.Length == 0
-                ? TalsaRix.Localized("Sync_kind_pg_archive")
-                : string.Format(TalsaRix.Localized("Sync_kind_pg_archive_of"), file.ServerVersionText),
-            SyncDumpFormat.FormatKind.PostgreSQLText => TalsaRix.Localized("Sync_kind_pg_text"),
-            SyncDumpFormat.FormatKind.SqlText when file.Engine is { } engine => TrimSpaces(string.Format(TalsaRix.Localized("Sync_kind_sql_dump_of"), engine.RawValue(), file.ServerVersionText)),
-            SyncDumpFormat.FormatKind.SqlText => TalsaRix.Localized("Sync_kind_sql_file"),
-            _ => TalsaRix.Localized("Sync_kind_not_dump"),
+                ? Localizer.Localized("Sync_kind_pg_archive")
+                : string.Format(Localizer.Localized("Sync_kind_pg_archive_of"), file.ServerVersionText),
+            SyncDumpFormat.FormatKind.PostgreSQLText => Localizer.Localized("Sync_kind_pg_text"),
+            SyncDumpFormat.FormatKind.SqlText when file.Engine is { } engine => TrimSpaces(string.Format(Localizer.Localized("Sync_kind_sql_dump_of"), engine.RawValue(), file.ServerVersionText)),
+            SyncDumpFormat.FormatKind.SqlText => Localizer.Localized("Sync_kind_sql_file"),
+            _ => Localizer.Localized("Sync_kind_not_dump"),
         };
         if (file.IsGzip)
-            kind = kind + ", " + TalsaRix.Localized("Sync_kind_gzip");
+            kind = kind + ", " + Localizer.Localized("Sync_kind_gzip");
 
         return [
-            string.Format(TalsaRix.Localized("Sync_line_source_file"), input.SourceName, input.SourceDatabase, kind),
-            string.Format(TalsaRix.Localized("Sync_line_target"), input.TargetName, input.TargetDatabase, input.Facts.Target.VersionText),
+            string.Format(Localizer.Localized("Sync_line_source_file"), input.SourceName, input.SourceDatabase, kind),
+            string.Format(Localizer.Localized("Sync_line_target"), input.TargetName, input.TargetDatabase, input.Facts.Target.VersionText),
         ];
     }
 
@@ -1621,7 +1621,7 @@ internal static class SyncPlanner
         // Every dependent blocks, whether or not the operator is offered to add it.
         foreach (var dependent in facts.Dependents)
         {
-            var message = string.Format(TalsaRix.Localized("Sync_dependent_line"), CapitalizedFirst(dependent.Kind), dependent.Object.ToString(), dependent.DependsOn.ToString());
+            var message = string.Format(Localizer.Localized("Sync_dependent_line"), CapitalizedFirst(dependent.Kind), dependent.Object.ToString(), dependent.DependsOn.ToString());
             plan.Blockers.Add(new SyncIssue(message));
         }
 
@@ -1663,11 +1663,11 @@ internal static class SyncPlanner
 
     private static List<string> SideLines(SyncPlanInput input) =>
     [
-        string.Format(TalsaRix.Localized("Sync_line_source"), input.SourceName, input.SourceDatabase, input.Facts.Source.VersionText),
-        string.Format(TalsaRix.Localized("Sync_line_target"), input.TargetName, input.TargetDatabase, input.Facts.Target.VersionText),
+        string.Format(Localizer.Localized("Sync_line_source"), input.SourceName, input.SourceDatabase, input.Facts.Source.VersionText),
+        string.Format(Localizer.Localized("Sync_line_target"), input.TargetName, input.TargetDatabase, input.Facts.Target.VersionText),
     ];
 
-    private static string Place(bool overSSH) => overSSH ? TalsaRix.Localized("Sync_place_tunnel") : TalsaRix.Localized("Sync_place_local");
+    private static string Place(bool overSSH) => overSSH ? Localizer.Localized("Sync_place_tunnel") : Localizer.Localized("Sync_place_local");
 
     private static string ToolLabel(string binary, string tool) => $"{binary} {ToolVersion(tool)}";
 
@@ -1711,7 +1711,7 @@ internal static class SyncPlanner
         if (names.Count <= 5)
             return string.Join(", ", names);
 
-        var more = string.Format(TalsaRix.Localized("Sync_and_n_more"), names.Count - 5);
+        var more = string.Format(Localizer.Localized("Sync_and_n_more"), names.Count - 5);
         return $"{string.Join(", ", names.Take(5))} {more}";
     }
 

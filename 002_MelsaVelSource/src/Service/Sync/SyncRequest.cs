@@ -46,8 +46,8 @@ internal sealed record SyncPair(SyncSideChoice Source, SyncTargetChoice Target, 
     /// Both header formats take the source database as {0} and the target database as {1}.
     /// </summary>
     public string Header => Target.IsNew
-        ? string.Format(TalsaRix.Localized("Sync_pair_header_new"), Source.Database, Target.Database)
-        : string.Format(TalsaRix.Localized("Sync_pair_header"), Source.Database, Target.Database);
+        ? string.Format(Localizer.Localized("Sync_pair_header_new"), Source.Database, Target.Database)
+        : string.Format(Localizer.Localized("Sync_pair_header"), Source.Database, Target.Database);
 
     /// <summary>
     /// A whole-database scope reports no added views even if Scope.Views has entries.
@@ -70,9 +70,9 @@ internal static class SyncPairOutcomeExtensions {
     /// title.
     /// </summary>
     internal static string Title(this SyncPairOutcome outcome) => outcome switch {
-        SyncPairOutcome.Done => TalsaRix.Localized("Sync_outcome_done"),
-        SyncPairOutcome.Failed => TalsaRix.Localized("Sync_outcome_failed"),
-        SyncPairOutcome.Cancelled => TalsaRix.Localized("Sync_outcome_cancelled"),
-        _ => TalsaRix.Localized("Sync_outcome_not_run"),
+        SyncPairOutcome.Done => Localizer.Localized("Sync_outcome_done"),
+        SyncPairOutcome.Failed => Localizer.Localized("Sync_outcome_failed"),
+        SyncPairOutcome.Cancelled => Localizer.Localized("Sync_outcome_cancelled"),
+        _ => Localizer.Localized("Sync_outcome_not_run"),
     };
 }

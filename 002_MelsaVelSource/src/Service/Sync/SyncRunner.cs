@@ -149,7 +149,7 @@ namespace MelsaVel.Source.Service.Sync {
 
             // Reports the problem and completes with null; planning stops at the first pair that
             // fails.
-            void fail(string message) { Log?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), message)); completion(null); }
+            void fail(string message) { Log?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), message)); completion(null); }
 
             void Inspected(SyncFacts facts, SyncDumpFileFacts? file, SyncDatabase? connection) {
                 FindHosts(pair, connection, generation, hosts => {
@@ -175,10 +175,10 @@ namespace MelsaVel.Source.Service.Sync {
             // inspection passes null as the target connection.
             if (pair.DumpsToFile) {
                 if (pair.Source.Connection is not { } source || pair.Source.Engine is not { } sourceEngine) {
-                    fail(string.Format(TalsaRix.Localized("Sync_isnt_connected"), pair.Source.Label));
+                    fail(string.Format(Localizer.Localized("Sync_isnt_connected"), pair.Source.Label));
                     return;
                 }
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_reading"), pair.Source.Label));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_reading"), pair.Source.Label));
                 SyncInspector.InspectSource(source, sourceEngine,
                     pair.Source.Database, pair.Scope)
                     .Then((facts, failure) => {
@@ -196,9 +196,9 @@ namespace MelsaVel.Source.Service.Sync {
                 if (generation != planGeneration) return;
                 // A missing target engine is reported the same way as a failed connection, because
                 // the inspection below needs both.
-                if (connection == null || pair.Target.Engine is not { } targetEngine) { Log?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to"), pair.Target.Label, error)); completion(null); return; }
+                if (connection == null || pair.Target.Engine is not { } targetEngine) { Log?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_connect_to"), pair.Target.Label, error)); completion(null); return; }
 
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_reading_both"), pair.Source.Label, pair.Target.Label));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_reading_both"), pair.Source.Label, pair.Target.Label));
 
                 if (pair.Source.File is { } path) {
                     var reader = new SyncDumpFileReader();
@@ -220,7 +220,7 @@ namespace MelsaVel.Source.Service.Sync {
                     return;
                 }
 
-                if (pair.Source.Connection is not { } sourceConnection || pair.Source.Engine is not { } sourceEngine) { fail(string.Format(TalsaRix.Localized("Sync_isnt_connected"), pair.Source.Label)); return; }
+                if (pair.Source.Connection is not { } sourceConnection || pair.Source.Engine is not { } sourceEngine) { fail(string.Format(Localizer.Localized("Sync_isnt_connected"), pair.Source.Label)); return; }
                 var inspector = new SyncInspector(sourceConnection, sourceEngine, pair.Source.Database, connection,
                     targetEngine, pair.Target.Database, pair.Target.IsNew);
                 this.inspector = inspector;
@@ -239,15 +239,15 @@ namespace MelsaVel.Source.Service.Sync {
         private void ConnectSourceOf(SyncPair pair, int index, SyncRequest request, List<SyncPlannedPair> planned,
             int generation, Action<List<SyncPlannedPair>?> completion) {
             if (ConnectSource == null) {
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), string.Format(TalsaRix.Localized("Sync_isnt_connected"), pair.Source.Label)));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), string.Format(Localizer.Localized("Sync_isnt_connected"), pair.Source.Label)));
                 completion(null);
                 return;
             }
-            Log?.Invoke(string.Format(TalsaRix.Localized("Sync_connecting_to"), pair.Source.Label));
+            Log?.Invoke(string.Format(Localizer.Localized("Sync_connecting_to"), pair.Source.Label));
             ConnectSource(pair.Source, (connection, error) => {
                 if (generation != planGeneration) return;
                 if (connection == null) {
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to"), pair.Source.Label, error));
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_connect_to"), pair.Source.Label, error));
                     completion(null);
                     return;
                 }
@@ -265,14 +265,14 @@ namespace MelsaVel.Source.Service.Sync {
 
         private void ConnectTarget(SyncPair pair, Action<SyncDatabase?, string> completion) {
             if (pair.Target.Connection is { } connection) { completion(connection, ""); return; }
-            if (pair.Target.Model is not { } model) { completion(null, string.Format(TalsaRix.Localized("Sync_isnt_a_database"), pair.Target.Label)); return; }
+            if (pair.Target.Model is not { } model) { completion(null, string.Format(Localizer.Localized("Sync_isnt_a_database"), pair.Target.Label)); return; }
             ConnectTargetDatabase(model, pair.Target.Database, completion);
         }
 
         private void ConnectTargetDatabase(ModelConnection model, string name,
             Action<SyncDatabase?, string> completion) {
             if (targetConnections.TryGetValue(name, out var ready)) { completion(ready, ""); return; }
-            Log?.Invoke(string.Format(TalsaRix.Localized("Sync_connecting_to"), SyncLabel.Database(name, model.Name)));
+            Log?.Invoke(string.Format(Localizer.Localized("Sync_connecting_to"), SyncLabel.Database(name, model.Name)));
 
             var generation = targetConnectionsGeneration;
             SyncConnector.ConnectAsync(model, name, isUnattended: IsUnattended,
@@ -320,7 +320,7 @@ namespace MelsaVel.Source.Service.Sync {
             session.Open(IgnoreLine,
                 error => {
                     if (error != null) {
-                        var problem = string.Format(TalsaRix.Localized("Sync_couldnt_sign_in_to_run_commands"),
+                        var problem = string.Format(Localizer.Localized("Sync_couldnt_sign_in_to_run_commands"),
                             session.LoginName, error.Message);
                         NoteHost(sides, index, found, generation, completion, side, session,
                             new SyncHostInfo { Host = session.HostName, Probe = null, Unavailable = problem }, usable: false);
@@ -407,7 +407,7 @@ namespace MelsaVel.Source.Service.Sync {
             }
 
             var plan = SyncPlanner.Plan(input);
-            foreach (var problem in plan.Blockers) Log?.Invoke(string.Format(TalsaRix.Localized("Sync_blocked"), problem.Message));
+            foreach (var problem in plan.Blockers) Log?.Invoke(string.Format(Localizer.Localized("Sync_blocked"), problem.Message));
             return plan;
         }
 
@@ -442,7 +442,7 @@ namespace MelsaVel.Source.Service.Sync {
             if (isCancelling || !IsWorking) return;
             isCancelling = true;
             if (IsJobRunning) job?.Cancel(null);
-            else Log?.Invoke(TalsaRix.Localized("Sync_cancelling"));
+            else Log?.Invoke(Localizer.Localized("Sync_cancelling"));
         }
 
         // Like Cancel, except the caller doesn't move on until the job has ended.
@@ -470,7 +470,7 @@ namespace MelsaVel.Source.Service.Sync {
             var pair = current.Pair;
             PairStarted?.Invoke(index, current);
             if (runPairs.Count > 1)
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_database_n_of_n"), index + 1, runPairs.Count, pair.Source.Database, pair.Target.Database));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_database_n_of_n"), index + 1, runPairs.Count, pair.Source.Database, pair.Target.Database));
             // A job can start at once when the target already exists or the output is a file; only
             // a new target database has to be created first.
             if (!pair.Target.IsNew || pair.DumpsToFile) {
@@ -478,7 +478,7 @@ namespace MelsaVel.Source.Service.Sync {
                 return;
             }
             if (current.TargetConnection is not { } listing || pair.Target.Model is not { } model) {
-                PairDidFail(index, string.Format(TalsaRix.Localized("Sync_isnt_connected"), pair.Target.Label));
+                PairDidFail(index, string.Format(Localizer.Localized("Sync_isnt_connected"), pair.Target.Label));
                 return;
             }
 
@@ -490,17 +490,17 @@ namespace MelsaVel.Source.Service.Sync {
                 // A failure in the requested encoding is only a warning; the pair goes on if the
                 // fallback creation with defaults worked.
                 if (created.Item2 is { } specificFailure && current.Facts.NewTargetEncoding is { } encoding) {
-                    var message = string.Format(TalsaRix.Localized("Sync_couldnt_create_in_encoding"),
+                    var message = string.Format(Localizer.Localized("Sync_couldnt_create_in_encoding"),
                         pair.Target.Database, encoding, specificFailure);
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_warning_line"), message));
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_warning_line"), message));
                 }
                 isPreparingPair = false;
                 if (created.Item1?.IsOk != true) {
                     var message = (created.Item1?.Message ?? error?.Message ?? "").Trim();
-                    PairDidFail(index, message.Length == 0 ? TalsaRix.Localized("Sync_server_returned_error") : message);
+                    PairDidFail(index, message.Length == 0 ? Localizer.Localized("Sync_server_returned_error") : message);
                     return;
                 }
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_created_database"), pair.Target.Database));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_created_database"), pair.Target.Database));
                 MadeDatabase?.Invoke(pair);
                 // A cancel during creation leaves the new database in place, but empty;
                 // StopConsequence warns about exactly this case.
@@ -512,7 +512,7 @@ namespace MelsaVel.Source.Service.Sync {
                 ConnectTargetDatabase(model, pair.Target.Database, (connection, failure) => {
                     isPreparingPair = false;
                     if (connection == null) {
-                        PairDidFail(index, string.Format(TalsaRix.Localized("Sync_couldnt_connect_to"), pair.Target.Label, failure));
+                        PairDidFail(index, string.Format(Localizer.Localized("Sync_couldnt_connect_to"), pair.Target.Label, failure));
                         return;
                     }
                     if (StopsRun) { PairWasCancelled(index); return; }
@@ -539,7 +539,7 @@ namespace MelsaVel.Source.Service.Sync {
                     }
                     var connection = service.database?.AvailableConnection();
                     if (connection == null) {
-                        completion.SetResult((new SQLResponse(false, TalsaRix.Localized("Sync_connection_ended")), null));
+                        completion.SetResult((new SQLResponse(false, Localizer.Localized("Sync_connection_ended")), null));
                         return;
                     }
                     // Double quotes inside the name are doubled, and single quotes in the encoding
@@ -564,7 +564,7 @@ namespace MelsaVel.Source.Service.Sync {
                         .Where(line => line.Length > 0));
                     var fallback = service.CreateDatabase(name, "Default", "Default");
                     completion.SetResult((fallback,
-                        specificFailure.Length == 0 ? TalsaRix.Localized("Sync_server_returned_error") : specificFailure));
+                        specificFailure.Length == 0 ? Localizer.Localized("Sync_server_returned_error") : specificFailure));
                 }
                 catch (Exception error) {
                     // Any exception ends up as a failed response rather than as a faulted task, so
@@ -579,15 +579,15 @@ namespace MelsaVel.Source.Service.Sync {
             // The index check lets a failure still be logged after FinishRun has already cleared
             // the lists.
             if (index < runOutcomes.Count) runOutcomes[index] = SyncPairOutcome.Failed;
-            Log?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), message));
-            Notify?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), message), SyncNotificationState.Error);
+            Log?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), message));
+            Notify?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), message), SyncNotificationState.Error);
             // One failed pair ends the whole run; later pairs keep NotRun.
             FinishRun();
         }
 
         private void PairWasCancelled(int index) {
             if (index < runOutcomes.Count) runOutcomes[index] = SyncPairOutcome.Cancelled;
-            Log?.Invoke(TalsaRix.Localized("Sync_cancelled"));
+            Log?.Invoke(Localizer.Localized("Sync_cancelled"));
             FinishRun();
         }
 
@@ -653,9 +653,9 @@ namespace MelsaVel.Source.Service.Sync {
                 case SyncJobResult.ResultKind.Done:
                     runOutcomes[index] = SyncPairOutcome.Done;
                     PairDone?.Invoke(pair);
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_done_in"), durationText));
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_done_in"), durationText));
                     if (plan.Replaced.Count > 0 || plan.Created.Count > 0)
-                        Log?.Invoke(string.Format(TalsaRix.Localized("Sync_tables_replaced_created"), plan.Replaced.Count, plan.Created.Count));
+                        Log?.Invoke(string.Format(Localizer.Localized("Sync_tables_replaced_created"), plan.Replaced.Count, plan.Created.Count));
                     var hasMore = index + 1 < runPairs.Count;
                     // The next pair starts straight from here; job and engine are cleared first so
                     // StopConsequence does not describe the finished job.
@@ -667,22 +667,22 @@ namespace MelsaVel.Source.Service.Sync {
                     }
                     // Pairs left over after a stop are not run, and no notice of success is sent
                     // for them.
-                    if (hasMore) Log?.Invoke(TalsaRix.Localized("Sync_cancelled"));
+                    if (hasMore) Log?.Invoke(Localizer.Localized("Sync_cancelled"));
                     else if (runPairs.Count == 1)
-                        Notify?.Invoke(string.Format(TalsaRix.Localized("Sync_was_synced_into"), pair.Source.Label, pair.Target.Label),
+                        Notify?.Invoke(string.Format(Localizer.Localized("Sync_was_synced_into"), pair.Source.Label, pair.Target.Label),
                             SyncNotificationState.Ok);
                     else
-                        Notify?.Invoke(string.Format(TalsaRix.Localized("Sync_databases_were_synced_into"), runPairs.Count, pair.Target.PlaceName),
+                        Notify?.Invoke(string.Format(Localizer.Localized("Sync_databases_were_synced_into"), runPairs.Count, pair.Target.PlaceName),
                             SyncNotificationState.Ok);
                     break;
                 case SyncJobResult.ResultKind.Failed:
                     runOutcomes[index] = SyncPairOutcome.Failed;
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), result.Message));
-                    Notify?.Invoke(string.Format(TalsaRix.Localized("Sync_failed_reason"), result.Message), SyncNotificationState.Error);
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), result.Message));
+                    Notify?.Invoke(string.Format(Localizer.Localized("Sync_failed_reason"), result.Message), SyncNotificationState.Error);
                     break;
                 case SyncJobResult.ResultKind.Cancelled:
                     runOutcomes[index] = SyncPairOutcome.Cancelled;
-                    Log?.Invoke(TalsaRix.Localized("Sync_cancelled"));
+                    Log?.Invoke(Localizer.Localized("Sync_cancelled"));
                     break;
             }
 
@@ -707,7 +707,7 @@ namespace MelsaVel.Source.Service.Sync {
             if (AsksToRestoreBackup == null) { FinishRun(); return; }
             AsksToRestoreBackup(backup, restore => {
                 if (!restore) { FinishRun(); return; }
-                Log?.Invoke(TalsaRix.Localized("Sync_restoring_backup"));
+                Log?.Invoke(Localizer.Localized("Sync_restoring_backup"));
                 // The restore counts as a running job, so Cancel and IsWorking treat it like one;
                 // isCancelling is reset so an earlier cancel does not cut it short.
                 IsJobRunning = true;
@@ -716,9 +716,9 @@ namespace MelsaVel.Source.Service.Sync {
                 ended.RestoreBackup(downResult => {
                     IsJobRunning = false;
                     switch (downResult.Kind) {
-                        case SyncJobResult.ResultKind.Done: Log?.Invoke(TalsaRix.Localized("Sync_backup_was_restored")); break;
-                        case SyncJobResult.ResultKind.Failed: Log?.Invoke(string.Format(TalsaRix.Localized("Sync_restoring_backup_failed"), downResult.Message)); break;
-                        case SyncJobResult.ResultKind.Cancelled: Log?.Invoke(TalsaRix.Localized("Sync_cancelled")); break;
+                        case SyncJobResult.ResultKind.Done: Log?.Invoke(Localizer.Localized("Sync_backup_was_restored")); break;
+                        case SyncJobResult.ResultKind.Failed: Log?.Invoke(string.Format(Localizer.Localized("Sync_restoring_backup_failed"), downResult.Message)); break;
+                        case SyncJobResult.ResultKind.Cancelled: Log?.Invoke(Localizer.Localized("Sync_cancelled")); break;
                     }
                     FinishRun();
                 });
@@ -734,7 +734,7 @@ namespace MelsaVel.Source.Service.Sync {
             // The summary of outcomes is only logged for runs with more than one pair.
             if (runPairs.Count > 1)
                 for (var i = 0; i < runPairs.Count && i < runOutcomes.Count; i++)
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_header_outcome"), runPairs[i].Pair.Header, runOutcomes[i].Title()));
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_header_outcome"), runPairs[i].Pair.Header, runOutcomes[i].Title()));
             // The list is kept aside before the field is reset, so Ended gets the outcomes of this
             // run.
             var outcomes = runOutcomes;
@@ -760,12 +760,12 @@ namespace MelsaVel.Source.Service.Sync {
                 // This is true while a new target database is being created or first connected,
                 // before any job exists.
                 var waitingOnTarget = job == null && isPreparingPair && pair.Target.IsNew;
-                var leftEmpty = string.Format(TalsaRix.Localized("Sync_new_database_left_empty"), pair.Target.Database);
+                var leftEmpty = string.Format(Localizer.Localized("Sync_new_database_left_empty"), pair.Target.Database);
                 if (runPairs.Count <= 1) return waitingOnTarget ? leftEmpty : JobConsequence(null);
                 var lines = new List<string>();
                 var done = runOutcomes.Count(outcome => outcome == SyncPairOutcome.Done);
-                if (done == 1) lines.Add(TalsaRix.Localized("Sync_one_database_already_synced"));
-                else if (done > 1) lines.Add(string.Format(TalsaRix.Localized("Sync_databases_already_synced"), done));
+                if (done == 1) lines.Add(Localizer.Localized("Sync_one_database_already_synced"));
+                else if (done > 1) lines.Add(string.Format(Localizer.Localized("Sync_databases_already_synced"), done));
                 if (job != null) lines.Add(JobConsequence(pair.Target.Database));
                 else if (waitingOnTarget) lines.Add(leftEmpty);
                 return string.Join(" ", lines.Where(line => line.Length > 0));
@@ -776,17 +776,17 @@ namespace MelsaVel.Source.Service.Sync {
             if (job is not { } running) return "";
             // With no target engine the job writes to a file, so stopping only means the file is
             // not complete.
-            if (jobTargetEngine is not { } engine) return TalsaRix.Localized("Sync_no_file_until_dump_complete");
+            if (jobTargetEngine is not { } engine) return Localizer.Localized("Sync_no_file_until_dump_complete");
             if (database == null) {
                 // Other engines restore in a transaction, so stopping rolls back whatever has not
                 // been committed.
-                if (!engine.IsMySQLFamily()) return TalsaRix.Localized("Sync_pg_restore_rolled_back_unless_committed");
-                if (running.TargetMayBePartlyReplaced) return TalsaRix.Localized("Sync_target_may_be_left_partly_replaced");
-                return TalsaRix.Localized("Sync_target_not_changed_yet");
+                if (!engine.IsMySQLFamily()) return Localizer.Localized("Sync_pg_restore_rolled_back_unless_committed");
+                if (running.TargetMayBePartlyReplaced) return Localizer.Localized("Sync_target_may_be_left_partly_replaced");
+                return Localizer.Localized("Sync_target_not_changed_yet");
             }
-            if (!engine.IsMySQLFamily()) return string.Format(TalsaRix.Localized("Sync_restore_into_rolled_back_unless_committed"), database);
-            if (running.TargetMayBePartlyReplaced) return string.Format(TalsaRix.Localized("Sync_db_may_be_left_partly_replaced"), database);
-            return string.Format(TalsaRix.Localized("Sync_db_not_changed_yet"), database);
+            if (!engine.IsMySQLFamily()) return string.Format(Localizer.Localized("Sync_restore_into_rolled_back_unless_committed"), database);
+            if (running.TargetMayBePartlyReplaced) return string.Format(Localizer.Localized("Sync_db_may_be_left_partly_replaced"), database);
+            return string.Format(Localizer.Localized("Sync_db_not_changed_yet"), database);
         }
 
         /// <summary>

@@ -28,26 +28,26 @@ internal sealed class SyncSSHLogin
         var asksEveryTime = connection.IsUserPrivateKey == 0 && connection.ServerPasswordMode == 1;
         if (asksEveryTime && isUnattended)
         {
-            throw new SyncError(TalsaRix.Localized("Schedule_asks_ssh_password_every_time"));
+            throw new SyncError(Localizer.Localized("Schedule_asks_ssh_password_every_time"));
         }
         // A password typed for this session stays; otherwise the stored secrets are loaded.
         var typed = connection.ServerPassword;
         await ConnectionService.PopulateConnectionCredentialsAsync(new List<Connection> { connection });
         if (asksEveryTime) connection.ServerPassword = typed;
         if (connection.IsUserPrivateKey == 0 && connection.ServerPasswordMode == 2) connection.ServerPassword = "";
-        if (isCancelled) throw new SyncError(TalsaRix.Localized("Sync_cancelled"));
+        if (isCancelled) throw new SyncError(Localizer.Localized("Sync_cancelled"));
 
         var ssh = new SSH();
         session = ssh;
         var signedIn = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         ssh.Connect(new SSH.SSHParams(connection.GetTrimmedServerHost(), connection.GetTrimmedServerPort(), connection.IsUserPrivateKey,
                 connection.PrivateKeyData, connection.PrivateKeyPass, connection.GetTrimmedServerUser(), connection.ServerPassword, null, !isUnattended),
-            (ok, message) => signedIn.TrySetResult(ok ? null : string.IsNullOrWhiteSpace(message) ? TalsaRix.Localized("Cant_connect_to_host") : message));
+            (ok, message) => signedIn.TrySetResult(ok ? null : string.IsNullOrWhiteSpace(message) ? Localizer.Localized("Cant_connect_to_host") : message));
         var failure = await signedIn.Task;
         if (failure != null || isCancelled)
         {
             ssh.Shutdown();
-            throw new SyncError(failure ?? TalsaRix.Localized("Sync_cancelled"));
+            throw new SyncError(failure ?? Localizer.Localized("Sync_cancelled"));
         }
         return ssh;
     }
@@ -81,7 +81,7 @@ internal sealed class SyncTunnel
         if (isClosed)
         {
             session.Shutdown();
-            throw new SyncError(TalsaRix.Localized("Sync_cancelled"));
+            throw new SyncError(Localizer.Localized("Sync_cancelled"));
         }
         ssh = session;
         var listening = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -89,7 +89,7 @@ internal sealed class SyncTunnel
             port => listening.TrySetResult(port),
             () => listening.TrySetResult(0));
         var local = await listening.Task;
-        if (local == 0) throw new SyncError(TalsaRix.Localized("Create_tunneling_failed"));
+        if (local == 0) throw new SyncError(Localizer.Localized("Create_tunneling_failed"));
         session.AllowConnection();
         return new SyncEndpoint.Tcp(model.GetTunnelConnectionHost(local), local.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }

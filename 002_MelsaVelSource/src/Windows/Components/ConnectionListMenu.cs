@@ -191,7 +191,7 @@ namespace MelsaVel.Source.Windows.Components
             MenuItem groupMenu = new MenuItem().SetLocalizedHeader("Group_dots");
             MenuItem connectionMenu = new MenuItem
             {
-                Header = TalsaRix.Localized("Connection_dots"),
+                Header = Localizer.Localized("Connection_dots"),
             };
 
             groupMenu.Click += (o, e) => CreateGroup();
@@ -325,7 +325,7 @@ namespace MelsaVel.Source.Windows.Components
                 // deleting one.
                 if (group.ID == null)
                 {
-                    Alert.Show(TalsaRix.Localized("Cannot_delete_group"), TalsaRix.Localized("Warning"));
+                    Alert.Show(Localizer.Localized("Cannot_delete_group"), Localizer.Localized("Warning"));
                     return;
                 }
 
@@ -385,7 +385,7 @@ namespace MelsaVel.Source.Windows.Components
         {
             string groupID = GetGroupID();
             string sourceID = GetSourceID();
-            SimpleInputWindow inputWindow = new SimpleInputWindow(TalsaRix.Localized("Connection_url"), "", "")
+            SimpleInputWindow inputWindow = new SimpleInputWindow(Localizer.Localized("Connection_url"), "", "")
             {
                 Owner = owner
             };
@@ -435,7 +435,7 @@ namespace MelsaVel.Source.Windows.Components
 
                 // Reached for empty input and for a URL with an unknown driver alike. Cancelling
                 // the dialog shows nothing.
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_url"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_url"), Localizer.Localized("Error"));
             }
         }
 
@@ -681,19 +681,19 @@ namespace MelsaVel.Source.Windows.Components
             // batch is cancelled rather than just that group.
             if (distinctItems.OfType<ConnectionGroup>().Any(group => string.IsNullOrWhiteSpace(group.ID)))
             {
-                Alert.Show(TalsaRix.Localized("Cannot_delete_group"), TalsaRix.Localized("Warning"), new AlertOption(owner));
+                Alert.Show(Localizer.Localized("Cannot_delete_group"), Localizer.Localized("Warning"), new AlertOption(owner));
                 return;
             }
 
             /* items of a shared source get a note in the confirmation */
             string sharedNote = distinctItems.Select(SourceIDOf)
                 .FirstOrDefault(sourceID => sourceID != null && sourceID != "local") is { } sourceSharedID
-                ? " " + string.Format(TalsaRix.Localized("Sources_delete_shared_note"), ConnectionService.Source(sourceSharedID)?.DisplayName ?? "")
+                ? " " + string.Format(Localizer.Localized("Sources_delete_shared_note"), ConnectionService.Source(sourceSharedID)?.DisplayName ?? "")
                 : "";
 
             if (distinctItems.Count > 1)
             {
-                if (Alert.Show(TalsaRix.Localized("Delete_all_selected_items_with_subitems") + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+                if (Alert.Show(Localizer.Localized("Delete_all_selected_items_with_subitems") + sharedNote, Localizer.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -709,15 +709,15 @@ namespace MelsaVel.Source.Windows.Components
                 // selection may hold stale members.
                 if (deletingGroup != null && (FindItem(deletingGroup, rootItems) as ConnectionGroup ?? deletingGroup).Members.Count > 0)
                 {
-                    deleteMessage = TalsaRix.Localized("Delete_group_with_subitems");
+                    deleteMessage = Localizer.Localized("Delete_group_with_subitems");
                 }
                 else if (sharedNote.Length > 0)
                 {
                     /* a lone item's name */
-                    deleteMessage = string.Format(TalsaRix.Localized("Sources_delete_one"), NameOf(distinctItems[0]));
+                    deleteMessage = string.Format(Localizer.Localized("Sources_delete_one"), NameOf(distinctItems[0]));
                 }
                 if (deleteMessage.Length > 0 &&
-                    Alert.Show(deleteMessage + sharedNote, TalsaRix.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+                    Alert.Show(deleteMessage + sharedNote, Localizer.Localized("Warning"), new AlertOption(owner, buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -750,14 +750,14 @@ namespace MelsaVel.Source.Windows.Components
                     // On a stale snapshot nothing was deleted, so the reload restores the current
                     // rows before the user is told to look again.
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Connection_list_changed_review_and_delete_again"), TalsaRix.Localized("Warning"), new AlertOption(owner));
+                    Alert.Show(Localizer.Localized("Connection_list_changed_review_and_delete_again"), Localizer.Localized("Warning"), new AlertOption(owner));
                     return;
                 }
 
                 if (result == ConnectionListDeleteResult.PersistenceFailed)
                 {
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner));
+                    Alert.Show(Localizer.Localized("Delete_selected_items_failed"), Localizer.Localized("Error"), new AlertOption(owner));
                     return;
                 }
             }
@@ -767,7 +767,7 @@ namespace MelsaVel.Source.Windows.Components
                 if (owner.IsLoaded)
                 {
                     host.ReloadConnectionList();
-                    Alert.Show(TalsaRix.Localized("Delete_selected_items_failed"), TalsaRix.Localized("Error"), new AlertOption(owner));
+                    Alert.Show(Localizer.Localized("Delete_selected_items_failed"), Localizer.Localized("Error"), new AlertOption(owner));
                 }
             }
             finally
@@ -878,7 +878,7 @@ namespace MelsaVel.Source.Windows.Components
                 return;
             }
 
-            if (Alert.Show(TalsaRix.Localized("Sources_remove_detail"), string.Format(TalsaRix.Localized("Sources_remove_title"), source.Name), new AlertOption(owner, okTitle: TalsaRix.Localized("Remove"), noTitle: TalsaRix.Localized("Cancel"), buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
+            if (Alert.Show(Localizer.Localized("Sources_remove_detail"), string.Format(Localizer.Localized("Sources_remove_title"), source.Name), new AlertOption(owner, okTitle: Localizer.Localized("Remove"), noTitle: Localizer.Localized("Cancel"), buttonType: MessageBoxButton.YesNo)) != MessageBoxResult.Yes)
             {
                 return;
             }

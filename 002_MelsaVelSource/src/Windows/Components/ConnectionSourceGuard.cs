@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Windows.Components
             // alert and a refusal.
             var status = await RefusalAsync(connection);
             if (status == null) return false;
-            ShowRefusal(connection.SourceID, status.Value, TalsaRix.Localized("Sources_duplicate_to_local"), owner);
+            ShowRefusal(connection.SourceID, status.Value, Localizer.Localized("Sources_duplicate_to_local"), owner);
             return true;
         }
 
@@ -82,8 +82,8 @@ namespace MelsaVel.Source.Windows.Components
             var name = ConnectionService.Source(sourceID)?.DisplayName ?? "";
             // Any status other than ReadOnly is worded as "not available".
             var note = status == ConnectionSourceStatus.ReadOnly
-                ? string.Format(TalsaRix.Localized("Sources_read_only"), name)
-                : string.Format(TalsaRix.Localized("Sources_not_available"), name);
+                ? string.Format(Localizer.Localized("Sources_read_only"), name)
+                : string.Format(Localizer.Localized("Sources_not_available"), name);
             Alert.Show(message, note, new AlertOption(owner, buttonType: MessageBoxButton.OK, alertWidth: 500));
         }
     }

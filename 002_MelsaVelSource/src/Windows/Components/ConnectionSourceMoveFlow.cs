@@ -55,12 +55,12 @@ namespace MelsaVel.Source.Windows.Components
 
             var destinationName = SourceName(destinationSourceID);
             var title = items.Count == 1
-                ? string.Format(TalsaRix.Localized("Sources_move_one"), NameOf(items[0]), destinationName)
-                : string.Format(TalsaRix.Localized("Sources_move_many"), items.Count, destinationName);
+                ? string.Format(Localizer.Localized("Sources_move_one"), NameOf(items[0]), destinationName)
+                : string.Format(Localizer.Localized("Sources_move_many"), items.Count, destinationName);
             // Only an explicit Yes proceeds; closing the alert counts as cancelling.
             if (Alert.Show(InformativeText(items, clashes, SourceName(originSourceID), destinationName), title,
-                    new AlertOption(owner, okTitle: TalsaRix.Localized("Sources_move"),
-                        noTitle: TalsaRix.Localized("Cancel"), buttonType: MessageBoxButton.YesNo, alertWidth: 500))
+                    new AlertOption(owner, okTitle: Localizer.Localized("Sources_move"),
+                        noTitle: Localizer.Localized("Cancel"), buttonType: MessageBoxButton.YesNo, alertWidth: 500))
                 != MessageBoxResult.Yes)
                 return null;
 
@@ -132,17 +132,17 @@ namespace MelsaVel.Source.Windows.Components
         {
             bool noClash = clashes.Item1.Count == 0 && clashes.Item2.Count == 0;
             if (noClash)
-                return string.Format(TalsaRix.Localized(items.Count == 1
+                return string.Format(Localizer.Localized(items.Count == 1
                     ? "Sources_move_one_detail" : "Sources_move_many_detail"), originName);
             // A single connection with no group clash gets the connection-specific wording.
             if (items.Count == 1 && items[0] is Connection && clashes.Item2.Count == 0)
-                return string.Format(TalsaRix.Localized("Sources_move_clash_connection"), destinationName);
+                return string.Format(Localizer.Localized("Sources_move_clash_connection"), destinationName);
             // A single group gets the group wording only when the sole clash is that group itself;
             // clashes of its contents fall through to the general text.
             if (items.Count == 1 && items[0] is ConnectionGroup && clashes.Item1.Count == 0
                 && clashes.Item2.Count == 1 && clashes.Item2[0] == ((ConnectionGroup)items[0]).ID)
-                return string.Format(TalsaRix.Localized("Sources_move_clash_group"), destinationName);
-            return string.Format(TalsaRix.Localized("Sources_move_clash_some"), destinationName);
+                return string.Format(Localizer.Localized("Sources_move_clash_group"), destinationName);
+            return string.Format(Localizer.Localized("Sources_move_clash_some"), destinationName);
         }
 
         /// The Source a whole move starts from, or null when the items do not share one.

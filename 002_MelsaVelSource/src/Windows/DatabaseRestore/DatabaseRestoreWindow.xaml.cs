@@ -228,25 +228,25 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
         {
             if (CurrentDatabaseSv == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Select_connection"), TalsaRix.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
+                Alert.ShowInMain(Localizer.Localized("Select_connection"), Localizer.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
                 return;
             }
             if (DatabaseListTree.SelectedItem is not SQLDatabase database)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Select_database"), TalsaRix.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
+                Alert.ShowInMain(Localizer.Localized("Select_database"), Localizer.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
                 return;
             }
             // Any value other than true, including a null database, is treated as unsupported.
             if (CurrentDatabaseSv.database?.SupportBackupAndRestore != true)
             {
-                Alert.ShowInMain(string.Format(TalsaRix.Localized("Not_support_feature"), CurrentDatabaseSv.database?.Driver()), TalsaRix.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
+                Alert.ShowInMain(string.Format(Localizer.Localized("Not_support_feature"), CurrentDatabaseSv.database?.Driver()), Localizer.Localized("MelsaVel"), new AlertOption(this, null, MessageBoxButton.OK));
                 return;
             }
-            if (SafeMode.Validate(string.Format(TalsaRix.Localized("Please_enter_database_password"), CurrentDatabaseSv.connection.Name), TalsaRix.Localized("Ok"), CurrentDatabaseSv.connection, this))
+            if (SafeMode.Validate(string.Format(Localizer.Localized("Please_enter_database_password"), CurrentDatabaseSv.connection.Name), Localizer.Localized("Ok"), CurrentDatabaseSv.connection, this))
             {
                 OpenFileDialog openFileDialog = new()
                 {
-                    Filter = TalsaRix.Localized("All_files") + " (*.*)|*.*",
+                    Filter = Localizer.Localized("All_files") + " (*.*)|*.*",
                 };
                 // A cancelled dialog (ShowDialog returning null or false) or a blank file name
                 // ends the restore silently.
@@ -284,7 +284,7 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
                 }
                 else
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("File_path_not_exist"), TalsaRix.Localized("Error"), new AlertOption(this, null, MessageBoxButton.OK));
+                    Alert.ShowInMain(Localizer.Localized("File_path_not_exist"), Localizer.Localized("Error"), new AlertOption(this, null, MessageBoxButton.OK));
                 }
             }
         }
@@ -292,7 +292,7 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
         private void CreateNewDatabase(object sender, RoutedEventArgs e)
         {
             if (CurrentDatabaseSv == null) return;
-            if (SafeMode.Validate(string.Format(TalsaRix.Localized("Please_enter_database_password"), CurrentDatabaseSv.connection.Name), TalsaRix.Localized("Ok"), CurrentDatabaseSv.connection, this))
+            if (SafeMode.Validate(string.Format(Localizer.Localized("Please_enter_database_password"), CurrentDatabaseSv.connection.Name), Localizer.Localized("Ok"), CurrentDatabaseSv.connection, this))
             {
                 var sv = CurrentDatabaseSv;
                 new CreateDatabaseWindow(CurrentDatabaseSv, (dbname, encoding, collation) =>
@@ -334,7 +334,7 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
                 }
                 else
                 {
-                    Alert.ShowInMain(resp.Message, TalsaRix.Localized("Error"), new AlertOption(this, null, MessageBoxButton.OK));
+                    Alert.ShowInMain(resp.Message, Localizer.Localized("Error"), new AlertOption(this, null, MessageBoxButton.OK));
                 }
             }
             // The panes are refreshed only if this service's connection is still selected. Because
@@ -402,7 +402,7 @@ namespace MelsaVel.Source.Windows.DatabaseRestore
             // DumpOptionSelectionChanged skips items whose Tag is a string and snaps the selection
             // back to this index, so the combo box works as an "add" menu, not as a persistent
             // choice.
-            DumpOptionSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = "AddOption" }, "Add_option"));
+            DumpOptionSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = "AddOption" }, "Add_option"));
             foreach (var item2 in CurrentDatabaseSv.database?.RestoreDatabaseOptions() ?? [])
             {
                 DumpOptionSource.Add(new ComboBoxItem { Content = item2 });

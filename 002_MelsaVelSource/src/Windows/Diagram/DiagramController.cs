@@ -272,10 +272,10 @@ namespace MelsaVel.Source.Windows.Diagram {
             // The history scope key doubles as the localization key for the tab title.
             const string title = AssistantHistoryScope;
             if (DatabaseSv.database?.HasSchema != true)
-                return TalsaRix.Localized(title) + " - " + DatabaseSv.DatabaseName;
+                return Localizer.Localized(title) + " - " + DatabaseSv.DatabaseName;
             if (!string.IsNullOrWhiteSpace(SelectedSchema))
-                return TalsaRix.Localized(title) + " - " + DatabaseSv.DatabaseName + "/" + SelectedSchema;
-            return TalsaRix.Localized(title) + " - " + DatabaseSv.DatabaseName;
+                return Localizer.Localized(title) + " - " + DatabaseSv.DatabaseName + "/" + SelectedSchema;
+            return Localizer.Localized(title) + " - " + DatabaseSv.DatabaseName;
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace MelsaVel.Source.Windows.Diagram {
             if (IsBusy) return;
             // Drivers that cannot create tables get a warning instead of a draft table.
             if (DatabaseSv.database?.CanCreateTable != true) {
-                _notification.RaiseNotification(TalsaRix.Localized(AssistantHistoryScope), TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),
+                _notification.RaiseNotification(Localizer.Localized(AssistantHistoryScope), Localizer.Localized("This_feature_is_not_available_for_this_driver"),
                     NotificationState.Warning);
 
                 return;
@@ -1164,14 +1164,14 @@ namespace MelsaVel.Source.Windows.Diagram {
                 // from the newly loaded catalog.
                 SharedCatalogReloadCompleted?.Invoke(this, EventArgs.Empty);
                 if (loadResult.Errors.Count > 0) {
-                    _notification.RaiseNotification(TalsaRix.Localized("Diagram_metadata"),
+                    _notification.RaiseNotification(Localizer.Localized("Diagram_metadata"),
                         string.Format("Diagram_metadata_failed_format".Localized(), loadResult.Errors.Count),
                         NotificationState.Warning);
                 }
             } catch (Exception exception) {
                 // A failure caused by cancellation is not reported.
                 if (!token.IsCancellationRequested) {
-                    _notification.RaiseNotification(TalsaRix.Localized(AssistantHistoryScope), exception.Message,
+                    _notification.RaiseNotification(Localizer.Localized(AssistantHistoryScope), exception.Message,
                         NotificationState.Error);
                 }
             } finally {
@@ -1261,12 +1261,12 @@ namespace MelsaVel.Source.Windows.Diagram {
 
                 ApplyDataRefresh(scope, currentItems, plan.BroadRefresh, plan.RebuildRelations);
                 if (errors.Count > 0) {
-                    _notification.RaiseNotification(TalsaRix.Localized("Diagram_metadata"),
+                    _notification.RaiseNotification(Localizer.Localized("Diagram_metadata"),
                         string.Format("Diagram_metadata_failed_format".Localized(), errors.Count),
                         NotificationState.Warning);
                 }
             } catch (Exception exception) {
-                _notification.RaiseNotification(TalsaRix.Localized(AssistantHistoryScope), exception.Message, NotificationState.Error);
+                _notification.RaiseNotification(Localizer.Localized(AssistantHistoryScope), exception.Message, NotificationState.Error);
             } finally {
                 // Only the newest refresh releases the sync state. A superseded one leaves it to
                 // its successor.
@@ -1556,11 +1556,11 @@ namespace MelsaVel.Source.Windows.Diagram {
             Board.UpdateExtent();
             UpdateSearchItems();
             if (objects.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_no_objects_loaded"));
-                _notification.RaiseNotification(TalsaRix.Localized(AssistantHistoryScope), TalsaRix.Localized("Diagram_no_objects_loaded"), NotificationState.Warning);
+                ShowBoardMessage(Localizer.Localized("Diagram_no_objects_loaded"));
+                _notification.RaiseNotification(Localizer.Localized(AssistantHistoryScope), Localizer.Localized("Diagram_no_objects_loaded"), NotificationState.Warning);
             } else if (Board.DiagramItems.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_objects_not_rendered"));
-                _notification.RaiseNotification(TalsaRix.Localized(AssistantHistoryScope), TalsaRix.Localized("Diagram_objects_not_rendered"), NotificationState.Error);
+                ShowBoardMessage(Localizer.Localized("Diagram_objects_not_rendered"));
+                _notification.RaiseNotification(Localizer.Localized(AssistantHistoryScope), Localizer.Localized("Diagram_objects_not_rendered"), NotificationState.Error);
             } else {
                 HideBoardMessage();
             }
@@ -2248,7 +2248,7 @@ namespace MelsaVel.Source.Windows.Diagram {
 
             UpdateSearchItems();
             if (_objects.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_no_objects_loaded"));
+                ShowBoardMessage(Localizer.Localized("Diagram_no_objects_loaded"));
             } else {
                 HideBoardMessage();
             }
@@ -2403,7 +2403,7 @@ namespace MelsaVel.Source.Windows.Diagram {
             Board.UpdateExtent();
             UpdateSearchItems();
             if (_objects.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_no_objects_loaded"));
+                ShowBoardMessage(Localizer.Localized("Diagram_no_objects_loaded"));
             } else {
                 HideBoardMessage();
             }
@@ -2591,7 +2591,7 @@ namespace MelsaVel.Source.Windows.Diagram {
             Board.UpdateExtent();
             UpdateSearchItems();
             if (_objects.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_no_objects_loaded"));
+                ShowBoardMessage(Localizer.Localized("Diagram_no_objects_loaded"));
             } else {
                 HideBoardMessage();
             }
@@ -2662,7 +2662,7 @@ namespace MelsaVel.Source.Windows.Diagram {
             Board.UpdateExtent();
             UpdateSearchItems();
             if (_objects.Count == 0) {
-                ShowBoardMessage(TalsaRix.Localized("Diagram_no_objects_loaded"));
+                ShowBoardMessage(Localizer.Localized("Diagram_no_objects_loaded"));
             } else {
                 HideBoardMessage();
             }

@@ -199,12 +199,12 @@ namespace MelsaVel.Source.Windows.Diagram
         private Grid BuildLabelColumn()
         {
             var labels = new Grid();
-            AddLabel(labels, TalsaRix.Localized("Table"), 2);
-            AddLabel(labels, TalsaRix.Localized("Columns"), 36);
-            AddLabel(labels, TalsaRix.Localized("Referenced_table"), 94);
-            AddLabel(labels, TalsaRix.Localized("Referenced_columns"), 128);
-            AddLabel(labels, TalsaRix.Localized("On_update"), 188);
-            AddLabel(labels, TalsaRix.Localized("On_delete"), 220);
+            AddLabel(labels, Localizer.Localized("Table"), 2);
+            AddLabel(labels, Localizer.Localized("Columns"), 36);
+            AddLabel(labels, Localizer.Localized("Referenced_table"), 94);
+            AddLabel(labels, Localizer.Localized("Referenced_columns"), 128);
+            AddLabel(labels, Localizer.Localized("On_update"), 188);
+            AddLabel(labels, Localizer.Localized("On_delete"), 220);
             return labels;
         }
 
@@ -260,13 +260,13 @@ namespace MelsaVel.Source.Windows.Diagram
             Grid.SetColumnSpan(_statusText, 3);
             fields.Children.Add(_statusText);
 
-            ConfigureFooterButton(_okButton, TalsaRix.Localized("Ok"));
+            ConfigureFooterButton(_okButton, Localizer.Localized("Ok"));
             _okButton.Margin = new Thickness(0, 268, 0, 0);
             _okButton.HorizontalAlignment = HorizontalAlignment.Right;
             _okButton.Click += OkButtonClick;
             AddButton(fields, _okButton);
 
-            ConfigureFooterButton(_deleteButton, TalsaRix.Localized("Delete"));
+            ConfigureFooterButton(_deleteButton, Localizer.Localized("Delete"));
             // The right margin of 114 puts this button left of the 100-wide OK button with a
             // 14-pixel gap.
             _deleteButton.Margin = new Thickness(0, 268, 114, 0);
@@ -295,7 +295,7 @@ namespace MelsaVel.Source.Windows.Diagram
             placeholder.Margin = new Thickness(5, top, 0, 0);
             placeholder.FontSize = 12;
             placeholder.IsHitTestVisible = false;
-            placeholder.Text = TalsaRix.Localized("Column_name_dots");
+            placeholder.Text = Localizer.Localized("Column_name_dots");
             placeholder.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
             Grid.SetColumnSpan(placeholder, 3);
             parent.Children.Add(placeholder);
@@ -598,7 +598,7 @@ namespace MelsaVel.Source.Windows.Diagram
             // validation treats that as no table chosen.
             var options = new List<TableOption>
             {
-                new TableOption(TalsaRix.Localized("Select_a_table_dots"), null)
+                new TableOption(Localizer.Localized("Select_a_table_dots"), null)
             };
 
             if (scope != null)
@@ -640,7 +640,7 @@ namespace MelsaVel.Source.Windows.Diagram
 
         private static string ScopeDisplayName(string value)
         {
-            return string.IsNullOrWhiteSpace(value) ? TalsaRix.Localized("Default") : value;
+            return string.IsNullOrWhiteSpace(value) ? Localizer.Localized("Default") : value;
         }
 
         private static bool TryGetSingleColumn(TokenField tokenField, out string column, out string error)

@@ -197,7 +197,7 @@ namespace MelsaVel.Source.Windows.Diagram
             BuildColorSwatches();
             ShowStructureGrid();
             SetEditorEnabled(false);
-            _statusText.Text = TalsaRix.Localized("Loading_dots");
+            _statusText.Text = Localizer.Localized("Loading_dots");
             _statusText.Visibility = Visibility.Visible;
             // Deliberately not awaited, so Open returns while structure and indexes load. The
             // editor stays disabled until the finally block of that load re-enables it.
@@ -292,7 +292,7 @@ namespace MelsaVel.Source.Windows.Diagram
         private Grid BuildNameRow()
         {
             var row = BuildFormRow();
-            row.Children.Add(BuildFormLabel(TalsaRix.Localized("Name")));
+            row.Children.Add(BuildFormLabel(Localizer.Localized("Name")));
             Grid.SetColumn(_nameField, 1);
             row.Children.Add(_nameField);
             return row;
@@ -301,7 +301,7 @@ namespace MelsaVel.Source.Windows.Diagram
         private Grid BuildColorRow()
         {
             var row = BuildFormRow();
-            row.Children.Add(BuildFormLabel(TalsaRix.Localized("Color")));
+            row.Children.Add(BuildFormLabel(Localizer.Localized("Color")));
             _colorPanel.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(_colorPanel, 1);
             row.Children.Add(_colorPanel);
@@ -353,8 +353,8 @@ namespace MelsaVel.Source.Windows.Diagram
             _segmentContainer.SetResourceReference(BackgroundProperty, "WindowBackgroundSecondaryBrush");
 
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
-            ConfigureSegment(_structureSegment, _structureSegmentText, TalsaRix.Localized("Structure"));
-            ConfigureSegment(_indexSegment, _indexSegmentText, TalsaRix.Localized("Index"));
+            ConfigureSegment(_structureSegment, _structureSegmentText, Localizer.Localized("Structure"));
+            ConfigureSegment(_indexSegment, _indexSegmentText, Localizer.Localized("Index"));
             _structureSegment.MouseLeftButtonDown += delegate(object sender, System.Windows.Input.MouseButtonEventArgs args)
             {
                 ShowStructureGrid();
@@ -417,9 +417,9 @@ namespace MelsaVel.Source.Windows.Diagram
                 HorizontalAlignment = HorizontalAlignment.Right
             };
             // Underscores in the localized label are replaced with spaces before display.
-            ConfigureFooterButton(_deleteTableButton, TalsaRix.Localized("Delete_table").Replace("_", " "));
+            ConfigureFooterButton(_deleteTableButton, Localizer.Localized("Delete_table").Replace("_", " "));
             _deleteTableButton.Click += DeleteTableButtonClick;
-            ConfigureFooterButton(_okButton, TalsaRix.Localized("OK"));
+            ConfigureFooterButton(_okButton, Localizer.Localized("OK"));
             _okButton.Margin = new Thickness(10, 0, 0, 0);
             _okButton.Click += (_, _) => Close();
             right.Children.Add(_deleteTableButton);
@@ -584,7 +584,7 @@ namespace MelsaVel.Source.Windows.Diagram
             }
             catch (System.Exception ex)
             {
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
             }
             finally
             {

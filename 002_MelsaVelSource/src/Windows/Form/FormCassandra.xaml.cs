@@ -15,7 +15,7 @@ public partial class FormCassandra : FormConnection
 
     public FormCassandra(Connection connection)
     {
-        Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.Cassandra);
+        Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.Cassandra);
         conn = connection;
         conn.DriverName = "Cassandra";
 
@@ -122,7 +122,7 @@ public partial class FormCassandra : FormConnection
             TestButton.IsEnabled = true;
             if (ok)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
             }
         }));
     }

@@ -300,7 +300,7 @@ namespace MelsaVel.Source.Windows.Form
             // The menu is built anew on every click so its check mark reflects the current field.
             MenuItem showSystemSchemasItem = new MenuItem();
 
-            showSystemSchemasItem.Header = TalsaRix.Localized("Show_system_schemas");
+            showSystemSchemasItem.Header = Localizer.Localized("Show_system_schemas");
             showSystemSchemasItem.IsCheckable = true;
             showSystemSchemasItem.IsChecked = ShowSystemSchemas;
             showSystemSchemasItem.Click += ConnectionShowSystemSchemasChanged;

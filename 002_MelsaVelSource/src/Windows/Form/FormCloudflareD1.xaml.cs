@@ -27,7 +27,7 @@ namespace MelsaVel.Source.Windows.Form
 		/// </summary>
 		public FormCloudflareD1(Models.Connection connection)
 		{
-			this.Title = string.Format(TalsaRix.Localized("Form_title"), Models.SQLDriver.PostgreSQL);
+			this.Title = string.Format(Localizer.Localized("Form_title"), Models.SQLDriver.PostgreSQL);
 
 			this.conn = connection;
 			this.conn.DriverName = "CloudflareD1";
@@ -82,7 +82,7 @@ namespace MelsaVel.Source.Windows.Form
 				// On failure this handler only re-enables the button.
 				if (ok)
 				{
-					Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+					Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
 				}
 			});
 		}

@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Windows.Form {
 
         public FormCockroach(Connection connection) {
             // The window title uses the driver enum name formatted into the localized template.
-            Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.Cockroach.ToString());
+            Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.Cockroach.ToString());
 
             conn = connection;
             // DriverName is set here and again in BuildConnection, so a passed-in connection for
@@ -112,7 +112,7 @@ namespace MelsaVel.Source.Windows.Form {
                 TestButton.IsEnabled = true;
 
                 if (ok) {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }
@@ -260,7 +260,7 @@ namespace MelsaVel.Source.Windows.Form {
             // The menu is built fresh on each click from the form's flag, so it always shows the
             // value that has not yet been saved.
             var othersOptionsShowSystemSchemas = new MenuItem() {
-                Header = TalsaRix.Localized("Show_system_schemas"),
+                Header = Localizer.Localized("Show_system_schemas"),
                 IsCheckable = true,
                 IsChecked = this.ShowSystemSchemas,
             };

@@ -108,8 +108,8 @@ namespace MelsaVel.Source.Windows.Form
                     ? $"U+{(int) invalidCharacter:X4}"
                     : invalidCharacter.ToString();
                 Alert.ShowInMain(
-                    string.Format(TalsaRix.Localized("Invalid_character_in_database_path"), invalidCharacterText),
-                    TalsaRix.Localized("Warning"));
+                    string.Format(Localizer.Localized("Invalid_character_in_database_path"), invalidCharacterText),
+                    Localizer.Localized("Warning"));
                 return false;
             }
 
@@ -230,7 +230,7 @@ namespace MelsaVel.Source.Windows.Form
             tags.Add(new Separator());
             tags.Add(new ComboBoxItem
             {
-                Content = TalsaRix.Localized("No_tag"),
+                Content = Localizer.Localized("No_tag"),
                 DataContext = ""
             });
             // A null DataContext marks this entry as the "add/remove tags" action.
@@ -238,7 +238,7 @@ namespace MelsaVel.Source.Windows.Form
             // action, and an empty string means no tag.
             tags.Add(new ComboBoxItem
             {
-                Content = TalsaRix.Localized("Add_remove_tags_dots"),
+                Content = Localizer.Localized("Add_remove_tags_dots"),
                 DataContext = null
             });
 

@@ -38,7 +38,7 @@ public partial class FormDatabase : Window
     {
         if (DatabaseName.Text == null || DatabaseName.Text.Trim('\n').Trim(' ') == "")
         {
-            Alert.ShowInMain(TalsaRix.Localized("Please_enter_a_valid_database_name"), TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("Please_enter_a_valid_database_name"), Localizer.Localized("Warning"));
             return;
         }
 

@@ -22,7 +22,7 @@ namespace MelsaVel.Source.Windows.Form
         public FormDuckDB(Connection connection)
         {
             // The localized title is a format string filled in with the driver name.
-            Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.DuckDB.ToString());
+            Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.DuckDB.ToString());
             conn = connection;
             conn.DriverName = "DuckDB";
             
@@ -100,7 +100,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             }));
         }

@@ -31,7 +31,7 @@ public partial class FormGreenplum : FormConnection
     public FormGreenplum(Connection connection)
       : base()
     {
-        string localized = TalsaRix.Localized("Form_title");
+        string localized = Localizer.Localized("Form_title");
         object[] objArray = new object[1];
         int index = 0;
         string str = SQLDriver.Greenplum.ToString();
@@ -119,7 +119,7 @@ public partial class FormGreenplum : FormConnection
             TestButton.IsEnabled = true;
             if (ok)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"), null);
+                Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"), null);
             }
         }));
     }
@@ -276,7 +276,7 @@ public partial class FormGreenplum : FormConnection
     {
         var option1 = new MenuItem
         {
-            Header = TalsaRix.Localized("Show_system_schemas"),
+            Header = Localizer.Localized("Show_system_schemas"),
             IsCheckable = true,
             IsChecked = ShowSystemSchemas
         };

@@ -111,7 +111,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }

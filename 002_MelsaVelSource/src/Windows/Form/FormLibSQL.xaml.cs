@@ -27,7 +27,7 @@ namespace MelsaVel.Source.Windows.Form
 		/// </summary>
 		public FormLibSQL(Models.Connection connection)
 		{
-			this.Title = string.Format(TalsaRix.Localized("Form_title"), Models.SQLDriver.PostgreSQL);
+			this.Title = string.Format(Localizer.Localized("Form_title"), Models.SQLDriver.PostgreSQL);
 
 			this.conn = connection;
 			this.conn.DriverName = "LibSQL";
@@ -80,7 +80,7 @@ namespace MelsaVel.Source.Windows.Form
 				this.TestButton.IsEnabled = true;
 				if (ok)
 				{
-					Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+					Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
 				}
 			});
 		}

@@ -23,7 +23,7 @@ namespace MelsaVel.Source.Windows.Form
         public Connection conn { get; set; }
         public FormMariaDB(Connection connection)
         {
-            this.Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.MariaDB.ToString());
+            this.Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.MariaDB.ToString());
             conn = connection;
             // The driver is set again in BuildConnection, so a saved connection is always marked
             // MariaDB.
@@ -108,7 +108,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }

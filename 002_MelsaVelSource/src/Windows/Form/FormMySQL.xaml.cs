@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Windows.Form
         public Connection conn { get; set; }
         public FormMySQL(Connection connection)
         {
-            Title = string.Format(TalsaRix.Localized("Form_title"),
+            Title = string.Format(Localizer.Localized("Form_title"),
                 SQLDriver.MySQL.ToString());
             conn = connection;
             conn.DriverName = "MySQL";
@@ -121,7 +121,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }

@@ -269,7 +269,7 @@ namespace MelsaVel.Source.Windows.Form
             // The menu is rebuilt on every open so its check mark follows the current field value.
             var showSystemSchemasMenu = new MenuItem()
             {
-                Header = TalsaRix.Localized("Show_system_schemas"),
+                Header = Localizer.Localized("Show_system_schemas"),
                 IsCheckable = true,
                 IsChecked = ShowSystemSchemas,
             };

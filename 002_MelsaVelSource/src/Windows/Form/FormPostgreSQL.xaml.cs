@@ -29,7 +29,7 @@ namespace MelsaVel.Source.Windows.Form
         public Connection conn { get; set; }
         public FormPostgreSQL(Connection connection)
         {
-            this.Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.PostgreSQL.ToString());
+            this.Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.PostgreSQL.ToString());
             conn = connection;
             conn.DriverName = "PostgreSQL";
             InitializeComponent();
@@ -138,7 +138,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"),TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"),Localizer.Localized("MelsaVel"));
                 }
             });
         }
@@ -284,7 +284,7 @@ namespace MelsaVel.Source.Windows.Form
         {
             var menu = new MenuItem
             {
-                Header = TalsaRix.Localized("Show_system_schemas"),
+                Header = Localizer.Localized("Show_system_schemas"),
                 IsCheckable = true,
                 IsChecked = ShowSystemSchemas
             };

@@ -25,7 +25,7 @@ namespace MelsaVel.Source.Windows.Form
         /// </summary>
         public FormRedis(Connection connection)
         {
-            this.Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.Redis.ToString());
+            this.Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.Redis.ToString());
             this.conn = connection;
             this.conn.DriverName = "Redis";
             this.InitializeComponent();
@@ -97,7 +97,7 @@ namespace MelsaVel.Source.Windows.Form
                 this.TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }

@@ -26,7 +26,7 @@ namespace MelsaVel.Source.Windows.Form
 
         public FormRedshift(Models.Connection connection)
         {
-            this.Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.Redshift.ToString());
+            this.Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.Redshift.ToString());
             this.conn = connection;
             this.conn.DriverName = "Redshift";
             this.InitializeComponent();
@@ -102,7 +102,7 @@ namespace MelsaVel.Source.Windows.Form
                 this.TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }
@@ -245,7 +245,7 @@ namespace MelsaVel.Source.Windows.Form
         /// </summary>
         private void ShowOtherOptions(object sender, RoutedEventArgs e) {
             MenuItem showSystemSchemasMni = new MenuItem() {
-                Header = TalsaRix.Localized("Show_system_schemas"),
+                Header = Localizer.Localized("Show_system_schemas"),
                 IsCheckable = true,
                 IsChecked = this.ShowSystemSchemas
             };

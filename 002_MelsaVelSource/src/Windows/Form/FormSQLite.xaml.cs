@@ -24,7 +24,7 @@ namespace MelsaVel.Source.Windows.Form
         /// </summary>
         public FormSQLite(Models.Connection connection)
         {
-            Title = string.Format(TalsaRix.Localized("Form_title"), Models.SQLDriver.SQLite.ToString());
+            Title = string.Format(Localizer.Localized("Form_title"), Models.SQLDriver.SQLite.ToString());
             conn = connection;
             conn.DriverName = Models.SQLDriver.SQLite.ToString();
             InitializeComponent();
@@ -83,7 +83,7 @@ namespace MelsaVel.Source.Windows.Form
 
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
             });
         }

@@ -31,7 +31,7 @@ namespace MelsaVel.Source.Windows.Form
 
         public FormSnowflake(Connection connection)
         {
-            Title = string.Format(TalsaRix.Localized("Form_title"), SQLDriver.Snowflake.ToString());
+            Title = string.Format(Localizer.Localized("Form_title"), SQLDriver.Snowflake.ToString());
             conn = connection;
             // Set before InitializeComponent so the driver name is already Snowflake when the tag
             // setup and later saves read it; BuildConnection sets it again.
@@ -114,7 +114,7 @@ namespace MelsaVel.Source.Windows.Form
                 TestButton.IsEnabled = true;
                 if (ok)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Connection_ok"), TalsaRix.Localized("MelsaVel"));
+                    Alert.ShowInMain(Localizer.Localized("Connection_ok"), Localizer.Localized("MelsaVel"));
                 }
 
             });

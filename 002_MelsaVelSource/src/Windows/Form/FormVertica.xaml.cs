@@ -267,7 +267,7 @@ namespace MelsaVel.Source.Windows.Form
             // field.
             var showSchemaMenuItem = new MenuItem()
             {
-                Header = TalsaRix.Localized("Show_system_schemas"),
+                Header = Localizer.Localized("Show_system_schemas"),
                 IsCheckable = true,
                 IsChecked = ShowSystemSchemas
             };

@@ -124,7 +124,7 @@ public partial class SSHConfigurationControl : UserControl
         catch (Exception ex)
         {
             AppDelegate.Logger("Select private key error: " + ex.Message);
-            Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+            Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
         }
     }
 

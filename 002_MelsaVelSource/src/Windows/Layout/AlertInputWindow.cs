@@ -64,7 +64,7 @@ public class AlertInputWindow : Window
         };
         var cancelButton = new Button
         {
-            Content = string.IsNullOrEmpty(options?.CancelTitle) ? TalsaRix.Localized("Cancel") : options?.CancelTitle,
+            Content = string.IsNullOrEmpty(options?.CancelTitle) ? Localizer.Localized("Cancel") : options?.CancelTitle,
             MinWidth = options?.CancelWidth is { } cancelWidth && cancelWidth > 0 ? cancelWidth : 80,
             Margin = new Thickness(0, 0, 8, 0),
             IsCancel = AllowEscapeToDismiss
@@ -72,7 +72,7 @@ public class AlertInputWindow : Window
         cancelButton.Click += (s, e) => Close();
         var okButton = new Button
         {
-            Content = string.IsNullOrEmpty(options?.OkTitle) ? TalsaRix.Localized("Ok") : options?.OkTitle,
+            Content = string.IsNullOrEmpty(options?.OkTitle) ? Localizer.Localized("Ok") : options?.OkTitle,
             MinWidth = options?.OkWidth is { } okWidth && okWidth > 0 ? okWidth : 80,
             IsDefault = true
         };

@@ -73,12 +73,12 @@ public partial class AlertWindow : Window
         switch (options?.ButtonType)
         {
             case MessageBoxButton.YesNoCancel:
-                TalsaRix.SetLocalizedContent(this.OkButton, "Yes");
+                Localizer.SetLocalizedContent(this.OkButton, "Yes");
                 OkButtonResult = MessageBoxResult.Yes;
                 break;
             case MessageBoxButton.YesNo:
                 CancelButton.Visibility = Visibility.Collapsed;
-                TalsaRix.SetLocalizedContent(this.OkButton, "Yes");
+                Localizer.SetLocalizedContent(this.OkButton, "Yes");
                 OkButtonResult = MessageBoxResult.Yes;
                 break;
             case MessageBoxButton.OKCancel:

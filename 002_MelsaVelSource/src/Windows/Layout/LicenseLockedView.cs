@@ -34,7 +34,7 @@ namespace MelsaVel.Source.Windows.Layout {
             // Resource references follow theme changes at runtime, unlike a one-time brush lookup.
             lockIcon.SetResourceReference(Shape.StrokeProperty, "SecondaryTextBrush");
 
-            var title = TalsaRix.SetLocalizedText(new TextBlock {
+            var title = Localizer.SetLocalizedText(new TextBlock {
                 FontSize = 15,
                 FontWeight = FontWeights.SemiBold,
                 TextAlignment = TextAlignment.Center,
@@ -42,7 +42,7 @@ namespace MelsaVel.Source.Windows.Layout {
             }, "MDM_Locked_title");
             title.SetResourceReference(TextBlock.ForegroundProperty, "CommonTextBrush");
 
-            var subtitle = TalsaRix.SetLocalizedText(new TextBlock {
+            var subtitle = Localizer.SetLocalizedText(new TextBlock {
                 Margin = new Thickness(0, 6, 0, 0),
                 TextAlignment = TextAlignment.Center,
                 TextWrapping = TextWrapping.Wrap,

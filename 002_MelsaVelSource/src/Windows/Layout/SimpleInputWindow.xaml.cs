@@ -19,8 +19,8 @@ namespace MelsaVel.Source.Windows.Layout
             DescriptionTb.Text = description;
             ValuePlaceHolder.Text = placeholder;
 
-            CancelButton.Content = cancelTitle ?? TalsaRix.Localized("Cancel");
-            OkButton.Content = okTitle ?? TalsaRix.Localized("Ok");
+            CancelButton.Content = cancelTitle ?? Localizer.Localized("Cancel");
+            OkButton.Content = okTitle ?? Localizer.Localized("Ok");
 
             ValueTextBox.SelectAll();
 

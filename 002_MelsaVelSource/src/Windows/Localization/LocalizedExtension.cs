@@ -5,7 +5,7 @@ using System.Windows.Markup;
 namespace MelsaVel.Source.Windows.Localization
 {
     /// <summary>
-    /// <c>{l:Localized Key}</c>: the string of the current language for the key. Like TalsaRix's
+    /// <c>{l:Localized Key}</c>: the string of the current language for the key. Like Localizer's
     /// SetLocalizedText it is a resource reference, so the text follows later language switches.
     /// </summary>
     [MarkupExtensionReturnType(typeof(object))]

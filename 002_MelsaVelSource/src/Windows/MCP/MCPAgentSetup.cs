@@ -144,9 +144,9 @@ public sealed class MCPAgentSetup
         // background task starts.
         var configuration = Relay;
         var title = CodingAgents.Title(agent);
-        var removed = string.Format(TalsaRix.Localized("MCP_Agent_removed"), title);
-        var bridgeMissing = TalsaRix.Localized("MCP_Bridge_missing");
-        var added = string.Format(TalsaRix.Localized("MCP_Agent_added"), title);
+        var removed = string.Format(Localizer.Localized("MCP_Agent_removed"), title);
+        var bridgeMissing = Localizer.Localized("MCP_Bridge_missing");
+        var added = string.Format(Localizer.Localized("MCP_Agent_added"), title);
         _ = Task.Run(() =>
         {
             CodingAgentCLI.Result result;

@@ -86,7 +86,7 @@ internal sealed class MCPAgentsSymbol : Viewbox
 		triangle.Visibility = outdated ? Visibility.Visible : Visibility.Collapsed;
 		// The accessible name follows the shown state, so screen readers hear the same status that
 		// the colour shows.
-		AutomationProperties.SetName(this, outdated ? TalsaRix.Localized("MCP_Outdated") : TalsaRix.Localized("MCP_Added"));
+		AutomationProperties.SetName(this, outdated ? Localizer.Localized("MCP_Outdated") : Localizer.Localized("MCP_Added"));
 	}
 }
 

@@ -116,11 +116,11 @@ public partial class MCPAgentsView : UserControl
         StyleColumnButton(othersButton);
         othersButton.Click += OthersButtonClick;
         othersButton.PreviewMouseLeftButtonDown += OthersButtonPreviewMouseLeftButtonDown;
-        MCPAgentsColumnTitle.Apply(othersButton, TalsaRix.Localized("MCP_Others_dots"), possibleTitles);
-        AddRow(CreateRow(TalsaRix.SetLocalizedText(new TextBlock(), "MCP_Others"), othersMark, othersButton));
+        MCPAgentsColumnTitle.Apply(othersButton, Localizer.Localized("MCP_Others_dots"), possibleTitles);
+        AddRow(CreateRow(Localizer.SetLocalizedText(new TextBlock(), "MCP_Others"), othersMark, othersButton));
 
         StyleColumnButton(ManualSetupButton);
-        MCPAgentsColumnTitle.Apply(ManualSetupButton, TalsaRix.Localized("MCP_Manual_setup_dots"), possibleTitles);
+        MCPAgentsColumnTitle.Apply(ManualSetupButton, Localizer.Localized("MCP_Manual_setup_dots"), possibleTitles);
         Reload();
     }
 
@@ -130,12 +130,12 @@ public partial class MCPAgentsView : UserControl
         var titles = new List<string>();
         foreach (var agent in CodingAgents.Main)
         {
-            titles.Add(string.Format(TalsaRix.Localized("MCP_Add_to_agent"), CodingAgents.Title(agent)));
-            titles.Add(string.Format(TalsaRix.Localized("MCP_Update_in_agent"), CodingAgents.Title(agent)));
-            titles.Add(string.Format(TalsaRix.Localized("MCP_Remove_from_agent"), CodingAgents.Title(agent)));
+            titles.Add(string.Format(Localizer.Localized("MCP_Add_to_agent"), CodingAgents.Title(agent)));
+            titles.Add(string.Format(Localizer.Localized("MCP_Update_in_agent"), CodingAgents.Title(agent)));
+            titles.Add(string.Format(Localizer.Localized("MCP_Remove_from_agent"), CodingAgents.Title(agent)));
         }
-        titles.Add(TalsaRix.Localized("MCP_Others_dots"));
-        titles.Add(TalsaRix.Localized("MCP_Manual_setup_dots"));
+        titles.Add(Localizer.Localized("MCP_Others_dots"));
+        titles.Add(Localizer.Localized("MCP_Manual_setup_dots"));
         return titles;
     }
 
@@ -199,7 +199,7 @@ public partial class MCPAgentsView : UserControl
         var change = Setup.CurrentChange;
         // The titles are rebuilt on every reload so a language change resizes the buttons too.
         var possibleTitles = ColumnTitles();
-        var outdatedTooltip = TalsaRix.Localized("MCP_Agent_outdated_tooltip");
+        var outdatedTooltip = Localizer.Localized("MCP_Agent_outdated_tooltip");
 
         foreach (var pair in rows)
         {
@@ -213,14 +213,14 @@ public partial class MCPAgentsView : UserControl
             if (changing)
             {
                 row.Spinner.Start();
-                row.MarkLabel.Text = change.Removing ? TalsaRix.Localized("MCP_Removing_dots") : TalsaRix.Localized("MCP_Adding_dots");
+                row.MarkLabel.Text = change.Removing ? Localizer.Localized("MCP_Removing_dots") : Localizer.Localized("MCP_Adding_dots");
             }
             else
             {
                 row.Spinner.Stop();
                 row.MarkLabel.Text = entry switch {
-                    CodingAgentEntry.Outdated => TalsaRix.Localized("MCP_Outdated"),
-                    CodingAgentEntry.Current => TalsaRix.Localized("MCP_Added"),
+                    CodingAgentEntry.Outdated => Localizer.Localized("MCP_Outdated"),
+                    CodingAgentEntry.Current => Localizer.Localized("MCP_Added"),
                     _ => "",
                 };
             }
@@ -232,25 +232,25 @@ public partial class MCPAgentsView : UserControl
             // A current entry only offers removal, which stays possible even without a token;
             // adding and updating need canAdd.
             case CodingAgentEntry.Current:
-                title = string.Format(TalsaRix.Localized("MCP_Remove_from_agent"), CodingAgents.Title(agent));
+                title = string.Format(Localizer.Localized("MCP_Remove_from_agent"), CodingAgents.Title(agent));
                 // Every row is disabled while any change runs, matching the single change that
                 // Perform allows.
                 row.Button.IsEnabled = change == null;
                 break;
             case CodingAgentEntry.Outdated:
-                title = string.Format(TalsaRix.Localized("MCP_Update_in_agent"), CodingAgents.Title(agent));
+                title = string.Format(Localizer.Localized("MCP_Update_in_agent"), CodingAgents.Title(agent));
                 row.Button.IsEnabled = change == null && canAdd;
                 break;
             default:
-                title = string.Format(TalsaRix.Localized("MCP_Add_to_agent"), CodingAgents.Title(agent));
+                title = string.Format(Localizer.Localized("MCP_Add_to_agent"), CodingAgents.Title(agent));
                 row.Button.IsEnabled = change == null && canAdd;
                 break;
             }
             MCPAgentsColumnTitle.Apply(row.Button, title, possibleTitles);
         }
 
-        MCPAgentsColumnTitle.Apply(othersButton, TalsaRix.Localized("MCP_Others_dots"), possibleTitles);
-        MCPAgentsColumnTitle.Apply(ManualSetupButton, TalsaRix.Localized("MCP_Manual_setup_dots"), possibleTitles);
+        MCPAgentsColumnTitle.Apply(othersButton, Localizer.Localized("MCP_Others_dots"), possibleTitles);
+        MCPAgentsColumnTitle.Apply(ManualSetupButton, Localizer.Localized("MCP_Manual_setup_dots"), possibleTitles);
         var added = CodingAgents.Others.Where(agent => Setup.Entry(agent) == CodingAgentEntry.Current).Select(agent => CodingAgents.Title(agent)).ToList();
         var outdated = CodingAgents.Others.Where(agent => Setup.Entry(agent) == CodingAgentEntry.Outdated).Select(agent => CodingAgents.Title(agent)).ToList();
         ReloadOthersMark(added, outdated, outdatedTooltip);
@@ -266,11 +266,11 @@ public partial class MCPAgentsView : UserControl
         }
         else
         {
-            var notes = new List<string> { TalsaRix.Localized("MCP_Agents_note") };
+            var notes = new List<string> { Localizer.Localized("MCP_Agents_note") };
             // The missing-token note wins over the disabled-server note; only one of them is
             // shown.
-            if (!canAdd) notes.Add(TalsaRix.Localized("MCP_Agents_need_auto_token"));
-            else if (!serverEnabled) notes.Add(TalsaRix.Localized("MCP_Agents_enable_server"));
+            if (!canAdd) notes.Add(Localizer.Localized("MCP_Agents_need_auto_token"));
+            else if (!serverEnabled) notes.Add(Localizer.Localized("MCP_Agents_enable_server"));
             MessageText.Text = string.Join(" ", notes);
             MessageText.SetResourceReference(Control.ForegroundProperty, canAdd ? "SecondaryTextBrush" : "LegacyWarningAccentBrush");
         }

@@ -63,9 +63,9 @@ namespace MelsaVel.Source.Windows.MCP
         /// </summary>
         private static List<string> ButtonTitles() => new List<string>
         {
-            TalsaRix.Localized("Add"),
-            TalsaRix.Localized("MCP_Update"),
-            TalsaRix.Localized("Remove")
+            Localizer.Localized("Add"),
+            Localizer.Localized("MCP_Update"),
+            Localizer.Localized("Remove")
         };
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace MelsaVel.Source.Windows.MCP
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 button.Click += ButtonClick;
-                MCPAgentsColumnTitle.Apply(button, TalsaRix.Localized("Add"), titles);
+                MCPAgentsColumnTitle.Apply(button, Localizer.Localized("Add"), titles);
                 Grid.SetColumn(button, 4);
                 grid.Children.Add(button);
 
@@ -158,7 +158,7 @@ namespace MelsaVel.Source.Windows.MCP
             // Asked once per pass rather than once per row, so every row sees the same answer.
             var addAllowed = canAdd();
             var titles = ButtonTitles();
-            var outdatedTip = TalsaRix.Localized("MCP_Agent_outdated_tooltip");
+            var outdatedTip = Localizer.Localized("MCP_Agent_outdated_tooltip");
 
             foreach (var pair in rows)
             {
@@ -169,7 +169,7 @@ namespace MelsaVel.Source.Windows.MCP
 
                 SetSymbolShown(row.Symbol, entry != CodingAgentEntry.Missing);
                 row.Symbol.Outdated = entry == CodingAgentEntry.Outdated;
-                row.Symbol.ToolTip = entry == CodingAgentEntry.Outdated ? outdatedTip : TalsaRix.Localized("MCP_Added");
+                row.Symbol.ToolTip = entry == CodingAgentEntry.Outdated ? outdatedTip : Localizer.Localized("MCP_Added");
 
                 if (isBusy) row.Spinner.Start(); else row.Spinner.Stop();
 
@@ -178,17 +178,17 @@ namespace MelsaVel.Source.Windows.MCP
                     // Remove stays available even when Add is not permitted; only a pending change
                     // blocks it.
                     row.Button.IsEnabled = pending == null;
-                    MCPAgentsColumnTitle.Apply(row.Button, TalsaRix.Localized("Remove"), titles);
+                    MCPAgentsColumnTitle.Apply(row.Button, Localizer.Localized("Remove"), titles);
                 }
                 else if (entry == CodingAgentEntry.Outdated)
                 {
                     row.Button.IsEnabled = pending == null && addAllowed;
-                    MCPAgentsColumnTitle.Apply(row.Button, TalsaRix.Localized("MCP_Update"), titles);
+                    MCPAgentsColumnTitle.Apply(row.Button, Localizer.Localized("MCP_Update"), titles);
                 }
                 else
                 {
                     row.Button.IsEnabled = pending == null && addAllowed;
-                    MCPAgentsColumnTitle.Apply(row.Button, TalsaRix.Localized("Add"), titles);
+                    MCPAgentsColumnTitle.Apply(row.Button, Localizer.Localized("Add"), titles);
                 }
             }
 
@@ -204,7 +204,7 @@ namespace MelsaVel.Source.Windows.MCP
             }
             else if (!addAllowed)
             {
-                MessageText.Text = TalsaRix.Localized("MCP_Agents_need_auto_token");
+                MessageText.Text = Localizer.Localized("MCP_Agents_need_auto_token");
                 MessageText.SetResourceReference(Control.ForegroundProperty, "LegacyWarningAccentBrush");
                 MessageText.Visibility = Visibility.Visible;
             }

@@ -395,7 +395,7 @@ namespace MelsaVel.Source.Windows.MCP
             string name = (NameTextBox.Text ?? "").Trim();
             if (name.Length == 0)
             {
-                ShowError(TalsaRix.Localized("MCP_Token_name_required"));
+                ShowError(Localizer.Localized("MCP_Token_name_required"));
                 return null;
             }
 
@@ -403,12 +403,12 @@ namespace MelsaVel.Source.Windows.MCP
             {
                 if (connectionCount <= 0)
                 {
-                    ShowError(TalsaRix.Localized("MCP_No_connections_for_limited"));
+                    ShowError(Localizer.Localized("MCP_No_connections_for_limited"));
                     return null;
                 }
                 if (enabledConnectionIds.Count == 0)
                 {
-                    ShowError(TalsaRix.Localized("MCP_Enable_one_connection"));
+                    ShowError(Localizer.Localized("MCP_Enable_one_connection"));
                     return null;
                 }
             }
@@ -520,17 +520,17 @@ namespace MelsaVel.Source.Windows.MCP
         {
             var lines = new List<string>
             {
-                string.Format(TalsaRix.Localized("MCP_Detail_prefix"), token.Prefix),
-                string.Format(TalsaRix.Localized("MCP_Detail_status"), TokenStatus(token)),
-                string.Format(TalsaRix.Localized("MCP_Detail_created"), FormatTokenDetailDate(token.CreatedAt)),
-                string.Format(TalsaRix.Localized("MCP_Detail_last_used"),
+                string.Format(Localizer.Localized("MCP_Detail_prefix"), token.Prefix),
+                string.Format(Localizer.Localized("MCP_Detail_status"), TokenStatus(token)),
+                string.Format(Localizer.Localized("MCP_Detail_created"), FormatTokenDetailDate(token.CreatedAt)),
+                string.Format(Localizer.Localized("MCP_Detail_last_used"),
                     token.LastUsedAt.HasValue ? FormatTokenDetailDate(token.LastUsedAt.Value) : "-")
             };
             if (token.ExpiresAt.HasValue)
             {
-                lines.Add(string.Format(TalsaRix.Localized("MCP_Detail_expires"), FormatTokenDetailDate(token.ExpiresAt.Value)));
+                lines.Add(string.Format(Localizer.Localized("MCP_Detail_expires"), FormatTokenDetailDate(token.ExpiresAt.Value)));
             }
-            lines.Add(TalsaRix.Localized("MCP_Detail_token_value"));
+            lines.Add(Localizer.Localized("MCP_Detail_token_value"));
             return string.Join("\n", lines);
         }
 
@@ -546,9 +546,9 @@ namespace MelsaVel.Source.Windows.MCP
 
         private static string TokenStatus(MCPAuthToken token)
         {
-            if (token.IsEffectivelyActive) return TalsaRix.Localized("MCP_Token_active");
-            if (token.IsExpired) return TalsaRix.Localized("MCP_Token_expired");
-            return TalsaRix.Localized("MCP_Token_revoked");
+            if (token.IsEffectivelyActive) return Localizer.Localized("MCP_Token_active");
+            if (token.IsExpired) return Localizer.Localized("MCP_Token_expired");
+            return Localizer.Localized("MCP_Token_revoked");
         }
 
         private void ResetForm()
@@ -560,7 +560,7 @@ namespace MelsaVel.Source.Windows.MCP
             isUpdatingControls = true;
             try
             {
-                NameTextBox.Text = TalsaRix.Localized("MCP_Untitled_token");
+                NameTextBox.Text = Localizer.Localized("MCP_Untitled_token");
                 PermissionComboBox.SelectedIndex = 2;
                 ConnectionAccessComboBox.SelectedIndex = 0;
             }
@@ -639,22 +639,22 @@ namespace MelsaVel.Source.Windows.MCP
             if (!IsLimitedConnectionAccess)
             {
                 ConnectionHintTextBlock.Text = connectionCount == 0
-                    ? TalsaRix.Localized("MCP_No_connection")
-                    : TalsaRix.Localized("MCP_Token_all_connections");
+                    ? Localizer.Localized("MCP_No_connection")
+                    : Localizer.Localized("MCP_Token_all_connections");
                 return;
             }
             if (connectionCount == 0)
             {
-                ConnectionHintTextBlock.Text = TalsaRix.Localized("MCP_No_connection");
+                ConnectionHintTextBlock.Text = Localizer.Localized("MCP_No_connection");
             }
             else if (selectedCount == connectionCount)
             {
-                ConnectionHintTextBlock.Text = TalsaRix.Localized("MCP_All_connections_enabled");
+                ConnectionHintTextBlock.Text = Localizer.Localized("MCP_All_connections_enabled");
             }
             else
             {
                 ConnectionHintTextBlock.Text = string.Format(
-                    TalsaRix.Localized("MCP_N_of_M_connections_enabled"),
+                    Localizer.Localized("MCP_N_of_M_connections_enabled"),
                     selectedCount.ToString(CultureInfo.InvariantCulture),
                     connectionCount.ToString(CultureInfo.InvariantCulture));
             }

@@ -398,7 +398,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
         }
         var selectedToken = SelectedTokenId;
         var since = StartDate(SelectedTimeRange);
-        StatusLabel.Text = TalsaRix.Localized("MCP_Loading_activity");
+        StatusLabel.Text = Localizer.Localized("MCP_Loading_activity");
         // Each reload takes a new generation number; the async continuation drops its results when
         // a newer reload has started, so a slow query can never overwrite rows from a later filter
         // change or a closed window.
@@ -482,7 +482,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
 
     private void ReloadTokenFilterMenu(Guid? selectedId, IReadOnlyList<MCPAuthToken> tokens) {
         // Entry 0 is always "all tokens"; combo box indexes line up one-to-one with tokenFilters.
-        tokenFilters = new List<TokenFilter> { new TokenFilter(null, TalsaRix.Localized("MCP_All_tokens")) };
+        tokenFilters = new List<TokenFilter> { new TokenFilter(null, Localizer.Localized("MCP_All_tokens")) };
         tokenFilters.AddRange(tokens.Select(token => new TokenFilter(token.Id, token.Name)));
         suppressTokenSelection++;
         try {
@@ -491,7 +491,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
                 var item = new ComboBoxItem();
                 if (index == 0) {
                     // The first item uses a localized resource so it follows language changes.
-                    TalsaRix.SetLocalizedContent(item, "MCP_All_tokens");
+                    Localizer.SetLocalizedContent(item, "MCP_All_tokens");
                 } else {
                     item.Content = tokenFilters[index].Title;
                 }
@@ -786,12 +786,12 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
     private void UpdateStatusLabel() {
         if (CurrentSection == Section.ActivityLog) {
             StatusLabel.Text = activityRows.Count == 1
-                ? TalsaRix.Localized("MCP_One_activity_entry")
-                : string.Format(TalsaRix.Localized("MCP_N_activity_entries"), activityRows.Count.ToString(CultureInfo.InvariantCulture));
+                ? Localizer.Localized("MCP_One_activity_entry")
+                : string.Format(Localizer.Localized("MCP_N_activity_entries"), activityRows.Count.ToString(CultureInfo.InvariantCulture));
         } else {
             StatusLabel.Text = clientRows.Count == 1
-                ? TalsaRix.Localized("MCP_One_connected_client")
-                : string.Format(TalsaRix.Localized("MCP_N_connected_clients"), clientRows.Count.ToString(CultureInfo.InvariantCulture));
+                ? Localizer.Localized("MCP_One_connected_client")
+                : string.Format(Localizer.Localized("MCP_N_connected_clients"), clientRows.Count.ToString(CultureInfo.InvariantCulture));
         }
     }
 
@@ -813,7 +813,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
             case Section.ActivityLog: {
                 var rows = SelectedActivityRows;
                 if (rows.Count == 0) {
-                    SetDetailsMessage(TalsaRix.Localized("MCP_No_record_selected"));
+                    SetDetailsMessage(Localizer.Localized("MCP_No_record_selected"));
                 } else {
                     var json = rows.Count == 1
                         ? ActivityJsonString(rows[0])
@@ -825,7 +825,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
             case Section.ConnectedClients: {
                 var rows = SelectedClientRows;
                 if (rows.Count == 0) {
-                    SetDetailsMessage(TalsaRix.Localized("MCP_No_client_selected"));
+                    SetDetailsMessage(Localizer.Localized("MCP_No_client_selected"));
                 } else {
                     var json = rows.Count == 1 ? rows[0].JsonString : JsonArrayString(rows.Select(row => row.JsonString).ToList());
                     SetDetailsJSON(json);
@@ -890,14 +890,14 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
                 return;
             }
             var title = rows.Count == 1
-                ? TalsaRix.Localized("MCP_Disconnect_client")
-                : TalsaRix.Localized("MCP_Disconnect_clients");
+                ? Localizer.Localized("MCP_Disconnect_client")
+                : Localizer.Localized("MCP_Disconnect_clients");
             var message = rows.Count == 1
-                ? string.Format(TalsaRix.Localized("MCP_Disconnect_client_message"), rows[0].ClientName)
-                : string.Format(TalsaRix.Localized("MCP_Disconnect_clients_message"), rows.Count.ToString(CultureInfo.InvariantCulture));
+                ? string.Format(Localizer.Localized("MCP_Disconnect_client_message"), rows[0].ClientName)
+                : string.Format(Localizer.Localized("MCP_Disconnect_clients_message"), rows.Count.ToString(CultureInfo.InvariantCulture));
             var result = Alert.Show(message, title, new AlertOption(this) {
                 ButtonType = MessageBoxButton.OKCancel,
-                OkTitle = TalsaRix.Localized("MCP_Disconnect"),
+                OkTitle = Localizer.Localized("MCP_Disconnect"),
             });
             if (result != MessageBoxResult.OK) {
                 return;
@@ -926,7 +926,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
         }
 
         var dialog = new SaveFileDialog {
-            Title = TalsaRix.Localized("MCP_Export_activity_log"),
+            Title = Localizer.Localized("MCP_Export_activity_log"),
             Filter = "CSV (*.csv)|*.csv",
             DefaultExt = ".csv",
             AddExtension = true,
@@ -940,7 +940,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
         try {
             WriteAtomically(dialog.FileName, CsvString(activityRows));
         } catch (Exception ex) {
-            Alert.Show(ex.Message, TalsaRix.Localized("MCP_Could_not_export_activity_log"), new AlertOption(this));
+            Alert.Show(ex.Message, Localizer.Localized("MCP_Could_not_export_activity_log"), new AlertOption(this));
         }
     }
 
@@ -953,7 +953,7 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
         var menu = new ContextMenu();
         foreach (var option in options) {
             // The Tag carries the number of days; 0 means clearing everything.
-            var item = TalsaRix.SetLocalizedHeader(new MenuItem { Tag = option.Value }, option.Key);
+            var item = Localizer.SetLocalizedHeader(new MenuItem { Tag = option.Value }, option.Key);
             item.Click += ClearActivities;
             menu.Items.Add(item);
         }
@@ -969,10 +969,10 @@ public partial class MCPIntegrationsActivityWindow : WpfWindow {
         }
         if (Alert.Show(
                 days > 0
-                    ? string.Format(TalsaRix.Localized("MCP_Clear_older_message"), days.ToString(CultureInfo.InvariantCulture))
-                    : TalsaRix.Localized("MCP_Clear_all_message"),
-                TalsaRix.Localized("MCP_Clear_activity"),
-                new AlertOption(this) { ButtonType = MessageBoxButton.OKCancel, OkTitle = TalsaRix.Localized("MCP_Clear") }) != MessageBoxResult.OK) {
+                    ? string.Format(Localizer.Localized("MCP_Clear_older_message"), days.ToString(CultureInfo.InvariantCulture))
+                    : Localizer.Localized("MCP_Clear_all_message"),
+                Localizer.Localized("MCP_Clear_activity"),
+                new AlertOption(this) { ButtonType = MessageBoxButton.OKCancel, OkTitle = Localizer.Localized("MCP_Clear") }) != MessageBoxResult.OK) {
             return;
         }
         // Pruning runs off the UI thread; the window refreshes through the audit log change event,

@@ -472,16 +472,16 @@ namespace MelsaVel.Source.Windows.Metrics
             bool isItem = item is MetricsBoard;
             bool isObject = item is MetricsObject;
 
-            MenuItem newBoard = new MenuItem() { Header = TalsaRix.Localized("New_dots") };
-            MenuItem renameMenu = new MenuItem() { Header = TalsaRix.Localized("Menu_Rename_dots") };
+            MenuItem newBoard = new MenuItem() { Header = Localizer.Localized("New_dots") };
+            MenuItem renameMenu = new MenuItem() { Header = Localizer.Localized("Menu_Rename_dots") };
             renameMenu.CommandParameter = ClickedItem;
-            MenuItem deleteMenu = new MenuItem() { Header = TalsaRix.Localized("Delete") };
+            MenuItem deleteMenu = new MenuItem() { Header = Localizer.Localized("Delete") };
             deleteMenu.CommandParameter = ClickedItem;
-            MenuItem duplicateMenu = new MenuItem() { Header = TalsaRix.Localized("Duplicate") };
+            MenuItem duplicateMenu = new MenuItem() { Header = Localizer.Localized("Duplicate") };
             duplicateMenu.CommandParameter = ClickedItem;
-            MenuItem importMenu = new MenuItem() { Header = TalsaRix.Localized("Menu_Import_Metrics_Board") };
+            MenuItem importMenu = new MenuItem() { Header = Localizer.Localized("Menu_Import_Metrics_Board") };
             importMenu.CommandParameter = ClickedItem;
-            MenuItem exportMenu = new MenuItem() { Header = TalsaRix.Localized("Menu_Export_Metrics_Board") };
+            MenuItem exportMenu = new MenuItem() { Header = Localizer.Localized("Menu_Export_Metrics_Board") };
             exportMenu.CommandParameter = ClickedItem;
 
 

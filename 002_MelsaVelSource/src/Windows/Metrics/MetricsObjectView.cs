@@ -65,10 +65,10 @@ namespace MelsaVel.Source.Windows.Metrics {
 
             var menu = new ContextMenu();
 
-            var menuAdd = TalsaRix.SetLocalizedHeader(new MenuItem(), "Metrics_Add");
+            var menuAdd = Localizer.SetLocalizedHeader(new MenuItem(), "Metrics_Add");
 
             var addDataTable = new MenuItem {
-                Header = TalsaRix.Localized("Metrics_Data_Table"),
+                Header = Localizer.Localized("Metrics_Data_Table"),
                 Icon = new Image {
                     Source = (DrawingImage) FindResource("TableGridIcon"),
                     Width = iconSize,
@@ -76,7 +76,7 @@ namespace MelsaVel.Source.Windows.Metrics {
                 }
             };
             var addScoreboard = new MenuItem {
-                Header = TalsaRix.Localized("Scoreboard"),
+                Header = Localizer.Localized("Scoreboard"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("SharpIcon"),
                     Width = iconSize,
@@ -85,7 +85,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addDropdown = new MenuItem {
-                Header = TalsaRix.Localized("Dropdown"),
+                Header = Localizer.Localized("Dropdown"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("DropdownIcon"),
                     Width = iconSize,
@@ -94,7 +94,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addConnection = new MenuItem {
-                Header = TalsaRix.Localized("Connection"),
+                Header = Localizer.Localized("Connection"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("ConnectionIcon"),
                     Width = iconSize,
@@ -103,7 +103,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addButton = new MenuItem {
-                Header = TalsaRix.Localized("Button"),
+                Header = Localizer.Localized("Button"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("ButtonIcon"),
                     Width = iconSize,
@@ -112,7 +112,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addExporter = new MenuItem {
-                Header = TalsaRix.Localized("Exporter"),
+                Header = Localizer.Localized("Exporter"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("exporterTemplateDrawingImage"),
                     Width = iconSize,
@@ -121,7 +121,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addImporter = new MenuItem {
-                Header = TalsaRix.Localized("Importer"),
+                Header = Localizer.Localized("Importer"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("importerTemplateDrawingImage"),
                     Width = iconSize,
@@ -130,7 +130,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addBarChart = new MenuItem {
-                Header = TalsaRix.Localized("Metrics_Bar_Chart"),
+                Header = Localizer.Localized("Metrics_Bar_Chart"),
                 Icon = new Image {
                     Source = (DrawingImage)FindResource("BarChartIcon"),
                     Width = iconSize,
@@ -139,7 +139,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addLineChart = new MenuItem {
-                Header = TalsaRix.Localized("Metrics_Line_Chart"),
+                Header = Localizer.Localized("Metrics_Line_Chart"),
                 Icon = new Image {
                     Source = (DrawingImage) FindResource("ChartIcon"),
                     Width = iconSize,
@@ -148,7 +148,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addPieChart = new MenuItem {
-                Header = TalsaRix.Localized("Metrics_Pie_Chart"),
+                Header = Localizer.Localized("Metrics_Pie_Chart"),
                 Icon = new Image {
                     Source = (DrawingImage) FindResource("PieChartIcon"),
                     Width = iconSize,
@@ -157,7 +157,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             };
 
             var addInputField = new MenuItem {
-                Header = TalsaRix.Localized("Metrics_Input_Field"),
+                Header = Localizer.Localized("Metrics_Input_Field"),
                 Icon = new Image {
                     Source = (DrawingImage) FindResource("TextBoxIcon"),
                     Width = iconSize,
@@ -165,8 +165,8 @@ namespace MelsaVel.Source.Windows.Metrics {
                 }
             };
 
-            var duplicate = TalsaRix.SetLocalizedHeader(new MenuItem(), "Duplicate");
-            var delete = TalsaRix.SetLocalizedHeader(new MenuItem(), "Delete");
+            var duplicate = Localizer.SetLocalizedHeader(new MenuItem(), "Duplicate");
+            var delete = Localizer.SetLocalizedHeader(new MenuItem(), "Delete");
 
             addDataTable.Click += AddDataTable;
             addScoreboard.Click += AddScoreboard;
@@ -602,7 +602,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             if (Setting.TickTackCounter > Setting.RefreshRate &&
                 !Setting.IsRefreshing &&
                 ShouldRefresh()) {
-                UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                UpdateStatus(Localizer.Localized("Loading_dots"));
                 BeforeRefresh();
                 // This is set before the worker starts, so the next tick will not queue a second
                 // run. Here, and in RefreshNow, clearing it is left to the refresh itself or to
@@ -680,7 +680,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             if (Setting.IsEditing) {
                 return;
             }
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
             Task.Run(() => {
@@ -952,8 +952,8 @@ namespace MelsaVel.Source.Windows.Metrics {
         private void LogStatus(string label) {
             // intermediate states are no outcome, and editing has its own status
             if (string.IsNullOrEmpty(label) ||
-                label == TalsaRix.Localized("Loading_dots") ||
-                label == TalsaRix.Localized("Cant_edit_this_row")) {
+                label == Localizer.Localized("Loading_dots") ||
+                label == Localizer.Localized("Cant_edit_this_row")) {
                 return;
             }
             // Status is matched by label. Any label other than Error or Cancelled, after the
@@ -1052,7 +1052,7 @@ namespace MelsaVel.Source.Windows.Metrics {
             if (Setting.IsRefreshing) {
                 return;
             }
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
             Task.Run(() => {

@@ -309,7 +309,7 @@ sealed class BackupKeepField : StackPanel
   {
     Orientation = Orientation.Horizontal;
     VerticalAlignment = VerticalAlignment.Center;
-    TextBoxHooks.SetPlaceholder(textField, TalsaRix.Localized("All"));
+    TextBoxHooks.SetPlaceholder(textField, Localizer.Localized("All"));
     AutomationProperties.SetName(textField, accessibleName);
     AutomationProperties.SetName(stepper, accessibleName);
     Children.Add(textField);

@@ -62,7 +62,7 @@ namespace MelsaVel.Source.Windows.Schedules
 
 		private readonly Button retryButton = new Button
 		{
-			Content = TalsaRix.Localized("Schedule_form_try_again"),
+			Content = Localizer.Localized("Schedule_form_try_again"),
 			FontSize = 11.0,
 			Height = 22.0,
 			Padding = new Thickness(10.0, 0.0, 10.0, 0.0),
@@ -177,7 +177,7 @@ namespace MelsaVel.Source.Windows.Schedules
 			grid.Children.Add(scrollViewer);
 			grid.Children.Add(overlay);
 			base.Content = grid;
-			ListLabel = TalsaRix.Localized("Databases");
+			ListLabel = Localizer.Localized("Databases");
 			ShowState();
 		}
 
@@ -196,7 +196,7 @@ namespace MelsaVel.Source.Windows.Schedules
 			case BackupChecklistKind.Loading:
 				overlay.Visibility = Visibility.Visible;
 				spinner.Start();
-				messageLabel.Text = TalsaRix.Localized("Schedule_form_connecting");
+				messageLabel.Text = Localizer.Localized("Schedule_form_connecting");
 				retryButton.Visibility = Visibility.Collapsed;
 				break;
 			// Any kind other than Idle or Loading is an error state. It shows the state's text,
@@ -257,7 +257,7 @@ namespace MelsaVel.Source.Windows.Schedules
 				VerticalAlignment = VerticalAlignment.Center,
 				FocusVisualStyle = null
 			};
-			AutomationProperties.SetName(checkbox, missing ? (name + ", " + TalsaRix.Localized("Schedule_form_not_found")) : name);
+			AutomationProperties.SetName(checkbox, missing ? (name + ", " + Localizer.Localized("Schedule_form_not_found")) : name);
 			checkbox.Click += delegate
 			{
 				Toggle(name, checkbox.IsChecked == true);
@@ -276,7 +276,7 @@ namespace MelsaVel.Source.Windows.Schedules
 				};
 				run.SetResourceReference(TextElement.ForegroundProperty, "SecondaryTextBrush");
 				textBlock.Inlines.Add(run);
-				Run run2 = new Run("  " + TalsaRix.Localized("Schedule_form_not_found"))
+				Run run2 = new Run("  " + Localizer.Localized("Schedule_form_not_found"))
 				{
 					FontSize = 10.0
 				};

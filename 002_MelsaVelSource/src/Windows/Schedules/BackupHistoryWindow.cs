@@ -138,7 +138,7 @@ namespace MelsaVel.Source.Windows.Schedules
     BackupHistoryWindow()
     {
       SetResourceReference(Window.StyleProperty, "DialogBorderlessResizableWindow");
-      Title = TalsaRix.Localized("Schedule_task_history");
+      Title = Localizer.Localized("Schedule_task_history");
       Width = 680;
       Height = 420;
       MinWidth = 480;
@@ -173,7 +173,7 @@ namespace MelsaVel.Source.Windows.Schedules
       schedulePopup.HorizontalAlignment = HorizontalAlignment.Right;
       schedulePopup.VerticalAlignment = VerticalAlignment.Center;
       schedulePopup.ItemTemplate = ChoiceTemplate; // the cut title, but whole in the dropdown
-      AutomationProperties.SetName(schedulePopup, TalsaRix.Localized("Schedule_schedule"));
+      AutomationProperties.SetName(schedulePopup, Localizer.Localized("Schedule_schedule"));
       // FillPopup changes Items and SelectedItem, which raises SelectionChanged. The isFilling
       // check keeps those changes from calling Reload again from inside Reload.
       schedulePopup.SelectionChanged += (sender, args) =>
@@ -198,11 +198,11 @@ namespace MelsaVel.Source.Windows.Schedules
       // The column order in GridXaml matters here. Column 0 is the status icon and has no header,
       // so the headers are indexed from 1 to 4.
       grid = ScheduleXaml.Parse<DataGrid>(GridXaml);
-      grid.Columns[1].Header = TalsaRix.Localized("Schedule_schedule");
-      grid.Columns[2].Header = TalsaRix.Localized("Schedule_started");
-      grid.Columns[3].Header = TalsaRix.Localized("Schedule_duration");
-      grid.Columns[4].Header = TalsaRix.Localized("Schedule_result");
-      AutomationProperties.SetName(grid, TalsaRix.Localized("Schedule_task_history"));
+      grid.Columns[1].Header = Localizer.Localized("Schedule_schedule");
+      grid.Columns[2].Header = Localizer.Localized("Schedule_started");
+      grid.Columns[3].Header = Localizer.Localized("Schedule_duration");
+      grid.Columns[4].Header = Localizer.Localized("Schedule_result");
+      AutomationProperties.SetName(grid, Localizer.Localized("Schedule_task_history"));
 
       // A row opens on the Backups tab, at that run, by double-click or Enter.
       grid.MouseDoubleClick += (sender, args) => OpenRun(args);
@@ -220,7 +220,7 @@ namespace MelsaVel.Source.Windows.Schedules
       Grid.SetRow(grid, 2);
       root.Children.Add(grid);
 
-      emptyLabel.Text = TalsaRix.Localized("Schedule_no_backups_ran_yet");
+      emptyLabel.Text = Localizer.Localized("Schedule_no_backups_ran_yet");
       emptyLabel.FontSize = 13;
       emptyLabel.HorizontalAlignment = HorizontalAlignment.Center;
       emptyLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -284,7 +284,7 @@ namespace MelsaVel.Source.Windows.Schedules
         // An empty name gets the localized placeholder, so neither the picker nor the Schedule
         // column shows a blank.
         string name = schedule.Name.Length == 0
-          ? TalsaRix.Localized("Schedule_untitled_schedule") : schedule.Name;
+          ? Localizer.Localized("Schedule_untitled_schedule") : schedule.Name;
 
         List<BackupRun> runs = store.Runs(schedule.Id);
         schedules.Add((schedule.Id, name, runs.Count));
@@ -310,8 +310,8 @@ namespace MelsaVel.Source.Windows.Schedules
       // When no runs exist at all, the label says no backups have run. When only the chosen
       // schedule has none, it says that schedule hasn't run yet.
       emptyLabel.Text = shownScheduleID is null
-        ? TalsaRix.Localized("Schedule_no_backups_ran_yet")
-        : TalsaRix.Localized("Schedule_hasnt_run_yet");
+        ? Localizer.Localized("Schedule_no_backups_ran_yet")
+        : Localizer.Localized("Schedule_hasnt_run_yet");
       emptyLabel.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -326,7 +326,7 @@ namespace MelsaVel.Source.Windows.Schedules
       {
         List<ScheduleChoice> choices = new List<ScheduleChoice>
         {
-          new ScheduleChoice(null, string.Format(TalsaRix.Localized("Schedule_all_schedules_count"), total))
+          new ScheduleChoice(null, string.Format(Localizer.Localized("Schedule_all_schedules_count"), total))
         };
         choices.AddRange(schedules.Select(schedule => new ScheduleChoice(schedule.id,
           string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0} ({1})", schedule.name, schedule.runs))));

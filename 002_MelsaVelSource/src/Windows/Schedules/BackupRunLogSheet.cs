@@ -33,12 +33,12 @@ namespace MelsaVel.Source.Windows.Schedules
       ResizeMode = ResizeMode.CanResize;
       ShowInTaskbar = false;
       WindowStartupLocation = WindowStartupLocation.CenterOwner;
-      Title = TalsaRix.Localized("Schedule_form_run_log");
+      Title = Localizer.Localized("Schedule_form_run_log");
 
       // Done closes the window.
       Button done = new Button
       {
-        Content = TalsaRix.Localized("Done"),
+        Content = Localizer.Localized("Done"),
         Height = 24,
         MinWidth = 80,
         Padding = new Thickness(12, 0, 12, 0),

@@ -70,7 +70,7 @@ internal sealed class BackupRunLogView : Grid
         RowDefinitions.Add(new() { Height = GridLength.Auto });
         RowDefinitions.Add(new() { Height = new GridLength(1, GridUnitType.Star) });
 
-        AutomationProperties.SetName(runsPopup, TalsaRix.Localized("Schedule_form_runs"));
+        AutomationProperties.SetName(runsPopup, Localizer.Localized("Schedule_form_runs"));
         runsPopup.SelectionChanged += (_, _) =>
         {
             // Selections made while the list is refilled are ignored; ReloadRuns shows the chosen
@@ -82,8 +82,8 @@ internal sealed class BackupRunLogView : Grid
             }
         };
 
-        copyButton = IconButton("\uE8C8", TalsaRix.Localized("Copy"), CopyLog);
-        revealButton = IconButton(FolderSymbol(), TalsaRix.Localized("Sources_show_in_explorer"), RevealLog);
+        copyButton = IconButton("\uE8C8", Localizer.Localized("Copy"), CopyLog);
+        revealButton = IconButton(FolderSymbol(), Localizer.Localized("Sources_show_in_explorer"), RevealLog);
         runButton = new()
         {
             FontSize = 11,
@@ -143,13 +143,13 @@ internal sealed class BackupRunLogView : Grid
         textView.Options.ShowBoxForControlCharacters = false;
         textView.TextArea.HideCursor();
         textView.Document = document;
-        AutomationProperties.SetName(textView, TalsaRix.Localized("Schedule_form_run_log"));
+        AutomationProperties.SetName(textView, Localizer.Localized("Schedule_form_run_log"));
         colorizer = new(spans, textView);
         textView.TextArea.TextView.LineTransformers.Add(colorizer);
         Grid.SetRow(textView, 2);
         Children.Add(textView);
 
-        emptyLabel.Text = TalsaRix.Localized("Schedule_form_no_runs_yet");
+        emptyLabel.Text = Localizer.Localized("Schedule_form_no_runs_yet");
         emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
         Grid.SetRow(emptyLabel, 2);
         Children.Add(emptyLabel);
@@ -303,7 +303,7 @@ internal sealed class BackupRunLogView : Grid
             // the selection handler.
             if (runs.Count == 0)
             {
-                runsPopup.Items.Add(new ComboBoxItem { Content = TalsaRix.Localized("Schedule_form_no_runs_yet") });
+                runsPopup.Items.Add(new ComboBoxItem { Content = Localizer.Localized("Schedule_form_no_runs_yet") });
                 runsPopup.SelectedIndex = 0;
             }
             runsPopup.IsEnabled = runs.Count > 0;
@@ -477,7 +477,7 @@ internal sealed class BackupRunLogView : Grid
         // A queued schedule counts as active too, so the button offers to stop it before it
         // starts.
         bool active = BackupRunQueue.Shared.IsRunning(scheduleID) || BackupRunQueue.Shared.IsQueued(scheduleID);
-        runButton.Content = active ? TalsaRix.Localized("Stop") : TalsaRix.Localized("Schedule_form_run_now");
+        runButton.Content = active ? Localizer.Localized("Stop") : Localizer.Localized("Schedule_form_run_now");
         // Stopping stays possible even when the host does not allow a new run; with no host, only
         // stopping is enabled.
         runButton.IsEnabled = active || Backups?.CanRun == true;

@@ -204,8 +204,8 @@ namespace MelsaVel.Source.Windows.Schedules
             detailRun.Text = detail;
             // The switch's accessible name includes the schedule name, so screen readers can tell
             // the rows apart.
-            AutomationProperties.SetName(toggle, string.Format(TalsaRix.Localized("Schedule_label_colon"),
-                TalsaRix.Localized("Schedule_enabled"), name));
+            AutomationProperties.SetName(toggle, string.Format(Localizer.Localized("Schedule_label_colon"),
+                Localizer.Localized("Schedule_enabled"), name));
             // Called again because the run button's accessible name also includes the name.
             ShowRunButton();
         }
@@ -302,9 +302,9 @@ namespace MelsaVel.Source.Windows.Schedules
             runButton.Content = BackupScheduleMarks.Icon(isRunning ? "stop.fill" : "play.fill",
                 15, runs ? "NoticeSuccessColorBrush" : "CommonTextBrush");
             runButton.Opacity = runButton.IsEnabled ? 1 : 0.4;
-            var command = isRunning ? TalsaRix.Localized("Schedule_stop") : TalsaRix.Localized("Schedule_run_now");
+            var command = isRunning ? Localizer.Localized("Schedule_stop") : Localizer.Localized("Schedule_run_now");
             runButton.ToolTip = command;
-            AutomationProperties.SetName(runButton, string.Format(TalsaRix.Localized("Schedule_label_colon"),
+            AutomationProperties.SetName(runButton, string.Format(Localizer.Localized("Schedule_label_colon"),
                 command, name));
         }
 
@@ -405,7 +405,7 @@ namespace MelsaVel.Source.Windows.Schedules
             {
                 var button = new Button
                 {
-                    Content = TalsaRix.Localized("Schedule_show_log"),
+                    Content = Localizer.Localized("Schedule_show_log"),
                     FontSize = 11,
                     Padding = new Thickness(8, 1, 8, 1),
                     Margin = new Thickness(0, 10, 0, 0),

@@ -69,18 +69,18 @@ sealed class BackupScheduleForm : UserControl
     private readonly TextBox nameField = new();
     private readonly TextBlock namePlaceholder = new();
     private Grid approveRow = new();
-    private readonly TextBlock approveTitle = BackupFormLayout.Title(TalsaRix.Localized("Schedule_form_safe_mode"));
+    private readonly TextBlock approveTitle = BackupFormLayout.Title(Localizer.Localized("Schedule_form_safe_mode"));
     private readonly Button approvalIcon = new()
     {
         Template = ScheduleXaml.PlainButtonTemplate,
         Cursor = Cursors.Hand,
         VerticalAlignment = VerticalAlignment.Center,
-        ToolTip = TalsaRix.Localized("Schedule_approval_details"),
+        ToolTip = Localizer.Localized("Schedule_approval_details"),
     };
     private readonly TextBlock approvalLabel = new() { VerticalAlignment = VerticalAlignment.Center };
     private Button approveButton = new();
-    private readonly TextBlock notifyTitle = BackupFormLayout.Title(TalsaRix.Localized("Schedule_form_notify_backup_works"));
-    private readonly TextBlock headerFooter = BackupFormLayout.Footer(TalsaRix.Localized("Schedule_form_opens_in_background"));
+    private readonly TextBlock notifyTitle = BackupFormLayout.Title(Localizer.Localized("Schedule_form_notify_backup_works"));
+    private readonly TextBlock headerFooter = BackupFormLayout.Footer(Localizer.Localized("Schedule_form_opens_in_background"));
     private CheckBox notifySwitch = new();
     private CheckBox loginSwitch = new();
     private readonly ComboBox repeatPopup = new()
@@ -104,8 +104,8 @@ sealed class BackupScheduleForm : UserControl
     private Grid dayRow = new();
     private readonly BackupDateField datePicker = new();
     private Grid dateRow = new();
-    private readonly BackupSideField sourceField = new(TalsaRix.Localized("Schedule_form_from"));
-    private readonly BackupSideField targetField = new(TalsaRix.Localized("Schedule_form_to"));
+    private readonly BackupSideField sourceField = new(Localizer.Localized("Schedule_form_from"));
+    private readonly BackupSideField targetField = new(Localizer.Localized("Schedule_form_to"));
     private readonly List<FrameworkElement> databaseRows = new();
     private readonly List<FrameworkElement> fileRows = new();
     private readonly BackupDatabaseChecklist filesList = new();
@@ -134,7 +134,7 @@ sealed class BackupScheduleForm : UserControl
     };
     private Grid nameRow = new();
     private readonly BackupKeepField keepField = new(
-        TalsaRix.Localized("Schedule_form_backups_unit"), TalsaRix.Localized("Schedule_form_keep_the_last"));
+        Localizer.Localized("Schedule_form_backups_unit"), Localizer.Localized("Schedule_form_keep_the_last"));
     private Grid keepRow = new();
     private ComboBox targetDatabasePopup = new();
     private Grid targetDatabaseRow = new();
@@ -143,7 +143,7 @@ sealed class BackupScheduleForm : UserControl
     private CheckBox backsUpSwitch = new();
     private Grid backsUpRow = new();
     private readonly BackupKeepField keepBackupsField = new(
-        TalsaRix.Localized("Schedule_form_backups_unit"), TalsaRix.Localized("Schedule_form_keep_the_last"));
+        Localizer.Localized("Schedule_form_backups_unit"), Localizer.Localized("Schedule_form_keep_the_last"));
     private Grid keepBackupsRow = new();
     private readonly TextBlock targetFooter = BackupFormLayout.Footer("");
     private StackPanel scriptsSection = new();
@@ -195,7 +195,7 @@ sealed class BackupScheduleForm : UserControl
     private Window? OwnerWindow => Window.GetWindow(this);
 
     private void ShowAlert(string title, string text) =>
-        new SyncAlertWindow(OwnerWindow, title, text, [TalsaRix.Localized("Ok")]).Ask();
+        new SyncAlertWindow(OwnerWindow, title, text, [Localizer.Localized("Ok")]).Ask();
 
     // ===================================================================
     // The header
@@ -204,9 +204,9 @@ sealed class BackupScheduleForm : UserControl
     private void BuildHeader()
     {
         var nameRow = BuildNameRow();
-        approveButton = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_approve_dots"), Approve);
+        approveButton = BackupFormLayout.Button(Localizer.Localized("Schedule_form_approve_dots"), Approve);
         approvalLabel.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
-        AutomationProperties.SetName(approvalIcon, TalsaRix.Localized("Schedule_approval_details"));
+        AutomationProperties.SetName(approvalIcon, Localizer.Localized("Schedule_approval_details"));
         approvalIcon.Click += (_, _) => ShowApprovalDetails();
         var approvalStatus = BackupFormLayout.Horizontal([approvalIcon, approvalLabel, approveButton], 6);
         approveButton.Margin = new Thickness(10, 0, 0, 0);
@@ -215,7 +215,7 @@ sealed class BackupScheduleForm : UserControl
         notifySwitch = BackupFormLayout.Switch(NotifyChanged);
         var notifyRow = BackupFormLayout.Row(notifyTitle, null, notifySwitch);
         loginSwitch = BackupFormLayout.Switch(LoginChanged);
-        var loginRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_auto_start"), null, loginSwitch);
+        var loginRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_auto_start"), null, loginSwitch);
 
         var schedule = BuildScheduleRows();
         schedule.AddRange([approveRow, notifyRow, loginRow]);
@@ -226,7 +226,7 @@ sealed class BackupScheduleForm : UserControl
 
     private FrameworkElement BuildNameRow()
     {
-        var title = BackupFormLayout.Title(TalsaRix.Localized("Name"));
+        var title = BackupFormLayout.Title(Localizer.Localized("Name"));
         title.TextWrapping = TextWrapping.NoWrap;
 
         nameField.BorderThickness = new Thickness(0);
@@ -245,7 +245,7 @@ sealed class BackupScheduleForm : UserControl
         nameField.LostKeyboardFocus += (_, _) => SaveText();
         nameField.KeyDown += (_, args) => { if (args.Key == Key.Return) SaveText(); };
 
-        namePlaceholder.Text = TalsaRix.Localized("Schedule_form_untitled_schedule");
+        namePlaceholder.Text = Localizer.Localized("Schedule_form_untitled_schedule");
         namePlaceholder.HorizontalAlignment = HorizontalAlignment.Right;
         namePlaceholder.VerticalAlignment = VerticalAlignment.Center;
         namePlaceholder.IsHitTestVisible = false;
@@ -277,7 +277,7 @@ sealed class BackupScheduleForm : UserControl
         })
         {
             repeatFrequencies.Add(entry.Item1);
-            repeatPopup.Items.Add(TalsaRix.Localized(entry.Item2));
+            repeatPopup.Items.Add(Localizer.Localized(entry.Item2));
         }
         repeatFrequencies.Add(null);
         repeatPopup.Items.Add(new ComboBoxItem
@@ -288,11 +288,11 @@ sealed class BackupScheduleForm : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
         });
         repeatFrequencies.Add(BackupFrequency.Manual);
-        repeatPopup.Items.Add(TalsaRix.Localized("Schedule_form_manually"));
-        AutomationProperties.SetName(repeatPopup, TalsaRix.Localized("Schedule_form_repeat"));
+        repeatPopup.Items.Add(Localizer.Localized("Schedule_form_manually"));
+        AutomationProperties.SetName(repeatPopup, Localizer.Localized("Schedule_form_repeat"));
         repeatPopup.SelectionChanged += (_, _) => RepeatChanged();
 
-        timePicker.AccessibleName = TalsaRix.Localized("Schedule_form_time");
+        timePicker.AccessibleName = Localizer.Localized("Schedule_form_time");
         timePicker.Changed = TimeChanged;
 
         for (var minute = 0; minute < 60; minute++)
@@ -300,7 +300,7 @@ sealed class BackupScheduleForm : UserControl
             minutePopup.Items.Add(string.Format(
                 System.Globalization.CultureInfo.InvariantCulture, ":{0:00}", minute));
         }
-        AutomationProperties.SetName(minutePopup, TalsaRix.Localized("Schedule_form_minute_past_hour"));
+        AutomationProperties.SetName(minutePopup, Localizer.Localized("Schedule_form_minute_past_hour"));
         minutePopup.SelectionChanged += (_, _) => MinuteChanged();
 
         var stack = BackupFormLayout.Horizontal([repeatPopup, timePicker, minutePopup], 8);
@@ -320,19 +320,19 @@ sealed class BackupScheduleForm : UserControl
         };
         for (var i = 0; i < weekdayTags.Count; i++)
             weekdaysControl.SetToolTip(i, format.DayNames[weekdayTags[i] - 1]);
-        AutomationProperties.SetName(weekdaysControl, TalsaRix.Localized("Schedule_form_days"));
-        weekdaysRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_days"), null, weekdaysControl);
+        AutomationProperties.SetName(weekdaysControl, Localizer.Localized("Schedule_form_days"));
+        weekdaysRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_days"), null, weekdaysControl);
 
         dayPopup = BackupFormLayout.Popup(Enumerable.Range(1, 31)
             .Select(day => day.ToString(CultureInfo.CurrentCulture)), index => DayChanged());
-        dayRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_day_of_month"),
-            TalsaRix.Localized("Schedule_form_day_of_month_detail"), dayPopup);
+        dayRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_day_of_month"),
+            Localizer.Localized("Schedule_form_day_of_month_detail"), dayPopup);
 
         datePicker.Changed = OnceDateChanged;
-        datePicker.AccessibleName = TalsaRix.Localized("Schedule_form_date");
-        dateRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_date"), null, datePicker);
+        datePicker.AccessibleName = Localizer.Localized("Schedule_form_date");
+        dateRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_date"), null, datePicker);
 
-        return [BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_repeat"), null, stack),
+        return [BackupFormLayout.Row(Localizer.Localized("Schedule_form_repeat"), null, stack),
             dateRow, weekdaysRow, dayRow];
     }
 
@@ -347,14 +347,14 @@ sealed class BackupScheduleForm : UserControl
         databasesList.OnRetry = LoadDatabases;
         filesList.OnChange = SaveFiles;
         filesList.OnRetry = ListFiles;
-        filesList.ListLabel = TalsaRix.Localized("Schedule_form_dump_files");
+        filesList.ListLabel = Localizer.Localized("Schedule_form_dump_files");
 
         var from = new StackPanel();
         from.Children.Add(sourceField);
         databasesList.Height = 96;
         databasesList.Margin = new Thickness(0, 12, 0, 0);
         from.Children.Add(databasesList);
-        advancedButton = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_advanced_dots"), ShowAdvanced);
+        advancedButton = BackupFormLayout.Button(Localizer.Localized("Schedule_form_advanced_dots"), ShowAdvanced);
         databasesFooter = ListFooter(null, advancedButton);
         from.Children.Add(databasesFooter);
         filesList.Height = 96;
@@ -368,7 +368,7 @@ sealed class BackupScheduleForm : UserControl
         // The connection's version first, then its options.
         toolPopup = BackupFormLayout.Popup(new string[0], _ => ToolChanged());
         optionsPopup.SelectionChanged += (_, _) => AddOption();
-        AutomationProperties.SetName(optionsPopup, TalsaRix.Localized("Schedule_form_options"));
+        AutomationProperties.SetName(optionsPopup, Localizer.Localized("Schedule_form_options"));
         optionsField.SetResourceReference(TokenField.TokenTemplateProperty, "TokenTemplate");
         optionsField.SetResourceReference(BorderBrushProperty, "ControlBorderColorBrush");
         optionsField.SetResourceReference(ForegroundProperty, "ControlForegroundColorBrush");
@@ -377,7 +377,7 @@ sealed class BackupScheduleForm : UserControl
         optionsField.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         optionsField.Document = new FlowDocument(new Paragraph(new Run()));
         optionsField.Height = 80;
-        AutomationProperties.SetName(optionsField, TalsaRix.Localized("Schedule_form_options"));
+        AutomationProperties.SetName(optionsField, Localizer.Localized("Schedule_form_options"));
         optionsField.TokenFieldChanged += (_, _) => { if (!isFilling) OptionsChanged(); };
         optionsField.LostKeyboardFocus += (_, _) =>
         {
@@ -385,20 +385,20 @@ sealed class BackupScheduleForm : UserControl
         };
 
         var popupContent = new StackPanel();
-        var toolRow = BackupFormLayout.Row(TalsaRix.Localized("Version"), null, toolPopup);
+        var toolRow = BackupFormLayout.Row(Localizer.Localized("Version"), null, toolPopup);
         toolRow.Margin = new Thickness(0, 0, 0, 12);
         popupContent.Children.Add(toolRow);
-        var optionsRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_options"), null, optionsPopup);
+        var optionsRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_options"), null, optionsPopup);
         optionsRow.Margin = new Thickness(0, 0, 0, 8);
         popupContent.Children.Add(optionsRow);
         popupContent.Children.Add(optionsField);
         advancedPopup = new BackupAdvancedPopup(popupContent);
 
         gzipSwitch = BackupFormLayout.Switch(GzipChanged);
-        gzipRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_compress_gzip"), null, gzipSwitch);
+        gzipRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_compress_gzip"), null, gzipSwitch);
 
         page.Children.Add(BackupFormLayout.Section(
-            TalsaRix.Localized("Schedule_form_from"), [from, gzipRow], sourceFooter));
+            Localizer.Localized("Schedule_form_from"), [from, gzipRow], sourceFooter));
     }
 
     private static FrameworkElement ListFooter(Action? reload, FrameworkElement? trailing)
@@ -431,12 +431,12 @@ sealed class BackupScheduleForm : UserControl
             Content = glyph,
             Width = 24,
             Height = 24,
-            ToolTip = TalsaRix.Localized("Reload"),
+            ToolTip = Localizer.Localized("Reload"),
             Cursor = Cursors.Hand,
             Template = BackupFormLayout.PlainButtonTemplate(),
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        AutomationProperties.SetName(button, TalsaRix.Localized("Reload"));
+        AutomationProperties.SetName(button, Localizer.Localized("Reload"));
         button.Click += (_, _) => reload();
         button.IsEnabledChanged += (_, _) => button.Opacity = button.IsEnabled ? 1 : 0.4;
         return button;
@@ -450,32 +450,32 @@ sealed class BackupScheduleForm : UserControl
 
     private void BuildTo()
     {
-        targetField.Placeholder = TalsaRix.Localized("Schedule_form_choose_connection_or_folder");
+        targetField.Placeholder = Localizer.Localized("Schedule_form_choose_connection_or_folder");
         targetField.Pressed = ShowTargetPicker;
 
-        var namePattern = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_edit_name_dots"), EditNamePattern);
-        var reveal = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_reveal"), RevealFolder);
+        var namePattern = BackupFormLayout.Button(Localizer.Localized("Schedule_form_edit_name_dots"), EditNamePattern);
+        var reveal = BackupFormLayout.Button(Localizer.Localized("Schedule_form_reveal"), RevealFolder);
         nameRow = BackupFormLayout.Row(namePreview, null,
             BackupFormLayout.Horizontal([namePattern, reveal], 8));
         keepField.Changed = value => Save(s => s.KeepLast = value);
-        keepRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_keep_the_last"), null, keepField);
+        keepRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_keep_the_last"), null, keepField);
 
         targetDatabasePopup = BackupFormLayout.Popup(new string[0], _ => TargetDatabaseChanged());
-        targetDatabaseRow = BackupFormLayout.Row(TalsaRix.Localized("Database"), null,
+        targetDatabaseRow = BackupFormLayout.Row(Localizer.Localized("Database"), null,
             targetDatabasePopup);
         createsMissingSwitch = BackupFormLayout.Switch(on =>
             Save(s => { if (s.Target is not null) s.Target.CreatesMissing = on; }));
-        createsMissingRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_create_missing_database"), null,
+        createsMissingRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_create_missing_database"), null,
             createsMissingSwitch);
         backsUpSwitch = BackupFormLayout.Switch(BacksUpChanged);
-        backsUpRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_back_up_target_first"),
-            TalsaRix.Localized("Schedule_form_mysql_cant_undo"), backsUpSwitch);
+        backsUpRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_back_up_target_first"),
+            Localizer.Localized("Schedule_form_mysql_cant_undo"), backsUpSwitch);
         keepBackupsField.Changed = value =>
             Save(s => { if (s.Target is not null) s.Target.KeepBackups = value; });
-        keepBackupsRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_keep_the_last"), null, keepBackupsField);
+        keepBackupsRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_keep_the_last"), null, keepBackupsField);
 
         page.Children.Add(BackupFormLayout.Section(
-            TalsaRix.Localized("Schedule_form_to"),
+            Localizer.Localized("Schedule_form_to"),
             [targetField, nameRow, keepRow, targetDatabaseRow, createsMissingRow,
                 backsUpRow, keepBackupsRow], targetFooter,
             [nameRow, targetDatabaseRow, keepBackupsRow]));
@@ -488,24 +488,24 @@ sealed class BackupScheduleForm : UserControl
     private void BuildScripts()
     {
         scriptTabs = new BackupSegmentedControl(
-            [TalsaRix.Localized("Schedule_form_before_backup"),
-             TalsaRix.Localized("Schedule_form_after_backup")], true)
+            [Localizer.Localized("Schedule_form_before_backup"),
+             Localizer.Localized("Schedule_form_after_backup")], true)
         {
             Changed = ScriptTabChanged,
         };
         scriptTabs.Select(0);
-        AutomationProperties.SetName(scriptTabs, TalsaRix.Localized("Schedule_form_scripts"));
+        AutomationProperties.SetName(scriptTabs, Localizer.Localized("Schedule_form_scripts"));
 
         foreach (var timeout in new[] { beforeTimeout, afterTimeout })
         {
-            AutomationProperties.SetName(timeout, TalsaRix.Localized("Schedule_form_timeout"));
+            AutomationProperties.SetName(timeout, Localizer.Localized("Schedule_form_timeout"));
             timeout.LostKeyboardFocus += (_, _) => TimeoutChanged(timeout);
             timeout.KeyDown += (_, args) => { if (args.Key == Key.Return) TimeoutChanged(timeout); };
         }
-        var test = BackupFormLayout.Button(TalsaRix.Localized("Test"), TestScript);
+        var test = BackupFormLayout.Button(Localizer.Localized("Test"), TestScript);
         var timeoutRow = BackupFormLayout.Horizontal(
-            [BackupFormLayout.Unit(TalsaRix.Localized("Schedule_form_timeout")), beforeTimeout, afterTimeout,
-                BackupFormLayout.Unit(TalsaRix.Localized("Schedule_form_seconds_unit")), test], 8);
+            [BackupFormLayout.Unit(Localizer.Localized("Schedule_form_timeout")), beforeTimeout, afterTimeout,
+                BackupFormLayout.Unit(Localizer.Localized("Schedule_form_seconds_unit")), test], 8);
         afterTimeout.Margin = beforeTimeout.Margin;
 
         var tabs = new DockPanel { LastChildFill = false };
@@ -513,11 +513,11 @@ sealed class BackupScheduleForm : UserControl
         DockPanel.SetDock(timeoutRow, Dock.Right);
         tabs.Children.Add(timeoutRow);
 
-        afterWhenPopup.Items.Add(TalsaRix.Localized("Schedule_form_always"));
-        afterWhenPopup.Items.Add(TalsaRix.Localized("Schedule_form_after_backup_works"));
-        AutomationProperties.SetName(afterWhenPopup, TalsaRix.Localized("Schedule_form_when_after_script_runs"));
+        afterWhenPopup.Items.Add(Localizer.Localized("Schedule_form_always"));
+        afterWhenPopup.Items.Add(Localizer.Localized("Schedule_form_after_backup_works"));
+        AutomationProperties.SetName(afterWhenPopup, Localizer.Localized("Schedule_form_when_after_script_runs"));
         afterWhenPopup.SelectionChanged += (_, _) => AfterWhenChanged();
-        afterWhenRow = BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_run_after_script"), null,
+        afterWhenRow = BackupFormLayout.Row(Localizer.Localized("Schedule_form_run_after_script"), null,
             afterWhenPopup);
         afterWhenRow.Margin = new Thickness(0, 10, 0, 0);
 
@@ -529,7 +529,7 @@ sealed class BackupScheduleForm : UserControl
             (afterEditor, "Schedule_form_after_backup"),
         })
         {
-            AutomationProperties.SetName(editor.Editor.QueryEditor, TalsaRix.Localized(tag));
+            AutomationProperties.SetName(editor.Editor.QueryEditor, Localizer.Localized(tag));
             editor.Editor.QueryEditor.TextChanged += (_, _) =>
             {
                 if (!isFilling) SaveTextSoon();
@@ -549,8 +549,8 @@ sealed class BackupScheduleForm : UserControl
         Grid.SetRow(editors, 2);
         content.Children.Add(editors);
 
-        scriptsSection = BackupFormLayout.Section(TalsaRix.Localized("Schedule_form_scripts"),
-            [content], BackupFormLayout.Footer(TalsaRix.Localized("Schedule_form_scripts_footer")));
+        scriptsSection = BackupFormLayout.Section(Localizer.Localized("Schedule_form_scripts"),
+            [content], BackupFormLayout.Footer(Localizer.Localized("Schedule_form_scripts_footer")));
         page.Children.Add(scriptsSection);
         ShowScriptTab();
     }
@@ -738,8 +738,8 @@ sealed class BackupScheduleForm : UserControl
             .ToList<FrameworkElement>();
         // An empty history still gets one row, so the section isn't blank.
         if (rows.Count == 0)
-            rows.Add(BackupFormLayout.Row(TalsaRix.Localized("Schedule_form_no_runs_yet"), null, null));
-        var history = BackupFormLayout.Section(TalsaRix.Localized("Schedule_form_history"), rows);
+            rows.Add(BackupFormLayout.Row(Localizer.Localized("Schedule_form_no_runs_yet"), null, null));
+        var history = BackupFormLayout.Section(Localizer.Localized("Schedule_form_history"), rows);
         history.Margin = new Thickness(0, 0, 0, 12);
         historyContainer.Children.Add(history);
 
@@ -747,12 +747,12 @@ sealed class BackupScheduleForm : UserControl
         var running = BackupRunQueue.Shared.IsRunning(schedule.Id)
             || BackupRunQueue.Shared.IsQueued(schedule.Id);
         var run = BackupFormLayout.Button(
-            running ? TalsaRix.Localized("Stop") : TalsaRix.Localized("Schedule_form_run_now"),
+            running ? Localizer.Localized("Stop") : Localizer.Localized("Schedule_form_run_now"),
             RunOrStop);
         // Stop is always available while the schedule is running or queued; starting a run depends
         // on the host.
         run.IsEnabled = running || Backups?.CanRun == true;
-        var moreButton = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_task_history_dots"), ShowAllHistory);
+        var moreButton = BackupFormLayout.Button(Localizer.Localized("Schedule_form_task_history_dots"), ShowAllHistory);
         var actions = BackupFormLayout.Horizontal([moreButton, run], 8);
         actions.HorizontalAlignment = HorizontalAlignment.Right;
         historyContainer.Children.Add(actions);
@@ -765,8 +765,8 @@ sealed class BackupScheduleForm : UserControl
         var detail1 = BackupFormLayout.Detail(BackupHistoryWindow.Summary(run));
         detail1.FontSize = 11;
         var runId = run.Id;
-        var logButton = BackupFormLayout.Button(TalsaRix.Localized("Schedule_form_log"), () => ShowLog(runId));
-        AutomationProperties.SetName(logButton, string.Format(TalsaRix.Localized("Schedule_form_log_of"), title));
+        var logButton = BackupFormLayout.Button(Localizer.Localized("Schedule_form_log"), () => ShowLog(runId));
+        AutomationProperties.SetName(logButton, string.Format(Localizer.Localized("Schedule_form_log_of"), title));
         var row = BackupFormLayout.Row(title1, detail1, logButton);
 
         var mark = BackupScheduleMarks.Mark(run.Status);
@@ -810,7 +810,7 @@ sealed class BackupScheduleForm : UserControl
     {
         if (Schedule is not { } schedule || Backups is not { } host) return;
         approveTitle.Text = schedule.IsSync
-            ? TalsaRix.Localized("Schedule_form_approval") : TalsaRix.Localized("Schedule_form_safe_mode");
+            ? Localizer.Localized("Schedule_form_approval") : Localizer.Localized("Schedule_form_safe_mode");
         // Another schedule starts hidden, so the last one's answer
         // never shows on it while its own is read.
         if (statusScheduleID != schedule.Id)
@@ -843,7 +843,7 @@ sealed class BackupScheduleForm : UserControl
         // A green check for approved, an orange circle for the action.
         approvalIcon.Content = approved ? BackupScheduleMarks.Icon("checkmark.circle.fill", 14, "LegacySuccessAccentBrush")
             : NeedsApprovalIcon();
-        approvalLabel.Text = approved ? TalsaRix.Localized("Schedule_form_approved") : TalsaRix.Localized("Schedule_form_needs_approval");
+        approvalLabel.Text = approved ? Localizer.Localized("Schedule_form_approved") : Localizer.Localized("Schedule_form_needs_approval");
         BackupFormLayout.Show(approveButton, !approved);
         // The approve button stays visible on a read-only schedule, but it is disabled.
         approveButton.IsEnabled = schedule is not null && !IsReadOnly(schedule);
@@ -952,7 +952,7 @@ sealed class BackupScheduleForm : UserControl
         BackupFormLayout.Show(databasesFooter, !isFiles && !schedule.IsSync);
 
         notifyTitle.Text = schedule.IsSync
-            ? TalsaRix.Localized("Schedule_form_notify_sync_works") : TalsaRix.Localized("Schedule_form_notify_backup_works");
+            ? Localizer.Localized("Schedule_form_notify_sync_works") : Localizer.Localized("Schedule_form_notify_backup_works");
         // This only hides the gzip row for a sync. It is otherwise shown by FillTools, which runs
         // earlier in Fill, from the driver's tools.
         if (schedule.IsSync) BackupFormLayout.Show(gzipRow, false);
@@ -978,13 +978,13 @@ sealed class BackupScheduleForm : UserControl
         BackupFormLayout.Show(scriptsSection, !schedule.IsSync);
 
         sourceFooter.Text = isFiles
-            ? TalsaRix.Localized("Schedule_form_restores_newest_file")
+            ? Localizer.Localized("Schedule_form_restores_newest_file")
             : schedule.IsSync
-            ? TalsaRix.Localized("Schedule_form_syncs_into_same_name")
-            : TalsaRix.Localized("Schedule_form_each_database_own_file");
+            ? Localizer.Localized("Schedule_form_syncs_into_same_name")
+            : Localizer.Localized("Schedule_form_each_database_own_file");
 
         // The target's footer shows only for a sync target.
-        targetFooter.Text = TalsaRix.Localized("Schedule_form_sync_replaces_tables");
+        targetFooter.Text = Localizer.Localized("Schedule_form_sync_replaces_tables");
         BackupFormLayout.Show(targetFooter, target is not null);
     }
 
@@ -1001,7 +1001,7 @@ sealed class BackupScheduleForm : UserControl
         if (Schedule is not { } schedule || IsReadOnly(schedule)) return;
         // Each picker is built once and reused. Toggle opens it, or closes it if it is already
         // open.
-        sourcePicker ??= new BackupConnectionPicker(TalsaRix.Localized("Sync_choose_folder_files"))
+        sourcePicker ??= new BackupConnectionPicker(Localizer.Localized("Sync_choose_folder_files"))
         {
             ChoseConnection = ChooseSource,
             ChoseFolder = ChooseSourceFolder,
@@ -1017,7 +1017,7 @@ sealed class BackupScheduleForm : UserControl
     private void ShowTargetPicker()
     {
         if (Schedule is not { } schedule || IsReadOnly(schedule)) return;
-        targetPicker ??= new BackupConnectionPicker(TalsaRix.Localized("Schedule_form_choose_folder_dots"))
+        targetPicker ??= new BackupConnectionPicker(Localizer.Localized("Schedule_form_choose_folder_dots"))
         {
             ChoseConnection = ChooseTarget,
             ChoseFolder = ChooseTargetFolder,
@@ -1034,15 +1034,15 @@ sealed class BackupScheduleForm : UserControl
         if (schedule.Target is not null
             && !SyncConnector.Engine(connection).HasValue)
         {
-            ShowAlert(string.Format(TalsaRix.Localized("Schedule_form_cant_be_synced"), connection.Name),
-                TalsaRix.Localized("Schedule_form_sync_works_with"));
+            ShowAlert(string.Format(Localizer.Localized("Schedule_form_cant_be_synced"), connection.Name),
+                Localizer.Localized("Schedule_form_sync_works_with"));
             return;
         }
         if (schedule.Target is null
             && !BackupScheduleChecks.CanBackUp(connection))
         {
-            ShowAlert(string.Format(TalsaRix.Localized("Schedule_form_cant_be_backed_up"), connection.Name),
-                TalsaRix.Localized("Schedule_form_backups_work_with"));
+            ShowAlert(string.Format(Localizer.Localized("Schedule_form_cant_be_backed_up"), connection.Name),
+                Localizer.Localized("Schedule_form_backups_work_with"));
             return;
         }
         var problem = schedule.Target is not null
@@ -1050,7 +1050,7 @@ sealed class BackupScheduleForm : UserControl
             : BackupRunner.UnattendedProblem(connection);
         if (problem is not null)
         {
-            ShowAlert(string.Format(TalsaRix.Localized("Schedule_form_cant_run_on_schedule"), connection.Name), TalsaRix.Localized(problem));
+            ShowAlert(string.Format(Localizer.Localized("Schedule_form_cant_run_on_schedule"), connection.Name), Localizer.Localized(problem));
             return;
         }
         Choose(connection);
@@ -1059,8 +1059,8 @@ sealed class BackupScheduleForm : UserControl
     private bool CanMakeSync()
     {
         if (!BackupScheduleStore.Shared.SyncsAreReadOnly) return true;
-        ShowAlert(TalsaRix.Localized("Schedule_form_syncs_cant_be_changed"),
-            TalsaRix.Localized("Schedule_form_newer_melsavel_saved"));
+        ShowAlert(Localizer.Localized("Schedule_form_syncs_cant_be_changed"),
+            Localizer.Localized("Schedule_form_newer_melsavel_saved"));
         return false;
     }
 
@@ -1076,11 +1076,11 @@ sealed class BackupScheduleForm : UserControl
         var scheduleID = schedule.Id;
         var dialog = new OpenFileDialog
         {
-            Title = TalsaRix.Localized("Schedule_form_choose_dump_folder"),
+            Title = Localizer.Localized("Schedule_form_choose_dump_folder"),
             Multiselect = true,
             CheckFileExists = false,
             ValidateNames = false,
-            FileName = TalsaRix.Localized("Sync_this_folder_file_name"),
+            FileName = Localizer.Localized("Sync_this_folder_file_name"),
         };
         if (schedule.SourceFolder?.Path is { Length: > 0 } path && Directory.Exists(path))
             dialog.InitialDirectory = path;
@@ -1142,13 +1142,13 @@ sealed class BackupScheduleForm : UserControl
         var engine = SyncConnector.Engine(connection);
         if (engine is null)
         {
-            ShowAlert(string.Format(TalsaRix.Localized("Schedule_form_cant_be_synced"), connection.Name),
-                TalsaRix.Localized("Schedule_form_sync_works_with"));
+            ShowAlert(string.Format(Localizer.Localized("Schedule_form_cant_be_synced"), connection.Name),
+                Localizer.Localized("Schedule_form_sync_works_with"));
             return;
         }
         if (SyncUnattended.Problem(connection) is { } problem)
         {
-            ShowAlert(string.Format(TalsaRix.Localized("Schedule_form_cant_run_on_schedule"), connection.Name), TalsaRix.Localized(problem));
+            ShowAlert(string.Format(Localizer.Localized("Schedule_form_cant_run_on_schedule"), connection.Name), Localizer.Localized(problem));
             return;
         }
         // Turning a backup into a sync is refused when syncs are read-only. Changing the target of
@@ -1208,7 +1208,7 @@ sealed class BackupScheduleForm : UserControl
         if (entries is null)
         {
             filesList.ServerNames = [];
-            filesList.State = BackupChecklistState.Message(TalsaRix.Localized("Schedule_form_cant_read_folder"), true);
+            filesList.State = BackupChecklistState.Message(Localizer.Localized("Schedule_form_cant_read_folder"), true);
             return;
         }
         List<string> patterns = [];
@@ -1220,7 +1220,7 @@ sealed class BackupScheduleForm : UserControl
         }
         filesList.ServerNames = patterns;
         filesList.State = patterns.Count == 0
-            ? BackupChecklistState.Message(TalsaRix.Localized("Schedule_form_folder_no_files"), true) : BackupChecklistState.Idle;
+            ? BackupChecklistState.Message(Localizer.Localized("Schedule_form_folder_no_files"), true) : BackupChecklistState.Idle;
     }
 
     private void SaveFiles(List<string> patterns) => Save(s =>
@@ -1263,7 +1263,7 @@ sealed class BackupScheduleForm : UserControl
             // The first choice keeps the source's name, or the file's
             // for a folder.
             var sameName = schedule.SourceFolder is null
-                ? TalsaRix.Localized("Schedule_form_same_name_as_source") : TalsaRix.Localized("Schedule_form_same_name_as_file");
+                ? Localizer.Localized("Schedule_form_same_name_as_source") : Localizer.Localized("Schedule_form_same_name_as_file");
             targetDatabasePopup.Items.Add(new ComboBoxItem { Content = sameName });
             // The referenced connection's list, and whatever the
             // referenced database was when nothing was listed since.
@@ -1281,7 +1281,7 @@ sealed class BackupScheduleForm : UserControl
             if (listingTargetKey is not null || targetListingError is not null)
                 targetDatabasePopup.Items.Add(new ComboBoxItem
                 {
-                    Content = targetListingError ?? TalsaRix.Localized("Schedule_form_listing_databases"),
+                    Content = targetListingError ?? Localizer.Localized("Schedule_form_listing_databases"),
                     IsEnabled = false,
                 });
             // The chosen database, or the first item.
@@ -1333,7 +1333,7 @@ sealed class BackupScheduleForm : UserControl
                     listingTargetKey = null;
                     var reason = error?.Message ?? failure ?? "";
                     targetListingError = reason.Trim().Length == 0
-                        ? TalsaRix.Localized("Schedule_form_databases_couldnt_be_listed")
+                        ? Localizer.Localized("Schedule_form_databases_couldnt_be_listed")
                         : reason;
                     if (Schedule is { } current) FillTargetDatabases(current);
                     return;
@@ -1383,7 +1383,7 @@ sealed class BackupScheduleForm : UserControl
         LoadDriver(schedule);
         toolPopup.Items.Clear();
         toolTitles.Clear();
-        toolPopup.Items.Add(new ComboBoxItem { Content = TalsaRix.Localized("Schedule_form_automatic") });
+        toolPopup.Items.Add(new ComboBoxItem { Content = Localizer.Localized("Schedule_form_automatic") });
         toolTitles.Add(null);
         // Tool titles are listed in descending ordinal order after "Automatic", which stands for
         // null. toolTitles matches the popup's items index for index.
@@ -1407,7 +1407,7 @@ sealed class BackupScheduleForm : UserControl
         else toolPopup.SelectedIndex = 0;
 
         optionsPopup.Items.Clear();
-        optionsPopup.Items.Add(new ComboBoxItem { Content = TalsaRix.Localized("Schedule_form_add_option_dots") });
+        optionsPopup.Items.Add(new ComboBoxItem { Content = Localizer.Localized("Schedule_form_add_option_dots") });
         foreach (var option in driver?.DumpDatabaseOptions() ?? [])
             optionsPopup.Items.Add(new ComboBoxItem { Content = option, Tag = option });
         optionsPopup.SelectedIndex = 0;
@@ -1622,9 +1622,9 @@ sealed class BackupScheduleForm : UserControl
             ScheduledTaskLauncher.Set(false);
             return;
         }
-        var message = string.Format(TalsaRix.Localized("Schedule_form_auto_start_adds_task"), "MelsaVel Scheduled Tasks") + "\n\n"
-            + TalsaRix.Localized("Schedule_form_auto_start_uninstall");
-        var alert = new SyncAlertWindow(OwnerWindow, TalsaRix.Localized("Schedule_form_auto_start_question"), message, [TalsaRix.Localized("Schedule_form_turn_on"), TalsaRix.Localized("Cancel")])
+        var message = string.Format(Localizer.Localized("Schedule_form_auto_start_adds_task"), "MelsaVel Scheduled Tasks") + "\n\n"
+            + Localizer.Localized("Schedule_form_auto_start_uninstall");
+        var alert = new SyncAlertWindow(OwnerWindow, Localizer.Localized("Schedule_form_auto_start_question"), message, [Localizer.Localized("Schedule_form_turn_on"), Localizer.Localized("Cancel")])
             .Ask() == 0;
         // The task is set only when the user chose "turn on", which is the first button.
         if (alert
@@ -1633,7 +1633,7 @@ sealed class BackupScheduleForm : UserControl
             // Back off what was just written, so the switch doesn't
             // claim login that isn't there.
             ScheduledTaskLauncher.Set(false);
-            ShowAlert("MelsaVel", TalsaRix.Localized(error));
+            ShowAlert("MelsaVel", Localizer.Localized(error));
         }
         // The switch always ends up showing the real launcher state. That covers a cancel, which
         // leaves it off.
@@ -1775,7 +1775,7 @@ sealed class BackupScheduleForm : UserControl
             listedKey = null;
             databasesList.ServerNames = null;
             databasesList.State = schedule.Connection is null
-                ? BackupChecklistState.Message(TalsaRix.Localized("Schedule_form_choose_connection_to_list"), false) : BackupChecklistState.Idle;
+                ? BackupChecklistState.Message(Localizer.Localized("Schedule_form_choose_connection_to_list"), false) : BackupChecklistState.Idle;
             return;
         }
         var key = connection.Key;
@@ -1929,7 +1929,7 @@ sealed class BackupScheduleForm : UserControl
             ? names.Where(name => !SyncHiddenDatabases.Names.Contains(name)).ToList() : names;
         databasesList.ServerNames = listed;
         databasesList.State = listed.Count == 0
-            ? BackupChecklistState.Message(TalsaRix.Localized("Schedule_form_server_listed_none"), true) : BackupChecklistState.Idle;
+            ? BackupChecklistState.Message(Localizer.Localized("Schedule_form_server_listed_none"), true) : BackupChecklistState.Idle;
     }
 
     /// <summary>
@@ -1943,7 +1943,7 @@ sealed class BackupScheduleForm : UserControl
         // Whitespace-only messages count as none and get the general wording.
         var text = string.IsNullOrWhiteSpace(message) ? null : message!.Trim();
         databasesList.State = BackupChecklistState.Message(
-            text ?? TalsaRix.Localized("Schedule_form_server_didnt_list"), true);
+            text ?? Localizer.Localized("Schedule_form_server_didnt_list"), true);
     }
 
     private void StopListing()
@@ -2030,8 +2030,8 @@ sealed class BackupScheduleForm : UserControl
         // Dump files can only be restored into a database, so a folder target is refused.
         if (schedule.SourceFolder is not null)
         {
-            ShowAlert(TalsaRix.Localized("Schedule_form_dump_files_restore_into_database"),
-                TalsaRix.Localized("Schedule_form_choose_connection_for_to"));
+            ShowAlert(Localizer.Localized("Schedule_form_dump_files_restore_into_database"),
+                Localizer.Localized("Schedule_form_choose_connection_for_to"));
             return;
         }
         var scheduleID = schedule.Id;

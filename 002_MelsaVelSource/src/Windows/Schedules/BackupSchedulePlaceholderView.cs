@@ -11,7 +11,7 @@ namespace MelsaVel.Source.Windows.Schedules
         public Action NewSchedule { get; set; }
         private readonly Button button = new Button
         {
-            Content     = TalsaRix.Localized("Schedule_form_new_schedule"),
+            Content     = Localizer.Localized("Schedule_form_new_schedule"),
             Height      = 26, MinWidth = 110,
             Padding     = new Thickness(12, 0, 12, 0),
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -65,7 +65,7 @@ namespace MelsaVel.Source.Windows.Schedules
 
             var message = new TextBlock
             {
-                Text = TalsaRix.Localized("Schedule_form_placeholder_text"),
+                Text = Localizer.Localized("Schedule_form_placeholder_text"),
                 FontSize = 12,
                 TextAlignment = TextAlignment.Center,
                 TextWrapping = TextWrapping.Wrap,
@@ -97,8 +97,8 @@ namespace MelsaVel.Source.Windows.Schedules
         public void Update(bool hasSchedules, bool canCreate)
         {
             title.Text = hasSchedules
-                ? TalsaRix.Localized("Schedule_form_no_schedule_selected")
-                : TalsaRix.Localized("Schedule_form_no_backup_schedules");
+                ? Localizer.Localized("Schedule_form_no_schedule_selected")
+                : Localizer.Localized("Schedule_form_no_backup_schedules");
             // Screen readers announce the panel by its current heading, so the name is refreshed
             // each time the title changes.
             System.Windows.Automation.AutomationProperties.SetName(this, title.Text);

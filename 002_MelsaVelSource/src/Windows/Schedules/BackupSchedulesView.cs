@@ -41,7 +41,7 @@ namespace MelsaVel.Source.Windows.Schedules
             list.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
             ScrollViewer.SetVerticalScrollBarVisibility(list, ScrollBarVisibility.Auto);
-            AutomationProperties.SetName(list, TalsaRix.Localized("Schedule_backup_schedules"));
+            AutomationProperties.SetName(list, Localizer.Localized("Schedule_backup_schedules"));
 
             list.SelectionChanged += ListSelectionChanged;
             list.ContextMenu = menu;
@@ -73,7 +73,7 @@ namespace MelsaVel.Source.Windows.Schedules
             empty.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             empty.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            emptyLabel.Text = TalsaRix.Localized("Schedule_no_backup_schedules");
+            emptyLabel.Text = Localizer.Localized("Schedule_no_backup_schedules");
             emptyLabel.FontSize = 13;
             emptyLabel.TextAlignment = TextAlignment.Center;
             emptyLabel.TextWrapping = TextWrapping.Wrap;
@@ -83,7 +83,7 @@ namespace MelsaVel.Source.Windows.Schedules
             emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
             empty.Children.Add(emptyLabel);
 
-            emptyButton.Content = TalsaRix.Localized("Schedule_new_schedule");
+            emptyButton.Content = Localizer.Localized("Schedule_new_schedule");
             emptyButton.MinWidth = 90;
             emptyButton.Padding = new Thickness(10, 2, 10, 2);
             emptyButton.HorizontalAlignment = HorizontalAlignment.Center;
@@ -235,7 +235,7 @@ namespace MelsaVel.Source.Windows.Schedules
             BackupRunQueue queue = BackupRunQueue.Shared;
             // Without a controller every row falls back to the Normal state.
             BackupScheduleRowState state = controller?.RowState(schedule) ?? BackupScheduleRowState.Normal;
-            string title = schedule.Name.Length == 0 ? TalsaRix.Localized("Schedule_untitled_schedule") : schedule.Name;
+            string title = schedule.Name.Length == 0 ? Localizer.Localized("Schedule_untitled_schedule") : schedule.Name;
             string summary = BackupScheduleText.Summary(schedule.Recurrence);
             cell.Show(title, summary);
             // Manual schedules never run on their own, so they are never dimmed, show no toggle
@@ -267,13 +267,13 @@ namespace MelsaVel.Source.Windows.Schedules
             }
             else if (!neverRuns)
             {
-                tooltip.Add(TalsaRix.Localized("Schedule_off"));
+                tooltip.Add(Localizer.Localized("Schedule_off"));
             }
 
             BackupRun latest = store.LatestRun(schedule.Id);
             if (latest != null)
             {
-                tooltip.Add(string.Format(TalsaRix.Localized("Schedule_last_run"), BackupScheduleText.Run(latest)));
+                tooltip.Add(string.Format(Localizer.Localized("Schedule_last_run"), BackupScheduleText.Run(latest)));
             }
 
             (string Title, string Message, Guid? RunID)? issue = state.Issue;
@@ -292,16 +292,16 @@ namespace MelsaVel.Source.Windows.Schedules
             List<string> accessibility = new List<string>{ title, summary };
             if (!schedule.IsEnabled && !neverRuns)
             {
-                accessibility.Add(TalsaRix.Localized("Schedule_off"));
+                accessibility.Add(Localizer.Localized("Schedule_off"));
             }
 
             switch (BackupScheduleCellView.KindOf(state))
             {
                 case BackupScheduleCellView.StateKind.Running:
-                    accessibility.Add(TalsaRix.Localized("Schedule_running"));
+                    accessibility.Add(Localizer.Localized("Schedule_running"));
                     break;
                 case BackupScheduleCellView.StateKind.Queued:
-                    accessibility.Add(TalsaRix.Localized("Schedule_waiting_to_run"));
+                    accessibility.Add(Localizer.Localized("Schedule_waiting_to_run"));
                     break;
                 case BackupScheduleCellView.StateKind.Failed:
                     // Failed rows read both the issue title and its message, while Attention rows
@@ -351,7 +351,7 @@ namespace MelsaVel.Source.Windows.Schedules
 
             // "Stop" and "Run now" share one item and both depend on controller.CanRun.
             Item(
-                isRunning ? TalsaRix.Localized("Schedule_stop") : TalsaRix.Localized("Schedule_run_now"),
+                isRunning ? Localizer.Localized("Schedule_stop") : Localizer.Localized("Schedule_run_now"),
                 controller.CanRun,
                 () => { controller.RunOrStop(id); });
             // Manual schedules have no on/off state, so the toggle item is left out rather than
@@ -359,15 +359,15 @@ namespace MelsaVel.Source.Windows.Schedules
             if (schedule.Recurrence.Frequency != BackupFrequency.Manual)
             {
                 Item(
-                    schedule.IsEnabled ? TalsaRix.Localized("Schedule_turn_off") : TalsaRix.Localized("Schedule_turn_on"),
+                    schedule.IsEnabled ? Localizer.Localized("Schedule_turn_off") : Localizer.Localized("Schedule_turn_on"),
                     !readOnly,
                     () => { controller.Toggle(id); });
             }
 
-            Item(TalsaRix.Localized("Duplicate"), !readOnly, () => { controller.Duplicate(id); });
-            Item(TalsaRix.Localized("Sources_show_in_explorer"), folder.Length > 0, () => { controller.Reveal(id); });
+            Item(Localizer.Localized("Duplicate"), !readOnly, () => { controller.Duplicate(id); });
+            Item(Localizer.Localized("Sources_show_in_explorer"), folder.Length > 0, () => { controller.Reveal(id); });
             menu.Items.Add(new Separator());
-            Item(TalsaRix.Localized("Schedule_delete_dots"), !readOnly, () => { controller.Delete(id); });
+            Item(Localizer.Localized("Schedule_delete_dots"), !readOnly, () => { controller.Delete(id); });
 
             clickedItem.SetResourceReference(Control.BorderBrushProperty, "ConnectionTreeDropIndicatorBrush");
 

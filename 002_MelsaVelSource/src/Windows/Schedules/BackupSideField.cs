@@ -29,7 +29,7 @@ namespace MelsaVel.Source.Windows.Schedules
 
 		private readonly TextBlock detail = new TextBlock();
 
-		public string Placeholder { get; set; } = TalsaRix.Localized("Sync_choose_connection_placeholder");
+		public string Placeholder { get; set; } = Localizer.Localized("Sync_choose_connection_placeholder");
 
 		public Action Pressed { get; set; }
 
@@ -191,8 +191,8 @@ namespace MelsaVel.Source.Windows.Schedules
 		{
 			Show(null);
 			name.SetResourceReference(TextBlock.ForegroundProperty, "NoticeWarningColorBrush");
-			name.Text = string.Format(TalsaRix.Localized("Schedule_form_connection_name_missing"), connectionName);
-			detail.Text = TalsaRix.Localized("Schedule_form_connection_is_missing");
+			name.Text = string.Format(Localizer.Localized("Schedule_form_connection_name_missing"), connectionName);
+			detail.Text = Localizer.Localized("Schedule_form_connection_is_missing");
 			detail.Visibility = Visibility.Visible;
 			AutomationProperties.SetName(this, SideTitle + ": " + name.Text);
 		}

@@ -141,7 +141,7 @@ internal sealed class ScheduleApprovalText
             var header = entry.Pair.Header;
             // A blocked pair is marked in its header as well as in its own section, so the state
             // shows even when the details are scrolled past.
-            if (plan.Blockers.Count > 0) { header += $@" - {TalsaRix.Localized(@"Sync_blocked_word")}"; }
+            if (plan.Blockers.Count > 0) { header += $@" - {Localizer.Localized(@"Sync_blocked_word")}"; }
             result.Header(header);
             // Names come from both the stored facts and the plan; the ordinal set drops duplicates
             // that differ in neither case nor culture, e.g. "Orders" twice becomes one entry,
@@ -159,14 +159,14 @@ internal sealed class ScheduleApprovalText
             {
                 if (!losses.Contains(loss)) { losses.Add(loss); }
             }
-            result.Section(TalsaRix.Localized(@"Sync_section_blockers"), plan.Blockers.Select(issue => issue.Message).ToList());
-            result.Section(TalsaRix.Localized(@"Schedule_section_overwritten"), replaced.OrderBy(name => name, StringComparer.Ordinal).ToList(), joinsLongLists: true);
-            result.Section(TalsaRix.Localized(@"Schedule_section_created"), created.OrderBy(name => name, StringComparer.Ordinal).ToList(), joinsLongLists: true);
-            result.Section(TalsaRix.Localized(@"Sync_section_target_loses"), losses);
-            result.Section(TalsaRix.Localized(@"Schedule_section_conflicts"), Weighed(SyncIssue.IssueWeight.Conflict));
-            result.Section(TalsaRix.Localized(@"Sync_section_check_first"), Weighed(SyncIssue.IssueWeight.Caution));
-            result.Section(TalsaRix.Localized(@"Schedule_section_notes"), Weighed(SyncIssue.IssueWeight.Note));
-            result.Section(TalsaRix.Localized(@"Schedule_section_databases"), plan.Sides);
+            result.Section(Localizer.Localized(@"Sync_section_blockers"), plan.Blockers.Select(issue => issue.Message).ToList());
+            result.Section(Localizer.Localized(@"Schedule_section_overwritten"), replaced.OrderBy(name => name, StringComparer.Ordinal).ToList(), joinsLongLists: true);
+            result.Section(Localizer.Localized(@"Schedule_section_created"), created.OrderBy(name => name, StringComparer.Ordinal).ToList(), joinsLongLists: true);
+            result.Section(Localizer.Localized(@"Sync_section_target_loses"), losses);
+            result.Section(Localizer.Localized(@"Schedule_section_conflicts"), Weighed(SyncIssue.IssueWeight.Conflict));
+            result.Section(Localizer.Localized(@"Sync_section_check_first"), Weighed(SyncIssue.IssueWeight.Caution));
+            result.Section(Localizer.Localized(@"Schedule_section_notes"), Weighed(SyncIssue.IssueWeight.Note));
+            result.Section(Localizer.Localized(@"Schedule_section_databases"), plan.Sides);
         }
         return result.Result;
     }
@@ -177,22 +177,22 @@ internal sealed class ScheduleApprovalText
     public static FlowDocument Backup(BackupSchedule schedule, string connectionName)
     {
         var result = new ScheduleApprovalText();
-        result.Section(TalsaRix.Localized(@"Schedule_section_backs_up"), schedule.Databases.Select(name => SyncLabel.Database(name, connectionName)).ToList(), joinsLongLists: true);
+        result.Section(Localizer.Localized(@"Schedule_section_backs_up"), schedule.Databases.Select(name => SyncLabel.Database(name, connectionName)).ToList(), joinsLongLists: true);
         // An empty folder path leaves the destination section out entirely.
         if (schedule.FolderPath.Length > 0)
         {
-            result.Section(TalsaRix.Localized(@"Schedule_section_backups_go"), [schedule.FolderPath]);
+            result.Section(Localizer.Localized(@"Schedule_section_backups_go"), [schedule.FolderPath]);
         }
         // A missing tool title or an empty option list yields an empty string, which is filtered
         // out so no blank bullet appears; with both empty the section is skipped.
         var options = new List<string> { schedule.ToolTitle ?? @"", string.Join(@" ", schedule.Options) }.Where(line => line.Length > 0).ToList();
-        result.Section(TalsaRix.Localized(@"Schedule_section_options"), options);
-        result.Script(TalsaRix.Localized(@"Schedule_section_before_backup"), schedule.Before.Script);
+        result.Section(Localizer.Localized(@"Schedule_section_options"), options);
+        result.Script(Localizer.Localized(@"Schedule_section_before_backup"), schedule.Before.Script);
         // The title follows the after-script's condition, so the reader sees whether it runs only
         // on success.
         result.Script(schedule.After.When == BackupScriptWhen.OnSuccess
-            ? TalsaRix.Localized(@"Schedule_section_after_success")
-            : TalsaRix.Localized(@"Schedule_section_after_backup"), schedule.After.Script);
+            ? Localizer.Localized(@"Schedule_section_after_success")
+            : Localizer.Localized(@"Schedule_section_after_backup"), schedule.After.Script);
         return result.Result;
     }
 
@@ -205,11 +205,11 @@ internal sealed class ScheduleApprovalText
         {
             // IsNew picks a differently worded header; both formats take the source then the
             // target.
-            Header(string.Format(TalsaRix.Localized(shape.IsNew ? @"Sync_pair_header_new" : @"Sync_pair_header"), shape.Source, shape.Target));
-            Section(TalsaRix.Localized(@"Schedule_section_overwritten"), shape.Replaced, joinsLongLists: true);
-            Section(TalsaRix.Localized(@"Schedule_section_created"), shape.Created, joinsLongLists: true);
-            Section(TalsaRix.Localized(@"Sync_section_target_loses"), shape.Losses);
-            Section(TalsaRix.Localized(@"Sync_section_warnings"), shape.Warnings);
+            Header(string.Format(Localizer.Localized(shape.IsNew ? @"Sync_pair_header_new" : @"Sync_pair_header"), shape.Source, shape.Target));
+            Section(Localizer.Localized(@"Schedule_section_overwritten"), shape.Replaced, joinsLongLists: true);
+            Section(Localizer.Localized(@"Schedule_section_created"), shape.Created, joinsLongLists: true);
+            Section(Localizer.Localized(@"Sync_section_target_loses"), shape.Losses);
+            Section(Localizer.Localized(@"Sync_section_warnings"), shape.Warnings);
         }
     }
 

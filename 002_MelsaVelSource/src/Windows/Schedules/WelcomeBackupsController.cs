@@ -41,7 +41,7 @@ namespace MelsaVel.Source.Windows.Schedules
 
         public string SearchText => schedulesSearch;
 
-        public static string SearchPlaceholder => TalsaRix.Localized("Schedule_search_placeholder");
+        public static string SearchPlaceholder => Localizer.Localized("Schedule_search_placeholder");
 
         public bool CanAddSchedule => !store.IsReadOnly;
 
@@ -184,11 +184,11 @@ namespace MelsaVel.Source.Windows.Schedules
             if (paths.Count == 0) return;
             // Forgotten before being said, so closing the alert never asks about them again.
             store.ForgetMovedAsideURLs(paths);
-            var names = string.Join("\n\n", paths.Select(path => string.Format(TalsaRix.Localized("Schedule_moved_unreadable_file"), path)));
+            var names = string.Join("\n\n", paths.Select(path => string.Format(Localizer.Localized("Schedule_moved_unreadable_file"), path)));
             new SyncAlertWindow(owner,
-                                TalsaRix.Localized("Schedule_some_couldnt_be_read"),
+                                Localizer.Localized("Schedule_some_couldnt_be_read"),
                                 names,
-                                [TalsaRix.Localized("Ok")],
+                                [Localizer.Localized("Ok")],
                                 null).Ask();
         }
 
@@ -406,14 +406,14 @@ namespace MelsaVel.Source.Windows.Schedules
             // off falls through to its latest run.
             if (schedule.IsEnabled)
             {
-                var problems = Problems(schedule).Select(problem => TalsaRix.Localized(problem)).ToList();
+                var problems = Problems(schedule).Select(problem => Localizer.Localized(problem)).ToList();
                 if (NeedsApproval(schedule))
                 {
                     // A sync with no approved plan has never been approved. Anything else marked
                     // unapproved was approved once and has changed since.
                     problems.Add(schedule.IsSync && schedule.ApprovedPlan == null
-                        ? TalsaRix.Localized("Schedule_not_approved_yet")
-                        : TalsaRix.Localized("Schedule_changed_since_approved"));
+                        ? Localizer.Localized("Schedule_not_approved_yet")
+                        : Localizer.Localized("Schedule_changed_since_approved"));
                 }
                 // One problem is shown as is. Several are shown as a bulleted list, one per line.
                 if (problems.Count == 1) return BackupScheduleRowState.Attention(problems[0]);
@@ -484,13 +484,13 @@ namespace MelsaVel.Source.Windows.Schedules
         private void ShowDisabled()
         {
             new SyncAlertWindow(Owner,
-                                TalsaRix.Localized("Sync_disabled_by_license_owner"),
-                                TalsaRix.Localized("Sync_contact_admin_to_unlock"),
-                                [TalsaRix.Localized("Ok")]).Ask();
+                                Localizer.Localized("Sync_disabled_by_license_owner"),
+                                Localizer.Localized("Sync_contact_admin_to_unlock"),
+                                [Localizer.Localized("Ok")]).Ask();
         }
 
         private static string DisplayName(BackupSchedule schedule) =>
-            schedule.Name.Length == 0 ? TalsaRix.Localized("Schedule_untitled_schedule") : schedule.Name;
+            schedule.Name.Length == 0 ? Localizer.Localized("Schedule_untitled_schedule") : schedule.Name;
 
         /// <summary>Asks to confirm a schedule that would change a connection marked for
         /// safe mode.</summary>
@@ -502,8 +502,8 @@ namespace MelsaVel.Source.Windows.Schedules
             // Stronger levels go through the safe mode validation instead.
             if (model.SafeMode >= (int)SafeModeStyle.Protected2)
             {
-                return SafeMode.Validate(string.Format(TalsaRix.Localized("Sync_confirm_for"), model.Name),
-                                         TalsaRix.Localized("Ok"),
+                return SafeMode.Validate(string.Format(Localizer.Localized("Sync_confirm_for"), model.Name),
+                                         Localizer.Localized("Ok"),
                                          model,
                                          owner);
             }
@@ -518,7 +518,7 @@ namespace MelsaVel.Source.Windows.Schedules
             confirm.CaptionLabel.HorizontalAlignment = HorizontalAlignment.Stretch;
             confirm.CaptionLabel.Height = double.NaN;
             confirm.CaptionLabel.Margin = new Thickness(16, 0, 16, 10);
-            confirm.ConfirmButton.Content = TalsaRix.Localized("Ok");
+            confirm.ConfirmButton.Content = Localizer.Localized("Ok");
             confirm.Height = double.NaN;
             confirm.SizeToContent = SizeToContent.Height;
             return confirm.ShowValidation();
@@ -528,13 +528,13 @@ namespace MelsaVel.Source.Windows.Schedules
         private bool ShowProblems(List<string> problems, BackupSchedule schedule)
         {
             if (problems.Count == 0) return false;
-            var reasons = problems.Select(problem => TalsaRix.Localized(problem)).ToList();
-            var name = schedule.Name.Length > 0 ? schedule.Name : schedule.IsSync ? schedule.RouteText : TalsaRix.Localized("Schedule_untitled_schedule");
+            var reasons = problems.Select(problem => Localizer.Localized(problem)).ToList();
+            var name = schedule.Name.Length > 0 ? schedule.Name : schedule.IsSync ? schedule.RouteText : Localizer.Localized("Schedule_untitled_schedule");
             var detail = reasons.Count == 1 ? reasons[0] : string.Join("\n", reasons.Select(reason => "• " + reason));
             new SyncAlertWindow(Owner,
-                                string.Format(TalsaRix.Localized("Schedule_cant_run_yet"), name),
+                                string.Format(Localizer.Localized("Schedule_cant_run_yet"), name),
                                 detail,
-                                [TalsaRix.Localized("Ok")]).Ask();
+                                [Localizer.Localized("Ok")]).Ask();
             return true;
         }
 
@@ -556,8 +556,8 @@ namespace MelsaVel.Source.Windows.Schedules
                 {
                     new SyncAlertWindow(Owner,
                                         "MelsaVel",
-                                        TalsaRix.Localized("Schedule_another_melsavel_runs"),
-                                        [TalsaRix.Localized("Ok")]).Ask();
+                                        Localizer.Localized("Schedule_another_melsavel_runs"),
+                                        [Localizer.Localized("Ok")]).Ask();
                 }
                 return;
             }
@@ -648,7 +648,7 @@ namespace MelsaVel.Source.Windows.Schedules
         /// change a connection marked for safe mode.</summary>
         public void Approve(Guid id, Action<bool> completion) => Approve(id, ScheduleApprovalPurpose.Approve, completion);
 
-        private static string RunsOnlyWhenStarted => TalsaRix.Localized("Schedule_runs_only_when_started");
+        private static string RunsOnlyWhenStarted => Localizer.Localized("Schedule_runs_only_when_started");
 
         private static string RunsText(BackupSchedule schedule, ScheduleApprovalPurpose purpose)
         {
@@ -657,8 +657,8 @@ namespace MelsaVel.Source.Windows.Schedules
             // TurnOn says the schedule will run automatically even though it is still off, because
             // approving turns it on.
             if (!schedule.IsEnabled && purpose != ScheduleApprovalPurpose.TurnOn)
-                return string.Format(TalsaRix.Localized("Schedule_runs_automatically_turn_on"), when);
-            return string.Format(TalsaRix.Localized("Schedule_runs_automatically"), when);
+                return string.Format(Localizer.Localized("Schedule_runs_automatically_turn_on"), when);
+            return string.Format(Localizer.Localized("Schedule_runs_automatically"), when);
         }
 
         /// <summary>The purpose says what the button does once this is approved, because the
@@ -717,13 +717,13 @@ namespace MelsaVel.Source.Windows.Schedules
             }
             var sheet = new ScheduleApprovalSheet(window, purpose)
             {
-                MessageText = string.Format(TalsaRix.Localized("Schedule_backup_on_schedule_question"), model.Name),
+                MessageText = string.Format(Localizer.Localized("Schedule_backup_on_schedule_question"), model.Name),
                 InformativeText = RunsText(schedule, purpose)
             };
             sheet.Show(ScheduleApprovalText.Backup(schedule, model.Name));
             sheet.OnApprove = done =>
             {
-                var warning = string.Format(TalsaRix.Localized("Schedule_approve_backup_warning"),
+                var warning = string.Format(Localizer.Localized("Schedule_approve_backup_warning"),
                                             DisplayName(schedule),
                                             model.Name);
                 if (!ConfirmSafeMode(model, warning, sheet))
@@ -760,9 +760,9 @@ namespace MelsaVel.Source.Windows.Schedules
             if (problems.Count > 0)
             {
                 new SyncAlertWindow(window,
-                                    TalsaRix.Localized("Schedule_sync_cant_run_yet"),
-                                    string.Join("\n", problems.Select(problem => TalsaRix.Localized(problem))),
-                                    [TalsaRix.Localized("Ok")]).Ask();
+                                    Localizer.Localized("Schedule_sync_cant_run_yet"),
+                                    string.Join("\n", problems.Select(problem => Localizer.Localized(problem))),
+                                    [Localizer.Localized("Ok")]).Ask();
                 completion?.Invoke(false);
                 return;
             }
@@ -779,9 +779,9 @@ namespace MelsaVel.Source.Windows.Schedules
                     // is never reached.
                     session.Close();
                     new SyncAlertWindow(window,
-                                        TalsaRix.Localized("Schedule_sync_cant_run_yet"),
+                                        Localizer.Localized("Schedule_sync_cant_run_yet"),
                                         prepared.Localized(),
-                                        [TalsaRix.Localized("Ok")]).Ask();
+                                        [Localizer.Localized("Ok")]).Ask();
                     completion?.Invoke(false);
                     return;
                 }
@@ -793,10 +793,10 @@ namespace MelsaVel.Source.Windows.Schedules
         {
             var sheet = new ScheduleApprovalSheet(window, purpose)
             {
-                MessageText = string.Format(TalsaRix.Localized("Schedule_sync_on_schedule_question"), schedule.RouteText),
+                MessageText = string.Format(Localizer.Localized("Schedule_sync_on_schedule_question"), schedule.RouteText),
                 InformativeText = RunsText(schedule, purpose)
             };
-            sheet.ShowReading(TalsaRix.Localized("Schedule_approval_reading"));
+            sheet.ShowReading(Localizer.Localized("Schedule_approval_reading"));
             var isClosed = false;
             // Log lines can arrive from the session's own thread, so they are posted to the main
             // thread. After the sheet closes they are ignored.
@@ -811,14 +811,14 @@ namespace MelsaVel.Source.Windows.Schedules
                 if (isClosed) return;
                 if (problem != null)
                 {
-                    sheet.ShowFailure(TalsaRix.Localized("Schedule_sync_couldnt_be_planned"), problem.Localized());
+                    sheet.ShowFailure(Localizer.Localized("Schedule_sync_couldnt_be_planned"), problem.Localized());
                     return;
                 }
                 var pairs = session.Planned;
                 if (pairs.Count == 0)
                 {
-                    sheet.ShowFailure(TalsaRix.Localized("Schedule_sync_cant_run"),
-                                      TalsaRix.Localized("Schedule_approval_nothing_to_sync"));
+                    sheet.ShowFailure(Localizer.Localized("Schedule_sync_cant_run"),
+                                      Localizer.Localized("Schedule_approval_nothing_to_sync"));
                     return;
                 }
                 var document = ScheduleApprovalText.Plan(pairs);
@@ -826,8 +826,8 @@ namespace MelsaVel.Source.Windows.Schedules
                 // read-only and never sets OnApprove.
                 if (pairs.Any(item => item.Plan.Blockers.Count > 0))
                 {
-                    sheet.MessageText = TalsaRix.Localized("Schedule_sync_cant_run");
-                    sheet.InformativeText = TalsaRix.Localized("Schedule_nothing_approved");
+                    sheet.MessageText = Localizer.Localized("Schedule_sync_cant_run");
+                    sheet.InformativeText = Localizer.Localized("Schedule_nothing_approved");
                     sheet.ShowBlocked(document);
                     return;
                 }
@@ -877,7 +877,7 @@ namespace MelsaVel.Source.Windows.Schedules
                 // The same connection can be both the source and the destination.
                 if (!models.Any(other => other.ID == model.ID && other.SourceID == model.SourceID)) models.Add(model);
             }
-            var warning = string.Format(TalsaRix.Localized("Schedule_approve_sync_warning"),
+            var warning = string.Format(Localizer.Localized("Schedule_approve_sync_warning"),
                                         DisplayName(schedule),
                                         schedule.RouteText);
             foreach (var model in models)
@@ -920,8 +920,8 @@ namespace MelsaVel.Source.Windows.Schedules
             // not turn anything on.
             if (!isApproved)
             {
-                sheet.ShowFailure(TalsaRix.Localized("Schedule_changed_while_open"),
-                                  TalsaRix.Localized("Schedule_approve_again_to_see"));
+                sheet.ShowFailure(Localizer.Localized("Schedule_changed_while_open"),
+                                  Localizer.Localized("Schedule_approve_again_to_see"));
             }
             done(isApproved);
         }
@@ -938,7 +938,7 @@ namespace MelsaVel.Source.Windows.Schedules
             {
                 if (schedule.ApprovedAt is DateTime date)
                 {
-                    text.Paragraph(string.Format(TalsaRix.Localized("Schedule_approved_on"), ScheduleApprovalText.DateText(date)));
+                    text.Paragraph(string.Format(Localizer.Localized("Schedule_approved_on"), ScheduleApprovalText.DateText(date)));
                 }
                 if (schedule.IsSync)
                 {
@@ -949,19 +949,19 @@ namespace MelsaVel.Source.Windows.Schedules
                     }
                     else if (schedule.IsEnabled)
                     {
-                        text.Paragraph(string.Format(TalsaRix.Localized("Schedule_sync_approved_runs"), when));
+                        text.Paragraph(string.Format(Localizer.Localized("Schedule_sync_approved_runs"), when));
                     }
                     else
                     {
-                        text.Paragraph(string.Format(TalsaRix.Localized("Schedule_sync_approved_runs_turn_on"), when));
+                        text.Paragraph(string.Format(Localizer.Localized("Schedule_sync_approved_runs_turn_on"), when));
                     }
                     text.ApprovedPlan(schedule.ApprovedPlan ?? new List<SyncPairShape>());
                 }
                 else
                 {
-                    text.Paragraph(TalsaRix.Localized("Schedule_approved_backup_text"));
+                    text.Paragraph(Localizer.Localized("Schedule_approved_backup_text"));
                 }
-                return (TalsaRix.Localized("Schedule_form_approved"), text.Result);
+                return (Localizer.Localized("Schedule_form_approved"), text.Result);
             }
             // Only says what has been approved before, and what changed since, so
             // nobody wonders what it is waiting for.
@@ -970,25 +970,25 @@ namespace MelsaVel.Source.Windows.Schedules
             if (neverApproved)
             {
                 text.Paragraph(schedule.IsSync
-                    ? TalsaRix.Localized("Schedule_not_approved_sync")
-                    : TalsaRix.Localized("Schedule_not_approved_backup"));
+                    ? Localizer.Localized("Schedule_not_approved_sync")
+                    : Localizer.Localized("Schedule_not_approved_backup"));
             }
             // A withdrawal is shown only while no newer approval has replaced it, meaning the
             // fingerprint is still null.
             if (schedule.ApprovalWithdrawn is SyncApprovalWithdrawal withdrawn && schedule.ApprovedFingerprint == null)
             {
-                text.Section(string.Format(TalsaRix.Localized("Schedule_withdrawn_heading"), ScheduleApprovalText.DateText(withdrawn.Date)),
+                text.Section(string.Format(Localizer.Localized("Schedule_withdrawn_heading"), ScheduleApprovalText.DateText(withdrawn.Date)),
                              withdrawn.Lines,
                              false);
             }
             if (!neverApproved)
             {
                 var changed = await ChangedApprovalPartsAsync(schedule);
-                if (changed.Count > 0) text.Section(TalsaRix.Localized("Schedule_changed_heading"), changed, false);
+                if (changed.Count > 0) text.Section(Localizer.Localized("Schedule_changed_heading"), changed, false);
                 else if (schedule.ApprovalWithdrawn == null || schedule.ApprovedFingerprint != null)
-                    text.Paragraph(TalsaRix.Localized("Schedule_changed_unknown"));
+                    text.Paragraph(Localizer.Localized("Schedule_changed_unknown"));
             }
-            return (TalsaRix.Localized("Schedule_form_needs_approval"), text.Result);
+            return (Localizer.Localized("Schedule_form_needs_approval"), text.Result);
         }
 
         private async Task<List<string>> ChangedApprovalPartsAsync(BackupSchedule schedule)
@@ -1016,7 +1016,7 @@ namespace MelsaVel.Source.Windows.Schedules
                 .Where(part => (now.ContainsKey(part.Item1) || schedule.ApprovedParts.ContainsKey(part.Item1))
                                && (now.TryGetValue(part.Item1, out var value) ? value : null) !=
                                (schedule.ApprovedParts.TryGetValue(part.Item1, out var approved) ? approved : null))
-                .Select(part => TalsaRix.Localized(part.Item2))
+                .Select(part => Localizer.Localized(part.Item2))
                 .ToList();
         }
 
@@ -1053,9 +1053,9 @@ namespace MelsaVel.Source.Windows.Schedules
             AppDelegate.AppSetting.Save();
             if (Owner is not Window window) return;
             var action = new SyncAlertWindow(window,
-                                             TalsaRix.Localized("Schedule_run_now_to_test"),
-                                             TalsaRix.Localized("Schedule_run_now_to_test_text"),
-                                             [TalsaRix.Localized("Schedule_run_now"), TalsaRix.Localized("Schedule_later")]).Ask();
+                                             Localizer.Localized("Schedule_run_now_to_test"),
+                                             Localizer.Localized("Schedule_run_now_to_test_text"),
+                                             [Localizer.Localized("Schedule_run_now"), Localizer.Localized("Schedule_later")]).Ask();
             if (action == 0) RunOrStop(id);
         }
 
@@ -1072,7 +1072,7 @@ namespace MelsaVel.Source.Windows.Schedules
             testLogger = logger;
             var runner = new ScriptHookRunner();
             testRunner = runner;
-            var title = isAfter ? TalsaRix.Localized("Schedule_test_after_script") : TalsaRix.Localized("Schedule_test_before_script");
+            var title = isAfter ? Localizer.Localized("Schedule_test_after_script") : Localizer.Localized("Schedule_test_before_script");
             var sheet = logger.BeginSheet(title, window, CommandLogController.DefaultSheetSize, new List<string>(), true, null, () =>
             {
                 // Closing the sheet cancels the script. The field is cleared later on the main
@@ -1099,13 +1099,13 @@ namespace MelsaVel.Source.Windows.Schedules
                 environment["TP_STATUS"] = "succeeded";
                 environment["TP_BACKUP_FILES"] = "";
             }
-            logger.AppendLine(TalsaRix.Localized("Schedule_test_run_note"));
+            logger.AppendLine(Localizer.Localized("Schedule_test_run_note"));
             runner.Run(hook.Script, environment, hook.Timeout, line => SyncMain.Async(() => logger.AppendLine(line)), result =>
             {
                 if (testRunner == runner) testRunner = null;
                 logger.AppendLine(result.Succeeded
-                    ? TalsaRix.Localized("Schedule_script_worked")
-                    : string.Format(TalsaRix.Localized("Schedule_failed_reason"), string.Format(TalsaRix.Localized("Schedule_script_ended_with"), result.Status)));
+                    ? Localizer.Localized("Schedule_script_worked")
+                    : string.Format(Localizer.Localized("Schedule_failed_reason"), string.Format(Localizer.Localized("Schedule_script_ended_with"), result.Status)));
                 logger.FinishSheet(sheet);
             });
         }
@@ -1126,7 +1126,7 @@ namespace MelsaVel.Source.Windows.Schedules
                 if (Owner is Window window) SyncWindow.ShowUpgradeAlert(window);
                 return;
             }
-            var copy = existing.Duplicate(string.Format(TalsaRix.Localized("Schedule_name_copy"), DisplayName(existing)));
+            var copy = existing.Duplicate(string.Format(Localizer.Localized("Schedule_name_copy"), DisplayName(existing)));
             store.Add(copy);
             Select(copy.Id);
         }
@@ -1143,9 +1143,9 @@ namespace MelsaVel.Source.Windows.Schedules
         {
             if (store.Schedule(id) is not BackupSchedule schedule || Owner is not Window window) return;
             var action = new SyncAlertWindow(window,
-                                             string.Format(TalsaRix.Localized("Schedule_delete_question"), DisplayName(schedule)),
-                                             TalsaRix.Localized("Schedule_delete_text"),
-                                             [TalsaRix.Localized("Delete"), TalsaRix.Localized("Cancel")]).Ask();
+                                             string.Format(Localizer.Localized("Schedule_delete_question"), DisplayName(schedule)),
+                                             Localizer.Localized("Schedule_delete_text"),
+                                             [Localizer.Localized("Delete"), Localizer.Localized("Cancel")]).Ask();
             if (action != 0) return;
 
             // Any running or queued run is cancelled before the schedule is removed, so nothing

@@ -152,7 +152,7 @@ internal sealed class CommandLogController
 
         isCancelling = false;
         isFinished = true;
-        this.sheet.SetButton(TalsaRix.Localized("Sync_log_ok"), true, CommandLogButtonKey.Return);
+        this.sheet.SetButton(Localizer.Localized("Sync_log_ok"), true, CommandLogButtonKey.Return);
     }
 
     public void CancelSheet(Window sheet)
@@ -171,7 +171,7 @@ internal sealed class CommandLogController
         // When the sheet does not close on cancel, it stays open with a disabled button until the
         // work stops and FinishSheet or ResumeSheet is called.
         isCancelling = true;
-        this.sheet.SetButton(TalsaRix.Localized("Sync_cancelling"), false, this.sheet.ButtonKey);
+        this.sheet.SetButton(Localizer.Localized("Sync_cancelling"), false, this.sheet.ButtonKey);
         cancelHandler?.Invoke();
     }
 
@@ -195,7 +195,7 @@ internal sealed class CommandLogController
 
     private void ShowCancel()
     {
-        sheet?.SetButton(TalsaRix.Localized("Sync_log_cancel"), true, closesOnCancel ? CommandLogButtonKey.Escape : CommandLogButtonKey.None);
+        sheet?.SetButton(Localizer.Localized("Sync_log_cancel"), true, closesOnCancel ? CommandLogButtonKey.Escape : CommandLogButtonKey.None);
     }
 
     private void Close(CommandLogWindow window, bool runsButtonHandler)

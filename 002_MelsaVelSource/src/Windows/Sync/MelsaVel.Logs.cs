@@ -62,7 +62,7 @@ namespace MelsaVel.Source.Windows.Sync
                 cached = new PatternSet(
                     compiledLanguage,
                     MakePatterns(),
-                    new Regex($"^(?:{PatternText(TalsaRix.Localized("Sync_bytes_of"))})$",
+                    new Regex($"^(?:{PatternText(Localizer.Localized("Sync_bytes_of"))})$",
                         RegexOptions.Singleline));
                 patternSet = cached;
             }
@@ -195,7 +195,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 foreach (var key in keys)
                 {
-                    Add(kind, TalsaRix.Localized(key));
+                    Add(kind, Localizer.Localized(key));
                 }
             }
 
@@ -204,14 +204,14 @@ namespace MelsaVel.Source.Windows.Sync
                 // The status name is filled in now and the time is left as {0}, so PatternText
                 // later turns it into a wildcard. For example "{0} after {1}" with "Failed"
                 // becomes "Failed after {0}", which matches "Failed after 3 min".
-                Add(kind, Format(TalsaRix.Localized("Schedule_status_after"), TalsaRix.Localized(key), "{0}"));
+                Add(kind, Format(Localizer.Localized("Schedule_status_after"), Localizer.Localized(key), "{0}"));
             }
 
             foreach (var (key, kind) in OutcomeKeys)
             {
                 // Same idea as the status sentences, with the header's first slot left open and
                 // the outcome word filled in.
-                Add(kind, Format(TalsaRix.Localized("Sync_header_outcome"), "{0}", TalsaRix.Localized(key)));
+                Add(kind, Format(Localizer.Localized("Sync_header_outcome"), "{0}", Localizer.Localized(key)));
             }
 
             var result = new List<(Regex, LogLineKind)>();

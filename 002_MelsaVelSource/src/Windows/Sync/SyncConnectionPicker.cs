@@ -117,7 +117,7 @@ internal sealed class SyncConnectionPicker {
                     Chose?.Invoke(null, null);
                     Deselect?.Invoke();
                     Changed?.Invoke();
-                    Failed?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to_title"), connection.Name), message ?? "");
+                    Failed?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_connect_to_title"), connection.Name), message ?? "");
                     return;
                 }
                 ListingConnection = listing;

@@ -18,7 +18,7 @@ using Service.Sync;
 internal sealed class SyncConnectionRow : UserControl
 {
     /// <summary>Shown while nothing is picked.</summary>
-    public string Placeholder { get; set; } = TalsaRix.Localized("Sync_choose_connection_placeholder");
+    public string Placeholder { get; set; } = Localizer.Localized("Sync_choose_connection_placeholder");
 
     /// <summary>
     /// Raised by a left click or by Space or Enter while focused, only when enabled.

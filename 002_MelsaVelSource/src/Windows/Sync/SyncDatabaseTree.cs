@@ -82,7 +82,7 @@ namespace MelsaVel.Source.Windows.Sync
 
 			if (model != null && !engine.HasValue)
 			{
-				notice = new SyncMessageNode(TalsaRix.Localized("Sync_works_with_engines"));
+				notice = new SyncMessageNode(Localizer.Localized("Sync_works_with_engines"));
 			}
 
 			DidReset();
@@ -164,14 +164,14 @@ namespace MelsaVel.Source.Windows.Sync
 			if (files == null)
 			{
 				Databases = new List<SyncDatabaseNode>();
-				notice = new SyncMessageNode(TalsaRix.Localized("Sync_folder_cant_be_read"));
+				notice = new SyncMessageNode(Localizer.Localized("Sync_folder_cant_be_read"));
 				noticeGivesWay = false;
 				return;
 			}
 
 			// An empty folder shows its message only when the tree shows folder files; an
 			// unreadable folder shows its message whatever the tree shows.
-			notice = files.Count == 0 && ShowsFolderFiles() ? new SyncMessageNode(TalsaRix.Localized("Sync_no_files")) : null;
+			notice = files.Count == 0 && ShowsFolderFiles() ? new SyncMessageNode(Localizer.Localized("Sync_no_files")) : null;
 			// The empty-folder message gives way to databases, while the unreadable-folder message
 			// stays shown even when planned databases are listed.
 			noticeGivesWay = true;

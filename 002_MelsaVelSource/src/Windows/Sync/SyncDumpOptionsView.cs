@@ -72,7 +72,7 @@ internal sealed class SyncDumpOptionsView : Border
     private void Fill()
     {
         stack.Children.Clear();
-        var title = Label(string.Format(TalsaRix.Localized("Sync_dump_options_for"), database));
+        var title = Label(string.Format(Localizer.Localized("Sync_dump_options_for"), database));
         title.FontWeight = FontWeights.SemiBold;
         title.FontSize = 13;
         title.TextTrimming = TextTrimming.CharacterEllipsis;  // A long database name must not widen the popup
@@ -83,30 +83,30 @@ internal sealed class SyncDumpOptionsView : Border
         {
             // pg_dump gets only the compression option
             var compressToggle = Switch(options.Compresses, value => { options.Compresses = value; Save(); });
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_compression"), TalsaRix.Localized("Sync_compression_detail"), compressToggle));
+            stack.Children.Add(Row(Localizer.Localized("Sync_compression"), Localizer.Localized("Sync_compression_detail"), compressToggle));
         }
         else
         {
-            var locking = Popup(new [] { TalsaRix.Localized("Sync_locking_snapshot"), TalsaRix.Localized("Sync_locking_tables"), TalsaRix.Localized("Sync_locking_all_tables") }, (int)options.Locking, index => {
+            var locking = Popup(new [] { Localizer.Localized("Sync_locking_snapshot"), Localizer.Localized("Sync_locking_tables"), Localizer.Localized("Sync_locking_all_tables") }, (int)options.Locking, index => {
                 // The index is clamped to 0..2, the three locking entries, so a stray index never
                 // becomes an undefined LockingMode.
                 options.Locking = (SyncDumpOptions.LockingMode)Math.Max(0, Math.Min(2, index));
                 Save();
             });
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_locking"), TalsaRix.Localized("Sync_locking_detail"), locking));
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_routines_and_triggers"), null,
+            stack.Children.Add(Row(Localizer.Localized("Sync_locking"), Localizer.Localized("Sync_locking_detail"), locking));
+            stack.Children.Add(Row(Localizer.Localized("Sync_routines_and_triggers"), null,
                 Switch(options.IncludesRoutinesAndTriggers, value => { options.IncludesRoutinesAndTriggers = value; Save(); })));
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_events"), null,
+            stack.Children.Add(Row(Localizer.Localized("Sync_events"), null,
                 Switch(options.IncludesEvents, value => { options.IncludesEvents = value; Save(); })));
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_binary_as_hex"), null,
+            stack.Children.Add(Row(Localizer.Localized("Sync_binary_as_hex"), null,
                 Switch(options.HexBlob, value => { options.HexBlob = value; Save(); })));
-            stack.Children.Add(Row(TalsaRix.Localized("Sync_compression"), TalsaRix.Localized("Sync_compress_transfers_detail"),
+            stack.Children.Add(Row(Localizer.Localized("Sync_compression"), Localizer.Localized("Sync_compress_transfers_detail"),
                 Switch(options.CompressesTransfers, value => { options.CompressesTransfers = value; Save(); })));
         }
 
-        var flagsButton = new Button { Content = TalsaRix.Localized("Sync_choose_dots"), Width = ControlWidth, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(8, 2, 8, 2) };
+        var flagsButton = new Button { Content = Localizer.Localized("Sync_choose_dots"), Width = ControlWidth, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(8, 2, 8, 2) };
         flagsButton.Click += (_, _) => { ShowFlagsMenu(flagsButton); };
-        stack.Children.Add(Row(TalsaRix.Localized("Sync_flags"), null, flagsButton));
+        stack.Children.Add(Row(Localizer.Localized("Sync_flags"), null, flagsButton));
 
         // The field references are cleared before each rebuild, so handlers attached to a field
         // from an earlier Fill fail their manualField check and do nothing.
@@ -122,7 +122,7 @@ internal sealed class SyncDumpOptionsView : Border
         stack.Children.Add(flagsList);
 
         // Entry 1 means this database alone; isOwn chooses which entry is selected at first.
-        var apply = Popup(new [] { TalsaRix.Localized("Sync_all_databases"), TalsaRix.Localized("Sync_this_database") }, isOwn ? 1 : 0, index => {
+        var apply = Popup(new [] { Localizer.Localized("Sync_all_databases"), Localizer.Localized("Sync_this_database") }, isOwn ? 1 : 0, index => {
             var own = index == 1;
             // Setting SelectedIndex at build time does not raise this event, but picking the entry
             // already selected must not reset the options either.
@@ -138,7 +138,7 @@ internal sealed class SyncDumpOptionsView : Border
             Save();
             SyncMain.Async(Fill);   // Rebuild outside the combo's own SelectionChanged
         });
-        stack.Children.Add(Row(TalsaRix.Localized("Sync_apply_to"), null, apply));
+        stack.Children.Add(Row(Localizer.Localized("Sync_apply_to"), null, apply));
 
         ShowFlags();
     }
@@ -152,15 +152,15 @@ internal sealed class SyncDumpOptionsView : Border
         foreach (var flag in flags.Where(flag => flag.IsCommon))
             menu.Items.Add(Item(flag, chosen));
         menu.Items.Add(new Separator());
-        var other = new MenuItem { Header = TalsaRix.Localized("Sync_other_flags") };
+        var other = new MenuItem { Header = Localizer.Localized("Sync_other_flags") };
         foreach (var flag in flags.Where(flag => !flag.IsCommon))
             other.Items.Add(Item(flag, chosen));
         menu.Items.Add(other);
         menu.Items.Add(new Separator());
-        var manual = new MenuItem { Header = TalsaRix.Localized("Sync_add_flag_manually") };
+        var manual = new MenuItem { Header = Localizer.Localized("Sync_add_flag_manually") };
         manual.Click += (_, _) => { ShowManualEntry(); };
         menu.Items.Add(manual);
-        var documentation = new MenuItem { Header = TalsaRix.Localized("Sync_see_all_flags") };
+        var documentation = new MenuItem { Header = Localizer.Localized("Sync_see_all_flags") };
         documentation.Click += (_, _) => { OpenFlagsDocumentation(); };
         menu.Items.Add(documentation);
         menu.IsOpen = true;
@@ -169,7 +169,7 @@ internal sealed class SyncDumpOptionsView : Border
     private MenuItem Item(SyncDumpFlag flag, List<string> chosen)
     {
         // A flag that doesn't restore is marked as files only
-        string summary = flag.Restores ? flag.Summary : flag.Summary + " - " + TalsaRix.Localized("Sync_files_only");
+        string summary = flag.Restores ? flag.Summary : flag.Summary + " - " + Localizer.Localized("Sync_files_only");
         var header = new StackPanel();
         header.Children.Add(new TextBlock { Text = flag.Flag, FontFamily = new FontFamily("Consolas") });
         var summaryText = new TextBlock { Text = summary, FontSize = 11 };
@@ -212,7 +212,7 @@ internal sealed class SyncDumpOptionsView : Border
         field.SetResourceReference(Control.BorderBrushProperty, "ControlBorderColorBrush");
         field.SetResourceReference(Control.ForegroundProperty, "ControlForegroundColorBrush");
         field.SetResourceReference(TextBoxBase.CaretBrushProperty, "ControlForegroundColorBrush");
-        AutomationProperties.SetName(field, TalsaRix.Localized("Sync_add_flag_manually"));
+        AutomationProperties.SetName(field, Localizer.Localized("Sync_add_flag_manually"));
         field.AddTokens(flags);
         fieldFlags = flags;
         field.TokenFieldChanged += ManualFieldChanged;
@@ -378,8 +378,8 @@ internal sealed class SyncDumpOptionsView : Border
         if (flagged)
         {
             var hints = new List<string>();
-            if (on.Count > 0) hints.Add(string.Format(TalsaRix.Localized("Sync_flags_set_by_sync"), string.Join(" ", on)));
-            if (paths.Count > 0) hints.Add(string.Format(TalsaRix.Localized("Sync_flags_start_with_dash"), string.Join(" ", paths)));
+            if (on.Count > 0) hints.Add(string.Format(Localizer.Localized("Sync_flags_set_by_sync"), string.Join(" ", on)));
+            if (paths.Count > 0) hints.Add(string.Format(Localizer.Localized("Sync_flags_start_with_dash"), string.Join(" ", paths)));
             manualMessage = string.Join("\n", hints);
             // Redrawing is posted because the field is still raising its change event; by then
             // fieldFlags holds the list set below.
@@ -411,9 +411,9 @@ internal sealed class SyncDumpOptionsView : Border
     private FrameworkElement FlagRow(string flag)
     {
         var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-        var remove = new Button { Content = "\uE711", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Padding = new Thickness(4, 2, 4, 2), MinWidth = 0, ToolTip = TalsaRix.Localized("Sync_remove") };
+        var remove = new Button { Content = "\uE711", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Padding = new Thickness(4, 2, 4, 2), MinWidth = 0, ToolTip = Localizer.Localized("Sync_remove") };
         // The screen reader name includes the flag, so each remove button can be told apart.
-        AutomationProperties.SetName(remove, TalsaRix.Localized("Sync_remove") + " " + flag);   // The X alone says nothing to a screen reader
+        AutomationProperties.SetName(remove, Localizer.Localized("Sync_remove") + " " + flag);   // The X alone says nothing to a screen reader
         remove.Click += (_, _) =>
         {
             var flags = SyncDumpFlag.Choose(flag, false, options.Flags(engine), engine);

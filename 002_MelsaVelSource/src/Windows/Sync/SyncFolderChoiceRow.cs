@@ -55,7 +55,7 @@ internal sealed class SyncFolderChoiceRow : UserControl {
         Cursor = Cursors.Hand;
         // The label is bound to a resource, but the automation name is read once, so it keeps the
         // text of the language active at construction.
-        AutomationProperties.SetName(this, TalsaRix.Localized("Sync_choose_folder_files"));
+        AutomationProperties.SetName(this, Localizer.Localized("Sync_choose_folder_files"));
         // A resource reference keeps the hover color in step with a theme change while the pointer
         // is over the row.
         MouseEnter += (sender, args) => highlight.SetResourceReference(Border.BackgroundProperty, "ControlBorderColorBrush");

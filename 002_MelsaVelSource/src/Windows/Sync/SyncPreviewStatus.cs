@@ -13,10 +13,10 @@ internal readonly record struct SyncPreviewStatus {
     public static readonly SyncPreviewStatus Kept = new() { Kind = StatusKind.Kept, BlockKind = "" };
 
     public string Title => Kind switch {
-        StatusKind.Replace => TalsaRix.Localized("Sync_preview_replace"),
-        StatusKind.Create => TalsaRix.Localized("Sync_preview_create"),
-        StatusKind.Kept => TalsaRix.Localized("Sync_preview_kept"),
-        _ => string.Format(TalsaRix.Localized("Sync_preview_blocks"), BlockKind)
+        StatusKind.Replace => Localizer.Localized("Sync_preview_replace"),
+        StatusKind.Create => Localizer.Localized("Sync_preview_create"),
+        StatusKind.Kept => Localizer.Localized("Sync_preview_kept"),
+        _ => string.Format(Localizer.Localized("Sync_preview_blocks"), BlockKind)
     };
 
     public System.Windows.Media.Brush Color => Kind switch {

@@ -52,12 +52,12 @@ internal sealed class SyncRenameWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var cancel = RowButton(TalsaRix.Localized("Cancel"), 0, 0);
+        var cancel = RowButton(Localizer.Localized("Cancel"), 0, 0);
         cancel.Click += (_, _) => Close();
-        var pattern = RowButton(TalsaRix.Localized("Sync_pattern_dots"), 2, 12);
+        var pattern = RowButton(Localizer.Localized("Sync_pattern_dots"), 2, 12);
         // Does not close the window. The handler may update FileName while the dialog stays open.
         pattern.Click += (_, _) => PatternClicked?.Invoke();
-        var rename = RowButton(TalsaRix.Localized("Sync_rename"), 3, 8);
+        var rename = RowButton(Localizer.Localized("Sync_rename"), 3, 8);
         rename.IsDefault = true;
         rename.Click += (_, _) => { renamed = true; Close(); };
         row.Children.Add(cancel);

@@ -184,7 +184,7 @@ namespace MelsaVel.Source.Windows.Sync
             connections = new Dictionary<string, SyncDatabase>();
 
             // nothing holds a connection any more: every pending wait gets nothing, and nothing waits forever
-            foreach (string name in connectionWaiters.Keys.ToList()) FinishWaiting(name, null, TalsaRix.Localized("Sync_cancelled"));
+            foreach (string name in connectionWaiters.Keys.ToList()) FinishWaiting(name, null, Localizer.Localized("Sync_cancelled"));
 
             foreach (var reader in fileReaders.Values) reader.Cancel();
             fileReaders.Clear();
@@ -243,7 +243,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 Brush name = SyncDumpFile.HasCommonExtension(file.Name) ? SyncColors.Text : SyncColors.Secondary;
                 row.Show(file.Name, SyncColors.Image("FileIcon"), true, StateOf(file), IsEnabled, name, file.SizeText);
-                row.CheckboxToolTip = TalsaRix.Localized("Sync_tick_file_tooltip");
+                row.CheckboxToolTip = Localizer.Localized("Sync_tick_file_tooltip");
                 return;
             }
 
@@ -257,12 +257,12 @@ namespace MelsaVel.Source.Windows.Sync
                 // hides them.
                 if (state != false)
                 {
-                    symbol = TalsaRix.Localized("Sync_options_dots");
+                    symbol = Localizer.Localized("Sync_options_dots");
                     show = button => ShowOptions?.Invoke(database, button);
                     dots = OptionsColor?.Invoke(database);
                 }
                 row.Show(database.Name, SyncColors.Database, true, state, IsEnabled, null, database.SizeText, null, false, symbol, show, dots);
-                row.CheckboxToolTip = TalsaRix.Localized("Sync_tick_database_tooltip");
+                row.CheckboxToolTip = Localizer.Localized("Sync_tick_database_tooltip");
                 return;
             }
 
@@ -276,7 +276,7 @@ namespace MelsaVel.Source.Windows.Sync
             if (item is SyncTableNode table)
             {
                 row.Show(table.Info.Name.Name, SyncColors.Image("TableIcon"), true, StateOf(table), IsEnabled, null, table.Database.SizeTextOf(table.Info.Name));
-                row.CheckboxToolTip = table.Info.HasChildren ? TalsaRix.Localized("Sync_partitions_come_with_it") : null;
+                row.CheckboxToolTip = table.Info.HasChildren ? Localizer.Localized("Sync_partitions_come_with_it") : null;
                 return;
             }
 
@@ -430,7 +430,7 @@ namespace MelsaVel.Source.Windows.Sync
                 {
                     database.Relations = null;
                     database.State = SyncLoadState.Failed;
-                    database.Note = facts.Format.Kind == SyncDumpFormat.FormatKind.SqlText ? TalsaRix.Localized("Sync_tables_read_when_planned") : TalsaRix.Localized("Sync_not_a_dump_sync_restores");
+                    database.Note = facts.Format.Kind == SyncDumpFormat.FormatKind.SqlText ? Localizer.Localized("Sync_tables_read_when_planned") : Localizer.Localized("Sync_not_a_dump_sync_restores");
                 }
 
                 // a ticked database tells the panel it has been read
@@ -450,7 +450,7 @@ namespace MelsaVel.Source.Windows.Sync
             if (database.State == SyncLoadState.Loading || database.State == SyncLoadState.Loaded) return;
 
             database.State = SyncLoadState.Loading;
-            database.Children = new List<object> { new SyncMessageNode(TalsaRix.Localized("Sync_loading")) };
+            database.Children = new List<object> { new SyncMessageNode(Localizer.Localized("Sync_loading")) };
             if (reloads) ReloadItem(database);
 
             // a connection already held is read over again
@@ -464,7 +464,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 if (connection == null)
                 {
-                    Log?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to"), Label(database), error));
+                    Log?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_connect_to"), Label(database), error));
                     Fail(database, error, false);
                     return;
                 }
@@ -539,7 +539,7 @@ namespace MelsaVel.Source.Windows.Sync
         {
             database.State = SyncLoadState.Failed;
             database.Children = new List<object> { new SyncMessageNode(message) };
-            if (logs) Log?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_list_tables"), Label(database), message));
+            if (logs) Log?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_list_tables"), Label(database), message));
 
             // the database is not usable as listed: let go of the connection it held, and let it be asked again
             if (connections.TryGetValue(database.Name, out var connection))
@@ -581,7 +581,7 @@ namespace MelsaVel.Source.Windows.Sync
         // a database's contents: PostgreSQL's tables grouped under their schemas, every other engine's listed flat
         private List<object> ChildrenOf(SyncDatabaseNode database)
         {
-            if (database.Tables.Count == 0) return new List<object> { new SyncMessageNode(TalsaRix.Localized("Sync_no_tables")) };
+            if (database.Tables.Count == 0) return new List<object> { new SyncMessageNode(Localizer.Localized("Sync_no_tables")) };
 
             var nodes = database.Tables.Select(info => new SyncTableNode(info, database)).ToList();
             if (Engine != SyncEngine.PostgreSQL)

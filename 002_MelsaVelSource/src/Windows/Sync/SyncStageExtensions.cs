@@ -9,10 +9,10 @@ internal static class SyncStageExtensions
     /// the dump is headed for a file).</summary>
     public static string Title(this SyncStage stage, SyncPair pair) => stage switch
     {
-        SyncStage.Prepare => TalsaRix.Localized("Sync_stage_prepare"),
-        SyncStage.Dump => TalsaRix.Localized("Sync_stage_dump"),
-        SyncStage.Transfer => TalsaRix.Localized("Sync_stage_transfer"),
-        SyncStage.Restore => pair.DumpsToFile ? TalsaRix.Localized("Sync_stage_save") : TalsaRix.Localized("Sync_stage_restore"),
-        _ => TalsaRix.Localized("Sync_stage_done")
+        SyncStage.Prepare => Localizer.Localized("Sync_stage_prepare"),
+        SyncStage.Dump => Localizer.Localized("Sync_stage_dump"),
+        SyncStage.Transfer => Localizer.Localized("Sync_stage_transfer"),
+        SyncStage.Restore => pair.DumpsToFile ? Localizer.Localized("Sync_stage_save") : Localizer.Localized("Sync_stage_restore"),
+        _ => Localizer.Localized("Sync_stage_done")
     };
 }

@@ -39,7 +39,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
             return;
 
         // An empty preview still shows a message row so the expanded database never looks blank.
-        database.Children = rows.Count > 0 ? rows : new List<object> { new SyncMessageNode(TalsaRix.Localized("Sync_no_tables")) };
+        database.Children = rows.Count > 0 ? rows : new List<object> { new SyncMessageNode(Localizer.Localized("Sync_no_tables")) };
         UpdateRows(() => ReloadItem(database));
         Reselect();
     }
@@ -133,7 +133,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
                 database.Relations = null;
                 database.State = SyncLoadState.Failed;
                 database.Children = new List<object> { new SyncMessageNode(message) };
-                Log?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_list_tables"), Label(database), message));
+                Log?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_list_tables"), Label(database), message));
                 UpdateRows(() => ReloadItem(database));
                 Reselect();
             }
@@ -260,7 +260,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
         CloseConnections();
         ChosenDatabase = database;
         database.State = SyncLoadState.Loading;
-        database.Children = new List<object> { new SyncMessageNode(TalsaRix.Localized("Sync_loading")) };
+        database.Children = new List<object> { new SyncMessageNode(Localizer.Localized("Sync_loading")) };
         UpdateRows(() =>
         {
             if (previous is not null)
@@ -292,7 +292,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
                 UpdateRows(() => ReloadItem(database));
                 Reselect();
                 Changed?.Invoke();
-                Failed?.Invoke(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to_title"), Label(database)), error);
+                Failed?.Invoke(string.Format(Localizer.Localized("Sync_couldnt_connect_to_title"), Label(database)), error);
                 return;
             }
 
@@ -349,7 +349,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
             Action<System.Windows.FrameworkElement>? rename = null;
             if (file.IsPlanned && file.Source is not null)
             {
-                alternate = TalsaRix.Localized("Sync_rename");
+                alternate = Localizer.Localized("Sync_rename");
                 rename = _ => Rename?.Invoke(file);
             }
             row.Show(file.Name, image, false, false, IsEnabled, null, details, statusColor, false, alternate, rename);
@@ -379,7 +379,7 @@ internal sealed class SyncTargetTree : SyncDatabaseTree
         if (database.IsPlanned)
             return (SyncPreviewStatus.Create.Title, SyncPreviewStatus.Create.Color);
         if (mapping?.Existing.Contains(database.Name) ?? false)
-            return (TalsaRix.Localized("Sync_exists"), SyncPreviewStatus.Replace.Color);
+            return (Localizer.Localized("Sync_exists"), SyncPreviewStatus.Replace.Color);
         return ("", SyncColors.Secondary);
     }
 

@@ -21,14 +21,14 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 if (string.IsNullOrEmpty(name))
                 {
-                    ShowMessage(TalsaRix.Localized("Sync_invalid_name"), TalsaRix.Localized("Sync_enter_another_name"));
+                    ShowMessage(Localizer.Localized("Sync_invalid_name"), Localizer.Localized("Sync_enter_another_name"));
                     return;
                 }
                 SyncMain.Then(SQLResponseTask(listing.Service, name, encoding, collation), (result, error) =>
                 {
                     if (result == null || result.IsOk == false)
                     {
-                        ShowMessage(TalsaRix.Localized("Sync_error_statement"), result?.Message ?? error?.Message ?? "");
+                        ShowMessage(Localizer.Localized("Sync_error_statement"), result?.Message ?? error?.Message ?? "");
                         // A failure may mean the connection is lost, so lost connections are
                         // dropped.
                         DropLostConnections(new[] { SyncSide.Target });
@@ -202,7 +202,7 @@ namespace MelsaVel.Source.Windows.Sync
                 // An empty error stops without a message.
                 if (error.Length > 0)
                 {
-                    ShowMessage(string.Format(TalsaRix.Localized("Sync_couldnt_connect_to_title"), step.Name), error);
+                    ShowMessage(string.Format(Localizer.Localized("Sync_couldnt_connect_to_title"), step.Name), error);
                 }
             });
         }

@@ -27,11 +27,11 @@ namespace MelsaVel.Source.Windows.Sync
             var model = targetPicker.Model;
             if (model is null || targetPicker.ListingConnection is not { } listing)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_target_connection_first"), "");
+                ShowMessage(Localizer.Localized("Sync_choose_target_connection_first"), "");
                 return;
             }
             // A connection in safe mode has to be confirmed before a database is created.
-            if (!SafeMode.Validate(string.Format(TalsaRix.Localized("Please_enter_database_password"), model.Name), TalsaRix.Localized("Ok"), model, this))
+            if (!SafeMode.Validate(string.Format(Localizer.Localized("Please_enter_database_password"), model.Name), Localizer.Localized("Ok"), model, this))
             {
                 return;
             }
@@ -46,7 +46,7 @@ namespace MelsaVel.Source.Windows.Sync
         {
             if (sourceTree.Folder is not null && targetTree.Folder is not null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_connection_one_side"), TalsaRix.Localized("Sync_folder_both_sides_text"));
+                ShowMessage(Localizer.Localized("Sync_choose_connection_one_side"), Localizer.Localized("Sync_folder_both_sides_text"));
                 return;
             }
             if (sourceTree.Folder is { } folder)
@@ -61,7 +61,7 @@ namespace MelsaVel.Source.Windows.Sync
             var chosen = sourceTree.Chosen;
             if (chosen.Count == 0)
             {
-                ShowMessage(TalsaRix.Localized("Sync_tick_source"), TalsaRix.Localized("Sync_tick_source_text"));
+                ShowMessage(Localizer.Localized("Sync_tick_source"), Localizer.Localized("Sync_tick_source_text"));
                 return;
             }
             var sources = new List<SyncSource>();
@@ -107,7 +107,7 @@ namespace MelsaVel.Source.Windows.Sync
             var chosen = sourceTree.Chosen;
             if (chosen.Count == 0)
             {
-                ShowMessage(TalsaRix.Localized("Sync_tick_files"), TalsaRix.Localized("Sync_tick_files_text"));
+                ShowMessage(Localizer.Localized("Sync_tick_files"), Localizer.Localized("Sync_tick_files_text"));
                 return;
             }
             if (TargetSide() is not { Connection: { } model, Engine: var engine })
@@ -142,7 +142,7 @@ namespace MelsaVel.Source.Windows.Sync
                 var existing = Matching(source.Name, SyncHiddenDatabases.Names.OrderBy(name => name, StringComparer.Ordinal), engine);
                 if (existing is not null)
                 {
-                    ShowMessage(string.Format(TalsaRix.Localized("Sync_would_go_into_system_database"), source.Choice.Database, existing), TalsaRix.Localized("Sync_no_restore_into_system_databases"));
+                    ShowMessage(string.Format(Localizer.Localized("Sync_would_go_into_system_database"), source.Choice.Database, existing), Localizer.Localized("Sync_no_restore_into_system_databases"));
                     return;
                 }
             }
@@ -162,9 +162,9 @@ namespace MelsaVel.Source.Windows.Sync
                 if (one.Name != null)
                 {
                     var detail = one.Name == source.Name
-                        ? string.Format(TalsaRix.Localized("Sync_both_go_into_database"), source.Name)
-                        : string.Format(TalsaRix.Localized("Sync_names_differ_only_in_case"), model.Name);
-                    ShowMessage(string.Format(TalsaRix.Localized("Sync_would_go_into_one_database"), one.Database, source.Choice.Database), detail);
+                        ? string.Format(Localizer.Localized("Sync_both_go_into_database"), source.Name)
+                        : string.Format(Localizer.Localized("Sync_names_differ_only_in_case"), model.Name);
+                    ShowMessage(string.Format(Localizer.Localized("Sync_would_go_into_one_database"), one.Database, source.Choice.Database), detail);
                     return;
                 }
                 seen.Add((source.Name, source.Choice.Database));
@@ -179,7 +179,7 @@ namespace MelsaVel.Source.Windows.Sync
                     startsWhenTargetListed = true;
                     return;
                 }
-                ShowMessage(string.Format(TalsaRix.Localized("Sync_isnt_connected"), model.Name), TalsaRix.Localized("Sync_choose_it_again"));
+                ShowMessage(string.Format(Localizer.Localized("Sync_isnt_connected"), model.Name), Localizer.Localized("Sync_choose_it_again"));
                 return;
             }
             var duplicates = new List<(string Source, string Name)>();
@@ -210,7 +210,7 @@ namespace MelsaVel.Source.Windows.Sync
             // Skip can leave no pairs at all.
             if (resulted.Pairs.Count == 0)
             {
-                ShowMessage(TalsaRix.Localized("Sync_nothing_left"), string.Format(TalsaRix.Localized("Sync_every_database_exists"), model.Name));
+                ShowMessage(Localizer.Localized("Sync_nothing_left"), string.Format(Localizer.Localized("Sync_every_database_exists"), model.Name));
                 return;
             }
             proceed(resulted);
@@ -274,16 +274,16 @@ namespace MelsaVel.Source.Windows.Sync
             SourceConnectionsPopup.IsOpen = false;
             TargetConnectionsPopup.IsOpen = false;
             var title = duplicates.Count == 1
-                ? string.Format(TalsaRix.Localized("Sync_already_exists_on"), duplicates[0].Name, place)
-                : string.Format(TalsaRix.Localized("Sync_databases_already_exist_on"), duplicates.Count, place);
-            var explanation = string.Format(TalsaRix.Localized("Sync_duplicates_explanation"), place, example);
+                ? string.Format(Localizer.Localized("Sync_already_exists_on"), duplicates[0].Name, place)
+                : string.Format(Localizer.Localized("Sync_databases_already_exist_on"), duplicates.Count, place);
+            var explanation = string.Format(Localizer.Localized("Sync_duplicates_explanation"), place, example);
             var text = duplicates.Count == 1
                 ? explanation
                 : NameList(duplicates.Select(item => item.Name).ToList()) + "\n\n" + explanation;
             var buttons = new[]
             {
-                TalsaRix.Localized("Sync_skip_duplicates"), TalsaRix.Localized("Sync_override"),
-                TalsaRix.Localized("Sync_keep_both"), TalsaRix.Localized("Cancel")
+                Localizer.Localized("Sync_skip_duplicates"), Localizer.Localized("Sync_override"),
+                Localizer.Localized("Sync_keep_both"), Localizer.Localized("Cancel")
             };
             // Cancel, or closing the alert, gives null.
             return new SyncAlertWindow(this, title, text, buttons).Ask() switch
@@ -298,19 +298,19 @@ namespace MelsaVel.Source.Windows.Sync
         // At most ten names, then "and n more".
         static string NameList(List<string> names) =>
             names.Count <= 10 ? string.Join(", ", names)
-                : string.Join(", ", names.Take(10)) + " " + string.Format(TalsaRix.Localized("Sync_and_n_more"), names.Count - 10);
+                : string.Join(", ", names.Take(10)) + " " + string.Format(Localizer.Localized("Sync_and_n_more"), names.Count - 10);
 
         (Connection Connection, SyncEngine Engine)? SourceSide()
         {
             var model = sourcePicker.Model;
             if (model == null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_source_connection"), "");
+                ShowMessage(Localizer.Localized("Sync_choose_source_connection"), "");
                 return null;
             }
             if (sourcePicker.Engine is not { } engine)
             {
-                ShowMessage(string.Format(TalsaRix.Localized("Sync_cant_be_synced"), model.Name), TalsaRix.Localized("Sync_works_with_engines"));
+                ShowMessage(string.Format(Localizer.Localized("Sync_cant_be_synced"), model.Name), Localizer.Localized("Sync_works_with_engines"));
                 return null;
             }
             return (model, engine);
@@ -321,12 +321,12 @@ namespace MelsaVel.Source.Windows.Sync
             var model = targetPicker.Model;
             if (model == null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_target_connection"), "");
+                ShowMessage(Localizer.Localized("Sync_choose_target_connection"), "");
                 return null;
             }
             if (targetPicker.Engine is not { } engine)
             {
-                ShowMessage(string.Format(TalsaRix.Localized("Sync_cant_be_synced"), model.Name), TalsaRix.Localized("Sync_works_with_engines"));
+                ShowMessage(string.Format(Localizer.Localized("Sync_cant_be_synced"), model.Name), Localizer.Localized("Sync_works_with_engines"));
                 return null;
             }
             return (model, engine);
@@ -342,7 +342,7 @@ namespace MelsaVel.Source.Windows.Sync
             var choice = sourceTree.ChoiceOf(database);
             if (choice == null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_tick_source"), TalsaRix.Localized("Sync_tick_source_text"));
+                ShowMessage(Localizer.Localized("Sync_tick_source"), Localizer.Localized("Sync_tick_source_text"));
                 return null;
             }
             if (choice.IsWholeDatabase)
@@ -352,7 +352,7 @@ namespace MelsaVel.Source.Windows.Sync
             var tables = choice.Checked.OrderBy(name => name).ToList();
             if (tables.Count == 0)
             {
-                ShowMessage(TalsaRix.Localized("Sync_no_tables_ticked"), TalsaRix.Localized("Sync_no_tables_ticked_text"));
+                ShowMessage(Localizer.Localized("Sync_no_tables_ticked"), Localizer.Localized("Sync_no_tables_ticked_text"));
                 return null;
             }
             return SyncScope.Selected(tables, choice.AddedViews);
@@ -364,7 +364,7 @@ namespace MelsaVel.Source.Windows.Sync
             // Shows a message and returns null when no target database is chosen.
             if (database == null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_target_database"), TalsaRix.Localized("Sync_select_in_to_list"));
+                ShowMessage(Localizer.Localized("Sync_choose_target_database"), Localizer.Localized("Sync_select_in_to_list"));
                 return null;
             }
             return new SyncTargetChoice { Model = model, Engine = engine, Database = database.Name, Connection = targetTree.Connection };
@@ -385,7 +385,7 @@ namespace MelsaVel.Source.Windows.Sync
                 // A source unticked since the first plan stops the request.
                 if (sourceTree.ChosenDatabase(pair.Source.Database) is not { } database)
                 {
-                    ShowMessage(string.Format(TalsaRix.Localized("Sync_isnt_ticked_any_more"), pair.Source.Label), "");
+                    ShowMessage(string.Format(Localizer.Localized("Sync_isnt_ticked_any_more"), pair.Source.Label), "");
                     return null;
                 }
                 if (ScopeOf(database) is not { } scope)
@@ -460,35 +460,35 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 if (planned.Count == 1)
                 {
-                    title = string.Format(TalsaRix.Localized("Sync_sync_into_question"), first.Pair.Source.Label, first.Pair.Target.Label);
+                    title = string.Format(Localizer.Localized("Sync_sync_into_question"), first.Pair.Source.Label, first.Pair.Target.Label);
                 }
                 else if (first.Pair.RestoresFile)
                 {
-                    title = string.Format(TalsaRix.Localized("Sync_sync_files_into_question"), planned.Count, first.Pair.Target.PlaceName);
+                    title = string.Format(Localizer.Localized("Sync_sync_files_into_question"), planned.Count, first.Pair.Target.PlaceName);
                 }
                 else
                 {
-                    title = string.Format(TalsaRix.Localized("Sync_sync_databases_into_question"), planned.Count, first.Pair.Target.PlaceName);
+                    title = string.Format(Localizer.Localized("Sync_sync_databases_into_question"), planned.Count, first.Pair.Target.PlaceName);
                 }
-                text = TalsaRix.Localized("Sync_nothing_written_yet");
-                buttons = new List<string> { TalsaRix.Localized("Sync_sync"), TalsaRix.Localized("Cancel") };
+                text = Localizer.Localized("Sync_nothing_written_yet");
+                buttons = new List<string> { Localizer.Localized("Sync_sync"), Localizer.Localized("Cancel") };
             }
             else
             {
-                title = TalsaRix.Localized("Sync_cant_run");
+                title = Localizer.Localized("Sync_cant_run");
                 if (addsDependents)
                 {
-                    text = TalsaRix.Localized("Sync_add_dependents_text");
-                    buttons = new List<string> { TalsaRix.Localized("Sync_add_dependents"), TalsaRix.Localized("Sync_close") };
+                    text = Localizer.Localized("Sync_add_dependents_text");
+                    buttons = new List<string> { Localizer.Localized("Sync_add_dependents"), Localizer.Localized("Sync_close") };
                 }
                 else
                 {
-                    text = TalsaRix.Localized("Sync_fix_blockers_text");
-                    buttons = new List<string> { TalsaRix.Localized("Sync_close") };
+                    text = Localizer.Localized("Sync_fix_blockers_text");
+                    buttons = new List<string> { Localizer.Localized("Sync_close") };
                 }
                 if (planned.Count > 1)
                 {
-                    text = string.Format(TalsaRix.Localized("Sync_blocked_in"), string.Join(", ", blocked.Select(item => item.Pair.Header))) + " " + text;
+                    text = string.Format(Localizer.Localized("Sync_blocked_in"), string.Join(", ", blocked.Select(item => item.Pair.Header))) + " " + text;
                 }
             }
             var answer = new SyncAlertWindow(logSheet, title, text, buttons, sections).Ask();
@@ -504,7 +504,7 @@ namespace MelsaVel.Source.Windows.Sync
                 }
                 if (!AddDependents(planned))
                 {
-                    AppendLog(TalsaRix.Localized("Sync_add_dependents_nothing_new"));
+                    AppendLog(Localizer.Localized("Sync_add_dependents_nothing_new"));
                     FinishLogSheet(LogCheckpointOutcome.Failed);
                     return;
                 }
@@ -535,7 +535,7 @@ namespace MelsaVel.Source.Windows.Sync
                 if (!logged.Contains(message))
                 {
                     logged.Add(message);
-                    AppendLog(string.Format(TalsaRix.Localized("Sync_warning_line"), message));
+                    AppendLog(string.Format(Localizer.Localized("Sync_warning_line"), message));
                 }
             }
             foreach (var note in planned.SelectMany(item => item.Plan.HostNotes))
@@ -604,15 +604,15 @@ namespace MelsaVel.Source.Windows.Sync
             string caption;
             if (reads != null && writes != null)
             {
-                caption = string.Format(TalsaRix.Localized("Sync_safe_mode_both"), reads.Name, writes.Name);
+                caption = string.Format(Localizer.Localized("Sync_safe_mode_both"), reads.Name, writes.Name);
             }
             else if (reads != null)
             {
-                caption = string.Format(TalsaRix.Localized("Sync_safe_mode_reads"), reads.Name);
+                caption = string.Format(Localizer.Localized("Sync_safe_mode_reads"), reads.Name);
             }
             else
             {
-                caption = string.Format(TalsaRix.Localized("Sync_safe_mode_writes"), guarded[0].Name);
+                caption = string.Format(Localizer.Localized("Sync_safe_mode_writes"), guarded[0].Name);
             }
             var withPassword = guarded.Where(model => model.SafeMode >= 2).ToList();
             // The window is built for a connection that needs a password when there is one, so the
@@ -627,9 +627,9 @@ namespace MelsaVel.Source.Windows.Sync
             confirm.CaptionLabel.Margin = new Thickness(16, 0, 16, 10);
             if (withPassword.Count > 0)
             {
-                confirm.PasswordRequiredLabel.Text = TalsaRix.Localized("Enter_database_password_to_confirm_this_action");
+                confirm.PasswordRequiredLabel.Text = Localizer.Localized("Enter_database_password_to_confirm_this_action");
             }
-            confirm.ConfirmButton.Content = TalsaRix.Localized("Ok");
+            confirm.ConfirmButton.Content = Localizer.Localized("Ok");
             confirm.Height = double.NaN;
             confirm.SizeToContent = SizeToContent.Height;
             if (!confirm.ShowValidation())
@@ -646,14 +646,14 @@ namespace MelsaVel.Source.Windows.Sync
             // When the password matches none of the connections, it is wrong.
             if (others.Count == withPassword.Count)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
+                Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"),
                     new AlertOption(this, null, MessageBoxButton.OK, null, 0, null, 0, null, 0, null, null, true, false, 500, false));
                 return;
             }
             // The other connection has its own password.
             foreach (var model in others)
             {
-                if (!SafeMode.Validate(string.Format(TalsaRix.Localized("Sync_confirm_for"), model.Name), TalsaRix.Localized("Ok"), model, this))
+                if (!SafeMode.Validate(string.Format(Localizer.Localized("Sync_confirm_for"), model.Name), Localizer.Localized("Ok"), model, this))
                 {
                     return;
                 }
@@ -677,10 +677,10 @@ namespace MelsaVel.Source.Windows.Sync
                 issues.Where(issue => issue.Weight == weight).Select(issue => issue.Message).ToList();
             return Sections(new[]
             {
-                (TalsaRix.Localized("Sync_section_blockers"), plan.Blockers.Select(issue => issue.Message).ToList()),
-                (TalsaRix.Localized("Sync_section_target_loses"), Lines(SyncIssue.IssueWeight.Loss)),
-                (TalsaRix.Localized("Sync_section_sessions"), Lines(SyncIssue.IssueWeight.Conflict)),
-                (TalsaRix.Localized("Sync_section_check_first"), Lines(SyncIssue.IssueWeight.Caution))
+                (Localizer.Localized("Sync_section_blockers"), plan.Blockers.Select(issue => issue.Message).ToList()),
+                (Localizer.Localized("Sync_section_target_loses"), Lines(SyncIssue.IssueWeight.Loss)),
+                (Localizer.Localized("Sync_section_sessions"), Lines(SyncIssue.IssueWeight.Conflict)),
+                (Localizer.Localized("Sync_section_check_first"), Lines(SyncIssue.IssueWeight.Caution))
             });
         }
 
@@ -697,7 +697,7 @@ namespace MelsaVel.Source.Windows.Sync
                 var header = item.Pair.Header;
                 if (item.Plan.Blockers.Count > 0)
                 {
-                    header = header + " - " + TalsaRix.Localized("Sync_blocked_word");
+                    header = header + " - " + Localizer.Localized("Sync_blocked_word");
                 }
                 // A header row for each pair, followed by its sections.
                 sections.Add(new SyncAlertWindow.Section(header, Array.Empty<string>(), true));

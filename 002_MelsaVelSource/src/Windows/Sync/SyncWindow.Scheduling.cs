@@ -57,7 +57,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 if (sourceTree.ChosenDatabase(source.Database) is not { } node)
                 {
-                    completion(null, string.Format(TalsaRix.Localized("Sync_isnt_ticked_any_more"), source.Label));
+                    completion(null, string.Format(Localizer.Localized("Sync_isnt_ticked_any_more"), source.Label));
                     return;
                 }
                 sourceTree.ConnectionFor(node, completion);
@@ -69,7 +69,7 @@ namespace MelsaVel.Source.Windows.Sync
             runner.PairStarted = (index, planned) =>
             {
                 var header = runTargets.Count > 1
-                    ? string.Format(TalsaRix.Localized("Sync_database_n_of_n_note"), index + 1, runTargets.Count)
+                    ? string.Format(Localizer.Localized("Sync_database_n_of_n_note"), index + 1, runTargets.Count)
                     : null;
                 // Whether the restore list is written before an upload decides which column it ticks.
                 var steps = planned.Plan.Steps;
@@ -104,9 +104,9 @@ namespace MelsaVel.Source.Windows.Sync
                 return;
             }
             var time = new SyncAlertWindow(window,
-                TalsaRix.Localized("Sync_restore_backup_question"),
-                string.Format(TalsaRix.Localized("Sync_restore_backup_text"), backup),
-                new[] { TalsaRix.Localized("Sync_restore_the_backup"), TalsaRix.Localized("Sync_not_now") }).Ask();
+                Localizer.Localized("Sync_restore_backup_question"),
+                string.Format(Localizer.Localized("Sync_restore_backup_text"), backup),
+                new[] { Localizer.Localized("Sync_restore_the_backup"), Localizer.Localized("Sync_not_now") }).Ask();
             // While quitting, no restore is done.
             if (time != 0 || stopsForQuit)
             {
@@ -194,7 +194,7 @@ namespace MelsaVel.Source.Windows.Sync
                 return;
             }
             SyncTaskbarFlash.Flash(this);
-            ToastInAppService.Shared.ShowToast(TalsaRix.Localized("Sync_notification_title"), message,
+            ToastInAppService.Shared.ShowToast(Localizer.Localized("Sync_notification_title"), message,
                 notification == SyncNotificationState.Information ? NotificationState.Success : NotificationState.Error);
         }
 
@@ -205,15 +205,15 @@ namespace MelsaVel.Source.Windows.Sync
                 return false;
             }
             logger.ClearLog();
-            var title = string.Format(TalsaRix.Localized("Sync_log_title"), first.Source.Label, first.Target.Label);
+            var title = string.Format(Localizer.Localized("Sync_log_title"), first.Source.Label, first.Target.Label);
             // A title for several pairs, for files or for databases.
             if (request.Pairs.Count > 1 && first.RestoresFile)
             {
-                title = string.Format(TalsaRix.Localized("Sync_log_title_files"), request.Pairs.Count, first.Source.PlaceName, first.Target.PlaceName);
+                title = string.Format(Localizer.Localized("Sync_log_title_files"), request.Pairs.Count, first.Source.PlaceName, first.Target.PlaceName);
             }
             else if (request.Pairs.Count > 1)
             {
-                title = string.Format(TalsaRix.Localized("Sync_log_title_databases"), request.Pairs.Count, first.Source.PlaceName, first.Target.PlaceName);
+                title = string.Format(Localizer.Localized("Sync_log_title_databases"), request.Pairs.Count, first.Source.PlaceName, first.Target.PlaceName);
             }
             checkpointStages = SyncStages.Of(first, null);
             logSheet = logger.BeginSheet(title, this, LogSheetSize, checkpointStages.Select(stage => stage.Title(first)).ToList(),
@@ -267,7 +267,7 @@ namespace MelsaVel.Source.Windows.Sync
             SourceConnectionsPopup.IsOpen = false;
             TargetConnectionsPopup.IsOpen = false;
             // Messages go over the log sheet while it is open.
-            new SyncAlertWindow(logSheet ?? this, title, text, new[] { TalsaRix.Localized("Ok") }).Ask();
+            new SyncAlertWindow(logSheet ?? this, title, text, new[] { Localizer.Localized("Ok") }).Ask();
         }
     }
 }

@@ -285,9 +285,9 @@ namespace MelsaVel.Source.Windows.Sync
             // Closing is cancelled, and the window closes only after confirming, or when the run
             // ends.
             e.Cancel = true;
-            var text = string.Join(" ", new[] { TalsaRix.Localized("Sync_closing_stops_sync"), StopConsequence }.Where(line => line.Length > 0));
-            if (new SyncAlertWindow(logSheet ?? this, TalsaRix.Localized("Sync_stop_the_sync"), text,
-                    new[] { TalsaRix.Localized("Sync_stop_sync"), TalsaRix.Localized("Sync_continue") }).Ask() != 0)
+            var text = string.Join(" ", new[] { Localizer.Localized("Sync_closing_stops_sync"), StopConsequence }.Where(line => line.Length > 0));
+            if (new SyncAlertWindow(logSheet ?? this, Localizer.Localized("Sync_stop_the_sync"), text,
+                    new[] { Localizer.Localized("Sync_stop_sync"), Localizer.Localized("Sync_continue") }).Ask() != 0)
             {
                 return;
             }
@@ -394,7 +394,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 return true;
             }
-            var lines = new List<string> { TalsaRix.Localized("Sync_quitting_stops_it") };
+            var lines = new List<string> { Localizer.Localized("Sync_quitting_stops_it") };
             foreach (var consequence in running.Select(window => window.StopConsequence))
             {
                 if (consequence.Length > 0 && !lines.Contains(consequence))
@@ -403,8 +403,8 @@ namespace MelsaVel.Source.Windows.Sync
                 }
             }
             // Cancel is first, so only answer 1 quits.
-            return new SyncAlertWindow(owner, TalsaRix.Localized("Sync_quit_sync_running"), string.Join(" ", lines),
-                new[] { TalsaRix.Localized("Cancel"), TalsaRix.Localized("Sync_quit") }, null, null, false).Ask() == 1;
+            return new SyncAlertWindow(owner, Localizer.Localized("Sync_quit_sync_running"), string.Join(" ", lines),
+                new[] { Localizer.Localized("Cancel"), Localizer.Localized("Sync_quit") }, null, null, false).Ask() == 1;
         }
 
         // Stops every running sync; completion runs once all stopped or after 30 seconds.

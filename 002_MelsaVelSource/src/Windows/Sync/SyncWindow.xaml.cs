@@ -36,7 +36,7 @@ namespace MelsaVel.Source.Windows.Sync
             // A locked app can't save a schedule, so this is checked before anything is built.
             if (App.LocalPasscode.IsLocked)
             {
-                ShowMessage(TalsaRix.Localized("Sync_melsavel_is_locked"), TalsaRix.Localized("Sync_unlock_then_schedule"));
+                ShowMessage(Localizer.Localized("Sync_melsavel_is_locked"), Localizer.Localized("Sync_unlock_then_schedule"));
                 return;
             }
             var schedule = MakeSchedule();
@@ -49,12 +49,12 @@ namespace MelsaVel.Source.Windows.Sync
             // schedules; a plain backup schedule still passes the second test.
             if (store.IsReadOnly || (schedule.IsSync && store.SyncsAreReadOnly))
             {
-                ShowMessage(TalsaRix.Localized("Sync_schedules_cant_be_changed_here"), TalsaRix.Localized("Sync_newer_melsavel_saved_them"));
+                ShowMessage(Localizer.Localized("Sync_schedules_cant_be_changed_here"), Localizer.Localized("Sync_newer_melsavel_saved_them"));
                 return;
             }
             if (LicensePolicy.IsDisabled(LicenseFeature.ScheduledBackup))
             {
-                ShowMessage(TalsaRix.Localized("Sync_disabled_by_license_owner"), TalsaRix.Localized("Sync_contact_admin_to_unlock"));
+                ShowMessage(Localizer.Localized("Sync_disabled_by_license_owner"), Localizer.Localized("Sync_contact_admin_to_unlock"));
                 return;
             }
             // The first schedule is free; with one saved, adding another needs a license.
@@ -68,7 +68,7 @@ namespace MelsaVel.Source.Windows.Sync
             store.Add(schedule);
             if (store.Schedule(schedule.Id) is null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_schedules_cant_be_changed_here"), TalsaRix.Localized("Sync_newer_melsavel_saved_them"));
+                ShowMessage(Localizer.Localized("Sync_schedules_cant_be_changed_here"), Localizer.Localized("Sync_newer_melsavel_saved_them"));
                 return;
             }
             MainWindow.ShowWelcomeBackups(schedule.Id);
@@ -80,8 +80,8 @@ namespace MelsaVel.Source.Windows.Sync
         /// </summary>
         internal static void ShowUpgradeAlert(Window owner)
         {
-            var chosen = new SyncAlertWindow(owner, TalsaRix.Localized("Schedule_free_trial_one_schedule"), TalsaRix.Localized("Schedule_free_trial_upgrade"),
-                new[] { TalsaRix.Localized("Schedule_buy_now"), TalsaRix.Localized("Schedule_activate"), TalsaRix.Localized("Schedule_later") }).Ask();
+            var chosen = new SyncAlertWindow(owner, Localizer.Localized("Schedule_free_trial_one_schedule"), Localizer.Localized("Schedule_free_trial_upgrade"),
+                new[] { Localizer.Localized("Schedule_buy_now"), Localizer.Localized("Schedule_activate"), Localizer.Localized("Schedule_later") }).Ask();
             if (chosen == 0)
             {
                 AppDelegate.OpenURL("https://melsavel.com/pricing");
@@ -100,7 +100,7 @@ namespace MelsaVel.Source.Windows.Sync
         {
             if (sourceTree.Folder is not null && targetTree.Folder is not null)
             {
-                ShowMessage(TalsaRix.Localized("Sync_choose_connection_one_side"), TalsaRix.Localized("Sync_folder_both_sides_text"));
+                ShowMessage(Localizer.Localized("Sync_choose_connection_one_side"), Localizer.Localized("Sync_folder_both_sides_text"));
                 return null;
             }
             var schedule = new BackupSchedule();
@@ -134,7 +134,7 @@ namespace MelsaVel.Source.Windows.Sync
                 var files = sourceTree.Chosen.Where(node => node.File is not null).ToList();
                 if (files.Count == 0)
                 {
-                    ShowMessage(TalsaRix.Localized("Sync_tick_files"), TalsaRix.Localized("Sync_tick_files_text"));
+                    ShowMessage(Localizer.Localized("Sync_tick_files"), Localizer.Localized("Sync_tick_files_text"));
                     return null;
                 }
                 var dump = new List<SyncScheduleDumpFile>();
@@ -160,7 +160,7 @@ namespace MelsaVel.Source.Windows.Sync
                 var chosen = sourceTree.Chosen;
                 if (chosen.Count == 0)
                 {
-                    ShowMessage(TalsaRix.Localized("Sync_tick_source"), TalsaRix.Localized("Sync_tick_source_text"));
+                    ShowMessage(Localizer.Localized("Sync_tick_source"), Localizer.Localized("Sync_tick_source_text"));
                     return null;
                 }
                 schedule.Connection = BackupScheduleStore.Reference(source);
@@ -178,7 +178,7 @@ namespace MelsaVel.Source.Windows.Sync
                         // A backup schedule (no target connection) always takes whole databases.
                         if (schedule.Target is null)
                         {
-                            ShowMessage(TalsaRix.Localized("Sync_backup_schedule_whole_databases"), TalsaRix.Localized("Sync_tick_databases_to_schedule"));
+                            ShowMessage(Localizer.Localized("Sync_backup_schedule_whole_databases"), Localizer.Localized("Sync_tick_databases_to_schedule"));
                             return null;
                         }
                         schedule.Scopes[database.Name] = new SyncScheduleScope(scope.Tables.ToList(), scope.Views.ToList());
@@ -213,15 +213,15 @@ namespace MelsaVel.Source.Windows.Sync
                     var existing = Matching(bound.Name, SyncHiddenDatabases.Names.OrderBy(name => name, StringComparer.Ordinal), kind);
                     if (existing != null)
                     {
-                        ShowMessage(string.Format(TalsaRix.Localized("Sync_would_go_into_system_database"), bound.Source, existing), TalsaRix.Localized("Sync_no_restore_into_system_databases"));
+                        ShowMessage(string.Format(Localizer.Localized("Sync_would_go_into_system_database"), bound.Source, existing), Localizer.Localized("Sync_no_restore_into_system_databases"));
                         return null;
                     }
                     // The default tuple has a null Source, which marks "no clash found".
                     var one = created.FirstOrDefault(item => Matching(bound.Name, new[] { item.Name }, kind) != null);
                     if (one.Source != null)
                     {
-                        ShowMessage(string.Format(TalsaRix.Localized("Sync_would_go_into_one_database"), one.Source, bound.Source),
-                            string.Format(TalsaRix.Localized("Sync_both_go_into_database"), bound.Name));
+                        ShowMessage(string.Format(Localizer.Localized("Sync_would_go_into_one_database"), one.Source, bound.Source),
+                            string.Format(Localizer.Localized("Sync_both_go_into_database"), bound.Name));
                         return null;
                     }
                     created.Add(bound);
@@ -406,7 +406,7 @@ namespace MelsaVel.Source.Windows.Sync
             {
                 return;
             }
-            var window = new SyncRenameWindow(this, TalsaRix.Localized("Sync_rename"), string.Format(TalsaRix.Localized("Sync_dump_saved_under_name"), source), file.Name);
+            var window = new SyncRenameWindow(this, Localizer.Localized("Sync_rename"), string.Format(Localizer.Localized("Sync_dump_saved_under_name"), source), file.Name);
             window.PatternClicked = () =>
             {
                 EditDumpFileNamePattern(window, source);
@@ -423,7 +423,7 @@ namespace MelsaVel.Source.Windows.Sync
             // The limit leaves room for the temporary name used while the file is written.
             if (Encoding.UTF8.GetByteCount(name) > LongestDumpFileName)
             {
-                ShowMessage(TalsaRix.Localized("Sync_name_too_long"), string.Format(TalsaRix.Localized("Sync_name_up_to_bytes"), LongestDumpFileName));
+                ShowMessage(Localizer.Localized("Sync_name_too_long"), string.Format(Localizer.Localized("Sync_name_up_to_bytes"), LongestDumpFileName));
                 return;
             }
             var engine = sourceTree.Engine;
@@ -568,12 +568,12 @@ namespace MelsaVel.Source.Windows.Sync
             SyncDatabaseTree current = side == SyncSide.Source ? sourceTree : targetTree;
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
-                Title = TalsaRix.Localized("Sync_choose_folder_or_files"),
+                Title = Localizer.Localized("Sync_choose_folder_or_files"),
                 Multiselect = true,
                 CheckFileExists = false,
                 ValidateNames = false,
                 // Pressing Open with nothing chosen takes this folder.
-                FileName = TalsaRix.Localized("Sync_this_folder_file_name")
+                FileName = Localizer.Localized("Sync_this_folder_file_name")
             };
             if (current.Folder is { } shown && Directory.Exists(shown))
             {
@@ -597,7 +597,7 @@ namespace MelsaVel.Source.Windows.Sync
                 UseFolder(folder, side, inFolder.Select(Path.GetFileName).ToList());
                 if (inFolder.Count < files.Count)
                 {
-                    ShowMessage(TalsaRix.Localized("Sync_files_one_folder"), string.Format(TalsaRix.Localized("Sync_side_is_folder_now"), SyncDumpFile.DisplayPath(folder)));
+                    ShowMessage(Localizer.Localized("Sync_files_one_folder"), string.Format(Localizer.Localized("Sync_side_is_folder_now"), SyncDumpFile.DisplayPath(folder)));
                 }
             }
             else if (Path.GetDirectoryName(dialog.FileName) is { } picked && Directory.Exists(picked))
@@ -790,10 +790,10 @@ namespace MelsaVel.Source.Windows.Sync
                     var relations = first.Relations;
                     if (relations == null)
                     {
-                        var note = first.State == SyncLoadState.Failed ? TalsaRix.Localized("Sync_source_couldnt_be_read") : TalsaRix.Localized("Sync_reading_source");
+                        var note = first.State == SyncLoadState.Failed ? Localizer.Localized("Sync_source_couldnt_be_read") : Localizer.Localized("Sync_reading_source");
                         if (first.File != null)
                         {
-                            note = first.State != SyncLoadState.Failed ? TalsaRix.Localized("Sync_reading_file") : first.Note ?? "";
+                            note = first.State != SyncLoadState.Failed ? Localizer.Localized("Sync_reading_file") : first.Note ?? "";
                         }
                         targetTree.ShowPreview(new List<object> { new SyncMessageNode(note) });
                         return;

@@ -173,7 +173,7 @@ namespace MelsaVel.Source.Windows.UserManagement
                 // runs. The tree then shows only any pending new users.
                 if (queryResult.Status == Drivers.SQL.Base.QueryResultStatus.Error)
                 {
-                    Alert.ShowInMain(queryResult.Message, TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(queryResult.Message, Localizer.Localized("Error"));
                     return;
                 }
 
@@ -517,7 +517,7 @@ namespace MelsaVel.Source.Windows.UserManagement
                 var queryResult = DatabaseSv.ExecuteQuery(new Drivers.SQL.Base.QueryParams(String.Join("\n", queries), Drivers.SQL.Base.QueryType.Data, "", null, Drivers.SQL.Base.QuerySyntax.Command));
                 if (queryResult.Status == Drivers.SQL.Base.QueryResultStatus.Error)
                 {
-                    Alert.ShowInMain(queryResult.Message, TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(queryResult.Message, Localizer.Localized("Error"));
                     return;
                 }
                 // The queued job does not run on the UI thread, so closing the window must go
@@ -630,7 +630,7 @@ namespace MelsaVel.Source.Windows.UserManagement
             string dbName = GetCurrentDatabase();
             if (dbName.Length == 0)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Please_select_database"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Please_select_database"), Localizer.Localized("Warning"));
                 return;
             }
             
@@ -714,7 +714,7 @@ namespace MelsaVel.Source.Windows.UserManagement
             string dbName = GetCurrentDatabase();
             if (dbName.Length == 0)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Please_select_database"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Please_select_database"), Localizer.Localized("Warning"));
                 return;
             }
 

@@ -28,7 +28,7 @@ public class ComboBoxSQLItem
 	/// </summary>
 	public bool IsEnabled { get
 	{
-		if (Name.Equals(TalsaRix.Localized("Select_table"))) return false;
+		if (Name.Equals(Localizer.Localized("Select_table"))) return false;
 		return true;
 	} }
 }

@@ -39,8 +39,8 @@ namespace MelsaVel.Source.Windows.Workspace {
             // "Default".
             switch (DatabaseSv.database?.Driver()) {
                 case SQLDriver.MySQL: {
-                    TalsaRix.SetLocalizedText(EncodingText, "Encoding");
-                    TalsaRix.SetLocalizedText(CollationText, "Collation");
+                    Localizer.SetLocalizedText(EncodingText, "Encoding");
+                    Localizer.SetLocalizedText(CollationText, "Collation");
                     // The collation box is seeded before the encodings load, because that load
                     // only fills the encoding box.
                     CollationComboBox.Items.Add("Default");
@@ -49,13 +49,13 @@ namespace MelsaVel.Source.Windows.Workspace {
                     break;
                 }
                 case SQLDriver.Cassandra: {
-                    TalsaRix.SetLocalizedText(EncodingText, "Class");
+                    Localizer.SetLocalizedText(EncodingText, "Class");
                     EncodingComboBox.Items.Add("SimpleStrategy");
                     EncodingComboBox.Items.Add("NetworkTopologyStrategy");
                     // Cassandra reuses the encoding box for the replication class and the
                     // collation box for the replication factor.
                     EncodingComboBox.SelectedIndex = 0;
-                    TalsaRix.SetLocalizedText(CollationText, "Replication");
+                    Localizer.SetLocalizedText(CollationText, "Replication");
                     new List<int> { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }.ForEach(i => {
                         CollationComboBox.Items.Add(i.ToString());
                     });
@@ -177,7 +177,7 @@ namespace MelsaVel.Source.Windows.Workspace {
 
         void Confirm(object sender, RoutedEventArgs e) {
             if (string.IsNullOrWhiteSpace(DatabaseName.Text)) {
-                Alert.ShowInMain(TalsaRix.Localized("Please_enter_another_name"), TalsaRix.Localized("Invalid_name"));
+                Alert.ShowInMain(Localizer.Localized("Please_enter_another_name"), Localizer.Localized("Invalid_name"));
                 return;
             }
             // SelectedValue is null when nothing is selected, and that is passed on as "Default".

@@ -240,13 +240,13 @@ namespace MelsaVel.Source.Windows.Workspace
         private static bool IsQuoteIfNeededLabel(string value)
         {
             return LegacyQuoteIfNeededLabels.Contains(value)
-                || value == TalsaRix.Localized("Quote_if_needed");
+                || value == Localizer.Localized("Quote_if_needed");
         }
 
         private static bool IsCustomDelimiterLabel(string value)
         {
             return value == "Custom_dots"
-                || value == TalsaRix.Localized("Custom_dots");
+                || value == Localizer.Localized("Custom_dots");
         }
 
         private static readonly HashSet<string> LegacyQuoteIfNeededLabels = new HashSet<string>(StringComparer.Ordinal)

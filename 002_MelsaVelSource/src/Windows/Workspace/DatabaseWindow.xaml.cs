@@ -171,7 +171,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // name dialog opens.
             if (PromptReconnectIfDisconnected()) return;
             string host = DatabaseSv.connection.Name;
-            if (SafeMode.Validate(string.Format(TalsaRix.Localized("Please_enter_database_password"), host), TalsaRix.Localized("Ok"), DatabaseSv.connection, this))
+            if (SafeMode.Validate(string.Format(Localizer.Localized("Please_enter_database_password"), host), Localizer.Localized("Ok"), DatabaseSv.connection, this))
             {
                 ShowDatabaseNameWindow();
             }
@@ -191,12 +191,12 @@ namespace MelsaVel.Source.Windows.Workspace
                 // Only the SQLite branch refuses to drop the database that is currently open.
                 if (IsSQLite && database.Name == DatabaseSv.DatabaseName)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("You_can_not_drop_the_current_database"), TalsaRix.Localized("Warning"));
+                    Alert.ShowInMain(Localizer.Localized("You_can_not_drop_the_current_database"), Localizer.Localized("Warning"));
                     return;
                 }
                 // The order is a reconnect check, the password prompt, then the typed-name
                 // confirmation, and only then the drop.
-                if (SafeMode.Validate(string.Format(TalsaRix.Localized("Please_enter_database_password"), DatabaseSv.connection.Name), TalsaRix.Localized("Ok"), DatabaseSv.connection, this))
+                if (SafeMode.Validate(string.Format(Localizer.Localized("Please_enter_database_password"), DatabaseSv.connection.Name), Localizer.Localized("Ok"), DatabaseSv.connection, this))
                 {
                     // Delay 0.01s before backing to Main thread
                     System.Threading.Tasks.Task.Delay(10).ContinueWith((task) =>
@@ -235,7 +235,7 @@ namespace MelsaVel.Source.Windows.Workspace
                                                 }
                                                 else
                                                 {
-                                                    Alert.ShowInMain(response.Message, TalsaRix.Localized("Error"));
+                                                    Alert.ShowInMain(response.Message, Localizer.Localized("Error"));
                                                 }
                                             }
                                         });
@@ -243,7 +243,7 @@ namespace MelsaVel.Source.Windows.Workspace
                                 }
                                 else
                                 {
-                                    Alert.ShowInMain(dropError, TalsaRix.Localized("Error"));
+                                    Alert.ShowInMain(dropError, Localizer.Localized("Error"));
                                 }
                             });
                         });
@@ -252,7 +252,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             else
             {
-                Alert.ShowInMain(TalsaRix.Localized("Please_select_database_to_delete"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Please_select_database_to_delete"), Localizer.Localized("Warning"));
             }
         }
 
@@ -275,7 +275,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private void ValidateDropDatabase(SQLDatabase database, DatabaseDropCheckingDelegate cb)
         {
-            ConfirmationWindow confirmationWindow = new ConfirmationWindow(TalsaRix.Localized("Warning"), (bool isCancel, string result) =>
+            ConfirmationWindow confirmationWindow = new ConfirmationWindow(Localizer.Localized("Warning"), (bool isCancel, string result) =>
             {
                 if (!isCancel)
                 {
@@ -287,12 +287,12 @@ namespace MelsaVel.Source.Windows.Workspace
                     }
                     else
                     {
-                        cb?.Invoke(TalsaRix.Localized("Database_name_not_matched"));
+                        cb?.Invoke(Localizer.Localized("Database_name_not_matched"));
                     }
                 }
             })
             { Owner = this };
-            confirmationWindow.SetupConfirmationData(string.Format(TalsaRix.Localized("Drop_database_name"), database.Name), TalsaRix.Localized("Enter_database_name_to_confirm"), TalsaRix.Localized("Cancel"), TalsaRix.Localized("Drop"));
+            confirmationWindow.SetupConfirmationData(string.Format(Localizer.Localized("Drop_database_name"), database.Name), Localizer.Localized("Enter_database_name_to_confirm"), Localizer.Localized("Cancel"), Localizer.Localized("Drop"));
             confirmationWindow.ShowDialog();
         }
 
@@ -320,7 +320,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     }
                     else
                     {
-                        Alert.ShowInMain(sQLResponse.Message, TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(sQLResponse.Message, Localizer.Localized("Error"));
                     }
                 }
             });
@@ -364,7 +364,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 if (System.IO.File.Exists(path))
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("File_existed"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("File_existed"), Localizer.Localized("Error"));
                     return;
                 }
                 // CreateNew fails if the file exists; the check above only supplies a readable
@@ -373,7 +373,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             catch (Exception ex)
             {
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
                 return;
             }
             // Updates the in-memory list instead of rereading the folder.
@@ -389,7 +389,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             catch (Exception ex)
             {
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
             }
             // Runs even after a failed delete, so the list reflects what is on disk.
             ReloadDatabaseAsync();

@@ -60,12 +60,12 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (columns == null || columns.Count == 0)
             {
-                error = TalsaRix.Localized("Excel_no_columns");
+                error = Localizer.Localized("Excel_no_columns");
                 return false;
             }
             if (columns.Count > MaxColumns)
             {
-                error = string.Format(TalsaRix.Localized("Excel_too_many_columns"), columns.Count, MaxColumns);
+                error = string.Format(Localizer.Localized("Excel_too_many_columns"), columns.Count, MaxColumns);
                 return false;
             }
             error = null;
@@ -100,7 +100,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 if (RowNumber >= MaxRows)
                 {
-                    throw new InvalidOperationException(string.Format(TalsaRix.Localized("Excel_too_many_rows"), MaxRows));
+                    throw new InvalidOperationException(string.Format(Localizer.Localized("Excel_too_many_rows"), MaxRows));
                 }
                 WriteRow(Columns.Select(column => row.Raw(column.Index)).ToList(), Columns);
             }
@@ -150,7 +150,7 @@ namespace MelsaVel.Source.Windows.Workspace
         public void Complete(Action<string> status = null)
         {
             if (Completed || Aborted) return;
-            status?.Invoke(TalsaRix.Localized("Excel_finishing_workbook"));
+            status?.Invoke(Localizer.Localized("Excel_finishing_workbook"));
             Sheet.WriteEndElement();
             Sheet.WriteEndElement();
             Sheet.WriteEndDocument();
@@ -258,7 +258,7 @@ namespace MelsaVel.Source.Windows.Workspace
             Output.Dispose();
             Output = null;
             Completed = true;
-            status?.Invoke(TalsaRix.Localized("Excel_workbook_written"));
+            status?.Invoke(Localizer.Localized("Excel_workbook_written"));
         }
 
         /// <summary>

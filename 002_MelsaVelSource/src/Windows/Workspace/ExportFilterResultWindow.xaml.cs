@@ -239,7 +239,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // to a comma, so the list never stays on the custom entry without a value.
             if (CsvExportOptionHelper.IsCustomDelimiterSelected(DelimiterList))
             {
-                var wd = new SimpleInputWindow(TalsaRix.Localized("Delimiter"), "", "")
+                var wd = new SimpleInputWindow(Localizer.Localized("Delimiter"), "", "")
                 {
                     Owner = this
                 };
@@ -403,7 +403,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     export => export.ExportTables(new List<SqlGzipExportTable> { table }, false),
                     SaveSetting, true, "");
             } catch (Exception ex) {
-                ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
             }
         }
 
@@ -781,7 +781,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // The selected columns are checked before any file is created, so an invalid set
             // leaves nothing on disk.
             if (!ExcelExportWriter.ValidateColumns(Cols, out var validationError)) {
-                ProgressBar.ReportError(validationError, TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(validationError, Localizer.Localized("Error"));
                 return false;
             }
 
@@ -799,7 +799,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 return true;
             } catch (Exception ex) {
                 AppDelegate.Logger($"Excel export start failed: {ex}");
-                ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
                 return false;
             }
         }

@@ -79,7 +79,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
             ProgressBar.ProgressBar.Minimum = 0;
             InitializeComponent();
-            Title = string.Format(TalsaRix.Localized("Export_number_results"), results.Count);
+            Title = string.Format(Localizer.Localized("Export_number_results"), results.Count);
             FileNameControl.ConfigureForExport(ExportFileNameContext.ForResult(databaseSv, 1));
 
             LoadSetting();
@@ -274,7 +274,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     catch (Exception ex)
                     {
                         AppDelegate.Logger($"Create directory error: {ex.Message}");
-                        ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                        ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
                         return;
                     }
                 }
@@ -421,7 +421,7 @@ namespace MelsaVel.Source.Windows.Workspace
                         catch (Exception ex)
                         {
                             AppDelegate.Logger($"Export excel file error: {ex.Message}");
-                            Application.Current.Dispatcher.Invoke(() => ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error")));
+                            Application.Current.Dispatcher.Invoke(() => ProgressBar.ReportError(ex.Message, Localizer.Localized("Error")));
                             ProgressBar.IsCancel = true;
                             FinishExcelExport();
                             return;
@@ -445,7 +445,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             ProgressBar.IsCancel = true;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                                ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
                                 ProgressBar.Close();
                                 Close();
                             });
@@ -841,7 +841,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (CsvExportOptionHelper.IsCustomDelimiterSelected(DelimiterList))
             {
-                SimpleInputWindow dialog = new SimpleInputWindow(TalsaRix.Localized("Delimiter"))
+                SimpleInputWindow dialog = new SimpleInputWindow(Localizer.Localized("Delimiter"))
                 {
                     Owner = this
                 };

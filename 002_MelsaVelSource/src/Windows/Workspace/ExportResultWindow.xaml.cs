@@ -275,7 +275,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             if (!IsSuccess)
             {
-                ProgressBar.ReportError($"{TalsaRix.Localized("Couldnt_write_file")}", TalsaRix.Localized("Error"));
+                ProgressBar.ReportError($"{Localizer.Localized("Couldnt_write_file")}", Localizer.Localized("Error"));
                 return;
             }
             // Returns false when the transfer does not start. Nothing has been queued yet at that
@@ -300,7 +300,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 catch (Exception ex)
                 {
                     AppDelegate.Logger("Export write file error: " + ex.Message);
-                    ProgressBar.ReportError($"{ex.Message}", TalsaRix.Localized("Error"));
+                    ProgressBar.ReportError($"{ex.Message}", Localizer.Localized("Error"));
                     return;
                 }
             }
@@ -571,7 +571,7 @@ namespace MelsaVel.Source.Windows.Workspace
             if (CsvExportOptionHelper.IsCustomDelimiterSelected(DelimiterList))
             {
                 var inputWindow = new SimpleInputWindow(
-                    TalsaRix.Localized("Delimiter"),
+                    Localizer.Localized("Delimiter"),
                     "", "",
                     null,
                     null)
@@ -627,7 +627,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 if (!names.Contains(e))
                 {
-                    ProgressBar.ReportError(string.Format(TalsaRix.Localized("Column_name_does_not_exist_in_result"), e), TalsaRix.Localized("Error"));
+                    ProgressBar.ReportError(string.Format(Localizer.Localized("Column_name_does_not_exist_in_result"), e), Localizer.Localized("Error"));
                     return new List<ColumnInterface>();
                 }
             }
@@ -675,7 +675,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (!ExcelExportWriter.ValidateColumns(Cols, out string error))
             {
-                ProgressBar.ReportError(error, TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(error, Localizer.Localized("Error"));
                 return false;
             }
 
@@ -699,7 +699,7 @@ namespace MelsaVel.Source.Windows.Workspace
             catch (Exception e)
             {
                 AppDelegate.Logger($"Excel export start failed: {e}");
-                ProgressBar.ReportError(e.Message, TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(e.Message, Localizer.Localized("Error"));
                 return false;
             }
         }

@@ -209,7 +209,7 @@ public partial class ExportTableWindow : Window
 
     public void SetItem(SQLItem item)
     {
-        Title = string.Format(TalsaRix.Localized("Export_table_name"), item.Name);
+        Title = string.Format(Localizer.Localized("Export_table_name"), item.Name);
         ProgressBar.FileName.Content = item.Name;
 
         // The DROP, structure and content options apply only to drivers that report
@@ -295,7 +295,7 @@ public partial class ExportTableWindow : Window
         // comma, so the delimiter is never empty.
         if (CsvExportOptionHelper.IsCustomDelimiterSelected(DelimiterList))
         {
-            SimpleInputWindow window = new SimpleInputWindow(TalsaRix.Localized("Delimiter"), "", "");
+            SimpleInputWindow window = new SimpleInputWindow(Localizer.Localized("Delimiter"), "", "");
             window.Owner = this;
             if (window.ShowInputDialog())
             {
@@ -394,7 +394,7 @@ public partial class ExportTableWindow : Window
 
             if (!writePrepared)
             {
-                ProgressBar.ReportError(TalsaRix.Localized("Couldnt_write_file"), TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(Localizer.Localized("Couldnt_write_file"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -416,7 +416,7 @@ public partial class ExportTableWindow : Window
                 catch (Exception ex)
                 {
                     AppDelegate.Logger("Export write file error: " + ex.Message);
-                    ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+                    ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
                     return;
                 }
             }
@@ -504,7 +504,7 @@ public partial class ExportTableWindow : Window
         }
         catch (Exception e)
         {
-            ProgressBar.ReportError(e.Message, TalsaRix.Localized("Error"));
+            ProgressBar.ReportError(e.Message, Localizer.Localized("Error"));
         }
     }
 
@@ -900,7 +900,7 @@ public partial class ExportTableWindow : Window
             // list is returned.
             if (!columnNames.Contains(token))
             {
-                ProgressBar.ReportError(string.Format(TalsaRix.Localized("Column_name_does_not_exist_in_result"), token), TalsaRix.Localized("Error"));
+                ProgressBar.ReportError(string.Format(Localizer.Localized("Column_name_does_not_exist_in_result"), token), Localizer.Localized("Error"));
                 return new List<ColumnInterface> { };
             }
         }
@@ -958,7 +958,7 @@ public partial class ExportTableWindow : Window
     {
         if (!ExcelExportWriter.ValidateColumns(Cols, out string columnError))
         {
-            ProgressBar.ReportError(columnError, TalsaRix.Localized("Error"));
+            ProgressBar.ReportError(columnError, Localizer.Localized("Error"));
             return false;
         }
 
@@ -981,7 +981,7 @@ public partial class ExportTableWindow : Window
         catch (Exception ex)
         {
             AppDelegate.Logger($"Excel export start failed: {ex}");
-            ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"));
+            ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"));
             return false;
         }
     }

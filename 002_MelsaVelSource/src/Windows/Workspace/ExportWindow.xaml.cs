@@ -326,7 +326,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (!CsvExportOptionHelper.IsCustomDelimiterSelected(DelimiterList)) return;
 
-            var inputWindow = new SimpleInputWindow(TalsaRix.Localized("Delimiter"), "", "", null, null)
+            var inputWindow = new SimpleInputWindow(Localizer.Localized("Delimiter"), "", "", null, null)
             {
                 Owner = this
             };
@@ -801,7 +801,7 @@ namespace MelsaVel.Source.Windows.Workspace
             var items = GetCheckedItems(this.ExportType);
             if (items.Count == 0)
             {
-                Alert.Show(TalsaRix.Localized("Please_select_any_tables_before_exporting"), TalsaRix.Localized("Warning"));
+                Alert.Show(Localizer.Localized("Please_select_any_tables_before_exporting"), Localizer.Localized("Warning"));
                 return;
             }
 
@@ -827,7 +827,7 @@ namespace MelsaVel.Source.Windows.Workspace
             var items = GetCheckedItems(ExportType.SQL);
             if (items.Count == 0)
             {
-                Alert.Show(TalsaRix.Localized("Please_select_any_tables_before_exporting"), TalsaRix.Localized("Warning"));
+                Alert.Show(Localizer.Localized("Please_select_any_tables_before_exporting"), Localizer.Localized("Warning"));
                 return;
             }
 
@@ -1044,13 +1044,13 @@ namespace MelsaVel.Source.Windows.Workspace
                 // A failure ends the export.
                 if (!SystemService.DelFile(FilePath))
                 {
-                    Alert.Show("Could not delete the current SQL file", TalsaRix.Localized("Error"));
+                    Alert.Show("Could not delete the current SQL file", Localizer.Localized("Error"));
                     FinishExport();
                     return;
                 }
                 if (!await OpenFileStream(FilePath))
                 {
-                    Alert.Show("Could not write to file", TalsaRix.Localized("Error"));
+                    Alert.Show("Could not write to file", Localizer.Localized("Error"));
                     FinishExport();
                     return;
                 }

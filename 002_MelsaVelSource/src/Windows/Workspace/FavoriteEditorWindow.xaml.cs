@@ -79,7 +79,7 @@ public partial class FavoriteEditorWindow : Window
         KeywordTokenField.EndEditing();
         if (NameField.Text == "")
         {
-            Alert.ShowInMain(TalsaRix.Localized("Name_cant_be_empty"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Name_cant_be_empty"), Localizer.Localized("Error"));
             return false;
         }
 
@@ -99,7 +99,7 @@ public partial class FavoriteEditorWindow : Window
             // A new favorite never overwrites an existing file of the same name.
             if (File.Exists(path))
             {
-                Alert.ShowInMain(string.Format(TalsaRix.Localized("Query_name_exists_create"), NameField.Text), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(string.Format(Localizer.Localized("Query_name_exists_create"), NameField.Text), Localizer.Localized("Error"));
                 return false;
             }
 
@@ -131,7 +131,7 @@ public partial class FavoriteEditorWindow : Window
         {
             if (File.Exists(newPath))
             {
-                Alert.ShowInMain(string.Format(TalsaRix.Localized("Query_name_exists_rename"), FavoriteQuery.Name, NameField.Text), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(string.Format(Localizer.Localized("Query_name_exists_rename"), FavoriteQuery.Name, NameField.Text), Localizer.Localized("Error"));
                 return false;
             }
 

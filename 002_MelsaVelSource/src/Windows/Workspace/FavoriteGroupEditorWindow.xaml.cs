@@ -34,7 +34,7 @@ public partial class FavoriteGroupEditorWindow : Window
     {
         if (GroupName.Text == "")
         {
-            Alert.ShowInMain(TalsaRix.Localized("Name_cant_be_empty"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Name_cant_be_empty"), Localizer.Localized("Error"));
             return;
         }
         bool result;

@@ -193,8 +193,8 @@ public partial class ForeignKeyWindow : Window
     internal static void ShowForeignKeyChangeRefused(Window owner)
     {
         Alert.Show(
-            TalsaRix.Localized("SQLite_cannot_change_foreign_key_of_existing_table"),
-            TalsaRix.Localized("Error"),
+            Localizer.Localized("SQLite_cannot_change_foreign_key_of_existing_table"),
+            Localizer.Localized("Error"),
             new AlertOption(owner: owner)
         );
     }
@@ -436,7 +436,7 @@ public partial class ForeignKeyWindow : Window
             var fileName = System.IO.Path.GetFileName(databaseName);
             return string.IsNullOrWhiteSpace(fileName) ? databaseName : fileName;
         }
-        return TalsaRix.Localized("Default");
+        return Localizer.Localized("Default");
     }
 
     private void SelectScope(ComboBox comboBox, string value)
@@ -459,7 +459,7 @@ public partial class ForeignKeyWindow : Window
         // The first entry has no table, so SelectedTable returns null while it is chosen.
         var options = new List<ForeignKeyTableOption>
         {
-            new ForeignKeyTableOption(TalsaRix.Localized("Select_a_table_dots"), null),
+            new ForeignKeyTableOption(Localizer.Localized("Select_a_table_dots"), null),
         };
         var tables = LoadTablesForScope(scope);
         options.AddRange(tables.Select(table => new ForeignKeyTableOption(TableName(table), table)));

@@ -14,7 +14,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         public HistoryRetentionWindow()
         {
-            Title = TalsaRix.Localized("History_keep");
+            Title = Localizer.Localized("History_keep");
             SizeToContent = SizeToContent.WidthAndHeight;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -23,7 +23,7 @@ namespace MelsaVel.Source.Windows.Workspace
             var panel = new StackPanel { Margin = new Thickness(16) };
             panel.Children.Add(new TextBlock
             {
-                Text = TalsaRix.Localized("History_keep"),
+                Text = Localizer.Localized("History_keep"),
                 FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 0, 0, 12)
             });
@@ -32,7 +32,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 var button = new Button
                 {
-                    Content = TalsaRix.Localized(HistoryRetention.MenuKey(years)),
+                    Content = Localizer.Localized(HistoryRetention.MenuKey(years)),
                     MinWidth = 80,
                     Margin = new Thickness(0, 0, 8, 0),
                     Padding = new Thickness(8, 2, 8, 2)

@@ -146,7 +146,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
     {
         var items = new List<ComboBoxSQLItem>()
         {
-            new(TalsaRix.Localized("Select_table"), "", null)
+            new(Localizer.Localized("Select_table"), "", null)
         };
         var tables = DatabaseSv.Tables;
         tables.Sort(SchemaComparision);
@@ -222,7 +222,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             new CsvImportOption(";", ";"),
             new CsvImportOption("Tab", "Tab"),
             new Separator(),
-            new CsvImportOption(TalsaRix.Localized("Custom_delimiter_dots"), CUSTOM_DELIMITER_VALUE)
+            new CsvImportOption(Localizer.Localized("Custom_delimiter_dots"), CUSTOM_DELIMITER_VALUE)
         };
         DelimiterComboBox.SelectedValuePath = "Value";
         DelimiterComboBox.ItemsSource = delimiters;
@@ -237,7 +237,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             new CsvImportOption("'", "'"),
             new CsvImportOption("Space", "Space"),
             new Separator(),
-            new CsvImportOption(TalsaRix.Localized("Custom_quote_dots"), CUSTOM_QUOTE_VALUE)
+            new CsvImportOption(Localizer.Localized("Custom_quote_dots"), CUSTOM_QUOTE_VALUE)
         };
         QuoteComboBox.SelectedValuePath = "Value";
         QuoteComboBox.ItemsSource = quotes;
@@ -344,7 +344,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                     {
                         for (var i = 0; i < csvReader.Parser.Record.Length; i++)
                         {
-                            var column = new ColumnData(TalsaRix.Localized("Column") + $" {i}", i, -1, 25, 0, DataType.PG_text, "", "", "", "");
+                            var column = new ColumnData(Localizer.Localized("Column") + $" {i}", i, -1, 25, 0, DataType.PG_text, "", "", "", "");
                             columns.Add(column);
                             columnsDict.Add(i, column);
                         }
@@ -433,7 +433,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
         HeaderGrid.ColumnDefinitions.Clear();
         HeaderGrid.Children.Clear();
         var options = new List<object>() {
-            TalsaRix.Localized("Do_not_import"),
+            Localizer.Localized("Do_not_import"),
             new Separator()
         };
         var hasResolvedColumns = false;
@@ -515,7 +515,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 var selectedDelimiterValue = GetCsvImportOptionValue(e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null) ?? ",";
                 var selectedDelimiter = GetDelimiter(selectedDelimiterValue);
                 var SelectedQuote = GetQuote(QuoteComboBox.SelectedValue as string);
-                var confirmationWindow = new Components.ConfirmationWindow(TalsaRix.Localized("Custom_delimiter_dots"),
+                var confirmationWindow = new Components.ConfirmationWindow(Localizer.Localized("Custom_delimiter_dots"),
                     (isCancel, delimiter) =>
                     {
                         // A custom delimiter must be one character and must differ from both the
@@ -540,7 +540,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 {
                     Owner = this
                 };
-                confirmationWindow.SetupConfirmationData(TalsaRix.Localized("Custom_delimiter"), TalsaRix.Localized("Please_enter_custom_delimiter"), TalsaRix.Localized("Cancel"), TalsaRix.Localized("Ok"));
+                confirmationWindow.SetupConfirmationData(Localizer.Localized("Custom_delimiter"), Localizer.Localized("Please_enter_custom_delimiter"), Localizer.Localized("Cancel"), Localizer.Localized("Ok"));
                 confirmationWindow.ShowDialog();
                 return;
             }
@@ -560,7 +560,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 var selectedQuoteValue = GetCsvImportOptionValue(e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null) ?? "\"";
                 var SelectedQuote = GetQuote(selectedQuoteValue);
                 var SelectedDelimiter = GetDelimiter(DelimiterComboBox.SelectedValue as string);
-                var confirmationWindow = new Components.ConfirmationWindow(TalsaRix.Localized("Custom_quote_dots"),
+                var confirmationWindow = new Components.ConfirmationWindow(Localizer.Localized("Custom_quote_dots"),
                     (isCancel, result) =>
                     {
                         // Only the first character typed is used as the quote. It must differ from
@@ -586,7 +586,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 {
                     Owner = this
                 };
-                confirmationWindow.SetupConfirmationData(TalsaRix.Localized("Custom_quote"), TalsaRix.Localized("Please_enter_custom_quote"), TalsaRix.Localized("Cancel"), TalsaRix.Localized("Ok"));
+                confirmationWindow.SetupConfirmationData(Localizer.Localized("Custom_quote"), Localizer.Localized("Please_enter_custom_quote"), Localizer.Localized("Cancel"), Localizer.Localized("Ok"));
                 confirmationWindow.ShowDialog();
                 return;
             }
@@ -605,7 +605,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             if (value == "Tab")
                 return "\t";
         }
-        ProgressBar.ReportError(string.Format(TalsaRix.Localized("Invalid_delimiter"), value), TalsaRix.Localized("Error"));
+        ProgressBar.ReportError(string.Format(Localizer.Localized("Invalid_delimiter"), value), Localizer.Localized("Error"));
         return ",";
     }
 
@@ -628,7 +628,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             if (value == "Space")
                 return ' ';
         }
-        ProgressBar.ReportError(string.Format(TalsaRix.Localized("Invalid_quote"), value), TalsaRix.Localized("Error"));
+        ProgressBar.ReportError(string.Format(Localizer.Localized("Invalid_quote"), value), Localizer.Localized("Error"));
         return '"';
     }
 
@@ -721,7 +721,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                     Dispatcher.Invoke(() =>
                     {
                         ProgressBar.Hide();
-                        ProgressBar.ReportError(TalsaRix.Localized("Create_table_failed"), TalsaRix.Localized("Error"));
+                        ProgressBar.ReportError(Localizer.Localized("Create_table_failed"), Localizer.Localized("Error"));
                         Dismiss();
                     });
                     return;
@@ -735,7 +735,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 if (ResColumns.Count != ComboBoxIndices.FindAll(o => o != 0).Count)
                 {
                     ProgressBar.IsCancel = true;
-                    ProgressBar.ReportError(TalsaRix.Localized("Create_table_failed"), TalsaRix.Localized("Error"));
+                    ProgressBar.ReportError(Localizer.Localized("Create_table_failed"), Localizer.Localized("Error"));
                     Dismiss();
                     return;
                 }
@@ -750,7 +750,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                         if (column == null)
                         {
                             ProgressBar.IsCancel = true;
-                            ProgressBar.ReportError(TalsaRix.Localized("Map_column_table_failed"), TalsaRix.Localized("Error"));
+                            ProgressBar.ReportError(Localizer.Localized("Map_column_table_failed"), Localizer.Localized("Error"));
                             Dismiss();
                             return;
                         }
@@ -975,7 +975,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             {
                 if (truncated && !ProgressBar.IsCancel)
                 {
-                    ProgressBar.ReportError(TalsaRix.Localized("Csv_file_truncated_unexpectedly"), TalsaRix.Localized("Error"));
+                    ProgressBar.ReportError(Localizer.Localized("Csv_file_truncated_unexpectedly"), Localizer.Localized("Error"));
                 }
                 Dismiss();
             });
@@ -1021,7 +1021,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
             if (res != null && res.Status == QueryResultInterface.STATUS.ERROR)
             {
                 ProgressBar.IsCancel = true;
-                ProgressBar.ReportError(res.Message, TalsaRix.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
+                ProgressBar.ReportError(res.Message, Localizer.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
                 Dismiss();
             }
         });
@@ -1048,7 +1048,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                 if (res != null && res.Status != QueryResultInterface.STATUS.OK)
                 {
                     ProgressBar.IsCancel = true;
-                    ProgressBar.ReportError(res.Message, TalsaRix.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
+                    ProgressBar.ReportError(res.Message, Localizer.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
                     Dismiss();
                     return;
                 }
@@ -1115,10 +1115,10 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
     {
         if (CreateTableCheckBox.IsChecked != true && Item == null)
         {
-            ProgressBar.ReportError(TalsaRix.Localized("No_table_selected"), TalsaRix.Localized("Error"));
+            ProgressBar.ReportError(Localizer.Localized("No_table_selected"), Localizer.Localized("Error"));
             return;
         }
-        if (!SafeMode.Validate("-- " + TalsaRix.Localized("Import_csv"), DatabaseSv, this))
+        if (!SafeMode.Validate("-- " + Localizer.Localized("Import_csv"), DatabaseSv, this))
             return;
         ImportCSV();
     }
@@ -1137,14 +1137,14 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
     {
         MatchingSource.Clear();
         if(CreateTableCheckBox.IsChecked ?? false){
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = AUTO_DETECT_COLUMNS_DATA_TYPE_TAG},"Auto_detect_Columns_data_type"));
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = CREATE_TABLE_WITH_ALL_TEXT_COLUMNS_TAG},"Create_table_with_all_text_Columns"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = AUTO_DETECT_COLUMNS_DATA_TYPE_TAG},"Auto_detect_Columns_data_type"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = CREATE_TABLE_WITH_ALL_TEXT_COLUMNS_TAG},"Create_table_with_all_text_Columns"));
         }else{
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_TAG},"Match_Columns_by_Name_and_Order"));
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_CASE_INSENSITIVE_TAG},"Match_Columns_by_Name_and_Order_Case_insensitive"));
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_TAG},"Match_Columns_by_Name"));
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_CASE_INSENSITIVE_TAG},"Match_Columns_by_Name_Case_insensitive"));
-            MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_ORDER_TAG},"Match_Columns_by_Order"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_TAG},"Match_Columns_by_Name_and_Order"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_CASE_INSENSITIVE_TAG},"Match_Columns_by_Name_and_Order_Case_insensitive"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_TAG},"Match_Columns_by_Name"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_NAME_CASE_INSENSITIVE_TAG},"Match_Columns_by_Name_Case_insensitive"));
+            MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem(){Tag = MATCH_COLUMNS_BY_ORDER_TAG},"Match_Columns_by_Order"));
         }
         MatchColumnCbb.SelectedIndex = 0;
     }
@@ -1184,7 +1184,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
     {
         if (CreateTableCheckBox.IsChecked ?? false)
         {
-           MatchColumnTextBlock.Text = string.Format(TalsaRix.Localized("CSV_0_columns_import_1_columns"), TableData.ResColumns.Count, TableData.ResColumns.Count);
+           MatchColumnTextBlock.Text = string.Format(Localizer.Localized("CSV_0_columns_import_1_columns"), TableData.ResColumns.Count, TableData.ResColumns.Count);
            return;
         }
         if (Item != null && ResColumns != null)
@@ -1197,7 +1197,7 @@ public partial class ImportCsvWindow : Window, INotifyPropertyChanged
                         counter += 1;
                 }
             }
-            MatchColumnTextBlock.Text = string.Format(TalsaRix.Localized("CSV_0_columns_table_1_columns_matched_2_columns"), TableData.ResColumns.Count, ResColumns.Count, counter);
+            MatchColumnTextBlock.Text = string.Format(Localizer.Localized("CSV_0_columns_table_1_columns_matched_2_columns"), TableData.ResColumns.Count, ResColumns.Count, counter);
         }
         else
         {

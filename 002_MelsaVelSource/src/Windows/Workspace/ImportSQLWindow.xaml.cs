@@ -163,7 +163,7 @@ public partial class ImportSQLWindow
         {
             if (!IsClosed && !cancellation.IsCancellationRequested)
             {
-                ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"), new AlertOption
+                ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"), new AlertOption
                 {
                     DatabaseSv = DatabaseSv
                 });
@@ -350,7 +350,7 @@ public partial class ImportSQLWindow
                     }
                     else if (result.Status != 0)
                     {
-                        ProgressBar.ReportError(result.Message, TalsaRix.Localized("Error"), new AlertOption
+                        ProgressBar.ReportError(result.Message, Localizer.Localized("Error"), new AlertOption
                         {
                             DatabaseSv = DatabaseSv
                         });
@@ -455,7 +455,7 @@ public partial class ImportSQLWindow
                 Stop = true;
                 if (displayErrors)
                 {
-                    ProgressBar.ReportError(TalsaRix.Localized(WrongDataEncoding), TalsaRix.Localized("Error"), new AlertOption
+                    ProgressBar.ReportError(Localizer.Localized(WrongDataEncoding), Localizer.Localized("Error"), new AlertOption
                     {
                         DatabaseSv = DatabaseSv
                     });
@@ -467,7 +467,7 @@ public partial class ImportSQLWindow
                 Stop = true;
                 if (displayErrors)
                 {
-                    ProgressBar.ReportError(ex.Message, TalsaRix.Localized("Error"), new AlertOption
+                    ProgressBar.ReportError(ex.Message, Localizer.Localized("Error"), new AlertOption
                     {
                         DatabaseSv = DatabaseSv
                     });
@@ -521,8 +521,8 @@ public partial class ImportSQLWindow
     private string FailedStatementsText()
     {
         return ErrorCount == 1
-            ? TalsaRix.Localized("Import_one_statement_failed")
-            : string.Format(TalsaRix.Localized("Import_statements_failed"), ErrorCount);
+            ? Localizer.Localized("Import_one_statement_failed")
+            : string.Format(Localizer.Localized("Import_statements_failed"), ErrorCount);
     }
 
     private string ErrorSummary()
@@ -535,7 +535,7 @@ public partial class ImportSQLWindow
         }
         if (ErrorCount > Errors.Count)
         {
-            lines.Add(string.Format(TalsaRix.Localized("Import_more_failures"), ErrorCount - Errors.Count));
+            lines.Add(string.Format(Localizer.Localized("Import_more_failures"), ErrorCount - Errors.Count));
         }
         return string.Join("\n\n", lines);
     }

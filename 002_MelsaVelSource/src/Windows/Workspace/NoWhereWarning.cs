@@ -73,11 +73,11 @@ namespace MelsaVel.Source.Windows.Workspace {
             if (all.Count == 1) {
                 UnconditionalWriteDetector.Finding finding = all[0];
                 if (finding.Verb == UnconditionalWriteDetector.Verb.Update) {
-                    return TalsaRix.Localized(finding.IsLimited ? "NoWhere_update_limited" : "NoWhere_update_every_row");
+                    return Localizer.Localized(finding.IsLimited ? "NoWhere_update_limited" : "NoWhere_update_every_row");
                 }
-                return TalsaRix.Localized(finding.IsLimited ? "NoWhere_delete_limited" : "NoWhere_delete_every_row");
+                return Localizer.Localized(finding.IsLimited ? "NoWhere_delete_limited" : "NoWhere_delete_every_row");
             }
-            return string.Format(TalsaRix.Localized("NoWhere_statements_count"), all.Count);
+            return string.Format(Localizer.Localized("NoWhere_statements_count"), all.Count);
         }
 
         /// <summary>The document ranges of the flagged writes, each write's own span. Duplicate text advances a cursor so

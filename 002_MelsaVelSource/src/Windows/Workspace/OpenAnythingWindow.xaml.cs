@@ -190,7 +190,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 return true;
             // Matches a case-insensitive substring of the localized title, so search follows the
             // UI language, not the resource key.
-            var title = TalsaRix.Localized(d.TitleResourceKey);
+            var title = Localizer.Localized(d.TitleResourceKey);
             return title.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
@@ -679,7 +679,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 QuickActionsListRowKind.Catalog,
                 definition,
                 null,
-                TalsaRix.Localized(definition.TitleResourceKey),
+                Localizer.Localized(definition.TitleResourceKey),
                 "",
                 icon,
                 definition.Shortcut ?? "");
@@ -699,7 +699,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     null,
                     db,
                     db.LastName,
-                    TalsaRix.Localized("Database"),
+                    Localizer.Localized("Database"),
                     db.Logo,
                     ""),
                 SQLSchema schema => new QuickActionsListRowViewModel(
@@ -707,7 +707,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     null,
                     schema,
                     schema.Name,
-                    TalsaRix.Localized("Schema"),
+                    Localizer.Localized("Schema"),
                     schema.Logo,
                     ""),
                 Query file => new QuickActionsListRowViewModel(

@@ -210,9 +210,9 @@ namespace MelsaVel.Source.Windows.Workspace
             object? item = container?.Header;
             if (item is Models.Connection connection)
             {
-                MenuItem openInNewTab = TalsaRix.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_tab");
+                MenuItem openInNewTab = Localizer.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_tab");
                 openInNewTab.Click += delegate (object o, RoutedEventArgs e) { OpenConnection(connection, false); };
-                MenuItem openInNewWindow = TalsaRix.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_window");
+                MenuItem openInNewWindow = Localizer.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_window");
                 openInNewWindow.Click += delegate (object o, RoutedEventArgs e) { OpenConnection(connection, true); };
                 newContextMenu.Items.Add(openInNewTab);
                 newContextMenu.Items.Add(openInNewWindow);
@@ -220,8 +220,8 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             else if (item is Models.ConnectionGroup)
             {
-                newContextMenu.Items.Add(TalsaRix.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_tab"));
-                newContextMenu.Items.Add(TalsaRix.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_window"));
+                newContextMenu.Items.Add(Localizer.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_tab"));
+                newContextMenu.Items.Add(Localizer.SetLocalizedHeader<MenuItem>(new(), "Open_in_new_window"));
                 newContextMenu.Items.Add(new Separator());
             }
             connectionListMenu.AddItemActions(newContextMenu, item);

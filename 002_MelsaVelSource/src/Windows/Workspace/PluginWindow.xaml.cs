@@ -24,8 +24,8 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 
 	public ObservableCollection<PluginSection> PluginSource { get; set; } = new ObservableCollection<PluginSection>
 	{
-		new PluginSection(TalsaRix.Localized("Installed_plugins"), new List<Plugin>()),
-		new PluginSection(TalsaRix.Localized("Available_plugins"), new List<Plugin>())
+		new PluginSection(Localizer.Localized("Installed_plugins"), new List<Plugin>()),
+		new PluginSection(Localizer.Localized("Available_plugins"), new List<Plugin>())
 	};
 
 	public event PluginEventHandler PluginItemRemoved;
@@ -123,12 +123,12 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 		ContextMenu contextMenu = new ContextMenu();
 		if (isInstalled)
 		{
-			MenuItem reinstallItem = TalsaRix.SetLocalizedHeader(new MenuItem
+			MenuItem reinstallItem = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Tag = "0"
 			}, "Reinstall");
-			MenuItem removeItem = TalsaRix.SetLocalizedHeader(new MenuItem(), "Remove");
-			MenuItem websiteItem = TalsaRix.SetLocalizedHeader(new MenuItem(), "Website");
+			MenuItem removeItem = Localizer.SetLocalizedHeader(new MenuItem(), "Remove");
+			MenuItem websiteItem = Localizer.SetLocalizedHeader(new MenuItem(), "Website");
 			reinstallItem.Click += ReinstallPlugin;
 			removeItem.Click += RemovePlugin;
 			websiteItem.Click += VisitPluginWebsite;
@@ -146,8 +146,8 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 		}
 		else
 		{
-			MenuItem installItem = TalsaRix.SetLocalizedHeader(new MenuItem(), "Install");
-			MenuItem websiteItem = TalsaRix.SetLocalizedHeader(new MenuItem(), "Website");
+			MenuItem installItem = Localizer.SetLocalizedHeader(new MenuItem(), "Install");
+			MenuItem websiteItem = Localizer.SetLocalizedHeader(new MenuItem(), "Website");
 			installItem.Click += InstallPlugin;
 			websiteItem.Click += VisitPluginWebsite;
 			installItem.CommandParameter = plugin;
@@ -192,7 +192,7 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 		catch (Exception ex)
 		{
 			AppDelegate.Logger("Remove plugin error: " + ex.Message);
-			Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+			Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
 		}
 	}
 
@@ -248,7 +248,7 @@ public partial class PluginWindow : Window, IComponentConnector, IStyleConnector
 		catch (Exception ex)
 		{
 			AppDelegate.Logger("Install plugin error: " + ex.Message);
-			ToastInAppService.Shared.ShowToast(TalsaRix.Localized("Error"), ex.Message, NotificationState.Error);
+			ToastInAppService.Shared.ShowToast(Localizer.Localized("Error"), ex.Message, NotificationState.Error);
 		}
 	}
 

@@ -72,7 +72,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             catch (Exception e2)
             {
-                Alert.Show(e2.Message, TalsaRix.Localized("Error"));
+                Alert.Show(e2.Message, Localizer.Localized("Error"));
             }
         }
 
@@ -377,21 +377,21 @@ namespace MelsaVel.Source.Windows.Workspace
                 return FormatCodexLoggedInStatus(status);
 
             if (status.StatusCode == "not_logged_in")
-                return TalsaRix.Localized("Codex_status_not_logged_in");
+                return Localizer.Localized("Codex_status_not_logged_in");
 
             if (status.StatusCode == "installed")
-                return TalsaRix.Localized("Codex_status_installed");
+                return Localizer.Localized("Codex_status_installed");
 
             if (status.StatusCode == "app_server_unavailable")
-                return TalsaRix.Localized("Codex_status_app_server_unavailable");
+                return Localizer.Localized("Codex_status_app_server_unavailable");
 
             if (status.StatusCode == "not_found" || status.StatusCode == "not_executable")
-                return TalsaRix.Localized("Codex_CLI_not_found");
+                return Localizer.Localized("Codex_CLI_not_found");
 
             if (!status.IsInstalled)
-                return TalsaRix.Localized("Codex_CLI_not_found");
+                return Localizer.Localized("Codex_CLI_not_found");
 
-            return string.IsNullOrWhiteSpace(status.StatusText) ? TalsaRix.Localized("Unavailable") : status.StatusText;
+            return string.IsNullOrWhiteSpace(status.StatusText) ? Localizer.Localized("Unavailable") : status.StatusText;
         }
 
         private static string FormatCodexLoggedInStatus(CodexCliStatus status)
@@ -399,14 +399,14 @@ namespace MelsaVel.Source.Windows.Workspace
             if (string.Equals(status.AuthMode, "chatgpt", StringComparison.OrdinalIgnoreCase))
             {
                 if (!string.IsNullOrWhiteSpace(status.PlanType))
-                    return string.Format(TalsaRix.Localized("Codex_logged_in_using_chatgpt_plan"), status.PlanType);
-                return TalsaRix.Localized("Codex_logged_in_using_chatgpt");
+                    return string.Format(Localizer.Localized("Codex_logged_in_using_chatgpt_plan"), status.PlanType);
+                return Localizer.Localized("Codex_logged_in_using_chatgpt");
             }
 
             if (string.Equals(status.AuthMode, "apikey", StringComparison.OrdinalIgnoreCase))
-                return TalsaRix.Localized("Codex_logged_in_using_api_key");
+                return Localizer.Localized("Codex_logged_in_using_api_key");
 
-            return TalsaRix.Localized("Codex_logged_in");
+            return Localizer.Localized("Codex_logged_in");
         }
 
         private void SetCodexInstallHelpVisibility(bool visible)
@@ -486,15 +486,15 @@ namespace MelsaVel.Source.Windows.Workspace
             if (vendor == null)
                 return;
 
-            String codexCliFilter = TalsaRix.Localized("Codex_CLI");
-            String executableFilter = TalsaRix.Localized("Executable_files");
-            String allFilesFilter = TalsaRix.Localized("All_files");
+            String codexCliFilter = Localizer.Localized("Codex_CLI");
+            String executableFilter = Localizer.Localized("Executable_files");
+            String allFilesFilter = Localizer.Localized("All_files");
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Filter = codexCliFilter + "|codex.exe;codex.cmd;codex.bat"
                        + "|" + executableFilter + "|*.exe;*.cmd;*.bat"
                        + "|" + allFilesFilter + "|*.*",
-                Title = TalsaRix.Localized("Select_Codex_CLI")
+                Title = Localizer.Localized("Select_Codex_CLI")
             };
 
             if (dialog.ShowDialog() == true)
@@ -723,12 +723,12 @@ namespace MelsaVel.Source.Windows.Workspace
             // During sign-in, the status text is replaced only once the CLI reports being signed
             // in. The version and path note are still updated either way.
             if (!IsClaudeLoggingIn || status.IsLoggedIn)
-                ClaudeStatusTb.Text = !status.IsInstalled ? TalsaRix.Localized(usingConfiguredPath ? "Claude_CLI_path_invalid" : "Claude_CLI_not_found")
-                    : status.IsLoggedIn && status.AuthText.Length > 0 ? status.AuthText : TalsaRix.Localized("Codex_status_not_logged_in");
+                ClaudeStatusTb.Text = !status.IsInstalled ? Localizer.Localized(usingConfiguredPath ? "Claude_CLI_path_invalid" : "Claude_CLI_not_found")
+                    : status.IsLoggedIn && status.AuthText.Length > 0 ? status.AuthText : Localizer.Localized("Codex_status_not_logged_in");
             ClaudeVersionTb.Text = string.IsNullOrWhiteSpace(status.Version) ? "-" : status.Version;
             ClaudePathNoteTbl.Text = status.IsInstalled ?
-                string.Format(TalsaRix.Localized(usingConfiguredPath ? "Pref_Claude_using_format" : "Pref_Claude_detected_format"), status.Path) :
-                TalsaRix.Localized(usingConfiguredPath ? "Pref_Claude_path_not_executable" : "Pref_Claude_not_found_note");
+                string.Format(Localizer.Localized(usingConfiguredPath ? "Pref_Claude_using_format" : "Pref_Claude_detected_format"), status.Path) :
+                Localizer.Localized(usingConfiguredPath ? "Pref_Claude_path_not_executable" : "Pref_Claude_not_found_note");
         }
 
         private async void ClaudeSignInClick(object sender, RoutedEventArgs e)

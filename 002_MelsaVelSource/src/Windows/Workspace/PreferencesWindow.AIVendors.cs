@@ -310,7 +310,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     if (vendorids.Contains(vendor.Id))
                     {
                         textBoxSender.Text = vendor.DisplayName;
-                        Alert.ShowInMain(TalsaRix.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), Localizer.Localized("Error"));
                         return;
                     }
                     vendor.DisplayName = textBoxSender.Text;
@@ -334,7 +334,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     if (vendorids.Contains(vendor.Id))
                     {
                         textBoxSender.Text = vendor.Host;
-                        Alert.ShowInMain(TalsaRix.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), Localizer.Localized("Error"));
                         return;
                     }
                     vendor.Host = textBoxSender.Text;
@@ -355,7 +355,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     if (vendorids.Contains(vendor.Id))
                     {
                         textBoxSender.Text = vendor.SubPath;
-                        Alert.ShowInMain(TalsaRix.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("You_cannot_edit_the_default_vendor_please_create_a_new_vendor_instead"), Localizer.Localized("Error"));
                         return;
                     }
                     vendor.SubPath = textBoxSender.Text;
@@ -533,7 +533,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             string? message = messageElement.GetString();
                             if (message != null)
                             {
-                                Alert.ShowInMain(message, TalsaRix.Localized("Error"));
+                                Alert.ShowInMain(message, Localizer.Localized("Error"));
                                 return;
                             }
                         }
@@ -543,7 +543,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             string? errorMessage = errorMessageElement.GetString();
                             if (errorMessage != null)
                             {
-                                Alert.ShowInMain(errorMessage, TalsaRix.Localized("Error"));
+                                Alert.ShowInMain(errorMessage, Localizer.Localized("Error"));
                                 return;
                             }
                         }
@@ -551,7 +551,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     }
                     catch
                     {
-                        Alert.ShowInMain(failedMessage, TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(failedMessage, Localizer.Localized("Error"));
                         return;
                     }
                 }

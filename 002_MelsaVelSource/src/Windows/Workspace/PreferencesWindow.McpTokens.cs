@@ -72,8 +72,8 @@ public partial class PreferencesWindow : INotifyPropertyChanged
 
             var confirm = Alert.Show(
                 McpFormat("MCP_Revoke_token_message", token.Name),
-                TalsaRix.Localized("MCP_Revoke_token_title"),
-                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: TalsaRix.Localized("MCP_Revoke")));
+                Localizer.Localized("MCP_Revoke_token_title"),
+                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: Localizer.Localized("MCP_Revoke")));
             if (confirm != MessageBoxResult.OK)
             {
                 return;
@@ -101,8 +101,8 @@ public partial class PreferencesWindow : INotifyPropertyChanged
 
             var confirm = Alert.Show(
                 McpFormat("MCP_Delete_token_message", token.Name),
-                TalsaRix.Localized("MCP_Delete_token_title"),
-                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: TalsaRix.Localized("Delete")));
+                Localizer.Localized("MCP_Delete_token_title"),
+                new AlertOption(this, null, MessageBoxButton.OKCancel, okTitle: Localizer.Localized("Delete")));
             if (confirm != MessageBoxResult.OK)
             {
                 return;
@@ -120,7 +120,7 @@ public partial class PreferencesWindow : INotifyPropertyChanged
 
     private static string McpFormat(string key, params object[] args)
     {
-        var template = TalsaRix.Localized(key);
+        var template = Localizer.Localized(key);
         try
         {
             return string.Format(System.Globalization.CultureInfo.CurrentCulture, template, args);

@@ -73,12 +73,12 @@ namespace MelsaVel.Source.Windows.Workspace
                 // Custom permissions show one localized label instead of listing the permission
                 // set's name.
                 Permissions = token.HasCustomPermissions
-                    ? TalsaRix.Localized("MCP_Permission_custom")
+                    ? Localizer.Localized("MCP_Permission_custom")
                     : token.Permissions.DisplayName();
                 // The checks run in order: effectively active wins, then expired, and anything
                 // else counts as revoked. A token that is both expired and revoked therefore shows
                 // as expired.
-                Status = TalsaRix.Localized(
+                Status = Localizer.Localized(
                     token.IsEffectivelyActive ? "MCP_Token_active" : token.IsExpired ? "MCP_Token_expired" : "MCP_Token_revoked"
                 );
                 // The raw DateTime is kept beside the formatted text, which is only for display.

@@ -91,7 +91,7 @@ public class ThemeRow : INotifyPropertyChanged
 
     public static ThemeRow Section(string name) => new(name, "", false, false) { IsSectionHeader = true };
 
-    private string ThemeDescription => TalsaRix.Localized(this.BaseOn == "light" ? "ThemeLight" : "ThemeDark");
+    private string ThemeDescription => Localizer.Localized(this.BaseOn == "light" ? "ThemeLight" : "ThemeDark");
 
     public string Tooltip
     {
@@ -140,10 +140,10 @@ public class ThemeRow : INotifyPropertyChanged
             {
                 // Auto returns early, so it never gets the default suffix, while Dark and Light
                 // can.
-                case "Auto": return TalsaRix.Localized("System_theme");
+                case "Auto": return Localizer.Localized("System_theme");
                 case "Dark":
                 case "Light":
-                    newValue = TalsaRix.Localized("System_theme");
+                    newValue = Localizer.Localized("System_theme");
                     break;
                 default:
                     newValue = this.ThemeDescription;
@@ -151,7 +151,7 @@ public class ThemeRow : INotifyPropertyChanged
             }
 
             if (IsDefault)
-                newValue = newValue + " - " + TalsaRix.Localized("Default").ToLower();
+                newValue = newValue + " - " + Localizer.Localized("Default").ToLower();
 
             return newValue;
         }
@@ -499,7 +499,7 @@ public partial class ConnectionSourcesPane : UserControl
 
         var showInExplorer = new MenuItem
         {
-            Header = TalsaRix.Localized("Sources_show_in_explorer"),
+            Header = Localizer.Localized("Sources_show_in_explorer"),
             IsEnabled = ConnectionService.Status(sourceID) != ConnectionSourceStatus.Unavailable
         };
         showInExplorer.Click += (_, _) => ShowInExplorer(sourceID);
@@ -507,7 +507,7 @@ public partial class ConnectionSourcesPane : UserControl
 
         menu.Items.Add(new Separator());
 
-        var remove = new MenuItem { Header = TalsaRix.Localized("Remove"), IsEnabled = !row.IsLocal };
+        var remove = new MenuItem { Header = Localizer.Localized("Remove"), IsEnabled = !row.IsLocal };
         remove.Click += (_, _) => RemoveSource(sourceID);
         menu.Items.Add(remove);
 
@@ -550,11 +550,11 @@ public partial class ConnectionSourcesPane : UserControl
         // Null and the local source both stop here; the local source can never be removed.
         if (source is not { IsLocal: false }) return;
 
-        if (Alert.Show(TalsaRix.Localized("Sources_remove_detail"),
-                       string.Format(TalsaRix.Localized("Sources_remove_title"), source.Name),
+        if (Alert.Show(Localizer.Localized("Sources_remove_detail"),
+                       string.Format(Localizer.Localized("Sources_remove_title"), source.Name),
                        new AlertOption(Window.GetWindow(this), null, MessageBoxButton.YesNo,
-                                       null, 0, TalsaRix.Localized("Remove"), 0,
-                                       TalsaRix.Localized("Cancel"))) != MessageBoxResult.Yes) return;
+                                       null, 0, Localizer.Localized("Remove"), 0,
+                                       Localizer.Localized("Cancel"))) != MessageBoxResult.Yes) return;
 
         MCPConnectionResolver.KeepingTokenAccess(() => ConnectionService.RemoveSource(sourceID));
         ReloadSources();
@@ -681,21 +681,21 @@ public partial class ConnectionSourcesPane : UserControl
         if (conflict == null) return true;
 
         Alert.Show(path,
-                   string.Format(TalsaRix.Localized("Sources_folder_in_use"), conflict.DisplayName),
+                   string.Format(Localizer.Localized("Sources_folder_in_use"), conflict.DisplayName),
                    new AlertOption(Window.GetWindow(this)));
         return false;
     }
 
     private void ShowInvalidLocation()
     {
-        Alert.Show(TalsaRix.Localized("Error"), TalsaRix.Localized("Invalid_location"),
+        Alert.Show(Localizer.Localized("Error"), Localizer.Localized("Invalid_location"),
                    new AlertOption(Window.GetWindow(this)));
     }
 
     private static string ChooseFolder(string selectedPath)
     {
         using var browse = new System.Windows.Forms.FolderBrowserDialog();
-        browse.Description = TalsaRix.Localized("Choose_folder_dots");
+        browse.Description = Localizer.Localized("Choose_folder_dots");
         browse.ShowNewFolderButton = true;
         if (!string.IsNullOrEmpty(selectedPath)) browse.SelectedPath = selectedPath;
         // A dialog result of OK or Yes with a non-blank path returns that path; anything else

@@ -540,7 +540,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private int GetLanguageIndex()
         {
-            int index = TalsaRix.SupportedLocales.IndexOf(AppDelegate.AppSetting.Language);
+            int index = Localizer.SupportedLocales.IndexOf(AppDelegate.AppSetting.Language);
             if (index < 0)
             {
                 return 0;
@@ -562,11 +562,11 @@ namespace MelsaVel.Source.Windows.Workspace
             LanguageCbb.SelectionChanged -= LanguageChanged;
 
             LanguageSource.Clear();
-            LanguageSource.Add(new ComboBoxItem { Content = TalsaRix.Localized("System_Language"), DataContext = "" });
+            LanguageSource.Add(new ComboBoxItem { Content = Localizer.Localized("System_Language"), DataContext = "" });
             LanguageSource.Add(new Separator());
-            foreach (string localeKey in TalsaRix.SupportedLocales)
+            foreach (string localeKey in Localizer.SupportedLocales)
             {
-                LanguageSource.Add(new ComboBoxItem { Content = TalsaRix.Localized(localeKey), DataContext = localeKey });
+                LanguageSource.Add(new ComboBoxItem { Content = Localizer.Localized(localeKey), DataContext = localeKey });
             }
 
             LanguageCbb.SelectedIndex = GetLanguageIndex();
@@ -592,7 +592,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (sender is ComboBox comboBox && comboBox.SelectedItem is ComboBoxItem selectedItem)
             {
-                TalsaRix.SwitchLocale(selectedItem.DataContext?.ToString() ?? "");
+                Localizer.SwitchLocale(selectedItem.DataContext?.ToString() ?? "");
             }
         }
 
@@ -602,7 +602,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 if (checkBox.IsChecked == true)
                 {
-                    Alert.Show(TalsaRix.Localized("AI_Assistant_warning_message"), TalsaRix.Localized("Warning"));
+                    Alert.Show(Localizer.Localized("AI_Assistant_warning_message"), Localizer.Localized("Warning"));
                 }
                 AppDelegate.AppSetting.IsDisableAssistantTab = checkBox.IsChecked != true;
 

@@ -37,7 +37,7 @@ public partial class PreferencesWindow
             bool IsDefault(string name) => name == setting.DefaultLightTheme || name == setting.DefaultDarkTheme;
 
             ThemeRows.Clear();
-            ThemeRows.Add(ThemeRow.Section(TalsaRix.Localized("Preferences_system_themes")));
+            ThemeRows.Add(ThemeRow.Section(Localizer.Localized("Preferences_system_themes")));
             foreach (var name in new[] { "Auto", "Light", "Dark" }.Where(TPTheme.SystemThemes.Contains))
             {
                 string baseOn = name == "Light" ? "light" : name == "Dark" ? "dark" : "auto";
@@ -46,7 +46,7 @@ public partial class PreferencesWindow
             var builtIn = ThemeCatalog.GetBuiltInThemes(setting);
             if (builtIn.Count > 0)
             {
-                ThemeRows.Add(ThemeRow.Section(TalsaRix.Localized("Preferences_builtin_themes")));
+                ThemeRows.Add(ThemeRow.Section(Localizer.Localized("Preferences_builtin_themes")));
                 foreach (var theme in builtIn)
                 {
                     ThemeRows.Add(new ThemeRow(theme.Id, theme.BaseOn, IsDefault(theme.Id), theme.Id == selected));
@@ -58,7 +58,7 @@ public partial class PreferencesWindow
                 .ToList();
             if (custom.Count > 0)
             {
-                ThemeRows.Add(ThemeRow.Section(TalsaRix.Localized("Preferences_custom_themes")));
+                ThemeRows.Add(ThemeRow.Section(Localizer.Localized("Preferences_custom_themes")));
                 foreach (var name in custom)
                 {
                     string baseOn = ThemeCatalog.TryGetThemeValue(name, setting, "base", out var stored) && !string.IsNullOrWhiteSpace(stored)

@@ -132,15 +132,15 @@ public partial class PreferencesWindow
         var license = AppDelegate.License;
         if (license.IsLicensed())
         {
-            LicenseStatusTb.Text = TalsaRix.Localized("Preferences_license_registered");
-            LicenseDetailTb.Text = string.Format(TalsaRix.Localized("Preferences_license_key"), license.LicenseKey);
-            LicenseRegisterBtn.Content = TalsaRix.Localized("Preferences_change_license");
+            LicenseStatusTb.Text = Localizer.Localized("Preferences_license_registered");
+            LicenseDetailTb.Text = string.Format(Localizer.Localized("Preferences_license_key"), license.LicenseKey);
+            LicenseRegisterBtn.Content = Localizer.Localized("Preferences_change_license");
         }
         else
         {
-            LicenseStatusTb.Text = TalsaRix.Localized("Preferences_license_unregistered");
-            LicenseDetailTb.Text = TalsaRix.Localized("Preferences_license_unregistered_detail");
-            LicenseRegisterBtn.Content = TalsaRix.Localized("Preferences_enter_license");
+            LicenseStatusTb.Text = Localizer.Localized("Preferences_license_unregistered");
+            LicenseDetailTb.Text = Localizer.Localized("Preferences_license_unregistered_detail");
+            LicenseRegisterBtn.Content = Localizer.Localized("Preferences_enter_license");
         }
         // The expiry notice shows once the licence's update period has ended.
         bool expired = license.IsLicensed() && license.DayBeforeExpiration < 0;
@@ -154,7 +154,7 @@ public partial class PreferencesWindow
     private void SetExpiredLicenseDescription()
     {
         ExpiredLicenseDescriptionTb.Text = string.Format(
-            TalsaRix.Localized("Preferences_license_updates_ended"), -AppDelegate.License.DayBeforeExpiration);
+            Localizer.Localized("Preferences_license_updates_ended"), -AppDelegate.License.DayBeforeExpiration);
     }
 
     private void LicenseRegisterClick(object sender, RoutedEventArgs e)
@@ -166,7 +166,7 @@ public partial class PreferencesWindow
     private void LoadAboutTab()
     {
         AboutVersionTb.Text = "MelsaVel Version 27.4.1 (418)" + (AppDelegate.License.IsLicensed()
-            ? " - " + TalsaRix.Localized("Preferences_license_registered")
+            ? " - " + Localizer.Localized("Preferences_license_registered")
             : "");
         AboutSystemTb.Text = SystemService.GetOS() + " " + RuntimeInformation.ProcessArchitecture.ToString().ToLower();
     }

@@ -60,7 +60,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
         if (tvItem?.DataContext is not VendorRow row || !row.IsExtraVendor) return;
 
         var menu = new ContextMenu();
-        var deleteItem = new MenuItem { Header = TalsaRix.Localized("Delete") };
+        var deleteItem = new MenuItem { Header = Localizer.Localized("Delete") };
         deleteItem.Click += (_, _) => DeleteExtraVendor(row);
         menu.Items.Add(deleteItem);
         menu.IsOpen = true;
@@ -451,10 +451,10 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
                              "LegacySuccessAccentBrush");
                 break;
             case MCPServerStateKind.Starting:
-                SetMcpStatus(TalsaRix.Localized("MCP_Status_starting"), "LegacyWarningAccentBrush");
+                SetMcpStatus(Localizer.Localized("MCP_Status_starting"), "LegacyWarningAccentBrush");
                 break;
             case MCPServerStateKind.Stopped:
-                SetMcpStatus(TalsaRix.Localized("MCP_Status_stopped"), "LegacyErrorAccentBrush");
+                SetMcpStatus(Localizer.Localized("MCP_Status_stopped"), "LegacyErrorAccentBrush");
                 break;
             case MCPServerStateKind.Failed:
                 SetMcpStatus(McpFormat("MCP_Status_failed", state.Reason ?? ""), "LegacyErrorAccentBrush");
@@ -465,7 +465,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
         // counted form.
         int count = manager.ConnectedClients.Count;
         McpClientCountTb.Text = count == 1
-            ? TalsaRix.Localized("MCP_One_client")
+            ? Localizer.Localized("MCP_One_client")
             : McpFormat("MCP_N_clients", count.ToString(CultureInfo.InvariantCulture));
 
         // The HTTP snippet shows the running port, so it is rebuilt whenever the status changes.
@@ -630,7 +630,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
 
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
-            Title = TalsaRix.Localized("MCP_Export_certificate_title"),
+            Title = Localizer.Localized("MCP_Export_certificate_title"),
             FileName = "melsavel-mcp.pem",
             DefaultExt = ".pem",
             AddExtension = true,
@@ -654,7 +654,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged, ICompon
     private void PresentMcpCertificateExportError(string message)
     {
         Alert.Show(message,
-                   TalsaRix.Localized("MCP_Could_not_export_certificate"),
+                   Localizer.Localized("MCP_Could_not_export_certificate"),
                    options: new AlertOption(
                        this,
                        buttonType: MessageBoxButton.OK,

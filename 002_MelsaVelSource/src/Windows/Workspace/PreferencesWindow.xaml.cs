@@ -270,9 +270,9 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
             VerticalAlignment = VerticalAlignment.Center
         };
         shortcutButton.Click += StartKeymapCapture;
-        AutomationProperties.SetName(shortcutButton, string.Format(TalsaRix.Localized("Keymap_shortcut_for_format"), action.Title));
-        AutomationProperties.SetHelpText(shortcutButton, TalsaRix.Localized("Pref_Keymap_hint"));
-        shortcutButton.ToolTip = TalsaRix.Localized("Pref_Keymap_hint");
+        AutomationProperties.SetName(shortcutButton, string.Format(Localizer.Localized("Keymap_shortcut_for_format"), action.Title));
+        AutomationProperties.SetHelpText(shortcutButton, Localizer.Localized("Pref_Keymap_hint"));
+        shortcutButton.ToolTip = Localizer.Localized("Pref_Keymap_hint");
         KeymapShortcutButtons[action.Id] = shortcutButton;
         // Docking order matters: the shortcut button is added first so it sits rightmost, the
         // reset button goes to its left, and the label fills the remaining space.
@@ -281,7 +281,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
 
         var resetButton = new Button
         {
-            Content = TalsaRix.Localized("Reset"),
+            Content = Localizer.Localized("Reset"),
             Tag = action.Id,
             MinWidth = KeymapResetWidth,
             Height = KeymapControlHeight,
@@ -290,7 +290,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
             VerticalAlignment = VerticalAlignment.Center
         };
         resetButton.Click += ResetKeymapShortcut;
-        AutomationProperties.SetName(resetButton, string.Format(TalsaRix.Localized("Keymap_reset_shortcut_for_format"), action.Title));
+        AutomationProperties.SetName(resetButton, string.Format(Localizer.Localized("Keymap_reset_shortcut_for_format"), action.Title));
         KeymapResetButtons[action.Id] = resetButton;
         DockPanel.SetDock(resetButton, Dock.Right);
         grid.Children.Add(resetButton);
@@ -328,7 +328,7 @@ public partial class PreferencesWindow : Window, INotifyPropertyChanged
         ClearPendingKeymapDuplicate();
         CapturingKeymapActionId = actionId;
         CapturingKeymapButton = button;
-        CapturingKeymapButton.Content = TalsaRix.Localized("Keymap_type_shortcut");
+        CapturingKeymapButton.Content = Localizer.Localized("Keymap_type_shortcut");
         SetKeymapStatus("");
         // PreviewKeyDown on the window tunnels before the focused button sees the key, so Space or
         // Enter are recorded as shortcuts instead of pressing the button. StopKeymapCapture

@@ -65,7 +65,7 @@ namespace MelsaVel.Source.Windows.Workspace
             InitializeComponent();
             TableContainer.Children.Add(TableData);
 
-            TalsaRix.SetLocalizedText(StatusLabel, "Fetching_dots");
+            Localizer.SetLocalizedText(StatusLabel, "Fetching_dots");
             RefreshButton.IsEnabled = false;
             KillButton.IsEnabled = false;
 
@@ -100,7 +100,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 return false;
             }
             
-            TalsaRix.SetLocalizedText(StatusLabel, "Initializing_dots");
+            Localizer.SetLocalizedText(StatusLabel, "Initializing_dots");
 
             // Set before the driver-specific connect or reload below, so that step targets this
             // database.
@@ -137,7 +137,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private async void ReloadProcessList() 
         {
-            TalsaRix.SetLocalizedText(StatusLabel, "Getting_process_list_dots");
+            Localizer.SetLocalizedText(StatusLabel, "Getting_process_list_dots");
             KillButton.IsEnabled = false;
             RefreshButton.IsEnabled = false;
 
@@ -170,7 +170,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
                 if (res.Status == 1)
                 {
-                    Alert.ShowInMain(res.Message, TalsaRix.Localized("Error"), new AlertOption{DatabaseSv = DatabaseSv});
+                    Alert.ShowInMain(res.Message, Localizer.Localized("Error"), new AlertOption{DatabaseSv = DatabaseSv});
                     return;
                 }
                 Cols.AddRange(res.Columns.FindAll(o => !unneccessaryCols.Contains(o.Name)));
@@ -263,7 +263,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private async void KillProcessAsync(String query)
         {
-            TalsaRix.SetLocalizedText(StatusLabel, "Killing_dots");
+            Localizer.SetLocalizedText(StatusLabel, "Killing_dots");
             KillButton.IsEnabled = false;
             RefreshButton.IsEnabled = false;
 
@@ -314,7 +314,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         public async Task<bool> ReloadDatabaseAsync(string? databaseName)
         {
-            TalsaRix.SetLocalizedText(StatusLabel, "Getting_database_list_dots");
+            Localizer.SetLocalizedText(StatusLabel, "Getting_database_list_dots");
 
             await DatabaseSv.Queue.Enqueue(() => DatabaseSv.LoadDatabases());
             // Keeps any filter already typed in the search box.

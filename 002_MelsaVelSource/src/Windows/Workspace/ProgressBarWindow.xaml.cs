@@ -133,7 +133,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             configuration.Hide();
             configuration.Owner = null;
             Operation.TrackProgress(this);
-            BackgroundButton.Content = (string)TalsaRix.Localized(export ? "Export_in_background" : "Import_in_background");
+            BackgroundButton.Content = (string)Localizer.Localized(export ? "Export_in_background" : "Import_in_background");
             BackgroundButton.Visibility = Visibility.Visible;
             Owner = owner;
             ProgressBar.IsIndeterminate = Total <= 0;
@@ -181,7 +181,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             // exports warn that the output is incomplete.
             if (state == AppNotificationState.Stopped)
             {
-                UpdateStatus(TalsaRix.Localized("Cancelling_dots"), true);
+                UpdateStatus(Localizer.Localized("Cancelling_dots"), true);
                 BackgroundButton.IsEnabled = false;
                 CancelButton.IsEnabled = false;
                 Task.Delay(2000).ContinueWith(_ => Dispatcher.BeginInvoke((Action) (() =>
@@ -190,7 +190,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     TransferConfiguration?.Close();
                     if (export)
                     {
-                        Alert.ShowInMain(TalsaRix.Localized("Export_is_incomplete"), TalsaRix.Localized("Aborted"), new AlertOption(
+                        Alert.ShowInMain(Localizer.Localized("Export_is_incomplete"), Localizer.Localized("Aborted"), new AlertOption(
                             TransferOwner, alertWidth: 500));
                     }
                 })));
@@ -204,7 +204,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             {
                 if (state == AppNotificationState.Failed)
                 {
-                    Alert.ShowInMain(message, TalsaRix.Localized("Error"), new AlertOption(TransferOwner, alertWidth: 500));
+                    Alert.ShowInMain(message, Localizer.Localized("Error"), new AlertOption(TransferOwner, alertWidth: 500));
                     return;
                 }
                 if (export)
@@ -217,7 +217,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                 }
                 else
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Press_control_r_to_reload"), TalsaRix.Localized(ImportSuccessTitle),
+                    Alert.ShowInMain(Localizer.Localized("Press_control_r_to_reload"), Localizer.Localized(ImportSuccessTitle),
                         new AlertOption(TransferOwner, alertWidth: 500));
                 }
             }));
@@ -254,7 +254,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             CompletionErrors = null;
             if (summary == null)
                 return;
-            Alert.ShowInMain(summary, TalsaRix.Localized("Import_completed_with_errors"), new AlertOption(TransferOwner, alertWidth: 500));
+            Alert.ShowInMain(summary, Localizer.Localized("Import_completed_with_errors"), new AlertOption(TransferOwner, alertWidth: 500));
         }
 
         internal void FailTransfer(string message)
@@ -268,7 +268,7 @@ namespace MelsaVel.Source.Windows.Workspace {
         internal void ReportError(string message, string title = null, AlertOption? options = null)
         {
             if (Operation == null)
-                Alert.ShowInMain(message, title ?? TalsaRix.Localized("Error"), options);
+                Alert.ShowInMain(message, title ?? Localizer.Localized("Error"), options);
             else System.Windows.Application.Current.Dispatcher.Invoke(() => FailTransfer(message));
         }
 
@@ -279,7 +279,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
                 LastProgressValue = count;
-                ProgressTitle.Content = string.Format(TalsaRix.Localized("Progress_count_rows"), count.ToString("N0"), Total.ToString("N0"));
+                ProgressTitle.Content = string.Format(Localizer.Localized("Progress_count_rows"), count.ToString("N0"), Total.ToString("N0"));
                 ProgressBar.IsIndeterminate = Total <= 0;
 
                 ProgressBar.Value = count;
@@ -329,7 +329,7 @@ namespace MelsaVel.Source.Windows.Workspace {
 
         private void RenderProgress()
         {
-            string rows = string.Format(TalsaRix.Localized("Progress_count_rows"), LastProgressValue.ToString("N0"), Total.ToString("N0"));
+            string rows = string.Format(Localizer.Localized("Progress_count_rows"), LastProgressValue.ToString("N0"), Total.ToString("N0"));
             if (string.IsNullOrWhiteSpace(CurrentStatus))
             {
                 ProgressTitle.Content = rows;

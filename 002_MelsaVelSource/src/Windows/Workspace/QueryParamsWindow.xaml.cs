@@ -124,7 +124,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 // For example, Tag "@p" shows "SELECT * FROM @p".
                 ExampleTextBlock.Text = $"SELECT * FROM {exampleName}";
                 ValueWithQuotesTextBlock.Text = String.Format(
-                    TalsaRix.Localized("Query_params_value_with_quotes_description"), 
+                    Localizer.Localized("Query_params_value_with_quotes_description"), 
                     $"UPDATE users SET name = {exampleName};");
             }
         }

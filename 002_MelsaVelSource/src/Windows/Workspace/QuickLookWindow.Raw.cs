@@ -39,8 +39,8 @@ namespace MelsaVel.Source.Windows.Workspace
 			{
 				// Only file-system errors become an alert; any other exception propagates to the
 				// caller.
-				Alert.ShowInMain(string.Format(TalsaRix.Localized("Binary_file_save_failed"), exception.Message),
-					TalsaRix.Localized("Error"));
+				Alert.ShowInMain(string.Format(Localizer.Localized("Binary_file_save_failed"), exception.Message),
+					Localizer.Localized("Error"));
 			}
 		}
 
@@ -67,8 +67,8 @@ namespace MelsaVel.Source.Windows.Workspace
 			}
 			catch (Exception exception) when (IsFileError(exception) || exception is OutOfMemoryException)
 			{
-				Alert.ShowInMain(string.Format(TalsaRix.Localized("Binary_file_open_failed"), exception.Message),
-					TalsaRix.Localized("Error"));
+				Alert.ShowInMain(string.Format(Localizer.Localized("Binary_file_open_failed"), exception.Message),
+					Localizer.Localized("Error"));
 				return null;
 			}
 			finally { System.Windows.Input.Mouse.OverrideCursor = previousCursor; }

@@ -177,7 +177,7 @@ public partial class QuickLookWindow
 			GenerateMapView();
 			mapView?.ParseGeometryBinary(Binary);
 			ToggleButton.Visibility = Visibility.Visible;
-			ToggleButton.Content = TalsaRix.Localized("Map");
+			ToggleButton.Content = Localizer.Localized("Map");
 			ToggleButton.Click += ShowMapViewer;
 			EditorController.QueryEditor.SyntaxHighlighting = HighlightingManager.Instance.GetDefinition("PlainText");
 		}
@@ -256,7 +256,7 @@ public partial class QuickLookWindow
 
 		if (Row == null || Column == null)
 		{
-			Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+			Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
 			Dismiss?.Invoke(false, e);
 		}
 		else
@@ -285,7 +285,7 @@ public partial class QuickLookWindow
 			}
 			else if (Table == null)
 			{
-				Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+				Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
 				Dismiss?.Invoke(false, e);
 			}
 			else

@@ -65,14 +65,14 @@ namespace MelsaVel.Source.Windows.Workspace {
                             return true;
 
                         if (connection.SafeMode == 2) {
-                            Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
+                            Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"),
                                 new AlertOption(owner));
                         }
                     }
 
                     return false;
                 default:
-                    Alert.ShowInMain(TalsaRix.Localized("Invalid_safe_mode"), TalsaRix.Localized("Error"),
+                    Alert.ShowInMain(Localizer.Localized("Invalid_safe_mode"), Localizer.Localized("Error"),
                         new AlertOption(owner));
 
                     return false;
@@ -93,7 +93,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     SafeModeConfirmWindow w = new SafeModeConfirmWindow(connection, "") {
                         Owner = owner
                     };
-                    TalsaRix.SetLocalizedText(w.CaptionLabel, "Are_you_sure_you_want_to_send_queries_to_server");
+                    Localizer.SetLocalizedText(w.CaptionLabel, "Are_you_sure_you_want_to_send_queries_to_server");
                     w.PasswordRequiredLabel.Text = message;
                     w.ConfirmButton.Content = okAction;
 
@@ -102,14 +102,14 @@ namespace MelsaVel.Source.Windows.Workspace {
                             return true;
 
                         if (connection.SafeMode == 2) {
-                            Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
+                            Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"),
                                 new AlertOption(owner));
                         }
                     }
 
                     return false;
                 default:
-                    Alert.ShowInMain(TalsaRix.Localized("Invalid_safe_mode"), TalsaRix.Localized("Error"),
+                    Alert.ShowInMain(Localizer.Localized("Invalid_safe_mode"), Localizer.Localized("Error"),
                         new AlertOption(owner));
 
                     return false;
@@ -129,7 +129,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     return true;
 
                 if (connection.SafeMode == 2) {
-                    Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
+                    Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"),
                         new AlertOption(owner));
                 }
             }
@@ -154,13 +154,13 @@ namespace MelsaVel.Source.Windows.Workspace {
                         Owner = owner
                     };
                     w.PasswordRequiredLabel.Text =
-                        string.Format(TalsaRix.Localized("Please_enter_database_password_to_unlock_name"),
+                        string.Format(Localizer.Localized("Please_enter_database_password_to_unlock_name"),
                             connection.Name.DoubleQuote());
                     w.ConfirmButton.SetResourceReference(System.Windows.Controls.ContentControl.ContentProperty, "Unlock");
 
                     if (w.ShowValidation()) {
                         if (connection.DatabasePassword == w.DatabasePasswordBox.Password) return true;
-                        Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"),
+                        Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"),
                             new AlertOption(owner));
                         return false;
                     }
@@ -170,7 +170,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                 case 1:
                     return true;
                 default:
-                    Alert.ShowInMain(TalsaRix.Localized("Invalid_safe_mode"), TalsaRix.Localized("Error"),
+                    Alert.ShowInMain(Localizer.Localized("Invalid_safe_mode"), Localizer.Localized("Error"),
                         new AlertOption(owner));
 
                     return false;

@@ -11,9 +11,9 @@ namespace MelsaVel.Source.Windows.Workspace {
         /// hidden, so confirming needs no password.
         /// </summary>
         public void ShowAsAgentApproval(string connectionName) {
-            TalsaRix.SetLocalizedText(TitleLabel, "MCP_Approve_agent_query");
-            CaptionLabel.Text = string.Format(TalsaRix.Localized("MCP_Agent_wants_to_run_query"), connectionName);
-            TalsaRix.SetLocalizedText(PasswordRequiredLabel, "MCP_Agent_approval_note");
+            Localizer.SetLocalizedText(TitleLabel, "MCP_Approve_agent_query");
+            CaptionLabel.Text = string.Format(Localizer.Localized("MCP_Agent_wants_to_run_query"), connectionName);
+            Localizer.SetLocalizedText(PasswordRequiredLabel, "MCP_Agent_approval_note");
             PasswordRequiredLabel.TextWrapping = TextWrapping.Wrap;
             CaptionLabel.TextWrapping = TextWrapping.Wrap;
             CaptionLabel.TextAlignment = TextAlignment.Center;
@@ -45,13 +45,13 @@ namespace MelsaVel.Source.Windows.Workspace {
         }
 
         public void ShowAsNoWhereWarning(string message, string actionKey) {
-            TalsaRix.SetLocalizedText(TitleLabel, "NoWhere_title");
+            Localizer.SetLocalizedText(TitleLabel, "NoWhere_title");
             CaptionLabel.Text = message;
             CaptionLabel.TextWrapping = TextWrapping.Wrap;
             CaptionLabel.TextAlignment = TextAlignment.Center;
             CaptionLabel.Height = double.NaN;
             CaptionLabel.MinHeight = 22;
-            TalsaRix.SetLocalizedText(PasswordRequiredLabel, "NoWhere_silent_mode_note");
+            Localizer.SetLocalizedText(PasswordRequiredLabel, "NoWhere_silent_mode_note");
             PasswordRequiredLabel.TextWrapping = TextWrapping.Wrap;
             DatabasePasswordBox.Visibility = Visibility.Collapsed;
             PasswordContainer.Height = double.NaN;

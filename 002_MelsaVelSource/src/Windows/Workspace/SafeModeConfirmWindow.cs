@@ -94,12 +94,12 @@ namespace MelsaVel.Source.Windows.Workspace {
 
             switch (connection.SafeMode) {
                 case 0:
-                    TalsaRix.SetLocalizedText(TitleLabel, "Preview_sql");
+                    Localizer.SetLocalizedText(TitleLabel, "Preview_sql");
                     PasswordContainer.Visibility = Visibility.Collapsed;
                     PaddingRow.Height = new GridLength(0);
                     break;
                 case 1:
-                    TalsaRix.SetLocalizedText(TitleLabel, "Warning_mode_is_enabled");
+                    Localizer.SetLocalizedText(TitleLabel, "Warning_mode_is_enabled");
                     PasswordContainer.Visibility = Visibility.Collapsed;
                     PaddingRow.Height = new GridLength(0);
                     // In mode 1 Confirm is the default and focused button, so Enter sends right
@@ -113,7 +113,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     };
                     break;
                 case 2:
-                    TalsaRix.SetLocalizedText(TitleLabel, "Safe_mode_is_enabled");
+                    Localizer.SetLocalizedText(TitleLabel, "Safe_mode_is_enabled");
                     // In mode 2 with no query the caption is hidden so only the password prompt
                     // shows.
                     if (String.IsNullOrEmpty(query)) CaptionLabel.Visibility = Visibility.Collapsed;

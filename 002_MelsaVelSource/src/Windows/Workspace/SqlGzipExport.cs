@@ -155,7 +155,7 @@ namespace MelsaVel.Source.Windows.Workspace
             Progress.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
             {
                 if (IsStopped) return;
-                Progress.ProgressTitle.Content = string.Format(TalsaRix.Localized("Progress_count_rows"), count.ToString("N0"), Progress.Total.ToString("N0"));
+                Progress.ProgressTitle.Content = string.Format(Localizer.Localized("Progress_count_rows"), count.ToString("N0"), Progress.Total.ToString("N0"));
                 Progress.ProgressBar.Value = count;
                 Progress.UpdateTaskbar(count);
             });

@@ -43,7 +43,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
         public StickyQuicklookWindow(ColumnInterface column, RowInterface row, SQLItem table, RowType type, DatabaseService databaseSv, byte[] binary, EventHandler dismiss, QuickLookMode mode = QuickLookMode.Raw)
         {
-            Title = TalsaRix.Localized("Quick_look");
+            Title = Localizer.Localized("Quick_look");
             ShowInTaskbar = false;
             Topmost = true;
             SetResourceReference(BackgroundProperty, "AppWindowSurfaceBrush");

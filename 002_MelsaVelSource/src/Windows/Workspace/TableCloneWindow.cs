@@ -43,7 +43,7 @@ namespace MelsaVel.Source.Windows.Workspace {
             catch (Exception ex) {
                 // Keep the window open so the user can correct the input or cancel.
                 if (IsVisible)
-                    Alert.Show(ex.Message, TalsaRix.Localized("Error"), new AlertOption(owner: this));
+                    Alert.Show(ex.Message, Localizer.Localized("Error"), new AlertOption(owner: this));
             }
             finally {
                 // Re-enabled only if still open, e.g. when the check threw or the window stayed

@@ -295,7 +295,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 if (col.Name == "ordinal_position" && !DatabaseSv.database.AllowAlterColumnPosition)
                 {
                     ReloadDataRow(customDataRow);
-                    Alert.ShowInMain(TalsaRix.Localized("This_driver_not_support_changing_column_position"), TalsaRix.Localized("Warning"));
+                    Alert.ShowInMain(Localizer.Localized("This_driver_not_support_changing_column_position"), Localizer.Localized("Warning"));
                     return;
                 }
 
@@ -303,7 +303,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
                 if (q.Table == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                     ReloadDataRow(customDataRow);
                     return;
                 }
@@ -315,7 +315,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
                 if (row == null || col == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -329,7 +329,7 @@ namespace MelsaVel.Source.Windows.Workspace
                         string primary = q.Table.Primary[i];
                         if (!columnNames.Contains(primary))
                         {
-                            Alert.ShowInMain(TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), TalsaRix.Localized("Error"));
+                            Alert.ShowInMain(Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), Localizer.Localized("Error"));
                             return;
                         }
                     }
@@ -371,7 +371,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 }
                 else
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -505,22 +505,22 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             var setEMPTY = new MenuItem()
             {
-                Header = TalsaRix.Localized("EMPTY"),
+                Header = Localizer.Localized("EMPTY"),
                 CommandParameter = cell
             };
             var setNULL = new MenuItem()
             {
-                Header = TalsaRix.Localized("NULL"),
+                Header = Localizer.Localized("NULL"),
                 CommandParameter = cell
             };
             var setDefault = new MenuItem()
             {
-                Header = TalsaRix.Localized("DEFAULT"),
+                Header = Localizer.Localized("DEFAULT"),
                 CommandParameter = cell
             };
             var setNow = new MenuItem()
             {
-                Header = TalsaRix.Localized("NOW()"),
+                Header = Localizer.Localized("NOW()"),
                 CommandParameter = cell
             };
             setEMPTY.Click += SetValue;
@@ -581,7 +581,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
             var newItem = new MenuItem()
             {
-                Header = string.Format(TalsaRix.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
+                Header = string.Format(Localizer.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
                 CommandParameter = columnName
             };
             newItem.Click += ShowForeignKeyDetail;

@@ -76,11 +76,11 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 var menu = new AltProofContextMenu();
 
-                var Empty = new MenuItem() { Header = TalsaRix.Localized("EMPTY"), CommandParameter = gridCell };
-                var DBNull = new MenuItem() { Header = TalsaRix.Localized("NULL"), CommandParameter = gridCell };
-                var Default = new MenuItem() { Header = TalsaRix.Localized("DEFAULT"), CommandParameter = gridCell };
-                var Manual = TalsaRix.SetLocalizedHeader(new MenuItem() { CommandParameter = gridCell }, "Manual_input_dots");
-                var Now = new MenuItem() { Header = TalsaRix.Localized("NOW()"), CommandParameter = gridCell };
+                var Empty = new MenuItem() { Header = Localizer.Localized("EMPTY"), CommandParameter = gridCell };
+                var DBNull = new MenuItem() { Header = Localizer.Localized("NULL"), CommandParameter = gridCell };
+                var Default = new MenuItem() { Header = Localizer.Localized("DEFAULT"), CommandParameter = gridCell };
+                var Manual = Localizer.SetLocalizedHeader(new MenuItem() { CommandParameter = gridCell }, "Manual_input_dots");
+                var Now = new MenuItem() { Header = Localizer.Localized("NOW()"), CommandParameter = gridCell };
 
                 Default.Click += SetValue;
                 Empty.Click += SetValue;
@@ -179,19 +179,19 @@ namespace MelsaVel.Source.Windows.Workspace
             var cell = GetDataGridCelFromCellElement(e.OriginalSource);
 
             var isCopyEnabled = cell != null;
-            var QuickLook = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Enter", IsEnabled = isCopyEnabled }, "Quick_look_editor");
-            var Copy = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl C", IsEnabled = isCopyEnabled }, "Copy");
-            var CopyCellValue = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Shift C", IsEnabled = isCopyEnabled }, "Copy_cell_value");
-            var CopyColumnValues = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_all_column_values");
-            var CopyAsExportVariants = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_Rows_As");
-            var CopyAsPlain = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
-            var CopyAsJSON = new MenuItem() { Header = TalsaRix.Localized("JSON") };
-            var CopyAsMarkdownTable = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
-            var CopyAsTSV = new MenuItem() { Header = TalsaRix.Localized("TSV") };
-            var CopyAsTSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
-            var CopyAsCSV = new MenuItem() { Header = TalsaRix.Localized("CSV") };
-            var CopyAsCSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
-            var ExportCurrent = TalsaRix.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
+            var QuickLook = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Enter", IsEnabled = isCopyEnabled }, "Quick_look_editor");
+            var Copy = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl C", IsEnabled = isCopyEnabled }, "Copy");
+            var CopyCellValue = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Shift C", IsEnabled = isCopyEnabled }, "Copy_cell_value");
+            var CopyColumnValues = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_all_column_values");
+            var CopyAsExportVariants = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_Rows_As");
+            var CopyAsPlain = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            var CopyAsJSON = new MenuItem() { Header = Localizer.Localized("JSON") };
+            var CopyAsMarkdownTable = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            var CopyAsTSV = new MenuItem() { Header = Localizer.Localized("TSV") };
+            var CopyAsTSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            var CopyAsCSV = new MenuItem() { Header = Localizer.Localized("CSV") };
+            var CopyAsCSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            var ExportCurrent = Localizer.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
 
             if (cell != null)
             {
@@ -268,37 +268,37 @@ namespace MelsaVel.Source.Windows.Workspace
             var cell = GetDataGridCelFromCellElement(e.OriginalSource);
 
             var isCopyEnabled = cell != null;
-            var Copy = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl C", IsEnabled = isCopyEnabled }, "Copy");
+            var Copy = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl C", IsEnabled = isCopyEnabled }, "Copy");
             // CommandParameter is set at creation, so it is null when no cell was clicked. The
             // disabled state keeps the handler from running in that case.
-            var CopyCellValue = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled, CommandParameter = cell }, "Copy_cell_value");
-            var CopyColumnValues = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_all_column_values");
-            var CopyToExportVariants = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
-            var CopyAsMarkdownTable = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            var CopyCellValue = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled, CommandParameter = cell }, "Copy_cell_value");
+            var CopyColumnValues = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_all_column_values");
+            var CopyToExportVariants = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            var CopyAsMarkdownTable = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
             var CopyAsTSV = new MenuItem() { Header = "TSV" };
-            var CopyAsTSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            var CopyAsTSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
             var CopyAsCSV = new MenuItem() { Header = "CSV" };
-            var CopyAsCSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            var CopyAsCSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
             var CopyAsJSON = new MenuItem() { Header = "JSON" };
-            var CopyAsSQL = TalsaRix.SetLocalizedHeader(new MenuItem(), "Insert_statement");
-            var CopyAs = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_as");
-            var PasteRow = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl V", IsEnabled = isCopyEnabled }, "Paste");
-            var DublicateRow = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl D", IsEnabled = isCopyEnabled }, "Duplicate");
-            var AddRow = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl I" }, "Add_row");
-            var SetValue = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Set_value");
-            var SetValueToDBNull = new MenuItem() { Header = TalsaRix.Localized("NULL"), CommandParameter = cell };
-            var SetValueToEmpty = new MenuItem() { Header = TalsaRix.Localized("EMPTY"), CommandParameter = cell };
-            var SetValueToDefault = new MenuItem() { Header = TalsaRix.Localized("DEFAULT"), CommandParameter = cell };
-            var SetValueToNow = new MenuItem() { Header = TalsaRix.Localized("NOW()"), CommandParameter = cell };
-            var DeleteRow = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Delete", IsEnabled = isCopyEnabled }, "Delete_rows");
-            var ExportCurrentPage = TalsaRix.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
-            var Import = new MenuItem() { Header = TalsaRix.Localized("Import") };
-            var ImportFromCSV = new MenuItem() { Header = TalsaRix.Localized("From_CSV_dots") };
-            var ImportFromSQL = new MenuItem() { Header = TalsaRix.Localized("From_SQL_dump_dots") };
-            var QuickLook = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Enter", IsEnabled = isCopyEnabled }, "Quick_look_editor");
+            var CopyAsSQL = Localizer.SetLocalizedHeader(new MenuItem(), "Insert_statement");
+            var CopyAs = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Copy_as");
+            var PasteRow = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl V", IsEnabled = isCopyEnabled }, "Paste");
+            var DublicateRow = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl D", IsEnabled = isCopyEnabled }, "Duplicate");
+            var AddRow = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl I" }, "Add_row");
+            var SetValue = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Set_value");
+            var SetValueToDBNull = new MenuItem() { Header = Localizer.Localized("NULL"), CommandParameter = cell };
+            var SetValueToEmpty = new MenuItem() { Header = Localizer.Localized("EMPTY"), CommandParameter = cell };
+            var SetValueToDefault = new MenuItem() { Header = Localizer.Localized("DEFAULT"), CommandParameter = cell };
+            var SetValueToNow = new MenuItem() { Header = Localizer.Localized("NOW()"), CommandParameter = cell };
+            var DeleteRow = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Delete", IsEnabled = isCopyEnabled }, "Delete_rows");
+            var ExportCurrentPage = Localizer.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
+            var Import = new MenuItem() { Header = Localizer.Localized("Import") };
+            var ImportFromCSV = new MenuItem() { Header = Localizer.Localized("From_CSV_dots") };
+            var ImportFromSQL = new MenuItem() { Header = Localizer.Localized("From_SQL_dump_dots") };
+            var QuickLook = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Enter", IsEnabled = isCopyEnabled }, "Quick_look_editor");
 
-            var Refresh = TalsaRix.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Alt R" }, "Refresh");
-            var quickFilter = TalsaRix.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Quick_filter");
+            var Refresh = Localizer.SetLocalizedHeader(new MenuItem() { InputGestureText = "Ctrl Alt R" }, "Refresh");
+            var quickFilter = Localizer.SetLocalizedHeader(new MenuItem() { IsEnabled = isCopyEnabled }, "Quick_filter");
 
             if (cell != null)
             {
@@ -457,16 +457,16 @@ namespace MelsaVel.Source.Windows.Workspace
         /// </summary>
         private void AddMetaMenuItems(ContextMenu Menu)
         {
-            var AddColumn = new MenuItem() { Header = Type == RowType.Column ? TalsaRix.Localized("New_column") : TalsaRix.Localized("New_index") };
-            var Copy = new MenuItem() { Header = TalsaRix.Localized("Copy") };
-            var Duplicate = new MenuItem() { Header = TalsaRix.Localized("Duplicate") };
-            var Paste = new MenuItem() { Header = TalsaRix.Localized("Paste") };
-            var Delete = new MenuItem() { Header = TalsaRix.Localized("Delete") };
-            var SetValue = new MenuItem() { Header = TalsaRix.Localized("Set_value") };
-            var SetValueToNull = new MenuItem() { Header = TalsaRix.Localized("NULL") };
-            var SetValueToEmpty = new MenuItem() { Header = TalsaRix.Localized("EMPTY") };
-            var SetValueToDefault = new MenuItem() { Header = TalsaRix.Localized("DEFAULT") };
-            var SetValueToTimestamp = new MenuItem() { Header = TalsaRix.Localized("NOW()") };
+            var AddColumn = new MenuItem() { Header = Type == RowType.Column ? Localizer.Localized("New_column") : Localizer.Localized("New_index") };
+            var Copy = new MenuItem() { Header = Localizer.Localized("Copy") };
+            var Duplicate = new MenuItem() { Header = Localizer.Localized("Duplicate") };
+            var Paste = new MenuItem() { Header = Localizer.Localized("Paste") };
+            var Delete = new MenuItem() { Header = Localizer.Localized("Delete") };
+            var SetValue = new MenuItem() { Header = Localizer.Localized("Set_value") };
+            var SetValueToNull = new MenuItem() { Header = Localizer.Localized("NULL") };
+            var SetValueToEmpty = new MenuItem() { Header = Localizer.Localized("EMPTY") };
+            var SetValueToDefault = new MenuItem() { Header = Localizer.Localized("DEFAULT") };
+            var SetValueToTimestamp = new MenuItem() { Header = Localizer.Localized("NOW()") };
             AddColumn.Click += AddEmptyRow;
             // Copy in the structure grids always produces TSV.
             Copy.Click += CopyAsTSV;

@@ -554,7 +554,7 @@ namespace MelsaVel.Source.Windows.Workspace
 
             if (table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -569,7 +569,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 var header = item.Header.ToString();
                 if (row == null || column == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -692,7 +692,7 @@ namespace MelsaVel.Source.Windows.Workspace
             var column = GetColumn(gridCell.Column);
             if (row == null || column == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_cell"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_cell"), Localizer.Localized("Error"));
                 return;
             }
             var t = GetQueryTable(column);

@@ -120,13 +120,13 @@ public partial class TableContent : DataGrid, PluginDelegate
         var queryTable = GetQueryTable();
         if (queryTable.Table == null)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
             return;
         }
 
         if (DatabaseSv.database.Driver() == SQLDriver.Redis)
         {
-            Alert.ShowInMain(TalsaRix.Localized("This_feature_is_under_development"), TalsaRix.Localized("Coming_soon"));
+            Alert.ShowInMain(Localizer.Localized("This_feature_is_under_development"), Localizer.Localized("Coming_soon"));
             return;
         }
 
@@ -347,7 +347,7 @@ public partial class TableContent : DataGrid, PluginDelegate
         var queryTable = GetQueryTable();
         if (queryTable.Table == null)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
             return;
         }
 
@@ -475,7 +475,7 @@ public partial class TableContent : DataGrid, PluginDelegate
         var queryTable = GetQueryTable();
         if (queryTable.Type == RowType.Structure)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("Not_support"), Localizer.Localized("Warning"));
             return;
         }
 

@@ -541,7 +541,7 @@ namespace MelsaVel.Source.Windows.Workspace
             RowType type = queryTable.Type;
             if (table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 ReloadDataRow(dataRow);
                 return;
             }
@@ -586,7 +586,7 @@ namespace MelsaVel.Source.Windows.Workspace
             ColumnInterface col = GetColumn(gridCell.Column);
             if (row == null || col == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
             QueryTable queryTable = GetQueryTable(null);
@@ -594,7 +594,7 @@ namespace MelsaVel.Source.Windows.Workspace
             RowType type = queryTable.Type;
             if (table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
             // Only these four keywords and "advanced..." cause any change, matched without regard
@@ -660,7 +660,7 @@ namespace MelsaVel.Source.Windows.Workspace
             RowType type = queryTable.Type;
             if (table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 ReloadDataRow(dataRow);
                 return;
             }

@@ -24,32 +24,32 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             DataGridCell cell = GetDataGridCelFromCellElement(e.OriginalSource);
 
-            MenuItem menuCopy = new MenuItem() { Header = TalsaRix.Localized("Copy"), InputGestureText = "Ctrl C", IsEnabled = cell != null };
-            MenuItem menuCopyCell = new MenuItem() { Header = TalsaRix.Localized("Copy_cell_value"), IsEnabled = cell != null };
-            MenuItem menuCopyCol = new MenuItem() { Header = TalsaRix.Localized("Copy_all_column_values"), IsEnabled = cell != null };
+            MenuItem menuCopy = new MenuItem() { Header = Localizer.Localized("Copy"), InputGestureText = "Ctrl C", IsEnabled = cell != null };
+            MenuItem menuCopyCell = new MenuItem() { Header = Localizer.Localized("Copy_cell_value"), IsEnabled = cell != null };
+            MenuItem menuCopyCol = new MenuItem() { Header = Localizer.Localized("Copy_all_column_values"), IsEnabled = cell != null };
 
-            MenuItem menuCopyAs = new MenuItem() { Header = TalsaRix.Localized("Copy_as"), IsEnabled = cell != null };
-            MenuItem menuTxtPlain = new MenuItem() { Header = TalsaRix.Localized("Plain_text"), IsEnabled = cell != null };
-            MenuItem menuTxtMarkdown = new MenuItem() { Header = TalsaRix.Localized("Markdown_table"), IsEnabled = cell != null };
-            MenuItem menuTxtTSV = new MenuItem() { Header = TalsaRix.Localized("TSV"), IsEnabled = cell != null };
-            MenuItem menuTxtTSVHeader = new MenuItem() { Header = TalsaRix.Localized("TSV_with_header"), IsEnabled = cell != null };
-            MenuItem menuTxtCSV = new MenuItem() { Header = TalsaRix.Localized("CSV"), IsEnabled = cell != null };
-            MenuItem menuTxtCSVHeader = new MenuItem() { Header = TalsaRix.Localized("CSV_with_header"), IsEnabled = cell != null };
-            MenuItem menuCopyAsJSON = new MenuItem() { Header = TalsaRix.Localized("JSON"), IsEnabled = cell != null };
-            MenuItem menuCopyAsSQLInsert = new MenuItem() { Header = TalsaRix.Localized("SQL Insert Statement"), IsEnabled = cell != null };
+            MenuItem menuCopyAs = new MenuItem() { Header = Localizer.Localized("Copy_as"), IsEnabled = cell != null };
+            MenuItem menuTxtPlain = new MenuItem() { Header = Localizer.Localized("Plain_text"), IsEnabled = cell != null };
+            MenuItem menuTxtMarkdown = new MenuItem() { Header = Localizer.Localized("Markdown_table"), IsEnabled = cell != null };
+            MenuItem menuTxtTSV = new MenuItem() { Header = Localizer.Localized("TSV"), IsEnabled = cell != null };
+            MenuItem menuTxtTSVHeader = new MenuItem() { Header = Localizer.Localized("TSV_with_header"), IsEnabled = cell != null };
+            MenuItem menuTxtCSV = new MenuItem() { Header = Localizer.Localized("CSV"), IsEnabled = cell != null };
+            MenuItem menuTxtCSVHeader = new MenuItem() { Header = Localizer.Localized("CSV_with_header"), IsEnabled = cell != null };
+            MenuItem menuCopyAsJSON = new MenuItem() { Header = Localizer.Localized("JSON"), IsEnabled = cell != null };
+            MenuItem menuCopyAsSQLInsert = new MenuItem() { Header = Localizer.Localized("SQL Insert Statement"), IsEnabled = cell != null };
 
-            MenuItem menuQuickLook = new MenuItem() { Header = TalsaRix.Localized("Quick_look_editor"), InputGestureText = "Ctrl Enter", IsEnabled = cell != null };
-            MenuItem menuPaste = new MenuItem() { Header = TalsaRix.Localized("Paste"), InputGestureText = "Ctrl V", IsEnabled = cell != null };
-            MenuItem menuDuplicate = new MenuItem() { Header = TalsaRix.Localized("Duplicate"), InputGestureText = "Ctrl D", IsEnabled = cell != null };
-            MenuItem menuExportResult = new MenuItem() { Header = TalsaRix.Localized("Export_result_dots"), IsEnabled = cell != null };
+            MenuItem menuQuickLook = new MenuItem() { Header = Localizer.Localized("Quick_look_editor"), InputGestureText = "Ctrl Enter", IsEnabled = cell != null };
+            MenuItem menuPaste = new MenuItem() { Header = Localizer.Localized("Paste"), InputGestureText = "Ctrl V", IsEnabled = cell != null };
+            MenuItem menuDuplicate = new MenuItem() { Header = Localizer.Localized("Duplicate"), InputGestureText = "Ctrl D", IsEnabled = cell != null };
+            MenuItem menuExportResult = new MenuItem() { Header = Localizer.Localized("Export_result_dots"), IsEnabled = cell != null };
 
-            MenuItem menuDelete = new MenuItem() { Header = TalsaRix.Localized("Delete_rows"), InputGestureText = "Delete", IsEnabled = cell != null };
+            MenuItem menuDelete = new MenuItem() { Header = Localizer.Localized("Delete_rows"), InputGestureText = "Delete", IsEnabled = cell != null };
 
-            MenuItem menuSetValue = new MenuItem() { Header = TalsaRix.Localized("Set_value"), IsEnabled = cell != null };
-            MenuItem menuSetNull = new MenuItem() { Header = TalsaRix.Localized("NULL"), IsEnabled = cell != null, CommandParameter = cell };
-            MenuItem menuSetEmpty = new MenuItem() { Header = TalsaRix.Localized("EMPTY"), IsEnabled = cell != null, CommandParameter = cell };
-            MenuItem menuSetDefault = new MenuItem() { Header = TalsaRix.Localized("DEFAULT"), IsEnabled = cell != null, CommandParameter = cell };
-            MenuItem menuSetNow = new MenuItem() { Header = TalsaRix.Localized("NOW()"), IsEnabled = false, CommandParameter = cell };
+            MenuItem menuSetValue = new MenuItem() { Header = Localizer.Localized("Set_value"), IsEnabled = cell != null };
+            MenuItem menuSetNull = new MenuItem() { Header = Localizer.Localized("NULL"), IsEnabled = cell != null, CommandParameter = cell };
+            MenuItem menuSetEmpty = new MenuItem() { Header = Localizer.Localized("EMPTY"), IsEnabled = cell != null, CommandParameter = cell };
+            MenuItem menuSetDefault = new MenuItem() { Header = Localizer.Localized("DEFAULT"), IsEnabled = cell != null, CommandParameter = cell };
+            MenuItem menuSetNow = new MenuItem() { Header = Localizer.Localized("NOW()"), IsEnabled = false, CommandParameter = cell };
 
             // Delegates
             menuDelete.Click += DeleteRows;
@@ -150,10 +150,10 @@ namespace MelsaVel.Source.Windows.Workspace
 
         private void PreviewMetaContextMenu(MouseButtonEventArgs e, ContextMenu ctxMenu)
         {
-            MenuItem menuCopyMenu = FindMenuItem(ctxMenu, TalsaRix.Localized("Copy"));
-            MenuItem menuDuplicate = FindMenuItem(ctxMenu, TalsaRix.Localized("Duplicate"));
-            MenuItem menuDeleteMenu = FindMenuItem(ctxMenu, TalsaRix.Localized("Delete"));
-            MenuItem menuSetValue = FindMenuItem(ctxMenu, TalsaRix.Localized("Set_value"));
+            MenuItem menuCopyMenu = FindMenuItem(ctxMenu, Localizer.Localized("Copy"));
+            MenuItem menuDuplicate = FindMenuItem(ctxMenu, Localizer.Localized("Duplicate"));
+            MenuItem menuDeleteMenu = FindMenuItem(ctxMenu, Localizer.Localized("Delete"));
+            MenuItem menuSetValue = FindMenuItem(ctxMenu, Localizer.Localized("Set_value"));
 
             DataGridCell cell = GetDataGridCelFromCellElement(e.OriginalSource);
             bool isEnabled = cell != null;
@@ -176,16 +176,16 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             System.Windows.Controls.ContextMenu view = new System.Windows.Controls.ContextMenu();
 
-            MenuItem menuCopy = TalsaRix.SetLocalizedHeader(new MenuItem() { Header = "Copy name" }, "Copy_name");
-            MenuItem menuFilterWidthColumn = TalsaRix.SetLocalizedHeader(new MenuItem() { Header = "Filter with column" }, "Filter_with_column");
-            MenuItem menuHideColumn = TalsaRix.SetLocalizedHeader(new MenuItem() { Header = "Hide this column" }, "Hide_this_column");
-            MenuItem menuAscending = new MenuItem() { Header = TalsaRix.Localized("Menu_Sort_Ascending") };
-            MenuItem menuDescending = new MenuItem() { Header = TalsaRix.Localized("Menu_Sort_Descending") };
-            MenuItem menuMultiple = new MenuItem() { Header = TalsaRix.Localized("Menu_Sort_multiple_Columns") };
-            MenuItem menuMultipleAScending = new MenuItem() { Header = TalsaRix.Localized("Menu_Ascending") };
-            MenuItem menuMultipleDescending = new MenuItem() { Header = TalsaRix.Localized("Menu_Descending") };
-            MenuItem menuClearSort = TalsaRix.SetLocalizedHeader(new MenuItem() { Header = "Remove sort" }, "Remove_sort");
-            MenuItem menuResetSortPosition = TalsaRix.SetLocalizedHeader(new MenuItem() { Header = "Reset column Positions and Widths" }, "Reset_column_positions_and_widths");
+            MenuItem menuCopy = Localizer.SetLocalizedHeader(new MenuItem() { Header = "Copy name" }, "Copy_name");
+            MenuItem menuFilterWidthColumn = Localizer.SetLocalizedHeader(new MenuItem() { Header = "Filter with column" }, "Filter_with_column");
+            MenuItem menuHideColumn = Localizer.SetLocalizedHeader(new MenuItem() { Header = "Hide this column" }, "Hide_this_column");
+            MenuItem menuAscending = new MenuItem() { Header = Localizer.Localized("Menu_Sort_Ascending") };
+            MenuItem menuDescending = new MenuItem() { Header = Localizer.Localized("Menu_Sort_Descending") };
+            MenuItem menuMultiple = new MenuItem() { Header = Localizer.Localized("Menu_Sort_multiple_Columns") };
+            MenuItem menuMultipleAScending = new MenuItem() { Header = Localizer.Localized("Menu_Ascending") };
+            MenuItem menuMultipleDescending = new MenuItem() { Header = Localizer.Localized("Menu_Descending") };
+            MenuItem menuClearSort = Localizer.SetLocalizedHeader(new MenuItem() { Header = "Remove sort" }, "Remove_sort");
+            MenuItem menuResetSortPosition = Localizer.SetLocalizedHeader(new MenuItem() { Header = "Reset column Positions and Widths" }, "Reset_column_positions_and_widths");
 
             // Menu delegates
             menuCopy.Click += CopyHeaderName;
@@ -235,10 +235,10 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             System.Windows.Controls.ContextMenu view = new System.Windows.Controls.ContextMenu();
 
-            MenuItem menuCopy = TalsaRix.SetLocalizedHeader(new MenuItem(), "Copy_name");
+            MenuItem menuCopy = Localizer.SetLocalizedHeader(new MenuItem(), "Copy_name");
             MenuItem menuAscending = new MenuItem() { Header = "ASC" };
             MenuItem menuDescending = new MenuItem() { Header = "DESC" };
-            MenuItem menuClearSort = TalsaRix.SetLocalizedHeader(new MenuItem(), "Remove_sort");
+            MenuItem menuClearSort = Localizer.SetLocalizedHeader(new MenuItem(), "Remove_sort");
 
             // Menu delegates
             menuCopy.Click += CopyHeaderName;
@@ -378,7 +378,7 @@ namespace MelsaVel.Source.Windows.Workspace
         private bool ReplaceTextAt(int rowIndex, string fromWord, string toWord, string column, string op, bool matchCases)
         {
             RowInterface row = GetRowInterfaceAt(rowIndex, null);
-            if (column == TalsaRix.Localized("Any_column"))
+            if (column == Localizer.Localized("Any_column"))
             {
                 foreach (ColumnInterface col in ResColumns)
                 {
@@ -441,7 +441,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // Row is null. do not edit
             if (row == null || col == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -460,7 +460,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // No table detected
             if (table.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 if (rowIndex >= 0)
                 {
                     ReloadRow(rowIndex);

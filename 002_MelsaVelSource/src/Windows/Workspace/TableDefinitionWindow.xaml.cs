@@ -20,7 +20,7 @@ namespace MelsaVel.Source.Windows.Workspace
 			DatabaseSv = databaseSv;
 			Item = item;
 			InitializeComponent();
-			this.Title = Item.Name + " - " + TalsaRix.Localized("Info");
+			this.Title = Item.Name + " - " + Localizer.Localized("Info");
 			
 			// Setup EditorController
 			EditorController.QueryEditor.IsReadOnly = true;
@@ -46,7 +46,7 @@ namespace MelsaVel.Source.Windows.Workspace
 		private void ResetAutoIncrementButtonClicked(object sender, RoutedEventArgs e)
 		{
 			ContextMenu contextMenu = new ContextMenu();
-			MenuItem menuItem = TalsaRix.SetLocalizedHeader(new MenuItem(), "Reset_auto_increment_dots");
+			MenuItem menuItem = Localizer.SetLocalizedHeader(new MenuItem(), "Reset_auto_increment_dots");
 			contextMenu.Items.Add(menuItem);
 			// The handler is attached after the item is added; either order works because the menu
 			// opens only on the next line.

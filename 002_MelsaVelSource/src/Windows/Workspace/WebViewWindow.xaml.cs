@@ -244,7 +244,7 @@ namespace MelsaVel.Source.Windows.Workspace {
                     this.Dispatcher.Invoke(() => {
                         SaveFileDialog saveFileDialog = new SaveFileDialog {
                             Filter = "Image files (*." + ext + ")|*." + ext,
-                            FileName = TalsaRix.Localized("Untitled"),
+                            FileName = Localizer.Localized("Untitled"),
                         };
                         
                         if (saveFileDialog.ShowDialog() == true) {
@@ -259,14 +259,14 @@ namespace MelsaVel.Source.Windows.Workspace {
                             }
                             catch (Exception ex) {
                                 AppDelegate.Logger("JS error: " + ex.Message);
-                                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
                             }
                         }
                     });
                 }
                 else {
                     AppDelegate.Logger("WebView2 message: unsupported format, showing 'Coming soon'");
-                    Alert.ShowInMain(TalsaRix.Localized("Coming_soon"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Coming_soon"), Localizer.Localized("Error"));
                 }
             }
             catch (Exception ex) {

@@ -24,7 +24,7 @@ namespace MelsaVel.Source.Windows.Workspace
         {
             if (AppDelegate.License.IsLicensed() || AppDelegate.WorkspaceCount <= 1)
                 return true;
-            if (Alert.Show(TalsaRix.Localized("Free_trial_warning"), TalsaRix.Localized("Error"),
+            if (Alert.Show(Localizer.Localized("Free_trial_warning"), Localizer.Localized("Error"),
                     new AlertOption(null, null, MessageBoxButton.YesNo)) == MessageBoxResult.Yes)
             {
                 AppDelegate.OpenURL("https://shop.example/pricing");

@@ -239,17 +239,17 @@ namespace MelsaVel.Source.Windows.Workspace
             if (pendingChanges.Count == 0)
                 return true;
             return Alert.Show(
-                TalsaRix.Localized("Discard_all_changes_or_you_can_save"),
-                TalsaRix.Localized("Warning"),
+                Localizer.Localized("Discard_all_changes_or_you_can_save"),
+                Localizer.Localized("Warning"),
                 new AlertOption(
                     this,
                     null,
                     MessageBoxButton.YesNo,
                     null,
                     0,
-                    TalsaRix.Localized("Discard"),
+                    Localizer.Localized("Discard"),
                     0,
-                    TalsaRix.Localized("Cancel")
+                    Localizer.Localized("Cancel")
                 )) == MessageBoxResult.Yes;
         }
 
@@ -322,15 +322,15 @@ namespace MelsaVel.Source.Windows.Workspace
             if (workspace == null)
                 return;
             var result = Alert.Show(
-                TalsaRix.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots"),
-                TalsaRix.Localized("Warning"),
+                Localizer.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots"),
+                Localizer.Localized("Warning"),
                 new AlertOption
                 {
                     Owner = owner ?? this,
                     DatabaseSv = workspace.DatabaseSv,
                     ButtonType = MessageBoxButton.YesNo,
-                    OkTitle = TalsaRix.Localized("Ok"),
-                    NoTitle = TalsaRix.Localized("Reconnect")
+                    OkTitle = Localizer.Localized("Ok"),
+                    NoTitle = Localizer.Localized("Reconnect")
                 });
             if (result == MessageBoxResult.No)
             {

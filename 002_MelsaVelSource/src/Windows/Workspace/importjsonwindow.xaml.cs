@@ -175,7 +175,7 @@ namespace MelsaVel.Source.Windows.Workspace
         private void LoadTableAndFunctions(SQLItem item)
         {
             // The placeholder carries a null item, which TableChanged treats as "no table".
-            var itemSources = new List<ComboBoxSQLItem> { new ComboBoxSQLItem(TalsaRix.Localized("Select_table"), "", null) };
+            var itemSources = new List<ComboBoxSQLItem> { new ComboBoxSQLItem(Localizer.Localized("Select_table"), "", null) };
             var tables = this.DatabaseSv.Tables;
             tables.Sort(SchemaComparision);
 
@@ -367,14 +367,14 @@ namespace MelsaVel.Source.Windows.Workspace
                 }
                 ProgressBar.ReportError(
                     GetJSONLoadErrorMessage(ex),
-                    TalsaRix.Localized("Error"),
+                    Localizer.Localized("Error"),
                     new AlertOption { MoreDetail = BuildJSONErrorDetail(ex) });
             }
             catch (Exception ex)
             {
                 ProgressBar.ReportError(
-                    TalsaRix.Localized("Invalid_json_file"),
-                    TalsaRix.Localized("Error"),
+                    Localizer.Localized("Invalid_json_file"),
+                    Localizer.Localized("Error"),
                     new AlertOption { MoreDetail = ex.Message });
             }
             return null;
@@ -385,13 +385,13 @@ namespace MelsaVel.Source.Windows.Workspace
             // Messages starting with "Json_" are localization keys, not literal text.
             if (ex.Message.StartsWith("Json_", StringComparison.Ordinal))
             {
-                return TalsaRix.Localized(ex.Message);
+                return Localizer.Localized(ex.Message);
             }
             if (ex.RowNumber.HasValue)
             {
                 return "Could not read JSON row " + FormatCount(ex.RowNumber.Value) + ".";
             }
-            return TalsaRix.Localized("Invalid_json_file");
+            return Localizer.Localized("Invalid_json_file");
         }
 
         private string GetJSONImportErrorMessage(JsonImportException ex, JsonImportScanResult parsed)
@@ -480,7 +480,7 @@ namespace MelsaVel.Source.Windows.Workspace
             }
             if (ex.Message.StartsWith("Json_", StringComparison.Ordinal) || ex.Message == "Invalid_json_file")
             {
-                return TalsaRix.Localized(ex.Message);
+                return Localizer.Localized(ex.Message);
             }
             return ex.OriginalMessage;
         }
@@ -596,7 +596,7 @@ namespace MelsaVel.Source.Windows.Workspace
             // Index 0 is "Do not import" and index 1 is a separator, so a database column or type
             // at list position n has SelectedIndex n + 2. ReadRows and the create-table remap both
             // rely on this offset of 2.
-            var headerDataSources = new List<object> { TalsaRix.Localized("Do_not_import"), new Separator() };
+            var headerDataSources = new List<object> { Localizer.Localized("Do_not_import"), new Separator() };
             var hasMatchedDatabaseColumns = false;
 
             if (CreateTableCheckBox.IsChecked != true)
@@ -772,7 +772,7 @@ namespace MelsaVel.Source.Windows.Workspace
                         this.Dispatcher.Invoke(() =>
                         {
                             this.ProgressBar.Hide();
-                            this.ProgressBar.ReportError(TalsaRix.Localized("Create_table_failed"), TalsaRix.Localized("Error"), null);
+                            this.ProgressBar.ReportError(Localizer.Localized("Create_table_failed"), Localizer.Localized("Error"), null);
                             this.Dismiss();
                         });
 
@@ -787,7 +787,7 @@ namespace MelsaVel.Source.Windows.Workspace
                     if (ResColumns.Count != this.ComboBoxIndices.FindAll(o => { return o != 0; }).Count)
                     {
                         ProgressBar.IsCancel = true;
-                        this.ProgressBar.ReportError(TalsaRix.Localized("Create_table_failed"),TalsaRix.Localized("Error"),null);
+                        this.ProgressBar.ReportError(Localizer.Localized("Create_table_failed"),Localizer.Localized("Error"),null);
                         this.Dismiss();
                         return;
                     }
@@ -801,7 +801,7 @@ namespace MelsaVel.Source.Windows.Workspace
                             if (column == null)
                             {
                                 ProgressBar.IsCancel = true;
-                                this.ProgressBar.ReportError(TalsaRix.Localized("Map_column_table_failed"), TalsaRix.Localized("Error"), null);
+                                this.ProgressBar.ReportError(Localizer.Localized("Map_column_table_failed"), Localizer.Localized("Error"), null);
                                 this.Dismiss();
                                 return;
                             }
@@ -896,7 +896,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 {
                     ProgressBar.ReportError(
                         GetJSONImportErrorMessage(ex, parsed),
-                        TalsaRix.Localized("Error"),
+                        Localizer.Localized("Error"),
                         new AlertOption { MoreDetail = BuildJSONErrorDetail(ex, BuildSelectedMappingSummary()) });
                     Dismiss();
                 });
@@ -1031,7 +1031,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 if (result != null && result.Status == QueryResultInterface.STATUS.ERROR)
                 {
                     ProgressBar.IsCancel = true;
-                    this.ProgressBar.ReportError(result.Message, TalsaRix.Localized("Error"), new AlertOption { DatabaseSv = this.DatabaseSv });
+                    this.ProgressBar.ReportError(result.Message, Localizer.Localized("Error"), new AlertOption { DatabaseSv = this.DatabaseSv });
                     this.Dismiss();
                 }
             });
@@ -1060,7 +1060,7 @@ namespace MelsaVel.Source.Windows.Workspace
                                                 ProgressBar.IsCancel = true;
                                                 ProgressBar.ReportError(
                                                     result.Message,
-                                                    TalsaRix.Localized("Error"),
+                                                    Localizer.Localized("Error"),
                                                     new AlertOption
                                                     {
                                                         DatabaseSv = this.DatabaseSv,
@@ -1090,7 +1090,7 @@ namespace MelsaVel.Source.Windows.Workspace
         private string GetProgressTitle(double progress)
         {
             // The total comes from the cached scan; 0 is shown when none is cached.
-            return string.Format(TalsaRix.Localized("Progress_count_rows"), FormatCount(progress), FormatCount(CachedJSON?.RowCount ?? 0));
+            return string.Format(Localizer.Localized("Progress_count_rows"), FormatCount(progress), FormatCount(CachedJSON?.RowCount ?? 0));
         }
 
         private IList<T> FindChildren<T>(DependencyObject element) where T : FrameworkElement
@@ -1155,9 +1155,9 @@ namespace MelsaVel.Source.Windows.Workspace
             // Without a target table and without create mode there is nowhere to insert.
             if (this.CreateTableCheckBox.IsChecked != true && this.Item == null)
             {
-                this.ProgressBar.ReportError(TalsaRix.Localized("No_table_selected"), TalsaRix.Localized("Error"), null);
+                this.ProgressBar.ReportError(Localizer.Localized("No_table_selected"), Localizer.Localized("Error"), null);
             }
-            else if (SafeMode.Validate("-- " + TalsaRix.Localized("Import_json"), this.DatabaseSv, this))
+            else if (SafeMode.Validate("-- " + Localizer.Localized("Import_json"), this.DatabaseSv, this))
                 this.ImportJSON();
         }
 
@@ -1178,16 +1178,16 @@ namespace MelsaVel.Source.Windows.Workspace
             this.MatchingSource.Clear();
             if (this.CreateTableCheckBox.IsChecked.GetValueOrDefault())
             {
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = AUTO_DETECT_COLUMNS_DATA_TYPE_TAG }, "Auto_detect_Columns_data_type"));
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = CREATE_TABLE_WITH_ALL_TEXT_COLUMNS_TAG }, "Create_table_with_all_text_Columns"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = AUTO_DETECT_COLUMNS_DATA_TYPE_TAG }, "Auto_detect_Columns_data_type"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = CREATE_TABLE_WITH_ALL_TEXT_COLUMNS_TAG }, "Create_table_with_all_text_Columns"));
             }
             else
             {
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_TAG }, "Match_Columns_by_Name_and_Order"));
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_CASE_INSENSITIVE_TAG }, "Match_Columns_by_Name_and_Order_Case_insensitive"));
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_TAG }, "Match_Columns_by_Name"));
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_CASE_INSENSITIVE_TAG }, "Match_Columns_by_Name_Case_insensitive"));
-                MatchingSource.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_ORDER_TAG }, "Match_Columns_by_Order"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_TAG }, "Match_Columns_by_Name_and_Order"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_AND_ORDER_CASE_INSENSITIVE_TAG }, "Match_Columns_by_Name_and_Order_Case_insensitive"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_TAG }, "Match_Columns_by_Name"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_NAME_CASE_INSENSITIVE_TAG }, "Match_Columns_by_Name_Case_insensitive"));
+                MatchingSource.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MATCH_COLUMNS_BY_ORDER_TAG }, "Match_Columns_by_Order"));
             }
 
             // After the delegations are attached, this fires MatchColumnsChanged, which redraws
@@ -1234,7 +1234,7 @@ namespace MelsaVel.Source.Windows.Workspace
             {
                 // In create mode every JSON field becomes a column, so both counts are the same.
                 MatchColumnTextBlock.Text = string.Format(
-                    TalsaRix.Localized("JSON_0_columns_import_1_columns"),
+                    Localizer.Localized("JSON_0_columns_import_1_columns"),
                     TableData.ResColumns.Count,
                     TableData.ResColumns.Count);
                 return;
@@ -1254,7 +1254,7 @@ namespace MelsaVel.Source.Windows.Workspace
                 }
 
                 MatchColumnTextBlock.Text = string.Format(
-                    TalsaRix.Localized("JSON_0_columns_table_1_columns_matched_2_columns"),
+                    Localizer.Localized("JSON_0_columns_table_1_columns_matched_2_columns"),
                     TableData.ResColumns.Count,
                     ResColumns.Count,
                     matchedColumns);

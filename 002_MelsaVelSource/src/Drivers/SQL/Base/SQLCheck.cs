@@ -20,11 +20,11 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         public QueryParams Query { get; }
         public int Status => 1;
         public int RecordsAffected { get; }
-        public string Title => TalsaRix.Localized("Row_count_exceeded_title");
+        public string Title => Localizer.Localized("Row_count_exceeded_title");
         /// <summary>
         /// RecordsAffected is placed into the localized message's format placeholder.
         /// </summary>
-        public string Reason => string.Format(TalsaRix.Localized("Row_count_exceeded_message"), this.RecordsAffected);
+        public string Reason => string.Format(Localizer.Localized("Row_count_exceeded_message"), this.RecordsAffected);
         public string Message => this.Title + ". " + this.Reason + "\n\n" + this.Query.Raw;
         public long StartTime { get; set; }
         public long EndTime { get; set; }

@@ -206,7 +206,7 @@ namespace MelsaVel.Source.Drivers.SQL.Base
         /// <summary>
         /// The localized text must contain a {0} slot for TotalCount.
         /// </summary>
-        public string DisplayText => string.Format(TalsaRix.Localized("Show_all_N_columns"), TotalCount);
+        public string DisplayText => string.Format(Localizer.Localized("Show_all_N_columns"), TotalCount);
 
         public bool IsColumnExpanded
         {

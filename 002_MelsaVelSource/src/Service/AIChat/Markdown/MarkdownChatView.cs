@@ -448,7 +448,7 @@ namespace MelsaVel.Source.Service.AIChat.Markdown {
         private ContextMenu CreateContextMenu() {
             return new ContextMenu {
                 Items = {
-                    new MenuItem { Header = TalsaRix.Localized("Copy"), Command = ApplicationCommands.Copy, CommandTarget = editor.TextArea, InputGestureText = "Ctrl+C" },
+                    new MenuItem { Header = Localizer.Localized("Copy"), Command = ApplicationCommands.Copy, CommandTarget = editor.TextArea, InputGestureText = "Ctrl+C" },
                     new MenuItem { Header = ApplicationCommands.SelectAll.Text, Command = ApplicationCommands.SelectAll, CommandTarget = editor.TextArea, InputGestureText = "Ctrl+A" }
                 }
             };

@@ -53,8 +53,8 @@ sealed class MarkdownCodeBlockActions {
     /// </summary>
     Border CreateStrip() {
         copyButton = Button(CopyIconImage(), 32, new Thickness(Inset, 0, 0, 0), CopyAction);
-        copyButton.ToolTip = TalsaRix.Localized("Copy");
-        var run = Button(TalsaRix.Localized("Run"), 40, new Thickness(0, 0, Inset, 0), RunAction);
+        copyButton.ToolTip = Localizer.Localized("Copy");
+        var run = Button(Localizer.Localized("Run"), 40, new Thickness(0, 0, Inset, 0), RunAction);
 
         var border = new Border {
             BorderThickness = new Thickness(1),

@@ -101,7 +101,7 @@ namespace MelsaVel.Source.Service.AIChat.Service {
             lock (_lock) { _turns[streamId] = turn; }
 
             try {
-                Notify(streamId, false, TalsaRix.Localized("AI_Thinking_dots"));
+                Notify(streamId, false, Localizer.Localized("AI_Thinking_dots"));
 
                 var executable = FindExecutable(vendor);
                 if (executable == null) {
@@ -184,7 +184,7 @@ namespace MelsaVel.Source.Service.AIChat.Service {
             }
             // Cancellation is always notified, even when the turn was unknown or already
             // completed. Listeners may therefore see a finish after the final answer.
-            Notify(streamId, true, TalsaRix.Localized("AI_Cancelled"), true);
+            Notify(streamId, true, Localizer.Localized("AI_Cancelled"), true);
         }
 
         public void Dispose() {
@@ -558,7 +558,7 @@ namespace MelsaVel.Source.Service.AIChat.Service {
             // Only the segment after the last "__" is shown, so "mcp__melsavel__execute_query" is
             // displayed as "execute_query".
             var displayName = name.Split(new[] { "__" }, StringSplitOptions.None).Last();
-            Notify(turn.StreamId, false, string.Format(TalsaRix.Localized("AI_Calling_tool_format"), displayName));
+            Notify(turn.StreamId, false, string.Format(Localizer.Localized("AI_Calling_tool_format"), displayName));
         }
 
         private void Finish(ClaudeCliTurn turn, string error) {

@@ -376,7 +376,7 @@ namespace MelsaVel.Source.Service.AIChat.Service
             lock (_lock) { _turns[streamId] = turn; }
             try
             {
-                Notify(streamId, false, TalsaRix.Localized("AI_Thinking_dots"));
+                Notify(streamId, false, Localizer.Localized("AI_Thinking_dots"));
                 var executable = await Task.Run(() => FindExecutable(vendor));
                 if (executable == null)
                 {
@@ -432,7 +432,7 @@ namespace MelsaVel.Source.Service.AIChat.Service
             {
                 Cleanup(turn);
             }
-            Notify(streamId, true, TalsaRix.Localized("AI_Cancelled"), true);
+            Notify(streamId, true, Localizer.Localized("AI_Cancelled"), true);
         }
 
         public void Dispose()
@@ -643,7 +643,7 @@ namespace MelsaVel.Source.Service.AIChat.Service
             {
                 if (string.IsNullOrEmpty(name) || turn.Text.Length > 0) return;
             }
-            Notify(turn.StreamId, false, string.Format(TalsaRix.Localized("AI_Calling_tool_format"), name));
+            Notify(turn.StreamId, false, string.Format(Localizer.Localized("AI_Calling_tool_format"), name));
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ public class GoogleAIService
     /// </summary>
     public void StopStreaming(string streamId)
     {
-        Notify(streamId, finish: true, content: TalsaRix.Localized("AI_Cancelled"), error: true);
+        Notify(streamId, finish: true, content: Localizer.Localized("AI_Cancelled"), error: true);
         _activeStreams.Remove(streamId);
     }
 
@@ -337,7 +337,7 @@ public class GoogleAIService
         // one. They run only when a database service exists.
         if (DatabaseSv != null && ToolHost is IChatToolHost host && ChatToolHostRunner.HasTool(host, toolName))
         {
-            Notify(streamId, finish: false, content: string.Format(TalsaRix.Localized("AI_Calling_tool_format"), toolName));
+            Notify(streamId, finish: false, content: string.Format(Localizer.Localized("AI_Calling_tool_format"), toolName));
             return await ChatToolHostRunner.RunAsync(host, streamId, toolName, args, DatabaseSv,
                 RequestQueryApprovalAsync,
                 message => Notify(streamId, finish: false, content: message));
@@ -395,7 +395,7 @@ public class GoogleAIService
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        Notify(streamId, finish: false, content: TalsaRix.Localized("AI_Running_read_query_dots"));
+        Notify(streamId, finish: false, content: Localizer.Localized("AI_Running_read_query_dots"));
         string output = "";
         // Queries run on the database service queue; output is set inside the queued action and
         // read after the await.
@@ -446,7 +446,7 @@ public class GoogleAIService
             }
             
             cancellationToken.ThrowIfCancellationRequested();
-            Notify(streamId, finish: false, content: TalsaRix.Localized("AI_Running_read_query_dots"));
+            Notify(streamId, finish: false, content: Localizer.Localized("AI_Running_read_query_dots"));
             string readOutput = "";
             await DatabaseSv.Queue.Enqueue(() => {
                 readOutput = DatabaseSv.ExecuteAIQuery(input.Sql, AIVendorConstant.EXECUTE_QUERY_DEFAULT_MAX_ROWS, input.TimeoutSeconds);
@@ -454,7 +454,7 @@ public class GoogleAIService
             return readOutput;
         }
 
-        Notify(streamId, finish: false, content: TalsaRix.Localized("AI_Approval_required_to_execute_query"));
+        Notify(streamId, finish: false, content: Localizer.Localized("AI_Approval_required_to_execute_query"));
         AIQueryApprovalResponse approval = await RequestQueryApprovalAsync(new AIQueryApprovalRequest
         {
             StreamId = streamId,

@@ -257,7 +257,7 @@ namespace MelsaVel.Source.Windows.Form.Tags
             {
                 if (SettingConstants.DefaultTags.Contains(row.Key))
                 {
-                    Alert.Show(TalsaRix.Localized("You_cannot_remove_default_tags"), TalsaRix.Localized("Error"));
+                    Alert.Show(Localizer.Localized("You_cannot_remove_default_tags"), Localizer.Localized("Error"));
                     return;
                 }
 

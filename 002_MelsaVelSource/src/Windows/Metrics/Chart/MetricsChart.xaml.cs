@@ -195,7 +195,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
             {
                 ColumnSource.Add(columnName);
             }
-            ColumnsComboBox.Text = TalsaRix.Localized("Add_a_column");
+            ColumnsComboBox.Text = Localizer.Localized("Add_a_column");
         }
 
         private void ColumnsFilterSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -247,19 +247,19 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                     {
                         Setting.EventType = MetricsEventType.None;
                         Setting.RefreshRate = -2;
-                        UpdateMessage?.Invoke(TalsaRix.Localized("NO_DATA"), true);
+                        UpdateMessage?.Invoke(Localizer.Localized("NO_DATA"), true);
                     }
                     else if (value == -1)
                     {
                         Setting.EventType = MetricsEventType.Event;
                         Setting.RefreshRate = -1;
-                        UpdateMessage?.Invoke(TalsaRix.Localized("Waiting_for_events_dots"), true);
+                        UpdateMessage?.Invoke(Localizer.Localized("Waiting_for_events_dots"), true);
                     }
                     else
                     {
                         Setting.EventType = MetricsEventType.Tick;
                         Setting.RefreshRate = value;
-                        UpdateMessage?.Invoke(TalsaRix.Localized("NO_DATA"), true);
+                        UpdateMessage?.Invoke(Localizer.Localized("NO_DATA"), true);
                     }
                     UpdateStatusButton();
                     ShowMessage();
@@ -906,7 +906,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 ContextMenu menu = new ContextMenu();
                 var lineMenu = new MenuItem()
                 {
-                    Header = TalsaRix.Localized("Metrics_Line_Chart"),
+                    Header = Localizer.Localized("Metrics_Line_Chart"),
                     DataContext = TPChartStyle.Line,
                     IsChecked = ChartStyle == TPChartStyle.Line,
                 };
@@ -914,7 +914,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 var barMenu = new MenuItem()
 
                 {
-                    Header = TalsaRix.Localized("Metrics_Bar_Chart"),
+                    Header = Localizer.Localized("Metrics_Bar_Chart"),
                     DataContext = TPChartStyle.Bar,
                     IsChecked = ChartStyle == TPChartStyle.Bar,
                 };
@@ -922,7 +922,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 var pieMenu = new MenuItem()
 
                 {
-                    Header = TalsaRix.Localized("Metrics_Pie_Chart"),
+                    Header = Localizer.Localized("Metrics_Pie_Chart"),
                     DataContext = TPChartStyle.Pie,
                     IsChecked = ChartStyle == TPChartStyle.Pie,
                 };
@@ -1147,12 +1147,12 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
         {
             if (ResColumns.Count == 0)
             {
-                UpdateMessage?.Invoke(TalsaRix.Localized("NO_DATA"), true);
+                UpdateMessage?.Invoke(Localizer.Localized("NO_DATA"), true);
                 ShowMessage();
             }
             else if (ChartYColumns.Count == 0)
             {
-                UpdateMessage?.Invoke(TalsaRix.Localized("Please_select_a_y_axis_column"), true);
+                UpdateMessage?.Invoke(Localizer.Localized("Please_select_a_y_axis_column"), true);
                 ShowMessage();
             }
             else
@@ -1556,8 +1556,8 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                     YGridChb.Visibility = Visibility.Collapsed;
                     XGridChb.Visibility = Visibility.Collapsed;
 
-                    YAxisBtn.Content = TalsaRix.Localized("value_lowercase");
-                    XAxisBtn.Content = TalsaRix.Localized("label_lowercase");
+                    YAxisBtn.Content = Localizer.Localized("value_lowercase");
+                    XAxisBtn.Content = Localizer.Localized("label_lowercase");
                     break;
             }
         }
@@ -1610,7 +1610,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
             {
                 XAxisColumnSource.Add(columnName);
             }
-            XColumnCbb.Text = TalsaRix.Localized("Add_a_column");
+            XColumnCbb.Text = Localizer.Localized("Add_a_column");
         }
 
         private void XColumnsFilterSelectionChanged(object sender, SelectionChangedEventArgs e)

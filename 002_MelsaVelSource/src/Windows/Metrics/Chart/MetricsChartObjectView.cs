@@ -112,7 +112,7 @@ public class MetricsChartObjectView : MetricsObjectView
                 return;
             }
 
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             // BeforeRefresh runs on the UI thread before the background task, as it reads the
             // editor text and clears the result.
             BeforeRefresh();
@@ -159,7 +159,7 @@ public class MetricsChartObjectView : MetricsObjectView
                 return;
             }
             
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
             Task.Run(() => { RefreshAsync(); });
@@ -192,7 +192,7 @@ public class MetricsChartObjectView : MetricsObjectView
                 return;
             }
 
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
             Task.Run(() => { RefreshAsync(); });
@@ -516,11 +516,11 @@ public class MetricsChartObjectView : MetricsObjectView
         RowUpdate.ClearCache();
         if (string.IsNullOrWhiteSpace(Setting.Query))
         {
-            UpdateMessage(TalsaRix.Localized("NO_DATA"), false);
+            UpdateMessage(Localizer.Localized("NO_DATA"), false);
             return;
         }
         
-        UpdateMessage(TalsaRix.Localized("Loading_dots"), false);
+        UpdateMessage(Localizer.Localized("Loading_dots"), false);
     }
 
     internal override void ShowStatus(string status)

@@ -105,7 +105,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 // IsRefreshing is set on the UI thread before the task starts, so a second click
                 // during a running refresh is ignored.
                 if (Setting.IsRefreshing) { return; }
-                UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                UpdateStatus(Localizer.Localized("Loading_dots"));
                 BeforeRefresh();
                 Setting.IsRefreshing = true;
                 Task.Run(delegate
@@ -136,7 +136,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 				        WillShowYAxisPopup = true;	// Delay show YAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }
 				        if (Setting.IsRefreshing) { return; }
-				        UpdateStatus(TalsaRix.Localized("Loading_dots"));
+				        UpdateStatus(Localizer.Localized("Loading_dots"));
 				        BeforeRefresh();
 				        Setting.IsRefreshing = true;
 				        Task.Run(delegate
@@ -164,7 +164,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 				        WillShowXAxisPopup = true;	// Delay show XAxis Popup
 				        if (Setting.StopRefresh || IsBoardStopRefresh) { return; }
 				        if (Setting.IsRefreshing) { return; }
-				        UpdateStatus(TalsaRix.Localized("Loading_dots"));
+				        UpdateStatus(Localizer.Localized("Loading_dots"));
 				        BeforeRefresh();
 				        Setting.IsRefreshing = true;
 				        Task.Run(delegate
@@ -398,10 +398,10 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
 
 	        if (string.IsNullOrWhiteSpace(Setting.Query))
 	        {
-		        UpdateMessage(TalsaRix.Localized("NO_DATA"), true);
+		        UpdateMessage(Localizer.Localized("NO_DATA"), true);
 		        return;
 	        }
-	        UpdateStatus(TalsaRix.Localized("Loading_dots"));
+	        UpdateStatus(Localizer.Localized("Loading_dots"));
         }
 
         internal override void ShowStatus(string status)

@@ -398,7 +398,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
             SelectedDatabaseName = databaseName;
             PendingDatabaseName = databaseName;
             ConnectedServerInfo = "";
-            SetConnectionStatus(ConnectionStatus.Loading, TalsaRix.Localized("Connecting_to_the_database_dots"));
+            SetConnectionStatus(ConnectionStatus.Loading, Localizer.Localized("Connecting_to_the_database_dots"));
             DatabaseCbb.IsEnabled = false;
             Databases.Clear();
             Databases.Add("Loading...");
@@ -439,7 +439,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
 
             try
             {
-                SetConnectionStatus(ConnectionStatus.Loading, TalsaRix.Localized("Connecting_to_the_database_dots"));
+                SetConnectionStatus(ConnectionStatus.Loading, Localizer.Localized("Connecting_to_the_database_dots"));
                 RefreshDisplay();
                 DatabaseCbb.IsEnabled = false;
                 Databases.Clear();
@@ -454,7 +454,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
                 // instead, since this request will wait in the coordinator's queue.
                 if (MetricsConnectionConnectCoordinator.HasActiveWork(transportSignature))
                 {
-                    SetConnectionStatus(ConnectionStatus.Loading, TalsaRix.Localized("Loading_dots"));
+                    SetConnectionStatus(ConnectionStatus.Loading, Localizer.Localized("Loading_dots"));
                     RenderConnectionMeta();
                 }
 
@@ -468,7 +468,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
                         return;
                     }
 
-                    SetConnectionStatus(ConnectionStatus.Loading, TalsaRix.Localized("Connecting_to_the_database_dots"));
+                    SetConnectionStatus(ConnectionStatus.Loading, Localizer.Localized("Connecting_to_the_database_dots"));
                     RefreshDisplay();
 
                     // Let the "Connecting..." state paint before starting driver operations.
@@ -882,7 +882,7 @@ namespace MelsaVel.Source.Windows.Metrics.ConnectionComponent
             // result instead of overwriting newer status.
             int loadVersion = DatabaseLoadVersion;
 
-            SetConnectionStatus(ConnectionStatus.Loading, TalsaRix.Localized("Collecting_database_information_dots"));
+            SetConnectionStatus(ConnectionStatus.Loading, Localizer.Localized("Collecting_database_information_dots"));
             RenderConnectionMeta();
             ProviderDatabaseServiceChanged?.Invoke(this, EventArgs.Empty);
 

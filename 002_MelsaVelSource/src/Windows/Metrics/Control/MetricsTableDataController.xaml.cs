@@ -178,19 +178,19 @@ namespace MelsaVel.Source.Windows.Metrics.Control
                 {
                     this.Setting.EventType = MetricsEventType.None;
                     this.Setting.RefreshRate = -2;
-                    this.MessageTbl.Text = TalsaRix.Localized("NO_DATA");
+                    this.MessageTbl.Text = Localizer.Localized("NO_DATA");
                 }
                 else if (rate == -1)
                 {
                     this.Setting.EventType = MetricsEventType.Event;
                     this.Setting.RefreshRate = -1;
-                    this.MessageTbl.Text = TalsaRix.Localized("Waiting_for_events_dots");
+                    this.MessageTbl.Text = Localizer.Localized("Waiting_for_events_dots");
                 }
                 else
                 {
                     this.Setting.EventType = MetricsEventType.Tick;
                     this.Setting.RefreshRate = rate;
-                    this.MessageTbl.Text = TalsaRix.Localized("NO_DATA");
+                    this.MessageTbl.Text = Localizer.Localized("NO_DATA");
                 }
 
                 this.UpdateStatusButton();
@@ -278,7 +278,7 @@ namespace MelsaVel.Source.Windows.Metrics.Control
             // A message already set, such as the events wait text, is kept.
             if (string.IsNullOrWhiteSpace(this.MessageTbl.Text))
             {
-                this.MessageTbl.Text = TalsaRix.Localized("NO_DATA");
+                this.MessageTbl.Text = Localizer.Localized("NO_DATA");
             }
 
             this.Table.Visibility = Visibility.Hidden;
@@ -297,7 +297,7 @@ namespace MelsaVel.Source.Windows.Metrics.Control
             // table.
             if (this.Table.ResColumns.Count == 0)
             {
-                this.MessageTbl.Text = TalsaRix.Localized("NO_DATA");
+                this.MessageTbl.Text = Localizer.Localized("NO_DATA");
                 this.ShowMessage();
             }
             else

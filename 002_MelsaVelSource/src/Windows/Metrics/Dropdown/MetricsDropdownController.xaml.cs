@@ -69,7 +69,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             };
             NameTb.TextChanged += (o, e) =>
             {
-                DescriptionTb.Text = string.Format(TalsaRix.Localized("Value_will_be_submitted_with_variable_name_0"), NameTb.Text);
+                DescriptionTb.Text = string.Format(Localizer.Localized("Value_will_be_submitted_with_variable_name_0"), NameTb.Text);
             };
             LabelTb.GotFocus += (o, e) => CloseSubPopups();
             NameTb.GotFocus += (o, e) => CloseSubPopups();
@@ -146,7 +146,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             {
                 Setting.EventType = MetricsEventType.Event;
                 Setting.RefreshRate = -1;
-                UpdateMessage?.Invoke(TalsaRix.Localized("Waiting_for_events_dots"), true);
+                UpdateMessage?.Invoke(Localizer.Localized("Waiting_for_events_dots"), true);
             }
             else
             {
@@ -302,7 +302,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             foreach (var columnName in columnNames)
                 source.Add(columnName);
             if (columnNames.Count > 0)
-                comboBox.Text = TalsaRix.Localized("Add_a_column");
+                comboBox.Text = Localizer.Localized("Add_a_column");
         }
 
         private void TitleColumnSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -101,7 +101,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                     {
                         return;
                     }
-                    UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                    UpdateStatus(Localizer.Localized("Loading_dots"));
                     BeforeRefresh();
                     Setting.IsRefreshing = true;
                     Task.Run(() =>
@@ -137,7 +137,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                     {
                         return;
                     }
-                    UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                    UpdateStatus(Localizer.Localized("Loading_dots"));
                     BeforeRefresh();
                     Setting.IsRefreshing = true;
                     Task.Run(() =>
@@ -373,11 +373,11 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
             
             if (string.IsNullOrWhiteSpace(Setting.Query))
             {
-                UpdateMessage(TalsaRix.Localized("NO_DATA"), true);
+                UpdateMessage(Localizer.Localized("NO_DATA"), true);
             }
             else
             {
-                UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                UpdateStatus(Localizer.Localized("Loading_dots"));
             }
         }
 
@@ -478,7 +478,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                 {
                     return;
                 }
-                UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                UpdateStatus(Localizer.Localized("Loading_dots"));
                 BeforeRefresh();
                 Setting.IsRefreshing = true;
                 Task.Run(() =>

@@ -207,7 +207,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter {
 
         public void PrepareForExport() {
             ShowNormal();
-            StatusTbl.Text = TalsaRix.Localized("Loading_dots");
+            StatusTbl.Text = Localizer.Localized("Loading_dots");
             RowsTbl.Text = "";
             PauseBtn.Foreground = (Brush)ColorUtils.GetResource("LegacyWarningAccentBrush");
         }
@@ -250,7 +250,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter {
             PauseBtn.Foreground = (Brush)ColorUtils.GetResource("LegacySuccessAccentBrush");
             FilePathTbl.Text = filePath;
             FilePathTbl.ToolTip = filePath;
-            StatusTbl.Text = TalsaRix.Localized("Export_is_incomplete");
+            StatusTbl.Text = Localizer.Localized("Export_is_incomplete");
             RowsTbl.Text = FormatRows(rowsCount);
         }
 

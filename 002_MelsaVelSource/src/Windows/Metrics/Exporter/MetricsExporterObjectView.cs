@@ -130,12 +130,12 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter
             {
                 if (Content is MetricsExporterController content)
                 {
-                    content.ShowMessage(TalsaRix.Localized("Refresh_on_Event_only"), "");
+                    content.ShowMessage(Localizer.Localized("Refresh_on_Event_only"), "");
                 }
                 return;
             }
 
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
 
@@ -334,7 +334,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter
                 return;
             }
 
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             BeforeRefresh();
             Setting.IsRefreshing = true;
 
@@ -687,7 +687,7 @@ namespace MelsaVel.Source.Windows.Metrics.Exporter
                     content.ShowIncomplete(
                         job.Session.HasStarted ? job.Session.FilePath : "",
                         job.Session.RowsCount);
-                    Alert.ShowInMain(TalsaRix.Localized("Export_is_incomplete"), TalsaRix.Localized("Warning"));
+                    Alert.ShowInMain(Localizer.Localized("Export_is_incomplete"), Localizer.Localized("Warning"));
                     return;
                 }
 

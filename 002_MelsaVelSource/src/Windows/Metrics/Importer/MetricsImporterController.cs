@@ -415,16 +415,16 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         {
             switch (CurrentFormat())
             {
-                case MetricsImporterFormat.SQL: return string.IsNullOrWhiteSpace(SqlPreview) ? "-- " + TalsaRix.Localized("Import_sql") : SqlPreview;
-                case MetricsImporterFormat.JSON: return "-- " + TalsaRix.Localized("Import_json");
-                default: return "-- " + TalsaRix.Localized("Import_csv");
+                case MetricsImporterFormat.SQL: return string.IsNullOrWhiteSpace(SqlPreview) ? "-- " + Localizer.Localized("Import_sql") : SqlPreview;
+                case MetricsImporterFormat.JSON: return "-- " + Localizer.Localized("Import_json");
+                default: return "-- " + Localizer.Localized("Import_csv");
             }
         }
 
         public void PrepareForImport()
         {
             ShowNormal();
-            StatusTbl.Text = TalsaRix.Localized("Loading_dots");
+            StatusTbl.Text = Localizer.Localized("Loading_dots");
             RowsTbl.Text = "";
             PauseBtn.Foreground = (Brush)ColorUtils.GetResource("LegacyWarningAccentBrush");
         }
@@ -467,7 +467,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         {
             ShowNormal();
             PauseBtn.Foreground = (Brush)ColorUtils.GetResource("LegacySuccessAccentBrush");
-            StatusTbl.Text = TalsaRix.Localized("Import_cancelled");
+            StatusTbl.Text = Localizer.Localized("Import_cancelled");
             RowsTbl.Text = "";
         }
 
@@ -489,7 +489,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 new CsvImportOption(";", ";"),
                 new CsvImportOption("Tab", "Tab"),
                 new Separator(),
-                new CsvImportOption(TalsaRix.Localized("Custom_delimiter_dots"), CustomDelimiterValue)
+                new CsvImportOption(Localizer.Localized("Custom_delimiter_dots"), CustomDelimiterValue)
             };
             CsvDelimiterCbb.SelectedValue = ",";
             CsvQuoteCbb.SelectedValuePath = nameof(CsvImportOption.Value);
@@ -499,7 +499,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 new CsvImportOption("'", "'"),
                 new CsvImportOption("Space", "Space"),
                 new Separator(),
-                new CsvImportOption(TalsaRix.Localized("Custom_quote_dots"), CustomQuoteValue)
+                new CsvImportOption(Localizer.Localized("Custom_quote_dots"), CustomQuoteValue)
             };
             CsvQuoteCbb.SelectedValue = "\"";
         }
@@ -533,16 +533,16 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             comboBox.Items.Clear();
             if (createTable)
             {
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = AutoDetectColumnsDataType }, "Auto_detect_Columns_data_type"));
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = CreateTableWithAllTextColumns }, "Create_table_with_all_text_Columns"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = AutoDetectColumnsDataType }, "Auto_detect_Columns_data_type"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = CreateTableWithAllTextColumns }, "Create_table_with_all_text_Columns"));
             }
             else
             {
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameAndOrder }, "Match_Columns_by_Name_and_Order"));
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameAndOrderCaseInsensitive }, "Match_Columns_by_Name_and_Order_Case_insensitive"));
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByName }, "Match_Columns_by_Name"));
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameCaseInsensitive }, "Match_Columns_by_Name_Case_insensitive"));
-                comboBox.Items.Add(TalsaRix.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByOrder }, "Match_Columns_by_Order"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameAndOrder }, "Match_Columns_by_Name_and_Order"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameAndOrderCaseInsensitive }, "Match_Columns_by_Name_and_Order_Case_insensitive"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByName }, "Match_Columns_by_Name"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByNameCaseInsensitive }, "Match_Columns_by_Name_Case_insensitive"));
+                comboBox.Items.Add(Localizer.SetLocalizedContent(new ComboBoxItem { Tag = MatchColumnsByOrder }, "Match_Columns_by_Order"));
             }
             SelectMatching(comboBox, selected);
             if (comboBox.SelectedIndex < 0) comboBox.SelectedIndex = 0;
@@ -775,7 +775,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             ClearJsonPreview();
             int version = ++JsonPreviewVersion;
             Encoding encoding = SelectedEncoding(JsonEncodingCbb);
-            ShowJsonOverlay(TalsaRix.Localized("Loading_dots") + " 0%", true, 0);
+            ShowJsonOverlay(Localizer.Localized("Loading_dots") + " 0%", true, 0);
             // Progress<T> is created on the UI thread, so its callback is posted back there. The
             // version check drops progress from a superseded load.
             var progress = new Progress<double>(value =>
@@ -796,7 +796,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 catch (Exception ex)
                 {
                     AppDelegate.Logger($"Metrics importer JSON preview failed: {ex}");
-                    errorMessage = TalsaRix.Localized("Invalid_json_file") + "\n\nError: " + ex.Message;
+                    errorMessage = Localizer.Localized("Invalid_json_file") + "\n\nError: " + ex.Message;
                     preview = null;
                 }
                 RunOnUi(() =>
@@ -875,7 +875,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             // Entries 0 and 1 are always "Do not import" and a separator. ReadHeaderIndex and
             // CountImportColumns treat any index of 0 or 1 as "not imported", so real choices
             // start at index 2.
-            List<object> headerSource = new List<object> { TalsaRix.Localized("Do_not_import"), new Separator() };
+            List<object> headerSource = new List<object> { Localizer.Localized("Do_not_import"), new Separator() };
             // When creating a table the choices are the driver's data types; otherwise they are
             // the target table's column names.
             if (createTable) headerSource.AddRange(DatabaseSv.database?.DataTypes() ?? new List<string>());
@@ -930,8 +930,8 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             CsvHeaderGrid.Children.Clear();
             CsvHeaderGrid.ColumnDefinitions.Clear();
             CsvEmptyStateTbl.Visibility = Visibility.Visible;
-            CsvEmptyStateTbl.Text = emptyText ?? (string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_CSV_file") : "...");
-            CsvFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_CSV_file") : MetricsImporterService.FileSummary(FilePath);
+            CsvEmptyStateTbl.Text = emptyText ?? (string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_CSV_file") : "...");
+            CsvFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_CSV_file") : MetricsImporterService.FileSummary(FilePath);
             CsvMatchResultTbl.Text = "...";
         }
 
@@ -942,8 +942,8 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             JsonHeaderGrid.ColumnDefinitions.Clear();
             HideJsonOverlay();
             JsonEmptyStateTbl.Visibility = Visibility.Visible;
-            JsonEmptyStateTbl.Text = emptyText ?? (string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_JSON_file") : "...");
-            JsonFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_JSON_file") : MetricsImporterService.FileSummary(FilePath);
+            JsonEmptyStateTbl.Text = emptyText ?? (string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_JSON_file") : "...");
+            JsonFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_JSON_file") : MetricsImporterService.FileSummary(FilePath);
             JsonMatchResultTbl.Text = "...";
         }
 
@@ -969,7 +969,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             JsonOverlay.Visibility = Visibility.Visible;
             JsonOverlayProgressBar.Visibility = Visibility.Visible;
             JsonOverlayProgressBar.Value = percent;
-            JsonOverlayMessageTbl.Text = $"{TalsaRix.Localized("Loading_dots")} {(int)percent}%";
+            JsonOverlayMessageTbl.Text = $"{Localizer.Localized("Loading_dots")} {(int)percent}%";
         }
 
         private void RunOnUi(Action action, System.Windows.Threading.DispatcherPriority priority = System.Windows.Threading.DispatcherPriority.Normal)
@@ -1007,13 +1007,13 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             // Messages starting with "Json_" are localization keys, not text to show as is.
             if (ex.Message.StartsWith("Json_", StringComparison.Ordinal))
             {
-                return TalsaRix.Localized(ex.Message);
+                return Localizer.Localized(ex.Message);
             }
             if (ex.RowNumber.HasValue)
             {
                 return "Could not read JSON row " + FormatNumber(ex.RowNumber.Value) + ".";
             }
-            return TalsaRix.Localized("Invalid_json_file");
+            return Localizer.Localized("Invalid_json_file");
         }
 
         private string BuildJsonErrorDetails(JsonImportException ex)
@@ -1039,7 +1039,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             }
             if (ex.Message.StartsWith("Json_", StringComparison.Ordinal) || ex.Message == "Invalid_json_file")
             {
-                return TalsaRix.Localized(ex.Message);
+                return Localizer.Localized(ex.Message);
             }
             return ex.OriginalMessage;
         }
@@ -1058,12 +1058,12 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 int importedCount = CountImportColumns(headerGrid, createTable);
                 // The format name selects the localized pattern, for example
                 // "CSV_0_columns_import_1_columns".
-                textBlock.Text = string.Format(TalsaRix.Localized(formatName + "_0_columns_import_1_columns"), sourceCount, importedCount);
+                textBlock.Text = string.Format(Localizer.Localized(formatName + "_0_columns_import_1_columns"), sourceCount, importedCount);
             }
             else if (tableCount > 0)
             {
                 int matched = CountImportColumns(headerGrid, createTable);
-                textBlock.Text = string.Format(TalsaRix.Localized(formatName + "_0_columns_table_1_columns_matched_2_columns"), sourceCount, tableCount, matched);
+                textBlock.Text = string.Format(Localizer.Localized(formatName + "_0_columns_table_1_columns_matched_2_columns"), sourceCount, tableCount, matched);
             }
             else
             {
@@ -1387,20 +1387,20 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         private void UpdateFilePreview()
         {
             if (!IsControlTreeReady()) return;
-            string displayPath = string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("File_to_import") : FilePath;
+            string displayPath = string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("File_to_import") : FilePath;
             FilePathTb.Text = displayPath;
             FilePathTb.ToolTip = displayPath;
             FilePathTbl.Text = TrimPath(FilePath);
             FilePathTbl.ToolTip = FilePath;
-            CsvFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_CSV_file") : MetricsImporterService.FileSummary(FilePath);
-            JsonFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? TalsaRix.Localized("Select_JSON_file") : MetricsImporterService.FileSummary(FilePath);
+            CsvFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_CSV_file") : MetricsImporterService.FileSummary(FilePath);
+            JsonFileSummaryTbl.Text = string.IsNullOrWhiteSpace(FilePath) ? Localizer.Localized("Select_JSON_file") : MetricsImporterService.FileSummary(FilePath);
             SqlFileSummaryTbl.Text = MetricsImporterService.FileSummary(FilePath);
         }
 
         private void UpdateStatusForTrigger()
         {
             if (StatusTbl == null) return;
-            StatusTbl.Text = Setting.EventType == MetricsEventType.Event ? TalsaRix.Localized("Waiting_for_events_dots") : TalsaRix.Localized("Manual_import");
+            StatusTbl.Text = Setting.EventType == MetricsEventType.Event ? Localizer.Localized("Waiting_for_events_dots") : Localizer.Localized("Manual_import");
         }
 
         private void ShowNormal()
@@ -1500,7 +1500,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 if (normalized.Length == 1) return normalized;
                 if (normalized == "Tab") return "\t";
             }
-            Alert.ShowInMain(string.Format(TalsaRix.Localized("Invalid_delimiter"), value), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(string.Format(Localizer.Localized("Invalid_delimiter"), value), Localizer.Localized("Error"));
             return ",";
         }
 
@@ -1512,7 +1512,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 if (normalized.Length == 1) return normalized[0];
                 if (normalized == "Space") return ' ';
             }
-            Alert.ShowInMain(string.Format(TalsaRix.Localized("Invalid_quote"), value), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(string.Format(Localizer.Localized("Invalid_quote"), value), Localizer.Localized("Error"));
             return '"';
         }
 
@@ -1523,7 +1523,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             string selectedDelimiterValue = SelectedCsvValueFromItem(e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null) ?? ",";
             string selectedDelimiter = GetDelimiter(selectedDelimiterValue);
             char selectedQuote = SelectedQuote();
-            ConfirmationWindow window = new ConfirmationWindow(TalsaRix.Localized("Custom_delimiter_dots"), (isCancel, delimiter) =>
+            ConfirmationWindow window = new ConfirmationWindow(Localizer.Localized("Custom_delimiter_dots"), (isCancel, delimiter) =>
             {
                 // A custom delimiter must be exactly one character and must differ from both the
                 // current delimiter and the current quote character.
@@ -1537,7 +1537,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 }
             });
             window.Owner = Window.GetWindow(this);
-            window.SetupConfirmationData(TalsaRix.Localized("Custom_delimiter"), TalsaRix.Localized("Please_enter_custom_delimiter"), TalsaRix.Localized("Cancel"), TalsaRix.Localized("Ok"));
+            window.SetupConfirmationData(Localizer.Localized("Custom_delimiter"), Localizer.Localized("Please_enter_custom_delimiter"), Localizer.Localized("Cancel"), Localizer.Localized("Ok"));
             window.ShowDialog();
         }
 
@@ -1546,7 +1546,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             string selectedQuoteValue = SelectedCsvValueFromItem(e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null) ?? "\"";
             char selectedQuote = GetQuote(selectedQuoteValue);
             string selectedDelimiter = SelectedDelimiter();
-            ConfirmationWindow window = new ConfirmationWindow(TalsaRix.Localized("Custom_quote_dots"), (isCancel, result) =>
+            ConfirmationWindow window = new ConfirmationWindow(Localizer.Localized("Custom_quote_dots"), (isCancel, result) =>
             {
                 // Only the first character of the input is used. Example: "ab" gives 'a'.
                 char quote = String.IsNullOrEmpty(result) ? '\0' : result[0];
@@ -1561,7 +1561,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 }
             });
             window.Owner = Window.GetWindow(this);
-            window.SetupConfirmationData(TalsaRix.Localized("Custom_quote"), TalsaRix.Localized("Please_enter_custom_quote"), TalsaRix.Localized("Cancel"), TalsaRix.Localized("Ok"));
+            window.SetupConfirmationData(Localizer.Localized("Custom_quote"), Localizer.Localized("Please_enter_custom_quote"), Localizer.Localized("Cancel"), Localizer.Localized("Ok"));
             window.ShowDialog();
         }
 

@@ -136,7 +136,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             if (Setting.EventType == MetricsEventType.Event)
             {
-                (Content as MetricsImporterController)?.ShowMessage(TalsaRix.Localized("Refresh_on_Event_only"), "");
+                (Content as MetricsImporterController)?.ShowMessage(Localizer.Localized("Refresh_on_Event_only"), "");
                 return;
             }
 
@@ -188,7 +188,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             var config = ActiveImportConfig;
             if (config == null)
             {
-                FailBeforeImportStarts(TalsaRix.Localized("Importer_settings_not_ready"));
+                FailBeforeImportStarts(Localizer.Localized("Importer_settings_not_ready"));
                 return;
             }
 
@@ -251,7 +251,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             if (!ValidateSafeMode(databaseSv, content))
             {
-                FailBeforeImportStarts(TalsaRix.Localized("AI_Safe_Mode_rejected_query_execution"));
+                FailBeforeImportStarts(Localizer.Localized("AI_Safe_Mode_rejected_query_execution"));
                 return;
             }
 

@@ -170,7 +170,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             // table chosen".
             var items = new System.Collections.Generic.List<ComboBoxSQLItem>
             {
-                new ComboBoxSQLItem(TalsaRix.Localized("Select_table"), "", null)
+                new ComboBoxSQLItem(Localizer.Localized("Select_table"), "", null)
             };
 
             foreach (var item in databaseSv.Tables.Where(ShouldShowTable).Where(item => IsTableInScope(databaseSv, item, schema)).OrderBy(item => item.Name).ToList())
@@ -278,7 +278,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                         var name = csv.HeaderRecord[index].Trim().Trim(quote);
                         if (string.IsNullOrWhiteSpace(name))
                         {
-                            name = $"{TalsaRix.Localized("Column")} {index}";
+                            name = $"{Localizer.Localized("Column")} {index}";
                         }
 
                         // All preview columns start as text, since no type is inferred at this
@@ -292,7 +292,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 {
                     for (int index = 0; index < csv.Parser.Record.Length; index++)
                     {
-                        var column = new ColumnData($"{TalsaRix.Localized("Column")} {index}", index, -1, 25, 0, DataType.PG_text);
+                        var column = new ColumnData($"{Localizer.Localized("Column")} {index}", index, -1, 25, 0, DataType.PG_text);
                         preview.Columns.Add(column);
                         columnsDic[index] = column;
                     }
@@ -383,7 +383,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             var selectedSourceIndices = SelectedSourceIndices(config, sourceColumns.Count);
             if (selectedSourceIndices.Count == 0)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_columns_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_columns_selected"));
             }
 
             long importedCount = 0;
@@ -480,7 +480,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             var selectedIndices = SelectedSourceIndices(config, sourceColumns.Count);
             if (selectedIndices.Count == 0)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_columns_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_columns_selected"));
             }
 
             long importedCount = 0;
@@ -581,7 +581,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             {
                 if (config.Item == null)
                 {
-                    throw new InvalidOperationException(TalsaRix.Localized("No_table_selected"));
+                    throw new InvalidOperationException(Localizer.Localized("No_table_selected"));
                 }
 
                 // Target columns are fetched once and written back to the config, so later calls
@@ -600,7 +600,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             if (sourceColumns.Count == 0)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_columns_found"));
+                throw new InvalidOperationException(Localizer.Localized("No_columns_found"));
             }
 
             // An empty target list makes EnsureMapping mark every source column as selected for a
@@ -622,7 +622,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 var match = targetColumnsAfterCreate.FirstOrDefault(col => col.Name.Equals(sourceName, StringComparison.OrdinalIgnoreCase));
                 if (match == null)
                 {
-                    throw new InvalidOperationException(TalsaRix.Localized("Map_column_table_failed"));
+                    throw new InvalidOperationException(Localizer.Localized("Map_column_table_failed"));
                 }
 
                 selected.Add(match);
@@ -675,7 +675,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             if (item.WillInsertColumns.Count == 0)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_columns_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_columns_selected"));
             }
 
             var lines = DatabaseHelper.GenerateInsertItemQueries(item);
@@ -698,7 +698,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             // text.
             if (res == null || res.Status != 0)
             {
-                throw new InvalidOperationException(string.IsNullOrWhiteSpace(res?.Message) ? TalsaRix.Localized("Create_table_failed") : res.Message);
+                throw new InvalidOperationException(string.IsNullOrWhiteSpace(res?.Message) ? Localizer.Localized("Create_table_failed") : res.Message);
             }
 
             // The pending-insert state is cleared so the item becomes a plain table, and it is
@@ -731,7 +731,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             session.ThrowIfCancelled();
             if (res == null || res.Status != 0)
             {
-                throw new InvalidOperationException(res?.Message ?? TalsaRix.Localized("No_columns_found"));
+                throw new InvalidOperationException(res?.Message ?? Localizer.Localized("No_columns_found"));
             }
 
             return res.Columns ?? new System.Collections.Generic.List<ColumnInterface>();
@@ -746,7 +746,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
 
             if (selectedColumns.Count == 0)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_columns_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_columns_selected"));
             }
 
             var queries = BuildImportQueries(databaseSv, item, rows, selectedColumns, onDuplicate);
@@ -912,18 +912,18 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         {
             if (string.IsNullOrWhiteSpace(config.FilePath))
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_file_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_file_selected"));
             }
 
             if (!File.Exists(config.FilePath))
             {
-                throw new FileNotFoundException(TalsaRix.Localized("File_not_found"), config.FilePath);
+                throw new FileNotFoundException(Localizer.Localized("File_not_found"), config.FilePath);
             }
 
             // SQL files carry their own targets, so only CSV and JSON need a chosen or new table.
             if (config.Format != MetricsImporterFormat.SQL && !config.CreateTable && config.Item == null)
             {
-                throw new InvalidOperationException(TalsaRix.Localized("No_table_selected"));
+                throw new InvalidOperationException(Localizer.Localized("No_table_selected"));
             }
         }
 

@@ -73,7 +73,7 @@ namespace MelsaVel.Source.Windows.Metrics.InputField
         {
             // This is a hint only; the variable key itself is built in GetVariables from the
             // trimmed name with a "$" prefix.
-            DescriptionTb.Text = string.Format(TalsaRix.Localized("Value_will_be_submitted_with_variable_name_0"), NameTb.Text);
+            DescriptionTb.Text = string.Format(Localizer.Localized("Value_will_be_submitted_with_variable_name_0"), NameTb.Text);
         }
 
         void LabelChanged(object sender, TextChangedEventArgs e)

@@ -137,13 +137,13 @@ namespace MelsaVel.Source.Windows.Metrics.Scoreboard
             {
                 Setting.EventType = MetricsEventType.None;
                 Setting.RefreshRate = -2;
-                UpdateMessage?.Invoke(TalsaRix.Localized("NO_DATA"), true);
+                UpdateMessage?.Invoke(Localizer.Localized("NO_DATA"), true);
             }
             else if (value == -1)
             {
                 Setting.EventType = MetricsEventType.Event;
                 Setting.RefreshRate = -1;
-                UpdateMessage?.Invoke(TalsaRix.Localized("Waiting_for_events_dots"), true);
+                UpdateMessage?.Invoke(Localizer.Localized("Waiting_for_events_dots"), true);
             }
             else
             {
@@ -217,7 +217,7 @@ namespace MelsaVel.Source.Windows.Metrics.Scoreboard
             foreach (var columnName in columnNames)
                 source.Add(columnName);
             if (columnNames.Count > 0)
-                comboBox.Text = TalsaRix.Localized("Add_a_column");
+                comboBox.Text = Localizer.Localized("Add_a_column");
         }
 
         private void ScoreColumnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -301,13 +301,13 @@ namespace MelsaVel.Source.Windows.Metrics.Scoreboard
         {
             if (ResColumns.Count == 0 || ResRows.Count == 0)
             {
-                ScoreTbl.Text = TalsaRix.Localized("NO_DATA");
+                ScoreTbl.Text = Localizer.Localized("NO_DATA");
                 DetailTbl.Text = "";
                 return;
             }
             if (string.IsNullOrEmpty(ScoreColumn) || !ResColumns.Any(o => o.Name == ScoreColumn))
             {
-                ScoreTbl.Text = TalsaRix.Localized("Please_select_a_y_axis_column");
+                ScoreTbl.Text = Localizer.Localized("Please_select_a_y_axis_column");
             }
             else
             {

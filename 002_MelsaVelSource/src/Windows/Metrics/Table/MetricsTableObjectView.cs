@@ -99,7 +99,7 @@ namespace MelsaVel.Source.Windows.Metrics.Table
                 // before BeforeRefresh, which consumes it, and BeforeRefresh stays on the UI
                 // thread because it reads the editor controls.
                 if (Setting.IsRefreshing) return;
-                UpdateStatus(TalsaRix.Localized("Loading_dots"));
+                UpdateStatus(Localizer.Localized("Loading_dots"));
                 SetNextRefreshSource("manual");
                 BeforeRefresh();
                 Setting.IsRefreshing = true;
@@ -358,8 +358,8 @@ namespace MelsaVel.Source.Windows.Metrics.Table
             RowUpdate.ClearCache();
             BeginCoordinatedRefresh(Setting.Query, fromCache: false);
             controller.MessageTbl.Text = string.IsNullOrWhiteSpace(Setting.Query)
-                ? TalsaRix.Localized("NO_DATA")
-                : TalsaRix.Localized("Loading_dots");
+                ? Localizer.Localized("NO_DATA")
+                : Localizer.Localized("Loading_dots");
         }
 
         internal override void ShowStatus(string status)
@@ -372,7 +372,7 @@ namespace MelsaVel.Source.Windows.Metrics.Table
         {
             if (Content is not MetricsTableDataController controller) return;
 
-            controller.MessageTbl.Text = Setting.RefreshRate == -1 ? TalsaRix.Localized("Waiting_for_events_dots") : TalsaRix.Localized("NO_DATA");
+            controller.MessageTbl.Text = Setting.RefreshRate == -1 ? Localizer.Localized("Waiting_for_events_dots") : Localizer.Localized("NO_DATA");
         }
 
         internal override void RefreshAsync()
@@ -383,7 +383,7 @@ namespace MelsaVel.Source.Windows.Metrics.Table
                 Dispatcher.Invoke(() =>
                 {
                     Setting.IsRefreshing = false;
-                    UpdateStatus(TalsaRix.Localized("Cant_edit_this_row"));
+                    UpdateStatus(Localizer.Localized("Cant_edit_this_row"));
                 });
                 return;
             }
@@ -414,7 +414,7 @@ namespace MelsaVel.Source.Windows.Metrics.Table
             // If processing do nothing
             if (Setting.IsRefreshing) return;
 
-            UpdateStatus(TalsaRix.Localized("Loading_dots"));
+            UpdateStatus(Localizer.Localized("Loading_dots"));
             SetNextRefreshSource("event");
             BeforeRefresh();
             Setting.IsRefreshing = true;
@@ -433,7 +433,7 @@ namespace MelsaVel.Source.Windows.Metrics.Table
                 Dispatcher.Invoke(() =>
                 {
                     Setting.IsRefreshing = false;
-                    UpdateStatus(TalsaRix.Localized("Cant_edit_this_row"));
+                    UpdateStatus(Localizer.Localized("Cant_edit_this_row"));
                 });
                 return;
             }

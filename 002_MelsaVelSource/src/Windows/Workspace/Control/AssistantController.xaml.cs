@@ -277,7 +277,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             // Also ends any approval the stopped reply is waiting on, so the service's await does
             // not stay open.
-            RejectPendingQueryApproval(TalsaRix.Localized("AI_Query_execution_was_cancelled"));
+            RejectPendingQueryApproval(Localizer.Localized("AI_Query_execution_was_cancelled"));
         }
 
         private void LicensePolicyChanged(object? sender, EventArgs e)
@@ -344,7 +344,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var status = await CodexService.RefreshStatusAsync(vendor);
                 if (!status.IsUsable || !status.IsLoggedIn)
                 {
-                    responseMessage.Content = TalsaRix.Localized("Codex_cli_not_available");
+                    responseMessage.Content = Localizer.Localized("Codex_cli_not_available");
                     responseMessage.Error = true;
                     responseMessage.IsFinished = true;
                     AddMessage(requestMessage, conversation);
@@ -619,7 +619,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             // Only one approval can be pending: a newer request rejects the older one before
             // taking its place.
-            RejectPendingQueryApproval(TalsaRix.Localized("AI_Query_execution_replaced_by_newer_request"));
+            RejectPendingQueryApproval(Localizer.Localized("AI_Query_execution_replaced_by_newer_request"));
             PendingQueryApprovalRequest = request;
             PendingQueryApprovalTask = tcs;
             // The tooltip holds at most the first 500 characters plus "...", so a 1200-character
@@ -659,29 +659,29 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (!approved)
             {
-                RejectPendingQueryApproval(TalsaRix.Localized("AI_User_rejected_query_execution"));
+                RejectPendingQueryApproval(Localizer.Localized("AI_User_rejected_query_execution"));
                 return;
             }
             var request = PendingQueryApprovalRequest;
             if (request == null)
             {
-                RejectPendingQueryApproval(TalsaRix.Localized("AI_Query_execution_request_unavailable"));
+                RejectPendingQueryApproval(Localizer.Localized("AI_Query_execution_request_unavailable"));
                 return;
             }
             var parent = Window.GetWindow(this);
             if (parent == null)
             {
-                RejectPendingQueryApproval(TalsaRix.Localized("AI_Could_not_find_parent_window_for_query_approval"));
+                RejectPendingQueryApproval(Localizer.Localized("AI_Could_not_find_parent_window_for_query_approval"));
                 return;
             }
             // Safe Mode is checked again here, so a query approved in the popover can still be
             // rejected.
             if (!SafeMode.Validate(request.Query, DatabaseSv, parent, isQuery: true))
             {
-                RejectPendingQueryApproval(TalsaRix.Localized("AI_Safe_Mode_rejected_query_execution"));
+                RejectPendingQueryApproval(Localizer.Localized("AI_Safe_Mode_rejected_query_execution"));
                 return;
             }
-            CompletePendingQueryApproval(AIQueryApprovalResponse.Approve(TalsaRix.Localized("AI_Approved")));
+            CompletePendingQueryApproval(AIQueryApprovalResponse.Approve(Localizer.Localized("AI_Approved")));
         }
 
         private void RejectPendingQueryApproval(string message)
@@ -719,10 +719,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var settingsMenu = new ContextMenu();
 
-            var newChatItem = new MenuItem { Header = TalsaRix.Localized("New_Chat") };
-            var clearChatItem = new MenuItem { Header = TalsaRix.Localized("Clear_Chat") };
-            var historyItem = new MenuItem { Header = TalsaRix.Localized("History") };
-            var settingsItem = new MenuItem { Header = TalsaRix.Localized("Setting_dots") };
+            var newChatItem = new MenuItem { Header = Localizer.Localized("New_Chat") };
+            var clearChatItem = new MenuItem { Header = Localizer.Localized("Clear_Chat") };
+            var historyItem = new MenuItem { Header = Localizer.Localized("History") };
+            var settingsItem = new MenuItem { Header = Localizer.Localized("Setting_dots") };
 
             newChatItem.Click += (o, e1) =>
             {
@@ -1396,13 +1396,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     {
                         var json = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(raw);
                         if (json.TryGetProperty("message", out var topMsg) && topMsg.GetString() is { } topMsgString)
-                            Alert.ShowInMain(topMsgString, TalsaRix.Localized("Error"));
+                            Alert.ShowInMain(topMsgString, Localizer.Localized("Error"));
                         else if (json.TryGetProperty("error", out var errObj) && errObj.TryGetProperty("message", out var errMsg) && errMsg.GetString() is { } errMsgString)
-                            Alert.ShowInMain(errMsgString, TalsaRix.Localized("Error"));
+                            Alert.ShowInMain(errMsgString, Localizer.Localized("Error"));
                     }
                     catch
                     {
-                        Alert.ShowInMain(raw, TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(raw, Localizer.Localized("Error"));
                     }
                 }
                 else
@@ -1670,17 +1670,17 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             return CanonicalCodexReasoningEffort(effort) switch
             {
-                "low" => TalsaRix.Localized("Codex_reasoning_low"),
-                "medium" => TalsaRix.Localized("Codex_reasoning_medium"),
-                "high" => TalsaRix.Localized("Codex_reasoning_high"),
-                "xhigh" => TalsaRix.Localized("Codex_reasoning_xhigh"),
-                _ => string.IsNullOrWhiteSpace(fallback) ? TalsaRix.Localized("Codex_reasoning_medium") : fallback,
+                "low" => Localizer.Localized("Codex_reasoning_low"),
+                "medium" => Localizer.Localized("Codex_reasoning_medium"),
+                "high" => Localizer.Localized("Codex_reasoning_high"),
+                "xhigh" => Localizer.Localized("Codex_reasoning_xhigh"),
+                _ => string.IsNullOrWhiteSpace(fallback) ? Localizer.Localized("Codex_reasoning_medium") : fallback,
             };
         }
 
         private static string FormatCodexSpeedDisplayLabel(string label)
         {
-            return string.Format(TalsaRix.Localized("Codex_speed_format"), label);
+            return string.Format(Localizer.Localized("Codex_speed_format"), label);
         }
 
         /// <summary>
@@ -1694,12 +1694,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             return payloadTier switch
             {
-                "default" or "normal" => TalsaRix.Localized("Codex_speed_normal"),
-                "priority" or "fast" => TalsaRix.Localized("Codex_speed_fast"),
+                "default" or "normal" => Localizer.Localized("Codex_speed_normal"),
+                "priority" or "fast" => Localizer.Localized("Codex_speed_fast"),
                 _ => fallbackValue switch
                 {
-                    "normal" => TalsaRix.Localized("Codex_speed_normal"),
-                    "fast" => TalsaRix.Localized("Codex_speed_fast"),
+                    "normal" => Localizer.Localized("Codex_speed_normal"),
+                    "fast" => Localizer.Localized("Codex_speed_fast"),
                     _ => string.IsNullOrWhiteSpace(fallback) ? tierId : fallback,
                 },
             };

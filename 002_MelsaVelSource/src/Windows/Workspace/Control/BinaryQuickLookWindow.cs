@@ -35,7 +35,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             this.apply = apply;
             bytes ??= Array.Empty<byte>();
-            Title = TalsaRix.Localized("Quick_look_editor");
+            Title = Localizer.Localized("Quick_look_editor");
             Width = 520;
             Height = 360;
             ShowInTaskbar = false;
@@ -73,13 +73,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 root.Children.Add(hexText);
                 if (canEdit)
                 {
-                    var save = new Button { Content = TalsaRix.Localized("Save"), MinWidth = 72, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
+                    var save = new Button { Content = Localizer.Localized("Save"), MinWidth = 72, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
                     save.Click += (_, _) => Save();
                     buttons.Children.Add(save);
                 }
             }
 
-            var close = new Button { Content = TalsaRix.Localized(hexText != null && !hexText.IsReadOnly ? "Cancel" : "Close"), MinWidth = 72, IsCancel = true };
+            var close = new Button { Content = Localizer.Localized(hexText != null && !hexText.IsReadOnly ? "Cancel" : "Close"), MinWidth = 72, IsCancel = true };
             close.Click += (_, _) => Close();
             buttons.Children.Add(close);
             Content = root;
@@ -116,7 +116,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (!TryParseHex(hexText.Text, out byte[] edited))
             {
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_format"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_format"), Localizer.Localized("Warning"));
                 return;
             }
             DetachParent();

@@ -73,13 +73,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             };
             ContentTab.SelectionChanged += ContentTabSelectionChanged;
 
-            CloseBtn = ChromeButton("×", TalsaRix.Localized("Close"));
+            CloseBtn = ChromeButton("×", Localizer.Localized("Close"));
             CloseBtn.Click += (o, e) => OnCloseSplitView?.Invoke(this);
-            BackBtn = ChromeButton("‹", TalsaRix.Localized("Tab_back"));
+            BackBtn = ChromeButton("‹", Localizer.Localized("Tab_back"));
             BackBtn.Click += (o, e) => UndoTab();
-            ForwardBtn = ChromeButton("›", TalsaRix.Localized("Tab_forward"));
+            ForwardBtn = ChromeButton("›", Localizer.Localized("Tab_forward"));
             ForwardBtn.Click += (o, e) => RedoTab();
-            SplitViewBtn = ChromeButton("◫", TalsaRix.Localized("Split_right"));
+            SplitViewBtn = ChromeButton("◫", Localizer.Localized("Split_right"));
             SplitViewBtn.Click += (o, e) => AddPaneRight();
 
             var leftChrome = new StackPanel

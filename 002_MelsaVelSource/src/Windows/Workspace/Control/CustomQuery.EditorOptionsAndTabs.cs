@@ -193,7 +193,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             var contextMenu = new ContextMenu();
 
-            var changeFontSize = TalsaRix.SetLocalizedHeader(new MenuItem(), "Font_size");
+            var changeFontSize = Localizer.SetLocalizedHeader(new MenuItem(), "Font_size");
             {
                 // This disabled, checked entry shows the current font size above the list of
                 // choices.
@@ -214,7 +214,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 }
             }
 
-            var showInvisibleChars = TalsaRix.SetLocalizedHeader(new MenuItem
+            var showInvisibleChars = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = AppDelegate.AppSetting.ShowInvisibleCharacters,
                 IsCheckable = true
@@ -224,27 +224,27 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // invert the stored flag here, and their click handlers invert IsChecked back.
             var disableWrapLines = new MenuItem
             {
-                Header = TalsaRix.Localized("Wrap_lines_to_Editor_Width"),
+                Header = Localizer.Localized("Wrap_lines_to_Editor_Width"),
                 IsChecked = !AppDelegate.AppSetting.DisableWrapLinesToEditorWidth,
                 IsCheckable = true
             };
 
-            var highlightCurrentQuery = TalsaRix.SetLocalizedHeader(new MenuItem
+            var highlightCurrentQuery = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = !AppDelegate.AppSetting.DisableHighlightCurrentQuery,
                 IsCheckable = true,
             }, "Highlight_current_query");
 
-            var autoComplete = TalsaRix.SetLocalizedHeader(new MenuItem(), "Autocomplete_options");
+            var autoComplete = Localizer.SetLocalizedHeader(new MenuItem(), "Autocomplete_options");
 
-            var tb = TalsaRix.SetLocalizedHeader(new MenuItem
+            var tb = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = !AppDelegate.AppSetting.DisableAutocompleteForTable,
                 IsEnabled = !disableSuggestion,
                 IsCheckable = true,
             }, "Tables");
 
-            var kw = TalsaRix.SetLocalizedHeader(new MenuItem
+            var kw = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = !AppDelegate.AppSetting.DisableAutocompleteForKeyword,
                 IsEnabled = !disableSuggestion,
@@ -252,19 +252,19 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }, "Keywords");
 
             //close all suggestions
-            var closeAutoComp = TalsaRix.SetLocalizedHeader(new MenuItem
+            var closeAutoComp = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = disableSuggestion,
                 IsCheckable = true,
             }, "Disable_all_suggestions");
 
-            var uppercase = TalsaRix.SetLocalizedHeader(new MenuItem
+            var uppercase = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = !AppDelegate.AppSetting.DisableAutoUppercaseKeyword,
                 IsCheckable = true,
             }, "Auto_uppercase_keywords");
 
-            var prefixSchema = TalsaRix.SetLocalizedHeader(new MenuItem
+            var prefixSchema = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = AppDelegate.AppSetting.EnableAutoPrefixSchema,
                 IsCheckable = true,
@@ -272,25 +272,25 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             
             
             // Query Params Options
-            var queryParamsOptions = TalsaRix.SetLocalizedHeader(new MenuItem(), "Query_params_options");
-            var enableQueryParams = TalsaRix.SetLocalizedHeader(new MenuItem
+            var queryParamsOptions = Localizer.SetLocalizedHeader(new MenuItem(), "Query_params_options");
+            var enableQueryParams = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = AppDelegate.AppSetting.EnableQueryParams,
                 IsCheckable = true
             }, "Enable_query_params");
-            var changeQueryParams = TalsaRix.SetLocalizedHeader(new MenuItem(), "Change_query_params_dots");
+            var changeQueryParams = Localizer.SetLocalizedHeader(new MenuItem(), "Change_query_params_dots");
             
             // Result View Mode
-            var resultViewMode = TalsaRix.SetLocalizedHeader(new MenuItem(), "Result_view_mode");
+            var resultViewMode = Localizer.SetLocalizedHeader(new MenuItem(), "Result_view_mode");
             // The variable names are swapped relative to their labels. This item is "Split results
             // into tabs" and its handler sets DisableSplitQueryResult to false.
-            var resultAppendingMode = TalsaRix.SetLocalizedHeader(new MenuItem
+            var resultAppendingMode = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = !AppDelegate.AppSetting.DisableSplitQueryResult,
                 IsCheckable = true
             }, "Split_results_into_tabs");
 
-            var resultSplittingMode = TalsaRix.SetLocalizedHeader(new MenuItem
+            var resultSplittingMode = Localizer.SetLocalizedHeader(new MenuItem
             {
                 IsChecked = AppDelegate.AppSetting.DisableSplitQueryResult,
                 IsCheckable = true
@@ -300,7 +300,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // the stored flag instead of reading the item.
             var resultShowRowNumbers = new MenuItem
             {
-                Header = TalsaRix.Localized("Show_result_Row_Numbers"),
+                Header = Localizer.Localized("Show_result_Row_Numbers"),
                 IsChecked = !AppDelegate.AppSetting.IsDisableRowNumbersInQueryResults
             };
 
@@ -308,7 +308,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // reason as the row-numbers item.
             var resultReturnMode = new MenuItem
             {
-                Header = TalsaRix.Localized("Return_on_Error"),
+                Header = Localizer.Localized("Return_on_Error"),
                 IsChecked = AppDelegate.AppSetting.ReturnOnError
             };
         
@@ -318,13 +318,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var restoreRecentQueries = AppDelegate.AppSetting.RestoreRecentQueries;
             var autoSaveSql = new MenuItem
             {
-                Header = TalsaRix.Localized("Auto_Save_SQL_Query_Tab")
+                Header = Localizer.Localized("Auto_Save_SQL_Query_Tab")
             };
             
             //6.23.11.  Do not save the SQL query
             var doNotSaveSql = new MenuItem
             {
-                Header = TalsaRix.Localized("Do_not_save_the_SQL_query"),
+                Header = Localizer.Localized("Do_not_save_the_SQL_query"),
                 IsChecked = restoreRecentQueries == 2,
                 IsCheckable = true
             };
@@ -342,7 +342,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             //6.23.12.  Only 1st SQL query is saved
             var onlySaveFirstSql = new MenuItem
             {
-                Header = TalsaRix.Localized("Only_Save_the_First_SQL_Query_Tab"),
+                Header = Localizer.Localized("Only_Save_the_First_SQL_Query_Tab"),
                 IsChecked = restoreRecentQueries == 0,
                 IsCheckable = true
             };
@@ -358,7 +358,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             //6.23.13.  Save all SQL Query tabs
             var saveAllSql = new MenuItem
             {
-                Header = TalsaRix.Localized("Save_all_SQL_Query_Tabs"),
+                Header = Localizer.Localized("Save_all_SQL_Query_Tabs"),
                 IsChecked = restoreRecentQueries == 1,
                 IsCheckable = true
             };
@@ -627,7 +627,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             catch (Exception ex)
             {
-                Alert.Show(ex.Message, TalsaRix.Localized("Error"));
+                Alert.Show(ex.Message, Localizer.Localized("Error"));
             }
         }
 
@@ -641,25 +641,25 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var menuItemWidth = 330d;
 
             //copy
-            var copy = TalsaRix.SetLocalizedHeader(new MenuItem
+            var copy = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl C",
             }, "Copy");
             //paste
-            var paste = TalsaRix.SetLocalizedHeader(new MenuItem
+            var paste = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl V"
             }, "Paste");
             //undo
-            var undo = TalsaRix.SetLocalizedHeader(new MenuItem
+            var undo = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl Z"
             }, "Undo");
             //redo
-            var redo = TalsaRix.SetLocalizedHeader(
+            var redo = Localizer.SetLocalizedHeader(
                 new MenuItem
                 {
                     Width = menuItemWidth,
@@ -667,7 +667,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 },
                 "Redo");
             //toggle comment
-            var toggleComment = TalsaRix.SetLocalizedHeader(new MenuItem
+            var toggleComment = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = KeymapService.InputGestureText("sqlEditor.toggleLineComment")
@@ -680,47 +680,47 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 Header = "Toggle Block Comment"
             };
             //beautify
-            var beautify = TalsaRix.SetLocalizedHeader(new MenuItem
+            var beautify = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl I"
             }, "Beautify_string");
             //uglify
-            var uglify = TalsaRix.SetLocalizedHeader(new MenuItem
+            var uglify = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl Shift I"
             }, "Uglify");
 
             //add to queries
-            var addToQueries = TalsaRix.SetLocalizedHeader(new MenuItem
+            var addToQueries = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth
             }, "Add_to_queries_dots");
 
             //shift left
-            var shiftLeftTab = TalsaRix.SetLocalizedHeader(new MenuItem
+            var shiftLeftTab = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth
             }, "Shift_left");
             //shift right
-            var shiftRightTab = TalsaRix.SetLocalizedHeader(new MenuItem
+            var shiftRightTab = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth
             }, "Shift_right");
             //split pane right
-            var openSplitRightTab = TalsaRix.SetLocalizedHeader(new MenuItem
+            var openSplitRightTab = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl Shift D"
             }, "Split_pane_Right");
             //split pane down
-            var openSplitDownTab = TalsaRix.SetLocalizedHeader(new MenuItem
+            var openSplitDownTab = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth
             }, "Split_pane_Down");
             //close pane
-            var closeTab = TalsaRix.SetLocalizedHeader(new MenuItem
+            var closeTab = Localizer.SetLocalizedHeader(new MenuItem
             {
                 Width = menuItemWidth,
                 InputGestureText = "Ctrl W"
@@ -834,7 +834,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (ContentLoadPercent.HasValue)
                 {
                     CaretPostionTb.Text = string.Format(
-                        TalsaRix.Localized("Loading_percent_dots"),
+                        Localizer.Localized("Loading_percent_dots"),
                         ContentLoadPercent.Value);
                     return;
                 }

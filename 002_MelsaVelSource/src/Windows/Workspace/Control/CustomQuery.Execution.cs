@@ -237,7 +237,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             catch (Exception ex)
             {
                 AppDelegate.Logger("Beautify error: " + ex.Message);
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
             }
         }
 
@@ -765,7 +765,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 if (queryName != null) {
                     // Empty
                     if (string.IsNullOrEmpty(queryName)) {
-                        Alert.ShowInMain(TalsaRix.Localized("Name_cant_be_empty"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("Name_cant_be_empty"), Localizer.Localized("Error"));
                         return;
                     }
 
@@ -795,7 +795,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                         OpenQueryInNewTabEvent?.Invoke(openQueryInNewTabEventArgs, null);
                     }
                 } else {
-                    Alert.ShowInMain(TalsaRix.Localized("Invalid_url"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Invalid_url"), Localizer.Localized("Error"));
                 }
             }
         }

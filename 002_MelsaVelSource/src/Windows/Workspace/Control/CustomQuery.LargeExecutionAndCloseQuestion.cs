@@ -78,7 +78,7 @@ public partial class CustomQuery : UserControl
 		// each other and not with another run's.
 		object memoryLease = new object();
 		LargeDocumentMemoryReclaimer.SetLargeDocumentActive(memoryLease, isActive: true);
-		string status = TalsaRix.Localized("Preparing_document_dots");
+		string status = Localizer.Localized("Preparing_document_dots");
 		LargeExecutionInput input;
 		bool isCurrent;
 		try
@@ -102,7 +102,7 @@ public partial class CustomQuery : UserControl
 			{
 				// This one message is a locale key and is localized; any other exception text is
 				// shown as is.
-				Alert.ShowInMain(e.Message == "Run_all_content_too_large_for_single_batch" ? TalsaRix.Localized(e.Message) : e.Message, TalsaRix.Localized("Error"), new AlertOption(Window.GetWindow(this)));
+				Alert.ShowInMain(e.Message == "Run_all_content_too_large_for_single_batch" ? Localizer.Localized(e.Message) : e.Message, Localizer.Localized("Error"), new AlertOption(Window.GetWindow(this)));
 			}
 			return;
 		}
@@ -134,7 +134,7 @@ public partial class CustomQuery : UserControl
 		}
 		if (input.ErrorKey != null)
 		{
-			Alert.ShowInMain(TalsaRix.Localized(input.ErrorKey), TalsaRix.Localized("Error"), new AlertOption(Window.GetWindow(this)));
+			Alert.ShowInMain(Localizer.Localized(input.ErrorKey), Localizer.Localized("Error"), new AlertOption(Window.GetWindow(this)));
 			largeEditor.Focus();
 		}
 		else if (!EnsureConnectedForLargeExecution() || !ApplyLargeVariables(input) || (input.Mode == LargeExecutionInputMode.Whole && string.IsNullOrWhiteSpace(input.WholeText)) || (input.Mode != LargeExecutionInputMode.Whole && input.Statements.All(statement => string.IsNullOrWhiteSpace(statement.Text))))
@@ -361,7 +361,7 @@ public partial class CustomQuery : UserControl
 				{
 					if (connection.SafeMode == 2)
 					{
-						Alert.ShowInMain(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"), new AlertOption(window));
+						Alert.ShowInMain(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"), new AlertOption(window));
 					}
 					return false;
 				}
@@ -370,7 +370,7 @@ public partial class CustomQuery : UserControl
 			return false;
 		}
 		default:
-			Alert.ShowInMain(TalsaRix.Localized("Invalid_safe_mode"), TalsaRix.Localized("Error"), new AlertOption(window));
+			Alert.ShowInMain(Localizer.Localized("Invalid_safe_mode"), Localizer.Localized("Error"), new AlertOption(window));
 			return false;
 		}
 	}
@@ -715,7 +715,7 @@ public partial class CustomQuery : UserControl
 		savedQueryCloseQuestionsOpen++;
 		try
 		{
-			messageBoxResult = Alert.Show(string.Format(TalsaRix.Localized("Saved_query_changed_on_disk_on_close"), Path.GetFileNameWithoutExtension(query.FilePath)) + "\n\n" + TalsaRix.Localized("Saved_query_changed_on_disk_on_close_detail"), TalsaRix.Localized("Unsaved_changes"), new AlertOption(Window.GetWindow(this), null, MessageBoxButton.YesNoCancel, TalsaRix.Localized("Cancel"), 0.0, TalsaRix.Localized("Override"), 130.0, TalsaRix.Localized("Discard_and_Close"), 190.0, new Thickness(0.0, 0.0, 145.0, 0.0), null, true, false, 600.0, true));
+			messageBoxResult = Alert.Show(string.Format(Localizer.Localized("Saved_query_changed_on_disk_on_close"), Path.GetFileNameWithoutExtension(query.FilePath)) + "\n\n" + Localizer.Localized("Saved_query_changed_on_disk_on_close_detail"), Localizer.Localized("Unsaved_changes"), new AlertOption(Window.GetWindow(this), null, MessageBoxButton.YesNoCancel, Localizer.Localized("Cancel"), 0.0, Localizer.Localized("Override"), 130.0, Localizer.Localized("Discard_and_Close"), 190.0, new Thickness(0.0, 0.0, 145.0, 0.0), null, true, false, 600.0, true));
 		}
 		finally
 		{

@@ -96,7 +96,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 {
                     Alert.ShowInMain(
                         CloudFiles.DescribeReadError(path, exception),
-                        TalsaRix.Localized("Error"));
+                        Localizer.Localized("Error"));
                 }
             }
             finally
@@ -439,7 +439,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 {
                     Alert.ShowInMain(
                         exception.Message,
-                        TalsaRix.Localized("Error"));
+                        Localizer.Localized("Error"));
                 }
             }));
         }

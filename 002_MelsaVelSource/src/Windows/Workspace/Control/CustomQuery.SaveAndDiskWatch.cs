@@ -217,7 +217,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             AppDelegate.Logger("Save SQL file error: " + ex.Message);
             if (!requestedByClose)
             {
-                Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
             }
         }
 
@@ -234,13 +234,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // task resolves; otherwise a doomed Save As can complete after the app already closed.
             MessageBoxResult result = Alert.Show(
                 LastSaveError ?? "",
-                TalsaRix.Localized("Error"),
+                Localizer.Localized("Error"),
                 new AlertOption(
                     owner: Window.GetWindow(this),
                     buttonType: MessageBoxButton.YesNoCancel,
-                    okTitle: TalsaRix.Localized("Ok"),
-                    noTitle: TalsaRix.Localized("Close_file"),
-                    cancelTitle: TalsaRix.Localized("Save_as_dots"),
+                    okTitle: Localizer.Localized("Ok"),
+                    noTitle: Localizer.Localized("Close_file"),
+                    cancelTitle: Localizer.Localized("Save_as_dots"),
                     alertWidth: 500));
             switch (result)
             {
@@ -786,16 +786,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             try
             {
                 result = Alert.Show(
-                string.Format(TalsaRix.Localized("File_changed_on_disk_options"), System.IO.Path.GetFileName(current.FilePath)),
-                TalsaRix.Localized("Warning"),
+                string.Format(Localizer.Localized("File_changed_on_disk_options"), System.IO.Path.GetFileName(current.FilePath)),
+                Localizer.Localized("Warning"),
                 new AlertOption(
                 Window.GetWindow(this),
                 null,
                 MessageBoxButton.YesNoCancel,
-                TalsaRix.Localized("Load_from_disk"),
+                Localizer.Localized("Load_from_disk"),
                 150,
-                okTitle: TalsaRix.Localized("Ignore"),
-                noTitle: TalsaRix.Localized("Override"),
+                okTitle: Localizer.Localized("Ignore"),
+                noTitle: Localizer.Localized("Override"),
                 alertWidth: 580));
             }
             finally
@@ -1008,7 +1008,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 Alert.ShowInMain(
                     MelsaVel.Source.Service.CloudFiles.DescribeReadError(path, ex),
-                    TalsaRix.Localized("Error"));
+                    Localizer.Localized("Error"));
             }
         }
 

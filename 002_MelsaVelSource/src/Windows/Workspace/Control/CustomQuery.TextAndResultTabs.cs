@@ -544,12 +544,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         void ShowHeaderContextMenu(TabItem item)
         {
             var contextMenu = new System.Windows.Controls.ContextMenu();
-            var closeTab = TalsaRix.SetLocalizedHeader(new MenuItem(), "Close_tab");
-            var closeOthers = TalsaRix.SetLocalizedHeader(new MenuItem(), "Close_other_tabs");
-            var closeRight = TalsaRix.SetLocalizedHeader(new MenuItem(), "Close_tabs_to_the_right");
-            var closeAll = TalsaRix.SetLocalizedHeader(new MenuItem(), "Close_all_Tabs");
-            var rename = TalsaRix.SetLocalizedHeader(new MenuItem(), "Rename_tab");
-            var pinTab = TalsaRix.SetLocalizedHeader(new MenuItem(), "Pin_tab");
+            var closeTab = Localizer.SetLocalizedHeader(new MenuItem(), "Close_tab");
+            var closeOthers = Localizer.SetLocalizedHeader(new MenuItem(), "Close_other_tabs");
+            var closeRight = Localizer.SetLocalizedHeader(new MenuItem(), "Close_tabs_to_the_right");
+            var closeAll = Localizer.SetLocalizedHeader(new MenuItem(), "Close_all_Tabs");
+            var rename = Localizer.SetLocalizedHeader(new MenuItem(), "Rename_tab");
+            var pinTab = Localizer.SetLocalizedHeader(new MenuItem(), "Pin_tab");
 
             closeTab.Click += HeaderContextMenuCloseTab;
             closeOthers.Click += HeaderContextMenuCloseOthers;
@@ -685,7 +685,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (menuItem.CommandParameter is ResultTabItem tabItem)
                 {
-                    SimpleInputWindow popup = new SimpleInputWindow(TalsaRix.Localized("Rename"), "")
+                    SimpleInputWindow popup = new SimpleInputWindow(Localizer.Localized("Rename"), "")
                     {
                         Owner = Window.GetWindow(this)
                     };
@@ -731,21 +731,21 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var contextMenu = new System.Windows.Controls.ContextMenu();
 
-            var uglify = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Shift I" }, "Uglify");
+            var uglify = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Shift I" }, "Uglify");
             contextMenu.Items.Add(uglify);
             uglify.Click += UglifyQuery;
 
             contextMenu.Items.Add(new System.Windows.Controls.Separator());
 
-            var indentMenu = TalsaRix.SetLocalizedHeader(new MenuItem(), "Indent_with");
-            var indentWidthMenu = TalsaRix.SetLocalizedHeader(new MenuItem(), "Indent_width");
-            var indentStyleMenu = TalsaRix.SetLocalizedHeader(new MenuItem(), "Indent_type");
+            var indentMenu = Localizer.SetLocalizedHeader(new MenuItem(), "Indent_with");
+            var indentWidthMenu = Localizer.SetLocalizedHeader(new MenuItem(), "Indent_width");
+            var indentStyleMenu = Localizer.SetLocalizedHeader(new MenuItem(), "Indent_type");
             var settings = AppDelegate.AppSetting;
 
-            AddIndentChoice(indentMenu, TalsaRix.Localized("Indent_tab"),
+            AddIndentChoice(indentMenu, Localizer.Localized("Indent_tab"),
                 settings.IndentType != 1,
                 () => settings.IndentType = 0);
-            AddIndentChoice(indentMenu, TalsaRix.Localized("Indent_spaces"),
+            AddIndentChoice(indentMenu, Localizer.Localized("Indent_spaces"),
                 settings.IndentType == 1,
                 () => settings.IndentType = 1);
 
@@ -756,13 +756,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     () => settings.TabWidthSpaces = width);
             }
 
-            AddIndentChoice(indentStyleMenu, TalsaRix.Localized("Indent_standard"),
+            AddIndentChoice(indentStyleMenu, Localizer.Localized("Indent_standard"),
                 settings.GetEditorIndentStyle() == "standard",
                 () => settings.IndentStyle = "standard");
-            AddIndentChoice(indentStyleMenu, TalsaRix.Localized("Indent_tabular_left"),
+            AddIndentChoice(indentStyleMenu, Localizer.Localized("Indent_tabular_left"),
                 settings.GetEditorIndentStyle() == "tabularLeft",
                 () => settings.IndentStyle = "tabularLeft");
-            AddIndentChoice(indentStyleMenu, TalsaRix.Localized("Indent_tabular_right"),
+            AddIndentChoice(indentStyleMenu, Localizer.Localized("Indent_tabular_right"),
                 settings.GetEditorIndentStyle() == "tabularRight",
                 () => settings.IndentStyle = "tabularRight");
 
@@ -805,30 +805,30 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         private void ExecuteMenuButtonClicked(object sender, RoutedEventArgs e)
         {
-            var runAll = TalsaRix.SetLocalizedHeader(
+            var runAll = Localizer.SetLocalizedHeader(
                 new MenuItem
                 {
                     InputGestureText = KeymapService.InputGestureText("sqlEditor.runAllQueries")
                 },
                 "Run_all");
 
-            var runCurrent = TalsaRix.SetLocalizedHeader(
+            var runCurrent = Localizer.SetLocalizedHeader(
                 new MenuItem
                 {
                     InputGestureText = KeymapService.InputGestureText("sqlEditor.runCurrentQuery")
                 },
                 "Run_current");
 
-            var addFav = TalsaRix.SetLocalizedHeader(new MenuItem(), "Add_to_queries");
-            var saveSql = TalsaRix.SetLocalizedHeader(
+            var addFav = Localizer.SetLocalizedHeader(new MenuItem(), "Add_to_queries");
+            var saveSql = Localizer.SetLocalizedHeader(
                 new MenuItem { InputGestureText = "Ctrl Shift S" }, "Save_sql_as_dots");
-            var defaultExe = TalsaRix.SetLocalizedHeader(new MenuItem(), "Default");
+            var defaultExe = Localizer.SetLocalizedHeader(new MenuItem(), "Default");
             // The CommandParameter holds the execute mode for ChangeExecuteMode: 1 runs all
             // queries, 0 runs the current one.
-            var allExecute = TalsaRix.SetLocalizedHeader(
+            var allExecute = Localizer.SetLocalizedHeader(
                 new MenuItem { CommandParameter = 1, IsChecked = AppDelegate.AppSetting.DefaultExecuteMode == 1 },
                 "Run_all");
-            var currentExecute = TalsaRix.SetLocalizedHeader(
+            var currentExecute = Localizer.SetLocalizedHeader(
                 new MenuItem { CommandParameter = 0, IsChecked = AppDelegate.AppSetting.DefaultExecuteMode == 0 },
                 "Run_current");
 

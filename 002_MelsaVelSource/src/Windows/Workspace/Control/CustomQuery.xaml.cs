@@ -185,16 +185,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // selected.
             var rowslimitData = new List<object>()
             {
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 0}, "No_limit"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 0}, "No_limit"),
                 new Separator(),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 100 }, "100_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 500 }, "500_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 1000 }, "1000_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 5000 }, "5000_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 10000 }, "10000_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 50000 }, "50000_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 100000 }, "100000_rows"),
-                TalsaRix.SetLocalizedContent(new ComboBoxItem { DataContext = 500000 }, "500000_rows")
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 100 }, "100_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 500 }, "500_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 1000 }, "1000_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 5000 }, "5000_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 10000 }, "10000_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 50000 }, "50000_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 100000 }, "100000_rows"),
+                Localizer.SetLocalizedContent(new ComboBoxItem { DataContext = 500000 }, "500000_rows")
 
                 };
 
@@ -734,7 +734,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return false;
 
             var fileDialog = new SaveFileDialog();
-            fileDialog.FileName = TalsaRix.Localized("Untitled");
+            fileDialog.FileName = Localizer.Localized("Untitled");
             fileDialog.Filter = "SQL files (*.sql)|*.sql|Txt files (*.txt)|*.txt";
 
             if (fileDialog.ShowDialog() != true || string.IsNullOrWhiteSpace(fileDialog.FileName))

@@ -328,7 +328,7 @@ public partial class DatabaseSearchController : UserControl, INotifyPropertyChan
                     SearchStatus.ToolTip = SearchErrors.Count == 0 ? null : string.Join("\n", SearchErrors);
                     if (SearchErrors.Count > 0)
                     {
-                        Alert.ShowInMain(string.Join("\n", SearchErrors), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(string.Join("\n", SearchErrors), Localizer.Localized("Error"));
                     }
                     SearchBtn.Content = "Start Search";
                     SearchBtn.IsEnabled = true;

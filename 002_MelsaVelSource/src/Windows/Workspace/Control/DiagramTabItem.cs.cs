@@ -95,11 +95,11 @@ public class DiagramTabItem : TabItemBase
         // A null database means the service is still loading.
         if (Diagram.DatabaseSv.database == null)
         {
-            this.Description = TalsaRix.Localized("Loading_dots");
+            this.Description = Localizer.Localized("Loading_dots");
         }
         else
         {
-            this.Description = string.Format(TalsaRix.Localized("Tooltip_workspace_tab_header"), Diagram.DatabaseSv.database.Version, Conn.Name, Diagram.DatabaseSv.DatabaseName);
+            this.Description = string.Format(Localizer.Localized("Tooltip_workspace_tab_header"), Diagram.DatabaseSv.database.Version, Conn.Name, Diagram.DatabaseSv.DatabaseName);
         }
         OnPropertyChanged("Description");
     }

@@ -182,7 +182,7 @@ public partial class EditorController : UserControl
 
     private static void ShowClipboardOperationLimit()
     {
-        ToastInAppService.Shared.ShowToast(TalsaRix.Localized("Large_file"), TalsaRix.Localized("File_too_large_for_operation"), NotificationState.Warning, null);
+        ToastInAppService.Shared.ShowToast(Localizer.Localized("Large_file"), Localizer.Localized("File_too_large_for_operation"), NotificationState.Warning, null);
     }
 
     internal async Task<TPEditorRange?> GetCurrentQueryRangeAsync(Models.SQLDriver? driver)
@@ -207,7 +207,7 @@ public partial class EditorController : UserControl
         // A temporary lease keeps the reclaimer in large-document mode for the whole scan. The
         // finally block always releases it, whether the scan completes, is cancelled or fails.
         LargeDocumentMemoryReclaimer.SetLargeDocumentActive(memoryLease, true, allowsLowMemoryDecommit: false, estimatedBytes: 0);
-        string status = TalsaRix.Localized("Preparing_document_dots");
+        string status = Localizer.Localized("Preparing_document_dots");
         long progressGeneration = BeginLargeOperationProgress(status);
         try
         {

@@ -407,7 +407,7 @@ public class FavoriteTreeView : TreeView
         {
             if (!favoriteSection.IsEditable)
             {
-                Alert.ShowInMain(TalsaRix.Localized("You_cannot_edit_this_group"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("You_cannot_edit_this_group"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -467,7 +467,7 @@ public class FavoriteTreeView : TreeView
                 string fileName = simpleInputWindow.ValueTextBox.Text;
                 if (String.IsNullOrEmpty(fileName))
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Name_cant_be_empty"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Name_cant_be_empty"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -477,7 +477,7 @@ public class FavoriteTreeView : TreeView
                 // Existing files are never overwritten; the user is told instead.
                 if (File.Exists(queryPath))
                 {
-                    Alert.ShowInMain(String.Format(TalsaRix.Localized("Query_name_exists_create"), fileName), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(String.Format(Localizer.Localized("Query_name_exists_create"), fileName), Localizer.Localized("Error"));
                     return;
                 }
                 bool queryCreated = false;
@@ -508,7 +508,7 @@ public class FavoriteTreeView : TreeView
             }
             else
             {
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_url"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_url"), Localizer.Localized("Error"));
             }
         }
 
@@ -521,7 +521,7 @@ public class FavoriteTreeView : TreeView
         {
             if (!section.IsEditable)
             {
-                Alert.ShowInMain(TalsaRix.Localized("You_cannot_delete_this_group"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("You_cannot_delete_this_group"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -532,7 +532,7 @@ public class FavoriteTreeView : TreeView
 
                 // The dialog reports its choice as the localized button text, so the comparison
                 // must use the same localization keys.
-                if (alert.Result == TalsaRix.Localized("Delete"))
+                if (alert.Result == Localizer.Localized("Delete"))
                 {
                     //Delete from Setting.JSON
                     AppDelegate.AppSetting.Favorites.RemoveAll(o =>
@@ -553,7 +553,7 @@ public class FavoriteTreeView : TreeView
                     // Delete from disk
                     HistoryService.DelFavoriteGroup(section);
                 }
-                else if (alert.Result == TalsaRix.Localized("Remove_references"))
+                else if (alert.Result == Localizer.Localized("Remove_references"))
                 {
                     //Delete from Setting.JSON
                     AppDelegate.AppSetting.Favorites.RemoveAll(o =>

@@ -382,7 +382,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             }
             var items = FilterPickerMatching.Rank(ItemTitles, text, DetailProvider);
             if (items.Count == 0) {
-                return new List<FilterPickerRow> { FilterPickerRow.Note(TalsaRix.Localized("Jump_no_results")) };
+                return new List<FilterPickerRow> { FilterPickerRow.Note(Localizer.Localized("Jump_no_results")) };
             }
 
             // A typed value that is itself an item ranks by its score; raising it to the top makes

@@ -199,7 +199,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         private bool _isTabbed = AppDelegate.AppSetting.WorkspaceTabMode == (int)WorkspaceTabMode.NativeTab;
         private string WarningMessage()
         {
-            return string.Format(TalsaRix.Localized("Comment_melsavel_does_not_support_editing_funtion_at_moment"),
+            return string.Format(Localizer.Localized("Comment_melsavel_does_not_support_editing_funtion_at_moment"),
                 DatabaseSv.connection.Driver().ToString());
         }
         

@@ -416,7 +416,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var searching = search is {IsFinished: false};
             if (count == 0)
             {
-                bar.CountText.Text = searching ? string.Empty : TalsaRix.Localized("Jump_no_results");
+                bar.CountText.Text = searching ? string.Empty : Localizer.Localized("Jump_no_results");
                 return;
             }
             // While the search still runs, the total ends in an ellipsis because it can still
@@ -436,15 +436,15 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 }
                 position++;
             }
-            bar.CountText.Text = current >= 0 ? string.Format(TalsaRix.Localized("Jump_count"), Number(current + 1), total) : total;
+            bar.CountText.Text = current >= 0 ? string.Format(Localizer.Localized("Jump_count"), Number(current + 1), total) : total;
         }
 
         private void UpdateReplaceAllTitle()
         {
-            var title = TalsaRix.Localized("Replace_all");
+            var title = Localizer.Localized("Replace_all");
             // The cell count appears only once the search has finished, when it is final.
             if (search is {IsFinished: true, ReplaceableCellCount: > 0})
-                title = string.Format(TalsaRix.Localized("Jump_replace_all_count"), Number(search.ReplaceableCellCount));
+                title = string.Format(Localizer.Localized("Jump_replace_all_count"), Number(search.ReplaceableCellCount));
             // The content is set only when the title changed, since progress rebuilds call this
             // often.
             if (!Equals(bar.ReplaceAllButton.Content, title))
@@ -551,7 +551,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             string TypeDetail((int? GridColumn, ColumnInterface Column) candidate)
             {
                 if (candidate.GridColumn == null)
-                    return TalsaRix.Localized("Jump_hidden");
+                    return Localizer.Localized("Jump_hidden");
                 var type = DataTypeHelper.GetName(candidate.Column);
                 var key = (candidate.Column.Name ?? string.Empty).ToLowerInvariant();
                 if (nameCounts[key] > 1)
@@ -621,7 +621,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             if (columnMatches.Count > 0)
             {
-                items.Add(GridJumpItem.Header(string.Format(TalsaRix.Localized("Jump_columns_count"), Number(columnMatches.Count))));
+                items.Add(GridJumpItem.Header(string.Format(Localizer.Localized("Jump_columns_count"), Number(columnMatches.Count))));
                 items.AddRange(columnMatches.Select(GridJumpItem.ForColumn));
             }
 
@@ -636,15 +636,15 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 {
                     var matched = Number(search.MatchedRowCount);
                     if (search.IsFinished && search.Matches.Count == 0)
-                        title = TalsaRix.Localized("Jump_rows");
+                        title = Localizer.Localized("Jump_rows");
                     else if (search.IsFinished)
-                        title = string.Format(TalsaRix.Localized("Jump_rows_loaded"), matched, table);
+                        title = string.Format(Localizer.Localized("Jump_rows_loaded"), matched, table);
                     else
-                        title = string.Format(TalsaRix.Localized("Jump_rows_so_far"), matched);
+                        title = string.Format(Localizer.Localized("Jump_rows_so_far"), matched);
                 }
                 else
                 {
-                    title = TalsaRix.Localized("Jump_rows");
+                    title = Localizer.Localized("Jump_rows");
                 }
                 // When the search finished with no rows, the header is dropped, so the "no
                 // matching" note below can take its place.
@@ -662,9 +662,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (items.Count == 0 && currentQuery is {Text.Length: > 0})
             {
                 if (currentQuery.IsInvalidExpression)
-                    items.Add(GridJumpItem.Note(TalsaRix.Localized("Jump_invalid_regex")));
+                    items.Add(GridJumpItem.Note(Localizer.Localized("Jump_invalid_regex")));
                 else if (search is not {IsFinished: false})
-                    items.Add(GridJumpItem.Note(TalsaRix.Localized("Jump_no_matching")));
+                    items.Add(GridJumpItem.Note(Localizer.Localized("Jump_no_matching")));
             }
             // The replace report always leads the list, above any header.
             if (replaceNote != null)
@@ -681,7 +681,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             this.items = items;
             // The lead column is as wide as the label for the highest row number, plus 4 and at
             // least 50. An empty grid measures row 1.
-            leadWidth = Math.Max(50, Math.Ceiling(LeadTextWidth(string.Format(TalsaRix.Localized("Jump_row"), Math.Max(grid.ResRows.Count, 1)))) + 4);
+            leadWidth = Math.Max(50, Math.Ceiling(LeadTextWidth(string.Format(Localizer.Localized("Jump_row"), Math.Max(grid.ResRows.Count, 1)))) + 4);
             // The detail gets the same share of the bar's width for every row, whatever it holds.
             var detailMaxWidth = Math.Max(40, (Math.Max(MinWidth, Math.Min(Width, grid.ActualWidth - 24)) - 12) / 3);
             listItems = items.Select(item => MakeListItem(item, detailMaxWidth)).ToList();
@@ -792,7 +792,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     // five cells show "+3".
                     var hidden = match.Cells.Count - 2;
                     listItem = new GridJumpListItem(item, GridJumpListItemStyle.Item, null,
-                        string.Format(TalsaRix.Localized("Jump_row"), match.Row + 1),
+                        string.Format(Localizer.Localized("Jump_row"), match.Row + 1),
                         parts,
                         hidden > 0 ? "+" + hidden : null);
                     break;
@@ -810,21 +810,21 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var index = (target.Index + 1).ToString(CultureInfo.InvariantCulture);
                     if (target.TableNumber is {} table)
                         return new GridJumpListItem(item, GridJumpListItemStyle.Item, GridJumpSymbols.GoToRow, null,
-                            new[] {Plain(string.Format(TalsaRix.Localized("Jump_go_to_row_on_this_page"), index))},
-                            string.Format(TalsaRix.Localized("Jump_row_of_the_table"), table.ToString(CultureInfo.InvariantCulture)));
+                            new[] {Plain(string.Format(Localizer.Localized("Jump_go_to_row_on_this_page"), index))},
+                            string.Format(Localizer.Localized("Jump_row_of_the_table"), table.ToString(CultureInfo.InvariantCulture)));
                     return new GridJumpListItem(item, GridJumpListItemStyle.Item, GridJumpSymbols.GoToRow, null,
-                        new[] {Plain(string.Format(TalsaRix.Localized("Jump_go_to_row"), index))},
+                        new[] {Plain(string.Format(Localizer.Localized("Jump_go_to_row"), index))},
                         null);
                 case GridJumpRowTargetKind.TableRow:
                     return new GridJumpListItem(item, GridJumpListItemStyle.Item, GridJumpSymbols.TableRow, null,
-                        new[] {Plain(string.Format(TalsaRix.Localized("Jump_go_to_row_of_the_table"), target.Number.ToString(CultureInfo.InvariantCulture)))},
+                        new[] {Plain(string.Format(Localizer.Localized("Jump_go_to_row_of_the_table"), target.Number.ToString(CultureInfo.InvariantCulture)))},
                         target.PageIndex is {}
-                            ? TalsaRix.Localized("Jump_this_page")
-                            : string.Format(TalsaRix.Localized("Jump_page"), target.Page.ToString(CultureInfo.InvariantCulture)));
+                            ? Localizer.Localized("Jump_this_page")
+                            : string.Format(Localizer.Localized("Jump_page"), target.Page.ToString(CultureInfo.InvariantCulture)));
                 default:
                     var key = target.IsTable ? "Jump_table_has_rows" : "Jump_only_rows_loaded";
                     return new GridJumpListItem(item, GridJumpListItemStyle.Note, null, null,
-                        new[] {new GridJumpTitlePart(string.Format(TalsaRix.Localized(key), Number(target.Count)), Array.Empty<QuerySearchRange>(), true)},
+                        new[] {new GridJumpTitlePart(string.Format(Localizer.Localized(key), Number(target.Count)), Array.Empty<QuerySearchRange>(), true)},
                         null);
             }
         }
@@ -1155,7 +1155,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (outcome.Changed > 0)
             {
                 if (afterRow == null)
-                    replaceNote = string.Format(TalsaRix.Localized("Jump_replaced_cells"), Number(outcome.Changed));
+                    replaceNote = string.Format(Localizer.Localized("Jump_replaced_cells"), Number(outcome.Changed));
                 rowAfterReplace = afterRow;
                 // After a replace all the list starts again from its top. A single replacement
                 // moves on to the next match instead.
@@ -1163,7 +1163,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             else if (outcome.Error is {} error)
             {
-                Alert.ShowInMain(error, TalsaRix.Localized("Replace"));
+                Alert.ShowInMain(error, Localizer.Localized("Replace"));
             }
             else
             {

@@ -329,9 +329,9 @@ public partial class ItemController : System.Windows.Controls.UserControl
         try
         {
         ItemListTree.DeselectAllItems();
-        ItemListTree.Tables.Name = TalsaRix.Localized("Tables");
-        ItemListTree.Functions.Name = TalsaRix.Localized("Functions");
-        ItemListTree.Sequences.Name = TalsaRix.Localized("Sequences");
+        ItemListTree.Tables.Name = Localizer.Localized("Tables");
+        ItemListTree.Functions.Name = Localizer.Localized("Functions");
+        ItemListTree.Sequences.Name = Localizer.Localized("Sequences");
         ItemListTree.ItemsSource = null;
         ItemListTree.Tables.Members.Clear();
         ItemListTree.Functions.Members.Clear();
@@ -556,7 +556,7 @@ public partial class ItemController : System.Windows.Controls.UserControl
         }
 
         string content;
-        SimpleInputWindow inputWindow = new SimpleInputWindow(TalsaRix.Localized("New_schema"), "", "")
+        SimpleInputWindow inputWindow = new SimpleInputWindow(Localizer.Localized("New_schema"), "", "")
             { Owner = Window.GetWindow(this) };
         if (inputWindow.ShowInputDialog())
         {
@@ -585,12 +585,12 @@ public partial class ItemController : System.Windows.Controls.UserControl
                 else
                 {
                     // A null response shows an empty message under the error title.
-                    Alert.ShowInMain(res?.Message ?? "", TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(res?.Message ?? "", Localizer.Localized("Error"));
                 }
             }
             else
             {
-                Alert.ShowInMain(TalsaRix.Localized("Please_enter_another_name"), TalsaRix.Localized("Invalid_name"));
+                Alert.ShowInMain(Localizer.Localized("Please_enter_another_name"), Localizer.Localized("Invalid_name"));
             }
         }
     }
@@ -617,8 +617,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
         DatabaseSv.connection.Save();
         if (DatabaseSv.HasFunctionSection())
         {
-            Alert.ShowInMain(TalsaRix.Localized("Press_control_r_to_reload"),
-                TalsaRix.Localized("Info"));
+            Alert.ShowInMain(Localizer.Localized("Press_control_r_to_reload"),
+                Localizer.Localized("Info"));
         }
         else
         {
@@ -709,8 +709,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
 
         if (DatabaseSv.HasSequenceSection())
         {
-            Alert.ShowInMain(TalsaRix.Localized("Press_Ctrl_R_to_reload_workspace"),
-                TalsaRix.Localized("Info"));
+            Alert.ShowInMain(Localizer.Localized("Press_Ctrl_R_to_reload_workspace"),
+                Localizer.Localized("Info"));
         }
         else
         {
@@ -726,8 +726,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
             // a refresh.
             DatabaseSv.connection.ShowSystemSchemas = menuItem.IsChecked == true ? 1 : 0;
             DatabaseSv.connection.Save();
-            Alert.Show(TalsaRix.Localized("Press_Ctrl_R_to_refresh_the_schema_list"),
-                TalsaRix.Localized("Info"), new AlertOption(Window.GetWindow(this), closeDelayAfter: 500));
+            Alert.Show(Localizer.Localized("Press_Ctrl_R_to_refresh_the_schema_list"),
+                Localizer.Localized("Info"), new AlertOption(Window.GetWindow(this), closeDelayAfter: 500));
         }
     }
 
@@ -740,19 +740,19 @@ public partial class ItemController : System.Windows.Controls.UserControl
     private void NewMenuButtonClicked(object sender, RoutedEventArgs e)
     {
         ContextMenu contextMenu = new ContextMenu();
-        MenuItem menuNewTable = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_table");
-        MenuItem menuNewView = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_view");
-        MenuItem menuNewMaterializedView = TalsaRix.SetLocalizedHeader(new MenuItem()
+        MenuItem menuNewTable = Localizer.SetLocalizedHeader(new MenuItem(), "New_table");
+        MenuItem menuNewView = Localizer.SetLocalizedHeader(new MenuItem(), "New_view");
+        MenuItem menuNewMaterializedView = Localizer.SetLocalizedHeader(new MenuItem()
         {
             Visibility = DatabaseSv.database?.Driver() == SQLDriver.PostgreSQL
                 ? Visibility.Visible
                 : Visibility.Collapsed
         }, "New_materialized_view");
-        MenuItem menuNewFunction = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_funtion_procedure");
-        MenuItem menuNewSchema = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_schema_dots");
+        MenuItem menuNewFunction = Localizer.SetLocalizedHeader(new MenuItem(), "New_funtion_procedure");
+        MenuItem menuNewSchema = Localizer.SetLocalizedHeader(new MenuItem(), "New_schema_dots");
         MenuItem menuNewItemGroup = new MenuItem()
         {
-            Header = TalsaRix.Localized("Menu_New_group"),
+            Header = Localizer.Localized("Menu_New_group"),
             CommandParameter = "Tables"
         };
         contextMenu.Items.Add(menuNewTable);
@@ -795,8 +795,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
     {
         if (DatabaseSv.database?.CanCreateTable != true)
         {
-            Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),
-                TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"),
+                Localizer.Localized("Warning"));
             return;
         }
 
@@ -822,8 +822,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
     {
         if (DatabaseSv.database?.CanCreateView != true)
         {
-            Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),
-                TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"),
+                Localizer.Localized("Warning"));
             return;
         }
 
@@ -841,8 +841,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
     {
         if (DatabaseSv.database?.CanCreateFunction != true)
         {
-            Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),
-                TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"),
+                Localizer.Localized("Warning"));
             return;
         }
 
@@ -860,8 +860,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
     {
         if (DatabaseSv.database?.CanCreateMaterializedView != true)
         {
-            Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),
-                TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"),
+                Localizer.Localized("Warning"));
             return;
         }
 
@@ -1096,56 +1096,56 @@ public partial class ItemController : System.Windows.Controls.UserControl
     private void SearchMenuClick(object sender, RoutedEventArgs e)
     {
         ContextMenu menu = new ContextMenu();
-        MenuItem menuMatchingStrategy = new MenuItem() { Header = TalsaRix.Localized("Menu_Matching_strategy") };
+        MenuItem menuMatchingStrategy = new MenuItem() { Header = Localizer.Localized("Menu_Matching_strategy") };
         var isContainsStrategy =
             RegexFilter.IsContainsSearchStrategy(AppDelegate.AppSetting.SearchMatchingStategy);
         MenuItem menuFuzzyDefault = new MenuItem()
         {
-            Header = TalsaRix.Localized("Menu_Fuzzy_default"),
+            Header = Localizer.Localized("Menu_Fuzzy_default"),
             IsChecked = !isContainsStrategy
         };
         MenuItem menuContains = new MenuItem()
         {
-            Header = TalsaRix.Localized("Menu_Contains"),
+            Header = Localizer.Localized("Menu_Contains"),
             IsChecked = isContainsStrategy
         };
-        MenuItem menuSearchInDatabase = new MenuItem() { Header = TalsaRix.Localized("Menu_Search_in_database_dots") };
-        MenuItem menuSetting = TalsaRix.SetLocalizedHeader(new MenuItem(), "Settings");
-        MenuItem menuToggleFunction = TalsaRix.SetLocalizedHeader(new MenuItem()
+        MenuItem menuSearchInDatabase = new MenuItem() { Header = Localizer.Localized("Menu_Search_in_database_dots") };
+        MenuItem menuSetting = Localizer.SetLocalizedHeader(new MenuItem(), "Settings");
+        MenuItem menuToggleFunction = Localizer.SetLocalizedHeader(new MenuItem()
         {
             IsChecked = DatabaseSv.connection.HideFunctionSection == 0
         }, "Show_function_section");
-        MenuItem menuHideTableColumn = TalsaRix.SetLocalizedHeader(new MenuItem
+        MenuItem menuHideTableColumn = Localizer.SetLocalizedHeader(new MenuItem
         {
             IsChecked = !AppDelegate.AppSetting.HideTableColumnOnSidebar,
         }, "Show_table_columns");
-        MenuItem menuSortColumn = TalsaRix.SetLocalizedHeader(new MenuItem(), "Sort_table_columns");
-        MenuItem menuSortColumnByAlphabet = TalsaRix.SetLocalizedHeader(new MenuItem
+        MenuItem menuSortColumn = Localizer.SetLocalizedHeader(new MenuItem(), "Sort_table_columns");
+        MenuItem menuSortColumnByAlphabet = Localizer.SetLocalizedHeader(new MenuItem
         {
             CommandParameter = 0,
             IsChecked = AppDelegate.AppSetting.SortTableColumnOnSidebar != 1
         }, "Sort_A_Z");
-        MenuItem menuSortColumnByPosition = TalsaRix.SetLocalizedHeader(new MenuItem
+        MenuItem menuSortColumnByPosition = Localizer.SetLocalizedHeader(new MenuItem
         {
             CommandParameter = 1,
             IsChecked = AppDelegate.AppSetting.SortTableColumnOnSidebar == 1
         }, "Sort_by_Ordinal_Position");
         MenuItem menuToggleSequence = new MenuItem()
         {
-            Header = TalsaRix.Localized("Menu_Show_sequence_section"),
+            Header = Localizer.Localized("Menu_Show_sequence_section"),
             IsChecked = DatabaseSv.connection.ShowSequenceSection == 1,
             Visibility = DatabaseSv.database?.HasSequences ?? false ? Visibility.Visible : Visibility.Collapsed
         };
         MenuItem menuDatabaseSchemaSettings = new MenuItem()
         {
-            Header = TalsaRix.Localized("Show_system_schemas"),
+            Header = Localizer.Localized("Show_system_schemas"),
             IsChecked = DatabaseSv.connection.ShowSystemSchemas == 1,
             IsCheckable = true
         };
 
         MenuItem menuLazyLoadingItems = new MenuItem
         {
-            Header = TalsaRix.Localized("Lazy_load_item_in_schema"),
+            Header = Localizer.Localized("Lazy_load_item_in_schema"),
             IsChecked = DatabaseSv.connection.IsLazyLoadData(),
             IsCheckable = true
         };

@@ -157,7 +157,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // switch returns before RowDidChange.
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis || DatabaseSv.database?.Driver() == SQLDriver.MongoDB || (DatabaseSv.database?.Driver() == SQLDriver.ElasticSearch && index != DataTabIndex))
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"), Localizer.Localized("Warning"));
                 return;
             }
             // Any unsaved new item is kept off Data. Unsaved views are kept off Structure, and
@@ -197,7 +197,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             index = NormalizeTabIndex(index);
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis || DatabaseSv.database?.Driver() == SQLDriver.MongoDB || (DatabaseSv.database?.Driver() == SQLDriver.ElasticSearch && index != DataTabIndex))
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"),TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"),Localizer.Localized("Warning"));
                 return;
             }
             if (index == DataTabIndex)

@@ -55,7 +55,7 @@ public class ItemTreeView : MultiSelectTreeView
     public readonly ItemSection Functions = new(name: "Functions");
     public readonly ItemSection Sequences = new(name: "Sequences");
 
-    private static string Localized(string key) => TalsaRix.Localized(key);
+    private static string Localized(string key) => Localizer.Localized(key);
 
     public ObservableCollection<SQLItem> ItemTreeSelectedItems { set; get; } = new();
     public object? ClickedItem { private set; get; }

@@ -127,13 +127,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // DEFAULT choice.
                 MenuItem nullItem = new()
                 {
-                    Header = TalsaRix.Localized("NULL"),
+                    Header = Localizer.Localized("NULL"),
                     Tag = QuickSetSqlNullMenuTag,
                     CommandParameter = gridCell,
                 };
                 MenuItem defaultItem = new()
                 {
-                    Header = TalsaRix.Localized("DEFAULT"),
+                    Header = Localizer.Localized("DEFAULT"),
                     Tag = QuickSetSqlDefaultMenuTag,
                     CommandParameter = gridCell,
                 };
@@ -147,31 +147,31 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 MenuItem emptyItem = new()
                 {
-                    Header = TalsaRix.Localized("EMPTY"),
+                    Header = Localizer.Localized("EMPTY"),
                     Tag = "EMPTY",
                     CommandParameter = gridCell
                 };
                 MenuItem nullItem = new()
                 {
-                    Header = TalsaRix.Localized("NULL"),
+                    Header = Localizer.Localized("NULL"),
                     Tag = "NULL",
                     CommandParameter = gridCell
                 };
                 MenuItem defaultItem = new()
                 {
-                    Header = TalsaRix.Localized("DEFAULT"),
+                    Header = Localizer.Localized("DEFAULT"),
                     Tag = "DEFAULT",
                     CommandParameter = gridCell
                 };
                 // Manual input has no Tag and opens the row detail editor instead of going through
                 // SetValue.
-                MenuItem setValueItem = TalsaRix.SetLocalizedHeader(new MenuItem()
+                MenuItem setValueItem = Localizer.SetLocalizedHeader(new MenuItem()
                 {
                     CommandParameter = gridCell
                 }, "Manual_input_dots");
                 MenuItem quickSetDate = new()
                 {
-                    Header = TalsaRix.Localized("NOW()"),
+                    Header = Localizer.Localized("NOW()"),
                     Tag = "NOW()",
                     CommandParameter = gridCell,
                 };
@@ -279,53 +279,53 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             bool isSelectedCell = GetDataGridCelFromCellElement(e.OriginalSource) is DataGridCell;
             // Items that act on a cell are disabled when the right-click did not land on a cell.
             // Export stays enabled.
-            MenuItem ViewDetail = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem ViewDetail = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl Enter",
                 IsEnabled = isSelectedCell,
             }, "Quick_look_editor");
 
-            MenuItem Copy = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem Copy = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl C",
                 IsEnabled = isSelectedCell,
             }, "Copy");
 
-            MenuItem CopyCellValue = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CopyCellValue = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl Shift C",
                 IsEnabled = isSelectedCell
             }, "Copy_cell_value");
 
-            MenuItem CopyColumnValues = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CopyColumnValues = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell,
             }, "Copy_all_column_values");
 
-            MenuItem CopyAs = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CopyAs = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell,
             }, "Copy_Rows_As");
 
-            MenuItem CopyAsPlainText = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            MenuItem CopyAsPlainText = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
             MenuItem CopyAsJSON = new()
             {
-                Header = TalsaRix.Localized("JSON")
+                Header = Localizer.Localized("JSON")
             };
-            MenuItem CopyAsMarkdown = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            MenuItem CopyAsMarkdown = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
 
             MenuItem CopyAsTSV = new()
             {
-                Header = TalsaRix.Localized("TSV")
+                Header = Localizer.Localized("TSV")
             };
-            MenuItem CopyAsTSVHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            MenuItem CopyAsTSVHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
 
             MenuItem CopyAsCSV = new()
             {
-                Header = TalsaRix.Localized("CSV")
+                Header = Localizer.Localized("CSV")
             };
-            MenuItem CopyAsCSVHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
-            MenuItem ExportCurrentPage = TalsaRix.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
+            MenuItem CopyAsCSVHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            MenuItem ExportCurrentPage = Localizer.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
             if (GetDataGridCelFromCellElement(e.OriginalSource) is DataGridCell cell)
             {
                 // If a cell was hit but its row or column cannot be resolved, the method returns
@@ -403,55 +403,55 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             // cell content
             bool isSelectedCell = GetDataGridCelFromCellElement(e.OriginalSource) is DataGridCell;
-            MenuItem Copy = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem Copy = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl C",
                 IsEnabled = isSelectedCell,
             }, "Copy");
 
-            MenuItem CloneCellContent = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CloneCellContent = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 CommandParameter =
                 GetDataGridCelFromCellElement(e.OriginalSource) as DataGridCell,
                 IsEnabled = isSelectedCell,
             }, "Copy_cell_value");
 
-            MenuItem CloneColContent = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CloneColContent = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell
             }, "Copy_all_column_values");
 
             // Copy As
-            MenuItem CopyAs = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem CopyAs = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell
             }, "Copy_as");
 
-            MenuItem CopyAsPlainText = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
-            MenuItem CopyAsMarkdown = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            MenuItem CopyAsPlainText = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            MenuItem CopyAsMarkdown = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
             MenuItem CopyAsTSV = new()
             {
                 Header = "TSV"
             };
-            MenuItem CopyAsTSVHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            MenuItem CopyAsTSVHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
             MenuItem CopyAsCSV = new()
             {
                 Header = "CSV"
             };
-            MenuItem CopyAsCSVHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            MenuItem CopyAsCSVHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
             MenuItem CopyAsJSON = new()
             {
                 Header = "JSON"
             };
-            MenuItem CopyAsSQL = TalsaRix.SetLocalizedHeader(new MenuItem(), "Insert_statement");
+            MenuItem CopyAsSQL = Localizer.SetLocalizedHeader(new MenuItem(), "Insert_statement");
 
-            MenuItem Paste = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem Paste = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl V",
                 IsEnabled = isSelectedCell,
             }, "Paste");
 
-            MenuItem Duplicate = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem Duplicate = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl D",
                 IsEnabled = isSelectedCell,
@@ -459,12 +459,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             // Add row, Refresh, Import and Export need no cell, so they stay enabled when the
             // click lands outside the rows.
-            MenuItem AddEmptyRowMenu = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem AddEmptyRowMenu = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl I"
             }, "Add_row");
 
-            MenuItem SetRawContent = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem SetRawContent = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell
             }, "Set_value");
@@ -472,66 +472,66 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // parent item is disabled in that case.
             MenuItem SetNullItem = new()
             {
-                Header = TalsaRix.Localized("NULL") ,
+                Header = Localizer.Localized("NULL") ,
                 CommandParameter = GetDataGridCelFromCellElement(e.OriginalSource) as DataGridCell
             };
             MenuItem SetEmptyItem = new()
             {
-                Header = TalsaRix.Localized("EMPTY"),
+                Header = Localizer.Localized("EMPTY"),
                 CommandParameter = GetDataGridCelFromCellElement(e.OriginalSource) as DataGridCell
             };
            
             MenuItem SetDefaultValue = new()
             {
-                Header = TalsaRix.Localized("DEFAULT"),
+                Header = Localizer.Localized("DEFAULT"),
                 CommandParameter = GetDataGridCelFromCellElement(e.OriginalSource) as DataGridCell
             };
             MenuItem SetCurrentDateTime = new()
             {
-                Header = TalsaRix.Localized("NOW()"),
+                Header = Localizer.Localized("NOW()"),
                 CommandParameter = GetDataGridCelFromCellElement(e.OriginalSource) as DataGridCell
             };
 
-            MenuItem Delete = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem Delete = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Delete",
                 IsEnabled = isSelectedCell,
 
             }, "Delete_rows");
 
-            MenuItem ExportCurrentPage = TalsaRix.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
+            MenuItem ExportCurrentPage = Localizer.SetLocalizedHeader(new MenuItem(), "Export_current_page_dots");
            
 
             MenuItem Import = new()
             {
-                Header = TalsaRix.Localized("Import")
+                Header = Localizer.Localized("Import")
             };
 
             MenuItem ImportFromCSV = new()
             {
-                Header = TalsaRix.Localized("From_CSV_dots"),
+                Header = Localizer.Localized("From_CSV_dots"),
             };
             MenuItem ImportFromJSON = new()
             {
-                Header = TalsaRix.Localized("From_JSON_dots")
+                Header = Localizer.Localized("From_JSON_dots")
             };
             MenuItem ImportFromSQL = new()
             {
-                Header = TalsaRix.Localized("From_SQL_dump_dots")
+                Header = Localizer.Localized("From_SQL_dump_dots")
             };
 
-            MenuItem ViewDetail = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem ViewDetail = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl Enter",
                 IsEnabled = isSelectedCell,
             }, "Quick_look_editor");
 
-            MenuItem RefreshMenu = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem RefreshMenu = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 InputGestureText = "Ctrl Alt R"
             }, "Refresh");
 
-            MenuItem QuickFilter = TalsaRix.SetLocalizedHeader(new MenuItem()
+            MenuItem QuickFilter = Localizer.SetLocalizedHeader(new MenuItem()
             {
                 IsEnabled = isSelectedCell
             }, "Quick_filter");
@@ -690,49 +690,49 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             MenuItem AddEmptyRowMenu = new()
             {
-                Header = Type == RowType.Meta ? TalsaRix.Localized("New_column") : TalsaRix.Localized("New_index")
+                Header = Type == RowType.Meta ? Localizer.Localized("New_column") : Localizer.Localized("New_index")
             };
             // This item is labelled "Copy" but is wired to the TSV copy handler.
             MenuItem CopyAsTSV = new()
             {
-                Header = TalsaRix.Localized("Copy")
+                Header = Localizer.Localized("Copy")
             };
 
             MenuItem Duplicate = new()
             {
-                Header = TalsaRix.Localized("Duplicate")
+                Header = Localizer.Localized("Duplicate")
             };
 
             MenuItem Paste = new()
             {
-                Header = TalsaRix.Localized("Paste")
+                Header = Localizer.Localized("Paste")
             };
 
             MenuItem Delete = new()
             {
-                Header = TalsaRix.Localized("Delete")
+                Header = Localizer.Localized("Delete")
             };
 
             MenuItem SetValue = new()
             {
-                Header = TalsaRix.Localized("Set_value")
+                Header = Localizer.Localized("Set_value")
             };
 
             MenuItem SetNullItem = new()
             {
-                Header = TalsaRix.Localized("NULL")
+                Header = Localizer.Localized("NULL")
             };
             MenuItem SetEmptyItem = new()
             {
-                Header = TalsaRix.Localized("EMPTY")
+                Header = Localizer.Localized("EMPTY")
             };
             MenuItem SetDefaultValue = new()
             {
-                Header = TalsaRix.Localized("DEFAULT")
+                Header = Localizer.Localized("DEFAULT")
             };
             MenuItem SetCurrentDateTime = new()
             {
-                Header = TalsaRix.Localized("NOW()")
+                Header = Localizer.Localized("NOW()")
             };
 
             AddEmptyRowMenu.Click += new RoutedEventHandler(this.AddEmptyRow);

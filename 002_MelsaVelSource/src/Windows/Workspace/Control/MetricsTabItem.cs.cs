@@ -112,11 +112,11 @@ public class MetricsTabItem : TabItemBase
         // shown.
         if (Metrics.DatabaseSv.database == null)
         {
-            this.Description = TalsaRix.Localized("Loading_dots");
+            this.Description = Localizer.Localized("Loading_dots");
         }
         else
         {
-            this.Description = string.Format(TalsaRix.Localized("Tooltip_workspace_tab_header"), Metrics.DatabaseSv.database.Version, Conn.Name, Metrics.DatabaseSv.DatabaseName);
+            this.Description = string.Format(Localizer.Localized("Tooltip_workspace_tab_header"), Metrics.DatabaseSv.database.Version, Conn.Name, Metrics.DatabaseSv.DatabaseName);
         }
         OnPropertyChanged("Description");
     }

@@ -32,7 +32,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (ShowsValueSearchTip)
                 {
                     menu.Items.Add(new Separator());
-                    menu.Items.Add(new MenuItem { Header = TalsaRix.Localized("Use_gt_to_search_column_content"), IsEnabled = false });
+                    menu.Items.Add(new MenuItem { Header = Localizer.Localized("Use_gt_to_search_column_content"), IsEnabled = false });
                 }
             }
             else
@@ -52,7 +52,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         private static MenuItem Item(string key, string shortcut, bool isChecked, System.Action toggle)
         {
-            var item = new MenuItem { Header = TalsaRix.Localized(key), InputGestureText = shortcut, IsCheckable = true, IsChecked = isChecked };
+            var item = new MenuItem { Header = Localizer.Localized(key), InputGestureText = shortcut, IsCheckable = true, IsChecked = isChecked };
             // The checked state is read once when the menu is built; the toggle changes the
             // setting, and the next menu open shows the new value.
             item.Click += (_, _) => toggle();

@@ -99,7 +99,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// <summary>
         /// Lines are stored from zero and shown from one, so Line 0 is shown as line 1.
         /// </summary>
-        public string ToolTip => string.Format(TalsaRix.Localized("Query_search_line_number"), Match.Line + 1);
+        public string ToolTip => string.Format(Localizer.Localized("Query_search_line_number"), Match.Line + 1);
         /// <summary>
         /// Line and column are added to the file key, so two matches on the same line stay distinct
         /// while they sit in different columns.

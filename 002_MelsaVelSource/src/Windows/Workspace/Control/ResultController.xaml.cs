@@ -495,7 +495,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             if (columns == null || columns.Count == 0)
             {
-                columnsList.Add(TalsaRix.Localized("Any_column"));
+                columnsList.Add(Localizer.Localized("Any_column"));
             }
             else
             {
@@ -505,7 +505,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 }
                 columnsList.AddRange(columns);
                 columnsList.Add(new Separator());
-                columnsList.Add(TalsaRix.Localized("Any_column"));
+                columnsList.Add(Localizer.Localized("Any_column"));
             }
             ColumnListCb.ItemsSource = columnsList;
             ColumnListCb.Items.Refresh();
@@ -527,11 +527,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (res == null)
             {
-                return string.Format(TalsaRix.Localized("Result_message_null_result"), index + 1);
+                return string.Format(Localizer.Localized("Result_message_null_result"), index + 1);
             }
             if (res.Status == 0)
             {
-                string prefix = string.Format(TalsaRix.Localized("Result_message_0_part_1"), index);
+                string prefix = string.Format(Localizer.Localized("Result_message_0_part_1"), index);
                 List<string> append = new List<string>();
                 if (!string.IsNullOrWhiteSpace(res.Message))
                     append.Add(res.Message);
@@ -539,11 +539,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 {
                     if (res.RecordsAffected == 1)
                     {
-                        append.Add(string.Format(TalsaRix.Localized("Result_message_0_part_2_single"), res.RecordsAffected));
+                        append.Add(string.Format(Localizer.Localized("Result_message_0_part_2_single"), res.RecordsAffected));
                     }
                     else
                     {
-                        append.Add(string.Format(TalsaRix.Localized("Result_message_0_part_2"), res.RecordsAffected));
+                        append.Add(string.Format(Localizer.Localized("Result_message_0_part_2"), res.RecordsAffected));
                     }
                 }
                 if (append.Count > 0)
@@ -553,25 +553,25 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (!string.IsNullOrWhiteSpace(res.Message))
             {
-                return string.Format(TalsaRix.Localized("Result_message_default"), index, res.Message);
+                return string.Format(Localizer.Localized("Result_message_default"), index, res.Message);
             }
             return $"Query {index}";
         }
 
         private static List<string> BatchMessageLines(QueryResultInterface result, int index, int startLine)
         {
-            string Error(string body) => string.Format(TalsaRix.Localized("Result_message_batch_error"), index, startLine, body);
+            string Error(string body) => string.Format(Localizer.Localized("Result_message_batch_error"), index, startLine, body);
             if (!(result is BatchMessageQueryResultInterface batch) || batch.BatchMessages is null) return null;
             var lines = new List<string>();
             if (!batch.IsLastOfBatch) return lines;
-            string prefix = string.Format(TalsaRix.Localized("Result_message_0_part_1"), index);
+            string prefix = string.Format(Localizer.Localized("Result_message_0_part_1"), index);
             bool serverError = false;
             foreach (var line in batch.BatchMessages)
             {
                 string text;
                 // A row count line is preferred over a server message line, and server lines
                 // include their number, line, state and level.
-                if (line.RecordsAffected is int n) text = string.Format(TalsaRix.Localized(n == 1 ? "Result_message_0_part_2_single" : "Result_message_0_part_2"), n);
+                if (line.RecordsAffected is int n) text = string.Format(Localizer.Localized(n == 1 ? "Result_message_0_part_2_single" : "Result_message_0_part_2"), n);
                 else if (line.IsServerMessage) text = $"Msg: {line.Number}, Line {line.LineNumber}, State: {line.State}, Level: {line.Level}\n{line.Text}";
                 else text = line.Text;
                 lines.Add(line.IsError ? Error(text) : prefix + ": " + text);
@@ -1203,7 +1203,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var selectResultMenu = new System.Windows.Controls.MenuItem
             {
-                Header = TalsaRix.Localized("Export_result"),
+                Header = Localizer.Localized("Export_result"),
             };
             selectResultMenu.Click += (s, args) =>
             {
@@ -1212,7 +1212,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             var allResultsMenu = new System.Windows.Controls.MenuItem
             {
-                Header = TalsaRix.Localized("Export_results_from_all_tabs"),
+                Header = Localizer.Localized("Export_results_from_all_tabs"),
             };
             allResultsMenu.Click += (s, args) =>
             {
@@ -1290,7 +1290,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 TableData.ReplaceRows(CachedRows);
             }
-            else if (column == TalsaRix.Localized("Any_column"))
+            else if (column == Localizer.Localized("Any_column"))
             {
                 var rows = MatchingRowsWithKeyword(CachedRows, CachedColumns, keyword, op, matchCases);
                 TableData.ReplaceRows(rows);
@@ -1325,16 +1325,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var rowCounter = "";
             if (selectedCount > 0)
             {
-                rowCounter += string.Format(TalsaRix.Localized("Result_rows_count_with_selected"), selectedCount, backgroundRows.ToString("N0"));
+                rowCounter += string.Format(Localizer.Localized("Result_rows_count_with_selected"), selectedCount, backgroundRows.ToString("N0"));
             }
             else
             {
-                rowCounter += string.Format(TalsaRix.Localized("Result_rows_count"), backgroundRows.ToString("N0"));
+                rowCounter += string.Format(Localizer.Localized("Result_rows_count"), backgroundRows.ToString("N0"));
             }
             // CurrentQueryIndex is 1-based, so 0 or an index past the end adds no auto-limit note.
             if (CurrentQueryIndex - 1 >= 0 && CurrentQueryIndex - 1 < Queries.Count && Queries[CurrentQueryIndex - 1].IsLimit)
             {
-                rowCounter += string.Format(TalsaRix.Localized("Auto_limit_rows"), DatabaseSv.connection.LimitQueryRowsReturned);
+                rowCounter += string.Format(Localizer.Localized("Auto_limit_rows"), DatabaseSv.connection.LimitQueryRowsReturned);
             }
             QueryCount.Text = rowCounter;
         }
@@ -1420,7 +1420,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (StartTime > 0)
             {
                 string time = ConvertTimeSpanToString(StartTime);
-                QueryStatus.Text = string.Format(TalsaRix.Localized("Waiting_time"), time);
+                QueryStatus.Text = string.Format(Localizer.Localized("Waiting_time"), time);
             }
         }
 
@@ -1975,19 +1975,19 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 var switchStyleMenu = new System.Windows.Controls.MenuItem
                 {
-                    Header = TalsaRix.Localized("Metrics_Line_Chart"),
+                    Header = Localizer.Localized("Metrics_Line_Chart"),
                     DataContext = TPChartStyle.Line,
                     IsChecked = ChartStyle == TPChartStyle.Line,
                 };
                 var statisticMenu = new System.Windows.Controls.MenuItem
                 {
-                    Header = TalsaRix.Localized("Metrics_Bar_Chart"),
+                    Header = Localizer.Localized("Metrics_Bar_Chart"),
                     DataContext = TPChartStyle.Bar,
                     IsChecked = ChartStyle == TPChartStyle.Bar,
                 };
                 var pieChartMenu = new System.Windows.Controls.MenuItem
                 {
-                    Header = TalsaRix.Localized("Metrics_Pie_Chart"),
+                    Header = Localizer.Localized("Metrics_Pie_Chart"),
                     DataContext = TPChartStyle.Pie,
                     IsChecked = ChartStyle == TPChartStyle.Pie,
                 };
@@ -2207,15 +2207,15 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             switch (ChartStyle)
             {
                 case TPChartStyle.Bar:
-                    label = TalsaRix.Localized("Metrics_Bar_Chart");
+                    label = Localizer.Localized("Metrics_Bar_Chart");
                     tag = "bar_chart";
                     break;
                 case TPChartStyle.Line:
-                    label = TalsaRix.Localized("Metrics_Line_Chart");
+                    label = Localizer.Localized("Metrics_Line_Chart");
                     tag = "line_chart";
                     break;
                 default:
-                    label = TalsaRix.Localized("Metrics_Pie_Chart");
+                    label = Localizer.Localized("Metrics_Pie_Chart");
                     tag = "pie_chart";
                     break;
             }
@@ -2599,8 +2599,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     XAxisButton.Content = "x-axis";
                     break;
                 case TPChartStyle.Pie:
-                    YAxisButton.Content = TalsaRix.Localized("value_lowercase");
-                    XAxisButton.Content = TalsaRix.Localized("label_lowercase");
+                    YAxisButton.Content = Localizer.Localized("value_lowercase");
+                    XAxisButton.Content = Localizer.Localized("label_lowercase");
                     break;
             }
         }

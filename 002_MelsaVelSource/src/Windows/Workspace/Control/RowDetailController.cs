@@ -1141,8 +1141,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var data = GetQueryTable(source, column);
             if (data.Type == RowType.Unknown)
             {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_not_support_editing_unknown_result"),
-                    TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_not_support_editing_unknown_result"),
+                    Localizer.Localized("Error"));
                 return;
             }
             UpdateColumnValue(value, data.Table, data.Type, column, true);
@@ -1498,8 +1498,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var data = GetQueryTable(source, column);
             if (data.Type == RowType.Unknown)
             {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_not_support_editing_unknown_result"),
-                    TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_not_support_editing_unknown_result"),
+                    Localizer.Localized("Error"));
                 return;
             }
             // Pin the edit to the rows the cell was built from rather than
@@ -1720,8 +1720,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (data.Type == RowType.Unknown)
             {
                 // Results of unknown origin cannot be edited; tell the user why.
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_not_support_editing_unknown_result"),
-                    TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_not_support_editing_unknown_result"),
+                    Localizer.Localized("Error"));
                 return;
             }
             ContextMenu menu = new()
@@ -1836,7 +1836,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // Saving needs exactly one selected row whose cell has readable bytes.
             MenuItem saveItem = new()
             {
-                Header = TalsaRix.Localized("Save_as_dots"),
+                Header = Localizer.Localized("Save_as_dots"),
                 IsEnabled = rows.Count == 1 &&
                     BinaryCellData.TryGetHead(rows[0], column, 0, out _, out _, out _)
             };
@@ -1857,7 +1857,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // Loading a file needs a table and data or view rows.
             MenuItem fileItem = new()
             {
-                Header = TalsaRix.Localized("Add_a_file_dots"),
+                Header = Localizer.Localized("Add_a_file_dots"),
                 IsEnabled = data.Table != null && rows.Count > 0 &&
                     (data.Type == RowType.Data || data.Type == RowType.View)
             };
@@ -1883,8 +1883,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 // A very large file can run out of memory while encoding; the cell is left
                 // unchanged.
-                Alert.ShowInMain(string.Format(TalsaRix.Localized("Binary_file_open_failed"),
-                    "Out of memory"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(string.Format(Localizer.Localized("Binary_file_open_failed"),
+                    "Out of memory"), Localizer.Localized("Error"));
                 return;
             }
             // The undo entry is pushed before the rows change, so it holds the old values.
@@ -2186,8 +2186,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // Columns of views cannot be reordered.
                 if (selectedItem.Type == "view" || selectedItem.Type == "materializedview")
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"),
-                        TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"),
+                        Localizer.Localized("Error"));
                     return;
                 }
             }
@@ -2297,16 +2297,16 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         private void SearchMenuClick(object sender, RoutedEventArgs e)
         {
             ContextMenu menu = new();
-            MenuItem strategyItem = new() { Header = TalsaRix.Localized("Menu_Matching_strategy") };
+            MenuItem strategyItem = new() { Header = Localizer.Localized("Menu_Matching_strategy") };
             bool containsStrategy = RegexFilter.IsContainsSearchStrategy(AppDelegate.AppSetting.SearchMatchingStategy);
             MenuItem fuzzyItem = new()
             {
-                Header = TalsaRix.Localized("Menu_Fuzzy_default"),
+                Header = Localizer.Localized("Menu_Fuzzy_default"),
                 IsChecked = !containsStrategy
             };
             MenuItem containsItem = new()
             {
-                Header = TalsaRix.Localized("Menu_Contains"),
+                Header = Localizer.Localized("Menu_Contains"),
                 IsChecked = containsStrategy
             };
             strategyItem.Items.Add(fuzzyItem);
@@ -2314,14 +2314,14 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             menu.Items.Add(strategyItem);
             MenuItem assistantItem = new()
             {
-                Header = TalsaRix.Localized("Menu_Enable_LLM_Chat"),
+                Header = Localizer.Localized("Menu_Enable_LLM_Chat"),
                 IsChecked = !AppDelegate.AppSetting.IsDisableAssistantTab
             };
             menu.Items.Add(assistantItem);
             menu.Items.Add(new Separator());
             MenuItem prettyItem = new()
             {
-                Header = TalsaRix.Localized("Menu_Auto_Pretty_Json"),
+                Header = Localizer.Localized("Menu_Auto_Pretty_Json"),
                 IsChecked = AppDelegate.AppSetting.IsEnabledAutoPrettyJson
             };
             menu.Items.Add(prettyItem);

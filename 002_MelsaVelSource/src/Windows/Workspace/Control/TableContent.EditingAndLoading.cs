@@ -418,7 +418,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     if (DatabaseSv.database?.AllowAlterColumnPosition != true)
                     {
                         ReloadDataRow(dr);
-                        Alert.ShowInMain(TalsaRix.Localized("This_driver_not_support_changing_column_position"), TalsaRix.Localized("Warning"));
+                        Alert.ShowInMain(Localizer.Localized("This_driver_not_support_changing_column_position"), Localizer.Localized("Warning"));
                         return;
                     }
                 }
@@ -427,7 +427,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
                 if (queryTable.Table == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                     ReloadDataRow(dr);
                     return;
                 }
@@ -438,7 +438,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     if (queryTable.Table.Type == "view" || queryTable.Table.Type == "materializedview")
                     {
                         ReloadDataRow(dr);
-                        Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                         return;
                     }
                 }
@@ -453,7 +453,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 if (row == null ||
                     column == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -474,7 +474,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
                         if (!names.Contains(primary))
                         {
-                            Alert.ShowInMain(TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), TalsaRix.Localized("Error"));
+                            Alert.ShowInMain(Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), Localizer.Localized("Error"));
                             return;
                         }
                     }
@@ -558,7 +558,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     }
                     else
                     {
-                        Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                         return;
                     }
                 }
@@ -655,25 +655,25 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 
             var item1 = new MenuItem
             {
-                Header = TalsaRix.Localized("EMPTY"),
+                Header = Localizer.Localized("EMPTY"),
                 CommandParameter = cell
             };
             
             var item2 = new MenuItem
             {
-                Header = TalsaRix.Localized("NULL"),
+                Header = Localizer.Localized("NULL"),
                 CommandParameter = cell
             };
                 
             var item3 = new MenuItem
             {
-                Header = TalsaRix.Localized("DEFAULT"),
+                Header = Localizer.Localized("DEFAULT"),
                 CommandParameter = cell
             };
                 
             var item4 = new MenuItem
             {
-                Header = TalsaRix.Localized("NOW()"),
+                Header = Localizer.Localized("NOW()"),
                 CommandParameter = cell
             };
                 
@@ -738,7 +738,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             
             var item1 = new MenuItem
             {
-                Header = string.Format(TalsaRix.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
+                Header = string.Format(Localizer.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
                 CommandParameter = columnName
             };
 

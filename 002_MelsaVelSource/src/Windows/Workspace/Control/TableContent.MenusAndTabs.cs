@@ -33,30 +33,30 @@ public partial class TableContent : DataGrid, PluginDelegate
             return;
         }
 
-        var copyTSVMenu = new MenuItem { Header = TalsaRix.Localized("Copy"), InputGestureText = "Ctrl C", IsEnabled = cell != null };
-        var copyCellItem = new MenuItem { Header = TalsaRix.Localized("Copy_cell_value"), IsEnabled = cell != null };
-        var copyColumnItem = new MenuItem { Header = TalsaRix.Localized("Copy_all_column_values"), IsEnabled = cell != null };
-        var copyPlainItem = new MenuItem { Header = TalsaRix.Localized("Plain_text"), IsEnabled = cell != null };
-        var copyMarkdownItem = new MenuItem { Header = TalsaRix.Localized("Markdown_table"), IsEnabled = cell != null };
-        var copyTSVItem = new MenuItem { Header = TalsaRix.Localized("TSV"), IsEnabled = cell != null };
-        var copyTSVHeaderItem = new MenuItem { Header = TalsaRix.Localized("TSV_with_header"), IsEnabled = cell != null };
-        var copyCSVItem = new MenuItem { Header = TalsaRix.Localized("CSV"), IsEnabled = cell != null };
-        var copyCSVHeaderItem = new MenuItem { Header = TalsaRix.Localized("CSV_with_header"), IsEnabled = cell != null };
-        var copyJSONItem = new MenuItem { Header = TalsaRix.Localized("JSON"), IsEnabled = cell != null };
-        var copyInsertItem = new MenuItem { Header = TalsaRix.Localized("Insert_statement"), IsEnabled = cell != null };
-        var copyAsItem = new MenuItem { Header = TalsaRix.Localized("Copy_as"), IsEnabled = cell != null };
-        var viewQuickLookItem = new MenuItem { Header = TalsaRix.Localized("Quick_look_editor"), InputGestureText = "Ctrl Enter", IsEnabled = cell != null };
-        var pasteItem = new MenuItem { Header = TalsaRix.Localized("Paste"), InputGestureText = "Ctrl V", IsEnabled = cell != null };
-        var duplicateItem = new MenuItem { Header = TalsaRix.Localized("Duplicate"), InputGestureText = "Ctrl D", IsEnabled = cell != null };
-        var exportResultItem = new MenuItem { Header = TalsaRix.Localized("Export_result_dots"), IsEnabled = cell != null };
-        var deleteRowItem = new MenuItem { Header = TalsaRix.Localized("Delete_rows"), InputGestureText = "Delete", IsEnabled = cell != null };
-        var setValueItem = new MenuItem { Header = TalsaRix.Localized("Set_value"), IsEnabled = cell != null };
-        var nullValueItem = new MenuItem { Header = TalsaRix.Localized("NULL"), IsEnabled = cell != null, CommandParameter = cell };
-        var emptyValueItem = new MenuItem { Header = TalsaRix.Localized("EMPTY"), IsEnabled = cell != null, CommandParameter = cell };
-        var defaultValueItem = new MenuItem { Header = TalsaRix.Localized("DEFAULT"), IsEnabled = cell != null, CommandParameter = cell };
+        var copyTSVMenu = new MenuItem { Header = Localizer.Localized("Copy"), InputGestureText = "Ctrl C", IsEnabled = cell != null };
+        var copyCellItem = new MenuItem { Header = Localizer.Localized("Copy_cell_value"), IsEnabled = cell != null };
+        var copyColumnItem = new MenuItem { Header = Localizer.Localized("Copy_all_column_values"), IsEnabled = cell != null };
+        var copyPlainItem = new MenuItem { Header = Localizer.Localized("Plain_text"), IsEnabled = cell != null };
+        var copyMarkdownItem = new MenuItem { Header = Localizer.Localized("Markdown_table"), IsEnabled = cell != null };
+        var copyTSVItem = new MenuItem { Header = Localizer.Localized("TSV"), IsEnabled = cell != null };
+        var copyTSVHeaderItem = new MenuItem { Header = Localizer.Localized("TSV_with_header"), IsEnabled = cell != null };
+        var copyCSVItem = new MenuItem { Header = Localizer.Localized("CSV"), IsEnabled = cell != null };
+        var copyCSVHeaderItem = new MenuItem { Header = Localizer.Localized("CSV_with_header"), IsEnabled = cell != null };
+        var copyJSONItem = new MenuItem { Header = Localizer.Localized("JSON"), IsEnabled = cell != null };
+        var copyInsertItem = new MenuItem { Header = Localizer.Localized("Insert_statement"), IsEnabled = cell != null };
+        var copyAsItem = new MenuItem { Header = Localizer.Localized("Copy_as"), IsEnabled = cell != null };
+        var viewQuickLookItem = new MenuItem { Header = Localizer.Localized("Quick_look_editor"), InputGestureText = "Ctrl Enter", IsEnabled = cell != null };
+        var pasteItem = new MenuItem { Header = Localizer.Localized("Paste"), InputGestureText = "Ctrl V", IsEnabled = cell != null };
+        var duplicateItem = new MenuItem { Header = Localizer.Localized("Duplicate"), InputGestureText = "Ctrl D", IsEnabled = cell != null };
+        var exportResultItem = new MenuItem { Header = Localizer.Localized("Export_result_dots"), IsEnabled = cell != null };
+        var deleteRowItem = new MenuItem { Header = Localizer.Localized("Delete_rows"), InputGestureText = "Delete", IsEnabled = cell != null };
+        var setValueItem = new MenuItem { Header = Localizer.Localized("Set_value"), IsEnabled = cell != null };
+        var nullValueItem = new MenuItem { Header = Localizer.Localized("NULL"), IsEnabled = cell != null, CommandParameter = cell };
+        var emptyValueItem = new MenuItem { Header = Localizer.Localized("EMPTY"), IsEnabled = cell != null, CommandParameter = cell };
+        var defaultValueItem = new MenuItem { Header = Localizer.Localized("DEFAULT"), IsEnabled = cell != null, CommandParameter = cell };
         // NOW() stays disabled unless the cell's column is a date/time column; see the check
         // further down.
-        var nowValueItem = new MenuItem { Header = TalsaRix.Localized("NOW()"), IsEnabled = false, CommandParameter = cell };
+        var nowValueItem = new MenuItem { Header = Localizer.Localized("NOW()"), IsEnabled = false, CommandParameter = cell };
 
         deleteRowItem.Click += new RoutedEventHandler(DeleteRows);
         copyTSVItem.Click += new RoutedEventHandler(CopyAsTSV);
@@ -171,10 +171,10 @@ public partial class TableContent : DataGrid, PluginDelegate
     /// </summary>
     private void PreviewMetaContextMenu(MouseButtonEventArgs e, ContextMenu ctxMenu)
     {
-        var menuCopy = this.FindMenuItem(ctxMenu, TalsaRix.Localized("Copy"));
-        var menuDup = this.FindMenuItem(ctxMenu, TalsaRix.Localized("Duplicate"));
-        var menuDel = this.FindMenuItem(ctxMenu, TalsaRix.Localized("Delete"));
-        var menuSetValue = this.FindMenuItem(ctxMenu, TalsaRix.Localized("Set_value"));
+        var menuCopy = this.FindMenuItem(ctxMenu, Localizer.Localized("Copy"));
+        var menuDup = this.FindMenuItem(ctxMenu, Localizer.Localized("Duplicate"));
+        var menuDel = this.FindMenuItem(ctxMenu, Localizer.Localized("Delete"));
+        var menuSetValue = this.FindMenuItem(ctxMenu, Localizer.Localized("Set_value"));
 
         var cell = this.GetDataGridCelFromCellElement(e.OriginalSource);
         // cell may be null here, for example a click on empty grid space; the matching items are
@@ -219,16 +219,16 @@ public partial class TableContent : DataGrid, PluginDelegate
     {
         ContextMenu ctxMenu = new ContextMenu();
 
-        var copyHeader = TalsaRix.SetLocalizedHeader(new MenuItem { Header = "Copy name" }, "Copy_name");
-        var filterWidthColumn = TalsaRix.SetLocalizedHeader(new MenuItem { Header = "Filter with column" }, "Filter_with_column");
-        var hideThisColumn = TalsaRix.SetLocalizedHeader(new MenuItem { Header = "Hide this column" }, "Hide_this_column");
-        var menuSortAsc = new MenuItem { Header = TalsaRix.Localized("Menu_Sort_Ascending") };
-        var menuSortDesc = new MenuItem { Header = TalsaRix.Localized("Menu_Sort_Descending") };
-        var menuSortMultipleCols = new MenuItem { Header = TalsaRix.Localized("Menu_Sort_multiple_Columns") };
-        var menuMultipleAsc = new MenuItem { Header = TalsaRix.Localized("Menu_Ascending") };
-        var menuMultipleDesc = new MenuItem { Header = TalsaRix.Localized("Menu_Descending") };
-        var menuSortClear = TalsaRix.SetLocalizedHeader(new MenuItem { Header = "Remove sort" }, "Remove_sort");
-        var resetColumnWidthPosition = TalsaRix.SetLocalizedHeader(new MenuItem { Header = "Reset column Positions and Widths" }, "Reset_column_positions_and_widths");
+        var copyHeader = Localizer.SetLocalizedHeader(new MenuItem { Header = "Copy name" }, "Copy_name");
+        var filterWidthColumn = Localizer.SetLocalizedHeader(new MenuItem { Header = "Filter with column" }, "Filter_with_column");
+        var hideThisColumn = Localizer.SetLocalizedHeader(new MenuItem { Header = "Hide this column" }, "Hide_this_column");
+        var menuSortAsc = new MenuItem { Header = Localizer.Localized("Menu_Sort_Ascending") };
+        var menuSortDesc = new MenuItem { Header = Localizer.Localized("Menu_Sort_Descending") };
+        var menuSortMultipleCols = new MenuItem { Header = Localizer.Localized("Menu_Sort_multiple_Columns") };
+        var menuMultipleAsc = new MenuItem { Header = Localizer.Localized("Menu_Ascending") };
+        var menuMultipleDesc = new MenuItem { Header = Localizer.Localized("Menu_Descending") };
+        var menuSortClear = Localizer.SetLocalizedHeader(new MenuItem { Header = "Remove sort" }, "Remove_sort");
+        var resetColumnWidthPosition = Localizer.SetLocalizedHeader(new MenuItem { Header = "Reset column Positions and Widths" }, "Reset_column_positions_and_widths");
 
         copyHeader.Click += new RoutedEventHandler(CopyHeaderName);
         filterWidthColumn.Click += new RoutedEventHandler(FilterWidthColumn);
@@ -285,10 +285,10 @@ public partial class TableContent : DataGrid, PluginDelegate
     {
         ContextMenu ctxMenu = new ContextMenu();
 
-        var copyHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "Copy_name");
+        var copyHeader = Localizer.SetLocalizedHeader(new MenuItem(), "Copy_name");
         var menuSortAsc = new MenuItem { Header = "ASC" };
         var menuSortDesc = new MenuItem { Header = "DESC" };
-        var menuSortClear = TalsaRix.SetLocalizedHeader(new MenuItem(), "Remove_sort");
+        var menuSortClear = Localizer.SetLocalizedHeader(new MenuItem(), "Remove_sort");
 
         copyHeader.Click += new RoutedEventHandler(CopyHeaderName);
         menuSortAsc.Click += new RoutedEventHandler(ExecuteSortColumn);
@@ -464,7 +464,7 @@ public partial class TableContent : DataGrid, PluginDelegate
         {
             // column is the display label; the localized "Any_column" label means try each
             // searchable column in order and stop at the first one changed.
-            if (column == TalsaRix.Localized("Any_column"))
+            if (column == Localizer.Localized("Any_column"))
             {
                 foreach (var col in ResColumns)
                 {
@@ -526,7 +526,7 @@ public partial class TableContent : DataGrid, PluginDelegate
 
         if (rowInterface == null || col == null)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
             return;
         }
 
@@ -543,7 +543,7 @@ public partial class TableContent : DataGrid, PluginDelegate
         // but only when rowIndex is non-negative.
         if (query.Table == null)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
 
             if (rowIndex >= 0)
             {

@@ -620,7 +620,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var type = Assignment.Type;
             if (tableItem == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -646,7 +646,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
                     if (row == null || column == null)
                     {
-                        Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                         return;
                     }
 
@@ -828,7 +828,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             if (row == null || column == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_cell"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_cell"), Localizer.Localized("Error"));
                 return;
             }
 

@@ -93,13 +93,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var query = GetQueryTable(null);
             if (query.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis)
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_under_development"), TalsaRix.Localized("Coming_soon"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_under_development"), Localizer.Localized("Coming_soon"));
                 return;
             }
             
@@ -295,7 +295,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var query = GetQueryTable(null);
             if (query.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -439,7 +439,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var query = GetQueryTable(null);
             if (query.Type == RowType.Trigger)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Not_support"), Localizer.Localized("Warning"));
                 return;
             }
             // When no table can be detected, a placeholder SQLItem with empty names is used, so

@@ -278,7 +278,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var table = currentTable.Table;
             var type = currentTable.Type;
             if (table == null) {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 // The row is reloaded even on failure so the cell drops the choice that was not
                 // applied.
                 ReloadDataRow(customRow);
@@ -321,7 +321,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var row = dataRowView.Row;
             var col = GetColumnFromGridColumn(gridCell.Column);
             if (row == null || col == null) {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -329,7 +329,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var table = currentTable.Table;
             var type = currentTable.Type;
             if (table == null) {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -397,7 +397,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             var table = currentTable.Table;
             var type = currentTable.Type;
             if (table == null) {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 ReloadDataRow(customRow);
                 return;
             }

@@ -147,7 +147,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     }
                     if (fkMenu.Items.Count > 0)
                         fkMenu.Items.Add(new System.Windows.Controls.Separator());
-                    fkMenu.Items.Add(ItemWithHeader(string.Format(TalsaRix.Localized("Create_new_foreign_key_on_column_name"), columnName), () => {
+                    fkMenu.Items.Add(ItemWithHeader(string.Format(Localizer.Localized("Create_new_foreign_key_on_column_name"), columnName), () => {
                         if (Table.AddForeignKeys != null)
                             Table.AddForeignKeys(row, false);
                     }));
@@ -228,13 +228,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         }
 
         private void AddStandardSetValueItems(System.Windows.Controls.ItemsControl menu, ColumnInterface column) {
-            menu.Items.Add(ItemWithHeader(TalsaRix.Localized("EMPTY"), () => SetCurrentValue("EMPTY")));
+            menu.Items.Add(ItemWithHeader(Localizer.Localized("EMPTY"), () => SetCurrentValue("EMPTY")));
             menu.Items.Add(new System.Windows.Controls.Separator());
-            menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL")));
-            menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT")));
+            menu.Items.Add(ItemWithHeader(Localizer.Localized("NULL"), () => SetCurrentValue("NULL")));
+            menu.Items.Add(ItemWithHeader(Localizer.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT")));
             if (column.IsMoment()) {
                 menu.Items.Add(new System.Windows.Controls.Separator());
-                menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NOW()"), () => SetCurrentValue("NOW()")));
+                menu.Items.Add(ItemWithHeader(Localizer.Localized("NOW()"), () => SetCurrentValue("NOW()")));
             }
         }
 
@@ -247,7 +247,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
         }
 
         private static System.Windows.Controls.MenuItem Item(string resourceKey, Action action, bool enabled = true, string gesture = null) {
-            return ItemWithHeader(TalsaRix.Localized(resourceKey), action, enabled, gesture);
+            return ItemWithHeader(Localizer.Localized(resourceKey), action, enabled, gesture);
         }
 
         private static System.Windows.Controls.MenuItem ItemWithHeader(string header, Action action, bool enabled = true, string gesture = null) {

@@ -42,9 +42,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 encoded = default(EncodedBinary);
                 Alert.ShowInMain(
                     string.Format(
-                        TalsaRix.Localized("Binary_file_open_failed"),
+                        Localizer.Localized("Binary_file_open_failed"),
                         "Out of memory"),
-                    TalsaRix.Localized("Error"));
+                    Localizer.Localized("Error"));
                 return false;
             }
         }
@@ -57,7 +57,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (Type != RowType.Check) return false;
             var refusal = CheckEditRefusal(rows);
             if (refusal == null) return false;
-            Alert.ShowInMain(refusal, TalsaRix.Localized("Check"));
+            Alert.ShowInMain(refusal, Localizer.Localized("Check"));
             return true;
         }
 
@@ -68,12 +68,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (SQLCheck.Support(DatabaseSv.database) !=
                 SQLCheckSupport.Editable)
                 return
-                    TalsaRix.Localized("Check_database_cant_change");
+                    Localizer.Localized("Check_database_cant_change");
             // A null rows argument skips the per-row test, so only database-level support is
             // checked.
             if (rows != null &&
                 rows.Any(SQLCheck.IsReadOnlyRow))
-                return TalsaRix.Localized("Check_part_of_column");
+                return Localizer.Localized("Check_part_of_column");
             return null;
         }
 
@@ -91,8 +91,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (SQLCheck.Support(DatabaseSv.database) !=
                 SQLCheckSupport.Editable)
                 return
-                    TalsaRix.Localized("Check_database_cant_change");
-            return TalsaRix.Localized(
+                    Localizer.Localized("Check_database_cant_change");
+            return Localizer.Localized(
                 TableTab.ShowsChecksInPlaceOfIndex(
                     DatabaseSv.database)
                     ? "Check_edit_in_check_tab"
@@ -114,8 +114,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     row.Raw("check_name")))
                 return false;
             Alert.ShowInMain(
-                TalsaRix.Localized("Check_cockroach_same_name"),
-                TalsaRix.Localized("Check"));
+                Localizer.Localized("Check_cockroach_same_name"),
+                Localizer.Localized("Check"));
             return true;
         }
 
@@ -404,7 +404,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             menu.Items.Add(new Separator());
             menu.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("Menu_Sort_Ascending"),
+                Localizer.Localized("Menu_Sort_Ascending"),
                 () =>
                 {
                     RequestColumnSort(
@@ -414,7 +414,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 },
                 CanUserSortColumns));
             menu.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("Menu_Sort_Descending"),
+                Localizer.Localized("Menu_Sort_Descending"),
                 () =>
                 {
                     RequestColumnSort(
@@ -425,11 +425,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 CanUserSortColumns));
             var multiColumnSort = new MenuItem
             {
-                Header = TalsaRix.Localized("Menu_Sort_multiple_Columns"),
+                Header = Localizer.Localized("Menu_Sort_multiple_Columns"),
                 IsEnabled = CanUserSortColumns
             };
             multiColumnSort.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("Menu_Ascending"),
+                Localizer.Localized("Menu_Ascending"),
                 () =>
                 {
                     RequestColumnSort(
@@ -438,7 +438,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                         true);
                 }));
             multiColumnSort.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("Menu_Descending"),
+                Localizer.Localized("Menu_Descending"),
                 () =>
                 {
                     RequestColumnSort(
@@ -468,18 +468,18 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var menu = new ContextMenu();
             var setValue = new MenuItem
             {
-                Header = TalsaRix.Localized("Set_value"),
+                Header = Localizer.Localized("Set_value"),
                 IsEnabled = hasCell
             };
             setValue.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("EMPTY"),
+                Localizer.Localized("EMPTY"),
                 () => SetCurrentValue("EMPTY")));
             setValue.Items.Add(new Separator());
             setValue.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("NULL"),
+                Localizer.Localized("NULL"),
                 () => SetCurrentValue("NULL")));
             setValue.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("DEFAULT"),
+                Localizer.Localized("DEFAULT"),
                 () => SetCurrentValue("DEFAULT")));
             // The file item is only offered when the selected row exists and the column supports
             // binary file actions for the current driver.
@@ -500,12 +500,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 setValue.Items.Add(new Separator());
                 setValue.Items.Add(ItemWithHeader(
-                    TalsaRix.Localized("NOW()"),
+                    Localizer.Localized("NOW()"),
                     () => SetCurrentValue("NOW()")));
             }
             var copyAs = new MenuItem
             {
-                Header = TalsaRix.Localized("Copy_Rows_As"),
+                Header = Localizer.Localized("Copy_Rows_As"),
                 IsEnabled = hasCell
             };
             copyAs.Items.Add(Item(
@@ -585,7 +585,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     hasCell));
                 menu.Items.Add(pasteCells);
                 menu.Items.Add(ItemWithHeader(
-                    TalsaRix.Localized(
+                    Localizer.Localized(
                         Type == RowType.Structure
                             ? "New_column"
                             : Type == RowType.Check
@@ -734,7 +734,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var menu = new MenuItem
             {
-                Header = TalsaRix.Localized("Copy_selected_cells_as"),
+                Header = Localizer.Localized("Copy_selected_cells_as"),
                 IsEnabled = hasCell
             };
             menu.Items.Add(Item(
@@ -776,7 +776,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var menu = new MenuItem
             {
-                Header = TalsaRix.Localized("Quick_filter"),
+                Header = Localizer.Localized("Quick_filter"),
                 IsEnabled = hasCell && QuickFilter != null
             };
             // A disabled submenu is returned without items because it can never be opened.
@@ -919,17 +919,17 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             var menu = new MenuItem
             {
-                Header = TalsaRix.Localized("Import")
+                Header = Localizer.Localized("Import")
             };
             menu.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("From_CSV_dots"),
+                Localizer.Localized("From_CSV_dots"),
                 ImportCsv));
             menu.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("From_JSON_dots"),
+                Localizer.Localized("From_JSON_dots"),
                 ImportJson));
             menu.Items.Add(new Separator());
             menu.Items.Add(ItemWithHeader(
-                TalsaRix.Localized("From_SQL_dump_dots"),
+                Localizer.Localized("From_SQL_dump_dots"),
                 ImportSql));
             return menu;
         }

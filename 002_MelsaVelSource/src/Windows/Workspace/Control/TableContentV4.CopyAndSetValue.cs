@@ -49,11 +49,11 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         {
             AddValueItems(contextMenu, valueDefine, SetCurrentValue);
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), delegate
+            contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("NULL"), delegate
             {
                 SetCurrentValue("NULL");
             }));
-            contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), delegate
+            contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("DEFAULT"), delegate
             {
                 SetCurrentValue("DEFAULT");
             }));
@@ -62,24 +62,24 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         {
             if (Column.IsString())
             {
-                contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("EMPTY"), delegate
+                contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("EMPTY"), delegate
                 {
                     SetCurrentValue("EMPTY");
                 }));
                 contextMenu.Items.Add(new Separator());
             }
-            contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), delegate
+            contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("NULL"), delegate
             {
                 SetCurrentValue("NULL");
             }));
-            contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), delegate
+            contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("DEFAULT"), delegate
             {
                 SetCurrentValue("DEFAULT");
             }));
             if (Column.IsMoment())
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(ItemWithHeader(TalsaRix.Localized("NOW()"), delegate
+                contextMenu.Items.Add(ItemWithHeader(Localizer.Localized("NOW()"), delegate
                 {
                     SetCurrentValue("NOW()");
                 }));
@@ -234,7 +234,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         QueryTable value = GetQueryTable(null);
         if (value.Type == RowType.Unknown)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
+            Alert.ShowInMain(Localizer.Localized("Not_support"), Localizer.Localized("Warning"));
         }
         else
         {
@@ -289,7 +289,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
         {
             if (!TryCreatePastedColumnTarget(ResColumns[column], out PastedColumnTarget columnTarget, out string errorMessage))
             {
-                Alert.ShowInMain(errorMessage, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(errorMessage, Localizer.Localized("Error"));
                 return;
             }
             columns.Add(columnTarget);
@@ -306,7 +306,7 @@ public sealed partial class TableContentV4 : Grid, PluginDelegate
                 var target = new SelectedCellValueTarget(rowInterface, columnTarget.Column, columnTarget.Table, columnTarget.Type);
                 if (!TryResolveSelectedCellEditValue(target, value, asConstant, out SelectedCellEditValue resolved))
                 {
-                    Alert.ShowInMain($"The value cannot be applied to column '{target.Column.Name}'.", TalsaRix.Localized("Error"));
+                    Alert.ShowInMain($"The value cannot be applied to column '{target.Column.Name}'.", Localizer.Localized("Error"));
                     return;
                 }
                 // Cells that already hold the value are left out, so they get no undo entry and no

@@ -731,7 +731,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         internal GridJumpReplaceOutcome ReplaceJumpMatches(IReadOnlyList<int> rowIndexes, GridJumpTerm term, string replacement)
         {
             if (IsReadOnly || Type == RowType.Overview)
-                return GridJumpReplaceOutcome.Failed(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"));
+                return GridJumpReplaceOutcome.Failed(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"));
             if (IsEditingCell && !CommitEdit(false))
                 return GridJumpReplaceOutcome.NothingToReplace;
 

@@ -146,7 +146,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 				Alert.ShowInMain("The selected range is too large to " + action + " safely " +
 					string.Format("(maximum {0:N0} rows ", RectangularSelectionMaxBulkRowCount) +
 					string.Format("or {0:N0} cells).", RectangularSelectionMaxBulkCellCount),
-					TalsaRix.Localized("Warning"));
+					Localizer.Localized("Warning"));
 				return false;
 			}
 			return true;
@@ -210,7 +210,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 					var queryTable = GetQueryTable(null);
 					if (queryTable.Type == RowType.Overview)
 					{
-						Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
+						Alert.ShowInMain(Localizer.Localized("Not_support"), Localizer.Localized("Warning"));
 						return;
 					}
 					// When no table can be found, inserts are generated against an unnamed table
@@ -226,7 +226,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			// rather than truncated.
 			if (text.Length > RectangularSelectionMaxClipboardTextLength)
 			{
-				Alert.ShowInMain("The selected cell content is too large to copy safely (maximum 64 MB).", TalsaRix.Localized("Warning"));
+				Alert.ShowInMain("The selected cell content is too large to copy safely (maximum 64 MB).", Localizer.Localized("Warning"));
 				return;
 			}
 			// Only plain TSV also carries the structured cell matrix; the other formats are copied
@@ -307,7 +307,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			string structureJson = JsonConvert.SerializeObject(pasteRows);
 			if (structureJson.Length > RectangularSelectionMaxClipboardTextLength)
 			{
-				Alert.ShowInMain("The selected cell content is too large to copy safely (maximum 64 MB).", TalsaRix.Localized("Warning"));
+				Alert.ShowInMain("The selected cell content is too large to copy safely (maximum 64 MB).", Localizer.Localized("Warning"));
 				return false;
 			}
 			var payload = new DataObject();
@@ -337,7 +337,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 				out int sourceRows, out int sourceColumns);
 			if (clipboardTooLarge)
 			{
-				Alert.ShowInMain("The clipboard content is too large to paste safely into selected cells.", TalsaRix.Localized("Warning"));
+				Alert.ShowInMain("The clipboard content is too large to paste safely into selected cells.", Localizer.Localized("Warning"));
 				return true;
 			}
 			// An empty clipboard or one with zero columns is treated as handled, with no message.
@@ -349,7 +349,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			int targetColumns = Math.Min(sourceColumns, selectionColumns);
 			if ((long)targetRows * targetColumns > RectangularSelectionMaxBulkCellCount)
 			{
-				Alert.ShowInMain("The pasted range exceeds the safe cell limit.", TalsaRix.Localized("Warning"));
+				Alert.ShowInMain("The pasted range exceeds the safe cell limit.", Localizer.Localized("Warning"));
 				return true;
 			}
 
@@ -372,7 +372,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 				string columnError;
 				if (!TryCreatePastedColumnTarget(column, out columnTarget, out columnError))
 				{
-					Alert.ShowInMain(columnError, TalsaRix.Localized("Error"));
+					Alert.ShowInMain(columnError, Localizer.Localized("Error"));
 					return true;
 				}
 				pasteColumns.Add(columnTarget);
@@ -394,7 +394,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 					string targetError;
 					if (!TryCreatePastedCellTarget(rowIndex, pasteColumns[c], sourceValue, out target, out targetError))
 					{
-						Alert.ShowInMain(targetError, TalsaRix.Localized("Error"));
+						Alert.ShowInMain(targetError, Localizer.Localized("Error"));
 						return true;
 					}
 					// Cells whose value would not change are dropped, so they create no undo
@@ -411,7 +411,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 					string.Format("Selected range: {0} x {1}.\n", selectionRows, selectionColumns) +
 					string.Format("MelsaVel pasted the top-left {0} x ", targetRows) +
 					string.Format("{0} area.\nCopied cells outside the selected area were not pasted.", targetColumns),
-					TalsaRix.Localized("Paste_to_selected_cells"));
+					Localizer.Localized("Paste_to_selected_cells"));
 			return true;
 		}
 
@@ -440,12 +440,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 		private bool TryCreatePastedColumnTarget(ColumnInterface column, out PastedColumnTarget target, out string error)
 		{
 			target = default(PastedColumnTarget);
-			error = TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content");
+			error = Localizer.Localized("MelsaVel_does_not_support_editing_this_content");
 			QueryTable queryTable = GetQueryTable(column);
 			SQLItem table = queryTable.Table;
 			if (table == null)
 			{
-				error = TalsaRix.Localized("Cant_detect_table");
+				error = Localizer.Localized("Cant_detect_table");
 				return false;
 			}
 
@@ -461,7 +461,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			// explicitly allows it; a null database counts as not allowed.
 			if (column.Name == "ordinal_position" && type == RowType.Overview && DatabaseSv.database?.AllowAlterColumnPosition != true)
 			{
-				error = TalsaRix.Localized("This_driver_not_support_changing_column_position");
+				error = Localizer.Localized("This_driver_not_support_changing_column_position");
 				return false;
 			}
 			if (type == RowType.Overview && column.Name == "check" && !table.WillInsert)
@@ -473,7 +473,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			{
 				if (SQLCheck.Support(DatabaseSv.database) != SQLCheckSupport.Editable)
 				{
-					error = TalsaRix.Localized("Check_database_cant_change");
+					error = Localizer.Localized("Check_database_cant_change");
 					return false;
 				}
 				if (column.Name == "column_name") return false;
@@ -486,7 +486,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 		private bool TryCreatePastedCellTarget(int rowIndex, PastedColumnTarget columnTarget, string value, out PastedCellTarget target, out string error)
 		{
 			target = default(PastedCellTarget);
-			error = TalsaRix.Localized("Cant_edit_this_row");
+			error = Localizer.Localized("Cant_edit_this_row");
 			if (rowIndex < 0 || rowIndex >= ResRows.Count) return false;
 
 			RowInterface row = ResRows[rowIndex];
@@ -494,14 +494,14 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			{
 				// Row-level check: a Check row that SQLCheck reports as read-only is refused even
 				// though its column passed TryCreatePastedColumnTarget.
-				error = TalsaRix.Localized("Check_part_of_column");
+				error = Localizer.Localized("Check_part_of_column");
 				return false;
 			}
 			if (columnTarget.Type == RowType.Data && columnTarget.Table.Primary.Count > 0)
 			{
 				if (row.AllColumns.Count > 0 && (columnTarget.Table.Primary.Any(primary => !row.AllColumns.Select(column => column.Org_Name).Contains(primary))))
 				{
-					error = TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key");
+					error = Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key");
 					return false;
 				}
 			}

@@ -59,7 +59,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (databaseSv == null || databaseSv.database?.Driver() != SQLDriver.Athena)
                 return false;
 
-            Alert.ShowInMain("This connection is read-only.", TalsaRix.Localized("Error"));
+            Alert.ShowInMain("This connection is read-only.", Localizer.Localized("Error"));
             return true;
         }
 
@@ -242,7 +242,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var queryTable = GetQueryTable();
             if (queryTable.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -291,7 +291,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var queryTable = GetQueryTable();
             if (queryTable.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -597,7 +597,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var replacedAny = false;
             // The localized "Any_column" label means every column. Any other value selects columns
             // by exact name.
-            foreach (var column in columnName == TalsaRix.Localized("Any_column") ? ResColumns.AsEnumerable() : ResColumns.Where(column => column.Name == columnName))
+            foreach (var column in columnName == Localizer.Localized("Any_column") ? ResColumns.AsEnumerable() : ResColumns.Where(column => column.Name == columnName))
             {
                 // Bool, bytea and moment columns are never text-replaced.
                 if (column.IsBool() || column.IsBytea() || column.IsMoment()) continue;
@@ -623,13 +623,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var queryTable = GetQueryTable();
             if (queryTable.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return false;
             }
 
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis)
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_under_development"), TalsaRix.Localized("Coming_soon"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_under_development"), Localizer.Localized("Coming_soon"));
                 return false;
             }
 

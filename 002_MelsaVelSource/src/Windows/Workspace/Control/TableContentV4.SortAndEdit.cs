@@ -465,7 +465,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 if (!automatic) {
                     Alert.ShowInMain(
                         CheckEditMessage(),
-                        TalsaRix.Localized("Check"));
+                        Localizer.Localized("Check"));
                 }
                 return;
             }
@@ -569,7 +569,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 if (column.Name != "comment") return false;
                 var item = ResolveOverviewItem(row);
                 if (item == null) {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                     return false;
                 }
                 item.UpdateComment(newValue);
@@ -577,17 +577,17 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 return true;
             }
             if (column.Name == "ordinal_position" && DatabaseSv.database?.AllowAlterColumnPosition != true) {
-                Alert.ShowInMain(TalsaRix.Localized("This_driver_not_support_changing_column_position"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("This_driver_not_support_changing_column_position"), Localizer.Localized("Warning"));
                 return false;
             }
             var queryTable = GetQueryTable(column);
             if (queryTable.Table == null) {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return false;
             }
             if (column.Name == "ordinal_position" &&
                 (queryTable.Table.Type == "view" || queryTable.Table.Type == "materializedview")) {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                 return false;
             }
             // Data edits need every primary-key column present in the result. Without them the
@@ -595,7 +595,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             if (queryTable.Type == RowType.Data && queryTable.Table.Primary.Count > 0 && row.AllColumns.Count > 0) {
                 var available = new HashSet<string>(row.AllColumns.Select(item => item.Org_Name));
                 if (queryTable.Table.Primary.Any(primary => !available.Contains(primary))) {
-                    Alert.ShowInMain(TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"), Localizer.Localized("Error"));
                     return false;
                 }
             }
@@ -628,9 +628,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     (ordinalPosition < 1 || ordinalPosition > queryTable.Table.CachedStructure.Count)) {
                     Alert.ShowInMain(
                         string.Format(
-                            TalsaRix.Localized("Ordinal_position_must_be_between_1_and_N"),
+                            Localizer.Localized("Ordinal_position_must_be_between_1_and_N"),
                             queryTable.Table.CachedStructure.Count),
-                        TalsaRix.Localized("Warning"));
+                        Localizer.Localized("Warning"));
                     return false;
                 }
 
@@ -652,7 +652,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 !(queryTable.Type == RowType.View && queryTable.Table.Type == "view") &&
                 queryTable.Type != RowType.Structure && queryTable.Type != RowType.Index &&
                 queryTable.Type != RowType.Check && queryTable.Type != RowType.Trigger) {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                 return false;
             }
             if (RefusesCockroachCheckReplace(row, column)) {

@@ -416,8 +416,8 @@ public sealed partial class TableContentV4
             () => ShowBinaryQuickLook(rowIndex, columnIndex, BinaryQuickLookMode.Hex),
             enabled: hasValue || canEdit));
         menu.Items.Add(new Separator());
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("NULL"), () => SetCurrentValue("NULL"), enabled: canEdit));
-        menu.Items.Add(ItemWithHeader(TalsaRix.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enabled: canEdit));
+        menu.Items.Add(ItemWithHeader(Localizer.Localized("NULL"), () => SetCurrentValue("NULL"), enabled: canEdit));
+        menu.Items.Add(ItemWithHeader(Localizer.Localized("DEFAULT"), () => SetCurrentValue("DEFAULT"), enabled: canEdit));
 
         OpenContextMenuAt(
             PrepareContextMenu(menu),
@@ -497,14 +497,14 @@ public sealed partial class TableContentV4
         CancelPendingSort();
         if (!ResRows.Contains(row) || !ResColumns.Contains(column))
         {
-            Alert.ShowInMain(TalsaRix.Localized("Binary_row_unavailable"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Binary_row_unavailable"), Localizer.Localized("Error"));
             return false;
         }
         if (!CanEditBinaryCell(row, column)) return false;
         var queryTable = GetQueryTable(column);
         if (queryTable.Table == null)
         {
-            Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
             return false;
         }
 
@@ -516,8 +516,8 @@ public sealed partial class TableContentV4
             if (queryTable.Table.Primary.Any(primary => !available.Contains(primary)))
             {
                 Alert.ShowInMain(
-                    TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"),
-                    TalsaRix.Localized("Error"));
+                    Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"),
+                    Localizer.Localized("Error"));
                 return false;
             }
         }
@@ -553,7 +553,7 @@ public sealed partial class TableContentV4
                 out var target,
                 out var error))
             {
-                Alert.ShowInMain(error!, TalsaRix.Localized("Error"));
+                Alert.ShowInMain(error!, Localizer.Localized("Error"));
                 return;
             }
             selectedColumns.Add(target!);
@@ -572,7 +572,7 @@ public sealed partial class TableContentV4
                 {
                     Alert.ShowInMain(
                         error!,
-                        TalsaRix.Localized("Error"));
+                        Localizer.Localized("Error"));
                     return;
                 }
                 cells.Add(cell!);

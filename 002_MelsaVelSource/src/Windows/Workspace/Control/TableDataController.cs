@@ -96,26 +96,26 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             DatabaseSv = databaseSv;
             DataContext = this;
 
-            ShowDataTabButton = FooterButton(TalsaRix.Localized("Data"));
-            ShowStructureButton = FooterButton(TalsaRix.Localized("Structure"));
-            ShowExtraButton = FooterButton(TalsaRix.Localized("Index"));
+            ShowDataTabButton = FooterButton(Localizer.Localized("Data"));
+            ShowStructureButton = FooterButton(Localizer.Localized("Structure"));
+            ShowExtraButton = FooterButton(Localizer.Localized("Index"));
             // ItemTab.ChangeTab reads the page from the button's tag.
             ShowDataTabButton.Tag = "0";
             ShowStructureButton.Tag = "1";
             ShowExtraButton.Tag = "2";
-            AddRowButton = FooterButton(TalsaRix.Localized("Add_row"));
+            AddRowButton = FooterButton(Localizer.Localized("Add_row"));
             AddRowButtonSmall = FooterButton("+");
             var deleteButton = FooterButton("−");
             deleteButton.Click += (o, e) => DeleteSelectedRows?.Invoke(this, EventArgs.Empty);
-            FilterButton = FooterButton(TalsaRix.Localized("Filter"));
+            FilterButton = FooterButton(Localizer.Localized("Filter"));
             FilterButtonSmall = FooterButton("⌕");
             QueryCount = FooterButton("");
             QueryCount.Click += (o, e) => CountClicked?.Invoke(o, e);
             ShowPreviousPageButton = FooterButton("‹");
             ShowNextPageButton = FooterButton("›");
-            var sqlButton = FooterButton(TalsaRix.Localized("SQL"));
+            var sqlButton = FooterButton(Localizer.Localized("SQL"));
             sqlButton.Click += (o, e) => ShowQuery?.Invoke(this, EventArgs.Empty);
-            var exportButton = FooterButton(TalsaRix.Localized("Export"));
+            var exportButton = FooterButton(Localizer.Localized("Export"));
             exportButton.Click += (o, e) => ExportFilterResult?.Invoke(this, EventArgs.Empty);
 
             // The page switch is one segment: a border around the three buttons.
@@ -151,8 +151,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             footer.Children.Add(QueryCount);
             footer.SetResourceReference(Panel.BackgroundProperty, "WindowBackgroundSecondaryBrush");
 
-            OffsetTextBox.ToolTip = TalsaRix.Localized("Offset");
-            LimitTextBox.ToolTip = TalsaRix.Localized("Limit");
+            OffsetTextBox.ToolTip = Localizer.Localized("Offset");
+            LimitTextBox.ToolTip = Localizer.Localized("Limit");
             OffsetTextBox.GotKeyboardFocus += (o, e) => ShowPaging?.Invoke(this, EventArgs.Empty);
             LimitTextBox.GotKeyboardFocus += (o, e) => ShowPaging?.Invoke(this, EventArgs.Empty);
             OffsetTextBox.KeyDown += PagingKeyDown;
@@ -234,7 +234,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             row.AppendChild(remove);
 
             var apply = new FrameworkElementFactory(typeof(Button));
-            apply.SetValue(ContentProperty, TalsaRix.Localized("Apply"));
+            apply.SetValue(ContentProperty, Localizer.Localized("Apply"));
             apply.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((o, e) => ApplyFilters()));
             row.AppendChild(apply);
 
@@ -528,7 +528,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             foreach (var filter in Filters.Where(filter => filter.IsFilterApplied))
             {
-                filter.AppliedStatus = success ? TalsaRix.Localized("Applied") : TalsaRix.Localized("Error");
+                filter.AppliedStatus = success ? Localizer.Localized("Applied") : Localizer.Localized("Error");
             }
         }
 
@@ -661,7 +661,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         /// <summary>The extra page button names a localized page (Index, Check).</summary>
         public void ConfigureExtraTab(string key, double width)
         {
-            ConfigureExtraTabText(TalsaRix.Localized(key), width);
+            ConfigureExtraTabText(Localizer.Localized(key), width);
         }
 
         public void ConfigureExtraTabText(string text, double width)

@@ -896,7 +896,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Coming_soon"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Coming_soon"), Localizer.Localized("Warning"));
                 return;
             }
             var window = new TableDefinitionWindow(DatabaseSv, Item)
@@ -928,7 +928,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (DatabaseSv.database?.SupportPaging(Item) != true)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Paging_requires_primary_key_or_ss_2012"), TalsaRix.Localized("Not_support"));
+                    Alert.ShowInMain(Localizer.Localized("Paging_requires_primary_key_or_ss_2012"), Localizer.Localized("Not_support"));
                     return;
                 }
             }
@@ -993,7 +993,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (DatabaseSv.database?.SupportPaging(Item) != true)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Paging_requires_primary_key_or_ss_2012"), TalsaRix.Localized("Not_support"));
+                    Alert.ShowInMain(Localizer.Localized("Paging_requires_primary_key_or_ss_2012"), Localizer.Localized("Not_support"));
                     return false;
                 }
             }
@@ -1700,7 +1700,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     else
                     {
                         SetError("Error");
-                        Alert.ShowInMain(res.Message, TalsaRix.Localized("Error"), new AlertOption()
+                        Alert.ShowInMain(res.Message, Localizer.Localized("Error"), new AlertOption()
                         {
                             DatabaseSv = DatabaseSv,
                         });
@@ -2187,29 +2187,29 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (totalRows <= 0)
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("loading_rows_dots");
+                    DataController.QueryCount.Content = Localizer.Localized("loading_rows_dots");
                 }
                 else
                 {
-                    DataController.QueryCount.Content = string.Format(TalsaRix.Localized("Fetching_rows"), totalRows.ToString("N0"));
+                    DataController.QueryCount.Content = string.Format(Localizer.Localized("Fetching_rows"), totalRows.ToString("N0"));
                 }
             }
             else if (totalRows == 0)
             {
                 if (DataLoadingState == LoadingState.Loaded)
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("0_rows");
+                    DataController.QueryCount.Content = Localizer.Localized("0_rows");
                 }
                 else
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("loading_rows_dots");
+                    DataController.QueryCount.Content = Localizer.Localized("loading_rows_dots");
                 }
             }
             else if (!CountsRows() && selectedRows == 0)
             {
                 // Drivers that skip counting show only the page range. Offset 300 with 300 rows
                 // gives "301-600 rows".
-                DataController.QueryCount.Content = $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0} {TalsaRix.Localized("rows_lower")}";
+                DataController.QueryCount.Content = $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0} {Localizer.Localized("rows_lower")}";
             }
             else if (selectedRows > 0)
             {
@@ -2221,24 +2221,24 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     // estimate of 40 gives 42, shown as exact.
                     var resTotal = Math.Max(totalRows, Math.Max(EstimatedTotal, Total));
                     var isExact = resTotal == totalRows && totalRows < currentLimit && currentOffset == 0;
-                    DataController.QueryCount.Content = string.Format(TalsaRix.Localized("Rows_selected_of_total"), selectedRows, (isExact ? "" : "~") + resTotal.ToString("N0"));
+                    DataController.QueryCount.Content = string.Format(Localizer.Localized("Rows_selected_of_total"), selectedRows, (isExact ? "" : "~") + resTotal.ToString("N0"));
                 }
                 else
                 {
                     var resTotal = Math.Max(totalRows, Total);
-                    DataController.QueryCount.Content = string.Format(TalsaRix.Localized("Rows_selected_of_total"), selectedRows, resTotal.ToString("N0"));
+                    DataController.QueryCount.Content = string.Format(Localizer.Localized("Rows_selected_of_total"), selectedRows, resTotal.ToString("N0"));
                 }
             }
             else if (IsEstimate)
             {
                 var resTotal = Math.Max(totalRows, Math.Max(EstimatedTotal, Total));
                 var isExact = resTotal == totalRows && totalRows < currentLimit && currentOffset == 0;
-                DataController.QueryCount.Content = string.Format(TalsaRix.Localized("Rows_range_of_total"), $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0}", (isExact ? "" : "~") + resTotal.ToString("N0"));
+                DataController.QueryCount.Content = string.Format(Localizer.Localized("Rows_range_of_total"), $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0}", (isExact ? "" : "~") + resTotal.ToString("N0"));
             }
             else
             {
                 var resTotal = Math.Max(totalRows, Total);
-                DataController.QueryCount.Content = string.Format(TalsaRix.Localized("Rows_range_of_total"), $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0}", resTotal.ToString("N0"));
+                DataController.QueryCount.Content = string.Format(Localizer.Localized("Rows_range_of_total"), $"{currentOffset + 1:N0}-{currentOffset + totalRows:N0}", resTotal.ToString("N0"));
             }
             UpdateCounterPopupIfExists();
         }
@@ -2846,8 +2846,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return;
             }
             DataController.ShowDataTabButton.IsHitTestVisible = true;
-            DataController.ShowStructureButton.Content = TalsaRix.Localized("Json");
-            DataController.ShowExtraButton.Content = TalsaRix.Localized("Tree");
+            DataController.ShowStructureButton.Content = Localizer.Localized("Json");
+            DataController.ShowExtraButton.Content = Localizer.Localized("Tree");
             DataController.ShowExtraButton.IsEnabled = true;
             HookButton.SetIsSelected(DataController.ShowDataTabButton, MongoMode == MongoDocumentMode.Data);
             HookButton.SetIsSelected(DataController.ShowStructureButton, MongoMode == MongoDocumentMode.Json);

@@ -498,7 +498,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (DatabaseSv.database?.SupportPaging(Item) != true)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Paging_requires_primary_key_or_ss_2012"), TalsaRix.Localized("Not_support"));
+                    Alert.ShowInMain(Localizer.Localized("Paging_requires_primary_key_or_ss_2012"), Localizer.Localized("Not_support"));
                     return;
                 }
             }
@@ -563,7 +563,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (DatabaseSv.database?.SupportPaging(Item) != true)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Paging_requires_primary_key_or_ss_2012"), TalsaRix.Localized("Not_support"));
+                    Alert.ShowInMain(Localizer.Localized("Paging_requires_primary_key_or_ss_2012"), Localizer.Localized("Not_support"));
                     return false;
                 }
             }
@@ -1009,27 +1009,27 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (total <= 0)
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("loading_rows_dots");
+                    DataController.QueryCount.Content = Localizer.Localized("loading_rows_dots");
                 }
                 else
                 {
-                    DataController.QueryCount.Content = String.Format(TalsaRix.Localized("Fetching_rows"), total.ToString("N0"));
+                    DataController.QueryCount.Content = String.Format(Localizer.Localized("Fetching_rows"), total.ToString("N0"));
                 }
             }
             else if (total == 0)
             {
                 if (DataLoadingState == LoadingState.Loaded)
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("0_rows");
+                    DataController.QueryCount.Content = Localizer.Localized("0_rows");
                 }
                 else
                 {
-                    DataController.QueryCount.Content = TalsaRix.Localized("loading_rows_dots");
+                    DataController.QueryCount.Content = Localizer.Localized("loading_rows_dots");
                 }
             }
             else if ((!CountsRows()) && (selected == 0))
             {
-                DataController.QueryCount.Content = (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0") + " " + TalsaRix.Localized("rows_lower");
+                DataController.QueryCount.Content = (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0") + " " + Localizer.Localized("rows_lower");
             }
             else if (selected > 0)
             {
@@ -1041,12 +1041,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     // shows "42".
                     var realTotal = Math.Max(total, Math.Max(EstimatedTotal, Total));
                     var hasNoMoreRows = (realTotal == total && total < currentLimit && currentOffset == 0);
-                    DataController.QueryCount.Content = String.Format(TalsaRix.Localized("Rows_selected_of_total"), selected, ((hasNoMoreRows ? "" : "~") + realTotal.ToString("N0")));
+                    DataController.QueryCount.Content = String.Format(Localizer.Localized("Rows_selected_of_total"), selected, ((hasNoMoreRows ? "" : "~") + realTotal.ToString("N0")));
                 }
                 else
                 {
                     var realTotal = Math.Max(total, Total);
-                    DataController.QueryCount.Content = String.Format(TalsaRix.Localized("Rows_selected_of_total"), selected, realTotal.ToString("N0"));
+                    DataController.QueryCount.Content = String.Format(Localizer.Localized("Rows_selected_of_total"), selected, realTotal.ToString("N0"));
                 }
             }
             else
@@ -1056,13 +1056,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     var realTotal = Math.Max(total, Math.Max(EstimatedTotal, Total));
                     var hasNoMoreRows = (realTotal == total && total < currentLimit && currentOffset == 0);
                     DataController.QueryCount.Content =
-                        String.Format(TalsaRix.Localized("Rows_range_of_total"), (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0"), ((hasNoMoreRows ? "" : "~") + realTotal.ToString("N0")));
+                        String.Format(Localizer.Localized("Rows_range_of_total"), (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0"), ((hasNoMoreRows ? "" : "~") + realTotal.ToString("N0")));
                 }
                 else
                 {
                     var realTotal = Math.Max(total, Total);
                     DataController.QueryCount.Content =
-                        String.Format(TalsaRix.Localized("Rows_range_of_total"), (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0"), realTotal.ToString("N0"));
+                        String.Format(Localizer.Localized("Rows_range_of_total"), (currentOffset + 1).ToString("N0") + "-" + (currentOffset + total).ToString("N0"), realTotal.ToString("N0"));
                 }
             }
 
@@ -1180,7 +1180,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     else
                     {
                         SetError("Error");
-                        Alert.ShowInMain(res.Message, TalsaRix.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
+                        Alert.ShowInMain(res.Message, Localizer.Localized("Error"), new AlertOption() { DatabaseSv = DatabaseSv });
                     }
                 }
 

@@ -449,7 +449,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             if (table is null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -463,7 +463,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var name = tag ?? item.Header?.ToString() ?? "";
                 if (column is null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -608,7 +608,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var column = GetColumnFromGridColumn(gridCell.Column);
             if (column is null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Invalid_cell"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Invalid_cell"), Localizer.Localized("Error"));
                 return;
             }
             var table = GetQueryTable(column);

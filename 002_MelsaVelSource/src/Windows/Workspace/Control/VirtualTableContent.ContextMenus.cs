@@ -55,8 +55,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
                 // The defined-value branch tags its items with the shared QuickSet constants,
                 // while the branch below uses plain strings as tags.
-                var itemNull = new MenuItem { Header = TalsaRix.Localized("NULL"), Tag = QuickSetSqlNullMenuTag, CommandParameter = gridCell };
-                var itemDefault = new MenuItem { Header = TalsaRix.Localized("DEFAULT"), Tag = QuickSetSqlDefaultMenuTag, CommandParameter = gridCell };
+                var itemNull = new MenuItem { Header = Localizer.Localized("NULL"), Tag = QuickSetSqlNullMenuTag, CommandParameter = gridCell };
+                var itemDefault = new MenuItem { Header = Localizer.Localized("DEFAULT"), Tag = QuickSetSqlDefaultMenuTag, CommandParameter = gridCell };
                 itemNull.Click += SetValue;
                 itemDefault.Click += SetValue;
                 Menu.Items.Add(itemNull);
@@ -66,11 +66,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 // Tags here are the literal strings SetValue receives. Changing one means changing
                 // the matching SetValue case too.
-                var itemEmpty = new MenuItem { Header = TalsaRix.Localized("EMPTY"), Tag = "EMPTY", CommandParameter = gridCell };
-                var itemNull = new MenuItem { Header = TalsaRix.Localized("NULL"), Tag = "NULL", CommandParameter = gridCell };
-                var itemDefault = new MenuItem { Header = TalsaRix.Localized("DEFAULT"), Tag = "DEFAULT", CommandParameter = gridCell };
-                var itemManualInput = TalsaRix.SetLocalizedHeader(new MenuItem { CommandParameter = gridCell }, "Manual_input_dots");
-                var itemNow = new MenuItem { Header = TalsaRix.Localized("NOW()"), Tag = "NOW()", CommandParameter = gridCell };
+                var itemEmpty = new MenuItem { Header = Localizer.Localized("EMPTY"), Tag = "EMPTY", CommandParameter = gridCell };
+                var itemNull = new MenuItem { Header = Localizer.Localized("NULL"), Tag = "NULL", CommandParameter = gridCell };
+                var itemDefault = new MenuItem { Header = Localizer.Localized("DEFAULT"), Tag = "DEFAULT", CommandParameter = gridCell };
+                var itemManualInput = Localizer.SetLocalizedHeader(new MenuItem { CommandParameter = gridCell }, "Manual_input_dots");
+                var itemNow = new MenuItem { Header = Localizer.Localized("NOW()"), Tag = "NOW()", CommandParameter = gridCell };
                 itemDefault.Click += SetValue;
                 itemEmpty.Click += SetValue;
                 itemNull.Click += SetValue;
@@ -177,22 +177,22 @@ Menu.IsOpen = true;
             // Export still works because it uses the whole page.
             bool hasCell = cell != null;
 
-            var mnuQuickLook = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Enter", IsEnabled = hasCell }, "Quick_look_editor");
-            var mnuCopy = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl C", IsEnabled = hasCell }, "Copy");
-            var mnuCopyCell = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Shift C", IsEnabled = hasCell }, "Copy_cell_value");
-            var mnuCopyColumn = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_all_column_values");
+            var mnuQuickLook = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Enter", IsEnabled = hasCell }, "Quick_look_editor");
+            var mnuCopy = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl C", IsEnabled = hasCell }, "Copy");
+            var mnuCopyCell = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Shift C", IsEnabled = hasCell }, "Copy_cell_value");
+            var mnuCopyColumn = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_all_column_values");
 
 
-            MenuItem mnuCopyRowsAs = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_Rows_As");
-            MenuItem mnuCopyAsSclAs = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
-            MenuItem mnuCopyAsJSON = new MenuItem() { Header = TalsaRix.Localized("JSON") };
-            MenuItem mnuCopyAsMarkdownTable = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
-            MenuItem mnuCopyAsTSV = new MenuItem() { Header = TalsaRix.Localized("TSV") };
-            MenuItem mnuCopyAsTSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
-            MenuItem mnuCopyAsCSV = new MenuItem() { Header = TalsaRix.Localized("CSV") };
-            MenuItem mnuCopyAsCSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            MenuItem mnuCopyRowsAs = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_Rows_As");
+            MenuItem mnuCopyAsSclAs = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            MenuItem mnuCopyAsJSON = new MenuItem() { Header = Localizer.Localized("JSON") };
+            MenuItem mnuCopyAsMarkdownTable = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            MenuItem mnuCopyAsTSV = new MenuItem() { Header = Localizer.Localized("TSV") };
+            MenuItem mnuCopyAsTSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            MenuItem mnuCopyAsCSV = new MenuItem() { Header = Localizer.Localized("CSV") };
+            MenuItem mnuCopyAsCSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
 
-            var mnuExportCurrentPage = TalsaRix.SetLocalizedHeader(new MenuItem { }, "Export_current_page_dots");
+            var mnuExportCurrentPage = Localizer.SetLocalizedHeader(new MenuItem { }, "Export_current_page_dots");
 
             if (cell != null)
             {
@@ -265,48 +265,48 @@ Menu.IsOpen = true;
             var cell = GetDataGridCelFromCellElement(e.OriginalSource);
             bool hasCell = cell != null;
 
-            var mnuCopy = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl C", IsEnabled = hasCell }, "Copy");
+            var mnuCopy = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl C", IsEnabled = hasCell }, "Copy");
             // Unlike the overview menu, the copy-cell parameter is set here directly, so it is
             // null when no cell was hit. The item is then disabled anyway.
-            var mnuCopyCell = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell, CommandParameter = cell }, "Copy_cell_value");
-            var mnuCopyColumn = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_all_column_values");
+            var mnuCopyCell = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell, CommandParameter = cell }, "Copy_cell_value");
+            var mnuCopyColumn = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_all_column_values");
 
-            MenuItem mnuCopyAsSclAs = TalsaRix.SetLocalizedHeader(new MenuItem(), "Plain_text");
-            MenuItem mnuCopyAsMarkdownTable = TalsaRix.SetLocalizedHeader(new MenuItem(), "Markdown_table");
+            MenuItem mnuCopyAsSclAs = Localizer.SetLocalizedHeader(new MenuItem(), "Plain_text");
+            MenuItem mnuCopyAsMarkdownTable = Localizer.SetLocalizedHeader(new MenuItem(), "Markdown_table");
             MenuItem mnuCopyAsTSV = new MenuItem() { Header = "TSV" };
-            MenuItem mnuCopyAsTSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
+            MenuItem mnuCopyAsTSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "TSV_with_header");
             MenuItem mnuCopyAsCSV = new MenuItem() { Header = "CSV" };
-            MenuItem mnuCopyAsCSVWithHeader = TalsaRix.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
+            MenuItem mnuCopyAsCSVWithHeader = Localizer.SetLocalizedHeader(new MenuItem(), "CSV_with_header");
             MenuItem mnuCopyAsJSON = new MenuItem() { Header = "JSON" };
-            MenuItem mnuCopyAsSQL = TalsaRix.SetLocalizedHeader(new MenuItem(), "Insert_statement");
+            MenuItem mnuCopyAsSQL = Localizer.SetLocalizedHeader(new MenuItem(), "Insert_statement");
             // The Copy as submenu is disabled without a cell, even though its child items don't
             // need one.
-            MenuItem mnuCopyAs = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_as");
+            MenuItem mnuCopyAs = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Copy_as");
 
-            var mnuPasteRows = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl V", IsEnabled = hasCell }, "Paste");
-            var mnuDuplicate = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl D", IsEnabled = hasCell }, "Duplicate");
+            var mnuPasteRows = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl V", IsEnabled = hasCell }, "Paste");
+            var mnuDuplicate = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl D", IsEnabled = hasCell }, "Duplicate");
             // Add row and Refresh stay enabled without a cell, so they still work on an empty
             // grid.
-            var mnuAddRow = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl I" }, "Add_row");
+            var mnuAddRow = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl I" }, "Add_row");
 
-            var mnuSetValue = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Set_value");
-            var mnuSetValueNull = new MenuItem { Header = TalsaRix.Localized("NULL"), CommandParameter = cell };
-            var mnuSetValueEmpty = new MenuItem { Header = TalsaRix.Localized("EMPTY"), CommandParameter = cell };
-            var mnuSetValueDefault = new MenuItem { Header = TalsaRix.Localized("DEFAULT"), CommandParameter = cell };
-            var mnuSetValueNow = new MenuItem { Header = TalsaRix.Localized("NOW()"), CommandParameter = cell };
-            var mnuDeleteRow = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Delete", IsEnabled = hasCell }, "Delete_rows");
+            var mnuSetValue = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Set_value");
+            var mnuSetValueNull = new MenuItem { Header = Localizer.Localized("NULL"), CommandParameter = cell };
+            var mnuSetValueEmpty = new MenuItem { Header = Localizer.Localized("EMPTY"), CommandParameter = cell };
+            var mnuSetValueDefault = new MenuItem { Header = Localizer.Localized("DEFAULT"), CommandParameter = cell };
+            var mnuSetValueNow = new MenuItem { Header = Localizer.Localized("NOW()"), CommandParameter = cell };
+            var mnuDeleteRow = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Delete", IsEnabled = hasCell }, "Delete_rows");
 
-            var mnuExportCurrentPage = TalsaRix.SetLocalizedHeader(new MenuItem { }, "Export_current_page_dots");
+            var mnuExportCurrentPage = Localizer.SetLocalizedHeader(new MenuItem { }, "Export_current_page_dots");
 
-            var mnuImport = new MenuItem { Header = TalsaRix.Localized("Import") };
-            var mnuImportCSV = new MenuItem { Header = TalsaRix.Localized("From_CSV_dots") };
-            var mnuImportJSON = new MenuItem { Header = TalsaRix.Localized("From_JSON_dots") };
-            var mnuImportSQL = new MenuItem { Header = TalsaRix.Localized("From_SQL_dump_dots") };
-            var mnuQuickLook = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Enter", IsEnabled = hasCell }, "Quick_look_editor");
-            var mnuRefresh = TalsaRix.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Alt R" }, "Refresh");
+            var mnuImport = new MenuItem { Header = Localizer.Localized("Import") };
+            var mnuImportCSV = new MenuItem { Header = Localizer.Localized("From_CSV_dots") };
+            var mnuImportJSON = new MenuItem { Header = Localizer.Localized("From_JSON_dots") };
+            var mnuImportSQL = new MenuItem { Header = Localizer.Localized("From_SQL_dump_dots") };
+            var mnuQuickLook = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Enter", IsEnabled = hasCell }, "Quick_look_editor");
+            var mnuRefresh = Localizer.SetLocalizedHeader(new MenuItem { InputGestureText = "Ctrl Alt R" }, "Refresh");
             // Starts disabled. It is enabled further down only for data and view grids, once
             // filter items have been built from the cell value.
-            var mnuQuickFilter = TalsaRix.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Quick_filter");
+            var mnuQuickFilter = Localizer.SetLocalizedHeader(new MenuItem { IsEnabled = hasCell }, "Quick_filter");
 
             mnuDeleteRow.Click += DeleteRows;
             mnuCopyAsTSV.Click += CopyAsTSV;
@@ -459,17 +459,17 @@ Menu.IsOpen = true;
         {
             // One menu serves both structure grids. The header for new entries and the NOW()
             // choice depend on whether the grid lists columns or indexes.
-            var mnuNew = new MenuItem { Header = this.Type == RowType.Column ? TalsaRix.Localized("New_column") : TalsaRix.Localized("New_index") };
-            var mnuCopy = new MenuItem { Header = TalsaRix.Localized("Copy") };
-            var mnuDuplicate = new MenuItem { Header = TalsaRix.Localized("Duplicate") };
-            var mnuPasteRows = new MenuItem { Header = TalsaRix.Localized("Paste") };
-            var mnuDeleteRow = new MenuItem { Header = TalsaRix.Localized("Delete") };
+            var mnuNew = new MenuItem { Header = this.Type == RowType.Column ? Localizer.Localized("New_column") : Localizer.Localized("New_index") };
+            var mnuCopy = new MenuItem { Header = Localizer.Localized("Copy") };
+            var mnuDuplicate = new MenuItem { Header = Localizer.Localized("Duplicate") };
+            var mnuPasteRows = new MenuItem { Header = Localizer.Localized("Paste") };
+            var mnuDeleteRow = new MenuItem { Header = Localizer.Localized("Delete") };
 
-            var mnuSetValue = new MenuItem { Header = TalsaRix.Localized("Set_value") };
-            var mnuSetNull = new MenuItem { Header = TalsaRix.Localized("NULL") };
-            var mnuSetEmpty = new MenuItem { Header = TalsaRix.Localized("EMPTY") };
-            var mnuSetDefault = new MenuItem { Header = TalsaRix.Localized("DEFAULT") };
-            var mnuSetNow = new MenuItem { Header = TalsaRix.Localized("NOW()") };
+            var mnuSetValue = new MenuItem { Header = Localizer.Localized("Set_value") };
+            var mnuSetNull = new MenuItem { Header = Localizer.Localized("NULL") };
+            var mnuSetEmpty = new MenuItem { Header = Localizer.Localized("EMPTY") };
+            var mnuSetDefault = new MenuItem { Header = Localizer.Localized("DEFAULT") };
+            var mnuSetNow = new MenuItem { Header = Localizer.Localized("NOW()") };
 
             mnuNew.Click += AddEmptyRow;
             // Copy in structure grids always copies as TSV.

@@ -421,7 +421,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     if (DatabaseSv.database?.AllowAlterColumnPosition != true)
                     {
                         ReloadDataRow(rowItem);
-                        Alert.ShowInMain(TalsaRix.Localized("This_driver_not_support_changing_column_position"), TalsaRix.Localized("Warning"));
+                        Alert.ShowInMain(Localizer.Localized("This_driver_not_support_changing_column_position"), Localizer.Localized("Warning"));
                         return;
                     }
                 }
@@ -429,7 +429,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 var qt = GetQueryTable(currentColumn);
                 if (qt.Table == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                     ReloadDataRow(rowItem);
                     return;
                 }
@@ -440,7 +440,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     if (qt.Table.Type == "view" || qt.Table.Type == "materializedview")
                     {
                         ReloadDataRow(rowItem);
-                        Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                         return;
                     }
                 }
@@ -449,7 +449,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
                 if (row == null || currentColumn == null)
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
                     return;
                 }
 
@@ -465,8 +465,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                         if (!resultPrimaries.Contains(primary))
                         {
                             Alert.ShowInMain(
-                                TalsaRix.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"),
-                                TalsaRix.Localized("Error"));
+                                Localizer.Localized("The_table_has_primary_key_but_the_result_not_contains_primary_key"),
+                                Localizer.Localized("Error"));
                             return;
                         }
                     }
@@ -556,7 +556,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 }
                 else
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("MelsaVel_does_not_support_editing_this_content"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("MelsaVel_does_not_support_editing_this_content"), Localizer.Localized("Error"));
                     return;
                 }
             }
@@ -646,22 +646,22 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             var emptyItem = new MenuItem()
             {
-                Header = TalsaRix.Localized("EMPTY"),
+                Header = Localizer.Localized("EMPTY"),
                 CommandParameter = cell
             };
             var nullItem = new MenuItem()
             {
-                Header = TalsaRix.Localized("NULL"),
+                Header = Localizer.Localized("NULL"),
                 CommandParameter = cell
             };
             var defaultItem = new MenuItem()
             {
-                Header = TalsaRix.Localized("DEFAULT"),
+                Header = Localizer.Localized("DEFAULT"),
                 CommandParameter = cell
             };
             var nowItem = new MenuItem()
             {
-                Header = TalsaRix.Localized("NOW()"),
+                Header = Localizer.Localized("NOW()"),
                 CommandParameter = cell
             };
             emptyItem.Click += SetValue;
@@ -715,7 +715,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             var newItem = new MenuItem()
             {
-                Header = string.Format(TalsaRix.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
+                Header = string.Format(Localizer.Localized("Create_new_foreign_key_on_column_name"), columnName.Replace("_", "__")),
                 CommandParameter = columnName
             };
             newItem.Click += ShowForeignKeyDetail;

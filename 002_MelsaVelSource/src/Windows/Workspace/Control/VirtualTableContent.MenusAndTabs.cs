@@ -34,114 +34,114 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			}
 			var menuItem1 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Copy"),
+				Header = Localizer.Localized("Copy"),
 				InputGestureText = "Ctrl C",
 				IsEnabled = dgc != null
 			};
 			var menuItem2 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Copy_cell_value"),
+				Header = Localizer.Localized("Copy_cell_value"),
 				IsEnabled = dgc != null
 			};
 			var menuItem3 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Copy_all_column_values"),
+				Header = Localizer.Localized("Copy_all_column_values"),
 				IsEnabled = dgc != null
 			};
 			var menuItemPlainText = new MenuItem
 			{
-				Header = TalsaRix.Localized("Plain_text"),
+				Header = Localizer.Localized("Plain_text"),
 				IsEnabled = dgc != null
 			};
 			var menuItemMarkdownTable = new MenuItem
 			{
-				Header = TalsaRix.Localized("Markdown_table"),
+				Header = Localizer.Localized("Markdown_table"),
 				IsEnabled = dgc != null
 			};
 			var menuItemTSV = new MenuItem
 			{
-				Header = TalsaRix.Localized("TSV"),
+				Header = Localizer.Localized("TSV"),
 				IsEnabled = dgc != null
 			};
 			var menuItemTSVWithHeader = new MenuItem
 			{
-				Header = TalsaRix.Localized("TSV_with_header"),
+				Header = Localizer.Localized("TSV_with_header"),
 				IsEnabled = dgc != null
 			};
 			var menuItemCSV = new MenuItem
 			{
-				Header = TalsaRix.Localized("CSV"),
+				Header = Localizer.Localized("CSV"),
 				IsEnabled = dgc != null
 			};
 			var menuItemCSVWithHeader = new MenuItem
 			{
-				Header = TalsaRix.Localized("CSV_with_header"),
+				Header = Localizer.Localized("CSV_with_header"),
 				IsEnabled = dgc != null
 			};
 			var menuItemJSON = new MenuItem
 			{
-				Header = TalsaRix.Localized("JSON"),
+				Header = Localizer.Localized("JSON"),
 				IsEnabled = dgc != null
 			};
 			var menuItemSQL = new MenuItem
 			{
-				Header = TalsaRix.Localized("Insert_statement"),
+				Header = Localizer.Localized("Insert_statement"),
 				IsEnabled = dgc != null
 			};
 			var countAsItem1 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Copy_as"),
+				Header = Localizer.Localized("Copy_as"),
 				IsEnabled = dgc != null
 			};
 			var menuItem4 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Quick_look_editor"),
+				Header = Localizer.Localized("Quick_look_editor"),
 				InputGestureText = "Ctrl Enter",
 				IsEnabled = dgc != null
 			};
 			var menuItem5 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Paste"),
+				Header = Localizer.Localized("Paste"),
 				InputGestureText = "Ctrl V",
 				IsEnabled = dgc != null
 			};
 			var menuItem6 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Duplicate"),
+				Header = Localizer.Localized("Duplicate"),
 				InputGestureText = "Ctrl D",
 				IsEnabled = dgc != null
 			};
 			var menuItem7 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Export_result_dots"),
+				Header = Localizer.Localized("Export_result_dots"),
 				IsEnabled = dgc != null
 			};
 			var menuItem8 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Delete_rows"),
+				Header = Localizer.Localized("Delete_rows"),
 				InputGestureText = "Delete",
 				IsEnabled = dgc != null
 			};
 			var menuItem10 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Set_value"),
+				Header = Localizer.Localized("Set_value"),
 				IsEnabled = dgc != null
 			};
 			var menuItemSetValueNull = new MenuItem
 			{
-				Header = TalsaRix.Localized("NULL"),
+				Header = Localizer.Localized("NULL"),
 				IsEnabled = dgc != null,
 				CommandParameter = dgc
 			};
 			var menuItemSetValueEmpty = new MenuItem
 			{
-				Header = TalsaRix.Localized("EMPTY"),
+				Header = Localizer.Localized("EMPTY"),
 				IsEnabled = dgc != null,
 				CommandParameter = dgc
 			};
 			var menuItemSetValueDefault = new MenuItem
 			{
-				Header = TalsaRix.Localized("DEFAULT"),
+				Header = Localizer.Localized("DEFAULT"),
 				IsEnabled = dgc != null,
 				CommandParameter = dgc
 			};
@@ -149,7 +149,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			// moment (date/time) column.
 			var menuItemSetValueNow = new MenuItem
 			{
-				Header = TalsaRix.Localized("NOW()"),
+				Header = Localizer.Localized("NOW()"),
 				IsEnabled = false,
 				CommandParameter = dgc
 			};
@@ -266,10 +266,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 		/// </summary>
 		private void PreviewMetaContextMenu(MouseButtonEventArgs e, ContextMenu ctxMenu)
 		{
-			var item1 = FindMenuItem(ctxMenu, TalsaRix.Localized("Copy"));
-			var item2 = FindMenuItem(ctxMenu, TalsaRix.Localized("Duplicate"));
-			var item3 = FindMenuItem(ctxMenu, TalsaRix.Localized("Delete"));
-			var item10 = FindMenuItem(ctxMenu, TalsaRix.Localized("Set_value"));
+			var item1 = FindMenuItem(ctxMenu, Localizer.Localized("Copy"));
+			var item2 = FindMenuItem(ctxMenu, Localizer.Localized("Duplicate"));
+			var item3 = FindMenuItem(ctxMenu, Localizer.Localized("Delete"));
+			var item10 = FindMenuItem(ctxMenu, Localizer.Localized("Set_value"));
 			var dgc = GetDataGridCelFromCellElement(e.OriginalSource);
 			var isDgcNotNull = dgc != null;
 
@@ -308,47 +308,47 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 		private ContextMenu CreateHeaderContextMenu(DataGridColumnHeader header)
 		{
 			ContextMenu headerContextMenu = new ContextMenu();
-			var menuItemCopyName = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemCopyName = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Copy name"
 			}, "Copy_name");
-			var menuItemFilterWithColumn = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemFilterWithColumn = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Filter with column"
 			}, "Filter_with_column");
-			var menuItemHideThisColumn = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemHideThisColumn = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Hide this column"
 			}, "Hide_this_column");
 			var menuItemSrotAsc = new MenuItem
 			{
-				Header = TalsaRix.Localized("Menu_Sort_Ascending")
+				Header = Localizer.Localized("Menu_Sort_Ascending")
 			};
 			var menuItemSortDesc = new MenuItem
 			{
-				Header = TalsaRix.Localized("Menu_Sort_Descending")
+				Header = Localizer.Localized("Menu_Sort_Descending")
 			};
 			var menuItemSortMultiCol = new MenuItem
 			{
-				Header = TalsaRix.Localized("Menu_Sort_multiple_Columns")
+				Header = Localizer.Localized("Menu_Sort_multiple_Columns")
 			};
 			var menuItemSrotAsc2 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Menu_Ascending")
+				Header = Localizer.Localized("Menu_Ascending")
 			};
 			var menuItemSortDesc2 = new MenuItem
 			{
-				Header = TalsaRix.Localized("Menu_Descending")
+				Header = Localizer.Localized("Menu_Descending")
 			};
-			var menuItemRemoveSort = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemRemoveSort = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Remove sort"
 			}, "Remove_sort");
-			var menuItemResetColumnPositions = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemResetColumnPositions = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Reset column positions"
 			}, "Reset_column_positions");
-			var menuItemResetColumnWidths = TalsaRix.SetLocalizedHeader(new MenuItem
+			var menuItemResetColumnWidths = Localizer.SetLocalizedHeader(new MenuItem
 			{
 				Header = "Reset column widths"
 			}, "Reset_column_widths");
@@ -408,7 +408,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 		private ContextMenu CreateOverviewHeaderContextMenu(DataGridColumnHeader header)
 		{
 			ContextMenu headerContextMenu = new ContextMenu();
-			var menuItemCopyName = TalsaRix.SetLocalizedHeader(new MenuItem(), "Copy_name");
+			var menuItemCopyName = Localizer.SetLocalizedHeader(new MenuItem(), "Copy_name");
 			var menuItemSrotAsc = new MenuItem
 			{
 				Header = "ASC"
@@ -417,7 +417,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			{
 				Header = "DESC"
 			};
-			var menuItemRemoveSort = TalsaRix.SetLocalizedHeader(new MenuItem(), "Remove_sort");
+			var menuItemRemoveSort = Localizer.SetLocalizedHeader(new MenuItem(), "Remove_sort");
 
 			menuItemCopyName.Click += CopyHeaderName;
 			menuItemSrotAsc.Click += ExecuteSortColumn;
@@ -608,7 +608,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			{
 				// The column is chosen by comparing against the localized "Any column" label, so
 				// the caller must pass that same localized string.
-				if (column == TalsaRix.Localized("Any_column"))
+				if (column == Localizer.Localized("Any_column"))
 				{
 					foreach (var col in ResColumns)
 					{
@@ -679,7 +679,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			RowInterface row = GetRowInterfaceAt(rowIndex);
 			if (row == null || col == null)
 			{
-				Alert.ShowInMain(TalsaRix.Localized("Cant_edit_this_row"), TalsaRix.Localized("Error"));
+				Alert.ShowInMain(Localizer.Localized("Cant_edit_this_row"), Localizer.Localized("Error"));
 				return;
 			}
 
@@ -696,7 +696,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 			// throw away the typed value.
 			if (type.Table == null)
 			{
-				Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+				Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
 				if (rowIndex >= 0)
 				{
 					ReloadRow(rowIndex);

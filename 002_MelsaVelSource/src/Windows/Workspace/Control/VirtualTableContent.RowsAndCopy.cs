@@ -94,13 +94,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             QueryTable query = GetQueryTable();
             if (query.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
             if (DatabaseSv.database?.Driver() == SQLDriver.Redis)
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_under_development"), TalsaRix.Localized("Coming_soon"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_under_development"), Localizer.Localized("Coming_soon"));
                 return;
             }
 
@@ -382,7 +382,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             QueryTable query = GetQueryTable();
             if (query.Table == null)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Cant_detect_table"), TalsaRix.Localized("Error"));
+                Alert.ShowInMain(Localizer.Localized("Cant_detect_table"), Localizer.Localized("Error"));
                 return;
             }
 
@@ -525,7 +525,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             QueryTable query = GetQueryTable();
             if (query.Type == RowType.Overview)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Not_support"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Not_support"), Localizer.Localized("Warning"));
                 return;
             }
 

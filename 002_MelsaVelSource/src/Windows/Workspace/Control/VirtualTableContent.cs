@@ -27,7 +27,7 @@ using static MelsaVel.Source.Service.DatabaseService;
 using static MelsaVel.Source.Service.ExportManager;
 using static MelsaVel.Source.Service.GlobalFunction;
 using static MelsaVel.Source.Utils.ViewUtils;
-using static MelsaVel.Resources.Localized.TalsaRix;
+using static MelsaVel.Resources.Localized.Localizer;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -194,18 +194,18 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             ContextMenu cm = new ContextMenu();
 
-            MenuItem mnuCreateUserQuery = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_file_dots");
-            MenuItem mnuCreateUserGroup = TalsaRix.SetLocalizedHeader(new MenuItem(), "New_folder_dots");
-            MenuItem mnuAddFolder = TalsaRix.SetLocalizedHeader(new MenuItem(), "Add_folder_to_queries_dots");
-            MenuItem mnuSortBy = TalsaRix.SetLocalizedHeader(new MenuItem(), "Sort_by");
+            MenuItem mnuCreateUserQuery = Localizer.SetLocalizedHeader(new MenuItem(), "New_file_dots");
+            MenuItem mnuCreateUserGroup = Localizer.SetLocalizedHeader(new MenuItem(), "New_folder_dots");
+            MenuItem mnuAddFolder = Localizer.SetLocalizedHeader(new MenuItem(), "Add_folder_to_queries_dots");
+            MenuItem mnuSortBy = Localizer.SetLocalizedHeader(new MenuItem(), "Sort_by");
             // The sort keys 0, 1 and 2 travel as int CommandParameter values; FavoriteSortChanged
             // ignores any parameter that is not an int.
-            MenuItem mnuSortByName = TalsaRix.SetLocalizedHeader(new MenuItem() { CommandParameter = 0, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 0) }, "Name");
-            MenuItem mnuSortByCreateDate = TalsaRix.SetLocalizedHeader(new MenuItem() { CommandParameter = 1, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 1) }, "Date_created");
-            MenuItem mnuSortByModifiedDate = TalsaRix.SetLocalizedHeader(new MenuItem() { CommandParameter = 2, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 2) }, "Date_modified");
-            MenuItem mnuSettings = TalsaRix.SetLocalizedHeader(new MenuItem(), "Settings");
-            MenuItem mnuAutoSaveQueries = TalsaRix.SetLocalizedHeader(new MenuItem() { IsChecked = !AppDelegate.AppSetting.DisableAutoSaveFavorites, IsCheckable = true }, "Auto_save_queries");
-            MenuItem mnuDoubleClickInsertEditor = TalsaRix.SetLocalizedHeader(new MenuItem() { IsChecked = AppDelegate.AppSetting.DoubleClickToInsertFavorite, IsCheckable = true }, "Double_click_to_insert_into_editor");
+            MenuItem mnuSortByName = Localizer.SetLocalizedHeader(new MenuItem() { CommandParameter = 0, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 0) }, "Name");
+            MenuItem mnuSortByCreateDate = Localizer.SetLocalizedHeader(new MenuItem() { CommandParameter = 1, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 1) }, "Date_created");
+            MenuItem mnuSortByModifiedDate = Localizer.SetLocalizedHeader(new MenuItem() { CommandParameter = 2, IsChecked = (AppDelegate.AppSetting.FavoriteSortKey == 2) }, "Date_modified");
+            MenuItem mnuSettings = Localizer.SetLocalizedHeader(new MenuItem(), "Settings");
+            MenuItem mnuAutoSaveQueries = Localizer.SetLocalizedHeader(new MenuItem() { IsChecked = !AppDelegate.AppSetting.DisableAutoSaveFavorites, IsCheckable = true }, "Auto_save_queries");
+            MenuItem mnuDoubleClickInsertEditor = Localizer.SetLocalizedHeader(new MenuItem() { IsChecked = AppDelegate.AppSetting.DoubleClickToInsertFavorite, IsCheckable = true }, "Double_click_to_insert_into_editor");
 
             mnuSortBy.Items.Add(mnuSortByName);
             mnuSortBy.Items.Add(mnuSortByCreateDate);
@@ -264,7 +264,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (LeftSidebarTab.SelectedIndex == 0)
             {
-                TalsaRix.SetLocalizedText(LeftSidebarTutorial, "No_database_selected_press_control_k_to_select");
+                Localizer.SetLocalizedText(LeftSidebarTutorial, "No_database_selected_press_control_k_to_select");
                 LeftSidebarTutorial.Visibility = string.IsNullOrEmpty(DatabaseSv.DatabaseName)
                     ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
                 ItemListControl.Visibility = string.IsNullOrEmpty(DatabaseSv.DatabaseName)
@@ -272,7 +272,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (LeftSidebarTab.SelectedIndex == 1)
             {
-                TalsaRix.SetLocalizedText(
+                Localizer.SetLocalizedText(
                     LeftSidebarTutorial,
                     "No_query_added_right_click_to_add_new_query"
                 );
@@ -282,7 +282,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             if (LeftSidebarTab.SelectedIndex == 2)
             {
-                TalsaRix.SetLocalizedText(LeftSidebarTutorial, "No_history_added_make_a_change_to_database");
+                Localizer.SetLocalizedText(LeftSidebarTutorial, "No_history_added_make_a_change_to_database");
                 // A locked history tab shows its locked view instead, so the empty-history
                 // tutorial stays hidden.
                 LeftSidebarTutorial.Visibility = !IsHistoryLocked
@@ -377,12 +377,12 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     catch (Exception ex)
                     {
                         AppDelegate.Logger("Open SQL file error: " + ex.Message);
-                        Alert.ShowInMain(ex.Message, TalsaRix.Localized("Error"));
+                        Alert.ShowInMain(ex.Message, Localizer.Localized("Error"));
                     }
                 }
                 else
                 {
-                    Alert.ShowInMain(TalsaRix.Localized("File_path_not_exist"), TalsaRix.Localized("Error"));
+                    Alert.ShowInMain(Localizer.Localized("File_path_not_exist"), Localizer.Localized("Error"));
                 }
             }
         }
@@ -425,7 +425,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             var specialDriver = new List<SQLDriver>() { SQLDriver.Redis, SQLDriver.DuckDB, SQLDriver.LibSQL, SQLDriver.CloudflareD1, SQLDriver.ElasticSearch };
             if (specialDriver.Contains(Conn.Driver()))
             {
-                Alert.ShowInMain(TalsaRix.Localized("This_feature_is_not_available_for_this_driver"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("This_feature_is_not_available_for_this_driver"), Localizer.Localized("Warning"));
                 return;
             }
             DatabaseWindow window = new DatabaseWindow(DatabaseSv);
@@ -575,17 +575,17 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // With nothing pending, no prompt is shown and the caller goes ahead.
             if (DatabaseHelper.GenerateSQL(DatabaseSv).Count == 0) return true;
             if (Alert.Show(
-                TalsaRix.Localized("Discard_all_changes_or_you_can_save"),
-                TalsaRix.Localized("Warning"),
+                Localizer.Localized("Discard_all_changes_or_you_can_save"),
+                Localizer.Localized("Warning"),
                 new AlertOption(
                     Window.GetWindow(this),
                     null,
                     MessageBoxButton.YesNo,
                     null,
                     0,
-                    TalsaRix.Localized("Discard"),
+                    Localizer.Localized("Discard"),
                     0,
-                    TalsaRix.Localized("Cancel")
+                    Localizer.Localized("Cancel")
                 )) != MessageBoxResult.Yes) return false;
             // Only a Yes answer discards. Any other result returns false and leaves the pending
             // changes untouched.
@@ -620,7 +620,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 RaiseUserCatalogReloadStarted();
                 try
                 {
-                    UpdateTitle(TalsaRix.Localized("Reload_workspace_dots"));
+                    UpdateTitle(Localizer.Localized("Reload_workspace_dots"));
                     // The reload runs through the connection's queue, and the awaited call after
                     // it only starts once that work has finished.
                     await DatabaseSv.Queue.Enqueue(new Action(() => DatabaseSv.ReloadData()));
@@ -721,7 +721,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // neither PostgreSQL nor MySQL open nothing.
             if (DatabaseSv.database?.HasUserManagement != true)
             {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_only_support_mysql_postgresql_user_management"), TalsaRix.Localized("User_management"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_only_support_mysql_postgresql_user_management"), Localizer.Localized("User_management"));
                 return;
             }
             switch (DatabaseSv.database.Driver())
@@ -745,7 +745,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             if (DatabaseSv.database?.CanKillQuery != true)
             {
-                Alert.ShowInMain(TalsaRix.Localized("MelsaVel_doesnot_support_show_process_list_on_this_driver"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("MelsaVel_doesnot_support_show_process_list_on_this_driver"), Localizer.Localized("Warning"));
                 return;
             }
             var queryTabWindow = new ProcessingListWindow(DatabaseSv.connection, DatabaseSv.database, DatabaseSv.DatabaseName);

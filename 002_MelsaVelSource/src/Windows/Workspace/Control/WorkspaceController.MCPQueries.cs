@@ -240,7 +240,7 @@ public partial class WorkspaceController : UserControl
                 // respond is called before the alert, so the agent's task completes whatever
                 // happens with the alert.
                 respond(null, "Safe Mode password is incorrect.");
-                Alert.Show(TalsaRix.Localized("Incorrect_password"), TalsaRix.Localized("Error"), new AlertOption(parentWindow));
+                Alert.Show(Localizer.Localized("Incorrect_password"), Localizer.Localized("Error"), new AlertOption(parentWindow));
                 return;
             }
 

@@ -167,9 +167,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // The tooltip reads as loading until the database object is set; the header shows the
             // name already.
             if (Workspace.DatabaseSv.database == null)
-                Description = TalsaRix.Localized("Loading_dots");
+                Description = Localizer.Localized("Loading_dots");
             else
-                Description = string.Format(TalsaRix.Localized("Tooltip_workspace_tab_header"), Workspace.DatabaseSv.database.Version, Conn.Name, Workspace.DatabaseSv.DatabaseName);
+                Description = string.Format(Localizer.Localized("Tooltip_workspace_tab_header"), Workspace.DatabaseSv.database.Version, Conn.Name, Workspace.DatabaseSv.DatabaseName);
             OnPropertyChanged(nameof(Description));
         }
         void WorkspaceDatabaseChanged(object sender, EventArgs e)

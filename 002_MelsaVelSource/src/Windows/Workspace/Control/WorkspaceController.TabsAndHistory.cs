@@ -67,7 +67,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             DatabaseChangeFinalizeScope finalizeScope,
             Dictionary<int, DatabaseHelper.PendingRowCommand> rowCommands
         ) {
-            UpdateTitle(TalsaRix.Localized("Commit_data_dots"));
+            UpdateTitle(Localizer.Localized("Commit_data_dots"));
 
             foreach(var table in DatabaseSv.Tables) {
                 if(table.WillDelete) {
@@ -180,7 +180,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     if(confirmedRows.Count > 0) {
                         info += "\n\n" + confirmedRows.Count + " document change(s) were saved. Remaining changes are still pending.";
                     }
-                    Alert.Show(info, TalsaRix.Localized(message), new AlertOption { DatabaseSv = DatabaseSv, Owner = Window.GetWindow(this) });
+                    Alert.Show(info, Localizer.Localized(message), new AlertOption { DatabaseSv = DatabaseSv, Owner = Window.GetWindow(this) });
                 }
             }
         }
@@ -205,11 +205,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             // With row identity available, OK becomes the retry action and Cancel is relabelled
             // "Ok" to act as plain dismissal.
             if(canUseRowIdent) {
-                message += "\n\n" + TalsaRix.Localized("Row_count_exceeded_row_ident_help");
+                message += "\n\n" + Localizer.Localized("Row_count_exceeded_row_ident_help");
                 option.ButtonType = MessageBoxButton.OKCancel;
-                option.OkTitle = TalsaRix.Localized("Save_again_with_row_identity");
+                option.OkTitle = Localizer.Localized("Save_again_with_row_identity");
                 option.OkWidth = 260;
-                option.CancelTitle = TalsaRix.Localized("Ok");
+                option.CancelTitle = Localizer.Localized("Ok");
                 option.CancelWidth = 80;
             }
             var dialog = Alert.Show(message, result.Title, option);
@@ -315,7 +315,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                 DatabaseSv.connection.Save();
                 // The new encoding is stored on the connection, and the workspace has to be
                 // refreshed before it takes effect.
-                Alert.ShowInMain(TalsaRix.Localized("Refresh_workspace_to_apply_encoding"), TalsaRix.Localized("Warning"));
+                Alert.ShowInMain(Localizer.Localized("Refresh_workspace_to_apply_encoding"), Localizer.Localized("Warning"));
             }
         }
 
@@ -515,10 +515,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
 
         private void HistoryMenuClick(object sender, RoutedEventArgs e) {
             var menu = new ContextMenu();
-            var keepMenu = TalsaRix.SetLocalizedHeader(new MenuItem(), "History_keep");
+            var keepMenu = Localizer.SetLocalizedHeader(new MenuItem(), "History_keep");
             foreach(var years in HistoryRetention.Choices) {
                 var item = new MenuItem { IsChecked = HistoryRetention.Years == years };
-                TalsaRix.SetLocalizedHeader(item, HistoryRetention.MenuKey(years));
+                Localizer.SetLocalizedHeader(item, HistoryRetention.MenuKey(years));
                 item.Click += (_, _) => KeepHistory(years);
                 keepMenu.Items.Add(item);
             }
@@ -556,7 +556,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
             HistoryRetention.SetYears(years);
             // When history is kept for a limited time but cannot go to the recycle bin, the user
             // is warned.
-            if(years > 0 && !HistoryRetention.CanRecycleHistory()) Alert.Show(TalsaRix.Localized("History_no_recycle_bin"), TalsaRix.Localized("History"));
+            if(years > 0 && !HistoryRetention.CanRecycleHistory()) Alert.Show(Localizer.Localized("History_no_recycle_bin"), Localizer.Localized("History"));
         }
 
         // Toggle between list and search window, focus on field to search when open

@@ -149,7 +149,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
-                        Alert.ShowInMain(TalsaRix.Localized("Coming_soon"), TalsaRix.Localized("Warning"));
+                        Alert.ShowInMain(Localizer.Localized("Coming_soon"), Localizer.Localized("Warning"));
                     }));
                 }
             });
@@ -164,7 +164,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 // console editor stay small. The entry is still recorded with its timestamp.
                 if (raw.Length > 30000)
                 {
-                    raw = $"-- {TalsaRix.Localized("Cant_log_this_query_because_its_too_big")}";
+                    raw = $"-- {Localizer.Localized("Cant_log_this_query_because_its_too_big")}";
                 }
                 var log = $"-- {DateTime.Now:yyyy-MM-dd HH:mm:ss.ffff}\n{raw.Trim()}";
                 // The entry is queued and trimmed to MaxLogCount even when the bottom pane is
@@ -235,7 +235,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             if (string.IsNullOrEmpty(DatabaseSv.DatabaseName))
             {
                 DatabaseSv.DatabaseName = database.Name;
-                this.UpdateTitle(TalsaRix.Localized("Reload_workspace_dots"));
+                this.UpdateTitle(Localizer.Localized("Reload_workspace_dots"));
                 await DatabaseSv.Queue.Enqueue(new Func<Task>(async () =>
                 {
                     // Some drivers only need the data reloaded. The drivers in the second group
@@ -309,11 +309,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             {
                 if (string.IsNullOrEmpty(DatabaseSv.DatabaseName))
                 {
-                    name = TalsaRix.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots");
+                    name = Localizer.Localized("Connection_is_disconnected_press_control_shift_r_to_reconnect_dots");
                 }
                 else
                 {
-                    name = string.Format(TalsaRix.Localized("Database_name_is_disconnected_press_control_shift_r_to_reconnect_dots"), DatabaseSv.DatabaseName);
+                    name = string.Format(Localizer.Localized("Database_name_is_disconnected_press_control_shift_r_to_reconnect_dots"), DatabaseSv.DatabaseName);
                 }
             }
             else if (WPSplitView.GetSelectedTab() is CustomQueryTab { Controller: var query } && query.IsExecuting())

@@ -29,10 +29,10 @@ public partial class AssistantQueryApprovalPopover : Window
     {
         // A blank database name is shown as the localized current-database label.
         var database = string.IsNullOrWhiteSpace(request.DatabaseName)
-            ? TalsaRix.Localized("AI_Current_database")
+            ? Localizer.Localized("AI_Current_database")
             : request.DatabaseName;
-        DatabaseLabel.Text = string.Format(TalsaRix.Localized("AI_Database_format"), database);
-        TimeoutLabel.Text = string.Format(TalsaRix.Localized("AI_Timeout_seconds_format"), request.TimeoutSeconds);
+        DatabaseLabel.Text = string.Format(Localizer.Localized("AI_Database_format"), database);
+        TimeoutLabel.Text = string.Format(Localizer.Localized("AI_Timeout_seconds_format"), request.TimeoutSeconds);
 
         EditorController.AutoCompletionSv.DatabaseSv = databaseSv;
         EditorController.QueryEditor.DatabaseSv = databaseSv;

@@ -176,7 +176,7 @@ internal sealed class DocumentCardItem : ListBoxItem
                 editor.TextArea.DefaultCaret().Hide();
             else if (editor.IsKeyboardFocusWithin)
                 editor.TextArea.DefaultCaret().Show();
-            loading.Text = TalsaRix.Localized(view.DeferredLayoutError == null ? "Loading_dots" : "Mongo_json_unavailable");
+            loading.Text = Localizer.Localized(view.DeferredLayoutError == null ? "Loading_dots" : "Mongo_json_unavailable");
             loading.Foreground = owner.Palette.Text;
             loading.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
             UpdateHeight();

@@ -137,7 +137,7 @@ internal sealed class DocumentViewHeader : Grid
         // Stroke comes from the palette field, so ReloadTheme replaces the palette before calling
         // this.
         ToggleIcon.Stroke = expanded ? palette.Accent : palette.Ruler;
-        Toggle.ToolTip = TalsaRix.Localized(expanded ? "Collapse_all" : "Expand_all");
+        Toggle.ToolTip = Localizer.Localized(expanded ? "Collapse_all" : "Expand_all");
     }
 
     internal void FocusSearch()

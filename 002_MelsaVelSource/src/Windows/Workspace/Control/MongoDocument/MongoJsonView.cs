@@ -105,7 +105,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument
 
         public void ShowLoading()
         {
-            Status.Text = TalsaRix.Localized("Loading_dots");
+            Status.Text = Localizer.Localized("Loading_dots");
             Status.Visibility = Visibility.Visible;
             BeginCapture();
         }
@@ -113,7 +113,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument
         public void ShowUnavailable()
         {
             Reset();
-            Status.Text = TalsaRix.Localized("Mongo_json_unavailable");
+            Status.Text = Localizer.Localized("Mongo_json_unavailable");
             Status.Visibility = Visibility.Visible;
         }
 
@@ -392,7 +392,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument
             // Only new documents that fail validation stop the save with a message. Invalid
             // existing documents were already reverted in PrepareCardsAsync.
             if (edit == null || !invalid) { return edit; }
-            Alert.ShowInMain(TalsaRix.Localized("Document_new_invalid_message"), TalsaRix.Localized("Error"));
+            Alert.ShowInMain(Localizer.Localized("Document_new_invalid_message"), Localizer.Localized("Error"));
             return new MongoPreparedEdit(edit.Session, edit.Revision, MongoPrepareOutcome.Invalid, null, null, false);
         }
 
@@ -428,7 +428,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument
             prepared = drafts.Where(d => !invalid.Contains(d.model.Row)).ToList();
             if (edit.KeysChanged)
             {
-                Alert.ShowInMain(TalsaRix.Localized("Document_keys_not_saved_message"), TalsaRix.Localized("Document_keys_not_saved_title"));
+                Alert.ShowInMain(Localizer.Localized("Document_keys_not_saved_message"), Localizer.Localized("Document_keys_not_saved_title"));
             }
             NotifyDraftState();
             return (edit, drafts.Any(d => invalid.Contains(d.model.Row) && d.model.IsNew));

@@ -43,7 +43,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
             ExpanderVisibility = Visibility.Hidden;
             ChevronBrush = palette.TreeChevron;
             Glyph = "…"; GlyphBrush = palette.Ruler; GlyphSize = 13; GlyphWeight = FontWeights.Normal;
-            Label = string.Format(CultureInfo.CurrentCulture, TalsaRix.Localized("Mongo_tree_more"), remaining);
+            Label = string.Format(CultureInfo.CurrentCulture, Localizer.Localized("Mongo_tree_more"), remaining);
             LabelBrush = palette.Ruler;
         }
 

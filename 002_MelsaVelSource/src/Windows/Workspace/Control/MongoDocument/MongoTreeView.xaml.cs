@@ -164,14 +164,14 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
     }
 
     public void ShowLoading() {
-      Status.Text = TalsaRix.Localized("Loading_dots");
+      Status.Text = Localizer.Localized("Loading_dots");
       Status.Visibility = Visibility.Visible;
       IsEnabled = false;
     }
 
     public void ShowUnavailable() {
       Reset();
-      Status.Text = TalsaRix.Localized("Mongo_tree_unavailable");
+      Status.Text = Localizer.Localized("Mongo_tree_unavailable");
       Status.Visibility = Visibility.Visible;
     }
 
@@ -398,7 +398,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
       MongoTreeRow row = item?.DataContext as MongoTreeRow;
       if (row == null || row.MoreStart >= 0 || this.projection == null) return;
       MongoDocumentProjection current = this.projection;
-      MenuItem delete = new MenuItem { Header = TalsaRix.Localized("Delete") };
+      MenuItem delete = new MenuItem { Header = Localizer.Localized("Delete") };
       delete.Click += (s, a) => {
         // The click may come after a refresh. Row numbers are valid only in the captured
         // projection, so a stale menu does nothing.
@@ -440,7 +440,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control.MongoDocument {
           foreach (MongoTreeSegment segment in found.Path) { key.Append('\x1F').Append(segment.IsIndex ? "#" + segment.Index.ToString(CultureInfo.InvariantCulture) : "k" + segment.Key); keys.Add(key.ToString()); }
         }
         this.filter = keys;
-        SearchStatus.Text = truncated ? string.Format(CultureInfo.CurrentCulture, TalsaRix.Localized("Mongo_tree_first_results"), matches.Count) : "";
+        SearchStatus.Text = truncated ? string.Format(CultureInfo.CurrentCulture, Localizer.Localized("Mongo_tree_first_results"), matches.Count) : "";
         SearchStatus.Visibility = truncated ? Visibility.Visible : Visibility.Collapsed;
         Rebuild();
       } catch (OperationCanceledException) { }

@@ -6,7 +6,7 @@ using MelsaVel.Source.Windows.Workspace;
 
 namespace MelsaVel;
 
-public static class TalsaRix
+public static class Localizer
 {
 	public static string PendingLocaleErrorMessage { get; private set; }
 	public static string PendingLocaleErrorTitle { get; private set; }
