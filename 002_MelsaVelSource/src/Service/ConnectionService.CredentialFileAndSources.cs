@@ -734,13 +734,13 @@ namespace MelsaVel.Source.Service
             lock (ConnectionListLoadLock) return ConnectionSourceStore.FolderOfLocked(sourceID);
         }
 
-        // Status and unsaved changes of the live source, judged as the file stands now rather than from the last save's reports; the async form runs the check on a thread
-        public static (ConnectionSourceStatus Status, bool HasUnsavedChanges) CurrentState(string sourceID)
+        // Status of the live source and whether it refuses writes (read-only or unwritable), judged as the file stands now rather than from the last save's reports; the async form runs the check on a thread
+        public static (ConnectionSourceStatus Status, bool ReadOnly) CurrentState(string sourceID)
         {
             return ConnectionSourceStore.CurrentState(sourceID);
         }
 
-        public static Task<(ConnectionSourceStatus Status, bool HasUnsavedChanges)> CurrentStateAsync(string sourceID)
+        public static Task<(ConnectionSourceStatus Status, bool ReadOnly)> CurrentStateAsync(string sourceID)
         {
             // The check reads the file, so Task.Run keeps it off the calling thread.
             return Task.Run(() => CurrentState(sourceID));

@@ -42,7 +42,7 @@ namespace MelsaVel.Source.Windows.Components
         }
 
         /// A new or local connection is checked by its Source alone. A stored one is refused with
-        /// its Source's current status; a connection no longer present is not refused here.
+        /// its Source's current status when that Source refuses the write.
         private static async Task<ConnectionSourceStatus?> RefusalAsync(Connection connection)
         {
             var sourceID = connection.SourceID;
@@ -52,14 +52,14 @@ namespace MelsaVel.Source.Windows.Components
                 return await RefusalAsync(sourceID);
 
             // The second item of the state is whether the Source refuses the write (read-only or unwritable).
-            (ConnectionSourceStatus Status, bool Present) state = await ConnectionService.CurrentStateAsync(sourceID);
+            (ConnectionSourceStatus Status, bool ReadOnly) state = await ConnectionService.CurrentStateAsync(sourceID);
             // A reload of modified sources may change the state, so it is read again.
-            if (state.Present && state.Status == ConnectionSourceStatus.Available
+            if (state.ReadOnly && state.Status == ConnectionSourceStatus.Available
                 && await ConnectionService.ReloadModifiedSourcesAsync())
                 state = await ConnectionService.CurrentStateAsync(sourceID);
-            // A stored connection that is present is refused with its Source's status, even when
-            // that status is Available.
-            return state.Present ? state.Status : (ConnectionSourceStatus?)null;
+            // A stored connection whose Source refuses the write is refused with its Source's status,
+            // even when that status is Available.
+            return state.ReadOnly ? state.Status : (ConnectionSourceStatus?)null;
         }
 
         /// The status of a read-only destination Source, or null when it accepts writes.
