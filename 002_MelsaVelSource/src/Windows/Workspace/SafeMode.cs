@@ -32,13 +32,13 @@ namespace MelsaVel.Source.Windows.Workspace {
                     return true;
                 case 1:
                 case 2:
-                    // Only the second item of the split result is used here: whether the text
-                    // holds a hard delete or update.
-                    bool containsHardDeleteOrUpdate = DatabaseHelper.SplitQueries(databaseSv, query).Item2;
-                    // With AdvancedSafeMode 1, text that holds a hard delete or update skips the
+                    // Only the second item of the split result is used here: whether every
+                    // statement of the text only reads.
+                    bool onlyReads = DatabaseHelper.SplitQueries(databaseSv, query).Item2;
+                    // With AdvancedSafeMode 1, text whose statements only read skips the
                     // dialog, but only when nothing was flagged; flagged statements always reach
                     // the dialog.
-                    if (connection.AdvancedSafeMode == 1 && containsHardDeleteOrUpdate &&
+                    if (connection.AdvancedSafeMode == 1 && onlyReads &&
                         (flagged == null || flagged.Count == 0)) {
                         return true;
                     }
