@@ -520,7 +520,6 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
             long importedCount = 0;
             var chunk = new System.Collections.Generic.List<string>();
             int chunkSize = 0;
-            int maxSize = 1000000;
             // Drivers listed in SqlBatchSize get 1, so each statement runs on its own. Others join
             // up to BatchRows statements.
             int batchSize = SqlBatchSize(databaseSv.connection.Driver());
@@ -547,7 +546,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                     // A chunk is flushed before adding when it would reach 1,000,000 bytes or is
                     // already full. A non-empty chunk is required, so an oversized single
                     // statement is still sent alone.
-                    if (chunk.Count > 0 && (chunkSize + size >= maxSize || chunk.Count >= batchSize))
+                    if (chunk.Count > 0 && (chunkSize + size >= MaxChunkSize || chunk.Count >= batchSize))
                     {
                         importedCount += await ExecuteSqlChunkAsync(databaseSv, chunk, session);
                         progress?.Report(new MetricsImporterProgress(importedCount, "statements"));
