@@ -65,7 +65,7 @@ namespace MelsaVel.Source.Windows.Workspace
         private bool FirstRow = true;
 
         // Adaptive buffering parameters
-        private int CurrentFlushThreshold = 10000; // Dynamic threshold: 1K to 100K
+        private int CurrentFlushThreshold = InitialFlushThreshold; // Dynamic threshold: 1K to 100K
         private long EstimatedBytesPerRow = 500; // Rough estimate that adapts
         private const int TargetBufferBytes = 20_000_000; // Target ~20MB thresh
         private const int MinFlushThreshold = 1000;
