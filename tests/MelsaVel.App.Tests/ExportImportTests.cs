@@ -181,7 +181,7 @@ namespace MelsaVel.App.Tests
                 chunkSize = 0;
             }
             using var input = new SqlImportReader(path, new UTF8Encoding(true, true), CancellationToken.None);
-            var tokenizer = new FendaTor.StreamTokenizer(input.Reader);
+            var tokenizer = new MelsaVel.Source.Tokenizers.StreamTokenizer(input.Reader);
             for (var token = tokenizer.GetNextToken(); token != null; token = tokenizer.GetNextToken())
             {
                 string query = token.Value.Trim();

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Models.Setting;
 using MelsaVel.Source.Service;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 

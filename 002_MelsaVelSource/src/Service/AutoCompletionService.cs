@@ -456,7 +456,7 @@ namespace MelsaVel.Source.Service {
             if (database != null) {
                 SQLDriver driver = database.Driver();
                 if (queryRange != null) {
-                    var tokenzier = new FendaTor.Tokenizer(currentQuery, driver);
+                    var tokenzier = new MelsaVel.Source.Tokenizers.Tokenizer(currentQuery, driver);
                     // The tokenizer only sees the statement text, so the caret is rebased from a
                     // document offset to an offset inside the statement. For example, a caret at
                     // 120 in a statement starting at 100 gives 20.
@@ -655,7 +655,7 @@ namespace MelsaVel.Source.Service {
             var database = request.Database;
             if (database != null) {
                 SQLDriver driver = database.Driver();
-                FendaTor.Tokenizer? tokenzier = new FendaTor.Tokenizer(currentQuery, driver);
+                MelsaVel.Source.Tokenizers.Tokenizer? tokenzier = new MelsaVel.Source.Tokenizers.Tokenizer(currentQuery, driver);
                 // Without a statement range the whole query is treated as starting at 0, so the
                 // caret offset is used as it is.
                 var cursorPosition = selectionStart;

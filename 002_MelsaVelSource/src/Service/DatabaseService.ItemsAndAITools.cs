@@ -11,7 +11,7 @@ using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service.AIChat;
 using MelsaVel.Source.Service.AIChat.Model;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using DatabaseHelper = MelsaVel.Source.Service.DatabaseHelper;
 using CompletionVersion = System.Int64;
 

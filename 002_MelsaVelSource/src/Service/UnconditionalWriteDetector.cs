@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelsaVel.Source.Models;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 namespace MelsaVel.Source.Service
 {
         /// <remarks>Detect SQL statements that cannot change anything, and updates and deletes that lack a <c>WHERE</c> clause.</remarks>

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;

@@ -878,7 +878,7 @@ namespace MelsaVel.Source.Windows.Metrics
         /// </summary>
         private static string Filled(string query, Dictionary<string, object> variables)
         {
-            var tokenizer = new FendaTor.QueryParamsTokenizer(query, true);
+            var tokenizer = new MelsaVel.Source.Tokenizers.QueryParamsTokenizer(query, true);
             var matches = tokenizer.GetVariables("\\$[\\w.]+");
             for (int i = matches.Count - 1; i >= 0; i--)
             {

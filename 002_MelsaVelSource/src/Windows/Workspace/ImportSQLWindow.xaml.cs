@@ -380,7 +380,7 @@ public partial class ImportSQLWindow
                     });
                 }
 
-                FendaTor.StreamTokenizer tokenizer = new(input.Reader);
+                MelsaVel.Source.Tokenizers.StreamTokenizer tokenizer = new(input.Reader);
 
                 var token = tokenizer.GetNextToken();
                 while (token != null)

@@ -13,7 +13,7 @@ using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using RalraRa;
 
 namespace MelsaVel.Source.Windows.Metrics.Chart;

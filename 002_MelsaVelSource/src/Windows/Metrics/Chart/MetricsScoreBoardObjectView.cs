@@ -13,7 +13,7 @@ using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
 using MelsaVel.Source.Windows.Metrics.Scoreboard;
 using RalraRa;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using ColumnInterface = MelsaVel.Source.Drivers.SQL.Interfaces.ColumnInterface;
 using Paragraph = System.Windows.Documents.Paragraph;
 using QueryResultInterface = MelsaVel.Source.Drivers.SQL.Interfaces.QueryResultInterface;

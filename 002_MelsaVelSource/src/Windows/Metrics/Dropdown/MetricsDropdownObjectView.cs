@@ -442,7 +442,7 @@ namespace MelsaVel.Source.Windows.Metrics.Dropdown
                 }
 
                 var query = Setting.Query;
-                var tokenizer = new FendaTor.QueryParamsTokenizer(query, true);
+                var tokenizer = new MelsaVel.Source.Tokenizers.QueryParamsTokenizer(query, true);
                 var params2 = tokenizer.GetVariables("\\$[\\w.]+");
                 if (params2.Count > 0)
                 {

@@ -14,7 +14,7 @@ using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
 using MelsaVel.Source.Windows.Workspace;
 using RalraRa;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 
 namespace MelsaVel.Source.Windows.Metrics.Exporter
 {

@@ -14,7 +14,7 @@ using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Workspace;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 
 namespace MelsaVel.Source.Windows.Metrics.Importer
 {

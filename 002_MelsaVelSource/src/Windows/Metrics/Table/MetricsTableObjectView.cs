@@ -17,7 +17,7 @@ using MelsaVel.Source.Windows.Metrics.Control;
 using MelsaVel.Source.Windows.Metrics.Extension;
 using MelsaVel.Source.Windows.Metrics.Models;
 using RalraRa;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 
 namespace MelsaVel.Source.Windows.Metrics.Table
 {

@@ -26,7 +26,7 @@ using MelsaVel.Source.Service;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows.Components;
 using MelsaVel.Source.Windows.Layout;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using Path = System.IO.Path;

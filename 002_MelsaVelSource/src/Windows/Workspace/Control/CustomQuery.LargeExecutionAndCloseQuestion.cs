@@ -268,7 +268,7 @@ public partial class CustomQuery : UserControl
 		{
 			// Variables are collected per statement so a single dialog asks for all of them, and
 			// each value is later written back into its own statement.
-			List<SQLVariable> statementVariables = new FendaTor.QueryParamsTokenizer(statement.Text, searchVariableInString).GetVariables();
+			List<SQLVariable> statementVariables = new MelsaVel.Source.Tokenizers.QueryParamsTokenizer(statement.Text, searchVariableInString).GetVariables();
 			if (statementVariables.Count != 0)
 			{
 				statements.Add((statement, statementVariables));

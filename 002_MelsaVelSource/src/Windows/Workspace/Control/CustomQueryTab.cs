@@ -9,7 +9,7 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Newtonsoft.Json;
-using FendaTor;
+using MelsaVel.Source.Tokenizers;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Drivers.SQL.Interfaces;

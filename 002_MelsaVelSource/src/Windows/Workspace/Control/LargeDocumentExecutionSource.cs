@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
-using FendaTor;
-using Range = FendaTor.Range;
+using MelsaVel.Source.Tokenizers;
+using Range = MelsaVel.Source.Tokenizers.Range;
 
 namespace MelsaVel.Source.Windows.Workspace.Control
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// Squeezes a query onto one line. Whitespace runs become a single space, and quoted text,

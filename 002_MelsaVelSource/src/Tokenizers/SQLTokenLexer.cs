@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace FendaTor;
+namespace MelsaVel.Source.Tokenizers;
 
 public static class SQLTokenLexer
 {

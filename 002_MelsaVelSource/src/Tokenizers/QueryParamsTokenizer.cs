@@ -8,7 +8,7 @@ using MelsaVel.Source.Models;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// Scans SQL text one character at a time and collects parameter placeholders in the style

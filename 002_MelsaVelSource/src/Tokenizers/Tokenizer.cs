@@ -6,7 +6,7 @@ using MelsaVel;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Windows;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     public class Range
     {

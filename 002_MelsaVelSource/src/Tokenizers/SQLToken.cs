@@ -1,4 +1,4 @@
-namespace FendaTor;
+namespace MelsaVel.Source.Tokenizers;
 
 /// <summary>
 /// The SQL flavour SQLTokenLexer reads: which quotes, dollar tags and variables it knows.

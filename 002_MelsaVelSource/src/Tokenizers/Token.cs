@@ -1,4 +1,4 @@
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// What a tokenizer token stands for: a statement end (Symbol), the text left after the last
@@ -14,7 +14,7 @@ namespace FendaTor
     }
 
     /// <summary>
-    /// A token of the FendaTor tokenizers: its kind, its text and the position the tokenizer was
+    /// A token of the MelsaVel.Source.Tokenizers tokenizers: its kind, its text and the position the tokenizer was
     /// at when it made it.
     /// </summary>
     public class Token

@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading;
 using MelsaVel.Source.Models;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// Finds where the statements of a script end. Each Symbol token stands at the zero-based

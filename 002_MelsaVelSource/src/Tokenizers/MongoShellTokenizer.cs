@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// Cuts a MongoDB shell script into its statements. A statement ends at a ';' or at a line

@@ -6,7 +6,7 @@ using MelsaVel;
 using MelsaVel.Source.Utils;
 using MelsaVel.Source.Windows;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
 	public class TokenizerHelper
 	{
@@ -12,7 +12,7 @@ namespace FendaTor
 		public List<string> SplitStringIntoQueries()
 		{
 			QueryTokenizer qt = new QueryTokenizer(OriginalSQL);
-			Queue<FendaTor.Token> tokens = qt.GetTokens();
+			Queue<MelsaVel.Source.Tokenizers.Token> tokens = qt.GetTokens();
 
 			if (tokens.Count == 0)
 			{
@@ -25,7 +25,7 @@ namespace FendaTor
 
 			int lastIndex = 0;
 
-			foreach (FendaTor.Token t in tokens)
+			foreach (MelsaVel.Source.Tokenizers.Token t in tokens)
 			{
 				// Each piece runs from just after the previous token through the token's own
 				// character, so the splitting character stays at the end of its statement.
@@ -47,7 +47,7 @@ namespace FendaTor
 		{
 			StringTokenizer st = new StringTokenizer(OriginalSQL);
 
-			Queue<FendaTor.Token> tokens = st.GetTokens(checkPosition);
+			Queue<MelsaVel.Source.Tokenizers.Token> tokens = st.GetTokens(checkPosition);
 
 			// Read after GetTokens, which is what sets the quote state for checkPosition.
 			IsInQuote = st.IsInQuote;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace FendaTor
+namespace MelsaVel.Source.Tokenizers
 {
     /// <summary>
     /// Lists the words of a statement for autocompletion: bare words, and the names inside `...`,
