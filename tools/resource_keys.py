@@ -2,7 +2,7 @@
 """Lists the resource keys the app's code and XAML look up against the keys its dictionaries define.
 
 Run from the repo root:  python3 tools/resource_keys.py [--list]
-Used keys come from 002_MelsaVelSource/src (C# and XAML, XAML held in C# strings included):
+Used keys come from MelsaVel/src (C# and XAML, XAML held in C# strings included):
   strings   "key".Localized(), Localizer.Localized("key"), SetLocalized{Text,Content,Header}("key"),
             literals shaped like keys in a file that localizes keys held in variables,
             {l:Localized key}, TitleResourceKey = "key", and {DynamicResource key} /
@@ -19,7 +19,7 @@ import os
 import re
 import sys
 
-ROOT = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "002_MelsaVelSource")
+ROOT = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "MelsaVel")
 SRC = os.path.join(ROOT, "src")
 
 IDENT = r"[A-Za-z_][A-Za-z0-9_\-]*"

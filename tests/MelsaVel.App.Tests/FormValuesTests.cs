@@ -22,9 +22,9 @@ namespace MelsaVel.App.Tests
         private static List<string> FormList(string form, string comboName)
         {
             string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "002_MelsaVelSource"))) root = Path.GetDirectoryName(root);
+            while (!Directory.Exists(Path.Combine(root, "MelsaVel"))) root = Path.GetDirectoryName(root);
             XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-            var combo = XDocument.Load(Path.Combine(root, "002_MelsaVelSource", "src", "Windows", "Form", form + ".xaml"))
+            var combo = XDocument.Load(Path.Combine(root, "MelsaVel", "src", "Windows", "Form", form + ".xaml"))
                 .Descendants().Single(e => (string)e.Attribute(x + "Name") == comboName);
             return combo.Elements().Select(item => (string)item.Attribute("Content")).ToList();
         }
