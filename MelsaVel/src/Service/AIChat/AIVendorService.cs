@@ -674,14 +674,14 @@ namespace MelsaVel.Source.Service.AIChat
         // Prefer concatenated delta.reasoning_content deltas, else message.reasoning_content.
         private static string? ExtractReasoningContentFromChunks(List<JsonElement> chunks)
         {
-            var fromMessage = ConcatReasoningFromChoices(chunks, useMessage: false);
-            if (!string.IsNullOrEmpty(fromMessage))
+            var fromDelta = ConcatReasoningFromChoices(chunks, useMessage: false);
+            if (!string.IsNullOrEmpty(fromDelta))
             {
-                return fromMessage;
+                return fromDelta;
             }
 
-            var fromDelta = ConcatReasoningFromChoices(chunks, useMessage: true);
-            return fromDelta;
+            var fromMessage = ConcatReasoningFromChoices(chunks, useMessage: true);
+            return fromMessage;
         }
 
         private static string? ConcatReasoningFromChoices(List<JsonElement> chunks, bool useMessage)
