@@ -152,10 +152,10 @@ public static class HookWindow
 
                 // The first entry in Application.Windows receives the path; when no window is open
                 // the message is still marked handled and dropped.
-                var lastWindow = windows.FirstOrDefault();
-                if (lastWindow is not null)
+                var firstWindow = windows.FirstOrDefault();
+                if (firstWindow is not null)
                 {
-                    SystemService.HandleOpenPath(message, lastWindow);
+                    SystemService.HandleOpenPath(message, firstWindow);
                 }
 
                 handled = true;
