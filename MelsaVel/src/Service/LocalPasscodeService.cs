@@ -79,8 +79,8 @@ namespace MelsaVel.Source.Service
 			if (!IsLocked && IsDeactivated && DeactivatedAt > 0)
 			{
 				DateTime dateTime = DateTime.Now;
-				int num = ConnectionService.PasscodeDelay / 1000;
-				if (MelsaVel.Source.Utils.DateTimeUtils.ConvertToUnixTimestamp(dateTime) - DeactivatedAt > (double)num)
+				int delaySeconds = ConnectionService.PasscodeDelay / 1000;
+				if (MelsaVel.Source.Utils.DateTimeUtils.ConvertToUnixTimestamp(dateTime) - DeactivatedAt > (double)delaySeconds)
 				{
 					LockAllWindows();
 				}
@@ -186,11 +186,11 @@ namespace MelsaVel.Source.Service
 			{
 				Owner = owner
 			}.RequestPasscode();
-			bool item = setupPasscodeResponse.Item1;
-			string item2 = setupPasscodeResponse.Item2;
-			if (!item && !string.IsNullOrEmpty(item2))
+			bool cancelled = setupPasscodeResponse.Item1;
+			string passcode = setupPasscodeResponse.Item2;
+			if (!cancelled && !string.IsNullOrEmpty(passcode))
 			{
-				App.LocalPasscode.ChangeLocalPasscode(item2);
+				App.LocalPasscode.ChangeLocalPasscode(passcode);
 			}
 			else
 			{
