@@ -808,7 +808,7 @@ namespace MelsaVel.Source.MCP
                 return UnixEpoch;
             }
 
-            var ticks = seconds * (double)TimeSpan.TicksPerSecond;
+            var ticks = seconds * TimeSpan.TicksPerSecond;
             // Out-of-range values are clamped to DateTime.MinValue and DateTime.MaxValue, because
             // the DateTime constructor would throw otherwise.
             double minTicks = DateTime.MinValue.Ticks - UnixEpoch.Ticks;

@@ -956,8 +956,8 @@ namespace RalraRa
 
             Canvas.SetLeft(this, snapX);
             Canvas.SetTop(this, snapY);
-            Width = (double)snapW;
-            Height = (double)snapH;
+            Width = snapW;
+            Height = snapH;
         }
 
         public FlowCanvas GetCanvas()

@@ -80,7 +80,7 @@ namespace MelsaVel.Source.Service
 			{
 				DateTime dateTime = DateTime.Now;
 				int delaySeconds = ConnectionService.PasscodeDelay / 1000;
-				if (MelsaVel.Source.Utils.DateTimeUtils.ConvertToUnixTimestamp(dateTime) - DeactivatedAt > (double)delaySeconds)
+				if (MelsaVel.Source.Utils.DateTimeUtils.ConvertToUnixTimestamp(dateTime) - DeactivatedAt > delaySeconds)
 				{
 					LockAllWindows();
 				}

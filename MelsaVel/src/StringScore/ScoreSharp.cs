@@ -17,7 +17,7 @@ namespace StringScore
             }
 
             double score = 0;
-            double abbrvLength = (double)abbrv.Length;
+            double abbrvLength = abbrv.Length;
             double fuzzies = 1;
             double finalScore;
             double scoreResult = 0;
