@@ -680,8 +680,7 @@ namespace MelsaVel.Source.Service.AIChat
                 return fromDelta;
             }
 
-            var fromMessage = ConcatReasoningFromChoices(chunks, useMessage: true);
-            return fromMessage;
+            return ConcatReasoningFromChoices(chunks, useMessage: true);
         }
 
         private static string? ConcatReasoningFromChoices(List<JsonElement> chunks, bool useMessage)
