@@ -566,14 +566,14 @@ public partial class EditorController : UserControl
     {
         text ??= string.Empty;
 
-        // This holds the current document's character count, not a line count; it is the first
-        // argument to ShouldUseLargeDocumentMode.
-        int initialLines = QueryEditor.Document.TextLength;
+        // This holds the current document's character count; it is the first argument to
+        // ShouldUseLargeDocumentMode.
+        int initialCharacters = QueryEditor.Document.TextLength;
         // Text at or above the character threshold switches to large mode before the document is
         // built. The undo limit, clipboard guards and highlighting removal are then already in
         // place while the big text is installed.
-        bool squirrelCountedMaterializationCommitsAllocation = text.Length >= LargeDocumentCharacterThreshold;
-        bool isLargeDocument = squirrelCountedMaterializationCommitsAllocation || ShouldUseLargeDocumentMode(initialLines, QueryEditor.Document.LineCount);
+        bool largeByCharacterCount = text.Length >= LargeDocumentCharacterThreshold;
+        bool isLargeDocument = largeByCharacterCount || ShouldUseLargeDocumentMode(initialCharacters, QueryEditor.Document.LineCount);
         TextDocument? replacementDocument = null;
         object? replacementSentinel = null;
         // The reclaimer is told about a memory-intensive document before allocation, using one
@@ -585,7 +585,7 @@ public partial class EditorController : UserControl
             replacementSentinel = new object();
             PrepareForMemoryIntensiveDocument(text.Length, (long)text.Length + 1);
         }
-        if (squirrelCountedMaterializationCommitsAllocation) SetLargeDocumentMode(true);
+        if (largeByCharacterCount) SetLargeDocumentMode(true);
         try
         {
             AutoCompletionSv.CloseCompletionIfNeeded();
@@ -1192,8 +1192,8 @@ public partial class EditorController : UserControl
         try
         {
             PrepareForMemoryIntensiveDocument(document.TextLength, document.LineCount);
-            bool squirrelCountedConstructionCommitsAllocation = ShouldUseLargeDocumentMode(document.TextLength, document.LineCount);
-            if (squirrelCountedConstructionCommitsAllocation) SetLargeDocumentMode(true);
+            bool isLargeDocument = ShouldUseLargeDocumentMode(document.TextLength, document.LineCount);
+            if (isLargeDocument) SetLargeDocumentMode(true);
             AutoCompletionSv.CloseCompletionIfNeeded();
             SuppressSqlFoldStatePersistence = true;
             try
@@ -1207,7 +1207,7 @@ public partial class EditorController : UserControl
             finally { SuppressSqlFoldStatePersistence = false; }
             // Large mode was not forced in advance, so it is cleared once the new document is
             // installed. A previous large document then does not leave the editor in large mode.
-            if (!squirrelCountedConstructionCommitsAllocation) SetLargeDocumentMode(false);
+            if (!isLargeDocument) SetLargeDocumentMode(false);
         }
         finally
         {

@@ -646,8 +646,8 @@ public partial class ItemController : System.Windows.Controls.UserControl
 
         // True when sidebar columns are shown and the driver supports them. In that case items
         // keep their loaded columns, and the loop below clears nothing.
-        bool columnAberLoadAllowed = !AppDelegate.AppSetting.HideTableColumnOnSidebar
-                                     && (DatabaseSv.database?.HasTableColumn ?? false);
+        bool columnLoadAllowed = !AppDelegate.AppSetting.HideTableColumnOnSidebar
+                                 && (DatabaseSv.database?.HasTableColumn ?? false);
 
         // Same suppression as in FilterItems. Re-attaching ItemsSource below would otherwise raise
         // Expanded and reload columns for every expanded item.
@@ -667,7 +667,7 @@ public partial class ItemController : System.Windows.Controls.UserControl
             // When columns are allowed, loaded columns are left as they are. Only the hide path
             // collapses and clears them, and ColumnsLoaded = false makes the next expand fetch
             // again.
-            if (columnAberLoadAllowed)
+            if (columnLoadAllowed)
             {
                 continue;
             }

@@ -397,14 +397,13 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             EnsureLayout();
             int textWidth = GetAvailableTextWidth(Math.Max(1, ValueWidth - (HasCellScrollbar(EditingRow) ? ScaleDip(12d) : 0)));
             // An empty editor is measured with its placeholder, so the row does not collapse while
-            // the hint is shown. This value is a pixel height, even though it is named as a line
-            // count.
-            int lineCount = NativeMethods.GetWindowTextLength(EditorHandle) == 0
+            // the hint is shown. This value is a pixel height.
+            int textHeight = NativeMethods.GetWindowTextLength(EditorHandle) == 0
                 ? MeasureWrappedHeight(Rows[EditingRow].PlaceHolder, textWidth)
                 : Math.Min(MaximumDisplayLines, Math.Max(1, ((IntPtr)NativeMethods.SendMessage(EditorHandle, EmGetLineCount, IntPtr.Zero, IntPtr.Zero)).ToInt32()))
                   * Math.Max(1, FontHeightPixels);
             int minimumHeight = ScaleDip(ValueMinimumHeightDip);
-            int editorHeight = Math.Max(minimumHeight, lineCount + EditorVerticalChromePixels);
+            int editorHeight = Math.Max(minimumHeight, textHeight + EditorVerticalChromePixels);
             int maximumEditorHeight = Math.Max(minimumHeight, GetLineHeight(MaximumDisplayLines) + EditorVerticalChromePixels);
             editorHeight = Math.Min(editorHeight, maximumEditorHeight);
             int rowHeight = ValueTopOffset(EditingRow) + ScaleDip(8d) + editorHeight;
