@@ -304,7 +304,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 -contentHeight - ScaleDip(64d),
                 width,
                 contentHeight,
-                WmEraseBkgnd);
+                SwpNoActivate | SwpNoZOrder);
             UpdateEditorFormattingRectangle(width, contentHeight);
         }
 
@@ -332,7 +332,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 -height - ScaleDip(64d),
                 width,
                 height,
-                WmEraseBkgnd);
+                SwpNoActivate | SwpNoZOrder);
             UpdateEditorFormattingRectangle(width, height);
         }
 

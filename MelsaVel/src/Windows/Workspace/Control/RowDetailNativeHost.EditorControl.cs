@@ -946,7 +946,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                         {
                             var palette = Owner.ResolveNativePalette();
                             using (var hoverBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(
-                                Math.Min(EsAutoVScroll, (int)palette.ActionHover.A),
+                                Math.Min(64, (int)palette.ActionHover.A),
                                 palette.ActionHover.R,
                                 palette.ActionHover.G,
                                 palette.ActionHover.B)))

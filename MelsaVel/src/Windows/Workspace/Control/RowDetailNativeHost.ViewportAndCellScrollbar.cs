@@ -225,8 +225,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         var charactersPerLine = Math.Max(MinimumProtocolCharactersPerLine, GetAvailableTextWidth(valueWidth) / averageCharacterWidth);
         // Characters per line are estimated as half the font height in pixels. For example, 400
         // pixels of text width at a 16-pixel font gives 50 characters per line and a
-        // 2200-character window. The window is at least DtCalcRect and at most 65536 characters.
-        return Math.Min(MaximumLayoutCharacters, Math.Max(DtCalcRect, charactersPerLine * CharactersPerProtocolCharacter));
+        // 2200-character window. The window is at least 1024 and at most 65536 characters.
+        return Math.Min(MaximumLayoutCharacters, Math.Max(1024, charactersPerLine * CharactersPerProtocolCharacter));
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             NativeMethods.SetWindowText(LayoutEditorHandle, string.Empty);
             LayoutEditorAssignedCharacters = 0;
         }
-        NativeMethods.SetWindowPos(LayoutEditorHandle, IntPtr.Zero, 0, 0, width, editorHeight, WmEraseBkgnd);
+        NativeMethods.SetWindowPos(LayoutEditorHandle, IntPtr.Zero, 0, 0, width, editorHeight, SwpNoActivate | SwpNoZOrder);
         var formattingRectangle = GetEditorFormattingRectangle(width, editorHeight, false, 0);
         NativeMethods.SendMessage(LayoutEditorHandle, EmSetRect, IntPtr.Zero, ref formattingRectangle);
         LayoutEditorWidth = width;
@@ -395,9 +395,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         var coveredEnd = pretty.WindowSourceEnd;
         var currentLines = CountPrettyOutputLines(pretty.Text);
         var boundaryShortfall = minimumLines - currentLines;
-        // The backward step grows with the number of missing lines and is kept between DtCalcRect
+        // The backward step grows with the number of missing lines and is kept between 1024
         // and 65536 characters.
-        var contextExtension = Math.Min(65536, Math.Max(DtCalcRect, boundaryShortfall * EsAutoVScroll));
+        var contextExtension = Math.Min(65536, Math.Max(1024, boundaryShortfall * 64));
         // At most six projections are tried, so a document that never fills the page cannot loop
         // forever.
         for (var attempt = 0; attempt < 6; attempt++)
