@@ -496,7 +496,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                     || (row < oldRowTextTruncated.Length && oldRowTextTruncated[row])
                     || Rows[row].DisplayContentTruncated
                     || Rows[row].DisplayDocument?.VisualLineCount > MaximumDisplayLines;
-                int valueWidth = System.Math.Max(1, width - (wasTruncated ? ScaleDip(12) : 0));
+                int valueWidth = System.Math.Max(1, width - (wasTruncated ? ScaleDip(CellScrollbarWidthDip) : 0));
                 if (Rows[row].DisplayDocument != null
                     || Rows[row].PendingDisplaySnapshot != null
                     || (editing && EditorLargeMode)) {

@@ -292,10 +292,10 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 RestartEditorCaretBlink();
             }
 
-            int inset = ScaleDip(2d);
+            int inset = ScaleDip(EditorInsetDip);
             // The scrollbar width is taken off so the edit control wraps at the same width as the
             // painted value.
-            int width = Math.Max(1, ValueWidth - inset * 2 - (HasCellScrollbar(EditingRow) ? ScaleDip(12d) : 0));
+            int width = Math.Max(1, ValueWidth - inset * 2 - (HasCellScrollbar(EditingRow) ? ScaleDip(CellScrollbarWidthDip) : 0));
             int contentHeight = Math.Max(1, (int)Math.Max(1, rawValueBottom - rawValueTop) - inset * 2);
             NativeMethods.SetWindowPos(
                 EditorHandle,
@@ -320,8 +320,8 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 return;
             }
 
-            int inset = ScaleDip(2d);
-            int width = Math.Max(1, ValueWidth - inset * 2 - (HasCellScrollbar(EditingRow) ? ScaleDip(12d) : 0));
+            int inset = ScaleDip(EditorInsetDip);
+            int width = Math.Max(1, ValueWidth - inset * 2 - (HasCellScrollbar(EditingRow) ? ScaleDip(CellScrollbarWidthDip) : 0));
             int height = Math.Max(
                 ScaleDip(ValueMinimumHeightDip),
                 GetLineHeight(MaximumDisplayLines) + EditorVerticalChromePixels - inset * 2);
@@ -395,7 +395,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
 
             EnsureLayout();
-            int textWidth = GetAvailableTextWidth(Math.Max(1, ValueWidth - (HasCellScrollbar(EditingRow) ? ScaleDip(12d) : 0)));
+            int textWidth = GetAvailableTextWidth(Math.Max(1, ValueWidth - (HasCellScrollbar(EditingRow) ? ScaleDip(CellScrollbarWidthDip) : 0)));
             // An empty editor is measured with its placeholder, so the row does not collapse while
             // the hint is shown. This value is a pixel height.
             int textHeight = NativeMethods.GetWindowTextLength(EditorHandle) == 0
@@ -675,15 +675,14 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             int sourceTotalLength = buffer.Length;
             int requestedStart = preferredStart ?? targetCharacter;
             // The start is clamped to length-1 so a nonempty buffer always yields at least one
-            // character to project. The 128 passed next is a value given to Create, with no
-            // further meaning shown here.
+            // character to project.
             requestedStart = Math.Max(0, Math.Min(Math.Max(0, sourceTotalLength - 1), requestedStart));
             targetCharacter = Math.Max(0, Math.Min(sourceTotalLength, targetCharacter));
             RowDetailV3ViewportPretty.Result result = RowDetailV3ViewportPretty.Create(
                 (offset, count) => buffer.GetText(offset, count),
                 sourceTotalLength,
                 requestedStart,
-                128,
+                EditorPrettyMaximumLines,
                 GetPrettyEditorWindowCharacters());
 
             // When the window reaches the document end, it is widened backward so the last page
@@ -693,7 +692,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 sourceTotalLength,
                 result,
                 MaximumDisplayLines,
-                128,
+                EditorPrettyMaximumLines,
                 GetPrettyEditorWindowCharacters());
 
             EditorPrettyProjection = true;
@@ -801,7 +800,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
         private int GetPrettyEditorWindowCharacters()
         {
-            return Math.Min(32768, GetLargeEditorWindowCharacterBudget());
+            return Math.Min(EditorPrettyMaximumCharacters, GetLargeEditorWindowCharacterBudget());
         }
 
         /// <summary>
@@ -814,7 +813,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             int editPage = displayedLineCharacters * 50;
             return Math.Max(
                 8192,
-                Math.Min(65536, editPage));
+                Math.Min(LargeEditorWindowCharacters, editPage));
         }
 
         private void NormalizeRawDocumentWindow(int totalLength, Func<int, int, string> getText, ref int start, ref int count)

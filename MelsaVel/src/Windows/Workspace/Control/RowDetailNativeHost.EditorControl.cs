@@ -198,7 +198,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
         {
             history.Add(entry);
             // Large-value history keeps at most 128 entries, dropping the oldest first.
-            if (history.Count > 128)
+            if (history.Count > LargeEditorHistoryMaximumEntries)
             {
                 history.RemoveAt(0);
             }
@@ -769,7 +769,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                 EditorLargePendingUndoEntry = null;
             }
 
-            if (msg == 0x0100 || msg == WmChar)
+            if (msg == WmKeyDown || msg == WmChar)
             {
                 QueueEditorVisualRefresh();
             }

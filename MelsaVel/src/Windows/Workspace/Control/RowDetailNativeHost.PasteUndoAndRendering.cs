@@ -517,7 +517,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     (offset, count) => EditorLargeBuffer.GetText(offset, count),
                     total,
                     candidateStart,
-                    128,
+                    EditorPrettyMaximumLines,
                     GetPrettyEditorWindowCharacters());
                 var caretPretty = RowDetailV3ViewportPretty.MapSourceToPretty(
                     candidate.SourceMap,

@@ -756,11 +756,11 @@ namespace MelsaVel.Source.Windows.Workspace.Control
     // A narrow lane at the right edge of the value with arrow buttons at both ends.
     private void GetCellScrollbarParts(Rectangle valueBounds, out Rectangle bar, out Rectangle upButton, out Rectangle track, out Rectangle downButton)
     {
-        var width = Math.Min(ScaleDip(12), Math.Max(1, valueBounds.Width));
-        var inset = ScaleDip(1);
+        var width = Math.Min(ScaleDip(CellScrollbarWidthDip), Math.Max(1, valueBounds.Width));
+        var inset = ScaleDip(CellScrollbarBorderInsetDip);
         var bottomInset = Math.Max(0, inset - 1);
         bar = new Rectangle(valueBounds.Right - width - inset, valueBounds.Top + inset, width, Math.Max(1, valueBounds.Height - inset - bottomInset));
-        var buttonSize = Math.Min(ScaleDip(12), Math.Max(0, bar.Height / 2));
+        var buttonSize = Math.Min(ScaleDip(CellScrollbarButtonHeightDip), Math.Max(0, bar.Height / 2));
         upButton = new Rectangle(bar.Left, bar.Top, bar.Width, buttonSize);
         downButton = new Rectangle(bar.Left, bar.Bottom - buttonSize, bar.Width, buttonSize);
         track = new Rectangle(
