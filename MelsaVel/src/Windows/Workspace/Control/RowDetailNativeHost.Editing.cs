@@ -400,7 +400,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // the hint is shown. This value is a pixel height.
             int textHeight = NativeMethods.GetWindowTextLength(EditorHandle) == 0
                 ? MeasureWrappedHeight(Rows[EditingRow].PlaceHolder, textWidth)
-                : Math.Min(MaximumDisplayLines, Math.Max(1, ((IntPtr)NativeMethods.SendMessage(EditorHandle, EmGetLineCount, IntPtr.Zero, IntPtr.Zero)).ToInt32()))
+                : Math.Min(MaximumDisplayLines, Math.Max(1, NativeMethods.SendMessage(EditorHandle, EmGetLineCount, IntPtr.Zero, IntPtr.Zero).ToInt32()))
                   * Math.Max(1, FontHeightPixels);
             int minimumHeight = ScaleDip(ValueMinimumHeightDip);
             int editorHeight = Math.Max(minimumHeight, textHeight + EditorVerticalChromePixels);
@@ -461,7 +461,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             // Large mode asks the control for its line count rather than measuring text, because
             // the window text can be tens of thousands of characters long.
             bool oneVisualLine = EditorLargeMode && windowTextLength > 0
-                ? ((IntPtr)NativeMethods.SendMessage(EditorHandle, EmGetLineCount, IntPtr.Zero, IntPtr.Zero)).ToInt32() <= 1
+                ? NativeMethods.SendMessage(EditorHandle, EmGetLineCount, IntPtr.Zero, IntPtr.Zero).ToInt32() <= 1
                 : IsSingleVisualLine(sourceText, wrappingWidth);
             NativeMethods.Rect formattingBounds = GetEditorFormattingRectangle(
                 editorWidth,

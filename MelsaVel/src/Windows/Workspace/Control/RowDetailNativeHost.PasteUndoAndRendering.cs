@@ -381,26 +381,26 @@ namespace MelsaVel.Source.Windows.Workspace.Control
 
             NativeMethods.SendMessage(EditorHandle, EmGetSel, out var selectionStart, out var selectionEnd);
             var textLength = NativeMethods.GetWindowTextLength(EditorHandle);
-            var firstLine = ((IntPtr)NativeMethods.SendMessage(
+            var firstLine = NativeMethods.SendMessage(
                 EditorHandle,
                 EmGetFirstVisibleLine,
                 IntPtr.Zero,
-                IntPtr.Zero)).ToInt32();
-            var lineCount = Math.Max(1, ((IntPtr)NativeMethods.SendMessage(
+                IntPtr.Zero).ToInt32();
+            var lineCount = Math.Max(1, NativeMethods.SendMessage(
                 EditorHandle,
                 EmGetLineCount,
                 IntPtr.Zero,
-                IntPtr.Zero)).ToInt32());
+                IntPtr.Zero).ToInt32());
             NativeMethods.GetClientRect(EditorHandle, out var editorRect);
             // The visible line count is the client height divided by the font height, with both
             // sides kept at least 1 to avoid division by zero.
             var visibleLines = Math.Max(1, (editorRect.Bottom - editorRect.Top) / Math.Max(1, FontHeightPixels));
             var caret = navigatesStart ? selectionStart : selectionEnd;
-            var caretLine = ((IntPtr)NativeMethods.SendMessage(
+            var caretLine = NativeMethods.SendMessage(
                 EditorHandle,
                 EmLineFromChar,
                 new IntPtr(Math.Max(0, caret)),
-                IntPtr.Zero)).ToInt32();
+                IntPtr.Zero).ToInt32();
             // The start boundary means the view is scrolled to the top and the caret is on the
             // first line or at offset 0, or the key is PageUp. Only then must the window load
             // earlier text.
