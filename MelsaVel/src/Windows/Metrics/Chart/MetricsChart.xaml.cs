@@ -687,8 +687,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
             var separatorColor = ColorUtils.GetResource("ControlBorderColorBrush");
             var crossHairColor = ColorUtils.GetResource("StatusColor2Brush");
             var minStep = CalculateYAxisMinStep(data);
-            // Despite its name, minLimit holds the upper limit.
-            var minLimit = CalculateYAxisMaxLimit(data, minStep);
+            var maxLimit = CalculateYAxisMaxLimit(data, minStep);
 
             List<Axis> axies = new List<Axis>();
             axies.Add(new Axis
@@ -698,7 +697,7 @@ namespace MelsaVel.Source.Windows.Metrics.Chart
                 TextSize = 12,
                 ShowSeparatorLines = Setting.ShowYAxisGridLines,
                 MinLimit = Setting.MinYAxisValue,
-                MaxLimit = minLimit,
+                MaxLimit = maxLimit,
                 MinStep = minStep,
                 ForceStepToMin = Setting.MinYAxisValue.HasValue && minStep > 0,
                 CrosshairPaint = new SolidColorPaint()
