@@ -322,21 +322,19 @@ namespace MelsaVel.Source.Windows.Metrics.Board
             {
                 foreach (int crossed in placed)
                 {
-                    // Despite the names, crossedEnds and crossedSides belong to crosser, and
-                    // otherEnds and otherSides to crossed.
                     if (crosser == crossed) continue;
-                    (Pt Start, Pt End) crossedEnds = ports[crosser].Value;
+                    (Pt Start, Pt End) crosserEnds = ports[crosser].Value;
                     (Pt Start, Pt End) otherEnds = ports[crossed].Value;
-                    (Side, Side) crossedSides = sides[crosser].Value;
+                    (Side, Side) crosserSides = sides[crosser].Value;
                     (Side, Side) otherSides = sides[crossed].Value;
                     // Only connectors whose source faces share an orientation are compared, and
                     // positions are measured along that face's axis.
-                    bool parallel = IsHorizontal(crossedSides.Item1) == IsHorizontal(otherSides.Item1);
+                    bool parallel = IsHorizontal(crosserSides.Item1) == IsHorizontal(otherSides.Item1);
                     if (!parallel) continue;
                     double Along(Pt point) =>
-                        IsHorizontal(crossedSides.Item1) ? point.Y : point.X;
-                    double low = Math.Min(Along(crossedEnds.Start), Along(crossedEnds.End));
-                    double high = Math.Max(Along(crossedEnds.Start), Along(crossedEnds.End));
+                        IsHorizontal(crosserSides.Item1) ? point.Y : point.X;
+                    double low = Math.Min(Along(crosserEnds.Start), Along(crosserEnds.End));
+                    double high = Math.Max(Along(crosserEnds.Start), Along(crosserEnds.End));
                     // The bounds are strict, so an end exactly in line with a port does not create
                     // an ordering rule.
                     bool Inside(Pt point) => Along(point) > low && Along(point) < high;
