@@ -646,9 +646,9 @@ namespace MelsaVel.Source.Windows.Metrics {
                 }
             }
 
-            var jetObjects = GetRelationObjectsOut();
-            foreach (var jetObject in jetObjects) {
-                if (jetObject is MetricsObjectView metricsObjectView) {
+            var downstreamObjects = GetRelationObjectsOut();
+            foreach (var downstreamObject in downstreamObjects) {
+                if (downstreamObject is MetricsObjectView metricsObjectView) {
                     metricsObjectView.OnEvent(variables);
                 }
             }
