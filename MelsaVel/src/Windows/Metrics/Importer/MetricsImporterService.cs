@@ -30,8 +30,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
         private const int MatchColumnsByNameCaseInsensitive = 3;
         private const int MatchColumnsByOrder = 4;
         /// <summary>
-        /// Compared against config.MapType. Elsewhere the literal 6 is used for the same check, so
-        /// both must change together.
+        /// Compared against config.MapType.
         /// </summary>
         private const int CreateTableWithAllTextColumns = 6;
         private const int PreviewLimit = 100;
@@ -665,7 +664,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                 // all-text mode, and otherwise inferred from preview data.
                 var type = index < config.MappingValues.Count && !string.IsNullOrWhiteSpace(config.MappingValues[index])
                     ? config.MappingValues[index]
-                    : (config.MapType == 6 ? "text" : AutoMapType(databaseSv, sourceColumns[index], previewRows));
+                    : (config.MapType == CreateTableWithAllTextColumns ? "text" : AutoMapType(databaseSv, sourceColumns[index], previewRows));
                 row.Add("column_name", 0, 25, DataType.PG_text);
                 row.Add("data_type", 1, 25, DataType.PG_text);
                 row.Update(sourceColumns[index].Name, 0);
@@ -834,7 +833,7 @@ namespace MelsaVel.Source.Windows.Metrics.Importer
                     // A mapping value of 2 or more means "selected"; 0 and 1 mean skipped. For a
                     // new table, every column starts as selected.
                     config.MappingIndices.Add(2);
-                    config.MappingValues.Add(config.MapType == 6 ? "text" : "");
+                    config.MappingValues.Add(config.MapType == CreateTableWithAllTextColumns ? "text" : "");
                     continue;
                 }
 
