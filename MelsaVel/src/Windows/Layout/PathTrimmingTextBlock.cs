@@ -68,7 +68,7 @@ namespace MelsaVel.Source.Windows.Layout
             {
                 var text = String.Format("{0}...{1}",
                                          Path.Substring(0, (Path.Length / 2) - i),
-                                         Path.Substring((int)(Path.Length / 2) + i));
+                                         Path.Substring((Path.Length / 2) + i));
 
                
                 var ft = new FormattedText(
