@@ -191,9 +191,9 @@ namespace MelsaVel.Source.Windows.Diagram
         private static double ApproximateAnchorY(DiagramObjectModel model, string columnName)
         {
             int index = DiagramIdentity.FindColumnIndex(model.Columns, columnName);
-            if (index < 0 || index >= 15)
-                return ObjectHeight(model) - 8;
-            return 58 + index * 24.0 + 12;
+            if (index < 0 || index >= DiagramObjectView.MaxVisibleColumns)
+                return ObjectHeight(model) - DiagramObjectView.HiddenAnchorInset;
+            return DiagramObjectView.HeaderHeight + index * DiagramObjectView.RowHeight + DiagramObjectView.RowHeight / 2;
         }
 
         private static List<List<DiagramObjectModel>> BuildConnectedComponents(List<DiagramObjectModel> objects, List<DiagramRelationModel> relations)

@@ -63,10 +63,10 @@ namespace MelsaVel.Source.Windows.Diagram
         {
             // The visible list height is capped both by the room left in the card and by the
             // caller's viewport height.
-            var viewportHeight = System.Math.Min(System.Math.Max(0, bounds.Height - 58), System.Math.Max(0, columnViewportHeight));
+            var viewportHeight = System.Math.Min(System.Math.Max(0, bounds.Height - DiagramObjectView.HeaderHeight), System.Math.Max(0, columnViewportHeight));
             var listBounds = new Rect(
                 bounds.Left + 16,
-                bounds.Top + 58,
+                bounds.Top + DiagramObjectView.HeaderHeight,
                 System.Math.Max(0, bounds.Width - 32),
                 viewportHeight);
             if (listBounds.Width <= 0 || listBounds.Height <= 0)
@@ -104,9 +104,9 @@ namespace MelsaVel.Source.Windows.Diagram
             // The type column takes up to 45 percent of the width, capped at 112, and leaves a
             // 12-unit gap before the name.
             var typeWidth = hasDataType
-                ? System.Math.Min(112, System.Math.Max(0, width * 0.45))
+                ? System.Math.Min(DiagramObjectView.TypeColumnWidth, System.Math.Max(0, width * 0.45))
                 : 0;
-            var nameWidth = System.Math.Max(0, width - typeWidth - (hasDataType ? 12 : 0));
+            var nameWidth = System.Math.Max(0, width - typeWidth - (hasDataType ? DiagramObjectView.NameTypeTextSpacing : 0));
             var nameBrush = column.NameIsPlaceholder
                 ? WithOpacity(model.Foreground, 0.38)
                 : model.Foreground;
