@@ -118,7 +118,7 @@ sealed class BackupScheduleForm : UserControl
     private readonly List<string?> toolTitles = new();
     private readonly ComboBox optionsPopup = new()
     {
-        Width = 202,
+        Width = BackupFormLayout.ControlWidth,
         Height = 26,
         VerticalContentAlignment = VerticalAlignment.Center,
         HorizontalAlignment = HorizontalAlignment.Right,
