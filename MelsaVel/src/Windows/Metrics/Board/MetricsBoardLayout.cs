@@ -191,7 +191,7 @@ public static class MetricsBoardLayout
 
     public static Point? FreeSlot(Size size, Rect visible, IList<Rect> frames)
     {
-        const double grid = 30;
+        const double grid = MetricsBoardSchema.GridSize;
         // Starts one full cell inside the visible area. For example, Left 45 gives ceil(1.5)*30 +
         // 30 = 90.
         double startX = Math.Ceiling(visible.Left / grid) * grid + grid;
