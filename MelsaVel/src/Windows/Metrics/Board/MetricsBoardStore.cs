@@ -185,7 +185,7 @@ namespace MelsaVel.Source.Windows.Metrics.Board
 
         public static List<Dictionary<string, object>> PlacingUnpositioned(List<Dictionary<string, object>> items)
         {
-            const double grid = 30d;
+            const double grid = MetricsBoardSchema.GridSize;
             var frames = items.Select(Frame).Where(frame => frame.HasValue).Select(frame => frame.Value).ToList();
 
             // Unplaced widgets start one grid step below the union of all placed frames, aligned
