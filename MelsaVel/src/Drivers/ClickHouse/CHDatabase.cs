@@ -1140,18 +1140,18 @@ namespace MelsaVel.Source.Drivers.ClickHouse
             var columnName = row.LastRaw("column_name");
             // The comment never ends up null here, so a cleared comment is written as an empty
             // string.
-            var defaultValue = row.LastRaw("comment") ?? "";
+            var comment = row.LastRaw("comment") ?? "";
             if (columnName == null || columnName == "")
             {
                 return new List<string>();
             }
-            if (defaultValue == null)
+            if (comment == null)
             {
                 alterQueries.Add("ALTER TABLE " + NameForQuery(item) + " COMMENT COLUMN " + StringUtils.DoubleQuote(columnName) + " IS NULL");
             }
             else
             {
-                alterQueries.Add("ALTER TABLE " + NameForQuery(item) + " COMMENT COLUMN " + StringUtils.DoubleQuote(columnName) + " " + StringUtils.SingleQuote(defaultValue));
+                alterQueries.Add("ALTER TABLE " + NameForQuery(item) + " COMMENT COLUMN " + StringUtils.DoubleQuote(columnName) + " " + StringUtils.SingleQuote(comment));
             }
             return alterQueries;
         }

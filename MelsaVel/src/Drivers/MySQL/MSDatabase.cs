@@ -2766,8 +2766,8 @@ namespace MelsaVel.Source.Drivers.MySQL
             var sql = "";
 
             var nullable = "NULL ";
-            var extra = row.LastRaw("is_nullable");
-            if (extra != null && extra.ToUpper() == "NO")
+            var isNullable = row.LastRaw("is_nullable");
+            if (isNullable != null && isNullable.ToUpper() == "NO")
             {
                 nullable = "NOT NULL ";
             }

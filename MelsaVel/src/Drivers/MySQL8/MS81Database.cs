@@ -2193,10 +2193,10 @@ namespace MelsaVel.Source.Drivers.MySQL8
             {
                 query += " CHARACTER SET " + charSet;
             }
-            var collection = row.LastRaw("collation");
-            if (collection != null && !string.IsNullOrEmpty(collection))
+            var collation = row.LastRaw("collation");
+            if (collation != null && !string.IsNullOrEmpty(collation))
             {
-                query += " COLLATE " + collection;
+                query += " COLLATE " + collation;
             }
             return query;
         }

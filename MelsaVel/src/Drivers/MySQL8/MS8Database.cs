@@ -2202,24 +2202,24 @@ namespace MelsaVel.Source.Drivers.MySQL8
 
             var modifiedColumnLine = "ADD COLUMN " + DatabaseUtils.AddBacktickQuote(columnName) + " " + dataType;
 
-            var column_type = row.EditedRaw("column_default");
-            if (column_type != null && !string.IsNullOrEmpty(column_type))
+            var column_default = row.EditedRaw("column_default");
+            if (column_default != null && !string.IsNullOrEmpty(column_default))
             {
                 // The base type name is taken before any '(', e.g. "datetime(6)" gives "datetime".
                 var ops = dataType.ToLower().Split('(')[0];
                 var noQuoteList = new List<string>() { "time", "date", "timestamp", "datetime", "bit" };
-                var firstLetter = column_type.Trim().FirstOrDefault();
+                var firstLetter = column_default.Trim().FirstOrDefault();
 
                 var isBit = ops == "bit";
                 var noStringQuote = noQuoteList.Contains(ops) && !char.IsNumber(firstLetter);
 
                 if (isBit || noStringQuote)
                 {
-                    modifiedColumnLine += " DEFAULT " + column_type;
+                    modifiedColumnLine += " DEFAULT " + column_default;
                 }
                 else
                 {
-                    modifiedColumnLine += " DEFAULT " + DatabaseUtils.AddSingleQuote(column_type);
+                    modifiedColumnLine += " DEFAULT " + DatabaseUtils.AddSingleQuote(column_default);
                 }
             }
 
