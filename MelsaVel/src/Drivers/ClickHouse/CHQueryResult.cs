@@ -64,8 +64,7 @@ namespace MelsaVel.Source.Drivers.ClickHouse
         {
             if (res != null)
             {
-                int recordsAffected = res.RecordsAffected;
-                return recordsAffected;
+                return res.RecordsAffected;
             }
             return 0;
         }

@@ -279,7 +279,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 								// sending the value to the hex branch below; the count itself is
 								// not used.
 								var e = new System.Text.UTF8Encoding(false, true);
-								var tets = e.GetCharCount(binData);
+								e.GetCharCount(binData);
 								fd.Data = DatabaseUtils.StringFromNativeUtf8(strData, length);
 								fd.IsHex = false;
 							}
@@ -357,7 +357,7 @@ namespace MelsaVel.Source.Drivers.MariaDB
 							try
 							{
 								var e = new System.Text.UTF8Encoding(false, true);
-								var tets = e.GetCharCount(binData);
+								e.GetCharCount(binData);
 								fd.Data = DatabaseUtils.StringFromNativeUtf8(strData, length);
 								fd.IsHex = false;
 							}

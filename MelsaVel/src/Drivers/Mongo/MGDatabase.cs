@@ -859,7 +859,6 @@ namespace MelsaVel.Source.Drivers.Mongo
             // db.<table name>.insertMany({  })
             var tableName = item.Name;
             var cols = new List<string>();
-            var values = new List<string>();
 
             foreach (var inx in columns)
             {

@@ -45,8 +45,7 @@ namespace MelsaVel.Source.Drivers.MySQL
             nint ciperStrP = mysql_get_ssl_cipher((IntPtr)Pt);
             if (ciperStrP != (nint)0)
             {
-                var cipper = RowData.StringFromNativeUtf8((IntPtr)ciperStrP);
-                return cipper;
+                return RowData.StringFromNativeUtf8((IntPtr)ciperStrP);
             }
 
             // Null means the session is not using SSL.

@@ -22,7 +22,6 @@ namespace MelsaVel.Source.Drivers.MySQL8 {
         /// text is empty or blank.
         /// </summary>
         public string ErrorString() {
-            nint pt = Pt;
             if (Pt == IntPtr.Zero) {
                 return "Failed to initialize or connect to MySQL.";
             }
@@ -40,7 +39,6 @@ namespace MelsaVel.Source.Drivers.MySQL8 {
         }
 
         public string SSLCipher() {
-            nint pt = Pt;
             nint sslPt = MS81Database.mysql_get_ssl_cipher(Pt);
             if (sslPt != IntPtr.Zero) {
                 return DatabaseUtils.StringFromNativeUtf8(sslPt);

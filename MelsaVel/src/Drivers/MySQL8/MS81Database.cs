@@ -1701,7 +1701,6 @@ namespace MelsaVel.Source.Drivers.MySQL8
                 return new List<string>();
             var itemName = DatabaseUtils.AddBacktickQuote(item.Schema) + "." + DatabaseUtils.AddBacktickQuote(item.Name);
             var queries = new List<string>();
-            var whereList = new List<string>();
             var multipleList = new List<string>();
             foreach (var row in rows)
             {
