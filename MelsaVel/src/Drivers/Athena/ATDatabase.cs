@@ -201,7 +201,7 @@ namespace MelsaVel.Source.Drivers.Athena
             QueryResultInterface r = conn.Execute(new QueryParams(database,
                 QueryType.Item, "", null, QuerySyntax.Command));
             Dictionary<string, string> found = new Dictionary<string, string>();
-            List<SQLItem> items = r.Rows.Select(row => row as RowInterface)
+            List<SQLItem> items = r.Rows
                 .Select(row =>
                 {
                     string name = row.Raw("table_name") ?? "";

@@ -592,8 +592,8 @@ public sealed class ESDatabase : DatabaseInterface, TruncateUnsupportedInterface
             }
             var range = new JsonObject
             {
-                ["gte"] = (lower as JsonNode)?.DeepClone(),
-                ["lte"] = (upper as JsonNode)?.DeepClone()
+                ["gte"] = lower?.DeepClone(),
+                ["lte"] = upper?.DeepClone()
             };
             var between = new JsonObject { ["range"] = new JsonObject { [fieldName] = range } };
             return op == "not between" ? Negate(between) : between;

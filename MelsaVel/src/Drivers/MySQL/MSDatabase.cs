@@ -686,7 +686,7 @@ namespace MelsaVel.Source.Drivers.MySQL
 
             var res = conn.Execute(new QueryParams(sql, QueryType.Data));
 
-            if (res.Status == (int)QueryResultStatus.Error || res.Columns.Count == 0)
+            if (res.Status == QueryResultStatus.Error || res.Columns.Count == 0)
             {
                 sql = "SELECT table_name, table_type FROM information_schema.tables WHERE table_schema = " + StringUtils.SingleQuote(databaseName) + ";";
                 res = conn.Execute(new QueryParams(sql, QueryType.Data));
@@ -812,7 +812,7 @@ namespace MelsaVel.Source.Drivers.MySQL
         /// </summary>
         private void ApplyUniqueIndexColumns(SQLItem item, QueryResultInterface res)
         {
-            if (res.Status != (int)QueryResultStatus.Success) return;
+            if (res.Status != QueryResultStatus.Success) return;
 
             var caches = new List<List<string>>();
             string curIndex = null;
