@@ -113,10 +113,10 @@ namespace MelsaVel.Source.Drivers.MySQL8 {
                     var res = MS81Database.mysql_store_result(Pt);
                     var r = new MS81QueryResult(Pt, res);
                     results.Add(r);
-                    var hasNext = MS81Database.mysql_next_result(Pt);
-                    if (hasNext == -1) {
+                    var nextResult = MS81Database.mysql_next_result(Pt);
+                    if (nextResult == -1) {
                         break;
-                    } else if (hasNext > 0) {
+                    } else if (nextResult > 0) {
                         results.Add(new MS81QueryResult() {
                             Status = 1,
                             Message = MS81QueryResult.GetMessage(Pt)
