@@ -17,9 +17,8 @@ namespace MelsaVel.Source.Windows.Form
         public Window? ParentWindow
         {
             get { return _ParentWindow; }
-            // Setting a parent unlinks this window from the old parent's Children first. The field
-            // only changes when the new value is a StartupCommandsWindow not yet holding this one,
-            // so assigning null unlinks but keeps the old reference.
+            // Setting a parent unlinks this window from the old parent's Children first. Assigning
+            // null only unlinks it.
             set
             {
                 if (_ParentWindow is StartupCommandsWindow win && win.Children.Contains(this))
@@ -29,8 +28,8 @@ namespace MelsaVel.Source.Windows.Form
                 if (value is StartupCommandsWindow w && !w.Children.Contains(this))
                 {
                     w.Children.Add(this);
-                    _ParentWindow = value;
                 }
+                _ParentWindow = value;
             }
         }
 

@@ -54,9 +54,9 @@ namespace MelsaVel.Source.Windows.Register
                     if (!newParent.Children.Contains(this))
                     {
                         newParent.Children.Add(this);
-                        _ParentWindow = value;
                     }
                 }
+                _ParentWindow = value;
             }
         }
 

@@ -114,8 +114,8 @@ namespace MelsaVel.Source.Windows.Workspace
 				}
 				if (value is QuickLookWindow window && !window.Children.Contains(this)) {
 					window.Children.Add(this);
-					_ParentWindow = value;
 				}
+				_ParentWindow = value;
 			}
 		}
 		

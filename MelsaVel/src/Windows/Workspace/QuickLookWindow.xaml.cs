@@ -66,11 +66,9 @@ public partial class QuickLookWindow
 		if (_ParentWindow is QuickLookWindow parent && parent.Children.Contains(this)) parent.Children.Remove(this);
 		if (value is QuickLookWindow newParent && !newParent.Children.Contains(this)) {
 			newParent.Children.Add(this);
-			// _ParentWindow is only assigned when the new value is a QuickLookWindow not already
-			// holding this child; setting null or any other window leaves the old reference in
-			// place.
-			_ParentWindow = value;
 		}
+		// Setting null only detaches this window.
+		_ParentWindow = value;
 	} }
 
 	public QuickLookWindow(ColumnInterface column, RowInterface row, SQLItem table, RowType type, DatabaseService databaseSv, byte[] binary, EventHandler dismiss)

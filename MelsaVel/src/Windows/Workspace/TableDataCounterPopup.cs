@@ -112,8 +112,8 @@ namespace MelsaVel.Source.Windows.Workspace {
         #region Parent Window
 
         /// <summary>
-        /// Keeps the parent popup's Children in step so the parent knows a child is open. Only
-        /// popup parents are stored; any other value, null included, leaves the field unchanged.
+        /// Keeps the parent popup's Children in step so the parent knows a child is open. Setting
+        /// null only detaches it.
         /// </summary>
         public Window ParentWindow {
             get => _ParentWindow;
@@ -126,9 +126,9 @@ namespace MelsaVel.Source.Windows.Workspace {
                 if (value is TableDataCounterPopup t2) {
                     if (!t2.Children.Contains(this)) {
                         t2.Children.Add(this);
-                        _ParentWindow = value;
                     }
                 }
+                _ParentWindow = value;
             }
         }
 

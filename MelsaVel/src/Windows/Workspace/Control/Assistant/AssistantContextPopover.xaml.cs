@@ -52,8 +52,8 @@ public partial class AssistantContextPopover : Window, INotifyPropertyChanged
     /// </summary>
     public Window ParentWindow
     {
-        // Keeps the old and new parent's Children lists in step with this link. The field only
-        // takes a value that is an AssistantContextPopover.
+        // Keeps the old and new parent's Children lists in step with this link. Setting null only
+        // detaches it.
         set
         {
             var oldParent = _ParentWindow as AssistantContextPopover;
@@ -66,8 +66,8 @@ public partial class AssistantContextPopover : Window, INotifyPropertyChanged
             if (newParent != null && !newParent.Children.Contains(this))
             {
                 newParent.Children.Add(this);
-                _ParentWindow = value;
             }
+            _ParentWindow = value;
         }
         get => _ParentWindow;
     }
