@@ -1006,7 +1006,7 @@ namespace MelsaVel.Source.Windows.Workspace.Control
             }
             foreach (var query in AllQueries())
             {
-                query.ApplyChanges();
+                query.ApplyChanges(include);
             }
         }
 

@@ -36,17 +36,17 @@ using TabPanel = System.Windows.Controls.Primitives.TabPanel;
 
 namespace MelsaVel.Source.Windows.Workspace.Control {
     public partial class CustomQuery : UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
-        public void ApplyChanges() {
+        public void ApplyChanges(Func<RowInterface, bool> include = null) {
             foreach (object item in tabControl.Items) {
                 QueryResultTab result = item as QueryResultTab;
                 if (result != null) {
                     SQLItem sqlItem = result.ResultController.TableData.GetQueryTable(null).Table;
-                    // Pending inserted rows are cleared before applying, so they aren't applied as
-                    // inserts along with the other changes.
+                    // The commit has saved the pending inserted rows, so they leave the pending list;
+                    // with include, only the confirmed ones do and the rest stay pending.
                     if (sqlItem?.WillInsertRows != null) {
-                        sqlItem.WillInsertRows.Clear();
+                        sqlItem.WillInsertRows.RemoveAll(row => include == null || include(row));
                     }
-                    result.ResultController.TableData.ApplyChanges();
+                    result.ResultController.TableData.ApplyChanges(include);
                     continue;
                 }
                 QueryResultListTab list = item as QueryResultListTab;
@@ -56,9 +56,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control {
                         if (treeItem != null) {
                             SQLItem sqlItem = treeItem.ResultController.TableData.GetQueryTable(null).Table;
                             if (sqlItem?.WillInsertRows != null) {
-                                sqlItem.WillInsertRows.Clear();
+                                sqlItem.WillInsertRows.RemoveAll(row => include == null || include(row));
                             }
-                            treeItem.ResultController.TableData.ApplyChanges();
+                            treeItem.ResultController.TableData.ApplyChanges(include);
                         }
                     }
                 }
