@@ -908,6 +908,11 @@ public class FavoriteTreeView : TreeView
         draggedItem = null;
         _dropPoint = null;
     }
+    protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+    {
+        _lastMouseDown = e.GetPosition(this);
+        base.OnPreviewMouseLeftButtonDown(e);
+    }
     private void TreeViewMouseMove(object sender, MouseEventArgs e)
     {
         try
