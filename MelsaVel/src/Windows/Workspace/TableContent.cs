@@ -623,11 +623,11 @@ namespace MelsaVel.Source.Windows.Workspace
                     RowDataChanged?.Invoke(this, null);
                     break;
                 // The advanced editor receives the column, the row and the table directly. Here
-                // the parent window is dimmed and no undo entry is pushed.
+                // the parent window is dimmed until it closes and no undo entry is pushed.
                 case "advanced...":
                     Window parent = Window.GetWindow(this);
                     parent.Opacity = 0.75;
-                    new ColumnDefaultWindow(col, row, table, DatabaseSv, delegate { })
+                    new ColumnDefaultWindow(col, row, table, DatabaseSv, delegate { parent.Opacity = 1; })
                     {
                         ParentWindow = parent
                     }.ShowAt(gridCell, 0, VerticalPopupPosition.Bottom);
