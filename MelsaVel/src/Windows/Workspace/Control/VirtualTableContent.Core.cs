@@ -738,9 +738,9 @@ namespace MelsaVel.Source.Windows.Workspace.Control
                     if (TryGetColumnCacheKey(column, out string key))
                     {
                         DataGridLength size = CachedColumnSize[key];
-                        if (size.Value > HeaderResizeSortSuppressMs)
+                        if (size.Value > 1500)
                         {
-                            column.Width = HeaderResizeSortSuppressMs;
+                            column.Width = 1500;
                         }
                         else
                         {
