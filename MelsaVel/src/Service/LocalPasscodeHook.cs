@@ -30,12 +30,12 @@ namespace MelsaVel.Source.Service
 
         public static readonly DependencyProperty LocalPasscodeEndabledProperty = DependencyProperty.RegisterAttached("LocalPasscodeEndabled", typeof(bool), typeof(LocalPasscodeHook), new UIPropertyMetadata(false, LocalPasscodeEndabledChanged));
 
-        public static bool GetLocalPasscodeContainer(DependencyObject obj)
+        public static LocalPasscodeController GetLocalPasscodeContainer(DependencyObject obj)
         {
-            return (bool)obj.GetValue(LocalPasscodeContainerProperty);
+            return (LocalPasscodeController)obj.GetValue(LocalPasscodeContainerProperty);
         }
 
-        public static void SetLocalPasscodeContainer(DependencyObject obj, bool value)
+        public static void SetLocalPasscodeContainer(DependencyObject obj, LocalPasscodeController value)
         {
             obj.SetValue(LocalPasscodeContainerProperty, value);
         }
