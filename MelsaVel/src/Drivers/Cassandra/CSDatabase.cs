@@ -1082,13 +1082,13 @@ internal class CSDatabase : DatabaseInterface
         }
         if (type == DataType.CS_LIST)
         {
-            return "{" + string.Join(",", list) + "}";
+            return "[" + string.Join(",", list) + "]";
         }
         if (type == DataType.CS_TUPLE)
         {
             return "(" + string.Join(",", list) + ")";
         }
-        return "[" + string.Join(",", list) + "]";
+        return "{" + string.Join(",", list) + "}";
     }
 
     private static string SwiftObjectDescription(JsonElement e)
