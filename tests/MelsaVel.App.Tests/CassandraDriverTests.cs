@@ -21,5 +21,20 @@ namespace MelsaVel.App.Tests
             Assert.Equal("[1,2]", CSDatabase.ArrayTransform("{1,2}", DataType.CS_LIST));
             Assert.Equal("{1,2}", CSDatabase.ArrayTransform("{1,2}", DataType.CS_SET));
         }
+
+        /// <summary>A column's type changed in the structure tab, as the grid commits the cell.</summary>
+        [Fact]
+        public void ChangedColumnTypeIsCqlsAlterType()
+        {
+            var columns = new[] { "column_name", "data_type" }.Select((name, i) => (ColumnInterface)new ColumnData(name, i, -1, -1, 0, DataType.db_unknown))
+                .ToDictionary(column => column.Index);
+            var data = new[] { "qty", "int" };
+            var row = new RowData(columns.Keys.ToDictionary(i => i, i => (FieldDataInterface)new FieldData { Data = data[i] }), columns);
+            row.Update("data_type", "varint");
+            var item = new SQLItem("", "shop", "orders", "table", null);
+            item.AddUpdateRow(RowType.Structure, row);
+
+            Assert.Equal(new[] { "ALTER TABLE \"shop\".\"orders\" ALTER \"qty\" TYPE varint;" }, new CSDatabase().AlterItemQuery(item));
+        }
     }
 }

@@ -1697,7 +1697,7 @@ internal class CSDatabase : DatabaseInterface
         // rename statement must run first.
         string text = row.LastRaw("column_name") ?? "";
         string text2 = row.LastRaw("data_type") ?? "";
-        string item2 = "ALTER TABLE " + DatabaseUtils.AddDoubleQuote(item.Schema) + "." + DatabaseUtils.AddDoubleQuote(item.Name) + " ALTER COLUMN " + DatabaseUtils.AddDoubleQuote(text) + " SET DATA TYPE " + text2 + ";";
+        string item2 = "ALTER TABLE " + DatabaseUtils.AddDoubleQuote(item.Schema) + "." + DatabaseUtils.AddDoubleQuote(item.Name) + " ALTER " + DatabaseUtils.AddDoubleQuote(text) + " TYPE " + text2 + ";";
         return new List<string>(1) { item2 };
     }
 
