@@ -149,21 +149,21 @@ class SFQueryResult : MelsaVel.Source.Drivers.SQL.Interfaces.QueryResultInterfac
 
         var schema = "";
         var tableName = SFQueryResult.GetTable(res);
-        // Without a single base table, the schema is taken from the query text instead.
+        // Without a single base table, the schema and table are taken from the query text instead.
         if (string.IsNullOrWhiteSpace(tableName))
         {
             var queryItem = query.GuessTableName();
             schema = queryItem.Schema;
-            var _ = queryItem.Name;
+            tableName = queryItem.Name;
         }
         for (int i = 0; i < res.VisibleFieldCount; i++)
         {
             var name = res.GetName(i);
             var type = DataTypeHelper.SSTypeStr(res.GetDataTypeName(i));
-            // Every column is given the reader ordinal as its index and the column name as its
-            // origin name.
+            // Every column is given the reader ordinal as its index and the table as its origin
+            // table.
             ColumnInterface col = new ColumnData(name, i, -1, 35, 0, type, "", "",
-                schema, name);
+                schema, tableName);
             cols.Add(col);
         }
         return cols;
