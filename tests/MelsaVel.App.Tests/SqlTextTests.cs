@@ -154,6 +154,26 @@ namespace MelsaVel.App.Tests
                 Split("PostgreSQL", "SELECT 5 # 3; SELECT 2;"));
         }
 
+        // ---- Importing a SQL file (ImportSQLWindow.StartImporting -> StreamTokenizer) ----
+
+        private static List<string> StreamSplit(string script)
+        {
+            var tokenizer = new StreamTokenizer(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(script))));
+            var statements = new List<string>();
+            for (var token = tokenizer.GetNextToken(); token != null; token = tokenizer.GetNextToken())
+            {
+                statements.Add(token.Value);
+            }
+            return statements;
+        }
+
+        [Fact]
+        public void ImportedScriptSplitsAfterTransactionStartsAndCaseEnds()
+        {
+            Assert.Equal(new List<string> { "BEGIN TRANSACTION;", " INSERT INTO t VALUES (1);", " BEGIN WORK;", " COMMIT;" },
+                StreamSplit("BEGIN TRANSACTION; INSERT INTO t VALUES (1); BEGIN WORK; COMMIT;"));
+        }
+
         // ---- Query parameters, as CustomQuery.CheckAndReplaceVariables finds and fills them ----
 
         [Fact]

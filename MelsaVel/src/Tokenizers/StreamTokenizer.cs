@@ -228,7 +228,14 @@ namespace MelsaVel.Source.Tokenizers
                         // Checked before ReadWord, because reading the word appends it to the
                         // buffer and the check would then fail.
                         var atStart = IsAtStatementStart();
-                        previousWord = ReadWord().ToUpper();
+                        var upperWord = ReadWord().ToUpper();
+                        // "BEGIN TRANSACTION", "BEGIN WORK" and "BEGIN TRAN" start a transaction,
+                        // not a block.
+                        if (previousWord == "BEGIN" && (upperWord == "TRANSACTION" || upperWord == "WORK" || upperWord == "TRAN") && skipSymbol > 0)
+                        {
+                            skipSymbol--;
+                        }
+                        previousWord = upperWord;
                         if (atStart && (previousWord == "DELIMITER"))
                         {
                             ReadDelimiterLine();
