@@ -172,6 +172,8 @@ namespace MelsaVel.App.Tests
         {
             Assert.Equal(new List<string> { "BEGIN TRANSACTION;", " INSERT INTO t VALUES (1);", " BEGIN WORK;", " COMMIT;" },
                 StreamSplit("BEGIN TRANSACTION; INSERT INTO t VALUES (1); BEGIN WORK; COMMIT;"));
+            Assert.Equal(new List<string> { "SELECT CASE WHEN a THEN 1 END FROM t;", " SELECT CASE WHEN b THEN 2 END items FROM u;", " SELECT 3;" },
+                StreamSplit("SELECT CASE WHEN a THEN 1 END FROM t; SELECT CASE WHEN b THEN 2 END items FROM u; SELECT 3;"));
         }
 
         // ---- Query parameters, as CustomQuery.CheckAndReplaceVariables finds and fills them ----

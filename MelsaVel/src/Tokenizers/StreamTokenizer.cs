@@ -171,20 +171,10 @@ namespace MelsaVel.Source.Tokenizers
                         {
                             ReadNextChar();
                         }
-                        var c2 = new List<Char>
-                        {
-                            'I',
-                            'i',
-                            'F',
-                            'f',
-                            'W',
-                            'w',
-                            'R',
-                            'r',
-                            'L',
-                            'l'
-                        }; 
-                        if (!c2.Contains(currentChar))
+                        // END IF, END FOR, END WHILE, END REPEAT and END LOOP close no BEGIN/CASE
+                        // block; any other word after END (END FROM, END rank) leaves it closed.
+                        var next = Char.IsLetter(currentChar) ? ReadWord().ToUpper() : "";
+                        if (next != "IF" && next != "FOR" && next != "WHILE" && next != "REPEAT" && next != "LOOP")
                         {
                             skipSymbol--;
                             // Ends the statement directly on "END;" when that closes the outermost
