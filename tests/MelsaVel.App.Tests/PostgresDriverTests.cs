@@ -149,5 +149,17 @@ namespace MelsaVel.App.Tests
             Assert.Equal(0, batches.Last().result.Status);
             Assert.Equal(5000, batches.Last().result.RecordsAffected);
         }
+
+        [Fact]
+        public void QuotesInValuesAreEscapedWithoutAnIdleConnection()
+        {
+            Open();
+            database.Connection().IsBusy = true;
+            var escaped = database.Escape("O'Brien");
+            database.Connection().IsBusy = false;
+            Assert.Equal("O'Brien", Run("SELECT '" + escaped + "' AS v;").Rows.Single().Raw("v"));
+            Assert.Equal("O''Brien", new VEDatabase().Escape("O'Brien"));
+            Assert.Equal("O''Brien", new RSDatabase().Escape("O'Brien"));
+        }
     }
 }

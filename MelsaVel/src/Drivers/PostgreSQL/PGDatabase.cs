@@ -443,7 +443,9 @@ internal class PGDatabase : DatabaseInterface, RowIdentInterface, CheckInterface
     public string Escape(string value)
     {
         var conn = AvailableConnection();
-        return conn != null ? conn.Escape(value) : value;
+        // Without an idle connection libpq cannot escape, so single quotes are doubled, as a
+        // literal reads them under standard_conforming_strings.
+        return conn != null ? conn.Escape(value) : value.Replace("'", "''");
     }
     
     public string AddQuote(string value)

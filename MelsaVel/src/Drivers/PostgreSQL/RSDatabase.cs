@@ -254,7 +254,7 @@ internal class RSDatabase : DatabaseInterface
     public string Escape(string value)
     {
         if (_connection is { } conn) return conn.Escape(value);
-        return value;
+        return value.Replace("'", "''");
     }
 
     /// <summary>

@@ -317,9 +317,9 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
                 return connection.Escape(value);
             }
 
-            // Without an idle connection the value comes back unescaped, because escaping relies
-            // on the live connection.
-            return value;
+            // Without an idle connection libpq cannot escape, so single quotes are doubled, as a
+            // literal reads them under standard_conforming_strings.
+            return value.Replace("'", "''");
         }
 
         public string AddQuote(string value)
