@@ -5,6 +5,7 @@ using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
+using MelsaVel.Source.Drivers.SQL.Protocols;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using Xunit;
@@ -160,6 +161,19 @@ namespace MelsaVel.App.Tests
             Assert.Equal("O'Brien", Run("SELECT '" + escaped + "' AS v;").Rows.Single().Raw("v"));
             Assert.Equal("O''Brien", new VEDatabase().Escape("O'Brien"));
             Assert.Equal("O''Brien", new RSDatabase().Escape("O'Brien"));
+        }
+
+        [Fact]
+        public void UpsertIntoATableWithoutPrimaryKeyRuns()
+        {
+            Open();
+            Run("CREATE TABLE " + schema + ".tags (name text, color text, UNIQUE (name, color)); INSERT INTO " + schema + ".tags VALUES ('a', 'red');");
+            var columns = Run("SELECT name, color FROM " + schema + ".tags;").Columns;
+            var item = new SQLItem("", schema, "tags", "table", database);
+
+            Run(database.InsertRowsQuery(item, new List<List<string>> { new List<string> { "'a'", "'red'" } }, columns, SQLOnDuplicate.UPDATE).Single());
+
+            Assert.Equal("1", Run("SELECT count(*) AS n FROM " + schema + ".tags;").Rows.Single().Raw("n"));
         }
     }
 }

@@ -1778,7 +1778,7 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
             var keys = item.Primary;
             if (keys.Count == 0) {
                 // When table doesn't have primary key, we just update all the received rows
-                keys = fields;
+                keys = columns.Select(e => e.Name).ToList();
             }
             
             var conflict = string.Join(", ", keys.Select(o => o.DoubleQuote()));
