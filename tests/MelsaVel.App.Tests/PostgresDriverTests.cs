@@ -175,5 +175,16 @@ namespace MelsaVel.App.Tests
 
             Assert.Equal("1", Run("SELECT count(*) AS n FROM " + schema + ".tags;").Rows.Single().Raw("n"));
         }
+
+        [Fact]
+        public void StatisticsOfAViewFindTheViewInItsSchema()
+        {
+            Open();
+            Run("CREATE VIEW " + schema + ".people_v AS SELECT id FROM " + schema + ".people;");
+
+            var result = service.TableStatistic(new SQLItem("", schema, "people_v", "view", database));
+
+            Assert.Equal("people_v", result.Rows.Single().Raw("name"));
+        }
     }
 }
