@@ -186,5 +186,27 @@ namespace MelsaVel.App.Tests
 
             Assert.Equal("people_v", result.Rows.Single().Raw("name"));
         }
+
+        [Fact]
+        public void VerticaDriverLoadsTheForeignKeysOfATable()
+        {
+            Open();
+            Run("CREATE TABLE " + schema + ".orders (id integer PRIMARY KEY, person integer REFERENCES " + schema + ".people (id) ON DELETE CASCADE);");
+            var vertica = new VEDatabase();
+            Assert.True(vertica.Connect(TestSessions.PostgresParams()), vertica.LastError());
+            try
+            {
+                var item = new SQLItem("", schema, "orders", "table", vertica);
+                vertica.LoadTableForeignKey(item);
+
+                var key = Assert.Single(item.ForeignKeys);
+                Assert.Equal((schema, "people", "id", schema, "orders", "person", "CASCADE"),
+                    (key.ParentSchema, key.ParentName, key.ParentColumns.Single(), key.ChildSchema, key.ChildName, key.ChildColumns.Single(), key.OnDelete));
+            }
+            finally
+            {
+                vertica.Close();
+            }
+        }
     }
 }
