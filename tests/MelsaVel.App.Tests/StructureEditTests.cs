@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelsaVel.Source.Drivers.MariaDB;
+using MelsaVel.Source.Drivers.MicrosoftSQLServer;
 using MelsaVel.Source.Drivers.PostgreSQL;
 using MelsaVel.Source.Drivers.SQL.Base;
 using MelsaVel.Source.Drivers.SQL.Core;
@@ -405,6 +406,37 @@ namespace MelsaVel.App.Tests
             Assert.Contains("there is no unique constraint matching given keys for referenced table \"teams\"", error.Message);
             service.ReloadData();
             Assert.DoesNotContain("owner", StructureEdit.Structure(service, Table("people")).result.Rows.Select(r => r.Raw("column_name")));
+        }
+    }
+
+    /// <summary>
+    /// SQL Server's structure statements, built from a structure row as its structure query gives
+    /// it (no SQL Server runs here, so they are checked as text).
+    /// </summary>
+    public class SqlServerStructureEditTests
+    {
+        private static RowInterface Row(params (string column, string value)[] cells)
+        {
+            var columns = cells.Select((cell, i) => (ColumnInterface)new ColumnData(cell.column, i, -1, -1, 0, DataType.SS_NVARCHAR)).ToDictionary(c => c.Index);
+            return new RowData(columns.Keys.ToDictionary(i => i, i => (FieldDataInterface)new FieldData { Data = cells[i].value }), columns);
+        }
+
+        [Fact]
+        public void NullabilityAndDefaultChangesNameTheColumnAsRenamedInTheSameEdit()
+        {
+            var item = new SQLItem("1", "dbo", "people", "table", null);
+            var row = Row(("default_constraints_name", "DF_people_age"), ("column_name", "age"), ("data_type", "int"), ("is_nullable", "NO"), ("column_default", "((0))"));
+            StructureEdit.Edit(item, RowType.Structure, row, "column_name", "years");
+            StructureEdit.Edit(item, RowType.Structure, row, "is_nullable", "YES");
+            StructureEdit.Edit(item, RowType.Structure, row, "column_default", "1");
+
+            Assert.Equal(new[]
+            {
+                "sp_rename '[dbo].[people].[age]', 'years';",
+                "ALTER TABLE [dbo].[people] ALTER COLUMN [years] int NULL;",
+                "ALTER TABLE [dbo].[people] DROP CONSTRAINT DF_people_age;",
+                "ALTER TABLE [dbo].[people] ADD DEFAULT '1' FOR [years]",
+            }, new SSDatabase().AlterItemQuery(item));
         }
     }
 

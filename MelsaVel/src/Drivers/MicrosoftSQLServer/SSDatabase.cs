@@ -2082,7 +2082,7 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
         /// </summary>
         private List<string> AlterColumnSetIsNullQuery(SQLItem item, RowInterface row)
         {
-            string? columnName = row.Raw("column_name");
+            string? columnName = row.LastRaw("column_name");
             if (columnName != null)
             {
                 string dataType = row.LastRaw("data_type") ?? "unknown";
@@ -2112,7 +2112,7 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
         private List<string> AlterColumnSetDefaultQuery(SQLItem item, RowInterface row)
         {
             List<string> list = new List<string>();
-            string? columnName = row.Raw("column_name");
+            string? columnName = row.LastRaw("column_name");
             if (columnName != null)
             {
                 string? defaultConstraintsName = row.Raw("default_constraints_name");
