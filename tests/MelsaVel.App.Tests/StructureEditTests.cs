@@ -422,7 +422,7 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
-        public void NullabilityAndDefaultChangesNameTheColumnAsRenamedInTheSameEdit()
+        public void ColumnChangesNameTheColumnAsRenamedInTheSameEditAndKeepItsNotNull()
         {
             var item = new SQLItem("1", "dbo", "people", "table", null);
             var row = Row(("default_constraints_name", "DF_people_age"), ("column_name", "age"), ("data_type", "int"), ("is_nullable", "NO"), ("column_default", "((0))"));
@@ -437,6 +437,11 @@ namespace MelsaVel.App.Tests
                 "ALTER TABLE [dbo].[people] DROP CONSTRAINT DF_people_age;",
                 "ALTER TABLE [dbo].[people] ADD DEFAULT '1' FOR [years]",
             }, new SSDatabase().AlterItemQuery(item));
+
+            // A type change alone keeps the column NOT NULL.
+            item = new SQLItem("1", "dbo", "people", "table", null);
+            StructureEdit.Edit(item, RowType.Structure, Row(("column_name", "id"), ("data_type", "int"), ("is_nullable", "NO")), "data_type", "bigint");
+            Assert.Equal("ALTER TABLE [dbo].[people] ALTER COLUMN [id] bigint NOT NULL;", new SSDatabase().AlterItemQuery(item).Single());
         }
     }
 

@@ -2067,12 +2067,15 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
             return new List<string>() { query };
         }
 
+        /// <summary>
+        /// ALTER COLUMN without NOT NULL leaves the column nullable, so a NOT NULL column restates it.
+        /// </summary>
         private List<string> AlterColumnDataTypeColumnQuery(SQLItem item, RowInterface row)
         {
             string columnName = row.LastRaw("column_name") ?? "";
             string dataType = row.LastRaw("data_type") ?? "";
             string query = "ALTER TABLE " + DatabaseUtils.AddSquareBracketQuote(item.Schema) + "." + DatabaseUtils.AddSquareBracketQuote(item.Name) + " "
-                + "ALTER COLUMN " + DatabaseUtils.AddSquareBracketQuote(columnName) + " " + dataType + ";";
+                + "ALTER COLUMN " + DatabaseUtils.AddSquareBracketQuote(columnName) + " " + dataType + (row.LastRaw("is_nullable") == "NO" ? " NOT NULL" : "") + ";";
             return new List<string>() { query };
         }
 
