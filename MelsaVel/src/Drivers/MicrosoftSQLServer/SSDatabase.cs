@@ -727,6 +727,8 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
         public void Close()
         {
             CloseEntraAuthentication();
+            // A password or Windows-login connection is not the Entra one, so it is closed here.
+            DisposeEntraConnection(_connection as SSConnection);
         }
 
         public bool Ping()
