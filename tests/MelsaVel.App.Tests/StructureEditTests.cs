@@ -445,6 +445,24 @@ namespace MelsaVel.App.Tests
         }
     }
 
+    /// <summary>
+    /// The comparisons the grid makes after a structure reload to decide whether a column's keys or
+    /// enum members changed and its column has to be rebuilt.
+    /// </summary>
+    public class StructureReloadCompareTests
+    {
+        [Fact]
+        public void AnEditedForeignKeyOfTheSameCountIsAChange()
+        {
+            SQLForeignKey Key(string parent, string column) =>
+                new SQLForeignKey("fk_team", "public", parent, new List<string> { column }, "public", "people", new List<string> { "team_id" }, "NO ACTION", "NO ACTION");
+
+            Assert.True(new List<SQLForeignKey> { Key("teams", "id") }.Compare(new List<SQLForeignKey> { Key("teams", "id") }));
+            Assert.False(new List<SQLForeignKey> { Key("teams", "id") }.Compare(new List<SQLForeignKey> { Key("squads", "id") }));
+            Assert.False(new List<SQLForeignKey> { Key("teams", "id") }.Compare(new List<SQLForeignKey> { Key("teams", "code") }));
+        }
+    }
+
     public class MariaDbStructureEditTests : IDisposable
     {
         private readonly string prefix = "s2st_" + Guid.NewGuid().ToString("N").Substring(0, 12);

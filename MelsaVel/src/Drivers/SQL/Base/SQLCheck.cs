@@ -122,13 +122,13 @@ namespace MelsaVel.Source.Drivers.SQL.Base
     {
         public static bool Compare(this List<SQLForeignKey> lhs, List<SQLForeignKey> rhs)
         {
-            // Only the counts are compared: a null list counts as empty, so null and an empty list
-            // are equal, and two lists with different keys but the same length are also equal.
+            // A null list counts as empty, so null and an empty list are equal; otherwise the keys
+            // are compared in order, each by SQLForeignKey.Equals.
             if (lhs == null && rhs == null) return true;
 
             var lhsCount = lhs?.Count ?? 0;
             var rhsCount = rhs?.Count ?? 0;
-            return lhsCount == rhsCount;
+            return lhsCount == rhsCount && (lhsCount == 0 || lhs.SequenceEqual(rhs));
         }
     }
 
