@@ -461,6 +461,15 @@ namespace MelsaVel.App.Tests
             Assert.False(new List<SQLForeignKey> { Key("teams", "id") }.Compare(new List<SQLForeignKey> { Key("squads", "id") }));
             Assert.False(new List<SQLForeignKey> { Key("teams", "id") }.Compare(new List<SQLForeignKey> { Key("teams", "code") }));
         }
+
+        [Fact]
+        public void AnEnumWithAChangedMemberIsAChange()
+        {
+            DatabaseType Enum(params string[] members) => new DatabaseType("public", "mood", 1) { Define = members.ToList() };
+
+            Assert.True(Enum("sad", "ok").Compare(Enum("sad", "ok")));
+            Assert.False(Enum("sad", "ok").Compare(Enum("sad", "happy")));
+        }
     }
 
     public class MariaDbStructureEditTests : IDisposable

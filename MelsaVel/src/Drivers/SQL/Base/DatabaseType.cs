@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace MelsaVel.Source.Drivers.SQL.Base {
 	/// <summary>
@@ -40,15 +41,14 @@ namespace MelsaVel.Source.Drivers.SQL.Base {
 
 	public static class DatabaseTypeExtensions {
 		/// <summary>
-		/// Two nulls are equal; otherwise only the name and the count of Define entries are
-		/// compared, so enums with the same count but different members still match. A null side
-		/// counts as empty name and zero entries.
+		/// Two nulls are equal; otherwise the name and the Define entries, in order, are compared.
+		/// A null side counts as empty name and no entries.
 		/// </summary>
 		public static bool Compare(this DatabaseType lhs, DatabaseType rhs) {
 			if( lhs == null && rhs == null ) {
 				return true;
 			}
-			if(  (lhs?.Name ?? "") != (rhs?.Name ?? "") || (lhs?.Define?.Count ?? 0) != (rhs?.Define?.Count ?? 0) ) {
+			if(  (lhs?.Name ?? "") != (rhs?.Name ?? "") || !(lhs?.Define ?? new List<string>()).SequenceEqual(rhs?.Define ?? new List<string>()) ) {
 				return false;
 			}
 			return true;
