@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using MelsaVel.Source.Drivers.BigQuery;
 using MelsaVel.Source.Drivers.SQL.Base;
+using MelsaVel.Source.Drivers.SQL.Interfaces;
 using MelsaVel.Source.Models;
 using MelsaVel.Source.Service;
 using Newtonsoft.Json.Linq;
@@ -103,6 +104,32 @@ namespace MelsaVel.App.Tests
             // The table tab without a row limit asks from offset 0 with limit -1.
             var query = service.FetchRowQuery(service.Tables.Single(), null, 0, -1, "id", "", false);
             Assert.Equal(new[] { "1", "2" }, TestSessions.Run(service, query.Raw).Rows.Select(r => r.Raw("id")));
+        }
+
+        [Fact]
+        public void EditedColumnIsChangedByBigQuerysAlterColumnAndRenameColumnActions()
+        {
+            TestSessions.Run(Open(""), "CREATE SCHEMA shop;");
+            var service = Open("shop");
+            TestSessions.Run(service, "CREATE TABLE shop.people (id INT64, name STRING);");
+            service.ReloadData();
+            var item = service.Tables.Single();
+            // The stand-in has no INFORMATION_SCHEMA.COLUMNS: the structure rows are read in the structure query's shape.
+            var structure = TestSessions.Run(service, "SELECT 'id' AS column_name, 'INT64' AS data_type, NULL AS collation_name, NULL AS description " +
+                "UNION ALL SELECT 'name', 'STRING', NULL, NULL;").Rows;
+
+            StructureEdit.Edit(item, RowType.Structure, structure[1], "column_name", "full_name");
+            var (sql, ok, error) = StructureEdit.Commit(service);
+            Assert.True(ok, error?.Message);
+            Assert.Equal(new[] { "ALTER TABLE `shop`.`people`\nRENAME COLUMN `name` TO `full_name`;" }, sql);
+            Assert.Empty(TestSessions.Run(service, "SELECT full_name FROM shop.people;").Rows);
+
+            // A type and description change (which the stand-in cannot run) name the column as loaded.
+            item = service.Tables.Single();
+            StructureEdit.Edit(item, RowType.Structure, structure[0], "data_type", "NUMERIC");
+            StructureEdit.Edit(item, RowType.Structure, structure[0], "description", "key");
+            Assert.Equal(new[] { "ALTER TABLE `shop`.`people`\nALTER COLUMN `id` SET DATA TYPE NUMERIC,\nALTER COLUMN `id` SET OPTIONS(description=\"key\");" },
+                DatabaseHelper.GenerateSQL(service));
         }
     }
 }

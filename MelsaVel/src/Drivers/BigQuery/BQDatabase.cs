@@ -979,9 +979,10 @@ namespace MelsaVel.Source.Drivers.BigQuery
                     continue;
                 }
 
-                if (modifyParams.Count > 0)
+                string columnString = modifyParams.Count > 0 ? this.AlterColumnQuery(item, row) : "";
+                if (!string.IsNullOrEmpty(columnString))
                 {
-                    actions.Add(this.AlterColumnQuery(item, row));
+                    actions.Add(columnString);
                 }
             }
 
@@ -1041,7 +1042,12 @@ namespace MelsaVel.Source.Drivers.BigQuery
                 encoding = "";
             }
 
-            var q = $"CHANGE " + name.Backtick() + " " + oldName.Backtick() + " " + datatype + encoding + " " + defaultOp;
+            // BigQuery changes a column through ALTER COLUMN and RENAME COLUMN actions of the one
+            // ALTER TABLE: the type and the description name the column as loaded, the rename comes last.
+            var q = string.Join(",\n", new List<string> {
+                row.IsModified("data_type") ? "ALTER COLUMN " + name.Backtick() + " SET DATA TYPE " + datatype : "",
+                row.IsModified("description") ? "ALTER COLUMN " + name.Backtick() + " SET OPTIONS(description=" + (row.LastRaw("description") ?? "").DoubleQuote() + ")" : "",
+                name != oldName ? "RENAME COLUMN " + name.Backtick() + " TO " + oldName.Backtick() : "" }.Where(e => e != ""));
 
             var extra = row.LastRaw("extra");
             if (extra != null && !string.IsNullOrEmpty(extra) && extra.ToLower() != "none" && extra.ToLower() != "default_generated")
