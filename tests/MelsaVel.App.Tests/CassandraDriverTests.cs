@@ -1,8 +1,5 @@
-using System.Collections.Generic;
-using System.Linq;
 using MelsaVel.Source.Drivers.Cassandra;
 using MelsaVel.Source.Drivers.SQL.Base;
-using MelsaVel.Source.Drivers.SQL.Core;
 using MelsaVel.Source.Drivers.SQL.Interfaces;
 using Xunit;
 
@@ -26,10 +23,7 @@ namespace MelsaVel.App.Tests
         [Fact]
         public void ChangedColumnTypeIsCqlsAlterType()
         {
-            var columns = new[] { "column_name", "data_type" }.Select((name, i) => (ColumnInterface)new ColumnData(name, i, -1, -1, 0, DataType.db_unknown))
-                .ToDictionary(column => column.Index);
-            var data = new[] { "qty", "int" };
-            var row = new RowData(columns.Keys.ToDictionary(i => i, i => (FieldDataInterface)new FieldData { Data = data[i] }), columns);
+            var row = SqlServerStructureEditTests.Row(("column_name", "qty"), ("data_type", "int"));
             row.Update("data_type", "varint");
             var item = new SQLItem("", "shop", "orders", "table", null);
             item.AddUpdateRow(RowType.Structure, row);

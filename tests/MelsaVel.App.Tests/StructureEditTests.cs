@@ -415,7 +415,7 @@ namespace MelsaVel.App.Tests
     /// </summary>
     public class SqlServerStructureEditTests
     {
-        private static RowInterface Row(params (string column, string value)[] cells)
+        internal static RowInterface Row(params (string column, string value)[] cells)
         {
             var columns = cells.Select((cell, i) => (ColumnInterface)new ColumnData(cell.column, i, -1, -1, 0, DataType.SS_NVARCHAR)).ToDictionary(c => c.Index);
             return new RowData(columns.Keys.ToDictionary(i => i, i => (FieldDataInterface)new FieldData { Data = cells[i].value }), columns);
