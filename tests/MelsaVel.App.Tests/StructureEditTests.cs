@@ -443,6 +443,28 @@ namespace MelsaVel.App.Tests
             StructureEdit.Edit(item, RowType.Structure, Row(("column_name", "id"), ("data_type", "int"), ("is_nullable", "NO")), "data_type", "bigint");
             Assert.Equal("ALTER TABLE [dbo].[people] ALTER COLUMN [id] bigint NOT NULL;", new SSDatabase().AlterItemQuery(item).Single());
         }
+
+        [Fact]
+        public void CreateTableKeepsEachColumnsSizeAndNotNull()
+        {
+            var item = new SQLItem("1", "dbo", "people", "table", null);
+            RowInterface Column(string name, string type, string length, string precision, string scale, string nullable) =>
+                Row(("column_name", name), ("data_type", type), ("data_length", length), ("numeric_precision", precision), ("numeric_scale", scale), ("is_nullable", nullable), ("column_default", null), ("Create Table", name));
+            var definition = new EmptyQueryResult
+            {
+                Rows = new List<RowInterface>
+                {
+                    Column("name", "varchar", "100", "0", "0", "NO"),
+                    Column("title", "nvarchar", "100", "0", "0", "YES"),
+                    Column("note", "nvarchar", "-1", "0", "0", "YES"),
+                    Column("price", "decimal", "9", "10", "2", "NO"),
+                    Column("id", "int", "4", "10", "0", "NO"),
+                }
+            };
+
+            Assert.Equal("CREATE TABLE [dbo].[people] (\n    [name] varchar(100) NOT NULL,\n    [title] nvarchar(50),\n    [note] nvarchar(max),\n"
+                + "    [price] decimal(10,2) NOT NULL,\n    [id] int NOT NULL\n)", new SSDatabase().TableCreationStatement(item, definition, true).Single());
+        }
     }
 
     /// <summary>

@@ -1070,6 +1070,26 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
             {
                 string? columnName = row.Raw("column_name") ?? "";
                 string? dataType = row.Raw("data_type") ?? "";
+                // data_type is the bare type name. The size is restored from max_length, which
+                // counts bytes (two per nchar and nvarchar character) and is -1 for max, or from
+                // the precision and scale of decimal and numeric.
+                string? dataLength = row.Raw("data_length") == "-1" ? "max" : row.Raw("data_length");
+                switch (dataType.ToLower())
+                {
+                    case "char": case "varchar": case "binary": case "varbinary":
+                        dataType += "(" + dataLength + ")";
+                        break;
+                    case "nchar": case "nvarchar":
+                        dataType += "(" + (int.TryParse(dataLength, out int bytes) ? (bytes / 2).ToString() : dataLength) + ")";
+                        break;
+                    case "decimal": case "numeric":
+                        dataType += "(" + row.Raw("numeric_precision") + "," + row.Raw("numeric_scale") + ")";
+                        break;
+                }
+                if (row.Raw("is_nullable") == "NO")
+                {
+                    dataType += " NOT NULL";
+                }
                 string? columnDefault = row.Raw("column_default");
                 if (columnDefault != null)
                 {
