@@ -465,6 +465,15 @@ namespace MelsaVel.App.Tests
             Assert.Equal("CREATE TABLE [dbo].[people] (\n    [name] varchar(100) NOT NULL,\n    [title] nvarchar(50),\n    [note] nvarchar(max),\n"
                 + "    [price] decimal(10,2) NOT NULL,\n    [id] int NOT NULL\n)", new SSDatabase().TableCreationStatement(item, definition, true).Single());
         }
+
+        [Fact]
+        public void ViewEditTurnsALowerCaseCreateIntoAnAlter()
+        {
+            var item = new SQLItem("1", "dbo", "adults", "view", null) { CreationStatement = "create view dbo.adults as select * from dbo.people" };
+            item.UpdateCreationStatement("create view dbo.adults as select * from dbo.people where age >= 18");
+
+            Assert.Equal("ALTER VIEW dbo.adults as select * from dbo.people where age >= 18", new SSDatabase().AlterTableUpdateViewQuery(item).Single());
+        }
     }
 
     /// <summary>

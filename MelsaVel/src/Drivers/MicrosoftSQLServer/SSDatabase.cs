@@ -2175,7 +2175,7 @@ namespace MelsaVel.Source.Drivers.MicrosoftSQLServer
 
         public List<string> AlterTableUpdateViewQuery(SQLItem item)
         {
-            return new List<string> { item.LastCreationStatement.Replace("CREATE VIEW", "ALTER VIEW") };
+            return new List<string> { item.LastCreationStatement.Replace("CREATE VIEW", "ALTER VIEW", StringComparison.OrdinalIgnoreCase) };
         }
 
         public List<string> AlterTableUpdateFunctionQuery(SQLItem item)
