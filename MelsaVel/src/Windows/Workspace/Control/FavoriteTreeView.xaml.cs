@@ -1059,12 +1059,11 @@ public class FavoriteTreeView : TreeView
         }
         else if (_sourceItem is FavoriteSection sourceSection) //Source is a group...
         {
+            // A non-editable group is never moved, wherever it is dropped.
+            if (!sourceSection.IsEditable) return;
             //Drop position is blank space
             if (_targetItem == null)
             {
-                // Non-editable groups are blocked only when dropped on blank space. Drops onto a
-                // query or a group do not check IsEditable.
-                if (!sourceSection.IsEditable) return;
                 //MOVE TO FAVORITE
                 string newPath = $@"{HistoryService.FavoritePath()}\{sourceSection.GroupName}";
                 if (newPath != sourceSection.Path)
