@@ -208,5 +208,16 @@ namespace MelsaVel.App.Tests
                 vertica.Close();
             }
         }
+
+        [Fact]
+        public void VerticaConstraintsAreListedUnderTheirNames()
+        {
+            // The constraint list reads Vertica's own catalog (table_constraints, constraint_columns),
+            // which the PostgreSQL test server lacks: the statement is checked. Its index_name is
+            // the name that the drop and comment statements of a constraint row use.
+            var query = new VEDatabase().TableIndexQuery(new SQLItem("45035996273704980", schema, "people", "table", new VEDatabase()));
+
+            Assert.StartsWith("SELECT tc.constraint_name AS index_name,cc.column_name AS column_name,tc.constraint_type AS type FROM table_constraints tc", query);
+        }
     }
 }

@@ -798,7 +798,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
                 case "table":
                     // Constraints are matched by the table id stored as the item's Oid. Loading
                     // through the name fallback would match nothing.
-                    return "SELECT tc.constraint_id AS index_name,cc.column_name AS column_name,tc.constraint_name AS type FROM table_constraints tc JOIN constraint_columns cc ON tc.constraint_id=cc.constraint_id WHERE tc.table_id = " + item.Oid.SingleQuote() + ";";
+                    return "SELECT tc.constraint_name AS index_name,cc.column_name AS column_name,tc.constraint_type AS type FROM table_constraints tc JOIN constraint_columns cc ON tc.constraint_id=cc.constraint_id WHERE tc.table_id = " + item.Oid.SingleQuote() + ";";
 
                 case "view":
                 case "materializedview":
