@@ -219,5 +219,23 @@ namespace MelsaVel.App.Tests
 
             Assert.StartsWith("SELECT tc.constraint_name AS index_name,cc.column_name AS column_name,tc.constraint_type AS type FROM table_constraints tc", query);
         }
+
+        [Fact]
+        public void VerticaColumnRenamedWithANewNullabilityAndDefaultIsAlteredUnderItsNewName()
+        {
+            Open();
+            var vertica = new VEDatabase();
+            var people = new SQLItem("", schema, "people", "table", vertica);
+            // The name column with the cells the Vertica structure tab lists.
+            var name = Run("SELECT column_name::text AS column_name, data_type::text AS data_type, is_nullable::text AS is_nullable, column_default::text AS column_default FROM information_schema.columns WHERE table_schema = '" + schema + "' AND table_name = 'people' AND column_name = 'name';").Rows.Single();
+            StructureEdit.Edit(people, RowType.Structure, name, "column_name", "full_name");
+            StructureEdit.Edit(people, RowType.Structure, name, "is_nullable", "NO");
+            StructureEdit.Edit(people, RowType.Structure, name, "column_default", "anon");
+
+            foreach (var query in vertica.AlterItemQuery(people)) Run(query);
+
+            var column = Run("SELECT is_nullable::text AS is_nullable, column_default::text AS column_default FROM information_schema.columns WHERE table_schema = '" + schema + "' AND table_name = 'people' AND column_name = 'full_name';").Rows.Single();
+            Assert.Equal(("NO", "'anon'::text"), (column.Raw("is_nullable"), column.Raw("column_default")));
+        }
     }
 }

@@ -1437,12 +1437,12 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
 
         private List<string> AlterColumnSetIsNullQuery(SQLItem item, RowInterface row)
         {
-            var oldColumn = row.Raw("column_name");
-            if (oldColumn != null)
+            var column = row.LastRaw("column_name");
+            if (column != null)
             {
                 // Syntax: ALTER [ COLUMN ] column_name { SET | DROP } NOT NULL
                 var query = "ALTER TABLE " + item.Schema.AddDoubleQuote() + "." + item.Name.AddDoubleQuote() + " ";
-                query += "ALTER COLUMN " + oldColumn.AddDoubleQuote() + " ";
+                query += "ALTER COLUMN " + column.AddDoubleQuote() + " ";
 
                 var nullable = row.EditedRaw("is_nullable");
                 // Any edited value starting with N, as in NO, sets NOT NULL. Null, YES or any
@@ -1464,12 +1464,12 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
 
         private List<string> AlterColumnSetDefaultQuery(SQLItem item, RowInterface row)
         {
-            var oldColumn = row.Raw("column_name");
-            if (oldColumn != null)
+            var column = row.LastRaw("column_name");
+            if (column != null)
             {
                 // Syntax: ALTER [ COLUMN ] column_name { SET DEFAULT default_expr | DROP DEFAULT }
                 var query = "ALTER TABLE " + item.Schema.AddDoubleQuote() + "." + item.Name.AddDoubleQuote() + " ";
-                query += "ALTER COLUMN " + oldColumn.AddDoubleQuote() + " ";
+                query += "ALTER COLUMN " + column.AddDoubleQuote() + " ";
 
                 var _default = row.LastRaw("column_default");
                 // The type is lowercased here, unlike the column-insert path, so the prefix tests
