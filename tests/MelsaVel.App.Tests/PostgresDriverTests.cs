@@ -237,5 +237,18 @@ namespace MelsaVel.App.Tests
             var column = Run("SELECT is_nullable::text AS is_nullable, column_default::text AS column_default FROM information_schema.columns WHERE table_schema = '" + schema + "' AND table_name = 'people' AND column_name = 'full_name';").Rows.Single();
             Assert.Equal(("NO", "'anon'::text"), (column.Raw("is_nullable"), column.Raw("column_default")));
         }
+
+        [Fact]
+        public void VerticaCommentOnAMaterializedViewIsSet()
+        {
+            Open();
+            Run("CREATE MATERIALIZED VIEW " + schema + ".people_mv AS SELECT id FROM " + schema + ".people;");
+            var view = new SQLItem("", schema, "people_mv", "materializedview", new VEDatabase());
+            view.UpdateComment("ids only");
+
+            Run(view.Database.AlterTableCommentOnTableQuery(view).Single());
+
+            Assert.Equal("ids only", Run("SELECT obj_description('" + schema + ".people_mv'::regclass, 'pg_class') AS c;").Rows.Single().Raw("c"));
+        }
     }
 }

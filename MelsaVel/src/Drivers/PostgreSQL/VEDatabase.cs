@@ -2000,10 +2000,10 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             // https://www.postgresql.org/docs/10/sql-comment.html
 
             var comment = item.EditedComment ?? "";
-            var type = (item.Type ?? "").ToUpper();
+            var type = item.Type == "materializedview" ? "MATERIALIZED VIEW" : (item.Type ?? "").ToUpper();
 
             // The item type is upper-cased to form the object keyword, so TABLE and VIEW come out
-            // as they are, and materializedview becomes MATERIALIZEDVIEW.
+            // as they are; materializedview becomes the two words MATERIALIZED VIEW.
             var query = "COMMENT ON " + type + " " + item.Schema.DoubleQuote() + "." + item.Name.DoubleQuote() + " IS " + comment.SingleQuote() + ";";
             return new List<string> { query };
         }
