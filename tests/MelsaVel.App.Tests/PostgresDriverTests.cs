@@ -188,6 +188,20 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void BackupAndRestoreCommandsBuildWithoutTlsPaths()
+        {
+            // No TLS paths (null), as the test connection and Connect have them.
+            var p = TestSessions.PostgresParams();
+            var uri = "melsa:melsa-pass@127.0.0.1:54321/shop?sslmode=prefer";
+
+            Assert.EndsWith("postgresql://" + uri, database.BackupDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false)[1]);
+            Assert.Contains("postgresql://" + uri + " ", database.RestoreDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false)[1]);
+            var redshift = new RSDatabase();
+            Assert.EndsWith("postgres://" + uri, redshift.BackupDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false).Single());
+            Assert.Contains("postgres://" + uri + " ", redshift.RestoreDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false).Single());
+        }
+
+        [Fact]
         public void VerticaDriverLoadsTheForeignKeysOfATable()
         {
             Open();

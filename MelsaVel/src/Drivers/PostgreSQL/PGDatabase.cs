@@ -1102,7 +1102,7 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
         }
         
         var paths = "";
-        if (p.TLSMode != 1) {
+        if (p.TLSMode != 1 && p.TLSPaths != null) {
             // Same index-to-option mapping as in Connect: 0 key, 1 certificate, 2 root
             // certificate. Missing files are skipped without shifting the others.
             for (var index = 0; index < p.TLSPaths.Count; index++) {

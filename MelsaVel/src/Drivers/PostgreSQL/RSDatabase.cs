@@ -593,7 +593,7 @@ internal class RSDatabase : DatabaseInterface
         var socket = "";
         // Path slots match Connect: 0 key, 1 cert, 2 root. Missing files are skipped without
         // shifting later slots.
-        if (p.TLSMode != 1)
+        if (p.TLSMode != 1 && p.TLSPaths != null)
             for (var i = 0; i < p.TLSPaths.Count; i++)
             {
                 var path = p.TLSPaths[i].ToString() ?? "";
