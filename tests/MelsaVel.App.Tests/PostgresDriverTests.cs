@@ -188,6 +188,37 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void ReloadedMetadataForgetsTheLastForeignKeyDropped()
+        {
+            Open();
+            Run("CREATE TABLE " + schema + ".orders (id integer PRIMARY KEY, person integer CONSTRAINT orders_person REFERENCES " + schema + ".people (id));");
+            var oid = Run("SELECT '" + schema + ".orders'::regclass::oid AS oid;").Rows.Single().Raw("oid");
+            // Redshift's driver, on the same server, loads foreign keys the same way.
+            var redshift = new RSDatabase();
+            Assert.True(redshift.Connect(TestSessions.PostgresParams()), redshift.LastError());
+            try
+            {
+                var item = new SQLItem(oid, schema, "orders", "table", database);
+                var redshiftItem = new SQLItem(oid, schema, "orders", "table", redshift);
+                service.LoadTableMetaData(item);
+                redshift.LoadTableForeignKey(redshiftItem);
+                Assert.Equal("orders_person", Assert.Single(item.ForeignKeys).ConstraintName);
+                Assert.Equal("orders_person", Assert.Single(redshiftItem.ForeignKeys).ConstraintName);
+
+                Run("ALTER TABLE " + schema + ".orders DROP CONSTRAINT orders_person;");
+                service.LoadTableMetaData(item);
+                redshift.LoadTableForeignKey(redshiftItem);
+
+                Assert.Empty(item.ForeignKeys);
+                Assert.Empty(redshiftItem.ForeignKeys);
+            }
+            finally
+            {
+                redshift.Close();
+            }
+        }
+
+        [Fact]
         public void BackupAndRestoreCommandsBuildWithoutTlsPaths()
         {
             // No TLS paths (null), as the test connection and Connect have them.

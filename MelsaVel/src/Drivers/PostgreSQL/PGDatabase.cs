@@ -2708,9 +2708,12 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
             }
         }
         
-        // When this table has no foreign keys, item.ForeignKeys keeps its previous value.
+        // When this table has no foreign keys, item.ForeignKeys becomes empty, so a dropped key
+        // does not stay from the previous load.
         if (tables.Count > 0 && tables.ContainsKey(item.Schema + "." + item.Name)) {
             item.ForeignKeys = tables[item.Schema + "." + item.Name];
+        } else {
+            item.ForeignKeys = new List<SQLForeignKey>();
         }
     }
     

@@ -1659,7 +1659,7 @@ internal class RSDatabase : DatabaseInterface
             var onUpdate        = row.Raw("on_update") ?? "";
             var onDelete        = row.Raw("on_delete") ?? "";
             // Keys are grouped by child "schema.name", and only the group for this item is kept.
-            // With no match ForeignKeys is left unchanged.
+            // With no match ForeignKeys becomes empty.
             if (!fkMap.ContainsKey(childSchema + "." + childName)) fkMap.Add(childSchema + "." + childName, []);
             List<SQLForeignKey> keys = fkMap[childSchema + "." + childName];
             // Actions are stored uppercase so the "NO ACTION" checks elsewhere match.
@@ -1668,6 +1668,8 @@ internal class RSDatabase : DatabaseInterface
         }
         if (fkMap.Count > 0 && fkMap.ContainsKey(item.Schema + "." + item.Name))
             item.ForeignKeys = fkMap[item.Schema + "." + item.Name];
+        else
+            item.ForeignKeys = [];
     }
     public bool CanIgnoreForeignKeyOnDelete           => false;
     public bool CanCascadeOnDelete                    => true;
