@@ -188,6 +188,18 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void CommentOnAMaterializedViewIsSet()
+        {
+            Open();
+            Run("CREATE MATERIALIZED VIEW " + schema + ".people_mv AS SELECT id FROM " + schema + ".people;");
+            var item = new SQLItem("", schema, "people_mv", "materializedview", database) { EditedComment = "nightly" };
+
+            Run(database.AlterTableCommentOnTableQuery(item).Single());
+
+            Assert.Equal("nightly", Run("SELECT obj_description('" + schema + ".people_mv'::regclass, 'pg_class') AS c;").Rows.Single().Raw("c"));
+        }
+
+        [Fact]
         public void ReloadedMetadataForgetsTheLastForeignKeyDropped()
         {
             Open();

@@ -2813,7 +2813,9 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
     public List<string> AlterTableCommentOnTableQuery(SQLItem item)
     {
         var comment = item.EditedComment ?? "";
-        var type = (item.Type ?? "").ToUpper();
+        // materializedview becomes the two words MATERIALIZED VIEW. Other types are uppercased as
+        // they are.
+        var type = string.Equals(item.Type, "materializedview", StringComparison.OrdinalIgnoreCase) ? "MATERIALIZED VIEW" : (item.Type ?? "").ToUpper();
         var query = "COMMENT ON " + type + " " + item.Schema.DoubleQuote() + "." + item.Name.DoubleQuote() + " IS " + comment.SingleQuote() + ";";
         return new List<string>() { query };
     }
