@@ -242,6 +242,9 @@ namespace MelsaVel.App.Tests
             var redshift = new RSDatabase();
             Assert.EndsWith("postgres://" + uri, redshift.BackupDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false).Single());
             Assert.Contains("postgres://" + uri + " ", redshift.RestoreDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false).Single());
+            var vertica = new VEDatabase();
+            Assert.EndsWith("postgresql://" + uri, vertica.BackupDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false)[1]);
+            Assert.Contains("postgresql://" + uri + " ", vertica.RestoreDatabaseCommand(p, "melsa", "melsa-pass", "127.0.0.1", "54321", false, null, "shop", new List<string>(), "shop.dump", "15", false)[1]);
         }
 
         [Fact]
@@ -259,6 +262,11 @@ namespace MelsaVel.App.Tests
                 var key = Assert.Single(item.ForeignKeys);
                 Assert.Equal((schema, "people", "id", schema, "orders", "person", "CASCADE"),
                     (key.ParentSchema, key.ParentName, key.ParentColumns.Single(), key.ChildSchema, key.ChildName, key.ChildColumns.Single(), key.OnDelete));
+
+                // A reload after the last foreign key was dropped forgets it.
+                Run("ALTER TABLE " + schema + ".orders DROP COLUMN person;");
+                vertica.LoadTableForeignKey(item);
+                Assert.Empty(item.ForeignKeys);
             }
             finally
             {

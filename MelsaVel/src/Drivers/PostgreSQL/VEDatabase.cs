@@ -534,7 +534,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             }
 
             var ext = "";
-            if (p.TLSMode != 1)
+            if (p.TLSMode != 1 && p.TLSPaths != null)
             {
                 // The positional key, certificate and root CA order matches Connect; missing files
                 // are skipped without shifting the later slots.
@@ -1872,13 +1872,15 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
 
                 if (foreignKeys.Count > 0)
                 {
-                    // Only keys whose child is this table are kept; item.ForeignKeys is left
-                    // unchanged when none match.
+                    // Only keys whose child is this table are kept; item.ForeignKeys becomes empty
+                    // when none match.
                     if (foreignKeys.ContainsKey(item.Schema + "." + item.Name))
                     {
                         item.ForeignKeys = foreignKeys[item.Schema + "." + item.Name];
+                        return;
                     }
                 }
+                item.ForeignKeys = new List<SQLForeignKey>();
             }
         }
 
