@@ -112,6 +112,13 @@ namespace MelsaVel.App.Tests
         }
 
         [Fact]
+        public void NestedCaseClosedByEndEndEndsItsStatement()
+        {
+            Assert.Equal(new List<string> { "SELECT CASE WHEN a THEN CASE WHEN b THEN 1 END END FROM t;", " SELECT 2;" },
+                Split("MySQL", "SELECT CASE WHEN a THEN CASE WHEN b THEN 1 END END FROM t; SELECT 2;"));
+        }
+
+        [Fact]
         public void PostgresDollarBodiesHideTheirSemicolons()
         {
             string function = "CREATE FUNCTION f() RETURNS int AS $body$ BEGIN RETURN 1; END; $body$ LANGUAGE plpgsql;";
@@ -174,6 +181,11 @@ namespace MelsaVel.App.Tests
                 StreamSplit("BEGIN TRANSACTION; INSERT INTO t VALUES (1); BEGIN WORK; COMMIT;"));
             Assert.Equal(new List<string> { "SELECT CASE WHEN a THEN 1 END FROM t;", " SELECT CASE WHEN b THEN 2 END items FROM u;", " SELECT 3;" },
                 StreamSplit("SELECT CASE WHEN a THEN 1 END FROM t; SELECT CASE WHEN b THEN 2 END items FROM u; SELECT 3;"));
+            Assert.Equal(new List<string> { "SELECT CASE WHEN a THEN CASE WHEN b THEN 1 END END FROM t;", " SELECT 2;" },
+                StreamSplit("SELECT CASE WHEN a THEN CASE WHEN b THEN 1 END END FROM t; SELECT 2;"));
+            // The character right after END starts what follows it: here a quoted alias.
+            Assert.Equal(new List<string> { "SELECT CASE WHEN a THEN 1 END \"label\" FROM t;", " SELECT 2;" },
+                StreamSplit("SELECT CASE WHEN a THEN 1 END \"label\" FROM t; SELECT 2;"));
         }
 
         // ---- Query parameters, as CustomQuery.CheckAndReplaceVariables finds and fills them ----

@@ -265,6 +265,12 @@ namespace MelsaVel.Source.Tokenizers
                 {
                     skipSymbol--;
                 }
+                if (next == "END")
+                {
+                    // A nested CASE closes with END END; the second END closes the outer block.
+                    previousWord = "";
+                    CountBlocks(next);
+                }
             }
         }
 

@@ -165,7 +165,9 @@ namespace MelsaVel.Source.Tokenizers
                     {
                         skipSymbol++;
                     }
-                    if (text == "END" && skipSymbol > 0)
+                    // A nested CASE closes with END END, so an END read after END closes one more
+                    // block.
+                    while (text == "END" && skipSymbol > 0)
                     {
                         while (!End && Char.IsWhiteSpace(currentChar))
                         {
@@ -178,18 +180,17 @@ namespace MelsaVel.Source.Tokenizers
                         {
                             skipSymbol--;
                             // Ends the statement directly on "END;" when that closes the outermost
-                            // block. Without this, the ';' would be consumed without a token.
+                            // block. Any other character after END is left to the next read, so a
+                            // quote, comment or $tag$ that follows is still seen.
                             if(currentChar == ';' && skipSymbol == 0 && !isFunction)
                             {
                                 var Token = new Token(TokenType.Symbol, queryBuffer.ToString(), currentPostion);
                                 queryBuffer.Clear();
                                 ReadNextChar();
                                 return Token;
-                            } else
-                            {
-                                ReadNextChar();
                             }
                         }
+                        text = next;
                     }
                     break;
                 case ';':
