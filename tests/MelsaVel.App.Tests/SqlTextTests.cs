@@ -188,6 +188,13 @@ namespace MelsaVel.App.Tests
                 StreamSplit("SELECT CASE WHEN a THEN 1 END \"label\" FROM t; SELECT 2;"));
         }
 
+        [Fact]
+        public void ImportedScriptEndsAStatementAtTheTerminatorAfterAPositionalParameter()
+        {
+            Assert.Equal(new List<string> { "PREPARE q AS SELECT * FROM t WHERE id = $1;", " EXECUTE q(1);" },
+                StreamSplit("PREPARE q AS SELECT * FROM t WHERE id = $1; EXECUTE q(1);"));
+        }
+
         // ---- Query parameters, as CustomQuery.CheckAndReplaceVariables finds and fills them ----
 
         [Fact]

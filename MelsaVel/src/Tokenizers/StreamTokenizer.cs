@@ -150,8 +150,10 @@ namespace MelsaVel.Source.Tokenizers
                             isFunction = true;
                             currentDelimiter = word;
                         }
+                        // Steps past the closing '$' of the tag; after $1 the next character, such
+                        // as the terminator, is left to the next read.
+                        ReadNextChar();
                     }
-                    ReadNextChar();
                     break;
                 case 'B':
                 case 'C':
