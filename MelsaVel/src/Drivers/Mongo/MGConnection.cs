@@ -194,7 +194,9 @@ namespace MelsaVel.Source.Drivers.Mongo
                     // the single returned result.
                     while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
                     {
-                        string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                        IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                        string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                        MGDatabase.bson_free(json);
                         result.ReadWriteReply(resBuf, MGDatabase.CommandJson(bson));
                         MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
                     }
@@ -301,7 +303,9 @@ namespace MelsaVel.Source.Drivers.Mongo
                 // the cursor is still being read.
                 while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
                 {
-                    string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                    IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                    string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                    MGDatabase.bson_free(json);
                     MGQueryResult.SetRows(resBuf, result, false, ref mapColumn);
                     result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                     cb(false, result);
@@ -447,7 +451,9 @@ namespace MelsaVel.Source.Drivers.Mongo
                     result.Status = 0;
                     while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
                     {
-                        string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                        IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                        string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                        MGDatabase.bson_free(json);
                         result.ReadWriteReply(resBuf, MGDatabase.CommandJson(bson));
                         MGQueryResult.SetRows(resBuf, result, false, ref mapColumn);
                         result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
@@ -705,7 +711,9 @@ namespace MelsaVel.Source.Drivers.Mongo
             // fetch results
             while (MGDatabase.mongoc_cursor_next(collectionPtr, ref docPtr))
             {
-                string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                MGDatabase.bson_free(json);
                 MGQueryResult.SetRows(resBuf, result, false, ref mapColumn);
                 result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                 cb(false, result);
@@ -756,7 +764,9 @@ namespace MelsaVel.Source.Drivers.Mongo
             result.Status = 0;
             while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
             {
-                string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                MGDatabase.bson_free(json);
                 // Write replies are interpreted together with the command text that produced them.
                 result.ReadWriteReply(resBuf, pstr);
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
@@ -829,7 +839,9 @@ namespace MelsaVel.Source.Drivers.Mongo
             result.Status = 0;
             while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
             {
-                string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                MGDatabase.bson_free(json);
                 result.ReadWriteReply(resBuf, pstr);
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
             }
@@ -875,7 +887,9 @@ namespace MelsaVel.Source.Drivers.Mongo
             // Count rows are collected first and sent in at most one partial callback.
             while (MGDatabase.mongoc_cursor_next(mongocCursor, ref docPtr))
             {
-                string resBuf = DatabaseUtils.StringFromNativeUtf8(MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen), docLen);
+                IntPtr json = MGDatabase.bson_as_relaxed_extended_json(docPtr, ref docLen);
+                string resBuf = DatabaseUtils.StringFromNativeUtf8(json, docLen);
+                MGDatabase.bson_free(json);
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
             }
             MGQueryResult.ParseError(mongocCursor, result);

@@ -101,7 +101,7 @@ namespace MelsaVel.Source.Drivers.Mongo
         private static extern IntPtr BsonAsRelaxedJson(IntPtr bson, out UIntPtr length);
 
         [DllImport("arm64\\bson-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "bson_free")]
-        private static extern void bson_free(IntPtr memory);
+        public static extern void bson_free(IntPtr memory);
 
         // Serializes a command bson_t to relaxed extended JSON. NULL gives "".
         // The bson_t itself is only borrowed and is not freed here.
