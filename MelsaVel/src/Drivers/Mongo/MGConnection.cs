@@ -183,6 +183,7 @@ namespace MelsaVel.Source.Drivers.Mongo
                     IntPtr mongocCursor = MGDatabase.mongoc_client_command(Pt, database, MGDatabase.QueryFlag.MONGOC_QUERY_NONE, 0, 0, 0, bson, IntPtr.Zero, IntPtr.Zero);
                     if (mongocCursor == IntPtr.Zero)
                     {
+                        MGDatabase.bson_destroy(bson);
                         SetCommandError(result, MongoCommandCursorError);
                         return result;
                     }
@@ -203,6 +204,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                     // Cursor errors are read only after the loop ends, so a failure can follow
                     // rows that were already added.
                     MGQueryResult.ParseError(mongocCursor, result);
+                    MGDatabase.mongoc_cursor_destroy(mongocCursor);
+                    MGDatabase.bson_destroy(bson);
                 }
             }
             // Success and native-failure paths reach this line. The early returns set EndTime
@@ -445,6 +448,7 @@ namespace MelsaVel.Source.Drivers.Mongo
                     IntPtr mongocCursor = MGDatabase.mongoc_client_command(Pt, database, MGDatabase.QueryFlag.MONGOC_QUERY_NONE, 0, 0, 0, bson, IntPtr.Zero, IntPtr.Zero);
                     if (mongocCursor == IntPtr.Zero)
                     {
+                        MGDatabase.bson_destroy(bson);
                         CompleteCommandWithError(result, cb, MongoCommandCursorError);
                         return;
                     }
@@ -460,6 +464,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                         cb(false, result);
                     }
                     MGQueryResult.ParseError(mongocCursor, result);
+                    MGDatabase.mongoc_cursor_destroy(mongocCursor);
+                    MGDatabase.bson_destroy(bson);
                     result.Rows = new List<RowInterface>();
                     result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                     cb(true, result);
@@ -758,6 +764,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             IntPtr mongocCursor = MGDatabase.mongoc_client_command(Pt, db, MGDatabase.QueryFlag.MONGOC_QUERY_NONE, 0, 0, 0, bson, IntPtr.Zero, IntPtr.Zero);
             if (mongocCursor == IntPtr.Zero)
             {
+                MGDatabase.bson_destroy(bson);
                 CompleteCommandWithError(result, cb, MongoCommandCursorError);
                 return;
             }
@@ -772,6 +779,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
             }
             MGQueryResult.ParseError(mongocCursor, result);
+            MGDatabase.mongoc_cursor_destroy(mongocCursor);
+            MGDatabase.bson_destroy(bson);
             result.Rows = new List<RowInterface>();
             result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             cb(true, result);
@@ -833,6 +842,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             IntPtr mongocCursor = MGDatabase.mongoc_client_command(Pt, db, MGDatabase.QueryFlag.MONGOC_QUERY_NONE, 0, 0, 0, bson, IntPtr.Zero, IntPtr.Zero);
             if (mongocCursor == IntPtr.Zero)
             {
+                MGDatabase.bson_destroy(bson);
                 CompleteCommandWithError(result, cb, MongoCommandCursorError);
                 return;
             }
@@ -846,6 +856,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
             }
             MGQueryResult.ParseError(mongocCursor, result);
+            MGDatabase.mongoc_cursor_destroy(mongocCursor);
+            MGDatabase.bson_destroy(bson);
             result.Rows = new List<RowInterface>();
             result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             cb(true, result);
@@ -880,6 +892,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             IntPtr mongocCursor = MGDatabase.mongoc_client_command(Pt, db, MGDatabase.QueryFlag.MONGOC_QUERY_NONE, 0, 0, 0, bson, IntPtr.Zero, IntPtr.Zero);
             if (mongocCursor == IntPtr.Zero)
             {
+                MGDatabase.bson_destroy(bson);
                 CompleteCommandWithError(result, cb, MongoCommandCursorError);
                 return;
             }
@@ -893,6 +906,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                 MGQueryResult.SetRows(resBuf, result, true, ref mapColumn);
             }
             MGQueryResult.ParseError(mongocCursor, result);
+            MGDatabase.mongoc_cursor_destroy(mongocCursor);
+            MGDatabase.bson_destroy(bson);
             // A partial callback is sent only when the count succeeded and produced rows;
             // otherwise only the final callback follows.
             if (result.Status == 0 && result.Rows.Count > 0)

@@ -76,6 +76,9 @@ namespace MelsaVel.Source.Drivers.Mongo
         [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool mongoc_cursor_error(IntPtr cursor, ref BsonError err);
 
+        [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_cursor_destroy")]
+        public static extern void mongoc_cursor_destroy(IntPtr cursor);
+
         [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_client_get_collection")]
         public static extern IntPtr mongoc_client_get_collection(IntPtr conn, [MarshalAs(UnmanagedType.LPUTF8Str)] string db, [MarshalAs(UnmanagedType.LPUTF8Str)] string col);
 
@@ -122,6 +125,9 @@ namespace MelsaVel.Source.Drivers.Mongo
 
         [DllImport("arm64\\bson-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "bson_new_from_json", SetLastError = false)]
         public static extern IntPtr bson_new_from_json([MarshalAs(UnmanagedType.LPUTF8Str)] string conn, int len, ref BsonError err);
+
+        [DllImport("arm64\\bson-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "bson_destroy")]
+        public static extern void bson_destroy(IntPtr bson);
 
         [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_uri_set_option_as_bool", SetLastError = false)]
         public static extern IntPtr mongoc_uri_set_option_as_bool(IntPtr uri, [MarshalAs(UnmanagedType.LPUTF8Str)] string opt, bool value);
