@@ -273,6 +273,7 @@ namespace MelsaVel.Source.Drivers.Mongo
                 IntPtr docs = MGDatabase.bson_new_from_json(string.IsNullOrWhiteSpace(q.Where) ? "{}" : q.Where, -1, ref bsonError);
                 if (bsonError.code != 0 || docs == IntPtr.Zero)
                 {
+                    MGDatabase.bson_destroy(docsPtr);
                     result.Status = 1;
                     result.Message = bsonError.code != 0
                         ? DatabaseUtils.StringFromNativeUtf8((byte*)bsonError.message) ?? ""
@@ -285,6 +286,8 @@ namespace MelsaVel.Source.Drivers.Mongo
                 // before a missing collection.
                 if (q.Item == null)
                 {
+                    MGDatabase.bson_destroy(docs);
+                    MGDatabase.bson_destroy(docsPtr);
                     CompleteCommandWithError(result, cb, "Collection is required for this query.");
                     return;
                 }
@@ -292,12 +295,17 @@ namespace MelsaVel.Source.Drivers.Mongo
                 IntPtr collection = MGDatabase.mongoc_client_get_collection(Pt, q.Item.Schema, q.Item.Name);
                 if (collection == IntPtr.Zero)
                 {
+                    MGDatabase.bson_destroy(docs);
+                    MGDatabase.bson_destroy(docsPtr);
                     CompleteCommandWithError(result, cb, "Connection error");
                     return;
                 }
                 IntPtr mongocCursor = MGDatabase.mongoc_collection_find_with_opts(collection, docs, docsPtr, IntPtr.Zero);
                 if (mongocCursor == IntPtr.Zero)
                 {
+                    MGDatabase.mongoc_collection_destroy(collection);
+                    MGDatabase.bson_destroy(docs);
+                    MGDatabase.bson_destroy(docsPtr);
                     CompleteCommandWithError(result, cb, MongoCommandCursorError);
                     return;
                 }
@@ -314,6 +322,10 @@ namespace MelsaVel.Source.Drivers.Mongo
                     cb(false, result);
                 }
                 MGQueryResult.ParseError(mongocCursor, result);
+                MGDatabase.mongoc_cursor_destroy(mongocCursor);
+                MGDatabase.mongoc_collection_destroy(collection);
+                MGDatabase.bson_destroy(docs);
+                MGDatabase.bson_destroy(docsPtr);
                 // Rows are emptied before the final callback so that it carries only status,
                 // message and timing, not rows again.
                 result.Rows = new List<RowInterface>();

@@ -94,6 +94,9 @@ namespace MelsaVel.Source.Drivers.Mongo
         [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_collection_find_with_opts")]
         public static extern IntPtr mongoc_collection_find_with_opts(IntPtr conn, IntPtr filter, IntPtr opts, IntPtr prefs);
 
+        [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_collection_destroy")]
+        public static extern void mongoc_collection_destroy(IntPtr collection);
+
         [DllImport("arm64\\mongoc-1.0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mongoc_uri_new_with_error")]
         public static extern IntPtr mongoc_uri_new_with_error([MarshalAs(UnmanagedType.LPUTF8Str)] string url, ref BsonError err);
 
