@@ -706,6 +706,7 @@ namespace MelsaVel.Source.Drivers.Mongo
             IntPtr filterPtr = MGDatabase.bson_new_from_json(string.IsNullOrWhiteSpace(docs) ? "{}" : docs, -1, ref bsonError);
             if (bsonError.code != 0 || filterPtr == IntPtr.Zero)
             {
+                MGDatabase.bson_destroy(docsPtr);
                 result.Status = 1;
                 result.Message = DatabaseUtils.StringFromNativeUtf8((byte*)bsonError.message) ?? "";
                 result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
@@ -716,12 +717,17 @@ namespace MelsaVel.Source.Drivers.Mongo
             IntPtr databasePtr = MGDatabase.mongoc_client_get_collection(Pt, db, collection);
             if (databasePtr == IntPtr.Zero)
             {
+                MGDatabase.bson_destroy(filterPtr);
+                MGDatabase.bson_destroy(docsPtr);
                 CompleteCommandWithError(result, cb, "Connection error");
                 return;
             }
             IntPtr collectionPtr = MGDatabase.mongoc_collection_find_with_opts(databasePtr, filterPtr, docsPtr, IntPtr.Zero);
             if (collectionPtr == IntPtr.Zero)
             {
+                MGDatabase.mongoc_collection_destroy(databasePtr);
+                MGDatabase.bson_destroy(filterPtr);
+                MGDatabase.bson_destroy(docsPtr);
                 CompleteCommandWithError(result, cb, MongoCommandCursorError);
                 return;
             }
@@ -737,6 +743,10 @@ namespace MelsaVel.Source.Drivers.Mongo
                 cb(false, result);
             }
             MGQueryResult.ParseError(collectionPtr, result);
+            MGDatabase.mongoc_cursor_destroy(collectionPtr);
+            MGDatabase.mongoc_collection_destroy(databasePtr);
+            MGDatabase.bson_destroy(filterPtr);
+            MGDatabase.bson_destroy(docsPtr);
             result.Rows = new List<RowInterface>();
             result.EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             cb(true, result);
