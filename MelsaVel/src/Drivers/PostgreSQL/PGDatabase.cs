@@ -2813,9 +2813,8 @@ private void ApplyPrimary(SQLItem item, QueryResultInterface primaryRes)
     public List<string> AlterTableCommentOnTableQuery(SQLItem item)
     {
         var comment = item.EditedComment ?? "";
-        // materializedview becomes the two words MATERIALIZED VIEW. Other types are uppercased as
-        // they are.
-        var type = string.Equals(item.Type, "materializedview", StringComparison.OrdinalIgnoreCase) ? "MATERIALIZED VIEW" : (item.Type ?? "").ToUpper();
+        // The item's DDL keyword: materializedview becomes the two words MATERIALIZED VIEW.
+        var type = item.GetTypeString();
         var query = "COMMENT ON " + type + " " + item.Schema.DoubleQuote() + "." + item.Name.DoubleQuote() + " IS " + comment.SingleQuote() + ";";
         return new List<string>() { query };
     }

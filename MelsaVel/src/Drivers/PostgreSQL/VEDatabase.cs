@@ -2002,7 +2002,7 @@ namespace MelsaVel.Source.Drivers.PostgreSQL
             // https://www.postgresql.org/docs/10/sql-comment.html
 
             var comment = item.EditedComment ?? "";
-            var type = item.Type == "materializedview" ? "MATERIALIZED VIEW" : (item.Type ?? "").ToUpper();
+            var type = item.GetTypeString();
 
             // The item type is upper-cased to form the object keyword, so TABLE and VIEW come out
             // as they are; materializedview becomes the two words MATERIALIZED VIEW.
